@@ -1,0 +1,9 @@
+namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
+
+/// <summary>
+/// Type name only; the base class supplies every rule.
+/// </summary>
+public sealed class HowToStepValidator()
+	: GoogleStructuredDataValidator("HowToStep", null, false)
+{
+}

@@ -1,0 +1,8 @@
+namespace Dalrotix.Secrets.HcpVaultSecrets;
+
+/// <summary>
+/// Has no members.
+/// </summary>
+public class HcpVaultSecretsClientOptionsFactory
+{
+}

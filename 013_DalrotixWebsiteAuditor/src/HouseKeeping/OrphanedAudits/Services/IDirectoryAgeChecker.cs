@@ -1,0 +1,11 @@
+using System;
+
+namespace Dalrotix.WebsiteAuditor.HouseKeeping.OrphanedAudits.Services;
+
+/// <summary>
+/// Gives a path's last write time in UTC.
+/// </summary>
+public interface IDirectoryAgeChecker
+{
+    DateTime GetLastWriteTimeUtc(string path);
+}

@@ -1,0 +1,21 @@
+using Dalrotix.Api.Auth.Abstractions;
+using Dalrotix.Platform;
+
+namespace Dalrotix.Api.Auth
+{
+    /// <summary>
+    /// Fixed AccessTier resolver reporting the Pro tier with the API enabled. It never
+    /// calls a cloud/server entitlement API.
+    /// </summary>
+    public sealed class CloudLicenseContext : ILicenseContext
+    {
+        public LicenseSnapshot GetCurrent()
+        {
+            // Always Pro with the API enabled, and SubjectId is left unset, so management subject
+            // lookups fall back to the default id.
+            return new LicenseSnapshot(
+                tier: AccessTier.Pro,
+                apiEnabled: true);
+        }
+    }
+}

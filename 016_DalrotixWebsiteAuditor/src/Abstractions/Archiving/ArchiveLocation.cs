@@ -1,0 +1,10 @@
+namespace Dalrotix.WebsiteAuditor.Abstractions.Archiving;
+
+/// <summary>
+/// Where an archive is stored.
+/// </summary>
+public enum ArchiveLocation
+{
+	S3,
+	Local
+}

@@ -1,0 +1,12 @@
+using Dalrotix.Common.Common.Security;
+
+namespace Dalrotix.Desktop.UI.Controls
+{
+    internal class SecureStringToBSTRExport
+    {
+        /// <summary>
+        /// Starts false until set; one value shared by the whole process.
+        /// </summary>
+        internal static bool Flag;
+    }
+}

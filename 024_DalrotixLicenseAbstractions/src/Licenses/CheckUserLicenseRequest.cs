@@ -1,0 +1,9 @@
+namespace Dalrotix.License.Abstractions.Licenses
+{
+    /// <summary>
+    /// Same fields as LicensedReportRequest with nothing added.
+    /// </summary>
+    public class CheckUserLicenseRequest : LicensedReportRequest
+    {
+    }
+}

@@ -1,0 +1,33 @@
+using Dalrotix.WebsiteAuditor.HouseKeeping.WebsiteAuditPaths.Jobs;
+using Quartz;
+
+namespace Dalrotix.WebsiteAuditor.HouseKeeping.WebsiteAuditPaths;
+
+public static class WebsiteAuditPathsJobRegistrations
+{
+	public const int StartupDelayMinutes = 2;
+	internal const string DailyAt0245Cron = "0 45 2 * * ?";
+
+	internal static void AddWebsiteAuditPathRepairJob(this IServiceCollectionQuartzConfigurator configurator)
+	{
+		var jobKey = new JobKey(nameof(WebsiteAuditPathRepairJob), "maintenance");
+
+		configurator
+			.AddJob<WebsiteAuditPathRepairJob>(jobKey, config => {
+				config.DisallowConcurrentExecution();
+				config.WithIdentity(jobKey);
+			})
+			.AddTrigger(trigger => {
+				trigger
+					.ForJob(jobKey)
+					.WithIdentity($"{nameof(WebsiteAuditPathRepairJob)}_StartupTrigger", "maintenance")
+					.StartAt(DateTimeOffset.UtcNow.AddMinutes(StartupDelayMinutes));
+			})
+			.AddTrigger(trigger => {
+				trigger
+					.ForJob(jobKey)
+					.WithIdentity($"{nameof(WebsiteAuditPathRepairJob)}_DailyTrigger", "maintenance")
+					.WithCronSchedule(DailyAt0245Cron, cron => cron.WithMisfireHandlingInstructionDoNothing());
+			});
+	}
+}

@@ -1,0 +1,6 @@
+namespace Dalrotix.Monitoring.Logging;
+
+public sealed class LoggerProvider
+{
+
+}

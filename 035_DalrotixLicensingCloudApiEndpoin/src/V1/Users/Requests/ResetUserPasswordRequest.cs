@@ -1,0 +1,11 @@
+#pragma warning disable IDE0001
+
+namespace Dalrotix.Licensing.Cloud.Api.Endpoints.Abstractions.V1.Users.Requests;
+
+/// <summary>
+/// A record, so two requests with the same Email compare equal by value.
+/// </summary>
+public sealed record ResetUserPasswordRequest
+{
+   public string? Email { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Dalrotix.Core.Crawler.RateLimiting;
+
+public sealed record RateLimitAttemptCandidate(
+	RateLimitRetryKey Key,
+	string Uri,
+	bool IsInternal = true);

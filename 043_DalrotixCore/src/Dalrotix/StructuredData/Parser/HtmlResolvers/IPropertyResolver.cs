@@ -1,0 +1,13 @@
+using Dalrotix.Common.Html;
+
+namespace Dalrotix.StructuredData.Parser.HtmlResolvers
+{
+    internal interface IPropertyResolver
+    {
+        string Name { get; }
+        /// <summary>
+        /// Takes object, so callers can pass any value without casting.
+        /// </summary>
+        string Resolve(object objectValue);
+    }
+}

@@ -1,0 +1,61 @@
+using System.Linq;
+
+
+namespace Dalrotix.StructuredData.Validators
+{
+    /// <summary>
+    /// Job training offer; its price specification needs a numeric price and a currency.
+    /// </summary>
+    internal class JobTrainingOfferValidator : GoogleStructuredDataValidator
+    {
+        public JobTrainingOfferValidator() : base("JobTrainingOffer", "Job Training")
+        {
+            AddValidatorProperty(new Core.StructuredData.ValidatorProperty()
+            {
+                Name = "priceSpecification",
+                Constraint = ValidationConstraint.Required,
+                Validate = ValidatePriceSpecification,
+            });
+        }
+
+        protected override void ValidateObject(StructuredDataObject @object, StructuredDataObject parentObject, bool isAmp, StructuredDataProperty property)
+        {
+            // A missing category gives a recommendation, never an error.
+            if(@object.Properties.FirstOrDefault(p => p.Name.Equals("category", System.StringComparison.InvariantCultureIgnoreCase)) == null)
+            {
+                AddRecommendedOrRequiredProperty(@object, ValidationConstraint.Recommended, "category");
+            }
+        }
+
+        /// <summary>
+        /// Checks inside the priceSpecification object; a plain text value gets no price checks.
+        /// </summary>
+        private void ValidatePriceSpecification(StructuredDataObject @object, StructuredDataProperty property)
+        {
+            if (property.Object == null) return;
+
+            // Unlike the other lookups this one is case-sensitive, so "Price" is not found and
+            // price is reported as required.
+            var price = property.Object.Properties.FirstOrDefault(p => p.Name == "price");
+            
+            if (price == null)
+            {
+                AddRecommendedOrRequiredProperty(property.Object, ValidationConstraint.Required, "price");
+            }
+            else
+            {
+                // Decimal.TryParse uses the current culture, so "10.50" may fail where a comma is
+                // the decimal separator.
+                if(price.Value != null && !System.Decimal.TryParse(price.Value.ToString(), out _))
+                {
+                    price.Error = ErrorType.InvalidPrice;
+                }
+            }
+
+            if(property.Object.Properties.All(p => !p.Name.Equals("priceCurrency", System.StringComparison.InvariantCultureIgnoreCase)))
+            {
+                AddRecommendedOrRequiredProperty(property.Object, ValidationConstraint.Required, "priceCurrency");
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Dalrotix.Core.Nancy.Views
+{
+    class dummy
+    {
+
+    }
+}

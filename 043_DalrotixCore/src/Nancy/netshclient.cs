@@ -1,0 +1,9 @@
+namespace Dalrotix.Core.Nancy
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    internal class NetshClient 
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using Dalrotix.Json.Convertors;
+using System.Text.Json.Serialization;
+
+namespace Dalrotix.Core.Networking.ProxyCheck
+{
+    [JsonConverter(typeof(JsonStringEnumMemberConverter<StatusResult>))] 
+    public enum StatusResult
+    {
+        /// <summary>
+        /// Stored by member name through the converter, so renames change stored data.
+        /// </summary>
+        OK,
+        Warning,
+        Denied,
+        Error
+    }
+}

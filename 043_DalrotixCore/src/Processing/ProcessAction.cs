@@ -1,0 +1,11 @@
+using Dalrotix.Core.Processing.Actions;
+
+namespace Dalrotix.Core.Processing
+{
+    /// <summary>
+    /// Has no members yet.
+    /// </summary>
+    public class ProcessAction
+    {
+    }
+}

@@ -1,0 +1,17 @@
+using System.Threading.Tasks;
+using Dalrotix.Core.Logging;
+
+namespace Dalrotix.Core.Processing
+{
+    /// <summary>
+    /// A Process that also exposes an awaitable ProcessAsync.
+    /// </summary>
+    internal abstract class AsyncProcess : Process, IAsyncProcess
+    {
+        public abstract Task ProcessAsync();
+        
+        protected AsyncProcess(string description, IAuditLogger auditLogger) : base(description, auditLogger)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Dalrotix.Core.Reports
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class PredicateQuery
+    {
+    }
+}

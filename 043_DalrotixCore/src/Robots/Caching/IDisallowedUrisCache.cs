@@ -1,0 +1,17 @@
+using Dalrotix.Core.Uris;
+
+namespace Dalrotix.Core.Robots.Caching;
+
+public interface IDisallowedUrisCache : IDisposable
+{
+    /// <summary>
+    /// Returns whether the hash is disallowed together with a string, presumably the matching
+    /// disallow rule.
+    /// </summary>
+    public (bool, string) IsDisallowed(long uriHash);
+    public bool IsDisallowedFast(long uriHash);
+    /// <summary>
+    /// Callers key entries by a precomputed URL hash; lookups use the same hash.
+    /// </summary>
+    public void AddDisallowed(long urlHash, string url, UriSource uriSource, string disallowRule);
+}

@@ -1,0 +1,62 @@
+using System.Data;
+using Dapper;
+using Dalrotix.Common.Extensions;
+using Dalrotix.Core.Data;
+using Dalrotix.Core.WebsiteAuditor.Deletion;
+
+namespace Dalrotix.Core.WebsiteAuditor.Commands;
+
+/// <summary>
+/// Removes crawl rows in deletion states. Each non-empty data directory is recorded in
+/// WebsiteAuditToDelete so its files can be removed later.
+/// </summary>
+public sealed class DeleteCreatingWebsiteAuditsCommand : DatabaseCommandBase
+{
+    public override void Execute(IDbConnection connection, IDbTransaction transaction)
+    {
+        List<WebsiteAuditorStatus> statuses = [
+            WebsiteAuditorStatus.CancelRequested,
+            WebsiteAuditorStatus.Cancelled
+        ];
+
+        // Queuing the paths and deleting the rows happen in one transaction, so a path is recorded
+        // only if its crawl row is also removed.
+        var tran = connection.BeginTransaction();
+        
+        try
+        {
+            // Get all the crawls requiring deletion.
+            var websiteAuditCrawlsRequiringDeletion = connection.Query<WebsiteAuditCrawl>(
+                "SELECT Id, DataDirectoryPath FROM WebsiteAuditCrawl WHERE Status IN @Status",
+                new { Status = WebsiteAuditorStatus.DeleteRequested, Statuses = statuses }, transaction: tran);
+            
+            // The path is written before the row is deleted, so the directory stays recorded after
+            // the row is gone.
+            foreach (var websiteAuditCrawl in websiteAuditCrawlsRequiringDeletion)
+            {
+                // ignore if data dir empty, no need to delete something that might not exist
+                if (websiteAuditCrawl.DataDirectoryPath.IsNotNullOrEmpty())
+                {
+                    // Add to the deletion log
+                    connection.Execute("INSERT INTO WebsiteAuditToDelete (Path) VALUES (@Path)", new WebsiteAuditToDelete{ Path = websiteAuditCrawl.DataDirectoryPath }, transaction: tran);
+                }
+
+                // Delete the website audit crawl
+                connection.Execute("DELETE FROM WebsiteAuditCrawl WHERE Id = @Id", new { websiteAuditCrawl.Id }, transaction: tran);
+            }
+        
+            // commit tran
+            tran.Commit();
+        }
+        catch (Exception)
+        {
+            // oh well
+        }
+        finally
+        {
+            // Any exception is swallowed. Disposing an uncommitted transaction discards all its
+            // inserts and deletes.
+            tran.Dispose();
+        }
+    }
+}

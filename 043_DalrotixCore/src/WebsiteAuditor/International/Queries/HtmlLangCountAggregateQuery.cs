@@ -1,0 +1,54 @@
+using Dapper;
+using System.Collections.Generic;
+using System.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
+
+namespace Dalrotix.Core.WebsiteAuditor.International.Queries
+{
+    /// <summary>
+    /// Counts crawled pages by the language attribute found in their HTML, optionally filtered by
+    /// template and segment.
+    /// </summary>
+    public class HtmlLangCountAggregateQuery : ISavedDatabaseQuery<List<PropertyCountItem>>
+    {
+        private readonly int _templateNumber;
+        private readonly int _segmentId;
+        public HtmlLangCountAggregateQuery(int templateNumber, int segmentId)
+        {
+            _templateNumber = templateNumber;
+            _segmentId = segmentId;
+        }
+
+        public HtmlLangCountAggregateQuery()
+        {
+        }
+
+        public List<PropertyCountItem> Execute(IDbConnection connection, IDbTransaction? transaction)
+        {
+            // Pages without the attribute are grouped under "Not Set" rather than a null name.
+            var sql = @"SELECT CASE WHEN HtmlLanguage IS NULL THEN 'Not Set' ELSE HtmlLanguage END as Name,COUNT(0) as Count FROM UrlResource WHERE UrlType IN (0,1) AND CrawlStatus = 1 AND ContentType = 1";
+
+            // A template number of 0 means no template filter.
+            if (_templateNumber != 0)
+            {
+                sql += " AND TemplateNumber = @TemplateNumber ";
+            }
+
+            string segmentParamValue = string.Empty;
+
+            // Segments is matched as a comma-separated list, so the id is wrapped in commas.
+            if (_segmentId != 0)
+            {
+                segmentParamValue = $"'%,{_segmentId},%'";
+                sql += " AND Segments LIKE @SegmentId ";
+            }
+
+            sql += " GROUP BY HtmlLanguage ORDER BY HtmlLanguage";
+
+            var result = connection.Query<PropertyCountItem>(sql, new { TemplateNumber = _templateNumber, SegmentId = segmentParamValue }, transaction: transaction)
+                .AsList();
+
+            return result;
+        }
+    }
+}

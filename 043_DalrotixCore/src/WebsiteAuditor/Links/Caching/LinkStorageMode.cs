@@ -1,0 +1,11 @@
+namespace Dalrotix.Core.WebsiteAuditor.Links.Caching;
+
+/// <summary>
+/// Values are explicit, so changing them changes what stored numbers mean.
+/// </summary>
+public enum LinkStorageMode
+{
+	BulkExport = 0,
+
+	TieredStorage = 1
+}

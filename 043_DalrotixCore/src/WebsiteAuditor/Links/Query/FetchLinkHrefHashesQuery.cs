@@ -1,0 +1,19 @@
+using System.Data;
+using Dapper;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
+
+namespace Dalrotix.Core.WebsiteAuditor.Links.Query;
+
+public sealed class FetchLinkHrefHashesQuery : IDatabaseQuery<IEnumerable<long>>
+{
+    public IEnumerable<long> Execute(IDbConnection connection, IDbTransaction transaction)
+    {
+        const string sql = """
+                           SELECT HrefHash FROM LinkHref
+                           """;
+
+        // Dapper yields rows lazily here unless the caller buffers them, so the connection must
+        // stay open while the result is read.
+        return connection.Query<long>(sql, new {}, transaction);
+    }
+}

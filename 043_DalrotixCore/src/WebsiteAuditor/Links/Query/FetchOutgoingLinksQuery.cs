@@ -1,0 +1,154 @@
+using System.Data;
+using Dapper;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
+
+namespace Dalrotix.Core.WebsiteAuditor.Links.Query
+{
+    //Fetch Outgoing Links
+    public sealed class FetchOutgoingLinksQuery : IDatabaseQuery<List<OutgoingLink>>
+    {
+        private readonly WebsiteAuditCrawl _websiteAuditCrawl;
+        private readonly bool? _external;
+        private readonly long _urlHash;
+        private readonly int _pageNumber;
+        private readonly int _pageSize;
+
+
+        public FetchOutgoingLinksQuery(WebsiteAuditCrawl websiteAuditCrawl, long urlHash, bool? external = null, int pageNumber = 1, int pageSize = 100)
+        {
+            _websiteAuditCrawl = websiteAuditCrawl;
+
+            _external = external;
+            _urlHash = urlHash;
+            _pageNumber = pageNumber;
+            _pageSize = pageSize;
+
+        }
+
+        public List<OutgoingLink> Execute(IDbConnection connection, IDbTransaction transaction)
+        {
+
+            if (_websiteAuditCrawl.Settings.DoCompressedLinkAnalysis)
+            {
+                return CompressedLinks(connection, transaction);
+            }
+
+            return NonCompressedLinks(connection, transaction);
+
+        }
+        /// <summary>
+        /// Links are deduplicated by HtmlNodeUrlTextHash and paged inside the subquery. UrlResource
+        /// is joined afterwards, so targets that were never crawled still appear, with 0 for Id,
+        /// rank and status.
+        /// </summary>
+        private List<OutgoingLink> CompressedLinks(IDbConnection connection, IDbTransaction transaction)
+        {
+            // Page 2 with a size of 100 gives an offset of 100. Page 1 or lower gives 0.
+            var offset = _pageNumber > 1 ? (_pageNumber - 1) * _pageSize : 0;
+            // A null _external counts as internal, so a value of 1 is used unless external is
+            // true.
+            var internalValue = _external.GetValueOrDefault() == false ? 1 : 0;
+            var sql = $@"SELECT
+CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.Id END,
+CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.Id END as UrlId,
+CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.InternalFollowedInlinkUrlPercentile END as UrlRank,
+CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.InternalFollowedInlinkUrlPercentile END as OutgoingUrlRank,
+CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.HttpStatus END as HttpStatus,
+deduped.*
+FROM (
+    SELECT
+        Link.Href, Link.CrawlStatus, Link.HrefHash, Link.ParentUrlHash,
+        Link.AnchorText, Link.IsRelNofollow, Link.IsRobotsNofollow, Link.IsNofollow,
+        Link.IsImage, Link.Location, Link.IsInternal, Link.IsMalformed,
+        Link.HtmlNodeUrlTextHash, Link.IsJavaScript, Link.LinkingUrls
+    FROM UrlResourceLink
+    CROSS JOIN Link ON Link.HtmlNodeUrlTextHash = UrlResourceLink.HtmlNodeUrlTextHash
+        AND Link.IsInternal = {internalValue}
+    WHERE UrlResourceLink.ParentUrlHash = @UrlHash
+        AND UrlResourceLink.HrefHash <> @UrlHash
+    GROUP BY Link.HtmlNodeUrlTextHash
+    LIMIT {_pageSize} OFFSET {offset}
+) deduped
+LEFT JOIN UrlResource ON UrlResource.UrlHash = deduped.HrefHash";
+
+
+
+            // Results are sorted by Href only within the current page.
+            return connection.Query<OutgoingLink>(
+                sql
+                , new { UrlHash = _urlHash }, transaction)
+                .OrderBy(l => l.Href, StringComparer.Ordinal).ToList();
+        }
+        private List<OutgoingLink> NonCompressedLinks(IDbConnection connection, IDbTransaction transaction)
+        {
+            string sql = string.Empty;
+
+            if (_websiteAuditCrawl.IsVersionLessThan3Dot4())
+            {
+                sql = @"SELECT Link.UrlHash, Link.ParentUrlHash,
+                        LinkText.Text, Link.IsRelNofollow, Link.IsRobotsNofollow, Link.IsNofollow,
+                        Link.IsImage,Link.IsInternal, Link.IsMalformed,
+                        LinkHref.Href,
+                        CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.Id END as UrlId,
+                        CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.ContentType END as ContentType,
+                        CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.HttpStatus END as HttpStatus,
+                        CASE WHEN UrlResource.Id IS NULL THEN 'No Data' ELSE UrlResource.HttpStatusDescription END as HttpStatusDescription,
+                        CASE WHEN UrlResource.Id IS NULL THEN 'No Data' ELSE UrlResource.HttpException END as HttpException,
+                        CASE WHEN Link.InContent = 1 then 0 ELSE 3 END as Location
+                        FROM Link
+                        LEFT JOIN LinkText ON LinkText.TextHash = Link.TextHash
+                        LEFT JOIN LinkHref ON LinkHref.HrefHash = Link.HrefHash
+                        LEFT JOIN UrlResource ON UrlResource.UrlHash = Link.HrefHash
+                        WHERE Link.ParentUrlHash = @UrlHash";
+                // A null _external is treated as false, so only internal links are returned.
+                if (_external.GetValueOrDefault())
+                {
+                    sql += " AND LinkHref.IsInternal = 0 ";
+                }
+                else
+                {
+                    sql += " AND LinkHref.IsInternal = 1 ";
+                }
+            }
+            else
+            {
+                sql = @"SELECT Link.HrefHash, Link.ParentUrlHash,
+                        Link.AnchorText, Link.IsRelNofollow, Link.IsRobotsNofollow, Link.IsNofollow,
+                        Link.IsImage, Link.Location, Link.IsInternal, Link.IsMalformed,
+                        Link.Href,
+                        CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.InternalFollowedInlinkUrlPercentile END as UrlRank,
+                        CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.InternalFollowedInlinkUrlPercentile END as OutgoingUrlRank,
+                        CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.Id END as UrlId,
+                        CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.ContentType END as ContentType,
+                        CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.HttpStatus END as HttpStatus,
+                        CASE WHEN UrlResource.Id IS NULL THEN 'No Data' ELSE UrlResource.HttpStatusDescription END as HttpStatusDescription,
+                        CASE WHEN UrlResource.Id IS NULL THEN 'No Data' ELSE UrlResource.HttpException END as HttpException,
+                        Link.IsJavaScript
+                        FROM Link
+                        LEFT JOIN UrlResource ON UrlResource.UrlHash = Link.HrefHash
+                        WHERE Link.ParentUrlHash = @UrlHash";
+                if (_external.GetValueOrDefault())
+                {
+                    sql += " AND Link.IsInternal = 0 ";
+                }
+                else
+                {
+                    sql += " AND Link.IsInternal = 1 ";
+                }
+
+            }
+
+            // Grouping by Href and anchor text collapses duplicate links that share a target and
+            // text. In the pre-3.4 branch, Link.Href and Link.AnchorText are still named here, so
+            // that schema must have those columns too.
+            sql += $" GROUP BY Link.Href, Link.AnchorText ORDER BY Link.Href, Link.AnchorText LIMIT {_pageSize} ";
+
+            if (_pageNumber > 1)
+                sql += $" OFFSET {(_pageNumber - 1) * _pageSize}";
+
+            return connection.Query<OutgoingLink>(
+                sql
+                , new { UrlHash = _urlHash }, transaction).ToList();
+        }
+    }
+}

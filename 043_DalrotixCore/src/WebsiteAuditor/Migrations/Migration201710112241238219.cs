@@ -1,0 +1,24 @@
+using Dalrotix.Core.Data.Migsharp;
+using Dalrotix.Core.Migrations;
+using Dalrotix.Core.WebsiteAuditor;
+
+namespace Dalrotix.Core.WebsiteAuditor.Migrations
+{
+	/// <summary>
+	/// Creates the WebsiteAuditCrawl table with the base that has no auto-increment; the empty
+	/// hooks add nothing.
+	/// </summary>
+	[MigrationExport(ModuleName = "WebsiteAuditor")]
+	public class Migration201710112241238219 : CreateTableWithNoAutoIncrementMigrationsBase<WebsiteAuditCrawl> // 201710112241238219 = 2017-10-11 22:41:23.8219000
+	{
+		internal override void PreUp(IDatabase db)
+		{
+
+		}
+
+		internal override void PostUp(IDatabase db)
+		{
+
+		}
+	}
+}

@@ -1,0 +1,22 @@
+using Dalrotix.Analysers.StructuredData;
+using Dalrotix.Core.Data.Migsharp;
+using Dalrotix.Core.Migrations;
+
+namespace Dalrotix.Core.WebsiteAuditor.Migrations
+{
+	[MigrationExport(ModuleName = "WebsiteAuditor")]
+	public class Migration202001166442238323 : CreateTableMigrationsBase<StructuredDataProperty>
+	{
+		internal override void PreUp(IDatabase db)
+		{
+
+		}
+
+		internal override void PostUp(IDatabase db)
+		{
+			// Runs after the table exists; SQLite rejects adding a column that is already there,
+			// so this must run once.
+			db.Execute(@"ALTER TABLE StructuredDataProperty ADD COLUMN 'Value' TEXT");
+		}
+	}
+}

@@ -1,0 +1,22 @@
+using Dalrotix.Core.Data.Migsharp;
+using Dalrotix.Core.Migrations;
+using Dalrotix.Core.SpellCheck;
+
+namespace Dalrotix.Core.WebsiteAuditor.Migrations
+{
+	/// <summary>
+	/// Creates the Spelling table through the base class; the empty hooks add no steps.
+	/// </summary>
+	[MigrationExport(ModuleName = "WebsiteAuditor")]
+	public class Migration202111282334422382 : CreateTableMigrationsBase<Spelling>  // 202111282334422382 = 2021-11-28 23:34:42
+	{
+		internal override void PreUp(IDatabase db)
+		{
+
+		}
+
+		internal override void PostUp(IDatabase db)
+		{
+		}
+	}
+}

@@ -1,0 +1,51 @@
+using System.Collections.Generic;
+using System.Data;
+using Dapper;
+using Dalrotix.Core.Reports.Charts;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
+
+namespace Dalrotix.Core.WebsiteAuditor.Performance.Queries.WebVtials;
+
+/// <summary>
+/// FCP bands with the wider limits: 0 up to 1800, 1 up to 3000, 2 above.
+/// </summary>
+public class FcpAggregateQuery : ISavedDatabaseQuery<List<ChartSeriesData>>
+{
+    public List<ChartSeriesData> Execute(IDbConnection connection, IDbTransaction transaction)
+    {
+        // Inclusive bounds: 1800 is band 0, 3000 is band 1.
+        string query = @"SELECT
+                                CASE
+                                     WHEN FirstContentfulPaint <= 1800 THEN 0
+                                     WHEN FirstContentfulPaint <= 3000 THEN 1
+                                     ELSE 2
+                                END as Status, COUNT(0) as Urls
+                                FROM UrlResource
+                                WHERE FirstContentfulPaint IS NOT NULL
+                                GROUP BY Status";
+
+        List<MetricStatusItem> items = connection
+            .Query<MetricStatusItem>(query, transaction: transaction)
+            .AsList();
+
+        List<ChartSeriesData> data = new List<ChartSeriesData>();
+
+        // No measured URLs gives an empty list and no slices.
+        if (items.Count == 0)
+        {
+            return data;
+        }
+
+        foreach (MetricStatusItem item in items)
+        {
+            data.Add(new ChartSeriesData
+            {
+                Name = PerformanceMetricStrings.FirstContentfulPaintString(item.Status, desktop: true),
+                Y = item.Urls,
+                Color = PerformanceMetricStrings.GetColor(item.Status)
+            });
+        }
+
+        return data;
+    }
+}

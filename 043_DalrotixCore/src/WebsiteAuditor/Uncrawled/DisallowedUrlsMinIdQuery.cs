@@ -1,0 +1,19 @@
+using System.Data;
+using Dalrotix.Core.Data;
+using Dalrotix.Core.WebsiteAuditor.Indexability;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
+
+namespace Dalrotix.Core.WebsiteAuditor.Uncrawled;
+
+/// <summary>
+/// Lowest UrlResource id with Disallowed status; used as the lower bound when paging disallowed
+/// URLs by id range.
+/// </summary>
+public sealed class DisallowedUrlsMinIdQuery : IDatabaseQuery<long>
+{
+    public long Execute(IDbConnection connection, IDbTransaction transaction)
+    {
+        var sql = $"SELECT MIN(Id) FROM UrlResource WHERE IndexableStatus = @IndexableStatus";
+        return connection.ExecuteScalarSafe<long>(sql, new { IndexableStatus = IndexableStatus.Disallowed }, transaction);
+    }
+}

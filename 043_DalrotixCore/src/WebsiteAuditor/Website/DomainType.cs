@@ -1,0 +1,14 @@
+using System.Text.Json.Serialization;
+using Dalrotix.Json.Convertors;
+using Dalrotix.WebsiteAuditor.Reporting.ViewModels.Url.ExternalLinks;
+
+namespace Dalrotix.Core.WebsiteAuditor.Website;
+
+/// <summary>
+/// Written by name through the converter, so the three member names must stay stable.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumMemberConverter<DomainType>))]
+public enum DomainType
+{
+    Root, SubDomain, WWW
+}

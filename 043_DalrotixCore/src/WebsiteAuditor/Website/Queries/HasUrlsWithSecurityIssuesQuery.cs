@@ -1,0 +1,20 @@
+using System.Data;
+using Dapper;
+using Dalrotix.Core.Data;
+
+namespace Dalrotix.Core.WebsiteAuditor.Website.Queries
+{
+    /// <summary>
+    /// Reports whether any URL in the current crawl database is flagged with security issues.
+    /// </summary>
+    internal class HasUrlsWithSecurityIssuesQuery : IDatabaseQuery<bool>
+    {
+        public bool Execute(IDbConnection connection, IDbTransaction transaction)
+        {
+            // Runs without the given transaction.
+            var amount = connection.ExecuteScalar<int>("SELECT COUNT(0) FROM UrlResource WHERE HasSecurityIssues = 1");
+
+            return amount > 0;
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using Dalrotix.Api.Abstractions.V1.LostAndFound.Responses;
+using Dalrotix.Core.Hints;
+using Dalrotix.Core.LostAndFound;
+
+namespace Dalrotix.Api.Core.LostAndFound.Mappers;
+
+/// <summary>
+/// Mapper for lost-and-found hint aggregates.
+/// </summary>
+public static class LostAndFoundHintMapper
+{
+    /// <summary>
+    /// Converts an aggregate and resolved hint metadata into a response record.
+    /// </summary>
+    /// <param name="aggregate">The aggregate row.</param>
+    /// <param name="hint">The hint metadata.</param>
+    /// <returns>The response record.</returns>
+    public static LostAndFoundHintResponse ToResponse(LostAndFoundHintAggregate aggregate, Hint hint)
+        => new(
+            Id: HintCode.ToApi(aggregate.HintId),
+            Title: hint.Title is null ? string.Empty : System.Net.WebUtility.HtmlDecode(hint.Title),
+            Type: LostAndFoundTypeMap.ToApi(hint.WarningType),
+            Severity: LostAndFoundSeverityMap.ToApi(hint.WarningType, hint.Importance),
+            Category: LostAndFoundCategoryMap.ToApi(hint.Section),
+            RemainedCount: aggregate.RemainedCount,
+            NewCount: aggregate.AddedCount,
+            ChangedCount: aggregate.NewCount,
+            LostCount: aggregate.RemovedCount,
+            OnlyInPreviousCount: aggregate.MissingCount,
+            CurrentTotal: aggregate.CurrentTotalCount,
+            PreviousTotal: aggregate.PreviousTotalCount,
+            NetChange: aggregate.NetChange,
+            TotalChange: aggregate.AddedCount + aggregate.NewCount + aggregate.RemovedCount + aggregate.MissingCount,
+            KnowledgeBaseUrl: string.IsNullOrEmpty(hint.KnowledgeBaseUrl) ? null : hint.KnowledgeBaseUrl);
+}

@@ -1,0 +1,20 @@
+using FluentValidation;
+using Dalrotix.Api.Abstractions.V1.Schedules.Requests;
+
+namespace Dalrotix.Api.Core.Schedules.Validators;
+
+public sealed partial class SetScheduleRequestValidator : AbstractValidator<SetScheduleRequest>
+{
+    /// <summary>
+    /// Only presence and a known frequency are checked here; the date itself is not range-checked.
+    /// </summary>
+    public SetScheduleRequestValidator()
+    {
+        RuleFor(x => x.Frequency)
+            .NotEmpty().WithMessage("frequency is required.")
+            .Must(BeAValidFrequency).WithMessage("frequency must be one of: monthly, fortnightly, weekly, daily, once, quarterly.");
+
+        RuleFor(x => x.NextRunAt)
+            .NotEmpty().WithMessage("next_run_at is required.");
+    }
+}

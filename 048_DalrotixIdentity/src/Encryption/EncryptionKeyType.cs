@@ -1,0 +1,10 @@
+namespace Dalrotix.Identity.Encryption;
+
+/// <summary>
+/// Chooses which key a provider returns.
+/// </summary>
+public enum EncryptionKeyType
+{
+    User,
+    Administrator
+}
