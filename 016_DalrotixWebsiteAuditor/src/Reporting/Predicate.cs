@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Dalrotix.WebsiteAuditor.Contracts.Reporting;
 
 namespace Dalrotix.WebsiteAuditor.Reporting;
 

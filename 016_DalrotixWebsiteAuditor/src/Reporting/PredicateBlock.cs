@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Dalrotix.WebsiteAuditor.Contracts.Reporting;
 
 namespace Dalrotix.WebsiteAuditor.Reporting;
 

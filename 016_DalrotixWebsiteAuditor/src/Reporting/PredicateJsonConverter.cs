@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Dalrotix.Common.Extensions;
-using Dalrotix.WebsiteAuditor.Contracts.Reporting;
 
 namespace Dalrotix.WebsiteAuditor.Reporting;
 

@@ -18,7 +18,7 @@ public sealed class ReportColumnAttribute : Attribute
         set { _displayName = value; }
     }
 
-    public string MainGroupName { get; }
+    public string MainGroupName { get; private set; }
 
     public string SubGroupName { get; }
 
@@ -30,27 +30,72 @@ public sealed class ReportColumnAttribute : Attribute
 
     public QueryFilterAttribute QueryFilterAttribute { get; set; }
 
+    /// <summary>
+    /// Property-form names of DisplayName, MainGroupName and UrlScopes.
+    /// </summary>
+    public string Display
+    {
+        get => DisplayName;
+        set => DisplayName = value;
+    }
+
+    public string Group
+    {
+        get => MainGroupName;
+        set => MainGroupName = value;
+    }
+
+    public ReportUrlScope[] Scope
+    {
+        get => UrlScopes;
+        set => UrlScopes = value;
+    }
+
+    /// <summary>
+    /// Property form: [ReportColumn(Display = ..., Group = ReportColumnGroup.X, Scope = new[] { ... })].
+    /// </summary>
+    public ReportColumnAttribute()
+    {
+        UrlScopes = new ReportUrlScope[1];
+    }
+
+    /// <summary>
+    /// A column of one URL scope; nullText is what an export shows when the value is missing.
+    /// </summary>
+    public ReportColumnAttribute(string name, string mainGroupName, ReportUrlScope scope, string nullText = null)
+        : this(name, mainGroupName, null, nullText, scope)
+    {
+    }
+
+    /// <summary>
+    /// A column of every URL scope; empty is what an export shows when the value is missing.
+    /// </summary>
+    public ReportColumnAttribute(string name, string mainGroupName, object empty)
+        : this(name, mainGroupName, null, empty)
+    {
+    }
+
     public ReportColumnAttribute(
         string name,
         string mainGroupName,
         string subGroupName = null,
-        object defaultExportValue = null,
-        params ReportUrlScope[] urlScopes
+        object defaultValue = null,
+        params ReportUrlScope[] scopes
         )
     {
         // An empty or missing scope list becomes one element holding the enum's zero value, so the
         // scope checks below always have an array to read.
-        if (urlScopes == null || urlScopes.Length == 0)
+        if (scopes == null || scopes.Length == 0)
         {
             UrlScopes = new ReportUrlScope[1];
         }
         else
         {
-            UrlScopes = urlScopes;
+            UrlScopes = scopes;
         }
 
         DisplayName = name;
-        DefaultExportValue = defaultExportValue;
+        DefaultExportValue = defaultValue;
         MainGroupName = mainGroupName;
         SubGroupName = subGroupName;
     }

@@ -1,4 +1,3 @@
-using Dalrotix.WebsiteAuditor.Contracts.Reporting;
 
 namespace Dalrotix.WebsiteAuditor.Reporting;
 

@@ -6,7 +6,6 @@ using System.Text.Json.Serialization;
 using Serilog.Events;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Configuration.Crawler;
-using Dalrotix.HtmlAnalysis;
 using Dalrotix.License.Abstractions;
 using Dalrotix.License.Abstractions.Configuration;
 using Dalrotix.License.Abstractions.Server;
@@ -42,7 +41,7 @@ public sealed class Settings : ILicenseSettings
     /// </summary>
     public Settings()
     {
-        Mode = Mode.Next;
+        Mode = Mode.Desktop;
         ArchiveDaysIntervalDays = DefaultArchiveDailyDays;
         ArchiveDaysIntervalWeekly = DefaultArchiveWeeklyDays;
         ArchiveDaysIntervalMonthly = DefaultArchiveMonthlyDays;
@@ -702,7 +701,7 @@ public sealed class Settings : ILicenseSettings
         Email = null;
         FirstName = null;
         LastName = null;
-        LicenseType = LicenseType.Unlicensed;
+        LicenseType = LicenseType.Free;
     }
 
     public const int DefaultMaxConsecutiveRateLimitRounds = 3;

@@ -171,6 +171,8 @@ namespace Dalrotix.WebsiteAuditor.Abstractions.Configuration
         public string JwtKey { get; set; }
         public string MachineId { get; set; }
 
+        public RedisConfig Redis { get; set; }
+
         /// <summary>
         /// Custom application start time for debugging purposes.
         /// If set, overrides the background service's actual start time.
