@@ -187,11 +187,11 @@ public sealed class WebsiteAuditorConfiguration : WebsiteAuditorConfigurationBas
         // Front-end audits keep at most the Tracking category, so measured pages load other
         // resources normally.
         if (DoFrontEndAudit)
-            categories &= ResourceBlockingCategory.Tracking;
+            categories &= ResourceBlockingCategory.AllTracking;
 
         // Ads are always blocked when resources are neither analysed nor loaded.
         if (!ResourceAnalysis && !ChromeSettings.LoadBrowserResources)
-            categories |= ResourceBlockingCategory.Advertising;
+            categories |= ResourceBlockingCategory.AdsAndRetargeting;
 
         var patterns = new List<string>(ResourceBlockingCategoryRegistry.GetChromePatterns(categories));
 
@@ -218,7 +218,7 @@ public sealed class WebsiteAuditorConfiguration : WebsiteAuditorConfigurationBas
 
         // The Web Vitals list is always the Tracking patterns only, whatever the user settings
         // are.
-        var perfPatterns = ResourceBlockingCategoryRegistry.GetChromePatterns(ResourceBlockingCategory.Tracking);
+        var perfPatterns = ResourceBlockingCategoryRegistry.GetChromePatterns(ResourceBlockingCategory.AllTracking);
         BlockedUrlPatternsForWebVitals = new ReadOnlyCollection<string>(perfPatterns.ToList());
     }
 }

@@ -31,7 +31,7 @@ public abstract class BaseUpgrader<TApplication> : IUpgrader
     /// always sort ahead of maintenance scripts. With two update filters and one maintenance
     /// filter, the groups are 1, 2 and 3.
     /// </summary>
-    public bool RunUpdater(string connectionString, List<Func<string, bool>> updateScripts, List<Func<string, bool>> maintenanceScripts)
+    public bool RunUpdater(string connectionString, IEnumerable<Func<string, bool>> updateScripts, IEnumerable<Func<string, bool>> maintenanceScripts)
     {
         _logger.Information("Upgrading application...");
 
@@ -43,13 +43,11 @@ public abstract class BaseUpgrader<TApplication> : IUpgrader
 
             var scriptsPerformed = 0;
 
-            for (var i = 0; i < updateScripts.Count; i++)
+            foreach (var filter in updateScripts)
             {
                 // Increments before use, so the first group is 1, and the counter carries on into
                 // the maintenance loop so group numbers stay unique.
                 scriptsPerformed++;
-
-                var filter = updateScripts[i];
 
                 // Update scripts are RunOnce: DbUp records them in its journal and skips them on
                 // later runs.
@@ -60,11 +58,9 @@ public abstract class BaseUpgrader<TApplication> : IUpgrader
                 });
             }
 
-            for (var i = 0; i < maintenanceScripts.Count; i++)
+            foreach (var filter in maintenanceScripts)
             {
                 scriptsPerformed++;
-
-                var filter = maintenanceScripts[i];
 
                 // Maintenance scripts are RunAlways and run on every upgrade, after all update
                 // groups.

@@ -356,7 +356,7 @@ namespace Dalrotix.WebsiteAuditor.Contracts.Configuration
             CrawlAmpUrls = false;
 
             InternationalAnalysis = false;
-            CrawlerType = CrawlerType.Dalrotix;
+            CrawlerType = CrawlerType.Bot;
         }
 
         /// <summary>

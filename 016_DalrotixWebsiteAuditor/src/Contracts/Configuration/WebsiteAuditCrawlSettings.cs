@@ -37,7 +37,7 @@ public class WebsiteAuditCrawlSettings
     {
         // System.Text.Json calls this parameterless constructor before applying JSON values, so
         // these defaults survive for any property missing from older saved settings.
-        CrawlerType = CrawlerType.Html;
+        CrawlerType = CrawlerType.Bot;
         CrawlPagesOutsideOfDirectory = true;
         this.AcceptLanguage = "en-US";
         DoSaveDisallowedUrls = false;
@@ -940,9 +940,9 @@ public class WebsiteAuditCrawlSettings
         {
             EnabledCategories = BlockThirdPartyTrackingScripts == false 
                 ? ResourceBlockingCategory.None 
-                : ResourceBlockingCategory.TrackingScripts
-                  | ResourceBlockingCategory.Analytics
-                  | ResourceBlockingCategory.Advertising,
+                : ResourceBlockingCategory.AllTracking
+                  | ResourceBlockingCategory.AnalyticsAndTagManagers
+                  | ResourceBlockingCategory.AdsAndRetargeting,
         };
 
         // This overwrites whatever was loaded, so a saved false never survives a sync.
