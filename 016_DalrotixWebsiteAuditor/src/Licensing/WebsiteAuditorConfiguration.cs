@@ -23,8 +23,8 @@ public sealed class WebsiteAuditorConfiguration : WebsiteAuditorConfigurationBas
         // derived.
         Uri = new Uri(url);
 
-        DomainUrl = Uri.ToDomainUrl();
-        RootDomainUrl = Uri.ToRootUrl();
+        DomainUrl = UriHelper.ToDomainUrl(Uri);
+        RootDomainUrl = UriHelper.ToRootUrl(Uri);
         Tld = UriHelper.Tld(Uri);
 
         InitChromeTimeouts();
