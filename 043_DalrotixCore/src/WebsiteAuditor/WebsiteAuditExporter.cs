@@ -12,7 +12,7 @@ using Dalrotix.Common.IO;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Json;
-using Dalrotix.Json.Converters;
+using Dalrotix.Json.Convertors;
 using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleSheets;
 
 namespace Dalrotix.Core.WebsiteAuditor

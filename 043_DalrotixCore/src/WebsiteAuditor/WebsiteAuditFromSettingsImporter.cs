@@ -8,7 +8,7 @@ using Dalrotix.Core.Data;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Website;
 using Dalrotix.Json;
-using Dalrotix.Json.Converters;
+using Dalrotix.Json.Convertors;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleSheets;
 
