@@ -102,7 +102,7 @@ public static class SerilogLoggerExtensions
         else
             builder.AddProvider(new SerilogLoggerProvider(logger));
         //otherwise minimum log level is Critical!
-        builder.AddFilter<SerilogLoggerProvider>(level: Microsoft.Extensions.Logging.LogLevel.Trace);
+        builder.AddFilter<SerilogLoggerProvider>(null, level: Microsoft.Extensions.Logging.LogLevel.Trace);
         return builder;
     }
 }

@@ -39,12 +39,12 @@ public static partial class JsonHelper
         return JsonSerializer.Serialize(data, options ?? DefaultJsonSerializerOptions.CamelCaseJsonSerializerOptions);
     }
 
-    public static T? Deserialize<T>(string data, JsonSerializerOptions? options = null)
+    public static T? Deserialize<T>(this string data, JsonSerializerOptions? options = null)
     {
         return Deserialize<T>(data.AsMemory(), options ?? DefaultJsonSerializerOptions.CamelCaseJsonSerializerOptions);
     }
 
-    public static T? Deserialize<T>(ReadOnlyMemory<char> data, JsonSerializerOptions? options = null)
+    public static T? Deserialize<T>(this ReadOnlyMemory<char> data, JsonSerializerOptions? options = null)
     {
         JsonSerializerOptions jsonSerializerOptions = options ?? DefaultJsonSerializerOptions.CamelCaseJsonSerializerOptions;
         // A U+2212 minus sign is not valid in JSON numbers, so it is replaced by an ASCII hyphen

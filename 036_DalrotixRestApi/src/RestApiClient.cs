@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
@@ -515,7 +516,7 @@ public sealed class RestApiClient : IDisposable
         var retryCount = Options.RetryCount is > 0 ? Options.RetryCount.Value : DefaultHttpRequestRetryCount;
         // Null, zero and negative intervals all fall back to 500 ms, and the same fixed delay is
         // used before every retry.
-        var retryInterval = Options.RetryInterval is > TimeSpan.Zero
+        var retryInterval = Options.RetryInterval > TimeSpan.Zero
             ? Options.RetryInterval.Value
             : TimeSpan.FromMilliseconds(DefaultHttpRequestRetryIntervalMs);
 

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using Dalrotix.RestApi.Abstractions;
 using System.Net;
 using System.Net.Http.Headers;

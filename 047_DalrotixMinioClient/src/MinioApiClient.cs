@@ -3,9 +3,10 @@ using System.Runtime.CompilerServices;
 
 using Serilog;
 
-using Dalrotix.Minio.ApiEndpoints;
-using Dalrotix.Minio.DataModel.Args;
-using Dalrotix.Minio.Exceptions;
+using Minio;
+using Minio.ApiEndpoints;
+using Minio.DataModel.Args;
+using Minio.Exceptions;
 
 namespace Dalrotix.Minio.Client;
 
@@ -415,7 +416,7 @@ public sealed class MinioApiClient : IDisposable
     /// <summary>
     /// Lists the buckets asynchronously.
     /// </summary>
-    public async Task<Results<Collection<Dalrotix.Minio.DataModel.Bucket>, ListBucketsResult>> ListBucketsAsync(
+    public async Task<Results<Collection<global::Minio.DataModel.Bucket>, ListBucketsResult>> ListBucketsAsync(
         CancellationToken cancellationToken = default)
     {
         try
@@ -426,7 +427,7 @@ public sealed class MinioApiClient : IDisposable
             // Result is never null.
             var buckets = response?.Buckets ?? [];
 
-            return new Results<Collection<Dalrotix.Minio.DataModel.Bucket>, ListBucketsResult>(
+            return new Results<Collection<global::Minio.DataModel.Bucket>, ListBucketsResult>(
                 buckets,
                 ListBucketsResult.Success);
         }
@@ -437,7 +438,7 @@ public sealed class MinioApiClient : IDisposable
             _logger.Error(
                 invalidBucketNameException,
                 "Failed to list buckets, invalid bucket name");
-            return new Results<Collection<Dalrotix.Minio.DataModel.Bucket>, ListBucketsResult>(
+            return new Results<Collection<global::Minio.DataModel.Bucket>, ListBucketsResult>(
                 [],
                 ListBucketsResult.InvalidBucketName); // We might not care too much since we can enforce this on the secrets.
         }
@@ -446,7 +447,7 @@ public sealed class MinioApiClient : IDisposable
             _logger.Warning(
                 connectionException,
                 "Failed to list buckets, connection error");
-            return new Results<Collection<Dalrotix.Minio.DataModel.Bucket>, ListBucketsResult>(
+            return new Results<Collection<global::Minio.DataModel.Bucket>, ListBucketsResult>(
                 [],
                 ListBucketsResult.ConnectionError);
         }
@@ -455,7 +456,7 @@ public sealed class MinioApiClient : IDisposable
             _logger.Warning(
                 accessDeniedException,
                 "Failed to list buckets, access denied");
-            return new Results<Collection<Dalrotix.Minio.DataModel.Bucket>, ListBucketsResult>(
+            return new Results<Collection<global::Minio.DataModel.Bucket>, ListBucketsResult>(
                 [],
                 ListBucketsResult.AccessDenied);
         }
@@ -469,17 +470,17 @@ public sealed class MinioApiClient : IDisposable
                 unexpectedMinioException,
                 "Failed to list buckets, permission denied");
 
-            return new Results<Collection<Dalrotix.Minio.DataModel.Bucket>, ListBucketsResult>(
+            return new Results<Collection<global::Minio.DataModel.Bucket>, ListBucketsResult>(
                 [],
                 ListBucketsResult.PermissionDenied);
         }
-        catch (MalFormedXmlException malformedXmlException)
+        catch (MalFormedXMLException malformedXmlException)
         {
             _logger.Warning(
                 malformedXmlException,
                 "Failed to list buckets, server error");
 
-            return new Results<Collection<Dalrotix.Minio.DataModel.Bucket>, ListBucketsResult>(
+            return new Results<Collection<global::Minio.DataModel.Bucket>, ListBucketsResult>(
                 [],
                 ListBucketsResult.InvalidEndpointResponse);
         }
@@ -489,7 +490,7 @@ public sealed class MinioApiClient : IDisposable
                 internalClientException,
                 "Failed to list buckets, internal client error");
 
-            return new Results<Collection<Dalrotix.Minio.DataModel.Bucket>, ListBucketsResult>(
+            return new Results<Collection<global::Minio.DataModel.Bucket>, ListBucketsResult>(
                 [],
                 ListBucketsResult.MinioClientError);
         }
@@ -511,7 +512,7 @@ public sealed class MinioApiClient : IDisposable
 
         // Every failure path returns an empty collection with the status, so callers must check
         // ResultStatus and not Result to tell "no buckets" from a failure.
-        return new Results<Collection<Dalrotix.Minio.DataModel.Bucket>, ListBucketsResult>(
+        return new Results<Collection<global::Minio.DataModel.Bucket>, ListBucketsResult>(
             [],
             ListBucketsResult.Error);
     }
@@ -748,7 +749,7 @@ public sealed class MinioApiClient : IDisposable
     /// Lists every object in a bucket; Result is empty on any failure, so ResultStatus must be
     /// checked to tell an empty bucket from an error.
     /// </summary>
-    public async Task<Results<Collection<Dalrotix.Minio.DataModel.Item>, ListObjectsResult>> ListObjectsAsync(
+    public async Task<Results<Collection<global::Minio.DataModel.Item>, ListObjectsResult>> ListObjectsAsync(
         string bucketName,
         CancellationToken cancellationToken = default)
     {
@@ -761,7 +762,7 @@ public sealed class MinioApiClient : IDisposable
             // The sequence is lazy; no request is made until it is enumerated, so server errors
             // are thrown from MoveNextAsync inside this try.
             var minioItems = _minio.ListObjectsEnumAsync(args, cancellationToken);
-            var items = new Collection<Dalrotix.Minio.DataModel.Item>();
+            var items = new Collection<global::Minio.DataModel.Item>();
             if (minioItems is not null)
             {
                 // The whole listing is buffered in memory before returning; a failure partway
@@ -774,7 +775,7 @@ public sealed class MinioApiClient : IDisposable
                 }
             }
 
-            return new Results<Collection<Dalrotix.Minio.DataModel.Item>, ListObjectsResult>(
+            return new Results<Collection<global::Minio.DataModel.Item>, ListObjectsResult>(
                 items,
                 ListObjectsResult.Success);
         }
@@ -785,7 +786,7 @@ public sealed class MinioApiClient : IDisposable
                 "Failed to list objects in bucket {BucketName}: invalid bucket name",
                 bucketName);
 
-            return new Results<Collection<Dalrotix.Minio.DataModel.Item>, ListObjectsResult>(
+            return new Results<Collection<global::Minio.DataModel.Item>, ListObjectsResult>(
                 [],
                 ListObjectsResult.InvalidBucketName); // We might not care too much since we can enforce this on the secrets.
         }
@@ -795,7 +796,7 @@ public sealed class MinioApiClient : IDisposable
                 connectionException,
                 "Failed to list objects in bucket {BucketName}: connection error",
                 bucketName);
-            return new Results<Collection<Dalrotix.Minio.DataModel.Item>, ListObjectsResult>(
+            return new Results<Collection<global::Minio.DataModel.Item>, ListObjectsResult>(
                 [],
                 ListObjectsResult.ConnectionError);
         }
@@ -805,18 +806,18 @@ public sealed class MinioApiClient : IDisposable
                 accessDeniedException,
                 "Failed to list objects in bucket {BucketName}: access denied",
                 bucketName);
-            return new Results<Collection<Dalrotix.Minio.DataModel.Item>, ListObjectsResult>(
+            return new Results<Collection<global::Minio.DataModel.Item>, ListObjectsResult>(
                 [],
                 ListObjectsResult.AccessDenied);
         }
-        catch (MalFormedXmlException malformedXmlException)
+        catch (MalFormedXMLException malformedXmlException)
         {
             _logger.Warning(
                 malformedXmlException,
                 "Failed to list objects in bucket {BucketName}: server error",
                 bucketName);
 
-            return new Results<Collection<Dalrotix.Minio.DataModel.Item>, ListObjectsResult>(
+            return new Results<Collection<global::Minio.DataModel.Item>, ListObjectsResult>(
                 [],
                 ListObjectsResult.InvalidEndpointResponse);
         }
@@ -827,7 +828,7 @@ public sealed class MinioApiClient : IDisposable
                 "Failed to list objects in bucket {BucketName}: internal client error",
                 bucketName);
 
-            return new Results<Collection<Dalrotix.Minio.DataModel.Item>, ListObjectsResult>(
+            return new Results<Collection<global::Minio.DataModel.Item>, ListObjectsResult>(
                 [],
                 ListObjectsResult.MinioClientError);
         }
@@ -850,7 +851,7 @@ public sealed class MinioApiClient : IDisposable
         }
 
         // Reached only after the general handler has logged the exception.
-        return new Results<Collection<Dalrotix.Minio.DataModel.Item>, ListObjectsResult>(
+        return new Results<Collection<global::Minio.DataModel.Item>, ListObjectsResult>(
             [],
             ListObjectsResult.Error);
     }
@@ -861,7 +862,7 @@ public sealed class MinioApiClient : IDisposable
     private static bool IsRemoteFailure(Exception exception)
         =>
         (exception is MinioException) ||
-        (exception is MalFormedXmlException) ||
+        (exception is MalFormedXMLException) ||
         (exception is HttpRequestException) ||
         (exception is TimeoutException) ||
         (exception is OperationCanceledException);

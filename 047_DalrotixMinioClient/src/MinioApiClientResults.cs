@@ -1,4 +1,4 @@
-using Dalrotix.Minio.DataModel;
+using Minio.DataModel;
 
 namespace Dalrotix.Minio.Client;
 

@@ -1,3 +1,4 @@
+using Polly;
 using Serilog;
 using Dalrotix.Json;
 using Dalrotix.Secrets.HcpVaultSecrets.Responses;

@@ -41,3 +41,28 @@ public sealed class Secret
 public sealed class SyncStatus
 {
 }
+
+/// <summary>
+/// The version object of a secret; only its value is read.
+/// </summary>
+public sealed class SecretVersion
+{
+	[JsonPropertyName("value")]
+	public string Value { get; set; }
+}
+
+/// <summary>
+/// Has no members, so the author fields are dropped on deserialisation.
+/// </summary>
+public sealed class CreatedBy
+{
+}
+
+/// <summary>
+/// The OAuth client-credentials token reply; only the access token is read.
+/// </summary>
+public sealed class TokenResponse
+{
+	[JsonPropertyName("access_token")]
+	public string AccessToken { get; set; }
+}
