@@ -60,7 +60,7 @@ public sealed class DictionaryStringObjectJsonConverter : JsonConverter<Dictiona
             case JsonTokenType.String:
                 return reader.GetString();
             case JsonTokenType.Number:
-                return reader.TryGetInt64(out var number) ? number : reader.GetDouble();
+                return reader.TryGetInt64(out var number) ? (object)number : reader.GetDouble();
             case JsonTokenType.True:
                 return true;
             case JsonTokenType.False:

@@ -12,6 +12,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Dalrotix.Common;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Blocking;
 using Dalrotix.Core.Chrome.Protocol.Chrome.Emulation;

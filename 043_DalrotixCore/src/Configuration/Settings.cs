@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Dalrotix.Common.Configuration;
-using Dalrotix.Common.Licensing;
+using Dalrotix.Configuration.Crawler;
+using Dalrotix.License.Abstractions;
 using Dalrotix.Common.Extensions;
 
 namespace Dalrotix.Core.Configuration

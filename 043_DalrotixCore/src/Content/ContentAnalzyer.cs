@@ -1,5 +1,6 @@
 using System.Threading;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.Extraction.Text;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.Crawler;

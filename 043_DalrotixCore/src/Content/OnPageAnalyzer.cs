@@ -8,6 +8,7 @@ using CsQuery;
 using CsQuery.HtmlParser;
 using CsQuery.Implementation;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.WebsiteAuditor.Urls;

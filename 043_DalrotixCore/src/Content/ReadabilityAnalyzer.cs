@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using CsQuery;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Extraction.Text;
 using Dalrotix.Core.WebsiteAuditor.Urls;

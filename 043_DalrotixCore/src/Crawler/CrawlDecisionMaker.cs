@@ -1,4 +1,5 @@
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.WebsiteAuditor.ExcludedUrls;
 using Dalrotix.Core.WebsiteAuditor.Indexability;

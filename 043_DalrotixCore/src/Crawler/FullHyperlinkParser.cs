@@ -6,6 +6,7 @@ using CsQuery;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Crawler.Metrics;
 using Dalrotix.Core.Logging;

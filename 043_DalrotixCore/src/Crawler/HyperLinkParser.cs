@@ -1,6 +1,7 @@
 using CsQuery;
 using CsQuery.Utility;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.Utilities;

@@ -1,5 +1,6 @@
 using System;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 
 namespace Dalrotix.Core.Crawler

@@ -3,6 +3,7 @@ using System.Net;
 using System.Diagnostics.CodeAnalysis;
 using HtmlAgilityPack;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.Http;
 using Dalrotix.Common.Extensions;
 using Rebex.Net;

@@ -1,4 +1,6 @@
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.Configuration.Crawler;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core;
 using Dalrotix.Core.Blocking;

@@ -1,4 +1,5 @@
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 
 namespace Dalrotix.Core.Crawler
 {

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http;
 using Google.Apis.Http;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 
 namespace Dalrotix.Core.Http
 { 

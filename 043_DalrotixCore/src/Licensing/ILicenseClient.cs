@@ -1,8 +1,13 @@
 using Dalrotix.Common;
 using Dalrotix.Common.Configuration;
-using Dalrotix.Common.Licensing;
-using Dalrotix.Common.Licensing.Models.Request;
-using Dalrotix.Common.Licensing.Models.Response;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.License.Abstractions.Subscription;
+using Dalrotix.License.Abstractions.Subscription;
+using Dalrotix.License.Abstractions.WebsiteAudit;
+using Dalrotix.License.Abstractions.Subscription;
+using Dalrotix.License.Abstractions.WebsiteAudit;
+using Dalrotix.License.Abstractions.Subscription;
+using Dalrotix.License.Abstractions.WebsiteAudit;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Exceptions;
 using Dalrotix.Core.Extensions;

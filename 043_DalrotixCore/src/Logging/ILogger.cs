@@ -1,4 +1,4 @@
-using Dalrotix.Common.Licensing;
+using Dalrotix.License.Abstractions.Subscription;
 using System;
 
 namespace Dalrotix.Core.Logging

@@ -6,7 +6,7 @@ using ceTe.DynamicPDF.Specialized;
 using Dapper;
 using global::Nancy;
 using global::Nancy.Json;
-using Dalrotix.Common.Licensing;
+using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Core.Api;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Data;

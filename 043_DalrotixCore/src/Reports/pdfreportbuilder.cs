@@ -3,7 +3,8 @@ using ceTe.DynamicPDF.Merger;
 using ceTe.DynamicPDF.PageElements;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.WebsiteAuditor;
-using Dalrotix.Common.Licensing;
+using Dalrotix.License.Abstractions;
+using Dalrotix.License.Abstractions.Subscription;
 
 namespace Dalrotix.Core.Reports
 {

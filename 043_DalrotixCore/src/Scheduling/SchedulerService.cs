@@ -1,5 +1,6 @@
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Licensing;
+using Dalrotix.License.Abstractions;
+using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Data.Queries;
 using Dalrotix.Core.Logging;

@@ -1,8 +1,9 @@
 using CsQuery;
 using HtmlAgilityPack;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Scraper;
+using Dalrotix.WebsiteAuditor.Contracts.Scraper;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.WebsiteAuditor;

@@ -1,5 +1,6 @@
 using CsQuery;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.WebsiteAuditor.Urls;

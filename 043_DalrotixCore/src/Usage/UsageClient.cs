@@ -1,5 +1,5 @@
 using System.Timers;
-using Dalrotix.Common.Licensing;
+using Dalrotix.License.Abstractions.Subscription;
 
 namespace Dalrotix.Core.Usage
 {

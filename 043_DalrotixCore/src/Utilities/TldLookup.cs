@@ -4,8 +4,10 @@ using System.Linq;
 using System.Net;
 using Newtonsoft.Json;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Licensing;
+using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Logging;
 

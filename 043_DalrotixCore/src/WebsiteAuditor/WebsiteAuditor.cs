@@ -1,8 +1,11 @@
 using Newtonsoft.Json;
 using Dalrotix.Common;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.Configuration.Crawler;
+using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Licensing;
+using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Core;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;

@@ -1,7 +1,9 @@
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.Configuration.Crawler;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Google.GoogleAnalytics;
-using Dalrotix.Common.Google.GoogleSearchConsole;
+using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleAnalytics;
+using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleSearchConsole;
 using Dalrotix.Core.Utilities;
 using System;
 using System.Collections.Generic;

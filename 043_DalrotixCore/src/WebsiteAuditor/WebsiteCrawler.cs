@@ -1,5 +1,7 @@
 using System;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.Configuration.Crawler;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Crawler;

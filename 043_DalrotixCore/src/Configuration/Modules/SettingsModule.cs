@@ -6,7 +6,7 @@ using System.Reflection;
 using Nancy;
 using Nancy.ModelBinding;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Google.GoogleAnalytics;
+using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleAnalytics;
 using Dalrotix.Core.Configuration.Models.Requests;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Hints;

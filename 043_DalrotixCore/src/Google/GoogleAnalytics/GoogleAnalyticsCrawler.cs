@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Common.Extensions;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
 using Dalrotix.Common.Configuration;
+using Dalrotix.Configuration.Crawler;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Content;
 using Dalrotix.Core.Crawler;

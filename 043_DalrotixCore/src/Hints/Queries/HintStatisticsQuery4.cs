@@ -1,5 +1,6 @@
 using LumenWorks.Framework.IO.Csv;
 using Dalrotix.Common.Configuration;
+using Dalrotix.Configuration.Crawler;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Content;
 using Dalrotix.Core.Crawler;

@@ -1,6 +1,7 @@
 using Nancy;
 using Nancy.ModelBinding;
 using Dalrotix.Common.Configuration;
+using Dalrotix.Configuration.Crawler;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Http;
@@ -9,7 +10,7 @@ using Dalrotix.Core.Nancy;
 using Dalrotix.Core.WebsiteAuditor;
 using System;
 using System.Collections.Generic;
-using Dalrotix.Common.Scraper;
+using Dalrotix.WebsiteAuditor.Contracts.Scraper;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Scraper.Models.Requests;

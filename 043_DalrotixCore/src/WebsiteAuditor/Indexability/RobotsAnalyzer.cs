@@ -5,6 +5,8 @@ using System.Net;
 using System.Web;
 using CsQuery;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.Configuration.Crawler;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Content;
 using Dalrotix.Core.Crawler;

@@ -1,6 +1,7 @@
 using System;
 using System.Net;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Utilities;
 

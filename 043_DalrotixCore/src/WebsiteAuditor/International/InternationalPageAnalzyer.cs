@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using CsQuery;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Content;
 using Dalrotix.Core.Crawler;

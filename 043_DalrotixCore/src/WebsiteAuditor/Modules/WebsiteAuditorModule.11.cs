@@ -2,6 +2,7 @@ using Nancy;
 using Newtonsoft.Json;
 using Serilog;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Licensing;
 using Dalrotix.Core.Data;

@@ -26,6 +26,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
     using PreAudit.Models;
     using Rebex.Net;
     using Dalrotix.Common.Configuration;
+    using Dalrotix.WebsiteAuditor.Contracts.Configuration;
     using Dalrotix.Core.Crawler;
     using Dalrotix.Core.DTO;
     using Dalrotix.Core.Execution.Machine;

@@ -7,7 +7,7 @@ using Dalrotix.Core.Nancy;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Queries;
 using Dalrotix.Core.Utilities;
-using Dalrotix.Common.Licensing;
+using Dalrotix.License.Abstractions;
 using System;
 using System.IO;
 

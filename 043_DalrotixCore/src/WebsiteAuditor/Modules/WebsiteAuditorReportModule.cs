@@ -7,6 +7,7 @@ using System.Threading;
 using Nancy;
 using Nancy.ModelBinding;
 using Dalrotix.Common.Configuration;
+using Dalrotix.Configuration.Crawler;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Axe;
 using Dalrotix.Core.Data;

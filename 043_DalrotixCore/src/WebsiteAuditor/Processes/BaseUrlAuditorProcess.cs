@@ -9,6 +9,8 @@ using System.Threading.Tasks;
 using System.Timers;
 using CsQuery.StringScanner;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.Configuration.Crawler;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Content;

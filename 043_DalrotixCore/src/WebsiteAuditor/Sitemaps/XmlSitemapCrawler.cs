@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Configuration;

@@ -1,4 +1,5 @@
 using Dalrotix.Common.Configuration;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Crawler;

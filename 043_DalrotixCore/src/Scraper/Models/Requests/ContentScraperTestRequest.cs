@@ -1,5 +1,6 @@
 using Dalrotix.Common.Configuration;
-using Dalrotix.Common.Scraper;
+using Dalrotix.Configuration.Crawler;
+using Dalrotix.WebsiteAuditor.Contracts.Scraper;
 
 namespace Dalrotix.Core.Scraper.Models.Requests
 {

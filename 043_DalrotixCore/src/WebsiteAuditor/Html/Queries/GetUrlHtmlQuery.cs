@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using Dapper;
 using Dalrotix.Common.Configuration;
+using Dalrotix.Configuration.Crawler;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Html;
