@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Task = System.Threading.Tasks.Task;
-using CsQuery.Utility;
 
 namespace Dalrotix.Core.Chrome
 {
