@@ -18,5 +18,4 @@ namespace Dalrotix.HtmlParser.Abstractions.Dom.Attributes { }
 namespace Dalrotix.HtmlParser.CssSelectors { }
 namespace Dalrotix.HtmlParser.Parsers { }
 namespace Dalrotix.HtmlParser.Language { }
-namespace Dalrotix.HtmlParser.Uris { }
 namespace Dalrotix.HtmlParser.Uris.Cache { }
