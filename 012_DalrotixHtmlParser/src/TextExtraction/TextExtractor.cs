@@ -116,7 +116,7 @@ public sealed class TextExtractor
     private static readonly HashSet<string> NoTextElements = new(StringComparer.OrdinalIgnoreCase)
     {
         "script", "style", "noscript", "template", "head", "title", "meta", "link", "iframe", "object", "embed",
-        "svg", "canvas", "select", "option", "datalist", "textarea", "input", "button", "audio", "video", "map"
+        "svg", "canvas", "select", "option", "datalist", "textarea", "input", "audio", "video", "map"
     };
 
     private static readonly HashSet<string> BlockElements = new(StringComparer.OrdinalIgnoreCase)

@@ -10,6 +10,7 @@ using Dalrotix.HtmlParser.Css;
 using Dalrotix.HtmlParser.Html.Srcset;
 using Dalrotix.HtmlParser.QueryExtensions;
 using Dalrotix.HtmlParser.TextExtraction;
+using Dalrotix.HtmlParser.Uris;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Xunit;
 
@@ -222,6 +223,25 @@ public class HtmlParserTests
 
         Assert.DoesNotContain("data-dalrotix", stripped);
         Assert.Contains("<a href=\"../catalogue/item?id=1\">a link</a>", stripped);
+    }
+
+    [Fact]
+    public void Accept_language_follows_the_first_matching_url_pattern()
+    {
+        var lookup = AcceptedLanguageLookup.Load("en-GB",
+        [
+            new AcceptLanguage { Code = "fr-FR", UrlPattern = "/fr/" },
+            new AcceptLanguage { Code = "de-DE", UrlPattern = "https://example.de/" },
+            new AcceptLanguage { Code = "es-ES", UrlPattern = "*lang=es*" },
+            new AcceptLanguage { Code = "it-IT", UrlPattern = "" }
+        ]);
+
+        Assert.Equal("fr-FR", lookup.LanguageCode(new Uri("https://example.com/FR/page")));
+        Assert.Equal("de-DE", lookup.LanguageCode(new Uri("https://example.de/any")));
+        Assert.Equal("es-ES", lookup.LanguageCode(new Uri("https://example.com/p?lang=es")));
+        // A host pattern does not match the path of another host, and no match gives the default.
+        Assert.Equal("en-GB", lookup.LanguageCode(new Uri("https://example.com/https://example.de/")));
+        Assert.Equal("en-GB", lookup.LanguageCode(new Uri("https://example.com/")));
     }
 
     private static IWebsiteAuditorConfiguration ConfigurationWith(string header, string footer, string content)
