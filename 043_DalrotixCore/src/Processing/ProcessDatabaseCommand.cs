@@ -3,7 +3,7 @@ using Dapper;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using ILogger = Serilog.ILogger;
 
-namespace Dalrotix.Core.Processing
+namespace Dalrotix.Core.WebsiteAuditor.Processes
 {
     public abstract class ProcessDatabaseCommand : IDatabaseProcessCommand
     {
@@ -24,7 +24,7 @@ namespace Dalrotix.Core.Processing
         
         protected ProcessDatabaseCommand(Action<string, int, int, int> message, CancellationToken cancellationToken)
         {
-            Logger = Logging.LoggerInstance.LokiLogger.ForContext(GetType());
+            Logger = Core.Logging.LoggerInstance.LokiLogger.ForContext(GetType());
             _message = message;
             _cancellationToken = cancellationToken;
         }

@@ -1,4 +1,4 @@
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using Dalrotix.Core.QueryBuilder;
 using Dalrotix.Core.WebsiteAuditor.Models.Requests;
 using Dalrotix.WebsiteAuditor.Reporting;
 

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using Dalrotix.Core.QueryBuilder;
 using Dalrotix.Core.Reports;
 using Dalrotix.WebsiteAuditor.Reporting;
 
