@@ -2,10 +2,9 @@ namespace Dalrotix.Core.Data;
 
 using System.Collections.Concurrent;
 using System.Data;
-using CommonLibs.Utility;
-using Dapper;
+using global::Dapper;
 using Microsoft.Data.Sqlite;
-using Monitoring.Logging;
+using Dalrotix.Monitoring.Logging;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.IO;
 using Dalrotix.Common.Logging;

@@ -6,6 +6,7 @@ using Dalrotix.Common.Licensing;
 using Dalrotix.Core;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Frontend;
 using Dalrotix.Core.HtmlTemplates;
 using Dalrotix.Core.Http;

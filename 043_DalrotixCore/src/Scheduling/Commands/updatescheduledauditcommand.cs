@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using Dapper;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.ScheduledAudits;
 
 namespace Dalrotix.Core.Scheduling.Commands

@@ -1,5 +1,6 @@
 using Dapper;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System.Data;
 
 namespace Dalrotix.Core.Scheduling.Queries

@@ -5,6 +5,7 @@ using Dapper;
 using Newtonsoft.Json;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.WebsiteAuditor.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Commands

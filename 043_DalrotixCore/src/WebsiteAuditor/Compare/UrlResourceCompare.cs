@@ -5,6 +5,7 @@ using System.Data.SQLite;
 using System.Text;
 using Dapper;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.Logging.Tasks;
 using Dalrotix.Core.WebsiteAuditor.Crawl;

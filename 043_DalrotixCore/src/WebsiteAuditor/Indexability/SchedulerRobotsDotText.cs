@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using Dalrotix.Common.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Commands;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability

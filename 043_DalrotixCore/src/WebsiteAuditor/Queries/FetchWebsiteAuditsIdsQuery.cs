@@ -1,4 +1,5 @@
 using System.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 

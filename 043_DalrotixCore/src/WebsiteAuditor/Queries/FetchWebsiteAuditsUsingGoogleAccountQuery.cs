@@ -1,3 +1,4 @@
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 
 /// <summary>

@@ -6,6 +6,7 @@ using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.Utilities;
 using Dalrotix.StructuredData;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

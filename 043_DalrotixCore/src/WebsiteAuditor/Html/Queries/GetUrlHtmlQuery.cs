@@ -5,6 +5,7 @@ using Dapper;
 using Dalrotix.Common.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Html;
 using Dalrotix.Core.HtmlDiff;
 using Dalrotix.Core.Utilities;

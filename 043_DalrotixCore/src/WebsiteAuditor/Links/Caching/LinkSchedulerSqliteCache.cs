@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Serilog;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Caching;
