@@ -23,6 +23,10 @@ namespace Dalrotix.JobScheduler.Common.Telemetry;
 public sealed partial class JobTelemetryListener : MicrosoftDependencyInjectionJobFactory
 {
     private readonly IServiceProvider _services;
+
+    public JobTelemetryListener(IServiceProvider services, Microsoft.Extensions.Options.IOptions<QuartzOptions> options)
+        : base(services, options) => _services = services;
+
     protected override IJob InstantiateJob(TriggerFiredBundle bundle, IScheduler scheduler)
         => new InstrumentedJob(base.InstantiateJob(bundle, scheduler), _services.GetService<ILogger>() ?? Log.Logger);
 

@@ -719,7 +719,7 @@ public abstract class DatabaseSession : IDatabaseSession
         }
 
         // Permissions are applied on every call, including when the file already exists.
-        FilePermissions.Set(databasePath, FilePermissionMode.AllUsers);
+        FilePermissions.Set(databasePath, FilePermissionMode.Default0777);
 
         return databasePath;
     }

@@ -5,7 +5,6 @@ using System.Globalization;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using Serilog;
-using Dalrotix.Common.Extensions.System;
 using Dalrotix.Common.IO;
 using Dalrotix.Data.Cqrs.Commands;
 using Dalrotix.Data.Cqrs.Queries;
@@ -347,7 +346,7 @@ public static class SqliteDatabaseHelper
             // the file afterwards. Permissions are set while the handle is still open.
             using (File.Create(databasePath))
             {
-                FilePermissions.Set(databasePath, FilePermissionMode.FullAccess);
+                FilePermissions.Set(databasePath, FilePermissionMode.Default0777);
             }
         }
         

@@ -4,6 +4,7 @@ using System.Data;
 using System.Threading;
 using Microsoft.Data.Sqlite;
 using Serilog;
+using Dalrotix.Core.Data;
 namespace Dalrotix.Data.Sqlite;
 
 /// <summary>

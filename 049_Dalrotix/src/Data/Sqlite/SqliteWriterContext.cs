@@ -17,7 +17,7 @@ public sealed class SqliteWriterContext : SqliteContext
     public void ExecuteCommand<TResult>(ISqliteCommand<TResult> command)
     {
         using var connection = new SqliteConnection(ConnectionString);
-        connection.OpenConnection(readOnly: false);
+        connection.OpenConnection(reader: false);
         // A non-deferred transaction takes the write lock immediately, so a busy database fails
         // here rather than partway through the command.
         using var transaction = connection.BeginTransaction(IsolationLevel.Serializable, deferred: false);
