@@ -71,7 +71,7 @@ public sealed partial class Migrator : IMigrationImporter
 			}
 		}
 
-		var pending = migrations.Where(m => !executed.Contains(m.Metadata.Timestamp)).OrderBy(m => m.Metadata.Timestamp).ToList();
+		var pending = migrations.Where(m => !executed.Contains(m.Metadata.Timestamp)).OrderBy(m => RunOrder(m.Metadata.Timestamp)).ToList();
 		var step = new MigrationStepMetadata(_moduleName, pending.Select(m => m.Metadata).ToList());
 
 		foreach (var migration in pending)
@@ -127,6 +127,21 @@ public sealed partial class Migrator : IMigrationImporter
 
 		migrations = found;
 		aggregateMigrations = [];
+	}
+
+	/// <summary>
+	/// The older migrations are named by DateTime ticks (635869422141616726 is December 2015), the
+	/// newer ones by date (202410118144444133 starts with 2024-10-11), and the newer ones alter the
+	/// tables the older ones create; so both kinds run in the order of the time they stand for.
+	/// </summary>
+	private static (long, long) RunOrder(long timestamp)
+	{
+		var digits = timestamp.ToString(CultureInfo.InvariantCulture);
+		return digits.Length > 8 &&
+		       DateTime.TryParseExact(digits[..8], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day) &&
+		       day.Year is >= 2000 and <= 2100
+			? (day.Ticks, long.Parse(digits[8..], CultureInfo.InvariantCulture))
+			: (timestamp, 0);
 	}
 
 	[GeneratedRegex(@"\d+$")]

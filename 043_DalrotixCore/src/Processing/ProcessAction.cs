@@ -1,4 +1,3 @@
-using Dalrotix.Core.Processing.Actions;
 
 namespace Dalrotix.Core.Processing
 {

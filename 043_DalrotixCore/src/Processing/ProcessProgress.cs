@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Dalrotix.Core.Processing.Actions;
 
 namespace Dalrotix.Core.Processing
 {

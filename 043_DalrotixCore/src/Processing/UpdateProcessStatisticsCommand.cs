@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data;
 using Dapper;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.Processing.Actions;
 using Dalrotix.Common.Data;
 
 namespace Dalrotix.Core.Processing

@@ -1,5 +1,4 @@
 using Dalrotix.Core.Data.Migsharp;
-using Dalrotix.Core.Migrations.MainUserAuthentication;
 using Dalrotix.Core.WebsiteAuditor.Projects;
 
 namespace Dalrotix.Core.Migrations.Main;
