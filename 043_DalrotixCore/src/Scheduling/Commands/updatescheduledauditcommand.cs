@@ -3,7 +3,6 @@ using System.Data;
 using Dapper;
 using Dalrotix.Core.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.Core.ScheduledAudits;
 
 namespace Dalrotix.Core.Scheduling.Commands
 {
