@@ -1,4 +1,3 @@
-using Dalrotix.Core.BaseClasses;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor;

@@ -1,4 +1,3 @@
-using Dalrotix.Core.BaseClasses;
 using Dalrotix.Core.Reports;
 using Dalrotix.WebsiteAuditor.Reporting;
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dalrotix.Core.QueryBuilder;
+using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.Reports
 {
