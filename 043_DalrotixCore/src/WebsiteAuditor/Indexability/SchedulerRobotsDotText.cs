@@ -7,6 +7,7 @@ using Dalrotix.Common.Configuration;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Commands;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability

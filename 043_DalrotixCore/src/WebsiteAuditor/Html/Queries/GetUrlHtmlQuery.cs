@@ -6,6 +6,7 @@ using Dalrotix.Common.Configuration;
 using Dalrotix.Configuration.Crawler;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Html;
 using Dalrotix.Core.HtmlDiff;
 using Dalrotix.Core.Utilities;
