@@ -18,8 +18,8 @@ namespace Dalrotix.Tests.HtmlParser;
 
 public class HtmlParserTests
 {
-    // Malformed on purpose: unclosed <p>, a <div> inside <p>, a <title> after a body tag, a
-    // stray </span>, and a meta in the body. A browser repairs all of these.
+    // Malformed on purpose: unclosed <p>, a <div> inside <p> and a stray </span>. A browser
+    // repairs all of these.
     private const string Page = """
         <!DOCTYPE html>
         <html lang=" en-GB ">
@@ -33,6 +33,7 @@ public class HtmlParserTests
           <link rel="next" href="/page/2">
           <script>var x = "<p>not text</p>";</script>
           <style>p { color: red }</style>
+          <noscript><img src="/pixel.gif"></noscript>
         </head>
         <body>
           <header id="site-header"><nav><a href="/">Home</a> <a href="/about">About  us</a></nav></header>
@@ -74,6 +75,10 @@ public class HtmlParserTests
         // script and style stay in the head; their content is raw text, not elements.
         Assert.Null(document.QuerySelector("script p"));
         Assert.Empty(document.Head.InvalidHeadElements());
+        // With scripting on (as in the rendering browser) noscript holds text, so its img neither
+        // ends the head nor becomes an element.
+        Assert.Contains("<img src=\"/pixel.gif\">", document.Head.QuerySelector("noscript").TextContent);
+        Assert.Empty(document.Images());
     }
 
     [Fact]

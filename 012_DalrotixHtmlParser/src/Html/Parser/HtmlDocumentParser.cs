@@ -13,7 +13,8 @@ public readonly record struct HtmlParserOptions
 }
 
 /// <summary>
-/// Parses HTML the way a browser does (HTML5 tree construction, done by AngleSharp).
+/// Parses HTML the way a browser does (HTML5 tree construction, done by AngleSharp). Scripting is
+/// on, as in the browser that renders pages, so noscript content is text, not elements.
 /// </summary>
 public sealed class HtmlDocumentParser
 {
@@ -41,7 +42,7 @@ public sealed class HtmlDocumentParser
         var parserOptions = options ?? DefaultHtmlParserOptions;
         _parser = new AngleSharp.Html.Parser.HtmlParser(new AngleSharp.Html.Parser.HtmlParserOptions
         {
-            IsScripting = false,
+            IsScripting = true,
             SkipComments = !parserOptions.KeepComments
         });
     }
