@@ -9,15 +9,15 @@ namespace Dalrotix.HtmlParser.Dom;
 /// A node of a document parsed by AngleSharp. Each AngleSharp node gets one wrapper per document,
 /// so two lookups of the same element give the same object.
 /// </summary>
-internal class DomNode : INode
+internal class ParsedNode : INode
 {
     internal readonly AngleDom.INode Inner;
-    internal readonly HtmlDocument Owner;
+    internal readonly ParsedHtmlDocument Owner;
 
-    internal DomNode(AngleDom.INode inner, HtmlDocument owner)
+    internal ParsedNode(AngleDom.INode inner, ParsedHtmlDocument owner)
     {
         Inner = inner;
-        Owner = owner ?? (HtmlDocument)this;
+        Owner = owner ?? (ParsedHtmlDocument)this;
     }
 
     public NodeType NodeType => (NodeType)Inner.NodeType;
@@ -36,11 +36,11 @@ internal class DomNode : INode
     public override string ToString() => Inner.ToString();
 }
 
-internal sealed class DomElement : DomNode, IElement
+internal sealed class ParsedElement : ParsedNode, IElement
 {
     private readonly AngleDom.IElement _element;
 
-    internal DomElement(AngleDom.IElement inner, HtmlDocument owner) : base(inner, owner)
+    internal ParsedElement(AngleDom.IElement inner, ParsedHtmlDocument owner) : base(inner, owner)
     {
         _element = inner;
     }
@@ -82,12 +82,12 @@ internal sealed class DomElement : DomNode, IElement
     public void Remove() => _element.Remove();
 }
 
-internal sealed class DomDocumentType(AngleDom.IDocumentType doctype, HtmlDocument owner) : DomNode(doctype, owner), IDocumentType
+internal sealed class ParsedDocumentType(AngleDom.IDocumentType doctype, ParsedHtmlDocument owner) : ParsedNode(doctype, owner), IDocumentType
 {
     public string Name => doctype.Name;
 }
 
-internal sealed class NodeList(AngleDom.INodeList inner, HtmlDocument owner) : INodeList
+internal sealed class NodeList(AngleDom.INodeList inner, ParsedHtmlDocument owner) : INodeList
 {
     public int Length => inner.Length;
     public int Count => inner.Length;
@@ -145,12 +145,12 @@ internal static class Selectors
 /// <summary>
 /// A document parsed by AngleSharp, with the source text kept beside it.
 /// </summary>
-internal sealed class HtmlDocument : DomNode, IHtmlDocument
+internal sealed class ParsedHtmlDocument : ParsedNode, IHtmlDocument
 {
     private readonly AngleSharp.Html.Dom.IHtmlDocument _document;
-    private readonly Dictionary<AngleDom.INode, DomNode> _nodes = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<AngleDom.INode, ParsedNode> _nodes = new(ReferenceEqualityComparer.Instance);
 
-    internal HtmlDocument(AngleSharp.Html.Dom.IHtmlDocument document, ReadOnlyMemory<char> source) : base(document, null)
+    internal ParsedHtmlDocument(AngleSharp.Html.Dom.IHtmlDocument document, ReadOnlyMemory<char> source) : base(document, null)
     {
         _document = document;
         Source = new SourceText(source);
@@ -180,9 +180,9 @@ internal sealed class HtmlDocument : DomNode, IHtmlDocument
             {
                 wrapper = node switch
                 {
-                    AngleDom.IElement element => new DomElement(element, this),
-                    AngleDom.IDocumentType doctype => new DomDocumentType(doctype, this),
-                    _ => new DomNode(node, this)
+                    AngleDom.IElement element => new ParsedElement(element, this),
+                    AngleDom.IDocumentType doctype => new ParsedDocumentType(doctype, this),
+                    _ => new ParsedNode(node, this)
                 };
                 _nodes[node] = wrapper;
             }

@@ -25,6 +25,6 @@ public sealed class CssSelectorParser
         public string Text => selector.Text;
 
         public bool Match(IElement element, IElement scope)
-            => element is DomElement domElement && selector.Match(domElement.AngleElement, (scope as DomElement)?.AngleElement);
+            => element is ParsedElement parsed && selector.Match(parsed.AngleElement, (scope as ParsedElement)?.AngleElement);
     }
 }

@@ -50,6 +50,6 @@ public sealed class HtmlDocumentParser
     public IHtmlDocument ParseHtml(ReadOnlyMemory<char> source)
     {
         var document = _parser.ParseDocument(source.ToString());
-        return new HtmlDocument(document, source);
+        return new ParsedHtmlDocument(document, source);
     }
 }
