@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Dalrotix.Api.Auth.Abstractions;
 using Dalrotix.Api.Core.RateLimiting;
+using Dalrotix.Api.Abstractions.Security.RateLimiting;
 
 namespace Dalrotix.Api.Auth
 {

@@ -1,5 +1,4 @@
 using Dalrotix.Api.Auth.Abstractions;
-using Dalrotix.Platform;
 
 namespace Dalrotix.Api.Auth
 {
@@ -14,8 +13,8 @@ namespace Dalrotix.Api.Auth
             // Always Pro with the API enabled, and SubjectId is left unset, so management subject
             // lookups fall back to the default id.
             return new LicenseSnapshot(
-                tier: AccessTier.Pro,
-                apiEnabled: true);
+                Tier: AccessTier.Pro,
+                ApiEnabled: true);
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Dalrotix.Api.Core.RateLimiting;
+using Dalrotix.Api.Abstractions.Security.RateLimiting;
 
 namespace Dalrotix.Api.Auth
 {
@@ -41,7 +42,7 @@ namespace Dalrotix.Api.Auth
             string route = $"{http.Request.Method} {http.Request.Path}";
             var rateLimitContext = new RateLimitContext(
                 _instanceIdentity.InstanceId,
-                RateLimitTransport.Rest,
+                RateLimitTransport.Api,
                 route);
             // The attempt is charged before next runs, so requests later rejected by authorization
             // or feature checks still use up the limit.

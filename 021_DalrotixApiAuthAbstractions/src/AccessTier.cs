@@ -10,5 +10,7 @@ public enum AccessTier
     /// </summary>
     Free,
     Standard,
+    Pro,
+    Agency,
     Enterprise
 }

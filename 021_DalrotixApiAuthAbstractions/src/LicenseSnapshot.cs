@@ -6,5 +6,5 @@ namespace Dalrotix.Api.Auth.Abstractions;
 public sealed record LicenseSnapshot(
     AccessTier Tier,
     bool ApiEnabled,
-    string? SubjectId,
-    string? DisplayName);
+    string? SubjectId = null,
+    string? DisplayName = null);

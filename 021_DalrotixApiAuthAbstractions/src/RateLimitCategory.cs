@@ -10,5 +10,6 @@ public enum RateLimitCategory
     /// </summary>
     Lightweight,
     DataHeavy,
-    Mutation
+    Mutation,
+    Analysis
 }

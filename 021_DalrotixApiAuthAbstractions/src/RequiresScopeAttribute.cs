@@ -9,7 +9,7 @@ public sealed class RequiresScopeAttribute : Attribute
     /// <summary>
     /// Each method carries a single scope and its quota band, since AllowMultiple is false.
     /// </summary>
-    public RequiresScopeAttribute(string scope, RateLimitCategory category)
+    public RequiresScopeAttribute(string scope, RateLimitCategory category = RateLimitCategory.Lightweight)
     {
         // No validation happens here; the scope string is stored as given.
         Scope = scope;

@@ -4,7 +4,7 @@ namespace Dalrotix.Api.Auth.OpenIddict;
 /// Custom OpenIddict application entity mapped to the main-database
 /// OAuthApplication table.
 /// </summary>
-internal sealed class OAuthApplicationEntity
+internal sealed partial class OAuthApplicationEntity
 {
     /// <summary>
     /// Ids are 32-character hex Guids without dashes, generated on construction.

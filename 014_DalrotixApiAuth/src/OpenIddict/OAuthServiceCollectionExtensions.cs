@@ -13,7 +13,6 @@ using OpenIddict.Validation.AspNetCore;
 using Serilog;
 using Dalrotix.Api.Auth.Abstractions;
 using Dalrotix.Api.Auth.Consent;
-using Dalrotix.Api.Core.Extensions;
 
 namespace Dalrotix.Api.Auth.OpenIddict;
 

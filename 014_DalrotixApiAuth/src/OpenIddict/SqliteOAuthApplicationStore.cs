@@ -6,7 +6,7 @@ using System.Globalization;
 using System.Text.Json;
 using Dapper;
 using Microsoft.IdentityModel.Tokens;
-using OpenIddict.Abstractions;
+using global::OpenIddict.Abstractions;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 /// <summary>The OpenIddict application store over the OAuthApplication table.</summary>

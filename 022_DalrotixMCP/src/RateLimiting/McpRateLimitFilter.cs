@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 
 using Dalrotix.Api.Core.RateLimiting;
+using Dalrotix.Api.Abstractions.Security.RateLimiting;
 
 using Microsoft.Extensions.DependencyInjection;
 

@@ -1,6 +1,7 @@
 using System.Globalization;
 
 using Dalrotix.Api.Core.RateLimiting;
+using Dalrotix.Api.Abstractions.Security.RateLimiting;
 
 namespace Dalrotix.MCP.RateLimiting;
 
@@ -19,13 +20,13 @@ public static class McpRateLimitMessage
     {
         ArgumentNullException.ThrowIfNull(lease);
 
-        // Any reason other than Concurrent or Quota, including a value added later, falls back to
+        // Any reason other than InstanceConcurrency or QuotaExceeded, including a value added later, falls back to
         // the generic sentence, so the message is always non-empty.
         string core = lease.Reason switch
         {
-            RateLimitReason.Concurrent
+            RateLimitReason.InstanceConcurrency
                 => "Too many concurrent tool calls on this instance.",
-            RateLimitReason.Quota
+            RateLimitReason.QuotaExceeded
                 => "The usage quota for this period has been exhausted.",
             _ => "This tool call was rate limited.",
         };

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Dalrotix.Api.Core.RateLimiting;
+using Dalrotix.Api.Abstractions.Security.RateLimiting;
 
 namespace Dalrotix.Api.Endpoints.RateLimiting;
 
@@ -85,7 +86,7 @@ public sealed class RateLimitingMiddleware
 
         var context = new RateLimitContext(
             instanceIdentity.InstanceId,
-            RateLimitTransport.Http,
+            RateLimitTransport.Api,
             BuildTarget(httpContext),
             principal);
 

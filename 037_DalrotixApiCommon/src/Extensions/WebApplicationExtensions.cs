@@ -35,7 +35,7 @@ public static class WebApplicationExtensions {
     /// metadata.</returns>
     public static IEndpointConventionBuilder MapGetEndpoint(
         this RouteGroupBuilder group, 
-        [StringSyntax(StringSyntaxAttribute.Route)]string pattern,
+        [StringSyntax("Route")]string pattern,
         Delegate handler,
         string openApiName,
         string openApiSummary,
@@ -66,7 +66,7 @@ public static class WebApplicationExtensions {
     /// filters or metadata.</returns>
     public static IEndpointConventionBuilder MapPostEndpoint(
         this RouteGroupBuilder group,
-        [StringSyntax(StringSyntaxAttribute.Route)] string pattern,
+        [StringSyntax("Route")] string pattern,
         Delegate handler,
         string openApiName,
         string openApiSummary,
@@ -96,7 +96,7 @@ public static class WebApplicationExtensions {
     /// additional metadata.</returns>
     public static IEndpointConventionBuilder MapPostEndpoint<TResponse>(
         this RouteGroupBuilder group,
-        [StringSyntax(StringSyntaxAttribute.Route)] string pattern,
+        [StringSyntax("Route")] string pattern,
         Delegate handler,
         string openApiName,
         string openApiSummary,
@@ -122,7 +122,7 @@ public static class WebApplicationExtensions {
     /// <returns>An endpoint convention builder that can be used to further customize the DELETE endpoint.</returns>
     public static IEndpointConventionBuilder MapDeleteEndpoint(
         this RouteGroupBuilder group,
-        [StringSyntax(StringSyntaxAttribute.Route)] string pattern,
+        [StringSyntax("Route")] string pattern,
         Delegate handler,
         string openApiName,
         string openApiSummary,
@@ -147,7 +147,7 @@ public static class WebApplicationExtensions {
     /// metadata.</returns>
     public static IEndpointConventionBuilder MapPutEndpoint(
         this RouteGroupBuilder group,
-        [StringSyntax(StringSyntaxAttribute.Route)] string pattern,
+        [StringSyntax("Route")] string pattern,
         Delegate handler,
         string openApiName,
         string openApiSummary,
@@ -174,7 +174,7 @@ public static class WebApplicationExtensions {
     /// <returns>An IEndpointConventionBuilder that can be used to further customize the endpoint, such as adding filters or metadata.</returns>
     public static IEndpointConventionBuilder MapPatchEndpoint(
         this RouteGroupBuilder group,
-        [StringSyntax(StringSyntaxAttribute.Route)] string pattern,
+        [StringSyntax("Route")] string pattern,
         Delegate handler,
         string openApiName,
         string openApiSummary,
@@ -204,7 +204,7 @@ public static class WebApplicationExtensions {
     /// <returns>A RouteGroupBuilder instance representing the configured route group with versioning and documentation metadata.</returns>
     public static RouteGroupBuilder AddRouteGroup(
         this WebApplication app,
-        [StringSyntax(StringSyntaxAttribute.Route)] string prefix,
+        [StringSyntax("Route")] string prefix,
         int apiVersion,
         string openApiName,
         string openApiSummary,
@@ -251,7 +251,7 @@ public static class WebApplicationExtensions {
     /// <returns>A <see cref="RouteGroupBuilder"/> configured with the specified prefix and ready for further customization.</returns>
     public static RouteGroupBuilder AddSubRouteGroup(
         this RouteGroupBuilder parentGroup,
-        [StringSyntax(StringSyntaxAttribute.Route)] string prefix,
+        [StringSyntax("Route")] string prefix,
         int apiVersion) {
         // apiVersion is not applied; the sub-group inherits only the parent's version set and
         // metadata.

@@ -1,3 +1,5 @@
+using Dalrotix.Api.Abstractions.Security.RateLimiting;
+
 namespace Dalrotix.Api.Core.RateLimiting;
 
 /// <summary>

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Dalrotix.Api.Abstractions.Security.RateLimiting;
 
 namespace Dalrotix.Api.Core.RateLimiting;
 

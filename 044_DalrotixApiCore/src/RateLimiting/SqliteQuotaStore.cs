@@ -2,6 +2,7 @@ using System.Data;
 using System.Globalization;
 using Dapper;
 using Microsoft.Extensions.DependencyInjection;
+using Dalrotix.Api.Abstractions.Security.RateLimiting;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Api.Core.RateLimiting;

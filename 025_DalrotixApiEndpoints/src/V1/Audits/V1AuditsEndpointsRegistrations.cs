@@ -22,103 +22,103 @@ public static class V1AuditsEndpointsRegistrations
         // addressed directly by its own id via the /audits group below.
         var projectRouteGroup = app.AddRouteGroup(
             "projects",
-            version: 1,
-            name: "Audits",
-            tag: "Audits",
-            description: "Audit operations.",
-            tags: ["Audits"],
+            apiVersion: 1,
+            openApiName: "Audits",
+            openApiSummary: "Audits",
+            openApiDescription: "Audit operations.",
+            openApiTags: ["Audits"],
             basePath: basePath);
 
         // Audits are listed under their project, so this route takes the project id while the
         // /audits group below takes the audit id itself.
         projectRouteGroup.MapGetEndpoint("/{projectId}/audits", AuditsEndpointHandlers.List,
-            operationId: "ListAudits",
-            summary: "List Audits",
-            description:
+            openApiName: "ListAudits",
+            openApiSummary: "List Audits",
+            openApiDescription:
                 "Returns a paginated list of a project's audits, newest first, optionally filtered by status.");
 
         // Returns one audit rather than a page, and is kept as its own path so callers need not
         // list audits and take the first.
         projectRouteGroup.MapGetEndpoint("/{projectId}/latest-audit", AuditsEndpointHandlers.GetLatest,
-            operationId: "GetLatestAudit",
-            summary: "Get Latest Audit",
-            description: "Returns a project's most-recent audit.");
+            openApiName: "GetLatestAudit",
+            openApiSummary: "Get Latest Audit",
+            openApiDescription: "Returns a project's most-recent audit.");
 
         // The body is a StartAuditBody whose only field is optional, so a request with no settings
         // overrides starts the audit with the project's own settings.
         projectRouteGroup.MapPostEndpoint("/{projectId}/audits", AuditsEndpointHandlers.Start,
-            operationId: "StartAudit",
-            summary: "Start Audit",
-            description:
+            openApiName: "StartAudit",
+            openApiSummary: "Start Audit",
+            openApiDescription:
                 "Starts a new audit for a project, optionally overriding a curated subset of its settings.");
 
         // A second group with the same name and tag, so both groups show under one Audits heading
         // in the OpenAPI document.
         var routeGroup = app.AddRouteGroup(
             "audits",
-            version: 1,
-            name: "Audits",
-            tag: "Audits",
-            description: "Audit operations.",
-            tags: ["Audits"],
+            apiVersion: 1,
+            openApiName: "Audits",
+            openApiSummary: "Audits",
+            openApiDescription: "Audit operations.",
+            openApiTags: ["Audits"],
             basePath: basePath);
 
         routeGroup.MapGetEndpoint("/{id}", AuditsEndpointHandlers.Get,
-            operationId: "GetAudit",
-            summary: "Get Audit",
-            description: "Returns a single audit by its id, including its scores.");
+            openApiName: "GetAudit",
+            openApiSummary: "Get Audit",
+            openApiDescription: "Returns a single audit by its id, including its scores.");
 
         routeGroup.MapGetEndpoint("/{id}/summary", AuditsEndpointHandlers.Summary,
-            operationId: "GetAuditSummary",
-            summary: "Get Audit Summary",
-            description:
+            openApiName: "GetAuditSummary",
+            openApiSummary: "Get Audit Summary",
+            openApiDescription:
                 "Returns a high-level summary of a single audit: scores, URL and hint breakdowns, and a comparison to the previous audit.");
 
         // Pause, resume, stop and delete are worded as requests: the response acknowledges the
         // request and does not wait for the state change.
         routeGroup.MapPostEndpoint("/{id}/pause", AuditsEndpointHandlers.Pause,
-            operationId: "PauseAudit",
-            summary: "Pause Audit",
-            description: "Requests that a running audit be paused.");
+            openApiName: "PauseAudit",
+            openApiSummary: "Pause Audit",
+            openApiDescription: "Requests that a running audit be paused.");
 
         routeGroup.MapPostEndpoint("/{id}/resume", AuditsEndpointHandlers.Resume,
-            operationId: "ResumeAudit",
-            summary: "Resume Audit",
-            description: "Requests that a paused audit be resumed.");
+            openApiName: "ResumeAudit",
+            openApiSummary: "Resume Audit",
+            openApiDescription: "Requests that a paused audit be resumed.");
 
         routeGroup.MapPostEndpoint("/{id}/stop", AuditsEndpointHandlers.Stop,
-            operationId: "StopAudit",
-            summary: "Stop Audit",
-            description: "Requests that a running or paused audit be stopped.");
+            openApiName: "StopAudit",
+            openApiSummary: "Stop Audit",
+            openApiDescription: "Requests that a running or paused audit be stopped.");
 
         routeGroup.MapGetEndpoint("/{id}/columns", AuditsEndpointHandlers.DiscoverColumns,
-            operationId: "DiscoverColumns",
-            summary: "Discover Columns",
-            description: "Returns the URL-data columns available for an audit, grouped by category, " +
+            openApiName: "DiscoverColumns",
+            openApiSummary: "Discover Columns",
+            openApiDescription: "Returns the URL-data columns available for an audit, grouped by category, " +
                 "with an optional scope filter.");
 
         // This is the route meant for polling, so it answers in every audit state, while the other
         // reads may depend on how far the audit has got.
         routeGroup.MapGetEndpoint("/{id}/status", AuditsEndpointHandlers.GetStatus,
-            operationId: "GetAuditStatus",
-            summary: "Get Audit Status",
-            description: "Returns a lightweight status snapshot for an audit (status and progress), " +
+            openApiName: "GetAuditStatus",
+            openApiSummary: "Get Audit Status",
+            openApiDescription: "Returns a lightweight status snapshot for an audit (status and progress), " +
                 "available in any state. Use this to poll an audit until it finishes.");
 
         // Shares the "/{id}" template with GetAudit and is told apart by the HTTP verb, so the
         // rate limiter's method-plus-template key gives the two separate buckets.
         routeGroup.MapDeleteEndpoint("/{id}", AuditsEndpointHandlers.Delete,
-            operationId: "DeleteAudit",
-            summary: "Delete Audit",
-            description:
+            openApiName: "DeleteAudit",
+            openApiSummary: "Delete Audit",
+            openApiDescription:
                 "Requests that an audit be deleted; the deletion is processed in the background.");
 
         // Takes two ids, the audit first, because a url filter id is resolved within its audit; it
         // is named auditId here, not id.
         routeGroup.MapGetEndpoint("/{auditId}/{urlFilterId}/urls", AuditsEndpointHandlers.ListUrls,
-            operationId: "ListAuditUrls",
-            summary: "List Audit URLs",
-            description:
+            openApiName: "ListAuditUrls",
+            openApiSummary: "List Audit URLs",
+            openApiDescription:
                 "Returns a paginated list of the URLs a hint or insight affects, resolved by its url filter id within the audit.");
     }
 

@@ -14,21 +14,21 @@ public static class V1HealthEndpointsRegistrations
     public static RouteGroupBuilder AddV1HealthEndpoints(this WebApplication app, string basePath = "")
     {
         var group = app.AddRouteGroup(
-            pathPrefix: "health",
-            version: 1,
-            name: "Health",
-            tag: "Health",
-            description: "Service health check.",
-            tags: ["Health"],
+            prefix: "health",
+            apiVersion: 1,
+            openApiName: "Health",
+            openApiSummary: "Health",
+            openApiDescription: "Service health check.",
+            openApiTags: ["Health"],
             basePath: basePath);
 
         // Root template under the health prefix, so the route is the versioned health path itself.
         group.MapGetEndpoint(
-            template: "/",
+            pattern: "/",
             handler: HealthEndpointHandlers.Get,
-            operationId: "GetHealth",
-            summary: "Health Check",
-            description: "Returns the API service status. Unauthenticated.");
+            openApiName: "GetHealth",
+            openApiSummary: "Health Check",
+            openApiDescription: "Returns the API service status. Unauthenticated.");
 
         return group;
     }

@@ -13,29 +13,29 @@ public static class V1HintsEndpointsRegistrations
     public static void AddV1HintsEndpoints(this WebApplication app, string basePath = "")
     {
         var group = app.AddRouteGroup(
-            pathPrefix: "audits",
-            version: 1,
-            name: "Hints",
-            tag: "Hints",
-            description: "Hint read operations.",
-            tags: ["Hints"],
+            prefix: "audits",
+            apiVersion: 1,
+            openApiName: "Hints",
+            openApiSummary: "Hints",
+            openApiDescription: "Hint read operations.",
+            openApiTags: ["Hints"],
             basePath: basePath);
 
         // Registered before the list route. The literal categories segment cannot be captured by
         // the auditId parameter of the list route, since that route ends in hints.
         group.MapGetEndpoint(
-            template: "/{auditId}/hints/categories",
+            pattern: "/{auditId}/hints/categories",
             handler: HintsEndpointHandlers.ListCategories,
-            operationId: "ListHintCategories",
-            summary: "List Hint Categories",
-            description: "Returns the distinct categories present in an audit's hints, each with a count, to drive the required category filter on the hint list.");
+            openApiName: "ListHintCategories",
+            openApiSummary: "List Hint Categories",
+            openApiDescription: "Returns the distinct categories present in an audit's hints, each with a count, to drive the required category filter on the hint list.");
 
         group.MapGetEndpoint(
-            template: "/{auditId}/hints",
+            pattern: "/{auditId}/hints",
             handler: HintsEndpointHandlers.List,
-            operationId: "ListHints",
-            summary: "List Hints",
-            description: "Returns a paginated list of an audit's hints in a required category, with optional severity filter and sorting. Defaults to triggered hints only (affecting one or more URLs); use status=all for the full catalogue or status=passed for hints that did not fire.");
+            openApiName: "ListHints",
+            openApiSummary: "List Hints",
+            openApiDescription: "Returns a paginated list of an audit's hints in a required category, with optional severity filter and sorting. Defaults to triggered hints only (affecting one or more URLs); use status=all for the full catalogue or status=passed for hints that did not fire.");
     }
 
     /// <summary>

@@ -12,29 +12,29 @@ public static class V1HistoryEndpointsRegistrations
     public static void AddV1HistoryEndpoints(this WebApplication app, string basePath = "")
     {
         var group = app.AddRouteGroup(
-            resourcePath: "projects",
-            version: 1,
-            endpointGroupName: "History",
-            tag: "History",
-            description: "Historical audit-data read operations.",
-            tags: ["History"],
+            prefix: "projects",
+            apiVersion: 1,
+            openApiName: "History",
+            openApiSummary: "History",
+            openApiDescription: "Historical audit-data read operations.",
+            openApiTags: ["History"],
             basePath: basePath);
 
         group.MapGetEndpoint(
             pattern: "/{projectId}/history",
             handler: HistoryEndpointHandlers.List,
-            operationId: "ListHistory",
-            summary: "List Historical Data",
-            description: "Returns a paginated list of a project's completed-audit history snapshots (summary metrics), newest first.");
+            openApiName: "ListHistory",
+            openApiSummary: "List Historical Data",
+            openApiDescription: "Returns a paginated list of a project's completed-audit history snapshots (summary metrics), newest first.");
 
         // The history id is nested under the project id, so a record is always looked up within
         // its owning project.
         group.MapGetEndpoint(
             pattern: "/{projectId}/history/{historyId}",
             handler: HistoryEndpointHandlers.Get,
-            operationId: "GetHistory",
-            summary: "Get Historical Data Detail",
-            description: "Returns a single history snapshot's full detail, including dictionary breakdowns and per-category hint summaries.");
+            openApiName: "GetHistory",
+            openApiSummary: "Get Historical Data Detail",
+            openApiDescription: "Returns a single history snapshot's full detail, including dictionary breakdowns and per-category hint summaries.");
     }
 
     /// <summary>

@@ -12,12 +12,12 @@ public static class V1InsightsEndpointsRegistrations
     public static void AddV1InsightsEndpoints(this WebApplication app, string basePath = "")
     {
         var group = app.AddRouteGroup(
-            resourcePath: "audits",
-            version: 1,
-            endpointGroupName: "Insights",
-            tag: "Insights",
-            description: "Insight read operations.",
-            tags: ["Insights"],
+            prefix: "audits",
+            apiVersion: 1,
+            openApiName: "Insights",
+            openApiSummary: "Insights",
+            openApiDescription: "Insight read operations.",
+            openApiTags: ["Insights"],
             basePath: basePath);
 
         // Categories are mapped first and use a deeper literal path, so "categories" is never read
@@ -25,18 +25,18 @@ public static class V1InsightsEndpointsRegistrations
         group.MapGetEndpoint(
             pattern: "/{auditId}/insights/categories",
             handler: InsightsEndpointHandlers.ListCategories,
-            operationId: "ListInsightCategories",
-            summary: "List Insight Categories",
-            description: "Returns the distinct categories present in an audit's insights, each with a count, to drive the required category filter on the insight list.");
+            openApiName: "ListInsightCategories",
+            openApiSummary: "List Insight Categories",
+            openApiDescription: "Returns the distinct categories present in an audit's insights, each with a count, to drive the required category filter on the insight list.");
 
         // The status filter defaults to triggered insights in the handler signature. This
         // description should be kept in line with those defaults.
         group.MapGetEndpoint(
             pattern: "/{auditId}/insights",
             handler: InsightsEndpointHandlers.List,
-            operationId: "ListInsights",
-            summary: "List Insights",
-            description: "Returns a paginated list of an audit's insights in a required category, with optional severity filter and sorting. Defaults to triggered insights only; use status=all for the full catalogue or status=passed for insights that did not fire.");
+            openApiName: "ListInsights",
+            openApiSummary: "List Insights",
+            openApiDescription: "Returns a paginated list of an audit's insights in a required category, with optional severity filter and sorting. Defaults to triggered insights only; use status=all for the full catalogue or status=passed for insights that did not fire.");
     }
 
     /// <summary>

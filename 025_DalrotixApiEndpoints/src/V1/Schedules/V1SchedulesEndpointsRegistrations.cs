@@ -26,37 +26,37 @@ public static class V1SchedulesEndpointsRegistrations
 
         builder.MapGetEndpoint("/{projectId}/schedule",
             SchedulesEndpointHandlers.Get,
-            operationId: "GetSchedule",
-            summary: "Get Schedule",
-            description: OpenApiSummaryGet);
+            openApiName: "GetSchedule",
+            openApiSummary: "Get Schedule",
+            openApiDescription: OpenApiSummaryGet);
 
         // PUT fits because Set replaces the project's whole schedule, so repeating the call gives
         // the same result.
         builder.MapPutEndpoint("/{projectId}/schedule",
             SchedulesEndpointHandlers.Set,
-            operationId: "SetSchedule",
-            summary: "Set Schedule",
-            description: OpenApiSummarySet);
+            openApiName: "SetSchedule",
+            openApiSummary: "Set Schedule",
+            openApiDescription: OpenApiSummarySet);
 
         builder.MapDeleteEndpoint("/{projectId}/schedule",
             SchedulesEndpointHandlers.Delete,
-            operationId: "DeleteSchedule",
-            summary: "Delete Schedule",
-            description: OpenApiSummaryDelete);
+            openApiName: "DeleteSchedule",
+            openApiSummary: "Delete Schedule",
+            openApiDescription: OpenApiSummaryDelete);
 
         // Pause and resume are POST sub-resources rather than part of PUT, so the stored
         // configuration stays as it is while the state changes.
         builder.MapPostEndpoint("/{projectId}/schedule/pause",
             SchedulesEndpointHandlers.Pause,
-            operationId: "PauseSchedule",
-            summary: "Pause Schedule",
-            description: OpenApiSummaryPause);
+            openApiName: "PauseSchedule",
+            openApiSummary: "Pause Schedule",
+            openApiDescription: OpenApiSummaryPause);
 
         builder.MapPostEndpoint("/{projectId}/schedule/resume",
             SchedulesEndpointHandlers.Resume,
-            operationId: "ResumeSchedule",
-            summary: "Resume Schedule",
-            description: OpenApiSummaryResume);
+            openApiName: "ResumeSchedule",
+            openApiSummary: "Resume Schedule",
+            openApiDescription: OpenApiSummaryResume);
 
         return builder;
     }
