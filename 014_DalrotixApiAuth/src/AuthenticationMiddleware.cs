@@ -68,10 +68,10 @@ public sealed class AuthenticationMiddleware(
         // An OAuth request whose subject is the identity the Host already verified
         // carries no separate identity scope: the event is recorded and the request
         // passes straight through.
-        if (result.Principal.CredentialKind == AuthCredentialKind.OAuthToken
+        if (result.Principal.CredentialKind == AuthCredentialKind.Bearer
             && UserRequestLoggingMiddleware.IsVerifiedHostSubject(context, result.Principal.SubjectId))
         {
-            await RecordEventAsync(context, AuthEventKind.Accepted, result.Principal).ConfigureAwait(false);
+            await RecordEventAsync(context, AuthEventKind.Success, result.Principal).ConfigureAwait(false);
             await next(context).ConfigureAwait(false);
             return;
         }
@@ -122,7 +122,7 @@ public sealed class AuthenticationMiddleware(
         // Disposal at the end of the method pops these properties, even when a later component
         // throws.
         using var identityScope = LogContext.Push(stampers.ToArray());
-        await RecordEventAsync(context, AuthEventKind.Accepted, result.Principal).ConfigureAwait(false);
+        await RecordEventAsync(context, AuthEventKind.Success, result.Principal).ConfigureAwait(false);
         await next(context).ConfigureAwait(false);
     }
 
@@ -145,10 +145,10 @@ public sealed class AuthenticationMiddleware(
             Kind: kind,
             SubjectId: principal?.SubjectId,
             CredentialId: principal?.CredentialId,
-            Surface: surface,
-            Endpoint: context.Request.Path.ToString(),
+            Transport: surface,
+            Target: context.Request.Path.ToString(),
             ErrorCode: errorCode,
-            ClientIp: context.Connection.RemoteIpAddress?.ToString(),
+            IpAddress: context.Connection.RemoteIpAddress?.ToString(),
             UserAgent: context.Request.Headers.UserAgent.ToString() is { Length: > 0 } ua ? ua : null,
             OccurredAtUtc: DateTimeOffset.UtcNow)
         {
@@ -178,7 +178,7 @@ public sealed class AuthenticationMiddleware(
         // Scheme matching ignores case ("bearer x" works), and the token is trimmed.
         if (authorization.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
         {
-            return new AuthCredential(AuthCredentialKind.OAuthToken,
+            return new AuthCredential(AuthCredentialKind.Bearer,
                 authorization["Bearer ".Length..].Trim());
         }
 
@@ -195,7 +195,7 @@ public sealed class AuthenticationMiddleware(
     {
         // With no error code, a bearer token yields "invalid_token" and any other kind
         // "invalid_credentials".
-        var slug = errorCode ?? (kind == AuthCredentialKind.OAuthToken ? "invalid_token" : "invalid_credentials");
+        var slug = errorCode ?? (kind == AuthCredentialKind.Bearer ? "invalid_token" : "invalid_credentials");
         return (StatusCodes.Status401Unauthorized, "Unauthorized", $"Bearer error=\"{slug}\"");
     }
 

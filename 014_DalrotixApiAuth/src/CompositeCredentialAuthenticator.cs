@@ -48,7 +48,7 @@ namespace Dalrotix.Api.Auth
                     }
 
                     break;
-                case AuthCredentialKind.OAuthAccessToken:
+                case AuthCredentialKind.Bearer:
                     // The token is read again from the current HttpContext by the OpenIddict
                     // scheme; credential.RawValue is not used here.
                     return await AuthenticateBearerAsync().ConfigureAwait(false);
@@ -97,8 +97,9 @@ namespace Dalrotix.Api.Auth
             return AuthenticationResult.Success(new AuthPrincipal(
                 subject,
                 displayName,
-                AuthCredentialKind.OAuthAccessToken,
-                scopes: scopes));
+                AuthCredentialKind.Bearer,
+                CredentialId: null,
+                Scopes: scopes));
         }
     }
 }

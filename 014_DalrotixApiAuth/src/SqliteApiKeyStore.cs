@@ -228,7 +228,7 @@ public sealed class SqliteApiKeyStore : IApiKeyProvider
         new(
             row.KeyId,
             row.Name,
-            Enum.TryParse<ApiKeyType>(row.KeyType, out var type) ? type : ApiKeyType.Read,
+            Enum.TryParse<ApiKeyType>(row.KeyType, out var type) ? type : ApiKeyType.Api,
             SplitScopes(row.Scopes).ToList(),
             ParseTimestamp(row.CreatedAt),
             row.LastUsedAt is null ? null : ParseTimestamp(row.LastUsedAt),

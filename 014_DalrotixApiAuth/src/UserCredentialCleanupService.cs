@@ -8,7 +8,7 @@ namespace Dalrotix.Api.Auth;
 /// <summary>
 /// Default <see cref="IUserCredentialCleanupService"/>: removes a user's API keys
 /// and OAuth2 tokens / authorizations from the main database and records an
-/// <see cref="AuthEventKind.CredentialPurgeExecuted"/> audit event.
+/// <see cref="AuthEventKind.CredentialsPurged"/> audit event.
 /// </summary>
 public sealed class UserCredentialCleanupService : IUserCredentialCleanupService
 {
@@ -61,7 +61,7 @@ public sealed class UserCredentialCleanupService : IUserCredentialCleanupService
         await _eventSink
             .RecordAsync(
                 new AuthEvent(
-                    AuthEventKind.CredentialPurgeExecuted,
+                    AuthEventKind.CredentialsPurged,
                     subjectId,
                     CredentialId: null,
                     Transport: "system",

@@ -51,7 +51,7 @@ public static class McpAuthFilter
 
             // Only OAuth bearer tokens are accepted here, whatever other credential kinds can
             // authenticate.
-            if (authContext.Principal.CredentialKind != AuthCredentialKind.OAuthBearerToken)
+            if (authContext.Principal.CredentialKind != AuthCredentialKind.Bearer)
             {
                 Log("invalid_token", authContext.Principal.SubjectId);
                 return Deny("invalid_token", "MCP requires an OAuth bearer token.", 401, null);

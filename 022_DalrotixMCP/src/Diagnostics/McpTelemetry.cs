@@ -45,9 +45,9 @@ public static class McpTelemetry
         // leaves the span untagged by principal.
         if (httpContext?.Items["Dalrotix.Auth.AuthContext"] is AuthContext context)
         {
-            // Only session credentials are checked for a verified host identity. API keys and
+            // Only bearer (session) credentials are checked for a verified host identity. API keys and
             // other kinds always take the service branch.
-            UserRequestLoggingMiddleware.VerifiedHostIdentity? identity = context.Principal.CredentialKind == AuthCredentialKind.Session
+            UserRequestLoggingMiddleware.VerifiedHostIdentity? identity = context.Principal.CredentialKind == AuthCredentialKind.Bearer
                 ? UserRequestLoggingMiddleware.GetVerifiedHostIdentity(httpContext, context.Principal.SubjectId)
                 : null;
 

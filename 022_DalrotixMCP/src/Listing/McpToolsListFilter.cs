@@ -49,9 +49,9 @@ public static class McpToolsListFilter
             // The result object is mutated in place and returned, not copied.
             result.Tools = ordered;
             result.TimeToLive = cacheTimeToLive;
-            // Shared scope marks the list as identical for every client. That holds only when the
+            // Public scope marks the list as identical for every client. That holds only when the
             // tool set does not vary by caller.
-            result.CacheScope = CacheScope.Shared;
+            result.CacheScope = CacheScope.Public;
 
             return result;
         };

@@ -111,7 +111,7 @@ public static class OpenApiExtensions
         {
             options.Title = $"{apiName} V1";
 
-            options.ForceThemeMode = ThemeMode.DarkMode;
+            options.ForceThemeMode = ThemeMode.Dark;
 
             options.ShowSidebar = true;
 
@@ -142,7 +142,7 @@ public static class OpenApiExtensions
         {
             options.Title = $"{apiName} V1";
 
-            options.ForceThemeMode = ThemeMode.DarkMode;
+            options.ForceThemeMode = ThemeMode.Dark;
 
             options.ShowSidebar = true;
 

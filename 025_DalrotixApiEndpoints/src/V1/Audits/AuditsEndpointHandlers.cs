@@ -263,7 +263,7 @@ public static class AuditsEndpointHandlers
                 title: "Not Found",
                 extensions: new Dictionary<string, object?> { ["error_code"] = "project_not_found" });
         }
-        catch (AuditAlreadyRunningException)
+        catch (Dalrotix.Api.Core.Audits.AuditAlreadyRunningException)
         {
             // Starting while another audit runs for the same project is reported as 409 rather
             // than 422, so clients can tell a busy project from a start that cannot succeed at

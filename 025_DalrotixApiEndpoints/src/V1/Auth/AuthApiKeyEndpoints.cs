@@ -86,10 +86,10 @@ public static class AuthApiKeyEndpointHandlers
         }
 
         var service = httpContext.RequestServices.GetRequiredService<IApiKeyManagementService>();
-        // Keys made through this endpoint are always ApiKeyType.Custom; the caller cannot choose
+        // Keys made through this endpoint are always ApiKeyType.Api; the caller cannot choose
         // the type.
         var created = await service
-            .CreateAsync(new ApiKeyCreateRequest(request.Name, ApiKeyType.Custom, request.Scopes), httpContext.RequestAborted)
+            .CreateAsync(new ApiKeyCreateRequest(request.Name, ApiKeyType.Api, request.Scopes), httpContext.RequestAborted)
             .ConfigureAwait(false);
         // The plaintext secret leaves the service only in this response; list and summary shapes
         // carry no secret, so a client that loses it must regenerate.

@@ -332,12 +332,12 @@ public static class DalrotixOAuthEndpoints
 
     private static IResult HandleConsentStatus(string token, [FromServices] PendingConsentStore pendingConsents)
     {
-        // A Found entry maps to "approved" and Consumed maps to "denied"; anything unknown is
+        // An Approved entry maps to "approved" and Denied maps to "denied"; anything unknown is
         // reported as "expired".
         var status = pendingConsents.ReadStatus(token) switch
         {
-            PendingConsentResult.Found => "approved",
-            PendingConsentResult.Consumed => "denied",
+            PendingConsentResult.Approved => "approved",
+            PendingConsentResult.Denied => "denied",
             PendingConsentResult.Pending => "pending",
             _ => "expired"
         };
@@ -364,7 +364,7 @@ public static class DalrotixOAuthEndpoints
         var pending = pendingConsents.TryBeginApproval(token);
         if (pending is null)
         {
-            return pendingConsents.ReadStatus(token) == PendingConsentResult.Found
+            return pendingConsents.ReadStatus(token) == PendingConsentResult.Approved
                 ? Results.Json(new ConsentDecisionResponse("approved"))
                 : ConsentGone();
         }

@@ -52,7 +52,7 @@ public static class ReportsEndpointHandlers
 
             return TypedResults.Ok(new DataResult<IReadOnlyList<ReportSummaryResponse>>(reports));
         }
-        catch (AuditNotFoundException)
+        catch (Dalrotix.Api.Core.Reports.AuditNotFoundException)
         {
             logger.Warning($"[{ModuleLog}.{nameof(List)}] audit not found {{AuditId}}", request.AuditId);
 
@@ -105,7 +105,7 @@ public static class ReportsEndpointHandlers
 
             return TypedResults.Ok(new DataResult<ReportResponse>(report));
         }
-        catch (AuditNotFoundException)
+        catch (Dalrotix.Api.Core.Reports.AuditNotFoundException)
         {
             logger.Warning($"[{ModuleLog}.{nameof(Get)}] audit not found {{AuditId}}", request.AuditId);
 
