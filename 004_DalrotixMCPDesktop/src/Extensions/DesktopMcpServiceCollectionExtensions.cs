@@ -72,7 +72,7 @@ public static class DesktopMcpServiceCollectionExtensions
         // Tool listings reflect the customer's local cache, so the desktop build uses its own
         // cache window for them.
         return services
-            .AddMcpServer(opts => opts.ConfigureDefaults())
+            .AddMcpServer(McpServerOptionsExtensions.ConfigureDefaults)
             .WithHttpTransport()
             .WithMcpDiagnostics()
             .WithMcpAuthorization(false)

@@ -19,7 +19,7 @@ namespace Dalrotix.MCP.Desktop.Relay;
 /// <item>On startup, reconnect indefinitely; back off progressively (1s → max 30s) on
 /// failure.</item>
 /// <item>A fresh <c>connectionTicket</c> is fetched before every connection attempt.</item>
-/// <item>Relayed requests run concurrently up to <see cref="RelayLimits.MaxConcurrentRequestsPerTunnel"/>;
+/// <item>Relayed requests run concurrently up to <see cref="RelayLimits.ConcurrentDesktopRequests"/>;
 /// a request beyond that bound is answered with 429. Responses can leave in a different order, so
 /// frames are correlated by <c>id</c> — see <see cref="RelayProtocol"/>. Malformed JSON or a failing
 /// request never tears the socket down.</item>
@@ -61,7 +61,7 @@ public sealed class RelayClient : IDisposable
     private readonly ILogger _logger;
     private readonly HttpClient _http;
     private readonly SemaphoreSlim _sendLock = new(1, 1);
-    private readonly SemaphoreSlim _handlerSlots = new(RelayLimits.MaxConcurrentRequestsPerTunnel, RelayLimits.MaxConcurrentRequestsPerTunnel);
+    private readonly SemaphoreSlim _handlerSlots = new(RelayLimits.ConcurrentDesktopRequests, RelayLimits.ConcurrentDesktopRequests);
     private WebSocket? _liveSocket;
     private readonly HttpMessageInvoker _relayInvoker;
 
@@ -275,7 +275,7 @@ public sealed class RelayClient : IDisposable
     ///
     /// This is the coordinator, not the workload: it decodes frames and acknowledges the relay's
     /// close, and nothing else. Each request runs on its own task, bounded by
-    /// <see cref="RelayLimits.MaxConcurrentRequestsPerTunnel"/>; all of them finish before this returns.
+    /// <see cref="RelayLimits.ConcurrentDesktopRequests"/>; all of them finish before this returns.
     /// </summary>
     internal async Task PumpAsync(WebSocket ws, string trustedPublicHost, CancellationToken ct)
     {
@@ -348,7 +348,7 @@ public sealed class RelayClient : IDisposable
         }
 
         // Non-null here because TryParseRequest returned Request.
-        await SendResponseAsync(ws, ErrorResponse(request!.id, RelayLimits.TooManyRequests), ct).ConfigureAwait(false);
+        await SendResponseAsync(ws, ErrorResponse(request!.id, RelayStatusCodes.TooManyRequests), ct).ConfigureAwait(false);
     }
 
     private async Task HandleAsync(WebSocket ws, string json, string trustedPublicHost, CancellationToken ct)
@@ -376,7 +376,7 @@ public sealed class RelayClient : IDisposable
             }
 
             ResFrame response = parse is RequestParseResult.Malformed
-                ? ErrorResponse(req?.id, RelayLimits.BadRequest)
+                ? ErrorResponse(req?.id, RelayStatusCodes.Malformed)
                 : await ForwardToLoopbackAsync(req!, trustedPublicHost, ct).ConfigureAwait(false);
 
             await SendResponseAsync(ws, response, ct).ConfigureAwait(false);
@@ -568,12 +568,12 @@ public sealed class RelayClient : IDisposable
         {
             // An id that does not survive sanitizing cannot be answered by that id; the error
             // frame carries the sanitized one.
-            return FailPreparation(null, RelayLimits.BadRequest, out error);
+            return FailPreparation(null, RelayStatusCodes.Malformed, out error);
         }
 
         if (!RelayProtocol.IsMcpMethod(req.method))
         {
-            return FailPreparation(requestId, RelayLimits.MethodNotAllowed, out error);
+            return FailPreparation(requestId, RelayStatusCodes.MethodNotAllowed, out error);
         }
 
         // Only the MCP endpoint may be reached.
@@ -581,8 +581,8 @@ public sealed class RelayClient : IDisposable
         {
             // An over-long path is a 414, a wrong or missing path a 404.
             var status = req.path?.Length > 4096
-                ? RelayLimits.UriTooLong
-                : RelayLimits.NotFound;
+                ? RelayStatusCodes.UriTooLong
+                : RelayStatusCodes.NotFound;
             return FailPreparation(requestId, status, out error);
         }
 
@@ -590,7 +590,7 @@ public sealed class RelayClient : IDisposable
         // not this shared socket's close.
         if (!RelayProtocol.AreFrameHeadersBounded(req) || !TryValidateRequestHeaders(req.headers))
         {
-            return FailPreparation(requestId, RelayLimits.BadRequest, out error);
+            return FailPreparation(requestId, RelayStatusCodes.Malformed, out error);
         }
 
         if (!TryDecodeBody(req.body, out var requestBody, out var failureStatus))
@@ -605,7 +605,7 @@ public sealed class RelayClient : IDisposable
         if (!IsSameLoopbackOrigin(target))
         {
             _logger.Error("rejected off-loopback target for request {RequestId}", requestId);
-            return FailPreparation(requestId, RelayLimits.NotFound, out error);
+            return FailPreparation(requestId, RelayStatusCodes.NotFound, out error);
         }
 
         message = CreateRequestMessage(req, target, trustedPublicHost, requestBody);
@@ -684,7 +684,7 @@ public sealed class RelayClient : IDisposable
             return new ResFrame
             {
                 id = requestId,
-                status = RelayLimits.GatewayTimeout,
+                status = RelayStatusCodes.Timeout,
                 body = Convert.ToBase64String("Upstream desktop did not respond in time."u8),
             };
         }
@@ -961,7 +961,7 @@ public sealed class RelayClient : IDisposable
     private static bool TryDecodeBody(string? encoded, out byte[]? body, out int status)
     {
         body = null;
-        status = RelayLimits.BadRequest;
+        status = RelayStatusCodes.Malformed;
         if (encoded is null)
         {
             return true;
@@ -971,7 +971,7 @@ public sealed class RelayClient : IDisposable
         const long maxEncodedBodyChars = ((4L * 1024 * 1024 + 2L) / 3L) * 4L;
         if (encoded.Length > maxEncodedBodyChars)
         {
-            status = RelayLimits.PayloadTooLarge;
+            status = RelayStatusCodes.PayloadTooLarge;
             return false;
         }
 
@@ -994,7 +994,7 @@ public sealed class RelayClient : IDisposable
         // the decoded size is checked again.
         if (bytesWritten > 4 * 1024 * 1024)
         {
-            status = RelayLimits.PayloadTooLarge;
+            status = RelayStatusCodes.PayloadTooLarge;
             return false;
         }
 
