@@ -80,7 +80,7 @@ public static class HintsEndpointHandlers
             // Page and page size are echoed from the request, not from the service result, so a
             // page past the end still reports the requested page with an empty item list.
             var response = new ComparisonPageResult<HintResponse>(
-                Items: result.Items,
+                Data: result.Items,
                 HasPrevious: result.HasPrevious,
                 PreviousAuditId: result.PreviousAuditId,
                 Pagination: new PaginationMetadata(
