@@ -4,7 +4,6 @@ using System.Text;
 using Dalrotix.Common.Extensions;
 using Serilog;
 using Dalrotix.Common.Logging;
-using Dalrotix.Common.Utilities.ObjectPools;
 using Dalrotix.HtmlParser;
 using Dalrotix.HtmlParser.Abstractions;
 using Dalrotix.HtmlParser.Abstractions.Dom;

@@ -10,7 +10,6 @@ using Amazon.S3.Model;
 using Amazon.S3.Transfer;
 using Amazon.S3.Util;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Notifications;
 using Dalrotix.Common.Uris;
 using Dalrotix.Configuration;
 using Dalrotix.Core.Reports;

@@ -4,7 +4,6 @@ using Dalrotix.Core.Crawler;
 using System.Collections.Specialized;
 using System.Globalization;
 using System.Net;
-using static Dalrotix.Common.Extensions.DateTimeExtensions;
 
 namespace Dalrotix.Core.Chrome;
 

@@ -82,7 +82,7 @@ namespace Dalrotix.Core.Content
 		/// </summary>
 		private static void BuildStopWordList()
 		{
-			string wordsString = Dalrotix.Common.Extensions.String.EmbeddedResourceToString(@"Dalrotix.Core.WebsiteAuditor.Resources.StopWords.txt", typeof(ReadabilityAnalyzer).Assembly);
+			string wordsString = Dalrotix.Common.Extensions.EmbeddedResourceExtensions.EmbeddedResourceToString(@"Dalrotix.Core.WebsiteAuditor.Resources.StopWords.txt", typeof(ReadabilityAnalyzer).Assembly);
 			// Splits on CRLF first. A file with LF-only endings then comes back as a single entry,
 			// and the next check retries on LF. A one-line CRLF file also gets re-split on LF,
 			// which gives the same single entry.
@@ -107,7 +107,7 @@ namespace Dalrotix.Core.Content
 		/// </summary>
 		private static void BuildSentimentWordList()
 		{
-			string wordsString = Dalrotix.Common.Extensions.String.EmbeddedResourceToString(@"Dalrotix.Core.WebsiteAuditor.Resources.AFINN111.txt", typeof(ReadabilityAnalyzer).Assembly);
+			string wordsString = Dalrotix.Common.Extensions.EmbeddedResourceExtensions.EmbeddedResourceToString(@"Dalrotix.Core.WebsiteAuditor.Resources.AFINN111.txt", typeof(ReadabilityAnalyzer).Assembly);
 			string[] wordsList = wordsString.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 			if (wordsList.Length == 1)
 			{
@@ -133,7 +133,7 @@ namespace Dalrotix.Core.Content
 		/// </summary>
 		private static void BuildHtmlEntities()
 		{
-			string wordsString = Dalrotix.Common.Extensions.String.EmbeddedResourceToString(@"Dalrotix.Core.WebsiteAuditor.Resources.HtmlEntities.txt", typeof(ReadabilityAnalyzer).Assembly);
+			string wordsString = Dalrotix.Common.Extensions.EmbeddedResourceExtensions.EmbeddedResourceToString(@"Dalrotix.Core.WebsiteAuditor.Resources.HtmlEntities.txt", typeof(ReadabilityAnalyzer).Assembly);
 			string[] wordsList = wordsString.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 			if (wordsList.Length == 1)
 			{
@@ -331,7 +331,7 @@ namespace Dalrotix.Core.Content
 				if (readabilityAnalyzerResults.Header1.IsNullOrEmpty())
 				{
 					readabilityAnalyzerResults.Header1 = header1;
-					readabilityAnalyzerResults.Header1Hash = Dalrotix.Common.Extensions.String.GetInt64HashCode(header1);
+					readabilityAnalyzerResults.Header1Hash = Dalrotix.Common.Extensions.StringExtensions.GetInt64HashCode(header1);
 					// CountWords splits on any whitespace, so this figure can differ from the
 					// space-only counts used for WordCount.
 					readabilityAnalyzerResults.Header1WordCount = CountWords(header1);

@@ -4,7 +4,6 @@ using Dapper;
 using Microsoft.Data.Sqlite;
 using Serilog;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Platform;
 using Dalrotix.WebsiteAuditor.Abstractions.Archiving;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Data;

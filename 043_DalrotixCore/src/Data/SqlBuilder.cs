@@ -23,7 +23,7 @@ public sealed class SqlBuilder : Dalrotix.Common.Data.SqliteSqlBuilder
         }
         finally
         {
-            Dalrotix.Common.Utilities.ObjectPools.Return(sb);
+            Dalrotix.Core.ObjectPools.StringBuilderPool.Return(sb);
         }
     }
 
@@ -56,7 +56,7 @@ public sealed class SqlBuilder : Dalrotix.Common.Data.SqliteSqlBuilder
         }
         finally
         {
-            Dalrotix.Common.Utilities.ObjectPools.Return(sb);
+            Dalrotix.Core.ObjectPools.StringBuilderPool.Return(sb);
         }
     }
 

@@ -5,7 +5,6 @@ using System.Globalization;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using Serilog;
-using Dalrotix.Common.Extensions.System;
 using Dalrotix.Common.IO;
 using Dalrotix.Data.Cqrs.Commands;
 using Dalrotix.Data.Cqrs.Queries;

@@ -35,7 +35,7 @@ namespace Dalrotix.Core.Onboarding
         /// <summary>
         /// Read from the embedded steps.json once per process, when the type is first used.
         /// </summary>
-        public static string Json { get; } = Dalrotix.Common.Extensions.String.EmbeddedResourceToString("Dalrotix.Core.Onboarding.steps.json", null);
+        public static string Json { get; } = Dalrotix.Common.Extensions.EmbeddedResourceExtensions.EmbeddedResourceToString("Dalrotix.Core.Onboarding.steps.json", null);
 
         /// <summary>
         /// List of all onboarding steps

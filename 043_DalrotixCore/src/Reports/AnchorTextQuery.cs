@@ -6,7 +6,6 @@ using ZLinq;
 using Dalrotix.Core;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Extensions.Collections;
-using Dalrotix.Common.Extensions.Strings;
 using Dalrotix.Common.Utilities;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Urls;

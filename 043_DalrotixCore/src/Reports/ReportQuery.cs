@@ -6,7 +6,6 @@ using System.Text;
 using Dapper;
 using Microsoft.CSharp.RuntimeBinder;
 using Serilog;
-using Dalrotix.Common.Caching;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Utilities;
 using Dalrotix.Core.Data.SqlParser;

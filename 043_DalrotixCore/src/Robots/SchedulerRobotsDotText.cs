@@ -6,7 +6,6 @@ using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Commands;
 using Dalrotix.Robotstxt;
 using Dalrotix.Common;
-using Dalrotix.Common.Extensions.Net;
 using Dalrotix.Common.Logging;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;

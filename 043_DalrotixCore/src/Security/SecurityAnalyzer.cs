@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Services;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Crawler;

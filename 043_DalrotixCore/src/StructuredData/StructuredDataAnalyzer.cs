@@ -239,7 +239,7 @@ namespace Dalrotix.Core.StructuredData
 
             // Entities without an id are never deduplicated, so each path that reaches one counts
             // it again.
-            if (Dalrotix.Common.Extensions.String.IsNotNullOrEmpty(@object.EntityId))
+            if (Dalrotix.Common.Extensions.StringExtensions.IsNotNullOrEmpty(@object.EntityId))
             {
                 // A repeated id is not counted again, but its properties are still walked.
                 // Children reached only through this occurrence are counted, and children already

@@ -3,7 +3,6 @@ using Dalrotix.Core.WebsiteAuditor.Queries;
 using Dalrotix.Common;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.IO;
-using Dalrotix.Common.Services;
 using Dalrotix.Configuration;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.WebsiteAuditor.WebsiteAudits;

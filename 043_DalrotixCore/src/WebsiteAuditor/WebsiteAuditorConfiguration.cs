@@ -345,7 +345,7 @@ namespace Dalrotix.Core.WebsiteAuditor
         {
             this.InitBlockedUrls();
             this.Uri = UriUtilities.Create(this.Url);
-            if (Dalrotix.Common.Extensions.String.IsNotNullOrEmpty(this.Tld))
+            if (Dalrotix.Common.Extensions.StringExtensions.IsNotNullOrEmpty(this.Tld))
             {
                 var uriSplit = Uri.Host.Replace(Tld, string.Empty).Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
                 this.RootDomainUrl = uriSplit.LastOrDefault() + this.Tld;

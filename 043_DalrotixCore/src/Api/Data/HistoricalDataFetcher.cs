@@ -8,7 +8,6 @@ using System.Linq;
 using Dapper;
 using Serilog;
 using Dalrotix.Common.Data;
-using Dalrotix.Common.DependencyInjection;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Logging;
 using Dalrotix.Core.Data;

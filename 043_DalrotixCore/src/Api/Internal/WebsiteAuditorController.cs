@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Serilog;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.LicenseChecks;
 using Dalrotix.Common.Logging;
 using Dalrotix.Common.Uris;
 using Dalrotix.Configuration;

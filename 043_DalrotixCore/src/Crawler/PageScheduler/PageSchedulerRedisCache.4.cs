@@ -1,7 +1,5 @@
 using Microsoft.Extensions.ObjectPool;
 using Serilog;
-using Dalrotix.Common.Json;
-using Dalrotix.Common.Json.Converters;
 using Dalrotix.Common.Utility;
 using Dalrotix.Core.Cache.Stores;
 using Dalrotix.Core.Crawler.Crawling;

@@ -1,6 +1,5 @@
 using Dalrotix.Common;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.WebSite.StructuredData.StructuredData;
 using Dalrotix.StructuredData.Parser;
 
 namespace Dalrotix.StructuredData {

@@ -71,7 +71,7 @@ namespace Dalrotix.Core.Extraction.Text
             {
                 // Splitting on '\n' alone is enough for CRLF files, because Trim below removes the
                 // trailing '\r'.
-                string[] lines = Dalrotix.Common.Extensions.String.EmbeddedResourceToString("Dalrotix.Core.Extraction.Text.Resources.stopwords-" + lang + ".txt", null).Split(new char[] {'\n'}, StringSplitOptions.RemoveEmptyEntries);
+                string[] lines = Dalrotix.Common.Extensions.EmbeddedResourceExtensions.EmbeddedResourceToString("Dalrotix.Core.Extraction.Text.Resources.stopwords-" + lang + ".txt", null).Split(new char[] {'\n'}, StringSplitOptions.RemoveEmptyEntries);
 
                 Dictionary<string, byte> stopWords = new Dictionary<string, byte>();
 

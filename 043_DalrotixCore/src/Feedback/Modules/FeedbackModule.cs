@@ -2,7 +2,6 @@ using System;
 using Nancy;
 using Nancy.ModelBinding;
 using Newtonsoft.Json;
-using Dalrotix.Common.Feedback.Models;
 using Dalrotix.License.Abstractions;
 using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Core.Data;

@@ -1,6 +1,4 @@
-using Dalrotix.Common.Exceptions;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Threading;
 using Dalrotix.Platform.Logging;
 using System;
 using System.Collections.Generic;

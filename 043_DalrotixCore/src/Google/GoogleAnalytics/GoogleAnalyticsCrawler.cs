@@ -5,7 +5,6 @@ using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Second.Models;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Exceptions;
 using Dalrotix.Core.Helpers;
@@ -14,7 +13,6 @@ using Dalrotix.Core.Utilities;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Settings;
-using Dalrotix.Common.Google.GoogleAnalytics;
 using Dalrotix.Core.Google.GoogleAnalytics.Data;
 
 namespace Dalrotix.Core.Google.GoogleAnalytics

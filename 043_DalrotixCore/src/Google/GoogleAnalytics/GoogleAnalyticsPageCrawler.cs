@@ -13,7 +13,6 @@ using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Contracts.Google;
 using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleAnalytics;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Helpers;
 using Dalrotix.Common.Uris;
 using Microsoft.Extensions.ObjectPool;
 using Dalrotix.Core.Google.GoogleAnalytics.RunReport;

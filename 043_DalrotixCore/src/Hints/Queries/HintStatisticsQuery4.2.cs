@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Dapper;
 using Dalrotix.Common.Configuration;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Settings;
 using Dalrotix.Core.Content;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;

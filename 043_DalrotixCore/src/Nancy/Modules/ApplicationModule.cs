@@ -7,7 +7,6 @@ using Nancy.ModelBinding;
 
 using Newtonsoft.Json;
 
-using Dalrotix.Common.Network;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Demo;
@@ -153,7 +152,7 @@ namespace Dalrotix.Core.Nancy.Modules
 
                 if (httpWebPostResponse.StatusCode == System.Net.HttpStatusCode.OK && httpWebPostResponse.Content.IsNotNullOrEmpty())
                 {
-                    var serverResponse = JsonConvert.DeserializeObject<Dalrotix.Common.Licensing.Models.Response.UpdateAvailableResponse>(httpWebPostResponse.Content);
+                    var serverResponse = JsonConvert.DeserializeObject<Dalrotix.License.Abstractions.Updates.UpdateAvailableResponse>(httpWebPostResponse.Content);
                     var response = new Dalrotix.Core.Licensing.UpdateAvailableResponse
                     {
                         UpdateAvailable = serverResponse.UpdateAvailable,
@@ -176,7 +175,7 @@ namespace Dalrotix.Core.Nancy.Modules
             catch
             {
             }
-            return Response.AsJson(new Dalrotix.Common.Licensing.Models.Response.UpdateAvailableResponse { CustomerVersion = request.Version });
+            return Response.AsJson(new Dalrotix.License.Abstractions.Updates.UpdateAvailableResponse { CustomerVersion = request.Version });
         }
 
         private string ThreePartVersionNumber(string versionNumber)

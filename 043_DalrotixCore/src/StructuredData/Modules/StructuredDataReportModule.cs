@@ -16,8 +16,7 @@ namespace Dalrotix.Core.StructuredData.Modules
     using global::Nancy.ModelBinding;
 
     using Dalrotix.Common.Extensions.Collections;
-    using Dalrotix.Common.Extensions.Enumerations;
-    using Dalrotix.Common.Extensions.String;
+    using static Dalrotix.Common.Extensions.Enumerations;
     using Dalrotix.Core.Data;
     using Dalrotix.Core.Nancy;
     using Dalrotix.Core.QueryBuilder;

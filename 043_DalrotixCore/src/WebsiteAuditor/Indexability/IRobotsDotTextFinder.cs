@@ -1,9 +1,6 @@
 using Dalrotix.Common;
 using Dalrotix.Common.Configuration;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
-using Dalrotix.Common.DataAccess;
-using Dalrotix.Common.DataAccess.AccessModes;
-using Dalrotix.Common.DataAccess.CommandBuilder;
 using Dalrotix.Core.Http;
 using System;
 using System.Data.SQLite;

@@ -12,7 +12,6 @@ using Dalrotix.Core.WebsiteAuditor.Models;
 using Dalrotix.Core.WebsiteAuditor.Models.AuditJobProcess;
 using Dalrotix.Core.WebsiteAuditor.Queries;
 using System;
-using static Dalrotix.Common.Constants;
 
 namespace Dalrotix.Core.WebsiteAuditor.Modules
 {

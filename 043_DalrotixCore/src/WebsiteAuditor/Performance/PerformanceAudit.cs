@@ -3,7 +3,6 @@ using System.Globalization;
 using DiffPlex.DiffBuilder.Model;
 using PuppeteerSharp;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Preferences;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Chrome.Cdp;

@@ -1,6 +1,5 @@
 using Serilog;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.IO.Extensions;
 using Dalrotix.Common.Logging;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Processing;

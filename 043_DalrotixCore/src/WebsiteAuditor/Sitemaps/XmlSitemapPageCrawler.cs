@@ -1,7 +1,6 @@
 using LumenWorks.Framework.IO.Csv;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Logging;
-using Dalrotix.Common.Logging.Events;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.PageScheduler;

@@ -35,6 +35,25 @@ public static partial class StringExtensions
         return value?.Trim().ToLowerInvariant() is "true" or "1" or "yes" or "on";
     }
 
+    public static decimal ToInvariantCultureDecimal(this string? value) => value.ToDecimal();
+
+    /// <summary>Whitespace runs become one space and the ends are trimmed.</summary>
+    public static string FilterWhiteSpaces(this string? value) => value.ConvertWhitespaceToSpaces().Trim();
+
+    /// <summary>Keeps letters, digits, spaces, '-', '_' and '.'; drops every other character.</summary>
+    public static string RemoveSpecialCharacters(this string? value)
+    {
+        return string.IsNullOrEmpty(value) ? string.Empty : new string(value.Where(c => char.IsLetterOrDigit(c) || c is ' ' or '-' or '_' or '.').ToArray());
+    }
+
+    /// <summary>Seconds since 1970-01-01 UTC.</summary>
+    public static long ToEpochTime(this DateTime value) => new DateTimeOffset(value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(value, DateTimeKind.Utc) : value).ToUnixTimeSeconds();
+
+    /// <summary>The UTC time the given seconds since 1970-01-01 UTC stand for.</summary>
+    public static DateTime ToDateTimeFromEpoch(this double seconds) => DateTime.UnixEpoch.AddSeconds(seconds);
+
+    public static DateTime ToDateTimeFromEpoch(this long seconds) => DateTime.UnixEpoch.AddSeconds(seconds);
+
     public static string ToYesOrNoString(this bool value) => value ? "Yes" : "No";
 
     public static string ToYesOrNoString(this bool? value) => value == true ? "Yes" : "No";

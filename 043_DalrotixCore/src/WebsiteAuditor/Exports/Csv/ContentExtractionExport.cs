@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Dapper;
-using Dalrotix.Common.Data.Sqlite;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.IO;
 using Dalrotix.Core.ContentExtraction;

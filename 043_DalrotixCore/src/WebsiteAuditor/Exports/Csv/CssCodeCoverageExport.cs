@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Dalrotix.Common.Data.Sqlite;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.IO;
 using Dalrotix.Core.Frontend;

@@ -669,7 +669,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                 {
                     if (batch != null)
                     {
-                        Dalrotix.Common.Utilities.ObjectPools.Return(batch);
+                        Dalrotix.Core.ObjectPools.StringBuilderPool.Return(batch);
                     }
                 }
             }

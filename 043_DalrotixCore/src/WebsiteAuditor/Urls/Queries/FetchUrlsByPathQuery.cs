@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text;
 using Dapper;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Common.Statics.MemoryReducers;
 using Dalrotix.Core.DataTypes;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 

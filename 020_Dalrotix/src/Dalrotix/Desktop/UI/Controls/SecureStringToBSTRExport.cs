@@ -1,4 +1,3 @@
-using Dalrotix.Common.Common.Security;
 
 namespace Dalrotix.Desktop.UI.Controls
 {

@@ -1,4 +1,3 @@
-using Dalrotix.Common.Html;
 
 namespace Dalrotix.StructuredData.Parser.HtmlResolvers
 {
