@@ -34,7 +34,7 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Utilities;
 using Dalrotix.Core.Wappalyzer;
 using Application = Dalrotix.Common.Application;
-using String = Dalrotix.Common.Extensions.String;
+using String = Dalrotix.Common.Extensions.StringExtensions;
 using ResourceType = Dalrotix.Core.Chrome.Protocol.Chrome.Page.ResourceType;
 using NetworkEnableCommand = Dalrotix.Core.Chrome.Protocol.Chrome.Network.EnableCommand;
 using PageEnableCommand = Dalrotix.Core.Chrome.Protocol.Chrome.Page.EnableCommand;

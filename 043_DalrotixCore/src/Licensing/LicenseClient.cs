@@ -20,7 +20,7 @@ using Dalrotix.Core.Logging;
 using Dalrotix.Core.Resources;
 using Dalrotix.Core.Utilities;
 using Uri = System.Uri;
-using String = Dalrotix.Common.Extensions.String;
+using String = Dalrotix.Common.Extensions.StringExtensions;
 
 namespace Dalrotix.Core.Licensing
 {

@@ -87,18 +87,21 @@ public static partial class StringExtensions
         }
     }
 
+    [GeneratedRegex(@"(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])")]
+    private static partial Regex CamelCaseBoundary();
+
+    [GeneratedRegex(@"[\s\u00A0]+")]
+    private static partial Regex WhitespaceRun();
+}
+
+public static class HttpStatusCodeExtensions
+{
     /// <summary>2xx.</summary>
     public static bool IsOk(this HttpStatusCode statusCode) => (int)statusCode is >= 200 and <= 299;
 
     public static bool IsOk(this HttpStatusCode? statusCode) => statusCode.HasValue && statusCode.Value.IsOk();
 
     public static bool IsOk(this int statusCode) => statusCode is >= 200 and <= 299;
-
-    [GeneratedRegex(@"(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])")]
-    private static partial Regex CamelCaseBoundary();
-
-    [GeneratedRegex(@"[\s\u00A0]+")]
-    private static partial Regex WhitespaceRun();
 }
 
 public static class StringBuilderExtensions
