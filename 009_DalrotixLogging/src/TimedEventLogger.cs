@@ -1,5 +1,5 @@
 using Serilog.Events;
-using Dalrotix.Common.Utilities;
+using Dalrotix.Core.Utilities;
 
 namespace Dalrotix.Logging;
 

@@ -1,3 +1,8 @@
+using Dalrotix.Common.Uris;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.Common.Extensions;
+using System.Web;
+
 namespace Dalrotix.Core.WebsiteAuditor.Links;
 
 /// <summary>

@@ -122,4 +122,29 @@ public static class StringBuilderExtensions
 
         return builder;
     }
+
+    /// <summary>Removes a trailing '&amp;', as left by query building.</summary>
+    public static StringBuilder TrimAmpersand(this StringBuilder builder)
+    {
+        if (builder.Length > 0 && builder[^1] == '&')
+        {
+            builder.Length--;
+        }
+
+        return builder;
+    }
+
+    /// <summary>Lower-cases the builder's text in place (invariant culture).</summary>
+    public static StringBuilder ToLower(this StringBuilder builder)
+    {
+        for (var i = 0; i < builder.Length; i++)
+        {
+            builder[i] = char.ToLowerInvariant(builder[i]);
+        }
+
+        return builder;
+    }
+
+    /// <summary>Gives a builder taken from ObjectPools.StringBuilderPool back to the pool.</summary>
+    public static void Return(this StringBuilder builder) => Dalrotix.Core.ObjectPools.StringBuilderPool.Return(builder);
 }

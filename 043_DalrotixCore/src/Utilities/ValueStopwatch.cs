@@ -1,7 +1,7 @@
 using System.Diagnostics;
 using Serilog;
 
-namespace Dalrotix.Common.Utilities;
+namespace Dalrotix.Core.Utilities;
 
 /// <summary>
 /// An allocation-free stopwatch: a struct holding the start timestamp.
