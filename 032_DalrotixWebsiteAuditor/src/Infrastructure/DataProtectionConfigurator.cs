@@ -65,9 +65,9 @@ internal static class DataProtectionConfigurator
     }
 
     public static void AddDalrotixDataProtection(
-        IServiceCollection services,
+        this IServiceCollection services,
         DirectoryInfo keyDirectory,
-        bool protectToLocalMachine)
+        bool protectToLocalMachine = false)
     {
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(keyDirectory);
@@ -105,7 +105,7 @@ internal static class DataProtectionConfigurator
     /// once it is disposed.
     /// </summary>
     public static (IDataProtectionProvider Provider, ServiceProvider Services)
-        CreateStandaloneProvider(DirectoryInfo keyDirectory, bool protectToLocalMachine)
+        CreateStandaloneProvider(DirectoryInfo keyDirectory, bool protectToLocalMachine = false)
     {
         var services = new ServiceCollection();
         AddDalrotixDataProtection(services, keyDirectory, protectToLocalMachine);
