@@ -88,10 +88,10 @@ namespace Dalrotix.WebsiteAuditor.Auditing
             scope.ServiceProvider.GetRequiredService<AuditSchedulerHostedService>().FinishAudit(websiteAuditCrawlId);
         }
 
-        public void TerminateIfRunning(long websiteAuditCrawlId)
+        public bool TerminateIfRunning(long websiteAuditCrawlId)
         {
             using var scope = _serviceScopeFactory.CreateScope();
-            scope.ServiceProvider.GetRequiredService<AuditSchedulerHostedService>().TerminateIfRunning(websiteAuditCrawlId);
+            return scope.ServiceProvider.GetRequiredService<AuditSchedulerHostedService>().TerminateIfRunning(websiteAuditCrawlId);
         }
 
         public void InterruptAll()
