@@ -1,6 +1,5 @@
 using Quartz;
 using Dalrotix.WebsiteAuditor.Auditing.Deletion.Jobs;
-using Dalrotix.WebsiteAuditor.Auditing.JobScheduling;
 
 namespace Dalrotix.WebsiteAuditor.JobScheduling;
 

@@ -1,3 +1,5 @@
+using Microsoft.Extensions.Hosting;
+using Serilog;
 using System.Collections.Concurrent;
 using Dalrotix.Core;
 using Dalrotix.Core.IO;

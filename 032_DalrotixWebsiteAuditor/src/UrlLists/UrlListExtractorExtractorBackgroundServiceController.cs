@@ -1,3 +1,5 @@
+using Microsoft.Extensions.DependencyInjection;
+using Serilog;
 using Dalrotix.Core;
 using Dalrotix.WebsiteAuditor.Abstractions.UrlLists;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;

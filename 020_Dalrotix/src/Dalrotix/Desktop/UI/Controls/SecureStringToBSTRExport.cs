@@ -1,5 +1,3 @@
-using Dalrotix.Common.Common.Security;
-
 namespace Dalrotix.Desktop.UI.Controls
 {
     internal class SecureStringToBSTRExport
