@@ -20,14 +20,9 @@ public sealed class DesktopDalrotixConfigBuilder : BaseDalrotixConfigBuilder, ID
 
     public Task<DalrotixConfig> BuildAsync(CancellationToken cancellationToken = default)
     {
-        // Fills the base class's DalrotixConfig; if nothing was built it stays null and this
-        // method returns null instead of a task.
+        // Fills the base class's DalrotixConfig; if nothing was built it stays null and the
+        // caller receives null.
         BuildFromConfigurations();
-
-        if (DalrotixConfig is null)
-        {
-            return null;
-        }
 
         return Task.FromResult(DalrotixConfig);
     }

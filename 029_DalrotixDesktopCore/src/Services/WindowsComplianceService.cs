@@ -253,7 +253,7 @@ namespace Dalrotix.Desktop.Core.Services
                 return new ComplianceResult
                 {
                     IsCompliant = true,
-                    MachineType = MachineType.PhysicalHardware,
+                    MachineType = MachineType.Physical,
                     DetectedPlatform = "Physical Hardware",
                     Confidence = DetectionConfidence.High,
                     DetectionMethod = "All checks passed",
@@ -290,7 +290,7 @@ namespace Dalrotix.Desktop.Core.Services
         {
             // IsCloud decides the machine type. A detection with IsCloud true is reported as a
             // cloud VM even though IsVm is also true.
-            var machineType = detection.IsCloud ? MachineType.CloudVm : MachineType.VirtualMachine;
+            var machineType = detection.IsCloud ? MachineType.Cloud : MachineType.Virtual;
             var reason = detection.IsCloud 
                 ? $"Application is running on cloud provider: {detection.Platform}" 
                 : $"Application is running on virtual machine: {detection.Platform}";
