@@ -19,14 +19,14 @@ public sealed class DesktopUpgrader : BaseUpgrader<DesktopUpgrader>
 
     public override bool Upgrade(string connectionString)
     {
-        List<Func<string, bool>> updateScriptFilters = new List<Func<string, bool>>
+        IEnumerable<Func<string, bool>> updateScriptFilters = new List<Func<string, bool>>
         {
             script => script.StartsWith("Dalrotix.Cloud.Core.Upgrades.Scripts.Updates.", StringComparison.Ordinal),
             script => script.StartsWith("Dalrotix.Cloud.Core.Upgrades.IScripts.Updates.", StringComparison.Ordinal)
         };
 
         // Both the Scripts and IScripts namespaces are checked, so scripts in either folder run.
-        List<Func<string, bool>> maintenanceScriptFilters = new List<Func<string, bool>>
+        IEnumerable<Func<string, bool>> maintenanceScriptFilters = new List<Func<string, bool>>
         {
             script => script.StartsWith("Dalrotix.Cloud.Core.Upgrades.Scripts.Maintenance.", StringComparison.Ordinal),
             script => script.StartsWith("Dalrotix.Cloud.Core.Upgrades.IScripts.Maintenance.", StringComparison.Ordinal)
