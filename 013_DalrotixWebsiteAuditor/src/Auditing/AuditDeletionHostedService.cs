@@ -16,6 +16,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Auditing.Commands;
 using Dalrotix.WebsiteAuditor.Auditing.Queries;
+using GetWebsiteAuditToDeleteQuery = Dalrotix.WebsiteAuditor.Auditing.Queries.GetWebsiteAuditToDeleteQuery;
 
 namespace Dalrotix.WebsiteAuditor.Auditing;
 

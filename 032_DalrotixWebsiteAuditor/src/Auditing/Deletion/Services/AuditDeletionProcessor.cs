@@ -6,6 +6,7 @@ using Dalrotix.Core.WebsiteAuditor.WebsiteAuditCrawls;
 using Dalrotix.Monitoring.Logging;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Auditing.Queries;
+using GetWebsiteAuditToDeleteQuery = Dalrotix.WebsiteAuditor.Auditing.Queries.GetWebsiteAuditToDeleteQuery;
 using Dalrotix.WebsiteAuditor.Infrastructure;
 using Serilog;
 
