@@ -32,4 +32,12 @@ public enum LaunchFailureReason
 	IcuDescriptorError,
 	FileNotFound,
 	Other,
+	/// <summary>
+	/// Browser files removed, locked or quarantined, as endpoint protection does; the audit scheduler
+	/// points the user at the data folder's exclusion list for these.
+	/// </summary>
+	AntivirusOrFilesMissing,
+	AntivirusOrDiskFull,
+	AntivirusLocked,
+	FilesQuarantined,
 }
