@@ -26,7 +26,7 @@ public sealed class RecurrentAuditCreationHostedService : BackgroundService
 {
     private readonly IServiceScopeFactory _serviceScopeFactory;
     private const int CheckForNewRecurrentAuditsInterval = 1; //Minutes
-    private readonly ILogger _logger;
+    private readonly Serilog.ILogger _logger;
     private readonly IMainDatabaseSession _databaseSession;
     /// <summary>
     /// This token source is cancelled only by Dispose or Stop and is checked alongside the host's
