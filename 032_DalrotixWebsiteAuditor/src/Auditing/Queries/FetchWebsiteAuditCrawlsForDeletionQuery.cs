@@ -26,21 +26,14 @@ public sealed class FetchWebsiteAuditCrawlsForDeletionQuery(bool isCloud)
 
     public List<WebsiteAuditCrawlForDeletion> Execute(IDbConnection connection, IDbTransaction transaction)
     {
-        // Only crawls in one of these statuses are eligible; any other status keeps a crawl out of
-        // both lists.
+        // Only crawls that ended (finished, stopped, cancelled or errored) are eligible; any other
+        // status keeps a crawl out of both lists.
         var deletableStates = new List<WebsiteAuditorStatus>
         {
-            WebsiteAuditorStatus.Completed,
-            WebsiteAuditorStatus.Summarised,
-            WebsiteAuditorStatus.Failed,
-            WebsiteAuditorStatus.Exporting,
-            WebsiteAuditorStatus.Exported,
-            WebsiteAuditorStatus.Purging,
-            WebsiteAuditorStatus.Crashed,
-            WebsiteAuditorStatus.Reporting,
-            WebsiteAuditorStatus.OnHeavyLoad,
-            WebsiteAuditorStatus.OnHeavyLoadSummarised,
-            WebsiteAuditorStatus.Deleted
+            WebsiteAuditorStatus.Finished,
+            WebsiteAuditorStatus.Stopped,
+            WebsiteAuditorStatus.Cancelled,
+            WebsiteAuditorStatus.Errored
         };
 
         // Get list of crawls that were saved and want to be deleted due to retention policy
