@@ -1,4 +1,3 @@
-
 namespace Dalrotix.Desktop.UI.Controls
 {
     internal class SecureStringToBSTRExport
