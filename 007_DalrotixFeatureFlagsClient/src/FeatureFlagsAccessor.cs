@@ -103,7 +103,7 @@ public sealed class FeatureFlagsAccessor : IFeatureFlags
         try
         {
             // EvaluationContext.Empty for anonymous (ADR-0011) — the two-arg GetBooleanValueAsync rejects null; never the shared apiContext form.
-            var enabled = await Api.Instance.GetClient(_domain)
+            var enabled = await global::OpenFeature.Api.Instance.GetClient(_domain)
                 .GetBooleanValueAsync(key, defaultValue: false, context ?? EvaluationContext.Empty, cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
             // A cancellation that surfaced without throwing still reaches the caller (CancellationToken.ThrowIfCancellationRequested is the host convention).

@@ -53,7 +53,7 @@ internal sealed class FeatureFlagsProviderInitializer : IHostedService
             {
                 // Binds are awaited one at a time, so an earlier domain finishes initializing
                 // before the next starts.
-                await Api.Instance.SetProviderAsync(domain, provider, cancellationToken).ConfigureAwait(false);
+                await global::OpenFeature.Api.Instance.SetProviderAsync(domain, provider, cancellationToken).ConfigureAwait(false);
                 if (_logger.IsEnabled(LogLevel.Information))
                 {
                     _logger.LogInformation("Feature flag provider {ProviderName} bound to domain {Domain}", provider.GetMetadata()?.Name, domain);

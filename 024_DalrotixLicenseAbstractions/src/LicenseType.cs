@@ -9,11 +9,13 @@ namespace Dalrotix.License.Abstractions;
 [JsonConverter(typeof(JsonStringEnumMemberConverter<LicenseType>))]
 public enum LicenseType
 {
+    None = -1,
     Free = 0,
     Trial = 1,
     Pro = 3,
     Friend = 5,
     Lite = 10,
     Server = 11,
+    Cloud = 12,
     Ninja = 9345866,
 }

@@ -2,7 +2,7 @@ using Microsoft.Extensions.Http;
 using Polly;
 using Polly.Extensions.Http;
 using Serilog;
-using Dalrotix.Common.Uris;
+using Dalrotix.Core.Utilities;
 using Dalrotix.Json;
 using Dalrotix.License.Abstractions;
 using Dalrotix.License.Abstractions.Account;
@@ -66,6 +66,8 @@ namespace Dalrotix.Licensing
         public abstract AddServerUserResult AddServerUser(AddServerUserRequest request);
 
         public abstract string GenerateMachineId();
+
+        public abstract SubscriptionLicense GetSubscriptionLicense();
 
         public abstract List<ServerUser> DeleteServerUser(DeleteServerUserRequest request);
 
@@ -256,7 +258,7 @@ namespace Dalrotix.Licensing
             CancellationToken cancellationToken)
         {
             if (string.IsNullOrWhiteSpace(credential))
-                return RelayInstallationRevocationResult.AlreadyInactive;
+                return RelayInstallationRevocationResult.AlreadyAbsent;
 
             try
             {
@@ -273,19 +275,19 @@ namespace Dalrotix.Licensing
                     HttpStatusCode.OK or HttpStatusCode.NoContent
                         => RelayInstallationRevocationResult.Revoked,
                     HttpStatusCode.NotFound
-                        => RelayInstallationRevocationResult.AlreadyInactive,
+                        => RelayInstallationRevocationResult.AlreadyAbsent,
                     HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden
-                        => RelayInstallationRevocationResult.Denied,
-                    _ => RelayInstallationRevocationResult.TransientFailure
+                        => RelayInstallationRevocationResult.Unauthorized,
+                    _ => RelayInstallationRevocationResult.Failed
                 };
             }
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
-                return RelayInstallationRevocationResult.TransientFailure;
+                return RelayInstallationRevocationResult.Failed;
             }
             catch (HttpRequestException)
             {
-                return RelayInstallationRevocationResult.TransientFailure;
+                return RelayInstallationRevocationResult.Failed;
             }
         }
 
@@ -413,17 +415,17 @@ namespace Dalrotix.Licensing
             {
                 if (PostJsonToUrl<bool>("api/v1/license3/create-account", accountCreationRequest))
                 {
-                    return RegistrationResult.RegistrationSuccess;
+                    return RegistrationResult.Success;
                 }
 
-                return RegistrationResult.RegistrationFailed;
+                return RegistrationResult.EmailInUse;
             }
             catch (Exception e)
             {
                 Logger?.Error(e, "License client registration failed for {Email}", accountCreationRequest.Email);
             }
 
-            return RegistrationResult.RegistrationException;
+            return RegistrationResult.Failure;
         }
 
         public bool NewsletterSignup(EmailSignupRequest emailSignupRequest)

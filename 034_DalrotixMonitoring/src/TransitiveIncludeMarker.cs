@@ -9,7 +9,6 @@ using OpenTelemetry.Instrumentation.Runtime;
 using OpenTelemetry.Logs;
 using OpenTelemetry.Metrics;
 using OpenTelemetry.Trace;
-using Dalrotix.Monitoring.Backend;
 using Microsoft.Extensions.Configuration;
 using System.Collections.Concurrent;
 

@@ -1,6 +1,5 @@
 using Serilog;
 using Serilog.Events;
-using Serilog.Sinks.Grafana.Loki;
 
 namespace Dalrotix.Monitoring.Logging;
 

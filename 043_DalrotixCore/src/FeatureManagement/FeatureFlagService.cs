@@ -38,9 +38,9 @@ public sealed class FeatureFlagService
         }
     }
 
-    internal static EvaluationContext BuildContext(FeatureEvaluationContext context)
+    internal static global::OpenFeature.Model.EvaluationContext BuildContext(FeatureEvaluationContext context)
     {
-        var builder = EvaluationContext.Builder();
+        var builder = global::OpenFeature.Model.EvaluationContext.Builder();
 
         // Without a user id no targeting key is set.
         if (!string.IsNullOrEmpty(context.UserId))

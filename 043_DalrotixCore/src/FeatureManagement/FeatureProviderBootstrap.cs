@@ -4,7 +4,6 @@ using OpenFeature.Model;
 using Serilog;
 using Dalrotix.Common.Networking.Tls;
 using Dalrotix.FeatureFlags.Client;
-using Dalrotix.Platform.Providers.Configuration;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -157,19 +156,19 @@ internal static class FeatureProviderBootstrap
         /// Every type returns the caller's default with no error, so an unconfigured product reads
         /// each flag as its default.
         /// </summary>
-        public override Task<ResolutionDetails<bool>> ResolveBooleanValueAsync(string flagKey, bool defaultValue, EvaluationContext? context = null, CancellationToken cancellationToken = default)
+        public override Task<ResolutionDetails<bool>> ResolveBooleanValueAsync(string flagKey, bool defaultValue, global::OpenFeature.Model.EvaluationContext? context = null, CancellationToken cancellationToken = default)
             => Task.FromResult(Default(flagKey, defaultValue));
 
-        public override Task<ResolutionDetails<string>> ResolveStringValueAsync(string flagKey, string defaultValue, EvaluationContext? context = null, CancellationToken cancellationToken = default)
+        public override Task<ResolutionDetails<string>> ResolveStringValueAsync(string flagKey, string defaultValue, global::OpenFeature.Model.EvaluationContext? context = null, CancellationToken cancellationToken = default)
             => Task.FromResult(Default(flagKey, defaultValue));
 
-        public override Task<ResolutionDetails<int>> ResolveIntegerValueAsync(string flagKey, int defaultValue, EvaluationContext? context = null, CancellationToken cancellationToken = default)
+        public override Task<ResolutionDetails<int>> ResolveIntegerValueAsync(string flagKey, int defaultValue, global::OpenFeature.Model.EvaluationContext? context = null, CancellationToken cancellationToken = default)
             => Task.FromResult(Default(flagKey, defaultValue));
 
-        public override Task<ResolutionDetails<double>> ResolveDoubleValueAsync(string flagKey, double defaultValue, EvaluationContext? context = null, CancellationToken cancellationToken = default)
+        public override Task<ResolutionDetails<double>> ResolveDoubleValueAsync(string flagKey, double defaultValue, global::OpenFeature.Model.EvaluationContext? context = null, CancellationToken cancellationToken = default)
             => Task.FromResult(Default(flagKey, defaultValue));
 
-        public override Task<ResolutionDetails<Value>> ResolveStructureValueAsync(string flagKey, Value defaultValue, EvaluationContext? context = null, CancellationToken cancellationToken = default)
+        public override Task<ResolutionDetails<Value>> ResolveStructureValueAsync(string flagKey, Value defaultValue, global::OpenFeature.Model.EvaluationContext? context = null, CancellationToken cancellationToken = default)
             => Task.FromResult(Default(flagKey, defaultValue));
 
         private static ResolutionDetails<T> Default<T>(string flagKey, T defaultValue)

@@ -12,7 +12,7 @@ public static class DesktopOperations
 
     public static ActivitySource Source => OperationTelemetry.DesktopSource;
 
-    public static void Enable() => OperationTelemetry.Enable(includeDesktop: true);
+    public static void Enable() => OperationTelemetry.Enable(desktop: true);
 
     /// <summary>
     /// Optional ids are passed by name unchanged, so null means not supplied.

@@ -35,7 +35,7 @@ public sealed class OperationTelemetryContextStore(IMainDatabaseSession session,
             return connection.ExecuteScalar<bool>(
                 "SELECT EXISTS(SELECT 1 FROM OperationTelemetryContext WHERE RunId = @RunId)",
                 new { RunId = context.RunId }, transaction, commandTimeout: 1);
-        })) is { Value: true });
+        }))) is { Value: true };
 
     /// <summary>
     /// Writes the attribution context inside an already-owned audit write transaction.  The caller remains

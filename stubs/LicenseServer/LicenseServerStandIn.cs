@@ -1,0 +1,96 @@
+// Stand-in for the Dalrotix licensing API (the api/v1/license3, api/v1/updates, api/v1/audit and
+// api/v1/features endpoints that Dalrotix.Licensing.BaseLicenseClient and
+// Dalrotix.Licensing.Desktop.Api.Client.DesktopApiClient call), which cannot be had here.
+// It listens on 127.0.0.1 only and never grants a licence: validity and activation answer false,
+// trial and audit-configuration requests are refused, report views need an upgrade, relay
+// credentials are denied. Sign-in answers as a sign-in stand-in does, with no licence attached.
+// Point the client's licensing base address (LicenseCheckerOptions.BaseUri, the DesktopApiClient
+// base URL) at BaseAddress.
+using System.Net;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+
+namespace Dalrotix.Stubs.LicenseServer;
+
+public sealed class LicenseServerStandIn : IAsyncDisposable
+{
+    private const string Refusal = "This licence server stand-in grants no licences.";
+
+    private readonly WebApplication _app;
+
+    private LicenseServerStandIn(WebApplication app, Uri baseAddress)
+    {
+        _app = app;
+        BaseAddress = baseAddress;
+    }
+
+    public Uri BaseAddress { get; }
+
+    /// <summary>Starts the stand-in on 127.0.0.1; port 0 picks a free port.</summary>
+    public static async Task<LicenseServerStandIn> StartAsync(int port = 0, CancellationToken cancellationToken = default)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port));
+        var app = builder.Build();
+
+        app.MapPost("/api/v1/license3/{action}", Answer);
+        app.MapPost("/api/v1/license3/relay-installation-credential/{action}", () => Refuse(StatusCodes.Status403Forbidden));
+        app.MapGet("/api/v1/license3/has-connection", () => Results.Json("ok"));
+        app.MapPost("/api/v1/audit/send-audit-finished-alert", () => Results.Json(true));
+        app.MapPost("/api/v1/updates/is-update-available", () => Results.Json(new { updateAvailable = false }));
+        app.MapPost("/api/v1/features/resolve", () => Results.Json(new { flags = new Dictionary<string, bool>(), resolvedAt = DateTimeOffset.UtcNow }));
+
+        await app.StartAsync(cancellationToken).ConfigureAwait(false);
+        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        return new LicenseServerStandIn(app, new Uri(address.TrimEnd('/') + "/"));
+    }
+
+    private static async Task<IResult> Answer(string action, HttpRequest request)
+    {
+        switch (action)
+        {
+            case "account-login":
+                // Sign-in succeeds for any account, but carries no licence.
+                using (var body = await JsonDocument.ParseAsync(request.Body).ConfigureAwait(false))
+                {
+                    var email = body.RootElement.TryGetProperty("email", out var e) || body.RootElement.TryGetProperty("Email", out e)
+                        ? e.GetString()
+                        : null;
+                    return Results.Json(new { userId = 1, email, activated = false, type = "None", licenseExpired = false });
+                }
+            case "is-subscription-license-valid":
+            case "activate-subscription-license":
+            case "create-account":
+            case "newsletter-signup":
+                return Results.Json(false);
+            case "deactivate-subscription-license":
+            case "account-reset-password":
+                return Results.Json(true);
+            case "fetch-subscription-licenses":
+                return Results.Json(new { userMachineStatus = "None", licenses = Array.Empty<object>() });
+            case "fetch-recently-expired-licenses":
+                return Results.Json(Array.Empty<object>());
+            case "can-view-report":
+            case "update-website-audit-log":
+                return Results.Json(new { canViewReport = false, upgradeRequired = true, error = Refusal });
+            default:
+                // Trial licences, audit configuration and anything else: refused.
+                return Refuse(StatusCodes.Status403Forbidden);
+        }
+    }
+
+    private static IResult Refuse(int statusCode) => Results.Json(new { error = Refusal }, statusCode: statusCode);
+
+    public async ValueTask DisposeAsync()
+    {
+        await _app.StopAsync().ConfigureAwait(false);
+        await _app.DisposeAsync().ConfigureAwait(false);
+    }
+}
