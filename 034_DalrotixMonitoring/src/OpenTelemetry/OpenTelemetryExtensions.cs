@@ -285,7 +285,7 @@ public static class OpenTelemetryExtensions
         {
             // Authentication runs only for requests on the scraping path, and must be registered
             // before the endpoint so unauthenticated scrapes are stopped first.
-            if (options.Authentication is not null && options.Authentication.AuthType != MetricsAuthenticationType.None)
+            if (options.Authentication is not null && options.Authentication.AuthType != MetricsAuthType.None)
             {
                 app.UseWhen(
                     context => context.Request.Path.Equals(options.PrometheusEndpointPath),
