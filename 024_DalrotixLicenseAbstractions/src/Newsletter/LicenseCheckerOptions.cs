@@ -1,12 +1,15 @@
+using Dalrotix.Common.Configuration;
+
 namespace Dalrotix.License.Abstractions.Newsletter
 {
     /// <summary>
-    /// Settings of the licence client: the licence API's base address, the logger and the proxy the
+    /// Settings of the licence client: the licence API's base address (the backend's desktop API,
+    /// <see cref="BackendEnvironment.DesktopApiBaseUrl"/>, unless set), the logger and the proxy the
     /// requests go through.
     /// </summary>
     public class LicenseCheckerOptions
     {
-        public Uri? BaseUri { get; set; }
+        public Uri BaseUri { get; set; } = new(BackendEnvironment.DesktopApiBaseUrl);
 
         public Serilog.ILogger? Logger { get; set; }
 
