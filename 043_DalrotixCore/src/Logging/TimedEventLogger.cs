@@ -4,6 +4,7 @@ using Serilog;
 using Serilog.Events;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Utilities;
+using Dalrotix.Common.Utilities;
 
 namespace Dalrotix.Core.Logging;
 
