@@ -12,20 +12,13 @@ namespace OpenFeature.Constant
         None,
         ProviderNotReady,
         FlagNotFound,
-        ParseError,
-        TypeMismatch,
         General,
-        InvalidContext,
-        TargetingKeyMissing,
-        ProviderFatal,
     }
 
     /// <summary>Reasons a provider gives for a resolved value.</summary>
     public static class Reason
     {
         public const string Default = "DEFAULT";
-        public const string Static = "STATIC";
-        public const string Error = "ERROR";
     }
 }
 
@@ -70,9 +63,7 @@ namespace OpenFeature.Model
         public Value() { }
         public Value(bool value) => _inner = value;
         public Value(double value) => _inner = value;
-        public Value(int value) => _inner = (double)value;
         public Value(string? value) => _inner = value;
-        public Value(DateTime value) => _inner = value;
         public Value(Structure value) => _inner = value;
         public Value(IList<Value> value) => _inner = value.ToImmutableList();
 
