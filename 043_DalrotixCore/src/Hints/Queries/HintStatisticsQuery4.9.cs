@@ -9,12 +9,6 @@ namespace Dalrotix.Core.Hints.Queries
 {
     internal partial class HintStatisticsQuery4 : AuditLoggerBase, IDatabaseQuery<HintStatistics>
     {
-        /// <summary>
-        /// Only the settings are read here; DoFrontend gates every performance counter in
-        /// CollectPerformanceUrlData.
-        /// </summary>
-        private readonly WebsiteAuditCrawl _websiteAuditCrawl;
-
         #region COLLECTORS
 
         // STRUCTURED DATA

@@ -26,6 +26,10 @@ namespace Dalrotix.Core.Hints.Queries
 {
     internal partial class HintStatisticsQuery4 : AuditLoggerBase, IDatabaseQuery<HintStatistics>
     {
+        /// <summary>
+        /// Only the settings are read in CollectPerformanceUrlData; DoFrontend gates every
+        /// performance counter there.
+        /// </summary>
         private readonly WebsiteAuditCrawl _websiteAuditCrawl;
         private readonly WebsiteAuditCrawlSettings _settings;
         private readonly IWebsiteAuditorConfiguration _configuration;
