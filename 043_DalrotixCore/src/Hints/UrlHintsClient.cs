@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.Hints
 {

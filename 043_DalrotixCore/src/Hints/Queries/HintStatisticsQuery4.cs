@@ -1,4 +1,3 @@
-using LumenWorks.Framework.IO.Csv;
 using Dalrotix.Common.Configuration;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Content;

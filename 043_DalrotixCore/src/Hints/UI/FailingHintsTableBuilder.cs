@@ -1,5 +1,4 @@
 using Dapper;
-using FlexCel.Core;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Hints.Exporters;

@@ -4,6 +4,7 @@ using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.Reports;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports;
 

@@ -3,6 +3,7 @@ using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.Reports;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System;
+using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports
 {

@@ -6,6 +6,7 @@ using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor.Resources.Queries;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports;
 

@@ -4,7 +4,6 @@ using Dalrotix.Core.Exporting;
 using System.IO.Compression;
 using System.Linq;
 using Dapper;
-using LumenWorks.Framework.IO.Csv;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.Hints.Exporters;
