@@ -7,7 +7,7 @@ using Dapper;
 using Dalrotix.Common;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Utilities;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;

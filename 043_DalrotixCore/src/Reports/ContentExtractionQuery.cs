@@ -5,7 +5,7 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Utilities;
 using Dalrotix.Core.ContentExtraction;
 using Dalrotix.Core.ContentSearch;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Urls;

@@ -15,7 +15,7 @@ using System.Data;
 using System.Linq.Expressions;
 using System.Text;
 using System.Linq;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using System.Web;
 
 namespace Dalrotix.Core.Reports;

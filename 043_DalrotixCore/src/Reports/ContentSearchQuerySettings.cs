@@ -9,7 +9,7 @@ using System.Linq;
 using System;
 using System.ComponentModel;
 using System.Linq.Expressions;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 
 namespace Dalrotix.Core.Reports;
 

@@ -8,7 +8,7 @@ using System.Text.Json;
 using Dapper;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Utilities;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;

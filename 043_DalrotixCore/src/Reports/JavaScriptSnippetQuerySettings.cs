@@ -1,5 +1,5 @@
 using Dalrotix.Core.QueryBuilder;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using System;

@@ -11,7 +11,7 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Utilities;
 using Dalrotix.Core.Data.SqlParser;
 using Dalrotix.Core.LostAndFound;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor.Frontend.Queries;
 using Dalrotix.Core.WebsiteAuditor.Resources;
 using Dalrotix.Core.WebsiteAuditor.Table;

@@ -1,5 +1,5 @@
 using Dalrotix.Common.Extensions;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Reporting;
 

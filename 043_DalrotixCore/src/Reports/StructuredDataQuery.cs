@@ -6,7 +6,7 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
 using Dalrotix.Common.Utilities;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 

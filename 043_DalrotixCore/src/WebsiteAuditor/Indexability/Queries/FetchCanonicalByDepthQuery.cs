@@ -1,5 +1,6 @@
 using Dalrotix.Core.Reports.Charts;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using System.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 

@@ -1,4 +1,5 @@
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using System.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 

@@ -1,5 +1,6 @@
 using Dalrotix.Core.HtmlTemplates;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using System.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 

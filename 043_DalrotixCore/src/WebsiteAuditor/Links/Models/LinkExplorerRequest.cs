@@ -1,4 +1,4 @@
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor.Models.Requests;
 using Dalrotix.WebsiteAuditor.Reporting;
 

@@ -1,6 +1,7 @@
 using Dalrotix.Data.Cqrs.Commands;
 using Dalrotix.Data.Sqlite;
 using ZLinq;
+using Microsoft.Data.Sqlite;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Caching.Commands;
 

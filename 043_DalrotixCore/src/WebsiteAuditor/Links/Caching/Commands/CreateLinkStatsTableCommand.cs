@@ -1,5 +1,6 @@
 using Dalrotix.Data.Cqrs.Commands;
 using Dalrotix.Data.Sqlite;
+using Microsoft.Data.Sqlite;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Caching.Commands;
 

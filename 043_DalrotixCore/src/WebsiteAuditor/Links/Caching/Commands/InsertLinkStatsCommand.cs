@@ -1,4 +1,5 @@
 using Dalrotix.Data.Cqrs.Commands;
+using Microsoft.Data.Sqlite;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Caching.Commands;
 
