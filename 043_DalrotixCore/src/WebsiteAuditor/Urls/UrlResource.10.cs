@@ -83,7 +83,7 @@ public sealed partial class UrlResource
     /// <summary>
     /// Summarizes the viewport tag as a whole; the per-attribute errors follow.
     /// </summary>
-    [ReportColumn("Viewport Error", "Front-end", "Mobile Friendly", ViewportError.None, ReportUrlScope.Internal)]
+    [ReportColumn("Viewport Error", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
     [AuditTypeScope(AuditTypeScope.FrontEnd)]
     public ViewportError? ViewportError { get; set; }
     
@@ -92,23 +92,23 @@ public sealed partial class UrlResource
     /// ViewportError, not a raw value, so a report cell shows which rule that attribute broke, with
     /// None as the column default.
     /// </summary>
-    [ReportColumn("Viewport Width", "Front-end", "Mobile Friendly", ViewportError.None, ReportUrlScope.Internal)]
+    [ReportColumn("Viewport Width", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
     [AuditTypeScope(AuditTypeScope.FrontEnd)]
     public ViewportError? ViewportWidth { get; set; }
     
-    [ReportColumn("Viewport Initial Scale", "Front-end", "Mobile Friendly", ViewportError.None, ReportUrlScope.Internal)]
+    [ReportColumn("Viewport Initial Scale", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
     [AuditTypeScope(AuditTypeScope.FrontEnd)]
     public ViewportError? ViewportInitialScale { get; set; }
     
-    [ReportColumn("Viewport User Scalable", "Front-end", "Mobile Friendly", ViewportError.None, ReportUrlScope.Internal)]
+    [ReportColumn("Viewport User Scalable", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
     [AuditTypeScope(AuditTypeScope.FrontEnd)]
     public ViewportError? ViewportUserScalable { get; set; }
     
-    [ReportColumn("Viewport Maximum Scale", "Front-end", "Mobile Friendly", ViewportError.None, ReportUrlScope.Internal)]
+    [ReportColumn("Viewport Maximum Scale", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
     [AuditTypeScope(AuditTypeScope.FrontEnd)]
     public ViewportError? ViewportMaximumScale { get; set; }
     
-    [ReportColumn("Viewport Minimum Scale", "Front-end", "Mobile Friendly", ViewportError.None, ReportUrlScope.Internal)]
+    [ReportColumn("Viewport Minimum Scale", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
     [AuditTypeScope(AuditTypeScope.FrontEnd)]
     public ViewportError? ViewportMinimumScale { get; set; }
    

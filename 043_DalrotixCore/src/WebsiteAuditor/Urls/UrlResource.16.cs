@@ -22,23 +22,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
     /// One crawled address and all results gathered for it. Properties marked with ReportColumn
     /// appear as report columns, and AuditTypeScope ties each one to the audit type that fills it.
     /// </summary>
-    public sealed class UrlResource
+    public sealed partial class UrlResource
     {
-        public string Url { get; set; }
 
         public string Segments { get; set; }
 
         public ChromeScreenCaptures ScreenCaptures { get; set; }
-        public string Title { get; set; }
-
-
-        public IList<Resource> Resources { get; set; }
-
-        public int? Images { get; set; }
-        
-
-        public IList<Link> Links { get; set; }
-        public bool? List { get; set; }
 
         #region Content Search
 
@@ -80,9 +69,6 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
 
         #endregion
 
-        public string Content { get; set; }
-
-        
         #region URL Inspection
 
         /// <summary>
@@ -181,17 +167,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
 
         #region International
 
-        /// <summary>
-        /// A single canonical address; CanonicalUrls below holds the list of canonical entries and
-        /// is cleared separately.
-        /// </summary>
-        public string CanonicalUrl { get; set; }
-
-        public List<HreflangAnnotation> HreflangsAnnotations { get; set; }
-
         #endregion
-
-        public IList<CanonicalUrl> CanonicalUrls { get; set; }
 
         #region Structured Data Errors
 
@@ -278,12 +254,6 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         public int? FailedVideoEntities { get; set; }
 
         #endregion
-
-        public List<StructuredDataObject> StructuredDataObjects { get; set; }
-
-        public IList<UrlCookieInfo> Cookies { get; set; }
-
-        public IList<UrlWappalyzerApplication> Technologies { get; set; }
 
         public byte[] TriggeredHints { get; set; }
 

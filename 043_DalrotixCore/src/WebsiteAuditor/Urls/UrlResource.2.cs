@@ -25,7 +25,7 @@ public sealed partial class UrlResource
 	/// <summary>
 	/// Indexable Status
 	/// </summary>
-	[ReportColumn("Indexable Status", "Indexability", "Robots Directives", IndexableStatus.Indexable, new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
+	[ReportColumn("Indexable Status", "Indexability", "Robots Directives", Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Indexable, new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
 	public IndexableStatus? IndexableStatus { get; set; }
 
 	/// <summary>
@@ -219,7 +219,7 @@ public sealed partial class UrlResource
 	/// <summary>
 	/// Canonical Status
 	/// </summary>
-	[ReportColumn("Canonical Status", "Indexability", "Canonical", CanonicalStatus.Missing, new[] { ReportUrlScope.Url })]
+	[ReportColumn("Canonical Status", "Indexability", "Canonical", Dalrotix.Core.WebsiteAuditor.Indexability.CanonicalStatus.Missing, new[] { ReportUrlScope.Url })]
 	public CanonicalStatus? CanonicalStatus { get; set; }
 
 	/// <summary>
@@ -254,7 +254,7 @@ public sealed partial class UrlResource
 	/// IndexableStatusIsIndexable, any status outside the two listed groups maps to null rather
 	/// than false.
 	/// </summary>
-	[ReportColumn("Canonical URL Indexable Status", "Indexability", "Canonical", IndexableStatus.Indexable, new[] { ReportUrlScope.Url })]
+	[ReportColumn("Canonical URL Indexable Status", "Indexability", "Canonical", Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Indexable, new[] { ReportUrlScope.Url })]
 	public IndexableStatus? CanonicalIndexableStatus { get; set; }
 
 	/// <summary>

@@ -46,7 +46,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         /// The default is an enum member rather than "--" or 0, so URLs with no incoming hreflang
         /// show that status instead of a blank placeholder.
         /// </summary>
-        [ReportColumn("Incoming Hreflang Reciprocal Status", "International", "Incoming Hreflang", HreflangReciprocalStatus.NotApplicable, ReportUrlScope.NotIndexable)]
+        [ReportColumn("Incoming Hreflang Reciprocal Status", "International", "Incoming Hreflang", Dalrotix.Core.WebsiteAuditor.International.HreflangReciprocalStatus.NotApplicable, ReportUrlScope.NotIndexable)]
         [AuditTypeScope(AuditTypeScope.International)]
         public HreflangReciprocalStatus? HreflangReciprocalStatus { get; set; }
 

@@ -104,22 +104,21 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         /// The property has the same name as its enum type. The attribute refers to
         /// Sentiment.Neutral, which still resolves to the enum member here.
         /// </summary>
-        [ReportColumn("Sentiment", "On Page", "Readability", Sentiment.Neutral, ReportUrlScope.AllUrls)]
+        [ReportColumn("Sentiment", "On Page", "Readability", Dalrotix.Analysers.Html.Sentiment.Neutral, ReportUrlScope.AllUrls)]
         [AuditTypeScope(Dalrotix.WebsiteAuditor.Reporting.AuditTypeScope.Images)]
-        public Sentiment? Sentiment { get; set; }
+        public Dalrotix.Analysers.Html.Sentiment? Sentiment { get; set; }
 
         /// <summary>
         /// The same property-and-type name clash applies here. The column is tagged with
         /// FleschKincaidReadingEase.None.
         /// </summary>
-        [ReportColumn("Flesch Kincaid Reading Ease", "On Page", "Readability", FleschKincaidReadingEase.None, ReportUrlScope.AllUrls)]
+        [ReportColumn("Flesch Kincaid Reading Ease", "On Page", "Readability", Dalrotix.Analysers.Html.FleschKincaidReadingEase.None, ReportUrlScope.AllUrls)]
         [AuditTypeScope(Dalrotix.WebsiteAuditor.Reporting.AuditTypeScope.Images)]
-        public FleschKincaidReadingEase? FleschKincaidReadingEase { get; set; }
+        public Dalrotix.Analysers.Html.FleschKincaidReadingEase? FleschKincaidReadingEase { get; set; }
 
         [ReportColumn("Contains Lorem Ipsum", "On Page", "Content", false, ReportUrlScope.AllUrls)]
         [AuditTypeScope(Dalrotix.WebsiteAuditor.Reporting.AuditTypeScope.Broken)]
         public bool? ContainsLoremIpsum { get; set; }
-
 
         #region Pagination
 
@@ -226,12 +225,6 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         public bool? RedirectCaseNormalisation { get; set; }
         
         #endregion
-
-        /// <summary>
-        /// Not serialized through any converter or column. It may be null when no resources were
-        /// collected.
-        /// </summary>
-        public IList<Resource> Resources { get; set; }
 
         /// <summary>
         /// This is the only column here scoped to OfflineUrls. All the others use AllUrls.

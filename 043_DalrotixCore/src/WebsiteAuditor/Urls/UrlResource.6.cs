@@ -13,7 +13,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
     /// limits which audit types fill or show it, so a property left out of a run's scope stays
     /// null.
     /// </summary>
-    public sealed class UrlResource
+    public sealed partial class UrlResource
     {
         /// <summary>
         /// Resources the page loads; the per-type Files, Size and Transfer Size totals below
