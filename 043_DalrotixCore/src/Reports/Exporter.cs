@@ -229,6 +229,15 @@ namespace Dalrotix.Core.Reports
             return null;
         }
 
+        /// <summary>
+        /// Not an export path of this class either: it needs query settings or SQL, so its exports
+        /// go through GenerateQueryExport and GenerateSqlExport.
+        /// </summary>
+        internal override string Generate(WebsiteAuditCrawl websiteAuditCrawl)
+        {
+            throw new NotSupportedException("Exporter<T> exports through GenerateQueryExport or GenerateSqlExport.");
+        }
+
         public string GenerateSqlExport(string sql, ReportQueryType reportQueryType = ReportQueryType.All)
         {
             // The file name always carries a timestamp, so repeated exports do not overwrite each

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Dalrotix.WebsiteAuditor.Reporting;
 using static Dalrotix.Common.Extensions.StringExtensions;
-using static Dalrotix.Common.Extensions.Collections;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Reports
 {

@@ -11,7 +11,7 @@ using System.Linq;
 using System.Text;
 using Dalrotix.Common.Utilities;
 using static Dalrotix.Common.Extensions.StringExtensions;
-using static Dalrotix.Common.Extensions.Collections;
+using Dalrotix.Common.Extensions.Collections;
 using static Dalrotix.Common.Extensions.StringBuilderExtensions;
 
 namespace Dalrotix.Core.Reports

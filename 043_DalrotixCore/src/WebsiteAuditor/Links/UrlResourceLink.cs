@@ -1,3 +1,6 @@
+using Dalrotix.Json.Convertors;
+using System.Text.Json.Serialization;
+
 namespace Dalrotix.Core.WebsiteAuditor.Links;
 
 public sealed class UrlResourceLink

@@ -1,4 +1,5 @@
 using System.Data;
+using System.Collections.Immutable;
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 
 /// <summary>

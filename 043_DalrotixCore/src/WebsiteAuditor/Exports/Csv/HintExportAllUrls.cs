@@ -1,4 +1,3 @@
-using SerilogTracing;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Data;
