@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using Dalrotix.Core.Axe;
 using Dalrotix.Core.WebsiteAuditor.Urls;
-using Dalrotix.WebsiteAuditor.Contracts.Entities;
 using Dalrotix.WebsiteAuditor.Reporting;
 
 // ReSharper disable HeuristicUnreachableCode

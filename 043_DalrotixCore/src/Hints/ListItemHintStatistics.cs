@@ -1,7 +1,4 @@
-using Dalrotix.Core.Analyser.Enums;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.WebsiteAuditor.Entities;
-using Dalrotix.Core.WebsiteAuditor.Enums;
 using Dalrotix.Json;
 
 namespace Dalrotix.Core.Hints;

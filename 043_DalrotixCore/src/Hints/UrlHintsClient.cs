@@ -1,6 +1,5 @@
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.Psi;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Models.Responses;

@@ -6,7 +6,6 @@ using Dalrotix.Core.ContentSearch;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Contracts.Configuration.Enums;
 using Dalrotix.WebsiteAuditor.Reporting;
 using ZLinq;
 using System;

@@ -1,7 +1,6 @@
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.WebsiteAuditor.Links;
-using Dalrotix.WebsiteAuditor.Contracts.Configuration.Enums;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Reporting;
 using System.Collections.Generic;

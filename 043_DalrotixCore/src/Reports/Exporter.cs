@@ -8,11 +8,9 @@ using Serilog;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Exporting;
-using Dalrotix.Core.Helpers;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Abstractions;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Abstractions.Extensions;
 using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.Reports

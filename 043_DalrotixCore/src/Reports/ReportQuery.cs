@@ -14,7 +14,6 @@ using Dalrotix.Core.LostAndFound;
 using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor.Frontend.Queries;
 using Dalrotix.Core.WebsiteAuditor.Resources;
-using Dalrotix.Core.WebsiteAuditor.Table;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;

@@ -1,7 +1,6 @@
 using Dapper;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Abstractions.Hints;
 using StructuredDataObject = Dalrotix.Core.SchemaOrg.StructuredDataObject;
 
 namespace Dalrotix.Core.Hints.HintColumns;

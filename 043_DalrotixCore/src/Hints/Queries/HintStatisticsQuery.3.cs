@@ -2,7 +2,6 @@ using System;
 using System.Collections.Immutable;
 using System.Data;
 using Dapper;
-using Dalrotix.Core.Enums;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.Hints.Queries;

@@ -1,7 +1,6 @@
 using System.Data;
 using Dapper;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Abstractions.WebDefinitions.Hints;
 
 namespace Dalrotix.Core.Hints.Queries;
 

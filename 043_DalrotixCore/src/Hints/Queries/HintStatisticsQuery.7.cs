@@ -3,7 +3,6 @@ using Dapper;
 using Serilog;
 using Dalrotix.WebsiteAuditor.Abstractions;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Model;
 
 namespace Dalrotix.Core.Hints.Queries
 {

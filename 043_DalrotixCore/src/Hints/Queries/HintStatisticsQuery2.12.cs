@@ -2,7 +2,6 @@ using System.Data.SQLite;
 using Dapper;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.Models.BusinessObjects;
 
 namespace Dalrotix.Core.Hints.Queries
 {

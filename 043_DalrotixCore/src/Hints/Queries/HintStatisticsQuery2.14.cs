@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.RuleResult;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 
 namespace Dalrotix.Core.Hints.Queries

@@ -1,9 +1,6 @@
 using System.Data;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.Models;
-using Dalrotix.Core.Persistence.Models;
-using Dalrotix.Core.Reports.GenerationModels;
 
 namespace Dalrotix.Core.Hints.Queries
 {

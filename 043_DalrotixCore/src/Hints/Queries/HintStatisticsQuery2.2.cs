@@ -6,11 +6,7 @@ using Dalrotix.Core.Content;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.HtmlTemplates;
-using Dalrotix.Core.Hyperlinks;
-using Dalrotix.Core.InsecureContent;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.Modifications;
-using Dalrotix.Core.Redirects;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 

@@ -4,8 +4,6 @@ using Dapper;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Extensions;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.Storage.Schema;
-using Dalrotix.Core.Storage.Schema.Objects.Generated;
 
 
 namespace Dalrotix.Core.Hints.Queries

@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.Utils;
-using Dalrotix.Core.WebsiteAuditor.Issues;
 using Dalrotix.Core.WebsiteAuditor.Urls;
-using Dalrotix.Core.WebsiteAuditor.Urls.UrlDetails;
 using Dalrotix.Core.WebsiteAuditor;
 
 namespace Dalrotix.Core.Hints.Queries

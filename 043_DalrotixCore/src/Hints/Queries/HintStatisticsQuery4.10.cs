@@ -1,14 +1,10 @@
 using System.Collections.Concurrent;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.Shared;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Internal;
 using Dalrotix.Core.WebsiteAuditor.Urls;
-using Dalrotix.Core.Helpers;
-using Dalrotix.Core.WebsiteAuditor.Exceptions;
-using Dalrotix.Core.Shared.Exceptions;
 
 namespace Dalrotix.Core.Hints.Queries
 {

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Dalrotix.Common;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.Reports.Constants;
 
 namespace Dalrotix.Core.Hints.Queries
 {

@@ -4,10 +4,7 @@ using Dapper;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.WebsiteAuditor.Imaging;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
-using Dalrotix.Core.WebsiteAuditor.ResourceTypes;
-using Dalrotix.Core.WebsiteAuditor.UrlManager;
 
 namespace Dalrotix.Core.Hints.Queries
 {

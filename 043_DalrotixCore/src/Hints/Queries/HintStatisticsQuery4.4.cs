@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Dapper;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.Hints.Data;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 

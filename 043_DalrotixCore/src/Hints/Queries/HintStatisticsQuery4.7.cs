@@ -3,14 +3,9 @@ using Dalrotix.Core.Data;
 using Dalrotix.Core.Extensions;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.Security;
-using Dalrotix.Core.Urls;
-using Dalrotix.Core.Urls.Entities;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
-using Dalrotix.Core.WebsiteAuditor.Responses.Entities;
-using Dalrotix.Core.WebsiteAuditor.Sitemaps.Entities;
 using Dalrotix.Core.WebsiteAuditor.Urls;
-using Dalrotix.Core.WebsiteAuditor.Urls.Interfaces;
 using Dalrotix.Core.Crawler;
 
 namespace Dalrotix.Core.Hints.Queries

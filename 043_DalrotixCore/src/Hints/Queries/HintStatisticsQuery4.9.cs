@@ -1,6 +1,5 @@
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Hints.Models;
-using Dalrotix.Core.Hints.Queries.Table;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Urls;

@@ -4,8 +4,6 @@ using Dalrotix.Core.Data;
 using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor;
-using Dalrotix.Core.WebsiteAuditor.Models.Exporters;
-using Dalrotix.Core.WebsiteAuditor.Relationships;
 using Dalrotix.Core.WebsiteAuditor.UI;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 

@@ -13,7 +13,6 @@ using Dalrotix.Core.HtmlTemplates.Queries;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.Utilities;
 using Dalrotix.Core.WebsiteAuditor;
-using Dalrotix.Core.WebsiteAuditor.Hints;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Models.Responses;
 using Dalrotix.Core.WebsiteAuditor.Urls;

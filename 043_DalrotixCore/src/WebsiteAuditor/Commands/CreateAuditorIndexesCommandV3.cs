@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using Dalrotix.Core.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.SqlModels;
 
 namespace Dalrotix.Core.WebsiteAuditor.Commands {
 	/// <summary>

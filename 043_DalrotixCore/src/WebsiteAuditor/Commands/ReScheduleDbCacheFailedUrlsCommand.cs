@@ -3,7 +3,6 @@ using Serilog;
 using Dalrotix.Common;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.WebsiteAuditor.ProcessStatistics;
 using System.Collections.Generic;
 using System.Data;
 

@@ -2,7 +2,6 @@ using Dapper;
 using Serilog;
 using Dalrotix.Common;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.WebsiteAuditor.ProcessStatistics;
 using System.Data;
 using System.Linq;
 

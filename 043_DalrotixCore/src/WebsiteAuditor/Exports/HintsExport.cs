@@ -2,9 +2,7 @@ using System;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.Hints.Exporters;
-using Dalrotix.Core.WebsiteAuditor.Hints;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Abstractions.Hints;
 using Serilog;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports

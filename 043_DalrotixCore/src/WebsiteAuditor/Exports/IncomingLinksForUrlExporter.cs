@@ -9,7 +9,6 @@ using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Serilog;
 using Dalrotix.Common.Extensions;
-using Dalrotix.WebsiteAuditor.Abstractions.Hints;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports
 {

@@ -6,7 +6,6 @@ using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Abstractions.Hints;
 using Serilog;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports

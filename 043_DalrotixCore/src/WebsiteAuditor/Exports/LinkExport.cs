@@ -8,7 +8,6 @@ using Dalrotix.Core.Hints;
 using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor.Links.Query;
-using Dalrotix.Core.WebsiteAuditor.RobotsTxt;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;

@@ -1,9 +1,6 @@
 using System.Text.Json.Serialization;
 using Dalrotix.Core.Extensions;
 using Dalrotix.Json.Convertors;
-using Dalrotix.WebsiteAuditor.Reporting.ViewModels.Common;
-using Dalrotix.WebsiteAuditor.Reporting.ViewModels.Url.International;
-using Dalrotix.WebsiteAuditor.Reporting.ViewModels.Url.International.SitemapXml;
 
 namespace Dalrotix.Core.WebsiteAuditor.International;
 

@@ -9,8 +9,6 @@ using Dalrotix.HtmlParser.Abstractions.Dom;
 using Dalrotix.Core.Content;
 using Dalrotix.Core.GeoLocation;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Core.WebsiteAuditor.Metrics;
-using Dalrotix.Core.WebsiteAuditor.Urls.Metrics;
 using Dalrotix.WebsiteAuditor.Contracts.GeoLocation;
 using Dalrotix.HtmlParser.QueryExtensions;
 

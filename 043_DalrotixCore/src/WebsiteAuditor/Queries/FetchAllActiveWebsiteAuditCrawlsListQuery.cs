@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Data;
 using Dapper;
-using Dalrotix.Core.WebsiteAuditor.Entities.Audits;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Queries;

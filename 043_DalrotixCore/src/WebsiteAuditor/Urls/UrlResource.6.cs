@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Dalrotix.Monitoring;
-using Dalrotix.Core.WebsiteAuditor.Stylesheets;
 using Dalrotix.Core.WebsiteAuditor.Resources;
 using Dalrotix.WebsiteAuditor.Reporting;
 

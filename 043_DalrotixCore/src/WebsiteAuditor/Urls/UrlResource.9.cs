@@ -1,8 +1,6 @@
 using Dalrotix.Core.Html;
 using Dalrotix.Core.Http;
-using Dalrotix.Core.WebsiteAuditor.Configuration;
 using Dalrotix.Core.WebsiteAuditor.HtmlData;
-using Dalrotix.Core.WebsiteAuditor.Recommendations;
 using Dalrotix.Core.WebsiteAuditor.Resources;
 using Dalrotix.Json;
 using Dalrotix.Json.Convertors;

@@ -5,10 +5,8 @@ using Dalrotix.Common.Extensions;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using Dalrotix.Core.Hints.Exporters;
-using Dalrotix.Core.WebsiteAuditor.Hints.Exporters;
 using DiffPlex.Model;
 using Dalrotix.Common.Utilities;
-using Dalrotix.Core.WebsiteAuditor.Settings;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv

@@ -13,7 +13,6 @@ using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
-using Dalrotix.WebsiteAuditor.Crawler;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv;
 

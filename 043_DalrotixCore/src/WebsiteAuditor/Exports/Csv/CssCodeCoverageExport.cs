@@ -6,12 +6,9 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Common.IO;
 using Dalrotix.Core.Frontend;
 using Dalrotix.Core.WebsiteAuditor.Frontend.Queries;
-using Dalrotix.WebsiteAuditor.Crawler;
-using Dalrotix.WebsiteAuditor.Resources.Queries;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Data;
 using Microsoft.Data.Sqlite;
-using Dalrotix.WebsiteAuditor.Resources.ViewDataModels;
 
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv;

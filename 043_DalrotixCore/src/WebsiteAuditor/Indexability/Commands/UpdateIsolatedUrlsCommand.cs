@@ -2,7 +2,6 @@ using System.Data;
 using System.Runtime.InteropServices;
 using Dapper;
 using Dalrotix.Core.Crawler;
-using Dalrotix.Core.Maths;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;

@@ -3,7 +3,6 @@ using Dapper;
 using Dalrotix.Core.Crawler;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Common.Extensions;
-using Dalrotix.WebsiteAuditor.Abstractions.Extensions;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Query;
 

@@ -33,7 +33,6 @@ using Dalrotix.Core.WebsiteAuditor.International;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Links.Caching;
 using Dalrotix.Core.WebsiteAuditor.Resources;
-using Dalrotix.Core.WebsiteAuditor.Urls.Models;
 using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.WebsiteAuditor.Urls.Commands

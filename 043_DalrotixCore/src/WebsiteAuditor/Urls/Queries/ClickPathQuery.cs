@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 using Dapper;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Crawler;
-using Dalrotix.Core.DataTypes;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Links;

@@ -3,7 +3,6 @@ using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.WebsiteAuditor.DuplicateContent.Queries;
-using Dalrotix.Core.WebsiteAuditor.Pages.Queries;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.DuplicateContent

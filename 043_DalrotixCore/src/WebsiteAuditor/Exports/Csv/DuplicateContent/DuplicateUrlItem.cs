@@ -1,7 +1,5 @@
 using Dapper;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
-using Dalrotix.Core.WebsiteAuditor.UrlInventory.Extensions;
-using Dalrotix.WebsiteAuditor.Abstractions.Data.Indexing;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.DuplicateContent
 {

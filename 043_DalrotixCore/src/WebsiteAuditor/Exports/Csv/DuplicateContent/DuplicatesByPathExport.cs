@@ -7,17 +7,9 @@ using Dapper;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.Hints.Exporters;
-using Dalrotix.Core.Internalisation;
-using Dalrotix.Core.Payments.Queries;
-using Dalrotix.Core.WebsiteAuditor.Analysers.LoadingSpeed.Queries;
-using Dalrotix.Core.WebsiteAuditor.Analysers.UrlInventory.Hints;
 using Dalrotix.Core.WebsiteAuditor.DuplicateContent;
 using Dalrotix.Core.WebsiteAuditor.DuplicateContent.Queries;
-using Dalrotix.Core.WebsiteAuditor.Exports.Csv.RedirectChains;
-using Dalrotix.Core.WebsiteAuditor.Hints.Jobs;
-using Dalrotix.Core.WebsiteAuditor.Results;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Abstractions.Data.Indexing;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.DuplicateContent;
 

@@ -4,7 +4,6 @@ using Dalrotix.Common.Uris;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Links.Query;
-using Dalrotix.Core.WebsiteAuditor.Pages.Queries;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.WebsiteAuditor.Urls.Queries;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
