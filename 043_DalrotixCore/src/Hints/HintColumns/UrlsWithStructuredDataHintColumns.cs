@@ -1,7 +1,7 @@
 using Dapper;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using StructuredDataObject = Dalrotix.Core.SchemaOrg.StructuredDataObject;
+using StructuredDataObject = Dalrotix.Analysers.StructuredData.StructuredDataObject;
 
 namespace Dalrotix.Core.Hints.HintColumns;
 

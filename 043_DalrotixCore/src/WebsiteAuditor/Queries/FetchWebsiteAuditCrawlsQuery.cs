@@ -1,5 +1,7 @@
 using System.Data;
 using System.Collections.Immutable;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
+
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 
 /// <summary>

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Collections.Immutable;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 

@@ -1,4 +1,6 @@
 using System.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
+
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 
 /// <summary>

@@ -9,7 +9,6 @@ using System;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Url = Dalrotix.Core.WebsiteAuditor.Urls.Url;
 
 namespace Dalrotix.Core.WebsiteAuditor.Urls;
 

@@ -9,6 +9,7 @@ using Dalrotix.Core.WebsiteAuditor.Cookies;
 using Dalrotix.Core.WebsiteAuditor.History;
 using Dalrotix.Json.Convertors;
 using Dalrotix.WebsiteAuditor.Reporting;
+using UriSource = Dalrotix.Core.Uris.UriSource;
 using UrlType = Dalrotix.Core.WebsiteAuditor.Urls.UrlType;
 
 namespace Dalrotix.Core.WebsiteAuditor.Urls;

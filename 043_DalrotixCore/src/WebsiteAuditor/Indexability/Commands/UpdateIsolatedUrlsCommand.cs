@@ -5,6 +5,7 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using UriSource = Dalrotix.Core.Uris.UriSource;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability.Commands
 {

@@ -130,6 +130,23 @@ public sealed partial class LinkSchedulerInMemory : ILinkScheduler, IDisposable
     }
 
     /// <summary>
+    /// Adds each link with the flag at the same index; returns how many were new.
+    /// </summary>
+    public int AddIfNewBatch(IReadOnlyList<Link> links, IReadOnlyList<bool> isHrefOnParentUrlMultipleTimes)
+    {
+        var added = 0;
+        for (var i = 0; i < links.Count; i++)
+        {
+            if (AddIfNew(links[i], isHrefOnParentUrlMultipleTimes[i]))
+            {
+                added++;
+            }
+        }
+
+        return added;
+    }
+
+    /// <summary>
     /// Updates the incoming stats for the link's target, then returns true only the first time its
     /// HtmlNodeUrlTextHash is seen. Invalid links and exceptions return false.
     /// </summary>

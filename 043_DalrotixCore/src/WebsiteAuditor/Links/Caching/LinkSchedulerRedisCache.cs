@@ -132,6 +132,23 @@ public sealed partial class LinkSchedulerRedisCache : ILinkScheduler, IDisposabl
     }
     
     /// <summary>
+    /// Adds each link with the flag at the same index; returns how many were new.
+    /// </summary>
+    public int AddIfNewBatch(IReadOnlyList<Link> links, IReadOnlyList<bool> isHrefOnParentUrlMultipleTimes)
+    {
+        var added = 0;
+        for (var i = 0; i < links.Count; i++)
+        {
+            if (AddIfNew(links[i], isHrefOnParentUrlMultipleTimes[i]))
+            {
+                added++;
+            }
+        }
+
+        return added;
+    }
+
+    /// <summary>
     /// Attempts to add a link to Redis storage if it has not been seen before.
     /// Uses a local Bloom filter as a first check to quickly determine if the link may have been seen,
     /// falling back to Redis set-based checks only if necessary.

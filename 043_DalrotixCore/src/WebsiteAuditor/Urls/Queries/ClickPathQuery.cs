@@ -8,6 +8,7 @@ using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Json.Convertors;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using UriSource = Dalrotix.Core.Uris.UriSource;
 
 namespace Dalrotix.Core.WebsiteAuditor.Urls.Queries;
 
