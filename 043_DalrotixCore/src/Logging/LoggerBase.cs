@@ -13,5 +13,5 @@ public abstract class LoggerBase
         Logger = Log.ForContext(GetType());
     }
 
-    protected Serilog.ILogger Logger { get; }
+    protected ILogger Logger { get; }
 }

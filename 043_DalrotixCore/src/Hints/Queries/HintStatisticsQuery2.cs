@@ -15,6 +15,7 @@ using Dalrotix.Core.Logging;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using System.Threading;
+using Serilog;
 
 namespace Dalrotix.Core.Hints.Queries
 {

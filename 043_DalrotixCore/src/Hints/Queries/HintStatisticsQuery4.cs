@@ -14,6 +14,7 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Serilog;
 using static Dapper.SqlMapper;
 
 
