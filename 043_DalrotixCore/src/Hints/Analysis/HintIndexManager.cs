@@ -31,10 +31,10 @@ namespace Dalrotix.Core.Hints.Analysis
                 if (_initialized)
                     return;
 
-                // Only Normal and Insight hints get an index; hints of other types keep whatever
+                // Only Hint and Insight hints get an index; hints of other types keep whatever
                 // HintIndex they had.
                 var allHints = HintsClient.Hints
-                    .Where(h => h.Type == HintType.Normal || h.Type == HintType.Insight)
+                    .Where(h => h.Type == HintType.Hint || h.Type == HintType.Insight)
                     .ToList();
 
                 foreach (var hint in allHints)

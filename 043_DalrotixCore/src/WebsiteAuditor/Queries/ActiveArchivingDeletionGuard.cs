@@ -1,4 +1,5 @@
 using System.Globalization;
+using Dalrotix.WebsiteAuditor.Abstractions.Archiving;
 
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 
@@ -30,7 +31,7 @@ public static class ActiveArchivingDeletionGuard
     /// </summary>
     public static (int ArchivingState, string ArchivingStaleBefore) Parameters(DateTime now)
     {
-        return ((int)AwsArchiveState.Archiving,
+        return ((int)CloudArchiveState.Archiving,
             (now - StaleArchivingAfter).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
     }
 }

@@ -1,6 +1,7 @@
 using System.Data;
 using System.Collections.Immutable;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dapper;
 
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 

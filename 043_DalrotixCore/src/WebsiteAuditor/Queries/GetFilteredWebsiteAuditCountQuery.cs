@@ -1,5 +1,7 @@
 using System.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dapper;
+using System.Text;
 
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 

@@ -1,5 +1,6 @@
 using System.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dapper;
 
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 

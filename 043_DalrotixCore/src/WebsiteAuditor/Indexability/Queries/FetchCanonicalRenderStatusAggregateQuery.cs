@@ -2,6 +2,7 @@ using Dalrotix.Core.Content;
 using Dalrotix.Core.Reports.Display;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System.Data;
+using Dapper;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 

@@ -1,6 +1,7 @@
 using Dalrotix.Core.Reports.Display;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System.Data;
+using Dapper;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 

@@ -1,5 +1,6 @@
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System.Data;
+using Dapper;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 
