@@ -1,5 +1,4 @@
 using ClosedXML.Excel;
-using Google.Apis.Sheets.v4.Data;
 using Serilog;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Exporting;
