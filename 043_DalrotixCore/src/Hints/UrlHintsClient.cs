@@ -1,6 +1,5 @@
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.Psi;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Models.Responses;
@@ -9,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.Hints
 {

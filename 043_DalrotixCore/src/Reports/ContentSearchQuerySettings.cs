@@ -1,7 +1,6 @@
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.WebsiteAuditor.Links;
-using Dalrotix.WebsiteAuditor.Contracts.Configuration.Enums;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Reporting;
 using System.Collections.Generic;
@@ -9,7 +8,7 @@ using System.Linq;
 using System;
 using System.ComponentModel;
 using System.Linq.Expressions;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 
 namespace Dalrotix.Core.Reports;
 

@@ -1,6 +1,5 @@
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Hints.Models;
-using Dalrotix.Core.Hints.Queries.Table;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Urls;
@@ -9,12 +8,6 @@ namespace Dalrotix.Core.Hints.Queries
 {
     internal partial class HintStatisticsQuery4 : AuditLoggerBase, IDatabaseQuery<HintStatistics>
     {
-        /// <summary>
-        /// Only the settings are read here; DoFrontend gates every performance counter in
-        /// CollectPerformanceUrlData.
-        /// </summary>
-        private readonly WebsiteAuditCrawl _websiteAuditCrawl;
-
         #region COLLECTORS
 
         // STRUCTURED DATA

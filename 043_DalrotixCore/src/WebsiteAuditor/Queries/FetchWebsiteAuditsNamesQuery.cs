@@ -1,4 +1,8 @@
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using System.Data;
+using System.Collections.Immutable;
+using Dapper;
+
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 
 /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 
 using Dalrotix.Monitoring;
-using Dalrotix.Core.WebsiteAuditor.Stylesheets;
 using Dalrotix.Core.WebsiteAuditor.Resources;
 using Dalrotix.WebsiteAuditor.Reporting;
 
@@ -13,7 +12,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
     /// limits which audit types fill or show it, so a property left out of a run's scope stays
     /// null.
     /// </summary>
-    public sealed class UrlResource
+    public sealed partial class UrlResource
     {
         /// <summary>
         /// Resources the page loads; the per-type Files, Size and Transfer Size totals below

@@ -1,8 +1,6 @@
 using Dalrotix.Core.Html;
 using Dalrotix.Core.Http;
-using Dalrotix.Core.WebsiteAuditor.Configuration;
 using Dalrotix.Core.WebsiteAuditor.HtmlData;
-using Dalrotix.Core.WebsiteAuditor.Recommendations;
 using Dalrotix.Core.WebsiteAuditor.Resources;
 using Dalrotix.Json;
 using Dalrotix.Json.Convertors;
@@ -11,7 +9,6 @@ using System;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Url = Dalrotix.Core.WebsiteAuditor.Urls.Url;
 
 namespace Dalrotix.Core.WebsiteAuditor.Urls;
 

@@ -3,12 +3,12 @@ using System.Text.Json.Serialization;
 using Dapper;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Crawler;
-using Dalrotix.Core.DataTypes;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Json.Convertors;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using UriSource = Dalrotix.Core.Uris.UriSource;
 
 namespace Dalrotix.Core.WebsiteAuditor.Urls.Queries;
 
