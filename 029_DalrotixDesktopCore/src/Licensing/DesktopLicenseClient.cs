@@ -3,6 +3,7 @@ using Dalrotix.License.Abstractions;
 using Dalrotix.License.Abstractions.Account;
 using Dalrotix.License.Abstractions.Newsletter;
 using Dalrotix.License.Abstractions.Server;
+using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Licensing;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 
@@ -47,6 +48,13 @@ public sealed class DesktopLicenseClient : BaseLicenseClient
 
     public override List<ServerUser> DeleteServerUser(DeleteServerUserRequest request)
         => throw ServerEditionOnly(nameof(DeleteServerUser));
+
+    /// <summary>
+    /// The desktop keeps its licence in the saved settings, and DesktopLicenseClientContext builds it from
+    /// there; the client itself holds none.
+    /// </summary>
+    public override SubscriptionLicense GetSubscriptionLicense()
+        => throw new NotSupportedException("The desktop's licence comes from DesktopLicenseClientContext.GetSubscriptionLicense.");
 
     public override List<ServerUser> FetchServerUsers(ServerUsersRequest request)
         => throw ServerEditionOnly(nameof(FetchServerUsers));
