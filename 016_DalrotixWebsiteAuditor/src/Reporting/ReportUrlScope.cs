@@ -13,5 +13,7 @@ namespace Dalrotix.WebsiteAuditor.Reporting
         Internal,
         External,
         Resource,
+        /// <summary>Internal URLs found beyond the crawl limit (Lost and Found columns).</summary>
+        InternalBeyondLimit,
     }
 }

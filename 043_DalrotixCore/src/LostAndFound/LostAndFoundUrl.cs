@@ -58,7 +58,7 @@ namespace Dalrotix.Core.LostAndFound
             "Crawl Status",
             "URL",
             null,
-            CrawlStatus.Error,
+            Dalrotix.Core.Crawler.CrawlStatus.Error,
             new[] { ReportUrlScope.Internal })]
         public CrawlStatus? CrawlStatus { get; set; }
 
@@ -76,7 +76,7 @@ namespace Dalrotix.Core.LostAndFound
             "Indexable Status",
             "Indexability",
             "Robots Directives",
-            IndexableStatus.Indexable,
+            Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Indexable,
             new[] { ReportUrlScope.InternalBeyondLimit, ReportUrlScope.External })]
         public IndexableStatus? IndexableStatus { get; set; }
 
@@ -85,7 +85,7 @@ namespace Dalrotix.Core.LostAndFound
             "Crawl Source",
             "Source",
             null,
-            CrawlSource.Crawler,
+            Dalrotix.Core.Crawler.CrawlSource.Crawler,
             new[] { ReportUrlScope.Internal })]
         public CrawlSource? CrawlSource { get; set; }
 
@@ -93,9 +93,9 @@ namespace Dalrotix.Core.LostAndFound
             "URL Source",
             "Source",
             null,
-            UriSource.Anchor,
+            Dalrotix.Core.Uris.UriSource.Anchor,
             new[] { ReportUrlScope.Internal })]
-        public UriSource? UrlSource { get; set; }
+        public Dalrotix.Core.Uris.UriSource? UrlSource { get; set; }
 
 
         [ReportColumn(

@@ -22,7 +22,7 @@ namespace Dalrotix.Core.Utilities
         /// <summary>
         /// Falls back to the root logger if ForContext yields null.
         /// </summary>
-        private static ILogger Log => LoggerInstance.LokiLogger.ForContext(typeof(NetworkUtilities)) ?? LoggerInstance.LokiLogger;
+        private static Serilog.ILogger Log => LoggerInstance.LokiLogger.ForContext(typeof(NetworkUtilities)) ?? LoggerInstance.LokiLogger;
 
         /// <summary>
         /// Determines all hops on the way to another host
