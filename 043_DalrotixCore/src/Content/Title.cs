@@ -1,6 +1,6 @@
 namespace Dalrotix.Core.Content
 {
-	internal class Title
+	public class Title
 	{
 		public string Text { get; set; }
 

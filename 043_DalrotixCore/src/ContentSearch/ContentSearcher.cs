@@ -5,7 +5,6 @@ using Dalrotix.Common.Logging;
 using Dalrotix.Common.Utilities;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.Scheduling;
-using Dalrotix.Core.ResponseParsers;
 using Dalrotix.HtmlParser.Abstractions.Dom;
 using Dalrotix.HtmlParser.Dom;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;

@@ -7,7 +7,6 @@ using Serilog;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Extensions.SpanSplitter;
 using Dalrotix.Common.Logging;
-using Dalrotix.Common.Statics;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.ObjectPooling;
 using Dalrotix.Core.WebsiteAuditor.Links;

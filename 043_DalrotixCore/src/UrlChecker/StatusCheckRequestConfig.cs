@@ -1,5 +1,4 @@
 using Dalrotix.Core.UserAgents;
-using Dalrotix.Core.WebsiteAuditor.Configuration;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 
 namespace Dalrotix.Core.UrlChecker;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Dalrotix.Core.Content;
 
 namespace Dalrotix.Core.Extraction.Keywords
 {

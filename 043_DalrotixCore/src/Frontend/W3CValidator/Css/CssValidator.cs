@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Dalrotix.Core.Exceptions;
 
 namespace Dalrotix.Core.Frontend.W3CValidator.Css
 {

@@ -6,6 +6,15 @@ namespace Dalrotix.Core.Frontend.W3CValidator.Markup
     /// These have the same names as the Css namespace interfaces but are distinct types. They add a
     /// Count and hold IIssue items.
     /// </summary>
+    /// <summary>
+    /// What IMarkupValidator.Call returns: the errors and the warnings of one markup check.
+    /// </summary>
+    internal interface IMarkupValidationResult
+    {
+        IErrorsList Errors { get; }
+        IWarningsList Warnings { get; }
+    }
+
     internal interface IErrorsList
     {
         int Count { get; }
