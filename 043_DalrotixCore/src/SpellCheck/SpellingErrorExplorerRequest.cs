@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor.Models.Requests;
 using Dalrotix.WebsiteAuditor.Reporting;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Reporting;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor.Models.Requests;
 using Dalrotix.WebsiteAuditor.Reporting;
 

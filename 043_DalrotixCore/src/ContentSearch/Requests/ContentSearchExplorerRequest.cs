@@ -2,7 +2,7 @@ using Dalrotix.Core.WebsiteAuditor.Models.Requests;
 using System.Text.Json.Serialization;
 using Dalrotix.Core.Extensions;
 using Dalrotix.Json.Convertors;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.WebsiteAuditor.Reporting;
 using System.Collections.Generic;
 
