@@ -1,7 +1,6 @@
 using Dalrotix.Analysers.StructuredData;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Core.StructuredData.Queries;
-using Dalrotix.Core.StructuredData.QueryExtensions;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System.IO;
