@@ -4,12 +4,14 @@ namespace Dalrotix.WebsiteAuditor.Contracts.Configuration
     using System.Text.Json.Serialization;
 
     /// <summary>
-    /// Whether a snippet runs before or after the page has loaded.
+    /// When a snippet runs: before the page loads, after it has loaded, or immediately after load.
     /// </summary>
     [JsonConverter(typeof(JsonStringEnumMemberConverter<JavaScriptSnippetTiming>))]
     public enum JavaScriptSnippetTiming
     {
-        AfterPageLoad,
-        BeforePageLoad,
+        AfterLoad,
+        BeforeLoad,
+        /// <summary>As soon as the page has loaded, before the other after-load snippets and extraction.</summary>
+        ImmediatelyAfterLoad,
     }
 }
