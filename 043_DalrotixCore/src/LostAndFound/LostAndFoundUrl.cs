@@ -93,9 +93,9 @@ namespace Dalrotix.Core.LostAndFound
             "URL Source",
             "Source",
             null,
-            UriSource.Anchor,
+            Dalrotix.Core.Uris.UriSource.Anchor,
             new[] { ReportUrlScope.Internal })]
-        public UriSource? UrlSource { get; set; }
+        public Dalrotix.Core.Uris.UriSource? UrlSource { get; set; }
 
 
         [ReportColumn(

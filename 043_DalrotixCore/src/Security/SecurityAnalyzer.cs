@@ -7,8 +7,6 @@ using Dalrotix.Common.Uris;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Http;
-using Dalrotix.Core.Security.Extensions;
-using Dalrotix.Core.UrlResources;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.HtmlParser;
 using Dalrotix.HtmlParser.Abstractions;
