@@ -7,7 +7,6 @@ using Dalrotix.HtmlParser;
 using Dalrotix.HtmlParser.Abstractions;
 using Dalrotix.HtmlParser.TextExtraction;
 using Dalrotix.WebsiteAuditor.Contracts;
-using Dalrotix.WebsiteAuditor.Contracts.UrlAnalysis;
 
 namespace Dalrotix.Analysers.Html;
 

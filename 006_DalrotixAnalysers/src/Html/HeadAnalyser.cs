@@ -4,12 +4,12 @@ using System.Text;
 using Dalrotix.Common.Extensions;
 using Serilog;
 using Dalrotix.Common.Logging;
-using Dalrotix.Common.Utilities.ObjectPools;
 using Dalrotix.HtmlParser;
 using Dalrotix.HtmlParser.Abstractions;
 using Dalrotix.HtmlParser.Abstractions.Dom;
 using Dalrotix.HtmlParser.Dom;
 using Dalrotix.HtmlParser.QueryExtensions;
+using static Dalrotix.Core.ObjectPools;
 
 namespace Dalrotix.Analysers.Html;
 

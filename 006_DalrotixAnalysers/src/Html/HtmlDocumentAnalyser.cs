@@ -1,5 +1,4 @@
 using Dalrotix.Analysers.Html.DuplicateContent;
-using Dalrotix.Analysers.Html.Google;
 using Dalrotix.Analysers.SpellChecker;
 using Dalrotix.Common.Hashing;
 using Dalrotix.Common.Logging;

@@ -1,4 +1,3 @@
-using Dalrotix.Analysers.Shared.StructuredData;
 using Dalrotix.HtmlParser.Abstractions;
 
 namespace Dalrotix.Analysers.Html;

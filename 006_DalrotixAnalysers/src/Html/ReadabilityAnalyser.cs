@@ -161,7 +161,7 @@ public sealed class ReadabilityAnalyser
     /// </summary>
     private static void AddSentiment(ReadabilityAnalyserResults results, ReadOnlySpan<char> word)
     {
-        if (StopWords.Instance.StopWord(word) || !SentimentWordsLookup.TryGetValue(word, out var value))
+        if (StopWords.Instance.StopWord(word, "en") || !SentimentWordsLookup.TryGetValue(word, out var value))
         {
             return;
         }

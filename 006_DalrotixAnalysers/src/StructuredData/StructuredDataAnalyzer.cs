@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Serilog;
-using Dalrotix.Analysers.Common.Generic;
 using Dalrotix.Analysers.StructuredData.Parser;
 using Dalrotix.Analysers.StructuredData.SchemaOrg;
 using Dalrotix.Analysers.StructuredData.Validation;

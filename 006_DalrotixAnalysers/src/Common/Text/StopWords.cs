@@ -1,7 +1,6 @@
 using System.Collections.Frozen;
 using System.Runtime.CompilerServices;
 using System.Text;
-using Dalrotix.Common.Memory;
 
 namespace Dalrotix.Analysers.Common.Text
 {

@@ -4,6 +4,7 @@ using Serilog;
 using Dalrotix.Analysers.StructuredData.Validation;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Utilities;
+using Dalrotix.Core;
 
 namespace Dalrotix.Analysers.StructuredData.Parser;
 
@@ -548,7 +549,7 @@ public sealed class JsonLdParser(ILogger logger)
 	    finally
 	    {
 		    // The builder goes back to the pool even if AddType throws.
-		    ObjectPools.Return(sb);
+		    ObjectPools.StringBuilderPool.Return(sb);
 	    }
     }
     

@@ -553,11 +553,7 @@ public abstract class GoogleStructuredDataValidator : BaseValidator
             && Array.IndexOf(rule.Thing.Split('|'), "Text") < 0
             && Array.IndexOf(rule.Thing.Split('|'), "URL") < 0)
         {
-            // Required-ness lives in the rule, so derive the entity error's
-            // severity from it rather than hardcoding required.
-            property.Error = rule.Constraint == ValidationConstraint.Required
-                ? ErrorType.RequiredValueShouldBeEntity
-                : ErrorType.RecommendedValueShouldBeEntity;
+            property.Error = ErrorType.TextWhereEntityExpected;
         }
     }
 
@@ -590,14 +586,14 @@ public abstract class GoogleStructuredDataValidator : BaseValidator
         @object.AddMissingProperty(new StructuredDataProperty(@object)
         {
             Name = principleName,
-            Error = constraint == ValidationConstraint.Recommended ? ErrorType.RecommendedPropertyMissing : ErrorType.RequiredPropertyMissing,
+            Error = constraint == ValidationConstraint.Recommended ? ErrorType.RecommendedProperty : ErrorType.RequiredProperty,
         });
     }
 
     protected static void HasMultipleHighResolutionImages(StructuredDataObject @object)
     {
         // Objects of unknown format are not held to the image count.
-        if (@object.Format == StructuredDataFormat.Unknown)
+        if (!Enum.IsDefined(@object.Format))
         {
             return;
         }

@@ -1,4 +1,3 @@
-using Dalrotix.Analysers.StructuredData.Extraction;
 
 namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 

@@ -3,7 +3,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 public sealed class CarValidator : GoogleStructuredDataValidator
 {
     /// <summary>
-    /// Car has no rules and never gets an offer created automatically.
+    /// Car has no rules and is no Google feature.
     /// </summary>
-    public CarValidator() : base(name: "Car", autoCreateOffer: false) { }
+    public CarValidator() : base(name: "Car", isGoogleFeature: false) { }
 }

@@ -1,11 +1,11 @@
 namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 /// <summary>
-/// Course validator that also creates an offer automatically.
+/// Course validator, reported as a Google feature.
 /// </summary>
 public sealed class CourseValidator : GoogleStructuredDataValidator
 {
-    public CourseValidator() : base(TypeRules, "Course", autoCreateOffer: true) { }
+    public CourseValidator() : base(TypeRules, "Course", isGoogleFeature: true) { }
 
     private static readonly ValidatorProperty[] TypeRules =
     [

@@ -1,12 +1,12 @@
 namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 /// <summary>
-/// Dataset validator. It creates an offer automatically, and its distribution entries are checked
+/// Dataset validator, reported as a Google feature. Its distribution entries are checked
 /// as DataDownload.
 /// </summary>
 public sealed class DatasetValidator : GoogleStructuredDataValidator
 {
-    public DatasetValidator() : base(TypeRules, "Dataset", autoCreateOffer: true) { }
+    public DatasetValidator() : base(TypeRules, "Dataset", isGoogleFeature: true) { }
 
     private static readonly ValidatorProperty[] DistributionRules =
     [

@@ -1,5 +1,4 @@
 using System.Collections.Frozen;
-using Dalrotix.Analysers.StructuredData.Extraction;
 
 namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using Dalrotix.Analysers.StructuredData.Extraction;
 
 namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 

@@ -1,9 +1,11 @@
 // ReSharper disable InconsistentNaming
+using System.Globalization;
+
 namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 public sealed class LocalBusinessValidator : GoogleStructuredDataValidator
 {
-    public LocalBusinessValidator() : base(TypeRules, nameof(LocalBusiness), "Local Business", true)
+    public LocalBusinessValidator() : base(TypeRules, "LocalBusiness", "Local Business", true)
     {
     }
 
@@ -15,7 +17,7 @@ public sealed class LocalBusinessValidator : GoogleStructuredDataValidator
         Required("name"),
         Recommended("aggregateRating", "AggregateRating"),
         Recommended("geo", "GeoCoordinates", ValidateGeo),
-        Recommended("priceRange", validator: PriceRange),
+        Recommended("priceRange", validate: PriceRange),
         Recommended("telephone"),
         Recommended("url"),
         Recommended("openingHoursSpecification|openingHours", "OpeningHoursSpecification", ValidateOpeningHours),
@@ -110,7 +112,7 @@ public sealed class LocalBusinessValidator : GoogleStructuredDataValidator
         // Inside a Review only the reviewed-business subset applies, and the restaurant and menu
         // checks below are skipped by the early return.
         if (!string.IsNullOrEmpty(parentObject?.SchemaType) &&
-            parentObject.SchemaType.Equals(nameof(Review), StringComparison.OrdinalIgnoreCase))
+            parentObject.SchemaType.Equals("Review", StringComparison.OrdinalIgnoreCase))
         {
             // Must be reviewing a business thing.
             ClearRules();
@@ -144,12 +146,12 @@ public sealed class LocalBusinessValidator : GoogleStructuredDataValidator
             menu.Error = null;
         }
 
-        if (IsA(@object, nameof(Restaurant)))
+        if (IsA(@object, "Restaurant"))
         {
             AddValidatorProperty(RestaurantRule);
         }
 
-        if (IsA(@object, nameof(FoodEstablishment)))
+        if (IsA(@object, "FoodEstablishment"))
         {
             AddValidatorProperty(FoodEstablishmentRule);
         }

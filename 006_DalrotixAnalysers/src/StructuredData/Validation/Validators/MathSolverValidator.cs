@@ -2,7 +2,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 public sealed class MathSolverValidator : GoogleStructuredDataValidator
 {
-    public MathSolverValidator() : base(TypeRules, nameof(MathSolver), true)
+    public MathSolverValidator() : base(TypeRules, "MathSolver", true)
     {
     }
 
@@ -42,7 +42,7 @@ public sealed class MathSolverValidator : GoogleStructuredDataValidator
     protected override void ValidateObject(StructuredDataObject @object, StructuredDataObject? parentObject, bool isAmp,
         StructuredDataProperty? property)
     {
-        if (@object.SchemaTypesOrNull?.Contains(nameof(LearningResource)) is true)
+        if (@object.SchemaTypesOrNull?.Contains("LearningResource") is true)
         {
             AddMissingNestedRules(@object, LearningResourceRules);
         }

@@ -3,6 +3,6 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 /// <summary>
 /// Uses the shared software application rules under the MobileApplication type name.
 /// </summary>
-public sealed class MobileApplicationValidator() : SoftwareApplicationValidator(nameof(MobileApplication))
+public sealed class MobileApplicationValidator() : SoftwareApplicationValidator("MobileApplication")
 {
 }

@@ -2,7 +2,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 public sealed class MonetaryAmountValidator : GoogleStructuredDataValidator
 {
-    public MonetaryAmountValidator() : base(TypeRules, nameof(MonetaryAmount), default, false)
+    public MonetaryAmountValidator() : base(TypeRules, "MonetaryAmount", default, false)
     {
     }
 

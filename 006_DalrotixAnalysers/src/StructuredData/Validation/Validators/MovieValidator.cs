@@ -2,7 +2,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 public sealed class MovieValidator : GoogleStructuredDataValidator
 {
-    public MovieValidator() : base(TypeRules, nameof(Movie), true)
+    public MovieValidator() : base(TypeRules, "Movie", true)
     {
     }
 

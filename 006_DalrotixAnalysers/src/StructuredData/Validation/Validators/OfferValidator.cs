@@ -2,7 +2,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 public sealed class OfferValidator : GoogleStructuredDataValidator
 {
-    public OfferValidator() : base(TypeRules, nameof(Offer), default, false)
+    public OfferValidator() : base(TypeRules, "Offer", default, false)
     {
     }
 

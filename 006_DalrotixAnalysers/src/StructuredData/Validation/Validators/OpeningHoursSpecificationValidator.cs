@@ -3,7 +3,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 public sealed class OpeningHoursSpecificationValidator : GoogleStructuredDataValidator
 {
     public OpeningHoursSpecificationValidator() : base(TypeRules,
-        nameof(OpeningHoursSpecification), default, false)
+        "OpeningHoursSpecification", default, false)
     {
     }
 

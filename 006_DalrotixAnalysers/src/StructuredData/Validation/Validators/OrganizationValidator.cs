@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 public class OrganizationValidator : GoogleStructuredDataValidator
@@ -12,7 +14,7 @@ public class OrganizationValidator : GoogleStructuredDataValidator
     {
     }
 
-    public OrganizationValidator() : this(nameof(Organization))
+    public OrganizationValidator() : this("Organization")
     {
     }
 

@@ -1,9 +1,13 @@
+using System.Collections.Frozen;
+using System.Text.RegularExpressions;
+using Serilog;
+
 namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 public sealed class PaywalledContentValidator : GoogleStructuredDataValidator
 {
     public PaywalledContentValidator()
-        : base(TypeRules, nameof(PaywalledContent), "Subscription and Paywalled Content", true)
+        : base(TypeRules, "PaywalledContent", "Subscription and Paywalled Content", true)
     {
     }
 
@@ -83,7 +87,7 @@ public sealed class PaywalledContentValidator : GoogleStructuredDataValidator
                 var name = prop.Object.FindProperty("@type", StringComparison.Ordinal);
                 // An @type on a hasPart object must include WebPageElement; a missing @type is
                 // reported by the nested rules instead.
-                if (name is not null && prop.Object.TypeSubTypesOrNull?.Contains(nameof(WebPageElement)) is not true)
+                if (name is not null && prop.Object.TypeSubTypesOrNull?.Contains("WebPageElement") is not true)
                 {
                     name.Error = ErrorType.BreaksGoogleGuidelines;
                 }
@@ -146,7 +150,7 @@ public sealed class PaywalledContentValidator : GoogleStructuredDataValidator
 
             // A type chain whose first entry is CreativeWork is accepted even if no listed type
             // appears in it.
-            if (subTypes[0].Equals(nameof(CreativeWork), StringComparison.Ordinal))
+            if (subTypes[0].Equals("CreativeWork", StringComparison.Ordinal))
             {
                 return true;
             }

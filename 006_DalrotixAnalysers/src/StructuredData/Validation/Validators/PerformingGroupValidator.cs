@@ -2,7 +2,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 public sealed class PerformingGroupValidator : GoogleStructuredDataValidator
 {
-    public PerformingGroupValidator() : base(TypeRules, nameof(PerformingGroup), default, false)
+    public PerformingGroupValidator() : base(TypeRules, "PerformingGroup", default, false)
     {
     }
 

@@ -3,7 +3,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 
 public sealed class PersonValidator : GoogleStructuredDataValidator
 {
-    public PersonValidator() : base(TypeRules, nameof(Person), default, false)
+    public PersonValidator() : base(TypeRules, "Person", default, false)
     {
     }
 
@@ -11,14 +11,12 @@ public sealed class PersonValidator : GoogleStructuredDataValidator
     [
         new()
         {
-            // Names come from the Person type, so renaming its members changes the property names
-            // checked.
-            Name = nameof(Person.name),
+            Name = "name",
             Constraint = ValidationConstraint.Required
         },
         new()
         {
-            Name = nameof(Person.sameAs),
+            Name = "sameAs",
             Constraint = ValidationConstraint.Recommended
         }
     ];

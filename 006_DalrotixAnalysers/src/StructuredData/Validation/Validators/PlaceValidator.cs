@@ -3,4 +3,4 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 /// <summary>
 /// No type rules of its own; a Place is validated with the base checks only.
 /// </summary>
-public sealed class PlaceValidator() : GoogleStructuredDataValidator(nameof(Place), default, false);
+public sealed class PlaceValidator() : GoogleStructuredDataValidator("Place", default, false);

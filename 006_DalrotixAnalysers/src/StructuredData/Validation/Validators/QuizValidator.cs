@@ -3,7 +3,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 public sealed class QuizValidator : GoogleStructuredDataValidator
 {
     public QuizValidator()
-        : base(TypeRules, "Quiz", "Education Q&A", isTopLevel: true)
+        : base(TypeRules, "Quiz", "Education Q&A", isGoogleFeature: true)
     {
     }
 

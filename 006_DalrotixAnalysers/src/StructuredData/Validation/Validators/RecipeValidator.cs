@@ -9,7 +9,7 @@ public sealed class RecipeValidator : GoogleStructuredDataValidator
     private const int MaxSectionDepth = 8;
 
     public RecipeValidator()
-        : base(TypeRules, "Recipe", isTopLevel: true)
+        : base(TypeRules, "Recipe", isGoogleFeature: true)
     {
     }
 

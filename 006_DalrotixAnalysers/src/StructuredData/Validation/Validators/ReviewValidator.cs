@@ -3,7 +3,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 public sealed class ReviewValidator : GoogleStructuredDataValidator
 {
     public ReviewValidator()
-        : base(TypeRules, "Review", "Review Snippet", isTopLevel: true)
+        : base(TypeRules, "Review", "Review Snippet", isGoogleFeature: true)
     {
     }
 

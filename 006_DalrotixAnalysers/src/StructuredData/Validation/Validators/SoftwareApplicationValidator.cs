@@ -11,7 +11,7 @@ public class SoftwareApplicationValidator : GoogleStructuredDataValidator
     /// Public so subtypes of SoftwareApplication can reuse these rules under their own type name.
     /// </summary>
     public SoftwareApplicationValidator(string name)
-        : base(TypeRules, name, "Software App", isTopLevel: true)
+        : base(TypeRules, name, "Software App", isGoogleFeature: true)
     {
     }
 

@@ -3,7 +3,7 @@ namespace Dalrotix.Analysers.StructuredData.Validation.Validators;
 public sealed class SpeakableValidator : GoogleStructuredDataValidator
 {
     public SpeakableValidator()
-        : base(TypeRules, "SpeakableSpecification", "Speakable", isTopLevel: true)
+        : base(TypeRules, "SpeakableSpecification", "Speakable", isGoogleFeature: true)
     {
     }
 
