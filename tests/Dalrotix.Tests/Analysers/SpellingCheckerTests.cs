@@ -1,0 +1,31 @@
+using Dalrotix.Analysers.SpellChecker;
+using Dalrotix.Core.Html;
+using Dalrotix.HtmlParser.TextExtraction;
+using Xunit;
+
+namespace Dalrotix.Tests.Analysers;
+
+public class SpellingCheckerTests
+{
+    [Fact]
+    public void Misspelt_words_are_found_in_title_description_and_body_with_the_shipped_english_dictionary()
+    {
+        var documents = new PageHtmlDocuments(Serilog.Core.Logger.None, PageHtmlDocuments.GetHtmlParserOptions(parseFullDocument: true));
+        documents.AddResponseAndRenderedHtml("<html lang=\"en-GB\"><body><main><p>This recipie makes a lovely cake for the whole family.</p></main></body></html>");
+        var text = new TextExtractor(Serilog.Core.Logger.None, new TextExtractorOptions()).ExtractText(documents.HtmlDocument).Text;
+
+        using var checker = new SpellingChecker(Serilog.Core.Logger.None, new SpellingCheckerOptions());
+        var result = checker.Check(new SpellCheckerDocument
+        {
+            LanguageCode = "en-GB",
+            Title = "Teh best cake",
+            MetaDescription = "A simple cake recipe",
+            Text = text
+        });
+
+        Assert.Equal(["Teh", "recipie"], result.SpellingErrors!.Select(e => e.Word).Order(StringComparer.Ordinal));
+        Assert.Equal(1, result.TitleSpellingErrors);
+        Assert.Equal(0, result.DescriptionSpellingErrors);
+        Assert.Equal(1, result.BodySpellingErrors);
+    }
+}
