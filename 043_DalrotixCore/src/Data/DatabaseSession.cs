@@ -2,10 +2,9 @@ namespace Dalrotix.Core.Data;
 
 using System.Collections.Concurrent;
 using System.Data;
-using CommonLibs.Utility;
-using Dapper;
+using global::Dapper;
 using Microsoft.Data.Sqlite;
-using Monitoring.Logging;
+using Dalrotix.Monitoring.Logging;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.IO;
 using Dalrotix.Common.Logging;
@@ -720,7 +719,7 @@ public abstract class DatabaseSession : IDatabaseSession
         }
 
         // Permissions are applied on every call, including when the file already exists.
-        FilePermissions.Set(databasePath, FilePermissionMode.AllUsers);
+        FilePermissions.Set(databasePath, FilePermissionMode.Default0777);
 
         return databasePath;
     }

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using Dapper;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.ScheduledAudits;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.Scheduling.Commands
 {

@@ -2,8 +2,8 @@ namespace Dalrotix.Common.Configuration;
 
 /// <summary>
 /// The Dalrotix backend this install talks to: its name is the process's environment type; the
-/// addresses are those of the production backend that the rest of the code names
-/// (mcp.dalrotix.com for MCP auth and relay, dalrotix.com for the desktop API).
+/// addresses of its licensing API, MCP auth server and relay are settings (environment variable
+/// <c>Dalrotix__Backend__&lt;Name&gt;</c>) that fall back to the production backend.
 /// </summary>
 public static class BackendEnvironment
 {
@@ -11,15 +11,21 @@ public static class BackendEnvironment
 
     public static bool IsProduction => EnvironmentTypeHelper.GetEnvironmentType() == EnvironmentType.Production;
 
-    public const string DesktopApiBaseUrl = "https://dalrotix.com/";
+    public static string DesktopApiBaseUrl => Setting(nameof(DesktopApiBaseUrl), "https://dalrotix.com/");
 
-    public const string McpAuthBaseUrl = "https://mcp.dalrotix.com/";
+    public static string McpAuthBaseUrl => Setting(nameof(McpAuthBaseUrl), "https://mcp.dalrotix.com/");
 
-    public const string McpIssuer = "https://mcp.dalrotix.com/";
+    public static string McpIssuer => Setting(nameof(McpIssuer), "https://mcp.dalrotix.com/");
 
-    public const string McpAudience = "https://mcp.dalrotix.com/mcp";
+    public static string McpAudience => Setting(nameof(McpAudience), "https://mcp.dalrotix.com/mcp");
 
-    public const string McpHostSuffix = ".mcp.dalrotix.com";
+    /// <summary>The dot-prefixed DNS suffix of the relay's public MCP hosts.</summary>
+    public static string McpHostSuffix => Setting(nameof(McpHostSuffix), ".mcp.dalrotix.com");
 
-    public const string RelayWebSocketBaseUrl = "wss://mcp.dalrotix.com/";
+    public static string RelayWebSocketBaseUrl => Setting(nameof(RelayWebSocketBaseUrl), "wss://mcp.dalrotix.com/");
+
+    private static string Setting(string name, string productionValue)
+        => Environment.GetEnvironmentVariable("Dalrotix__Backend__" + name) is { Length: > 0 } value
+            ? value
+            : productionValue;
 }

@@ -35,6 +35,25 @@ public static partial class StringExtensions
         return value?.Trim().ToLowerInvariant() is "true" or "1" or "yes" or "on";
     }
 
+    public static decimal ToInvariantCultureDecimal(this string? value) => value.ToDecimal();
+
+    /// <summary>Whitespace runs become one space and the ends are trimmed.</summary>
+    public static string FilterWhiteSpaces(this string? value) => value.ConvertWhitespaceToSpaces().Trim();
+
+    /// <summary>Keeps letters, digits, spaces, '-', '_' and '.'; drops every other character.</summary>
+    public static string RemoveSpecialCharacters(this string? value)
+    {
+        return string.IsNullOrEmpty(value) ? string.Empty : new string(value.Where(c => char.IsLetterOrDigit(c) || c is ' ' or '-' or '_' or '.').ToArray());
+    }
+
+    /// <summary>Seconds since 1970-01-01 UTC.</summary>
+    public static long ToEpochTime(this DateTime value) => new DateTimeOffset(value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(value, DateTimeKind.Utc) : value).ToUnixTimeSeconds();
+
+    /// <summary>The UTC time the given seconds since 1970-01-01 UTC stand for.</summary>
+    public static DateTime ToDateTimeFromEpoch(this double seconds) => DateTime.UnixEpoch.AddSeconds(seconds);
+
+    public static DateTime ToDateTimeFromEpoch(this long seconds) => DateTime.UnixEpoch.AddSeconds(seconds);
+
     public static string ToYesOrNoString(this bool value) => value ? "Yes" : "No";
 
     public static string ToYesOrNoString(this bool? value) => value == true ? "Yes" : "No";
@@ -68,18 +87,21 @@ public static partial class StringExtensions
         }
     }
 
+    [GeneratedRegex(@"(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])")]
+    private static partial Regex CamelCaseBoundary();
+
+    [GeneratedRegex(@"[\s\u00A0]+")]
+    private static partial Regex WhitespaceRun();
+}
+
+public static class HttpStatusCodeExtensions
+{
     /// <summary>2xx.</summary>
     public static bool IsOk(this HttpStatusCode statusCode) => (int)statusCode is >= 200 and <= 299;
 
     public static bool IsOk(this HttpStatusCode? statusCode) => statusCode.HasValue && statusCode.Value.IsOk();
 
     public static bool IsOk(this int statusCode) => statusCode is >= 200 and <= 299;
-
-    [GeneratedRegex(@"(?<=[a-z0-9])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])")]
-    private static partial Regex CamelCaseBoundary();
-
-    [GeneratedRegex(@"[\s\u00A0]+")]
-    private static partial Regex WhitespaceRun();
 }
 
 public static class StringBuilderExtensions
@@ -100,4 +122,29 @@ public static class StringBuilderExtensions
 
         return builder;
     }
+
+    /// <summary>Removes a trailing '&amp;', as left by query building.</summary>
+    public static StringBuilder TrimAmpersand(this StringBuilder builder)
+    {
+        if (builder.Length > 0 && builder[^1] == '&')
+        {
+            builder.Length--;
+        }
+
+        return builder;
+    }
+
+    /// <summary>Lower-cases the builder's text in place (invariant culture).</summary>
+    public static StringBuilder ToLower(this StringBuilder builder)
+    {
+        for (var i = 0; i < builder.Length; i++)
+        {
+            builder[i] = char.ToLowerInvariant(builder[i]);
+        }
+
+        return builder;
+    }
+
+    /// <summary>Gives a builder taken from ObjectPools.StringBuilderPool back to the pool.</summary>
+    public static void Return(this StringBuilder builder) => Dalrotix.Core.ObjectPools.StringBuilderPool.Return(builder);
 }
