@@ -498,7 +498,7 @@ public sealed class JsonLdParser(ILogger logger)
 			    {
 				    // Duplicates are detected after cleaning and without regard to case, so
 				    // "Course" and "course " count once.
-				    var cleaned = schemaType.AsSpan().RemoveSpecialCharacters().Trim().ToString();
+				    var cleaned = schemaType.RemoveSpecialCharacters().Trim();
 				    if (!types.Contains(cleaned, StringComparer.OrdinalIgnoreCase))
 					    types.Add(cleaned);
 			    }
