@@ -9,6 +9,7 @@ using Dalrotix.HtmlParser.Abstractions;
 using Dalrotix.HtmlParser.Abstractions.Dom;
 using Dalrotix.HtmlParser.Dom;
 using Dalrotix.HtmlParser.QueryExtensions;
+using static Dalrotix.Core.ObjectPools;
 
 namespace Dalrotix.Analysers.Html;
 
