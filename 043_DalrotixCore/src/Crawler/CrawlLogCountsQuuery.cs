@@ -1,6 +1,7 @@
 using System.Data;
 using Dapper;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.Crawler
 {

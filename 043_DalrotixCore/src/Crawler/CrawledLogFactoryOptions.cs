@@ -33,14 +33,14 @@ namespace Dalrotix.Core.Crawler
             // crawl and host.
             var pageSchedulerCacheType = PageSchedulerCacheType.InMemory; // default to in-memory
             // When a database cache is allowed, FrontierSqlite is kept only if the crawl asked for
-            // it. Any other requested type becomes WebsitePageIndex.
+            // it. Any other requested type becomes Sqlite.
             if (WebsiteAuditFeatures.Features(websiteAuditCrawl)
                 .CanUseDatabaseCache(isCloud))
             {
                 // use site website PageIndex (Frontier) or cache
                 pageSchedulerCacheType = websiteAuditCrawl.CacheType == PageSchedulerCacheType.FrontierSqlite ? 
                     PageSchedulerCacheType.FrontierSqlite : 
-                    PageSchedulerCacheType.WebsitePageIndex;
+                    PageSchedulerCacheType.Sqlite;
             }
 
             return new CrawledLogFactoryOptions

@@ -1,5 +1,6 @@
 using Dapper;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Utilities;
 using System.Data;
 using System.Linq;

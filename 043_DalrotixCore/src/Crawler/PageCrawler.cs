@@ -583,9 +583,9 @@ namespace Dalrotix.Core.Crawler
             if (_rateLimitObserver is not null)
             {
                 // The Start URI fast path only opens a new attempt when the gate advises
-                // StartCandidate. Otherwise the dispatcher picks up the work later.
+                // AdmitOrdinary. Otherwise the dispatcher picks up the work later.
                 var advice = _rateLimitObserver.NextDispatch();
-                if (advice.Action != RateLimitDispatchAction.StartCandidate)
+                if (advice.Action != RateLimitDispatchAction.AdmitOrdinary)
                 {
                     Logger.Information(
                         "Start URI fast path skipped; recovery gate advises {DispatchAction} (state {RecoveryState})",

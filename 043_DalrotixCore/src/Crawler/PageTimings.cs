@@ -4,7 +4,6 @@ using Dalrotix.Core.Data;
 using Dalrotix.Core.WebsiteAuditor.ExcludedUrls;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps;
-using Dalrotix.Core.WebsiteAuditor.Sitemaps.Diagnostics;
 
 namespace Dalrotix.Core.Crawler
 {

@@ -9,6 +9,7 @@ using Dalrotix.Common;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Crawler.Command;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.Processing;
 
@@ -464,6 +465,47 @@ namespace Dalrotix.Core.Crawler
 
             _remaining = 0;
             _processed = 0;
+        }
+
+        // IProcessScheduler names the counters this scheduler keeps as Total, Remaining and Processed.
+        int IProcessScheduler.TotalUrls { get => Total; set => Total = value; }
+
+        int IProcessScheduler.UrlsRemaining => Remaining;
+
+        int IProcessScheduler.TotalUrlsCrawled => Processed;
+
+        /// <summary>
+        /// Refills the in-memory queue from the database when it is empty, as GetNext does, without handing a page
+        /// out. Returns whether a page is queued.
+        /// </summary>
+        public bool Fill(int crawlDepth = 0)
+        {
+            lock (Locker)
+            {
+                if (PagesToCrawl.Count == 0 && !IsCancelled)
+                {
+                    SaveInMemoryToPagesToDatabase();
+                    var pagesToCrawl = _databaseSession.Query(new FetchPagesToCrawlQuery(crawlDepth));
+                    Remaining = pagesToCrawl.Remaining;
+                    if (pagesToCrawl.Crawled > 0)
+                    {
+                        Processed = pagesToCrawl.Crawled;
+                    }
+
+                    if (pagesToCrawl.Remaining > 0)
+                    {
+                        _databaseSession.Execute(new DeletePagesToCrawlCommand(pagesToCrawl.Pages));
+                        _databaseSession.Execute(new DeletePageToCrawlQueueCommand());
+                        _databaseSession.Execute(new InsertPageToCrawlQueueCommand(pagesToCrawl.Pages));
+                        foreach (var pageToCrawl in pagesToCrawl.Pages)
+                        {
+                            PagesToCrawl.Enqueue(pageToCrawl);
+                        }
+                    }
+                }
+
+                return PagesToCrawl.Count > 0;
+            }
         }
 
         public void Finished()

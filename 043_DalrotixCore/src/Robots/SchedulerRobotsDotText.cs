@@ -1,12 +1,10 @@
 using System.ComponentModel.DataAnnotations;
 using System.Collections.Concurrent;
 using Serilog;
-using Dalrotix.Core.Exceptions;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Commands;
 using Dalrotix.Robotstxt;
 using Dalrotix.Common;
-using Dalrotix.Common.Extensions.Net;
 using Dalrotix.Common.Logging;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;

@@ -9,5 +9,5 @@ public static class PageSchedulerCacheTypeExtensions
     /// Returns true when the cache type uses database-backed storage for scheduled URLs.
     /// </summary>
     public static bool IsDatabaseBacked(this PageSchedulerCacheType cacheType)
-        => cacheType is PageSchedulerCacheType.UrlResourceList or PageSchedulerCacheType.DurableQueue;
+        => cacheType is PageSchedulerCacheType.Sqlite or PageSchedulerCacheType.FrontierSqlite;
 }

@@ -71,12 +71,12 @@ public sealed class InMemoryRateLimitRetryStore : IRateLimitRetryStore
 			r => r with { State = RateLimitRetryState.ResultPendingCommit, LastResponseSummary = lastResponseSummary });
 
 	/// <summary>
-	/// Resolved is reachable only from ResultPendingCommit or Committing, and only by the attempt
+	/// Resolved is reachable only from ResultPendingCommit (or again from Resolved), and only by the attempt
 	/// id that owns the record.
 	/// </summary>
 	public ValueTask<bool> TryMarkResolvedAsync(RateLimitRetryKey key, Guid attemptId, CancellationToken cancellationToken) =>
 		TransitionAsync(key, attemptId, RateLimitRetryState.Resolved,
-			r => r.AttemptId is { } id && id == attemptId && r.State is RateLimitRetryState.ResultPendingCommit or RateLimitRetryState.Committing,
+			r => r.AttemptId is { } id && id == attemptId && r.State is RateLimitRetryState.ResultPendingCommit or RateLimitRetryState.Resolved,
 			r => r with { State = RateLimitRetryState.Resolved });
 
 	public ValueTask<RateLimitRetryDescriptor> GetAsync(RateLimitRetryKey key, CancellationToken cancellationToken)

@@ -10,6 +10,6 @@ namespace Dalrotix.Core.Crawler.RateLimiting;
 /// <param name="WaitFor">Optional wait interval when the action is a wait or drain.</param>
 public sealed record RateLimitDispatchAdvice(
     RateLimitDispatchAction Action,
-    RateLimitAttemptCandidate Candidate,
-    TimeSpan? WaitFor
+    RateLimitAttemptCandidate Candidate = null,
+    TimeSpan? WaitFor = null
 );

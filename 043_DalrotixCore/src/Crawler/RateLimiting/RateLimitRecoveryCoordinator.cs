@@ -732,7 +732,7 @@ public sealed partial class RateLimitRecoveryCoordinator : IDisposable
             case RateLimitRecoveryState.TerminalRequested or RateLimitRecoveryState.Paused or RateLimitRecoveryState.FinishedEarly:
                 return new RateLimitDispatchAdvice(RateLimitDispatchAction.Stop);
             case RateLimitRecoveryState.Draining or RateLimitRecoveryState.Probing:
-                return new RateLimitDispatchAdvice(RateLimitDispatchAction.WaitForFreeze);
+                return new RateLimitDispatchAdvice(RateLimitDispatchAction.Wait);
             case RateLimitRecoveryState.CoolingDown:
                 // CoolingDown with no eligible entry waits for the earliest not-before instead of
                 // probing.
@@ -740,24 +740,24 @@ public sealed partial class RateLimitRecoveryCoordinator : IDisposable
                 {
                     return OldestEligibleLocked(now) is { } next
                         ? new RateLimitDispatchAdvice(RateLimitDispatchAction.AdmitProbe, next.ToCandidate())
-                        : new RateLimitDispatchAdvice(RateLimitDispatchAction.Wait, WaitDelay: WaitForEarliestNotBeforeLocked(now));
+                        : new RateLimitDispatchAdvice(RateLimitDispatchAction.Wait, WaitFor: WaitForEarliestNotBeforeLocked(now));
                 }
 
                 return new RateLimitDispatchAdvice(
-                    RateLimitDispatchAction.WaitForFreeze,
-                    WaitDelay: _eligibleAt is { } wait ? Max(TimeSpan.Zero, wait - now) : null);
+                    RateLimitDispatchAction.Wait,
+                    WaitFor: _eligibleAt is { } wait ? Max(TimeSpan.Zero, wait - now) : null);
         }
 
         if (!RampAllowsStartLocked(now))
         {
             return new RateLimitDispatchAdvice(
                 RateLimitDispatchAction.Wait,
-                WaitDelay: _overlayActive && now < _nextStartAllowed ? _nextStartAllowed - now : null);
+                WaitFor: _overlayActive && now < _nextStartAllowed ? _nextStartAllowed - now : null);
         }
 
         var entry = OldestEligibleLocked(now);
         return entry is null
-            ? new RateLimitDispatchAdvice(RateLimitDispatchAction.Idle)
+            ? new RateLimitDispatchAdvice(RateLimitDispatchAction.AdmitOrdinary)
             : new RateLimitDispatchAdvice(RateLimitDispatchAction.AdmitRetry, entry.ToCandidate());
     }
 
@@ -1044,6 +1044,40 @@ public sealed partial class RateLimitRecoveryCoordinator : IDisposable
         }
 
         RearmTimerLocked(now);
+    }
+
+    /// <summary>
+    /// Ends the drain once nothing is in flight. The shared floor is the initial cooldown doubled for each further
+    /// round (capped), raised to the latest Retry-After deadline of the drain, plus jitter from this boundary; the
+    /// crawl then cools down until a probe may go. A beyond-budget header or floor requests the terminal action.
+    /// </summary>
+    private void CompleteDrainLocked(TimeSpan now)
+    {
+        if (_headerBeyondBudget)
+        {
+            RequestTerminalLocked("RetryAfterBeyondBudget", now);
+            return;
+        }
+
+        var doublings = Math.Clamp(_consecutiveRounds - 1, 0, MaxDoublingExponent);
+        var cooldown = TimeSpan.FromTicks(Math.Min(_policy.InitialCooldown.Ticks << doublings, MaxFallbackDelay.Ticks));
+        var floor = Max(SaturatingAdd(now, cooldown), _headerDeadline ?? now);
+        _eligibleAt = Max(SaturatingAdd(floor, _jitter.Sample(MaxJitter)), EarliestNotBeforeLocked() ?? now);
+
+        if (_debt.Count == 0)
+        {
+            // The round's 429s were all accepted as URI-terminal: nothing to probe, resume with the ramped overlay.
+            EnterRecoveringLocked(now, "Recovered");
+            return;
+        }
+
+        if (_eligibleAt >= _budgetDeadline)
+        {
+            RequestTerminalLocked("NextEligibleBeyondBudget", now);
+            return;
+        }
+
+        SetStateLocked(RateLimitRecoveryState.CoolingDown, "CoolingDown", now);
     }
 
     /// <summary>Starts a new freeze round, counting it and opening the session budget if needed.</summary>
@@ -1414,7 +1448,7 @@ public sealed partial class RateLimitRecoveryCoordinator : IDisposable
 
     private static RateLimitOutcomeReport ReportFor(RateLimitOutcomeDisposition disposition, AdmissionLease lease)
     {
-        return new RateLimitOutcomeReport(disposition, lease.Key, lease.AttemptNumber);
+        return new RateLimitOutcomeReport(disposition, lease.Key, lease.AttemptNumber, 0, 0, null, null);
     }
 
     private static RateLimitOutcomeReport Report(RateLimitOutcomeDisposition disposition, RetryEntry entry)
@@ -1532,10 +1566,10 @@ public sealed partial class RateLimitRecoveryCoordinator : IDisposable
             ReasonCode: _reasonCode,
             RawRateLimitCount: _rawRateLimitCount,
             AbandonedByCapCount: _abandonedByCapCount,
-            MaxRounds: _policy.MaxConsecutiveRounds,
+            MaxConsecutiveRounds: _policy.MaxConsecutiveRounds,
             ExhaustionAction: _policy.ExhaustionAction.ToString(),
-            InitialCooldownSec: (int)_policy.InitialCooldown.TotalSeconds,
-            MaxRecoverySec: (int)_policy.MaxRecovery.TotalSeconds,
+            InitialCooldownSeconds: (int)_policy.InitialCooldown.TotalSeconds,
+            MaxRecoverySeconds: (int)_policy.MaxRecovery.TotalSeconds,
             MaxAttemptsPerUrl: _policy.MaxAttemptsPerUrl);
     }
 

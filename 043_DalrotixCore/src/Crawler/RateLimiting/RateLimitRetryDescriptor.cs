@@ -29,9 +29,9 @@ public sealed record RateLimitRetryDescriptor
     public string? RedirectChainSummary { get; init; }
 
     /// <summary>
-    /// A new descriptor starts as Discovered unless an initializer sets another state.
+    /// A new descriptor starts as Pending unless an initializer sets another state.
     /// </summary>
-    public RateLimitRetryState State { get; init; } = RateLimitRetryState.Discovered;
+    public RateLimitRetryState State { get; init; } = RateLimitRetryState.Pending;
 
     public Guid? AttemptId { get; init; }
 

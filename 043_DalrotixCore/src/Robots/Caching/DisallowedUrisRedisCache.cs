@@ -104,7 +104,7 @@ public sealed class DisallowedUrisRedisCache : IDisallowedUrisCache, IDisposable
         }
     }
 
-    public (bool wasDisallowed, string? rule) IsDisallowed(long uriHash)
+    public (bool IsDisallowed, string? DisallowedRule) IsDisallowed(long uriHash)
     {
         try
         {

@@ -115,7 +115,7 @@ public sealed class DisallowedUrisSqliteCache : IDisallowedUrisCache, IDisposabl
         }
     }
 
-    public (bool disallowed, string? rule) IsDisallowed(long uriHash)
+    public (bool IsDisallowed, string? DisallowedRule) IsDisallowed(long uriHash)
     {
         if (_disposed)
         {

@@ -8,7 +8,7 @@ public interface IDisallowedUrisCache : IDisposable
     /// Returns whether the hash is disallowed together with a string, presumably the matching
     /// disallow rule.
     /// </summary>
-    public (bool, string) IsDisallowed(long uriHash);
+    public (bool IsDisallowed, string DisallowedRule) IsDisallowed(long uriHash);
     public bool IsDisallowedFast(long uriHash);
     /// <summary>
     /// Callers key entries by a precomputed URL hash; lookups use the same hash.
