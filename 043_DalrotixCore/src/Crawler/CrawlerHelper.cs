@@ -1,5 +1,4 @@
 using Dalrotix.Configuration.Crawler;
-using Dalrotix.Core.Services;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Abstractions.Crawler;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
@@ -98,8 +97,8 @@ public static class CrawlerHelper
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
         var limits = StaticServiceProvider.Common.CrawlerLimitsClient.GetLimits(settings.LicenseType);
         
-        // Any type other than Html falls through to the Chrome instance limit.
-        if (crawlerType == CrawlerType.Html)
+        // Any type other than Bot falls through to the Chrome instance limit.
+        if (crawlerType == CrawlerType.Bot)
         {
             return limits.MaximumHtmlThreads;
         }
@@ -112,7 +111,7 @@ public static class CrawlerHelper
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
         var limits = StaticServiceProvider.Common.CrawlerLimitsClient.GetLimits(settings.LicenseType);
 
-        if (crawlerType == CrawlerType.Html)
+        if (crawlerType == CrawlerType.Bot)
         {
             return limits.MaximumHtmlUrlsPerSecond;
         }
@@ -124,7 +123,7 @@ public static class CrawlerHelper
     /// Licence limit minus threads already running; this can be zero or negative when running
     /// threads reach or pass the limit.
     /// </summary>
-    public static int MaximumThreadsAvailable(IMainDatabaseSession mainDatabaseSession, CrawlerType crawlerType = CrawlerType.Html)
+    public static int MaximumThreadsAvailable(IMainDatabaseSession mainDatabaseSession, CrawlerType crawlerType = CrawlerType.Bot)
     {
         var allowThreads = MaximumThreads(crawlerType);
 

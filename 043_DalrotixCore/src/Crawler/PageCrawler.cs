@@ -27,7 +27,6 @@ using Dalrotix.Core.Logging;
 using Dalrotix.Core.ObjectPooling;
 using Dalrotix.Core.Processors.WebsiteAuditor;
 using Dalrotix.Core.Robots;
-using Dalrotix.Core.Services;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Links;

@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Threading;
-using Dalrotix.WebsiteAuditor.Contracts.Exceptions;
 using Serilog;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Utilities;

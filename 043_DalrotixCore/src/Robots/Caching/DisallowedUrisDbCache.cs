@@ -11,6 +11,7 @@ using Dalrotix.Data.Cqrs.Commands;
 using Dalrotix.Data.Cqrs.Queries;
 using Dalrotix.Data.Sqlite;
 using SqliteConnection = Microsoft.Data.Sqlite.SqliteConnection;
+using SqliteConnectionPool = Dalrotix.Data.Sqlite.SqliteConnectionPool;
 
 namespace Dalrotix.Core.Robots.Caching;
 
