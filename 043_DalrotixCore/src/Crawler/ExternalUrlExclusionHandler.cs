@@ -1,4 +1,4 @@
-using Dalrotix.Core.Configuration;
+using Dalrotix.Configuration;
 using System;
 using System.Collections.Generic;
 using Dalrotix.Common.Extensions;

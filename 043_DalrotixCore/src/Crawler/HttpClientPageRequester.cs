@@ -18,7 +18,7 @@ using Dalrotix.Core.ObjectPooling;
 namespace Dalrotix.Core.Crawler
 {
     /// <summary>
-    /// Temporary class being developed to replace retired WebRequester class. Uses HttpClientBuilder which wraps HttpClient
+    /// Temporary class being developed to replace retired WebRequester class. Uses HttpRequestBuilder which wraps HttpClient
     /// to fulfill old crawler API contract. 
     /// </summary>
     public sealed class HttpClientPageRequester : IPageRequester
@@ -55,7 +55,7 @@ namespace Dalrotix.Core.Crawler
         private readonly Serilog.ILogger _logger;
         private readonly IWebsiteAuditorConfiguration _config;
         private readonly IWebContentExtractor _extractor;
-        private readonly HttpClientBuilder _httpClientRequestBuilder;
+        private readonly HttpRequestBuilder _httpClientRequestBuilder;
 
         // Concurrency tracking
         private int _activeInternalRequests;
@@ -86,7 +86,7 @@ namespace Dalrotix.Core.Crawler
             _config = config;
             // Without an explicit credential scope, the audit scope is built from config. Request
             // building and both HttpClient instances come from this builder.
-            _httpClientRequestBuilder = new HttpClientBuilder(config, credentialScope ?? CrawlCredentialScope.ForAudit(config, _logger));
+            _httpClientRequestBuilder = new HttpRequestBuilder(config, credentialScope ?? CrawlCredentialScope.ForAudit(config, _logger));
             // Without an injected extractor, a default is built with the HTML parser options from
             // config.
             _extractor = contentExtractor ?? new WebContentExtractor(_logger, PageHtmlDocuments.GetHtmlParserOptions(config), RepeatedEventLog.For(config));

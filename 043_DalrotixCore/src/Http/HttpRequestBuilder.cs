@@ -35,6 +35,12 @@ namespace Dalrotix.Core.Http
         // Public callback for SSL validation
         public Action<X509Certificate2, X509Chain, SslPolicyErrors> SslCertificateValidation;
 
+        /// <summary>The client for the audited site's own URLs; HttpClientPageRequester sends through it directly.</summary>
+        internal HttpClient InternalUrlHttpClientClient => _internalHttpClient;
+
+        /// <summary>The client for external URLs.</summary>
+        internal HttpClient ExternalUrlHttpClient => _externalHttpClient;
+
         internal HttpRequestBuilder(IWebRequesterConfig config, CrawlCredentialScope credentialScope = null, HttpRequestBuilderOptions options = null, ILogger logger = null)
         {
             _config = config;

@@ -46,7 +46,7 @@ namespace Dalrotix.Core.Robots
             var host = rootUri.IsAbsoluteUri ? rootUri.Host : null;
             try
             {
-                var config = new RedirectOverrideRequestConfig(configuration, followRedirects: true, MaxRedirects);
+                var config = new RedirectOverrideRequestConfig(configuration, autoRedirects: true, MaxRedirects);
                 var response = Fetch(requestUri, config);
 
                 // This is set before the exception check so a timeout is reported even though null

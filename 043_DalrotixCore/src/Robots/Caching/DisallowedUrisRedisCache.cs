@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using Polly;
 using Polly.Retry;
-using Dalrotix.WebsiteAuditor.Application;
 using StackExchange.Redis;
 using ILogger = Serilog.ILogger;
 
