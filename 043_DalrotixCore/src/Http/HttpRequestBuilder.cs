@@ -812,7 +812,7 @@ namespace Dalrotix.Core.Http
                 !string.IsNullOrEmpty(_config.HttpPassword))
             {
                 // NTLM needs a challenge-response handshake; it cannot ride a header.
-                if (_config.HttpAuthType == HttpAuthType.NTLM)
+                if (_config.HttpAuthType == HttpAuthType.Ntlm)
                 {
                     _logger.Warning("NTLM authentication requires HttpClientHandler configuration during client creation for {Url}", uri);
                     return;
