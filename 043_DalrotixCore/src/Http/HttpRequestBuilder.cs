@@ -35,6 +35,12 @@ namespace Dalrotix.Core.Http
         // Public callback for SSL validation
         public Action<X509Certificate2, X509Chain, SslPolicyErrors> SslCertificateValidation;
 
+        /// <summary>The client for the audited site's own URLs; HttpClientPageRequester sends through it directly.</summary>
+        internal HttpClient InternalUrlHttpClientClient => _internalHttpClient;
+
+        /// <summary>The client for external URLs.</summary>
+        internal HttpClient ExternalUrlHttpClient => _externalHttpClient;
+
         internal HttpRequestBuilder(IWebRequesterConfig config, CrawlCredentialScope credentialScope = null, HttpRequestBuilderOptions options = null, ILogger logger = null)
         {
             _config = config;
@@ -806,7 +812,7 @@ namespace Dalrotix.Core.Http
                 !string.IsNullOrEmpty(_config.HttpPassword))
             {
                 // NTLM needs a challenge-response handshake; it cannot ride a header.
-                if (_config.HttpAuthType == HttpAuthType.NTLM)
+                if (_config.HttpAuthType == HttpAuthType.Ntlm)
                 {
                     _logger.Warning("NTLM authentication requires HttpClientHandler configuration during client creation for {Url}", uri);
                     return;

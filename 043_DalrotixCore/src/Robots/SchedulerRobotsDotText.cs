@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.Collections.Concurrent;
 using Serilog;
-using Dalrotix.Core.Exceptions;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Commands;
 using Dalrotix.Robotstxt;

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using Polly;
 using Polly.Retry;
-using Dalrotix.WebsiteAuditor.Application;
 using StackExchange.Redis;
 using ILogger = Serilog.ILogger;
 
@@ -104,7 +103,7 @@ public sealed class DisallowedUrisRedisCache : IDisallowedUrisCache, IDisposable
         }
     }
 
-    public (bool wasDisallowed, string? rule) IsDisallowed(long uriHash)
+    public (bool IsDisallowed, string? DisallowedRule) IsDisallowed(long uriHash)
     {
         try
         {
