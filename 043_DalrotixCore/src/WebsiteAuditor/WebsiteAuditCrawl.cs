@@ -22,7 +22,6 @@ using Dalrotix.Core.Reports.Charts;
 using Dalrotix.Core.Security;
 using Dalrotix.Core.UserAgents;
 using Dalrotix.Core.WebsiteAuditor.HtmlData;
-using Dalrotix.Core.WebsiteAuditor.Monitoring;
 using Dalrotix.Core.WebsiteAuditor.PreAudit;
 using Dalrotix.Json;
 using Dalrotix.WebsiteAuditor.Abstractions;

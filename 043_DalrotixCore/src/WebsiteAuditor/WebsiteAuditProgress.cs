@@ -1,11 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
-using Dalrotix.Analysers.Website;
-using Dalrotix.Analysers.Website.Marketing.GoogleAnalytics;
-using Dalrotix.Analysers.Website.Marketing.GoogleRankings;
-using Dalrotix.Analysers.Website.Marketing.GoogleSearchConsole;
-using Dalrotix.Analysers.Website.Mobile;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Core.WebsiteAuditor.Processes.Factories;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor;

@@ -1,11 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
-using Dalrotix.Analysers.Website.Mobile;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.PageScheduler;
 using Dalrotix.Core.ObjectPooling;
 using Dalrotix.Core.Uris;
-using Dalrotix.Core.WebsiteAuditor.Processes.Factories;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor;

@@ -7,11 +7,7 @@ using Dapper;
 using Dalrotix.Core.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.Logging.Tasks;
 using Dalrotix.Core.WebsiteAuditor.Crawl;
-using Dalrotix.Core.WebsiteAuditor.Enums;
-using Dalrotix.Core.WebsiteAuditor.Persistence;
-using Dalrotix.Core.WebsiteAuditor.UrlData;
 
 namespace Dalrotix.Core.WebsiteAuditor.Compare
 {

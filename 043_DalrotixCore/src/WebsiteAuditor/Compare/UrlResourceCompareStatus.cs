@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using Dalrotix.Json.Convertors;
-using Dalrotix.WebsiteAuditor.Reporting.ViewModels.Compare;
 
 namespace Dalrotix.Core.WebsiteAuditor.Compare;
 

@@ -15,7 +15,6 @@ using Dalrotix.Core.Http;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.ObjectPooling;
 using Dalrotix.Core.Uris;
-using Dalrotix.Core.WebsiteAuditor.Crawler;
 using Dalrotix.HtmlParser.Abstractions.Dom;
 using Dalrotix.Json;
 using Dalrotix.License.Abstractions.Licenses;

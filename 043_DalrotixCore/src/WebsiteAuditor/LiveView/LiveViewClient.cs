@@ -15,7 +15,6 @@ using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.HtmlParser.Abstractions.Text;
-using Dalrotix.Http.Primitives;
 using Dalrotix.Json;
 using Dalrotix.License.Abstractions.Licenses;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;

@@ -10,15 +10,11 @@ using Dalrotix.Core.WebsiteAuditor.Models.Responses;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.WebsiteAuditor.Website;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.Data.Converters;
-using Dalrotix.Core.Google.Google.SearchConsole;
 using Dalrotix.Core.Google.GoogleSearchConsole;
 using Dalrotix.Core.UrlGroups;
 using Dalrotix.Core.WebsiteAuditor.DuplicateContent;
-using Dalrotix.Core.WebsiteAuditor.Javascript;
 using Dalrotix.Core.WebsiteAuditor.Resources;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps;
-using WebsiteAuditor.Dalrotix.Core.WebsiteAuditor.V10.Migration;
 
 namespace Dalrotix.Core.WebsiteAuditor.Migrations
 {

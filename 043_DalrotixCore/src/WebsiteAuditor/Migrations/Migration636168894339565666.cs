@@ -1,9 +1,7 @@
 using Dalrotix.Core.Data.Migsharp;
 using Dalrotix.Core.Frontend;
-using Dalrotix.Core.Google.Google.SearchConsole;
 using Dalrotix.Core.Google.GoogleSearchConsole;
 using Dalrotix.Core.Hints;
-using Dalrotix.Core.International;
 using Dalrotix.Core.Migrations;
 using Dalrotix.Core.Processing;
 using Dalrotix.Core.UrlGroups;
@@ -15,7 +13,6 @@ using Dalrotix.Core.WebsiteAuditor.Resources;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.WebsiteAuditor.Website;
-using WebsiteAuditor.Dalrotix.Core.WebsiteAuditor.V10.Migration;
 
 namespace Dalrotix.Core.WebsiteAuditor.Migrations
 {

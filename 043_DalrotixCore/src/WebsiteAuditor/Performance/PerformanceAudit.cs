@@ -9,16 +9,10 @@ using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Chrome.Cdp;
 using Dalrotix.Core.Content;
 using Dalrotix.Core.Crawler;
-using Dalrotix.Core.Crawler.Content;
-using Dalrotix.Core.Crawler.Model;
-using Dalrotix.Core.Crawler.Uris;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Uris;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.WebsiteAuditor.Urls;
-using Dalrotix.Core.WebsiteAuditor.Urls.Signals;
-using Dalrotix.WebsiteAuditor.Contracts.Core.WebsiteAudits;
-using Dalrotix.WebsiteAuditor.Contracts.Core.WebsiteAudits.Urls.Violators;
 using TimeSpan = System.TimeSpan;
 using Dalrotix.Core.WebsiteAuditor.Resources;
 

@@ -3,7 +3,6 @@ using Dalrotix.Core.Hints;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Utilities;
 using Dalrotix.Core.Reports;
-using Dalrotix.Core.Resources;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Resources.Queries;

@@ -1,7 +1,5 @@
-using Dalrotix.Core.Analysers;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Cdn;
-using Dalrotix.Core.Diagnostics.Duplicates;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.Wappalyzer;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;

@@ -7,7 +7,6 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Logging;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.Exceptions;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Google;
 using Dalrotix.Core.Google.GoogleSheets;
@@ -21,9 +20,7 @@ using Dalrotix.Core.WebsiteAuditor.Exports.Csv;
 using Dalrotix.Core.WebsiteAuditor.Queries;
 using Dalrotix.License.Abstractions;
 using Dalrotix.WebsiteAuditor.Abstractions;
-using Dalrotix.WebsiteAuditor.Abstractions.Deserialization;
 using Dalrotix.WebsiteAuditor.Abstractions.Google.GoogleSheets;
-using Dalrotix.WebsiteAuditor.Abstractions.Monitoring;
 using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleSheets;
 
 namespace Dalrotix.Core.WebsiteAuditor.Processes

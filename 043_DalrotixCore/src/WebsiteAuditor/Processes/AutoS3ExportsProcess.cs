@@ -10,7 +10,6 @@ using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Cookies;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Minio.Client;
-using Dalrotix.WebsiteAuditor.Abstractions.Processing;
 
 namespace Dalrotix.Core.WebsiteAuditor.Processes
 {

@@ -1,7 +1,6 @@
 using JetBrains.Annotations;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Crawler;
-using Dalrotix.Core.CrawlState;
 using Dalrotix.Core.Google;
 using Dalrotix.Core.Google.GoogleAnalytics;
 using Dalrotix.Core.Google.GoogleAnalytics.Commands;

@@ -1,14 +1,12 @@
 using System;
 using System.Linq;
 using Dalrotix.Core.Crawler;
-using Dalrotix.Core.Utility.Extensions;
 using Dalrotix.Core.Google;
 using Dalrotix.Core.Google.UrlInspect;
 using Dalrotix.Core.Google.UrlInspect.Command;
 using Dalrotix.Core.Processing;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Cookies;
-using Dalrotix.Core.WebsiteAuditor.Query;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 
 namespace Dalrotix.Core.WebsiteAuditor.Processes;

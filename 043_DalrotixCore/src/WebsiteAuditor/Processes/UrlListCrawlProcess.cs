@@ -9,8 +9,6 @@ using Dalrotix.Core.WebsiteAuditor.Queries;
 using Dalrotix.Core.WebsiteAuditor.UrlList;
 using Dalrotix.Core.WebsiteAuditor.UrlList.Commands;
 using Dalrotix.Core.WebsiteAuditor.Urls;
-using Dalrotix.WebsiteAuditor.Contracts.Data.Entities;
-using Dalrotix.WebsiteAuditor.Contracts.Data.Enums;
 
 namespace Dalrotix.Core.WebsiteAuditor.Processes
 {

@@ -1,8 +1,6 @@
 using System;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.RateLimiting;
-using Dalrotix.WebsiteAuditor.Contracts.Data.Entities;
-using Dalrotix.WebsiteAuditor.Contracts.Data.Enums;
 
 namespace Dalrotix.Core.WebsiteAuditor.Processes
 {

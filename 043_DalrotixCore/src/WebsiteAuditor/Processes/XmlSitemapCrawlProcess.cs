@@ -1,8 +1,6 @@
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.PageScheduler;
 using Dalrotix.Core.Extensions;
-using Dalrotix.Core.WebsiteAuditor.Extensions;
-using Dalrotix.Core.WebsiteAuditor.Extensions;
 using Dalrotix.Core.WebsiteAuditor.International;
 using Dalrotix.Core.WebsiteAuditor.International.Commands;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps;

@@ -1,5 +1,4 @@
 using Dalrotix.Core.Chrome;
-using Dalrotix.Core.Resources;
 using Dalrotix.Json.Convertors;
 using Dalrotix.WebsiteAuditor.Reporting;
 using System.Text.Json.Serialization;

@@ -5,7 +5,6 @@ using Dalrotix.Common.Logging.Events;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.PageScheduler;
-using Dalrotix.Core.Files;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.ObjectPooling;
 using Dalrotix.Core.Robots;
@@ -13,7 +12,6 @@ using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
-using Dalrotix.WebsiteAuditor.Contracts.Tables;
 
 namespace Dalrotix.Core.WebsiteAuditor.Sitemaps;
 

@@ -9,7 +9,6 @@ using Dapper;
 using Microsoft.Data.Sqlite;
 using Serilog;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.Exceptions;
 using Dalrotix.Core.Extensions;
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.Hints.Commands;

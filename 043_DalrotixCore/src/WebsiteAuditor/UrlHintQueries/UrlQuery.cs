@@ -7,9 +7,7 @@ using Dapper;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Reports;
-using Dalrotix.WebsiteAuditor.Abstractions.Boss;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Abstractions.Reports;
 
 namespace Dalrotix.Core.WebsiteAuditor.UrlHintQueries;
 

@@ -8,7 +8,6 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Html;
-using Dalrotix.Core.HtmlDiff;
 using Dalrotix.Core.Utilities;
 
 namespace Dalrotix.Core.WebsiteAuditor.Html.Queries

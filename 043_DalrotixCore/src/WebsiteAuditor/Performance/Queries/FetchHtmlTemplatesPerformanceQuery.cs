@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Text.Json;
 using Dapper;
-using Dalrotix.Core.WebsiteAuditor.Crawler;
 using Dalrotix.Json;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 

@@ -2,7 +2,6 @@ using Dapper;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Abstractions.Models.Content;
 using System;
 using System.Threading;
 

@@ -1,11 +1,8 @@
 using Dapper;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.Core.Common.Entities.Tasks;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Uris;
-using Dalrotix.Core.WebsiteAuditor.Entities.Urls;
 using Dalrotix.Core.WebsiteAuditor.Processes;
-using Dalrotix.Core.WebsiteAuditor.Stages;
 
 namespace Dalrotix.Core.WebsiteAuditor.Resources.Commands;
 

@@ -4,7 +4,6 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps.Queries;
-using Dalrotix.Core.WebsiteAuditor.Sitemaps.QueryObjects;
 using System.Web;
 
 namespace Dalrotix.Core.WebsiteAuditor.Sitemaps.UI;

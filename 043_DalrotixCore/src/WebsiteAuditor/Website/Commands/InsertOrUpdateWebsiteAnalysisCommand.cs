@@ -2,7 +2,6 @@ using System.Data;
 using System.Linq;
 using Dapper;
 using Dalrotix.Common.Data;
-using Dalrotix.Core.Audits.Commands;
 using Dalrotix.Core.Data;
 using Dalrotix.Json;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
