@@ -4,6 +4,7 @@ using System.Timers;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.Utilities;
 using Dalrotix.Core.WebsiteAuditor.Commands;

@@ -12,6 +12,7 @@ using Dalrotix.Common.Hashing;
 using Dalrotix.Common.IO;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Google;
 using Dalrotix.Core.Google.GoogleSearchConsole;
 using Dalrotix.Core.Google.GoogleSearchConsole.Commands;

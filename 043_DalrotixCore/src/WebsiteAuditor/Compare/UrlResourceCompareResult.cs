@@ -5,6 +5,7 @@ using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Json.Convertors;
+using UriSource = Dalrotix.Core.Uris.UriSource;
 
 namespace Dalrotix.Core.WebsiteAuditor.Compare
 {

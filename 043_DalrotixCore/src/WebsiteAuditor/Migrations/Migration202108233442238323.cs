@@ -1,6 +1,7 @@
 using Dalrotix.Core.Breadcrumbs;
 using Dalrotix.Core.Data.Migsharp;
 using Dalrotix.Core.Migrations;
+using Breadcrumb = Dalrotix.Core.Breadcrumbs.Breadcrumb;
 
 namespace Dalrotix.Core.WebsiteAuditor.Migrations
 {

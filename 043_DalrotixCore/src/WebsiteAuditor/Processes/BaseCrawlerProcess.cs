@@ -45,6 +45,7 @@ using Dalrotix.Core.Crawler.RateLimiting;
 using Dalrotix.Core.Crawler.RateLimiting.Integration;
 using Dalrotix.Common.Utility;
 using Dalrotix.Core.WebsiteAuditor.Statistics;
+using SchedulerRobotsDotText = Dalrotix.Core.Robots.SchedulerRobotsDotText;
 
 namespace Dalrotix.Core.WebsiteAuditor.Processes
 {

@@ -173,15 +173,15 @@ public class Resource
     /// URL scope.
     /// </summary>
     [ReportColumn(Display = "Font Display Wasted (ms)", Group = ReportColumnGroup.Resources)]
-    [AuditTypeScope(AuditTypeScope.WebCrawl | AuditTypeScope.FreeWebCrawl)]
+    [AuditTypeScope(AuditTypeScope.Crawler)]
     public double? FontDisplayWastedMs { get; set; }
 
     [ReportColumn(Display = "Legacy JavaScript Wasted Bytes", Group = ReportColumnGroup.Resources)]
-    [AuditTypeScope(AuditTypeScope.WebCrawl | AuditTypeScope.FreeWebCrawl)]
+    [AuditTypeScope(AuditTypeScope.Crawler)]
     public long? LegacyJavaScriptWastedBytes { get; set; }
 
     [ReportColumn(Display = "Legacy JavaScript Signals", Group = ReportColumnGroup.Resources)]
-    [AuditTypeScope(AuditTypeScope.WebCrawl | AuditTypeScope.FreeWebCrawl)]
+    [AuditTypeScope(AuditTypeScope.Crawler)]
     public string LegacyJavaScriptSignals { get; set; }
 
     /// <summary>
@@ -203,31 +203,31 @@ public class Resource
     public bool? Downloaded { get; set; }
 
     [ReportColumn(Display = "HTTP Protocol Version", Group = ReportColumnGroup.Resources)]
-    [AuditTypeScope(AuditTypeScope.WebCrawl | AuditTypeScope.FreeWebCrawl)]
+    [AuditTypeScope(AuditTypeScope.Crawler)]
     public int? HttpProtocol { get; set; }
 
     [ReportColumn(Display = "Not on Modern HTTP", Group = ReportColumnGroup.Resources)]
-    [AuditTypeScope(AuditTypeScope.WebCrawl | AuditTypeScope.FreeWebCrawl)]
+    [AuditTypeScope(AuditTypeScope.Crawler)]
     public bool? NotOnModernHttp { get; set; }
 
     [ReportColumn(Display = "Inefficient Cache Policy", Group = ReportColumnGroup.Resources)]
-    [AuditTypeScope(AuditTypeScope.WebCrawl | AuditTypeScope.FreeWebCrawl)]
+    [AuditTypeScope(AuditTypeScope.Crawler)]
     public bool? InefficientCachePolicy { get; set; }
 
     [ReportColumn(Display = "Cache Wasted Bytes", Group = ReportColumnGroup.Resources)]
-    [AuditTypeScope(AuditTypeScope.WebCrawl | AuditTypeScope.FreeWebCrawl)]
+    [AuditTypeScope(AuditTypeScope.Crawler)]
     public long? CacheWastedBytes { get; set; }
 
     [ReportColumn(Display = "Image Delivery Saving (bytes)", Group = ReportColumnGroup.Resources)]
-    [AuditTypeScope(AuditTypeScope.WebCrawl | AuditTypeScope.FreeWebCrawl)]
+    [AuditTypeScope(AuditTypeScope.Crawler)]
     public long? ImageDeliverySavingBytes { get; set; }
 
     [ReportColumn(Display = "Responsive Size Saving (bytes)", Group = ReportColumnGroup.Resources)]
-    [AuditTypeScope(AuditTypeScope.WebCrawl | AuditTypeScope.FreeWebCrawl)]
+    [AuditTypeScope(AuditTypeScope.Crawler)]
     public long? ResponsiveSizeSavingBytes { get; set; }
 
     [ReportColumn(Display = "Unminified Wasted Bytes", Group = ReportColumnGroup.Resources)]
-    [AuditTypeScope(AuditTypeScope.WebCrawl | AuditTypeScope.FreeWebCrawl)]
+    [AuditTypeScope(AuditTypeScope.Crawler)]
     public long? UnminifiedWastedBytes { get; set; }
 
     public ChromeImage Image { get; set; }

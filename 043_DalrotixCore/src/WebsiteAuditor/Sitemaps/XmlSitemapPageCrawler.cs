@@ -12,6 +12,8 @@ using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using UriSource = Dalrotix.Core.Uris.UriSource;
+using SchedulerRobotsDotText = Dalrotix.Core.Robots.SchedulerRobotsDotText;
 
 namespace Dalrotix.Core.WebsiteAuditor.Sitemaps;
 

@@ -8,6 +8,7 @@ using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using UriSource = Dalrotix.Core.Uris.UriSource;
 
 namespace Dalrotix.Core.WebsiteAuditor.Crawl.Queries;
 

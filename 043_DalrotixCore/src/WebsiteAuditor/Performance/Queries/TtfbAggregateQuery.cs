@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using Dapper;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Reports.Charts;
 
 namespace Dalrotix.Core.WebsiteAuditor.Performance.Queries
