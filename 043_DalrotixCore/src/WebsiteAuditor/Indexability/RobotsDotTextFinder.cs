@@ -4,6 +4,7 @@ using Dalrotix.Common.Configuration;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Utilities;
+using Dalrotix.WebsiteAuditor.Licensing;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability
 {

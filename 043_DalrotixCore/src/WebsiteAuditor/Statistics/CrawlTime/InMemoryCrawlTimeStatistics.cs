@@ -62,7 +62,7 @@ public sealed class InMemoryCrawlTimeStatistics : CrawlTimeStatistics
         long responseBodyHash,
         decimal fileByteSize,
         long normalisedUrlHash,
-        Http.ContentType contentType)
+        Dalrotix.Core.Http.ContentType contentType)
     {
         var key = new ResourceHashKey(responseBodyHash, fileByteSize, normalisedUrlHash, contentType);
         _resourceHashCounts.AddOrUpdate(key, 1, (_, count) => count + 1);

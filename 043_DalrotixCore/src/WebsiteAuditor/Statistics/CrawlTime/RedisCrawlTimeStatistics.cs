@@ -488,6 +488,38 @@ public sealed class RedisCrawlTimeStatistics : CrawlTimeStatistics
     }
 
     /// <summary>
+    /// Counts the distinct URLs tracked under any content hash: the content HyperLogLogs are
+    /// merged into a temporary key, whose length is the estimate.
+    /// </summary>
+    public override int GetTrackedUrlCount()
+    {
+        var server = _redis.GetServer(_redis.GetEndPoints().First());
+        var unionKey = (RedisKey)$"{_contentHashPrefix}tracked-urls";
+        var batch = new List<RedisKey>(_batchSize);
+        _db.KeyDelete(unionKey);
+
+        foreach (var key in server.Keys(pattern: $"{_contentHashPrefix}*", pageSize: _batchSize))
+        {
+            if (key.ToString().Contains(":urls:") || key == unionKey)
+                continue;
+
+            batch.Add(key);
+            if (batch.Count >= _batchSize)
+            {
+                batch.Add(unionKey);
+                _db.HyperLogLogMerge(unionKey, batch.ToArray());
+                batch.Clear();
+            }
+        }
+
+        batch.Add(unionKey);
+        _db.HyperLogLogMerge(unionKey, batch.ToArray());
+        var count = _db.HyperLogLogLength(unionKey);
+        _db.KeyDelete(unionKey);
+        return (int)count;
+    }
+
+    /// <summary>
     /// Loads state from Redis.
     /// </summary>
     public override async Task LoadStateAsync(CancellationToken cancellationToken = default)

@@ -13,5 +13,5 @@ public readonly record struct ResourceHashKey(
     long ResponseBodyHash,
     decimal FileByteSize,
     long NormalisedUrlHash,
-    Http.ContentType ContentType
+    Dalrotix.Core.Http.ContentType ContentType
 );
