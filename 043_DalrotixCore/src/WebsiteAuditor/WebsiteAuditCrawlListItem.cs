@@ -197,7 +197,7 @@ public sealed class WebsiteAuditCrawlListItemSettings
 
     public int SampleCrawlMaximumCrawlDepth { get; set; }
 
-    public Configuration.Crawler.CrawlerType CrawlerType { get; set; }
+    public Dalrotix.Configuration.Crawler.CrawlerType CrawlerType { get; set; }
 
     public string AcceptLanguage { get; set; }
     

@@ -8,7 +8,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Migrations
 	/// Creates the Html table through the base class; the hooks add nothing.
 	/// </summary>
 	[MigrationExport(ModuleName = "WebsiteAuditor")]
-	public class Migration201806176442238320 : CreateTableMigrationsBase<Html>
+	public class Migration201806176442238320 : CreateTableMigrationsBase<HtmlData.Html>
 	{
 		internal override void PreUp(IDatabase db)
 		{

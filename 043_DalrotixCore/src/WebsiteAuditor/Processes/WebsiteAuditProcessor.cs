@@ -1591,7 +1591,7 @@ public sealed class WebsiteAuditProcessor : Processor
 
     private void SendUserEmailAlert(
         WebsiteAuditCrawl websiteAuditCrawl,
-        Core.WebsiteAuditor.Models.WebsiteAudit websiteAudit)
+        WebsiteAudit websiteAudit)
     {
         if (!websiteAuditCrawl.Settings.SendFinishedEmail
             || websiteAuditCrawl.Settings.AlertEmailAddress.IsNullOrEmpty())

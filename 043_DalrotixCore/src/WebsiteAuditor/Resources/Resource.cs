@@ -118,7 +118,7 @@ public class Resource
     /// <summary>
     /// Reports show "None" when this is null.
     /// </summary>
-    [ReportColumn(Display = "Lazy Loading", Group = ReportColumnGroup.Resources, DefaultValue = "None",
+    [ReportColumn(Display = "Lazy Loading", Group = ReportColumnGroup.Resources, DefaultExportValue = "None",
         Scope = new[] { ReportUrlScope.Internal })]
     public string Loading { get; set; }
 
@@ -195,7 +195,7 @@ public class Resource
     /// Reports show "none" when no Cache-Control value is stored.
     /// </summary>
     [ReportColumn(Display = "Cache Control", Group = ReportColumnGroup.Resources,
-        Scope = new[] { ReportUrlScope.Internal }, DefaultValue = "none")]
+        Scope = new[] { ReportUrlScope.Internal }, DefaultExportValue = "none")]
     public string CacheControl { get; set; }
 
     [ReportColumn(Display = "Downloaded", Group = ReportColumnGroup.Resources,

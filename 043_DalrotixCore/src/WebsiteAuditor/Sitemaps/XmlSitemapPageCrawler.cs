@@ -1,4 +1,3 @@
-using LumenWorks.Framework.IO.Csv;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Logging;
 using Dalrotix.Common.Uris;

@@ -6,6 +6,7 @@ using Dalrotix.Data.Cqrs.Commands;
 using Dalrotix.Data.Sqlite;
 using Dalrotix.Core.WebsiteAuditor.UrlList.Commands;
 using Dalrotix.Core.WebsiteAuditor.UrlList.Queries;
+using SqliteConnectionPool = Dalrotix.Data.Sqlite.SqliteConnectionPool;
 
 namespace Dalrotix.Core.WebsiteAuditor.UrlList;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
 using Dapper;
-using LumenWorks.Framework.IO;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.DuplicateContent.Queries;

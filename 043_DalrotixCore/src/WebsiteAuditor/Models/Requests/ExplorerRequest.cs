@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Dalrotix.Core.QueryBuilder;
 using Dalrotix.Core.Reports;
 using Dalrotix.WebsiteAuditor.Reporting;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 
 namespace Dalrotix.Core.WebsiteAuditor.Models.Requests
 {

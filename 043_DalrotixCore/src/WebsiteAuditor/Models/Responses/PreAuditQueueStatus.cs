@@ -1,6 +1,5 @@
 using System.Text.Json.Serialization;
 using Dalrotix.Json.Convertors;
-using AuditState = Dalrotix.WebsiteAuditor.Reporting.ViewModels.Common.AuditState;
 
 namespace Dalrotix.Core.WebsiteAuditor.Models.Responses;
 
