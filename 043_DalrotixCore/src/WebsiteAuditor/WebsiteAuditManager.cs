@@ -405,7 +405,7 @@ namespace Dalrotix.Core.WebsiteAuditor
 
                 // This reads the flag once at creation and stores the scheduler choice on the
                 // crawl. A flag failure falls back to Sqlite.
-                websiteAuditCrawl.CacheType = IsFrontierSchedulerEnabled() ? PageSchedulerCacheType.Frontier : PageSchedulerCacheType.Sqlite;
+                websiteAuditCrawl.CacheType = IsFrontierSchedulerEnabled() ? PageSchedulerCacheType.FrontierSqlite : PageSchedulerCacheType.Sqlite;
 
                 websiteAuditCrawl.PerformanceInsightsEnabled = IsPerformanceInsightsEnabled();
 
