@@ -281,7 +281,7 @@ public class PerformanceUrlDetailsBuilder
 											predicatePassed = !intSet.Contains(columnString.ToInt());
 										}
 									}
-									else if (predicate.DataType == FieldDataType.Decimal)
+									else if (predicate.DataType == FieldDataType.Real)
 									{
 										var decimalSet = new HashSet<decimal>();
 										foreach (var v in inValues)
@@ -354,7 +354,7 @@ public class PerformanceUrlDetailsBuilder
 											predicatePassed = columnString.ToInt() == 0;
 										}
 									}
-									else if (predicate.DataType == FieldDataType.Decimal)
+									else if (predicate.DataType == FieldDataType.Real)
 									{
 										predicatePassed = columnString.ToDecimal() == 0;
 									}
@@ -389,7 +389,7 @@ public class PerformanceUrlDetailsBuilder
 											predicatePassed = columnString.ToInt() == 0;
 										}
 									}
-									else if (predicate.DataType == FieldDataType.Decimal)
+									else if (predicate.DataType == FieldDataType.Real)
 									{
 										predicatePassed = columnString.ToDecimal() == 0;
 									}
@@ -432,7 +432,7 @@ public class PerformanceUrlDetailsBuilder
 											}
 										}
 									}
-									else if (predicate.DataType == FieldDataType.Decimal )
+									else if (predicate.DataType == FieldDataType.Real )
 									{
 										if (predicate.PredicateOperator == PredicateOperator.Equals)
 										{
@@ -454,7 +454,7 @@ public class PerformanceUrlDetailsBuilder
 											predicatePassed = columnString.ToBool() != predicateValue.ToBool();
 										}
 									}
-									else if (predicate.DataType == FieldDataType.UserDefinedText)
+									else if (predicate.DataType == FieldDataType.Text)
 									{
 										if (predicate.PredicateOperator == PredicateOperator.Equals)
 										{

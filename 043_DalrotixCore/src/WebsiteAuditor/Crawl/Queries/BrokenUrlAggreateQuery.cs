@@ -42,15 +42,15 @@ namespace Dalrotix.Core.WebsiteAuditor.Crawl.Queries
 
             // Any other scope value adds no type condition, which leaves "WHERE" directly followed
             // by "AND" below.
-            if (_reportUrlScope == ReportUrlScope.ExternalOnly)
+            if (_reportUrlScope == ReportUrlScope.External)
             {
                 sql += " UrlType IN (2,1)";
             }
-            else if (_reportUrlScope == ReportUrlScope.InternalOnly)
+            else if (_reportUrlScope == ReportUrlScope.Internal)
             {
                 sql += " UrlType = 0";
             }
-            else if (_reportUrlScope == ReportUrlScope.ResourceOnly)
+            else if (_reportUrlScope == ReportUrlScope.Resource)
             {
                 sql += " UrlType IN (3,4)";
             }
@@ -132,12 +132,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Crawl.Queries
     public class BrokenInternalUrlAggreateQuery : BrokenUrlAggreateQuery
     {
         public BrokenInternalUrlAggreateQuery(int templateNumber, int segmentId) 
-            : base(ReportUrlScope.InternalOnly, templateNumber, segmentId)
+            : base(ReportUrlScope.Internal, templateNumber, segmentId)
         {
         }
 
         public BrokenInternalUrlAggreateQuery() 
-            : base(ReportUrlScope.InternalOnly)
+            : base(ReportUrlScope.Internal)
         {
         }
 
@@ -154,12 +154,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Crawl.Queries
     public class BrokenExternalUrlAggreateQuery : BrokenUrlAggreateQuery
     {
         public BrokenExternalUrlAggreateQuery(int templateNumber, int segmentId) 
-            : base(ReportUrlScope.ExternalOnly, templateNumber, segmentId)
+            : base(ReportUrlScope.External, templateNumber, segmentId)
         {
         }
 
         public BrokenExternalUrlAggreateQuery() 
-            : base(ReportUrlScope.ExternalOnly)
+            : base(ReportUrlScope.External)
         {
         }
 
@@ -173,12 +173,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Crawl.Queries
     public class BrokenResourceUrlAggreateQuery : BrokenUrlAggreateQuery
     {
         public BrokenResourceUrlAggreateQuery(int templateNumber, int segmentId) 
-        : base(ReportUrlScope.ResourceOnly, templateNumber, segmentId)
+        : base(ReportUrlScope.Resource, templateNumber, segmentId)
         {
         }
 
         public BrokenResourceUrlAggreateQuery() 
-        : base(ReportUrlScope.ResourceOnly)
+        : base(ReportUrlScope.Resource)
         {
         }
 

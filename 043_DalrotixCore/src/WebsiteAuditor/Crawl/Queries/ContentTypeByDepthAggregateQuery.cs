@@ -28,7 +28,7 @@ public sealed class ContentTypeByDepthAggregateQuery(long websiteAuditCrawlId, R
             case ReportUrlScope.External:
                 sql += " WHERE UrlType = 2 AND ";
                 break;
-            case ReportUrlScope.Resources:
+            case ReportUrlScope.Resource:
                 sql += " WHERE UrlType IN (3,4) AND ";
                 break;
             default:

@@ -68,12 +68,12 @@ public class CrawlSourceAggregateExternalQuery : CrawlSourceAggregateQuery, ISav
 public class CrawlSourceAggregateResourceQuery : CrawlSourceAggregateQuery, ISavedDatabaseQuery<List<PropertyCountItem>>
 {
     public CrawlSourceAggregateResourceQuery()
-        : base(ReportUrlScope.Resources)
+        : base(ReportUrlScope.Resource)
     {
     }
 
     public CrawlSourceAggregateResourceQuery(int templateNumber, int segmentId)
-        : base(ReportUrlScope.Resources, templateNumber, segmentId)
+        : base(ReportUrlScope.Resource, templateNumber, segmentId)
     {
     }
 
@@ -117,7 +117,7 @@ public abstract class CrawlSourceAggregateQuery
             case ReportUrlScope.External:
                 sql += " WHERE u.UrlType = 2 ";
                 break;
-            case ReportUrlScope.Resources:
+            case ReportUrlScope.Resource:
                 sql += " WHERE u.UrlType IN (3,4) ";
                 break;
             default:
