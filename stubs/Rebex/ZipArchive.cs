@@ -3,6 +3,7 @@
 // work is handed on to System.IO.Compression. Entries are written as they are added, so a stream may be disposed
 // right after AddFile, as the callers do.
 using System.IO.Compression;
+using System.IO.Enumeration;
 using SysZipArchive = System.IO.Compression.ZipArchive;
 using SysCompressionLevel = System.IO.Compression.CompressionLevel;
 

@@ -37,7 +37,7 @@ public class FetchDuplicateStatisticsQuery : ISavedDatabaseQuery<DuplicateStatis
                 SUM(CASE WHEN DuplicateMetaDescriptionCount > 0 THEN 1 ELSE 0 END) as DuplicateMetaDescriptions,
                 SUM(CASE WHEN NearDuplicateCount > 0 THEN 1 ELSE 0 END) as NearDuplicates,
                 SUM(CASE WHEN DuplicateUrlCount > 0 THEN 1 ELSE 0 END) as DuplicateUrls,
-                SUM(CASE WHEN Indexable = 1 THEN 1 ELSE 0 END) as IsIndexable
+                SUM(CASE WHEN Indexable = 1 THEN 1 ELSE 0 END) as Indexable
                 FROM UrlResource
                 WHERE Indexable = 1 AND ContentType = @ContentType";
 
