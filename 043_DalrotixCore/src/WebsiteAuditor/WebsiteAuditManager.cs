@@ -1,4 +1,3 @@
-using Google.Apis.Sheets.v4;
 using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
 using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleSearchConsole;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
@@ -6,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using StaticServiceProvider.Common;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Hashing;
 using Dalrotix.Common.IO;

@@ -4,8 +4,6 @@ using System.Net;
 using System.Text.Json;
 using System.Threading;
 using Serilog;
-using DalrotixCommon.Core.Configuration.Crawls;
-using DalrotixCommon.Core.Utility.Abstractions;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Crawler;

@@ -16,7 +16,6 @@ using Dalrotix.HtmlParser.Abstractions;
 using Dalrotix.HtmlParser.Abstractions.Dom;
 using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Common.Extensions;
-using StaticServiceProvider.Common;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Licensing;
 
