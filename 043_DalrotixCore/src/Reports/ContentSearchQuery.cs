@@ -6,7 +6,6 @@ using Dalrotix.Core.ContentSearch;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Contracts.Configuration.Enums;
 using Dalrotix.WebsiteAuditor.Reporting;
 using ZLinq;
 using System;
@@ -15,7 +14,7 @@ using System.Data;
 using System.Linq.Expressions;
 using System.Text;
 using System.Linq;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using System.Web;
 
 namespace Dalrotix.Core.Reports;

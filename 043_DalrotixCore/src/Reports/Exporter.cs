@@ -8,11 +8,9 @@ using Serilog;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Exporting;
-using Dalrotix.Core.Helpers;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Abstractions;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dalrotix.WebsiteAuditor.Abstractions.Extensions;
 using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.Reports
@@ -227,6 +225,15 @@ namespace Dalrotix.Core.Reports
         internal override string Export(string fileSavePath)
         {
             return null;
+        }
+
+        /// <summary>
+        /// Not an export path of this class either: it needs query settings or SQL, so its exports
+        /// go through GenerateQueryExport and GenerateSqlExport.
+        /// </summary>
+        internal override string Generate(WebsiteAuditCrawl websiteAuditCrawl)
+        {
+            throw new NotSupportedException("Exporter<T> exports through GenerateQueryExport or GenerateSqlExport.");
         }
 
         public string GenerateSqlExport(string sql, ReportQueryType reportQueryType = ReportQueryType.All)

@@ -1,5 +1,5 @@
 using Dalrotix.Core.QueryBuilder;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using System;
@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Dalrotix.WebsiteAuditor.Reporting;
 using static Dalrotix.Common.Extensions.StringExtensions;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Reports
 {

@@ -1,12 +1,9 @@
 using Dapper;
-using FlexCel.Core;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor;
-using Dalrotix.Core.WebsiteAuditor.Models.Exporters;
-using Dalrotix.Core.WebsiteAuditor.Relationships;
 using Dalrotix.Core.WebsiteAuditor.UI;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 

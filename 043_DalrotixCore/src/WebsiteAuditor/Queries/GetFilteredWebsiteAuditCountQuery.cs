@@ -1,4 +1,8 @@
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using System.Data;
+using Dapper;
+using System.Text;
+
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 
 /// <summary>

@@ -1,4 +1,5 @@
 using Dalrotix.Core.QueryBuilder;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor.Models.Requests;
 using Dalrotix.WebsiteAuditor.Reporting;
 
