@@ -4,6 +4,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
+using ILogger = Serilog.ILogger;
 
 namespace Dalrotix.Core.WebsiteAuditor
 {

@@ -8,6 +8,7 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.Utilities;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
+using ILogger = Serilog.ILogger;
 
 namespace Dalrotix.Core.WebsiteAuditor
 {

@@ -11,6 +11,7 @@ using Dalrotix.Core.Utilities;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using ExtractedXmlSitemapUrls = System.Collections.Generic.List<Dalrotix.Core.WebsiteAuditor.Sitemaps.ExtractedXmlSitemapUrl>;
 using ExtractedXmlSitemaps = System.Collections.Generic.List<Dalrotix.Core.WebsiteAuditor.Sitemaps.ExtractedXmlSitemap>;
+using ILogger = Serilog.ILogger;
 
 namespace Dalrotix.Core.WebsiteAuditor.Sitemaps
 {

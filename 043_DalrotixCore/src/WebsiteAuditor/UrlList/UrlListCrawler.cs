@@ -8,6 +8,7 @@ using Dalrotix.Core.WebsiteAuditor.Indexability;
 using System;
 using System.Linq;
 using Dalrotix.Common.Extensions;
+using ILogger = Serilog.ILogger;
 
 namespace Dalrotix.Core.WebsiteAuditor.UrlList
 {

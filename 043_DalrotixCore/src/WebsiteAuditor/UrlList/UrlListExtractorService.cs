@@ -11,6 +11,7 @@ using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.Utilities;
+using ILogger = Serilog.ILogger;
 
 namespace Dalrotix.Core.WebsiteAuditor.UrlList
 {

@@ -1,4 +1,5 @@
 using Dalrotix.Core.Reports;
+using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.WebsiteAuditor.Models.Requests
 {
