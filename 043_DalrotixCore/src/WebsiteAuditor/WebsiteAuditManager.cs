@@ -1,4 +1,3 @@
-using Google.Apis.Sheets.v4;
 using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
 using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleSearchConsole;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
@@ -6,18 +5,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using StaticServiceProvider.Common;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Hashing;
 using Dalrotix.Common.IO;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.Data.Commands;
-using Dalrotix.Core.Data.Queries;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Google;
 using Dalrotix.Core.Google.GoogleSearchConsole;
 using Dalrotix.Core.Google.GoogleSearchConsole.Commands;
-using Dalrotix.Core.Google.GoogleSearchConsole.Dtos;
 using Dalrotix.Core.Mappers;
 using Dalrotix.Core.Processing;
 using Dalrotix.Core.WebsiteAuditor.Queries;
@@ -31,7 +27,6 @@ using System.Threading;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.WebsiteAuditor.HtmlData;
 using Dalrotix.Core.Crawler.PageScheduler;
-using Dalrotix.Core.Crawler.Exclusions;
 using Dalrotix.Core.FeatureManagement;
 using Dalrotix.Core.Lighthouse;
 using Dalrotix.Core.Accessibility;
@@ -408,7 +403,7 @@ namespace Dalrotix.Core.WebsiteAuditor
 
                 // This reads the flag once at creation and stores the scheduler choice on the
                 // crawl. A flag failure falls back to Sqlite.
-                websiteAuditCrawl.CacheType = IsFrontierSchedulerEnabled() ? PageSchedulerCacheType.Frontier : PageSchedulerCacheType.Sqlite;
+                websiteAuditCrawl.CacheType = IsFrontierSchedulerEnabled() ? PageSchedulerCacheType.FrontierSqlite : PageSchedulerCacheType.Sqlite;
 
                 websiteAuditCrawl.PerformanceInsightsEnabled = IsPerformanceInsightsEnabled();
 

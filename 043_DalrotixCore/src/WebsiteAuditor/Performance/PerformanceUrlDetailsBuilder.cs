@@ -3,7 +3,6 @@ using Dalrotix.Core.Hints;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Utilities;
 using Dalrotix.Core.Reports;
-using Dalrotix.Core.Resources;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Resources.Queries;
@@ -282,7 +281,7 @@ public class PerformanceUrlDetailsBuilder
 											predicatePassed = !intSet.Contains(columnString.ToInt());
 										}
 									}
-									else if (predicate.DataType == FieldDataType.Decimal)
+									else if (predicate.DataType == FieldDataType.Real)
 									{
 										var decimalSet = new HashSet<decimal>();
 										foreach (var v in inValues)
@@ -355,7 +354,7 @@ public class PerformanceUrlDetailsBuilder
 											predicatePassed = columnString.ToInt() == 0;
 										}
 									}
-									else if (predicate.DataType == FieldDataType.Decimal)
+									else if (predicate.DataType == FieldDataType.Real)
 									{
 										predicatePassed = columnString.ToDecimal() == 0;
 									}
@@ -390,7 +389,7 @@ public class PerformanceUrlDetailsBuilder
 											predicatePassed = columnString.ToInt() == 0;
 										}
 									}
-									else if (predicate.DataType == FieldDataType.Decimal)
+									else if (predicate.DataType == FieldDataType.Real)
 									{
 										predicatePassed = columnString.ToDecimal() == 0;
 									}
@@ -433,7 +432,7 @@ public class PerformanceUrlDetailsBuilder
 											}
 										}
 									}
-									else if (predicate.DataType == FieldDataType.Decimal )
+									else if (predicate.DataType == FieldDataType.Real )
 									{
 										if (predicate.PredicateOperator == PredicateOperator.Equals)
 										{
@@ -455,7 +454,7 @@ public class PerformanceUrlDetailsBuilder
 											predicatePassed = columnString.ToBool() != predicateValue.ToBool();
 										}
 									}
-									else if (predicate.DataType == FieldDataType.UserDefinedText)
+									else if (predicate.DataType == FieldDataType.Text)
 									{
 										if (predicate.PredicateOperator == PredicateOperator.Equals)
 										{

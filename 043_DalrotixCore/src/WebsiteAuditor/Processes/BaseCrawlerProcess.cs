@@ -13,15 +13,11 @@ using Dalrotix.Common.Uris;
 using Dalrotix.Configuration;
 using Dalrotix.Configuration.Crawler;
 using Dalrotix.Core.Crawler;
-using Dalrotix.Core.Crawler.Authentication;
-using Dalrotix.Core.Crawler.Authentication.AuthenticationHandlers;
 using Dalrotix.Core.Crawler.PageScheduler;
 using Dalrotix.Core.Http;
-using Dalrotix.Core.Http.RequestConfigFactory;
 using Dalrotix.Core.Licensing;
 using Dalrotix.Core.ObjectPooling;
 using Dalrotix.Core.Processing;
-using Dalrotix.Core.PuppeteerSharp;
 using Dalrotix.Core.Robots;
 using Dalrotix.Core.SpellCheck;
 using Dalrotix.Core.Uris;
@@ -41,21 +37,11 @@ using Dalrotix.WebsiteAuditor.Abstractions;
 using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
-using Dalrotix.WebsiteAuditor.Contracts.Crawler;
-using Dalrotix.WebsiteAuditor.Contracts.Crawler.PageScheduler;
-using Dalrotix.WebsiteAuditor.Contracts.DataReporter;
-using Dalrotix.WebsiteAuditor.Contracts.Indexability;
-using Dalrotix.WebsiteAuditor.Contracts.Links;
-using Dalrotix.WebsiteAuditor.Contracts.Robots;
-using Dalrotix.WebsiteAuditor.Contracts.Urls;
-using Dalrotix.WebsiteAuditor.Contracts.CustomCode;
-using Dalrotix.Core.WebsiteAuditor.Cookies.DatabaseExtensions;
-using Dalrotix.WebsiteAuditor.Contracts.Cookies;
 using Dalrotix.Core.Crawler.RateLimiting;
 using Dalrotix.Core.Crawler.RateLimiting.Integration;
 using Dalrotix.Common.Utility;
-using Dalrotix.Core.WebsiteAuditor.Statistics.Core;
 using Dalrotix.Core.WebsiteAuditor.Statistics;
+using SchedulerRobotsDotText = Dalrotix.Core.Robots.SchedulerRobotsDotText;
 
 namespace Dalrotix.Core.WebsiteAuditor.Processes
 {

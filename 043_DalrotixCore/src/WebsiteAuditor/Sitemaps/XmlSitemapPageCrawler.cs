@@ -1,10 +1,8 @@
-using LumenWorks.Framework.IO.Csv;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Logging;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.PageScheduler;
-using Dalrotix.Core.Files;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.ObjectPooling;
 using Dalrotix.Core.Robots;
@@ -12,7 +10,8 @@ using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
-using Dalrotix.WebsiteAuditor.Contracts.Tables;
+using UriSource = Dalrotix.Core.Uris.UriSource;
+using SchedulerRobotsDotText = Dalrotix.Core.Robots.SchedulerRobotsDotText;
 
 namespace Dalrotix.Core.WebsiteAuditor.Sitemaps;
 
