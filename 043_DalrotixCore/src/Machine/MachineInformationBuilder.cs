@@ -8,7 +8,6 @@ using Dalrotix.Core.Computer;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Extensions;
-using Dalrotix.Platform;
 using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.Infrastructure;

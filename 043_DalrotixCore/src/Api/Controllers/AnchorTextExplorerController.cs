@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Core.Api.Internal;
 using Dalrotix.Core.QueryBuilder;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor;

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Dalrotix.Analysers.SpellChecker;
 using Dalrotix.Analysers.SpellChecker.Dictionaries;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Core.Api.Internal;
 using Dalrotix.Core.SpellCheck;
 using Dalrotix.Core.SpellCheck.Commands;
 using Dalrotix.Core.SpellCheck.Queries;

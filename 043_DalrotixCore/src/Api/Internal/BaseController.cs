@@ -23,7 +23,6 @@ using Dalrotix.Json;
 using Dalrotix.License.Abstractions;
 using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Monitoring.Logging;
-using Dalrotix.Platform.ObjectPools;
 using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.Infrastructure;
@@ -67,7 +66,7 @@ public abstract class BaseController : ControllerBase
 
     protected static void SaveSettingsToDatabase(Settings settings)
     {
-        settings.Save();
+        StaticServiceProvider.Common.SettingsHelper.Save(settings);
     }
 
     public IActionResult HtmlResult(string html)

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Data;
 using Dapper;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.Onboarding.Commands
 {
@@ -21,9 +22,9 @@ namespace Dalrotix.Core.Onboarding.Commands
         /// Removes every row for the view, so NeedsOnboardingQuery returns true again and the tour
         /// starts over.
         /// </summary>
-        public void Execute(IDbConnection connection)
+        public void Execute(IDbConnection connection, IDbTransaction transaction)
         {
-            connection.Execute($"DELETE FROM OnboardingState WHERE View = @View", new { View = _viewName });
+            connection.Execute($"DELETE FROM OnboardingState WHERE View = @View", new { View = _viewName }, transaction);
         }
 
         public void Validate()

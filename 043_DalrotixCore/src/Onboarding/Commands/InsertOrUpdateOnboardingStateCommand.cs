@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using Dapper;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.Onboarding.Commands
 {
@@ -25,15 +26,15 @@ namespace Dalrotix.Core.Onboarding.Commands
             _completed = completed;
         }
 
-        public void Execute(IDbConnection connection)
+        public void Execute(IDbConnection connection, IDbTransaction transaction)
         {
             // FirstOrDefault yields 0 when no row matches, so an Id of 0 is treated as no row.
             // With several rows, only the first is updated.
-            long id = connection.Query<long>($"SELECT Id FROM OnboardingState WHERE View = @View", new { View = _viewName }).FirstOrDefault();
+            long id = connection.Query<long>($"SELECT Id FROM OnboardingState WHERE View = @View", new { View = _viewName }, transaction).FirstOrDefault();
 
             if (id > 0)
             {
-                connection.Execute($"UPDATE OnboardingState SET LastStepIndex = @StepIndex, Completed = @Completed WHERE Id = @Id", new { Id = id, StepIndex = _stepIndex, Completed = _completed });
+                connection.Execute($"UPDATE OnboardingState SET LastStepIndex = @StepIndex, Completed = @Completed WHERE Id = @Id", new { Id = id, StepIndex = _stepIndex, Completed = _completed }, transaction);
             }
             else
             {
@@ -42,7 +43,7 @@ namespace Dalrotix.Core.Onboarding.Commands
                     View = _viewName,
                     StepIndex = _stepIndex,
                     Completed = _completed
-                });
+                }, transaction);
             }
         }
 
