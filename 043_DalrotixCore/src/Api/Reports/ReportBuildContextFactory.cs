@@ -3,6 +3,7 @@ using Dalrotix.Core.Data;
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.Logging;
 using Serilog;
+using ILogger = Serilog.ILogger;
 
 namespace Dalrotix.Core.Api.Reports;
 
