@@ -1,6 +1,5 @@
 #nullable enable
 
-using Dalrotix.Core.Exports;
 
 namespace Dalrotix.Core.HttpServer.Models;
 
