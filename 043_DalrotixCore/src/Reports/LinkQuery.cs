@@ -1,5 +1,5 @@
 using Dapper;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
@@ -11,6 +11,7 @@ using System.Linq;
 using System.Text;
 using Dalrotix.Common.Utilities;
 using static Dalrotix.Common.Extensions.StringExtensions;
+using Dalrotix.Common.Extensions.Collections;
 using static Dalrotix.Common.Extensions.StringBuilderExtensions;
 
 namespace Dalrotix.Core.Reports

@@ -4,6 +4,7 @@ using Serilog;
 using Dalrotix.Analysers.StructuredData.Validation;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Utilities;
+using Dalrotix.Core;
 
 namespace Dalrotix.Analysers.StructuredData.Parser;
 
@@ -497,7 +498,7 @@ public sealed class JsonLdParser(ILogger logger)
 			    {
 				    // Duplicates are detected after cleaning and without regard to case, so
 				    // "Course" and "course " count once.
-				    var cleaned = schemaType.AsSpan().RemoveSpecialCharacters().Trim().ToString();
+				    var cleaned = schemaType.RemoveSpecialCharacters().Trim();
 				    if (!types.Contains(cleaned, StringComparer.OrdinalIgnoreCase))
 					    types.Add(cleaned);
 			    }
@@ -548,7 +549,7 @@ public sealed class JsonLdParser(ILogger logger)
 	    finally
 	    {
 		    // The builder goes back to the pool even if AddType throws.
-		    ObjectPools.Return(sb);
+		    ObjectPools.StringBuilderPool.Return(sb);
 	    }
     }
     

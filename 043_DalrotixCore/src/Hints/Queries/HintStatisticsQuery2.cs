@@ -11,13 +11,12 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Content;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
-using Dalrotix.Core.Hints.Coverage;
 using Dalrotix.Core.HtmlTemplates;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.Rendering;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using System.Threading;
+using Serilog;
 
 namespace Dalrotix.Core.Hints.Queries
 {

@@ -1,4 +1,3 @@
-using LumenWorks.Framework.IO.Csv;
 using Dalrotix.Common.Configuration;
 using Dalrotix.Configuration.Crawler;
 using Dalrotix.Common.Extensions;
@@ -7,11 +6,7 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.HtmlTemplates;
 using Dalrotix.Core.Logging;
-using Dalrotix.Core.Rendering.Navigation.UrlTables.Comparers;
-using Dalrotix.Core.Rendering.Navigation.UrlTables.Iterators;
 using Dalrotix.Core.WebsiteAuditor;
-using Dalrotix.Core.WebsiteAuditor.GoogleAnalytics;
-using Dalrotix.Core.WebsiteAuditor.GoogleSearchConsole;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using System;
@@ -20,6 +15,7 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Serilog;
 using static Dapper.SqlMapper;
 
 
@@ -27,6 +23,10 @@ namespace Dalrotix.Core.Hints.Queries
 {
     internal partial class HintStatisticsQuery4 : AuditLoggerBase, IDatabaseQuery<HintStatistics>
     {
+        /// <summary>
+        /// Only the settings are read in CollectPerformanceUrlData; DoFrontend gates every
+        /// performance counter there.
+        /// </summary>
         private readonly WebsiteAuditCrawl _websiteAuditCrawl;
         private readonly WebsiteAuditCrawlSettings _settings;
         private readonly IWebsiteAuditorConfiguration _configuration;

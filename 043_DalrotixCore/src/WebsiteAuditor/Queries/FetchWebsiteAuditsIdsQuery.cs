@@ -1,5 +1,7 @@
 using System.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using System.Collections.Immutable;
+using Dapper;
 
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 

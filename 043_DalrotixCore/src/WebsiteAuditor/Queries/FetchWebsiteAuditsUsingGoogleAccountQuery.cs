@@ -1,4 +1,7 @@
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using System.Data;
+using Dapper;
+
 namespace Dalrotix.Core.WebsiteAuditor.Queries;
 
 /// <summary>
