@@ -453,7 +453,7 @@ public sealed class SettingsHelper
 
     internal int Update(string sql, object parameters)
     {
-        return MainDatabaseSessionFactory.CreateWriteableSession().Execute((connection, transaction) => connection.Execute(new CommandDefinition(sql: sql,
+        return MainDatabaseSessionFactory.CreateWriteableSession().Execute((connection, transaction) => connection.Execute(new CommandDefinition(commandText: sql,
             parameters: parameters,
             transaction: transaction)));
     }
@@ -605,7 +605,7 @@ public sealed class SettingsHelper
 
                 session.Execute((connection, transaction) =>
                 {
-                    CommandDefinition cmd = new(sql: UpdateSettingsSql,
+                    CommandDefinition cmd = new(commandText: UpdateSettingsSql,
                         parameters: _settings,
                         transaction: transaction);
 
@@ -626,7 +626,7 @@ public sealed class SettingsHelper
 
                 session.Execute((connection, transaction) =>
                 {
-                    CommandDefinition cmd = new(sql: "UPDATE Settings SET LastCheckNewWebsiteAuditCheck = datetime()",
+                    CommandDefinition cmd = new(commandText: "UPDATE Settings SET LastCheckNewWebsiteAuditCheck = datetime()",
                         transaction: transaction);
 
                     _ = connection.Execute(cmd);
