@@ -18,5 +18,5 @@ public static class AccessibilityEngineFeature
     /// Enabled selects the Chrome CDP engine, disabled falls back to Axe.
     /// </summary>
     public static AccessibilityEngine EngineFor(bool enabled) =>
-        enabled ? AccessibilityEngine.ChromeCdp : AccessibilityEngine.Axe;
+        enabled ? AccessibilityEngine.Chrome : AccessibilityEngine.Axe;
 }

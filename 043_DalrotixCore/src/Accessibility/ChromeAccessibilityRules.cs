@@ -50,14 +50,14 @@ internal static class ChromeAccessibilityRules {
   /// <summary>The axe tags a standard covers; no standard covers WCAG 2 A only.</summary>
   internal static HashSet<string> StandardTags(Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag? standard)
     => new(standard switch {
-      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.WCAG2AA => ["wcag2a", "wcag2aa"],
-      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.WCAG2AAA => ["wcag2a", "wcag2aa", "wcag2aaa"],
-      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.WCAG21A => ["wcag2a", "wcag21a"],
-      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.WCAG21AA => ["wcag2a", "wcag2aa", "wcag21a", "wcag21aa"],
-      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.WCAG21AAA => ["wcag2a", "wcag2aa", "wcag2aaa", "wcag21a", "wcag21aa", "wcag21aaa"],
-      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.WCAG22A => ["wcag2a", "wcag2aa", "wcag21a", "wcag22a"],
-      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.WCAG22AA => ["wcag2a", "wcag2aa", "wcag21a", "wcag21aa", "wcag22a", "wcag22aa"],
-      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.WCAG22AAA => ["wcag2a", "wcag2aa", "wcag2aaa", "wcag21a", "wcag21aa", "wcag21aaa", "wcag22a", "wcag22aa", "wcag22aaa"],
+      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag2aa => ["wcag2a", "wcag2aa"],
+      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag2aaa => ["wcag2a", "wcag2aa", "wcag2aaa"],
+      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag21a => ["wcag2a", "wcag21a"],
+      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag21aa => ["wcag2a", "wcag2aa", "wcag21a", "wcag21aa"],
+      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag21aaa => ["wcag2a", "wcag2aa", "wcag2aaa", "wcag21a", "wcag21aa", "wcag21aaa"],
+      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag22a => ["wcag2a", "wcag2aa", "wcag21a", "wcag22a"],
+      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag22aa => ["wcag2a", "wcag2aa", "wcag21a", "wcag21aa", "wcag22a", "wcag22aa"],
+      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag22aaa => ["wcag2a", "wcag2aa", "wcag2aaa", "wcag21a", "wcag21aa", "wcag21aaa", "wcag22a", "wcag22aa", "wcag22aaa"],
       _ => ["wcag2a"],
     }, StringComparer.Ordinal);
 

@@ -42,28 +42,28 @@ public static class AxeRunBuilder
         // Unknown values fall back to wcag2a alone.
         switch (settings.Standard)
         {
-            case AxeTag.WCAG2AA:
+            case AxeTag.wcag2aa:
                 sb.Append("'wcag2a', 'wcag2aa'");
                 break;
-            case AxeTag.WCAG2AAA:
+            case AxeTag.wcag2aaa:
                 sb.Append("'wcag2a', 'wcag2aa', 'wcag2aaa'");
                 break;
-            case AxeTag.WCAG21A:
+            case AxeTag.wcag21a:
                 sb.Append("'wcag2a', 'wcag21a'");
                 break;
-            case AxeTag.WCAG21AA:
+            case AxeTag.wcag21aa:
                 sb.Append("'wcag2a', 'wcag2aa', 'wcag21a', 'wcag21aa'");
                 break;
-            case AxeTag.WCAG21AAA:
+            case AxeTag.wcag21aaa:
                 sb.Append("'wcag2a', 'wcag2aa', 'wcag2aaa', 'wcag21a', 'wcag21aa', 'wcag21aaa'");
                 break;
-            case AxeTag.WCAG22A:
+            case AxeTag.wcag22a:
                 sb.Append("'wcag2a', 'wcag2aa', 'wcag21a', 'wcag22a'");
                 break;
-            case AxeTag.WCAG22AA:
+            case AxeTag.wcag22aa:
                 sb.Append("'wcag2a', 'wcag2aa', 'wcag21a', 'wcag21aa', 'wcag22a', 'wcag22aa'");
                 break;
-            case AxeTag.WCAG22AAA:
+            case AxeTag.wcag22aaa:
                 sb.Append("'wcag2a', 'wcag2aa', 'wcag2aaa', 'wcag21a', 'wcag21aa', 'wcag21aaa', 'wcag22a', 'wcag22aa', 'wcag22aaa'");
                 break;
             default:

@@ -84,14 +84,14 @@ public sealed class GenericNetworkSettler : IAsyncDisposable
                 switch (e.MessageID)
                 {
                     case "Network.requestWillBeSent":
-                        OnRequestWillBeSent(e.MessageData.GetProperty("params"));
+                        OnRequestWillBeSent(e.MessageData);
                         break;
                     case "Network.responseReceived":
-                        OnResponseReceived(e.MessageData.GetProperty("params"));
+                        OnResponseReceived(e.MessageData);
                         break;
                     case "Network.loadingFinished":
                     case "Network.loadingFailed":
-                        OnRequestDone(e.MessageData.GetProperty("params"));
+                        OnRequestDone(e.MessageData);
                         break;
                 }
             }

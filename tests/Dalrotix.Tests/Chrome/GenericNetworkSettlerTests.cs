@@ -1,0 +1,135 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Dalrotix.Core.Chrome;
+using PuppeteerSharp;
+using Xunit;
+
+namespace Dalrotix.Tests.Chrome;
+
+/// <summary>Runs only where Debian's chromium is installed (.ci/run installs it).</summary>
+public sealed class ChromiumFactAttribute : FactAttribute
+{
+    public const string ChromiumPath = "/usr/bin/chromium";
+
+    public ChromiumFactAttribute()
+    {
+        if (!File.Exists(ChromiumPath))
+        {
+            Skip = "needs " + ChromiumPath;
+        }
+    }
+}
+
+public sealed class GenericNetworkSettlerTests
+{
+    // The page adds a stylesheet 300 ms after load; the server holds it back for a while.
+    private const string PageHtml = """
+        <!doctype html><html><head><title>t</title></head><body><p>x</p>
+        <script>setTimeout(() => { const l = document.createElement('link'); l.rel = 'stylesheet'; l.href = '/slow.css'; document.head.appendChild(l); }, 300);</script>
+        </body></html>
+        """;
+
+    [ChromiumFact]
+    public async Task Waits_for_a_late_stylesheet_before_reading_the_rendered_page()
+    {
+        await using var site = new LoopbackSite(TimeSpan.FromMilliseconds(1500));
+        await using var browser = await LaunchAsync();
+        await using var page = await browser.NewPageAsync();
+        await page.GoToAsync(site.Url, WaitUntilNavigation.Load);
+
+        var watch = Stopwatch.StartNew();
+        await using (var settler = new GenericNetworkSettler(page, TimeSpan.FromMilliseconds(800), TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(10), 0, imagesEssential: false))
+        {
+            await settler.WaitAsync();
+        }
+
+        Assert.True(watch.Elapsed >= TimeSpan.FromMilliseconds(1200), "returned after " + watch.Elapsed);
+        Assert.Equal("rgb(0, 128, 0)", await page.EvaluateExpressionAsync<string>("getComputedStyle(document.body).backgroundColor"));
+    }
+
+    [ChromiumFact]
+    public async Task Stops_at_the_ceiling_when_a_stylesheet_never_finishes()
+    {
+        await using var site = new LoopbackSite(TimeSpan.FromSeconds(30));
+        await using var browser = await LaunchAsync();
+        await using var page = await browser.NewPageAsync();
+        await page.GoToAsync(site.Url, WaitUntilNavigation.Load);
+
+        var watch = Stopwatch.StartNew();
+        await using (var settler = new GenericNetworkSettler(page, TimeSpan.FromMilliseconds(800), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(10), 0, imagesEssential: false))
+        {
+            await settler.WaitAsync();
+        }
+
+        Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(2.9), TimeSpan.FromSeconds(8));
+        Assert.NotEqual("rgb(0, 128, 0)", await page.EvaluateExpressionAsync<string>("getComputedStyle(document.body).backgroundColor"));
+    }
+
+    private static Task<IBrowser> LaunchAsync() => Puppeteer.LaunchAsync(new LaunchOptions
+    {
+        ExecutablePath = ChromiumFactAttribute.ChromiumPath,
+        Headless = true,
+        Args = ["--no-sandbox", "--disable-gpu", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync"],
+    });
+
+    /// <summary>Serves the page and a stylesheet answered after a delay, on 127.0.0.1.</summary>
+    private sealed class LoopbackSite : IAsyncDisposable
+    {
+        private readonly HttpListener _listener = new();
+        private readonly CancellationTokenSource _stop = new();
+        private readonly Task _loop;
+
+        public LoopbackSite(TimeSpan stylesheetDelay)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = $"http://127.0.0.1:{port}/";
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _loop = Task.Run(async () =>
+            {
+                while (!_stop.IsCancellationRequested)
+                {
+                    HttpListenerContext context;
+                    try { context = await _listener.GetContextAsync(); }
+                    catch { return; }
+                    _ = Task.Run(() => AnswerAsync(context, stylesheetDelay));
+                }
+            });
+        }
+
+        public string Url { get; }
+
+        private async Task AnswerAsync(HttpListenerContext context, TimeSpan stylesheetDelay)
+        {
+            try
+            {
+                var css = context.Request.Url!.AbsolutePath == "/slow.css";
+                if (css)
+                {
+                    await Task.Delay(stylesheetDelay, _stop.Token);
+                }
+
+                var body = Encoding.UTF8.GetBytes(css ? "body { background-color: rgb(0, 128, 0); }" : PageHtml);
+                context.Response.ContentType = css ? "text/css" : "text/html; charset=utf-8";
+                await context.Response.OutputStream.WriteAsync(body, _stop.Token);
+                context.Response.Close();
+            }
+            catch
+            {
+                context.Response.Abort();
+            }
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            _stop.Cancel();
+            _listener.Close();
+            await _loop;
+        }
+    }
+}
