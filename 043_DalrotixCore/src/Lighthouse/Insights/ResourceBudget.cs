@@ -110,13 +110,12 @@ internal static class ResourceBudget
 					urlResource.DocumentsSize += resourceBytes;
 					urlResource.DocumentsTransferSize += resourceBytesTransferred;
 					break;
-				case PuppeteerSharp.ResourceType.Stylesheet:
+				case PuppeteerSharp.ResourceType.StyleSheet:
 					urlResource.StyleSheets++;
 					urlResource.StyleSheetsSize += resourceBytes;
 					urlResource.StyleSheetsTransferSize += resourceBytesTransferred;
 					break;
 				case PuppeteerSharp.ResourceType.Image:
-				case PuppeteerSharp.ResourceType.Image2:
 				case PuppeteerSharp.ResourceType.ImageSet:
 					urlResource.Images++;
 					urlResource.ImagesSize += resourceBytes;

@@ -11,10 +11,9 @@ internal static class StaticResources
 	{
 		return type == ResourceType.Font
 		    || type == ResourceType.Image
-		    || type == ResourceType.Image2
 		    || type == ResourceType.ImageSet
 		    || type == ResourceType.Script
-		    || type == ResourceType.Stylesheet
+		    || type == ResourceType.StyleSheet
 		    || type == ResourceType.Media;
 	}
 }
