@@ -1,5 +1,3 @@
-using Dalrotix.WebsiteAuditor.Contracts.Results;
-
 namespace Dalrotix.Core.Lighthouse.Capture
 {
     /// <summary>
