@@ -49,7 +49,7 @@ public sealed class CrawlCredentialScope
         SubdomainDecisionMaker subdomains = null;
         // The decision maker is built only for subdomain audits. ForAudit(Uri, ...) checks the
         // same setting again on the instance it gets.
-        if (configuration.SubdomainConfiguration == SubdomainConfiguration.IncludeSubdomainsInAudit)
+        if (configuration.SubdomainConfiguration == SubdomainConfiguration.TreatAsInternal)
             subdomains = new SubdomainDecisionMaker(logger, configuration, null);
 
         return ForAudit(configuration.Uri, subdomains);
@@ -66,7 +66,7 @@ public sealed class CrawlCredentialScope
         bool useDecisionMaker = !startUri.IsLoopback
             && startUri.HostNameType is not (UriHostNameType.IPv4 or UriHostNameType.IPv6)
             && startUri.Host.Contains( '.' )
-            && subdomains?.SubdomainConfiguration == SubdomainConfiguration.IncludeSubdomainsInAudit;
+            && subdomains?.SubdomainConfiguration == SubdomainConfiguration.TreatAsInternal;
 
         return new CrawlCredentialScope(
             startUri.Host,

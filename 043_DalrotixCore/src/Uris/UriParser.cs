@@ -5,6 +5,8 @@ using System.Globalization;
 using System.Linq;
 using Serilog;
 using Dalrotix.Common.Extensions;
+using static Dalrotix.Common.Extensions.SpanSplitter;
+using Dalrotix.Common.Statics;
 using Dalrotix.Common.Logging;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.ObjectPooling;

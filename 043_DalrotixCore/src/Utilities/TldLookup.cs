@@ -10,6 +10,7 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Logging;
+using ILogger = Serilog.ILogger;
 
 namespace Dalrotix.Core.Utilities
 {
@@ -41,6 +42,23 @@ namespace Dalrotix.Core.Utilities
         public TldLookup()
         {
             LoadStatic();
+        }
+
+        /// <summary>
+        /// Fills the lists from the bundled file, like the overload without arguments.
+        /// </summary>
+        public TldLookup(ILogger logger) : this()
+        {
+            _logger = logger;
+        }
+
+        /// <summary>
+        /// Every bundled suffix of one to three labels, each with its leading dot as Lookup returns it.
+        /// </summary>
+        public static List<string> List()
+        {
+            LoadStatic();
+            return _tlds1.Concat(_tlds2).Concat(_tlds3).ToList();
         }
 
         public string Lookup(Uri url)
@@ -109,13 +127,14 @@ namespace Dalrotix.Core.Utilities
             try
             {
                 var url = UriUtilities.Create("https://api.example/api/Data/Tlds");
-                var response = HttpRequester.Post(url, _webRequesterConfig, null, _license);
+                using var client = new System.Net.Http.HttpClient();
+                using var response = client.PostAsync(url, null).GetAwaiter().GetResult();
 
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
                     // A JSON body of null makes AddTlds clear the lists and then fail inside its
                     // own catch. LoadStatic below then refills them.
-                    AddTlds(JsonConvert.DeserializeObject<List<string>>(response.Content));
+                    AddTlds(JsonConvert.DeserializeObject<List<string>>(response.Content.ReadAsStringAsync().GetAwaiter().GetResult()));
                 }
             }
             catch (Exception exc)

@@ -1,6 +1,7 @@
 using System.Collections.Frozen;
 using System.Runtime.CompilerServices;
 using System.Text;
+using Dalrotix.Common.Memory;
 
 namespace Dalrotix.Analysers.Common.Text
 {

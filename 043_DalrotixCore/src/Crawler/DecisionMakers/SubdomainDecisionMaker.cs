@@ -68,9 +68,9 @@ public class SubdomainDecisionMaker
     public bool CanSchedule(Uri uri)
     {
         SubdomainConfiguration configuration = _configuration.SubdomainConfiguration;
-        // Only the internal-subdomain mode schedules via rules. CrawlAll and SubdomainAsExternal
-        // never schedule here.
-        if (configuration == SubdomainConfiguration.CrawlAll || configuration == SubdomainConfiguration.SubdomainAsExternal)
+        // Only the internal-subdomain mode schedules via rules. Status-checked and excluded
+        // subdomains never schedule here.
+        if (configuration != SubdomainConfiguration.TreatAsInternal)
         {
             return false;
         }
@@ -80,7 +80,7 @@ public class SubdomainDecisionMaker
 
     private bool ShouldTreatAsInternal(Uri uri)
     {
-        if (SubdomainConfiguration != SubdomainConfiguration.SubdomainAsInternal)
+        if (SubdomainConfiguration != SubdomainConfiguration.TreatAsInternal)
         {
             return false;
         }
@@ -150,7 +150,7 @@ public class SubdomainDecisionMaker
             return false;
         }
 
-        return SubdomainConfiguration == SubdomainConfiguration.SubdomainAsInternal
+        return SubdomainConfiguration == SubdomainConfiguration.TreatAsInternal
                && IsSubDomain(uri) && ShouldTreatAsInternal(uri);
     }
 
@@ -179,7 +179,7 @@ public class SubdomainDecisionMaker
                 }
             }
 
-            if (uriEntry.IsSubdomain && _configuration.SubdomainConfiguration == SubdomainConfiguration.SubdomainAsInternal)
+            if (uriEntry.IsSubdomain && _configuration.SubdomainConfiguration == SubdomainConfiguration.TreatAsInternal)
             {
                 uriEntry.IsInternal = ShouldTreatAsInternal(uriEntry.Uri);
             }

@@ -63,11 +63,11 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
     public CancellationToken CancellationToken => _cancellationToken;
 
     /// <summary>
-    /// True for every subdomain setting except None and DefinedSubdomains.
+    /// True for every subdomain setting except None and Exclude.
     /// </summary>
     private bool CrawledSubdomains =>
         _settings.SubdomainConfiguration != SubdomainConfiguration.None &&
-        _settings.SubdomainConfiguration != SubdomainConfiguration.DefinedSubdomains;
+        _settings.SubdomainConfiguration != SubdomainConfiguration.Exclude;
 
     public HintStatisticsQueryResults Execute(IDbConnection connection, IDbTransaction transaction)
     {

@@ -3,6 +3,7 @@ using LumenWorks.Framework.IO.Csv;
 using Dalrotix.Common.Logging;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Uris;
+using Dalrotix.Core.Utilities;
 
 namespace Dalrotix.Core.WebsiteAuditor.UrlList;
 

@@ -3,6 +3,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.ObjectPool;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Statics;
 using Dalrotix.Common.Uris;
 using Dalrotix.Configuration;
 using Dalrotix.Core.Cdn;

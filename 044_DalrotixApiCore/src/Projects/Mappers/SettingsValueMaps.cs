@@ -47,9 +47,9 @@ public static class SettingsValueMaps
     /// <returns>The snake-cased wire value.</returns>
     public static string ToApi(SubdomainConfiguration configuration) => configuration switch
     {
-        SubdomainConfiguration.NotCrawled => "none",
-        SubdomainConfiguration.StatusCheck => "check_status",
-        SubdomainConfiguration.Audit => "audit",
+        SubdomainConfiguration.None => "none",
+        SubdomainConfiguration.CheckHttpStatus => "check_status",
+        SubdomainConfiguration.TreatAsInternal => "audit",
         SubdomainConfiguration.Exclude => "exclude",
         _ => "none"
     };
@@ -105,9 +105,9 @@ public static class SettingsValueMaps
     /// <exception cref="ArgumentException">Thrown when <paramref name="mode"/> is not a known wire value.</exception>
     public static SubdomainConfiguration SubdomainModeFromApi(string mode) => mode switch
     {
-        "none" => SubdomainConfiguration.NotCrawled,
-        "check_status" => SubdomainConfiguration.StatusCheck,
-        "audit" => SubdomainConfiguration.Audit,
+        "none" => SubdomainConfiguration.None,
+        "check_status" => SubdomainConfiguration.CheckHttpStatus,
+        "audit" => SubdomainConfiguration.TreatAsInternal,
         "exclude" => SubdomainConfiguration.Exclude,
         _ => throw new ArgumentException($"Unknown subdomains.mode '{mode}'.", nameof(mode))
     };

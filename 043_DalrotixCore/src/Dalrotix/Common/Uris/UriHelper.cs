@@ -49,6 +49,32 @@ public static class UriHelper
 
     public static long UriHash(string? url) => TryCreate(url) is { } uri ? UriHash(uri) : StringHasher.HashText(url);
 
+    /// <summary>The hash of the URI, with or without its "#fragment".</summary>
+    public static long UriHash(Uri? uri, bool includeFragment) =>
+        uri is null ? 0 : includeFragment || uri.Fragment.Length == 0 ? UriHash(uri) : StringHasher.HashText(uri.GetLeftPart(UriPartial.Query));
+
+    public static long UriHash(string? url, bool includeFragment) => TryCreate(url) is { } uri ? UriHash(uri, includeFragment) : StringHasher.HashText(url);
+
+    /// <summary>
+    /// Resolves raw URL text against the base URI and hashes the result; only links keep their
+    /// "#fragment". (0, null) when the text makes no absolute URI.
+    /// </summary>
+    public static (long UriHash, Uri? Uri) UriHash(this string rawUrl, Uri? baseUri, bool isLink)
+    {
+        var uri = TryCreate(rawUrl, baseUri);
+        if (uri is null)
+        {
+            return (0, null);
+        }
+
+        if (!isLink && uri.Fragment.Length > 0)
+        {
+            uri = new Uri(uri.GetLeftPart(UriPartial.Query));
+        }
+
+        return (UriHash(uri), uri);
+    }
+
     /// <summary>Hash of the absolute URL without its "scheme://", so http and https forms match.</summary>
     public static long WithoutProtocolHash(Uri uri) => StringHasher.Hash(WithoutProtocol(uri));
 

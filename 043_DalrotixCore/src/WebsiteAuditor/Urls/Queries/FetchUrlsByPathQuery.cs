@@ -4,7 +4,6 @@ using System.Text;
 using Dapper;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.DataTypes;
-using Dalrotix.Common.Statics.MemoryReducers;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Urls.Queries;
