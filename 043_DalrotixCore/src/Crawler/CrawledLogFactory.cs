@@ -7,7 +7,6 @@ using Dalrotix.Core.Crawler.Queries;
 using Dalrotix.Core.Crawler.PageScheduler.Queries;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.WebsiteAuditor;
-using Dalrotix.Data.Cqrs.Handlers;
 using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 

@@ -9,7 +9,6 @@ using Dalrotix.Core.Chrome.Cdp;
 using Dalrotix.Core.Html;
 using Dalrotix.Core.JavaScriptSnippets;
 using Dalrotix.Core.Lighthouse.Capture;
-using Dalrotix.Core.Lighthouse.Metrics;
 using Dalrotix.Core.ObjectPooling;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Links;
@@ -244,7 +243,7 @@ namespace Dalrotix.Core.Crawler
             // Treats an image-like resource as a tracking pixel or decoration. It qualifies when
             // it is 5 bytes or fewer, or hidden, CSS or picture-based, or when its total pixels
             // are 10000 or fewer (for example 100x100) on an OK or missing response.
-            if (Source is UriSource.Img or UriSource.CssUrl or UriSource.SrcSet or UriSource.Favicon)
+            if (Source is UriSource.ImageTag or UriSource.StyleSheetImage or UriSource.ImageSrcSet or UriSource.FaviconImage)
             {
                 // didn't return a response, but 0 byte size will catch it.
                 var httpStatusOk = HttpWebResponse == null || HttpWebResponse.StatusCode.IsOk();

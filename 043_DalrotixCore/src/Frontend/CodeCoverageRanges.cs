@@ -53,6 +53,37 @@ namespace Dalrotix.Core.Frontend
             return builder.Append("]}").ToString();
         }
 
+        /// <summary>
+        /// Reads either form: the runs document (an object) or the legacy flat 0/1 array. False when
+        /// the text is neither or is malformed.
+        /// </summary>
+        public static bool TryRead(string text, out ulong[] usedBits, out int length)
+        {
+            usedBits = null;
+            length = 0;
+            try
+            {
+                var reader = new Utf8JsonReader(Encoding.UTF8.GetBytes(text));
+                if (!reader.Read())
+                {
+                    return false;
+                }
+
+                return reader.TokenType switch
+                {
+                    JsonTokenType.StartObject => TryReadRuns(ref reader, out usedBits, out length),
+                    JsonTokenType.StartArray => TryReadLegacy(ref reader, out usedBits, out length),
+                    _ => false
+                };
+            }
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException or FormatException)
+            {
+                usedBits = null;
+                length = 0;
+                return false;
+            }
+        }
+
         // The legacy file body, a flat 0/1 per byte with no header.
         private static bool TryReadLegacy(ref Utf8JsonReader reader, out ulong[] usedBits, out int length)
         {

@@ -153,7 +153,7 @@ public static class ObjectPoolRegistry
 	/// </summary>
 	public static int ParsedUriPoolSizeFor(ApplicationType applicationType)
 	{
-		return applicationType is ApplicationType.DalrotixDesktop
+		return applicationType is ApplicationType.Desktop
 			? DesktopParsedUriPoolSize
 			: CloudParsedUriPoolSize;
 	}

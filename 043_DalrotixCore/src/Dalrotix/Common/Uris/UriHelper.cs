@@ -45,7 +45,7 @@ public static class UriHelper
         return uri != null && (!httpOnly || IsHttpProtocol(uri)) ? (true, uri) : (false, null);
     }
 
-    public static long UriHash(Uri? uri) => uri is null ? 0 : StringHasher.HashText(uri.AbsoluteUri);
+    public static long UriHash(this Uri? uri) => uri is null ? 0 : StringHasher.HashText(uri.AbsoluteUri);
 
     public static long UriHash(string? url) => TryCreate(url) is { } uri ? UriHash(uri) : StringHasher.HashText(url);
 
@@ -90,7 +90,7 @@ public static class UriHelper
     }
 
     /// <summary>The text the URI was made from.</summary>
-    public static string OriginalUrl(Uri uri) => uri.OriginalString;
+    public static string OriginalUrl(this Uri uri) => uri.OriginalString;
 
     /// <summary>The site root, scheme://host[:port]/.</summary>
     public static Uri ToRootUri(Uri uri) => new(uri.GetLeftPart(UriPartial.Authority) + "/");
