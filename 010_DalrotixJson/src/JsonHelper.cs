@@ -70,7 +70,7 @@ public static partial class JsonHelper
         return !CultureInfo.CreateSpecificCulture(CultureInfo.CurrentCulture.Name).NumberFormat.NegativeSign.Equals("-", StringComparison.OrdinalIgnoreCase);
     }
 
-    public static JsonPropertyCasing GetJsonDocumentPropertyCasing(ReadOnlyMemory<char> serializedJsonDocument)
+    public static JsonPropertyCasing GetJsonDocumentPropertyCasing(this ReadOnlyMemory<char> serializedJsonDocument)
     {
         JsonReaderOptions jsonReaderOptions = new JsonReaderOptions
         {

@@ -53,6 +53,34 @@ namespace Dalrotix.Core.Frontend
             return builder.Append("]}").ToString();
         }
 
+        // Reads either form: a JSON object is the runs format, a JSON array the legacy file body; anything else
+        // (the literal "null", malformed JSON, wrong number types) reads as no coverage.
+        public static bool TryRead(string serialized, out ulong[] usedBits, out int length)
+        {
+            usedBits = null;
+            length = 0;
+            try
+            {
+                var reader = new Utf8JsonReader(Encoding.UTF8.GetBytes(serialized));
+                if (!reader.Read())
+                {
+                    return false;
+                }
+                return reader.TokenType switch
+                {
+                    JsonTokenType.StartObject => TryReadRuns(ref reader, out usedBits, out length),
+                    JsonTokenType.StartArray => TryReadLegacy(ref reader, out usedBits, out length),
+                    _ => false
+                };
+            }
+            catch (Exception e) when (e is JsonException or InvalidOperationException or FormatException)
+            {
+                usedBits = null;
+                length = 0;
+                return false;
+            }
+        }
+
         // The legacy file body, a flat 0/1 per byte with no header.
         private static bool TryReadLegacy(ref Utf8JsonReader reader, out ulong[] usedBits, out int length)
         {

@@ -226,11 +226,7 @@ namespace Dalrotix.Core.WebsiteAuditor
 			{
 				switch (interval)
 				{
-					// Hourly keeps the stored date as it is and is also exempt from the move to
-					// tomorrow below.
-					case RecurrentAuditInterval.Hourly:
-						break;
-					case RecurrentAuditInterval.EveryThreeMonths:
+					case RecurrentAuditInterval.Quarterly:
 						this.ScheduledDateTime = date.AddMonths(3);
 						break;
 					case RecurrentAuditInterval.Monthly:
@@ -256,9 +252,8 @@ namespace Dalrotix.Core.WebsiteAuditor
 				this.ScheduledDateTime = null;
 			}
 
-			// For anything but hourly, a date earlier than tomorrow is moved to tomorrow.
-			if (this.ScheduledInterval != RecurrentAuditInterval.Hourly &&
-			    this.ScheduledDateTime < DateTime.Today.AddDays(1))
+			// A date earlier than tomorrow is moved to tomorrow.
+			if (this.ScheduledDateTime < DateTime.Today.AddDays(1))
 			{
 				// A null date compares as not earlier, so a cleared schedule stays cleared. A
 				// moved date loses its time of day: a daily run stored two days ago at 14:00

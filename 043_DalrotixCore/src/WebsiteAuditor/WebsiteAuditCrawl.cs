@@ -423,7 +423,7 @@ public sealed class WebsiteAuditCrawl : IDatabasePath, IWebsiteAuditCrawlIds
             JsonSerializerOptions? options = null;
 
             if (deserializePossibleDifferentCase &&
-                SerializedHintStatistics.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCased)
+                SerializedHintStatistics.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCase)
             {
                 options = DefaultJsonSerializerOptions.PascalJsonSerializerOptions;
             }
@@ -436,7 +436,7 @@ public sealed class WebsiteAuditCrawl : IDatabasePath, IWebsiteAuditCrawlIds
             JsonSerializerOptions? options = null;
 
             if (deserializePossibleDifferentCase &&
-                SerializedCrawledLog.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCased)
+                SerializedCrawledLog.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCase)
             {
                 options = DefaultJsonSerializerOptions.PascalJsonSerializerOptions;
             }
@@ -451,7 +451,7 @@ public sealed class WebsiteAuditCrawl : IDatabasePath, IWebsiteAuditCrawlIds
             JsonSerializerOptions? options = null;
 
             if (deserializePossibleDifferentCase &&
-                SerializedWebsiteAuditProgress.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCased)
+                SerializedWebsiteAuditProgress.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCase)
             {
                 options = DefaultJsonSerializerOptions.PascalJsonSerializerOptions;
             }
@@ -465,7 +465,7 @@ public sealed class WebsiteAuditCrawl : IDatabasePath, IWebsiteAuditCrawlIds
             JsonSerializerOptions? options = null;
 
             if (deserializePossibleDifferentCase &&
-                SerializedPreviousHintStatistics.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCased)
+                SerializedPreviousHintStatistics.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCase)
             {
                 options = DefaultJsonSerializerOptions.PascalJsonSerializerOptions;
             }
@@ -478,7 +478,7 @@ public sealed class WebsiteAuditCrawl : IDatabasePath, IWebsiteAuditCrawlIds
             JsonSerializerOptions? options = null;
 
             if (deserializePossibleDifferentCase &&
-                SerializedSslValidatorResult.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCased)
+                SerializedSslValidatorResult.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCase)
             {
                 options = DefaultJsonSerializerOptions.PascalJsonSerializerOptions;
             }
@@ -491,7 +491,7 @@ public sealed class WebsiteAuditCrawl : IDatabasePath, IWebsiteAuditCrawlIds
             JsonSerializerOptions? options = null;
 
             if (deserializePossibleDifferentCase &&
-                SerializedFixedHintMessages.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCased)
+                SerializedFixedHintMessages.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCase)
             {
                 options = DefaultJsonSerializerOptions.PascalJsonSerializerOptions;
             }
@@ -551,7 +551,7 @@ public sealed class WebsiteAuditCrawl : IDatabasePath, IWebsiteAuditCrawlIds
             JsonSerializerOptions? options = null;
 
             if (deserializePossibleDifferentCase &&
-                SerializedHintStatistics.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCased)
+                SerializedHintStatistics.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCase)
             {
                 options = DefaultJsonSerializerOptions.PascalJsonSerializerOptions;
             }
@@ -571,7 +571,7 @@ public sealed class WebsiteAuditCrawl : IDatabasePath, IWebsiteAuditCrawlIds
             JsonSerializerOptions? options = null;
 
             if (deserializePossibleDifferentCase &&
-                SerializedFixedHintMessages.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCased)
+                SerializedFixedHintMessages.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCase)
             {
                 options = DefaultJsonSerializerOptions.PascalJsonSerializerOptions;
             }
@@ -610,7 +610,7 @@ public sealed class WebsiteAuditCrawl : IDatabasePath, IWebsiteAuditCrawlIds
         {
             JsonSerializerOptions? options = null;
             if (deserializePossibleDifferentCase &&
-                SerializedHintStatistics.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCased)
+                SerializedHintStatistics.AsMemory().GetJsonDocumentPropertyCasing() == JsonPropertyCasing.PascalCase)
             {
                 options = DefaultJsonSerializerOptions.PascalJsonSerializerOptions;
             }

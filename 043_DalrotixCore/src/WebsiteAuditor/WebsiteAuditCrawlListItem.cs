@@ -215,7 +215,7 @@ public sealed class WebsiteAuditCrawlListItemSettings
     /// </summary>
     public WebsiteAuditCrawlListItemSettings()
     {
-        this.CrawlerType = Configuration.Crawler.CrawlerType.Desktop;
+        this.CrawlerType = Dalrotix.Configuration.Crawler.CrawlerType.Bot;
         this.CrawlPagesOutsideOfDirectory = true;
         this.AcceptLanguage = "en-US";
         this.RequiresCookies = false;

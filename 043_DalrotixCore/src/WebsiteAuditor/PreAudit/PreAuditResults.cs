@@ -627,7 +627,7 @@ namespace Dalrotix.Core.WebsiteAuditor.PreAudit
 
 				// Casing detection parses the document, so it runs only when the version says
 				// PascalCase is possible; the short-circuit skips that cost otherwise.
-				if (possiblePascalCase && JsonHelper.GetJsonDocumentPropertyCasing(serializedPreAuditResults.AsMemory()) == JsonPropertyCasing.Pascal)
+				if (possiblePascalCase && JsonHelper.GetJsonDocumentPropertyCasing(serializedPreAuditResults.AsMemory()) == JsonPropertyCasing.PascalCase)
 				{
 					serializerOptions = DefaultJsonSerializerOptions.PascalJsonSerializerOptions;
 				}
