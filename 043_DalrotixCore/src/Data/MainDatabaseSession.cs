@@ -61,7 +61,7 @@ namespace Dalrotix.Core.Data
         private SqliteConnection CreateAndOpenReaderConnection()
         {
             var connection = new SqliteConnection(ConnectionString);
-            connection.OpenConnection(readOnly: true);
+            connection.OpenConnection(reader: true);
             return connection;
         }
 
@@ -336,7 +336,7 @@ namespace Dalrotix.Core.Data
                 using var connection = CreateAndOpenReaderConnection();
                 // A read-only transaction gives the whole callback one consistent snapshot across
                 // its statements.
-                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
                 doWork(connection, transaction);
             }
             catch (Exception e)
@@ -355,7 +355,7 @@ namespace Dalrotix.Core.Data
             try
             {
                 using var connection = CreateAndOpenReaderConnection();
-                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
                 return doWork(connection, transaction);
             }
             catch (Exception e)
@@ -376,7 +376,7 @@ namespace Dalrotix.Core.Data
             try
             {
                 using var connection = CreateAndOpenReaderConnection();
-                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
                 return connection.ExecuteScalar<TResult>(sql, param, transaction);
             }
             catch (Exception e)
@@ -623,7 +623,7 @@ namespace Dalrotix.Core.Data
             {
                 // No read lock is taken here because every query uses its own pooled connection.
                 using var connection = CreateAndOpenReaderConnection();
-                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
                 return query.Execute(connection, transaction);
             }
             catch (Exception e)
@@ -645,7 +645,7 @@ namespace Dalrotix.Core.Data
             {
                 // No read lock is taken here because every query uses its own pooled connection.
                 using var connection = CreateAndOpenReaderConnection();
-                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
                 // Dapper buffers by default, so rows are read before the connection is disposed.
                 // The transaction is not passed in, so the query runs outside it.
                 return connection.Query<TResult>(commandDefinition);
@@ -670,7 +670,7 @@ namespace Dalrotix.Core.Data
             {
                 // No read lock is taken here because every query uses its own pooled connection.
                 using var connection = CreateAndOpenReaderConnection();
-                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+                using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
                 return connection.ExecuteScalar<TResult>(commandDefinition);
             }
             catch (Exception e)
