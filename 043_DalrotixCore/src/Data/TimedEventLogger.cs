@@ -35,7 +35,7 @@ public sealed class TimedEventLogger
 		// Inclusive: exactly 5000 ms warns. The cast truncates, so 5999.7 ms is logged as 5999.
 		if (elapsedTime.TotalMilliseconds >= WarningThresholdMilliseconds)
 		{
-			_logger.WithCode(global::Serilog.Events.LogEventLevel.Warning, "{Operation} took {ElapsedMs}ms", _context, (long)elapsedTime.TotalMilliseconds);
+			_logger.WithCode(global::Serilog.Events.LogEventLevel.Warning, "{Operation} took {ElapsedMs}ms", propertyValues: [_context, (long)elapsedTime.TotalMilliseconds]);
 		}
 	}
 }
