@@ -10,7 +10,7 @@ public sealed partial class UrlResource
 {
     // front-end
     [ReportColumn("Identical JS Resources", "Front-end", "JavaScript", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     [Obsolete]
     public int? IdenticalJsResources { get; set; }
 
@@ -19,29 +19,29 @@ public sealed partial class UrlResource
     /// new code should not write them.
     /// </summary>
     [ReportColumn("Total JS Size (KiB)", "Front-end", "JavaScript", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     [Obsolete]
     public decimal? TotalJsSize { get; set; }
 
     /// <summary>
-    /// Filled only by the FrontEndJs audit scope, so it stays null when scripts are not run, and
+    /// Filled only by the FrontendChrome audit scope, so it stays null when scripts are not run, and
     /// the report then shows the default 0.
     /// </summary>
     [ReportColumn("JavaScript Errors", "Front-end", "JavaScript", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndJs)]
+    [AuditTypeScope(AuditTypeScope.FrontendChrome)]
     public int? JavaScriptErrors { get; set; }
 
     [ReportColumn("Console Messages", "Front-end", "JavaScript", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndJs)]
+    [AuditTypeScope(AuditTypeScope.FrontendChrome)]
     public int? ConsoleMessages { get; set; }
 
     [ReportColumn("No. Webfonts", "Front-end", "Webfonts", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndJs)]
+    [AuditTypeScope(AuditTypeScope.FrontendChrome)]
     [Obsolete]
     public long? WebfontCount { get; set; }
 
     [ReportColumn("Total Webfont Size (KiB)", "Front-end", "Webfonts", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndJs)]
+    [AuditTypeScope(AuditTypeScope.FrontendChrome)]
     [Obsolete]
     public decimal? TotalWebfontSize { get; set; }
 
@@ -50,12 +50,12 @@ public sealed partial class UrlResource
     /// internal URLs only.
     /// </summary>
     [ReportColumn("Overweighted Webfonts", "Front-end", "Webfonts", 0, ReportUrlScope.All)]
-    [AuditTypeScope(AuditTypeScope.FrontEndJs)]
+    [AuditTypeScope(AuditTypeScope.FrontendChrome)]
     [Obsolete]
     public int? OverWeightedWebfonts { get; set; }
 
     [ReportColumn("Single Point Of Failures", "Front-end", "Performance", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     [Obsolete]
     public int? SinglePointOfFailures { get; set; }
 
@@ -63,28 +63,28 @@ public sealed partial class UrlResource
     /// Boolean columns default to false, so a null value reads as "not found" in the report.
     /// </summary>
     [ReportColumn("JavaScript Found in Head", "Front-end", "JavaScript", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     [Obsolete]
     public bool? JavaScriptFoundInHead { get; set; }
 
     [ReportColumn("JavaScript Files Loaded Before Document End", "Front-end", "JavaScript", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     [Obsolete]
     public bool? JavaScriptBeforeEndOfDocument { get; set; }
 
     [ReportColumn("Missing Viewport", "Front-end", "Mobile Friendly", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? MissingViewport { get; set; }
 
     [ReportColumn("Multiple Viewports", "Front-end", "Mobile Friendly", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? HasMultipleViewports { get; set; }
 
     /// <summary>
     /// Summarizes the viewport tag as a whole; the per-attribute errors follow.
     /// </summary>
     [ReportColumn("Viewport Error", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public ViewportError? ViewportError { get; set; }
     
     /// <summary>
@@ -93,23 +93,23 @@ public sealed partial class UrlResource
     /// None as the column default.
     /// </summary>
     [ReportColumn("Viewport Width", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public ViewportError? ViewportWidth { get; set; }
     
     [ReportColumn("Viewport Initial Scale", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public ViewportError? ViewportInitialScale { get; set; }
     
     [ReportColumn("Viewport User Scalable", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public ViewportError? ViewportUserScalable { get; set; }
     
     [ReportColumn("Viewport Maximum Scale", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public ViewportError? ViewportMaximumScale { get; set; }
     
     [ReportColumn("Viewport Minimum Scale", "Front-end", "Mobile Friendly", Dalrotix.Core.Html.ViewportError.None, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public ViewportError? ViewportMinimumScale { get; set; }
    
     /// <summary>
@@ -117,37 +117,37 @@ public sealed partial class UrlResource
     /// renaming the property does not change the column heading.
     /// </summary>
     [ReportColumn("Is Responsive", "Front-end", "Mobile Friendly", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndJs)]
+    [AuditTypeScope(AuditTypeScope.FrontendChrome)]
     public bool? SizeContentToViewport { get; set; }
 
     [ReportColumn("Base Font Size", "Front-end", "Mobile Friendly", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndJs)]
+    [AuditTypeScope(AuditTypeScope.FrontendChrome)]
     public int? BaseFontSize { get; set; }
 
     [ReportColumn("Small Tap Targets", "Front-end", "Mobile Friendly", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndJs)]
+    [AuditTypeScope(AuditTypeScope.FrontendChrome)]
     public bool? TapTargetsTooSmall { get; set; }
 
     /// <summary>
     /// Filled only under the FrontEndPerf scope; the column heading gives the size in KiB.
     /// </summary>
     [ReportColumn("Total Wasted JS (KiB)", "Code Coverage", null, 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndPerf)]
+    [AuditTypeScope(AuditTypeScope.CodeCoverage)]
     public double? WastedJsBytes { get; set; }
 
     /// <summary>
     /// The share of loaded script left unused.
     /// </summary>
     [ReportColumn("Total Wasted JS Percentage", "Code Coverage", null, 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndPerf)]
+    [AuditTypeScope(AuditTypeScope.CodeCoverage)]
     public double? WastedJsPercentage { get; set; }
 
     [ReportColumn("Total Wasted CSS (KiB)", "Code Coverage", null, 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndPerf)]
+    [AuditTypeScope(AuditTypeScope.CodeCoverage)]
     public double? WastedCssBytes { get; set; }
 
     [ReportColumn("Total Wasted CSS Percentage", "Code Coverage", null, 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEndPerf)]
+    [AuditTypeScope(AuditTypeScope.CodeCoverage)]
     public double? WastedCssPercentage { get; set; }
 
     // duplicate content
@@ -230,14 +230,14 @@ public sealed partial class UrlResource
 
     // google marketing
     [ReportColumn("No. Google Analytics Codes", "Google", "Google Markup", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.GoogleMarketingIntegration)]
+    [AuditTypeScope(AuditTypeScope.GoogleAnalytics)]
     public int? GoogleAnalyticsCodeCount { get; set; }
 
     /// <summary>
     /// Text columns default to "--" when no code was found; the count column holds the total.
     /// </summary>
     [ReportColumn("Google Analytics Code", "Google", "Google Markup", "--", ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.GoogleMarketingIntegration)]
+    [AuditTypeScope(AuditTypeScope.GoogleAnalytics)]
     public string GoogleAnalyticsCode { get; set; }
 
     /// <summary>
@@ -245,19 +245,19 @@ public sealed partial class UrlResource
     /// here.
     /// </summary>
     [ReportColumn("Google Analytics Code (second)", "Google", "Google Markup", "--", ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.GoogleMarketingIntegration)]
+    [AuditTypeScope(AuditTypeScope.GoogleAnalytics)]
     public string GoogleAnalyticsCodeSecond { get; set; }
     
     [ReportColumn("No. Google Tag Manager Codes", "Google", "Google Markup", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.GoogleMarketingIntegration)]
+    [AuditTypeScope(AuditTypeScope.GoogleAnalytics)]
     public int? GoogleTagManagerCount { get; set; }
 
     [ReportColumn("Google Tag Manager Code", "Google", "Google Markup", "--", ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.GoogleMarketingIntegration)]
+    [AuditTypeScope(AuditTypeScope.GoogleAnalytics)]
     public string GoogleTagManagerCode { get; set; }
 
     [ReportColumn("Google Tag Manager Code (second)", "Google", "Google Markup", "--", ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.GoogleMarketingIntegration)]
+    [AuditTypeScope(AuditTypeScope.GoogleAnalytics)]
     public string GoogleTagManagerCodeSecond { get; set; }
 
     // google search console

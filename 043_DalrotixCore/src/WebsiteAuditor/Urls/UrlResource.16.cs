@@ -47,23 +47,23 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         /// Plain int rather than nullable, so an address that was never spell checked reports 0
         /// here.
         /// </summary>
-        [ReportColumn("Total Spelling Errors", "Spelling", scope: ReportUrlScope.Page)]
+        [ReportColumn("Total Spelling Errors", "Spelling", scope: ReportUrlScope.Internal)]
         [AuditTypeScope(AuditTypeScope.Spelling)]
         public int TotalSpellingErrors { get; set; }
 
-        [ReportColumn("Unique Spelling Errors", "Spelling", scope: ReportUrlScope.Page)]
+        [ReportColumn("Unique Spelling Errors", "Spelling", scope: ReportUrlScope.Internal)]
         [AuditTypeScope(AuditTypeScope.Spelling)]
         public int UniqueSpellingErrors { get; set; }
 
-        [ReportColumn("Title Spelling Errors", "Spelling", scope: ReportUrlScope.Page)]
+        [ReportColumn("Title Spelling Errors", "Spelling", scope: ReportUrlScope.Internal)]
         [AuditTypeScope(AuditTypeScope.Spelling)]
         public int TitleSpellingErrors { get; set; }
 
-        [ReportColumn("Description Spelling Errors", "Spelling", scope: ReportUrlScope.Page)]
+        [ReportColumn("Description Spelling Errors", "Spelling", scope: ReportUrlScope.Internal)]
         [AuditTypeScope(AuditTypeScope.Spelling)]
         public int DescriptionSpellingErrors { get; set; }
 
-        [ReportColumn("Body Spelling Errors", "Spelling", scope: ReportUrlScope.Page)]
+        [ReportColumn("Body Spelling Errors", "Spelling", scope: ReportUrlScope.Internal)]
         [AuditTypeScope(AuditTypeScope.Spelling)]
         public int BodySpellingErrors { get; set; }
 
@@ -75,7 +75,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         /// nullText sets what the report prints when the value is null, so "--" separates "not
         /// inspected" from any real state.
         /// </summary>
-        [ReportColumn("URL Inspection Summary", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("URL Inspection Summary", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public UrlInspectSummary? UrlInspectSummary { get; set; }
 
@@ -83,7 +83,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         /// A missing link prints "Not Available" instead of the "--" used by the other inspection
         /// columns.
         /// </summary>
-        [ReportColumn("URL Inspection Link", "URL Inspection", scope: ReportUrlScope.Page, nullText: "Not Available")]
+        [ReportColumn("URL Inspection Link", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "Not Available")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public string UrlInspectLink { get; set; }
 
@@ -93,54 +93,54 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         /// </summary>
         public UrlInspectIndexVerdict? UrlInspectVerdict { get; set; }
 
-        [ReportColumn("Crawl Allowed", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Crawl Allowed", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public UrlInspectRobotsTxtState? UrlInspectRobotsTxtState { get; set; }
 
-        [ReportColumn("Index Allowed", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Index Allowed", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public UrlInspectIndexingState? UrlInspectIndexingState { get; set; }
 
-        [ReportColumn("Page Fetch", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Page Fetch", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public UrlInspectPageFetchState? UrlInspectPageFetchState { get; set; }
 
-        [ReportColumn("Crawled As", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Crawled As", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public UrlInspectCrawlingUserAgent? UrlInspectCrawledAs { get; set; }
 
-        [ReportColumn("Coverage", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Coverage", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public string UrlInspectCoverageState { get; set; }
 
-        [ReportColumn("Google-selected Canonical", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Google-selected Canonical", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public string UrlInspectGoogleCanonical { get; set; }
 
-        [ReportColumn("User-declared Canonical", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("User-declared Canonical", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public string UrlInspectUserCanonical { get; set; }
 
-        [ReportColumn("Canonical State", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Canonical State", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public UrlInspectCanonicalState? UrlInspectCanonicalState { get; set; }
 
-        [ReportColumn("Sitemap Indexed", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Sitemap Indexed", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public UrlInspectSitemapState? UrlInspectSitemapIndexed { get; set; }
 
-        [ReportColumn("Last Crawl", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Last Crawl", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public DateTime? UrlInspectLastCrawlTime { get; set; }
 
         /// <summary>
         /// Nullable so that an address with no known last crawl shows "--" rather than zero days.
         /// </summary>
-        [ReportColumn("Days Since Last Crawl", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Days Since Last Crawl", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public int? UrlInspectLastCrawlDays { get; set; }
 
-        [ReportColumn("Rich Result Verdict", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("Rich Result Verdict", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public UrlInspectVerdict? UrlInspectRichResultVerdict { get; set; }
 
@@ -150,11 +150,11 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         /// </summary>
         public UrlInspectVerdict? UrlInspectMobileFriendlyVerdict { get; set; }
 
-        [ReportColumn("AMP Verdict", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("AMP Verdict", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public UrlInspectVerdict? UrlInspectAmpVerdict { get; set; }
 
-        [ReportColumn("URL Inspection Fetch Status", "URL Inspection", scope: ReportUrlScope.Page, nullText: "--")]
+        [ReportColumn("URL Inspection Fetch Status", "URL Inspection", scope: ReportUrlScope.Internal, nullText: "--")]
         [AuditTypeScope(AuditTypeScope.UrlInspection)]
         public UrlInspectFetchStatus? UrlInspectFetched { get; set; }
 
@@ -175,82 +175,82 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         /// The 0 passed to ReportColumn sits between the null argument and the scope; its meaning
         /// is set by ReportColumn itself. A null count separates "not checked" from zero failures.
         /// </summary>
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Images (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Images (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedImageEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("JobPostings (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("JobPostings (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedJobPostingEntities { get; set; }
 
         /// <summary>
         /// Counted with the structured data errors but given no ReportColumn, so it never appears
         /// as a report column.
         /// </summary>
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
         public int? FailedJobTrainingEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Local Businesses (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Local Businesses (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedLocalBusinessEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Logos (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Logos (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedLogoEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Math Solvers (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Math Solvers (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedMathSolverEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Movies (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Movies (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedMovieEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Subscription and Paywalled Content (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Subscription and Paywalled Content (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedPaywalledContentEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Products (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Products (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedProductEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Profile Pages (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Profile Pages (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedProfilePageEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Q&As (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Q&As (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedQAEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Recipes (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Recipes (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedRecipeEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Review Snippets (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Review Snippets (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedReviewSnippetEntities { get; set; }
 
         /// <summary>
         /// Counted with the structured data errors but given no ReportColumn, so it never appears
         /// as a report column.
         /// </summary>
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
         public int? FailedSitelinksSearchBoxEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Software APPs (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Software APPs (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedSoftwareAppEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Speakables (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Speakables (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedSpeakableEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Vacation Rentals (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Vacation Rentals (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedVacationRentalEntities { get; set; }
 
-        [AuditTypeScope(AuditTypeScope.StructuredDataErrors)]
-        [ReportColumn("Videos (Failed)", "Structured Data", null, 0, ReportUrlScope.Page)]
+        [AuditTypeScope(AuditTypeScope.Schema)]
+        [ReportColumn("Videos (Failed)", "Structured Data", null, 0, ReportUrlScope.Internal)]
         public int? FailedVideoEntities { get; set; }
 
         #endregion

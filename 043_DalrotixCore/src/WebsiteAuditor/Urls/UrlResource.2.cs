@@ -14,37 +14,37 @@ public sealed partial class UrlResource
 	/// <summary>
 	/// Indexable
 	/// </summary>
-	[ReportColumn("Indexable", "Indexability", "Robots Directives", true, new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	public bool? Indexable => IndexableStatus is IndexableStatus.Indexable or IndexableStatus.Nofollow;
+	[ReportColumn("Indexable", "Indexability", "Robots Directives", true, new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	public bool? Indexable => IndexableStatus is Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Indexable or Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Nofollow;
 
 	/// <summary>
 	/// Indexable
 	/// </summary>
-	public bool? IndexableStatusIsIndexable => IndexableStatus is IndexableStatus.Indexable or IndexableStatus.Nofollow ? true :
-		IndexableStatus is IndexableStatus.BlockByHttpStatus or IndexableStatus.BlockByRobotsTxt or IndexableStatus.Noindex or IndexableStatus.BlockByRobotsMeta or IndexableStatus.NofollowAndNoindex ? false : null;
+	public bool? IndexableStatusIsIndexable => IndexableStatus is Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Indexable or Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Nofollow ? true :
+		IndexableStatus is Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.NotFound or Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Disallowed or Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Noindex or Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.CanonicalizedNoindex or Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.NoindexNofollow ? false : null;
 	/// <summary>
 	/// Indexable Status
 	/// </summary>
-	[ReportColumn("Indexable Status", "Indexability", "Robots Directives", Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Indexable, new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
+	[ReportColumn("Indexable Status", "Indexability", "Robots Directives", Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Indexable, new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
 	public IndexableStatus? IndexableStatus { get; set; }
 
 	/// <summary>
 	/// Noindex
 	/// </summary>
-	[ReportColumn("Noindex", "Indexability", "Robots Directives", DirectiveLocation.None, new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
+	[ReportColumn("Noindex", "Indexability", "Robots Directives", DirectiveLocation.None, new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
 	public DirectiveLocation? Noindex { get; set; }
 
 	/// <summary>
 	/// Noindex Render Status
 	/// </summary>
-	[ReportColumn("Noindex Render Status", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("Noindex Render Status", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public RenderedStatus? NoindexRenderStatus { get; set; }
 
 	/// <summary>
 	/// Robots.txt Disallow (Noindex)
 	/// </summary>
-	[ReportColumn("Robots.txt Disallowed Directive", "Indexability", "Robots Directives", "None", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
+	[ReportColumn("Robots.txt Disallowed Directive", "Indexability", "Robots Directives", "None", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
 	public string DisallowedByTxtFileDirective { get; set; }
 
 	#region Nofollow
@@ -52,14 +52,14 @@ public sealed partial class UrlResource
 	/// <summary>
 	/// Nofollow
 	/// </summary>
-	[ReportColumn("Nofollow", "Indexability", "Robots Directives", DirectiveLocation.None, new[] { ReportUrlScope.Url })]
+	[ReportColumn("Nofollow", "Indexability", "Robots Directives", DirectiveLocation.None, new[] { ReportUrlScope.Internal })]
 	public DirectiveLocation? Nofollow { get; set; }
 
 	/// <summary>
 	/// Nofollow Render Status
 	/// </summary>
-	[ReportColumn("Nofollow Render Status", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("Nofollow Render Status", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public RenderedStatus? NofollowRenderStatus { get; set; }
 
 	#endregion
@@ -69,27 +69,27 @@ public sealed partial class UrlResource
 	/// <summary>
 	/// Meta Robots in Body
 	/// </summary>
-	[ReportColumn("Meta Robots in Body", "Indexability", "Robots Directives", false, new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
+	[ReportColumn("Meta Robots in Body", "Indexability", "Robots Directives", false, new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
 	public bool? RobotsMetaInBody { get; set; }
 
 	/// <summary>
 	/// Meta Robots (Rendered)
 	/// </summary>
-	[ReportColumn("Meta Robots (Rendered)", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
+	[ReportColumn("Meta Robots (Rendered)", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
 	public string MetaRobotsRendered { get; set; }
 
 
 	/// <summary>
 	/// Meta Robots (Response)
 	/// </summary>
-	[ReportColumn("Meta Robots (Response)", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
+	[ReportColumn("Meta Robots (Response)", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
 	public string MetaRobotsResponse { get; set; }
 
 	/// <summary>
 	/// Meta Robots Render Status
 	/// </summary>
-	[ReportColumn("Meta Robots Render Status", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("Meta Robots Render Status", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public RenderedStatus? MetaRobotsRenderStatus { get; set; }
 
 	#endregion
@@ -99,84 +99,84 @@ public sealed partial class UrlResource
 	/// <summary>
 	/// nocache
 	/// </summary>
-	[ReportColumn("nocache", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("nocache", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public bool? NoCache { get; set; }
 
 	/// <summary>
 	/// noarchive
 	/// </summary>
-	[ReportColumn("noarchive", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("noarchive", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public bool? NoArchive { get; set; }
 
 	/// <summary>
 	/// nositelinkssearchbox
 	/// </summary>
-	[ReportColumn("nositelinkssearchbox", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("nositelinkssearchbox", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public bool? NoSitelinksSearchBox { get; set; }
 
 	/// <summary>
 	/// nosnippet
 	/// </summary>
-	[ReportColumn("nosnippet", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("nosnippet", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public bool? NoSnippet { get; set; }
 
 	/// <summary>
 	/// indexifembedded
 	/// </summary>
-	[ReportColumn("indexifembedded", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("indexifembedded", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public bool? IndexIfEmbedded { get; set; }
 	/// <summary>
 	/// max-snippet
 	/// </summary>
-	[ReportColumn("max-snippet", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("max-snippet", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public int? MaxSnippet { get; set; }
 
 	/// <summary>
 	/// max-image-preview
 	/// </summary>
-	[ReportColumn("max-image-preview", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("max-image-preview", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public string MaxImagePreview { get; set; }
 
 	/// <summary>
 	/// max-video-preview
 	/// </summary>
-	[ReportColumn("max-video-preview", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("max-video-preview", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public int? MaxVideoPreview { get; set; }
 
 	/// <summary>
 	/// notranslate
 	/// </summary>
-	[ReportColumn("notranslate", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("notranslate", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public bool? NoTranslate { get; set; }
 
 	/// <summary>
 	/// noimageindex
 	/// </summary>
-	[ReportColumn("noimageindex", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("noimageindex", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public bool? NoImageIndex { get; set; }
 
 	/// <summary>
 	/// unavailable_after
 	/// </summary>
-	[ReportColumn("unavailable_after", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("unavailable_after", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public string UnavailableAfter { get; set; }
 
 	/// <summary>
 	/// data-nosnippet
 	/// </summary>
-	[ReportColumn("Contains data-nosnippet", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Url, ReportUrlScope.Import })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("Contains data-nosnippet", "Indexability", "Robots Directives", "--", new[] { ReportUrlScope.Internal, ReportUrlScope.Resource })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public bool? ContainsDataNosnippet { get; set; }
 
 
@@ -219,30 +219,30 @@ public sealed partial class UrlResource
 	/// <summary>
 	/// Canonical Status
 	/// </summary>
-	[ReportColumn("Canonical Status", "Indexability", "Canonical", Dalrotix.Core.WebsiteAuditor.Indexability.CanonicalStatus.Missing, new[] { ReportUrlScope.Url })]
+	[ReportColumn("Canonical Status", "Indexability", "Canonical", Dalrotix.Core.WebsiteAuditor.Indexability.CanonicalStatus.Missing, new[] { ReportUrlScope.Internal })]
 	public CanonicalStatus? CanonicalStatus { get; set; }
 
 	/// <summary>
 	/// Canonical Url
 	/// </summary>
-	[ReportColumn("Canonical URL", "Indexability", "Canonical", "--", new[] { ReportUrlScope.Url })]
+	[ReportColumn("Canonical URL", "Indexability", "Canonical", "--", new[] { ReportUrlScope.Internal })]
 	public string CanonicalUrl { get; set; }
 
 	/// <summary>
 	/// Canonical URL (Response)
 	/// </summary>
-	[ReportColumn("Canonical URL (Response)", "Indexability", "Canonical", "--", new[] { ReportUrlScope.Url })]
+	[ReportColumn("Canonical URL (Response)", "Indexability", "Canonical", "--", new[] { ReportUrlScope.Internal })]
 	public string ResponseCanonicalUrl { get; set; }
 
 	/// <summary>
-	/// Shown as a column only at URL scope, not Import, unlike Noindex and the meta robots columns.
+	/// Shown as a column only at Internal scope, not Resource, unlike Noindex and the meta robots columns.
 	/// The AuditTypeScope limits it to the Indexability audit type, the same as the noindex,
 	/// nofollow and meta robots render status columns. A null value falls back to the "--" default
 	/// given here. That default is text, so the column shows the same placeholder as the other
 	/// render status columns rather than an enum member.
 	/// </summary>
-	[ReportColumn("Canonical URL Render Status", "Indexability", "Canonical", "--", new[] { ReportUrlScope.Url })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("Canonical URL Render Status", "Indexability", "Canonical", "--", new[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public RenderedStatus? CanonicalRenderStatus { get; set; }
 
 	/// <summary>
@@ -254,14 +254,14 @@ public sealed partial class UrlResource
 	/// IndexableStatusIsIndexable, any status outside the two listed groups maps to null rather
 	/// than false.
 	/// </summary>
-	[ReportColumn("Canonical URL Indexable Status", "Indexability", "Canonical", Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Indexable, new[] { ReportUrlScope.Url })]
+	[ReportColumn("Canonical URL Indexable Status", "Indexability", "Canonical", Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus.Indexable, new[] { ReportUrlScope.Internal })]
 	public IndexableStatus? CanonicalIndexableStatus { get; set; }
 
 	/// <summary>
 	/// The canonical url has superfluous attributes
 	/// </summary>
-	[ReportColumn("Canonical Has Superfluous Attributes", "Indexability", "Canonical", "--", new[] { ReportUrlScope.Url })]
-	[AuditTypeScope(new[] { AuditTypeScope.Indexability })]
+	[ReportColumn("Canonical Has Superfluous Attributes", "Indexability", "Canonical", "--", new[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new[] { AuditTypeScope.SEO })]
 	public bool? CanonicalHasSuperfluousAttributes { get; set; }
 
 	/// <summary>
@@ -273,31 +273,31 @@ public sealed partial class UrlResource
 	/// <summary>
 	/// No. Canonical Links
 	/// </summary>
-	[ReportColumn("No. Canonical Links", "Indexability", "Canonical", 0, new[] { ReportUrlScope.Url })]
+	[ReportColumn("No. Canonical Links", "Indexability", "Canonical", 0, new[] { ReportUrlScope.Internal })]
 	public int? CanonicalLinkCount { get; set; }
 
 	/// <summary>
 	/// No. Canonical HTTP Headers
 	/// </summary>
-	[ReportColumn("No. Canonical HTTP Headers", "Indexability", "Canonical", 0, new[] { ReportUrlScope.Url })]
+	[ReportColumn("No. Canonical HTTP Headers", "Indexability", "Canonical", 0, new[] { ReportUrlScope.Internal })]
 	public int? CanonicalHttpHeaderCount { get; set; }
 
 	/// <summary>
 	/// Total Canonicals
 	/// </summary>
-	[ReportColumn("Total Canonicals", "Indexability", "Canonical", 0, new[] { ReportUrlScope.Url })]
+	[ReportColumn("Total Canonicals", "Indexability", "Canonical", 0, new[] { ReportUrlScope.Internal })]
 	public int? CanonicalCount { get; set; }
 
 	/// <summary>
 	/// No. Incoming Canonicals
 	/// </summary>
-	[ReportColumn("No. Incoming Canonicals", "Indexability", "Canonical", 0, new[] { ReportUrlScope.Url })]
+	[ReportColumn("No. Incoming Canonicals", "Indexability", "Canonical", 0, new[] { ReportUrlScope.Internal })]
 	public int? IncomingCanonicalCount { get; set; }
 
 	/// <summary>
 	/// No. Alternate URLs
 	/// </summary>
-	[ReportColumn("No. Alternate URLs", "Indexability", "Canonical", 0, new[] { ReportUrlScope.Url })]
+	[ReportColumn("No. Alternate URLs", "Indexability", "Canonical", 0, new[] { ReportUrlScope.Internal })]
 	public int? AlternateAnnotationCount { get; set; }
 
 	/// <summary>
@@ -484,13 +484,13 @@ public sealed partial class UrlResource
 	/// <summary>
 	/// Hreflang
 	/// </summary>
-	[ReportColumn("Hreflang", "International", "Hreflang", "--", new[] { ReportUrlScope.Url })]
+	[ReportColumn("Hreflang", "International", "Hreflang", "--", new[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new[] { AuditTypeScope.International })]
 	public string Hreflang { get; set; }
 	/// <summary>
 	/// Is Hreflang Valid?
 	/// </summary>
-	[ReportColumn("Valid Hreflang", "International", "Hreflang", null, new[] { ReportUrlScope.Url })]
+	[ReportColumn("Valid Hreflang", "International", "Hreflang", null, new[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new[] { AuditTypeScope.International })]
 	public bool? ValidHreflang { get; set; }
 

@@ -11,11 +11,11 @@ public sealed partial class UrlResource
 	/// each attribute pair ties a property to its report column and to the audit type that fills
 	/// it.
 	/// </summary>
-	[ReportColumn("DOM Deepest Element", "Performance", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("DOM Deepest Element", "Performance", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public string? DomDeepestElement { get; set; }
 
-	[ReportColumn("DOM Parent with Most Children", "Performance", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("DOM Parent with Most Children", "Performance", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public string? DomWidestParent { get; set; }
 
@@ -24,11 +24,11 @@ public sealed partial class UrlResource
 	/// no findings; keep this in mind before changing the property to non-nullable or the default
 	/// to "--".
 	/// </summary>
-	[ReportColumn("Resources not on HTTP/2", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Resources not on HTTP/2", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public int? ResourcesDoNotUseHTTP2 { get; set; }
 
-	[ReportColumn("Server Response Time (ms)", "Performance", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Server Response Time (ms)", "Performance", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public double? ServerResponseTimeMs { get; set; }
 
@@ -36,7 +36,7 @@ public sealed partial class UrlResource
 	/// Boolean findings pass null as the default, so an unset value and an explicit null both leave
 	/// the cell without a placeholder, unlike the "--" used for missing measurements.
 	/// </summary>
-	[ReportColumn("Server Response Slow", "Performance", (string?)null, null, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Server Response Slow", "Performance", (string?)null, null, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public bool? DocumentServerResponseSlow { get; set; }
 
@@ -44,43 +44,43 @@ public sealed partial class UrlResource
 	/// The column title calls this savings while the property name says uncompressed bytes; the
 	/// report label is what users see, so renaming the property does not change the column.
 	/// </summary>
-	[ReportColumn("Document Uncompressed Savings (bytes)", "Performance", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Document Uncompressed Savings (bytes)", "Performance", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public long? DocumentUncompressedBytes { get; set; }
 
-	[ReportColumn("Document Not Compressed", "Performance", (string?)null, null, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Document Not Compressed", "Performance", (string?)null, null, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public bool? DocumentUncompressed { get; set; }
 
-	[ReportColumn("Document Reached via Redirect", "Performance", (string?)null, null, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Document Reached via Redirect", "Performance", (string?)null, null, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public bool? DocumentRedirected { get; set; }
 
-	[ReportColumn("Document Latency Issues", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Document Latency Issues", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public int? DocumentLatencyIssues { get; set; }
 
-	[ReportColumn("Viewport Not Mobile Optimized", "Performance", (string?)null, null, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Viewport Not Mobile Optimized", "Performance", (string?)null, null, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public bool? ViewportNotMobileOptimized { get; set; }
 
-	[ReportColumn("Critical Request Chain Depth", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Critical Request Chain Depth", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public int? CriticalChainDepth { get; set; }
 
-	[ReportColumn("Longest Critical Chain (ms)", "Performance", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Longest Critical Chain (ms)", "Performance", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public double? CriticalChainLongestMs { get; set; }
 
-	[ReportColumn("Critical Requests", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Critical Requests", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public int? CriticalRequests { get; set; }
 
-	[ReportColumn("Preconnected Origins", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Preconnected Origins", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public int? PreconnectedOrigins { get; set; }
 
-	[ReportColumn("Unused Preconnects", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Unused Preconnects", "Performance", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public int? UnusedPreconnects { get; set; }
 
@@ -96,11 +96,11 @@ public sealed partial class UrlResource
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public bool? InefficientCachePolicy { get; set; }
 
-	[ReportColumn("StyleSheets with unused CSS", "Code Coverage", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("StyleSheets with unused CSS", "Code Coverage", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.CodeCoverage })]
 	public int? StyleSheetsWithUnusedCss { get; set; }
 
-	[ReportColumn("Scripts with unused JS", "Code Coverage", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Scripts with unused JS", "Code Coverage", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.CodeCoverage })]
 	public int? ScriptsWithUnusedJs { get; set; }
 
@@ -108,8 +108,8 @@ public sealed partial class UrlResource
 	/// Score and lab timings default to "--", so a missing Lighthouse result is shown as a
 	/// placeholder rather than as a zero that would read as a real measurement.
 	/// </summary>
-	[ReportColumn("Performance Score", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Lighthouse })]
+	[ReportColumn("Performance Score", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.WebVitals })]
 	public int? PerformanceScore { get; set; }
 
 	/// <summary>
@@ -117,67 +117,67 @@ public sealed partial class UrlResource
 	/// rather than Lighthouse, so it is reported by the Performance audit even when the score it
 	/// explains comes from a different run.
 	/// </summary>
-	[ReportColumn("Performance Score Missing Reason", "Web Vitals", (string?)null, null, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Performance Score Missing Reason", "Web Vitals", (string?)null, null, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Performance })]
 	public string? PerformanceScoreMissingReason { get; set; }
 
-	[ReportColumn("Largest Contentful Paint", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Lighthouse })]
+	[ReportColumn("Largest Contentful Paint", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.WebVitals })]
 	public double? LargestContentfulPaint { get; set; }
 
-	[ReportColumn("Cumulative Layout Shift", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Lighthouse })]
+	[ReportColumn("Cumulative Layout Shift", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.WebVitals })]
 	public double? CumulativeLayoutShift { get; set; }
 
-	[ReportColumn("Time To Interactive", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Lighthouse })]
+	[ReportColumn("Time To Interactive", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.WebVitals })]
 	public double? TimeToInteractive { get; set; }
 
-	[ReportColumn("First Contentful Paint", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Lighthouse })]
+	[ReportColumn("First Contentful Paint", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.WebVitals })]
 	public double? FirstContentfulPaint { get; set; }
 
-	[ReportColumn("Total Blocking Time", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Lighthouse })]
+	[ReportColumn("Total Blocking Time", "Web Vitals", (string?)null, "--", new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.WebVitals })]
 	public double? TotalBlockingTime { get; set; }
 
 	/// <summary>
 	/// These budget flags are bool? but declare a default of 0 rather than null or false; whatever
 	/// renders the default must accept an integer for a boolean column.
 	/// </summary>
-	[ReportColumn("Perf Budget Document", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Perf Budget Document", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.PerformanceBudget })]
 	public bool? PerformanceBudgetDocument { get; set; }
 
-	[ReportColumn("Perf Budget Fonts", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Perf Budget Fonts", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.PerformanceBudget })]
 	public bool? PerformanceBudgetFont { get; set; }
 
-	[ReportColumn("Perf Budget Images", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Perf Budget Images", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.PerformanceBudget })]
 	public bool? PerformanceBudgetImage { get; set; }
 
-	[ReportColumn("Perf Budget Media", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Perf Budget Media", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.PerformanceBudget })]
 	public bool? PerformanceBudgetMedia { get; set; }
 
-	[ReportColumn("Perf Budget Other", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Perf Budget Other", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.PerformanceBudget })]
 	public bool? PerformanceBudgetOther { get; set; }
 
-	[ReportColumn("Perf Budget Scripts", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Perf Budget Scripts", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.PerformanceBudget })]
 	public bool? PerformanceBudgetScript { get; set; }
 
-	[ReportColumn("Perf Budget StyleSheets", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Perf Budget StyleSheets", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.PerformanceBudget })]
 	public bool? PerformanceBudgetStyleSheet { get; set; }
 
-	[ReportColumn("Perf Budget Third Party", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Perf Budget Third Party", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.PerformanceBudget })]
 	public bool? PerformanceBudgetThirdParty { get; set; }
 
-	[ReportColumn("Perf Budget Total", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("Perf Budget Total", "Performance Budget", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.PerformanceBudget })]
 	public bool? PerformanceBudgetTotal { get; set; }
 
@@ -185,8 +185,8 @@ public sealed partial class UrlResource
 	/// Field data columns default to 0 rather than "--", so a page with no field data shows zero;
 	/// CruxError is the column that distinguishes that case.
 	/// </summary>
-	[ReportColumn("Largest Contentful Paint (CRUX)", "Chrome UX Report", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.CRUX })]
+	[ReportColumn("Largest Contentful Paint (CRUX)", "Chrome UX Report", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Crux })]
 	public double? CruxLargestContentfulPaint { get; set; }
 
 	/// <summary>
@@ -199,8 +199,8 @@ public sealed partial class UrlResource
 
 	public double? CruxLargestContentfulPaintPoor { get; set; }
 
-	[ReportColumn("Cumulative Layout Shift (CRUX)", "Chrome UX Report", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.CRUX })]
+	[ReportColumn("Cumulative Layout Shift (CRUX)", "Chrome UX Report", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Crux })]
 	public double? CruxCumulativeLayoutShift { get; set; }
 
 	public double? CruxCumulativeLayoutShiftGood { get; set; }
@@ -209,8 +209,8 @@ public sealed partial class UrlResource
 
 	public double? CruxCumulativeLayoutShiftPoor { get; set; }
 
-	[ReportColumn("First Contentful Paint (CRUX)", "Chrome UX Report", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.CRUX })]
+	[ReportColumn("First Contentful Paint (CRUX)", "Chrome UX Report", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Crux })]
 	public double? CruxFirstContentfulPaint { get; set; }
 
 	public double? CruxFirstContentfulPaintGood { get; set; }
@@ -219,8 +219,8 @@ public sealed partial class UrlResource
 
 	public double? CruxFirstContentfulPaintPoor { get; set; }
 
-	[ReportColumn("First Input Delay (CRUX)", "Chrome UX Report", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.CRUX })]
+	[ReportColumn("First Input Delay (CRUX)", "Chrome UX Report", (string?)null, 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Crux })]
 	public double? CruxFirstInputDelay { get; set; }
 
 	public double? CruxFirstInputDelayGood { get; set; }
@@ -233,24 +233,24 @@ public sealed partial class UrlResource
 	/// Defaults to an empty string so the cell stays blank when there is no error, rather than
 	/// showing a placeholder.
 	/// </summary>
-	[ReportColumn("CRUX Error", "Chrome UX Report", (string?)null, "", new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.CRUX })]
+	[ReportColumn("CRUX Error", "Chrome UX Report", (string?)null, "", new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Crux })]
 	public string? CruxError { get; set; }
 
 	/// <summary>
 	/// Image columns alone set a subcategory, grouping them under Images within the Front-end
 	/// category.
 	/// </summary>
-	[ReportColumn("Has a Favicon", "Front-end", "Images", false, new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.HTML })]
+	[ReportColumn("Has a Favicon", "Front-end", "Images", false, new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Frontend })]
 	[Obsolete]
 	public bool? HasFavicon { get; set; }
 
 	/// <summary>
 	/// Stored as decimal in KiB, unlike the byte counts elsewhere in this class, which are long.
 	/// </summary>
-	[ReportColumn("Total Image Size (KiB)", "Front-end", "Images", 0, new ReportUrlScope[] { ReportUrlScope.Document })]
-	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.HTML })]
+	[ReportColumn("Total Image Size (KiB)", "Front-end", "Images", 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
+	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Frontend })]
 	[Obsolete]
 	public decimal? TotalImageSize { get; set; }
 
@@ -259,16 +259,16 @@ public sealed partial class UrlResource
 	/// that audit runs; the missing alt text count below belongs to the Accessibility audit
 	/// instead.
 	/// </summary>
-	[ReportColumn("No. Images (DOM)", "Front-end", "Images", 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("No. Images (DOM)", "Front-end", "Images", 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.JavaScript })]
 	public int? ImageCount { get; set; }
 
-	[ReportColumn("No. Image Maps", "Front-end", "Images", 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("No. Image Maps", "Front-end", "Images", 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.JavaScript })]
 	[Obsolete]
 	public int? ImageMapsCount { get; set; }
 
-	[ReportColumn("No. Images missing Alt Text", "Front-end", "Images", 0, new ReportUrlScope[] { ReportUrlScope.Document })]
+	[ReportColumn("No. Images missing Alt Text", "Front-end", "Images", 0, new ReportUrlScope[] { ReportUrlScope.Internal })]
 	[AuditTypeScope(new AuditTypeScope[] { AuditTypeScope.Accessibility })]
 	public int? ImagesWithoutAltText { get; set; }
 }

@@ -20,7 +20,7 @@ public sealed partial class UrlResource
     /// </summary>
     [System.Obsolete]
     [ReportColumn("No. Images Lazy Loaded", "Front-end", "Images", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.Images)]
+    [AuditTypeScope(AuditTypeScope.Resources)]
     public int? LazyLoadedImages { get; set; }
 
     /// <summary>
@@ -28,12 +28,12 @@ public sealed partial class UrlResource
     /// internal only.
     /// </summary>
     [ReportColumn("Compression Saving (KiB)", "Resources", "Images", 0, ReportUrlScope.Internal, ReportUrlScope.External)]
-    [AuditTypeScope(AuditTypeScope.Images)]
+    [AuditTypeScope(AuditTypeScope.Resources)]
     public decimal? CompressedFileSizeSaving{ get; set; }
 
     [System.Obsolete]
     [ReportColumn("Contains Empty Images", "Front-end", "Images", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.Images)]
+    [AuditTypeScope(AuditTypeScope.Resources)]
     public bool? ContainsEmptyImages { get; set; }
 
     /// <summary>
@@ -42,22 +42,22 @@ public sealed partial class UrlResource
     /// </summary>
     [System.Obsolete]
     [ReportColumn("No. Scaled Images", "Front-end", "Images", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public int? ScaledImageCount { get; set; }
 
     [System.Obsolete]
     [ReportColumn("No. Hidden Images", "Front-end", "Images", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public int? HiddenImageCount { get; set; }
 
     [System.Obsolete]
     [ReportColumn("No. Offscreen Images", "Front-end", "Images", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public int? OffScreenImageCount { get; set; }
 
     [System.Obsolete]
     [ReportColumn("No. Above-the-Fold Images", "Front-end", "Images", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public int? AboveTheFoldImageCount { get; set; }
 
     /// <summary>
@@ -103,15 +103,15 @@ public sealed partial class UrlResource
     /// report then.
     /// </summary>
     [ReportColumn("DOM Total Nodes", "Internal", "HTML", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public int? TotalNodes{ get; set; }
 
     [ReportColumn("DOM Node Depth", "Internal", "HTML", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public int? MaxNodeDepth{ get; set; }
 
     [ReportColumn("DOM Node Width", "Internal", "HTML", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public int? MaxNodeWidth{ get; set; }
 
     /// <summary>
@@ -119,7 +119,7 @@ public sealed partial class UrlResource
     /// no.
     /// </summary>
     [ReportColumn("Invalid HEAD Elements", "Internal", "HTML", "--", ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.Indexability)]
+    [AuditTypeScope(AuditTypeScope.SEO)]
     public string InvalidHeadElements { get; set; }
 
     /// <summary>
@@ -127,7 +127,7 @@ public sealed partial class UrlResource
     /// false.
     /// </summary>
     [ReportColumn("Contains Form with GET", "Internal", "HTML", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.Indexability)]
+    [AuditTypeScope(AuditTypeScope.SEO)]
     public bool? ContainsFormWithGetMethod {get;set;}
 
     /// <summary>
@@ -212,7 +212,7 @@ public sealed partial class UrlResource
 
     [System.Obsolete]
     [ReportColumn("No. Resources With Empty Src Or Href", "Front-end", "HTML", 0, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public int? ResourcesWithEmptySrcOrHref { get; set; }
 
     /// <summary>
@@ -220,42 +220,42 @@ public sealed partial class UrlResource
     /// </summary>
     [System.Obsolete]
     [ReportColumn("Valid HTML", "Front-end", "HTML", true, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? ValidHtml { get; set; }
 
     [System.Obsolete]
     [ReportColumn("Duplicate Ids", "Front-end", "HTML", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? DuplicateHtmlIds { get; set; }
 
     [System.Obsolete]
     [ReportColumn("Special Characters Not Escaped", "Front-end", "HTML", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? SpecialCharacterNotEscaped { get; set; }
 
     [System.Obsolete]
     [ReportColumn("Tag Pair Broken", "Front-end", "HTML", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? TagPairMissing { get; set; }
 
     [System.Obsolete]
     [ReportColumn("Uppercase Tag Name", "Front-end", "HTML", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? UppercaseTagName { get; set; }
 
     [System.Obsolete]
     [ReportColumn("Duplicate Attribute", "Front-end", "HTML", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? DuplicateAttribute { get; set; }
 
     [System.Obsolete]
     [ReportColumn("Uppercase Attribute", "Front-end", "HTML", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? UppercaseAttribute { get; set; }
 
     [System.Obsolete]
     [ReportColumn("Unsafe Character in Attribute", "Front-end", "HTML", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? AttributeHasUnsafeCharacter { get; set; }
 
     /// <summary>
@@ -264,7 +264,7 @@ public sealed partial class UrlResource
     /// </summary>
     [System.Obsolete]
     [ReportColumn("Attribute Missing Double Quotes", "Front-end", "HTML", false, ReportUrlScope.Internal)]
-    [AuditTypeScope(AuditTypeScope.FrontEnd)]
+    [AuditTypeScope(AuditTypeScope.Frontend)]
     public bool? AttributeHasDoubleQuotes { get; set; }
 
     /// <summary>

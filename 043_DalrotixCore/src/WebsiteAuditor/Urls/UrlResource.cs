@@ -46,36 +46,36 @@ public sealed partial class UrlResource
     /// AuditTypeScope limits this column to audits of the named type. The Sitemap, analytics and
     /// list flags only appear when that source was part of the audit.
     /// </summary>
-    [ReportColumn("Found by Crawler", "Source", default, false, ReportUrlScope.IsInternalCrawlable)]
+    [ReportColumn("Found by Crawler", "Source", default, false, ReportUrlScope.Internal)]
     [AuditTypeScope(AuditTypeScope.All)]
     public bool FoundInCrawl { get; set; }
 
-    [ReportColumn("Found in Sitemaps", "Source", default, false, ReportUrlScope.IsInternalCrawlable)]
-    [AuditTypeScope(AuditTypeScope.Sitemap)]
+    [ReportColumn("Found in Sitemaps", "Source", default, false, ReportUrlScope.Internal)]
+    [AuditTypeScope(AuditTypeScope.XmlSitemaps)]
     public bool FoundInSitemap { get; set; }
 
-    [ReportColumn("Found in Multiple Sitemaps", "Source", default, false, ReportUrlScope.IsInternalCrawlable)]
-    [AuditTypeScope(AuditTypeScope.Sitemap)]
+    [ReportColumn("Found in Multiple Sitemaps", "Source", default, false, ReportUrlScope.Internal)]
+    [AuditTypeScope(AuditTypeScope.XmlSitemaps)]
     public bool? FoundInMulitpleSitemaps { get; set; }
 
-    [ReportColumn("Found in Google Analytics", "Source", default, false, ReportUrlScope.IsInternalCrawlable)]
+    [ReportColumn("Found in Google Analytics", "Source", default, false, ReportUrlScope.Internal)]
     [AuditTypeScope(AuditTypeScope.GoogleAnalytics)]
     public bool FoundInGoogleAnalytics { get; set; }
 
-    [ReportColumn("Found in Google Search Analytics", "Source", default, false, ReportUrlScope.IsInternalCrawlable)]
-    [AuditTypeScope(AuditTypeScope.GoogleSearchAnalytics)]
+    [ReportColumn("Found in Google Search Analytics", "Source", default, false, ReportUrlScope.Internal)]
+    [AuditTypeScope(AuditTypeScope.GoogleSearchConsole)]
     public bool FoundInGoogleSearchConsole { get; set; }
     
-    [ReportColumn("Found in URL List", "Source", default, false, ReportUrlScope.IsInternalCrawlable)]
-    [AuditTypeScope(AuditTypeScope.List)]
+    [ReportColumn("Found in URL List", "Source", default, false, ReportUrlScope.Internal)]
+    [AuditTypeScope(AuditTypeScope.UrlList)]
     public bool FoundInUrlList { get; set; }
     
-    [ReportColumn("Published Time", "Article", default, "Not Found", ReportUrlScope.IsInternalCrawlable)]
-    [AuditTypeScope(AuditTypeScope.OnPage)]
+    [ReportColumn("Published Time", "Article", default, "Not Found", ReportUrlScope.Internal)]
+    [AuditTypeScope(AuditTypeScope.SEO)]
     public DateTime? PublishedDateTime { get; set; }
     
-    [ReportColumn("Modified Time", "Article", default, "Not Found", ReportUrlScope.IsInternalCrawlable)]
-    [AuditTypeScope(AuditTypeScope.OnPage)]
+    [ReportColumn("Modified Time", "Article", default, "Not Found", ReportUrlScope.Internal)]
+    [AuditTypeScope(AuditTypeScope.SEO)]
     public DateTime? ModifiedDateTime { get; set; }
     
     /// <summary>
@@ -99,22 +99,22 @@ public sealed partial class UrlResource
     /// This is fully qualified for the same reason as IsolatedReason: the property shadows the
     /// Compression enum type.
     /// </summary>
-    [ReportColumn("Compression", "HTTP Response", "HTTP Cache", Dalrotix.Core.Http.Compression.None, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Compression", "HTTP Response", "HTTP Cache", Dalrotix.Core.Http.Compression.None, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public Compression? Compression { get; set; }
     
-    [ReportColumn("Cache-Control", "HTTP Response", "HTTP Cache", "--", ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Cache-Control", "HTTP Response", "HTTP Cache", "--", ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public string? CacheControl { get; set; }
     
-    [ReportColumn("Connection", "HTTP Response", "HTTP Cache", "--", ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Connection", "HTTP Response", "HTTP Cache", "--", ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public string? Connection { get; set; }
 
-    [ReportColumn("ETag", "HTTP Response", "HTTP Cache", "--", ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("ETag", "HTTP Response", "HTTP Cache", "--", ReportUrlScope.Resource)]
     public string? ETag { get; set; }
 
-    [ReportColumn("Expires Date", "HTTP Response", "HTTP Cache", 0, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Expires Date", "HTTP Response", "HTTP Cache", 0, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public int? Expires { get; set; }
     
-    [ReportColumn("Vary", "HTTP Response", "HTTP Cache", "--", ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Vary", "HTTP Response", "HTTP Cache", "--", ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public string? Vary { get; set; }
 
 
@@ -124,7 +124,7 @@ public sealed partial class UrlResource
     /// </summary>
     public IList<UrlCookieInfo> Cookies { get; set; }
     
-    [ReportColumn("No. Cookies", "HTTP Response", "HTTP Cookies", "--", ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("No. Cookies", "HTTP Response", "HTTP Cookies", "--", ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public int TotalCookies { get; set; }
     
     /// <summary>
@@ -137,22 +137,22 @@ public sealed partial class UrlResource
     [ReportColumn("Mime-Type", "File", default, "--", ReportUrlScope.All)]
     public string? HttpContentType { get; set; }
 
-    [ReportColumn("File Size (KiB)", "File", default, 0, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("File Size (KiB)", "File", default, 0, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public decimal? FileByteSize { get; set; }
 
-    [ReportColumn("Total Page Size (KiB)", "File", default, 0, ReportUrlScope.IsInternalCrawlable)]
+    [ReportColumn("Total Page Size (KiB)", "File", default, 0, ReportUrlScope.Internal)]
     public decimal? PageByteSize { get; set; }
 
-    [ReportColumn("Charset", "File", default, "--", ReportUrlScope.IsInternalCrawlable)]
+    [ReportColumn("Charset", "File", default, "--", ReportUrlScope.Internal)]
     public string? Charset { get; set; }
     
-    [ReportColumn("Charset in HTTP Header", "File", default, false, ReportUrlScope.IsInternalCrawlable)]
+    [ReportColumn("Charset in HTTP Header", "File", default, false, ReportUrlScope.Internal)]
     public bool? CharsetInHttpHeaders { get; set; }
 
-    [ReportColumn("Encoding", "File", default, "--", ReportUrlScope.IsInternalCrawlable)]
+    [ReportColumn("Encoding", "File", default, "--", ReportUrlScope.Internal)]
     public string? Encoding { get; set; }
 
-    [ReportColumn("Last Modified", "File", default, null, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Last Modified", "File", default, null, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public string? LastModified { get; set; }
 
     /// <summary>
@@ -219,18 +219,18 @@ public sealed partial class UrlResource
     /// <summary>
     /// Host only shows for subdomain scopes, internal or external.
     /// </summary>
-    [ReportColumn("Host", "URL", default, "--", ReportUrlScope.IsInternalSubdomain, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Host", "URL", default, "--", ReportUrlScope.External, ReportUrlScope.Resource)]
     [QueryFilter("example.com")]
     public string? Host { get; set; }
 
-    [ReportColumn("Is Subdomain", "URL", default, false, ReportUrlScope.IsInternalSubdomain)]
+    [ReportColumn("Is Subdomain", "URL", default, false, ReportUrlScope.External)]
     public bool? IsSubDomain { get; set; }
     
     /// <summary>
     /// Crawl depth may be null when no depth was recorded. The query filter takes whole numbers
     /// from 0 up.
     /// </summary>
-    [ReportColumn("Crawl Depth", "URL", default, null, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Crawl Depth", "URL", default, null, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     [QueryFilter("Enter a number", 0)]
     public int? Depth { get; set; }
 
@@ -239,7 +239,7 @@ public sealed partial class UrlResource
     /// </summary>
     public int? UrlDepth { get; set; }
     
-    [ReportColumn("Base URL", "URL", default, "--", ReportUrlScope.IsInternalCrawlable)]
+    [ReportColumn("Base URL", "URL", default, "--", ReportUrlScope.Internal)]
     public string? BaseUrl { get; set; }
     
     /// <summary>
@@ -273,62 +273,62 @@ public sealed partial class UrlResource
     
     public bool? IsOrphaned { get; set; }
 
-    [ReportColumn("URL Contains Double Slash", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("URL Contains Double Slash", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public bool? UrlPathContainDoubleSlash { get; set; }
 
-    [ReportColumn("URL Contains Repetitive Elements", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("URL Contains Repetitive Elements", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public bool? UrlPathContainRepetitiveElements { get; set; }
 
-    [ReportColumn("URL Contains Non-ASCII Characters", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("URL Contains Non-ASCII Characters", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public bool? UrlContainNonAsciiCharacters { get; set; }
 
-    [ReportColumn("URL Contains Non-Lowercase Characters", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("URL Contains Non-Lowercase Characters", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public bool? UrlContainNonLowerCaseCharacters { get; set; }
 
-    [ReportColumn("URL Contains Space Characters", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("URL Contains Space Characters", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public bool? UrlContainSpaceCharacters { get; set; }
 
-    [ReportColumn("No. Query String Keys", "URL", default, 0, ReportUrlScope.IsInternalCrawlable)]
+    [ReportColumn("No. Query String Keys", "URL", default, 0, ReportUrlScope.Internal)]
     public int? QueryStringKeyCount { get; set; }
 
-    [ReportColumn("Query String Contains Repetitive Parameters", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Query String Contains Repetitive Parameters", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public bool? QueryStringContainRepetitiveParameters { get; set; }
 
-    [ReportColumn("Query String Contains a Question Mark", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Query String Contains a Question Mark", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public bool? QueryStringContainsQuestionMark { get; set; }
 
-    [ReportColumn("Query String Contains More Than Three Keys", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Query String Contains More Than Three Keys", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public bool? QueryStringExceedsThreeKeys { get; set; }
 
-    [ReportColumn("Query String Contains Sorted Parameters", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Query String Contains Sorted Parameters", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
     public bool? QueryStringContainsSortedParameters { get; set; }
 
-    [ReportColumn("Query String Contains Filtered Parameters", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
-    [AuditTypeScope(AuditTypeScope.OnPage)]
+    [ReportColumn("Query String Contains Filtered Parameters", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
+    [AuditTypeScope(AuditTypeScope.SEO)]
     public bool? QueryStringContainsSearchParameters { get; set; }
 
-    [ReportColumn("Query String Contains Paginated Parameters", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
-    [AuditTypeScope(AuditTypeScope.OnPage)]
+    [ReportColumn("Query String Contains Paginated Parameters", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
+    [AuditTypeScope(AuditTypeScope.SEO)]
     public bool? QueryStringContainsPaginatedParameters { get; set; }
 
-    [ReportColumn("Query String Contains Session ID Parameters", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
-    [AuditTypeScope(AuditTypeScope.OnPage)]
+    [ReportColumn("Query String Contains Session ID Parameters", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
+    [AuditTypeScope(AuditTypeScope.SEO)]
     public bool? QueryStringContainsSessionIdParameters { get; set; }
 
-    [ReportColumn("Query String Contains Tracking Parameters", "URL", default, false, ReportUrlScope.IsInternalCrawlable, ReportUrlScope.IsExternalSubdomain)]
-    [AuditTypeScope(AuditTypeScope.OnPage)]
+    [ReportColumn("Query String Contains Tracking Parameters", "URL", default, false, ReportUrlScope.Internal, ReportUrlScope.Resource)]
+    [AuditTypeScope(AuditTypeScope.SEO)]
     public bool? QueryStringContainsTrackingParameters { get; set; }
 
     /// <summary>
     /// The nullable converter is needed because this hash is absent for URLs not taken from a
     /// sitemap. The report shows 0 for such rows.
     /// </summary>
-    [ReportColumn("XML Sitemap URL", "URL", default, 0, ReportUrlScope.IsInternalCrawlable)]
-    [AuditTypeScope(AuditTypeScope.Sitemap)]
+    [ReportColumn("XML Sitemap URL", "URL", default, 0, ReportUrlScope.Internal)]
+    [AuditTypeScope(AuditTypeScope.XmlSitemaps)]
     [JsonConverter(typeof(NullableLongToStringConverter))]
     public long? SitemapUrlHash { get; set; }
 
-    [ReportColumn("Is Minified", "File", default, false, ReportUrlScope.IsExternalSubdomain)]
+    [ReportColumn("Is Minified", "File", default, false, ReportUrlScope.Resource)]
     [AuditTypeScope(AuditTypeScope.Resources)]
     public bool? IsMinified { get; set; }
 }
