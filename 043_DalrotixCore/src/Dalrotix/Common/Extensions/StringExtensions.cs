@@ -134,6 +134,37 @@ public static class StringBuilderExtensions
         return builder;
     }
 
+    /// <summary>
+    /// Removes a trailing " AND " connector (and the whitespace around it) from built SQL; with
+    /// keepTrailingSpace one space is left so the next clause can be appended directly.
+    /// </summary>
+    public static StringBuilder TrimAndWithSpaces(this StringBuilder builder, bool keepTrailingSpace)
+    {
+        var end = builder.Length;
+        while (end > 0 && char.IsWhiteSpace(builder[end - 1]))
+        {
+            end--;
+        }
+
+        if (end >= 3 && string.Equals(builder.ToString(end - 3, 3), "AND", StringComparison.OrdinalIgnoreCase)
+            && (end == 3 || char.IsWhiteSpace(builder[end - 4])))
+        {
+            end -= 3;
+            while (end > 0 && char.IsWhiteSpace(builder[end - 1]))
+            {
+                end--;
+            }
+        }
+
+        builder.Length = end;
+        if (keepTrailingSpace)
+        {
+            builder.Append(' ');
+        }
+
+        return builder;
+    }
+
     /// <summary>Lower-cases the builder's text in place (invariant culture).</summary>
     public static StringBuilder ToLower(this StringBuilder builder)
     {

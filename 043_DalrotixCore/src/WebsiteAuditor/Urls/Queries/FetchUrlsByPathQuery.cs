@@ -42,7 +42,7 @@ public sealed class FetchUrlsByPathQuery(
         
         if (_internalUrls)
         {
-            sql.Append("UrlType = 0 ");
+            sql.Append("UrlType = 0 AND ");
         }
 
         int pi = 0;
