@@ -34,7 +34,7 @@ public static partial class JsonHelper
         _hasScandiMinus = null;
     }
 
-    public static string Serialize(object data, JsonSerializerOptions? options = null)
+    public static string Serialize(this object data, JsonSerializerOptions? options = null)
     {
         return JsonSerializer.Serialize(data, options ?? DefaultJsonSerializerOptions.CamelCaseJsonSerializerOptions);
     }

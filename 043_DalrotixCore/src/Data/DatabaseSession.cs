@@ -233,7 +233,7 @@ public abstract class DatabaseSession : IDatabaseSession
             using var connection = new SqliteConnection(this.ConnectionString);
             connection.OpenConnection();
 
-            using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+            using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
             doWork(connection, transaction);
         }
         catch (Exception ex)
@@ -260,7 +260,7 @@ public abstract class DatabaseSession : IDatabaseSession
             using var connection = new SqliteConnection(this.ConnectionString);
             connection.OpenConnection();
 
-            using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+            using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
             return doWork(connection, transaction);
         }
         catch (Exception ex)
@@ -284,7 +284,7 @@ public abstract class DatabaseSession : IDatabaseSession
             using var connection = new SqliteConnection(this.ConnectionString);
             connection.OpenConnection(enableForeignKeys: false);
 
-            using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+            using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
             return connection.ExecuteScalar<TResult>(sql, param, transaction);
         }
         catch (Exception ex)
@@ -540,7 +540,7 @@ public abstract class DatabaseSession : IDatabaseSession
             using var connection = new SqliteConnection(this.ConnectionString);
             connection.OpenConnection();
 
-            using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+            using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
             return query.Execute(connection, transaction);
         }
         catch (Exception ex)
@@ -567,7 +567,7 @@ public abstract class DatabaseSession : IDatabaseSession
                 {
                     connection.OpenConnection();
 
-                    using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+                    using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
 
                     return connection.Query<TResult>(commandDefinition);
                 }
@@ -601,7 +601,7 @@ public abstract class DatabaseSession : IDatabaseSession
                 {
                     connection.OpenConnection(enableForeignKeys: true);
 
-                    using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, readOnly: true);
+                    using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted, deferred: true);
 
                     return connection.ExecuteScalar<TResult>(commandDefinition);
                 }

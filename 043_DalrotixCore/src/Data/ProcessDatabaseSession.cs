@@ -75,11 +75,11 @@ public class ProcessDatabaseSession : IProcessDatabaseSession
     {
         // Blocks any session while the database file is being uploaded; an archived audit only
         // logs a warning and still gets a session.
-        if (websiteAuditCrawl.CloudArchiveState is CloudArchiveState.Uploading)
+        if (websiteAuditCrawl.CloudArchiveState is CloudArchiveState.Archiving)
         {
             throw new InvalidOperationException($"Cannot write to audit during archiving. CrawlId={websiteAuditCrawl.Id}");
         }
-        if (!string.IsNullOrEmpty(websiteAuditCrawl.DatabasePath) && websiteAuditCrawl.ArchiveState == AwsArchiveState.Archived)
+        if (!string.IsNullOrEmpty(websiteAuditCrawl.DatabasePath) && websiteAuditCrawl.ArchiveState == AwsArchiveState.ArchivedAndOnlineOnly)
         {
             logger.Warning("Website audit is archived {FilePath}", websiteAuditCrawl.DatabasePath);
         }

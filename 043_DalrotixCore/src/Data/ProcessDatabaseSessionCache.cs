@@ -145,7 +145,7 @@ public static class ProcessDatabaseSessionCache
 		}
 
 		// An archived crawl is only logged; the session is still opened on the local path.
-		if (websiteAuditCrawl.ArchiveState == Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.Archived)
+		if (websiteAuditCrawl.ArchiveState == Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.ArchivedAndOnlineOnly)
 		{
 			logger.Warning("Website audit is archived {FilePath}", websiteAuditCrawl.DatabasePath);
 		}

@@ -137,7 +137,7 @@ namespace Dalrotix.Core.Hints
         
         private HintsClient() { }
 
-        public HintsClient(WebsiteAuditCrawl websiteAuditCrawl, LicenseType licenseType = LicenseType.Demo)
+        public HintsClient(WebsiteAuditCrawl websiteAuditCrawl, LicenseType licenseType = LicenseType.Trial)
         {
             _websiteAuditCrawl = websiteAuditCrawl;
             _licenseType = licenseType;            
@@ -153,7 +153,7 @@ namespace Dalrotix.Core.Hints
         /// <summary>
         /// Build up the hint list according to the params.
         /// </summary>
-        public static void LoadCache(WebsiteAuditCrawl websiteAuditCrawl, IProcessDatabaseSession processDatabaseSession, LicenseType licenseType = LicenseType.Premium)
+        public static void LoadCache(WebsiteAuditCrawl websiteAuditCrawl, IProcessDatabaseSession processDatabaseSession, LicenseType licenseType = LicenseType.Pro)
         {
             // Population runs under one process-wide lock, so two threads loading the same crawl
             // cannot both build a list. Readers of Cached do not take this lock.
@@ -220,11 +220,11 @@ namespace Dalrotix.Core.Hints
                             if (attr is AuditTypeScopeAttribute auditTypeScope)
                             {
                                 // A column is removed when it is scoped to a source this crawl did
-                                // not enable: OrganicComparison needs search console, PageSpeed
+                                // not enable: GoogleSearchConsole needs search console, GoogleAnalytics
                                 // needs analytics.
-                                if (!websiteAuditCrawl.Settings.DoGoogleSearchConsole && auditTypeScope.Scopes.Any(s => s == AuditTypeScope.OrganicComparison))
+                                if (!websiteAuditCrawl.Settings.DoGoogleSearchConsole && auditTypeScope.Scopes.Any(s => s == AuditTypeScope.GoogleSearchConsole))
                                     organicTrafficColumnsToRemove.Add(prop.Name);
-                                if (!websiteAuditCrawl.Settings.DoGoogleAnalytics && auditTypeScope.Scopes.Any(s => s == AuditTypeScope.PageSpeed))
+                                if (!websiteAuditCrawl.Settings.DoGoogleAnalytics && auditTypeScope.Scopes.Any(s => s == AuditTypeScope.GoogleAnalytics))
                                     organicTrafficColumnsToRemove.Add(prop.Name);
                             }
                         }
@@ -671,8 +671,8 @@ namespace Dalrotix.Core.Hints
                 return url;
             }
 
-            // The campaign value is the license type name in lower case, for example "premium" for
-            // LicenseType.Premium.
+            // The campaign value is the license type name in lower case, for example "pro" for
+            // LicenseType.Pro.
             var utmCampaign = licenseType.ToString().ToLower();
 
             // With no fragment, the parameters are appended as a new query string beginning with
@@ -1614,29 +1614,29 @@ namespace Dalrotix.Core.Hints
             // Practice" when that option is set.
             switch (axeTag)
             {
-                case AxeTag.Wcag2A:
+                case AxeTag.wcag2a:
                     standards.Add("WCAG 2.0 (A)");
                     break;
-                case AxeTag.Wcag2Aa:
+                case AxeTag.wcag2aa:
                     standards.Add("WCAG 2.0 (A)");
                     standards.Add("WCAG 2.0 (AA)");
                     break;
-                case AxeTag.Wcag2Aaa:
+                case AxeTag.wcag2aaa:
                     standards.Add("WCAG 2.0 (A)");
                     standards.Add("WCAG 2.0 (AA)");
                     standards.Add("WCAG 2.0 (AAA)");
                     break;
-                case AxeTag.Wcag21A:
+                case AxeTag.wcag21a:
                     standards.Add("WCAG 2.0 (A)");
                     standards.Add("WCAG 2.1 (A)");
                     break;
-                case AxeTag.Wcag21Aa:
+                case AxeTag.wcag21aa:
                     standards.Add("WCAG 2.0 (A)");
                     standards.Add("WCAG 2.1 (A)");
                     standards.Add("WCAG 2.0 (AA)");
                     standards.Add("WCAG 2.1 (AA)");
                     break;
-                case AxeTag.Wcag21Aaa:
+                case AxeTag.wcag21aaa:
                     standards.Add("WCAG 2.0 (A)");
                     standards.Add("WCAG 2.1 (A)");
                     standards.Add("WCAG 2.0 (AA)");
@@ -1644,12 +1644,12 @@ namespace Dalrotix.Core.Hints
                     standards.Add("WCAG 2.0 (AAA)");
                     standards.Add("WCAG 2.1 (AAA)");
                     break;
-                case AxeTag.Wcag22A:
+                case AxeTag.wcag22a:
                     standards.Add("WCAG 2.0 (A)");
                     standards.Add("WCAG 2.1 (A)");
                     standards.Add("WCAG 2.2 (A)");
                     break;
-                case AxeTag.Wcag22Aa:
+                case AxeTag.wcag22aa:
                     standards.Add("WCAG 2.0 (A)");
                     standards.Add("WCAG 2.1 (A)");
                     standards.Add("WCAG 2.2 (A)");
@@ -1657,7 +1657,7 @@ namespace Dalrotix.Core.Hints
                     standards.Add("WCAG 2.1 (AA)");
                     standards.Add("WCAG 2.2 (AA)");
                     break;
-                case AxeTag.Wcag22Aaa:
+                case AxeTag.wcag22aaa:
                     standards.Add("WCAG 2.0 (A)");
                     standards.Add("WCAG 2.1 (A)");
                     standards.Add("WCAG 2.2 (A)");
@@ -1803,7 +1803,7 @@ namespace Dalrotix.Core.Hints
             if(settings.AxeSettings.Standards == null)
             {
                 // normalise the AxeSettings object
-                var standard = settings?.AxeSettings?.Standard ?? AxeTag.Wcag21A;
+                var standard = settings?.AxeSettings?.Standard ?? AxeTag.wcag21a;
                 var bestPractices = settings.AxeSettings?.BestPractices ?? false;
 
                 settings.AxeSettings.Standards = GetAccessibilityHintStandards(standard, bestPractices);

@@ -69,7 +69,7 @@ public static class TableUpdater
         Update<Breadcrumb>(logger, connection, transaction);
         Update<GaUrlData>(logger, connection, transaction);
         Update<UrlResourcePath>(logger, connection, transaction);
-        Update<Html>(logger, connection, transaction);
+        Update<WebsiteAuditor.HtmlData.Html>(logger, connection, transaction);
         Update<RateLimitRetry>(logger, connection, transaction);
         Update<RateLimitRecoveryCheckpoint>(logger, connection, transaction);
     }

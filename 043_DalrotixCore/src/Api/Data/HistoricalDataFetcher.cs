@@ -292,7 +292,7 @@ internal static class HistoricalDataFetcher
                 );
                 if (totalRecords <= 0 && 
                     File.Exists(audit.DatabasePath) &&
-                    audit.ArchiveState != AwsArchiveState.Deleted)
+                    audit.ArchiveState != AwsArchiveState.Delete)
                 {
                     var processDatabaseSession = ProcessDatabaseSession.CreateOrGet(audit, logger);
                     AddHistoricalData(mutableSession, processDatabaseSession, websiteAudit, audit);
@@ -500,7 +500,7 @@ internal static class HistoricalDataFetcher
 
                         // A history entry can only be rebuilt from a crawl database that still
                         // exists locally and has not been deleted from the archive.
-                        if (websiteAuditCrawl == null || websiteAuditCrawl.ArchiveState == AwsArchiveState.Deleted || !File.Exists(websiteAuditCrawl.DatabasePath))
+                        if (websiteAuditCrawl == null || websiteAuditCrawl.ArchiveState == AwsArchiveState.Delete || !File.Exists(websiteAuditCrawl.DatabasePath))
                         {
                             continue;
                         }

@@ -1021,7 +1021,7 @@ public sealed class WebsiteAuditHistoricalDataItem
         {
             // Hints that affected no URLs or have no importance set are never recorded in any
             // section.
-            if (hint.Urls == 0 || hint.Importance == HintImportance.NotSet)
+            if (hint.Urls == 0 || hint.Importance == HintImportance.None)
             {
                 continue;
             }

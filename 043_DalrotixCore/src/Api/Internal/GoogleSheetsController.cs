@@ -995,7 +995,7 @@ namespace Dalrotix.Core.Api.Internal
             var hintsClient = new HintsClient(websiteAuditCrawl, LicenseType.Free);
             // The cache is loaded with the premium licence type here, not the subscription's type
             // as in the section export. FetchAll then returns all hints from that cache.
-            HintsClient.LoadCache(websiteAuditCrawl, ProcessDatabaseSession, LicenseType.Premium);
+            HintsClient.LoadCache(websiteAuditCrawl, ProcessDatabaseSession, LicenseType.Pro);
             var hints = hintsClient.FetchAll();
 
             _task = _exporterTaskManager.DoGoogleSheetsExport(t =>

@@ -54,11 +54,11 @@ public static class ConnectionExtensions
                                                   "PRAGMA wal_autocheckpoint=1000;" +
                                                   "PRAGMA page_size=4096;";
 
-    public static void OpenConnection(this SqliteConnection connection, bool reader = false)
+    public static void OpenConnection(this SqliteConnection connection, bool reader = false, bool enableForeignKeys = false)
     {
         connection.Open();
         using var cmd = connection.CreateCommand();
-        cmd.CommandText = reader ? ReadPragmas : WritePragmas;
+        cmd.CommandText = (reader ? ReadPragmas : WritePragmas) + (enableForeignKeys ? "PRAGMA foreign_keys=ON;" : "");
         cmd.ExecuteNonQuery();
         
         AddFunctions(connection);
