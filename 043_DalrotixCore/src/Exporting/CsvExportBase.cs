@@ -3,6 +3,7 @@ using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
 using Dapper;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Exporting
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Reports;
+using Dalrotix.WebsiteAuditor.Reporting;
 
 namespace Dalrotix.Core.Filters
 {

@@ -20,6 +20,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Licensing;
+using WebsiteAuditCrawlSettings = Dalrotix.Core.WebsiteAuditor.WebsiteAuditCrawlSettings;
 
 namespace Dalrotix.Core.Hints;
 

@@ -188,11 +188,11 @@ namespace Dalrotix.Core.Hints
 
                     // IsEmpty and IsNotEmpty are settled here for both null and non-null values.
                     // Their cases further down are only reached if this check is removed.
-                    if (predicate.PredicateOperator == PredicateOperator.IsEmpty)
+                    if (predicate.PredicateOperator == PredicateOperator.Empty)
                     {
                         isMatched = string.IsNullOrEmpty(actualValue?.ToString());
                     }
-                    else if (predicate.PredicateOperator == PredicateOperator.IsNotEmpty)
+                    else if (predicate.PredicateOperator == PredicateOperator.NotEmpty)
                     {
                         isMatched = string.IsNullOrEmpty(actualValue?.ToString()) == false;
                     }
@@ -206,8 +206,8 @@ namespace Dalrotix.Core.Hints
                         {
                             switch (predicate.PredicateOperator)
                             {
-                                case PredicateOperator.IsEmpty:
-                                case PredicateOperator.IsZeroOrAbsent:
+                                case PredicateOperator.Empty:
+                                case PredicateOperator.EmptyOrZero:
                                     isMatched = true;
                                     break;
                                 default:
@@ -221,13 +221,13 @@ namespace Dalrotix.Core.Hints
                             var value = actualValue.ToString();
                             switch (predicate.PredicateOperator)
                             {
-                                case PredicateOperator.GreaterThanOrEqualTo:
+                                case PredicateOperator.GreaterOrEqualTo:
                                     isMatched = value.ToDecimal() >= targetValue.ToDecimal();
                                     break;
                                 case PredicateOperator.GreaterThan:
                                     isMatched = value.ToDecimal() > targetValue.ToDecimal();
                                     break;
-                                case PredicateOperator.LessThanOrEqualTo:
+                                case PredicateOperator.LessOrEqualTo:
                                     isMatched = value.ToDecimal() <= targetValue.ToDecimal();
                                     break;
                                 case PredicateOperator.LessThan:
@@ -235,7 +235,7 @@ namespace Dalrotix.Core.Hints
                                     break;
 
                                 // string comparators
-                                case PredicateOperator.Contains:
+                                case PredicateOperator.Contain:
                                     // A null predicate Value makes these string operators throw,
                                     // and the predicate is then skipped by the catch.
                                     isMatched = value.IndexOf(targetValue, StringComparison.OrdinalIgnoreCase) > -1;
@@ -250,7 +250,7 @@ namespace Dalrotix.Core.Hints
                                     isMatched = value.EndsWith(targetValue, StringComparison.OrdinalIgnoreCase);
                                     break;
 
-                                case PredicateOperator.NumberRange:
+                                case PredicateOperator.Between:
                                     // The range is written as "low-high", for example "10-20"
                                     // gives low 10 and high 20, both inclusive. A negative bound
                                     // such as "-5-10" splits into three parts, which leaves
@@ -278,7 +278,7 @@ namespace Dalrotix.Core.Hints
                                     // below.
                                     var inputParts = targetValue.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-                                    if (predicate.DataType == FieldDataType.Enum)
+                                    if (predicate.DataType == FieldDataType.Integer)
                                     {
                                         var allowedValues = new List<int>();
 
@@ -325,7 +325,7 @@ namespace Dalrotix.Core.Hints
                                             isMatched = !allowedValues.Contains(value.ToInt());
                                         }
                                     }
-                                    else if (predicate.DataType == FieldDataType.Numeric)
+                                    else if (predicate.DataType == FieldDataType.Real)
                                     {
                                         var allowedValues = new List<decimal>();
 
@@ -376,22 +376,22 @@ namespace Dalrotix.Core.Hints
                                     }
                                     break;
 
-                                case PredicateOperator.IsNotEmpty:
+                                case PredicateOperator.NotEmpty:
                                     isMatched = string.IsNullOrEmpty(value) == false;
                                     break;
 
-                                case PredicateOperator.IsEmpty:
+                                case PredicateOperator.Empty:
                                     isMatched = string.IsNullOrEmpty(value);
                                     break;
 
-                                case PredicateOperator.IsZeroOrEmpty:
+                                case PredicateOperator.EmptyOrZero:
                                     if (string.IsNullOrEmpty(value))
                                     {
                                         isMatched = true;
                                         break;
                                     }
 
-                                    if (predicate.DataType == FieldDataType.Enum)
+                                    if (predicate.DataType == FieldDataType.Integer)
                                     {
                                         if (type == typeof(Enum) || type.BaseType == typeof(Enum))
                                         {
@@ -404,7 +404,7 @@ namespace Dalrotix.Core.Hints
                                             isMatched = value.ToInt() == 0;
                                         }
                                     }
-                                    else if (predicate.DataType == FieldDataType.Numeric)
+                                    else if (predicate.DataType == FieldDataType.Real)
                                     {
                                         isMatched = value.ToDecimal() == 0;
                                     }
@@ -415,7 +415,7 @@ namespace Dalrotix.Core.Hints
                                     isMatched ??= value.ToDecimal() < targetValue.ToDecimal();
                                     break;
 
-                                case PredicateOperator.IsZeroOrAbsent:
+                                case PredicateOperator.EmptyOrZero:
                                     if (string.IsNullOrEmpty(value))
                                     {
                                         isMatched = true;
@@ -425,7 +425,7 @@ namespace Dalrotix.Core.Hints
                                     // Unlike IsZeroOrEmpty, there is no fallback here. Data types
                                     // other than Enum and Numeric leave isMatched null, so the
                                     // hint fails.
-                                    if (predicate.DataType == FieldDataType.Enum)
+                                    if (predicate.DataType == FieldDataType.Integer)
                                     {
                                         if (type == typeof(Enum) || type.BaseType == typeof(Enum))
                                         {
@@ -438,20 +438,20 @@ namespace Dalrotix.Core.Hints
                                             isMatched = value.ToInt() == 0;
                                         }
                                     }
-                                    else if (predicate.DataType == FieldDataType.Numeric)
+                                    else if (predicate.DataType == FieldDataType.Real)
                                     {
                                         isMatched = value.ToDecimal() == 0;
                                     }
                                     break;
 
-                                case PredicateOperator.EqualTo:
-                                case PredicateOperator.NotEqualTo:
+                                case PredicateOperator.Equal:
+                                case PredicateOperator.DoesNotEqual:
                                     // An empty field fails both EqualTo and NotEqualTo.
                                     if (string.IsNullOrEmpty(value))
                                     {
                                         isMatched = false;
                                     }
-                                    else if (predicate.DataType == FieldDataType.Enum)
+                                    else if (predicate.DataType == FieldDataType.Integer)
                                     {
                                         if (type == typeof(Enum) || type.BaseType == typeof(Enum))
                                         {
@@ -459,33 +459,33 @@ namespace Dalrotix.Core.Hints
                                             var targetEnumValue = Enum.Parse(type, targetValue);
                                             var enumValue = Enum.Parse(type, value);
 
-                                            isMatched = predicate.PredicateOperator == PredicateOperator.EqualTo
+                                            isMatched = predicate.PredicateOperator == PredicateOperator.Equal
                                                 ? (int)targetEnumValue == (int)enumValue  // Compare enum values numerically
                                                 : (int)targetEnumValue != (int)enumValue; // Compare enum values numerically
                                         }
                                         else
                                         {
                                             // If type information isn't available, compare as integers
-                                            isMatched = predicate.PredicateOperator == PredicateOperator.EqualTo
+                                            isMatched = predicate.PredicateOperator == PredicateOperator.Equal
                                                 ? value.ToInt() == targetValue.ToInt()
                                                 : value.ToInt() != targetValue.ToInt();
                                         }
                                     }
-                                    else if (predicate.DataType == FieldDataType.Numeric)
+                                    else if (predicate.DataType == FieldDataType.Real)
                                     {
-                                        isMatched = predicate.PredicateOperator == PredicateOperator.EqualTo
+                                        isMatched = predicate.PredicateOperator == PredicateOperator.Equal
                                             ? value.ToDecimal() == targetValue.ToDecimal()
                                             : value.ToDecimal() != targetValue.ToDecimal();
                                     }
                                     else if (predicate.DataType == FieldDataType.Boolean)
                                     {
-                                        isMatched = predicate.PredicateOperator == PredicateOperator.EqualTo
+                                        isMatched = predicate.PredicateOperator == PredicateOperator.Equal
                                             ? value.ToBool() == targetValue.ToBool()
                                             : value.ToBool() != targetValue.ToBool();
                                     }
-                                    else if (predicate.DataType == FieldDataType.String)
+                                    else if (predicate.DataType == FieldDataType.Text)
                                     {
-                                        isMatched = predicate.PredicateOperator == PredicateOperator.EqualTo
+                                        isMatched = predicate.PredicateOperator == PredicateOperator.Equal
                                             ? value.Equals(targetValue, StringComparison.OrdinalIgnoreCase)
                                             : value.Equals(targetValue, StringComparison.OrdinalIgnoreCase) == false;
                                     }

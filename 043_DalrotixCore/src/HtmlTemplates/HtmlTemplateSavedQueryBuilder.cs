@@ -12,6 +12,7 @@ using Dalrotix.Data.Sqlite;
 using Dalrotix.Json;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Serilog;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.HtmlTemplates;
 

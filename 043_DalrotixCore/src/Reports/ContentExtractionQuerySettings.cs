@@ -3,6 +3,7 @@ using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Reports;
 

@@ -16,6 +16,7 @@ using System.Text;
 using System.Linq;
 using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using System.Web;
+using Rule = Dalrotix.Core.QueryBuilder.QueryFilter.Rule;
 
 namespace Dalrotix.Core.Reports;
 

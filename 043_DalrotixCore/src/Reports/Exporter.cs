@@ -12,6 +12,7 @@ using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Abstractions;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Reports
 {

@@ -14,6 +14,8 @@ using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
 using Predicate = Dalrotix.WebsiteAuditor.Reporting.Predicate;
+using Rule = Dalrotix.Core.QueryBuilder.QueryFilter.Rule;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Reports
 {

@@ -13,6 +13,7 @@ using Dalrotix.Common.Utilities;
 using static Dalrotix.Common.Extensions.StringExtensions;
 using Dalrotix.Common.Extensions.Collections;
 using static Dalrotix.Common.Extensions.StringBuilderExtensions;
+using Rule = Dalrotix.Core.QueryBuilder.QueryFilter.Rule;
 
 namespace Dalrotix.Core.Reports
 {

@@ -381,38 +381,38 @@ namespace Dalrotix.Core.Reports
 				if (propertyName.IsNullOrWhiteSpace() || !propertyNameTypes.TryGetValue(propertyName, out propertyType))
 				{
 					//if the data type is string we do not refine the type
-					if (predicate.DataType == FieldDataType.Unknown)
+					if (predicate.DataType == FieldDataType.None)
 					{
 						//try to infer the type from the filter value
 						if (filterString.IndexOf('.') > -1 || filterString.IndexOf(',') > -1)
 						{
 							if (decimal.TryParse(filterString, CultureInfo.InvariantCulture, out decimal decimalFilterValue))
 							{
-								predicate.DataType = FieldDataType.Decimal;
+								predicate.DataType = FieldDataType.Real;
 							}
 						}
 
-						if (predicate.DataType == FieldDataType.Unknown)
+						if (predicate.DataType == FieldDataType.None)
 						{
 							if (int.TryParse(filterString, NumberStyles.Integer, CultureInfo.InvariantCulture, out int intFilterValue))
 							{
-								predicate.DataType = FieldDataType.Int;
+								predicate.DataType = FieldDataType.Integer;
 							}
 						}
 
-						if (predicate.DataType == FieldDataType.Unknown)
+						if (predicate.DataType == FieldDataType.None)
 						{
 							if (filterString.Equals("yes", StringComparison.OrdinalIgnoreCase) ||
 								filterString.Equals("no", StringComparison.OrdinalIgnoreCase))
 							{
-								predicate.DataType = FieldDataType.Bool;
+								predicate.DataType = FieldDataType.Boolean;
 							}
 						}
 
 						//if we still did not find anything, it means it's just a string NOW we can go on
-						if (predicate.DataType == FieldDataType.Unknown)
+						if (predicate.DataType == FieldDataType.None)
 						{
-							predicate.DataType = FieldDataType.String;
+							predicate.DataType = FieldDataType.Text;
 						}
 					}
 
@@ -420,10 +420,10 @@ namespace Dalrotix.Core.Reports
 					// lists down the JSON path below.
 					propertyType = predicate.DataType switch
 					{
-						FieldDataType.String => typeof(string),
-						FieldDataType.Decimal => typeof(decimal),
-						FieldDataType.Date => typeof(DateTime),
-						FieldDataType.Bool => typeof(bool),
+						FieldDataType.Text => typeof(string),
+						FieldDataType.Real => typeof(decimal),
+						FieldDataType.DateTime => typeof(DateTime),
+						FieldDataType.Boolean => typeof(bool),
 						_ => typeof(long),
 					};
 				}
@@ -438,7 +438,7 @@ namespace Dalrotix.Core.Reports
 				var predicateOp = predicate.PredicateOperator;
 				switch (predicateOp)
 				{
-					case PredicateOperator.Contains:
+					case PredicateOperator.Contain:
 					case PredicateOperator.DoesNotContain:
 						parameters.Add($"p{paramPrefix}{lastElem}", $"%{EscapeLikeWildcards(filterString)}%");
 						break;
@@ -451,21 +451,21 @@ namespace Dalrotix.Core.Reports
 					case PredicateOperator.EndsWith:
 						parameters.Add($"p{paramPrefix}{lastElem}", $"%{EscapeLikeWildcards(filterString)}");
 						break;
-					case PredicateOperator.OperatorBetween:
+					case PredicateOperator.Between:
 						parameters.Add($"p{paramPrefix}{lastElem}", 0);
 						break;
-					case PredicateOperator.NotSet:
-					case PredicateOperator.NotSetOrZero:
+					case PredicateOperator.Empty:
+					case PredicateOperator.EmptyOrZero:
 						// Only one DummyNull entry is added however many null checks there are,
 						// because adding a duplicate key would throw.
 						if (!parameters.ContainsKey("DummyNull"))
 							parameters.Add($"DummyNull", null);
 						break;
-					case PredicateOperator.IsSet:
+					case PredicateOperator.NotEmpty:
 						parameters.Add($"p{paramPrefix}{lastElem}", string.Empty);
 						break;
-					case PredicateOperator.UserList:
-					case PredicateOperator.UserNotInList:
+					case PredicateOperator.In:
+					case PredicateOperator.NotIn:
 						// The list is split on commas and empty entries are dropped. Each element
 						// is trimmed separately below.
 						string[] filterValues = filterString.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
@@ -473,7 +473,7 @@ namespace Dalrotix.Core.Reports
 						// Long integer lists are serialised as a JSON array string for json_each,
 						// and unparseable entries are skipped. For example, "1, x,3" becomes
 						// [1,3].
-						if (predicate.DataType == FieldDataType.Int && propertyType == typeof(long))
+						if (predicate.DataType == FieldDataType.Integer && propertyType == typeof(long))
 						{
 							StringBuilder sqlList = new StringBuilder("[");
 							foreach (string fv in filterValues)
@@ -486,7 +486,7 @@ namespace Dalrotix.Core.Reports
 							}
 							parameters.Add($"p{paramPrefix}{lastElem}", sqlList.Append(']').ToString());
 						}
-						else if (predicate.DataType == FieldDataType.Int)
+						else if (predicate.DataType == FieldDataType.Integer)
 						{
 							var enumNums = new List<int>();
 							// check if they are enum names...
@@ -525,7 +525,7 @@ namespace Dalrotix.Core.Reports
 
 							parameters.Add($"p{paramPrefix}{lastElem}", enumNums);
 						}
-						else if (predicate.DataType == FieldDataType.Decimal)
+						else if (predicate.DataType == FieldDataType.Real)
 						{
 							var decimals = new List<decimal>();
 
@@ -564,8 +564,8 @@ namespace Dalrotix.Core.Reports
 						{
 							switch (predicate.DataType)
 							{
-								case FieldDataType.Int:
-								case FieldDataType.Bool:
+								case FieldDataType.Integer:
+								case FieldDataType.Boolean:
 									if (propertyType == typeof(long))
 									{
 										// A failed parse leaves the value as 0, and that 0 is
@@ -617,7 +617,7 @@ namespace Dalrotix.Core.Reports
 										parameters.Add($"p{paramPrefix}{lastElem}", filterIntValue);
 									}
 									break;
-								case FieldDataType.Decimal:
+								case FieldDataType.Real:
 									decimal.TryParse(filterString.ToString(), CultureInfo.InvariantCulture, out decimal filterDecValue);
 									// The decimal is truncated to int before the sentinel check.
 									// For example, -999999999.4 also counts as not set.
@@ -631,7 +631,7 @@ namespace Dalrotix.Core.Reports
 
 									parameters.Add($"p{paramPrefix}{lastElem}", filterDecValue);
 									break;
-								case FieldDataType.Date:
+								case FieldDataType.DateTime:
 									// A date that fails to parse leaves DateTime.MinValue, and
 									// that value is still added.
 									DateTime.TryParse(filterString.ToString(), CultureInfo.InvariantCulture, out DateTime filterDateValue);
@@ -649,9 +649,9 @@ namespace Dalrotix.Core.Reports
 				string tableAbbreviation = predicate.Field.IndexOf('.') > -1 ? string.Empty : "u.";
 				string column = tableAbbreviation + QuoteIdentifier(predicate.Field);
 
-				if (predicate.PredicateOperator == PredicateOperator.NotSet)
+				if (predicate.PredicateOperator == PredicateOperator.Empty)
 				{
-					if (predicate.DataType == FieldDataType.String)
+					if (predicate.DataType == FieldDataType.Text)
 					{
 						sql.Append($"({column} IS NULL OR {column} = '')");
 					}
@@ -660,19 +660,19 @@ namespace Dalrotix.Core.Reports
 						sql.Append($"{column} IS NULL");
 					}
 				}
-				else if (predicate.PredicateOperator == PredicateOperator.NotSetOrZero)
+				else if (predicate.PredicateOperator == PredicateOperator.EmptyOrZero)
 				{
 					sql.Append($"({column} IS NULL OR {column} = 0)");
 				}
-				else if (predicate.PredicateOperator == PredicateOperator.NotSetOrFalse)
+				else if (predicate.PredicateOperator == PredicateOperator.LessThanOrEmptyOrZero)
 				{
 					// This references the parameter that the default branch added for this
 					// position.
 					sql.Append(CultureInfo.InvariantCulture, $"({column} < @p{paramPrefix}{lastElem} OR {column} IS NULL OR {column} = 0)");
 				}
-				else if (predicate.PredicateOperator == PredicateOperator.IsSet)
+				else if (predicate.PredicateOperator == PredicateOperator.NotEmpty)
 				{
-					if (predicate.DataType == FieldDataType.String)
+					if (predicate.DataType == FieldDataType.Text)
 					{
 						sql.Append($"({column} IS NOT NULL AND {column} <> '')");
 					}
@@ -685,15 +685,15 @@ namespace Dalrotix.Core.Reports
 				{
 					sql.Append(CultureInfo.InvariantCulture, $"{column} REGEXP @p{paramPrefix}{lastElem}");
 				}
-				else if (predicate.PredicateOperator == PredicateOperator.UserList || predicate.PredicateOperator == PredicateOperator.UserNotInList)
+				else if (predicate.PredicateOperator == PredicateOperator.In || predicate.PredicateOperator == PredicateOperator.NotIn)
 				{
-					var notClause = predicate.PredicateOperator == PredicateOperator.UserNotInList ? "NOT " : string.Empty;
+					var notClause = predicate.PredicateOperator == PredicateOperator.NotIn ? "NOT " : string.Empty;
 
 					string inClause;
 
 					// This must agree with the parameter built above. Only long integer lists are
 					// JSON text that json_each can expand.
-					if (predicate.DataType == FieldDataType.Int && propertyType == typeof(long))
+					if (predicate.DataType == FieldDataType.Integer && propertyType == typeof(long))
 					{
 						// Integer lists are passed as JSON and expanded with json_each
 						inClause = $"(SELECT value FROM json_each(@p{paramPrefix}{lastElem}))";
@@ -706,7 +706,7 @@ namespace Dalrotix.Core.Reports
 
 					sql.Append(CultureInfo.InvariantCulture, $"{column} {notClause}IN {inClause}");
 				}
-				else if (predicate.PredicateOperator == PredicateOperator.OperatorBetween)
+				else if (predicate.PredicateOperator == PredicateOperator.Between)
 				{
 					var val = predicate.Value?.ToString();
 					if (val != null)
@@ -718,11 +718,11 @@ namespace Dalrotix.Core.Reports
 						var rangeValues = val.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
 						if (rangeValues.Length == 2)
 						{
-							if (predicate.DataType == FieldDataType.Int)
+							if (predicate.DataType == FieldDataType.Integer)
 							{
 								sql.Append(CultureInfo.InvariantCulture, $"{column} BETWEEN {int.Parse(rangeValues[0].Trim(), CultureInfo.InvariantCulture)} AND {int.Parse(rangeValues[1].Trim(), CultureInfo.InvariantCulture)}");
 							}
-							else if (predicate.DataType == FieldDataType.Decimal)
+							else if (predicate.DataType == FieldDataType.Real)
 							{
 								sql.Append(CultureInfo.InvariantCulture, $"{column} BETWEEN {decimal.Parse(rangeValues[0].Trim(), CultureInfo.InvariantCulture)} AND {decimal.Parse(rangeValues[1].Trim(), CultureInfo.InvariantCulture)}");
 							}
@@ -733,7 +733,7 @@ namespace Dalrotix.Core.Reports
 				{
 					sql.Append(column);
 
-					if (predicate.DataType == FieldDataType.Int || predicate.DataType == FieldDataType.Bool || predicate.DataType == FieldDataType.Decimal)
+					if (predicate.DataType == FieldDataType.Integer || predicate.DataType == FieldDataType.Boolean || predicate.DataType == FieldDataType.Real)
 					{
 						// A null marker affects only Equal and NotEqual. Other operators append no
 						// comparison after the column.
@@ -744,7 +744,7 @@ namespace Dalrotix.Core.Reports
 								case PredicateOperator.Equal:
 									sql.Append(" IS NULL");
 									break;
-								case PredicateOperator.NotEqual:
+								case PredicateOperator.DoesNotEqual:
 									sql.Append(" IS NOT NULL");
 									break;
 							}
@@ -753,19 +753,19 @@ namespace Dalrotix.Core.Reports
 						{
 							switch (predicate.PredicateOperator)
 							{
-								case PredicateOperator.NotEqual:
+								case PredicateOperator.DoesNotEqual:
 									sql.Append(CultureInfo.InvariantCulture, $" <> @p{paramPrefix}{lastElem}");
 									break;
 								case PredicateOperator.GreaterThan:
 									sql.Append(CultureInfo.InvariantCulture, $" > @p{paramPrefix}{lastElem}");
 									break;
-								case PredicateOperator.GreaterThanEqual:
+								case PredicateOperator.GreaterOrEqualTo:
 									sql.Append(CultureInfo.InvariantCulture, $" >= @p{paramPrefix}{lastElem}");
 									break;
 								case PredicateOperator.LessThan:
 									sql.Append(CultureInfo.InvariantCulture, $" < @p{paramPrefix}{lastElem}");
 									break;
-								case PredicateOperator.LessThanEqual:
+								case PredicateOperator.LessOrEqualTo:
 									sql.Append(CultureInfo.InvariantCulture, $" <= @p{paramPrefix}{lastElem}");
 									break;
 								default:
@@ -778,13 +778,13 @@ namespace Dalrotix.Core.Reports
 					{
 						switch (predicate.PredicateOperator)
 						{
-							case PredicateOperator.NotEqual:
+							case PredicateOperator.DoesNotEqual:
 								sql.Append(CultureInfo.InvariantCulture, $" <> @p{paramPrefix}{lastElem}");
 								break;
 							case PredicateOperator.DoesNotContain:
 								sql.Append(CultureInfo.InvariantCulture, $" NOT LIKE @p{paramPrefix}{lastElem} ESCAPE '\\'");
 								break;
-							case PredicateOperator.Contains:
+							case PredicateOperator.Contain:
 							case PredicateOperator.StartsWith:
 							case PredicateOperator.EndsWith:
 								sql.Append(CultureInfo.InvariantCulture, $" LIKE @p{paramPrefix}{lastElem} ESCAPE '\\'");

@@ -251,15 +251,15 @@ public sealed class PredicateMatcher
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static bool EvaluatePredicate(Predicate predicate, object propertyValue, Type type)
     {
-        if (Likely(predicate.PredicateOperator == PredicateOperator.IsCurrentlyEmpty))
+        if (Likely(predicate.PredicateOperator == PredicateOperator.Empty))
             return propertyValue == null || propertyValue is string str && str.Length == 0;
 
-        if (Likely(predicate.PredicateOperator == PredicateOperator.IsCurrentlyNotEmpty))
+        if (Likely(predicate.PredicateOperator == PredicateOperator.NotEmpty))
             return propertyValue != null && (propertyValue is not string str || str.Length > 0);
 
         // Past the two emptiness operators above, a null value matches only ZeroOrEmpty.
         if (Unlikely(propertyValue == null))
-            return predicate.PredicateOperator is PredicateOperator.IsCurrentlyEmpty or PredicateOperator.ZeroOrEmpty;
+            return predicate.PredicateOperator is PredicateOperator.Empty or PredicateOperator.EmptyOrZero;
 
         var currentValueText = propertyValue is string stringValue
             ? stringValue
@@ -269,23 +269,23 @@ public sealed class PredicateMatcher
 
         // An empty string, or a value whose ToString is empty, is handled like null here.
         if (Unlikely(string.IsNullOrEmpty(currentValueText)))
-            return predicate.PredicateOperator is PredicateOperator.IsCurrentlyEmpty or PredicateOperator.ZeroOrEmpty;
+            return predicate.PredicateOperator is PredicateOperator.Empty or PredicateOperator.EmptyOrZero;
 
         return predicate.PredicateOperator switch
         {
-            PredicateOperator.GreaterThanOrEqual =>
+            PredicateOperator.GreaterOrEqualTo =>
                 EvaluateNumericComparison(currentValueText, predicateValueText, type, (a, b) => a >= b),
 
             PredicateOperator.GreaterThan =>
                 EvaluateNumericComparison(currentValueText, predicateValueText, type, (a, b) => a > b),
 
-            PredicateOperator.LessThanOrEqual =>
+            PredicateOperator.LessOrEqualTo =>
                 EvaluateNumericComparison(currentValueText, predicateValueText, type, (a, b) => a <= b),
 
             PredicateOperator.LessThan =>
                 EvaluateNumericComparison(currentValueText, predicateValueText, type, (a, b) => a < b),
 
-            PredicateOperator.Contains =>
+            PredicateOperator.Contain =>
                 currentValueText.Contains(predicateValueText, StringComparison.OrdinalIgnoreCase),
 
             PredicateOperator.DoesNotContain =>
@@ -306,13 +306,13 @@ public sealed class PredicateMatcher
             PredicateOperator.NotIn =>
                 EvaluateIn(predicate, currentValueText, type, false),
 
-            PredicateOperator.EqualTo =>
+            PredicateOperator.Equal =>
                 EvaluateEqual(predicate, currentValueText, predicateValueText, type, true),
 
-            PredicateOperator.NotEqualTo =>
+            PredicateOperator.DoesNotEqual =>
                 EvaluateEqual(predicate, currentValueText, predicateValueText, type, false),
 
-            PredicateOperator.ZeroOrEmpty =>
+            PredicateOperator.EmptyOrZero =>
                 EvaluateEmptyOrZero(predicate, currentValueText, type),
 
             PredicateOperator.LessThanOrEmptyOrZero =>

@@ -80,7 +80,7 @@ public sealed class PredicateMatcherOptimized {
             // receive null.
             if (value is null) {
                 // A null value passes IsEmpty and LessThanOrEmpty; every other operator fails
-                if (op != PredicateOperator.IsEmpty && op != PredicateOperator.LessThanOrEmpty) return false;
+                if (op != PredicateOperator.Empty && op != PredicateOperator.LessThanOrEmptyOrZero) return false;
                 continue;
             }
 
@@ -101,7 +101,7 @@ public sealed class PredicateMatcherOptimized {
         var op = predicate.PredicateOperator;
 
         switch (op) {
-            case PredicateOperator.Contains:
+            case PredicateOperator.Contain:
             case PredicateOperator.DoesNotContain:
             case PredicateOperator.StartsWith:
             case PredicateOperator.EndsWith: {
@@ -111,7 +111,7 @@ public sealed class PredicateMatcherOptimized {
                 // and DoesNotContain always fails.
                 var needle = parsed.Raw ?? string.Empty;
                 return op switch {
-                    PredicateOperator.Contains => haystack.Contains(needle, StringComparison.OrdinalIgnoreCase),
+                    PredicateOperator.Contain => haystack.Contains(needle, StringComparison.OrdinalIgnoreCase),
                     PredicateOperator.DoesNotContain => !haystack.Contains(needle, StringComparison.OrdinalIgnoreCase),
                     PredicateOperator.StartsWith => haystack.StartsWith(needle, StringComparison.OrdinalIgnoreCase),
                     PredicateOperator.EndsWith => haystack.EndsWith(needle, StringComparison.OrdinalIgnoreCase),
@@ -120,15 +120,15 @@ public sealed class PredicateMatcherOptimized {
             }
 
             case PredicateOperator.GreaterThan:
-            case PredicateOperator.GreaterThanOrEqualTo:
+            case PredicateOperator.GreaterOrEqualTo:
             case PredicateOperator.LessThan:
-            case PredicateOperator.LessThanOrEqualTo: {
+            case PredicateOperator.LessOrEqualTo: {
                 // lhs holds the predicate's threshold and rhs the page value. Each comparison
                 // reads as "page value op threshold", so GreaterThan with Value 10 passes when the
                 // field is 11.
                 decimal lhs;
 
-                if (predicate.DataType == FieldDataType.Int) {
+                if (predicate.DataType == FieldDataType.Integer) {
                     // predicate side: int (or enum name) first, then decimal
                     if (EnsureInt(parsed, meta.NonNullableType, out var ri)) {
                         lhs = ri;
@@ -143,15 +143,15 @@ public sealed class PredicateMatcherOptimized {
 
                 return op switch {
                     PredicateOperator.GreaterThan => rhs > lhs,
-                    PredicateOperator.GreaterThanOrEqualTo => rhs >= lhs,
+                    PredicateOperator.GreaterOrEqualTo => rhs >= lhs,
                     PredicateOperator.LessThan => rhs < lhs,
-                    PredicateOperator.LessThanOrEqualTo => rhs <= lhs,
+                    PredicateOperator.LessOrEqualTo => rhs <= lhs,
                     _ => false
                 };
             }
 
             case PredicateOperator.Between: {
-                if (predicate.DataType == FieldDataType.Int) {
+                if (predicate.DataType == FieldDataType.Integer) {
                     // If the raw string looks like integers, use int parse; fallback to decimal range otherwise
                     if (string.IsNullOrEmpty(parsed.Raw)) return false;
                     // Split at the first '-'. A leading minus sign gives dash == 0 and is
@@ -184,53 +184,53 @@ public sealed class PredicateMatcherOptimized {
                 }
             }
 
-            case PredicateOperator.ContainsList:
-            case PredicateOperator.DoesNotContainList: {
+            case PredicateOperator.In:
+            case PredicateOperator.NotIn: {
                 // ContainsList: value equals any item in list (Int fast path avoids per-element parse)
                 switch (predicate.DataType) {
-                    case FieldDataType.Int:
+                    case FieldDataType.Integer:
                         // An unreadable page value counts as not in the list. ContainsList fails
                         // and DoesNotContainList passes.
-                        if (!TryGetInt(value, meta.NonNullableType, out var v)) return op == PredicateOperator.DoesNotContainList;
+                        if (!TryGetInt(value, meta.NonNullableType, out var v)) return op == PredicateOperator.NotIn;
                         // Entries that parse as neither int nor enum name are dropped silently. A
                         // list with no valid entries matches nothing, so DoesNotContainList always
                         // passes.
                         var ints = EnsureIntSet(parsed, meta.NonNullableType);
                         var contains = ints.Count > 0 && ints.Contains(v);
-                        return op == PredicateOperator.ContainsList ? contains : !contains;
-                    case FieldDataType.Decimal:
-                        if (!TryGetDecimal(value, out var dv)) return op == PredicateOperator.DoesNotContainList;
+                        return op == PredicateOperator.In ? contains : !contains;
+                    case FieldDataType.Real:
+                        if (!TryGetDecimal(value, out var dv)) return op == PredicateOperator.NotIn;
                         var decs = EnsureDecimalSet(parsed);
                         bool decHas = decs.Count > 0 && decs.Contains(dv);
-                        return op == PredicateOperator.ContainsList ? decHas : !decHas;
+                        return op == PredicateOperator.In ? decHas : !decHas;
                     default:
                         // String lists compare case-insensitively after trimming each
                         // comma-separated entry. Entries that contain commas cannot be expressed.
                         var s = value as string ?? value.ToString() ?? string.Empty;
                         var strSet = EnsureStringSet(parsed);
                         bool strHas = strSet.Count > 0 && strSet.Contains(s);
-                        return op == PredicateOperator.ContainsList ? strHas : !strHas;
+                        return op == PredicateOperator.In ? strHas : !strHas;
                 }
             }
 
-            case PredicateOperator.Is:
-            case PredicateOperator.IsNot: {
-                bool shouldBeEqual = op == PredicateOperator.Is;
+            case PredicateOperator.Equal:
+            case PredicateOperator.DoesNotEqual: {
+                bool shouldBeEqual = op == PredicateOperator.Equal;
 
                 switch (predicate.DataType) {
-                    case FieldDataType.Int:
+                    case FieldDataType.Integer:
                         // Here an unreadable page value or predicate fails both Is and IsNot. The
                         // list operators treat that case differently.
                         if (!TryGetInt(value, meta.NonNullableType, out var iv)) return false;
                         if (!EnsureInt(parsed, meta.NonNullableType, out var ip)) return false;
                         var eq = iv == ip;
                         return shouldBeEqual ? eq : !eq;
-                    case FieldDataType.Decimal:
+                    case FieldDataType.Real:
                         if (!TryGetDecimal(value, out var dv)) return false;
                         if (!EnsureDecimal(parsed, out var pDec)) return false;
                         var eqDec = dv == pDec;
                         return shouldBeEqual ? eqDec : !eqDec;
-                    case FieldDataType.Bool:
+                    case FieldDataType.Boolean:
                         // Both sides accept "true"/"false" in any case or an integer where
                         // non-zero means true, so "1" Is "True" holds.
                         if (!TryGetBool(value, out var bTarget)) return false;
@@ -252,21 +252,21 @@ public sealed class PredicateMatcherOptimized {
                 }
             }
 
-            case PredicateOperator.IsEmpty:
+            case PredicateOperator.Empty:
                 switch (predicate.DataType) {
-                    case FieldDataType.Int:
+                    case FieldDataType.Integer:
                         // Numeric IsEmpty means the value is zero. A null value has already passed
                         // before reaching this point.
                         return TryGetInt(value, meta.NonNullableType, out var i) && i == 0;
-                    case FieldDataType.Decimal:
+                    case FieldDataType.Real:
                         return TryGetDecimal(value, out var d) && d == 0m;
                     default:
                         return value is string s && s.Length == 0;
                 }
 
-            case PredicateOperator.LessThanOrEmpty:
+            case PredicateOperator.LessThanOrEmptyOrZero:
                 switch (predicate.DataType) {
-                    case FieldDataType.Int:
+                    case FieldDataType.Integer:
                         if (!TryGetInt(value, meta.NonNullableType, out var ii)) return false;
                         // Zero passes without reading the threshold, so a LessThanOrEmpty
                         // predicate with an unparsable Value still matches 0 and null.
@@ -275,7 +275,7 @@ public sealed class PredicateMatcherOptimized {
                         // The int is widened to decimal for the comparison. A threshold of 2.5
                         // admits 1 and 2.
                         return ii < threshold;
-                    case FieldDataType.Decimal:
+                    case FieldDataType.Real:
                         if (!TryGetDecimal(value, out var dd)) return false;
                         if (dd == 0m) return true;
                         if (!EnsureDecimal(parsed, out var th)) return false;

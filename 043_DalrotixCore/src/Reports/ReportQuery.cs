@@ -18,6 +18,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
 using SqliteParameter = Microsoft.Data.Sqlite.SqliteParameter;
 using System.Text.RegularExpressions;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Reports
 {
@@ -414,13 +415,13 @@ namespace Dalrotix.Core.Reports
 			bool isInternalOnly = false;
 			if (urlTypePredicate != null)
 			{
-				if (urlTypePredicate.PredicateOperator == PredicateOperator.EqualTo)
+				if (urlTypePredicate.PredicateOperator == PredicateOperator.Equal)
 				{
 					// Enum.Parse throws on a value that is not a UrlType name or number; the outer
 					// catch then returns it as Error.
 					isInternalOnly = Enum.Parse<UrlType>(urlTypePredicate.Value.ToString()) == UrlType.Internal;
 				}
-				else if (urlTypePredicate.PredicateOperator == PredicateOperator.IsAnyOf)
+				else if (urlTypePredicate.PredicateOperator == PredicateOperator.In)
 				{
 					var span = urlTypePredicate.Value.ToString().AsSpan();
 					foreach (var range in span.Split(','))

@@ -2,6 +2,7 @@ using Dalrotix.Common.Extensions;
 using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Reports
 {
@@ -149,7 +150,7 @@ namespace Dalrotix.Core.Reports
                     this.Predicates.Add(new()
                     {
                         Field = "UrlType",
-                        DataType = FieldDataType.Taxonomy,
+                        DataType = FieldDataType.Integer,
                         Value = "InternalResource,ExternalResource",
                         PredicateOperator = PredicateOperator.In
                     });
@@ -158,7 +159,7 @@ namespace Dalrotix.Core.Reports
                     this.Predicates.Add(new()
                     {
                         Field = "UrlType",
-                        DataType = FieldDataType.Taxonomy,
+                        DataType = FieldDataType.Integer,
                         Value = "External,ExternalAmp,ExternalHreflang",
                         PredicateOperator = PredicateOperator.In
                     });
@@ -167,7 +168,7 @@ namespace Dalrotix.Core.Reports
                     this.Predicates.Add(new()
                     {
                         Field = "UrlType",
-                        DataType = FieldDataType.Taxonomy,
+                        DataType = FieldDataType.Integer,
                         Value = "Internal",
                         PredicateOperator = PredicateOperator.Equal
                     });

@@ -9,6 +9,8 @@ using Dalrotix.Common.Utilities;
 using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Urls;
+using Rule = Dalrotix.Core.QueryBuilder.QueryFilter.Rule;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Reports;
 

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Hints.Exporters
 {

@@ -175,11 +175,11 @@ namespace Dalrotix.Core.Hints.Exporters
                             predicate.Value = IndexableStatus.Indexable;
                             if (indexable.Value)
                             {
-                                predicate.PredicateOperator = PredicateOperator.IsEqualTo;
+                                predicate.PredicateOperator = PredicateOperator.Equal;
                             }
                             else
                             {
-                                predicate.PredicateOperator = PredicateOperator.IsNotEqualTo;
+                                predicate.PredicateOperator = PredicateOperator.DoesNotEqual;
                             }
 
                             addIndexPredicate = true;
@@ -193,16 +193,16 @@ namespace Dalrotix.Core.Hints.Exporters
                         {
                             Field = "IndexableStatus",
                             Value = IndexableStatus.Indexable,
-                            DataType = FieldDataType.Bool
+                            DataType = FieldDataType.Boolean
                         };
 
                         if (indexable.Value)
                         {
-                            indexPredicate.PredicateOperator = PredicateOperator.IsEqualTo;
+                            indexPredicate.PredicateOperator = PredicateOperator.Equal;
                         }
                         else
                         {
-                            indexPredicate.PredicateOperator = PredicateOperator.IsNotEqualTo;
+                            indexPredicate.PredicateOperator = PredicateOperator.DoesNotEqual;
                         }
 
                         duplicateQueries.Add(indexPredicate);

@@ -4,6 +4,7 @@ using Dalrotix.Configuration.Crawler;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using WebsiteAuditCrawlSettings = Dalrotix.Core.WebsiteAuditor.WebsiteAuditCrawlSettings;
 
 namespace Dalrotix.Core.Hints.Queries;
 

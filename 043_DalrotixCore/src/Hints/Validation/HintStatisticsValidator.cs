@@ -8,6 +8,7 @@ using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.License.Abstractions;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Hints.Validation;
 
@@ -25,7 +26,7 @@ public sealed class HintStatisticsValidator
     public HintStatisticsValidator(
         WebsiteAuditCrawl websiteAuditCrawl,
         IProcessDatabaseSession processDatabaseSession,
-        LicenseType licenseType = LicenseType.AgencyPlus)
+        LicenseType licenseType = LicenseType.Pro)
     {
         ArgumentNullException.ThrowIfNull(websiteAuditCrawl);
         ArgumentNullException.ThrowIfNull(processDatabaseSession);
@@ -33,9 +34,8 @@ public sealed class HintStatisticsValidator
         _websiteAuditCrawl = websiteAuditCrawl;
         _processDatabaseSession = processDatabaseSession;
         _licenseType = licenseType;
-        // Hints are fetched under the Internal license, while the cache is loaded with the license
-        // given to the constructor.
-        _hintsClient = new HintsClient(websiteAuditCrawl, LicenseType.Internal);
+        // The license only tags the hints' links (utm_campaign); counts do not depend on it.
+        _hintsClient = new HintsClient(websiteAuditCrawl, licenseType);
     }
 
     /// <summary>
@@ -273,11 +273,11 @@ public sealed class HintStatisticsValidator
                 predicate.Value = IndexableStatus.Indexable;
                 if (variant == IndexableVariant.Indexable)
                 {
-                    predicate.PredicateOperator = PredicateOperator.EqualTo;
+                    predicate.PredicateOperator = PredicateOperator.Equal;
                 }
                 else
                 {
-                    predicate.PredicateOperator = PredicateOperator.NotEqualTo;
+                    predicate.PredicateOperator = PredicateOperator.DoesNotEqual;
                 }
                 hasIndexableFilter = true;
                 break;
@@ -292,16 +292,16 @@ public sealed class HintStatisticsValidator
             {
                 Field = "IndexableStatus",
                 Value = IndexableStatus.Indexable,
-                DataType = FieldDataType.Enum
+                DataType = FieldDataType.Integer
             };
 
             if (variant == IndexableVariant.Indexable)
             {
-                indexablePredicate.PredicateOperator = PredicateOperator.EqualTo;
+                indexablePredicate.PredicateOperator = PredicateOperator.Equal;
             }
             else
             {
-                indexablePredicate.PredicateOperator = PredicateOperator.NotEqualTo;
+                indexablePredicate.PredicateOperator = PredicateOperator.DoesNotEqual;
             }
 
             predicates.Add(indexablePredicate);

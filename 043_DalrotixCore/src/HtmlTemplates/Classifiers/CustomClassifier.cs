@@ -5,6 +5,7 @@ using Dalrotix.HtmlParser.Abstractions;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions;
 using ZLinq;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.HtmlTemplates.Classifiers;
 

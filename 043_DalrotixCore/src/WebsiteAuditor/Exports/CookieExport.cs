@@ -4,6 +4,7 @@ using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.WebsiteAuditor.Cookies;
 using Dalrotix.Core.WebsiteAuditor.Cookies.Query;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports;
 

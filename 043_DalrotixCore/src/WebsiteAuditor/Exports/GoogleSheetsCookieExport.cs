@@ -2,6 +2,7 @@ using System.IO;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Exporting;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports;
 

@@ -17,6 +17,7 @@ using Dalrotix.Core.WebsiteAuditor.Resources.Queries;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports
 {
@@ -132,7 +133,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                             }
                             else
                             {
-                                predicate.PredicateOperator = PredicateOperator.NotEquals;
+                                predicate.PredicateOperator = PredicateOperator.DoesNotEqual;
                             }
 
                             indexableFound = true;
@@ -146,7 +147,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                             {
                                 Field = nameof(UrlResource.IndexableStatus),
                                 Value = IndexableStatus.Indexable,
-                                DataType = FieldDataType.Enum
+                                DataType = FieldDataType.Integer
                             };
                         if ((bool)indexable)
                         {
@@ -154,7 +155,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                         }
                         else
                         {
-                            indexablePredicate.PredicateOperator = PredicateOperator.NotEquals;
+                            indexablePredicate.PredicateOperator = PredicateOperator.DoesNotEqual;
                         }
 
                         predicates.Add(indexablePredicate);

@@ -9,6 +9,7 @@ using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Serilog;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports
 {

@@ -7,6 +7,7 @@ using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Serilog;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports
 {

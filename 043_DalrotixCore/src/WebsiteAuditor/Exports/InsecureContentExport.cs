@@ -10,6 +10,7 @@ using static Dalrotix.Core.WebsiteAuditor.Resources.Queries.FetchInsecureResourc
 using static Dalrotix.Core.WebsiteAuditor.Resources.Queries.FetchProtocolRelativeUrisByUrlHashQuery;
 using static Dalrotix.Core.WebsiteAuditor.Resources.Queries.FetchUrlsWithInsecureContentQuery;
 using static Dalrotix.Core.WebsiteAuditor.Urls.Queries.FetchUrlsWithHttpFormsQuery;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports
 {

@@ -9,6 +9,7 @@ using Dalrotix.Core.WebsiteAuditor.International.Models;
 using Dalrotix.Core.WebsiteAuditor.International.Queries;
 using Serilog;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports
 {

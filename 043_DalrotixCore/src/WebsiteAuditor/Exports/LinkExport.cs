@@ -14,6 +14,7 @@ using Dalrotix.WebsiteAuditor.Reporting;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports
 {

@@ -11,6 +11,7 @@ using Dalrotix.Core.WebsiteAuditor.Sitemaps;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps.Queries;
 using Dalrotix.Common.Extensions;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports
 {

@@ -8,6 +8,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System;
 using System.IO;
 using System.Web;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Hints.Exporters.Custom
 {

@@ -6,6 +6,7 @@ using Dalrotix.Core.WebsiteAuditor.Resources.Queries;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System.IO;
 using System.Web;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Hints.Exporters.Custom
 {

@@ -9,6 +9,7 @@ using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

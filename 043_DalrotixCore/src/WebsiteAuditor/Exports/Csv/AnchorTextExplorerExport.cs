@@ -8,6 +8,7 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Reports;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

@@ -11,6 +11,7 @@ using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Json.Convertors;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

@@ -8,6 +8,7 @@ using Dalrotix.Core.Hints.Exporters;
 using DiffPlex.Model;
 using Dalrotix.Common.Utilities;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

@@ -8,6 +8,7 @@ using Dalrotix.Core.WebsiteAuditor.Frontend.Queries;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Data;
 using Microsoft.Data.Sqlite;
+using Dalrotix.Common.Extensions.Collections;
 
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv;

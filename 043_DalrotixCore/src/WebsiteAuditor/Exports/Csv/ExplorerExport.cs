@@ -11,6 +11,7 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Uris;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

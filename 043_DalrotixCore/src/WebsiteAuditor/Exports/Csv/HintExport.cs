@@ -22,6 +22,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
 using Web = System.Web.HttpUtility;
 using Dalrotix.Core.WebsiteAuditor.Urls;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

@@ -18,6 +18,7 @@ using System.Threading;
 using System.Web;
 using Dalrotix.License.Abstractions;
 using Logger = Serilog.ILogger;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

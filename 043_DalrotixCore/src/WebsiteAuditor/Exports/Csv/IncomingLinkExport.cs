@@ -12,6 +12,7 @@ using System;
 using System.IO;
 using System.Text.Json.Serialization;
 using System.Web;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

@@ -6,6 +6,7 @@ using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Frontend;
 using Dalrotix.Core.WebsiteAuditor.Frontend.Queries;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

@@ -8,6 +8,7 @@ using Dalrotix.Core.WebsiteAuditor.Internal.Queries;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 {

@@ -8,6 +8,7 @@ using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv;
 

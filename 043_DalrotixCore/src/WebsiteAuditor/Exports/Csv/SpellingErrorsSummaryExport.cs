@@ -5,6 +5,7 @@ using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.SpellCheck;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv;
 

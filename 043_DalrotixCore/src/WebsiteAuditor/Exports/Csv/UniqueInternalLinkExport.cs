@@ -4,6 +4,7 @@ using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.WebsiteAuditor.Links;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv;
 

@@ -7,7 +7,7 @@ using Dalrotix.Core.Hints.Exporters;
 using Dalrotix.Core.WebsiteAuditor.DuplicateContent.Queries;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dapper;
-using static Dalrotix.Core.WebsiteAuditor.DuplicateContent.Queries.GetNearDuplicateContentQuery;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.DuplicateContent;
 
