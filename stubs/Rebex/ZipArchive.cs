@@ -116,12 +116,12 @@ namespace Rebex.IO.Compression
 
     public sealed class ZipProgressChangedEventArgs : EventArgs
     {
-        public ZipProgressChangedEventArgs(double progressPercentage)
+        public ZipProgressChangedEventArgs(int progressPercentage)
         {
             ProgressPercentage = progressPercentage;
         }
 
-        public double ProgressPercentage { get; }
+        public int ProgressPercentage { get; }
     }
 
     /// <summary>An entry of the archive; Path starts with "/" and uses "/" between folders.</summary>

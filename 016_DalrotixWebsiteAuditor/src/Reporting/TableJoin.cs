@@ -22,6 +22,7 @@ namespace Dalrotix.WebsiteAuditor.Reporting
         GoogleSearchConsole,
         WappalyzerApplication,
         XmlSitemap,
+        BackLink,
         /// <summary>
         /// None is pinned to 999 so it matches that default and leaves room to append joins without
         /// renumbering.

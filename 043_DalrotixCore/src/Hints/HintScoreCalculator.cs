@@ -52,7 +52,7 @@ internal static class HintScoreCalculator
         var client = new HintsClient(websiteAuditCrawl, default(LicenseType));
 
         // Loaded before FetchAll so the fetch returns the cached hints for this crawl.
-        HintsClient.LoadCache(websiteAuditCrawl, session, LicenseType.AuditorPro);
+        HintsClient.LoadCache(websiteAuditCrawl, session, LicenseType.Pro);
 
         var cachedHints = client.FetchAll();
         ScoreSections(logger, cachedHints, statistics, settings, isTemplate);

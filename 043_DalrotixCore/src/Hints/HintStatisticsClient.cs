@@ -1105,8 +1105,8 @@ public static class HintStatisticsClient
     /// </summary>
     public static void UpdatesTotals(WebsiteAuditCrawlSettings settings, HintStatistics hintStatistics, bool performanceInsightsEnabled = false)
     {
-        // Filtered hint list for lint.
-        var filteredHints = HintsClient.Hints.Where(x => x.Type == HintType.Lint && (performanceInsightsEnabled ? !x.HiddenWhenPerformanceInsights : !x.RequiresPerformanceInsights));
+        // Filtered hint list (hints only, not insights or filters).
+        var filteredHints = HintsClient.Hints.Where(x => x.Type == HintType.Hint && (performanceInsightsEnabled ? !x.HiddenWhenPerformanceInsights : !x.RequiresPerformanceInsights));
 
         // Quickly map ONLY the Getters, no Setters or expensive attribute filtering needed
         var getters = FastReflection.GetAllPropertyGetters<HintStatistics>();

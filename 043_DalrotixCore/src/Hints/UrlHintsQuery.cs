@@ -52,7 +52,7 @@ namespace Dalrotix.Core.Hints
             IProcessDatabaseSession databaseSession)
         {
             // The cache has to be loaded before FetchAll, which reads from it for this crawl.
-            HintsClient.LoadCache(websiteAuditCrawl, databaseSession, LicenseType.Editor);
+            HintsClient.LoadCache(websiteAuditCrawl, databaseSession, LicenseType.Pro);
 
             var hints = HintsClient.FetchAll(websiteAuditCrawl.Id)
                 .Where(h => h.Type == HintType.Hint)
@@ -186,7 +186,7 @@ namespace Dalrotix.Core.Hints
                     // both sides with ToDecimal.
                     var targetValue = predicate.Value?.ToString();
 
-                    // IsEmpty and IsNotEmpty are settled here for both null and non-null values.
+                    // Empty and NotEmpty are settled here for both null and non-null values.
                     // Their cases further down are only reached if this check is removed.
                     if (predicate.PredicateOperator == PredicateOperator.Empty)
                     {
@@ -200,7 +200,7 @@ namespace Dalrotix.Core.Hints
                     {
                         targetValue = predicate.Value?.ToString();
 
-                        // A null field matches only IsZeroOrAbsent here, since IsEmpty never gets
+                        // A null field matches only EmptyOrZero here, since Empty never gets
                         // this far. Every comparison against a missing value fails.
                         if (actualValue is null)
                         {
@@ -384,7 +384,7 @@ namespace Dalrotix.Core.Hints
                                     isMatched = string.IsNullOrEmpty(value);
                                     break;
 
-                                case PredicateOperator.EmptyOrZero:
+                                case PredicateOperator.LessThanOrEmptyOrZero:
                                     if (string.IsNullOrEmpty(value))
                                     {
                                         isMatched = true;
@@ -410,7 +410,7 @@ namespace Dalrotix.Core.Hints
                                     }
 
                                     // This comparison against the predicate value is reached only
-                                    // for data types other than Enum and Numeric, such as String
+                                    // for data types other than Integer and Real, such as Text
                                     // or Boolean.
                                     isMatched ??= value.ToDecimal() < targetValue.ToDecimal();
                                     break;
@@ -422,8 +422,8 @@ namespace Dalrotix.Core.Hints
                                         break;
                                     }
 
-                                    // Unlike IsZeroOrEmpty, there is no fallback here. Data types
-                                    // other than Enum and Numeric leave isMatched null, so the
+                                    // Unlike LessThanOrEmptyOrZero, there is no fallback here. Data types
+                                    // other than Integer and Real leave isMatched null, so the
                                     // hint fails.
                                     if (predicate.DataType == FieldDataType.Integer)
                                     {

@@ -202,7 +202,7 @@ public class HtmlTemplateSavedQueryBuilder
                                 // logged under the outer catch.
                                 var instance = Activator.CreateInstance(type, arguments);
 
-                                var methodInfo = type.GetMethod(nameof(ISerializingDatabaseQuery<object>.Execute));
+                                var methodInfo = type.GetMethod(nameof(IDatabaseQuery<object>.Execute));
 
                                 if (methodInfo == null)
                                 {

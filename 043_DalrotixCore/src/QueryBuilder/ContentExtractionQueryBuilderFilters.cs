@@ -177,18 +177,18 @@ public class ContentExtractionQueryBuilderFilters
     {
         ContentExtractionOperation.Count => typeof(int),
 
-        ContentExtractionOperation.Existence => typeof(int),
+        ContentExtractionOperation.Check => typeof(int),
 
-        ContentExtractionOperation.TotalOccurrences => typeof(int),
+        ContentExtractionOperation.WordCount => typeof(int),
 
-        ContentExtractionOperation.UniqueValues => typeof(int),
+        ContentExtractionOperation.Length => typeof(int),
 
         _ => summary.Format switch
         {
 
             ContentExtractionFormat.Text => typeof(string),
 
-            ContentExtractionFormat.Int => typeof(int),
+            ContentExtractionFormat.Number => typeof(int),
 
             ContentExtractionFormat.Decimal => typeof(decimal),
 

@@ -12,7 +12,7 @@ public class JavaScriptSnippetQueryBuilderFilters
     /// </summary>
     public static List<QueryFilter> Build(WebsiteAuditCrawl websiteAuditCrawl, List<string> selectedColumns, List<JavaScriptSnippetSummary> snippetSummaries)
     {
-        var groups = DataBuilder.ColumnsGroups<WebsiteAuditor.Urls.UrlResource>(Dalrotix.WebsiteAuditor.Reporting.ReportUrlScope.InternalNoEx, websiteAuditCrawl);
+        var groups = DataBuilder.ColumnsGroups<WebsiteAuditor.Urls.UrlResource>(Dalrotix.WebsiteAuditor.Reporting.ReportUrlScope.Internal, websiteAuditCrawl);
 
         var group = new ExplorerColumnGroup { Name = "JavaScript Snippets", Columns = new List<ExplorerColumn>() };
 

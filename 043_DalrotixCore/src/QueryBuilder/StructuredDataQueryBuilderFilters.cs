@@ -31,9 +31,9 @@ namespace Dalrotix.Core.QueryBuilder
 
             queryColumns.Add(basicGroup);
 
-            // Objects and Fields are exclusive: any explorer type other than Objects gets the
+            // Object and Property are exclusive: any explorer type other than Object gets the
             // property columns under the "sdp" alias.
-            if (explorerType == StructuredDataExplorerType.Objects)
+            if (explorerType == StructuredDataExplorerType.Object)
             {
                 var objectsGroup = new ExplorerColumnGroup
                 {

@@ -226,7 +226,7 @@ public sealed class AnchorTextQuery : IDatabaseQuery<AnchorTextQueryResults>
                         strSelectSort.Append("a.").Append(sort.Field);
                     }
 
-                    strSelectSort.Append(sort.Operator == SortOperator.ASC ? " ASC," : " DESC,");
+                    strSelectSort.Append(sort.Operator == SortOperator.Asc ? " ASC," : " DESC,");
                 }
 
                 strSelectSort.TrimComma();

@@ -305,16 +305,16 @@ public sealed class ContentExtractionQuery : IDatabaseQuery<ContentExtractionQue
                                 // Everything else is sorted as text.
                                 switch (foundExtraction.Format)
                                 {
-                                    case ContentExtractionFormat.INT:
-                                    case ContentExtractionFormat.INTRANGE:
+                                    case ContentExtractionFormat.Number:
+                                    case ContentExtractionFormat.Decimal:
                                         sortSql.Append($"cast({sort.Field} as real)");
                                         break;
                                     default:
                                         if (foundExtraction.Operation is
-                                            ContentExtractionOperation.COUNTCLASS or
-                                            ContentExtractionOperation.COUNTRAW or
-                                            ContentExtractionOperation.COUNTID or
-                                            ContentExtractionOperation.STRLEN)
+                                            ContentExtractionOperation.Count or
+                                            ContentExtractionOperation.WordCount or
+                                            ContentExtractionOperation.Check or
+                                            ContentExtractionOperation.Length)
                                         {
                                             sortSql.Append($"cast({sort.Field} as real)");
                                         }
@@ -337,7 +337,7 @@ public sealed class ContentExtractionQuery : IDatabaseQuery<ContentExtractionQue
                         sortSql.Append("u.").Append(sort.Field);
                     }
 
-                    sortSql.Append(sort.Operator == SortOperator.ASC ? " ASC," : " DESC,");
+                    sortSql.Append(sort.Operator == SortOperator.Asc ? " ASC," : " DESC,");
                 }
 
                 if (sortSql.Length > 0)

@@ -201,7 +201,7 @@ public sealed class ContentExtractionQuerySettings
             var sort = new Sort
             {
                 Field = "sdo.Type",
-                Operator = SortOperator.ASC
+                Operator = SortOperator.Asc
             };
 
             Sort =

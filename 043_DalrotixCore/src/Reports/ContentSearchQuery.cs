@@ -304,7 +304,7 @@ public sealed class ContentSearchQuery : IDatabaseQuery<ContentSearchQueryResult
                 var itemsCount = c.Count;
                 for (var rowIndex = 0; rowIndex < itemsCount; rowIndex++)
                 {
-                    c[rowIndex].RowNumber = row;
+                    ((dynamic)c[rowIndex]).RowNumber = row;
                     row++;
                 }
             }

@@ -191,7 +191,7 @@ public sealed class ContentSearchQuerySettings
         // alias "csd0".
         if (!Sort.HasItems())
         {
-            var s = new Sort { Field = "csd0.Count", Operator = SortOperator.Descending };
+            var s = new Sort { Field = "csd0.Count", Operator = SortOperator.Desc };
             Sort = new List<Sort> { s };
         }
 

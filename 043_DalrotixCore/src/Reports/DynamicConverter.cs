@@ -214,7 +214,7 @@ internal static class DynamicConverter
     /// Assumes every item has the same keys as items[0]. Enum description keys are built from that
     /// first item only.
     /// </summary>
-    internal static List<object> ConvertList(List<object> items, IDictionary<string, Type> propertyNameTypes)
+    internal static List<object> ConvertList(this List<object> items, IDictionary<string, Type> propertyNameTypes)
     {
         var itemCount = items.Count;
         if (itemCount == 0)

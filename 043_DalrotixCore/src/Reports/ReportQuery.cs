@@ -317,9 +317,9 @@ namespace Dalrotix.Core.Reports
 
 			switch (_settings.Join.Value)
 			{
-				case TableJoin.Resource:
-				case TableJoin.ResourceImage:
-				case TableJoin.LighthouseResult:
+				case TableJoin.ResourceByUrl:
+				case TableJoin.ResourceByParent:
+				case TableJoin.ResourceByUrlWithParent:
 					AddColumnsTypes(columnDataTypes, DynamicConverter.PropertyTypeDictionary<Resource>());
 					break;
 				// Joined types are added after the main type; on a name clash the main type is
@@ -327,7 +327,7 @@ namespace Dalrotix.Core.Reports
 				case TableJoin.GoogleSearchConsole:
 					AddColumnsTypes(columnDataTypes, DynamicConverter.PropertyTypeDictionary<Google.GoogleSearchConsole.GoogleSearchConsoleData>());
 					break;
-				case TableJoin.Wappalyzer:
+				case TableJoin.WappalyzerApplication:
 					AddColumnsTypes(columnDataTypes, DynamicConverter.PropertyTypeDictionary<Dalrotix.Core.Wappalyzer.UrlWappalyzerApplication>());
 					break;
 			};
@@ -718,8 +718,8 @@ namespace Dalrotix.Core.Reports
 						.Append(sort.Field);
 				}
 
-				// Every operator other than NaturalAscending sorts descending.
-				orderBy.Append(sort.Operator == SortOperator.NaturalAscending
+				// Every operator other than Asc sorts descending.
+				orderBy.Append(sort.Operator == SortOperator.Asc
 					? " ASC,"
 					: " DESC,");
 			}
@@ -786,20 +786,20 @@ namespace Dalrotix.Core.Reports
 				case TableJoin.None:
 					sql.Append(" FROM UrlResource u ");
 					break;
-				case TableJoin.Resource:
-				case TableJoin.ResourceImage:
+				case TableJoin.ResourceByUrl:
+				case TableJoin.ResourceByParent:
 					if (useCorrelated)
 					{
 						sql.Append(" FROM UrlResource u ");
 					}
 					else
 					{
-						sql.Append(_settings.Join == TableJoin.ResourceImage
+						sql.Append(_settings.Join == TableJoin.ResourceByParent
 							? " FROM Resource r LEFT JOIN UrlResource u ON u.UrlHash = r.ParentUrlHash "
 							: " FROM Resource r LEFT JOIN UrlResource u ON u.UrlHash = r.UrlHash ");
 					}
 					break;
-				case TableJoin.LighthouseResult:
+				case TableJoin.ResourceByUrlWithParent:
 					if (useCorrelated)
 					{
 						sql.Append(" FROM UrlResource u ");
@@ -832,11 +832,11 @@ namespace Dalrotix.Core.Reports
 					sql.Append(" FROM CanonicalUrl c ");
 					sql.Append("LEFT JOIN UrlResource u ON u.UrlHash = c.ParentUrlHash ");
 					break;
-				case TableJoin.Alternative:
+				case TableJoin.AlternativeAnnotation:
 					sql.Append(" FROM AlternativeAnnotation a ");
 					sql.Append("LEFT JOIN UrlResource u ON u.UrlHash = a.ParentUrlHash ");
 					break;
-				case TableJoin.Hreflang:
+				case TableJoin.HreflangAnnotation:
 					sql.Append(" FROM HreflangAnnotation h ");
 					sql.Append("LEFT JOIN UrlResource u ON u.UrlHash = h.ParentUrlHash ");
 					break;
@@ -844,7 +844,7 @@ namespace Dalrotix.Core.Reports
 					sql.Append(" FROM UrlCookieInfo uci ");
 					sql.Append("LEFT JOIN UrlResource u ON u.UrlHash = uci.UrlHash ");
 					break;
-				case TableJoin.Wappalyzer:
+				case TableJoin.WappalyzerApplication:
 					sql.Append(" FROM UrlWappalyzerApplication a ");
 					sql.Append("LEFT JOIN UrlResource u ON u.UrlHash = a.UrlHash ");
 					break;
@@ -1245,12 +1245,12 @@ namespace Dalrotix.Core.Reports
 		/// </summary>
 		private static bool ShouldUseCorrelatedSubqueries(TableJoin? join)
 		{
-			// Only the Lighthouse join is rewritten to correlated subqueries; Resource and
-			// ResourceImage still use the flat join even though the helpers below accept them.
+			// Only the ResourceByUrlWithParent join is rewritten to correlated subqueries; ResourceByUrl and
+			// ResourceByParent still use the flat join even though the helpers below accept them.
 			if (join == null)
 				return false;
 
-			return join.Value == TableJoin.LighthouseResult;
+			return join.Value == TableJoin.ResourceByUrlWithParent;
 		}
 
 		/// <summary>
@@ -1263,10 +1263,10 @@ namespace Dalrotix.Core.Reports
 			// they are valid only inside a subquery FROM the named table.
 			return join switch
 			{
-				TableJoin.Resource => ("Resource", "UrlHash = u.UrlHash"),
-				TableJoin.LighthouseResult => ("Resource", "UrlHash = u.UrlHash"),
-				// ResourceImage uses ParentUrlHash on Resources
-				TableJoin.ResourceImage => ("Resource", "ParentUrlHash = u.UrlHash"),
+				TableJoin.ResourceByUrl => ("Resource", "UrlHash = u.UrlHash"),
+				TableJoin.ResourceByUrlWithParent => ("Resource", "UrlHash = u.UrlHash"),
+				// ResourceByParent uses ParentUrlHash on Resources
+				TableJoin.ResourceByParent => ("Resource", "ParentUrlHash = u.UrlHash"),
 				_ => (string.Empty, string.Empty),
 			};
 		}
@@ -1274,7 +1274,7 @@ namespace Dalrotix.Core.Reports
 		private static bool IsJoinedTableColumn(ReadOnlySpan<char> propertyName, TableJoin join)
 		{
 			// Only the Resource joins need correlation; columns shared with UrlResource are handled by the flat join.
-			if (join != TableJoin.Resource && join != TableJoin.ResourceImage && join != TableJoin.LighthouseResult)
+			if (join != TableJoin.ResourceByUrl && join != TableJoin.ResourceByParent && join != TableJoin.ResourceByUrlWithParent)
 				return false;
 
 			// Compared case-insensitively because sort fields and column names can arrive in any
@@ -1385,7 +1385,7 @@ namespace Dalrotix.Core.Reports
 		/// </summary>
 		private static string RewriteJoinKeyPredicates(string predicateSql, TableJoin join, string joinTableName, string joinCondition)
 		{
-			if (join != TableJoin.Resource && join != TableJoin.ResourceImage && join != TableJoin.LighthouseResult)
+			if (join != TableJoin.ResourceByUrl && join != TableJoin.ResourceByParent && join != TableJoin.ResourceByUrlWithParent)
 				return predicateSql;
 
 			if (string.IsNullOrEmpty(joinTableName) || string.IsNullOrEmpty(joinCondition))
@@ -1434,7 +1434,7 @@ namespace Dalrotix.Core.Reports
 		/// </summary>
 		private static List<string> GetJoinedTableColumns(TableJoin join)
 		{
-			if (join == TableJoin.Resource || join == TableJoin.ResourceImage || join == TableJoin.LighthouseResult)
+			if (join == TableJoin.ResourceByUrl || join == TableJoin.ResourceByParent || join == TableJoin.ResourceByUrlWithParent)
 			{
 				// Return the actual properties we need to correlate from Resource
 				return new List<string>

@@ -337,12 +337,12 @@ namespace Dalrotix.Core.Reports
             // ascending. External queries sort by rowid only.
             if (!this.Sort.HasItems())
             {
-                var idSort = new Sort { Field = "rowid", Operator = SortOperator.Ascending };
+                var idSort = new Sort { Field = "rowid", Operator = SortOperator.Asc };
                 this.Sort = new() { idSort };
 
                 if (!this.IsExternal)
                 {
-                    var urlTypeSort = new Sort { Field = "UrlType", Operator = SortOperator.Descending };
+                    var urlTypeSort = new Sort { Field = "UrlType", Operator = SortOperator.Desc };
                     // Putting UrlType at index 0 makes it the primary key and leaves rowid as the
                     // tie-breaker.
                     this.Sort.Insert(0, urlTypeSort);
@@ -353,8 +353,8 @@ namespace Dalrotix.Core.Reports
             // Columns already present keep their position and display name.
             if (this.LoadAllColumns || this.Columns.Count == 0)
             {
-                // The All query type maps to the Default scope.
-                var reportType = ReportUrlScope.Default;
+                // The All query type maps to the All scope.
+                var reportType = ReportUrlScope.All;
 
                 switch (this.ReportQueryType)
                 {
@@ -365,7 +365,7 @@ namespace Dalrotix.Core.Reports
                         reportType = ReportUrlScope.External;
                         break;
                     case ReportQueryType.Resources:
-                        reportType = ReportUrlScope.Resources;
+                        reportType = ReportUrlScope.Resource;
                         break;
                 }
 

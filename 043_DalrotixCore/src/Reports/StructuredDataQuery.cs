@@ -137,7 +137,7 @@ public sealed class StructuredDataQuery : IDatabaseQuery<StructuredDataQueryResu
                 }
                 whereStatement = PredicateBuilder.Build(urlResourcePredicates, columnDataTypes);
                 // build the sub query for the not in clause
-                subQuery = PredicateBuilder.Build(structuredDataObjectPredicates, columnDataTypes, tableReferenceOverride: "n");
+                subQuery = PredicateBuilder.Build(structuredDataObjectPredicates, columnDataTypes, paramPrefix: "n");
             }
             else
             {

@@ -44,7 +44,7 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
         _settings = websiteAuditCrawl.Settings;
         _configuration = configuration;
         _runHtmlTemplateCommands = runHtmlTemplateCommands;
-        _isChromeCrawl = _websiteAuditCrawl.Settings.CrawlerType == CrawlerType.Chrome;
+        _isChromeCrawl = _websiteAuditCrawl.Settings.CrawlerType == CrawlerType.Browser;
 
         _cancellationToken = cancellationToken;
 
@@ -118,7 +118,7 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
             // Coverages are built before scoring, and both work on the same _statistics object.
             BenchMark("BuildCoverages", () => HintStatisticsClient.BuildCoverages(_statistics));
             BenchMark("HintScoreCalculator", () => HintScoreCalculator.Scores(
-                _logger, _websiteAuditCrawl, _statistics, _settings, legacy: false));
+                _logger, _websiteAuditCrawl, _statistics, _settings, isTemplate: false));
         }
         catch (OperationCanceledException) when (_cancellationToken.IsCancellationRequested)
         {

@@ -10,7 +10,7 @@ namespace Dalrotix.Core.HtmlTemplates.Commands;
 public sealed class UpdateHtmlTemplateHintStatisticsCommand(IList<HtmlTemplate> htmlTemplates) : DatabaseCommandBase
 {
     private readonly IList<HtmlTemplate> _htmlTemplates = htmlTemplates;
-    private readonly ILogger _logger = Logger.ForContext(typeof(UpdateHtmlTemplateHintStatisticsCommand));
+    private readonly ILogger _logger = Dalrotix.Core.Logging.LoggerInstance.LokiLogger.ForContext(typeof(UpdateHtmlTemplateHintStatisticsCommand));
 
     internal const string UpdateFailedTemplate =
         "Error updating HTML template statistics for {TemplateNumber}";

@@ -82,9 +82,9 @@ public class AuditSummaryExport : HintsExporter
     void BuildSheets(WebsiteAuditCrawl websiteAuditCrawl)
     {
         // The client uses Desktop while the cache is loaded with Full.
-        var hintsClient = new HintsClient(websiteAuditCrawl, LicenseType.Desktop);
+        var hintsClient = new HintsClient(websiteAuditCrawl, LicenseType.Pro);
 
-        HintsClient.LoadCache(websiteAuditCrawl, _databaseSession, LicenseType.Full);
+        HintsClient.LoadCache(websiteAuditCrawl, _databaseSession, LicenseType.Pro);
         var hints = hintsClient.FetchAll();
 
         var sections = new Dictionary<string, List<HintDetails>>(StringComparer.Ordinal);
@@ -103,7 +103,7 @@ public class AuditSummaryExport : HintsExporter
         sections.Add("Social", new List<HintDetails>());
 
         // A Rendered sheet is possible only for crawls made with the Chrome crawler.
-        if (websiteAuditCrawl.Settings.CrawlerType == CrawlerType.Chrome)
+        if (websiteAuditCrawl.Settings.CrawlerType == CrawlerType.Browser)
         {
             sections.Add("Rendered", new List<HintDetails>());
         }

@@ -129,7 +129,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                             // page whose status is anything else.
                             if ((bool)indexable)
                             {
-                                predicate.PredicateOperator = PredicateOperator.Equals;
+                                predicate.PredicateOperator = PredicateOperator.Equal;
                             }
                             else
                             {
@@ -151,7 +151,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                             };
                         if ((bool)indexable)
                         {
-                            indexablePredicate.PredicateOperator = PredicateOperator.Equals;
+                            indexablePredicate.PredicateOperator = PredicateOperator.Equal;
                         }
                         else
                         {

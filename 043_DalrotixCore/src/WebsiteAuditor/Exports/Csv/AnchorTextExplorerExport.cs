@@ -175,12 +175,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                     
                     // The inner break and the loop condition both use MaximumRowCount, so reaching
                     // it stops every page.
-                    if (count == this.MaximumRowCount)
+                    if (count == MaximumRowCount)
                     {
                         break;
                     }
                 }
-            } while (count != this.MaximumRowCount);
+            } while (count != MaximumRowCount);
 
             if (count == 0)
             {
@@ -293,7 +293,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                         }
                     }
                 });
-            } while (rowNumber != this.MaximumRowCount);
+            } while (rowNumber != MaximumRowCount);
             
             if (rowNumber == 0)
             {

@@ -42,7 +42,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             HintsClient = new(websiteAuditCrawl, licenseType: License.Abstractions.LicenseType.Free);
             // The cache is loaded with a different license type from the one the client was built
             // with.
-            HintsClient.LoadCache(websiteAuditCrawl, databaseSession, License.Abstractions.LicenseType.ExpiredPaid);
+            HintsClient.LoadCache(websiteAuditCrawl, databaseSession, License.Abstractions.LicenseType.Pro);
             HintStatistics = websiteAuditCrawl.HintStatistics;
             // Property getters on HintStatistics are keyed by name and looked up by hint id; they
             // are built on first use and then reused.

@@ -319,7 +319,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
                 while (true)
                 {
-                    var results = db.QueryWithAttach(new ReportQuery<UrlResource>("UrlResource", settings, page, this.PageSize, false, false, true));
+                    var results = db.QueryWithAttach(new ReportQuery<UrlResource>("UrlResource", settings, page, PageSize, false, false, true));
                     if (!results.Items.HasItems())
                     {
                         break;
@@ -397,7 +397,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                         // Checking after every row lets the export stop in the middle of a page;
                         // the same check after the loop also covers the case where the limit falls
                         // exactly at a page boundary.
-                        if (this.MaximumRowCount == row) return;
+                        if (MaximumRowCount == row) return;
 
                         if (row % 1000 == 0)
                         {
@@ -409,7 +409,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                         }
                     }
 
-                    if (this.MaximumRowCount == row) return;
+                    if (MaximumRowCount == row) return;
                     page++;
                 }
             }
@@ -546,7 +546,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
                     while (true)
                     {
-                        var results = db.QueryWithAttach(new ReportQuery<UrlResource>("UrlResource", settings, page, this.PageSize, false, false, true));
+                        var results = db.QueryWithAttach(new ReportQuery<UrlResource>("UrlResource", settings, page, PageSize, false, false, true));
                         // An empty page ends the export; whatever was batched since the last flush
                         // is written here, otherwise up to nine pages of rows would be dropped.
                         if (!results.Items.HasItems())
@@ -625,7 +625,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                             // This break only leaves the item loop; the check after the batch
                             // flush below repeats the comparison so that the pending batch is
                             // written before the page loop ends.
-                            if (this.MaximumRowCount == row) break;
+                            if (MaximumRowCount == row) break;
                         }
 
                         // The counter counts pages, not rows, so one flush holds up to 10 ×
@@ -654,7 +654,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                         // Rows appended since the last flush would be lost without this write,
                         // because the loop exits here instead of reaching the empty-page branch
                         // that normally flushes the remainder.
-                        if (this.MaximumRowCount == row)
+                        if (MaximumRowCount == row)
                         {
                             if (batch.Length > 0)
                             {
