@@ -496,12 +496,12 @@ public abstract class ExcelExporterBaseClosedXml
 
         switch (reportQueryType)
         {
-            case ReportQueryType.AllUrlsAndResources:
-            case ReportQueryType.LinkAttributes:
-                reportOptions.Join = TableJoin.InnerJoin;
+            case ReportQueryType.All:
+            case ReportQueryType.Internal:
+                reportOptions.Join = TableJoin.Link;
                 break;
             case ReportQueryType.Resources:
-                reportOptions.Join = TableJoin.LeftJoin;
+                reportOptions.Join = TableJoin.ResourceByUrl;
                 break;
         }
 

@@ -97,22 +97,22 @@ public sealed class S3Exporter
 
         switch (uploadResult)
         {
-            case UploadObjectResult.InvalidBucketError:
+            case UploadObjectResult.InvalidBucketName:
                 error = "The bucket name was invalid.";
                 break;
-            case UploadObjectResult.InvalidObjectNameError:
+            case UploadObjectResult.InvalidObjectName:
                 error = "The upload object name was invalid.";
                 break;
-            case UploadObjectResult.EntityTooLargeError:
+            case UploadObjectResult.EntityTooLarge:
                 error = "The object to upload was too large.";
                 break;
-            case UploadObjectResult.BucketAccessError:
+            case UploadObjectResult.AccessDenied:
                 error = "Access to the bucket was denied. Please check the S3 Export settings in the audit configuration.";
                 break;
-            case UploadObjectResult.BucketConnectionError:
+            case UploadObjectResult.ConnectionError:
             // Both results get the same message, so callers cannot tell them apart from the
             // description; the Error code still differs.
-            case UploadObjectResult.UnableToUploadError:
+            case UploadObjectResult.MinioClientError:
                 error = "There was a problem connecting to the bucket.";
                 break;
             default:
@@ -169,24 +169,24 @@ public sealed class S3Exporter
     {
         var connectResult = await _minioApiClient.BucketExistsAsync(_bucketName, cancellationToken).ConfigureAwait(false);
 
-        if (connectResult == BucketExistsResult.Success)
+        if (connectResult == BucketExistsResult.Exists)
         {
-            return Result<BucketExistsResult>.Success(BucketExistsResult.Success);
+            return Result<BucketExistsResult>.Success(BucketExistsResult.Exists);
         }
 
         string error;
         switch (connectResult)
         {
-            case BucketExistsResult.InvalidBucketError:
+            case BucketExistsResult.InvalidBucketName:
                 error = "The bucket name is invalid.";
                 break;
-            case BucketExistsResult.BucketAccessError:
+            case BucketExistsResult.AccessDenied:
                 error = "Access to the bucket was denied. Please check the S3 Export settings in the audit configuration.";
                 break;
-            case BucketExistsResult.BucketNotFound:
+            case BucketExistsResult.NotFound:
                 error = "Bucket does not exist or cannot be found.";
                 break;
-            case BucketExistsResult.BucketConnectionError:
+            case BucketExistsResult.ConnectionError:
             case BucketExistsResult.Error:
                 error = "There was a problem connecting to the bucket.";
                 break;

@@ -139,10 +139,10 @@ public class S3Helper
         return result switch
         {
             UploadObjectResult.Success => S3PermissionCheckResult.Ok,
-            UploadObjectResult.BucketAccessError => S3PermissionCheckResult.WriteAccessDenied,
-            UploadObjectResult.BucketConnectionError => S3PermissionCheckResult.ConnectionError,
-            UploadObjectResult.UnableToUploadError => S3PermissionCheckResult.ConnectionError,
-            UploadObjectResult.InvalidBucketError => S3PermissionCheckResult.InvalidBucketName,
+            UploadObjectResult.AccessDenied => S3PermissionCheckResult.WriteAccessDenied,
+            UploadObjectResult.ConnectionError => S3PermissionCheckResult.ConnectionError,
+            UploadObjectResult.MinioClientError => S3PermissionCheckResult.ConnectionError,
+            UploadObjectResult.InvalidBucketName => S3PermissionCheckResult.InvalidBucketName,
             _ => S3PermissionCheckResult.Error,
         };
     }
@@ -151,11 +151,11 @@ public class S3Helper
     {
         return result switch
         {
-            BucketExistsResult.Success => S3PermissionCheckResult.Ok,
-            BucketExistsResult.BucketNotFound => S3PermissionCheckResult.BucketNotFound,
-            BucketExistsResult.InvalidBucketError => S3PermissionCheckResult.InvalidBucketName,
-            BucketExistsResult.BucketAccessError => S3PermissionCheckResult.BucketAccessDenied,
-            BucketExistsResult.BucketConnectionError => S3PermissionCheckResult.ConnectionError,
+            BucketExistsResult.Exists => S3PermissionCheckResult.Ok,
+            BucketExistsResult.NotFound => S3PermissionCheckResult.BucketNotFound,
+            BucketExistsResult.InvalidBucketName => S3PermissionCheckResult.InvalidBucketName,
+            BucketExistsResult.AccessDenied => S3PermissionCheckResult.BucketAccessDenied,
+            BucketExistsResult.ConnectionError => S3PermissionCheckResult.ConnectionError,
             _ => S3PermissionCheckResult.Error,
         };
     }

@@ -166,7 +166,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                 // Hints with a reverse join, or hints that ask for example links, need the linking
                 // pages listed beside each URL, so they take the custom path. All other hints use
                 // the standard hint sheet.
-                if (hint.Join == TableJoin.Reverse || hint.ShowExampleLinks)
+                if (hint.Join == TableJoin.BackLink || hint.ShowExampleLinks)
                 {
                     AddLinkHintData(hint);
                     continue;

@@ -200,7 +200,7 @@ public sealed class HintExport2 : CsvExportBase
         {
             var minUrlResults = new Dalrotix.Core.Reports.ReportQuerySettings<Dalrotix.Core.WebsiteAuditor.Urls.UrlResource>
             (
-                WebsiteAuditCrawl.Id, WebsiteAuditCrawl.Settings, Dalrotix.Core.Reports.ReportQueryType.All
+                WebsiteAuditCrawl.Id, WebsiteAuditCrawl.Settings, Dalrotix.WebsiteAuditor.Reporting.ReportQueryType.All
             );
 
             List<Dalrotix.WebsiteAuditor.Reporting.Predicate> predicates =
@@ -464,7 +464,7 @@ public sealed class HintExport2 : CsvExportBase
         {
             var minUrlResults = new Dalrotix.Core.Reports.ReportQuerySettings<Dalrotix.Core.WebsiteAuditor.Urls.UrlResource>
             (
-                WebsiteAuditCrawl.Id, WebsiteAuditCrawl.Settings, Dalrotix.Core.Reports.ReportQueryType.All
+                WebsiteAuditCrawl.Id, WebsiteAuditCrawl.Settings, Dalrotix.WebsiteAuditor.Reporting.ReportQueryType.All
             );
 
             List<Dalrotix.WebsiteAuditor.Reporting.Predicate> predicates =
