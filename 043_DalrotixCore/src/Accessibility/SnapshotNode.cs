@@ -53,7 +53,7 @@ internal readonly struct SnapshotNode : IEquatable<SnapshotNode> {
       var parent = _snapshot.ParentIndex(At);
       // A parent outside the reachable set is ignored, so the walk falls through to the hosting
       // frame element.
-      if (parent >= 0 && _snapshot.IsReachableParent(parent)) {
+      if (parent >= 0 && _snapshot.IsWalked(At.Document)) {
         return new SnapshotNode(_snapshot, At with {Index = parent});
       }
       // A document root climbs into its frame's element, so ancestor walks can cross frame

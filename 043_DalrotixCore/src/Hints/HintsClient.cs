@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Threading;
 using Serilog;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.IO;
 using Dalrotix.Common.Utilities;
 using Dalrotix.Core;
@@ -365,14 +366,14 @@ namespace Dalrotix.Core.Hints
                         cachedHint.Description = cachedHint.Description.Replace("56", titleTooLongThreshold.ToString(CultureInfo.InvariantCulture));
                         // First throws InvalidOperationException when the hint JSON has no
                         // predicate on this field. Nothing in the loop catches it.
-                        cachedHint.Predicates.First(h => string.Equals(h.Field, nameof(PageData.TitleLength), StringComparison.Ordinal)).Value = titleTooLongThreshold;
+                        cachedHint.Predicates.First(h => string.Equals(h.Field, nameof(UrlResource.TitleLength), StringComparison.Ordinal)).Value = titleTooLongThreshold;
                         break;
                     case "TitleTooShort":
                         cachedHint.Title = cachedHint.Title.Replace("40", titleTooShortThreshold.ToString(CultureInfo.InvariantCulture));
                         cachedHint.Description = cachedHint.Description.Replace("40", titleTooShortThreshold.ToString(CultureInfo.InvariantCulture));
                         // "Too short" starts at 1 so that empty titles (length 0) are left to
                         // their own hints. With threshold 40 the range is "1-39".
-                        cachedHint.Predicates.First(h => string.Equals(h.Field, nameof(PageData.TitleLength), StringComparison.Ordinal)).Value = $"1-{titleTooShortThreshold - 1}";
+                        cachedHint.Predicates.First(h => string.Equals(h.Field, nameof(UrlResource.TitleLength), StringComparison.Ordinal)).Value = $"1-{titleTooShortThreshold - 1}";
                         break;
                     case "TitleLengthGood":
                         cachedHint.Title = cachedHint.Title.Replace("40", titleTooShortThreshold.ToString(CultureInfo.InvariantCulture)).Replace("56", titleTooLongThreshold.ToString(CultureInfo.InvariantCulture));
@@ -380,7 +381,7 @@ namespace Dalrotix.Core.Hints
                         // The "good" range is inclusive of both thresholds. With 40 and 60 it is
                         // "40-60", which meets the too-short range at 39 and the too-long
                         // threshold at 60.
-                        cachedHint.Predicates.First(h => string.Equals(h.Field, nameof(PageData.TitleLength), StringComparison.Ordinal)).Value = $"{titleTooShortThreshold}-{titleTooLongThreshold}";
+                        cachedHint.Predicates.First(h => string.Equals(h.Field, nameof(UrlResource.TitleLength), StringComparison.Ordinal)).Value = $"{titleTooShortThreshold}-{titleTooLongThreshold}";
                         break;
                     case "MetaDescriptionTooLong":
                         cachedHint.Title = cachedHint.Title.Replace("150", metaDescTooLongThreshold.ToString(CultureInfo.InvariantCulture));
@@ -706,7 +707,7 @@ namespace Dalrotix.Core.Hints
                 
             foreach (var predicate in hint.Predicates)
             {
-                if (string.Equals(predicate.Field, nameof(PageData.UrlType), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(predicate.Field, nameof(UrlResource.UrlType), StringComparison.OrdinalIgnoreCase))
                 {
                     var urlTypesValue = predicate.Value?.ToString();
                     if (!string.IsNullOrEmpty(urlTypesValue))
@@ -797,42 +798,42 @@ namespace Dalrotix.Core.Hints
             var hints = CachedHints;
 
             // Internal
-            hintList.Add(hints.Where(h => string.Equals(h.Section, "Internal URLs", StringComparison.Ordinal) && h.Type == HintType.Hint));
+            hintList.AddRange(hints.Where(h => string.Equals(h.Section, "Internal URLs", StringComparison.Ordinal) && h.Type == HintType.Hint));
             // Links
-            hintList.Add(hints.Where(h => string.Equals(h.Section, "Links", StringComparison.Ordinal) && h.Type == HintType.Hint));
+            hintList.AddRange(hints.Where(h => string.Equals(h.Section, "Links", StringComparison.Ordinal) && h.Type == HintType.Hint));
             // Indexation
-            hintList.Add(hints.Where(h => string.Equals(h.Section, "Indexability", StringComparison.Ordinal) && h.Type == HintType.Hint));
+            hintList.AddRange(hints.Where(h => string.Equals(h.Section, "Indexability", StringComparison.Ordinal) && h.Type == HintType.Hint));
             // Redirects
-            hintList.Add(hints.Where(h => string.Equals(h.Section, "Redirects", StringComparison.Ordinal) && h.Type == HintType.Hint));
+            hintList.AddRange(hints.Where(h => string.Equals(h.Section, "Redirects", StringComparison.Ordinal) && h.Type == HintType.Hint));
             // On Page SEO
-            hintList.Add(hints.Where(h => string.Equals(h.Section, "On Page", StringComparison.Ordinal) && h.Type == HintType.Hint));
+            hintList.AddRange(hints.Where(h => string.Equals(h.Section, "On Page", StringComparison.Ordinal) && h.Type == HintType.Hint));
             // Duplicate content
-            hintList.Add(hints.Where(h => string.Equals(h.Section, "Duplicate Content", StringComparison.Ordinal) && h.Type == HintType.Hint));
+            hintList.AddRange(hints.Where(h => string.Equals(h.Section, "Duplicate Content", StringComparison.Ordinal) && h.Type == HintType.Hint));
             // Social
             if (_websiteAuditCrawl.Settings.DoSocial)
             {
-                hintList.Add(hints.Where(h => string.Equals(h.Section, "Social", StringComparison.Ordinal) && h.Type == HintType.Hint));
+                hintList.AddRange(hints.Where(h => string.Equals(h.Section, "Social", StringComparison.Ordinal) && h.Type == HintType.Hint));
             }
             // Rendered
             if (_websiteAuditCrawl.Settings.DoResponseVsRender)
             {
-                hintList.Add(hints.Where(h => string.Equals(h.Section, "Rendered", StringComparison.Ordinal) && h.Type == HintType.Hint));
+                hintList.AddRange(hints.Where(h => string.Equals(h.Section, "Rendered", StringComparison.Ordinal) && h.Type == HintType.Hint));
             }
             // AMP
             if (_websiteAuditCrawl.Settings.DoAmpAnalysis)
             {
-                hintList.Add(hints.Where(h => string.Equals(h.Section, "AMP", StringComparison.Ordinal) && h.Type == HintType.Hint));
+                hintList.AddRange(hints.Where(h => string.Equals(h.Section, "AMP", StringComparison.Ordinal) && h.Type == HintType.Hint));
             }
             // International
             if (_websiteAuditCrawl.Settings.DoInternationalAnalysis && _websiteAuditCrawl.HintStatistics.PossibleHreflangUrls > 0)
             {
-                hintList.Add(hints.Where(h => string.Equals(h.Section, "International", StringComparison.Ordinal) && h.Type == HintType.Hint));
+                hintList.AddRange(hints.Where(h => string.Equals(h.Section, "International", StringComparison.Ordinal) && h.Type == HintType.Hint));
             }
 
             // XML Sitemaps
             if (_websiteAuditCrawl.Settings.CrawlSitemaps || _websiteAuditCrawl.Settings.DoSitemapAnalysis)
             {
-                hintList.Add(hints.Where(h => string.Equals(h.Section, "XML Sitemaps", StringComparison.Ordinal) && h.Type == HintType.Hint));
+                hintList.AddRange(hints.Where(h => string.Equals(h.Section, "XML Sitemaps", StringComparison.Ordinal) && h.Type == HintType.Hint));
             }
 
             return CopyHints(hintList);
@@ -845,15 +846,15 @@ namespace Dalrotix.Core.Hints
             // First throws if any of these ids is missing from the cache, including hints dropped
             // by the GA variant filter. Every listed id must exist in the loaded JSON.
             hintList.Add(hints.First(h => string.Equals(h.Id, "InternalBrokenUrls", StringComparison.Ordinal)));
-            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(PageData.ImagesWithoutAltText), StringComparison.Ordinal)));
-            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(PageData.TitleEmpty), StringComparison.Ordinal)));
-            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(PageData.TitleMissing), StringComparison.Ordinal)));
-            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(PageData.UrlsWithMixedProtocols), StringComparison.Ordinal)));
+            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(UrlHints.ImagesWithoutAltText), StringComparison.Ordinal)));
+            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(UrlHints.TitleEmpty), StringComparison.Ordinal)));
+            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(UrlHints.TitleMissing), StringComparison.Ordinal)));
+            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(UrlHints.UrlsWithMixedProtocols), StringComparison.Ordinal)));
             hintList.Add(hints.First(h => string.Equals(h.Id, "OrphanedUrls", StringComparison.Ordinal)));
             hintList.Add(hints.First(h => string.Equals(h.Id, "CanonicalPointsToNoindexUrls", StringComparison.Ordinal)));
             hintList.Add(hints.First(h => string.Equals(h.Id, "ContainsInvalidHeadElements", StringComparison.Ordinal)));
-            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(PageData.InternalRedirectedUrls), StringComparison.Ordinal)));
-            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(PageData.InternalBrokenRedirectUrls), StringComparison.Ordinal)));
+            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(UrlHints.InternalRedirectedUrls), StringComparison.Ordinal)));
+            hintList.Add(hints.First(h => string.Equals(h.Id, nameof(UrlHints.InternalBrokenRedirectUrls), StringComparison.Ordinal)));
 
 
             return CopyHints(hintList);

@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using Dapper;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Configuration.Crawler;
 using Dalrotix.WebsiteAuditor.Reporting;
 using Dalrotix.Core.WebsiteAuditor.Urls;
@@ -102,7 +103,7 @@ public static class DataBuilder
                 columns.AddRange(Columns(websiteAuditCrawl, ReportUrlScope.External, includeDisplayScopeNone));
                 break;
             case ReportQueryType.Resources:
-                columns.AddRange(Columns(websiteAuditCrawl, ReportUrlScope.Resources, includeDisplayScopeNone));
+                columns.AddRange(Columns(websiteAuditCrawl, ReportUrlScope.Resource, includeDisplayScopeNone));
                 break;
             default:
                 columns.AddRange(Columns(websiteAuditCrawl, ReportUrlScope.All, includeDisplayScopeNone));
@@ -230,7 +231,7 @@ public static class DataBuilder
                                     continue;
                                 }
                                 break;
-                            case ReportUrlScope.Resources:
+                            case ReportUrlScope.Resource:
                                 if (attribute.IsResourceScope() == false)
                                 {
                                     continue;
@@ -370,7 +371,7 @@ public static class DataBuilder
                                         continue;
                                     }
                                     break;
-                                case ReportUrlScope.Resources:
+                                case ReportUrlScope.Resource:
                                     if (columnAttribute.IsResourceScope() == false)
                                     {
                                         continue;
@@ -441,7 +442,7 @@ public static class DataBuilder
                                     continue;
                                 }
                                 break;
-                            case ReportUrlScope.Resources:
+                            case ReportUrlScope.Resource:
                                 if (attribute.IsResourceScope() == false)
                                 {
                                     continue;
@@ -574,30 +575,30 @@ public static class DataBuilder
 
         if (settings.CrawlWebsite)
         {
-            scopes.Add(AuditTypeScope.CrawlWebsite);
+            scopes.Add(AuditTypeScope.Crawler);
         }
 
         if (settings.CrawlUrlList)
         {
-            scopes.Add(AuditTypeScope.CrawlUrlList);
+            scopes.Add(AuditTypeScope.UrlList);
         }
 
         if (settings.DoSitemapAnalysis)
         {
-            scopes.Add(AuditTypeScope.SitemapAnalysis);
+            scopes.Add(AuditTypeScope.XmlSitemaps);
         }
 
         if (settings.DoSeoAudit)
         {
-            // PageSpeedAudit is enabled together with the SEO audit and has no setting of its own.
-            scopes.Add(AuditTypeScope.SeoAudit);
-            scopes.Add(AuditTypeScope.PageSpeedAudit);
+            // SiteSpeed is enabled together with the SEO audit and has no setting of its own.
+            scopes.Add(AuditTypeScope.SEO);
+            scopes.Add(AuditTypeScope.SiteSpeed);
 
             // Link analysis, readability and duplicate content only count when the SEO audit is
             // on. Their own flags are ignored otherwise.
             if (settings.DoLinkAnalysis)
             {
-                scopes.Add(AuditTypeScope.LinkAnalysis);
+                scopes.Add(AuditTypeScope.Links);
             }
             if (settings.DoReadability)
             {
@@ -612,10 +613,10 @@ public static class DataBuilder
         // PageAuditAuditType scope 
         if (settings.DoFrontend)
         {
-            scopes.Add(AuditTypeScope.FrontendAuditPageAudit);
-            scopes.Add(AuditTypeScope.LoadSlow);
-            scopes.Add(AuditTypeScope.LoadTime);
-            scopes.Add(AuditTypeScope.PageSize);
+            scopes.Add(AuditTypeScope.Frontend);
+            scopes.Add(AuditTypeScope.Performance);
+            scopes.Add(AuditTypeScope.WebVitals);
+            scopes.Add(AuditTypeScope.PerformanceBudget);
 
             // Performance insights needs both the frontend audit and the crawl-level flag passed
             // in separately from settings.
@@ -626,57 +627,57 @@ public static class DataBuilder
 
             if (settings.DoCodeCoverageAnalysis)
             {
-                scopes.Add(AuditTypeScope.CodeCoverageAnalysis);
+                scopes.Add(AuditTypeScope.CodeCoverage);
             }
         }
 
-        // Contrast analysis requires the frontend audit and the Http crawler type together.
-        // Heading tag order needs only the Http crawler.
-        if (settings.DoFrontend && settings.CrawlerType == CrawlerType.Http)
+        // Contrast analysis (FrontendChrome) requires the frontend audit and the Browser crawler together.
+        // Heading tag order (InternalChrome) needs only the Browser crawler.
+        if (settings.DoFrontend && settings.CrawlerType == CrawlerType.Browser)
         {
-            scopes.Add(AuditTypeScope.ContrastAnalysis);
+            scopes.Add(AuditTypeScope.FrontendChrome);
         }
 
-        if (settings.CrawlerType == CrawlerType.Http)
+        if (settings.CrawlerType == CrawlerType.Browser)
         {
-            scopes.Add(AuditTypeScope.HeadingTagOrder);
+            scopes.Add(AuditTypeScope.InternalChrome);
         }
 
         if (settings.DoGoogleAnalytics)
         {
-            scopes.Add(AuditTypeScope.GoogleAnalyticsIntegration);
+            scopes.Add(AuditTypeScope.GoogleAnalytics);
         }
 
         if (settings.DoGoogleSearchConsole)
         {
-            scopes.Add(AuditTypeScope.GoogleSearchConsoleIntegration);
+            scopes.Add(AuditTypeScope.GoogleSearchConsole);
         }
 
         // URL inspection and keyword columns depend on Search Console being enabled as well as
         // their own flags.
         if (settings.DoGoogleSearchConsole && settings.DoUrlInspection)
         {
-            scopes.Add(AuditTypeScope.GoogleSearchConsoleUrlInspection);
+            scopes.Add(AuditTypeScope.UrlInspection);
         }
 
         if (settings.DoGoogleSearchConsole && settings.DoKeywordsAnalysis)
         {
-            scopes.Add(AuditTypeScope.GoogleSearchConsoleKeywords);
+            scopes.Add(AuditTypeScope.Keywords);
         }
 
         if (settings.DoInternationalAnalysis)
         {
-            scopes.Add(AuditTypeScope.InternationalAnalysis);
+            scopes.Add(AuditTypeScope.International);
         }
 
         if (settings.DoAmpAnalysis)
         {
-            scopes.Add(AuditTypeScope.AMPAnalysis);
+            scopes.Add(AuditTypeScope.Amp);
         }
 
         if (settings.DoResourceAnalysis)
         {
-            scopes.Add(AuditTypeScope.ResourceEmbedAnalysis);
+            scopes.Add(AuditTypeScope.Resources);
         }
 
         if (settings.DoAccessibility)
@@ -686,17 +687,17 @@ public static class DataBuilder
 
         if (settings.DoSchema)
         {
-            scopes.Add(AuditTypeScope.SchemaStructuredDataAnalysis);
+            scopes.Add(AuditTypeScope.Schema);
         }
 
         if (settings.SpellChecker)
         {
-            scopes.Add(AuditTypeScope.SpellingAndGrammarAnalysis);
+            scopes.Add(AuditTypeScope.Spelling);
         }
 
         if (settings.DoSecurity)
         {
-            scopes.Add(AuditTypeScope.UrlEntropyScan);
+            scopes.Add(AuditTypeScope.Security);
         }
 
         return scopes;
@@ -780,7 +781,7 @@ public static class DataBuilder
                                 continue;
                             }
                             break;
-                        case ReportUrlScope.Resources:
+                        case ReportUrlScope.Resource:
                             if (columnAttribute.IsResourceScope() == false)
                             {
                                 continue;

@@ -13,7 +13,7 @@ public sealed record UriParserOptions
     public bool IncludeAnchors { get; init; }
     public bool IncludeAnchorBookmarks { get; init; }
     public Uri? Uri { get; init; }
-    public Uri? BaseUri { get; init; }
+    public Uri? BaseUri { get; set; }
     public IQueryableHtmlDocument? ResponseDom { get; init; }
     public IQueryableHtmlDocument? RenderedDom { get; init; }
     public NameValueCollection? HttpHeaders { get; init; }

@@ -47,10 +47,10 @@ internal sealed class AriaHiddenFocusRule : IAccessibilityRule
         var parent = element.Parent;
         // The walk goes past document boundaries, unlike the descendant search, so a hidden frame
         // owner suppresses its inner elements.
-        while (parent is not null)
+        while (parent is { } node)
         {
-            if (parent.IsElement && IsHidden(parent)) return true;
-            parent = parent.Parent;
+            if (node.IsElement && IsHidden(node)) return true;
+            parent = node.Parent;
         }
         return false;
     }

@@ -68,6 +68,22 @@ internal sealed partial class AriaRequiredAttrRule : IAccessibilityRule
     }
 
     /// <summary>
+    /// Whether the element's own HTML state answers the attribute: a checkbox or radio input its
+    /// checked state, a range or number input its value, an h1-h6 its level.
+    /// </summary>
+    private static bool SuppliedNatively(SnapshotNode element, string attribute)
+    {
+        var type = element.IsElementNamed("input") ? RuleSupport.JsTrim(element.Attr("type") ?? string.Empty).ToLowerInvariant() : null;
+        return attribute switch
+        {
+            "aria-checked" => type is "checkbox" or "radio",
+            "aria-valuenow" => type is "range" or "number",
+            "aria-level" => RuleSupport.HeadingTagLevel(element) is not null,
+            _ => false,
+        };
+    }
+
+    /// <summary>
     /// An attribute with an empty value counts as missing.
     /// </summary>
     private static bool IsPresent(SnapshotNode element, string attribute)

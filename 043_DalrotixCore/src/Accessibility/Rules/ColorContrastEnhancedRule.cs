@@ -34,5 +34,5 @@ internal sealed class ColorContrastEnhancedRule : IAccessibilityRule
     /// Evaluates the accessibility snapshot.
     /// </summary>
     public IEnumerable<SnapshotNode> Evaluate(AccessibilitySnapshot snapshot, CancellationToken cancellationToken) =>
-        ContrastCheck.Failing(snapshot, requiredRatio: 7.0, requiredLargeRatio: 4.5, cancellationToken, 4.5, 3.0);
+        ContrastCheck.Failing(snapshot, normal: 7.0, large: 4.5, cancellationToken, 4.5, 3.0);
 }

@@ -34,5 +34,5 @@ internal sealed class ColorContrastRule : IAccessibilityRule
     /// Evaluates the accessibility snapshot.
     /// </summary>
     public IEnumerable<SnapshotNode> Evaluate(AccessibilitySnapshot snapshot, CancellationToken cancellationToken) =>
-        ContrastCheck.Failing(snapshot, requiredRatio: 4.5, requiredLargeRatio: 3.0, cancellationToken, 0.0, 0.0);
+        ContrastCheck.Failing(snapshot, normal: 4.5, large: 3.0, cancellationToken, 0.0, 0.0);
 }

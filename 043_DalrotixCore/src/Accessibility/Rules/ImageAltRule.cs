@@ -91,6 +91,13 @@ internal sealed partial class ImageAltRule : IAccessibilityRule
 	}
 
 	/// <summary>
+	/// Whether the rule governs the image: one with no concrete explicit role, a presentational
+	/// role, or an image-like one; any other explicit role takes it out.
+	/// </summary>
+	private static bool Applies(SnapshotNode image) =>
+		ExplicitRole(image) is not { } role || role is "none" or "presentation" || ImageLikeRoles.Contains(role);
+
+	/// <summary>
 	/// Whether the image carries an accessible name: <c>alt</c>, a non-blank
 	/// <c>aria-label</c> or <c>title</c>, or a resolving <c>aria-labelledby</c>. These are the pieces of
 	/// accessible-name computation the snapshot offers without a full AAM pass.

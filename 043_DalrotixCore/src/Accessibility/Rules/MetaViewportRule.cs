@@ -24,5 +24,5 @@ internal sealed class MetaViewportRule : IAccessibilityRule
         AccessibilitySnapshot snapshot, CancellationToken cancellationToken)
         => MetaViewport.Elements(snapshot, cancellationToken)
             .Where(m => m.Viewport.BlocksZoom)
-            .Select(m => m.Node);
+            .Select(m => m.Element);
 }

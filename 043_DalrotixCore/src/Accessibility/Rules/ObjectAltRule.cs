@@ -39,6 +39,13 @@ internal sealed partial class ObjectAltRule : IAccessibilityRule
     }
 
     /// <summary>
+    /// Whether the rule governs the object: no concrete role, a presentational or img role, or an
+    /// image-like one, as for images.
+    /// </summary>
+    private static bool Applies(SnapshotNode element) =>
+        RuleSupport.ConcreteRole(element) is not { } role || role is "none" or "presentation" || ImageAltRule.ImageLikeRoles.Contains(role);
+
+    /// <summary>
     /// Whether the object paints a fallback - a descendant object or embed with a data attribute that
     /// was laid out. The inner one is then reported on its own.
     /// </summary>

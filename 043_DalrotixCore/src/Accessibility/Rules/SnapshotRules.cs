@@ -60,6 +60,9 @@ internal sealed partial class PageHasHeadingOneRule : IAccessibilityRule
         return documents.Select(RuleSupport.HtmlElement).OfType<SnapshotNode>().ToList();
     }
 
+    /// <summary>A heading of level one, by tag or by role and aria-level.</summary>
+    private static bool IsLevelOne(SnapshotNode element) => RuleSupport.HeadingLevel(element) == 1;
+
     internal static bool IsOpenDialog(SnapshotNode element)
     {
         bool declared = element.Attr("role") == "dialog" || element.Attr("aria-modal") == "true"

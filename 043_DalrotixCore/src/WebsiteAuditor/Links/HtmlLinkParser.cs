@@ -211,13 +211,11 @@ public sealed class HtmlLinkParser
                     continue;
                 }
 
-                // If we're collecting bookmarks or have continue on, we need to run through all the rigamarole so might
-                // just as well do that in all cases.
-                UriType uriType = collectBookmarks
-                    ? UriType.HtmlHyperLinkWithFragments
-                    : UriType.HtmlHyperLink;
+                // Hyperlinks parse as links; the cache keeps an href with a fragment apart from the
+                // same href without one.
+                UriType uriType = UriType.Link;
 
-                var useBaseUri = UriParser.ShouldUseBaseUri(hrefSpan);
+                var useBaseUri = Dalrotix.Core.Uris.UriParser.ShouldUseBaseUri(hrefSpan);
 
                 // Schemeless absolute hrefs are not resolved against the page or base URI.
                 var isSchemelessAuthorityHref = useBaseUri && _schemelessUriDetector.IsSchemelessAbsolute(hrefSpan);
@@ -1090,7 +1088,7 @@ public sealed class HtmlLinkParser
         }
         finally
         {
-            ObjectPools.Return(stringBuilder);
+            ObjectPools.StringBuilderPool.Return(stringBuilder);
         }
     }
 
