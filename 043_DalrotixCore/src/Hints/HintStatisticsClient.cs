@@ -215,10 +215,9 @@ public static class HintStatisticsClient
         // Serialize errors and licensing issues to DB.
         websiteAuditCrawl.Serialize();
         // The crawl is written to both the main and the process database. The two copies then
-        // carry the same statistics, errors and licensing state. The last-crawled values are left
-        // untouched.
-        mainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(websiteAuditCrawl, updateLastCrawled: false, updateLastImec: false));
-        processDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(websiteAuditCrawl, updateLastCrawled: false, updateLastImec: false));
+        // carry the same statistics, errors and licensing state.
+        mainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(websiteAuditCrawl, excludeSerializeFiles: false, reauditingFailedUrls: false));
+        processDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(websiteAuditCrawl, excludeSerializeFiles: false, reauditingFailedUrls: false));
 
         // Final validation check to ensure everything is working as expected.
         logger.Information("Validating HintStatistics Data");
@@ -265,7 +264,7 @@ public static class HintStatisticsClient
             }
 
             // Update the database with the latest hint statistics from the previous audit.
-            processDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(websiteAuditCrawl, updateLastCrawled: false, updateLastImec: false));
+            processDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(websiteAuditCrawl, excludeSerializeFiles: false, reauditingFailedUrls: false));
         }
         catch (Exception e)
         {

@@ -1,3 +1,5 @@
+using Dalrotix.Core.WebsiteAuditor.Urls;
+
 namespace Dalrotix.Core.WebsiteAuditor.UrlHintQueries
 {
     using System;
@@ -100,7 +102,7 @@ namespace Dalrotix.Core.WebsiteAuditor.UrlHintQueries
                         }
                         else if (!string.Equals(content, "Not Set", StringComparison.OrdinalIgnoreCase) && 
                                  (column.EndsWith("Url") || content.StartsWith("http")) && 
-                                 column != nameof(Dalrotix.Core.Content.Link.Protocol))
+                                 column != nameof(UrlResource.Protocol))
                         {
                             var cleanUrl = content.Replace("\"", string.Empty); // remove any quotes from the string
 

@@ -8,6 +8,7 @@ using Dalrotix.Core.WebsiteAuditor.Links.Query;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.WebsiteAuditor.Urls.Queries;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url
 {
