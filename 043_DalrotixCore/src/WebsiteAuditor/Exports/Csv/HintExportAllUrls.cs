@@ -374,7 +374,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                                 linkCount = Convert.ToInt32(value, CultureInfo.InvariantCulture);
                             }
 
-                            WriteValue(writer, value, enumerateEachItem: enumerateEachItem);
+                            WriteValue(writer, value, replaceCommas: enumerateEachItem);
                         }
                         catch (Exception)
                         {

@@ -222,7 +222,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                                 value = (string.Equals("Not Set", value.ToString(), StringComparison.OrdinalIgnoreCase)) ? "No" : value.ToString();
                             }
 
-                        WriteValue(writer, value, escape: escapeValue);
+                        WriteValue(writer, value, replaceCommas: escapeValue);
                     }
 
                     StartNewRow(writer);
@@ -254,7 +254,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
             if (rowNumber == 0)
             {
-                WriteValue(writer, "No data available for this export.", escape: true);
+                WriteValue(writer, "No data available for this export.", replaceCommas: true);
             }
 
             this.Update?.Invoke(100);
@@ -399,7 +399,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                                 value = (string.Equals("Not Set", value.ToString(), StringComparison.OrdinalIgnoreCase)) ? "No" : value.ToString();
                             }
 
-                            WriteValue(writer, value, escape: escapeValue);
+                            WriteValue(writer, value, replaceCommas: escapeValue);
                         }
 
                         StartNewRow(writer);
@@ -432,7 +432,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             {
                 WriteFile(filePath, writer =>
                 {
-                    WriteValue(writer, "No data available for this export.", escape: true);
+                    WriteValue(writer, "No data available for this export.", replaceCommas: true);
                 });
             }
 

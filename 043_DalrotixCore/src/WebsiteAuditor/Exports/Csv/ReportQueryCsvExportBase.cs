@@ -62,18 +62,12 @@ public class ReportQueryCsvExportBase(
         var reportQuerySettings = new ReportQuerySettings<UrlResource>(WebsiteAuditCrawl.Id, WebsiteAuditCrawl.Settings, QueryType);
         reportQuerySettings.Columns = DataBuilder.Columns(WebsiteAuditCrawl, QueryType, true);
 
-        // Only these three query types need a join; every other type keeps the default join of the
+        // Only the Resources query type needs a join; every other type keeps the default join of the
         // settings.
         switch (QueryType)
         {
-            case ReportQueryType.LinksToExternalDomains:
-                reportQuerySettings.Join = TableJoin.DomainResource;
-                break;
-            case ReportQueryType.LinksToInvalidUrls:
-                reportQuerySettings.Join = TableJoin.DomainResource;
-                break;
             case ReportQueryType.Resources:
-                reportQuerySettings.Join = TableJoin.ResourceTypes;
+                reportQuerySettings.Join = TableJoin.ResourceByUrl;
                 break;
         }
 
@@ -117,14 +111,8 @@ public class ReportQueryCsvExportBase(
 
         switch (QueryType)
         {
-            case ReportQueryType.LinksToExternalDomains:
-                reportQuerySettings.Join = TableJoin.DomainResource;
-                break;
-            case ReportQueryType.LinksToInvalidUrls:
-                reportQuerySettings.Join = TableJoin.DomainResource;
-                break;
             case ReportQueryType.Resources:
-                reportQuerySettings.Join = TableJoin.ResourceTypes;
+                reportQuerySettings.Join = TableJoin.ResourceByUrl;
                 break;
         }
 
@@ -181,14 +169,14 @@ public class ReportQueryCsvExportBase(
                 {
                     // Id, RowNumber and UrlHash are dropped from rows; the header skips only Id
                     // and RowNumber, so a UrlHash header would shift columns.
-                    if (string.Equals(key, nameof(ResourceViewParams.Id), StringComparison.Ordinal) ||
-                        string.Equals(key, nameof(ResourceViewParams.RowNumber), StringComparison.Ordinal) ||
-                        string.Equals(key, nameof(ResourceViewParams.UrlHash), StringComparison.Ordinal)) continue;
+                    if (string.Equals(key, nameof(UrlResource.Id), StringComparison.Ordinal) ||
+                        string.Equals(key, nameof(UrlResource.RowNumber), StringComparison.Ordinal) ||
+                        string.Equals(key, nameof(UrlResource.UrlHash), StringComparison.Ordinal)) continue;
 
-                    // Url and ParentUrl are written unquoted; every other value is quoted.
-                    var quote = !(string.Equals(key, nameof(ResourceViewParams.Url), StringComparison.Ordinal) ||
-                                  string.Equals(key, nameof(ResourceViewParams.ParentUrl), StringComparison.Ordinal));
-                    WriteValue(writer, item1[key], quote: quote);
+                    // Url and ParentUrl are written with replaceCommas off; every other value with it on.
+                    var quote = !(string.Equals(key, nameof(UrlResource.Url), StringComparison.Ordinal) ||
+                                  string.Equals(key, nameof(UrlResource.ParentUrl), StringComparison.Ordinal));
+                    WriteValue(writer, item1[key], replaceCommas: quote);
                 }
 
                 StartNewRow(writer);
@@ -230,13 +218,13 @@ public class ReportQueryCsvExportBase(
 
                     foreach (var key in item1.Keys)
                     {
-                        if (string.Equals(key, nameof(ResourceViewParams.Id), StringComparison.Ordinal) ||
-                            string.Equals(key, nameof(ResourceViewParams.RowNumber), StringComparison.Ordinal) ||
-                            string.Equals(key, nameof(ResourceViewParams.UrlHash), StringComparison.Ordinal)) continue;
+                        if (string.Equals(key, nameof(UrlResource.Id), StringComparison.Ordinal) ||
+                            string.Equals(key, nameof(UrlResource.RowNumber), StringComparison.Ordinal) ||
+                            string.Equals(key, nameof(UrlResource.UrlHash), StringComparison.Ordinal)) continue;
 
-                        var quote = !(string.Equals(key, nameof(ResourceViewParams.Url), StringComparison.Ordinal) ||
-                                      string.Equals(key, nameof(ResourceViewParams.ParentUrl), StringComparison.Ordinal));
-                        WriteValue(writer, item1[key], quote: quote);
+                        var quote = !(string.Equals(key, nameof(UrlResource.Url), StringComparison.Ordinal) ||
+                                      string.Equals(key, nameof(UrlResource.ParentUrl), StringComparison.Ordinal));
+                        WriteValue(writer, item1[key], replaceCommas: quote);
                     }
 
                     StartNewRow(writer);
@@ -260,8 +248,8 @@ public class ReportQueryCsvExportBase(
 
         foreach (var header in reportQueryResults.Headers)
         {
-            if (header.Equals(nameof(ResourceViewParams.Id), StringComparison.Ordinal) ||
-                header.Equals(nameof(ResourceViewParams.RowNumber), StringComparison.Ordinal)) continue;
+            if (header.Equals(nameof(UrlResource.Id), StringComparison.Ordinal) ||
+                header.Equals(nameof(UrlResource.RowNumber), StringComparison.Ordinal)) continue;
 
             WriteString(writer, header);
         }

@@ -166,12 +166,12 @@ public class SpellingErrorsExport : CsvExportBase
                 // written out.
                 if (!SpellingChecker.IsIgnored(spelling.Word.ToLower(), spelling.LanguageCode, customIgnores))
                 {
-                    WriteValue(writer, spelling.Word, quote: false);
+                    WriteValue(writer, spelling.Word, replaceCommas: false);
                     WriteValue(writer, spelling.Count);
                     WriteValue(writer, spelling.Location.ToString().SplitCamelCase());
-                    WriteValue(writer, spelling.LanguageCode, quote: false);
-                    WriteValue(writer, spelling.Suggestions, quote: false);
-                    WriteValue(writer, spelling.Url, quote: false);
+                    WriteValue(writer, spelling.LanguageCode, replaceCommas: false);
+                    WriteValue(writer, spelling.Suggestions, replaceCommas: false);
+                    WriteValue(writer, spelling.Url, replaceCommas: false);
                     StartNewRow(writer);
                 }
 
@@ -261,12 +261,12 @@ public class SpellingErrorsExport : CsvExportBase
                 {
                     if (!SpellingChecker.IsIgnored(spelling.Word.ToLower(), spelling.LanguageCode, ignores))
                     {
-                        WriteValue(writer, spelling.Word, quote: false);
+                        WriteValue(writer, spelling.Word, replaceCommas: false);
                         WriteValue(writer, spelling.Count);
                         WriteValue(writer, spelling.Location.ToString().SplitCamelCase());
-                        WriteValue(writer, spelling.LanguageCode, quote: false);
-                        WriteValue(writer, spelling.Suggestions, quote: false);
-                        WriteValue(writer, spelling.Url, quote: false);
+                        WriteValue(writer, spelling.LanguageCode, replaceCommas: false);
+                        WriteValue(writer, spelling.Suggestions, replaceCommas: false);
+                        WriteValue(writer, spelling.Url, replaceCommas: false);
                         StartNewRow(writer);
                     }
 
