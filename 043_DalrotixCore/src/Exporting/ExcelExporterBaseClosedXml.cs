@@ -443,7 +443,7 @@ public abstract class ExcelExporterBaseClosedXml
         ActiveWorksheet.Column(column).Width = 80d;
     }
 
-    protected void SetColWidth(int column, int width) {
+    protected void SetColWidth(int column, double width) {
         ActiveWorksheet.Column(column).Width = width;
     }
 

@@ -87,7 +87,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
             // A one-row probe decides whether the worksheet is created at all, so crawls without
             // mixed content get no empty sheet.
             var count = ProcessDatabaseSession
-               .Query(new FetchUrlsWithInsecureContentQuery(pageNum: 1, pageSize: 1));
+               .Query(new FetchUrlsWithInsecureContentQuery(pageNumber: 1, pageSize: 1));
 
             if (!count.HasItems())
             {
@@ -103,7 +103,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
             // Pages of 5000 URLs are read until a page comes back empty or the row limit is hit.
             while (true)
             {
-                var query = new FetchUrlsWithInsecureContentQuery(pageNum: pageNum, pageSize: 5000);
+                var query = new FetchUrlsWithInsecureContentQuery(pageNumber: pageNum, pageSize: 5000);
 
                 var result = ProcessDatabaseSession.Query(query);
                 if (!result.HasItems())
@@ -166,7 +166,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
         private void AddHttpLinks()
         {
             var count = ProcessDatabaseSession
-               .Query(new FetchUrlsWithInsecureLinksQuery(pageNum: 1, pageSize: 1));
+               .Query(new FetchUrlsWithInsecureLinksQuery(pageNumber: 1, pageSize: 1));
 
             if (!count.HasItems())
             {
@@ -180,7 +180,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
 
             while (true)
             {
-                var query = new FetchUrlsWithInsecureLinksQuery(pageNum: pageNum, pageSize: 5000);
+                var query = new FetchUrlsWithInsecureLinksQuery(pageNumber: pageNum, pageSize: 5000);
 
                 var result = ProcessDatabaseSession.Query(query);
                 if (!result.HasItems())
@@ -192,9 +192,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                 {
                     var insecureLinks = ProcessDatabaseSession
                        .Query(new FetchNonHttpLinksByUrlHashQuery(
-                            versionMajor: WebsiteAuditCrawl.VersionMajor,
+                            auditBuildVersion: WebsiteAuditCrawl.VersionMajor,
                             urlHash: url.UrlHash,
-                            pageNum: 1,
+                            pageNumber: 1,
                             pageSize: 10));
 
                     // A null result skips the URL rather than ending the export.
@@ -244,7 +244,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
         private void AddHttpForms()
         {
             var count = ProcessDatabaseSession
-               .Query(new FetchUrlsWithHttpFormsQuery(pageNum: 1, pageSize: 1));
+               .Query(new FetchUrlsWithHttpFormsQuery(pageNumber: 1, pageSize: 1));
 
             if (!count.HasItems())
             {
@@ -258,7 +258,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
 
             while (true)
             {
-                var query = new FetchUrlsWithHttpFormsQuery(pageNum: pageNum, pageSize: 5000);
+                var query = new FetchUrlsWithHttpFormsQuery(pageNumber: pageNum, pageSize: 5000);
 
                 var result = ProcessDatabaseSession.Query(query);
                 if (!result.HasItems())
@@ -297,7 +297,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
         private void AddTabnapping()
         {
             var count = ProcessDatabaseSession
-               .Query(new FetchUrlsWithTabnappingLinksQuery(pageNum: 1, pageSize: 1));
+               .Query(new FetchUrlsWithTabnappingLinksQuery(pageNumber: 1, pageSize: 1));
 
             if (!count.HasItems())
             {
@@ -311,7 +311,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
 
             while (true)
             {
-                var query = new FetchUrlsWithTabnappingLinksQuery(pageNum: pageNum, pageSize: 5000);
+                var query = new FetchUrlsWithTabnappingLinksQuery(pageNumber: pageNum, pageSize: 5000);
 
                 var result = ProcessDatabaseSession.Query(query);
                 if (!result.HasItems())
@@ -368,7 +368,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
         private void AddProtocolRelativeUris()
         {
             var count = ProcessDatabaseSession
-               .Query(new FetchUrlsWithProtocolRelativeUrisQuery(pageNum: 1, pageSize: 1));
+               .Query(new FetchUrlsWithProtocolRelativeUrisQuery(pageNumber: 1, pageSize: 1));
 
             if (!count.HasItems())
             {
@@ -382,7 +382,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
 
             while (true)
             {
-                var query = new FetchUrlsWithProtocolRelativeUrisQuery(pageNum: pageNum, pageSize: 5000);
+                var query = new FetchUrlsWithProtocolRelativeUrisQuery(pageNumber: pageNum, pageSize: 5000);
 
                 var result = ProcessDatabaseSession.Query(query);
                 if (!result.HasItems())

@@ -133,7 +133,7 @@ public class ResourcesExport : HintsExporter
         // A one-row probe skips the sheet entirely when no image lacks alt text.
         var urlHashesResult = ProcessDatabaseSession.Query(
             new FetchImageUrlHashesWithMissingAltTextQuery(
-                pageNumber: 1,
+                pageIndex: 1,
                 pageSize: 1));
 
         if (!urlHashesResult.HasItems())
@@ -170,7 +170,7 @@ public class ResourcesExport : HintsExporter
         while (true)
         {
             // Arguments are passed positionally here, PageSize then pageNumber, unlike the named
-            // pageNumber/pageSize probe above.
+            // pageIndex/pageSize probe above.
             urlHashesResult = ProcessDatabaseSession.Query(
                 new FetchImageUrlHashesWithMissingAltTextQuery(
                     PageSize,

@@ -426,7 +426,7 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 			List<System.Reflection.PropertyInfo> list = DataBuilder.ExportProperties<UrlResource>(_websiteAuditCrawl);
 			AddNewWorkSheet("URL Details");
 			int num = 1;
-			IDictionary<string, object> dictionary = DynamicConverter.Convert(url, false);
+			IDictionary<string, object> dictionary = (IDictionary<string, object>)DynamicConverter.Convert(url, false);
 			foreach (System.Reflection.PropertyInfo item in list)
 			{
 				object[] customAttributes = item.GetCustomAttributes(inherit: true);
