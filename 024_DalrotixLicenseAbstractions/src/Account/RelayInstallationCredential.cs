@@ -32,6 +32,8 @@ public enum RelayInstallationIssueOutcome
     CredentialRejected,
     Denied,
     TransientFailure,
+    /// <summary>The portal does not know the account or machine.</summary>
+    NotFound,
 }
 
 public sealed class RelayInstallationCredentialResponse

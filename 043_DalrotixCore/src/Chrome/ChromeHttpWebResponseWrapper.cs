@@ -1,3 +1,4 @@
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Crawler;

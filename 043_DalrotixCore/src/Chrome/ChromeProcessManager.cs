@@ -89,7 +89,7 @@ public sealed class ChromeProcessManager
                     var downloader = new ChromeDownloader(_dalrotixConfig, _logger);
                     
                     downloader.Download(
-                        downloadSuccces: browser =>
+                        downloaded: browser =>
                         {
                             // A null browser skips the quarantine step but is still passed to
                             // StartChrome.
@@ -101,7 +101,7 @@ public sealed class ChromeProcessManager
                             _logger.Information("Chrome download completed successfully");
                             StartChrome(browser, headless);
                         },
-                        downloadWaitingTimedOut: () =>
+                        error: () =>
                         {
                             _logger.Warning("Chrome did not download whilst starting application {Directory}", _dataDirectories.BrowserDirectory);
                         }

@@ -1,3 +1,4 @@
+using Dalrotix.Common.Extensions.Collections;
 using System;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -519,15 +520,14 @@ namespace Dalrotix.Core.Chrome
                 item.StatusCode = (HttpStatusCode)navigationResponseTiming.StatusCode.Value;
 
             // RedirectToUrl starts as the raw URL and becomes the parsed original URL when parsing
-            // succeeds. Document targets parse as RedirectTarget, all others as
-            // RedirectTargetResource.
+            // succeeds. Document targets parse as Redirect, all others as Resource.
             if (navigationResponseTiming.RedirectType.HasValue)
             {
                 item.IsRedirect = true;
                 item.RedirectToUrl = navigationResponseTiming.RedirectUrl;
                 var redirectUriType = resourceType == ResourceType.Document
-                    ? UriType.RedirectTarget
-                    : UriType.RedirectTargetResource;
+                    ? UriType.Redirect
+                    : UriType.Resource;
                 var redirectUriParseResult = _uriCache.TryParse(redirectUriType, Uri, navigationResponseTiming.RedirectUrl);
                 var redirectSuccessful = redirectUriParseResult.Item1;
                 var redirectResult = redirectUriParseResult.Item2;

@@ -669,6 +669,14 @@ WHERE (SELECT COUNT(*) FROM Settings) = 1
             && actual.RelayEnrollmentVersion == expected.RelayEnrollmentVersion;
 
     /// <summary>
+    /// True when any enrollment column is set, including a row whose columns are out of step.
+    /// </summary>
+    private static bool HasPersistedEnrollment(Settings row) =>
+        !string.IsNullOrEmpty(row.ProtectedRelayInstallationEnrollment)
+        || !string.IsNullOrEmpty(row.RelayInstallationId)
+        || row.RelayInstallationGeneration is not null;
+
+    /// <summary>
     /// Returns the enrollment only if it decodes, is valid at the current UTC time, and agrees with
     /// the plain-text id, generation and user id columns. Anything else counts as no enrollment,
     /// including an expired one.

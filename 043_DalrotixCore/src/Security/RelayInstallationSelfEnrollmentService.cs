@@ -138,7 +138,7 @@ namespace Dalrotix.Core.Security
             var issuing = _client.IssueAsync(userId, subscriptionLicenseId, machineId, current?.Credential, cancellationToken).ConfigureAwait(false);
             var response = await issuing;
 
-            if (response.Outcome != RelayInstallationIssueOutcome.Enrolled)
+            if (response.Outcome != RelayInstallationIssueOutcome.Issued)
             {
                 // A rejected credential clears local state and returns null without counting as a
                 // failure; with nothing stored, a rejection is recorded as an ordinary failure.
@@ -280,9 +280,9 @@ namespace Dalrotix.Core.Security
                     : _client.RevokeIssuedGenerationAsync(issued.Credential, CancellationToken.None).ConfigureAwait(false);
 
                 var outcome = await revocation;
-                // AlreadyGone counts as success, because the credential ends up dead either way.
+                // AlreadyAbsent counts as success, because the credential ends up dead either way.
                 var handedBackCleanly = outcome == RelayInstallationRevocationResult.Revoked
-                    || outcome == RelayInstallationRevocationResult.AlreadyGone;
+                    || outcome == RelayInstallationRevocationResult.AlreadyAbsent;
 
                 if (!handedBackCleanly)
                 {

@@ -1,3 +1,4 @@
+using Dalrotix.Common.Extensions.Collections;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Reflection;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using PuppeteerSharp;
 using Dalrotix.Core.Chrome;
 using Dalrotix.Core.Crawler;
-using Dalrotix.Core.Options;
 using Dalrotix.Core.WebsiteAuditor.Resources;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 
