@@ -106,22 +106,22 @@ public static class AxeRunBuilder
 
         sb.Append("selectors:");
         // Lowercased so .NET "True"/"False" text becomes JavaScript true/false.
-        sb.Append(settings.Selectors.ToLower());
+        sb.Append(settings.Selectors.ToString().ToLower());
         sb.Append(',');
         sb.Append("ancestry:");
-        sb.Append(settings.Ancestry.ToLower());
+        sb.Append(settings.Ancestry.ToString().ToLower());
         sb.Append(',');
         sb.Append("xpath:");
-        sb.Append(settings.Xpath.ToLower());
+        sb.Append(settings.Xpath.ToString().ToLower());
         sb.Append(',');
         sb.Append("absolutePaths:");
-        sb.Append(settings.AbsolutePaths.ToLower());
+        sb.Append(settings.AbsolutePaths.ToString().ToLower());
         sb.Append(',');
         sb.Append("iframes:");
-        sb.Append(settings.Iframes.ToLower());
+        sb.Append(settings.Iframes.ToString().ToLower());
         sb.Append(',');
         sb.Append("elementRef:");
-        sb.Append(settings.ElementRef.ToLower());
+        sb.Append(settings.ElementRef.ToString().ToLower());
         sb.Append(',');
         sb.Append("frameWaitTime:");
         // Written as-is, so it must be a number in text form.
@@ -132,7 +132,7 @@ public static class AxeRunBuilder
         sb.Append("rules: {");
 
         sb.Append("'color-contrast': { enabled: ");
-        sb.Append(settings.ColorContrast.ToLower());
+        sb.Append(settings.ColorContrast.ToString().ToLower());
         sb.Append(" },");
 
         sb.Append('}');

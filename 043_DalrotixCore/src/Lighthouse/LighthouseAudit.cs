@@ -4,6 +4,7 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.Core.FeatureManagement;
 using Dalrotix.Core.Lighthouse.Capture;
 using Dalrotix.Core.Lighthouse.Insights;
+using Dalrotix.Core.Utilities;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 

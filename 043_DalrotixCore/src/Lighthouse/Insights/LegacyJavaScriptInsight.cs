@@ -219,6 +219,36 @@ internal static partial class LegacyJavaScriptInsight
         return (decodedBody > 0 ? r.EncodedDataLength / decodedBody : 0.0) < 0.01;
     }
 
+    /// <summary>
+    /// The script's request as <see cref="EstimateCompressedContentSize"/> reads it, or null when the entry has no
+    /// network record; <paramref name="decodedBytes"/> stands in for a missing decoded body size.
+    /// </summary>
+    private static ScriptRequest? ScriptRequestOf(EntryItem entry, int decodedBytes) =>
+        RequestOf(entry, isScript: true, decodedBytes);
+
+    /// <summary>
+    /// The page's own request, which inline scripts share, or null without a network record; the UTF-8 size
+    /// of the markup stands in for a missing decoded body size.
+    /// </summary>
+    private static ScriptRequest? DocumentRequestOf(EntryItem? pageEntry, ReadOnlySpan<char> html) =>
+        pageEntry is null ? null : RequestOf(pageEntry, isScript: false, System.Text.Encoding.UTF8.GetByteCount(html));
+
+    private static ScriptRequest? RequestOf(EntryItem entry, bool isScript, int decodedBytes)
+    {
+        if (entry.NetworkRequestRecord is not { } record)
+            return null;
+
+        var headers = record.ResponseHeaders;
+        return new ScriptRequest(
+            IsScript: isScript,
+            HasResponseHeaders: headers is { Count: > 0 },
+            Failed: record.LoadingFailedUtc.HasValue,
+            StatusCode: record.StatusCode ?? (int?)entry.StatusCode,
+            EncodedDataLength: record.EncodedDataLength ?? entry.EncodedDataLength,
+            DecodedBodyLength: entry.TimingDecodedBodySize ?? decodedBytes,
+            IsCompressed: DocumentLatencyInsight.IsRequestCompressed(headers));
+    }
+
     /// <summary>JavaScript's <c>Math.round</c>: half-way cases go toward +Infinity.</summary>
     private static long JsRound(double value) => (long)Math.Floor(value + 0.5);
 
