@@ -216,7 +216,16 @@ public sealed partial class Migrator : IMigrationImporter
 			FlushAddedColumns();
 			using var command = context.CreateCommand();
 			command.CommandText = query;
-			command.ExecuteNonQuery();
+			try
+			{
+				command.ExecuteNonQuery();
+			}
+			// A table created from today's model (CreateTableMigrationsBase) already holds the
+			// columns that later migrations add, so on a new database such an ADD COLUMN is done.
+			catch (SqliteException ex) when (ex.Message.Contains("duplicate column name", StringComparison.Ordinal)
+				&& query.Contains("ADD COLUMN", StringComparison.OrdinalIgnoreCase))
+			{
+			}
 		}
 
 		public void Execute(Action<IRuntimeContext> action)

@@ -15,14 +15,12 @@ namespace Dalrotix.Tests.Data;
 /// </summary>
 public sealed class DatabaseMigrationTests : IDisposable
 {
-	private const string WaitsForTableMigrations =
-		"Needs the table-creating migrations (CreateTableMigrationsBase uses Dalrotix.Common.Data.SqliteSqlBuilder and the entity classes, which are not in the build yet).";
 
 	private readonly string _path = Path.Combine(Path.GetTempPath(), $"dalrotix-{Guid.NewGuid():N}.db");
 
 	private string ConnectionString => new SqliteConnectionStringBuilder { DataSource = _path, Pooling = false }.ToString();
 
-	[Fact(Skip = WaitsForTableMigrations)]
+	[Fact]
 	public void MainDatabase_MigratesFromEmptyFile_AndAnswersCrawlCount()
 	{
 		DatabaseMigrator.Updates(ConnectionString, ["Main"], typeof(DatabaseMigrator).Assembly);
@@ -30,7 +28,7 @@ public sealed class DatabaseMigrationTests : IDisposable
 		Assert.Equal(0, Read(new GetWebsiteAuditCrawlsCountQuery(1)));
 	}
 
-	[Fact(Skip = WaitsForTableMigrations)]
+	[Fact]
 	public void CrawlDatabase_MigratesFromEmptyFile_AndAnswersDuplicateCount()
 	{
 		DatabaseMigrator.Updates(ConnectionString, ["WebsiteAuditor"], typeof(DatabaseMigrator).Assembly);
