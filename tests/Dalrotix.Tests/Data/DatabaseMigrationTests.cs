@@ -15,7 +15,6 @@ namespace Dalrotix.Tests.Data;
 /// </summary>
 public sealed class DatabaseMigrationTests : IDisposable
 {
-
 	private readonly string _path = Path.Combine(Path.GetTempPath(), $"dalrotix-{Guid.NewGuid():N}.db");
 
 	private string ConnectionString => new SqliteConnectionStringBuilder { DataSource = _path, Pooling = false }.ToString();
