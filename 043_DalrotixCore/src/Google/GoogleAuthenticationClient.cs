@@ -98,7 +98,7 @@ public sealed class GoogleAuthenticationClient
 
                 // Only DEV Cloud uses the cloud API callback. Every other Cloud environment uses
                 // the local callback, the same as Desktop.
-                var envCloudApi = _dalrotixConfig.EnvironmentType == EnvironmentType.DEV;
+                var envCloudApi = _dalrotixConfig.EnvironmentType == EnvironmentType.Development;
                 
                 if (envCloudApi)
                 {
@@ -133,7 +133,7 @@ public sealed class GoogleAuthenticationClient
         switch (credentialsType)
         {
             case GoogleCredentialsType.Cloud:
-                var env = _dalrotixConfig.EnvironmentType == EnvironmentType.DEV;
+                var env = _dalrotixConfig.EnvironmentType == EnvironmentType.Development;
 
                 if (env)
                 {

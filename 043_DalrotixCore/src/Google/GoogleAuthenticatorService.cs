@@ -1,5 +1,6 @@
 using System;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using Serilog;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;

@@ -38,7 +38,7 @@ public class GoogleCredentialsClient
 		}
 
 		Settings settings = StaticServiceProvider.Common.SettingsHelper.Settings;
-		if (settings.Mode.Equals(Mode.Cloud) && !string.IsNullOrEmpty(settings.ServerHost) && settings.ServerPort > 0)
+		if (settings.Mode.Equals(Mode.Client) && !string.IsNullOrEmpty(settings.ServerHost) && settings.ServerPort > 0)
 		{
 			return GoogleCredentialsType.CloudDesktop;
 		}

@@ -40,7 +40,7 @@ public class HistoricalDataBackgroundService : BackgroundService
         { 
             // The stopping token is not passed to the rebuild, so a host shutdown does not cancel
             // it.
-            await HistoricalDataFetcher.RebuildWebsiteAuditData().ConfigureAwait(false);
+            HistoricalDataFetcher.RebuildWebsiteAuditData();
         }
         catch (OperationCanceledException)
         {

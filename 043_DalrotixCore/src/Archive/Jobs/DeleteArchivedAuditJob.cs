@@ -1,7 +1,6 @@
 using Quartz;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.WebsiteAuditor.Queries;
-using Dalrotix.Data.Sqlite.Extensions;
 
 namespace Dalrotix.Core.Archive.Jobs;
 

@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using Serilog;
+using Dalrotix.Core.Utilities;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Uris;
 using Dalrotix.Configuration;

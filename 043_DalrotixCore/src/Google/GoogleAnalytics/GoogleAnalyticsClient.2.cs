@@ -1,5 +1,4 @@
 using Dalrotix.Common.Extensions;
-using Dalrotix.Platform.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,9 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text.Json;
 using Dalrotix.Common.Extensions;
-using Dalrotix.Core.Exceptions;
-using Dalrotix.Core.Google.Access;
-using Dalrotix.Core.Http.Responses;
 using Dalrotix.Monitoring;
 
 namespace Dalrotix.Core.Google.GoogleAnalytics

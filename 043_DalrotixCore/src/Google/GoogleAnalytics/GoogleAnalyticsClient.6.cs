@@ -51,7 +51,7 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 	/// <summary>
 	/// Get a GA resource from the API
 	/// </summary>
-	private object Get(string url)
+	private dynamic Get(string url)
 	{
 		try
 		{
@@ -74,7 +74,7 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 			var text = streamReader.ReadToEnd();
 			// An empty body yields null, which FetchGoals treats the same as an account with no
 			// goals.
-			return text.IsNullOrEmpty() ? null : JsonHelper.Deserialize<object>(text);
+			return text.IsNullOrEmpty() ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(text);
 		}
 		catch (WebException ex)
 		{
@@ -87,7 +87,7 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 				using var stream2 = httpWebResponse.GetResponseStream();
 				using var streamReader2 = new StreamReader(stream2);
 				var text2 = streamReader2.ReadToEnd();
-				return JsonHelper.Deserialize<object>(text2);
+				return Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(text2);
 			}
 			_logger.Warning((Exception?)ex, "An error occured whilst getting {Url}", url);
 		}

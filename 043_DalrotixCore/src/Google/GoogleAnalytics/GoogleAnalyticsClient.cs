@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Dalrotix.Configuration;
-using Dalrotix.Core.Google.GoogleAnalytics.AnalyticsTypes;
 using Dalrotix.Core.Google.GoogleAnalytics.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleAnalytics;
 using Serilog;

@@ -4,9 +4,6 @@ using Google.Apis.Drive.v3;
 using Google.Apis.Drive.v3.Data;
 using Google.Apis.Services;
 using Serilog;
-using Dalrotix.Api.Client;
-using Dalrotix.BusinessCore;
-using Dalrotix.BusinessCore.Contracts.WebsiteAuditor.Google.GoogleSheets;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
@@ -17,6 +14,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
+using File = Google.Apis.Drive.v3.Data.File;
 
 namespace Dalrotix.Core.Google.GoogleSheets
 {

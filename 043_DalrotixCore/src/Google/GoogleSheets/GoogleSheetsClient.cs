@@ -850,8 +850,8 @@ public class GoogleSheetsClient : GoogleApiClient
         //Check license
         Sheets.v4.Data.BatchUpdateSpreadsheetRequest body;
         // Formatting is only added for newly created sheets and non-Consultancy licences; reused
-        // files keep their existing formatting. The formatting list is added as a single element,
-        // so the requests sent are append, paste and formatting, in that order.
+        // files keep their existing formatting. The requests sent are append, paste and the
+        // formatting requests, in that order.
         if (LicenseClientContext.SubscriptionLicense.Type is not LicenseType.Consultancy && _isNewlyCreatedSheet)
         {
             // Uses options, the line count of the last chunk only, as the row count for the
@@ -862,7 +862,7 @@ public class GoogleSheetsClient : GoogleApiClient
                 appendDims,
                 data2
             };
-            requests.Add(fomatting);
+            requests.AddRange(fomatting);
             body = new Sheets.v4.Data.BatchUpdateSpreadsheetRequest
             {
                 Requests = requests

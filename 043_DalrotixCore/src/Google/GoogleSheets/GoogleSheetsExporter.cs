@@ -112,7 +112,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                 // HintStatistics has no property named by the hint id, or when the count is zero.
                 // Skipped hints add no step.
                 if (!HintsClient.CanIncludeHintSection(websiteAuditCrawl.Settings, websiteAuditCrawl.HintStatistics, hint.Section, 
-                        crawlComparison: false, websiteAuditCrawl.VersionMajor))
+                        isHtmlTemplate: false, websiteAuditCrawl.VersionMajor))
                 {
                     continue;
                 }
@@ -209,7 +209,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                         // SheetId is read after CreateSpreadSheetWithSheetsInFolders, on the
                         // expectation that it fills it in on the item passed in items2.
                         var sheetId = item.SheetId;
-                        PasteDataToSheet(settings, reader, locale, sheetsService, spreadSheet, sheetId);
+                        PasteDataToSheet(settings, reader, locale, sheetsService, spreadSheet, sheetId, settings.ResetToDefaultRowCount);
                         //
                         // update the item with information about the result
                         item.GoogleSheetsUploadResult = sheetUploadResult;
@@ -341,7 +341,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
             foreach (var hint in hints)
             {
                 if (!HintsClient.CanIncludeHintSection(websiteAuditCrawl.Settings, websiteAuditCrawl.HintStatistics, hint.Section, 
-                        crawlComparison: false, websiteAuditCrawl.VersionMajor))
+                        isHtmlTemplate: false, websiteAuditCrawl.VersionMajor))
                 {
                     continue;
                 }
@@ -424,7 +424,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                         var items2 = new List<HintSheetItem>() { item }.Select(s => (IGoogleSheetItem)s).ToList();
                         var spreadSheet = CreateSpreadSheetWithSheetsInFolders(drive, sheetsService, items2, settings, out var sheetUploadResult);
                         var sheetId = item.SheetId;
-                        PasteDataToSheet(settings, reader, locale, sheetsService, spreadSheet, sheetId);
+                        PasteDataToSheet(settings, reader, locale, sheetsService, spreadSheet, sheetId, settings.ResetToDefaultRowCount);
                         //
                         // update the item with information about the result
                         item.GoogleSheetsUploadResult = sheetUploadResult;

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Http;
 using System;
 using System.Linq;
 using System.Net;

@@ -3,6 +3,7 @@ using System.Net;
 using System.Reflection;
 using Serilog;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Logging;
 using Dalrotix.Core.Api.Data;
 using Dalrotix.Core.Google.DataStudio.Models.Requests;

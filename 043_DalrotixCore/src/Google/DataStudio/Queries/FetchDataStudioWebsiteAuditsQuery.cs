@@ -2,6 +2,7 @@ using System.Data;
 using Dapper;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Auditing;
+using Dalrotix.Core.Projects.Models;
 
 namespace Dalrotix.Core.Google.DataStudio.Queries;
 
@@ -51,7 +52,7 @@ public sealed class FetchDataStudioWebsiteAuditsQuery : IDatabaseQuery<IEnumerab
                     case RecurrentAuditInterval.Quarterly:
                         project.Name += " [Quarterly]";
                         break;
-                    case RecurrentAuditInterval.Biweekly:
+                    case RecurrentAuditInterval.Fortnightly:
                         project.Name += " [Bi-weekly]";
                         break;
                 }

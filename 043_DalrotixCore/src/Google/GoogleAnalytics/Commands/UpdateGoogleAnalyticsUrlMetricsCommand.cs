@@ -7,7 +7,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Dalrotix.Data.Cqrs.Extensions;
 using Dalrotix.Common.Extensions;
 
 namespace Dalrotix.Core.Google.GoogleAnalytics.Commands;

@@ -1,6 +1,5 @@
 using System.Data;
 using Dapper;
-using Dalrotix.Core.Google.GoogleAnalytics.Models;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.Google.GoogleAnalytics.Queries

@@ -4,6 +4,7 @@ using System.Linq;
 using Dapper;
 using Dalrotix.Common.Data;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.WebsiteAuditor;
 

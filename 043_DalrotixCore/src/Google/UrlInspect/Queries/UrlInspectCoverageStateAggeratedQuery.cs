@@ -1,4 +1,3 @@
-using Dalrotix.Core.Data.Common;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Urls;
