@@ -89,7 +89,7 @@ public sealed class ArchiveService
     }
 
     /// <summary>
-    /// Returns only rows whose state is ArchivedDownloadRequested. On a database error the error is
+    /// Returns only rows whose state is Download. On a database error the error is
     /// logged and an empty list is returned, so empty can mean either nothing pending or a failure.
     /// </summary>
     public List<WebsiteAuditCrawl> FetchWebsiteAuditCrawlsArchivedToDownload()
@@ -99,7 +99,7 @@ public sealed class ArchiveService
             // Buffered makes the whole result load before the session call returns.
             var query = new CommandDefinition(
                 "SELECT * FROM WebsiteAuditCrawl WHERE ArchiveState = @ArchiveState",
-                new { ArchiveState = AwsArchiveState.ArchivedDownloadRequested },
+                new { ArchiveState = AwsArchiveState.Download },
                 null, null, null, CommandFlags.Buffered);
             var websiteAuditCrawls = MainDatabaseSession.Query<WebsiteAuditCrawl>(query).AsList();
             return websiteAuditCrawls;

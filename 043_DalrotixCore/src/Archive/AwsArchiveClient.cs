@@ -271,7 +271,7 @@ namespace Dalrotix.Core.Archive
         {
             // Deleting is allowed only once the crawl is being restored or has been restored. Any
             // other state throws, even when transfers are off.
-            if (websiteAuditCrawl.ArchiveState is not (Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.UnArchiving or Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.ReadyToDownload))
+            if (websiteAuditCrawl.ArchiveState is not (Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.Downloading or Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.Downloaded))
             {
                 throw new InvalidOperationException($"Crawl {websiteAuditCrawl.Id} must be in the download stage before deleting from S3 (ArchiveState: {websiteAuditCrawl.ArchiveState})");
             }
@@ -390,10 +390,10 @@ namespace Dalrotix.Core.Archive
                     _logger.Debug("Downloading archived crawl {Url} {WebsiteAuditCrawlId}", websiteAuditCrawl.Url, websiteAuditCrawl.Id);
                     try
                     {
-                        // The crawl is marked UnArchiving before the transfer starts, so
+                        // The crawl is marked Downloading before the transfer starts, so
                         // DeleteArchive will accept it even if the download then fails.
                         websiteAuditCrawl.CompletionPercentage = 0;
-                        websiteAuditCrawl.ArchiveState = Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.UnArchiving;
+                        websiteAuditCrawl.ArchiveState = Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.Downloading;
                         _archiveService.UpdateWebsiteAuditCrawlState(websiteAuditCrawl);
 
                         using (var transferUtility = new TransferUtility(client))
@@ -438,12 +438,12 @@ namespace Dalrotix.Core.Archive
 
 
                         websiteAuditCrawl.AwsUnArchived = true;
-                        websiteAuditCrawl.ArchiveState = Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.ReadyToDownload;
+                        websiteAuditCrawl.ArchiveState = Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.Downloaded;
                         // The restored copy is given a new archive date of today plus
                         // ArchiveDaysDefault days.
                         websiteAuditCrawl.AwsArchiveDateTime = DateTime.Today.AddDays(Settings.ArchiveDaysDefault);
                         _archiveService.UpdateWebsiteAuditCrawlState(websiteAuditCrawl);
-                        _archiveService.UpdateWebsiteAuditState(websiteAuditCrawl.WebsiteAuditId, Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.ReadyToDownload);
+                        _archiveService.UpdateWebsiteAuditState(websiteAuditCrawl.WebsiteAuditId, Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.Downloaded);
 
                     }
                     catch (Exception e)

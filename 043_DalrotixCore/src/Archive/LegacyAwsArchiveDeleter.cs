@@ -59,7 +59,7 @@ public sealed class LegacyAwsArchiveDeleter : ILegacyAwsArchiveDeleter, IDisposa
 		
 		// Only crawls at or beyond the Archived state can have S3 data; earlier states return
 		// without touching AWS.
-		if (crawl.ArchiveState < AwsArchiveState.Archived)
+		if (crawl.ArchiveState < AwsArchiveState.ArchivedAndOnlineOnly)
 		{
 			return;
 		}

@@ -90,7 +90,7 @@ WHERE Id = @Id", websiteAuditCrawl, transaction
 					@"SELECT * FROM WebsiteAuditCrawl WHERE ArchiveState = @ArchiveState",
 					new
 					{
-						ArchiveState = AwsArchiveState.DownloadedFrom
+						ArchiveState = AwsArchiveState.Download
 					});
 
 				return MainDatabaseSession.Query<WebsiteAuditCrawl>(definition).AsList();
@@ -173,7 +173,7 @@ WHERE Id = @Id", websiteAuditCrawl, transaction
 
 		/// <summary>
 		/// Records a successful legacy-to-cloud archive promotion: 100% completion,
-		/// ArchiveState.UpdatedAwsCloudArchive, the legacy archive markers cleared,
+		/// ArchiveState.Downloaded, the legacy archive markers cleared,
 		/// plus the archive file locations and the cloud archive state.
 		/// Writes the changes to the database, then applies them to the crawl instance.
 		/// </summary>
@@ -213,14 +213,14 @@ WHERE Id = @Id",
 						{
 							websiteAuditCrawl.Id,
 							CompletionPercentage = 100,
-							LegacyArchiveState = 10, // ArchiveState.UpdatedAwsCloudArchive
-							ArchiveLocation = (int)ArchiveLocation.Azure,
+							LegacyArchiveState = (int)AwsArchiveState.Downloaded,
+							ArchiveLocation = (int)ArchiveLocation.S3,
 							ArchivedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
 							DataDirectoryPath = archivePath,
 							DatabasePath = archiveDatabasePath,
 							FileDirectoryPath = archiveFileDirectoryPath,
-							CloudArchiveState = (int)CloudArchiveState.Synced, // 20
-							ArchiveSourceDeletionStatus = (int)ArchiveSourceDeletionStatus.Successful // 30
+							CloudArchiveState = (int)CloudArchiveState.Archived,
+							ArchiveSourceDeletionStatus = (int)ArchiveSourceDeletionStatus.Deleted
 						},
 						transaction
 					);
@@ -231,19 +231,19 @@ WHERE Id = @Id",
 				// The instance is only mutated after the database write succeeds, so a failed
 				// write leaves it unchanged.
 				websiteAuditCrawl.CompletionPercentage = 100;
-				websiteAuditCrawl.ArchiveState = AwsArchiveState.UpdatedAwsCloudArchive;
+				websiteAuditCrawl.ArchiveState = AwsArchiveState.Downloaded;
 				websiteAuditCrawl.AwsArchivedDateTime = null;
 				websiteAuditCrawl.AwsArchiveDateTime = null;
 				websiteAuditCrawl.AwsUnArchived = true;
 				websiteAuditCrawl.IsArchived = true;
-				websiteAuditCrawl.ArchiveLocation = ArchiveLocation.Azure;
+				websiteAuditCrawl.ArchiveLocation = ArchiveLocation.S3;
 				websiteAuditCrawl.ArchivedAt = DateTime.Now;
 				websiteAuditCrawl.DataDirectoryPath = archivePath;
 				websiteAuditCrawl.DatabasePath = archiveDatabasePath;
 				websiteAuditCrawl.FileDirectoryPath = archiveFileDirectoryPath;
-				websiteAuditCrawl.CloudArchiveState = CloudArchiveState.Synced;
+				websiteAuditCrawl.CloudArchiveState = CloudArchiveState.Archived;
 				websiteAuditCrawl.ArchiveError = null;
-				websiteAuditCrawl.ArchiveSourceDeletionStatus = ArchiveSourceDeletionStatus.Successful;
+				websiteAuditCrawl.ArchiveSourceDeletionStatus = ArchiveSourceDeletionStatus.Deleted;
 				websiteAuditCrawl.ArchiveSourceDeleteAt = null;
 				
 				_logger.Information("Promoted crawl {WebsiteAuditCrawlId} into the new archive system", websiteAuditCrawl.Id);

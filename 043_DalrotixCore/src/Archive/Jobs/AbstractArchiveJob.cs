@@ -155,7 +155,7 @@ public abstract class AbstractArchiveJob : IJob
     /// </summary>
     public async ValueTask DeleteArchiveAsync(WebsiteAuditCrawl websiteAuditCrawl, CancellationToken cancellationToken = default)
     {
-        if (websiteAuditCrawl.ArchiveState < AwsArchiveState.Archived)
+        if (websiteAuditCrawl.ArchiveState < AwsArchiveState.ArchivedAndOnlineOnly)
         {
             return;
         }

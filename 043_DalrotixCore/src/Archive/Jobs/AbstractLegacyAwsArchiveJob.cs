@@ -154,12 +154,12 @@ public abstract class AbstractLegacyAwsArchiveJob : IJob
     }
 
     /// <summary>
-    /// Crawls in states below Backedup have nothing stored and are skipped. BucketName must already
+    /// Crawls in states below BackedUp have nothing stored and are skipped. BucketName must already
     /// have been set by CanConnectToAmazonS3.
     /// </summary>
     public async ValueTask DeleteArchiveAsync(WebsiteAuditCrawl websiteAuditCrawl, CancellationToken cancellationToken = default)
     {
-        if (websiteAuditCrawl.ArchiveState < AwsArchiveState.Backedup)
+        if (websiteAuditCrawl.ArchiveState < AwsArchiveState.BackedUp)
         {
             return;
         }

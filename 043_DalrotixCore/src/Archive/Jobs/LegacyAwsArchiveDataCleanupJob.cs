@@ -122,7 +122,7 @@ public sealed class LegacyAwsArchiveDataCleanupJob : AbstractLegacyAwsArchiveJob
             return;
         }
 
-        if (crawl.ArchiveState == AwsArchiveState.PENDING_DELETE)
+        if (crawl.ArchiveState == AwsArchiveState.Delete)
         {
             // The audit was queued for deletion, so the cleanup is followed by deleting the audit.
             newArchiveState = null;
@@ -131,7 +131,7 @@ public sealed class LegacyAwsArchiveDataCleanupJob : AbstractLegacyAwsArchiveJob
         else
         {
             // Everything else is marked for backup.
-            newArchiveState = AwsArchiveState.PENDING_BACKUP;
+            newArchiveState = AwsArchiveState.Backup;
             newStatus = null;
         }
     }

@@ -112,7 +112,7 @@ public sealed class LegacyAwsUnarchiveJob : AbstractLegacyAwsArchiveJob
         {
             // Reset download progress and update state
             websiteAuditCrawl.CompletionPercentage = 0;
-            websiteAuditCrawl.ArchiveState = AwsArchiveState.DownloadingCrawl;
+            websiteAuditCrawl.ArchiveState = AwsArchiveState.Downloading;
             LegacyAwsArchiveService.UpdateWebsiteAuditCrawlState(websiteAuditCrawl);
 
             await DownloadArchiveAsync(websiteAuditCrawl, archivePath, client, context).ConfigureAwait(false);
@@ -120,7 +120,7 @@ public sealed class LegacyAwsUnarchiveJob : AbstractLegacyAwsArchiveJob
 
             // Order matters: the S3 copy is deleted only after the local copy is promoted. A
             // failed download or promotion leaves the S3 archive intact for a retry.
-            LegacyAwsArchiveService.PromoteToCloudArchive(websiteAuditCrawl, archivePath, archiveDatabasePath);
+            LegacyAwsArchiveService.PromoteToCloudArchive(websiteAuditCrawl, archivePath, archiveDatabasePath, Path.Combine(archivePath, "Files"));
             await DeleteArchiveAsync(websiteAuditCrawl, context.CancellationToken).ConfigureAwait(false);
         }
         catch (OperationCanceledException operationCanceledException)
@@ -136,7 +136,7 @@ public sealed class LegacyAwsUnarchiveJob : AbstractLegacyAwsArchiveJob
             // Mark as failed
             try
             {
-                websiteAuditCrawl.ArchiveState = AwsArchiveState.DownloadingCrawlFailed;
+                websiteAuditCrawl.ArchiveState = AwsArchiveState.Error;
                 LegacyAwsArchiveService.UpdateWebsiteAuditCrawlState(websiteAuditCrawl);
             }
             catch (Exception updateException)

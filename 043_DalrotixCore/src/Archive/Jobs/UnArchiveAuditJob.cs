@@ -128,11 +128,11 @@ public sealed class UnArchiveAuditJob : AbstractArchiveJob
 
 			// Update state on successful download
 			websiteAuditCrawl.AwsUnArchived = true;
-			websiteAuditCrawl.ArchiveState = AwsArchiveState.UnArchived;
+			websiteAuditCrawl.ArchiveState = AwsArchiveState.Downloaded;
 			websiteAuditCrawl.AwsArchiveDateTime = null;
 			websiteAuditCrawl.CompletionPercentage = 100;
-			// The state is saved as UnArchived before the S3 delete, so a failed delete still
-			// leaves the crawl restored locally but marks it Failed through the catch below.
+			// The state is saved as Downloaded before the S3 delete, so a failed delete still
+			// leaves the crawl restored locally but marks it Error through the catch below.
 			ArchiveService.UpdateWebsiteAuditCrawlState(websiteAuditCrawl);
 
 			Logger.Information("[UnarchiveAuditJob.ProcessSingleAuditArchiveAsync] Successfully downloaded AWS Archive: {Url} {WebsiteAuditCrawlId}", websiteAuditCrawl.Url, websiteAuditCrawl.Id);
@@ -152,7 +152,7 @@ public sealed class UnArchiveAuditJob : AbstractArchiveJob
 			// Update state to reflect failure
 			try
 			{
-				websiteAuditCrawl.ArchiveState = AwsArchiveState.Failed;
+				websiteAuditCrawl.ArchiveState = AwsArchiveState.Error;
 				ArchiveService.UpdateWebsiteAuditCrawlState(websiteAuditCrawl);
 			}
 			catch (Exception updateException)

@@ -7,7 +7,7 @@ using System.Data;
 namespace Dalrotix.Core.Archive.Queries;
 
 /// <summary>
-/// Returns crawls in the Archiving state. There is no Status filter, so unfinished crawls are
+/// Returns crawls in the Download state. There is no Status filter, so unfinished crawls are
 /// included too.
 /// </summary>
 internal sealed class FetchWebsiteAuditCrawlsArchivedToDownloadQuery : IDatabaseQuery<IEnumerable<WebsiteAuditCrawl>>
@@ -18,7 +18,7 @@ internal sealed class FetchWebsiteAuditCrawlsArchivedToDownloadQuery : IDatabase
     {
         var query = new CommandDefinition(
             commandText: "SELECT * FROM WebsiteAuditCrawl WHERE ArchiveState = @ArchiveState",
-            parameters: new { ArchiveState = AwsArchiveState.Archiving },
+            parameters: new { ArchiveState = AwsArchiveState.Download },
             transaction: transaction,
             flags: CommandFlags.None);
 

@@ -7,7 +7,7 @@ using System.Data;
 namespace Dalrotix.Core.Archive.Queries;
 
 /// <summary>
-/// Returns every finished crawl in ScheduleOnlineOnly, whatever its archive date.
+/// Returns every finished crawl in ArchiveOnlineOnly, whatever its archive date.
 /// </summary>
 internal sealed class FetchWebsiteAuditCrawlsToArchiveOnlineOnlyQuery : IDatabaseQuery<IEnumerable<WebsiteAuditCrawl>>
 {
@@ -19,7 +19,7 @@ internal sealed class FetchWebsiteAuditCrawlsToArchiveOnlineOnlyQuery : IDatabas
             commandText: "SELECT * FROM WebsiteAuditCrawl WHERE Status = 10 AND ArchiveState = @ArchiveState",
             parameters: new
             {
-                ArchiveState = AwsArchiveState.ScheduleOnlineOnly,
+                ArchiveState = AwsArchiveState.ArchiveOnlineOnly,
             },
             transaction: transaction,
             flags: CommandFlags.None);

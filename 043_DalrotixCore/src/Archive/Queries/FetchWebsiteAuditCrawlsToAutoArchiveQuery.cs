@@ -7,7 +7,7 @@ using System.Data;
 namespace Dalrotix.Core.Archive.Queries;
 
 /// <summary>
-/// Returns finished crawls (status 10) waiting in ScheduleOnlineOnly whose archive date has
+/// Returns finished crawls (status 10) waiting in ArchiveOnlineOnly whose archive date has
 /// arrived, oldest archive date first.
 /// </summary>
 public sealed class FetchWebsiteAuditCrawlsToAutoArchiveQuery : IDatabaseQuery<IEnumerable<WebsiteAuditCrawl>>
@@ -20,7 +20,7 @@ public sealed class FetchWebsiteAuditCrawlsToAutoArchiveQuery : IDatabaseQuery<I
             parameters: new
             {
                 Date = DateTime.Today,
-                ArchiveState = AwsArchiveState.ScheduleOnlineOnly
+                ArchiveState = AwsArchiveState.ArchiveOnlineOnly
             },
             transaction: transaction,
             flags: CommandFlags.None);

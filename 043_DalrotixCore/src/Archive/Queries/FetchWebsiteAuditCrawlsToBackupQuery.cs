@@ -7,7 +7,7 @@ using System.Data;
 namespace Dalrotix.Core.Archive.Queries;
 
 /// <summary>
-/// Returns finished crawls waiting in ScheduleArchiving. The query runs without the given
+/// Returns finished crawls waiting in Backup. The query runs without the given
 /// transaction.
 /// </summary>
 internal sealed class FetchWebsiteAuditCrawlsToBackupQuery : IDatabaseQuery<IEnumerable<WebsiteAuditCrawl>>
@@ -18,7 +18,7 @@ internal sealed class FetchWebsiteAuditCrawlsToBackupQuery : IDatabaseQuery<IEnu
     {
         // The results are not buffered into an array, so enumerating them again repeats the
         // deserialization work on new objects.
-        var results = connection.Query<WebsiteAuditCrawl>("SELECT * FROM WebsiteAuditCrawl WHERE Status = 10 AND ArchiveState = @ArchiveState", new { ArchiveState = AwsArchiveState.ScheduleArchiving });
+        var results = connection.Query<WebsiteAuditCrawl>("SELECT * FROM WebsiteAuditCrawl WHERE Status = 10 AND ArchiveState = @ArchiveState", new { ArchiveState = AwsArchiveState.Backup });
 
         foreach (var result in results)
         {

@@ -33,22 +33,21 @@ public sealed class UpdateWebsiteAuditCrawlsToAutoArchiveCommand : DatabaseComma
         foreach (var crawl in crawls)
         {
             // Only the states listed here are rewritten, and any other state leaves the crawl
-            // untouched. Backup-side states collapse to ScheduleArchiving, and Uploading falls
-            // back to ScheduleOnlineOnly.
+            // untouched. Backup-side states collapse to Backup, and ArchivingOnlineOnly falls
+            // back to ArchiveOnlineOnly.
             switch (crawl.ArchiveState)
             {
-                case AwsArchiveState.AlreadyBackedUp:
+                case AwsArchiveState.BackingUp:
                 case AwsArchiveState.Backup:
-                case AwsArchiveState.ScheduleArchiving:
-                case AwsArchiveState.BackupFailed:
-                    crawl.ArchiveState = AwsArchiveState.ScheduleArchiving;
+                case AwsArchiveState.Error:
+                    crawl.ArchiveState = AwsArchiveState.Backup;
                     break;
-                case AwsArchiveState.Backedup:
-                    crawl.ArchiveState = AwsArchiveState.Backedup;
+                case AwsArchiveState.BackedUp:
+                    crawl.ArchiveState = AwsArchiveState.BackedUp;
                     break;
-                case AwsArchiveState.ScheduleOnlineOnly:
-                case AwsArchiveState.Uploading:
-                    crawl.ArchiveState = AwsArchiveState.ScheduleOnlineOnly;
+                case AwsArchiveState.ArchiveOnlineOnly:
+                case AwsArchiveState.ArchivingOnlineOnly:
+                    crawl.ArchiveState = AwsArchiveState.ArchiveOnlineOnly;
                     break;
                 default:
                     continue;
@@ -88,11 +87,11 @@ public sealed class UpdateWebsiteAuditCrawlsToAutoArchiveCommand : DatabaseComma
             // finished. For example, finished on 3 March with 30 days gives 2 April at midnight.
             crawl.AwsArchiveDateTime = (crawl.Finished != null ? crawl.Finished.Value.Date : crawl.Started!.Value.Date).AddDays(days);
 
-            // Once the date is today or earlier, the crawl goes straight to ScheduleOnlineOnly
+            // Once the date is today or earlier, the crawl goes straight to ArchiveOnlineOnly
             // whatever state it had.
             if (crawl.AwsArchiveDateTime <= DateTime.Today)
             {
-                crawl.ArchiveState = AwsArchiveState.ScheduleOnlineOnly;
+                crawl.ArchiveState = AwsArchiveState.ArchiveOnlineOnly;
             }
             
             toUpdate.Add(crawl);

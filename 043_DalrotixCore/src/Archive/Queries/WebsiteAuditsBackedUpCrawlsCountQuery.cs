@@ -7,7 +7,7 @@ using System.Data;
 namespace Dalrotix.Core.Archive.Queries;
 
 /// <summary>
-/// Counts one audit's finished crawls that are in the Backedup state.
+/// Counts one audit's finished crawls that are in the BackedUp state.
 /// </summary>
 internal sealed class WebsiteAuditsBackedUpCrawlsCountQuery : IDatabaseQuery<int>
 {
@@ -22,7 +22,7 @@ internal sealed class WebsiteAuditsBackedUpCrawlsCountQuery : IDatabaseQuery<int
     {
         var query = new CommandDefinition(
             commandText: "SELECT COUNT(0) FROM WebsiteAuditCrawl WHERE WebsiteAuditId = @WebsiteAuditId AND Status = 10 AND ArchiveState = @ArchiveState",
-            parameters: new { WebsiteAuditId = _websiteAuditId, ArchiveState = AwsArchiveState.Backedup },
+            parameters: new { WebsiteAuditId = _websiteAuditId, ArchiveState = AwsArchiveState.BackedUp },
             transaction: transaction,
             flags: CommandFlags.None);
 

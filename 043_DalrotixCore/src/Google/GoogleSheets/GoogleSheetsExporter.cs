@@ -702,11 +702,11 @@ namespace Dalrotix.Core.Google.GoogleSheets
 
         /// <summary>
         /// Reuses a CSV that is already on disk, checking the normal export path first and then the
-        /// crawl-comparison path. filePath is null only when this returns false.
+        /// root-folder path. filePath is null only when this returns false.
         /// </summary>
         private static bool HintExportFileExists(WebsiteAuditCrawl websiteAuditCrawl, Hint hint, out string? filePath)
         {
-            var hintFilePath = CsvExportBase.GenerateHintExportFilePath(websiteAuditCrawl, hint, isCrawlComparison: false);
+            var hintFilePath = CsvExportBase.GenerateHintExportFilePath(websiteAuditCrawl, hint, addToRootFolder: false);
 
             if (hintFilePath.IsNotNullOrEmpty() && File.Exists(hintFilePath))
             {
@@ -714,7 +714,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                 return true;
             }
 
-            hintFilePath = CsvExportBase.GenerateHintExportFilePath(websiteAuditCrawl, hint, isCrawlComparison: true);
+            hintFilePath = CsvExportBase.GenerateHintExportFilePath(websiteAuditCrawl, hint, addToRootFolder: true);
 
             if (hintFilePath.IsNotNullOrEmpty() && File.Exists(hintFilePath))
             {
