@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Google.GoogleAnalytics.Commands;
 
