@@ -245,7 +245,7 @@ public class GoogleSheetsClient : GoogleApiClient
                 if (deleteRequest.DeleteSheet.SheetId.HasValue)
                 {
                     batchUpdateDelete.Requests.Add(deleteRequest);
-                    service.Spreadsheets.BatchUpdate(batchUpdateDelete, sheetId);
+                    BatchUpdate(service, batchUpdateDelete, sheetId);
                 }
             }
         }
