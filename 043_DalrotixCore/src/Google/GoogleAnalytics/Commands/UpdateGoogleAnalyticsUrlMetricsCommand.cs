@@ -7,8 +7,8 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using Dalrotix.Data.Cqrs.Extensions;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Google.GoogleAnalytics.Commands;
 
