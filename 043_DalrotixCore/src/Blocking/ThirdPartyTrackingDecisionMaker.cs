@@ -77,7 +77,7 @@ namespace Dalrotix.Core.Blocking
         private void InitBlocking(IWebsiteAuditorConfiguration configuration)
         {
             _blockAdsAndTrackingScripts = configuration.BlockThirdPartyTrackingScripts;
-            _blockHubspot = configuration.BlockHubspot;
+            _blockHubspot = configuration.ResourceBlocking?.EnabledCategories.HasFlag(Dalrotix.Configuration.Crawler.ResourceBlockingCategory.Hubspot) == true;
 
             // Hubspot blocking is the only thing that turns on platform-domain blocking.
             if(_blockHubspot)

@@ -5,6 +5,8 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.WebsiteAuditor.Queries;
 
+using WebsiteAuditCrawlSettings = Dalrotix.WebsiteAuditor.Contracts.Configuration.WebsiteAuditCrawlSettings;
+
 namespace Dalrotix.Core.Crawler;
 
 public static class CrawlerHelper

@@ -3,8 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using PuppeteerSharp;
 using Serilog;
-using Dalrotix.Analysers.Audit.LighthouseScanner;
-using Dalrotix.Analysers.Models;
 using Dalrotix.Common;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Logging;
@@ -23,7 +21,6 @@ using Dalrotix.Core.Crawler.RateLimiting.Integration;
 using Dalrotix.Core.Crawler.Scheduling;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.ObjectPooling;
-using Dalrotix.Core.Processors.WebsiteAuditor;
 using Dalrotix.Core.Robots;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor;
@@ -31,9 +28,6 @@ using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Models;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.Core.WebsiteAuditor.Urls;
-using Dalrotix.Core.WebsiteAuditor.Web;
-using Dalrotix.Core.WebsiteAuditor.Web.ChromeCrawler;
-using Dalrotix.Data.Monitoring.Domain;
 using Dalrotix.HtmlParser.Abstractions;
 using Dalrotix.HtmlParser.QueryExtensions;
 using Dalrotix.HtmlParser.Uris;
@@ -41,7 +35,6 @@ using Dalrotix.HtmlParser.Uris.Cache;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Monitoring;
-using Dalrotix.Core.Services.LighthouseScanner;
 
 namespace Dalrotix.Core.Crawler
 {
@@ -164,7 +157,7 @@ namespace Dalrotix.Core.Crawler
             try
             {
                 var parsed = _uriCache.TryParse(UriType.Link, _crawlContext.RootUri, descriptor.Uri);
-                var entry = parsed.hasValue ? parsed.entry : null;
+                var entry = parsed.Result ? parsed.UriEntry : null;
                 RateLimitRetryPageMapper.ApplyTo(descriptor, page, entry);
 
                 if (page.Uri is null)
@@ -265,7 +258,7 @@ namespace Dalrotix.Core.Crawler
                 ? RepeatedEventLog.None
                 : RepeatedEventLog.For(_crawlContext.CrawlConfiguration);
             _schedulerRobotsDotText = crawlerProcessOptions.SchedulerRobotsDotText;
-            _startCrawlDepth = _schedulerCrawlStage.SchedulerCrawlStageMinDepth();
+            _startCrawlDepth = SchedulerCrawlStageHelper.SchedulerCrawlStageMinDepth(_schedulerCrawlStage);
             PageScheduler = crawlerProcessOptions.WebsiteAuditPageScheduler;
             PageScheduler.ResetSchedulerCrawlStage(_schedulerCrawlStage);
             _rateLimitRecovery = crawlerProcessOptions.RateLimitRecovery;
@@ -340,7 +333,7 @@ namespace Dalrotix.Core.Crawler
                                     _crawlContext.CrawlConfiguration.DoPluginsAnalysis;
 
 
-            UriParser = new UriParser(ParserConfiguration(config),
+            UriParser = new Dalrotix.Core.Uris.UriParser(ParserConfiguration(config),
                 _htmlLinkParser, _uriCache, Logger, _repeatedEvents);
         }
 
@@ -660,17 +653,17 @@ namespace Dalrotix.Core.Crawler
                 urlsPerSecond,
                 maxThreads,
                 Logger,
-                shouldStopScheduling: StopSchedulingNewUris,
+                shouldStop: StopSchedulingNewUris,
                 // Keep the worker loop alive while a gate-refused Start URI is waiting or the
                 // scheduler still has queued pages.
-                hasQueuedPages: () => _refusedStartPage is not null || PageScheduler.HasQueuedPages(),
+                hasPagesToCrawl: () => _refusedStartPage is not null || PageScheduler.HasQueuedPages(),
                 // A Start URI refused by the recovery gate is offered first, then the
                 // scheduler's next page.
                 getPageToCrawl: () =>
                     Interlocked.Exchange(ref _refusedStartPage, null) ?? PageScheduler?.GetPageToCrawl(StartCrawlDepth),
                 processPage: ProcessSingleCrawlAsync,                
-                recoveryObserver: _rateLimitObserver,
-                disposeUncheckedOut: page => ObjectPoolRegistry.PageToCrawlPool.Return(page),
+                admission: _rateLimitObserver,
+                returnPage: page => ObjectPoolRegistry.PageToCrawlPool.Return(page),
                 repeatedEvents: _repeatedEvents
             );
 
@@ -1035,7 +1028,7 @@ namespace Dalrotix.Core.Crawler
                 // attempt rather than recording a failed crawl.
                 if (wasCrawled
                     && lease is not null
-                    && _rateLimitObserver?.Observe(lease, pageToCrawl) == RateLimitAttemptResolution.PendingRetry)
+                    && _rateLimitObserver?.Observe(lease, pageToCrawl, crawledPage: null) == RateLimitAttemptResolution.PendingRetry)
                 {
                     Logger.Warning(
                         "{AttemptKind} for {Url} had no usable response; kept pending for another attempt",
@@ -1069,7 +1062,7 @@ namespace Dalrotix.Core.Crawler
                 pageToCrawl.IsRetry = false;
 
                 var isHtmlResponse = pageToCrawl.Source.IsHtmlSource();
-                var isHtmlFile = pageToCrawl.Uri.IsHtmlExtension();
+                var isHtmlFile = UriHelper.IsHtmlExtension(pageToCrawl.Uri);
                 // Treat well-known image and static-asset extensions as resources,
                 // even when the declared source is HTML.
                 var isKnownResourceUrl = pageToCrawl.Uri.HasResourceExtension();
@@ -1440,7 +1433,7 @@ namespace Dalrotix.Core.Crawler
                         if (_crawlContext.CrawlConfiguration.CrawlNoindexedUrls == false)
                         {
                             // Check HTTP header X-Robots-Tag
-                            var hasHttpNoindex = crawledPage.HttpWebResponse.HasHttpNoindex("*");
+                            var hasHttpNoindex = RobotsAnalyzer.HasHttpNoindex(crawledPage.HttpWebResponse, "*");
                             if (hasHttpNoindex == true)
                             {
                                 Logger.Debug("HTTP noindex header found for {Url}", crawledPage.Uri.AbsoluteUri);
@@ -1630,13 +1623,13 @@ namespace Dalrotix.Core.Crawler
                     }
 
                     var parsedResult = _uriCache.TryParse(UriType.Redirect, crawledPage.Uri, location);
-                    if (!parsedResult.hasValue)
+                    if (!parsedResult.Result)
                     {
                         Logger.Debug("Failed to parse redirect location {Location} from {Url}", location, crawledPage.Uri.AbsoluteUri);
                         return false;
                     }
 
-                    var entry = parsedResult.entry;
+                    var entry = parsedResult.UriEntry;
                     // External redirect targets on excluded or tracking hosts are dropped here.
                     // IsExternalHostExcluded returns false under a front-end audit, so those
                     // targets are kept.
@@ -1662,9 +1655,9 @@ namespace Dalrotix.Core.Crawler
                 else
                 {
                     var parsedResult = _uriCache.TryParse(UriType.Redirect, crawledPage.Uri, crawledPage.RedirectedToUri.AbsoluteUri);
-                    if (parsedResult.hasValue)
+                    if (parsedResult.Result)
                     {
-                        zeroPage = parsedResult.entry;
+                        zeroPage = parsedResult.UriEntry;
                     }
                     else
                     {
@@ -1830,9 +1823,9 @@ namespace Dalrotix.Core.Crawler
                     if (metaRefreshValue.IsNotNullOrEmpty())
                     {
                         var parsedResult = _uriCache.TryParse(UriType.Redirect, crawledPage.Uri, metaRefreshValue);
-                        if (parsedResult.hasValue)
+                        if (parsedResult.Result)
                         {
-                            var entry = parsedResult.entry;
+                            var entry = parsedResult.UriEntry;
                             crawledPage.RedirectedToUri = entry.Uri;
                             crawledPage.RedirectedToUrl = entry.OriginalUrl;
                             crawledPage.RedirectedToHash = entry.UriHash;
@@ -1852,9 +1845,9 @@ namespace Dalrotix.Core.Crawler
                 if (isMetaRefresh)
                 {
                     var parsedResult = _uriCache.TryParse(UriType.Redirect, crawledPage.Uri, metaRefreshUrl);
-                    if (parsedResult.hasValue)
+                    if (parsedResult.Result)
                     {
-                        var entry = parsedResult.entry;
+                        var entry = parsedResult.UriEntry;
                         crawledPage.RedirectedToUri = entry.Uri;
                         crawledPage.RedirectedToUrl = entry.OriginalUrl;
                         crawledPage.RedirectedToHash = entry.UriHash;
@@ -2096,7 +2089,7 @@ namespace Dalrotix.Core.Crawler
             {
                 // A URL without an HTML extension counts as a resource here, so an excluded HTML
                 // host only blocks HTML-extension URLs.
-                isResource = uri.IsHtmlExtension() == false;
+                isResource = UriHelper.IsHtmlExtension(uri) == false;
             }
 
             if (isResource == false && _excludedHtmlHosts.ContainsHost(uri))
@@ -2413,7 +2406,7 @@ namespace Dalrotix.Core.Crawler
                 ScheduleUris(pages, crawledPage, crawledPage.ParsedUris.DirectiveUris);
             }
 
-            if (scheduleResources && _crawlContext.CrawlConfiguration.CrawlerType == CrawlerType.Standard)
+            if (scheduleResources && _crawlContext.CrawlConfiguration.CrawlerType == CrawlerType.Bot)
             {
                 ScheduleResourceUris(pages, crawledPage, crawledPage.ParsedUris.ResourceUris);
             }
@@ -2590,23 +2583,17 @@ namespace Dalrotix.Core.Crawler
                 case UriSource.Unknown:
                 case UriSource.IframeOrAjax:
                 case UriSource.Iframe:
-                case UriSource.AnchorTag:
-                case UriSource.AreaTag:
+                case UriSource.Anchor:
                 case UriSource.Javascript:
                 case UriSource.Ajax:
                 case UriSource.Script:
-                case UriSource.FrameTag:
-                case UriSource.EmbedTag:
-                case UriSource.ObjectTag:
+                case UriSource.PluginTag:
                 case UriSource.CanonicalLinkRendered:
-                case UriSource.AlternateLinkRendered:
-                case UriSource.AlternateLinkResponse:
+                case UriSource.AlternateLink:
                 case UriSource.AMP_HTML_Link:
-                case UriSource.HttpHeaderLink:
+                case UriSource.AlternateHTTPHeader:
                 case UriSource.HreflangLink:
                 case UriSource.HreflangHTTPHeader:
-                case UriSource.BestPracticePageSource:
-                case UriSource.XMLSitemapAlternateLink:
                 case UriSource.XMLSitemapHreflang:
                 case UriSource.SeedList:
                     break;

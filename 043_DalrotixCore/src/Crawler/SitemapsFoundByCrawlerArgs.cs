@@ -1,4 +1,3 @@
-using Dalrotix.Core.Data.Models;
 using System.Collections.Generic;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps;
 

@@ -1,5 +1,4 @@
 using Dalrotix.Core.Crawler.Frontier;
-using Dalrotix.Core.WebsiteAuditor.Processing;
 
 namespace Dalrotix.Core.Processing;
 

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using Dalrotix.Core.Logging;
+using Serilog;
 
 namespace Dalrotix.Core.Processing
 {
@@ -10,7 +10,7 @@ namespace Dalrotix.Core.Processing
     {
         public abstract Task ProcessAsync();
         
-        protected AsyncProcess(string description, IAuditLogger auditLogger) : base(description, auditLogger)
+        protected AsyncProcess(string description, ILogger auditLogger) : base(description, auditLogger)
         {
         }
     }

@@ -40,6 +40,7 @@ using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Licensing;
 
 using UriParser = Dalrotix.Core.Uris.UriParser;
+using WebsiteAuditCrawlSettings = Dalrotix.Core.WebsiteAuditor.WebsiteAuditCrawlSettings;
 
 namespace Dalrotix.Core.UrlChecker
 {

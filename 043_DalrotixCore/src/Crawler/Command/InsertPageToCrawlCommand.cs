@@ -1,3 +1,4 @@
+using Dalrotix.Common.Extensions;
 using System.Data;
 using Dapper;
 using Serilog;
@@ -134,7 +135,7 @@ public sealed class InsertPageToCrawlCommand : DatabaseCommandBase
                 i++;
             }
 
-            var command = new CommandDefinition(sb.ToString(), null, transaction, commandFlags: CommandFlags.NoCache, commandType: CommandType.Text);
+            var command = new CommandDefinition(sb.ToString(), null, transaction, flags: CommandFlags.NoCache, commandType: CommandType.Text);
             connection.Execute(command);
         }
         catch (Exception e)
@@ -156,7 +157,7 @@ public sealed class InsertPageToCrawlCommand : DatabaseCommandBase
         }
         finally
         {
-            ObjectPools.Return(sb);
+            sb.Return();
         }
     }
 }

@@ -1,3 +1,4 @@
+using Dalrotix.Common.Extensions;
 using System.Data;
 using System.Text;
 using Dapper;
@@ -105,7 +106,7 @@ public sealed class FetchPagesToCrawlQuery : IDatabaseQuery<PagesToCrawl>
         }
         finally
         {
-            ObjectPools.Return(sb);
+            sb.Return();
         }
 
         // This runs after the pooled builder is returned, because it does not need the SQL text.

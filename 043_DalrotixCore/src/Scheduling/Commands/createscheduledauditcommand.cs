@@ -22,10 +22,10 @@ namespace Dalrotix.Core.Scheduling.Commands
             _scheduledAudit = scheduledAudit;
         }
 
-        public void Execute(IDbConnection connection)
+        public void Execute(IDbConnection connection, IDbTransaction? transaction)
         {
             var sql = SqlBuilder.Insert<ScheduledAudit>();
-            connection.Execute(sql, _scheduledAudit);
+            connection.Execute(sql, _scheduledAudit, transaction);
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using Dalrotix.Common.Extensions;
 using Microsoft.Data.Sqlite;
 using Dalrotix.Common.Utilities;
 using Dalrotix.Data.Cqrs.Commands;
@@ -47,7 +48,7 @@ namespace Dalrotix.Core.Crawler.PageScheduler.Commands
             finally
             {
                 // Returned in finally so the pooled builder goes back even if the SQL fails.
-                ObjectPools.Return(sql);
+                sql.Return();
             }
         }
 

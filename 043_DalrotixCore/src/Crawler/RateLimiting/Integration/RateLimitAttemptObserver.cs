@@ -107,7 +107,7 @@ public sealed class RateLimitAttemptObserver : ICrawlAdmissionGate
 
         // Initial attempts have no journal row yet; one is written only when an outcome is
         // classified as retryable.
-        if (kind == RateLimitAttemptKind.Initial)
+        if (kind == RateLimitAttemptKind.Ordinary)
         {
             BeginScope(lease);
             return true;
@@ -190,7 +190,7 @@ public sealed class RateLimitAttemptObserver : ICrawlAdmissionGate
 
         // Initial attempts: no journal write to undo. Releasing is enough.
         // Retry/probe with no outcome: return the record to pending so it stays serviceable.
-        if (lease.Kind == RateLimitAttemptKind.Initial || _host.IsFaulted)
+        if (lease.Kind == RateLimitAttemptKind.Ordinary || _host.IsFaulted)
         {
             _host.Coordinator.Release(lease);
             return;
@@ -346,7 +346,7 @@ public sealed class RateLimitAttemptObserver : ICrawlAdmissionGate
         var report = _host.Coordinator.ReportOutcome(lease, outcome);
         // Null for transport failures, cancellation and abandonment, since those outcomes carry no
         // HTTP status.
-        var statusCode = outcome.Kind == RateLimitOutcomeKind.Http ? outcome.StatusCode : (int?)null;
+        var statusCode = outcome.Kind == RateLimitAttemptOutcomeKind.Http ? outcome.StatusCode : (int?)null;
 
         switch (report.Disposition)
         {
@@ -377,7 +377,7 @@ public sealed class RateLimitAttemptObserver : ICrawlAdmissionGate
             case RateLimitOutcomeDisposition.Cancelled:
                 // The caller owns the queue's failed-page handling for the initial attempt; retry/probe
                 // cancellation returns the record to pending so it can be serviced later.
-                if (lease.Kind != RateLimitAttemptKind.Initial)
+                if (lease.Kind != RateLimitAttemptKind.Ordinary)
                 {
                     PersistPending(lease, page, report, "cancelled", WaitingAfterTransportFailure, 429);
                     LogAttempt("retry/probe cancelled; kept pending", lease, report, statusCode);
@@ -388,7 +388,7 @@ public sealed class RateLimitAttemptObserver : ICrawlAdmissionGate
             case RateLimitOutcomeDisposition.ProcessNormally:
                 // Non-429 result stays normal. A retry/probe must also close its journal record; the final
                 // HTTP status still drives analyzer processing/persistence.
-                if (lease.Kind != RateLimitAttemptKind.Initial)
+                if (lease.Kind != RateLimitAttemptKind.Ordinary)
                 {
                     StageResult(lease, $"HTTP {outcome.StatusCode}");
                     LogAttempt("retry/probe resolved with a non-429 response; result staged for commit", lease, report, statusCode);
@@ -449,7 +449,7 @@ public sealed class RateLimitAttemptObserver : ICrawlAdmissionGate
                     descriptor.Uri,
                     RateLimitAttemptWorkState.NotRetried,
                     descriptor.AttemptCount,
-                    RateLimitAttemptKind.Initial,
+                    RateLimitAttemptKind.Ordinary,
                     descriptor.Internal429Count > 0 ? 429 : null,
                     descriptor.Depth,
                     ParseSource(descriptor.Source),
@@ -485,7 +485,7 @@ public sealed class RateLimitAttemptObserver : ICrawlAdmissionGate
                     descriptor.Uri,
                     RateLimitAttemptWorkState.Waiting,
                     descriptor.AttemptCount,
-                    RateLimitAttemptKind.Initial,
+                    RateLimitAttemptKind.Ordinary,
                     descriptor.Internal429Count > 0 ? 429 : null,
                     descriptor.Depth,
                     ParseSource(descriptor.Source),

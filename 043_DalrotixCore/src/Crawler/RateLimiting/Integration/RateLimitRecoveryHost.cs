@@ -257,7 +257,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 			try
 			{
 				Journal.VerifySchema();
-				var checkpoint = Journal.LoadCheckpointAsync().GetAwaiter().GetResult();
+				var checkpoint = Journal.LoadCheckpointAsync(CancellationToken.None).GetAwaiter().GetResult();
 				// A manual resume holds either when the caller reports a previously paused status
 				// or when the stored checkpoint is in the Paused state. The state name is compared
 				// ordinally with the enum's string form.
@@ -415,7 +415,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 
 		/// <summary>§11 crawl stage for a queued depth (the scheduler labels requests once, at accept).</summary>
 		public static SchedulerCrawlStage StageForDepth(int crawlDepth) =>
-			crawlDepth.GetCrawlerPageSchedulerTypeByCrawlDepth();
+			SchedulerCrawlStageExtensions.GetCrawlerPageSchedulerTypeByCrawlDepth(crawlDepth);
 
 		// ----- per-attempt attachment (called by the pipeline / scheduler frames) -----
 
@@ -730,9 +730,9 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 			Post(new RateLimitLifecycleRequest(
 				RateLimitLifecycleAction.Pause,
 				ReasonCode: "JournalFault",
-				AuditStatusMessage:
+				Message:
 					"Audit paused — rate limit retry journal error (" + operation + "). Pending URLs have been preserved; resume the audit to continue.",
-				NowUtc: _time.GetUtcNow()));
+				RequestedUtc: _time.GetUtcNow()));
 			Coordinator.NotifyLifecycleAction(RateLimitLifecycleAction.Pause);
 		}
 
@@ -766,7 +766,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 			{
 				// The checkpoint is saved before subscribers hear about the transition. A failed
 				// save still lets the transition be logged and forwarded.
-				Journal.SaveCheckpointAsync(transition.Checkpoint).GetAwaiter().GetResult();
+				Journal.SaveCheckpointAsync(transition.Checkpoint, CancellationToken.None).GetAwaiter().GetResult();
 			}
 			catch (RateLimitJournalException ex)
 			{
@@ -799,8 +799,8 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 			if (_disposed)
 				return;
 
-			// Every exhaustion action other than FinishCrawling maps to Pause.
-			var action = request.Action == RateLimitExhaustionAction.FinishCrawling
+			// Every exhaustion action other than Finish maps to Pause.
+			var action = request.Action == RateLimitExhaustionAction.Finish
 				? RateLimitLifecycleAction.Finish
 				: RateLimitLifecycleAction.Pause;
 			var message = action == RateLimitLifecycleAction.Finish

@@ -28,7 +28,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
             ArgumentNullException.ThrowIfNull(lease);
             ArgumentNullException.ThrowIfNull(report);
 
-            // FirstObservedUtc falls back to 0 when the report has none, so a restored descriptor
+            // FirstObservedUtc falls back to default when the report has none (the store then writes the save time), so a restored descriptor
             // never carries a null first-seen time.
             return new RateLimitRetryDescriptor
             {
@@ -46,7 +46,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
                 TransportFailureCount = report.TransportFailureCount,
                 LastResponseSummary = lastResponseSummary,
                 NotBeforeUtc = report.NotBeforeUtc,
-                FirstObservedUtc = report.FirstObservedUtc ?? 0
+                FirstObservedUtc = report.FirstObservedUtc ?? default
             };
         }
 
@@ -105,7 +105,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
             // Source and ParentUri use string fields on the persisted descriptor.
             page.Source = Enum.TryParse<Dalrotix.Core.Uris.UriSource>(descriptor.Source, ignoreCase: true, out var src)
                 ? src
-                : Dalrotix.Core.Uris.UriSource.Other;
+                : Dalrotix.Core.Uris.UriSource.Unknown;
             page.ParentUrl = descriptor.ParentUri;
             page.ParentUri = string.IsNullOrEmpty(descriptor.ParentUri) ? null : Dalrotix.Common.Uris.UriHelper.TryCreate(descriptor.ParentUri);
             // Retry counters are zeroed and IsRetry set, so the restored page starts a fresh retry
