@@ -63,7 +63,7 @@ namespace Dalrotix.Core.Crawler
             using var cache = new PageSchedulerQueueSqliteCache(options.DataDirectory, null);
             // The remaining count comes from the same depth range as the count query, so the
             // figures cover the same stage.
-            var (minDepth, maxDepthFinal) = maxDepth.MinAnMaxDepthRange();
+            var (minDepth, maxDepthFinal) = SchedulerCrawlStageHelper.MinAnMaxDepthRange(maxDepth);
             // This writes to the counts object after Init has already consumed it. The log only
             // shows the new value if Init keeps a reference to that object.
             crawlCounts.Remaining = cache.GetRemainingCount(minDepth, maxDepthFinal);
@@ -95,7 +95,7 @@ namespace Dalrotix.Core.Crawler
             // needs the container to be built before any log is created.
             var connectionStringBuilder = StaticServiceProvider.ServiceCollection
                 .GetRequiredService<IConnectionStringBuilder>();
-            using var conn = connectionStringBuilder.ReadOnly(path).OpenReadConnection(logger);
+            using var conn = SqliteDatabaseHelper.OpenReadConnection(connectionStringBuilder.ReadOnly(path), logger);
 
             var toCrawlCounts = conn.RunQuery(new GetPageToCrawlCountsQuery(), logger);
             // In this path the pending pages are reported as Scheduled, whereas the cloud path

@@ -616,7 +616,7 @@ namespace Dalrotix.Core.Crawler
             try
             {
                 // Failures on close are logged, not thrown, so shutdown continues.
-                _httpClientRequestBuilder?.Close();
+                _httpClientRequestBuilder?.Dispose();
             }
             catch (Exception ex)
             {

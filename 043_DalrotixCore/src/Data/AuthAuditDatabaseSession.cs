@@ -1,4 +1,5 @@
 using Dapper;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Data.Sqlite;
 using Dalrotix.Common.IO;
 using Dalrotix.Core.IO;
@@ -181,7 +182,7 @@ public static class AuthAuditDatabaseSessionFactory
     /// </summary>
     public static AuthAuditDatabaseSession CreateSession()
     {
-        var provider = StaticServiceProvider.ServiceCollection;
+        var provider = StaticServiceProvider.ServiceCollection.Provider;
         var dataDirectories = provider.GetRequiredService<IDataDirectories>();
 
         return new AuthAuditDatabaseSession(

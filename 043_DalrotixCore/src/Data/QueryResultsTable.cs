@@ -1,3 +1,4 @@
+using Dalrotix.Common.Extensions.Collections;
 using System.Net;
 using System.Text;
 using Dalrotix.Common.Extensions;

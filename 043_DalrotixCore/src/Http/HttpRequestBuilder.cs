@@ -1,3 +1,4 @@
+using Dalrotix.Common.Extensions.Collections;
 using System;
 using System.Collections.Generic;
 using System.Net;

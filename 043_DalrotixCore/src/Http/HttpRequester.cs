@@ -1,3 +1,4 @@
+using Dalrotix.Common.Extensions.Collections;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -515,7 +516,7 @@ namespace Dalrotix.Core.Http
             if (response == null)
                 return;
 
-            this.StatusCode = response.StatusCode;
+            this.StatusCode = (HttpStatusCode)response.StatusCode;
             this.StatusDescription = response.StatusDescription;
             this.ContentType = response.ContentType;
             this.ContentLength = response.ContentLength;

@@ -28,7 +28,7 @@ namespace Dalrotix.Core.Http
                 proxy.Credentials = new NetworkCredential(_config.ProxyUsername, _config.ProxyPassword);
             }
 
-            var handler = new WebRequestHandler
+            var handler = new HttpClientHandler
             {
                 UseProxy = true,
                 Proxy = proxy,

@@ -113,8 +113,7 @@ namespace Dalrotix.Core.Processing
                     Logger,
                     WebsiteAuditCrawl.Uuid,
                     context: operationContext,
-                    terminalWhenSucceeded: true,
-                    crawlId: WebsiteAuditCrawl.Id);
+                    websiteAuditCrawlId: WebsiteAuditCrawl.Id);
 
                 _desktopOperation = operation;
                 operation?.Progress(WebsiteAuditCrawl.NumberOfAuditedUrls, WebsiteAuditCrawl.NumberOfQueuedUrls);
@@ -884,8 +883,7 @@ namespace Dalrotix.Core.Processing
                 Logger,
                 WebsiteAuditCrawl.Uuid,
                 process.GetType().Name,
-                terminalWhenSucceeded: false,
-                crawlId: WebsiteAuditCrawl.Id);
+                websiteAuditCrawlId: WebsiteAuditCrawl.Id);
 
             try
             {

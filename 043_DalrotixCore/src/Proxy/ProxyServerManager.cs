@@ -93,7 +93,7 @@ namespace Dalrotix.Core.Proxy
                         _proxyServer = null;
                     }
 
-                    return new ProxyValidationResult(true);
+                    return new ProxyValidationResult(true, null);
                 }
 
                 // validate the proxy address
@@ -133,7 +133,7 @@ namespace Dalrotix.Core.Proxy
                     await _proxyServer.StartAsync(opts, ct).ConfigureAwait(false);
                 }
 
-                return new ProxyValidationResult(true);
+                return new ProxyValidationResult(true, null);
             }
             finally
             {

@@ -356,7 +356,7 @@ public sealed class RobotsAnalyzer
 
             // The rendered-versus-response comparison only runs for the HTTP crawler type, where
             // the raw and rendered documents are produced separately.
-            if (configuration.CrawlerType == CrawlerType.Http)
+            if (configuration.CrawlerType == CrawlerType.Bot)
             {
                 var metaRobotsNodesRendered = renderedDom.QuerySelectorAll("head meta[name='robots' i]");
                 var metaBotNodesRendered = renderedDom.QuerySelectorAll($"head meta[name='{botUserAgentToCheck}' i]");
@@ -570,7 +570,7 @@ public sealed class RobotsAnalyzer
                         results.ResponseCanonicalUrl = parsedUris.ResponseCanonicalUris[0].UriEntry.OriginalUrl;
                     }
 
-                    if (configuration.CrawlerType == CrawlerType.Http)
+                    if (configuration.CrawlerType == CrawlerType.Bot)
                     {
                         // The switch leaves any earlier status when none of its cases match.
                         // Modified is set further down, when both sides have a canonical whose
@@ -1119,7 +1119,7 @@ public sealed class RobotsAnalyzer
 
         // Render statuses only exist for the HTTP crawler type, so other crawlers leave these
         // fields untouched.
-        if (configuration.CrawlerType == CrawlerType.Http)
+        if (configuration.CrawlerType == CrawlerType.Bot)
         {
             if (configuration.InternationalAnalysis)
             {

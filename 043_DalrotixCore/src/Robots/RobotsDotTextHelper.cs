@@ -10,14 +10,14 @@ namespace Dalrotix.Core.Robots
         /// configured rule is to ignore it.
         /// </summary>
         public static bool ShouldCheckRobotsTxt(IWebsiteAuditorConfiguration configuration, UriSource uriSource)
-            => !(uriSource == UriSource.HomePage && configuration.IsStagingSite)
+            => !(uriSource == UriSource.Root && configuration.IsStagingSite)
                 && configuration.RobotsTxtRule != RobotsTxtRule.Ignore;
 
         /// <summary>Disallowed URIs are saved when configured, or when the robots.txt rule is
-        /// HttpStatus - except for the home page of a staging-site crawl.</summary>
+        /// IgnoreAndReport - except for the home page of a staging-site crawl.</summary>
         public static bool ShouldSaveDisallowedUris(IWebsiteAuditorConfiguration configuration, UriSource uriSource)
             => configuration.SaveDisallowedUrls
-               || (!(uriSource == UriSource.HomePage && configuration.IsStagingSite)
-                   && configuration.RobotsTxtRule == RobotsTxtRule.HttpStatus);
+               || (!(uriSource == UriSource.Root && configuration.IsStagingSite)
+                   && configuration.RobotsTxtRule == RobotsTxtRule.IgnoreAndReport);
     }
 }

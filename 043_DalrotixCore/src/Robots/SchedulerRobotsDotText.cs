@@ -9,6 +9,8 @@ using Dalrotix.Common.Logging;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 
+using RobotsTxt = Dalrotix.Core.WebsiteAuditor.Indexability.RobotsTxt;
+
 namespace Dalrotix.Core.Robots;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using Dalrotix.Core.Uris;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.IO;

@@ -31,7 +31,7 @@ public sealed class SecondaryInclusionDecisionMaker
             return false;
         }
 
-        long parentUriHash = UriHelper.UriHash(parentUri, quickHash: false);
+        long parentUriHash = UriHelper.UriHash(parentUri);
 
         // The parent must match the primary rules and the child must match the secondary ones;
         // both are needed.

@@ -91,7 +91,7 @@ public sealed class UriPathDirectiveLookup
     public bool IsPathMatch(string url)
     {
         var uri = new Uri(url);
-        return IsPathMatch(uri, UriHelper.UriHash(uri, quickHash: false));
+        return IsPathMatch(uri, UriHelper.UriHash(uri));
     }
 
     public bool IsPathMatch(Uri uri, long uriHash = 0L)
@@ -103,7 +103,7 @@ public sealed class UriPathDirectiveLookup
 
         if (uriHash == 0L)
         {
-            uriHash = UriHelper.UriHash(uri, quickHash: false);
+            uriHash = UriHelper.UriHash(uri);
         }
 
         // The hash stays the cache key, so a URI that still hashes to zero is reported as not

@@ -12,6 +12,8 @@ namespace Dalrotix.Core.Networking.ProxyCheck
         OK,
         Warning,
         Denied,
-        Error
+        Error,
+        // Not checked yet: the default of a new ProxyCheckResult.
+        Unknown
     }
 }
