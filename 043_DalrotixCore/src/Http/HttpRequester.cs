@@ -17,6 +17,7 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Cookie = System.Net.Cookie;
+using HttpResponse = Rebex.Net.HttpResponse;
 
 namespace Dalrotix.Core.Http
 {

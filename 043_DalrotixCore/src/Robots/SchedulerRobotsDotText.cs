@@ -9,8 +9,6 @@ using Dalrotix.Common.Logging;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 
-using RobotsTxt = Dalrotix.Core.WebsiteAuditor.Indexability.RobotsTxt;
-
 namespace Dalrotix.Core.Robots;
 
 /// <summary>
@@ -255,14 +253,14 @@ public class SchedulerRobotsDotText : IDisposable
         // instead of duplicating them. The delete still runs when no row is inserted afterwards.
         processDatabaseSession.ExecuteCommand(new DeleteRobotsTxtCommand());
 
-        var robotsTxts = new List<RobotsTxt>();
+        var robotsTxts = new List<Dalrotix.Core.WebsiteAuditor.Indexability.RobotsTxt>();
         foreach (var host in SubdomainRobots.Keys)
         {
             // TryGetValue is checked again because a key from the snapshot can be gone by the time
             // of the lookup.
             if (SubdomainRobots.TryGetValue(host, out var robotsDotText) && robotsDotText != null)
             {
-                var robotsTxt = new RobotsTxt { Host = host, WebsiteAuditCrawlId = websiteAuditCrawlId };
+                var robotsTxt = new Dalrotix.Core.WebsiteAuditor.Indexability.RobotsTxt { Host = host, WebsiteAuditCrawlId = websiteAuditCrawlId };
                 robotsTxt.Text = robotsDotText.Content;
                 robotsTxts.Add(robotsTxt);
             }
