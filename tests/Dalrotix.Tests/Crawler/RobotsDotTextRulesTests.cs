@@ -1,0 +1,30 @@
+using Dalrotix.Core.Robots;
+using Dalrotix.Core.Uris;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.WebsiteAuditor.Licensing;
+using Xunit;
+
+namespace Dalrotix.Tests.Crawler;
+
+public class RobotsDotTextRulesTests
+{
+    // robots.txt is checked unless the rule is Ignore or the URL is the start page of a staging-site crawl;
+    // disallowed URLs are saved when asked for, or when the rule is IgnoreAndReport (again not for a staging start page).
+    [Theory]
+    [InlineData(RobotsTxtRule.Respect, false, false, "Anchor", true, false)]
+    [InlineData(RobotsTxtRule.Ignore, false, false, "Anchor", false, false)]
+    [InlineData(RobotsTxtRule.Respect, true, false, "Root", false, false)]
+    [InlineData(RobotsTxtRule.Respect, true, false, "Anchor", true, false)]
+    [InlineData(RobotsTxtRule.IgnoreAndReport, false, false, "Anchor", true, true)]
+    [InlineData(RobotsTxtRule.IgnoreAndReport, true, false, "Root", false, false)]
+    [InlineData(RobotsTxtRule.Respect, true, true, "Root", false, true)]
+    public void CheckAndSaveFollowTheRobotsRule(RobotsTxtRule rule, bool staging, bool saveDisallowed, string source,
+        bool check, bool save)
+    {
+        var config = new WebsiteAuditorConfiguration { RobotsTxtRule = rule, IsStagingSite = staging, SaveDisallowedUrls = saveDisallowed };
+        var uriSource = Enum.Parse<UriSource>(source);
+
+        Assert.Equal(check, RobotsDotTextHelper.ShouldCheckRobotsTxt(config, uriSource));
+        Assert.Equal(save, RobotsDotTextHelper.ShouldSaveDisallowedUris(config, uriSource));
+    }
+}
