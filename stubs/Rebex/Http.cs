@@ -1,6 +1,7 @@
 // Stand-in for the HTTPS request part of the paid Rebex library (Rebex.Net: HttpRequestCreator, HttpRequest,
 // HttpResponse, Proxy and the certificate-validation event), which the SSL/TLS check uses to see the server's
-// certificate chain. Only the members the project calls; the work is handed on to .NET's HttpClientHandler.
+// certificate chain, and whose response HttpRequestHttpWebResponseWrapper reads. Only the members the project
+// calls; the work is handed on to .NET's HttpClientHandler.
 using System.Net;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
@@ -161,6 +162,29 @@ namespace Rebex.Net
         {
             _client = client;
             _response = response;
+        }
+
+        public int StatusCode => (int)_response.StatusCode;
+        public string StatusDescription => _response.ReasonPhrase;
+        public string CharacterSet => _response.Content.Headers.ContentType?.CharSet;
+        public string ContentEncoding => string.Join(", ", _response.Content.Headers.ContentEncoding);
+        public string Method => _response.RequestMessage?.Method.Method;
+        public Version ProtocolVersion => _response.Version;
+        public string Server => _response.Headers.Server.ToString();
+        public override string ContentType => _response.Content.Headers.ContentType?.ToString();
+        public override long ContentLength => _response.Content.Headers.ContentLength ?? -1;
+        public override Uri ResponseUri => _response.RequestMessage?.RequestUri;
+
+        /// <summary>The response and content headers, one entry per name with its values joined.</summary>
+        public override WebHeaderCollection Headers
+        {
+            get
+            {
+                var headers = new WebHeaderCollection();
+                foreach (var header in _response.Headers.Concat(_response.Content.Headers))
+                    headers.Add(header.Key, string.Join(", ", header.Value));
+                return headers;
+            }
         }
 
         public override void Close()
