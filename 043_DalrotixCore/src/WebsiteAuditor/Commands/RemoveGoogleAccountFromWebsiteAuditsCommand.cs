@@ -27,11 +27,11 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
             _googleAccountId = googleAccountId;
         }
 
-        public void Execute(IDbConnection connection)
+        public void Execute(IDbConnection connection, IDbTransaction? transaction)
         {
             // Selection uses the dedicated account id columns rather than the settings JSON, so a
             // crawl is found only when one of those columns holds the id.
-            var audits = connection.Query<WebsiteAuditCrawl>("SELECT * FROM WebsiteAuditCrawl WHERE GoogleAnalyticsAccountId = @Id OR GoogleSearchConsoleAccountId = @Id", new { Id = _googleAccountId }).ToList();
+            var audits = connection.Query<WebsiteAuditCrawl>("SELECT * FROM WebsiteAuditCrawl WHERE GoogleAnalyticsAccountId = @Id OR GoogleSearchConsoleAccountId = @Id", new { Id = _googleAccountId }, transaction).ToList();
             
             var updatedAudits = new List<long>();
 
@@ -87,14 +87,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
                 if (crawl.SerializedPreAuditResults.IsNullOrEmpty()) excludeColumns.Add(nameof(crawl.SerializedPreAuditResults));
 
                 string sql = SqlBuilder.Update<WebsiteAuditCrawl>(excludeColumns);
-                connection.Execute(sql, crawl);
+                connection.Execute(sql, crawl, transaction);
             }
 
             
             // handle the actual WebsiteAudit
             foreach (var websiteAuditId in updatedAudits)
             {
-                var audit = connection.Query<WebsiteAudit>("SELECT * FROM WebsiteAudit WHERE Id = @Id LIMIT 1", new { Id = websiteAuditId }).FirstOrDefault();
+                var audit = connection.Query<WebsiteAudit>("SELECT * FROM WebsiteAudit WHERE Id = @Id LIMIT 1", new { Id = websiteAuditId }, transaction).FirstOrDefault();
                 if (audit != null)
                 {
                     // Fill loads Settings from the row before the ids are compared.
@@ -115,7 +115,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
                     audit.SerializedSettings = JsonConvert.SerializeObject(audit.Settings);
 
                     var sql = SqlBuilder.Update<WebsiteAudit>();
-                    connection.Execute(sql, audit);
+                    connection.Execute(sql, audit, transaction);
                 }
             }
 

@@ -27,13 +27,13 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
             _googleAccountId = googleAccountId;
         }
 
-        public void Execute(IDbConnection connection)
+        public void Execute(IDbConnection connection, IDbTransaction? transaction)
         {
             // Matches the account id as it appears in the serialized settings JSON; a crawl
             // serialized with other fields inside GoogleSheetsSettings or different spacing will
             // not match.
             var likeOptions = $"%\"GoogleSheetsSettings\":{{\"GoogleAccountId\":{_googleAccountId}}}%";
-            var audits = connection.Query<WebsiteAuditCrawl>("select * from WebsiteAuditCrawl where SerializedSettings like @Id", new { Id = likeOptions }).ToList();
+            var audits = connection.Query<WebsiteAuditCrawl>("select * from WebsiteAuditCrawl where SerializedSettings like @Id", new { Id = likeOptions }, transaction).ToList();
             var updatedAudits = new List<long>();
 
             // handle the WebsiteAuditCrawl
@@ -70,7 +70,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
                 if (crawl.SerializedPreAuditResults.IsNullOrEmpty()) excludeColumns.Add(nameof(crawl.SerializedPreAuditResults));
 
                 string sql = SqlBuilder.Update<WebsiteAuditCrawl>(excludeColumns);
-                connection.Execute(sql, crawl);
+                connection.Execute(sql, crawl, transaction);
             }
 
             // handle the actual WebsiteAudit
@@ -78,7 +78,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
             {
                 // Only audits that own a matched crawl are touched; an audit whose own settings
                 // reference the account but has no matching crawl is not updated.
-                var audit = connection.Query<WebsiteAudit>("SELECT * FROM WebsiteAudit WHERE Id = @Id LIMIT 1", new { Id = websiteAuditId }).FirstOrDefault();
+                var audit = connection.Query<WebsiteAudit>("SELECT * FROM WebsiteAudit WHERE Id = @Id LIMIT 1", new { Id = websiteAuditId }, transaction).FirstOrDefault();
                 if (audit != null)
                 {
                     // Fill populates Settings from the stored row before the account id is
@@ -91,7 +91,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
                     audit.SerializedSettings = JsonConvert.SerializeObject(audit.Settings);
 
                     var sql = SqlBuilder.Update<WebsiteAudit>();
-                    connection.Execute(sql, audit);
+                    connection.Execute(sql, audit, transaction);
                 }
             }
         }

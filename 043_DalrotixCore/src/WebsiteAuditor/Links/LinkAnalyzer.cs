@@ -1,4 +1,9 @@
 using System.Runtime.CompilerServices;
+using Serilog;
+using Dalrotix.Common.Logging;
+using Dalrotix.Core.Crawler;
+using Dalrotix.Core.WebsiteAuditor.Urls;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links;
 

@@ -1,3 +1,5 @@
+using Dalrotix.Core.Content;
+
 namespace Dalrotix.Core.WebsiteAuditor.Links;
 
 public sealed class OutgoingLink : IncomingLink

@@ -26,6 +26,7 @@ using Dalrotix.Core.Lighthouse;
 using Dalrotix.Core.Lighthouse.Insights;
 using Dalrotix.Core.Lighthouse.Scoring;
 using Dalrotix.Core.Robots;
+using SchedulerRobotsDotText = Dalrotix.Core.Robots.SchedulerRobotsDotText;
 using Dalrotix.Core.Security;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.Wappalyzer;

@@ -26,7 +26,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Commands
             
         }
 
-        public override void Execute(IDbConnection writeConnection, IDbConnection readConnection)
+        public override void Execute(Dalrotix.WebsiteAuditor.Abstractions.Data.IDatabaseSession databaseSession)
         {
             var totalUrls = 0;
             var startId = 0;
@@ -37,14 +37,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Commands
             List<double> internalFollowInlinkCounts = null;
 
             // Reads the row count, id range and sorted distinct inlink counts in one round trip.
-            ReadWithoutTransaction(readConnection, () => 
+            Query(databaseSession, (readConnection, transaction) => 
                 {
                     var query = "SELECT COUNT(0) FROM UrlResource WHERE UrlType = 0 AND InternalFollowInlinkCount > 0;";
                     query += "SELECT MAX(Id) FROM UrlResource WHERE UrlType = 0 AND InternalFollowInlinkCount > 0;";
                     query += "SELECT MIN(Id) FROM UrlResource WHERE UrlType = 0 AND InternalFollowInlinkCount > 0;";
                     query += "SELECT DISTINCT InternalFollowInlinkCount FROM UrlResource WHERE UrlType = 0 AND InternalFollowInlinkCount > 0 ORDER BY InternalFollowInlinkCount;";
 
-                    using (var q = readConnection.QueryMultiple(query))
+                    using (var q = readConnection.QueryMultiple(query, transaction: transaction))
                     {
                         totalUrls = q.ReadFirstOrDefault<int>();
 
@@ -96,7 +96,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Commands
                 var startIdClause = startId;
                 var endIdClause = endId;
 
-                var urls = Query<UrlResource>(readConnection, $"SELECT Id, InternalFollowInlinkCount FROM UrlResource WHERE Id >= {startIdClause} AND Id < {endIdClause} AND UrlType = 0 AND InternalFollowInlinkCount > 0").ToList();
+                var urls = Query<UrlResource>(databaseSession, $"SELECT Id, InternalFollowInlinkCount FROM UrlResource WHERE Id >= {startIdClause} AND Id < {endIdClause} AND UrlType = 0 AND InternalFollowInlinkCount > 0").ToList();
 
                 startId = endId;
                 endId = startId + batchSize;
@@ -146,7 +146,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Commands
 
                 }
 
-                Execute(writeConnection,
+                Execute(databaseSession,
                     "UPDATE UrlResource SET InternalFollowedInlinkPercentile = @InternalFollowedInlinkPercentile WHERE Id = @Id", urlsToUpdate);
 
                 urlsToUpdate?.Clear();
@@ -157,7 +157,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Commands
             SendMessage("Completed analysing internal link percentiles", currentProgress, totalUrls);
         }
         
-        public override void Validate()
+        public void Validate()
         {
             
         }

@@ -20,12 +20,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Commands
         /// Resolves each link's target and parent page ids and the target's crawl status by URL
         /// hash; links whose hash matches no page get null for that column.
         /// </summary>
-        public override void Execute(IDbConnection writeConnection, IDbConnection readConnection)
+        public override void Execute(Dalrotix.WebsiteAuditor.Abstractions.Data.IDatabaseSession databaseSession)
         {
             SendMessage("Updating link counts", 1, 5);
             // Runs over the whole Link table in one statement, so every row is rewritten each time
             // this command runs.
-            Execute(writeConnection, @"UPDATE Link SET 
+            Execute(databaseSession, @"UPDATE Link SET 
                 UrlId = (SELECT Id FROM UrlResource WHERE UrlHash = Link.HrefHash LIMIT 1), 
                 ParentUrlId = (SELECT Id FROM UrlResource WHERE UrlHash = Link.ParentUrlHash LIMIT 1),
                 CrawlStatus = (SELECT CrawlStatus FROM UrlResource WHERE UrlHash = Link.HrefHash LIMIT 1)");

@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using Dapper;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Query
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using Dapper;
 using Dalrotix.Core.Content;
 using Dalrotix.Core.Data;
+using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Query
