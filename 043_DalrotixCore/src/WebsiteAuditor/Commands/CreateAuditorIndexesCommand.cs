@@ -452,7 +452,7 @@ public sealed class CreateAuditorIndexesCommand : ProcessDatabaseCommand
         }
 
         // Wappalyzer indexing
-        if (CrawlerType.Dalrotix == _websiteAuditCrawl.Settings.CrawlerType)
+        if (CrawlerType.Browser == _websiteAuditCrawl.Settings.CrawlerType)
         {
             AddIndex("CREATE INDEX IF NOT EXISTS index_UrlWappalyzerApplication_UrlHash on UrlWappalyzerApplication (UrlHash)");
             AddIndex("CREATE INDEX IF NOT EXISTS index_UrlWappalyzerApplication_ApplicationNameHash on UrlWappalyzerApplication (ApplicationNameHash)");

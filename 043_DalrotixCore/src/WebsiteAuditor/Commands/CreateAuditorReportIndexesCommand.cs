@@ -196,9 +196,9 @@ public sealed class CreateAuditorReportIndexesCommand : ProcessDatabaseCommand
         
         // For RenderedRobots checks
 
-        if (_websiteAuditCrawl.Settings.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.HybridCrawler)
+        if (_websiteAuditCrawl.Settings.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.Browser)
         {
-            // Render status columns matter only to the hybrid crawler, so other crawler types skip
+            // Render status columns matter only to the browser crawler, so other crawler types skip
             // these indexes.
             AddIndex("CREATE INDEX IF NOT EXISTS index_UrlResource_CanonicalRenderStatus on UrlResource (UrlType, ContentType, CanonicalRenderStatus) WHERE UrlType = 0 AND ContentType = 1 AND CrawlStatus = 1");
             AddIndex("CREATE INDEX IF NOT EXISTS index_UrlResource_HreflangRenderStatus on UrlResource (UrlType, ContentType, HreflangRenderStatus) WHERE UrlType = 0 AND ContentType = 1 AND CrawlStatus = 1");
@@ -245,7 +245,7 @@ public sealed class CreateAuditorReportIndexesCommand : ProcessDatabaseCommand
         var elapsedMinutes = elapsed.TotalMinutes;
 
         // Log for long indexes, at least for resource pressure debug mode
-        if (_websiteAuditCrawl.CacheType != Cache.CacheType.Memory && elapsedMinutes > 1800d)
+        if (_websiteAuditCrawl.CacheType != Dalrotix.Core.Crawler.PageScheduler.PageSchedulerCacheType.InMemory && elapsedMinutes > 1800d)
         {
             _logger.Information(
                 "Finished index {IndexCount} for {WebsiteAuditId}/{WebsiteAuditCrawlId} in {ElapsedMs}ms",

@@ -97,8 +97,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
                 var audit = connection.Query<WebsiteAudit>("SELECT * FROM WebsiteAudit WHERE Id = @Id LIMIT 1", new { Id = websiteAuditId }, transaction).FirstOrDefault();
                 if (audit != null)
                 {
-                    // Fill loads Settings from the row before the ids are compared.
-                    audit.Fill();
+                    // DeserializeAll loads Settings from the row before the ids are compared.
+                    audit.DeserializeAll();
 
                     // for each of GA & GSC
 
@@ -113,6 +113,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
                     }
 
                     audit.SerializedSettings = JsonConvert.SerializeObject(audit.Settings);
+
+                    audit.SerializedPreAuditResults = audit.PreAuditResults?.Serialize();
 
                     var sql = SqlBuilder.Update<WebsiteAudit>();
                     connection.Execute(sql, audit, transaction);

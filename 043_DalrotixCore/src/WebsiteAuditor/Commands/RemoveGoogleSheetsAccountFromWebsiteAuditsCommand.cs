@@ -81,14 +81,15 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
                 var audit = connection.Query<WebsiteAudit>("SELECT * FROM WebsiteAudit WHERE Id = @Id LIMIT 1", new { Id = websiteAuditId }, transaction).FirstOrDefault();
                 if (audit != null)
                 {
-                    // Fill populates Settings from the stored row before the account id is
-                    // checked.
-                    audit.Fill();
+                    // DeserializeAll populates Settings from the stored row before the account id
+                    // is checked.
+                    audit.DeserializeAll();
                     if (audit.Settings.GoogleSheetsSettings != null && audit.Settings.GoogleSheetsSettings.GoogleAccountId == _googleAccountId)
                     {
                         audit.Settings.GoogleSheetsSettings.GoogleAccountId = 0;
                     }
                     audit.SerializedSettings = JsonConvert.SerializeObject(audit.Settings);
+                    audit.SerializedPreAuditResults = audit.PreAuditResults?.Serialize();
 
                     var sql = SqlBuilder.Update<WebsiteAudit>();
                     connection.Execute(sql, audit, transaction);

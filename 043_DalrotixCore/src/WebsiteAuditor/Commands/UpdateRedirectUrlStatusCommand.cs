@@ -8,6 +8,7 @@ using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Json.Convertors;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Commands;
 

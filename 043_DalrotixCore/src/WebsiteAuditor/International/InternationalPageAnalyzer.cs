@@ -232,9 +232,9 @@ public class InternationalPageAnalyzer
             urlResource.ContainsUnsupportedHreflangTags = true;
         }
 
-        // Only the renderer crawler has a separate pre-render DOM to compare with; each early
+        // Only the browser crawler has a separate pre-render DOM to compare with; each early
         // return leaves the status as Created or Modified.
-        if (configuration.CrawlerType == Configuration.Crawler.CrawlerType.Renderer)
+        if (configuration.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.Browser)
         {
             var nonRenderedHreflangs = LinkHreflangs(crawledPage.ResponseDom);
 

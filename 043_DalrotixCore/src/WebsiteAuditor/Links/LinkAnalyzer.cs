@@ -4,6 +4,8 @@ using Dalrotix.Common.Logging;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using Dalrotix.Core.WebsiteAuditor.Indexability;
+using ZLinq;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links;
 
@@ -53,15 +55,14 @@ public sealed class LinkAnalyzer
 
             // Should we be parsing the links on this page?
             var parseLinks = false;
-            // Link equity is only granted for web-crawled pages whose indexable status is one of
-            // these five values.
-            if (urlResource.CrawlSource == CrawlSource.WebCrawl)
+            // Link equity is only granted for web-crawled pages whose indexable status is not yet
+            // set or is one of these three values.
+            if (urlResource.CrawlSource == CrawlSource.Crawler)
             {
-                if (urlResource.IndexableStatus == IndexableStatus.Unknown ||
+                if (urlResource.IndexableStatus == null ||
                     urlResource.IndexableStatus == IndexableStatus.Indexable ||
                     urlResource.IndexableStatus == IndexableStatus.Noindex ||
-                    urlResource.IndexableStatus == IndexableStatus.CanonicalizedNoindex ||
-                    urlResource.IndexableStatus == IndexableStatus.Empty)
+                    urlResource.IndexableStatus == IndexableStatus.CanonicalizedNoindex)
                 {
                     parseLinks = true;
                 }

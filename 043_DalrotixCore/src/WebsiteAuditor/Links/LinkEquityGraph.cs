@@ -3,6 +3,7 @@ using Dapper;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Json.Convertors;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links;
 

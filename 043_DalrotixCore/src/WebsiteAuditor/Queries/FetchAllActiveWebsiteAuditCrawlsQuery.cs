@@ -41,7 +41,7 @@ public sealed class FetchAllActiveWebsiteAuditCrawlsQuery : IDatabaseQuery<IImmu
         var audits = connection.Query<WebsiteAuditCrawl>(query, new
         {
             WebsiteAuditId = _websiteAuditId,
-            Status = Dalrotix.WebsiteAuditor.Abstractions.Data.WebsiteAuditorStatus.DeleteRequested,
+            Status = WebsiteAuditorStatus.DeleteRequested,
         }, transaction);
 
         return audits.ToImmutableList();

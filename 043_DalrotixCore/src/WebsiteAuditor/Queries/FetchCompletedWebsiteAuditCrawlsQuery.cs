@@ -25,7 +25,7 @@ public sealed class FetchCompletedWebsiteAuditCrawlsQuery : IDatabaseQuery<IImmu
                         ORDER BY Id DESC";
 
         // Only the Finished status matches; other end states are excluded.
-        var command = new CommandDefinition(query, new { WebsiteAuditId = _websiteAuditId, Status = Dalrotix.WebsiteAuditor.Abstractions.Data.WebsiteAuditorStatus.Finished }, transaction);
+        var command = new CommandDefinition(query, new { WebsiteAuditId = _websiteAuditId, Status = WebsiteAuditorStatus.Finished }, transaction);
 
         var results = connection.Query<WebsiteAuditCrawl>(command).ToImmutableList();
 

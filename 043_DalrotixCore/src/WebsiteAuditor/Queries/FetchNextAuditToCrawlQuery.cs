@@ -60,8 +60,8 @@ public sealed class FetchNextAuditToCrawlQuery : IDatabaseQuery<WebsiteAuditCraw
     public WebsiteAuditCrawl Execute(IDbConnection connection, IDbTransaction transaction)
     {
         // Concurrent path: cloud, a known running-thread count, concurrent crawling on and a
-        // non-sequential queue.
-        if (_config.IsCloud && _currentlyRunningThreads > -1 && _config.ConcurrentCrawling && _settings.ConcurrentAuditQueue != ConcurrentAuditQueue.Sequential)
+        // queue other than first in, first out.
+        if (_config.IsCloud && _currentlyRunningThreads > -1 && _config.ConcurrentCrawling && _settings.ConcurrentAuditQueue != ConcurrentAuditQueue.FirstInFirstOut)
         {
             // Status DESC puts one of the two statuses first, then oldest Id, so a larger crawl
             // that does not fit can be skipped for a later one.

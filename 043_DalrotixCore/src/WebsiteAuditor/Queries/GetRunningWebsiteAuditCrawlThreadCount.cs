@@ -33,7 +33,7 @@ public static class GetRunningWebsiteAuditCrawlThreadCount
             {
                 // A crawl whose settings cannot be read is logged and counted with default
                 // settings, so one bad row does not stop the total.
-                WebsiteAuditCrawlSettings.TryLogSettingsFailure(exception, nameof(GetThreadCount), crawl.Id);
+                WebsiteAuditCrawlSettings.TryLogSettingsFailure(exception, nameof(GetThreadCount), crawl.Id, null);
                 crawl.Settings = new WebsiteAuditCrawlSettings();
             }
 

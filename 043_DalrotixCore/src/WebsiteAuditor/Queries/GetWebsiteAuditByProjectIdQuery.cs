@@ -22,8 +22,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Queries
         {
             var websiteAudit = connection.Query<WebsiteAudit>("SELECT * FROM WebsiteAudit WHERE ProjectId = @ProjectId LIMIT 1", new { ProjectId = _projectId }, transaction).FirstOrDefault();
 
-            // Fill only runs on a row that was found.
-            websiteAudit?.Fill();
+            // DeserializeAll only runs on a row that was found.
+            websiteAudit?.DeserializeAll();
 
             return websiteAudit;
         }

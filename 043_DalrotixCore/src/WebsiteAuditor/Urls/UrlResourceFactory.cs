@@ -195,7 +195,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                     // (XMLSitemap, GoogleAnalytics, GoogleSearch, UrlList) when it was only
                     // reached from such a seed. It is then not treated as found in the crawl, and
                     // Depth stays null.
-                    if (pageToCrawl.CrawlDepth is not (CrawlDepth.XMLSitemap or CrawlDepth.GoogleAnalytics or CrawlDepth.GoogleSearch or CrawlDepth.UrlList))
+                    if (pageToCrawl.CrawlDepth is not (PageToCrawl.DefaultSitemapDepth or PageToCrawl.DefaultGoogleAnalyticsDepth or PageToCrawl.DefaultGoogleSearchConsoleDepth or PageToCrawl.DefaultUrlListDepth))
                     {
                         urlResource.IsOrphaned = false;
                         urlResource.FoundInCrawl = true;
@@ -462,8 +462,18 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         }
 
         /// <summary>
+        /// The charset named in the Content-Type response header, or null when it names none.
+        /// </summary>
+        static string? GetCharsetFromHeaders(System.Collections.Specialized.NameValueCollection? headers)
+        {
+            var contentType = headers?["content-type"];
+            var index = contentType?.IndexOf("charset=", StringComparison.OrdinalIgnoreCase) ?? -1;
+            return index == -1 ? null : contentType![(index + 8)..];
+        }
+
+        /// <summary>
         /// An explicit seed source wins; when there is none, the crawl depth shows which seed the
-        /// page came from. Pages from the link crawl keep Unknown.
+        /// page came from. Pages from the link crawl keep Crawler.
         /// </summary>
         static void SetCrawlSource(PageToCrawl pageToCrawl, UrlResource urlResource)
         {
@@ -485,20 +495,20 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                 urlResource.CrawlSource = CrawlSource.UrlList;
             }
 
-            if (urlResource.CrawlSource == CrawlSource.Unknown)
+            if (urlResource.CrawlSource == CrawlSource.Crawler)
             {
                 switch (pageToCrawl.CrawlDepth)
                 {
-                    case CrawlDepth.XMLSitemap:
+                    case PageToCrawl.DefaultSitemapDepth:
                         urlResource.CrawlSource = CrawlSource.XMLSitemap;
                         break;
-                    case CrawlDepth.GoogleAnalytics:
+                    case PageToCrawl.DefaultGoogleAnalyticsDepth:
                         urlResource.CrawlSource = CrawlSource.GoogleAnalytics;
                         break;
-                    case CrawlDepth.GoogleSearch:
+                    case PageToCrawl.DefaultGoogleSearchConsoleDepth:
                         urlResource.CrawlSource = CrawlSource.GoogleSearchAnalytics;
                         break;
-                    case CrawlDepth.UrlList:
+                    case PageToCrawl.DefaultUrlListDepth:
                         urlResource.CrawlSource = CrawlSource.UrlList;
                         break;
                 }
@@ -562,8 +572,6 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                 {
                     case UriSource.Redirect:
                     case UriSource.Anchor:
-                    case UriSource.OpenGraphURL:
-                    case UriSource.Metarefresh:
                     case UriSource.CanonicalHTTPHeader:
                     case UriSource.CanonicalNextHTTPHeader:
                     case UriSource.CanonicalPreviousHTTPHeader:
@@ -655,7 +663,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                     }
                     else
                     {
-                        urlResource.HttpStatusDescription = crawledPage.HttpWebResponse?.StatusCode.SplitCamelCase();
+                        urlResource.HttpStatusDescription = crawledPage.HttpWebResponse?.StatusCode.ToString().SplitCamelCase();
                     }
                 }
                 else
@@ -742,7 +750,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                     if (urlResource.Charset.IsNotNullOrEmpty())
                     {
                         var charsetFromHeaders =
-                            crawledPage.HttpWebResponse?.Headers.GetCharsetFromHeaders();
+                            GetCharsetFromHeaders(crawledPage.HttpWebResponse?.Headers);
                         urlResource.CharsetInHttpHeaders = charsetFromHeaders.IsNotNullOrEmpty();
                     }
                 }
@@ -771,7 +779,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                     // this is a hack, it would be better handled in the ContentSniffer
                     // unfortunately though, we are not sure whether the crawl was in AMP/non-AMP mode at the time the URLs were
                     // extracted, so we can't trust that the UrlSource is reliable
-                    urlResource.ContentType = (_configuration.EntireSiteIsAmp) ? ContentType.HTML : ContentType.AMP_HTML;
+                    urlResource.ContentType = (_configuration.EntireSiteIsAmp) ? ContentType.HTML : ContentType.AMP;
                 }
                 else
                 {
@@ -967,7 +975,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
 
                             // A redirect status found from the code alone still marks the page as
                             // redirected, without replacing a more specific status set earlier.
-                            if (urlResource.RedirectStatus == RedirectStatus.None)
+                            if (urlResource.RedirectStatus == RedirectStatus.No)
                             {
                                 urlResource.RedirectStatus = RedirectStatus.Yes;
                             }
@@ -1052,7 +1060,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                 if ((crawledPage.WebException ?? crawledPage.Exception) is { } ex)
                 {
                     urlResource.HttpException =
-                        Tls13Support.IsTlsVersionException(ex) && Tls13Support.Check() != Tls13State.Enabled
+                        Tls13Support.IsTlsVersionException(ex) && Tls13Support.Check() != Tls13Status.Available
                             ? "TLS 1.3 is disabled on this computer. Dalrotix cannot connect to this site due to a TLS connection problem. Enable TLS 1.3 on this PC and try again. Visit https://support.vendor.example/articles/tls-1-3-connection-errors for instructions."
                             : "No Status Code Returned";
                 }
@@ -1166,7 +1174,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                      exception.Message.IndexOf("not found", StringComparison.OrdinalIgnoreCase) > -1)
             {
                 urlResource.HttpStatus = 404;
-                urlResource.HttpStatusDescription = HttpStatusCode.NotFound.SplitCamelCase();
+                urlResource.HttpStatusDescription = HttpStatusCode.NotFound.ToString().SplitCamelCase();
                 urlResource.CrawlStatus = CrawlStatus.NotFound;
                 urlResource.IndexableStatus = IndexableStatus.NotFound;
             }
@@ -1174,7 +1182,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                      exception.Message.IndexOf("gone", StringComparison.OrdinalIgnoreCase) > -1)
             {
                 urlResource.HttpStatus = 410;
-                urlResource.HttpStatusDescription = HttpStatusCode.Gone.SplitCamelCase();
+                urlResource.HttpStatusDescription = HttpStatusCode.Gone.ToString().SplitCamelCase();
                 urlResource.CrawlStatus = CrawlStatus.NotFound;
                 urlResource.IndexableStatus = IndexableStatus.NotFound;
             }
@@ -1251,7 +1259,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                 case UriSource.AMP_HTML_Link:
                     urlResource.ContentType = _configuration.EntireSiteIsAmp
                         ? ContentType.HTML
-                        : ContentType.AMP_HTML;
+                        : ContentType.AMP;
                     break;
                 case UriSource.Anchor:
                 case UriSource.AnchorInContent:

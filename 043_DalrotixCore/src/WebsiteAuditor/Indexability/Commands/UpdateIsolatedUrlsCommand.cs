@@ -124,7 +124,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability.Commands
                 var spanCandidates = CollectionsMarshal.AsSpan(inRange);
                 foreach (var url in spanCandidates)
                 {
-                    if (url.CrawlSource == CrawlSource.Host
+                    if (url.CrawlSource == CrawlSource.Crawler
                         && url.ParentUrlHash != 0
                         && IsAnchorSource(url.UrlSource))
                     {
@@ -161,7 +161,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability.Commands
                         continue;
                     }
 
-                    if (url.CrawlSource == CrawlSource.Host)
+                    if (url.CrawlSource == CrawlSource.Crawler)
                     {
                         // Canonical, redirect, alternate, iframe and other sources count as
                         // isolated only when no internal follow link points at the page. Anchor

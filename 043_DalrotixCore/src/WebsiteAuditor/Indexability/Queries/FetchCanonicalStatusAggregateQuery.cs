@@ -2,6 +2,7 @@ using Dalrotix.Core.Reports.Display;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System.Data;
 using Dapper;
+using Dalrotix.Common.Extensions;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 

@@ -1,6 +1,7 @@
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System.Data;
 using Dapper;
+using Dalrotix.Common.Extensions;
 
 namespace Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 

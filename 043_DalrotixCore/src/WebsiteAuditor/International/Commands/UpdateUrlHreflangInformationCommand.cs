@@ -6,6 +6,9 @@ using System.Threading;
 using Dapper;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Core.Crawler;
+using Dalrotix.Core.WebsiteAuditor.Indexability;
+using Dalrotix.Core.WebsiteAuditor.Urls;
 
 namespace Dalrotix.Core.WebsiteAuditor.International.Commands;
 
@@ -46,25 +49,25 @@ public class UpdateUrlHreflangInformationCommand : ProcessDatabaseCommand
 
         int[] canonicalizedStatuses = new[]
         {
-            (int)IndexableStatus.CanonicalizedUrl,
-            (int)IndexableStatus.CanonicalizedNonindexableUrl,
-            (int)IndexableStatus.CanonicalizedUnknownUrl,
-            (int)IndexableStatus.CanonicalizedRedirectUrl,
+            (int)IndexableStatus.Canonicalized,
+            (int)IndexableStatus.CanonicalizedNoindex,
+            (int)IndexableStatus.CanonicalizedNofollow,
+            (int)IndexableStatus.CanonicalizedNoindexNofollow,
         };
         int[] noindexStatuses = new[]
         {
-            (int)IndexableStatus.NoindexUrl,
-            (int)IndexableStatus.NoindexRedirect
+            (int)IndexableStatus.Noindex,
+            (int)IndexableStatus.NoindexNofollow
         };
-        int DisallowedIndexable = (int)IndexableStatus.BlockedByRobotsUrl;
+        int DisallowedIndexable = (int)IndexableStatus.Disallowed;
 
-        int HreflangOnPage = (int)HreflangAnnotationType.OnPage;
-        int HreflangHeader = (int)HreflangAnnotationType.HTTPHeader;
-        int HreflangSitemap = (int)HreflangAnnotationType.XMLSitemap;
+        int HreflangOnPage = (int)HreflangType.OnPage;
+        int HreflangHeader = (int)HreflangType.HTTPHeader;
+        int HreflangSitemap = (int)HreflangType.XMLSitemap;
 
         int Internal = (int)UrlType.Internal;
-        int CanonRel = (int)CanonicalStatus.HasCanonicalSelfRefRelativeUrl;
-        int CanonAbs = (int)CanonicalStatus.HasCanonicalSelfRefAbsoluteUrl;
+        int CanonRel = (int)CanonicalStatus.ToSelf;
+        int CanonAbs = (int)CanonicalStatus.ToSelf;
 
         long lastId = 0;
         int processedUrls = 0;
@@ -256,7 +259,7 @@ public class UpdateUrlHreflangInformationCommand : ProcessDatabaseCommand
                         LEFT JOIN temp.tmp_out_status st   ON st.UrlHash    = u.UrlHash
                         LEFT JOIN temp.tmp_in        ins   ON ins.UrlHash   = u.UrlHash
                         LEFT JOIN temp.tmp_recip     recip ON recip.UrlHash = u.UrlHash;",
-                    new { RecipAll = (int)ReciprocalHreflangStatus.AllHreflangPairsValid, RecipSome = (int)ReciprocalHreflangStatus.SomeHreflangPairsValid, RecipMissing = (int)ReciprocalHreflangStatus.NoHreflangPairsValid },
+                    new { RecipAll = (int)HreflangReciprocalStatus.AllReciprocate, RecipSome = (int)HreflangReciprocalStatus.SomeReciprocate, RecipMissing = (int)HreflangReciprocalStatus.Missing },
                     transaction: tx);
 
                 // Identify canonicalised URLs in this chunk

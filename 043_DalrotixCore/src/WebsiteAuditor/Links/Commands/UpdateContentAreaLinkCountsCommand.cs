@@ -51,7 +51,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Commands
                     var links = connection
                         .Query<Link>(
                             "SELECT UrlHash, ParentUrlHash, IsNoFollow, IsInternal FROM Link WHERE ParentUrlHash = @UrlHash AND Location = 0",
-                            new {Location = UriSource.ContentArea, UrlHash = url.UrlHash}).ToList();
+                            new {Location = LinkLocation.Content, UrlHash = url.UrlHash}).ToList();
 
                     // Pages with no content-area links get no update, so their stored counts stay
                     // as they were.

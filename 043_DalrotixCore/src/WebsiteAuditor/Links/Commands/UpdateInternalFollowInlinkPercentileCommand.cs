@@ -11,6 +11,7 @@ using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.Data;
 using MathNet.Numerics.Statistics;
 using System;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Commands
 {
@@ -76,7 +77,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Commands
 
             for (int i = 1; i < 101; i++)
             {
-                var percentile = Statistics.Percentile(internalFollowInlinkCounts, i);
+                var percentile = MathNet.Numerics.Statistics.Statistics.Percentile(internalFollowInlinkCounts, i);
 
                 if (!dictOfInlinkCounts.ContainsKey(percentile))
                 {

@@ -1,4 +1,5 @@
 using Dapper;
+using Dalrotix.Core.WebsiteAuditor.Urls;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Commands;
 
@@ -51,7 +52,7 @@ public sealed class UpdateInternalLinkCountsCommand(Action<string, int, int, int
                          WHERE lnk.IsInternal = 1
                          GROUP BY lnk.HrefHash;
                          """,
-                new { Content = (int)WebsiteAuditor.Analytics.Links.LinkLocation.Content },
+                new { Content = (int)LinkLocation.Content },
                 tx);
 
             // The temp table is committed on its own so the update step below can read it in a
@@ -89,7 +90,7 @@ public sealed class UpdateInternalLinkCountsCommand(Action<string, int, int, int
                          WHERE UrlResource.UrlHash = s.HrefHash
                            AND UrlResource.UrlType = @Internal;
                          """,
-                new { Internal = (int)WebsiteAuditor.Data.Tables.WebsiteAuditor.UrlResourceUrlType.Internal },
+                new { Internal = (int)UrlType.Internal },
                 tx);
 
             // Internal pages with no incoming internal links are reset to zero here, since the
@@ -114,7 +115,7 @@ public sealed class UpdateInternalLinkCountsCommand(Action<string, int, int, int
                                WHERE s.HrefHash = UrlResource.UrlHash
                            );
                          """,
-                new { Internal = (int)WebsiteAuditor.Data.Tables.WebsiteAuditor.UrlResourceUrlType.Internal },
+                new { Internal = (int)UrlType.Internal },
                 tx);
 
             // Dropped inside the same transaction so the next run starts clean.

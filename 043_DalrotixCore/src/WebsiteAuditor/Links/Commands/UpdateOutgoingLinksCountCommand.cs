@@ -3,6 +3,7 @@ using System.Threading;
 using Dapper;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Core.Crawler;
 
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Commands;

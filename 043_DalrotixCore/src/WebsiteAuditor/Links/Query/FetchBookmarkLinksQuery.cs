@@ -52,10 +52,10 @@ public sealed class FetchBookmarkLinksQuery : IDatabaseQuery<List<OutgoingLink>>
 
                          ";
 
-		// Unique keeps only links whose UrlResourceLink row points from the page back to itself;
+		// Self keeps only links whose UrlResourceLink row points from the page back to itself;
 		// the other two modes exclude self-links and filter on the parent or on the target
 		// respectively.
-		if (_bookmarkType == BookmarkType.Unique)
+		if (_bookmarkType == BookmarkType.Self)
 		{
 			sql += " INNER JOIN UrlResourceLink ON Link.HtmlNodeUrlTextHash = UrlResourceLink.HtmlNodeUrlTextHash ";
 			sql += " WHERE UrlResourceLink.ParentUrlHash = @UrlHash AND UrlResourceLink.HrefHash = @UrlHash AND UrlResource.UrlType = 0 AND Link.ContainsBookmark = 1 ";

@@ -45,7 +45,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls.Commands
         private readonly ArrayPool<long> _longPool = ArrayPool<long>.Shared;
 
         // INSERT SQL for the single-row Html and screen capture inserts.
-        private static readonly string _htmlInsertSql = SqliteSqlBuilder.Insert<Html>();
+        private static readonly string _htmlInsertSql = SqliteSqlBuilder.Insert<HtmlData.Html>();
         private static readonly string _chromeScreenCapturesInsertSql = SqliteSqlBuilder.Insert<ChromeScreenCaptures>();
 
         private const string InsertUrlResourceFailedTemplate = "Exception thrown trying to insert url resource {Url}";
@@ -328,9 +328,9 @@ WHERE Link.rowid > @LastLinkRowId";
                             InsertRows(item, "StructuredDataObject", schemaObjects, session);
                             InsertRows(item, "StructuredDataProperty", schemaProperties, session, PreparedInsertPlan<StructuredDataProperty>.ObjectsAsText);
                         }
-                        // Technologies and screen captures are written only for the Http crawler
+                        // Technologies and screen captures are written only for the browser crawler
                         // type.
-                        if (_settings.CrawlerType == Configuration.Crawler.CrawlerType.Http)
+                        if (_settings.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.Browser)
                         {
                             if (_settings.DoTechnologies && item.Technologies.Count > 0)
                             {

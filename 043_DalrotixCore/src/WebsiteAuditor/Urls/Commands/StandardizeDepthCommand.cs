@@ -8,6 +8,7 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Urls.Commands;
 

@@ -2,6 +2,7 @@ using Dalrotix.Data.Cqrs.Commands;
 using Dalrotix.Data.Sqlite;
 using ZLinq;
 using Microsoft.Data.Sqlite;
+using Dalrotix.Core.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Caching.Commands;
 
