@@ -183,7 +183,7 @@ public sealed partial class LinkSchedulerInMemory : ILinkScheduler, IDisposable
                 var joinedUrlHash = htmlNodeHash;
                 _processedLinkUrls.Add(joinedUrlHash);
 
-                var javaScriptLinkIncrement = link.IsJavaScript ? 1 : 0;
+                var javaScriptLinkIncrement = link.IsJavaScript != JavaScriptLinkStatus.No ? 1 : 0;
 
                 // Every counter is increased whether or not the link turns out to be a duplicate
                 // anchor, because the dedup check runs only at the end.

@@ -175,7 +175,7 @@ public sealed partial class LinkSchedulerRedisCache : ILinkScheduler, IDisposabl
             {
                 Update = hrefWasMaybeSeen,
                 HrefHash = link.HrefHash,
-                JavaScriptLinkCount = link.IsJavaScript == true ? 1 : 0,
+                JavaScriptLinkCount = link.IsJavaScript != JavaScriptLinkStatus.No ? 1 : 0,
                 InternalFollowInlinkCount = isFollow ? 1 : 0,
                 InternalNofollowInlinkCount = isFollow ? 0 : 1,
                 InternalFollowContentInlinkCount = isFollow && link.Location == LinkLocation.Content ? 1 : 0,

@@ -60,7 +60,7 @@ public sealed class LinkSchedulerSqliteCache : ILinkScheduler
 
         try
         {
-            statsCache = new LinkStatsSqliteCache(dataDirectory, writeBufferLimit: 10_000, sqliteCacheSizeMb: 20, logger);
+            statsCache = new LinkStatsSqliteCache(dataDirectory, batchSize: 10_000, cacheSizeMB: 20, logger);
             hrefBloom = new SqliteBloomFilter(
                 System.IO.Path.Combine(dataDirectory, "bloom", "link_hrefhash_bloom.db"),
                 hrefBloomExpectedItems,
@@ -154,7 +154,7 @@ public sealed class LinkSchedulerSqliteCache : ILinkScheduler
             {
                 HrefHash = link.HrefHash,
                 InternalInlinkCount = 1,
-                JavaScriptLinkCount = link.IsJavaScript ? 1 : 0,
+                JavaScriptLinkCount = link.IsJavaScript != JavaScriptLinkStatus.No ? 1 : 0,
                 InternalFollowInlinkCount = followInlinkIncrement,
                 InternalNofollowInlinkCount = nofollowInlinkIncrement,
                 InternalFollowContentInlinkCount = isFollow && link.Location == LinkLocation.Content ? 1 : 0,
@@ -238,7 +238,7 @@ public sealed class LinkSchedulerSqliteCache : ILinkScheduler
             {
                 HrefHash = link.HrefHash,
                 InternalInlinkCount = 1,
-                JavaScriptLinkCount = link.IsJavaScript ? 1 : 0,
+                JavaScriptLinkCount = link.IsJavaScript != JavaScriptLinkStatus.No ? 1 : 0,
                 InternalFollowInlinkCount = isFollow ? 1 : 0,
                 InternalNofollowInlinkCount = isFollow ? 0 : 1,
                 InternalFollowContentInlinkCount = isFollow && link.Location == LinkLocation.Content ? 1 : 0,
