@@ -49,6 +49,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using System.Collections.Concurrent;
 using System.Net;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Urls;
 
@@ -983,7 +984,7 @@ public class UrlResourceAnalyzer
 
         if (_websiteAuditCrawl.Settings.StoresHtmlRows())
         {
-            var html = new Html
+            var html = new HtmlData.Html
             {
                 UrlHash = urlResource.UrlHash,
                 IsNotCompressed = false
