@@ -26,6 +26,7 @@ using Dalrotix.Core.Lighthouse;
 using Dalrotix.Core.Lighthouse.Insights;
 using Dalrotix.Core.Lighthouse.Scoring;
 using Dalrotix.Core.Robots;
+using SchedulerRobotsDotText = Dalrotix.Core.Robots.SchedulerRobotsDotText;
 using Dalrotix.Core.Security;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.Wappalyzer;
@@ -48,6 +49,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using System.Collections.Concurrent;
 using System.Net;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Urls;
 
@@ -982,7 +984,7 @@ public class UrlResourceAnalyzer
 
         if (_websiteAuditCrawl.Settings.StoresHtmlRows())
         {
-            var html = new Html
+            var html = new HtmlData.Html
             {
                 UrlHash = urlResource.UrlHash,
                 IsNotCompressed = false
