@@ -17,5 +17,6 @@ public enum LicenseType
     Lite = 10,
     Server = 11,
     Cloud = 12,
+    Platform = 13,
     Ninja = 9345866,
 }

@@ -34,5 +34,7 @@ namespace Dalrotix.License.Abstractions;
 
     LicenseExpired = 10,
 
-    LicensePaymentFailed = 11
+    LicensePaymentFailed = 11,
+    ProvisionalActivation = 12,
+    InvalidLicense = 13
 }

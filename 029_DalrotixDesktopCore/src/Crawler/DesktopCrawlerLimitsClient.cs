@@ -46,9 +46,9 @@ public sealed class DesktopCrawlerLimitsClient : ICrawlerLimitsClient
 
         switch (licenseType)
         {
-            case LicenseType.Professional:
+            case LicenseType.Pro:
             case LicenseType.Trial:
-            case LicenseType.Seat:
+            case LicenseType.Friend:
                 _crawlerConfiguration.MaximumUrlsPerCrawl = 2000000;
                 // Re-assigns the values already set above, so these tiers keep processor-count
                 // limits with a two million URL cap.

@@ -47,7 +47,7 @@ namespace Dalrotix.Desktop.Core.Licensing
         {
             var userId = 0;
             var subscriptionLicenseId = 0;
-            LicenseType licenseType = LicenseType.Default;
+            LicenseType licenseType = LicenseType.None;
             var settings = LoadSettings();
             // The in-memory licence is used only when settings hold a positive UserId. A null
             // UserId compares as false here, so the saved settings are used instead.
@@ -98,7 +98,7 @@ namespace Dalrotix.Desktop.Core.Licensing
         {
             var settings = LoadSettings();
             settings.SubscriptionLicenseId = 0;
-            settings.LicenseType = LicenseType.Default;
+            settings.LicenseType = LicenseType.None;
             settings.LicenseExpiryDate = null;
             settings.LicenseOwnerEmail = null;
             // Invoked directly, so this throws if SaveLicenseSettings is unassigned.
@@ -260,7 +260,7 @@ namespace Dalrotix.Desktop.Core.Licensing
                 // Activated status.
                 var license = licenses.FirstOrDefault(l =>
                 {
-                    if ((l.Type == LicenseType.Single || l.Type == LicenseType.MultiUser || l.Type == LicenseType.Windowless || (int)l.Type == 9345866) && l.MachineId == settings.MachineId)
+                    if ((l.Type is LicenseType.Pro or LicenseType.Friend or LicenseType.Lite || (int)l.Type == 9345866) && l.MachineId == settings.MachineId)
                     {
                         return l.Status == LicenseStatus.Activated;
                     }
@@ -276,7 +276,7 @@ namespace Dalrotix.Desktop.Core.Licensing
                     log.Warning("Syncing and saving desktop licenses. No Activated License Found. Matching paid license is assigned to user. Attempting to activate license");
                     license = licenses.FirstOrDefault(l =>
                     {
-                        if ((l.Type == LicenseType.Single || l.Type == LicenseType.MultiUser || l.Type == LicenseType.Windowless || (int)l.Type == 9345866) && l.MachineId == null && (l.AssignedUserId == null || l.AssignedUserId == settings.UserId || l.AssignedUserId == 0))
+                        if ((l.Type is LicenseType.Pro or LicenseType.Friend or LicenseType.Lite || (int)l.Type == 9345866) && l.MachineId == null && (l.AssignedUserId == null || l.AssignedUserId == settings.UserId || l.AssignedUserId == 0))
                         {
                             return true;
                         }
@@ -293,8 +293,8 @@ namespace Dalrotix.Desktop.Core.Licensing
                     });
                 }
 
-                // A Default-type result counts as no licence.
-                if ((license == null || license.Type == LicenseType.Default))
+                // A None-type result counts as no licence.
+                if ((license == null || license.Type == LicenseType.None))
                 {
                     InitDefaultsKeepingStatus(userMachineStatus);
                     log.Warning("Syncing and saving desktop licenses. No existing license found.");
@@ -390,11 +390,11 @@ namespace Dalrotix.Desktop.Core.Licensing
             }
 
             SubscriptionLicense license;
-            // With no id, the first NewlyIssued licence that is not Server, Trial or Default is
+            // With no id, the first Assigned (not yet activated) licence that is not Server, Trial or None is
             // chosen.
             if (subscriptionLicenseId == 0)
             {
-                license = licenses.FirstOrDefault(s => s.Type != LicenseType.Server && s.Type != LicenseType.Trial && s.Type != LicenseType.Default && s.Status == LicenseStatus.NewlyIssued);
+                license = licenses.FirstOrDefault(s => s.Type != LicenseType.Server && s.Type != LicenseType.Trial && s.Type != LicenseType.None && s.Status == LicenseStatus.Assigned);
             }
             else
             {

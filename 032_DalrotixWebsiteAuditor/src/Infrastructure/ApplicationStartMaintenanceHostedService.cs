@@ -62,7 +62,7 @@ public sealed class ApplicationStartMaintenanceHostedService : BackgroundService
                 // The flag is set and saved only after UpdateUserAgents returns, so a throw leaves
                 // it false and the update is retried on the next launch.
                 settings.UpdatedMobileAudits = true;
-                settings.Save();
+                scope.ServiceProvider.GetRequiredService<SettingsHelper>().Save(settings);
             }
 
             db.ExecuteCommand(new UpdateWebsiteAuditsDataSizeCommand());

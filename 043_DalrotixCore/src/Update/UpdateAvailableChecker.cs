@@ -64,7 +64,7 @@ public static partial class UpdateAvailableChecker
             // Written only after a successful response. Save then persists the cached result along
             // with this timestamp.
             settings.UpdateAvailableLastChecked = DateTime.Now;
-            settings.Save();
+            StaticServiceProvider.Common.SettingsHelper.Save(settings);
 
             return response;
         }

@@ -36,8 +36,8 @@ public static class AuditSettingsOverridesApplier
 
     private static CrawlerType? ToCrawlerType(string? value) => value switch
     {
-        "chrome" => CrawlerType.Chrome,
-        "html" => CrawlerType.Html,
+        "chrome" => CrawlerType.Browser,
+        "html" => CrawlerType.Bot,
         _ => null,
     };
 }

@@ -29,7 +29,7 @@ public sealed class ScheduleService : IScheduleService
 
         // A project counts as having a schedule if it is enabled, or if it is paused but still
         // keeps a real interval.
-        if (!websiteAudit.Scheduled && websiteAudit.ScheduledInterval is null or RecurrentAuditInterval.Never)
+        if (!websiteAudit.Scheduled && websiteAudit.ScheduledInterval is null or RecurrentAuditInterval.None)
         {
             throw new ScheduleNotFoundException(request.Id);
         }

@@ -1,5 +1,5 @@
 using Dalrotix.Api.Abstractions.V1.Urls.Requests;
-using Dalrotix.Core.QueryBuilder.QueryFilter;
+using static Dalrotix.Core.QueryBuilder.QueryFilter;
 
 namespace Dalrotix.Api.Core.Urls;
 

@@ -9,6 +9,8 @@ using Serilog;
 using Serilog.Events;
 using Dalrotix.Api.Auth;
 using Dalrotix.Api.Auth.OpenIddict;
+using Dalrotix.Api.Endpoints;
+using Dalrotix.Api.Endpoints.V1.Auth;
 using Dalrotix.Common.Configuration;
 using Dalrotix.Common.Networking.Tls;
 using Dalrotix.Configuration;
@@ -231,6 +233,8 @@ public class Program
                     
                     services.AddDalrotixMcpDesktop();
                     services.AddDalrotixApiAuth((IConfiguration)configuration);
+                    services.AddDalrotixApiKeys();
+                    services.AddV1ApiEndpoints();
                     services.AddDalrotixOAuth(
                         (IConfiguration)configuration,
                         false,
@@ -301,10 +305,10 @@ public class Program
                             branch.UseMiddleware<AuthenticationMiddleware>();
                         });
 
-                    // Same pipeline as /oauth. The two branches must stay in step for the MCP
-                    // endpoints mapped below.
+                    // Same pipeline as /oauth. The two branches must stay in step for the MCP and
+                    // V1 API endpoints mapped below.
                     app.UseWhen(
-                        context => context.Request.Path.StartsWithSegments("/mcp"),
+                        context => context.Request.Path.StartsWithSegments("/mcp") || context.Request.Path.StartsWithSegments("/api"),
                         branch =>
                         {
                             branch.UseMiddleware<DesktopLocalOnlyGuard>();
@@ -314,6 +318,9 @@ public class Program
                         });
 
                     app.MapDalrotixMcpDesktop(BackendEnvironment.McpHostSuffix);
+                    app.MapDalrotixOAuth();
+                    app.MapDalrotixConsent();
+                    app.MapV1ApiEndpoints("/api/v1");
 
                     app.Services.EnableRemoteFeatureFlags();
                 },

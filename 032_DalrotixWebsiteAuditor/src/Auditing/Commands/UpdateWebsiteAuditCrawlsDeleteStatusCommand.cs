@@ -22,6 +22,6 @@ public sealed class UpdateWebsiteAuditCrawlsDeleteStatusCommand : DatabaseComman
         const string sql = @"UPDATE WebsiteAuditCrawl SET Status = @Status WHERE Id = @Id";
 
         // An unknown id updates zero rows without error.
-        _ = connection.Execute(sql, new { Id = _websiteAuditCrawlId, Status = WebsiteAuditorStatus.DeleteInProgress }, transaction);
+        _ = connection.Execute(sql, new { Id = _websiteAuditCrawlId, Status = WebsiteAuditorStatus.Deleting }, transaction);
     }
 }

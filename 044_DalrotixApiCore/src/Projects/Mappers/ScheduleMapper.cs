@@ -31,11 +31,11 @@ public static class ScheduleMapper
     }
 
     /// <summary>
-    /// NotSet and null both map to a null frequency, so the wire never carries "notset". Any other
+    /// None and null both map to a null frequency, so the wire never carries "notset". Any other
     /// member goes out as its name lower-cased, so renaming an enum member changes the API string.
     /// </summary>
     private static string? ToFrequency(RecurrentAuditInterval? interval) =>
-        interval is null or RecurrentAuditInterval.NotSet
+        interval is null or RecurrentAuditInterval.None
             ? null
             : interval.Value.ToString().ToLowerInvariant();
 }

@@ -19,10 +19,10 @@ public static class SettingsValueMaps
     /// Maps a <see cref="CrawlerType"/> to its wire <c>crawler_type</c> string.
     /// </summary>
     /// <param name="crawlerType">The domain value.</param>
-    /// <returns><c>"html"</c> for <see cref="CrawlerType.Html"/>; <c>"chrome"</c> otherwise.</returns>
+    /// <returns><c>"html"</c> for <see cref="CrawlerType.Bot"/>; <c>"chrome"</c> otherwise.</returns>
     public static string ToApi(CrawlerType crawlerType) => crawlerType switch
     {
-        CrawlerType.Html => "html",
+        CrawlerType.Bot => "html",
         _ => "chrome"
     };
 
@@ -63,8 +63,8 @@ public static class SettingsValueMaps
     {
         WaitUntilChromeNavigation.Load => "load",
         WaitUntilChromeNavigation.DOMContentLoaded => "dom_content_loaded",
-        WaitUntilChromeNavigation.NetworkIdle0 => "network_idle_0",
-        WaitUntilChromeNavigation.NetworkIdle2 => "network_idle_2",
+        WaitUntilChromeNavigation.Networkidle0 => "network_idle_0",
+        WaitUntilChromeNavigation.Networkidle2 => "network_idle_2",
         WaitUntilChromeNavigation.InteractiveTime => "interactive_time",
         _ => "load"
     };
@@ -77,8 +77,8 @@ public static class SettingsValueMaps
     /// <exception cref="ArgumentException">Thrown when <paramref name="crawlerType"/> is not a known wire value.</exception>
     public static CrawlerType CrawlerTypeFromApi(string crawlerType) => crawlerType switch
     {
-        "html" => CrawlerType.Html,
-        "chrome" => CrawlerType.Chrome,
+        "html" => CrawlerType.Bot,
+        "chrome" => CrawlerType.Browser,
         _ => throw new ArgumentException($"Unknown crawler_type '{crawlerType}'.", nameof(crawlerType))
     };
 
@@ -122,8 +122,8 @@ public static class SettingsValueMaps
     {
         "load" => WaitUntilChromeNavigation.Load,
         "dom_content_loaded" => WaitUntilChromeNavigation.DOMContentLoaded,
-        "network_idle_0" => WaitUntilChromeNavigation.NetworkIdle0,
-        "network_idle_2" => WaitUntilChromeNavigation.NetworkIdle2,
+        "network_idle_0" => WaitUntilChromeNavigation.Networkidle0,
+        "network_idle_2" => WaitUntilChromeNavigation.Networkidle2,
         "interactive_time" => WaitUntilChromeNavigation.InteractiveTime,
         _ => throw new ArgumentException($"Unknown wait_until '{waitUntil}'.", nameof(waitUntil))
     };

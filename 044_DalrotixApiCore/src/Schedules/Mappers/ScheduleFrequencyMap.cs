@@ -9,10 +9,10 @@ namespace Dalrotix.Api.Core.Schedules.Mappers;
 public static class ScheduleFrequencyMap
 {
     /// <summary>
-    /// Never is reported as no frequency, matching how Get treats a missing schedule.
+    /// None is reported as no frequency, matching how Get treats a missing schedule.
     /// </summary>
     public static string? ToApi(RecurrentAuditInterval? interval) =>
-        interval is null or RecurrentAuditInterval.Never
+        interval is null or RecurrentAuditInterval.None
             ? null
             : interval.Value.ToString().ToLowerInvariant();
 
