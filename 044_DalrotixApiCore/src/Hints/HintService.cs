@@ -21,10 +21,10 @@ public sealed class HintService : IHintService
     /// <inheritdoc />
     public HintListResult List(ListHintsRequest request)
     {
-        // List surfaces only Scan-sourced displayed hints.
-        var (audit, hints) = _loader.Load(request.AuditId, HintType.Scan);
+        // List surfaces only displayed hints of type Hint (insights have their own service).
+        var (audit, hints) = _loader.Load(request.AuditId, HintType.Hint);
 
-        // Each filter runs in order against the full Scan set. A null severity skips that filter.
+        // Each filter runs in order against the full Hint set. A null severity skips that filter.
         // Category always filters, so a hint whose section maps to an empty token never matches a
         // validated request, since the validator requires a non-empty category.
         var candidates = hints
@@ -55,8 +55,8 @@ public sealed class HintService : IHintService
     /// <inheritdoc />
     public HintCategoryListResult ListCategories(ListHintCategoriesRequest request)
     {
-        // Categories likewise count Scan hints only, matching list.
-        var (_, hints) = _loader.Load(request.AuditId, HintType.Scan);
+        // Categories likewise count Hint-type hints only, matching list.
+        var (_, hints) = _loader.Load(request.AuditId, HintType.Hint);
         return new HintCategoryListResult(HintCategoryProjection.ToCategories(hints));
     }
 

@@ -78,7 +78,7 @@ public sealed class ProjectService : IProjectService
             Name = request.Name,
             Url = request.Url,
             Imported = false,
-            LatestStatus = Dalrotix.Core.WebsiteAuditor.WebsiteAuditorStatus.New,
+            LatestStatus = Dalrotix.Core.WebsiteAuditor.WebsiteAuditorStatus.None,
             Settings = settings
         };
         // Serialize runs before the insert so the insert command gets the serialized form.

@@ -15,17 +15,17 @@ public static class AuditMapper
     /// </summary>
     public static AuditListItemResponse ToListItemResponse(this WebsiteAuditCrawl crawl, string projectId)
     {
-        // The list item takes UrlsDiscovered from CrawledUrls. The single-get response instead
+        // The list item takes UrlsFound from CrawledUrls. The single-get response instead
         // takes it from NumberOfQueuedUrls, so the two endpoints can report different values for
         // the same crawl.
         return new AuditListItemResponse(
-            AuditId: crawl.Uuid,
+            Id: crawl.Uuid,
             ProjectId: projectId,
             Status: AuditStatusMap.ToApi(crawl.Status),
-            UrlsDiscovered: crawl.CrawledUrls,
+            UrlsFound: crawl.CrawledUrls,
             UrlsAudited: crawl.NumberOfAuditedUrls,
             StartedAt: ApiDateTime.AsUtc(crawl.Started),
-            FinishedAt: ApiDateTime.AsUtc(crawl.Finished),
+            CompletedAt: ApiDateTime.AsUtc(crawl.Finished),
             DurationSeconds: ToDurationSeconds(crawl.Started, crawl.Finished),
             CreatedAt: ApiDateTime.AsUtc(crawl.Created)
         );
@@ -44,7 +44,7 @@ public static class AuditMapper
     {
         // A missing statistics object still produces a response; the scores mapper receives null.
         return new AuditResponse(
-            AuditId: crawl.Uuid,
+            Id: crawl.Uuid,
             ProjectId: projectId,
             PreviousAuditId: previousAuditId,
             HasPrevious: hasPrevious,
@@ -53,15 +53,15 @@ public static class AuditMapper
             Error: string.IsNullOrEmpty(crawl.Error) ? null : crawl.Error,
             CreatedAt: ApiDateTime.AsUtc(crawl.Created),
             StartedAt: ApiDateTime.AsUtc(crawl.Started),
-            FinishedAt: ApiDateTime.AsUtc(crawl.Finished),
+            CompletedAt: ApiDateTime.AsUtc(crawl.Finished),
             DurationSeconds: ToDurationSeconds(crawl.Started, crawl.Finished),
             Progress: new AuditProgressResponse(
                 UrlsDiscovered: crawl.NumberOfQueuedUrls,
                 UrlsAudited: crawl.NumberOfAuditedUrls,
-                CompletionPercentage: crawl.CompletionPercentage
+                PercentComplete: crawl.CompletionPercentage
             ),
             Results: new AuditResultsResponse(
-                CrawledUrls: crawl.CrawledUrls,
+                TotalUrls: crawl.CrawledUrls,
                 InternalUrls: crawl.InternalUrls,
                 ExternalUrls: crawl.ExternalUrls,
                 ResourceUrls: crawl.ResourceUrls,

@@ -25,11 +25,11 @@ public static class AuditSummaryMapper
             ProjectId: projectId,
             Status: AuditStatusMap.ToApi(crawl.Status),
             Scores: ScoresMapper.ToScoresResponse(statistics),
-            Urls: ToUrlBreakdown(crawl, statistics),
-            Hints: ToHintsBreakdown(statistics),
-            Comparison: ToComparison(crawl, statistics, previousCrawl, previousStatistics),
+            UrlBreakdown: ToUrlBreakdown(crawl, statistics),
+            HintsBreakdown: ToHintsBreakdown(statistics),
+            ComparisonToPrevious: ToComparison(crawl, statistics, previousCrawl, previousStatistics),
             StartedAt: ApiDateTime.AsUtc(crawl.Started),
-            FinishedAt: ApiDateTime.AsUtc(crawl.Finished),
+            CompletedAt: ApiDateTime.AsUtc(crawl.Finished),
             DurationSeconds: ToDurationSeconds(crawl.Started, crawl.Finished)
         );
     }
@@ -38,14 +38,14 @@ public static class AuditSummaryMapper
         WebsiteAuditCrawl crawl,
         HintStatistics? statistics) =>
         new(
-            Crawled: crawl.CrawledUrls,
+            Total: crawl.CrawledUrls,
             Internal: crawl.InternalUrls,
             External: crawl.ExternalUrls,
             ByStatusCode: new StatusCodeBreakdownResponse(
-                Success: crawl.CrawledSuccessUrls,
-                Redirected: crawl.CrawledRedirectedUrls,
-                NotFound: crawl.CrawledNotFoundUrls,
-                Error: crawl.CrawledErrorUrls),
+                TwoXx: crawl.CrawledSuccessUrls,
+                ThreeXx: crawl.CrawledRedirectedUrls,
+                FourXx: crawl.CrawledNotFoundUrls,
+                FiveXx: crawl.CrawledErrorUrls),
             Indexable: statistics?.IndexableHtmlUrls ?? 0,
             NonIndexable: statistics?.NonIndexableHtmlUrls ?? 0);
 
@@ -98,13 +98,13 @@ public static class AuditSummaryMapper
         }
 
         // Each delta is current minus previous, so a positive value means an increase. A missing
-        // score counts as 0: a current score of 72 with no previous statistics gives a ScoreDelta
+        // score counts as 0: a current score of 72 with no previous statistics gives an OverallScoreChange
         // of 72.
         return new AuditComparisonResponse(
             PreviousAuditId: previousCrawl.Uuid,
-            ScoreDelta: (statistics?.SiteScore ?? 0) - (previousStatistics?.SiteScore ?? 0),
-            HintsDelta: IssueTotal(statistics?.SiteScoreResults) - IssueTotal(previousStatistics?.SiteScoreResults),
-            UrlsDelta: crawl.CrawledUrls - previousCrawl.CrawledUrls
+            OverallScoreChange: (statistics?.SiteScore ?? 0) - (previousStatistics?.SiteScore ?? 0),
+            HintsChange: IssueTotal(statistics?.SiteScoreResults) - IssueTotal(previousStatistics?.SiteScoreResults),
+            UrlsChange: crawl.CrawledUrls - previousCrawl.CrawledUrls
         );
     }
 

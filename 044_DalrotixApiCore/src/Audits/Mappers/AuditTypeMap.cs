@@ -13,7 +13,7 @@ public static class AuditTypeMap
     /// </summary>
     public static string ToApi(WebsiteAuditType auditType) => auditType switch
     {
-        WebsiteAuditType.Full     => "standard",
+        WebsiteAuditType.Standard => "standard",
         WebsiteAuditType.Sample   => "sample",
         WebsiteAuditType.Data     => "data",
         WebsiteAuditType.Extraction => "extraction",

@@ -16,7 +16,7 @@ public static class HintDifficultyMap
         {
             HintDifficulty.Easy => "easy",
             HintDifficulty.Moderate => "moderate",
-            HintDifficulty.Technical => "hard",
+            HintDifficulty.Hard => "hard",
             _ => "easy"
         };
         return result;

@@ -21,10 +21,10 @@ public static class LostAndFoundSeverityMap
             return "investigate";
         }
 
-        // Unrecognised importance values fall back to "none", the same as Info.
+        // Unrecognised importance values fall back to "none", the same as None.
         return importance switch
         {
-            HintImportance.Info => "none",
+            HintImportance.None => "none",
             HintImportance.Low => "low",
             HintImportance.Medium => "medium",
             HintImportance.High => "high",

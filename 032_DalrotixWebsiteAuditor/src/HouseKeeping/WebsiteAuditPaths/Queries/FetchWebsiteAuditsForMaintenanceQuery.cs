@@ -18,8 +18,7 @@ public sealed class FetchWebsiteAuditsForMaintenanceQuery : IDatabaseQuery<List<
         // repaired.
         var excludedStates = new List<WebsiteAuditorStatus>
         {
-            WebsiteAuditorStatus.CrawlComplete,
-            WebsiteAuditorStatus.AnalysisComplete
+            WebsiteAuditorStatus.Finished
         };
         // COALESCE makes a NULL flag or status count as 0, so rows with unset columns are still
         // eligible; Dapper expands the list parameter into an IN list.
