@@ -49,7 +49,7 @@ public sealed class ScheduleService : IScheduleService
         websiteAudit.ScheduledDateTime = schedule.NextRunAt;
         // Start-now defaults to true when the client leaves it out.
         websiteAudit.ScheduledStartNow = schedule.StartNow ?? true;
-        websiteAudit.ScheduledStatus = RecurrentAuditStatus.Pending;
+        websiteAudit.ScheduledStatus = RecurrentAuditStatus.Scheduled;
         websiteAudit.ScheduledErrorMessage = null;
 
         Persist(websiteAudit);
@@ -67,7 +67,7 @@ public sealed class ScheduleService : IScheduleService
         websiteAudit.Scheduled = false;
         websiteAudit.ScheduledErrorMessage = null;
         websiteAudit.ScheduledStartNow = true;
-        websiteAudit.ScheduledStatus = RecurrentAuditStatus.Pending;
+        websiteAudit.ScheduledStatus = RecurrentAuditStatus.Scheduled;
         websiteAudit.ScheduledDateTime = null;
         websiteAudit.ScheduledLastCreated = null;
         websiteAudit.ScheduledInterval = null;

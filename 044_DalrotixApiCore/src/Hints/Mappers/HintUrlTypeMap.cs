@@ -19,15 +19,15 @@ public static class HintUrlTypeMap
             return "crawl";
         }
 
-        // The checks run in precedence order. Any image or CSS resource makes the list "resource",
-        // even if external types are also present.
-        if (urlTypes.Any(t => t is UrlType.ImageResource or UrlType.CssResource))
+        // The checks run in precedence order. Any internal or external resource makes the list
+        // "resource", even if external types are also present.
+        if (urlTypes.Any(t => t is UrlType.InternalResource or UrlType.ExternalResource))
         {
             return "resource";
         }
 
-        // DocumentResource is grouped with external and subdomain URLs, not with "resource".
-        if (urlTypes.Any(t => t is UrlType.ExternalUrl or UrlType.SubdomainUrl || t == UrlType.DocumentResource))
+        // Hreflang and AMP targets off the site are grouped with external URLs.
+        if (urlTypes.Any(t => t is UrlType.External or UrlType.ExternalHreflang or UrlType.ExternalAmp))
         {
             return "external";
         }

@@ -17,19 +17,19 @@ public static class LostAndFoundHintMapper
     /// <returns>The response record.</returns>
     public static LostAndFoundHintResponse ToResponse(LostAndFoundHintAggregate aggregate, Hint hint)
         => new(
-            Id: HintCode.ToApi(aggregate.HintId),
+            UrlFilterId: HintCode.ToApi(aggregate.HintId),
             Title: hint.Title is null ? string.Empty : System.Net.WebUtility.HtmlDecode(hint.Title),
             Type: LostAndFoundTypeMap.ToApi(hint.WarningType),
             Severity: LostAndFoundSeverityMap.ToApi(hint.WarningType, hint.Importance),
             Category: LostAndFoundCategoryMap.ToApi(hint.Section),
             RemainedCount: aggregate.RemainedCount,
-            NewCount: aggregate.AddedCount,
-            ChangedCount: aggregate.NewCount,
-            LostCount: aggregate.RemovedCount,
-            OnlyInPreviousCount: aggregate.MissingCount,
+            AddedCount: aggregate.AddedCount,
+            NewCount: aggregate.NewCount,
+            RemovedCount: aggregate.RemovedCount,
+            MissingCount: aggregate.MissingCount,
             CurrentTotal: aggregate.CurrentTotalCount,
             PreviousTotal: aggregate.PreviousTotalCount,
             NetChange: aggregate.NetChange,
             TotalChange: aggregate.AddedCount + aggregate.NewCount + aggregate.RemovedCount + aggregate.MissingCount,
-            KnowledgeBaseUrl: string.IsNullOrEmpty(hint.KnowledgeBaseUrl) ? null : hint.KnowledgeBaseUrl);
+            LearnMoreUrl: string.IsNullOrEmpty(hint.KnowledgeBaseUrl) ? null : hint.KnowledgeBaseUrl);
 }

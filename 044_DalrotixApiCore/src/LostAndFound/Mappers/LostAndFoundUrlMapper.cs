@@ -26,7 +26,7 @@ public static class LostAndFoundUrlMapper
 
         return new LostAndFoundUrlResponse(
             Url: url.Url,
-            UrlId: urlId,
+            UrlHash: urlId,
             State: state);
     }
 }

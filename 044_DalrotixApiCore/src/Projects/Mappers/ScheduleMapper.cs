@@ -25,9 +25,9 @@ public static class ScheduleMapper
         // values.
         return new ScheduleResponse(
             Frequency: ToFrequency(detail.ScheduledInterval),
-            Enabled: detail.Scheduled,
+            IsActive: detail.Scheduled,
             NextRunAt: ApiDateTime.AsUtc(detail.ScheduledDateTime),
-            LastCreatedAt: ApiDateTime.AsUtc(detail.ScheduledLastCreated));
+            LastRunAt: ApiDateTime.AsUtc(detail.ScheduledLastCreated));
     }
 
     /// <summary>

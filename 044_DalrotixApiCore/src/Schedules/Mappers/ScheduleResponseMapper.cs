@@ -15,7 +15,7 @@ public static class ScheduleResponseMapper
     public static ScheduleResponse ToScheduleResponse(this WebsiteAudit websiteAudit) =>
         new(
             Frequency: ScheduleFrequencyMap.ToApi(websiteAudit.ScheduledInterval),
-            Enabled: websiteAudit.Scheduled,
+            IsActive: websiteAudit.Scheduled,
             NextRunAt: ApiDateTime.AsUtc(websiteAudit.ScheduledDateTime),
             LastRunAt: ApiDateTime.AsUtc(websiteAudit.ScheduledLastCreated));
 }

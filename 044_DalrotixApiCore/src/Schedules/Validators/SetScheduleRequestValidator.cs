@@ -1,5 +1,6 @@
 using FluentValidation;
 using Dalrotix.Api.Abstractions.V1.Schedules.Requests;
+using Dalrotix.Api.Core.Schedules.Mappers;
 
 namespace Dalrotix.Api.Core.Schedules.Validators;
 
@@ -17,4 +18,6 @@ public sealed partial class SetScheduleRequestValidator : AbstractValidator<SetS
         RuleFor(x => x.NextRunAt)
             .NotEmpty().WithMessage("next_run_at is required.");
     }
+
+    private static bool BeAValidFrequency(string? frequency) => ScheduleFrequencyMap.FromApi(frequency) is not null;
 }

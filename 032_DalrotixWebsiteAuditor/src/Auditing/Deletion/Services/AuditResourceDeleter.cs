@@ -85,7 +85,7 @@ public sealed class AuditResourceDeleter : IAuditResourceDeleter
     private static void DeleteHistoricalData(IMainDatabaseSession session, long websiteAuditId)
     {
         const string sql = @"DELETE FROM WebsiteAuditHistoricalData WHERE WebsiteAuditId = @WebsiteAuditId";
-        _ = session.Execute(sql, new { WebsiteAuditId = websiteAuditId });
+        session.Execute(sql, new { WebsiteAuditId = websiteAuditId });
     }
 
     private void DeleteAuditDirectory(WebsiteAudit audit)
