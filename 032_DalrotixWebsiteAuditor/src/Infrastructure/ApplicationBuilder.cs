@@ -1007,7 +1007,7 @@ public sealed class ApplicationBuilder
 
         var mcpAvailable =
             applicationType == ApplicationType.Desktop ||
-            applicationType == ApplicationType.Cloud;
+            applicationType == ApplicationType.Docker;
 
         if (!mcpAvailable)
         {
@@ -1032,7 +1032,7 @@ public sealed class ApplicationBuilder
 
         var mcpAvailable =
             applicationType == ApplicationType.Desktop ||
-            applicationType == ApplicationType.Cloud;
+            applicationType == ApplicationType.Docker;
 
         if (!mcpAvailable)
         {
@@ -1295,7 +1295,7 @@ public sealed class ApplicationBuilder
     ///     list is empty after validation, ASP.NET Core's loopback- and
     ///     private-subnet defaults are kept so a misconfiguration cannot silently
     ///     disable <c>X-Forwarded-For</c> continuity behind a real load balancer.
-    ///     <see cref="ApplicationType.Cloud"/> only; desktop already binds to
+    ///     <see cref="ApplicationType.Docker"/> (the cloud) only; desktop already binds to
     ///     loopback.
     /// </summary>
     private void ConfigureCloudForwardedHeaderTrust(ForwardedHeadersOptions forwardedHeadersOptions)
@@ -1895,7 +1895,7 @@ public sealed class ApplicationBuilder
 
             // All changes above are written in one save at the end. Any exception skips the save
             // and is only logged.
-            settings.Save();
+            _settingsHelper.Save(settings);
         }
         catch (Exception ex)
         {
