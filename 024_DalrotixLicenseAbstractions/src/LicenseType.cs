@@ -17,6 +17,7 @@ public enum LicenseType
     Lite = 10,
     Server = 11,
     Cloud = 12,
-    Platform = 13,
+    Consultancy = 13,
+    Platform = 14,
     Ninja = 9345866,
 }
