@@ -36,6 +36,7 @@ using Dalrotix.Desktop.Electron;
 using Dalrotix.Desktop.Relay;
 using Dalrotix.FeatureFlags.Client;
 using Dalrotix.License.Abstractions;
+using Dalrotix.License.Abstractions.Newsletter;
 using Dalrotix.Licensing;
 using Dalrotix.MCP.Desktop.Extensions;
 using Dalrotix.Monitoring.Logging;
@@ -331,7 +332,7 @@ public class Program
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 var tlsStatus = Tls13Support.Check();
-                if (tlsStatus != Tls13Status.Enabled)
+                if (tlsStatus != Tls13Status.Available)
                 {
                     logger.Warning(
                         "TLS 1.3 is disabled on this computer (status: {TlsStatus}). Sites requiring TLS 1.3 will fail to connect. This is typically caused by antivirus software modifying Windows registry settings.",
