@@ -18,5 +18,6 @@ public enum LicenseType
     Server = 11,
     Cloud = 12,
     Consultancy = 13,
+    Platform = 14,
     Ninja = 9345866,
 }

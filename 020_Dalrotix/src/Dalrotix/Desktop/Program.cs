@@ -9,6 +9,8 @@ using Serilog;
 using Serilog.Events;
 using Dalrotix.Api.Auth;
 using Dalrotix.Api.Auth.OpenIddict;
+using Dalrotix.Api.Endpoints;
+using Dalrotix.Api.Endpoints.V1.Auth;
 using Dalrotix.Common.Configuration;
 using Dalrotix.Common.Networking.Tls;
 using Dalrotix.Configuration;
@@ -34,6 +36,7 @@ using Dalrotix.Desktop.Electron;
 using Dalrotix.Desktop.Relay;
 using Dalrotix.FeatureFlags.Client;
 using Dalrotix.License.Abstractions;
+using Dalrotix.License.Abstractions.Newsletter;
 using Dalrotix.Licensing;
 using Dalrotix.MCP.Desktop.Extensions;
 using Dalrotix.Monitoring.Logging;
@@ -231,6 +234,8 @@ public class Program
                     
                     services.AddDalrotixMcpDesktop();
                     services.AddDalrotixApiAuth((IConfiguration)configuration);
+                    services.AddDalrotixApiKeys();
+                    services.AddV1ApiEndpoints();
                     services.AddDalrotixOAuth(
                         (IConfiguration)configuration,
                         false,
@@ -301,10 +306,10 @@ public class Program
                             branch.UseMiddleware<AuthenticationMiddleware>();
                         });
 
-                    // Same pipeline as /oauth. The two branches must stay in step for the MCP
-                    // endpoints mapped below.
+                    // Same pipeline as /oauth. The two branches must stay in step for the MCP and
+                    // V1 API endpoints mapped below.
                     app.UseWhen(
-                        context => context.Request.Path.StartsWithSegments("/mcp"),
+                        context => context.Request.Path.StartsWithSegments("/mcp") || context.Request.Path.StartsWithSegments("/api"),
                         branch =>
                         {
                             branch.UseMiddleware<DesktopLocalOnlyGuard>();
@@ -314,6 +319,9 @@ public class Program
                         });
 
                     app.MapDalrotixMcpDesktop(BackendEnvironment.McpHostSuffix);
+                    app.MapDalrotixOAuth();
+                    app.MapDalrotixConsent();
+                    app.MapV1ApiEndpoints("/api/v1");
 
                     app.Services.EnableRemoteFeatureFlags();
                 },
@@ -324,7 +332,7 @@ public class Program
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 var tlsStatus = Tls13Support.Check();
-                if (tlsStatus != Tls13Status.Enabled)
+                if (tlsStatus != Tls13Status.Available)
                 {
                     logger.Warning(
                         "TLS 1.3 is disabled on this computer (status: {TlsStatus}). Sites requiring TLS 1.3 will fail to connect. This is typically caused by antivirus software modifying Windows registry settings.",

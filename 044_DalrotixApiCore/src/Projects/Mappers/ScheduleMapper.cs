@@ -25,17 +25,17 @@ public static class ScheduleMapper
         // values.
         return new ScheduleResponse(
             Frequency: ToFrequency(detail.ScheduledInterval),
-            Enabled: detail.Scheduled,
+            IsActive: detail.Scheduled,
             NextRunAt: ApiDateTime.AsUtc(detail.ScheduledDateTime),
-            LastCreatedAt: ApiDateTime.AsUtc(detail.ScheduledLastCreated));
+            LastRunAt: ApiDateTime.AsUtc(detail.ScheduledLastCreated));
     }
 
     /// <summary>
-    /// NotSet and null both map to a null frequency, so the wire never carries "notset". Any other
+    /// None and null both map to a null frequency, so the wire never carries "notset". Any other
     /// member goes out as its name lower-cased, so renaming an enum member changes the API string.
     /// </summary>
     private static string? ToFrequency(RecurrentAuditInterval? interval) =>
-        interval is null or RecurrentAuditInterval.NotSet
+        interval is null or RecurrentAuditInterval.None
             ? null
             : interval.Value.ToString().ToLowerInvariant();
 }
