@@ -10,7 +10,6 @@ using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Queries;
 using Dalrotix.Json;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using StaticServiceProvider = Dalrotix.Core.Api.StaticServices.StaticServiceProvider;
 
 namespace Dalrotix.Core.Api;
 

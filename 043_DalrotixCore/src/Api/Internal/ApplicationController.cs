@@ -15,7 +15,6 @@ using Dalrotix.Core.Compliance;
 using Dalrotix.Core.Computer;
 using Dalrotix.Core.Extensions;
 using Dalrotix.Core.HttpServer.Models;
-using Dalrotix.Core.Model;
 using Dalrotix.Core.Update;
 using Dalrotix.Core.WebsiteAuditor.Queries;
 using Dalrotix.License.Abstractions;

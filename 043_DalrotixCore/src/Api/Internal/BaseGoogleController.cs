@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Api.Extensions;
 using Dalrotix.Core.Google;
-using Dalrotix.WebsiteAuditor.Abstractions.Google.Analytics;
 
 namespace Dalrotix.Core.Api.Internal;
 

@@ -2,7 +2,6 @@ using System.Threading;
 using Microsoft.AspNetCore.Mvc;
 using Dalrotix.Core.WebsiteAuditor.Urls.Commands;
 using Dalrotix.Core.WebsiteAuditor.Visualisations.ForceDirected;
-using Dalrotix.WebsiteAuditor.Abstractions.Enums;
 
 namespace Dalrotix.Core.Api.Internal
 {

@@ -9,6 +9,7 @@ using Dalrotix.Common;
 using Dalrotix.Common.Uris;
 using Dalrotix.Common.Extensions;
 using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleAnalytics;
+using GoogleAnalyticsProfile = Dalrotix.Core.Google.GoogleAnalytics.GoogleAnalyticsProfile;
 
 
 namespace Dalrotix.Core.Api.Internal

@@ -9,7 +9,6 @@ using Dalrotix.Core.ContentSearch.Exports;
 using Dalrotix.Core.ContentSearch.Requests;
 using Dalrotix.Core.Google;
 using Dalrotix.Core.Google.GoogleSheets;
-using Dalrotix.Core.Google.Queries;
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.Hints.Models.Requests;
 using Dalrotix.Core.HtmlTemplates;
@@ -20,6 +19,7 @@ using Dalrotix.Core.JavaScriptSnippets.Exports;
 using Dalrotix.Core.JavaScriptSnippets.Requests;
 using Dalrotix.Core.JavaScriptSnippets.Queries;
 using Dalrotix.Core.Reports;
+using Dalrotix.WebsiteAuditor.Reporting;
 using Dalrotix.Core.SignalR;
 using Dalrotix.Core.StructuredData.Exports;
 using Dalrotix.Core.StructuredData.Requests;
@@ -1562,25 +1562,25 @@ namespace Dalrotix.Core.Api.Internal
         {
             // Internal, external and resource exports differ only in the query type passed to the
             // shared method.
-            return UrlsExport(Core.Reports.ReportQueryType.Internal);
+            return UrlsExport(ReportQueryType.Internal);
         }
 
 
         [HttpGet]
         public IActionResult ExternalExport()
         {
-            return UrlsExport(Core.Reports.ReportQueryType.External);
+            return UrlsExport(ReportQueryType.External);
         }
 
         [HttpGet]
         public IActionResult ResourcesExport()
         {
-            return UrlsExport(Core.Reports.ReportQueryType.Resources);
+            return UrlsExport(ReportQueryType.Resources);
 
         }
 
         [HttpGet]
-        public IActionResult UrlsExport(Core.Reports.ReportQueryType reportQueryType)
+        public IActionResult UrlsExport(ReportQueryType reportQueryType)
         {
             var websiteAuditCrawlRequest = GetModel<ExportRequest>();
             var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(websiteAuditCrawlRequest.WebsiteAuditCrawlId);

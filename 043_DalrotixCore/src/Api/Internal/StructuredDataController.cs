@@ -3,12 +3,10 @@ using Dalrotix.Analysers.StructuredData;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.StructuredData.Requests;
-using Dalrotix.Core.StructuredData.Responses;
 using Dalrotix.Core.UrlChecker;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.HtmlParser;
 using Dalrotix.HtmlParser.Abstractions;
-using Dalrotix.Models.HtmlTables;
 using Microsoft.AspNetCore.Mvc;
 using System;
 

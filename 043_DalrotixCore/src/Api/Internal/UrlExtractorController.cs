@@ -7,7 +7,6 @@ using Dalrotix.Core.WebsiteAuditor.UrlList.Models;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.UrlLists;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
-using Dalrotix.WebsiteAuditor.Contracts.JsonData.Responses;
 
 namespace Dalrotix.Core.Api.Internal;
 
