@@ -8,7 +8,7 @@ using Dalrotix.Slack.Webhooks;
 namespace Dalrotix.Core.Api;
 
 /// <summary>
-/// Posts audit lifecycle messages to Slack. Each method sends only for the Scimitar licence with a
+/// Posts audit lifecycle messages to Slack. Each method sends only for the Server licence with a
 /// webhook URL set, and a failed send is logged as a warning and never thrown to the caller.
 /// </summary>
 public sealed class SlackWebhookService
@@ -19,7 +19,7 @@ public sealed class SlackWebhookService
     {
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
 
-        if (settings.LicenseType != LicenseType.Scimitar || settings.SlackWebhookUrl.IsNullOrEmpty())
+        if (settings.LicenseType != LicenseType.Server || settings.SlackWebhookUrl.IsNullOrEmpty())
         {
             return;
         }
@@ -38,7 +38,7 @@ public sealed class SlackWebhookService
     {
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
 
-        if (settings.LicenseType != LicenseType.Scimitar || settings.SlackWebhookUrl.IsNullOrEmpty())
+        if (settings.LicenseType != LicenseType.Server || settings.SlackWebhookUrl.IsNullOrEmpty())
         {
             return;
         }
@@ -57,7 +57,7 @@ public sealed class SlackWebhookService
     {
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
 
-        if (settings.LicenseType != LicenseType.Scimitar || settings.SlackWebhookUrl.IsNullOrEmpty())
+        if (settings.LicenseType != LicenseType.Server || settings.SlackWebhookUrl.IsNullOrEmpty())
         {
             return;
         }
@@ -76,7 +76,7 @@ public sealed class SlackWebhookService
     {
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
 
-        if (settings.LicenseType != LicenseType.Scimitar || settings.SlackWebhookUrl.IsNullOrEmpty())
+        if (settings.LicenseType != LicenseType.Server || settings.SlackWebhookUrl.IsNullOrEmpty())
         {
             return;
         }
@@ -95,7 +95,7 @@ public sealed class SlackWebhookService
     {
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
 
-        if (settings.LicenseType != LicenseType.Scimitar || settings.SlackWebhookUrl.IsNullOrEmpty())
+        if (settings.LicenseType != LicenseType.Server || settings.SlackWebhookUrl.IsNullOrEmpty())
         {
             return;
         }
@@ -114,7 +114,7 @@ public sealed class SlackWebhookService
     {
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
 
-        if (settings.LicenseType != LicenseType.Scimitar || settings.SlackWebhookUrl.IsNullOrEmpty())
+        if (settings.LicenseType != LicenseType.Server || settings.SlackWebhookUrl.IsNullOrEmpty())
         {
             return;
         }
@@ -133,7 +133,7 @@ public sealed class SlackWebhookService
     {
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
 
-        if (settings.LicenseType != LicenseType.Scimitar || settings.SlackWebhookUrl.IsNullOrEmpty())
+        if (settings.LicenseType != LicenseType.Server || settings.SlackWebhookUrl.IsNullOrEmpty())
         {
             return;
         }
@@ -159,7 +159,7 @@ public sealed class SlackWebhookService
     {
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
 
-        if (settings.LicenseType != LicenseType.Scimitar || settings.SlackWebhookUrl.IsNullOrEmpty())
+        if (settings.LicenseType != LicenseType.Server || settings.SlackWebhookUrl.IsNullOrEmpty())
         {
             return;
         }

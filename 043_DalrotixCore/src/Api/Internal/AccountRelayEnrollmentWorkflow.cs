@@ -149,9 +149,9 @@ internal static class AccountRelayEnrollmentWorkflow
         try {
             var result = await enrollmentClient.RetireAsync(credential,
                 fallback?.Token ?? cancellationToken).ConfigureAwait(false);
-            // Only Rejected and Failed count as failure. Any other revocation result counts as
+            // Only Unauthorized (credential rejected) and Failed count as failure. Any other revocation result counts as
             // retired.
-            return result is not (RelayInstallationRevocationResult.Rejected
+            return result is not (RelayInstallationRevocationResult.Unauthorized
                 or RelayInstallationRevocationResult.Failed);
         }
         catch (Ex) {

@@ -20,7 +20,7 @@ namespace Dalrotix.Core.Api.Internal
                   .ForContext("Url", websiteAuditCrawl.Url)
                   .Information("User Action: Un-archive Audit");
 
-            websiteAuditCrawl.ArchiveState = Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.AwaitingUnarchiveRequest;
+            websiteAuditCrawl.ArchiveState = Dalrotix.WebsiteAuditor.Abstractions.Archiving.AwsArchiveState.Download;
             websiteAuditCrawl.Serialize();
             MainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(websiteAuditCrawl, false, false));
 

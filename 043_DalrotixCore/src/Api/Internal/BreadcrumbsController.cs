@@ -3,6 +3,7 @@ using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.Breadcrumbs;
 using Dalrotix.Core.Breadcrumbs.Queries;
 using Dalrotix.Core.Breadcrumbs.Requests;

@@ -58,7 +58,7 @@ public sealed class WebsiteAuditorReportLostAndFoundController : BaseController
             var databasePath = GetLostAndFoundDatabasePath(crawl);
             // The comparison database may not exist for this crawl; this is treated the same as
             // having no previous crawl.
-            if (!File.Exists(databasePath))
+            if (!System.IO.File.Exists(databasePath))
             {
                 return Ok(new { data = Array.Empty<object>(), success = false });
             }
@@ -170,7 +170,7 @@ public sealed class WebsiteAuditorReportLostAndFoundController : BaseController
             var databasePath = GetLostAndFoundDatabasePath(crawl);
             // The URL query attaches both the comparison database and the main crawl database.
             var mainDatabasePath = crawl.DatabasePath;
-            if (!File.Exists(databasePath))
+            if (!System.IO.File.Exists(databasePath))
             {
                 return Ok(new { data = Array.Empty<object>(), total = 0, success = false });
             }
@@ -240,7 +240,7 @@ public sealed class WebsiteAuditorReportLostAndFoundController : BaseController
 
             // Get Lost and Found Database Path
             var databasePath = GetLostAndFoundDatabasePath(crawl);
-            if (!File.Exists(databasePath))
+            if (!System.IO.File.Exists(databasePath))
             {
                 return Ok(new { data = Array.Empty<object>(), total = 0, success = false });
             }
@@ -317,7 +317,7 @@ public sealed class WebsiteAuditorReportLostAndFoundController : BaseController
 
             // Get Lost and Found Database Path
             var databasePath = GetLostAndFoundDatabasePath(crawl);
-            if (!File.Exists(databasePath))
+            if (!System.IO.File.Exists(databasePath))
             {
                 return Ok(new { remained = 0, added = 0, missing = 0, success = false });
             }
