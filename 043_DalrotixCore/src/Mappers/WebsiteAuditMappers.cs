@@ -5,11 +5,11 @@ using Dalrotix.Core.WebsiteAuditor.Website;
 
 namespace Dalrotix.Core.Mappers;
 
-// Deep copies: callers change the copy (crawl settings, pre-audit results) and keep the audit's own.
-[Mapper(UseDeepCloning = true)]
+[Mapper]
 public partial class WebsiteAuditMappers
 {
-    // Member-for-member: the ignore lists named members that none of these classes has.
+    // The ignore lists named members that none of these classes has (and Mapperly without deep
+    // cloning hands a same-type source back as it is, so they left nothing out).
     public partial WebsiteAuditCrawlSettings WebsiteAuditCrawlSettings(WebsiteAuditCrawlSettings settings);
 
     public partial PreAuditResults PreAuditResults(PreAuditResults preAuditResults);
