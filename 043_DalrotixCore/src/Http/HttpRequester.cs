@@ -1,3 +1,4 @@
+using Dalrotix.Common.Extensions.Collections;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -16,6 +17,7 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.License.Abstractions.Subscription;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Cookie = System.Net.Cookie;
+using HttpResponse = Rebex.Net.HttpResponse;
 
 namespace Dalrotix.Core.Http
 {
@@ -515,7 +517,7 @@ namespace Dalrotix.Core.Http
             if (response == null)
                 return;
 
-            this.StatusCode = response.StatusCode;
+            this.StatusCode = (HttpStatusCode)response.StatusCode;
             this.StatusDescription = response.StatusDescription;
             this.ContentType = response.ContentType;
             this.ContentLength = response.ContentLength;
