@@ -386,11 +386,11 @@ public sealed class GoogleAuthorizationController : BaseGoogleController
     internal readonly record struct GrantDecision(GoogleAuthorizationType Type, bool Accepted, string? Error, string? GrantedScope);
 
     /// <summary>
-    /// Sheets and SheetsExport requests are sent to the consent screen as
+    /// Sheets requests (the enum has no separate SheetsExport) are sent to the consent screen as
     /// AnalyticsAndSearchConsole. Every other type is passed through unchanged.
     /// </summary>
     internal static GoogleAuthorizationType ConsentTypeFor(GoogleAuthorizationType authType)
-        => authType is GoogleAuthorizationType.Sheets or GoogleAuthorizationType.SheetsExport
+        => authType is GoogleAuthorizationType.Sheets
             ? GoogleAuthorizationType.AnalyticsAndSearchConsole
             : authType;
 
@@ -408,8 +408,8 @@ public sealed class GoogleAuthorizationController : BaseGoogleController
     }
 
     /// <summary>
-    /// Only Sheets gets the message asking for both Sheets and Drive permissions. Every other type,
-    /// SheetsExport included, gets the general one.
+    /// Only Sheets gets the message asking for both Sheets and Drive permissions. Every other type
+    /// gets the general one.
     /// </summary>
     internal static string RejectedGrantErrorFor(GoogleAuthorizationType requested)
         => requested == GoogleAuthorizationType.Sheets ? RejectedSheetsGrantError : RejectedGrantError;
