@@ -17,7 +17,7 @@ namespace Dalrotix.Core.Data
     /// per query. The lock fields are static, so all instances in the process serialize writes
     /// against each other, not just against themselves.
     /// </summary>
-    public class MainDatabaseSession : IMainDatabaseSession
+    public class MainDatabaseSession : IMainDatabaseSession, IDisposable
     {
         public const string DalrotixDatabase = "Dalrotix.sb";
         public const string BackupDalrotixDatabase = "Dalrotix_Backup.sb";
