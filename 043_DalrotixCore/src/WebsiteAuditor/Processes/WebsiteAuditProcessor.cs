@@ -2108,7 +2108,7 @@ public sealed class WebsiteAuditProcessor : Processor
     /// </summary>
     private Crawler.RateLimiting.Integration.RateLimitRecoveryHost? CreateRateLimitRecoveryHost(
         Crawler.CrawlContext crawlContext,
-        Configuration.Settings settings,
+        Dalrotix.Configuration.Settings settings,
         ILogger auditLogger)
     {
         // Any host left from an earlier call is disposed first. A failed create is logged and the
