@@ -12,4 +12,6 @@ public static class ObjectPools
     /// Return each builder to this pool after use.
     /// </summary>
     public static readonly ObjectPool<StringBuilder> StringBuilderPool = new DefaultObjectPoolProvider().CreateStringBuilderPool();
+
+    public static void Return(StringBuilder builder) => StringBuilderPool.Return(builder);
 }

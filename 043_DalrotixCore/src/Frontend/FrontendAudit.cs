@@ -9,6 +9,7 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Html;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.HtmlParser.Abstractions.Dom;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.Frontend;
 

@@ -1,6 +1,8 @@
 using Serilog;
 using Dalrotix.Core.Data;
 using Dalrotix.Common.Logging;
+using Dalrotix.Common.Extensions;
+using Dapper;
 
 namespace Dalrotix.Core.Frontend;
 

@@ -6,6 +6,7 @@ using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.SpellCheck
 {

@@ -42,8 +42,8 @@ public static class BloomFilterSizing
         // The cast truncates toward zero.
         var estimated = (long)(settings.MaximumPagesToCrawl * multiplier);
 
-        // Recommended subdomain handling scales the estimate by a further 1.5, truncated again.
-        if (settings.SubdomainConfiguration == SubdomainConfiguration.Recommended)
+        // Subdomains crawled as internal scale the estimate by a further 1.5, truncated again.
+        if (settings.SubdomainConfiguration == SubdomainConfiguration.TreatAsInternal)
             estimated = (long)(estimated * 1.5);
 
         return estimated;

@@ -1,10 +1,12 @@
 using Dalrotix.Core.Crawler;
+using Serilog;
 using Dalrotix.Core.Crawler.Frontier;
 using Dalrotix.Core.Crawler.PageScheduler;
 using Dalrotix.Core.Crawler.Queries;
 using Dalrotix.Core.Crawler.Scheduling;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Links;
+using Dalrotix.Core.WebsiteAuditor.Links.Caching;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System;
 
@@ -25,6 +27,22 @@ public sealed class WebsiteAuditPageFrontierScheduler : PageSchedulerFrontier, I
     public ILinkScheduler LinkScheduler => _linkScheduler;
 
     public IBlockedExternalHostErrorRepository BlockedExternalHostErrorRepository => _blockedHostRepository;
+
+    /// <summary>
+    /// Dispatch order comes from the frontier's depth bands, so firstInFirstOut is not used.
+    /// </summary>
+    public WebsiteAuditPageFrontierScheduler(bool firstInFirstOut, IProcessDatabaseSession databaseSession, WebsiteAuditCrawl websiteAuditCrawl, ILogger logger)
+        : base(databaseSession, logger,
+            new ConcurrentUriHashSet(BloomFilterSizing.ForScheduledUrls(websiteAuditCrawl.Settings)),
+            new ExcludedUriHashSqliteCache(websiteAuditCrawl.DataDirectoryPath, bloomExpectedItems: BloomFilterSizing.ForExcludedUrls(websiteAuditCrawl.Settings)),
+            new FrontierLogStore(websiteAuditCrawl.DataDirectoryPath, logger),
+            CreateBlockedHostRepository(websiteAuditCrawl, out var blockedHostRepository))
+    {
+        _websiteAuditCrawl = websiteAuditCrawl;
+        _blockedHostRepository = blockedHostRepository;
+        _linkScheduler = new LinkSchedulerSqliteCache(logger, websiteAuditCrawl.DataDirectoryPath, websiteAuditCrawl.Id,
+            BloomFilterSizing.ForLinkHrefHash(websiteAuditCrawl.Settings), BloomFilterSizing.ForLinkHtmlNodeHash(websiteAuditCrawl.Settings));
+    }
 
     /// <summary>
     /// Only resets the finished and cancelled flags so the scheduler can run again.

@@ -1,10 +1,13 @@
 using Dalrotix.Core.Crawler;
+using Serilog;
 using Dalrotix.Core.Crawler.PageScheduler;
 using Dalrotix.Core.Crawler.Queries;
 using Dalrotix.Core.Crawler.Scheduling;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Links;
+using Dalrotix.Core.WebsiteAuditor.Links.Caching;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using FetchCrawledUrlHashesQuery = Dalrotix.Core.Crawler.Queries.FetchCrawledUrlHashesQuery;
 
 namespace Dalrotix.Core.WebsiteAuditor;
 
@@ -28,6 +31,14 @@ public sealed class WebsiteAuditPageSchedulerInMemory : PageSchedulerInMemory, I
     private bool _isWebsiteAuditPageSchedulerDisposed = false;
 
     #endregion
+
+    public WebsiteAuditPageSchedulerInMemory(bool firstInFirstOut, IProcessDatabaseSession databaseSession, WebsiteAuditCrawl websiteAuditCrawl, ILogger logger)
+        : base(firstInFirstOut, databaseSession, logger, CreateBlockedHostRepository(out var blockedHostRepository))
+    {
+        _websiteAuditCrawl = websiteAuditCrawl;
+        _blockedHostRepository = blockedHostRepository;
+        _linkSchedulerInMemory = new LinkSchedulerInMemory(logger);
+    }
 
     /// <summary>
     /// Returns the same instance through both the result and the out parameter.

@@ -8,6 +8,7 @@ using Dalrotix.Core.Crawler.Scheduling;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Links;
+using Dalrotix.Core.WebsiteAuditor.Links.Caching;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.WebsiteAuditor;
@@ -39,6 +40,22 @@ public sealed class WebsiteAuditPageSqliteCacheScheduler : PageSchedulerSqliteCa
 
     #endregion
 
+    public WebsiteAuditPageSqliteCacheScheduler(bool firstInFirstOut, IProcessDatabaseSession databaseSession, WebsiteAuditCrawl websiteAuditCrawl, ILogger logger)
+        : base(firstInFirstOut, databaseSession, websiteAuditCrawl, logger,
+            CreateScheduledCache(websiteAuditCrawl, out var scheduledCache),
+            CreateExcludedCache(websiteAuditCrawl, out var excludedCache),
+            CreateQueueCache(websiteAuditCrawl, logger, out var queueCache),
+            CreateBlockedHostRepository(websiteAuditCrawl, out var blockedHostRepository))
+    {
+        _websiteAuditCrawl = websiteAuditCrawl;
+        _scheduledSqliteCache = scheduledCache;
+        _excludedSqliteCache = excludedCache;
+        _queueSqliteCache = queueCache;
+        _blockedHostRepository = blockedHostRepository;
+        _linkScheduler = new LinkSchedulerSqliteCache(logger, websiteAuditCrawl.DataDirectoryPath, websiteAuditCrawl.Id,
+            BloomFilterSizing.ForLinkHrefHash(websiteAuditCrawl.Settings), BloomFilterSizing.ForLinkHtmlNodeHash(websiteAuditCrawl.Settings));
+    }
+
     #region Methods
 
     /// <summary>
@@ -55,7 +72,7 @@ public sealed class WebsiteAuditPageSqliteCacheScheduler : PageSchedulerSqliteCa
     {
         concreteCache = new ScheduledUriHashSqliteCache(
             websiteAuditCrawl.DataDirectoryPath,
-            filterCapacity: BloomFilterSizing.ForScheduledUrls(websiteAuditCrawl.Settings));
+            bloomExpectedItems: BloomFilterSizing.ForScheduledUrls(websiteAuditCrawl.Settings));
         return concreteCache;
     }
 
@@ -63,7 +80,7 @@ public sealed class WebsiteAuditPageSqliteCacheScheduler : PageSchedulerSqliteCa
     {
         concreteCache = new ExcludedUriHashSqliteCache(
             websiteAuditCrawl.DataDirectoryPath,
-            filterCapacity: BloomFilterSizing.ForExcludedUrls(websiteAuditCrawl.Settings));
+            bloomExpectedItems: BloomFilterSizing.ForExcludedUrls(websiteAuditCrawl.Settings));
         return concreteCache;
     }
 
@@ -141,8 +158,8 @@ public sealed class WebsiteAuditPageSqliteCacheScheduler : PageSchedulerSqliteCa
 
         // A depth of -1 means no current depth and is treated as depth 0.
         var depths = SchedulerCrawlStageHelper.MinAnMaxDepthRange(currentCrawlDepth == -1 ? 0 : currentCrawlDepth);
-        var minCrawlDepth = depths.minCrawlDepth;
-        var maxCrawlDepth = depths.maxCrawlDepth;
+        var minCrawlDepth = depths.minDepth;
+        var maxCrawlDepth = depths.maxDepth;
 
         crawlCounts.Remaining = _queueSqliteCache.GetRemainingCount(minCrawlDepth, maxCrawlDepth);
 

@@ -7,6 +7,7 @@ using Dalrotix.Core.QueryBuilder;
 using Dalrotix.Core.Reports;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.SpellCheck.Queries;
 

@@ -32,6 +32,7 @@ using Dalrotix.WebsiteAuditor.Contracts;
 using Dalrotix.HtmlParser.Abstractions.Dom;
 using StringExtensions = Dalrotix.Common.Extensions.StringExtensions;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.PreAudit
 {

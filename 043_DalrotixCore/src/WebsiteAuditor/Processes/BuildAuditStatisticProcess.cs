@@ -63,6 +63,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Uris;
 using ForceDirectedGraphGenerator = Dalrotix.Core.WebsiteAuditor.Visualisations.ForceDirected.ForceDirectedGraphGenerator;
+using Dalrotix.Common.Extensions;
 
 namespace Dalrotix.Core.WebsiteAuditor.Processes
 {

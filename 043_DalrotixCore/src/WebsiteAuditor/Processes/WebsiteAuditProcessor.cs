@@ -1148,7 +1148,7 @@ public sealed class WebsiteAuditProcessor : Processor
         {
             _configuration.LinkAnalysis = false;
             _configuration.ExternalUrls = false;
-            _configuration.SubdomainConfiguration = SubdomainConfiguration.ExcludeExternal;
+            _configuration.SubdomainConfiguration = SubdomainConfiguration.Exclude;
         }
     }
 
@@ -1943,7 +1943,7 @@ public sealed class WebsiteAuditProcessor : Processor
         parserOptions.IncludeLinkLocation = _configuration is { DoSeoAudit: true, LinkAnalysis: true };
         parserOptions.IncludeExternalLinks = _configuration is { DoSeoAudit: true, ExternalUrls: true };
         parserOptions.IncludeSubdomainLinks
-            = _configuration.SubdomainConfiguration is not SubdomainConfiguration.ExcludeExternal;
+            = _configuration.SubdomainConfiguration is not SubdomainConfiguration.Exclude;
         parserOptions.MaxLinksToProcess = _configuration.MaxLinksToProcess;
 
         parserOptions.ExcludedLinkCombinedSelector
@@ -2005,7 +2005,7 @@ public sealed class WebsiteAuditProcessor : Processor
     {
         robotsDotTextFinder ??= new RobotsDotTextFinder();
 
-        if (_configuration.SubdomainConfiguration is SubdomainConfiguration.IncludeAllOperateAsInternal
+        if (_configuration.SubdomainConfiguration is SubdomainConfiguration.TreatAsInternal
             && _subdomainDecisionMaker.HasIncludedSubdomains)
         {
             foreach (var uri in _subdomainDecisionMaker.SubdomainUrisToInclude)

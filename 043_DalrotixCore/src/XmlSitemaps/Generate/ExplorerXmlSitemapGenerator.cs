@@ -15,6 +15,7 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Common.IO;
 using Dalrotix.Common.Logging;
 using ILogger = Serilog.ILogger;
+using Dalrotix.Common.Extensions.Collections;
 namespace Dalrotix.Core.XmlSitemaps.Generate;
 
 /// <summary>

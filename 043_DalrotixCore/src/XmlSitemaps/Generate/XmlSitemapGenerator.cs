@@ -14,6 +14,7 @@ using Serilog;
 using System.Text;
 using Rebex.IO;
 using Rebex.IO.Compression;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.XmlSitemaps.Generate
 {

@@ -4,6 +4,7 @@ using Dalrotix.Core.WebsiteAuditor.Crawl.Queries;
 using Dalrotix.Core.WebsiteAuditor.Uncrawled;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System.IO;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Crawl.Exports;
 

@@ -10,6 +10,7 @@ using Dapper;
 using MathNet.Numerics.Statistics;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Logging;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.GapAnalysis.Commands
 {

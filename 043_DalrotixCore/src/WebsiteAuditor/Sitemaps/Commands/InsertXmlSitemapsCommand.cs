@@ -5,6 +5,7 @@ using Dapper;
 using Dalrotix.Common.Data;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Sitemaps.Commands;
 

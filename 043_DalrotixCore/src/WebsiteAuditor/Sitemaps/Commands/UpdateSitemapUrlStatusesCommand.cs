@@ -15,6 +15,7 @@ using System.Linq;
 using System.Threading;
 using System.Text.Json.Serialization;
 using static Dalrotix.Core.WebsiteAuditor.Sitemaps.Commands.UpdateSitemapUrlStatusesCommand;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Sitemaps.Commands;
 

@@ -4,6 +4,7 @@ using Dapper;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Google.GoogleSearchConsole;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Sitemaps.Queries;
 

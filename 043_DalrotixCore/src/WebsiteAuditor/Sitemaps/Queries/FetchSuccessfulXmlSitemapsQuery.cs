@@ -3,6 +3,7 @@ using System.Data;
 using Dapper;
 using Dalrotix.Common.Extensions;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Sitemaps.Queries;
 

@@ -5,6 +5,7 @@ using Dalrotix.Core.Data;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps.Queries;
 using System.Web;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Sitemaps.UI;
 

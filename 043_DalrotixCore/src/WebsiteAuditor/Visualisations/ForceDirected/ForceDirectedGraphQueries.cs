@@ -9,6 +9,7 @@ using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Json.Convertors;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.WebsiteAuditor.Visualisations.ForceDirected;
 
