@@ -111,7 +111,7 @@ namespace Dalrotix.Core.ContentSearch
 
                                 // The trailing separator is removed before wrapping, so two terms
                                 // give "(x|y)" and not "(x|y|)".
-                                pattern.TrimEnd('|');
+                                while (pattern.Length > 0 && pattern[^1] == '|') pattern.Length--;
                                 pattern.Insert(0, '(');
                                 pattern.Append(')');
 
@@ -188,7 +188,7 @@ namespace Dalrotix.Core.ContentSearch
                                         pattern.Append('|');
                                     }
 
-                                    pattern.TrimEnd('|');
+                                    while (pattern.Length > 0 && pattern[^1] == '|') pattern.Length--;
                                     pattern.Insert(0, '(');
                                     pattern.Append(')');
 

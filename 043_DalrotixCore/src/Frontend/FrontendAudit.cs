@@ -43,7 +43,7 @@ public class FrontendAudit
         Resources(crawledPage, urlResource);
 
         // As we're only using stats from the browser *response* we should only bind the stats when it is also the crawler type
-        if (configuration.CrawlerType == CrawlerType.ChromeJsRender)
+        if (configuration.CrawlerType == CrawlerType.Browser)
         {
             BindChromeStats(crawledPage, urlResource);
 

@@ -57,7 +57,7 @@ namespace Dalrotix.Core.Frontend
         public FrontendResourceAudit(UrlResource htmlUrlResource, IEnumerable<UrlResource> resources)
         {
             _htmlUrlResource = htmlUrlResource;
-            _uri = htmlUrlResource.Url.TryCreate();
+            _uri = UriHelper.TryCreate(htmlUrlResource.Url);
 
             _results = new FrontendResourceAuditResults();
             
@@ -72,7 +72,7 @@ namespace Dalrotix.Core.Frontend
 
             foreach (var resource in resources)
             {
-                resource.Uri = resource.Url.TryCreate();
+                resource.Uri = UriHelper.TryCreate(resource.Url);
                 // A missing or zero HTTP status is treated as 400.
                 if (resource.HttpStatus is null or 0) resource.HttpStatus = 400;
 
@@ -94,7 +94,7 @@ namespace Dalrotix.Core.Frontend
 
                 // Every resource, duplicates included, adds its host to _hosts; the set keeps each
                 // host only once.
-                _hosts.Add(resource.Uri.HostHash());
+                _hosts.Add(Dalrotix.Common.Hashing.StringHasher.HashText(resource.Uri.Host));
             }
         }
 

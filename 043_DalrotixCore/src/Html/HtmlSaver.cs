@@ -75,7 +75,7 @@ public class HtmlSaver
                     // file links to other saved files.
                     text = RenderBody(dom, uri, true);
                     break;
-                case HtmlSaveType.TextOnly:
+                case HtmlSaveType.Text:
                     text = RenderTextElements(dom, uri, true);
                     break;
                 default:
@@ -113,7 +113,7 @@ public class HtmlSaver
                 case HtmlSaveType.Body:
                     result = RenderBody(dom, uri);
                     break;
-                case HtmlSaveType.TextOnly:
+                case HtmlSaveType.Text:
                     result = RenderTextElements(dom, uri);
                     break;
                 default:

@@ -225,7 +225,7 @@ namespace Dalrotix.Core.SpellCheck
             if (!Sort.HasItems())
             {
                 // With no sort given, the most frequent errors come first.
-                var sort = new Sort() { Field = nameof(SpellingError.Count), Operator = SortOperator.Descending };
+                var sort = new Sort() { Field = nameof(SpellingError.Count), Operator = SortOperator.Desc };
                 Sort = new List<Sort>() { sort };
             }
 

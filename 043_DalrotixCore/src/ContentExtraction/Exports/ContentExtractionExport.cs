@@ -248,12 +248,12 @@ public class ContentExtractionExport : CsvExportBase
 
                     // Stops once the row limit is reached; the do-while condition also ends the
                     // paging loop.
-                    if (numRows == this.MaximumRowCount)
+                    if (numRows == MaximumRowCount)
                     {
                         break;
                     }
                 }
-            } while(numRows != this.MaximumRowCount);
+            } while(numRows != MaximumRowCount);
 
             if (numRows == 0)
             {

@@ -65,7 +65,7 @@ public class ContentSearchExport : CsvExportBase
             Started?.Invoke();
 
             IncrementStep();
-            SendMessage("Building Content Search Data Export", step: 1, totalSteps: 100);
+            SendMessage("Building Content Search Data Export", processed: 1, total: 100);
             BuildExport(writer);
 
             // Set Progress to 100 no matter what
@@ -86,7 +86,7 @@ public class ContentSearchExport : CsvExportBase
             Started?.Invoke();
 
             IncrementStep();
-            SendMessage("Building Content Search Data Export", step: 1, totalSteps: 100);
+            SendMessage("Building Content Search Data Export", processed: 1, total: 100);
             BuildExportBuffered(filePath);
 
             // Set Progress to 100 no matter what

@@ -205,7 +205,7 @@ public sealed class SpellingErrorsQuery : IDatabaseQuery<SpellingErrorsQueryResu
 
                     sortFields.Append(" COLLATE NOCASE ");
 
-                    sortFields.Append(sort.Operator == SortOperator.Ascending ? " ASC," : " DESC,");
+                    sortFields.Append(sort.Operator == SortOperator.Asc ? " ASC," : " DESC,");
                 }
 
                 sortFields.TrimComma();

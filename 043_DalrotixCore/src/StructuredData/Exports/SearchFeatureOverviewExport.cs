@@ -183,7 +183,7 @@ namespace Dalrotix.Core.StructuredData.Exports
 
                         // Any format other than JsonLd is labelled Microdata, so a new
                         // VocabularyFormat value would show up as Microdata here.
-                        if (gType.Format == Analysers.StructuredData.VocabularyFormat.JsonLd)
+                        if (gType.Format == Analysers.StructuredData.VocabularyFormat.JsonLD)
                         {
                             WriteString(writer, "JSON-LD", false);
                         }
@@ -227,7 +227,7 @@ namespace Dalrotix.Core.StructuredData.Exports
 
                         // The same rule applies as in the search feature table: anything other
                         // than JsonLd is written as Microdata.
-                        if (schemaType.Format == Analysers.StructuredData.VocabularyFormat.JsonLd)
+                        if (schemaType.Format == Analysers.StructuredData.VocabularyFormat.JsonLD)
                         {
                             WriteString(writer, "JSON-LD", false);
                         }

@@ -149,7 +149,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Crawl
             compareReportHintsBySection.Add("Content", new List<CompareReportHint>());
 
             // "Rendered" is seeded when either crawl used the Chrome crawler.
-            if (websiteAuditCrawlOne.Settings.CrawlerType == CrawlerType.Chrome || websiteAuditCrawlTwo.Settings.CrawlerType == CrawlerType.Chrome)
+            if (websiteAuditCrawlOne.Settings.CrawlerType == CrawlerType.Browser || websiteAuditCrawlTwo.Settings.CrawlerType == CrawlerType.Browser)
             {
                 compareReportHintsBySection.Add("Rendered", new List<CompareReportHint>());
             }

@@ -115,7 +115,7 @@ public static class UrlHtmlClient
 
             // Only the Chrome crawler type uses the browser requester. Every other type goes
             // through the plain HTTP client.
-            if (websiteAuditCrawl.Settings.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.Chrome)
+            if (websiteAuditCrawl.Settings.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.Browser)
             {
                 pageRequester =
                     new ChromePageRequester(uriCache, configuration, webContentExtractor, externalHostDecisionMaker,

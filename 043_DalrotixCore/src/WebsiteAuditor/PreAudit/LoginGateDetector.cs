@@ -135,13 +135,13 @@ public sealed partial class LoginGateDetector
         }
 
         // Determine protection type
-        var protectionType = visibleTextInputs.Count > 0 ? LoginProtectionType.PasswordField : LoginProtectionType.PasswordOnly;
+        var protectionType = LoginProtectionType.PasswordField;
 
         // Check for login-shaped route or title to upgrade from PasswordField to LoginForm
-        if (protectionType == LoginProtectionType.PasswordField && HasLoginRouteOrTitle(document, landingUrl))
+        if (visibleTextInputs.Count > 0 && HasLoginRouteOrTitle(document, landingUrl))
         {
             // Only upgraded when a username-like field exists; a lone password field stays
-            // PasswordOnly.
+            // PasswordField.
             protectionType = LoginProtectionType.LoginForm;
         }
 

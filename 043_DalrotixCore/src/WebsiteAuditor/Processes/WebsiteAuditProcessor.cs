@@ -472,7 +472,7 @@ public sealed class WebsiteAuditProcessor : Processor
         _configuration.ChromeSettings.HtmlRenderWaitMs = WebsiteAuditCrawl.Settings.HtmlRenderWaitMs;
 
         // Sample audits are capped at the licensed sample depth, whatever depth was asked for.
-        if (WebsiteAuditCrawl.Settings.AuditType is WebsiteAuditType.SampleAudit)
+        if (WebsiteAuditCrawl.Settings.AuditType is WebsiteAuditType.Sample)
         {
             _configuration.MaxCrawlDepth = _configuration.SampleCrawlMaximumCrawlDepth;
         }
@@ -673,7 +673,7 @@ public sealed class WebsiteAuditProcessor : Processor
         }
 
         // The HTTP crawler renders no pages, so the browser-only audits are switched off.
-        if (WebsiteAuditCrawl.Settings.CrawlerType is CrawlerType.HttpCrawler)
+        if (WebsiteAuditCrawl.Settings.CrawlerType is CrawlerType.Bot)
         {
             _configuration.DoAccessibilityAudit = false;
             _configuration.DoCodeCoverageAudit = false;
@@ -1105,11 +1105,11 @@ public sealed class WebsiteAuditProcessor : Processor
     private void ConfigureJavaScriptSnippets()
     {
         _configuration.DoJavaScriptSnippets =
-            WebsiteAuditCrawl.Settings is { DoJavaScriptSnippets: true, CrawlerType: CrawlerType.Chrome };
+            WebsiteAuditCrawl.Settings is { DoJavaScriptSnippets: true, CrawlerType: CrawlerType.Browser };
 
         _configuration.JavaScriptSnippetItems = WebsiteAuditCrawl.Settings.JavaScriptSnippetItems ?? [];
 
-        if (_configuration.CrawlerType is CrawlerType.Chrome
+        if (_configuration.CrawlerType is CrawlerType.Browser
             && _configuration.ExcludedLinkDomCssSelectors.IsNotNullOrEmpty())
         {
             // The assignment above already replaced null with an empty list, so this only matters
@@ -1234,7 +1234,7 @@ public sealed class WebsiteAuditProcessor : Processor
         {
             // HubSpot resources are blocked only when the pre-audit found HubSpot; otherwise that
             // category is cleared.
-            _configuration.ResourceBlocking.EnabledCategories &= ~ResourceBlockingCategory.HubSpot;
+            _configuration.ResourceBlocking.EnabledCategories &= ~ResourceBlockingCategory.Hubspot;
         }
     }
 
@@ -1525,7 +1525,7 @@ public sealed class WebsiteAuditProcessor : Processor
     /// </summary>
     private void SetArchivingDateTime()
     {
-        WebsiteAuditCrawl.ArchiveState = AwsArchiveState.Default;
+        WebsiteAuditCrawl.ArchiveState = AwsArchiveState.None;
 
         if (DalrotixConfig.IsCloud)
         {
@@ -1710,7 +1710,7 @@ public sealed class WebsiteAuditProcessor : Processor
                 crawlContext, settings, auditLogger),
         };
 
-        if (WebsiteAuditCrawl.WebsiteAuditProgress.BuildingReports == WebsiteAuditProgressState.None)
+        if (WebsiteAuditCrawl.WebsiteAuditProgress.BuildingReports == WebsiteAuditProgressState.NotStarted)
         {
             var schedulerUrlCount = CrawledLog.Scheduled;
             var reAuditFailedUrls = WebsiteAuditCrawl.ReAuditFailedUrls;

@@ -79,7 +79,7 @@ public static class SocialImageChecks
     /// missing or unknown card type is not reported.
     /// </summary>
     public static bool XCardIncorrectSize(SocialImageResult result, TwitterCardType? cardType)
-        => cardType is not (null or TwitterCardType.Unknown or TwitterCardType.Summary) && IncorrectSize(result);
+        => cardType is not (null or TwitterCardType.None or TwitterCardType.Summary) && IncorrectSize(result);
 
     /// <summary>
     /// Normalises the content-type header before checking the supported

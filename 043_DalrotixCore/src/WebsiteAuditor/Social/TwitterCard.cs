@@ -117,9 +117,9 @@ public class TwitterCardScraper
                     break;
             }
 
-            // Unknown is taken to be the default here, so any value not listed above leaves the
+            // None is taken to be the default here, so any value not listed above leaves the
             // card out.
-            if (card.CardType == TwitterCardType.Unknown)
+            if (card.CardType == TwitterCardType.None)
             {
                 continue;
             }

@@ -45,7 +45,7 @@ public sealed class GetQuickLinksMenu
             // for any other crawler type.
             if (string.Equals(item.Title, "Rendered vs Response",
                     StringComparison.Ordinal)
-                && _websiteAuditCrawl.Settings.CrawlerType != CrawlerType.Headless)
+                && _websiteAuditCrawl.Settings.CrawlerType != CrawlerType.Browser)
             {
                 continue;
             }

@@ -559,7 +559,7 @@ public class ExplorerXmlSitemapGenerator : IDisposable
                     {
                         var changeFrequency = Settings.DefaultChangeFrequency;
 
-                        if (Settings.UrlChangeFrequencySetting == UrlChangeFrequencySetting.UseHeader)
+                        if (Settings.UrlChangeFrequencySetting == UrlChangeFrequencySetting.UseLastModifiedHeader)
                         {
                             if (url.LastModified != null)
                             {

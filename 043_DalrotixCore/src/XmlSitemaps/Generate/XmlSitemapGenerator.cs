@@ -568,7 +568,7 @@ namespace Dalrotix.Core.XmlSitemaps.Generate
                     {
                         var freq = Settings.DefaultChangeFrequency;
 
-                        if (Settings.UrlChangeFrequencySetting == UrlChangeFrequencySetting.UseCrawlDates)
+                        if (Settings.UrlChangeFrequencySetting == UrlChangeFrequencySetting.UseLastModifiedHeader)
                         {
                             if (url.LastModified != null && _websiteAuditCrawl.Started != null)
                             {
@@ -631,7 +631,7 @@ namespace Dalrotix.Core.XmlSitemaps.Generate
                                 // Image and internal resource urls are always kept. Other urls are
                                 // kept only if they contain one of the configured CDN strings,
                                 // ignoring case.
-                                if (image.UrlType is not (UrlType.Image or UrlType.InternalResource))
+                                if (image.UrlType is not (UrlType.Internal or UrlType.InternalResource))
                                 {
                                     if (Settings.ImageCdnUrls == null || Settings.ImageCdnUrls.Count == 0)
                                     {

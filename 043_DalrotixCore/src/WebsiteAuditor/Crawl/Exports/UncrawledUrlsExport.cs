@@ -104,7 +104,7 @@ public class UncrawledUrlsExport : CsvExportBase
 		var minId = lowerBounds;
 		// Rows are read in id windows of PageSize, for example 1 to 501 then 501 to 1001 with a
 		// PageSize of 500; whether each bound is inclusive depends on the fetch query.
-		var maxIndex = minId + this.PageSize;
+		var maxIndex = minId + PageSize;
 
 		while (true)
 		{
@@ -113,7 +113,7 @@ public class UncrawledUrlsExport : CsvExportBase
 				.Query(new FetchDisallowedUrlsQuery(minId, maxIndex));
 
 			minId = maxIndex;
-			maxIndex = minId + this.PageSize;
+			maxIndex = minId + PageSize;
 
 			// An empty window does not end the loop, because ids can have gaps; only an empty
 			// window whose upper bound has reached maxId stops it.
@@ -154,7 +154,7 @@ public class UncrawledUrlsExport : CsvExportBase
 	    }
 
 	    var minId = lowerBounds;
-	    var maxIndex = minId + this.PageSize;
+	    var maxIndex = minId + PageSize;
 
 	    while (true)
 	    {
@@ -163,7 +163,7 @@ public class UncrawledUrlsExport : CsvExportBase
 			    .Query(new FetchPageToCrawlUrlsQuery(minId, maxIndex, _websiteAuditCrawl.StoppedReason));
 
 		    minId = maxIndex;
-		    maxIndex = minId + this.PageSize;
+		    maxIndex = minId + PageSize;
 
 		    if (!results.HasItems())
 		    {
@@ -200,7 +200,7 @@ public class UncrawledUrlsExport : CsvExportBase
 	    }
 
 	    var minId = lowerBounds;
-	    var maxIndex = minId + this.PageSize;
+	    var maxIndex = minId + PageSize;
 
 	    while (true)
 	    {
@@ -209,7 +209,7 @@ public class UncrawledUrlsExport : CsvExportBase
 			    .Query(new FetchSitemapUrlsQuery(minId, maxIndex, _websiteAuditCrawl.StoppedReason));
 
 		    minId = maxIndex;
-		    maxIndex = minId + this.PageSize;
+		    maxIndex = minId + PageSize;
 
 		    if (!results.HasItems())
 		    {

@@ -37,7 +37,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Frontend.Queries
             foreach (var predicate in predicates)
             {
                 if (!string.Equals(predicate.Field, ResourceUrlHashField, StringComparison.Ordinal)
-                    || predicate.PredicateOperator != PredicateOperator.Equals)
+                    || predicate.PredicateOperator != PredicateOperator.Equal)
                 {
                     continue;
                 }

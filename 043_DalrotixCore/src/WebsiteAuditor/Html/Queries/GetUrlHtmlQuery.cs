@@ -40,7 +40,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Html.Queries
 
             var urlHtml = new HtmlDocument();
 
-            if (_crawlerType == CrawlerType.Text) {
+            if (_crawlerType == CrawlerType.Bot) {
                 if (response.RenderedHtml.IsNotNullOrEmpty()) {
                     urlHtml.ResponseHtml = Compressor.UncompressString(response.RenderedHtml);
                 }

@@ -2,6 +2,7 @@ using Dapper;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Uris;
+using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 
 namespace Dalrotix.Core.WebsiteAuditor.Resources.Commands;

@@ -35,7 +35,7 @@ public sealed class ForceDirectGraphDirectoryNodesQuery(WebsiteAuditCrawl websit
     /// Scheme plus host of the crawl URL, used as the base when turning relative directory paths
     /// into URIs for hashing.
     /// </summary>
-    private readonly Uri? _rootUri = (websiteAuditCrawl.Url.TryCreate().Scheme + "://" + websiteAuditCrawl.Url.TryCreate().Host).TryCreate();
+    private readonly Uri? _rootUri = UriHelper.TryCreate(UriHelper.TryCreate(websiteAuditCrawl.Url).Scheme + "://" + UriHelper.TryCreate(websiteAuditCrawl.Url).Host);
     private int _nodeCount;
     private string _rootUrlPath;
     private List<Node> _nodes;
@@ -121,7 +121,7 @@ public sealed class ForceDirectGraphDirectoryNodesQuery(WebsiteAuditCrawl websit
         _rootNode = new Node
         {
             id = root.Id,
-            urlHash = root.Url.TryCreate().UriHash(),
+            urlHash = UriHelper.TryCreate(root.Url).UriHash(),
             name = root.Title,
             value = root.Url,
             depth = 0,
@@ -368,7 +368,7 @@ public sealed class ForceDirectGraphDirectoryNodesQuery(WebsiteAuditCrawl websit
             var urlSegments = urlPath.Split('/', StringSplitOptions.RemoveEmptyEntries);
             // Parent hash comes from the parent path resolved against the root URI, matching how
             // AddNode hashes directory nodes.
-            var parentNodeHash = new UrlHashEntity { UrlHash = urlPath.TryCreate(_rootUri).UriHash() }.UrlHash;
+            var parentNodeHash = new UrlHashEntity { UrlHash = UriHelper.TryCreate(urlPath, _rootUri).UriHash() }.UrlHash;
 
             foreach (var c in children)
             {
@@ -391,7 +391,7 @@ public sealed class ForceDirectGraphDirectoryNodesQuery(WebsiteAuditCrawl websit
                 {
                     existingNode = new Node();
                     addNewNode = false;
-                    existingNode.urlHash = c.Url.TryCreate().UriHash();
+                    existingNode.urlHash = UriHelper.TryCreate(c.Url).UriHash();
                     existingNode.parentUrlHash = parentNodeHash;
                     // Depth is one more than the number of path segments, e.g. "/a/b/" gives 3.
                     existingNode.depth = urlSegments.Length + 1;
@@ -456,7 +456,7 @@ public sealed class ForceDirectGraphDirectoryNodesQuery(WebsiteAuditCrawl websit
 
             if (parent != null)
             {
-                var urlUri = urlPath.TryCreate(_rootUri);
+                var urlUri = UriHelper.TryCreate(urlPath, _rootUri);
                 // New directory nodes copy the parent's page data as placeholders until
                 // SetNodeData replaces them.
                 var childNode = new Node

@@ -40,7 +40,7 @@ public class FcpAggregateDesktopQuery : ISavedDatabaseQuery<List<ChartSeriesData
         {
             data.Add(new ChartSeriesData
             {
-                Name = PerformanceMetricStrings.FirstContentfulPaintString(item.Status, desktop: false),
+                Name = PerformanceMetricStrings.FirstContentfulPaintString(item.Status, isMobile: false),
                 Y = item.Urls,
                 Color = PerformanceMetricStrings.GetColor(item.Status)
             });

@@ -40,7 +40,7 @@ public class FcpAggregateQuery : ISavedDatabaseQuery<List<ChartSeriesData>>
         {
             data.Add(new ChartSeriesData
             {
-                Name = PerformanceMetricStrings.FirstContentfulPaintString(item.Status, desktop: true),
+                Name = PerformanceMetricStrings.FirstContentfulPaintString(item.Status, isMobile: true),
                 Y = item.Urls,
                 Color = PerformanceMetricStrings.GetColor(item.Status)
             });

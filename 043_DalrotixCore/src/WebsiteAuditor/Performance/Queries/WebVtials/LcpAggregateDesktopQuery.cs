@@ -40,7 +40,7 @@ public class LcpAggregateDesktopQuery : ISavedDatabaseQuery<List<ChartSeriesData
         {
             data.Add(new ChartSeriesData
             {
-                Name = PerformanceMetricStrings.LargestContentfulPaintString(item.Status, desktop: false),
+                Name = PerformanceMetricStrings.LargestContentfulPaintString(item.Status, isMobile: false),
                 Y = item.Urls,
                 Color = PerformanceMetricStrings.GetColor(item.Status)
             });

@@ -40,7 +40,7 @@ public class LcpAggregateQuery : ISavedDatabaseQuery<List<ChartSeriesData>>
         {
             data.Add(new ChartSeriesData
             {
-                Name = PerformanceMetricStrings.LargestContentfulPaintString(item.Status, desktop: true),
+                Name = PerformanceMetricStrings.LargestContentfulPaintString(item.Status, isMobile: true),
                 Y = item.Urls,
                 Color = PerformanceMetricStrings.GetColor(item.Status)
             });

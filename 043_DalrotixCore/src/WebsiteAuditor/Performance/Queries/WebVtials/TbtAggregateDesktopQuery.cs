@@ -40,7 +40,7 @@ public class TbtAggregateDesktopQuery : ISavedDatabaseQuery<List<ChartSeriesData
         {
             data.Add(new ChartSeriesData
             {
-                Name = PerformanceMetricStrings.TotalBlockingTimeString(item.Status, desktop: false),
+                Name = PerformanceMetricStrings.TotalBlockingTimeString(item.Status, isMobile: false),
                 Y = item.Urls,
                 Color = PerformanceMetricStrings.GetColor(item.Status)
             });

@@ -40,7 +40,7 @@ public class TbtAggregateQuery : ISavedDatabaseQuery<List<ChartSeriesData>>
         {
             data.Add(new ChartSeriesData
             {
-                Name = PerformanceMetricStrings.TotalBlockingTimeString(item.Status, desktop: true),
+                Name = PerformanceMetricStrings.TotalBlockingTimeString(item.Status, isMobile: true),
                 Y = item.Urls,
                 Color = PerformanceMetricStrings.GetColor(item.Status)
             });

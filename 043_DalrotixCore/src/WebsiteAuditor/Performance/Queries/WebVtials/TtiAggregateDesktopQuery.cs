@@ -40,7 +40,7 @@ public class TtiAggregateDesktopQuery : ISavedDatabaseQuery<List<ChartSeriesData
         {
             data.Add(new ChartSeriesData
             {
-                Name = PerformanceMetricStrings.TimeToInteractiveString(item.Status, desktop: false),
+                Name = PerformanceMetricStrings.TimeToInteractiveString(item.Status, isMobile: false),
                 Y = item.Urls,
                 Color = PerformanceMetricStrings.GetColor(item.Status)
             });

@@ -40,7 +40,7 @@ public class TtiAggregateQuery : ISavedDatabaseQuery<List<ChartSeriesData>>
         {
             data.Add(new ChartSeriesData
             {
-                Name = PerformanceMetricStrings.TimeToInteractiveString(item.Status, desktop: true),
+                Name = PerformanceMetricStrings.TimeToInteractiveString(item.Status, isMobile: true),
                 Y = item.Urls,
                 Color = PerformanceMetricStrings.GetColor(item.Status)
             });
