@@ -10,6 +10,8 @@ using Dalrotix.Core.Content;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Uris;
+using Dalrotix.Core.Utilities;
+using ContentType = Dalrotix.Core.Http.ContentType;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using TimeSpan = System.TimeSpan;

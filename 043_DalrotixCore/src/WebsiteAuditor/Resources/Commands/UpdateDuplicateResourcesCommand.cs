@@ -35,7 +35,7 @@ public class UpdateDuplicateResourcesCommand : ProcessDatabaseCommand
                       FROM UrlResource
                       WHERE CrawlStatus = @Success
                         AND ContentType IN (@Css, @Js);",
-                new { Success = (int)CrawlStatus.Success, Css = (int)ResourceContentType.Css, Js = (int)ResourceContentType.JS });
+                new { Success = (int)CrawlStatus.Success, Css = (int)Dalrotix.Core.Http.ContentType.CSS, Js = (int)Dalrotix.Core.Http.ContentType.Javascript });
         });
 
         SendMessage("Finding duplicate resources", 0, total);
@@ -59,7 +59,7 @@ public class UpdateDuplicateResourcesCommand : ProcessDatabaseCommand
                       AND ResponseBodyHash IS NOT NULL
                     GROUP BY ResponseBodyHash, FileByteSize, NormalisedUrlHash, ContentType
                     HAVING COUNT(*) > 1;"
-                , new { Success = (int)CrawlStatus.Success, Css = (int)ResourceContentType.Css, Js = (int)ResourceContentType.JS }
+                , new { Success = (int)CrawlStatus.Success, Css = (int)Dalrotix.Core.Http.ContentType.CSS, Js = (int)Dalrotix.Core.Http.ContentType.Javascript }
                 , transaction: tx);
 
             // Only resources that belong to a duplicate group are set here; the other type's
@@ -82,7 +82,7 @@ public class UpdateDuplicateResourcesCommand : ProcessDatabaseCommand
                       AND d.FileByteSize       = UrlResource.FileByteSize
                       AND d.NormalisedUrlHash  = UrlResource.NormalisedUrlHash
                       AND d.ContentType        = UrlResource.ContentType;"
-            , new { Success = (int)CrawlStatus.Success, Css = (int)ResourceContentType.Css, Js = (int)ResourceContentType.JS }
+            , new { Success = (int)CrawlStatus.Success, Css = (int)Dalrotix.Core.Http.ContentType.CSS, Js = (int)Dalrotix.Core.Http.ContentType.Javascript }
             , transaction: tx);            
             
             // Fills in 0 for resources left NULL, so each CSS or JS row ends with a value in its
@@ -95,7 +95,7 @@ public class UpdateDuplicateResourcesCommand : ProcessDatabaseCommand
                     WHERE CrawlStatus = @Success
                       AND ContentType IN (@Css, @Js)
                       AND (DuplicateCssResource IS NULL OR DuplicateJSResource IS NULL);"
-            , new { Success = (int)CrawlStatus.Success, Css = (int)ResourceContentType.Css, Js = (int)ResourceContentType.JS }
+            , new { Success = (int)CrawlStatus.Success, Css = (int)Dalrotix.Core.Http.ContentType.CSS, Js = (int)Dalrotix.Core.Http.ContentType.Javascript }
             , transaction: tx);
 
             // The three steps commit together, so readers never see counts from a partial run.
