@@ -102,7 +102,7 @@ public sealed class AnalyzeLostAndFoundHintsCommand : ProcessDatabaseCommand
                         throw;
                     }
 
-                    Logger.Information("Lost and Found hint analysis completed in {ElapsedMilliseconds}ms", stopwatch.ElapsedMilliseconds);
+                    Logger.Information("Lost and Found hint analysis completed in {ElapsedMilliseconds}ms", stopwatch.GetElapsedTime().TotalMilliseconds);
                 }
                 finally
                 {

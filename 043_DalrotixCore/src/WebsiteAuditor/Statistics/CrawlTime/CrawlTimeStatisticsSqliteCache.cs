@@ -242,7 +242,7 @@ public sealed class CrawlTimeStatisticsSqliteCache : CrawlTimeStatistics
                 int count = reader.GetInt32(3);
 
                 var key = new ContentHashKey(hash, hrefLang, type);
-                var info = new DuplicateContentInfo { Count = count };
+                var info = new DuplicateContentInfo { Count = count, UrlHashes = [] };
                 results.Add(new KeyValuePair<ContentHashKey, DuplicateContentInfo>(key, info));
             }
         }
