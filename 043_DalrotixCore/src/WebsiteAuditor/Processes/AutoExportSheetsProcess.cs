@@ -22,9 +22,6 @@ using Dalrotix.License.Abstractions;
 using Dalrotix.WebsiteAuditor.Abstractions;
 using Dalrotix.WebsiteAuditor.Abstractions.Google.GoogleSheets;
 using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleSheets;
-using GoogleSheetsExportSettings = Dalrotix.Core.Google.GoogleSheets.GoogleSheetsExportSettings;
-using GoogleSheetsExportType = Dalrotix.Core.Google.GoogleSheets.GoogleSheetsExportType;
-using GoogleSheetsUploadResult = Dalrotix.Core.Google.GoogleSheets.GoogleSheetsUploadResult;
 
 namespace Dalrotix.Core.WebsiteAuditor.Processes
 {
