@@ -42,12 +42,12 @@ public sealed class HttpSocialImageFetcher : ISocialImageFetcher
 		Func<Uri, IWebRequesterConfig, bool, CrawlCredentialScope, HttpRequestBuilderOptions, HttpRequestHttpWebResponseWrapper>? get)
 	{
 		_configuration = configuration;
-		_imageConfig = new RedirectOverrideRequestConfig(configuration);
+		_imageConfig = new RedirectOverrideRequestConfig(configuration, autoRedirects: true, configuration.HttpRequestMaxAutoRedirects);
 		_logger = logger.ForContext<HttpSocialImageFetcher>();
 		Scope = CrawlCredentialScope.ForAudit(configuration, logger);
 
 		Func<Uri, IWebRequesterConfig, bool, CrawlCredentialScope, HttpRequestBuilderOptions, HttpRequestHttpWebResponseWrapper> send =
-			get ?? ((uri, config, isInternal, scope, options) => HttpRequester.GetString(uri, config, isInternal: isInternal, scope: scope, requestOptions: options));
+			get ?? ((uri, config, isInternal, scope, options) => HttpRequester.GetString(uri, config, isInternal: isInternal, credentialScope: scope, options: options));
 
 		GetImage = (uri, config) => send(uri, config, true, Scope, ImageRequestOptions);
 
