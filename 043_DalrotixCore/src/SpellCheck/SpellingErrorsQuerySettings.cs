@@ -6,6 +6,7 @@ using static Dalrotix.Core.QueryBuilder.QueryFilter;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.SpellCheck
 {
@@ -224,7 +225,7 @@ namespace Dalrotix.Core.SpellCheck
             if (!Sort.HasItems())
             {
                 // With no sort given, the most frequent errors come first.
-                var sort = new Sort() { Field = nameof(SpellingError.Count), Operator = SortOperator.Descending };
+                var sort = new Sort() { Field = nameof(SpellingError.Count), Operator = SortOperator.Desc };
                 Sort = new List<Sort>() { sort };
             }
 

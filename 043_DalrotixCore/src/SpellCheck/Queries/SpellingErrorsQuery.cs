@@ -7,6 +7,7 @@ using Dalrotix.Core.QueryBuilder;
 using Dalrotix.Core.Reports;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dalrotix.WebsiteAuditor.Reporting;
+using Dalrotix.Common.Extensions.Collections;
 
 namespace Dalrotix.Core.SpellCheck.Queries;
 
@@ -204,7 +205,7 @@ public sealed class SpellingErrorsQuery : IDatabaseQuery<SpellingErrorsQueryResu
 
                     sortFields.Append(" COLLATE NOCASE ");
 
-                    sortFields.Append(sort.Operator == SortOperator.Ascending ? " ASC," : " DESC,");
+                    sortFields.Append(sort.Operator == SortOperator.Asc ? " ASC," : " DESC,");
                 }
 
                 sortFields.TrimComma();

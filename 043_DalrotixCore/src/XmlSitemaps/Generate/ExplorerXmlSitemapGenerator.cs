@@ -15,6 +15,7 @@ using Dalrotix.Common.Extensions;
 using Dalrotix.Common.IO;
 using Dalrotix.Common.Logging;
 using ILogger = Serilog.ILogger;
+using Dalrotix.Common.Extensions.Collections;
 namespace Dalrotix.Core.XmlSitemaps.Generate;
 
 /// <summary>
@@ -558,7 +559,7 @@ public class ExplorerXmlSitemapGenerator : IDisposable
                     {
                         var changeFrequency = Settings.DefaultChangeFrequency;
 
-                        if (Settings.UrlChangeFrequencySetting == UrlChangeFrequencySetting.UseHeader)
+                        if (Settings.UrlChangeFrequencySetting == UrlChangeFrequencySetting.UseLastModifiedHeader)
                         {
                             if (url.LastModified != null)
                             {
