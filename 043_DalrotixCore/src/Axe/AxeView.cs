@@ -50,7 +50,7 @@ internal sealed class AxeView
             using var cancellationTokenSource = new CancellationTokenSource(60000);
 
             var externalHostDecisionMaker = new ExternalHostDecisionMaker(null);
-            externalHostDecisionMaker.Load();
+            externalHostDecisionMaker.Load(null);
 
             IWebsiteAuditorConfiguration websiteAuditorConfiguration;
             try

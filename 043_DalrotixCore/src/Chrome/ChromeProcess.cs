@@ -4,6 +4,12 @@ using System.Runtime.InteropServices;
 using PuppeteerSharp;
 using PuppeteerSharp.BrowserData;
 using Serilog;
+using Dalrotix.Core.Crawler.DecisionMakers;
+using Dalrotix.Core.Chrome.Cdp;
+using Dalrotix.Core.Frontend;
+using Dalrotix.Core.Uris;
+using Dalrotix.Core.WebsiteAuditor.Urls;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 
 namespace Dalrotix.Core.Chrome;
 
@@ -27,6 +33,8 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
     private Process? _process;
     private string? _userDataDirectory;
     private bool _headless = true;
+    private string? _webSocketEndpoint;
+    private IBrowser? _browser;
 
     public ChromeProcess(ChromeProcessOptions options)
     {
@@ -142,7 +150,7 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
                 StartedProcessIds.TryAdd(process.Id, 0);
                 process.OutputDataReceived += (_, _) => { };
                 process.BeginOutputReadLine();
-                WaitUntilListening(process);
+                _webSocketEndpoint = WaitUntilListening(process);
 
                 ChromeExecutablePath = executablePath;
                 LastLaunchFailureReason = LaunchFailureReason.None;
@@ -170,6 +178,132 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
         lock (_sync)
         {
             StopProcess();
+        }
+    }
+
+    /// <summary>
+    /// Loads one URL in a new tab of this browser and returns the document's response: the first
+    /// hop's status, headers and redirect target as the navigation record, its body as the response
+    /// HTML, the DOM after load as the rendered HTML, and the tab's cookies. A navigation error is
+    /// returned on the response (Exception, or TimedOut when the load timeout passed).
+    /// </summary>
+    public ChromeSessionResponse GetResponse(UriCache uriCache, Uri uri, UriSource uriSource,
+        IWebsiteAuditorConfiguration config, CdnHostDecisionMaker cdnHostDecisionMaker,
+        ConcurrentDictionary<long, ParsedStyleSheet> parsedStyleSheets, ConcurrentDictionary<long, ParsedScript> parsedScripts,
+        ILogger logger, ExternalHostDecisionMaker? externalHostDecisionMaker = null, string? acceptedLanguage = null,
+        bool enablePerformance = false, ChromeProfilingOptions? profilingOptions = null,
+        RenderWaitLedger? renderWaitLedger = null)
+    {
+        var response = new ChromeSessionResponse(uriCache, uri.OriginalString, config, cdnHostDecisionMaker, logger);
+        var timeout = TimeSpan.FromSeconds(config.ChromeSettings?.LoadTimeout is > 0 and var seconds ? seconds : 60);
+        try
+        {
+            NavigateAsync(response, uri, config, acceptedLanguage, timeout).GetAwaiter().GetResult();
+        }
+        catch (TimeoutException)
+        {
+            response.TimedOut = true;
+        }
+        catch (Exception exception)
+        {
+            response.Exception = exception;
+        }
+
+        return response;
+    }
+
+    private async Task NavigateAsync(ChromeSessionResponse response, Uri uri, IWebsiteAuditorConfiguration config,
+        string? acceptedLanguage, TimeSpan timeout)
+    {
+        var browser = await ConnectAsync().ConfigureAwait(false);
+        var page = await browser.NewPageAsync().ConfigureAwait(false);
+        await using (page.ConfigureAwait(false))
+        {
+            if (!string.IsNullOrEmpty(acceptedLanguage))
+            {
+                await page.SetExtraHttpHeadersAsync(new Dictionary<string, string> { ["Accept-Language"] = acceptedLanguage }).ConfigureAwait(false);
+            }
+
+            var waitUntil = config.ChromeSettings?.WaitUntilNavigation switch
+            {
+                WaitUntilChromeNavigation.DOMContentLoaded => WaitUntilNavigation.DOMContentLoaded,
+                WaitUntilChromeNavigation.Networkidle0 => WaitUntilNavigation.Networkidle0,
+                WaitUntilChromeNavigation.Networkidle2 => WaitUntilNavigation.Networkidle2,
+                _ => WaitUntilNavigation.Load
+            };
+            var last = await page.GoToAsync(uri.AbsoluteUri, new NavigationOptions
+            {
+                Timeout = (int)timeout.TotalMilliseconds,
+                WaitUntil = [waitUntil]
+            }).ConfigureAwait(false);
+            if (last is null)
+            {
+                return;
+            }
+
+            // The page's own record is the first hop: a redirect carries its target, the final
+            // response its body.
+            var chain = last.Request.RedirectChain;
+            var first = chain.Length > 0 ? chain[0].Response : last;
+            var record = new NetworkRequestRecord
+            {
+                RequestId = first.Request.Id,
+                Url = first.Url,
+                IsDocumentRequest = true,
+                ResourceType = "Document",
+                Method = first.Request.Method.Method,
+                StatusCode = (int)first.Status,
+                MimeType = first.Headers.TryGetValue("content-type", out var contentType) ? contentType : null,
+                RequestHeaders = first.Request.Headers,
+                ResponseHeaders = first.Headers,
+                ResponseReceivedUtc = DateTime.UtcNow
+            };
+            if (chain.Length > 0)
+            {
+                record.RedirectUrl = chain.Length > 1 ? chain[1].Url : last.Url;
+                record.RedirectType = RedirectType.HTTPHeader;
+            }
+
+            response.NavigationResponse = new NavigationResponse { Timings = [record] };
+            if (chain.Length == 0)
+            {
+                response.AddHtmlResponse(await last.TextAsync().ConfigureAwait(false));
+                var rendered = await page.GetContentAsync().ConfigureAwait(false);
+                if (!string.IsNullOrWhiteSpace(rendered))
+                {
+                    response.PageHtmlDocuments.AddRenderedHtml(rendered);
+                }
+            }
+
+            response.AddCookies(await page.GetCookiesAsync().ConfigureAwait(false));
+            response.BuildStartUrlEntryItem();
+        }
+    }
+
+    private async Task<IBrowser> ConnectAsync()
+    {
+        string endpoint;
+        lock (_sync)
+        {
+            if (_browser is { IsConnected: true } connected)
+            {
+                return connected;
+            }
+
+            endpoint = _webSocketEndpoint ?? throw new InvalidOperationException("Chrome is not running");
+        }
+
+        var browser = await Puppeteer.ConnectAsync(new ConnectOptions { BrowserWSEndpoint = endpoint }).ConfigureAwait(false);
+        lock (_sync)
+        {
+            if (_browser is { IsConnected: true } other && !ReferenceEquals(other, browser))
+            {
+                browser.Disconnect();
+                return other;
+            }
+
+            _browser = browser;
+            return browser;
         }
     }
 
@@ -201,9 +335,9 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
     }
 
     /// <summary>Waits for the browser to report its DevTools endpoint; its error output becomes the failure message.</summary>
-    private static void WaitUntilListening(Process process)
+    private static string WaitUntilListening(Process process)
     {
-        var listening = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var listening = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         var errors = new ConcurrentQueue<string>();
         process.ErrorDataReceived += (_, line) =>
         {
@@ -215,7 +349,7 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
 
             if (line.Data.StartsWith("DevTools listening on ", StringComparison.Ordinal))
             {
-                listening.TrySetResult();
+                listening.TrySetResult(line.Data["DevTools listening on ".Length..].Trim());
                 return;
             }
 
@@ -227,6 +361,8 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
         {
             throw new TimeoutException("Chrome did not open its debugging port within " + LaunchTimeout.TotalSeconds + " s: " + string.Join(Environment.NewLine, errors));
         }
+
+        return listening.Task.Result;
     }
 
     private string? ResolveExecutablePath()
@@ -255,6 +391,21 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
 
     private void StopProcess()
     {
+        if (_browser is { } browser)
+        {
+            try
+            {
+                browser.Disconnect();
+            }
+            catch (Exception exception)
+            {
+                _logger.Debug(exception, "Could not disconnect from Chrome process {ChromeProcessId}", _process?.Id);
+            }
+
+            _browser = null;
+        }
+
+        _webSocketEndpoint = null;
         if (_process is { } process)
         {
             try

@@ -1123,7 +1123,7 @@ namespace Dalrotix.Core.UrlChecker
                 var pageToCrawl = ObjectPoolRegistry.PageToCrawlPool.Get();
                 pageToCrawl.Initialize(uriEntry);
                 chromeRequester = new ChromePageRequester(uriCache, configuration, extractor, decisionMaker, cancellation, _logger);
-                var crawledPage = chromeRequester.MakeRequest(pageToCrawl, websiteAuditCrawl, _logger, cookies: null);
+                var crawledPage = chromeRequester.MakeRequest(pageToCrawl, websiteAuditCrawl, _logger);
 
                 return crawledPage;
             }

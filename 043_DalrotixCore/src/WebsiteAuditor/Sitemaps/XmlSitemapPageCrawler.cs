@@ -1,4 +1,5 @@
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Logging;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Crawler;

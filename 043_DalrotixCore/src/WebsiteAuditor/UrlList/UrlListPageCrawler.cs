@@ -1,5 +1,6 @@
 using Serilog;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.PageScheduler;
