@@ -185,24 +185,11 @@ public class ContentExtractionExport : CsvExportBase
                             {
 	                            var stringValue = value.ToString();
                                 // Missing values are stored as "Not Set" and written as "Not
-                                // Found". Exact-match columns hold 1 on a match, and anything else
+                                // Found". Check columns hold 1 on a match, and anything else
                                 // counts as not found.
                                 switch (header.Operation)
                                 {
-									case ContentExtractionOperation.CountHtmlEntities:
-		                            case ContentExtractionOperation.FindMaxValue:
-		                            case ContentExtractionOperation.GetFirstValue:
-                                        if (String.Equals(stringValue, "Not Set", StringComparison.Ordinal))
-                                        {
-	                                        CsvExportBase.WriteString(writer, "Not Found");
-                                        }
-                                        else
-                                        {
-	                                        CsvExportBase.WriteValue(writer, value);
-                                        }
-
-                                        break;
-		                            case ContentExtractionOperation.CheckForExactMatch:
+		                            case ContentExtractionOperation.Check:
 			                            if (String.Equals(stringValue, "1", StringComparison.Ordinal))
 			                            {
 				                            CsvExportBase.WriteValue(writer, value);
