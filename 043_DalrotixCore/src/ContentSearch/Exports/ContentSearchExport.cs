@@ -6,6 +6,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
 namespace Dalrotix.Core.ContentSearch.Exports;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using WebsiteAuditor;
 
 /// <summary>

@@ -1,5 +1,6 @@
 using Serilog;
 using Dalrotix.Common.Extensions;
+using Dapper;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.WebsiteAuditor;

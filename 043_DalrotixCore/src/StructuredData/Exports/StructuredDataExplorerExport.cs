@@ -5,6 +5,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Dalrotix.Analysers.StructuredData.Validation;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Core.Reports;

@@ -1,5 +1,6 @@
 using System.IO;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Exporting;
 using Dalrotix.Core.WebsiteAuditor.Links;
