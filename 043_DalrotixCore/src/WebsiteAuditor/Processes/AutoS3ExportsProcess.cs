@@ -283,7 +283,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
 
         public override IProcessScheduler GetProcessScheduler()
         {
-            return DefaultProcessScheduler();
+            // Two steps: the start of the run and the internal URLs export.
+            return DefaultProcessScheduler(2);
         }
 
         /// <summary>
