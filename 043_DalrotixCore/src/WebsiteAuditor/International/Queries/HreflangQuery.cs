@@ -10,7 +10,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
     /// Per host and alternate-language code, counts pages and how many of them have each kind of
     /// alternate-language problem.
     /// </summary>
-    public class HreflangQuery : ISavedDatabaseQuery<List<HreflangCountItem>>
+    public class HreflangQuery : ISavedDatabaseQuery<List<Models.HreflangCountItem>>
     {
         private readonly int _templateNumber;
         private readonly int _segmentId;
@@ -24,7 +24,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
         {
         }
 
-        public List<HreflangCountItem> Execute(IDbConnection connection, IDbTransaction? transaction)
+        public List<Models.HreflangCountItem> Execute(IDbConnection connection, IDbTransaction? transaction)
         {
             // The null and "Multiple" branches below can never match here because the WHERE clause
             // drops those rows.
@@ -76,7 +76,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
 
             sql += " GROUP BY Host, Hreflang ORDER BY Host, Hreflang";
 
-            var result = connection.Query<HreflangCountItem>(sql, new { TemplateNumber = _templateNumber , SegmentId = segmentParamValue}, transaction: transaction)
+            var result = connection.Query<Models.HreflangCountItem>(sql, new { TemplateNumber = _templateNumber , SegmentId = segmentParamValue}, transaction: transaction)
                 .AsList();
 
             return result;
