@@ -173,22 +173,22 @@ public sealed class AuditService : IAuditService
     public AuditResponse Pause(GetAuditRequest request)
     {
         return TransitionStatus(
-            request.Id, "pause", WebsiteAuditorStatus.PausingAudit,
-            current => current == WebsiteAuditorStatus.Paused);
+            request.Id, "pause", WebsiteAuditorStatus.PauseRequested,
+            current => current == WebsiteAuditorStatus.Running);
     }
 
     public AuditResponse Resume(GetAuditRequest request)
     {
         return TransitionStatus(
-            request.Id, "resume", WebsiteAuditorStatus.ResumeAudit,
-            current => current == WebsiteAuditorStatus.PausedByUser);
+            request.Id, "resume", WebsiteAuditorStatus.ResumeRequested,
+            current => current == WebsiteAuditorStatus.Paused);
     }
 
     public AuditResponse Stop(GetAuditRequest request)
     {
         return TransitionStatus(
-            request.Id, "stop", WebsiteAuditorStatus.StopAudit,
-            current => current == WebsiteAuditorStatus.Paused || current == WebsiteAuditorStatus.PausedByUser);
+            request.Id, "stop", WebsiteAuditorStatus.StopRequested,
+            current => current == WebsiteAuditorStatus.Running || current == WebsiteAuditorStatus.Paused);
     }
 
     public AuditResponse Delete(GetAuditRequest request)
@@ -198,7 +198,7 @@ public sealed class AuditService : IAuditService
 
         // Deletion is only requested here by status; no status check is made, so any audit can be
         // marked for deletion.
-        crawl.Status = WebsiteAuditorStatus.RequestedDeleteAudit;
+        crawl.Status = WebsiteAuditorStatus.DeleteRequested;
         crawl.SavedStatusAt = DateTime.Now;
         // Cleared on every status change so the audit is not picked up again as a scheduled run.
         crawl.Scheduled = false;
@@ -259,7 +259,7 @@ public sealed class AuditService : IAuditService
     private (IReadOnlyList<string> Urls, int Total) QueryAffectedUrls(
         string auditId, string urlFilterId, int page, int pageSize, bool disableCount)
     {
-        var (crawl, hints) = _hintLoader.Load(auditId);
+        var (crawl, hints) = _hintLoader.Load(auditId, null);
 
         // Resolve the hint that owns the url filter.
         var hint = hints.FirstOrDefault(h => HintCodeMap.Matches(h.Id, urlFilterId));
@@ -283,8 +283,7 @@ public sealed class AuditService : IAuditService
         // The lease is disposed when the method returns, after the results have been read.
         using var lease = ProcessDatabaseSessionCache.AcquireScoped(crawl, _logger);
         var results = lease.Session.QueryWithAttach(new ReportQuery<UrlResource>(
-            "UrlResource", querySettings, page, pageSize, enableArrayViews: true,
-            enableJSONViews: true, disableCount: disableCount));
+            "UrlResource", querySettings, page, pageSize, disableCount: disableCount));
 
         if (results is null)
         {
@@ -363,7 +362,7 @@ public sealed class AuditService : IAuditService
         crawl.Scheduled = false;
 
         // A resume clears the stored stop reason before the crawl is saved.
-        if (newStatus == WebsiteAuditorStatus.ResumeAudit)
+        if (newStatus == WebsiteAuditorStatus.ResumeRequested)
         {
             _session.ExecuteCommand(new RemoveReasonForStopCommand(crawl));
         }

@@ -60,7 +60,7 @@ public sealed class UrlService : IUrlService
 
         // The cast assumes the crawl's deserialised settings are website-audit crawl settings; any
         // other type throws here.
-        var query = new ReportQuerySettings<UrlResource>(crawl.Id, (WebsiteAuditCrawlSettings)crawl.Settings, ReportQueryType.Data);
+        var query = new ReportQuerySettings<UrlResource>(crawl.Id, (Dalrotix.WebsiteAuditor.Contracts.Configuration.WebsiteAuditCrawlSettings)crawl.Settings, ReportQueryType.All);
         query.AddRule(UrlFilterTranslator.Translate(request.Filter));
         query.AddSorts(UrlSort.ToEngineSorts(sort));
         query.AddColumnsByName(selectedColumnNames);
@@ -70,9 +70,7 @@ public sealed class UrlService : IUrlService
             query,
             page,
             request.PageSize,
-            pageInUrl: false,
-            allowQueryJsAndFilterResults: false,
-            hideCount: !request.IncludeTotal);
+            disableCount: !request.IncludeTotal);
 
         // The lease is disposed when the method returns, so rows must be fully projected before
         // leaving this scope.

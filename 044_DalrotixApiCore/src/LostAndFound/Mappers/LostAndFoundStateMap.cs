@@ -25,11 +25,9 @@ public static class LostAndFoundStateMap
     public static string ToApi(LostAndFoundState state)
         => state switch
         {
-            LostAndFoundState.Same => "remained",
-            LostAndFoundState.HV => "remained",
+            LostAndFoundState.Remained => "remained",
             LostAndFoundState.New => "new",
-            LostAndFoundState.ExistsInPreviousAuditOnly => "missing",
-            LostAndFoundState.PreviousAuditHasNoMatching => "missing",
+            LostAndFoundState.NotFound => "missing",
             _ => "remained",
         };
 
@@ -41,9 +39,9 @@ public static class LostAndFoundStateMap
     public static LostAndFoundState? FromApi(string? value)
         => value switch
         {
-            "remained" => LostAndFoundState.Same,
+            "remained" => LostAndFoundState.Remained,
             "new" => LostAndFoundState.New,
-            "missing" => LostAndFoundState.PreviousAuditHasNoMatching,
+            "missing" => LostAndFoundState.NotFound,
             _ => null,
         };
 }

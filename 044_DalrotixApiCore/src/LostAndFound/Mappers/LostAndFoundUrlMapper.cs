@@ -20,7 +20,7 @@ public static class LostAndFoundUrlMapper
 
         // Rows with no match in the previous audit carry no URL identifier, so their hash is not
         // exposed.
-        string? urlId = url.LostAndFoundState == LostAndFoundState.PreviousAuditHasNoMatching
+        string? urlId = url.LostAndFoundState == LostAndFoundState.NotFound
             ? null
             : url.UriHash.ToString(CultureInfo.InvariantCulture);
 

@@ -118,19 +118,19 @@ public sealed class HintUrlSampleUrlsProvider : ISampleUrlsProvider
     /// </summary>
     private static string BuildFromClause(TableJoin? join) => join switch
     {
-        TableJoin.FromUrlParent => "FROM UrlResource u LEFT JOIN Resource r ON r.ParentUrlHash = u.UrlHash",
-        TableJoin.FromResource or TableJoin.FromResourceWithDestinationUrl => "FROM UrlResource u LEFT JOIN Resource r ON r.UrlHash = u.UrlHash LEFT JOIN UrlResource pg ON pg.UrlHash = r.ParentUrlHash",
+        TableJoin.ResourceByParent => "FROM UrlResource u LEFT JOIN Resource r ON r.ParentUrlHash = u.UrlHash",
+        TableJoin.ResourceByUrl or TableJoin.ResourceByUrlWithParent => "FROM UrlResource u LEFT JOIN Resource r ON r.UrlHash = u.UrlHash LEFT JOIN UrlResource pg ON pg.UrlHash = r.ParentUrlHash",
         _ => "FROM UrlResource u",
     };
 
     /// <summary>
     /// Returns the SQL expression that surfaces a sample URL for the hint join. For
-    /// <c>FromResource</c> and <c>FromResourceWithDestinationUrl</c> this is the URL of the
+    /// <c>ResourceByUrl</c> and <c>ResourceByUrlWithParent</c> this is the URL of the
     /// joined parent page; otherwise the URL of the seed row.
     /// </summary>
     private static string SampleUrlColumnFor(TableJoin? join) => join switch
     {
-        TableJoin.FromResource or TableJoin.FromResourceWithDestinationUrl => "pg.Url",
+        TableJoin.ResourceByUrl or TableJoin.ResourceByUrlWithParent => "pg.Url",
         _ => "u.Url",
     };
 
@@ -213,7 +213,7 @@ public sealed class HintUrlSampleUrlsProvider : ISampleUrlsProvider
     /// </summary>
     private static FrozenDictionary<string, Type> PropertyMapFor(TableJoin? join) => join switch
     {
-        TableJoin.FromUrlParent or TableJoin.FromResource or TableJoin.FromResourceWithDestinationUrl => ResourceJoinPropertyMap,
+        TableJoin.ResourceByParent or TableJoin.ResourceByUrl or TableJoin.ResourceByUrlWithParent => ResourceJoinPropertyMap,
         _ => UrlResourcePropertyMap,
     };
 }
