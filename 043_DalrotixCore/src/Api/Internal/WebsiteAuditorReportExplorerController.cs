@@ -9,6 +9,7 @@ using System.Text;
 using System.Web;
 using Microsoft.AspNetCore.Mvc;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Api.Extensions;
 using Dalrotix.Core.Data;
@@ -45,7 +46,7 @@ public class WebsiteAuditorReportExplorerController : BaseController
             {
                 var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(explorerRequest.WebsiteAuditCrawlId, false);
                 var xmlSitemaps = this.ProcessDatabaseSession.Query(new FetchXmlSitemapUrlsQuery());
-                var filters = UrlResourceQueryBuilderFilters.Build(websiteAuditCrawl, xmlSitemaps, explorerRequest.Columns);
+                var filters = UrlResourceQueryBuilderFilters.Build(websiteAuditCrawl, xmlSitemaps, explorerRequest.Columns, ReportUrlScope.All);
 
                 return Json(filters);
             }
@@ -73,7 +74,7 @@ public class WebsiteAuditorReportExplorerController : BaseController
                     urlScope = ReportUrlScope.External;
                     break;
                 case ReportQueryType.Resources:
-                    urlScope = ReportUrlScope.Resources;
+                    urlScope = ReportUrlScope.Resource;
                     break;
                 default:
                     urlScope = ReportUrlScope.All;
@@ -94,7 +95,7 @@ public class WebsiteAuditorReportExplorerController : BaseController
 
             List<ExplorerColumnGroup> resourcesGroups = null;
 
-            if (urlScope == ReportUrlScope.Resources)
+            if (urlScope == ReportUrlScope.Resource)
             {
                 resourcesGroups = DataBuilder.ExplorerColumnsGroups<Resource>(urlScope, websiteAuditCrawl).ToList();
                 explorerOtherType = "u.";
@@ -161,7 +162,7 @@ public class WebsiteAuditorReportExplorerController : BaseController
                     urlScope = ReportUrlScope.External;
                     break;
                 case ReportQueryType.Resources:
-                    urlScope = ReportUrlScope.Resources;
+                    urlScope = ReportUrlScope.Resource;
                     break;
                 default:
                     urlScope = ReportUrlScope.All;
@@ -189,7 +190,7 @@ public class WebsiteAuditorReportExplorerController : BaseController
                     urlScope = ReportUrlScope.External;
                     break;
                 case ReportQueryType.Resources:
-                    urlScope = ReportUrlScope.Resources;
+                    urlScope = ReportUrlScope.Resource;
                     break;
                 default:
                     urlScope = ReportUrlScope.All;
@@ -416,13 +417,13 @@ public class WebsiteAuditorReportExplorerController : BaseController
 
                     if (column.StartsWith("r.", StringComparison.OrdinalIgnoreCase))
                     {
-                        explorerRequest.Join = TableJoin.Inlinks;
+                        explorerRequest.Join = TableJoin.ResourceByUrl;
                         break;
                     }
 
                     if (column.StartsWith("gsc.", StringComparison.OrdinalIgnoreCase))
                     {
-                        explorerRequest.Join = TableJoin.GoogleSearchConsoleData;
+                        explorerRequest.Join = TableJoin.GoogleSearchConsole;
                         break;
                     }
                 }
@@ -455,7 +456,7 @@ public class WebsiteAuditorReportExplorerController : BaseController
 
             if (!explorerRequest.Sort.HasItems())
             {
-                explorerRequest.Sort = new List<Sort>() { new Sort() { Field = "rowid", Operator = SortOperator.Descending } };
+                explorerRequest.Sort = new List<Sort>() { new Sort() { Field = "rowid", Operator = SortOperator.Desc } };
             }
 
             settings.AddSorts(explorerRequest.Sort);
@@ -570,25 +571,25 @@ public class WebsiteAuditorReportExplorerController : BaseController
                         switch (explorerRequest.Join)
                         {
                             // resources
-                            case TableJoin.Inlinks:
-                            case TableJoin.Outlinks:
-                            case TableJoin.NonLinks:
+                            case TableJoin.ResourceByUrl:
+                            case TableJoin.ResourceByParent:
+                            case TableJoin.ResourceByUrlWithParent:
                                 var rColumns = DataBuilder.Columns<Resource>("r");
                                 columns.AddRange(rColumns);
 
-                                if (explorerRequest.Join == TableJoin.NonLinks)
+                                if (explorerRequest.Join == TableJoin.ResourceByUrlWithParent)
                                 {
                                     columns.Add(new Column() { DisplayName = "Parent URL", PropertyName = "p.Url" });
                                 }
 
                                 break;
                             // wappalyzer
-                            case TableJoin.Wappalyzer:
+                            case TableJoin.WappalyzerApplication:
                                 var appColumns = DataBuilder.Columns<UrlWappalyzerApplication>("a");
                                 columns.AddRange(appColumns);
                                 break;
                             // google search console
-                            case TableJoin.GoogleSearchConsoleData:
+                            case TableJoin.GoogleSearchConsole:
                                 var gColumns = DataBuilder.Columns<GoogleSearchConsoleData>("gsc");
                                 columns.AddRange(gColumns);
                                 break;
@@ -723,7 +724,7 @@ public class WebsiteAuditorReportExplorerController : BaseController
                             {
                                 currentDirection = sort.Operator;
 
-                                if (currentDirection == SortOperator.Ascending)
+                                if (currentDirection == SortOperator.Asc)
                                 {
                                     topActive = "selected";
                                     desc = "<i class=\"black sort ascending icon\"></i>";
