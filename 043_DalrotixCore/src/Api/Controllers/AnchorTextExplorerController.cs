@@ -3,6 +3,7 @@ namespace Dalrotix.Core.Api.Controllers;
 using System.Globalization;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Core.Api.Internal;
 using Dalrotix.Core.QueryBuilder;

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.QueryBuilder;
@@ -92,7 +93,7 @@ public class LinkExplorerController : BaseController
 				});
 			}
 
-			var availableColumns = DataBuilder.Columns<Link>("l", ReportUrlScope.Current);
+			var availableColumns = DataBuilder.Columns<Link>("l", ReportUrlScope.All);
 			availableColumns.Add(new Column
 			{
 				DisplayName = "Row Number",
@@ -207,7 +208,7 @@ public class LinkExplorerController : BaseController
 						{
 							sortOperator = sort.Operator;
 
-							if (sortOperator == SortOperator.Ascending)
+							if (sortOperator == SortOperator.Asc)
 							{
 								ascSortClass = "selected";
 								sortedHtml = "<i class=\"black sort ascending icon\"></i>";
@@ -704,7 +705,7 @@ public class LinkExplorerController : BaseController
 						new()
 						{
 							Field = "l.Href",
-							Operator = SortOperator.Ascending
+							Operator = SortOperator.Asc
 						}
 					};
 		}
