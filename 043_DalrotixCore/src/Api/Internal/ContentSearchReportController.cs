@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using System.Web;
 using Microsoft.AspNetCore.Mvc;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.ContentSearch;
@@ -595,7 +596,7 @@ public sealed class ContentSearchReportController : BaseController
         );
 
         var columns = DataBuilder.ExplorerColumnsGroups<UrlResource>(
-            ReportUrlScope.UrlNotHtml,
+            ReportUrlScope.Internal,
             websiteAuditCrawl
         ).ToList();
 
