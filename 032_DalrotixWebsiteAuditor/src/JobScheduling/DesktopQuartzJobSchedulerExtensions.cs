@@ -1,5 +1,6 @@
 using Quartz;
 using Serilog;
+using Dalrotix.Core.Archive.Jobs;
 using Dalrotix.JobScheduler.Common.Infrastructure;
 using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
 using Dalrotix.WebsiteAuditor.HouseKeeping;
@@ -40,6 +41,7 @@ public static class DesktopQuartzJobSchedulerExtensions
 			// Register deletion and house keeping jobs
 			options.RegisterDeletionJobs();
 			options.RegisterHouseKeepingJobs(dalrotixConfig);
+			options.RegisterLegacyAwsArchivingJobs(dalrotixConfig, logger);
 
 			// Allow caller to register additional jobs/triggers before startup finalizes
 			quartzConfigurator?.Invoke(options);

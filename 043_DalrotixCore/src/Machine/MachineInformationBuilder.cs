@@ -128,7 +128,7 @@ public static class MachineInformationBuilder
                 mi.MaximumAvailableThreads = auditBackgroundServiceController.MaximumAvailableThreads;
                 mi.RunningAudits = auditBackgroundServiceController.CountOfAuditsRunningInProcessor();
 
-                mi.MaximumThreads = CrawlerHelper.MaximumThreads(CrawlerType.Website);
+                mi.MaximumThreads = CrawlerHelper.MaximumThreads(CrawlerType.Browser);
 
                 mi.MaximumUrlsPerCrawl = dalrotixConfig.MaximumUrlsPerCrawl;
                 mi.MaximumUsers = dalrotixConfig.MaximumUsers;

@@ -1,4 +1,5 @@
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Queries;
