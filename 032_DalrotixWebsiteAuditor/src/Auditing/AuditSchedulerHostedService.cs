@@ -270,7 +270,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                     .ForContext("WebsiteAuditId", websiteAuditCrawl.WebsiteAuditId)
                     .ForContext("WebsiteAuditCrawlId", websiteAuditCrawl.Id)
                     .ForContext("WebsiteAuditUrl", websiteAuditCrawl.Url)
-                    .ForContext("WebsiteAuditCrawler", websiteAuditCrawl.Settings.CrawlerType == CrawlerType.Html ? "HTML" : "Chrome");
+                    .ForContext("WebsiteAuditCrawler", websiteAuditCrawl.Settings.CrawlerType == CrawlerType.Bot ? "HTML" : "Chrome");
                 try
                 {
                     var subscriptionLicense = Core.StaticServiceProvider.Common.LicenseClientContext.GetSubscriptionLicense();
@@ -728,7 +728,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
 
             // Refreshed every tick before CanStartAudit and FetchNextNewAudit read it. It uses the
             // HTML crawler type as the baseline.
-            _maximumAvailableThreads = CrawlerHelper.MaximumThreadsAvailable(_mainDatabaseSession!, CrawlerType.Html);
+            _maximumAvailableThreads = CrawlerHelper.MaximumThreadsAvailable(_mainDatabaseSession!, CrawlerType.Bot);
 
             try
             {
@@ -954,7 +954,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
         => exception is ObjectDisposedException || cancellationToken.IsCancellationRequested;
 
     internal static string? ReasonToHoldForChrome(CrawlerType crawlerType, bool startupLaunchAttempted)
-        => crawlerType == CrawlerType.Chrome && !startupLaunchAttempted
+        => crawlerType == CrawlerType.Browser && !startupLaunchAttempted
             ? WaitingForChromeReason
             : null;
 
@@ -966,7 +966,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
     {
         if (!cancellationToken.IsCancellationRequested)
         {
-            settings.Save();
+            Core.StaticServiceProvider.Common.SettingsHelper.Save(settings);
         }
     }
 
@@ -1010,6 +1010,28 @@ WHERE Status = @ConnectionInterrupted", new
             Queued = WebsiteAuditorStatus.Queued,
             ConnectionInterrupted = WebsiteAuditorStatus.ConnectionInterrupted
         });
+    }
+
+    /// <summary>
+    /// Crawls still marked Running were cut off with the previous process; each goes to Resuming
+    /// the same way an interrupted crawl does.
+    /// </summary>
+    private void UpdateAuditsWithRunningStateToResume()
+    {
+        try
+        {
+            var runningCrawls = _mainDatabaseSession!.Query((connection, transaction) => Dapper.SqlMapper.Query<WebsiteAuditCrawl>(connection,
+                "SELECT * FROM WebsiteAuditCrawl WHERE Imported = 0 AND Status = @Running",
+                new { Running = WebsiteAuditorStatus.Running }, transaction).ToList());
+            foreach (var websiteAuditCrawl in runningCrawls)
+            {
+                _mainDatabaseSession.Execute(ResumeInterruptedAuditSql, ResumeInterruptedAuditParameters(websiteAuditCrawl));
+            }
+        }
+        catch (Exception exception)
+        {
+            _logger.Error(exception, "Error resyncing running audit statuses");
+        }
     }
 
     private void UpdateAuditsWithInterruptedStateToResume()

@@ -78,7 +78,7 @@ public sealed class RecurrentAuditCreationHostedService : BackgroundService
         if (dalrotixConfig.IsDesktop)
         {
             var licenseClient = scope.ServiceProvider.GetRequiredService<ILicenseClientContext>();
-            var subscriptionLicense = licenseClient.GetSubscriptionLicense(forceRefresh: null);
+            var subscriptionLicense = licenseClient.GetSubscriptionLicense();
             // On desktop, a missing, free-trial or scheduling license ends the service for the
             // process lifetime; it is checked only once at start.
             if (subscriptionLicense is null || subscriptionLicense.Type == LicenseType.FreeTrial || subscriptionLicense.Type == LicenseType.Scheduling)
@@ -130,7 +130,7 @@ public sealed class RecurrentAuditCreationHostedService : BackgroundService
             if (dalrotixConfig.IsDesktop)
             {
                 var licenseClient = scope.ServiceProvider.GetRequiredService<ILicenseClientContext>();
-                var subscriptionLicense = licenseClient.GetSubscriptionLicense(forceRefresh: null);
+                var subscriptionLicense = licenseClient.GetSubscriptionLicense();
                 // Desktop runs need a listed license type and an active or cached machine status;
                 // the check repeats each tick, so the service resumes when the license becomes
                 // valid.
@@ -162,7 +162,7 @@ public sealed class RecurrentAuditCreationHostedService : BackgroundService
                 if (dalrotixConfig.IsCloud)
                 {
                     var licenseClient = scope.ServiceProvider.GetRequiredService<ILicenseClientContext>();
-                    var subscriptionLicense = licenseClient.GetSubscriptionLicense(forceRefresh: null);
+                    var subscriptionLicense = licenseClient.GetSubscriptionLicense();
                     if (subscriptionLicense?.ExpiryDate is { } expiryDate)
                     {
                         // For example, an expiry of 1 June with a 7-day grace period ends grace on
