@@ -23,7 +23,7 @@ public sealed class SqlBuilder : Dalrotix.Common.Data.SqliteSqlBuilder
         }
         finally
         {
-            Dalrotix.Core.ObjectPools.StringBuilderPool.Return(sb);
+            Dalrotix.Core.ObjectPools.Return(sb);
         }
     }
 
@@ -56,7 +56,7 @@ public sealed class SqlBuilder : Dalrotix.Common.Data.SqliteSqlBuilder
         }
         finally
         {
-            Dalrotix.Core.ObjectPools.StringBuilderPool.Return(sb);
+            Dalrotix.Core.ObjectPools.Return(sb);
         }
     }
 

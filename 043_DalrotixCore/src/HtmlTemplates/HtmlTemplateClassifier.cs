@@ -385,7 +385,7 @@ public sealed class HtmlTemplateClassifier
 		finally
 		{
 			// The builder is always returned to the pool, even when hashing throws.
-			Dalrotix.Core.ObjectPools.StringBuilderPool.Return(stringBuilder);
+			Dalrotix.Core.ObjectPools.Return(stringBuilder);
 		}
 	}
 

@@ -549,7 +549,7 @@ public sealed class JsonLdParser(ILogger logger)
 	    finally
 	    {
 		    // The builder goes back to the pool even if AddType throws.
-		    ObjectPools.StringBuilderPool.Return(sb);
+		    ObjectPools.Return(sb);
 	    }
     }
     

@@ -157,7 +157,7 @@ public sealed class InsertPageToCrawlCommand : DatabaseCommandBase
         }
         finally
         {
-            sb.Return();
+            ObjectPools.Return(sb);
         }
     }
 }

@@ -106,7 +106,7 @@ public sealed class FetchPagesToCrawlQuery : IDatabaseQuery<PagesToCrawl>
         }
         finally
         {
-            sb.Return();
+            ObjectPools.Return(sb);
         }
 
         // This runs after the pooled builder is returned, because it does not need the SQL text.

@@ -112,7 +112,7 @@ public class ProxyChecker : IEgressIpResolver, IDisposable
             }
             finally
             {
-                apiUrl.Return();
+                ObjectPools.Return(apiUrl);
             }
 
             // Reached on a non-success status or on an exception from the request or the parse.

@@ -1088,7 +1088,7 @@ public sealed class HtmlLinkParser
         }
         finally
         {
-            ObjectPools.StringBuilderPool.Return(stringBuilder);
+            ObjectPools.Return(stringBuilder);
         }
     }
 

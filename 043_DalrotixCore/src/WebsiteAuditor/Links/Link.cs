@@ -474,7 +474,7 @@ public class Link : IPoolable<Link>
         finally
         {
             // The builder is always returned to the pool, whether the method succeeded or failed.
-            Dalrotix.Core.ObjectPools.StringBuilderPool.Return(stringBuilder);
+            Dalrotix.Core.ObjectPools.Return(stringBuilder);
         }
     }
 

@@ -48,7 +48,7 @@ namespace Dalrotix.Core.Crawler.PageScheduler.Commands
             finally
             {
                 // Returned in finally so the pooled builder goes back even if the SQL fails.
-                sql.Return();
+                ObjectPools.Return(sql);
             }
         }
 

@@ -670,7 +670,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                 {
                     if (batch != null)
                     {
-                        Dalrotix.Core.ObjectPools.StringBuilderPool.Return(batch);
+                        Dalrotix.Core.ObjectPools.Return(batch);
                     }
                 }
             }
