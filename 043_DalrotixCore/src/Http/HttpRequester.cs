@@ -437,7 +437,7 @@ namespace Dalrotix.Core.Http
             return wrapper;
         }
 
-        private static string GetCharsetFromHeaders(NameValueCollection headers)
+        internal static string GetCharsetFromHeaders(this NameValueCollection headers)
         {
             string charset = null;
             var contentType = headers["content-type"];

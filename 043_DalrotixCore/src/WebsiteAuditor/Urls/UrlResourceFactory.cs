@@ -462,16 +462,6 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
         }
 
         /// <summary>
-        /// The charset named in the Content-Type response header, or null when it names none.
-        /// </summary>
-        static string? GetCharsetFromHeaders(System.Collections.Specialized.NameValueCollection? headers)
-        {
-            var contentType = headers?["content-type"];
-            var index = contentType?.IndexOf("charset=", StringComparison.OrdinalIgnoreCase) ?? -1;
-            return index == -1 ? null : contentType![(index + 8)..];
-        }
-
-        /// <summary>
         /// An explicit seed source wins; when there is none, the crawl depth shows which seed the
         /// page came from. Pages from the link crawl keep Crawler.
         /// </summary>
@@ -750,7 +740,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                     if (urlResource.Charset.IsNotNullOrEmpty())
                     {
                         var charsetFromHeaders =
-                            GetCharsetFromHeaders(crawledPage.HttpWebResponse?.Headers);
+                            crawledPage.HttpWebResponse?.Headers.GetCharsetFromHeaders();
                         urlResource.CharsetInHttpHeaders = charsetFromHeaders.IsNotNullOrEmpty();
                     }
                 }
