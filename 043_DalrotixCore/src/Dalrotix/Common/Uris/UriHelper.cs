@@ -1,5 +1,4 @@
 using Dalrotix.Common.Hashing;
-using Microsoft.AspNetCore.StaticFiles;
 
 namespace Dalrotix.Common.Uris;
 
@@ -9,8 +8,6 @@ namespace Dalrotix.Common.Uris;
 /// </summary>
 public static class UriHelper
 {
-    private static readonly FileExtensionContentTypeProvider ContentTypes = new();
-
     private static readonly HashSet<string> HtmlExtensions = new(StringComparer.OrdinalIgnoreCase)
     {
         "", ".html", ".htm", ".xhtml", ".shtml", ".php", ".asp", ".aspx", ".jsp", ".cfm"
@@ -164,7 +161,7 @@ public static class UriHelper
     /// <summary>The content type of the path's extension, or <paramref name="defaultMimeType"/>.</summary>
     public static string MimeType(Uri uri, string defaultMimeType)
     {
-        return ContentTypes.TryGetContentType(uri.AbsolutePath, out var contentType) ? contentType : defaultMimeType;
+        return UriMimeTyperMapper.GetMimeType(uri.AbsolutePath, defaultMimeType);
     }
 
     /// <summary>The last path segment ("page.html"), empty for a directory path.</summary>
