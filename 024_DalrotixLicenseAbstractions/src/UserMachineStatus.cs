@@ -36,5 +36,9 @@ namespace Dalrotix.License.Abstractions;
 
     LicensePaymentFailed = 11,
     ProvisionalActivation = 12,
-    InvalidLicense = 13
+    InvalidLicense = 13,
+    Perpetual = 14,
+    Use = 15,
+    Active = 16,
+    Cached = 17
 }
