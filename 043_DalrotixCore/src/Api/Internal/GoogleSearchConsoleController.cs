@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.Api.Extensions;
 using Dalrotix.Core.GeoLocation;
+using Dalrotix.Core.Utilities;
 using Dalrotix.Core.Google.GoogleSearchConsole;
 using Dalrotix.WebsiteAuditor.Contracts.GeoLocation;
 

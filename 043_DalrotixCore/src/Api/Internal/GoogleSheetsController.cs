@@ -13,6 +13,7 @@ using Dalrotix.Core.Hints;
 using Dalrotix.Core.Hints.Models.Requests;
 using Dalrotix.Core.HtmlTemplates;
 using Dalrotix.Core.Api.Extensions;
+using Dalrotix.Core.Api.Controllers;
 using Dalrotix.Core.HtmlTemplates.Queries;
 using Dalrotix.Core.JavaScriptSnippets;
 using Dalrotix.Core.JavaScriptSnippets.Exports;
@@ -405,7 +406,7 @@ namespace Dalrotix.Core.Api.Internal
 
                     // A previously generated export file is reused when it exists, and the CSV
                     // exporter only runs when no such file is found.
-                    if (exportFilePath.IsNullOrEmpty() || !File.Exists(exportFilePath))
+                    if (exportFilePath.IsNullOrEmpty() || !System.IO.File.Exists(exportFilePath))
                     {
                         // Only CSV exports try the second path variant generated with the flag set
                         // to true. Template exports go straight to regenerating.
@@ -413,7 +414,7 @@ namespace Dalrotix.Core.Api.Internal
                         {
                             exportFilePath = CsvExportBase.GenerateHintExportFilePath(websiteAuditCrawl, hint, true);
                         }
-                        if (exportFilePath.IsNullOrEmpty() || !File.Exists(exportFilePath))
+                        if (exportFilePath.IsNullOrEmpty() || !System.IO.File.Exists(exportFilePath))
                         {
                             // export file to gsheet
                             _csvExporter = new HintExport(websiteAuditCrawl, ProcessDatabaseSession, hint, hintRequest.Root, hintRequest.TemplateNumber, hintRequest.ExportFileName);
@@ -439,7 +440,7 @@ namespace Dalrotix.Core.Api.Internal
                     {
                         // The file can still be missing when the CSV exporter was not run. In that
                         // case the task reports an error and returns no result.
-                        if (!File.Exists(exportFilePath))
+                        if (!System.IO.File.Exists(exportFilePath))
                         {
                             t.ReportError("No hint data available.");
                             return null;
@@ -532,7 +533,7 @@ namespace Dalrotix.Core.Api.Internal
                     // check if file exists
                     var exportFilePath = ContentExtractionExport.GenerateExportFilePath(websiteAuditCrawl, false);
 
-                    if (exportFilePath.IsNullOrEmpty() || !File.Exists(exportFilePath))
+                    if (exportFilePath.IsNullOrEmpty() || !System.IO.File.Exists(exportFilePath))
                     {
                         // export file to gsheet
                         _csvExporter = new ContentExtractionExport(querySettings, websiteAuditCrawl, ProcessDatabaseSession);
@@ -552,7 +553,7 @@ namespace Dalrotix.Core.Api.Internal
 
                     if (fileStream == null)
                     {
-                        if (!File.Exists(exportFilePath))
+                        if (!System.IO.File.Exists(exportFilePath))
                         {
                             t.ReportError("No data available.");
                             return null;
@@ -635,7 +636,7 @@ namespace Dalrotix.Core.Api.Internal
                     // check if file exists
                     var exportFilePath = ContentSearchBulkExport.GenerateExportFilePath(websiteAuditCrawl);
 
-                    if (exportFilePath.IsNullOrEmpty() || !File.Exists(exportFilePath))
+                    if (exportFilePath.IsNullOrEmpty() || !System.IO.File.Exists(exportFilePath))
                     {
                         // export file to gsheet
                         _csvExporter = new ContentSearchBulkExport(websiteAuditCrawl, ProcessDatabaseSession);
@@ -655,7 +656,7 @@ namespace Dalrotix.Core.Api.Internal
 
                     if (fileStream == null)
                     {
-                        if (!File.Exists(exportFilePath))
+                        if (!System.IO.File.Exists(exportFilePath))
                         {
                             t.ReportError("No data available.");
                             return null;
@@ -739,7 +740,7 @@ namespace Dalrotix.Core.Api.Internal
                     // check if file exists
                     var exportFilePath = ContentSearchExport.GenerateExportFilePath(websiteAuditCrawl);
 
-                    if (exportFilePath.IsNullOrEmpty() || !File.Exists(exportFilePath))
+                    if (exportFilePath.IsNullOrEmpty() || !System.IO.File.Exists(exportFilePath))
                     {
                         // export file to gsheet
                         _csvExporter = new ContentSearchExport(querySettings, websiteAuditCrawl, ProcessDatabaseSession);
@@ -759,7 +760,7 @@ namespace Dalrotix.Core.Api.Internal
 
                     if (fileStream == null)
                     {
-                        if (!File.Exists(exportFilePath))
+                        if (!System.IO.File.Exists(exportFilePath))
                         {
                             t.ReportError("No data available.");
                             return null;
@@ -839,7 +840,7 @@ namespace Dalrotix.Core.Api.Internal
                     // check if file exists
                     var exportFilePath = ContentExtractionExport.GenerateExportFilePath(websiteAuditCrawl, false);
 
-                    if (exportFilePath.IsNullOrEmpty() || !File.Exists(exportFilePath))
+                    if (exportFilePath.IsNullOrEmpty() || !System.IO.File.Exists(exportFilePath))
                     {
                         // export file to gsheet
                         _csvExporter = new StructuredDataOverviewExport(websiteAuditCrawl, ProcessDatabaseSession);
@@ -859,7 +860,7 @@ namespace Dalrotix.Core.Api.Internal
 
                     if (fileStream == null)
                     {
-                        if (!File.Exists(exportFilePath))
+                        if (!System.IO.File.Exists(exportFilePath))
                         {
                             t.ReportError("No data available.");
                             return null;
@@ -1908,7 +1909,7 @@ namespace Dalrotix.Core.Api.Internal
 
                 // The CSV is regenerated when there is no path, no file, or rebuildExport is set.
                 // Otherwise the existing file is uploaded.
-                if (filePath.IsNullOrEmpty() || !File.Exists(filePath) || rebuildExport)
+                if (filePath.IsNullOrEmpty() || !System.IO.File.Exists(filePath) || rebuildExport)
                 {
                     _csvExporter.Errored += t.ReportError;
                     _csvExporter.Update += (progress) => {
@@ -1926,7 +1927,7 @@ namespace Dalrotix.Core.Api.Internal
                 // file here means no data was ever exported.
                 if (fileStream == null)
                 {
-                    if (!File.Exists(filePath))
+                    if (!System.IO.File.Exists(filePath))
                     {
                         t.ReportError("No data available.");
                         return null;
@@ -2075,7 +2076,7 @@ namespace Dalrotix.Core.Api.Internal
                     // check if file exists
                     var exportFilePath = JavaScriptSnippetExport.GenerateExportFilePath(websiteAuditCrawl, false);
 
-                    if (exportFilePath.IsNullOrEmpty() || !File.Exists(exportFilePath))
+                    if (exportFilePath.IsNullOrEmpty() || !System.IO.File.Exists(exportFilePath))
                     {
                         // export file to gsheet
                         _csvExporter = new JavaScriptSnippetExport(querySettings, websiteAuditCrawl, ProcessDatabaseSession);
@@ -2095,7 +2096,7 @@ namespace Dalrotix.Core.Api.Internal
 
                     if (fileStream == null)
                     {
-                        if (!File.Exists(exportFilePath))
+                        if (!System.IO.File.Exists(exportFilePath))
                         {
                             t.ReportError("No data available.");
                             return null;

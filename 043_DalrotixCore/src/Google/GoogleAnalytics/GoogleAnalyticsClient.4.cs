@@ -109,6 +109,49 @@ namespace Dalrotix.Core.Google.GoogleAnalytics
                 }
             }
         }
+
         #endregion
+
+        /// <summary>
+        /// Lists the views of one web property. The view whose Id equals selectedId is marked
+        /// selected; when none matches, the first view is.
+        /// </summary>
+        public List<GoogleAnalyticsPropertyView> FetchPropertyViews(int accountId, string webPropertyId, int selectedId)
+        {
+            var views = new List<GoogleAnalyticsPropertyView>();
+            var source = Get($"https://www.googleapis.com/analytics/v3/management/accounts/{accountId}/webproperties/{Uri.EscapeDataString(webPropertyId ?? string.Empty)}/profiles");
+            if (source?.items == null)
+                return views;
+
+            foreach (var item in source.items)
+            {
+                try
+                {
+                    var view = new GoogleAnalyticsPropertyView
+                    {
+                        Id = item.id,
+                        AccountId = item.accountId,
+                        InternalWebPropertyId = item.internalWebPropertyId,
+                        WebPropertyId = item.webPropertyId ?? string.Empty,
+                        Name = item.name ?? string.Empty,
+                        Currency = item.currency ?? string.Empty,
+                        DefaultPage = item.defaultPage ?? string.Empty,
+                        WebSiteUrl = item.websiteUrl ?? string.Empty,
+                        Timezone = item.timezone ?? string.Empty,
+                        EcommerceTracking = item.eCommerceTracking ?? false
+                    };
+                    view.Selected = view.Id == selectedId;
+                    views.Add(view);
+                }
+                catch
+                {
+                }
+            }
+
+            if (views.Count > 0 && !views.Exists(v => v.Selected))
+                views[0].Selected = true;
+
+            return views;
+        }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Dalrotix.Core.Crawler;
-using Dalrotix.Core.Crawler.Events;
 using Dalrotix.Core.Crawler.PageScheduler;
 using Dalrotix.Core.Extensions;
 using Dalrotix.Core.Http;

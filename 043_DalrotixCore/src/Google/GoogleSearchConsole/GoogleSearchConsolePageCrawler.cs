@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using Serilog;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Logging;
 using Dalrotix.Common.Uris;
-using Dalrotix.Core.Cache;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.PageScheduler;
-using Dalrotix.Core.Crawler.Resource.StatusCodes;
 using Dalrotix.Core.Google.GoogleSearchConsole.Commands;
 using Dalrotix.Core.ObjectPooling;
 using Dalrotix.Core.Robots;
@@ -16,7 +15,6 @@ using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Processes;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
-using Dalrotix.WebsiteAuditor.Contracts.Crawler;
 using Dalrotix.WebsiteAuditor.Contracts.Google;
 using Dalrotix.WebsiteAuditor.Contracts.Google.GoogleSearchConsole;
 
@@ -312,6 +310,23 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
             DataReceived?.Invoke(processedData);
         }
         
+        /// <summary>
+        /// Copies the row's keyword onto the data item with its word count, and flags it as branded
+        /// when it contains one of the configured brand keywords (case-insensitive).
+        /// </summary>
+        private void ProcessKeywordData(Data.Row row, GoogleSearchConsoleData data)
+        {
+            data.Keyword = row.Keyword;
+            if (data.Keyword.IsNullOrEmpty())
+            {
+                return;
+            }
+
+            data.KeywordCount = data.Keyword.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length;
+            data.Branded = _brandKeywords != null
+                && _brandKeywords.Any(k => data.Keyword.Contains(k, StringComparison.InvariantCultureIgnoreCase));
+        }
+
         /// <summary>
         /// Pages come from a shared pool. They are always marked internal, with the Search Console
         /// source and a very large crawl depth.

@@ -159,8 +159,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                 // we already exported, so ignore
                 if (!HintExportFileExists(_websiteAuditCrawl, hint, out string filePath))
                 {
-                    var export = new HintExport(_websiteAuditCrawl, _processDatabaseSession, hint, isCrawlComparison: false,
-                    htmlTemplateNumber, previousTemplateName: null);
+                    var export = new HintExport(_websiteAuditCrawl, _processDatabaseSession, hint, templateNumber: htmlTemplateNumber);
                     export.Update += (progress) =>
                     {
                         this.Progress?.Invoke(progress);
@@ -385,8 +384,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                 // we already exported, so ignore
                 if (!HintExportFileExists(_websiteAuditCrawl, hint, out string filePath))
                 {
-                    var export = new HintExport(_websiteAuditCrawl, _processDatabaseSession, hint, isCrawlComparison: false,
-                    htmlTemplateNumber: 0, previousTemplateName: null);
+                    var export = new HintExport(_websiteAuditCrawl, _processDatabaseSession, hint);
                     export.Update += (progress) =>
                     {
                         this.Progress?.Invoke(progress);

@@ -294,7 +294,7 @@ public class GoogleSheetsAuditSummaryExporter : GoogleSheetsClient
     /// </summary>
     private Dictionary<string, List<AuditSummaryExport.HintDetails>> InitHintSections(WebsiteAuditCrawl websiteAuditCrawl)
     {
-        var client = new HintsClient(websiteAuditCrawl, LicenseType.Unknown);
+        var client = new HintsClient(websiteAuditCrawl, LicenseType.None);
         HintsClient.LoadCache(websiteAuditCrawl, ProcessDatabaseSession, LicenseClientContext.SubscriptionLicense.Type);
 
         var hints = client.FetchAllHints(_processDatabaseSession);
@@ -312,7 +312,7 @@ public class GoogleSheetsAuditSummaryExporter : GoogleSheetsClient
         hintsDictionary.Add("On Page", new());
         hintsDictionary.Add("Duplicate Content", new());
         hintsDictionary.Add("Social", new());
-        if (websiteAuditCrawl.Settings.CrawlerType == Configuration.Crawler.CrawlerType.Rendered)
+        if (websiteAuditCrawl.Settings.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.Browser)
         {
             hintsDictionary.Add("Rendered", new());
         }

@@ -3,6 +3,7 @@ using Google.Apis.Sheets.v4;
 using Google.Apis.Sheets.v4.Data;
 using Serilog;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.Google;
 using Dalrotix.Core.Google.GoogleSheets;
 using Dalrotix.Core.Hints;
@@ -151,11 +152,11 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 	/// </summary>
 	private void AddUrlData(GoogleSheetsExportSettings settings, SheetsService service, Spreadsheet spreadSheet, UrlResource url, int? sheetId)
 	{
-		var exportProperties = _websiteAuditCrawl.ExportProperties<UrlResource>();
+		var exportProperties = DataBuilder.ExportProperties<UrlResource>(_websiteAuditCrawl);
 
 		var count = 1;
 
-		IDictionary<string, object> data = DynamicConverter.Convert(url, false);
+		IDictionary<string, object> data = (IDictionary<string, object>)DynamicConverter.Convert(url, false);
 
 		var sb = new StringBuilder();
 		foreach (var property in exportProperties)
@@ -276,7 +277,7 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 	{
 		// Probes with a page size of 1 just to see whether any incoming link exists. If none does,
 		// the sheet is left empty and the counter is not advanced.
-		var visitor = _processDatabaseSession.Query(new FetchIncomingLinksQuery(_websiteAuditCrawl, url.UrlHash, page: 1, pageSize: 1));
+		var visitor = _processDatabaseSession.Query(new FetchIncomingLinksQuery(_websiteAuditCrawl, url.UrlHash, pageNumber: 1, pageSize: 1));
 		if (!visitor.HasItems())
 		{
 			return;
@@ -302,7 +303,7 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 		// so every link is collected before one paste.
 		while (true)
 		{
-			visitor = _processDatabaseSession.Query(new FetchIncomingLinksQuery(_websiteAuditCrawl, url.UrlHash, page: count, pageSize: 100));
+			visitor = _processDatabaseSession.Query(new FetchIncomingLinksQuery(_websiteAuditCrawl, url.UrlHash, pageNumber: count, pageSize: 100));
 			if (!visitor.HasItems())
 			{
 				break;
@@ -335,7 +336,7 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 	private void AddInternalOutgoingLinks(GoogleSheetsExportSettings settings, SheetsService service, Spreadsheet spreadSheet, UrlResource url, int? sheetId)
 	{
 		// Same existence probe as the incoming links, restricted to internal links.
-		var answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, isExternal: false, page: 1, pageSize: 1));
+		var answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: false, pageNumber: 1, pageSize: 1));
 		if (!answer.HasItems())
 		{
 			return;
@@ -360,7 +361,7 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 		// Reads internal outgoing links 100 per page until an empty page is returned.
 		while (true)
 		{
-			answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, isExternal: false, page: count, pageSize: 100));
+			answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: false, pageNumber: count, pageSize: 100));
 			if (!answer.HasItems())
 			{
 				break;
@@ -444,7 +445,7 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 	{
 		// External links use the same probe and paging as internal ones. They have no URL Rank
 		// column, so the header and rows have six columns.
-		var answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, isExternal: true, page: 1, pageSize: 1));
+		var answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: true, pageNumber: 1, pageSize: 1));
 		if (!answer.HasItems())
 		{
 			return;
@@ -466,7 +467,7 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 		var count = 1;
 		while (true)
 		{
-			answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, isExternal: true, page: count, pageSize: 100));
+			answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: true, pageNumber: count, pageSize: 100));
 			if (!answer.HasItems())
 			{
 				break;

@@ -1,5 +1,6 @@
 using JetBrains.Annotations;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Google;
 using Dalrotix.Core.Google.GoogleAnalytics;
