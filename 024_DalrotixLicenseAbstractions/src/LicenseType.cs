@@ -38,5 +38,7 @@ public enum LicenseType
     SitePlus = 31,
     CrawlerEnterprise = 32,
     Enterprise = 33,
+    Unknown = 34,
+    Network3 = 35,
     Ninja = 9345866,
 }

@@ -294,7 +294,7 @@ public class GoogleSheetsAuditSummaryExporter : GoogleSheetsClient
     /// </summary>
     private Dictionary<string, List<AuditSummaryExport.HintDetails>> InitHintSections(WebsiteAuditCrawl websiteAuditCrawl)
     {
-        var client = new HintsClient(websiteAuditCrawl, LicenseType.None);
+        var client = new HintsClient(websiteAuditCrawl, LicenseType.Unknown);
         HintsClient.LoadCache(websiteAuditCrawl, ProcessDatabaseSession, LicenseClientContext.SubscriptionLicense.Type);
 
         var hints = client.FetchAllHints(_processDatabaseSession);

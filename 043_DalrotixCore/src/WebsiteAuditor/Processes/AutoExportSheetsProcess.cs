@@ -539,9 +539,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
         {
             var hintsClient = new HintsClient(_websiteAuditCrawl);
 
-            // The hint cache is loaded before fetching, and this always uses the NetworkLegacy license
+            // The hint cache is loaded before fetching, and this always uses the Network3 license
             // type.
-            HintsClient.LoadCache(_websiteAuditCrawl, ProcessDatabaseSession, LicenseType.NetworkLegacy);
+            HintsClient.LoadCache(_websiteAuditCrawl, ProcessDatabaseSession, LicenseType.Network3);
 
             var hintData = hintsClient.FetchAllExcludingIgnored();
 
