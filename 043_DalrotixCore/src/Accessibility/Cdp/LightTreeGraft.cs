@@ -21,8 +21,6 @@ internal sealed class DescribedNode
     public string? NodeValue { get; set; }
 }
 
-internal readonly record struct NodeRef(int Document, int Index);
-
 internal static class LightTreeGraft
 {
     public static DomSnapshotPayload Apply(DomSnapshotPayload payload, IEnumerable<(NodeRef Host, DescribedNode Subtree)> hosts)

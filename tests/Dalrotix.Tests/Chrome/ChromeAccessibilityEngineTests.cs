@@ -1,0 +1,101 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Dalrotix.Core.Accessibility;
+using Dalrotix.Core.Accessibility.Cdp;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
+using PuppeteerSharp;
+using Xunit;
+
+namespace Dalrotix.Tests.Chrome;
+
+/// <summary>
+/// The Chrome accessibility engine on a page rendered in chromium: the DOM snapshot and the
+/// accessibility tree captured over CDP, the rules an audit selects run over them, findings in
+/// axe's result form.
+/// </summary>
+public sealed class ChromeAccessibilityEngineTests
+{
+    private const string PageHtml = """
+        <!doctype html><html lang="en"><head><title>shop</title></head><body><main>
+        <h1>Shop</h1><img id="bad" src="/a.png" width="20" height="20"><img id="good" src="/b.png" alt="Logo" width="20" height="20">
+        <img id="hidden" src="/c.png" aria-hidden="true" width="20" height="20">
+        </main></body></html>
+        """;
+
+    [ChromiumFact]
+    public async Task Flags_the_image_without_a_text_alternative_and_only_that_one()
+    {
+        using var site = new LoopbackSite();
+        await using var browser = await Puppeteer.LaunchAsync(new LaunchOptions
+        {
+            ExecutablePath = ChromiumFactAttribute.ChromiumPath,
+            Headless = true,
+            Args = ["--no-sandbox", "--disable-gpu", "--no-first-run", "--disable-background-networking", "--disable-component-update", "--disable-sync"],
+        });
+        await using var page = await browser.NewPageAsync();
+        await page.GoToAsync(site.Url, WaitUntilNavigation.Load);
+
+        // The ARIA rules read the embedded aria-tables.json, which the first commit does not hold;
+        // the text-alternative and title rules of the audit's selection run without it.
+        var rules = ChromeAccessibilityRules.Select(ChromeAccessibilityRules.All, new AxeSettings { Standard = AxeTag.wcag2aa }, wholePage: true)
+            .Where(r => r.Id is "image-alt" or "document-title" or "input-image-alt").ToList();
+        Assert.Equal(3, rules.Count);
+        var capture = new AccessibilityCapture(page.Client);
+        var captured = await capture.CaptureAsync(
+            rules.SelectMany(r => r.ComputedStyles).Distinct(StringComparer.Ordinal).ToList(),
+            rules.Aggregate(SnapshotNeeds.None, (needs, rule) => needs | rule.Needs),
+            [],
+            CancellationToken.None);
+        var result = ChromeAccessibilityAnalyser.Evaluate(captured.Snapshot, rules, AccessibilityScope.WholePage, CancellationToken.None,
+            new AccessibilityHintCopy([]));
+
+        var index = result.Result.Violations.FindIndex(v => v.Id == "image-alt");
+        Assert.True(index >= 0, "violations: " + string.Join(",", result.Result.Violations.Select(v => v.Id)));
+        var bad = await capture.QuerySelectorAsync("#bad", CancellationToken.None);
+        Assert.Equal([bad!.Value], result.BackendNodeIds[index]);
+        Assert.Contains("wcag2a", result.Result.Violations[index].Tags);
+        Assert.Single(result.Result.Violations);
+    }
+
+    private sealed class LoopbackSite : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+
+        public LoopbackSite()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Url = $"http://127.0.0.1:{port}/";
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await _listener.GetContextAsync(); }
+                    catch { return; }
+                    if (context.Request.Url!.AbsolutePath == "/")
+                    {
+                        var body = Encoding.UTF8.GetBytes(PageHtml);
+                        context.Response.ContentType = "text/html; charset=utf-8";
+                        await context.Response.OutputStream.WriteAsync(body);
+                    }
+                    else
+                    {
+                        context.Response.StatusCode = 404;
+                    }
+
+                    context.Response.Close();
+                }
+            });
+        }
+
+        public string Url { get; }
+
+        public void Dispose() => _listener.Close();
+    }
+}
