@@ -919,8 +919,7 @@ namespace Dalrotix.Core.Reports
 				switch (_reportQueryType)
 				{
 					case ReportQueryType.Internal:
-						// The report filter is joined with AND ahead of the user's clause; when
-						// that clause is empty the result ends in a trailing "AND ".
+						// The report filter is joined with AND ahead of the user's clause.
 						whereClause = $"UrlType IN (0,1) AND {whereClause}";
 						break;
 					case ReportQueryType.External:
@@ -930,6 +929,10 @@ namespace Dalrotix.Core.Reports
 						whereClause = $"UrlType IN (3, 4) AND {whereClause}";
 						break;
 				}
+
+				// Without a clause of the user's, the report filter stands alone.
+				if (whereClause.EndsWith(" AND ", StringComparison.Ordinal))
+					whereClause = whereClause[..^5];
 
 				// Only the empty case falls back to the crawl id filter; a user-given WHERE is
 				// used without a crawl id restriction.

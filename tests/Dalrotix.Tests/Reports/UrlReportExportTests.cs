@@ -73,7 +73,7 @@ public sealed class UrlReportExportTests : IDisposable
         var crawl = Crawl();
 
         var path = new Exporter<UrlResource>(Logger.None, crawl, _session!)
-            .GenerateSqlExport("SELECT Url, Depth FROM UrlResource WHERE Depth >= 0 ORDER BY Url", ReportQueryType.Internal);
+            .GenerateSqlExport("SELECT Url, Depth FROM UrlResource ORDER BY Url", ReportQueryType.Internal);
 
         using var workbook = new XLWorkbook(path);
         var sheet = workbook.Worksheet("URLs");
