@@ -8,6 +8,7 @@ using System.Threading;
 using System.Web;
 
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Uris;
 using Dalrotix.Configuration;
 using Dalrotix.Configuration.Crawler;
@@ -40,6 +41,7 @@ using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Licensing;
 
 using UriParser = Dalrotix.Core.Uris.UriParser;
+using UserAgentHelper = Dalrotix.Core.UserAgents.UserAgentHelper;
 using WebsiteAuditCrawlSettings = Dalrotix.Core.WebsiteAuditor.WebsiteAuditCrawlSettings;
 
 namespace Dalrotix.Core.UrlChecker
@@ -93,11 +95,10 @@ namespace Dalrotix.Core.UrlChecker
         }
 
         /// <summary>
-        /// No cookie container is used, so only the cookies passed in are sent. The URL router is
-        /// on for these requests.
+        /// The cookies passed in are sent with the request.
         /// </summary>
         private static HttpRequestHttpWebResponseWrapper SendStatusRequest(Uri uri, IWebRequesterConfig config, CookieCollection cookies, CrawlCredentialScope credentialScope)
-            => HttpRequester.GetString(uri, config, null, cookies, cookieContainer: false, useUrlRouter: true, credentialScope);
+            => HttpRequester.GetString(uri, config, null, cookies, credentialScope: credentialScope);
 
         /// <summary>
         /// Resolves the cookie scope a status check of <paramref name="uri"/> sends credentials within,
@@ -263,7 +264,7 @@ namespace Dalrotix.Core.UrlChecker
                 Id = 1,
                 Url = url,
                 JobId = 1,
-                AuditType = WebsiteAuditType.Onsite,
+                AuditType = WebsiteAuditType.Standard,
                 Settings = settings
             };
 
@@ -332,7 +333,7 @@ namespace Dalrotix.Core.UrlChecker
             _configuration.EnableCookies = settings.RequiresCookies;
             _configuration.ChromeSettings.EnableSessionIsolation = settings.EnableSessionIsolation;
 
-            SignedInSessionIsolation.Apply(settings, _configuration);
+            SignedInSessionIsolation.Apply(settings, _configuration, null);
 
             _configuration.ChromeSettings.EnableShadowDom = settings.EnableShadowDom;
             _configuration.ChromeSettings.EnableIframes = settings.EnableFlattenIframes;
@@ -408,9 +409,9 @@ namespace Dalrotix.Core.UrlChecker
                     WebsiteAuditorConfiguration = _configuration
                 });
 
-                var urlResourceAnalyzer = new UrlResourceAnalyzer(isCrawlPage: false, _settings, null, websiteAuditCrawl, _configuration, scheduler, parser, uriCache, cancellation.Token, _logger, null, null, null, null);
+                var urlResourceAnalyzer = new UrlResourceAnalyzer(isServer: false, _settings, null, websiteAuditCrawl, _configuration, scheduler, parser, uriCache, cancellation.Token, _logger, null, null, null, null);
 
-                if (settings.CrawlerType == CrawlerType.Http)
+                if (settings.CrawlerType == CrawlerType.Bot)
                 {
                     var crawledPage = BuildHtmlResults(uriCache, _configuration, uri, extractor, cancellation, websiteAuditCrawl);
                     AddCrawlPageData(uriParser, _configuration, crawledPage, urlResourceAnalyzer, websiteAuditCrawl);
@@ -588,26 +589,26 @@ namespace Dalrotix.Core.UrlChecker
         {
             // Schema extraction needs the rendered DOM, so Chrome is forced here. The diff is
             // skipped because no diff tab uses this result.
-            settings.CrawlerType = CrawlerType.Chrome;
+            settings.CrawlerType = CrawlerType.Browser;
             return Check(uri, settings, buildDiff: false);
         }
 
         public UrlSpotCheckerResults FetchAndRender(Uri uri, WebsiteAuditCrawlSettings settings)
         {
-            settings.CrawlerType = CrawlerType.Chrome; // force this, as it's the first call
+            settings.CrawlerType = CrawlerType.Browser; // force this, as it's the first call
             settings.AutoSelectScreenShot = true;
             return Check(uri, settings);
         }
 
         public UrlSpotCheckerResults CheckChromeCrawler(Uri uri, WebsiteAuditCrawlSettings settings)
         {
-            settings.CrawlerType = CrawlerType.Chrome; // force this, as it's the first call
+            settings.CrawlerType = CrawlerType.Browser; // force this, as it's the first call
             return Check(uri, settings);
         }
 
         public UrlSpotCheckerResults CheckHtmlCrawler(Uri uri, WebsiteAuditCrawlSettings settings)
         {
-            settings.CrawlerType = CrawlerType.Http; // force this, as it's the second call
+            settings.CrawlerType = CrawlerType.Bot; // force this, as it's the second call
             return Check(uri, settings);
         }
 
@@ -694,7 +695,7 @@ namespace Dalrotix.Core.UrlChecker
                 Id = 1,
                 Url = url,
                 JobId = 1,
-                AuditType = WebsiteAuditType.Onsite,
+                AuditType = WebsiteAuditType.Standard,
                 Settings = settings
             };
 
@@ -949,8 +950,8 @@ namespace Dalrotix.Core.UrlChecker
                 case UriSource.IconImage:
                 case UriSource.PictureTag:
                 case UriSource.FaviconImage:
-                case UriSource.SrcSetImage:
-                case UriSource.LazyLoadImage:
+                case UriSource.ImageSrcSet:
+                case UriSource.PictureSrcSet:
                 case UriSource.ScriptImage:
                     section.IsImage = true;
                     break;
@@ -981,8 +982,7 @@ namespace Dalrotix.Core.UrlChecker
                     .MakeRequest(
                         pageToCrawl,
                         websiteAuditCrawl,
-                        _logger,
-                        cookies: null
+                        _logger
                     );
             }
             catch (Exception ex)
@@ -1022,7 +1022,7 @@ namespace Dalrotix.Core.UrlChecker
 
                 crawledPage.ParsedUris = uriParser.Parse(new UriParserOptions
                 {
-                    HtmlRenderedJavaScript = configuration.CrawlerType == CrawlerType.Chrome,
+                    HtmlRenderedJavaScript = configuration.CrawlerType == CrawlerType.Browser,
                     IncludeAnchors = true,
                     Uri = crawledPage.Uri,
                     BaseUri = crawledPage.Uri,
@@ -1047,7 +1047,7 @@ namespace Dalrotix.Core.UrlChecker
             result.OutgoingNavigationLinkCount = totalOutgoingNavigationLinkCount;
             result.ContentAreaExternalLinkCount = totalContentAreaExternalLinkCount;
 
-            _checkerResults.UrlResource = DynamicConverter.Convert<UrlResource>(result);
+            _checkerResults.UrlResource = DynamicConverter.Convert<UrlResource>(result, false);
 
             // sets up a ParsedStyleSheets object for the UI, as this does not have the parsed ones
             // can do this by getting the parsed ones from websiteAuditCrawl.ParsedStyleSheets
@@ -1082,7 +1082,7 @@ namespace Dalrotix.Core.UrlChecker
             // technologies, screenshots, hints and score are set.
             if (result.HttpStatus == null)
             {
-                _checkerResults.UrlResource.HttpStatus = "error";
+                ((IDictionary<string, object>)_checkerResults.UrlResource)[nameof(UrlResource.HttpStatus)] = "error";
 
                 return result;
             }
@@ -1098,7 +1098,7 @@ namespace Dalrotix.Core.UrlChecker
             // NB - technically, this is not the correct crawl ID, as it will be crawl order, but whatever
             websiteAuditCrawl.Id = Convert.ToInt64(DateTime.Now.ToString("yyyyMMddHHmmssmmm", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture) + (int)configuration.CrawlerType;
 
-            _checkerResults.SectionHintsResponse = UrlHintsQuery.BuildHints(websiteAuditCrawl, result);
+            _checkerResults.SectionHintsResponse = UrlHintsQuery.BuildHints(websiteAuditCrawl, result, null);
 
             // calculate the score
             var hints = _checkerResults.SectionHintsResponse.SectionHints.SelectMany(h => h.Hints).ToArray();
@@ -1156,7 +1156,7 @@ namespace Dalrotix.Core.UrlChecker
             var url = uri.ToDomainUri().ToString();
             // This crawl object exists only to feed the license request. Its version fields are
             // left at their defaults.
-            var transaction = new WebsiteAuditCrawl { Url = url, JobId = 1, AuditType = WebsiteAuditType.Onsite, Settings = settings };
+            var transaction = new WebsiteAuditCrawl { Url = url, JobId = 1, AuditType = WebsiteAuditType.Standard, Settings = settings };
 
             // An instance that has not run a check reuses the check's cached configuration before
             // asking the license server.

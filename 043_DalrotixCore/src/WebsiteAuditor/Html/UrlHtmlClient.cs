@@ -16,6 +16,7 @@ using Dalrotix.Core.Uris;
 using Dalrotix.HtmlParser.Abstractions.Dom;
 using Dalrotix.Json;
 using Dalrotix.License.Abstractions.Licenses;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Licensing;
 
 namespace Dalrotix.Core.WebsiteAuditor.Html;
@@ -89,8 +90,8 @@ public static class UrlHtmlClient
 
             // These are fresh dictionaries, so scripts and stylesheets parsed during this fetch
             // are not mixed with any left on the crawl object.
-            websiteAuditCrawl.ParsedScripts = new ConcurrentDictionary<long, Frontend.ParsedScript>();
-            websiteAuditCrawl.ParsedStyleSheets = new ConcurrentDictionary<long, Frontend.ParsedStyleSheet>();
+            websiteAuditCrawl.ParsedScripts = new ConcurrentDictionary<long, Core.Frontend.ParsedScript>();
+            websiteAuditCrawl.ParsedStyleSheets = new ConcurrentDictionary<long, Core.Frontend.ParsedStyleSheet>();
 
             var subdomainDecisionMaker = new SubdomainDecisionMaker(logger, configuration);
 

@@ -155,13 +155,13 @@ public class PerformanceUrlDetailsBuilder
 
 					bool? predicatePassed = null;
 
-					// IsEmpty and IsNotEmpty are decided before the null check, so they work on
+					// Empty and NotEmpty are decided before the null check, so they work on
 					// null columns: null and "" both count as empty.
-					if (predicate.PredicateOperator == PredicateOperator.IsEmpty)
+					if (predicate.PredicateOperator == PredicateOperator.Empty)
 					{
 						predicatePassed = string.IsNullOrEmpty(columnValue?.ToString());
 					}
-					else if (predicate.PredicateOperator == PredicateOperator.IsNotEmpty)
+					else if (predicate.PredicateOperator == PredicateOperator.NotEmpty)
 					{
 						predicatePassed = !string.IsNullOrEmpty(columnValue?.ToString());
 					}
@@ -169,13 +169,13 @@ public class PerformanceUrlDetailsBuilder
 					{
 						var predicateValue = predicate.Value?.ToString();
 
-						// With a null column, only LessThanZero counts as passed. Every comparison
+						// With a null column, only Empty and EmptyOrZero count as passed. Every comparison
 						// operator fails.
 						if (columnValue == null)
 						{
 							predicatePassed = predicate.PredicateOperator switch
 							{
-								PredicateOperator.IsEmpty or PredicateOperator.LessThanZero => true,
+								PredicateOperator.Empty or PredicateOperator.EmptyOrZero => true,
 								_ => false
 							};
 						}
@@ -187,20 +187,20 @@ public class PerformanceUrlDetailsBuilder
 
 							switch (predicate.PredicateOperator)
 							{
-								case PredicateOperator.GreaterThanOrEqual:
+								case PredicateOperator.GreaterOrEqualTo:
 									predicatePassed = columnString.ToDecimal() >= predicateValue.ToDecimal();
 									break;
 								case PredicateOperator.GreaterThan:
 									predicatePassed = columnString.ToDecimal() > predicateValue.ToDecimal();
 									break;
-								case PredicateOperator.LessThanOrEqual:
+								case PredicateOperator.LessOrEqualTo:
 									predicatePassed = columnString.ToDecimal() <= predicateValue.ToDecimal();
 									break;
 								case PredicateOperator.LessThan:
 									predicatePassed = columnString.ToDecimal() < predicateValue.ToDecimal();
 									break;
-								case PredicateOperator.Contains:
-									// Contains and DoesNotContain both ignore case, so "GZIP"
+								case PredicateOperator.Contain:
+									// Contain and DoesNotContain both ignore case, so "GZIP"
 									// contains "gzip".
 									predicatePassed = columnString.IndexOf(predicateValue!, StringComparison.OrdinalIgnoreCase) > -1;
 									break;
@@ -228,8 +228,8 @@ public class PerformanceUrlDetailsBuilder
 										predicatePassed = currentValue >= minValue && currentValue <= maxValue;
 									}
 									break;
-								case PredicateOperator.OneOf:
-								case PredicateOperator.NotOneOf:
+								case PredicateOperator.In:
+								case PredicateOperator.NotIn:
 									// Takes a comma-separated list. Entries are trimmed and blank
 									// ones are dropped, so "1, 2,,3" becomes {1, 2, 3}.
 									var inValues = predicateValue!.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
@@ -269,7 +269,7 @@ public class PerformanceUrlDetailsBuilder
 											}
 										}
 
-										if (predicate.PredicateOperator == PredicateOperator.OneOf)
+										if (predicate.PredicateOperator == PredicateOperator.In)
 										{
 											// The enum column's string form is compared as an int
 											// here, so enum matching depends on ToInt handling the
@@ -293,7 +293,7 @@ public class PerformanceUrlDetailsBuilder
 											}
 										}
 										
-										if (predicate.PredicateOperator == PredicateOperator.OneOf)
+										if (predicate.PredicateOperator == PredicateOperator.In)
 										{
 											predicatePassed = decimalSet.Contains(columnString.ToDecimal());
 										}
@@ -315,7 +315,7 @@ public class PerformanceUrlDetailsBuilder
 											}
 										}
 										
-										if (predicate.PredicateOperator == PredicateOperator.OneOf)
+										if (predicate.PredicateOperator == PredicateOperator.In)
 										{
 											predicatePassed = stringSet.Contains(columnString);
 										}
@@ -325,13 +325,13 @@ public class PerformanceUrlDetailsBuilder
 										}
 									}
 									break;
-								case PredicateOperator.IsNotEmpty:
+								case PredicateOperator.NotEmpty:
 									predicatePassed = !string.IsNullOrEmpty(columnString);
 									break;
-								case PredicateOperator.IsEmpty:
+								case PredicateOperator.Empty:
 									predicatePassed = string.IsNullOrEmpty(columnString);
 									break;
-								case PredicateOperator.MoreThan:
+								case PredicateOperator.LessThanOrEmptyOrZero:
 									if (string.IsNullOrEmpty(columnString))
 									{
 										predicatePassed = true;
@@ -366,7 +366,7 @@ public class PerformanceUrlDetailsBuilder
 									
 									predicatePassed = columnString.ToDecimal() < predicateValue.ToDecimal();
 									break;
-								case PredicateOperator.LessThanZero:
+								case PredicateOperator.EmptyOrZero:
 									if (string.IsNullOrEmpty(columnString))
 									{
 										predicatePassed = true;
@@ -394,10 +394,10 @@ public class PerformanceUrlDetailsBuilder
 										predicatePassed = columnString.ToDecimal() == 0;
 									}
 									break;
-								case PredicateOperator.Equals:
-								case PredicateOperator.NotEquals:
-									// Equals and NotEquals both fail on an empty column, so
-									// NotEquals does not pass just because a value is missing.
+								case PredicateOperator.Equal:
+								case PredicateOperator.DoesNotEqual:
+									// Equal and DoesNotEqual both fail on an empty column, so
+									// DoesNotEqual does not pass just because a value is missing.
 									if (string.IsNullOrEmpty(columnString))
 									{
 										predicatePassed = false;
@@ -410,7 +410,7 @@ public class PerformanceUrlDetailsBuilder
 											// For enum types, try to parse both values as the enum type and compare the integer values
 											var enumValue1 = Enum.Parse(type, predicateValue!);
 											var enumValue2 = Enum.Parse(type, columnString);
-											if (predicate.PredicateOperator == PredicateOperator.Equals)
+											if (predicate.PredicateOperator == PredicateOperator.Equal)
 											{
 												predicatePassed = (int)enumValue1 == (int)enumValue2;	
 											}
@@ -422,7 +422,7 @@ public class PerformanceUrlDetailsBuilder
 										else
 										{
 											// Regular integer comparison
-											if (predicate.PredicateOperator == PredicateOperator.Equals)
+											if (predicate.PredicateOperator == PredicateOperator.Equal)
 											{
 												predicatePassed = columnString.ToInt() == predicateValue.ToInt();
 											}
@@ -434,7 +434,7 @@ public class PerformanceUrlDetailsBuilder
 									}
 									else if (predicate.DataType == FieldDataType.Real )
 									{
-										if (predicate.PredicateOperator == PredicateOperator.Equals)
+										if (predicate.PredicateOperator == PredicateOperator.Equal)
 										{
 											predicatePassed = columnString.ToDecimal() == predicateValue.ToDecimal();
 										}
@@ -445,7 +445,7 @@ public class PerformanceUrlDetailsBuilder
 									}
 									else if (predicate.DataType == FieldDataType.Boolean)
 									{
-										if (predicate.PredicateOperator == PredicateOperator.Equals)
+										if (predicate.PredicateOperator == PredicateOperator.Equal)
 										{
 											predicatePassed = columnString.ToBool() == predicateValue.ToBool();
 										}
@@ -456,7 +456,7 @@ public class PerformanceUrlDetailsBuilder
 									}
 									else if (predicate.DataType == FieldDataType.Text)
 									{
-										if (predicate.PredicateOperator == PredicateOperator.Equals)
+										if (predicate.PredicateOperator == PredicateOperator.Equal)
 										{
 											predicatePassed = columnString.Equals(predicateValue, StringComparison.OrdinalIgnoreCase);
 										}

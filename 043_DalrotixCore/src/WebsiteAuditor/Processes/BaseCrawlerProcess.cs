@@ -318,8 +318,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
                                 Logger,
                                 statsDbPath,
                                 WebsiteAuditorConfiguration,
-                                flushInterval: 5000,
-                                calculationMultiplier: 20);
+                                batchSize: 5000);
                             Logger.Information("Created SQLite-based statistics tracker for crawl {WebsiteAuditCrawlId}", WebsiteAuditCrawl.Id);
                         }
                         else
@@ -332,7 +331,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
                                 Logger,
                                 statsPersistence,
                                 WebsiteAuditorConfiguration,
-                                flushInterval: 1000);
+                                flushThreshold: 1000);
                             Logger.Information("Created in-memory statistics tracker with SQLite persistence for crawl {WebsiteAuditCrawlId}", WebsiteAuditCrawl.Id);
                         }
 
@@ -729,7 +728,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
                 }
 
                 // Calculate average crawl time across time period
-                if (_crawlContext.CrawlConfiguration.CrawlerType == CrawlerType.Http)
+                if (_crawlContext.CrawlConfiguration.CrawlerType == CrawlerType.Bot)
                 {
                     _crawledLog.SetHtmlUrlsPerSecond(NumberOfSecondsToRecalculateAverages);
                 }

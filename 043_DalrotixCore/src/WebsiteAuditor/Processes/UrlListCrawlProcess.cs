@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.PageScheduler;
 using Dalrotix.Core.WebsiteAuditor.Queries;

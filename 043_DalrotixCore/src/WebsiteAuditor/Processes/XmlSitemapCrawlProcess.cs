@@ -10,6 +10,7 @@ using Dalrotix.HtmlParser;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Common.Uris;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Extensions;
 
 namespace Dalrotix.Core.WebsiteAuditor.Processes;

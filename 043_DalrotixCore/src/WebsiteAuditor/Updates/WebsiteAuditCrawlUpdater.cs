@@ -111,7 +111,7 @@ public class WebsiteAuditCrawlUpdater
             WebsiteAuditCrawl.Serialize();
 
             MainDatabaseSession.ExecuteCommand(
-                new UpdateWebsiteAuditCrawlCommand(WebsiteAuditCrawl, updateToResume: true));
+                new UpdateWebsiteAuditCrawlCommand(WebsiteAuditCrawl, reauditingFailedUrls: true));
             
             FolderCleanup.TryDelete(
                 Path.Combine(WebsiteAuditCrawl.DataDirectoryPath, "exports"),

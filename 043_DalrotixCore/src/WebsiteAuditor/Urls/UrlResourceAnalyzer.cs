@@ -317,7 +317,7 @@ public class UrlResourceAnalyzer
                 return null;
             }
 
-            var okStatusCode = urlResource.HttpStatus.IsOk(_configuration.CollectHttpResponseDataWhenExceptionThrown);
+            var okStatusCode = urlResource.HttpStatus is int httpStatus && ((HttpStatusCode)httpStatus).IsOk(_configuration.CollectHttpResponseDataWhenExceptionThrown);
             var htmlContentType = urlResource.ContentType == ContentType.HTML;
 
             // Only TRY to override non-HTML unknown types.
@@ -326,10 +326,8 @@ public class UrlResourceAnalyzer
                 if (urlResource.ContentType != ContentType.HTML && CanInferHtmlFromSource(urlResource.ContentType))
                 {
                     if (urlResource.CrawlSource is
-                        CrawlSource.Hyperlink
-                        or CrawlSource.RobotsListing
-                        or CrawlSource.XmlSitemap
-                        or CrawlSource.ContentExtraction)
+                        CrawlSource.Crawler
+                        or CrawlSource.XMLSitemap)
                     {
                         htmlContentType = true;
                     }
@@ -869,8 +867,7 @@ public class UrlResourceAnalyzer
     {
         var pageHtmlDocuments = crawledPage.Data?.HtmlDocument;
 
-        // Screen crawls never analyse a separate response document.
-        if (_configuration.CrawlerType == CrawlerType.Screen || pageHtmlDocuments?.ResponseDocument is null)
+        if (pageHtmlDocuments?.ResponseDocument is null)
         {
             return null;
         }
@@ -990,7 +987,7 @@ public class UrlResourceAnalyzer
                 IsNotCompressed = false
             };
 
-            var renderFirstCrawl = _configuration.CrawlerType == CrawlerType.RenderFirst;
+            var renderFirstCrawl = _configuration.CrawlerType == CrawlerType.Browser;
             html.Compress(_logger, crawledPage.Data.HtmlDocument, renderFirstCrawl, _websiteAuditCrawl.HtmlStorageFormat, _repeatedEvents);
             urlResource.Html = html;
         }
@@ -1420,7 +1417,7 @@ public class UrlResourceAnalyzer
 
         if (contentLength > 0) { return contentLength; }
 
-        return crawledPage.ChromeRequestEntry?.StatusCode == HttpStatusCode.NotModified ? 0 : crawledPage.FileByteSize;
+        return crawledPage.ChromeRequestEntry?.StatusCode == HttpStatusCode.NotModified ? 0 : (long)crawledPage.FileByteSize;
     }
 
 
@@ -1755,7 +1752,7 @@ public class UrlResourceAnalyzer
 
         // Code coverage rows are written only for render-first crawls with both the front-end and
         // code coverage audits on.
-        if (_configuration.CrawlerType == CrawlerType.RenderFirst)
+        if (_configuration.CrawlerType == CrawlerType.Browser)
         {
             if (_configuration.DoFrontEndAudit && _configuration.DoCodeCoverageAudit)
             {
@@ -1816,17 +1813,5 @@ public class UrlResourceAnalyzer
         where T : BaseCodeCoverageEntity
     {
         InsertCodeCoverageMembersCommand<T>.Write(databaseSession, rows);
-    }
-
-    /// <summary>Result of one batch insert, passed to <see cref="BatchCommitted"/>. Carries the batch's
-    /// url hashes in produce order plus whether the write was committed and the error, if any.</summary>
-    public readonly struct UrlResourceBatchReceipt(long[] urlHashes, bool committed, Exception? error)
-    {
-        /// <summary>The batch's url hashes, in produce order.</summary>
-        public long[] UrlHashes { get; } = urlHashes;
-
-        public bool Committed { get; } = committed;
-
-        public Exception? Error { get; } = error;
     }
 }

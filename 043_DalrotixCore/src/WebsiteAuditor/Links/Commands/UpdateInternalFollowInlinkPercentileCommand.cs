@@ -152,7 +152,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Commands
 
                 urlsToUpdate?.Clear();
                 // Frees memory from each batch before the next one is read.
-                GCManager.ForceMemoryCollection();
+                GCManager.CollectAtStageEnd();
             }
 
             SendMessage("Completed analysing internal link percentiles", currentProgress, totalUrls);
