@@ -1,0 +1,45 @@
+using Dalrotix.Core.Hints;
+using Dalrotix.Core.WebsiteAuditor.Performance;
+using Dalrotix.Core.WebsiteAuditor.Urls;
+using Dalrotix.WebsiteAuditor.Reporting;
+using Xunit;
+
+namespace Dalrotix.Tests.WebsiteAuditor;
+
+/// <summary>
+/// The per-URL performance view groups the audit's Performance hints by whether their predicates
+/// hold for the page's UrlResource row.
+/// </summary>
+public class PerformanceSectionsTests
+{
+    private static Hint PerformanceHint(string title, HintWarningType warningType, PredicateOperator op, string? value = null) => new()
+    {
+        Title = title,
+        Section = "Performance",
+        Type = HintType.Hint,
+        WarningType = warningType,
+        Predicates = [new Predicate { Field = nameof(UrlResource.HttpStatus), PredicateOperator = op, Value = value!, DataType = FieldDataType.Integer }]
+    };
+
+    [Fact]
+    public void HintsWhosePredicatesHoldGoUnderTheirWarningTypeTheRestUnderPassed()
+    {
+        var hints = new[]
+        {
+            PerformanceHint("no status", HintWarningType.Opportunity, PredicateOperator.EmptyOrZero),
+            PerformanceHint("redirect", HintWarningType.Diagnostic, PredicateOperator.In, "301, 302"),
+            PerformanceHint("not redirect", HintWarningType.Diagnostic, PredicateOperator.NotIn, "301,302"),
+            new Hint { Title = "other", Section = "Content", Type = HintType.Hint, Predicates = [] },
+        };
+
+        var missing = PerformanceUrlDetailsBuilder.BuildSections(hints, new UrlResource { HttpStatus = null });
+        Assert.Equal(["no status"], missing["Opportunity"].Select(h => h.Title));
+        // A null column fails every comparison, NotIn included.
+        Assert.Equal(["not redirect", "redirect"], missing["Passed"].Select(h => h.Title));
+
+        var redirect = PerformanceUrlDetailsBuilder.BuildSections(hints, new UrlResource { HttpStatus = 302 });
+        Assert.Equal(["redirect"], redirect["Diagnostic"].Select(h => h.Title));
+        Assert.Equal(["no status", "not redirect"], redirect["Passed"].Select(h => h.Title));
+        Assert.DoesNotContain(hints[3], redirect.Values.SelectMany(v => v));
+    }
+}
