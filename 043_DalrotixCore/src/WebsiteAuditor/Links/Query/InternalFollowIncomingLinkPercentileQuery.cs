@@ -17,11 +17,11 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
             // Links is not aggregated. In SQLite, a bare column in a GROUP BY query takes its
             // value from one row of the group.
             var cmd = $"SELECT " +
-                      $"InternalFollowedInlinkPercentile as Percentile, InternalFollowInlinkCount as Links, COUNT(0) as Urls " +
+                      $"InternalFollowedInlinkUrlPercentile as Percentile, InternalFollowInlinkCount as Links, COUNT(0) as Urls " +
                       $"FROM UrlResource " +
                       $"WHERE UrlType = @UrlType AND InternalFollowInlinkCount > 0 " +
-                      $"GROUP BY InternalFollowedInlinkPercentile " +
-                      $"ORDER BY InternalFollowedInlinkPercentile";
+                      $"GROUP BY InternalFollowedInlinkUrlPercentile " +
+                      $"ORDER BY InternalFollowedInlinkUrlPercentile";
 
             var list = connection.Query<IncomingLinkPercentileItem>(cmd, new
             {
