@@ -460,6 +460,17 @@ public sealed class MinioApiClient : IDisposable
                 [],
                 ListBucketsResult.AccessDenied);
         }
+        catch (AuthorizationException authorizationException)
+        {
+            // The SDK throws this for a server's InvalidAccessKeyId or SignatureDoesNotMatch.
+            _logger.Warning(
+                authorizationException,
+                "Failed to list buckets, invalid credentials");
+
+            return new Results<Collection<global::Minio.DataModel.Bucket>, ListBucketsResult>(
+                [],
+                ListBucketsResult.InvalidCredentials);
+        }
         catch (UnexpectedMinioException unexpectedMinioException) when (
                         string.Equals(
                             unexpectedMinioException.Response?.Code,

@@ -76,6 +76,7 @@ public enum ListBucketsResult
     /// used for AccessDeniedException.
     /// </summary>
     PermissionDenied = 103,      // Operation failed: Permission denied.
+    InvalidCredentials = 104,    // Operation failed: The access key or secret key is incorrect.
 
     Error = 999,                 // Operation failed: Catch-all error.
 }
