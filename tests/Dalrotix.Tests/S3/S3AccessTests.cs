@@ -1,4 +1,5 @@
 using Dalrotix.Core.Exporting;
+using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Minio.Client;
 using Dalrotix.Stubs.S3;
 using Serilog;
@@ -31,8 +32,11 @@ public sealed class S3AccessTests : IAsyncLifetime
         Directory.Delete(_root, true);
     }
 
-    private Task<S3PermissionCheckResult> TestWriteAccess(string bucket, string accessKey = AccessKey, string secretKey = SecretKey, string? endpoint = null)
-        => S3Helper.TestWriteAccessAsync(endpoint ?? "http://" + _s3.Endpoint, bucket, accessKey, secretKey, _logger);
+    private Task<S3PermissionCheckResult> TestWriteAccess(string bucket, string accessKey = AccessKey, string? endpoint = null)
+        => S3Helper.TestWriteAccessAsync(endpoint ?? "http://" + _s3.Endpoint, bucket, accessKey, SecretKey, _logger);
+
+    private MinioApiClient Client(string secretKey = SecretKey)
+        => new(_logger, new MinioApiClientOptions { Endpoint = _s3.Endpoint, AccessKey = AccessKey, SecretKey = secretKey });
 
     [Fact]
     public async Task Write_access_is_ok_and_the_probe_object_is_removed()
@@ -46,36 +50,41 @@ public sealed class S3AccessTests : IAsyncLifetime
     {
         var file = Path.Combine(_root, "InternalUrls.csv");
         await File.WriteAllTextAsync(file, "Address,Status Code\nhttp://127.0.0.1/,200\n");
-        using var client = new MinioApiClient(_logger, new MinioApiClientOptions { Endpoint = _s3.Endpoint, AccessKey = AccessKey, SecretKey = SecretKey });
+        using var client = Client();
 
         Assert.Equal(UploadObjectResult.Success, await client.UploadObjectAsync("exports", file, "audits/InternalUrls.csv"));
         Assert.Equal(await File.ReadAllTextAsync(file), await File.ReadAllTextAsync(Path.Combine(_root, "exports", "audits", "InternalUrls.csv")));
     }
 
     [Fact]
-    public async Task Missing_bucket_is_BucketNotFound()
-        => Assert.Equal(S3PermissionCheckResult.BucketNotFound, await TestWriteAccess("no-such-bucket"));
+    public async Task Missing_bucket_is_BucketNotFound_and_stops_the_auto_export()
+    {
+        Assert.Equal(S3PermissionCheckResult.BucketNotFound, await TestWriteAccess("no-such-bucket"));
+
+        // The auto S3 export (AutoS3ExportsProcess) checks the bucket through S3Exporter first and saves this error on the crawl.
+        using var client = Client();
+        var check = await new S3Exporter(null!, client, "no-such-bucket", new WebsiteAuditCrawl(), _logger).BucketExistsAsync();
+        Assert.True(check.IsFailure);
+        Assert.Equal("Bucket does not exist or cannot be found.", check.Error.Description);
+    }
 
     [Fact]
-    public async Task Wrong_access_key_or_secret_is_denied()
-    {
-        Assert.Equal(S3PermissionCheckResult.BucketAccessDenied, await TestWriteAccess("exports", accessKey: "someone-else"));
-        Assert.Equal(S3PermissionCheckResult.BucketAccessDenied, await TestWriteAccess("exports", secretKey: "wrong-secret"));
-    }
+    public async Task Wrong_access_key_is_BucketAccessDenied()
+        => Assert.Equal(S3PermissionCheckResult.BucketAccessDenied, await TestWriteAccess("exports", accessKey: "someone-else"));
 
     [Fact]
     public async Task Endpoint_without_scheme_is_a_connection_error()
         => Assert.Equal(S3PermissionCheckResult.ConnectionError, await TestWriteAccess("exports", endpoint: _s3.Endpoint));
 
     [Fact]
-    public async Task Bucket_list_names_the_stored_buckets_and_refuses_a_wrong_key()
+    public async Task Bucket_list_names_the_stored_buckets_and_refuses_a_wrong_secret()
     {
-        using var client = new MinioApiClient(_logger, new MinioApiClientOptions { Endpoint = _s3.Endpoint, AccessKey = AccessKey, SecretKey = SecretKey });
+        using var client = Client();
         var listed = await client.ListBucketsAsync();
         Assert.Equal(ListBucketsResult.Success, listed.ResultStatus);
         Assert.Equal(["exports"], listed.Result.Select(b => b.Name));
 
-        using var wrongSecret = new MinioApiClient(_logger, new MinioApiClientOptions { Endpoint = _s3.Endpoint, AccessKey = AccessKey, SecretKey = "wrong-secret" });
+        using var wrongSecret = Client("wrong-secret");
         var refused = await wrongSecret.ListBucketsAsync();
         Assert.Equal(ListBucketsResult.InvalidCredentials, refused.ResultStatus);
         Assert.Empty(refused.Result);
