@@ -9,7 +9,7 @@ public static class CdnWafProviderExtensions
     /// Lists every set flag, using its Description attribute when present and the enum name
     /// otherwise. For example, Cloudflare|Akamai gives "Cloudflare, Akamai". None gives "".
     /// </summary>
-    public static string ToDisplayString(CdnWafProvider provider)
+    public static string ToDisplayString(this CdnWafProvider provider)
     {
         if (provider == CdnWafProvider.None)
         {

@@ -13,5 +13,7 @@ namespace Dalrotix.WebsiteAuditor.Contracts.Configuration
         Sample,
         Data,
         Extraction,
+        /// <summary>A crawl brought in for its reports only: the audit job builds no exports for it.</summary>
+        ReportImportOnly,
     }
 }

@@ -11,6 +11,7 @@ using Dalrotix.Core.Cdn;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Security;
 using Dalrotix.Core.UserAgents;
+using Dalrotix.Core.Utilities;
 using Dalrotix.HtmlParser;
 using Dalrotix.HtmlParser.Abstractions;
 using Dalrotix.HtmlParser.Abstractions.Dom;
@@ -40,7 +41,7 @@ namespace Dalrotix.Core.WebsiteAuditor.PreAudit
         }
 
         public HostResolutionChecker(ILogger logger, SubscriptionLicense license, IWebRequesterConfig config) :
-            this(logger, license, config, SettingsHelper.Settings, (uri, requestConfig, cookies, verifyCertificate, isInternal) =>
+            this(logger, license, config, StaticServiceProvider.Common.SettingsHelper.Settings, (uri, requestConfig, cookies, verifyCertificate, isInternal) =>
                 HttpRequester.GetString(uri, requestConfig, cookies: cookies, verifyCertificate: verifyCertificate,
                     isInternal: isInternal))
         { }
@@ -706,7 +707,7 @@ namespace Dalrotix.Core.WebsiteAuditor.PreAudit
 					if (ex != null)
 					{
                         // Check for TLS 1.3 being disabled on the client (actionable, unlike a generic TLS failure)
-                        if (Tls13Support.IsTlsVersionException(ex) && Tls13Support.Check() != Tls13SupportLevel.Supported)
+                        if (Tls13Support.IsTlsVersionException(ex) && Tls13Support.Check() != Tls13Status.Available)
                         {
                             hostResolutionResult.HttpDescription = "TLS 1.3 is disabled on this computer. Dalrotix cannot connect to this site due to a TLS connection problem. Enable TLS 1.3 on this PC and try again.";
                             _results.IsTls13Required = true;

@@ -104,7 +104,7 @@ public sealed class NewProjectHostResolutionChecker
                 IncludeFragment = true
             }, _logger);
 
-            var cdnHostDecisionMaker = new CdnHostDecisionMaker(_logger, uri);
+            var cdnHostDecisionMaker = new CdnHostDecisionMaker(_logger, uri, Array.Empty<string>());
             var totalStopwatch = Stopwatch.StartNew();
 
             string CheckAbandoned(Uri checkUri)
@@ -428,7 +428,7 @@ public sealed class NewProjectHostResolutionChecker
         }
 
         // 401, 403 and 429 all count as a block; with a 200 not valid, the outcome below then
-        // becomes RateLimited rather than BlockedByWebsite.
+        // becomes Blocked rather than HttpError.
         result.BlockedByWaf = httpStatus.HasValue
                               && (httpStatus.Value == HttpStatusCode.Forbidden
                                   || httpStatus.Value == HttpStatusCode.TooManyRequests
@@ -477,9 +477,9 @@ public sealed class NewProjectHostResolutionChecker
                              && (finalResponse.PageHtmlDocuments?.RenderedHtml.Length > 0
                                  || finalResponse.PageHtmlDocuments?.ResponseHtml.Length > 0
                                  || finalResponse.UrlEntry.FileByteSize > 0);
-            result.Outcome = result.IsValid ? HostResolutionOutcome.Valid
-                           : result.BlockedByWaf ? HostResolutionOutcome.RateLimited
-                           : HostResolutionOutcome.BlockedByWebsite;
+            result.Outcome = result.IsValid ? HostResolutionOutcome.Ok
+                           : result.BlockedByWaf ? HostResolutionOutcome.Blocked
+                           : HostResolutionOutcome.HttpError;
 
             if (httpStatus == HttpStatusCode.OK && !result.IsValid)
             {

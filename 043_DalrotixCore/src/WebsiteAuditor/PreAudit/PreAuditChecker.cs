@@ -242,21 +242,9 @@ namespace Dalrotix.Core.WebsiteAuditor.PreAudit
                     // even when GetResponse or ApplyChromeResponse throws.
                     pool = ChromeProcessPoolFactory.Create(_logger, 1);
                     var cdnHostedDecision = new CdnHostDecisionMaker(_logger, _uri, Array.Empty<string>());
-                    // alsoTryIpVariant is set to true. No cancellation token or glob list is
-                    // passed, so the render is bounded only by the Chrome timeouts configured
-                    // earlier.
-                    chromeResponse = pool.GetResponse(
-                        uriCache: _uriCache,
-                        url: _uri,
-                        sourceType: UriSource.Anchor,
-                        shouldCrawlConfig: _config,
-                        cdnHostedDecisionMaker: cdnHostedDecision,
-                        globList: null,
-                        internalMatchCache: null,
-                        logger: _logger,
-                        token: null,
-                        discoveryReferrer: null,
-                        alsoTryIpVariant: true);
+                    // No cancellation token is passed, so the render is bounded only by the
+                    // Chrome timeouts configured earlier.
+                    chromeResponse = pool.GetResponse(_uriCache, _uri, UriSource.Anchor, _config, cdnHostedDecision, null, null, _logger);
                 }
                 ApplyChromeResponse(chromeResponse);
             }
@@ -332,7 +320,7 @@ namespace Dalrotix.Core.WebsiteAuditor.PreAudit
             // OR-ed into the existing categories and the custom lists are carried over.
             _config.ResourceBlocking = new Dalrotix.Configuration.Crawler.ResourceBlockingSettings
             {
-                EnabledCategories = current.EnabledCategories | Dalrotix.Configuration.Crawler.ResourceBlockingCategory.Tracking,
+                EnabledCategories = current.EnabledCategories | Dalrotix.Configuration.Crawler.ResourceBlockingCategory.AllTracking,
                 CustomBlockedDomains = current.CustomBlockedDomains,
                 CustomBlockedUrlPatterns = current.CustomBlockedUrlPatterns,
                 CustomAllowedDomains = current.CustomAllowedDomains
@@ -774,7 +762,7 @@ namespace Dalrotix.Core.WebsiteAuditor.PreAudit
             var wwwAuthenticateHeader = response.GetResponseHeader("WWW-Authenticate");
             if (wwwAuthenticateHeader.IsNotNullOrEmpty() && wwwAuthenticateHeader.IndexOf("NTLM", StringComparison.OrdinalIgnoreCase) > -1)
             {
-                _results.HttpAuthType = HttpAuthType.NTLM;
+                _results.HttpAuthType = HttpAuthType.Ntlm;
             }
         }
 
@@ -843,9 +831,8 @@ namespace Dalrotix.Core.WebsiteAuditor.PreAudit
                 return;
             }
 
-            // The hash is created without a random id so it can be compared with the parsed
-            // canonical hashes.
-            var urlHash = _uri.UriHash(createWithRandomId: false);
+            // The hash is made as the parsed canonical hashes are, so the two can be compared.
+            var urlHash = _uri.UriHash();
             // One canonical whose hash differs from the start URL is enough. The URL shown is the
             // first such canonical, and CanonicalUrl is left unset when all canonicals point back
             // to the start URL.
@@ -1066,7 +1053,7 @@ namespace Dalrotix.Core.WebsiteAuditor.PreAudit
                 return false;
             }
 
-            (bool valid, Uri uri) = _uri.TryCreate(href, urlEncode: false);
+            (bool valid, Uri uri) = UriHelper.TryCreate(_uri, href, httpOnly: false);
             if (!valid)
             {
                 return false;

@@ -178,7 +178,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
                         _websiteAuditCrawl.Settings.SkipLargeSiteChecks = ShouldSkipLargeSiteChecks(ProcessDatabaseSession);
 
                     // Create Indexes
-                    DoCommand("create-indexes", "Indexing Audit Database", () => ProcessDatabaseSession.ExecuteCommand(new CreateAuditorIndexesCommand(_websiteAuditCrawl, updateStage: true, SendProcessUpdateMessage, CancellationToken)), ignoreStageCheck: true);
+                    DoCommand("create-indexes", "Indexing Audit Database", () => ProcessDatabaseSession.ExecuteCommand(new CreateAuditorIndexesCommand(_websiteAuditCrawl, analyze: true, SendProcessUpdateMessage, CancellationToken)), ignoreStageCheck: true);
                     if (CancellationToken.IsCancellationRequested) { return; }
 
                     // Html Templates
@@ -324,7 +324,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
                     DoCommand("isolated-urls", "Analyzing Isolated URLs", () => ProcessDatabaseSession.ExecuteCommand(new UpdateIsolatedUrlsCommand(_websiteAuditCrawl.Id, SendProcessUpdateMessage, CancellationToken)), _configuration.DoSeoAudit);
                     if (CancellationToken.IsCancellationRequested) { return; }
 
-                    DoCommand("wappalyzer-applications", "Analyzing Technologies", () => ProcessDatabaseSession.ExecuteCommand(new WappalyzerApplicationsProcessCommand(SendProcessUpdateMessage, CancellationToken)), _configuration.DoFrontEndAudit && _configuration.CrawlerType == CrawlerType.Dalrotix);
+                    DoCommand("wappalyzer-applications", "Analyzing Technologies", () => ProcessDatabaseSession.ExecuteCommand(new WappalyzerApplicationsProcessCommand(SendProcessUpdateMessage, CancellationToken)), _configuration.DoFrontEndAudit && _configuration.CrawlerType == CrawlerType.Bot);
                     if (CancellationToken.IsCancellationRequested) { return; }
 
                     DoCommand("updating-stylesheets", "Analyzing Style Sheets", () => ProcessDatabaseSession.ExecuteCommand(new UpdateStyleSheetsCommand(_websiteAuditCrawl.ParsedStyleSheets, SendProcessUpdateMessage, CancellationToken)), _configuration.DoCodeCoverageAudit && _websiteAuditCrawl.ParsedStyleSheets.HasItems());
@@ -341,7 +341,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
 
                     // The report indexes are always rebuilt, after the link, canonical and sitemap
                     // updates and before the rank stages that follow.
-                    DoCommand("create-duplicate-indexes", "Re-indexing Audit Data", () => ProcessDatabaseSession.ExecuteCommand(new CreateAuditorReportIndexesCommand(_websiteAuditCrawl, updateStage: true, SendProcessUpdateMessage, CancellationToken)), ignoreStageCheck: true);
+                    DoCommand("create-duplicate-indexes", "Re-indexing Audit Data", () => ProcessDatabaseSession.ExecuteCommand(new CreateAuditorReportIndexesCommand(_websiteAuditCrawl, analyze: true, SendProcessUpdateMessage, CancellationToken)), ignoreStageCheck: true);
                     if (CancellationToken.IsCancellationRequested) { return; }
 
                     DoCommand("internal-link-url-percentiles", "Updating URL Rank", () => ProcessDatabaseSession.ExecuteCommand(new UpdateInternalFollowedIncomingLinkUrlPercentileCommand2(SendProcessUpdateMessage, CancellationToken)), processOutgoing);
@@ -538,7 +538,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
                         // them first.
                         var doDelete = BuildAuditStatisticProcess.ShouldDeleteSavedQueries(_websiteAuditCrawl.WebsiteAuditProgress);
 
-                        SavedQueryCache.GenerateSaveQueryCache(processDatabaseSession, doDelete, buildTemplateSavedQueries: !websiteAuditCrawl.Scheduled, null, CancellationToken, () =>
+                        SavedQueryCache.GenerateSaveQueryCache(processDatabaseSession, doDelete, buildCache: !websiteAuditCrawl.Scheduled, null, CancellationToken, () =>
                         {
                             // Once the saved queries have been deleted, record the "cleared" sentinel so a
                             // rerun of this step doesn't delete them again.
@@ -582,7 +582,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
                     DoCommand("build-template-data", "Building Template Data", () =>
                     {
                         var builder = new HtmlTemplateSavedQueryBuilder(ProcessDatabaseSession, Logger);
-                        builder.BuildSavedQueries(_websiteAuditCrawl.Id, buildExtraHardcodedScans: true);
+                        builder.BuildSavedQueries(_websiteAuditCrawl.Id);
                     }, true);
 
                     if (CancellationToken.IsCancellationRequested) { return; }

@@ -139,12 +139,12 @@ public class BuildExportsProcess : InlineProcess
                 if (CancellationToken.IsCancellationRequested) return;
 
             // Both index steps ignore the completed-stage check, so they run again on every pass.
-            // Only the first one vacuums; the report indexes rely on it having run first.
-            DoCommand("create-indexes", "Indexing Audit Database", () => ProcessDatabaseSession.ExecuteCommand(new CreateAuditorIndexesCommand(_websiteAuditCrawl, executeVacuum: true, sendProcessMessage: SendProcessUpdateMessage, cancellationToken: CancellationToken)), executeProcess: true, ignoreStageCheck: true);
+            // Only the first one runs ANALYZE; the report indexes rely on it having run first.
+            DoCommand("create-indexes", "Indexing Audit Database", () => ProcessDatabaseSession.ExecuteCommand(new CreateAuditorIndexesCommand(_websiteAuditCrawl, analyze: true, message: SendProcessUpdateMessage, cancellationToken: CancellationToken)), executeProcess: true, ignoreStageCheck: true);
             
             if (CancellationToken.IsCancellationRequested) return;
 
-            DoCommand("create-report-indexes", "Indexing Audit Database", () => ProcessDatabaseSession.ExecuteCommand(new CreateAuditorReportIndexesCommand(_websiteAuditCrawl, executeVacuum: false, sendProcessMessage: SendProcessUpdateMessage, cancellationToken: CancellationToken)), executeProcess: true, ignoreStageCheck: true);
+            DoCommand("create-report-indexes", "Indexing Audit Database", () => ProcessDatabaseSession.ExecuteCommand(new CreateAuditorReportIndexesCommand(_websiteAuditCrawl, analyze: false, message: SendProcessUpdateMessage, cancellationToken: CancellationToken)), executeProcess: true, ignoreStageCheck: true);
             
             if (CancellationToken.IsCancellationRequested) return;
 

@@ -2124,7 +2124,7 @@ public sealed class WebsiteAuditProcessor : Processor
                 crawlContext,
                 auditLogger,
                 WebsiteAuditCrawl.Id,
-                resumeGateOpen: _initialStatus == WebsiteAuditorStatus.Paused);
+                previousStatusWasPaused: _initialStatus == WebsiteAuditorStatus.Paused);
 
             host.TransitionPublished += transition => this.PublishRateLimitRecovery(transition.Snapshot);
             host.TerminalActionRequested += request => this.PublishRateLimitRecovery(request.Snapshot);

@@ -6,6 +6,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Dalrotix.Common.Configuration;
+using Dalrotix.Common.Uris;
+using Dalrotix.Core.Uris;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.Core.Configuration;
 using Dalrotix.Core.Data;
@@ -86,7 +88,9 @@ namespace Dalrotix.Core.WebsiteAuditor.UrlList
                         if (File.Exists(urlSourceFile.FilePath))
                         {
                             var uri = UriUtilities.Create(urlSourceFile.StartUrl);
-                            UrlExtractor urlExtractor = new UrlExtractor(UriUtilities.Create(uri.Scheme + "://" +uri.Authority));
+                            var rootUri = UriUtilities.Create(uri.Scheme + "://" +uri.Authority);
+                            var uriCache = new UriCache(new UriCacheOptions { RootUri = rootUri, DomainUrl = UriHelper.ToDomainUrl(rootUri), DomainTld = UriHelper.Tld(rootUri), IncludeFragment = true }, _logger);
+                            UrlExtractor urlExtractor = new UrlExtractor(rootUri, uriCache, _logger);
                             var urls = urlExtractor.Extract(new List<string>{urlSourceFile.FilePath}, _cancellationToken);
                             urlSourceFile.Urls = urls.Count;
                             urls.Clear();
