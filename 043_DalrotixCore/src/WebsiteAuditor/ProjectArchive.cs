@@ -152,8 +152,8 @@ public class ProjectArchive
             // update ViewModel data
             crawl.Serialize();
 
-            // Folder size is already set above, so the command is told not to recompute it.
-            mainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(crawl, updateFolderSize: false, updateUrlCount: false));
+            // Folder size is already set above; the command stores it as it is.
+            mainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(crawl));
         }
     }
 
@@ -271,7 +271,7 @@ public class ProjectArchive
                     crawlData.Archived = archive;
                     crawlData.Serialize();
 
-                    _mainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(crawlData, updateFolderSize: false, updateUrlCount: false));
+                    _mainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(crawlData));
                 }
             }
 

@@ -34,6 +34,7 @@ using Dalrotix.Core.Accessibility;
 using Dalrotix.Core.Social;
 using Dalrotix.Core.Crawler.Frontier;
 using Dalrotix.Core.WebsiteAuditor.PreAudit;
+using Dalrotix.Core.Logging;
 
 namespace Dalrotix.Core.WebsiteAuditor
 {
@@ -84,7 +85,7 @@ namespace Dalrotix.Core.WebsiteAuditor
 
         private FeatureEvaluationContext FeatureContext() => new FeatureEvaluationContext()
         {
-            LicenseType = SettingsHelper.Settings.LicenseType.ToString(),
+            LicenseType = StaticServiceProvider.Common.SettingsHelper.Settings.LicenseType.ToString(),
             CloudLicenseUuid = _dalrotixConfig.CloudLicenseUuid
         };
 
@@ -216,7 +217,7 @@ namespace Dalrotix.Core.WebsiteAuditor
                 // The export choice is written into the shared system settings and saved. The last
                 // audit created decides it for every later report export.
                 systemSettings.ExportAllWebsiteAuditReports = websiteAuditCrawlSettings.ExportAllReports;
-                systemSettings.Save();
+                StaticServiceProvider.Common.SettingsHelper.Save(systemSettings);
                 _logger.Information("Initial setup completed in {ElapsedMs}ms", totalStopwatch.ElapsedMilliseconds);
 
                 // Id 0 marks a project that is not stored yet. The insert is expected to assign
@@ -394,7 +395,7 @@ namespace Dalrotix.Core.WebsiteAuditor
                     PreAuditResults = preAuditResults,
                     Url = websiteAudit.Url,
                     Status = WebsiteAuditorStatus.Creating,
-                    TimeStamp = DateTime.Now.Timestamp()
+                    TimeStamp = DateTime.Now.ToEpochTime().ToString(CultureInfo.InvariantCulture)
                 };
 
                 websiteAuditCrawl.ShopifySignature = websiteAudit.ShopifySignature;
@@ -618,7 +619,7 @@ namespace Dalrotix.Core.WebsiteAuditor
                 var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
                     
                 settings.ExportAllWebsiteAuditReports = websiteAuditCrawlSettings.ExportAllReports;
-                settings.Save();
+                StaticServiceProvider.Common.SettingsHelper.Save(settings);
 
                 websiteAudit.Serialize();
                 var insertWebsiteAuditCommand = new InsertWebsiteAuditCommand(websiteAudit);

@@ -440,7 +440,7 @@ using Serilog;
             websiteAudit.Name = projectName.IsNullOrEmpty() ? websiteAuditCrawl.Url : projectName;
             websiteAudit.Imported = false;
             websiteAudit.Archived = false;
-            websiteAudit.AwsArchiveState = AwsArchiveState.NotArchived;
+            websiteAudit.AwsArchiveState = AwsArchiveState.None;
 
             // we need to replace with new ones
             websiteAudit.Settings.GoogleSheetsSettings = new GoogleSheetsSettings();
@@ -474,7 +474,7 @@ using Serilog;
 
     private void SetDefaultArchiveSettings(WebsiteAuditCrawl websiteAuditCrawl, bool addArchivedDate)
     {
-        websiteAuditCrawl.ArchiveState = AwsArchiveState.NotArchived;
+        websiteAuditCrawl.ArchiveState = AwsArchiveState.None;
         websiteAuditCrawl.Archived = false;
         websiteAuditCrawl.AwsArchived = false;
         websiteAuditCrawl.AwsDirectoryPath = null;
