@@ -12,8 +12,11 @@ using Dalrotix.MCP.Desktop.Relay;
 using Dalrotix.MCP.Diagnostics;
 using Dalrotix.MCP.Extensions;
 using Dalrotix.MCP.Listing;
+using Dalrotix.MCP.Manifest;
+using Dalrotix.MCP.Prompts;
 using Dalrotix.MCP.RateLimiting;
 using Dalrotix.MCP.Tools;
+using Dalrotix.Core.Mcp;
 using System.Text.Json;
 
 namespace Dalrotix.MCP.Desktop.Extensions;
@@ -65,6 +68,9 @@ public static class DesktopMcpServiceCollectionExtensions
         // Registered as a hosted service so that it runs with the host's start and stop lifecycle.
         services.AddSingleton<IHostedService, DesktopMcpClientRegistrar>();
 
+        // The Claude Desktop extension bakes the tools and prompts registered below into its manifest.
+        services.AddSingleton<IMcpManifestMetadataProvider, McpManifestMetadataProvider>();
+
         // The desktop rate-limit configuration is keyed by the auth identity resolver, so limits
         // follow the caller's identity.
         services.AddDalrotixRateLimiting<AuthRateLimitIdentityResolver>(McpRateLimitConfigFactory.CreateDesktopMcpConfig());
@@ -86,6 +92,7 @@ public static class DesktopMcpServiceCollectionExtensions
             .WithTools<HistoryTools>(McpToolSerialization.ToolOptions)
             .WithTools<LostAndFoundTools>(McpToolSerialization.ToolOptions)
             .WithTools<ReportsTools>(McpToolSerialization.ToolOptions)
+            .WithPrompts<DalrotixReportPrompts>()
             .Services;
     }
 }
