@@ -1,0 +1,94 @@
+using Dalrotix.Api.Abstractions.V1.Audits.Requests;
+using Dalrotix.Api.Core.Audits;
+using Dalrotix.Api.Core.Hints;
+using Dalrotix.Configuration;
+using Dalrotix.Core;
+using Dalrotix.Core.Data;
+using Dalrotix.Core.IO;
+using Dalrotix.Core.WebsiteAuditor;
+using Dalrotix.Core.WebsiteAuditor.Commands;
+using Dalrotix.Core.WebsiteAuditor.Queries;
+using Dalrotix.Desktop.Core.IO;
+using Dalrotix.Desktop.Core.Crawler;
+using Dalrotix.WebsiteAuditor.Abstractions.Crawler;
+using Dalrotix.Monitoring.Logging;
+using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
+using Dalrotix.WebsiteAuditor.Abstractions.Infrastructure;
+using Dapper;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using Serilog.Core;
+using Xunit;
+
+namespace Dalrotix.Tests.Audits;
+
+/// <summary>
+/// Starting an audit of a stored project (V1 API / MCP: AuditService.Start, which hands the project
+/// to WebsiteAuditManager): the crawl is queued in the main database with its own migrated SQLite file,
+/// where the scheduler picks it up; an unknown project is refused.
+/// </summary>
+[Collection(nameof(AuditStartTests))]
+public sealed class AuditStartTests : IDisposable
+{
+    private readonly string _directory = Directory.CreateTempSubdirectory("dalrotix-start-").FullName;
+
+    private sealed class QuietLokiLogger : ILokiLogger
+    {
+        public void Write(Serilog.Events.LogEvent logEvent) { }
+        public void UpdateConsoleLogEventLevel(Serilog.Events.LogEventLevel level) { }
+        public void UpdateLokiLogEventLevel(Serilog.Events.LogEventLevel level) { }
+        public void AddGlobalEnrichProperty(string name, object value) { }
+        public void Flush() { }
+    }
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_directory, true);
+    }
+
+    [Fact]
+    public void Start_QueuesACrawlWithItsOwnDatabase_UnknownProjectIsRefused()
+    {
+        var mainDatabase = MainDatabaseSession.DatabaseFilePath(_directory);
+        DatabaseMigrator.Updates($"Data Source={mainDatabase};Pooling=False", ["Main"], typeof(DatabaseMigrator).Assembly);
+
+        var directories = new DesktopDirectories(Logger.None) { DataDirectory = _directory, TempDirectory = Path.Combine(_directory, "Temp") };
+        var lokiLogger = new QuietLokiLogger();
+        var connectionStrings = new DesktopConnectionStringBuilder(Logger.None);
+        var services = new ServiceCollection()
+            .AddSingleton<ILokiLogger>(lokiLogger)
+            .AddSingleton<IDataDirectories>(directories)
+            .AddSingleton<IConnectionStringBuilder>(connectionStrings)
+            .AddSingleton<ICrawlerLimitsClient>(new DesktopCrawlerLimitsClient(Logger.None))
+            .AddSingleton(new DalrotixConfig { ApplicationType = ApplicationType.Desktop, DataDirectories = directories })
+            .AddSingleton(new SettingsHelper(connectionStrings.ReadWrite(mainDatabase), lokiLogger));
+        // The program's static provider, as the start path fills it; other tests only add a logger
+        // to it, so this test runs alone (see the collection below).
+        StaticServiceProvider.Init(services.BuildServiceProvider());
+
+        using var session = new MainDatabaseSession(Logger.None, _directory, connectionStrings);
+        var project = new WebsiteAudit { Name = "site", Url = "http://127.0.0.1:1/", Settings = new(), PreAuditResults = new() };
+        project.Serialize();
+        session.ExecuteCommand(new InsertWebsiteAuditCommand(project));
+
+        var service = new AuditService(session, Logger.None, new AuditHintLoader(session, Logger.None));
+        var started = service.Start(new StartAuditRequest(project.Uuid));
+
+        var crawl = session.Query(new GetWebsiteAuditCrawlByUuidQuery(started.Id));
+        Assert.Equal(WebsiteAuditorStatus.Queued, crawl.Status);
+        Assert.Equal(project.Id, crawl.WebsiteAuditId);
+        Assert.True(File.Exists(crawl.DatabasePath));
+        Assert.StartsWith(_directory, crawl.DatabasePath);
+        using (var crawlDatabase = new SqliteConnection($"Data Source={crawl.DatabasePath};Pooling=False"))
+        {
+            // The crawl's own database is migrated and carries the crawl row.
+            Assert.Equal(1L, crawlDatabase.ExecuteScalar<long>("SELECT COUNT(*) FROM WebsiteAuditCrawl WHERE Id = @Id", new { crawl.Id }));
+        }
+
+        Assert.Throws<Dalrotix.Api.Core.Projects.ProjectNotFoundException>(() => service.Start(new StartAuditRequest("no-such-project")));
+    }
+}
+
+[CollectionDefinition(nameof(AuditStartTests), DisableParallelization = true)]
+public sealed class AuditStartTestsCollection;
