@@ -7,6 +7,7 @@ using Dalrotix.Core.Data;
 using Dalrotix.Core.IO;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Commands;
+using Dalrotix.Core.WebsiteAuditor.Import;
 using Dalrotix.Core.WebsiteAuditor.Queries;
 using Dalrotix.Desktop.Core.IO;
 using Dalrotix.Desktop.Core.Crawler;
@@ -25,7 +26,8 @@ namespace Dalrotix.Tests.Audits;
 /// <summary>
 /// Starting an audit of a stored project (V1 API / MCP: AuditService.Start, which hands the project
 /// to WebsiteAuditManager): the crawl is queued in the main database with its own migrated SQLite file,
-/// where the scheduler picks it up; an unknown project is refused.
+/// where the scheduler picks it up; an unknown project is refused. An exported audit (.sbp) imports
+/// as a new finished project with its database, and only once.
 /// </summary>
 [Collection(nameof(AuditStartTests))]
 public sealed class AuditStartTests : IDisposable
@@ -47,8 +49,12 @@ public sealed class AuditStartTests : IDisposable
         Directory.Delete(_directory, true);
     }
 
-    [Fact]
-    public void Start_QueuesACrawlWithItsOwnDatabase_UnknownProjectIsRefused()
+    /// <summary>
+    /// The program's static provider as the start path fills it (other tests only add a logger to it,
+    /// so this class runs alone, see the collection below), over a migrated main database; the
+    /// project is stored and its audit started through AuditService.
+    /// </summary>
+    private (MainDatabaseSession Session, AuditService Service, WebsiteAudit Project, WebsiteAuditCrawl Crawl) StartAudit()
     {
         var mainDatabase = MainDatabaseSession.DatabaseFilePath(_directory);
         DatabaseMigrator.Updates($"Data Source={mainDatabase};Pooling=False", ["Main"], typeof(DatabaseMigrator).Assembly);
@@ -56,26 +62,36 @@ public sealed class AuditStartTests : IDisposable
         var directories = new DesktopDirectories(Logger.None) { DataDirectory = _directory, TempDirectory = Path.Combine(_directory, "Temp") };
         var lokiLogger = new QuietLokiLogger();
         var connectionStrings = new DesktopConnectionStringBuilder(Logger.None);
+        var settings = new SettingsHelper(connectionStrings.ReadWrite(mainDatabase), lokiLogger);
         var services = new ServiceCollection()
             .AddSingleton<ILokiLogger>(lokiLogger)
             .AddSingleton<IDataDirectories>(directories)
             .AddSingleton<IConnectionStringBuilder>(connectionStrings)
             .AddSingleton<ICrawlerLimitsClient>(new DesktopCrawlerLimitsClient(Logger.None))
             .AddSingleton(new DalrotixConfig { ApplicationType = ApplicationType.Desktop, DataDirectories = directories })
-            .AddSingleton(new SettingsHelper(connectionStrings.ReadWrite(mainDatabase), lokiLogger));
-        // The program's static provider, as the start path fills it; other tests only add a logger
-        // to it, so this test runs alone (see the collection below).
+            .AddSingleton(settings);
         StaticServiceProvider.Init(services.BuildServiceProvider());
+        // As the start path (ApplicationBuilder) does when no audit data folder is set.
+        var stored = settings.Settings;
+        stored.AuditDataDirectory = _directory;
+        settings.Save(stored);
 
-        using var session = new MainDatabaseSession(Logger.None, _directory, connectionStrings);
+        var session = new MainDatabaseSession(Logger.None, _directory, connectionStrings);
         var project = new WebsiteAudit { Name = "site", Url = "http://127.0.0.1:1/", Settings = new(), PreAuditResults = new() };
         project.Serialize();
         session.ExecuteCommand(new InsertWebsiteAuditCommand(project));
 
         var service = new AuditService(session, Logger.None, new AuditHintLoader(session, Logger.None));
         var started = service.Start(new StartAuditRequest(project.Uuid));
+        return (session, service, project, session.Query(new GetWebsiteAuditCrawlByUuidQuery(started.Id)));
+    }
 
-        var crawl = session.Query(new GetWebsiteAuditCrawlByUuidQuery(started.Id));
+    [Fact]
+    public void Start_QueuesACrawlWithItsOwnDatabase_UnknownProjectIsRefused()
+    {
+        var (session, service, project, crawl) = StartAudit();
+        using var _ = session;
+
         Assert.Equal(WebsiteAuditorStatus.Queued, crawl.Status);
         Assert.Equal(project.Id, crawl.WebsiteAuditId);
         Assert.True(File.Exists(crawl.DatabasePath));
@@ -87,6 +103,34 @@ public sealed class AuditStartTests : IDisposable
         }
 
         Assert.Throws<Dalrotix.Api.Core.Projects.ProjectNotFoundException>(() => service.Start(new StartAuditRequest("no-such-project")));
+    }
+
+    [Fact]
+    public void ExportedAudit_ImportsAsANewFinishedProject_Once()
+    {
+        var (session, _, project, crawl) = StartAudit();
+        using var _ = session;
+        var exportPath = new WebsiteAuditExporter(Logger.None, crawl).ExportTo(Directory.CreateDirectory(Path.Combine(_directory, "exports")).FullName);
+
+        var errors = new List<string>();
+        var importer = new WebsiteAuditImporter();
+        importer.Errored += errors.Add;
+        var imported = importer.Import(exportPath);
+
+        Assert.Empty(errors);
+        Assert.True(imported.Imported);
+        Assert.Equal(WebsiteAuditorStatus.Finished, imported.Status);
+        Assert.NotEqual(project.Id, imported.WebsiteAuditId);
+        Assert.True(session.Query(new GetWebsiteAuditQuery(imported.WebsiteAuditId)).Imported);
+        Assert.NotEqual(crawl.DatabasePath, imported.DatabasePath);
+        using (var crawlDatabase = new SqliteConnection($"Data Source={imported.DatabasePath};Pooling=False"))
+        {
+            // The audit's own database came along into the new project's folder.
+            Assert.Equal(1L, crawlDatabase.ExecuteScalar<long>("SELECT COUNT(*) FROM WebsiteAuditCrawl WHERE Id = @Id", new { crawl.Id }));
+        }
+
+        new WebsiteAuditImporter { Errored = errors.Add }.Import(exportPath);
+        Assert.Equal(["It looks like you've already imported this audit!"], errors);
     }
 }
 
