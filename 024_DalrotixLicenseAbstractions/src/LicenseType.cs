@@ -38,5 +38,6 @@ public enum LicenseType
     SitePlus = 31,
     CrawlerEnterprise = 32,
     Enterprise = 33,
+    Team = 34,
     Ninja = 9345866,
 }

@@ -3,6 +3,7 @@ using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.Api.Internal;
 using Dalrotix.Core.QueryBuilder;
 using Dalrotix.Core.Reports;
@@ -39,7 +40,7 @@ public class SpellingErrorsExplorerController : BaseController
         }
 
         // On a query error the count is reported as zero rather than failing.
-        return Json(new Results<int>(totalResults));
+        return Json(new { total = totalResults });
     }
 
     [HttpPost]
@@ -53,7 +54,7 @@ public class SpellingErrorsExplorerController : BaseController
             {
                 // The error text is placed into HTML without encoding.
                 var error = "<table class=\"ui celled very compact striped table data-grid\"><tr><td><strong>There was an error processing your data:</strong> " + results.Error + "</td></tr></table>";
-                return Json(new ErrorResults<string, string, int, string[]>(results.Error, error, 0, Array.Empty<string>()));
+                return Json(new { error = results.Error, table = error, total = 0, columns = Array.Empty<string>() });
             }
 
             // Column display names are matched case-insensitively against the result headers;
@@ -128,7 +129,7 @@ public class SpellingErrorsExplorerController : BaseController
                         if (sort != null)
                         {
                             sortOperator = sort.Operator;
-                            if (sortOperator == SortOperator.Ascending)
+                            if (sortOperator == SortOperator.Asc)
                             {
                                 ascendingSortPrefix = "selected";
                                 indicator = "<i class=\"black sort ascending icon\"></i>";
@@ -204,7 +205,7 @@ public class SpellingErrorsExplorerController : BaseController
 
             // Column names returned are the requested query columns, which can differ from the
             // header cells rendered.
-            return Json(new Results<string, int, IEnumerable<string>>(builder.ToString(), results.Total, results.Settings.Columns.Select(c => c.PropertyName)));
+            return Json(new { table = builder.ToString(), total = results.Total, columns = results.Settings.Columns.Select(c => c.PropertyName) });
         }
         catch (Exception ex)
         {
@@ -212,7 +213,7 @@ public class SpellingErrorsExplorerController : BaseController
 
             // Any failure returns an empty table with total zero, so the client shows nothing
             // instead of an error.
-            return Json(new Results<string, int, string[]>(string.Empty, 0, Array.Empty<string>()));
+            return Json(new { table = string.Empty, total = 0, columns = Array.Empty<string>() });
         }
     }
 
@@ -354,7 +355,7 @@ public class SpellingErrorsExplorerController : BaseController
         {
             explorerRequest.Sort = new List<Sort>
             {
-                new Sort { Field = "s.Count", Operator = SortOperator.Ascending }
+                new Sort { Field = "s.Count", Operator = SortOperator.Asc }
             };
         }
 

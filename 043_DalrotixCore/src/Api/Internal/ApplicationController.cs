@@ -71,14 +71,14 @@ namespace Dalrotix.Core.Api.Internal
                 var settings = GetCurrentSettings();
                 if (settings.UserId == 0)
                 {
-                    return Json(UserMachineStatus.ExternalUser.ToString());
+                    return Json(UserMachineStatus.LoggedOut.ToString());
                 }
 
                 return Json(LicenseClientContext.UserMachineLicenseData.UserMachineStatus.ToString());
             }
             catch
             {
-                return Json(UserMachineStatus.Unknown.ToString());
+                return Json(UserMachineStatus.None.ToString());
             }
         }
 
@@ -146,7 +146,7 @@ namespace Dalrotix.Core.Api.Internal
             }
             else
             {
-                settings.Mode = Mode.ClientStandalone;
+                settings.Mode = Mode.Client;
             }
 
             SaveSettingsToDatabase(settings);
@@ -186,7 +186,7 @@ namespace Dalrotix.Core.Api.Internal
         public IActionResult UpdateAvailable()
         {
             var settings = GetCurrentSettings();
-            if (settings.LicenseType == LicenseType.InternalUsage)
+            if (settings.LicenseType == LicenseType.Internal)
             {
                 return Json(false);
             }
@@ -245,7 +245,7 @@ namespace Dalrotix.Core.Api.Internal
                     });
                 }
 
-                var result = await complianceService.IsCompliantAsync(isBypassCacheEnabled: true);
+                var result = await complianceService.IsCompliantAsync(useCache: false);
 
                 // Log compliance result to central logger for all Dalrotix Proper clients
                 LogComplianceResult(result);
@@ -292,7 +292,7 @@ namespace Dalrotix.Core.Api.Internal
                 var osInfo = OSProvider.GetOSInformation();
                 var cpuName = ProcessorProvider.GetCpuName();
                 var totalMemory = MemoryProvider.GetTotalMemory();
-                var totalMemoryGb = totalMemory.HasValue ? totalMemory.Value.TotalMemory / (1024.0 * 1024.0 * 1024.0) : 0;
+                var totalMemoryGb = totalMemory.HasValue ? totalMemory.Value.Total / (1024.0 * 1024.0 * 1024.0) : 0;
                 // Enrich logs with machine/user metadata for filtering in Grafana
                 using (LogContext.PushProperty("MachineId", settings.MachineId))
                 using (LogContext.PushProperty("UserId", settings.UserId))

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.ContentExtraction.Queries;
 using Dalrotix.Core.ContentExtraction.Requests;
@@ -386,8 +387,8 @@ namespace Dalrotix.Core.Api.Internal
                             switch (extractionItem.Operation)
                             {
                                 case ContentExtractionOperation.Count:
-                                case ContentExtractionOperation.SumOfMatches:
-                                case ContentExtractionOperation.AverageLength:
+                                case ContentExtractionOperation.WordCount:
+                                case ContentExtractionOperation.Length:
                                     if (string.Equals(value, "Not Set", StringComparison.Ordinal))
                                     {
                                         table.Append("<td>Not Found</td>");
@@ -397,7 +398,7 @@ namespace Dalrotix.Core.Api.Internal
                                         table.Append($"<td>{value}</td>");
                                     }
                                     break;
-                                case ContentExtractionOperation.Exists:
+                                case ContentExtractionOperation.Check:
                                     if (string.Equals(value, "1", StringComparison.Ordinal))
                                     {
                                         table.Append("<td>Exists</td>");
@@ -607,7 +608,7 @@ namespace Dalrotix.Core.Api.Internal
             WebsiteAuditCrawl crawl =
                 GetWebsiteAuditCrawlAndCreateDatabaseSession(columnRequest.WebsiteAuditCrawlId, false);
 
-            var optionGroups = DataBuilder.ExplorerColumnsGroups<UrlResource>(ReportUrlScope.Lean, crawl).ToList();
+            var optionGroups = DataBuilder.ExplorerColumnsGroups<UrlResource>(ReportUrlScope.Internal, crawl).ToList();
 
             //Add extracted content
             var customizedGroup = new ExplorerColumnGroup();

@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Web;
 using Microsoft.AspNetCore.Mvc;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Uris;
 using Dalrotix.Core.JavaScriptSnippets;
 using Dalrotix.Core.JavaScriptSnippets.Queries;
@@ -36,7 +37,7 @@ public sealed class JavaScriptSnippetReportController : BaseController
         {
             // A missing crawl, missing snippets, no rows, or any exception all produce an empty
             // JSON array, so the client cannot tell failure apart from no data.
-            var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(request.WebsiteAuditCrawlId, requireWriteSession: false);
+            var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(request.WebsiteAuditCrawlId);
             if (websiteAuditCrawl == null)
                 return Json(new List<object>());
 
@@ -139,7 +140,7 @@ public sealed class JavaScriptSnippetReportController : BaseController
     {
         // This call sits outside the try, so an exception here is not turned into the empty-table
         // response below.
-        var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(explorerRequest.WebsiteAuditCrawlId, requireWriteSession: false);
+        var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(explorerRequest.WebsiteAuditCrawlId);
 
         try
         {
@@ -171,7 +172,7 @@ public sealed class JavaScriptSnippetReportController : BaseController
             // URL resource columns are registered first, and snippet columns are appended after
             // them, so a snippet whose name equals a URL column's display name resolves to the URL
             // column in header matching.
-            var columns = DataBuilder.Columns<UrlResource>("u", ReportUrlScope.AllUrls);
+            var columns = DataBuilder.Columns<UrlResource>("u", ReportUrlScope.All);
             snippetColumns.AddRange(columns);
             snippetColumns.Add(new Column
             {
@@ -276,7 +277,7 @@ public sealed class JavaScriptSnippetReportController : BaseController
                         if (sort != null)
                         {
                             sortOperator = sort.Operator;
-                            if (sortOperator == SortOperator.Ascending)
+                            if (sortOperator == SortOperator.Asc)
                             {
                                 ascSelect = "selected";
                                 icon = "<i class=\"black sort ascending icon\"></i>";
@@ -450,7 +451,7 @@ public sealed class JavaScriptSnippetReportController : BaseController
     {
         try
         {
-            var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(explorerRequest.WebsiteAuditCrawlId, requireWriteSession: false);
+            var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(explorerRequest.WebsiteAuditCrawlId);
             var snippetSummaries = ProcessDatabaseSession.Query(new JavaScriptSnippetDataAggregateQuery());
             // Filters are built from the unfiltered aggregate summaries, not from
             // GetMatchedSnippets, so their column headers and names are not overwritten from the
@@ -475,7 +476,7 @@ public sealed class JavaScriptSnippetReportController : BaseController
         
         try
         {
-            var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(explorerRequest.WebsiteAuditCrawlId, requireWriteSession: false);
+            var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(explorerRequest.WebsiteAuditCrawlId);
             var snippetSummaries = GetMatchedSnippets(websiteAuditCrawl);
             if (snippetSummaries.Count == 0)
             {
@@ -518,9 +519,9 @@ public sealed class JavaScriptSnippetReportController : BaseController
     [HttpPost]
     public IActionResult ColumnOptions([FromBody] JavaScriptSnippetExplorerRequest explorerRequest)
     {
-        var crawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(explorerRequest.WebsiteAuditCrawlId, requireWriteSession: false);
+        var crawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(explorerRequest.WebsiteAuditCrawlId);
 
-        var groups = DataBuilder.ExplorerColumnsGroups<UrlResource>(ReportUrlScope.InternalUrls, crawl).ToList();
+        var groups = DataBuilder.ExplorerColumnsGroups<UrlResource>(ReportUrlScope.Internal, crawl).ToList();
 
         var group = new ExplorerColumnGroup
         {
@@ -630,7 +631,7 @@ public sealed class JavaScriptSnippetReportController : BaseController
                 new Sort
                 {
                     Field = "u.Url",
-                    Operator = SortOperator.Ascending
+                    Operator = SortOperator.Asc
                 }
             };
         }

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Serilog;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Configuration;
 using Dalrotix.Core.Api.Extensions;
 using Dalrotix.Core.Api.Internal;
@@ -14,6 +15,7 @@ using Dalrotix.Core.Networking.ProxyCheck;
 using Dalrotix.Core.Proxy;
 using Dalrotix.Core.UserAgents;
 using Dalrotix.Core.WebsiteAuditor;
+using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Models.Responses;
 using Dalrotix.Core.Machine;
 using Dalrotix.Core.Social;
@@ -69,7 +71,7 @@ namespace Dalrotix.Core.Api.Internal
         [HttpGet]
         public bool UpdateDataLocation()
         {
-            ProjectArchive.SyncApplicationLocation(MainDatabaseSession, fromSettings: true);
+            ProjectArchive.SyncApplicationLocation(MainDatabaseSession, force: true);
             return true;
         }
 
@@ -271,12 +273,12 @@ namespace Dalrotix.Core.Api.Internal
             }
             else
             {
-                // If servers have been added on a standard licence, ensure the start-up page is set to Direct
+                // If servers have been added on a standard licence, ensure the start-up page is set to Desktop
                 if (settingsRequest.Settings.Servers.HasItems() &&
                     LicenseClientContext.SubscriptionLicense is not null &&
                     LicenseClientContext.SubscriptionLicense.Type == LicenseType.Standard)
                 {
-                    newSettings.StartUpPage = StartPage.Direct;
+                    newSettings.StartUpPage = StartPage.Desktop;
                 }
             }
 
@@ -754,7 +756,7 @@ namespace Dalrotix.Core.Api.Internal
 
                 if (section is null)
                     continue;
-                if (!HintsClient.CanIncludeHint(crawl.Settings, crawl.HintStatistics, hint, failedHints: false))
+                if (!HintsClient.CanIncludeHint(crawl.Settings, crawl.HintStatistics, hint))
                     continue;
                 // Gives untitled hints a visible placeholder so they still sort and render.
                 if (hint.Title.IsNullOrEmpty())

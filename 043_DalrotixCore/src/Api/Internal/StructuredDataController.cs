@@ -41,10 +41,10 @@ namespace Dalrotix.Core.Api.Internal
                     return Json(response);
                 }
 
-                if (results.UrlResource.HttpStatus != "200")
+                if (((dynamic)results.UrlResource).HttpStatus != "200")
                 {
                     response.IsError = true;
-                    response.ErrorMessage = $"URL returned a HTTP status of {results.UrlResource.HttpStatus}.";
+                    response.ErrorMessage = $"URL returned a HTTP status of {((dynamic)results.UrlResource).HttpStatus}.";
                     return Json(response);
                 }
 

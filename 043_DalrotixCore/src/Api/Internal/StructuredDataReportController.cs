@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Dalrotix.Analysers.StructuredData;
 using Dalrotix.Analysers.StructuredData.SchemaOrg;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Logging;
 using Dalrotix.Core.Api.Extensions;
 using Dalrotix.Core.Data;
@@ -41,7 +42,7 @@ public class StructuredDataReportController : BaseController
         // Builds an option list of column choices grouped by category, with the columns sorted by
         // display name using ordinal comparison. Because the sort is ordinal, uppercase names come
         // before lowercase ones.
-        foreach (var group in DataBuilder.ExplorerColumnsGroups<UrlResource>(ReportUrlScope.UrlList, auditCrawl).ToList())
+        foreach (var group in DataBuilder.ExplorerColumnsGroups<UrlResource>(ReportUrlScope.Internal, auditCrawl).ToList())
         {
             sb.Append($"<optgroup label=\"{group.Name}\">");
             foreach (var column in group.Columns.OrderBy(c => c.DisplayName, StringComparer.Ordinal))
@@ -95,7 +96,7 @@ public class StructuredDataReportController : BaseController
             var explorerColumns = DataBuilder.Columns<UrlResource>("u", ReportUrlScope.All);
             columns.AddRange(explorerColumns);
 
-            if (explorerRequest.ExplorerType == StructuredDataExplorerType.Entity)
+            if (explorerRequest.ExplorerType == StructuredDataExplorerType.Object)
             {
                 columns.AddRange(DataBuilder.Columns<StructuredDataObject>("sdo", ReportUrlScope.All));
             }
@@ -295,7 +296,7 @@ public class StructuredDataReportController : BaseController
                 var isNotIn = false;
                 // AutoEntityId set to "Yes" means the entity had no ID of its own, and the
                 // EntityId cell then shows "Not Found".
-                if (explorerRequest.ExplorerType == StructuredDataExplorerType.Entity
+                if (explorerRequest.ExplorerType == StructuredDataExplorerType.Object
                     && o.TryGetValue("AutoEntityId", out var autoEntityIdValue))
                 {
                     isNotIn = string.Equals(autoEntityIdValue.ToString(), "Yes", StringComparison.Ordinal);
@@ -620,7 +621,7 @@ public class StructuredDataReportController : BaseController
         var graphBuilder = new StructuredDataGraphBuilder();
         var calculated = graphBuilder.Build(items);
 
-        var analysisResults = analyzer.BuildAndCombine(calculated, addErrors: true, editMode: false);
+        var analysisResults = analyzer.BuildAndCombine(calculated, true, true);
         return HtmlResult(StructuredDataTabBuilder.Build(analysisResults));
     }
 

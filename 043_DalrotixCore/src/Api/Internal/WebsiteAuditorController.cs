@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Serilog;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Common.Logging;
 using Dalrotix.Common.Uris;
 using Dalrotix.Configuration;
@@ -895,7 +896,7 @@ public class WebsiteAuditorController : BaseController
         // The schedule is reset to its start-now default along with every other schedule field
         // cleared here.
         websiteAuditFromDb.ScheduledStartNow = true;
-        websiteAuditFromDb.ScheduledStatus = RecurrentAuditStatus.Stopped;
+        websiteAuditFromDb.ScheduledStatus = RecurrentAuditStatus.Scheduled;
         websiteAuditFromDb.ScheduledDateTime = null;
         websiteAuditFromDb.ScheduledLastCreated = null;
         websiteAuditFromDb.ScheduledInterval = null;
@@ -2815,18 +2816,18 @@ public class WebsiteAuditorController : BaseController
             using var minio = new MinioApiClient(Logger, config);
             var result = await minio.ListBucketsAsync(this.HttpContext.RequestAborted);
 
-            if (result.ResultStatus == ListBucketsResult.OK)
+            if (result.ResultStatus == ListBucketsResult.Success)
             {
                 return Json(result.Result);
             }
 
-            // Any result other than OK is turned into a coded error the client can show.
+            // Any result other than Success is turned into a coded error the client can show.
             return BadRequest(S3ConnectionError(result.ResultStatus));
         }
         catch (Exception ex)
         {
             Logger.Warning(ex, "GetS3BucketList failed for endpoint {S3Endpoint}", request.Endpoint);
-            return BadRequest(S3ConnectionError(ListBucketsResult.Unknown));
+            return BadRequest(S3ConnectionError(ListBucketsResult.Error));
         }
     }
 
@@ -2836,10 +2837,10 @@ public class WebsiteAuditorController : BaseController
         // list.
         var (code, message, requiredPermissions) = result switch
         {
-            ListBucketsResult.UnableToConnect => ("ConnectionError", "Could not connect to the S3 endpoint. Please check the endpoint URL.", Array.Empty<string>()),
-            ListBucketsResult.InvalidCredentials => ("InvalidCredentials", "The S3 access key or secret key is incorrect.", Array.Empty<string>()),
+            ListBucketsResult.ConnectionError => ("ConnectionError", "Could not connect to the S3 endpoint. Please check the endpoint URL.", Array.Empty<string>()),
+            ListBucketsResult.AccessDenied => ("InvalidCredentials", "The S3 access key or secret key is incorrect.", Array.Empty<string>()),
             ListBucketsResult.PermissionDenied => ("PermissionDenied", "Connected to the endpoint, but these credentials are not permitted to list buckets.", new[] { "s3:ListAllMyBuckets" }),
-            ListBucketsResult.InvalidEndpoint => ("InvalidEndpoint", "The endpoint did not return a valid S3 response. Please check the endpoint URL.", Array.Empty<string>()),
+            ListBucketsResult.InvalidEndpointResponse => ("InvalidEndpoint", "The endpoint did not return a valid S3 response. Please check the endpoint URL.", Array.Empty<string>()),
             _ => ("Error", "Could not connect to S3. Please check the endpoint and credentials.", Array.Empty<string>())
         };
 

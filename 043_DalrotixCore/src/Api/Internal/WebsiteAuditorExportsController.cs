@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.FileProviders;
 using Serilog;
 using Dalrotix.Common.Extensions;
+using Dalrotix.Common.Extensions.Collections;
 using Dalrotix.Core.ContentExtraction.Exports;
 using Dalrotix.Core.ContentExtraction.Requests;
 using Dalrotix.Core.ContentSearch.Exports;
@@ -926,7 +927,7 @@ namespace Dalrotix.Core.Api.Internal
 
             _task = _exporterTaskManager.DoExport(t =>
             {
-                _exporter = new DuplicateContentExport(Logger, crawl, ProcessDatabaseSession);
+                _exporter = new Dalrotix.Core.WebsiteAuditor.Exports.DuplicateContentExport(Logger, crawl, ProcessDatabaseSession);
                 _exporter.Update += progress =>
                 {
                     t.ReportProgress(progress);
@@ -1311,7 +1312,7 @@ namespace Dalrotix.Core.Api.Internal
                 WebsiteAuditCrawl = crawl
             };
 
-            var querySettings = AnchorTextExplorerController.GetReportQuerySettings(explorerRequest, crawl);
+            var querySettings = Dalrotix.Core.Api.Controllers.AnchorTextExplorerController.GetReportQuerySettings(explorerRequest, crawl);
 
             _task = _exporterTaskManager.DoExport(t =>
             {
@@ -1391,7 +1392,7 @@ namespace Dalrotix.Core.Api.Internal
             explorerRequest.Predicates.Add(new Dalrotix.WebsiteAuditor.Reporting.Predicate()
             {
                 Field = $"{prefx}GoogleSearchFeature",
-                PredicateOperator = Dalrotix.WebsiteAuditor.Reporting.PredicateOperator.Is,
+                PredicateOperator = Dalrotix.WebsiteAuditor.Reporting.PredicateOperator.Equal,
                 DataType = Dalrotix.WebsiteAuditor.Reporting.FieldDataType.Text,
                 Value = explorerRequest.SearchFeature
             });
@@ -1400,8 +1401,8 @@ namespace Dalrotix.Core.Api.Internal
             explorerRequest.Predicates.Add(new Dalrotix.WebsiteAuditor.Reporting.Predicate()
             {
                 Field = $"{prefx}Format",
-                PredicateOperator = Dalrotix.WebsiteAuditor.Reporting.PredicateOperator.Is,
-                DataType = Dalrotix.WebsiteAuditor.Reporting.FieldDataType.Number,
+                PredicateOperator = Dalrotix.WebsiteAuditor.Reporting.PredicateOperator.Equal,
+                DataType = Dalrotix.WebsiteAuditor.Reporting.FieldDataType.Integer,
                 Value = (int)explorerRequest.Format
             });
 
@@ -1451,7 +1452,7 @@ namespace Dalrotix.Core.Api.Internal
             explorerRequest.Predicates.Add(new Dalrotix.WebsiteAuditor.Reporting.Predicate()
             {
                 Field = $"{prefx}SchemaType",
-                PredicateOperator = Dalrotix.WebsiteAuditor.Reporting.PredicateOperator.Is,
+                PredicateOperator = Dalrotix.WebsiteAuditor.Reporting.PredicateOperator.Equal,
                 DataType = Dalrotix.WebsiteAuditor.Reporting.FieldDataType.Text,
                 Value = explorerRequest.SearchFeature
             });
@@ -1460,8 +1461,8 @@ namespace Dalrotix.Core.Api.Internal
             explorerRequest.Predicates.Add(new Dalrotix.WebsiteAuditor.Reporting.Predicate()
             {
                 Field = $"{prefx}Format",
-                PredicateOperator = Dalrotix.WebsiteAuditor.Reporting.PredicateOperator.Is,
-                DataType = Dalrotix.WebsiteAuditor.Reporting.FieldDataType.Number,
+                PredicateOperator = Dalrotix.WebsiteAuditor.Reporting.PredicateOperator.Equal,
+                DataType = Dalrotix.WebsiteAuditor.Reporting.FieldDataType.Integer,
                 Value = (int)explorerRequest.Format
             });
 
@@ -1709,7 +1710,7 @@ namespace Dalrotix.Core.Api.Internal
 
             _task = _exporterTaskManager.DoExport(t =>
             {
-                _csvExporter = new StructuredDataOverviewExport(crawl, ProcessDatabaseSession);
+                _csvExporter = new SchemaOverviewExport(crawl, ProcessDatabaseSession);
                 _csvExporter.Errored += t.ReportError;
                 _csvExporter.Update += progress =>
                 {
@@ -2068,21 +2069,21 @@ namespace Dalrotix.Core.Api.Internal
                 generator.Settings.ReportQuerySettings = WebsiteAuditorReportExplorerController.GetReportQuerySettings(settingsRequest, crawl, out _);
                 t.ReportProgress(1);
 
-                generator.Settings.ReportQuerySettings.Columns = new List<Reports.ExplorerColumn>();
-                generator.Settings.ReportQuerySettings.Columns.Add(new Reports.ExplorerColumn()
+                generator.Settings.ReportQuerySettings.Columns = new List<Dalrotix.Core.Reports.ExplorerColumn>();
+                generator.Settings.ReportQuerySettings.Columns.Add(new Dalrotix.Core.Reports.ExplorerColumn()
                 {
                     DisplayName = "URL",
                     PropertyName = "Url"
                 });
 
-                generator.Settings.ReportQuerySettings.Columns.Add(new Reports.ExplorerColumn()
+                generator.Settings.ReportQuerySettings.Columns.Add(new Dalrotix.Core.Reports.ExplorerColumn()
                 {
                     DisplayName = "LastModified",
                     PropertyName = "LastModified",
 
                 });
 
-                generator.Settings.ReportQuerySettings.Columns.Add(new Reports.ExplorerColumn()
+                generator.Settings.ReportQuerySettings.Columns.Add(new Dalrotix.Core.Reports.ExplorerColumn()
                 {
                     DisplayName = "Depth",
                     PropertyName = "Depth"

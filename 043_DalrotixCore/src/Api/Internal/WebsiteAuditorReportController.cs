@@ -149,7 +149,7 @@ namespace Dalrotix.Core.Api.Internal
 			}
 
 			var urlResource = ProcessDatabaseSession.Query(new GetRootUrlResourceQuery());
-			return Json(DynamicConverter.Convert(urlResource, resolveCharts: true));
+			return Json(DynamicConverter.Convert(urlResource, false));
 		}
 
 		[HttpPost]
@@ -177,7 +177,7 @@ namespace Dalrotix.Core.Api.Internal
 				// statistics and settings.
 				websiteAuditCrawl =
 					GetWebsiteAuditCrawlAndCreateDatabaseSession(
-						websiteAuditCrawlRequest.WebsiteAuditCrawlId, write: true);
+						websiteAuditCrawlRequest.WebsiteAuditCrawlId);
 
 				// A missing or unfinished crawl still returns true, so callers treat it as done
 				// and do not retry.
@@ -660,7 +660,7 @@ namespace Dalrotix.Core.Api.Internal
 			// serialised with the resource.
 			urlResource.Html = new Dalrotix.Core.WebsiteAuditor.HtmlData.Html();
 
-			return Json(DynamicConverter.Convert(urlResource, resolveCharts: true));
+			return Json(DynamicConverter.Convert(urlResource, false));
 		}
 
 		[HttpPost]
@@ -676,7 +676,7 @@ namespace Dalrotix.Core.Api.Internal
 			var urlResource =
 				ProcessDatabaseSession.Query(new GetUrlResourceByPathQuery(urlRequest.Path));
 
-			return Json(DynamicConverter.Convert(urlResource, resolveCharts: true));
+			return Json(DynamicConverter.Convert(urlResource, false));
 		}
 
 		[HttpGet]
@@ -693,7 +693,7 @@ namespace Dalrotix.Core.Api.Internal
 			var urlResource =
 				ProcessDatabaseSession.Query(new GetUrlResourceByHashQuery(model.UrlHash));
 
-			return Json(DynamicConverter.Convert(urlResource, resolveCharts: true));
+			return Json(DynamicConverter.Convert(urlResource, false));
 		}
 
 		[HttpGet]
@@ -832,7 +832,7 @@ namespace Dalrotix.Core.Api.Internal
 
 			// Only the first page of 100 canonical links is returned.
 			var canonicalUrls = ProcessDatabaseSession.Query(
-				new FetchIncomingCanonicalsQuery(model.UrlHash, currentPage: 1, numberPerPage: 100));
+				new FetchIncomingCanonicalsQuery(model.UrlHash, 1, 100));
 
 			return Json(canonicalUrls);
 		}
@@ -851,7 +851,7 @@ namespace Dalrotix.Core.Api.Internal
 			}
 
 			var canonicalUrls = ProcessDatabaseSession.Query(
-				new FetchCanonicalsQuery(model.UrlHash, currentPage: 1, numberPerPage: 100));
+				new FetchCanonicalsQuery(model.UrlHash, pageNumber: 1, pageSize: 100));
 
 			return Json(canonicalUrls);
 		}
@@ -949,12 +949,12 @@ namespace Dalrotix.Core.Api.Internal
 				// This strips exactly the three characters of "Not". A name equal to "Not" yields
 				// an empty field name.
 				name = nullableName.Substring(3, nullableName.Length - 3);
-				predicateOperator = PredicateOperator.Equals;
+				predicateOperator = PredicateOperator.Equal;
 			}
 			else
 			{
 				name = model.Name;
-				predicateOperator = PredicateOperator.NotEquals;
+				predicateOperator = PredicateOperator.DoesNotEqual;
 			}
 
 			var response = new HintGetResponse();
@@ -962,7 +962,7 @@ namespace Dalrotix.Core.Api.Internal
 			response.Predicates.Add(new Predicate()
 			{
 				Field = name,
-				DataType = FieldDataType.Int,
+				DataType = FieldDataType.Integer,
 				PredicateOperator = predicateOperator,
 				Value = 0
 			});
@@ -1061,15 +1061,13 @@ namespace Dalrotix.Core.Api.Internal
 				.OrderByDescending(h => h.Importance)
 				.ThenByDescending(h => h.Coverage);
 
-			// Add takes the ordered sequence here, presumably through a project extension that
-			// appends each item. It is not a nested list.
-			orderedResults.Add(hintsWithUrlsOrdered);
+			orderedResults.AddRange(hintsWithUrlsOrdered);
 
 			var hintsWithoutUrlsOrdered = results.Where(h => h.Urls == 0)
 				.OrderByDescending(h => h.Importance)
 				.ThenBy(h => h.Title, StringComparer.Ordinal);
 
-			orderedResults.Add(hintsWithoutUrlsOrdered);
+			orderedResults.AddRange(hintsWithoutUrlsOrdered);
 
 			return Json(orderedResults);
 		}
@@ -1188,9 +1186,9 @@ namespace Dalrotix.Core.Api.Internal
 				}
 			}
 
-			orderedResults.Add(noIndexToBodyOrIndexToHeadHints.OrderByDescending(h => h.Importance).ThenByDescending(h => h.Coverage));
+			orderedResults.AddRange(noIndexToBodyOrIndexToHeadHints.OrderByDescending(h => h.Importance).ThenByDescending(h => h.Coverage));
 
-			orderedResults.Add(urlsNoIndexablesZero.OrderByDescending(h => h.Importance).ThenBy(h => h.Title, StringComparer.Ordinal));
+			orderedResults.AddRange(urlsNoIndexablesZero.OrderByDescending(h => h.Importance).ThenBy(h => h.Title, StringComparer.Ordinal));
 
 			return Json(orderedResults);
 		}
@@ -1219,13 +1217,13 @@ namespace Dalrotix.Core.Api.Internal
 				.OrderByDescending(h => h.Importance)
 				.ThenByDescending(h => h.Coverage);
 
-			orderedResults.Add(urlsNoIndexablesZero);
+			orderedResults.AddRange(urlsNoIndexablesZero);
 
 			var noIndexToBodyOrIndexToHeadHints = hints.Where(h => h.IndexableUrls == 0)
 				.OrderByDescending(h => h.Importance)
 				.ThenBy(h => h.Title, StringComparer.Ordinal);
 
-			orderedResults.Add(noIndexToBodyOrIndexToHeadHints);
+			orderedResults.AddRange(noIndexToBodyOrIndexToHeadHints);
 
 			return Json(orderedResults);
 		}
@@ -1254,13 +1252,13 @@ namespace Dalrotix.Core.Api.Internal
 				.OrderByDescending(h => h.Importance)
 				.ThenByDescending(h => h.Coverage);
 
-			orderedResults.Add(urlsNoIndexablesZero);
+			orderedResults.AddRange(urlsNoIndexablesZero);
 
 			var noIndexToBodyOrIndexToHeadHints = hints.Where(h => h.NotIndexableUrls == 0)
 				.OrderByDescending(h => h.Importance)
 				.ThenBy(h => h.Title, StringComparer.Ordinal);
 
-			orderedResults.Add(noIndexToBodyOrIndexToHeadHints);
+			orderedResults.AddRange(noIndexToBodyOrIndexToHeadHints);
 
 			return Json(orderedResults);
 		}
@@ -1380,7 +1378,7 @@ namespace Dalrotix.Core.Api.Internal
 			sections.Add("Social", new List<Hint>());
 			// "Rendered" only exists for Chrome crawls. Hints from that section on other crawler
 			// types find no list and are skipped.
-			if (websiteAuditCrawl.Settings.CrawlerType == CrawlerType.Chrome)
+			if (websiteAuditCrawl.Settings.CrawlerType == CrawlerType.Browser)
 			{
 				sections.Add("Rendered", new List<Hint>());
 			}
@@ -1679,7 +1677,7 @@ namespace Dalrotix.Core.Api.Internal
 
 			foreach (var hint in allHints)
 			{
-				if (!HintsClient.CanIncludeHint(websiteAuditCrawl.Settings, hintStatistics, hint, isTemplateQuery:true))
+				if (!HintsClient.CanIncludeHint(websiteAuditCrawl.Settings, hintStatistics, hint, isHtmlTemplate: true))
 				{
 					continue;
 				}
@@ -1852,7 +1850,7 @@ namespace Dalrotix.Core.Api.Internal
 				.Where(h => h.Type == HintType.Hint && string.Equals(h.Section, model.SectionName, System.StringComparison.Ordinal));
 
 			// If the site is an HTML crawl, then no point in reporting the ones that only run in Chrome
-			if (websiteAuditCrawl.Settings.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.Html)
+			if (websiteAuditCrawl.Settings.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.Bot)
 			{
 				allHints = allHints.Where(h => !h.ChromeOnly);
 			}
@@ -2160,7 +2158,7 @@ namespace Dalrotix.Core.Api.Internal
 			var allHints = hintsClient.FetchAllHints(ProcessDatabaseSession).Where(h => h.Type == HintType.Hint && string.Equals(h.Section, model.SectionName, System.StringComparison.Ordinal));
 
 			// If the site is an HTML crawl, then no point in reporting the ones that only run in Chrome
-			if (websiteAuditCrawl.Settings.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.Html)
+			if (websiteAuditCrawl.Settings.CrawlerType == Dalrotix.Configuration.Crawler.CrawlerType.Bot)
 			{
 				allHints = allHints.Where(h => !h.ChromeOnly);
 			}

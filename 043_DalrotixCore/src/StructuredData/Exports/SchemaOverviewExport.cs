@@ -50,64 +50,64 @@ public sealed class SchemaOverviewExport(
 
             // The first row is eleven empty header cells, written before any data. The first
             // populated row of the output is therefore the second one.
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "", isHeader: true);
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "");
             StartNewRow(writer);
 
             // Header for the per-URL section. The first column is left empty because the rows
             // below put their label there.
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "URLs", isHeader: true);
-            WriteString(writer, "Change", isHeader: true);
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "URLs");
+            WriteStringHeader(writer, "Change");
             StartNewRow(writer);
 
             // Every "Change" cell is the previous value minus the current value. For example, 10
             // URLs last time and 7 now gives 3, and 7 last time and 10 now gives -3.
-            WriteString(writer, "URLs With Search Features", isHeader: true);
+            WriteStringHeader(writer, "URLs With Search Features");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.UrlsWithGoogleSearchFeatures);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.UrlsWithGoogleSearchFeatures - WebsiteAuditCrawl.HintStatistics.UrlsWithGoogleSearchFeatures);
             StartNewRow(writer);
 
-            WriteString(writer, "URLs Without Search Features", isHeader: true);
+            WriteStringHeader(writer, "URLs Without Search Features");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.UrlsWithoutGoogleSearchFeatures);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.UrlsWithoutGoogleSearchFeatures - WebsiteAuditCrawl.HintStatistics.UrlsWithoutGoogleSearchFeatures);
             StartNewRow(writer);
 
-            WriteString(writer, "URLs With Schema", isHeader: true);
+            WriteStringHeader(writer, "URLs With Schema");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.UrlsWithStructuredData);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.UrlsWithStructuredData - WebsiteAuditCrawl.HintStatistics.UrlsWithStructuredData);
             StartNewRow(writer);
 
-            WriteString(writer, "URLs Without Schema", isHeader: true);
+            WriteStringHeader(writer, "URLs Without Schema");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.UrlsWithoutStructuredData);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.UrlsWithoutStructuredData - WebsiteAuditCrawl.HintStatistics.UrlsWithoutStructuredData);
             StartNewRow(writer);
 
-            WriteString(writer, "Passed Search Feature Validation", isHeader: true);
+            WriteStringHeader(writer, "Passed Search Feature Validation");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.UrlsWithPassedGoogleSearchFeatures);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.UrlsWithPassedGoogleSearchFeatures - WebsiteAuditCrawl.HintStatistics.UrlsWithPassedGoogleSearchFeatures);
             StartNewRow(writer);
 
-            WriteString(writer, "Failed Search Feature Validation", isHeader: true);
+            WriteStringHeader(writer, "Failed Search Feature Validation");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.UrlsWithFailedGoogleSearchFeatures);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.UrlsWithFailedGoogleSearchFeatures - WebsiteAuditCrawl.HintStatistics.UrlsWithFailedGoogleSearchFeatures);
             StartNewRow(writer);
 
-            WriteString(writer, "Passed Schema Validation", isHeader: true);
+            WriteStringHeader(writer, "Passed Schema Validation");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.UrlsWithPassedSchemaEntities);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.UrlsWithPassedSchemaEntities - WebsiteAuditCrawl.HintStatistics.UrlsWithPassedSchemaEntities);
             StartNewRow(writer);
 
-            WriteString(writer, "Failed Schema Validation", isHeader: true);
+            WriteStringHeader(writer, "Failed Schema Validation");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.UrlsWithFailedSchemaEntities);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.UrlsWithFailedSchemaEntities - WebsiteAuditCrawl.HintStatistics.UrlsWithFailedSchemaEntities);
             StartNewRow(writer);
@@ -115,30 +115,30 @@ public sealed class SchemaOverviewExport(
             // An empty row separates the URL-count section from the totals section.
             StartNewRow(writer);
 
-            WriteString(writer, "", isHeader: true);
-            WriteString(writer, "Total", isHeader: true);
-            WriteString(writer, "Change", isHeader: true);
+            WriteStringHeader(writer, "");
+            WriteStringHeader(writer, "Total");
+            WriteStringHeader(writer, "Change");
             StartNewRow(writer);
 
             // These rows come from the totals fields, such as PassedGoogleSearchFeatures, rather
             // than the UrlsWith counterparts above. The "Total" column header marks that
             // difference.
-            WriteString(writer, "Passed Search Feature Validation", isHeader: true);
+            WriteStringHeader(writer, "Passed Search Feature Validation");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.PassedGoogleSearchFeatures);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.PassedGoogleSearchFeatures - WebsiteAuditCrawl.HintStatistics.PassedGoogleSearchFeatures);
             StartNewRow(writer);
 
-            WriteString(writer, "Failed Search Feature Validation", isHeader: true);
+            WriteStringHeader(writer, "Failed Search Feature Validation");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.FailedGoogleSearchFeatures);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.FailedGoogleSearchFeatures - WebsiteAuditCrawl.HintStatistics.FailedGoogleSearchFeatures);
             StartNewRow(writer);
 
-            WriteString(writer, "Passed Schema Validation", isHeader: true);
+            WriteStringHeader(writer, "Passed Schema Validation");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.PassedSchemaEntities);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.PassedSchemaEntities - WebsiteAuditCrawl.HintStatistics.PassedSchemaEntities);
             StartNewRow(writer);
 
-            WriteString(writer, "Failed Schema Validation", isHeader: true);
+            WriteStringHeader(writer, "Failed Schema Validation");
             WriteNumber(writer, WebsiteAuditCrawl.HintStatistics.FailedSchemaEntities);
             WriteNumber(writer, WebsiteAuditCrawl.PreviousHintStatistics.FailedSchemaEntities - WebsiteAuditCrawl.HintStatistics.FailedSchemaEntities);
             StartNewRow(writer);
@@ -152,20 +152,20 @@ public sealed class SchemaOverviewExport(
             // with the order of the WriteNumber calls in the loop.
             if (searchFeatures.Count > 0)
             {
-                WriteString(writer, "Type", isHeader: true);
-                WriteString(writer, "Format", isHeader: true);
-                WriteString(writer, "Count", isHeader: true);
-                WriteString(writer, "URLs", isHeader: true);
-                WriteString(writer, "URLs without", isHeader: true);
-                WriteString(writer, "Errors", isHeader: true);
-                WriteString(writer, "Warnings", isHeader: true);
+                WriteStringHeader(writer, "Type");
+                WriteStringHeader(writer, "Format");
+                WriteStringHeader(writer, "Count");
+                WriteStringHeader(writer, "URLs");
+                WriteStringHeader(writer, "URLs without");
+                WriteStringHeader(writer, "Errors");
+                WriteStringHeader(writer, "Warnings");
                 StartNewRow(writer);
                 foreach (var type in searchFeatures)
                 {
                     WriteString(writer, type.GoogleSearchFeature);
                     // Any format other than jsonLD is labelled "Microdata". A new VocabularyFormat
                     // value would therefore also appear as "Microdata".
-                    if (type.Format == VocabularyFormat.jsonLD)
+                    if (type.Format == VocabularyFormat.JsonLD)
                         WriteString(writer, "JSON-LD");
                     else
                         WriteString(writer, "Microdata");
@@ -185,17 +185,17 @@ public sealed class SchemaOverviewExport(
             // is written for each type.
             if (schemaTypes.Count > 0)
             {
-                WriteString(writer, "Type", isHeader: true);
-                WriteString(writer, "Format", isHeader: true);
-                WriteString(writer, "Count", isHeader: true);
-                WriteString(writer, "URLs", isHeader: true);
-                WriteString(writer, "URLs without", isHeader: true);
-                WriteString(writer, "Errors", isHeader: true);
+                WriteStringHeader(writer, "Type");
+                WriteStringHeader(writer, "Format");
+                WriteStringHeader(writer, "Count");
+                WriteStringHeader(writer, "URLs");
+                WriteStringHeader(writer, "URLs without");
+                WriteStringHeader(writer, "Errors");
                 StartNewRow(writer);
                 foreach (var type in schemaTypes)
                 {
                     WriteString(writer, type.SchemaType);
-                    if (type.Format == VocabularyFormat.jsonLD)
+                    if (type.Format == VocabularyFormat.JsonLD)
                         WriteString(writer, "JSON-LD");
                     else
                         WriteString(writer, "Microdata");

@@ -129,7 +129,7 @@ public sealed class StructuredDataExplorerExport<T> : CsvExportBase
                 var isAutoEntityId = false;
                 // AutoEntityId is only consulted in the Overview view; when it is "Yes", the
                 // EntityId column shows "Not Found" instead of the generated id.
-                if (_structuredDataQuerySettings.ExplorerType == StructuredDataExplorerTypeEnum.Overview
+                if (_structuredDataQuerySettings.ExplorerType == StructuredDataExplorerType.Object
                     && values.TryGetValue("AutoEntityId", out var autoEntityId))
                 {
                     isAutoEntityId = autoEntityId.ToString().Equals("Yes", StringComparison.Ordinal);
@@ -328,7 +328,7 @@ public sealed class StructuredDataExplorerExport<T> : CsvExportBase
                               }
 
                               var isAutoEntityId = false;
-                              if (_structuredDataQuerySettings.ExplorerType == StructuredDataExplorerTypeEnum.Overview
+                              if (_structuredDataQuerySettings.ExplorerType == StructuredDataExplorerType.Object
                                       && values.TryGetValue("AutoEntityId", out var autoEntityId))
                               {
                                   isAutoEntityId = autoEntityId.ToString().Equals("Yes", StringComparison.Ordinal);

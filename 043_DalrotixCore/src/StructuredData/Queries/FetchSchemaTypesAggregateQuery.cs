@@ -147,10 +147,9 @@ namespace Dalrotix.Core.StructuredData.Queries
                         {
                             aggregateError.ValidProperty = true;
 
-                            if (error.Error == ErrorType.SchemaPropertyExpectedTypeOf
-                                || error.Error == ErrorType.SchemaPropertyMultipleExpectedTypeOf
-                                || error.Error == ErrorType.SchemaPropertyExpectedTypeInvalid
-                                || error.Error == ErrorType.SchemaPropertyMultipleExpectedTypeInvalid)
+                            if (error.Error == ErrorType.InvalidRangeInclude
+                                || error.Error == ErrorType.InvalidDataType
+                                || error.Error == ErrorType.IncorrectEnumeration)
                             {
                                 // Range types are turned from URIs into bare type names by taking
                                 // the path without its leading slash.
@@ -172,11 +171,11 @@ namespace Dalrotix.Core.StructuredData.Queries
 
                                 aggregateError.RangeIncludes = includes;
                             }
-                            else if (error.Error == ErrorType.SchemaPropertyIncludedInType)
+                            else if (error.Error == ErrorType.InvalidDomainInclude)
                             {
                                 aggregateError.DomainIncludes = schemaProperty.DomainIncludes.Select(d => d.LocalPath.TrimStart('/')).ToList();
                             }
-                            else if (error.Error == ErrorType.SchemaPropertyHasNewerThanType)
+                            else if (error.Error == ErrorType.SupercededProperty)
                             {
                                 aggregateError.SupercededBy = schemaProperty.SupercededBy.LocalPath.TrimStart('/');
                             }
@@ -211,5 +210,30 @@ namespace Dalrotix.Core.StructuredData.Queries
             return schemaTypes;
         }
 
+        private sealed class StructuredDataErrorDtoWithKey
+        {
+            public string SchemaType { get; set; }
+
+            public VocabularyFormat Format { get; set; }
+
+            public ErrorType Error { get; set; }
+
+            public int Count { get; set; }
+
+            public int Urls { get; set; }
+        }
+
+        private sealed class StructuredDataErrorFieldWithKey
+        {
+            public string SchemaType { get; set; }
+
+            public VocabularyFormat Format { get; set; }
+
+            public int ErrorCode { get; set; }
+
+            public string Name { get; set; }
+
+            public long Count { get; set; }
+        }
     }
 }

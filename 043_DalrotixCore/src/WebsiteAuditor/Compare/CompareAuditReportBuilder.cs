@@ -7,6 +7,7 @@ using Dalrotix.Core.Hints;
 using Dalrotix.Core.Logging;
 using Dalrotix.Core.WebsiteAuditor.Crawl;
 using Dalrotix.Core.WebsiteAuditor.UI;
+using Dalrotix.WebsiteAuditor.Abstractions.Archiving;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using static System.FormattableString;
 using static Dalrotix.Core.WebsiteAuditor.Crawl.CrawlCompareReport;
@@ -36,10 +37,10 @@ namespace Dalrotix.Core.WebsiteAuditor.Compare
             // Load crawl objects so we know which archive state each crawl is in
             var websiteAuditCrawlOne = result.FirstWebsiteAuditCrawl;
             var websiteAuditCrawlTwo = result.SecondWebsiteAuditCrawl;
-            // Any state beyond ReadyAttached counts as archived. The column header is marked
+            // Any state beyond BackedUp counts as archived. The column header is marked
             // "(Archived)" and that crawl's View links are disabled.
-            bool textExportOne = websiteAuditCrawlOne.ArchiveState > ArchiveState.ReadyAttached;
-            bool textExportTwo = websiteAuditCrawlTwo.ArchiveState > ArchiveState.ReadyAttached;
+            bool textExportOne = websiteAuditCrawlOne.ArchiveState > AwsArchiveState.BackedUp;
+            bool textExportTwo = websiteAuditCrawlTwo.ArchiveState > AwsArchiveState.BackedUp;
 
             var html = new StringBuilder();
 
@@ -109,7 +110,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Compare
             string title = string.Empty;
             // The tooltip is only set outside the free anonymous mode. The modifier key it
             // mentions depends on the operating system.
-            if (StaticServiceProvider.Common.SettingsHelper.Settings.Mode != License.Abstractions.Mode.Free_Anonymous)
+            if (StaticServiceProvider.Common.SettingsHelper.Settings.Mode != License.Abstractions.Mode.Web)
             {
                 title = "Hold CTRL and click to open in this window";
                 if (OperatingSystem.IsMacOS())
@@ -118,8 +119,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Compare
                 }
             }
 
-            bool textExportOne = websiteAuditCrawlOne.ArchiveState > ArchiveState.ReadyAttached;
-            bool textExportTwo = websiteAuditCrawlTwo.ArchiveState > ArchiveState.ReadyAttached;
+            bool textExportOne = websiteAuditCrawlOne.ArchiveState > AwsArchiveState.BackedUp;
+            bool textExportTwo = websiteAuditCrawlTwo.ArchiveState > AwsArchiveState.BackedUp;
 
             foreach (var hint in hints.OrderByDescending(h => h.PercentageChange))
             {

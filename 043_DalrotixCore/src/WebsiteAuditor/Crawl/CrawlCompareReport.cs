@@ -129,7 +129,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Crawl
             // only in the second crawl are not listed.
             var hintsClient = new HintsClient(websiteAuditCrawlOne, LicenseType.Enterprise);
             var databaseSession = ProcessDatabaseSession.CreateOrGet(websiteAuditCrawlOne, _logger);
-            HintsClient.LoadCache(websiteAuditCrawlOne, databaseSession, LicenseType.Professional);
+            HintsClient.LoadCache(websiteAuditCrawlOne, databaseSession, LicenseType.Pro);
 
             var hints = hintsClient.FetchHintsAndInsights();
 

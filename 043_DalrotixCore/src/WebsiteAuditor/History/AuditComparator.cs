@@ -36,7 +36,7 @@ namespace Dalrotix.Core.WebsiteAuditor.History {
             // Opens the earlier crawl's own process database, so URL hashes from the current crawl
             // are looked up there.
             var previousDatabaseSession =
-                new ProcessDatabaseSession(websiteAuditCrawlToCompareTo, new ToolType[1]);
+                new ProcessDatabaseSession(websiteAuditCrawlToCompareTo, Serilog.Log.Logger);
             while (true) {
                 var urls =  currentDatabaseSession
                     .Query(new FetchUrlsToCompareQuery(1,1));

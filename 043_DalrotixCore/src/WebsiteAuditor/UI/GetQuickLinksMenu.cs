@@ -29,7 +29,7 @@ public sealed class GetQuickLinksMenu
     /// </summary>
     public string Build(IProcessDatabaseSession processDatabaseSession)
     {
-        var hintsClient = new HintsClient(_websiteAuditCrawl, LicenseType.LocalAudit);
+        var hintsClient = new HintsClient(_websiteAuditCrawl, LicenseType.Desktop);
 
         var hints = hintsClient.FetchAllHints(processDatabaseSession);
 

@@ -1,0 +1,14 @@
+namespace Dalrotix.Core.IO;
+
+/// <summary>
+/// The directories a file may be downloaded from: the data directory (each audit's exports) and the
+/// temp directory (exports built on request).
+/// </summary>
+public static class DownloadRoots
+{
+    public static IEnumerable<string> For(IDataDirectories dataDirectories)
+    {
+        return new[] { dataDirectories.DataDirectory, dataDirectories.TempDirectory }
+            .Where(root => !string.IsNullOrWhiteSpace(root));
+    }
+}
