@@ -127,7 +127,7 @@ public sealed class StructuredDataExplorerExport<T> : CsvExportBase
                 }
 
                 var isAutoEntityId = false;
-                // AutoEntityId is only consulted in the Overview view; when it is "Yes", the
+                // AutoEntityId is only consulted in the Object view; when it is "Yes", the
                 // EntityId column shows "Not Found" instead of the generated id.
                 if (_structuredDataQuerySettings.ExplorerType == StructuredDataExplorerType.Object
                     && values.TryGetValue("AutoEntityId", out var autoEntityId))
