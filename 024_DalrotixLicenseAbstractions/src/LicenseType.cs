@@ -40,5 +40,9 @@ public enum LicenseType
     Enterprise = 33,
     Unknown = 34,
     Network3 = 35,
+    Team = 36,
+    Professional = 37,
+    LocalAudit = 38,
+    InternalUsage = 39,
     Ninja = 9345866,
 }

@@ -40,5 +40,7 @@ namespace Dalrotix.License.Abstractions;
     Perpetual = 14,
     Use = 15,
     Active = 16,
-    Cached = 17
+    Cached = 17,
+    ExternalUser = 18,
+    Unknown = 19
 }
