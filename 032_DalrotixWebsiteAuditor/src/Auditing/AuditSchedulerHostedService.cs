@@ -244,7 +244,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
         }
 
         // Both the audit and the crawl are marked Starting before the processor exists. If the
-        // start then fails, the catch blocks move both to FatalError, so neither is left in
+        // start then fails, the catch blocks move both to Errored, so neither is left in
         // Starting.
         var websiteAudit = _mainDatabaseSession!.Query(new GetWebsiteAuditQuery(websiteAuditCrawl.WebsiteAuditId));
         websiteAudit.LatestStatus = WebsiteAuditorStatus.Starting;
@@ -299,7 +299,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
 
                     // Removes and disposes any processor already registered under this id before
                     // Add. Dictionary.Add throws on a duplicate key, which would land in the catch
-                    // below and mark a running audit as FatalError.
+                    // below and mark a running audit as Errored.
                     DisposeAndRemoveRunningAudit(websiteAuditCrawl.Id);
                     _runningAudits.Add(websiteAuditCrawl.Id, auditProcessor);
                     _isStarting = false;
@@ -308,7 +308,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                 {
                     auditLogger.Error(e, "Error starting audit.");
 
-                    websiteAuditCrawl.Status = WebsiteAuditorStatus.FatalError;
+                    websiteAuditCrawl.Status = WebsiteAuditorStatus.Errored;
                     websiteAuditCrawl.SavedStatusAt = DateTime.Now;
                     websiteAuditCrawl.Error = "Error starting audit. Please contact support.";
                     websiteAuditCrawl.Serialize();
@@ -316,7 +316,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                     _mainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(websiteAuditCrawl, false, false));
                     if (websiteAudit is not null)
                     {
-                        websiteAudit.LatestStatus = WebsiteAuditorStatus.FatalError;
+                        websiteAudit.LatestStatus = WebsiteAuditorStatus.Errored;
                         _mainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCommand(websiteAudit));
                     }
                 }
@@ -329,14 +329,14 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
         catch (Exception e)
         {
             _isStarting = false;
-            websiteAuditCrawl.Status = WebsiteAuditorStatus.FatalError;
+            websiteAuditCrawl.Status = WebsiteAuditorStatus.Errored;
             websiteAuditCrawl.SavedStatusAt = DateTime.Now;
             websiteAuditCrawl.Error = "Error starting audit. Please contact support.";
             websiteAuditCrawl.Serialize();
 
             _mainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCrawlCommand(websiteAuditCrawl, false, false));
 
-            websiteAudit.LatestStatus = WebsiteAuditorStatus.FatalError;
+            websiteAudit.LatestStatus = WebsiteAuditorStatus.Errored;
             _mainDatabaseSession.ExecuteCommand(new UpdateWebsiteAuditCommand(websiteAudit));
 
             _logger
@@ -887,7 +887,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                 if (websiteAuditCrawl is not null)
                 {
                     _logger.Error(aggregateException, "Error starting audit {WebsiteAuditCrawlId}", websiteAuditCrawl.Id);
-                    websiteAuditCrawl.Status = WebsiteAuditorStatus.FatalError;
+                    websiteAuditCrawl.Status = WebsiteAuditorStatus.Errored;
                     websiteAuditCrawl.SavedStatusAt = DateTime.Now;
                     websiteAuditCrawl.Error = "Error starting audit. Please contact support.";
                     websiteAuditCrawl.Serialize();
@@ -907,7 +907,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                 if (websiteAuditCrawl is not null)
                 {
                     _logger.Error(e, "Error starting audit {WebsiteAuditCrawlId}", websiteAuditCrawl.Id);
-                    websiteAuditCrawl.Status = WebsiteAuditorStatus.FatalError;
+                    websiteAuditCrawl.Status = WebsiteAuditorStatus.Errored;
                     websiteAuditCrawl.SavedStatusAt = DateTime.Now;
                     websiteAuditCrawl.Error = "Error starting audit. Please contact support.";
                     websiteAuditCrawl.Serialize();
@@ -1085,28 +1085,23 @@ WHERE Id = @Id";
         {
             foreach (var websiteAuditCrawl in _mainDatabaseSession!.Query(new ResyncAuditStatusesFetchAuditsToUpdateStatusQuery()))
             {
-                // Transitional statuses are closed out: Initializing becomes FatalError, Pausing
-                // becomes Paused, Stopping becomes Stopped, and Finalising becomes
-                // FinaliseTimedOut. Any other status returned is rewritten unchanged, though its
-                // statistics JSON is still re-synced.
+                // Transitional statuses are closed out: Initializing becomes Errored, PauseRequested
+                // becomes Paused and StopRequested becomes Stopped. Any other status returned is
+                // rewritten unchanged, though its statistics JSON is still re-synced.
                 switch (websiteAuditCrawl.Status)
                 {
                     case WebsiteAuditorStatus.Initializing:
-                        websiteAuditCrawl.Status = WebsiteAuditorStatus.FatalError;
+                        websiteAuditCrawl.Status = WebsiteAuditorStatus.Errored;
                         websiteAuditCrawl.SavedStatusAt = DateTime.Now;
                         LogResyncTransition(_logger, WebsiteAuditorStatus.Initializing, websiteAuditCrawl.Id);
                         break;
-                    case WebsiteAuditorStatus.Pausing:
+                    case WebsiteAuditorStatus.PauseRequested:
                         websiteAuditCrawl.SavedStatusAt = DateTime.Now;
                         websiteAuditCrawl.Status = WebsiteAuditorStatus.Paused;
                         break;
-                    case WebsiteAuditorStatus.Stopping:
+                    case WebsiteAuditorStatus.StopRequested:
                         websiteAuditCrawl.SavedStatusAt = DateTime.Now;
                         websiteAuditCrawl.Status = WebsiteAuditorStatus.Stopped;
-                        break;
-                    case WebsiteAuditorStatus.Finalising:
-                        websiteAuditCrawl.SavedStatusAt = DateTime.Now;
-                        websiteAuditCrawl.Status = WebsiteAuditorStatus.FinaliseTimedOut;
                         break;
                 }
 
@@ -1260,11 +1255,9 @@ WHERE Id = @Id";
         {
             switch (auditProcessor?.Status)
             {
-                case WebsiteAuditorStatus.Complete:
+                case WebsiteAuditorStatus.Finished:
                 case WebsiteAuditorStatus.Stopped:
-                case WebsiteAuditorStatus.Error:
                 case WebsiteAuditorStatus.Interrupted:
-                case WebsiteAuditorStatus.FatalError:
                 case WebsiteAuditorStatus.Errored:
                     continue;
             }
@@ -1517,12 +1510,12 @@ WHERE Id = @Id";
                             RemoveZombieAudit(websiteAuditCrawlId);
                             break;
                         case WebsiteAuditorStatus.Initializing:
-                        case WebsiteAuditorStatus.New:
+                        case WebsiteAuditorStatus.Creating:
                         case WebsiteAuditorStatus.Queued:
                         case WebsiteAuditorStatus.Scheduled:
                         case WebsiteAuditorStatus.Starting:
                         case WebsiteAuditorStatus.Resuming:
-                        case WebsiteAuditorStatus.Restarting:
+                        case WebsiteAuditorStatus.ResumeRequested:
                             {
                                 // Statuses before or around a start get the long 43200 s limit,
                                 // since resuming a large crawl can take hours before it reports
@@ -1542,7 +1535,7 @@ WHERE Id = @Id";
                                 }
                             }
                             break;
-                        case WebsiteAuditorStatus.Stopping:
+                        case WebsiteAuditorStatus.StopRequested:
                             {
                                 disposed = DisposeZombieAuditIfStuckForMoreThanAllowedTime(dbWebsiteAuditCrawl, MaximumTimeAnAuditCanBeStuckForSeconds);
                                 if (disposed)
@@ -1559,7 +1552,7 @@ WHERE Id = @Id";
                                 }
                             }
                             break;
-                        case WebsiteAuditorStatus.Pausing:
+                        case WebsiteAuditorStatus.PauseRequested:
                             {
                                 disposed = DisposeZombieAuditIfStuckForMoreThanAllowedTime(dbWebsiteAuditCrawl, MaximumTimeAnAuditCanBeStuckForSeconds);
                                 if (disposed)
@@ -1593,13 +1586,8 @@ WHERE Id = @Id";
                             }
                             break;
                         case WebsiteAuditorStatus.Paused:
-                        case WebsiteAuditorStatus.Complete:
-                        case WebsiteAuditorStatus.Finalising:
+                        case WebsiteAuditorStatus.Finished:
                         case WebsiteAuditorStatus.Stopped:
-                        case WebsiteAuditorStatus.Error:
-                        case WebsiteAuditorStatus.FatalError:
-                        case WebsiteAuditorStatus.FinaliseTimedOut:
-                        case WebsiteAuditorStatus.Generating:
                         case WebsiteAuditorStatus.Errored:
                             {
                                 // The database already holds a paused or finished state, so the

@@ -235,7 +235,7 @@ public sealed class RecurrentAuditCreationHostedService : BackgroundService
 
                         // A non-after-project schedule already created today, or on its scheduled
                         // date, is only moved to its next run instead of creating a second audit.
-                        if (scheduledAudit.ScheduledInterval != RecurrentAuditInterval.AfterProject
+                        if (scheduledAudit.ScheduledInterval != RecurrentAuditInterval.Once
                             &&
                             scheduledAudit is
                             { ScheduledLastCreated: not null, ScheduledDateTime: not null }
@@ -255,8 +255,8 @@ public sealed class RecurrentAuditCreationHostedService : BackgroundService
                         
                         var scheduledAuditDateTime = scheduledAudit.ScheduledDateTime.Value;
                         var runOnlyForExistingProject = true;
-                        var isAfterProject = scheduledAudit.ScheduledInterval == RecurrentAuditInterval.AfterProject;
-                        if (scheduledAudit.ScheduledInterval != RecurrentAuditInterval.AfterProject
+                        var isAfterProject = scheduledAudit.ScheduledInterval == RecurrentAuditInterval.Once;
+                        if (scheduledAudit.ScheduledInterval != RecurrentAuditInterval.Once
                             && scheduledAudit.LatestWebsiteAuditCrawlId > 0)
                         {
                             var lastCrawl = _databaseSession.Query(
@@ -281,7 +281,7 @@ public sealed class RecurrentAuditCreationHostedService : BackgroundService
                         // After-project audits always run; others need settings to allow them and
                         // either missed runs to be permitted, cloud mode, or the scheduled date to
                         // be today.
-                        if (scheduledAudit.ScheduledInterval == RecurrentAuditInterval.AfterProject
+                        if (scheduledAudit.ScheduledInterval == RecurrentAuditInterval.Once
                             || runOnlyForExistingProject && !settings.DisableScheduledAudits
                             && (settings.RunMissedScheduledAudits || dalrotixConfig.IsCloud
                                 || scheduledAuditDateTime.Date == DateTime.Today))
@@ -318,7 +318,7 @@ public sealed class RecurrentAuditCreationHostedService : BackgroundService
 
                             // An after-project audit runs once: its schedule is cleared and it is
                             // flagged to start now.
-                            if (scheduledAudit.ScheduledInterval == RecurrentAuditInterval.AfterProject)
+                            if (scheduledAudit.ScheduledInterval == RecurrentAuditInterval.Once)
                             {
                                 scheduledAudit.ScheduledStartNow = true;
                                 scheduledAudit.Scheduled = false;
@@ -331,7 +331,7 @@ public sealed class RecurrentAuditCreationHostedService : BackgroundService
                                 scheduledAudit.ScheduledLastCreated = DateTime.Today;
                             }
 
-                            scheduledAudit.ScheduledStatus = RecurrentAuditStatus.Idle;
+                            scheduledAudit.ScheduledStatus = RecurrentAuditStatus.Scheduled;
                         }
                         else
                         {
@@ -339,8 +339,8 @@ public sealed class RecurrentAuditCreationHostedService : BackgroundService
                             // turned off.
                             scheduledAudit.ScheduledStatus =
                                 settings.RunMissedScheduledAudits || dalrotixConfig.IsCloud
-                                    ? RecurrentAuditStatus.Idle
-                                    : RecurrentAuditStatus.Off;
+                                    ? RecurrentAuditStatus.Scheduled
+                                    : RecurrentAuditStatus.Missed;
                         }
 
                         if (scheduledAudit.Scheduled)
