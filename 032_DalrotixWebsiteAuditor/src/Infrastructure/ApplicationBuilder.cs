@@ -1652,7 +1652,7 @@ public sealed class ApplicationBuilder
             options = new WebApplicationOptions
             {
                 Args = null,
-                ApplicationName = _dalrotixConfig.IsDesktop ? _options.ApplicationAssembly.FullName : null,
+                ApplicationName = _dalrotixConfig.IsDesktop ? _options.ApplicationAssembly.GetName().Name : null,
                 WebRootPath = "wwwroot",
                 ContentRootPath = AppDomain.CurrentDomain.BaseDirectory,
                 EnvironmentName = environmentName
