@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Dalrotix.Tests.Host;
 
+[Collection(Dalrotix.Tests.Start.SingleInstanceCollection.Name)]
 public class SingleInstanceGuardTests
 {
     private const string SocketPath = "/tmp/dalrotix.desktop.single.sock";
