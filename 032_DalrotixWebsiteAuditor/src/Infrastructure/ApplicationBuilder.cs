@@ -1078,6 +1078,8 @@ public sealed class ApplicationBuilder
         AddHostedService<AuditSchedulerHostedService>();
         AddHostedService<RecurrentAuditCreationHostedService>();
         AddHostedService<UrlListExtractorBackgroundService>();
+        AddHostedService<ApplicationStartMaintenanceHostedService>();
+        AddHostedService<ExportDeletionHostedService>();
 
         _services.AddAuditDeletion();
 
