@@ -1078,6 +1078,8 @@ public sealed class ApplicationBuilder
         AddHostedService<AuditSchedulerHostedService>();
         AddHostedService<RecurrentAuditCreationHostedService>();
         AddHostedService<UrlListExtractorBackgroundService>();
+        AddHostedService<ApplicationStartMaintenanceHostedService>();
+        AddHostedService<ExportDeletionHostedService>();
 
         _services.AddAuditDeletion();
 
@@ -1652,7 +1654,7 @@ public sealed class ApplicationBuilder
             options = new WebApplicationOptions
             {
                 Args = null,
-                ApplicationName = _dalrotixConfig.IsDesktop ? _options.ApplicationAssembly.FullName : null,
+                ApplicationName = _dalrotixConfig.IsDesktop ? _options.ApplicationAssembly.GetName().Name : null,
                 WebRootPath = "wwwroot",
                 ContentRootPath = AppDomain.CurrentDomain.BaseDirectory,
                 EnvironmentName = environmentName
