@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Dalrotix.Tests;
 
+[Collection(Start.SingleInstanceCollection.Name)]
 public class McpCliTests
 {
     // The bridge as an MCP client starts it: with nothing on the back end's port it must fail the

@@ -4,7 +4,7 @@ namespace Dalrotix.Tests.Start;
 
 /// <summary>
 /// Tests that take the machine-wide single-instance lock (/tmp/dalrotix.desktop.single.sock) or
-/// the desktop's fixed port 10401 run one after another.
+/// the desktop's fixed ports 10401/10443 run one after another.
 /// </summary>
 [CollectionDefinition(Name)]
 public sealed class SingleInstanceCollection

@@ -843,7 +843,7 @@ namespace Dalrotix.Core.Api.Internal
                     if (exportFilePath.IsNullOrEmpty() || !System.IO.File.Exists(exportFilePath))
                     {
                         // export file to gsheet
-                        _csvExporter = new StructuredDataOverviewExport(websiteAuditCrawl, ProcessDatabaseSession);
+                        _csvExporter = new SchemaOverviewExport(websiteAuditCrawl, ProcessDatabaseSession);
                         _csvExporter.Errored += t.ReportError;
                         _csvExporter.Update += (progress) => {
                             t.ReportProgress(progress / 2);
@@ -1868,7 +1868,7 @@ namespace Dalrotix.Core.Api.Internal
 
             _task = _exporterTaskManager.DoGoogleSheetsExport(t =>
             {
-                _csvExporter = new StructuredDataOverviewExport(websiteAuditCrawl, ProcessDatabaseSession);
+                _csvExporter = new SchemaOverviewExport(websiteAuditCrawl, ProcessDatabaseSession);
                 var filePath = CsvExportBase.GenerateReportExportFilePath(websiteAuditCrawl, "structured_data_overview");
 
                 var sheetName = websiteAuditCrawlRequest.SheetName;
