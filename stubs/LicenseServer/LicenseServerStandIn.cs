@@ -3,7 +3,10 @@
 // Dalrotix.Licensing.Desktop.Api.Client.DesktopApiClient call), which cannot be had here.
 // It listens on 127.0.0.1 only and never grants a licence: validity and activation answer false,
 // trial and audit-configuration requests are refused, report views need an upgrade, relay
-// credentials are denied. Sign-in answers as a sign-in stand-in does, with no licence attached.
+// credentials are denied. Sign-in succeeds for the one account the stand-in is started with
+// (email and password), with no licence attached; any other email or password is refused with
+// 401 and an ErrorResponse body ({"error": ...}), as the licensing client reads a refusal.
+// Feedback (api/Feedback/SubmitFeedback, which FeedbackController posts) is received: true.
 // Point the client's licensing base address (LicenseCheckerOptions.BaseUri, the DesktopApiClient
 // base URL) at BaseAddress.
 using System.Net;
@@ -32,19 +35,24 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
 
     public Uri BaseAddress { get; }
 
-    /// <summary>Starts the stand-in on 127.0.0.1; port 0 picks a free port.</summary>
-    public static async Task<LicenseServerStandIn> StartAsync(int port = 0, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Starts the stand-in on 127.0.0.1; port 0 picks a free port. Only the account given by
+    /// accountEmail and accountPassword can sign in; with none, every sign-in is refused.
+    /// </summary>
+    public static async Task<LicenseServerStandIn> StartAsync(
+        int port = 0, CancellationToken cancellationToken = default, string? accountEmail = null, string? accountPassword = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port));
         var app = builder.Build();
 
-        app.MapPost("/api/v1/license3/{action}", Answer);
+        app.MapPost("/api/v1/license3/{action}", (string action, HttpRequest request) => Answer(action, request, accountEmail, accountPassword));
         app.MapPost("/api/v1/license3/relay-installation-credential/{action}", () => Refuse(StatusCodes.Status403Forbidden));
         app.MapGet("/api/v1/license3/has-connection", () => Results.Json("ok"));
         app.MapPost("/api/v1/audit/send-audit-finished-alert", () => Results.Json(true));
         app.MapPost("/api/v1/updates/is-update-available", () => Results.Json(new { updateAvailable = false }));
+        app.MapPost("/api/Feedback/SubmitFeedback", () => Results.Json(true));
         app.MapPost("/api/v1/features/resolve", () => Results.Json(new { flags = new Dictionary<string, bool>(), resolvedAt = DateTimeOffset.UtcNow }));
 
         await app.StartAsync(cancellationToken).ConfigureAwait(false);
@@ -52,17 +60,21 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
         return new LicenseServerStandIn(app, new Uri(address.TrimEnd('/') + "/"));
     }
 
-    private static async Task<IResult> Answer(string action, HttpRequest request)
+    private static async Task<IResult> Answer(string action, HttpRequest request, string? accountEmail, string? accountPassword)
     {
         switch (action)
         {
             case "account-login":
-                // Sign-in succeeds for any account, but carries no licence.
+                // Sign-in succeeds for the one account only, and carries no licence.
                 using (var body = await JsonDocument.ParseAsync(request.Body).ConfigureAwait(false))
                 {
-                    var email = body.RootElement.TryGetProperty("email", out var e) || body.RootElement.TryGetProperty("Email", out e)
-                        ? e.GetString()
-                        : null;
+                    var email = Property(body.RootElement, "email");
+                    if (accountEmail is null || !string.Equals(email, accountEmail, StringComparison.OrdinalIgnoreCase)
+                        || Property(body.RootElement, "password") != accountPassword)
+                    {
+                        return Refuse(StatusCodes.Status401Unauthorized, "Incorrect email or password.");
+                    }
+
                     return Results.Json(new { userId = 1, email, activated = false, type = "None", licenseExpired = false });
                 }
             case "is-subscription-license-valid":
@@ -86,7 +98,12 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
         }
     }
 
-    private static IResult Refuse(int statusCode) => Results.Json(new { error = Refusal }, statusCode: statusCode);
+    private static IResult Refuse(int statusCode, string error = Refusal) => Results.Json(new { error }, statusCode: statusCode);
+
+    private static string? Property(JsonElement body, string camelCaseName) =>
+        body.TryGetProperty(camelCaseName, out var value) || body.TryGetProperty(char.ToUpperInvariant(camelCaseName[0]) + camelCaseName[1..], out value)
+            ? value.GetString()
+            : null;
 
     public async ValueTask DisposeAsync()
     {

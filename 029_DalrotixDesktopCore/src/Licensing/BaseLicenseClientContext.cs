@@ -106,6 +106,8 @@ namespace Dalrotix.Desktop.Core.Licensing
             // This also replaces SubscriptionLicense and resets UserMachineStatus to None.
             UserMachineLicenseData = CreateDefaultUserMachineLicenseDataAndSubscriptionLicense();
             SubscriptionLicense = UserMachineLicenseData.License;
+            // The default stands for no licence, so it is not an activated one.
+            SubscriptionLicense.Activated = false;
         }
 
         /// <summary>

@@ -17,6 +17,11 @@ public sealed class DesktopHost : IAsyncDisposable
 {
     public const string BaseAddress = "http://127.0.0.1:10401/";
 
+    /// <summary>The one account the licensing stand-in lets sign in.</summary>
+    public const string Email = "user@example.test";
+
+    public const string Password = "secret";
+
     private readonly LicenseServerStandIn _licensing;
 
     private DesktopHost(LicenseServerStandIn licensing, Process process, DirectoryInfo dataHome)
@@ -35,7 +40,7 @@ public sealed class DesktopHost : IAsyncDisposable
 
     public static async Task<DesktopHost> StartAsync(bool skipSingleInstance = true, IDictionary<string, string?>? environment = null)
     {
-        var licensing = await LicenseServerStandIn.StartAsync();
+        var licensing = await LicenseServerStandIn.StartAsync(accountEmail: Email, accountPassword: Password);
         var dataHome = Directory.CreateTempSubdirectory("dalrotix-host-");
         var process = StartProgram(licensing.BaseAddress, dataHome, skipSingleInstance, environment);
         var host = new DesktopHost(licensing, process, dataHome);
@@ -48,7 +53,7 @@ public sealed class DesktopHost : IAsyncDisposable
         StartProgram(_licensing.BaseAddress, Directory.CreateTempSubdirectory("dalrotix-host-"), skipSingleInstance, null);
 
     /// <summary>Signs in through /Account/DesktopLogin and sends the JWT it returns on every later request.</summary>
-    public async Task<HttpResponseMessage> SignInAsync(string email = "user@example.test", string password = "secret")
+    public async Task<HttpResponseMessage> SignInAsync(string email = Email, string password = Password)
     {
         var response = await Http.PostAsJsonAsync("Account/DesktopLogin", new { email, password });
         if (response.IsSuccessStatusCode)

@@ -40,7 +40,7 @@ namespace Dalrotix.Core.Api.Internal
         }
 
         [HttpGet]
-        public IActionResult CurrentSubscriptionLicense() => Json(LicenseClient.GetSubscriptionLicense());
+        public IActionResult CurrentSubscriptionLicense() => Json(LicenseClientContext.GetSubscriptionLicense());
 
         /// <summary>
         /// Signs in through the licence client with this machine's id and name, keeps the account in
