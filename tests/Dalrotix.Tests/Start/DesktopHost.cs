@@ -33,11 +33,11 @@ public sealed class DesktopHost : IAsyncDisposable
 
     public HttpClient Http { get; } = new() { BaseAddress = new Uri(BaseAddress), Timeout = TimeSpan.FromSeconds(30) };
 
-    public static async Task<DesktopHost> StartAsync(bool skipSingleInstance = true, IDictionary<string, string?>? environment = null)
+    public static async Task<DesktopHost> StartAsync(bool skipSingleInstance = true, IDictionary<string, string?>? environment = null, Action<string>? output = null)
     {
         var licensing = await LicenseServerStandIn.StartAsync();
         var dataHome = Directory.CreateTempSubdirectory("dalrotix-host-");
-        var process = StartProgram(licensing.BaseAddress, dataHome, skipSingleInstance, environment);
+        var process = StartProgram(licensing.BaseAddress, dataHome, skipSingleInstance, environment, output);
         var host = new DesktopHost(licensing, process, dataHome);
         Assert.Equal("\"ready\"", await host.WaitForCheckAsync());
         return host;
@@ -45,7 +45,7 @@ public sealed class DesktopHost : IAsyncDisposable
 
     /// <summary>Starts one more copy of the program on the same stand-in (for the single-instance guard).</summary>
     public Process StartAnother(bool skipSingleInstance) =>
-        StartProgram(_licensing.BaseAddress, Directory.CreateTempSubdirectory("dalrotix-host-"), skipSingleInstance, null);
+        StartProgram(_licensing.BaseAddress, Directory.CreateTempSubdirectory("dalrotix-host-"), skipSingleInstance, null, null);
 
     /// <summary>Signs in through /Account/DesktopLogin and sends the JWT it returns on every later request.</summary>
     public async Task<HttpResponseMessage> SignInAsync(string email = "user@example.test", string password = "secret")
@@ -61,7 +61,7 @@ public sealed class DesktopHost : IAsyncDisposable
         return response;
     }
 
-    private static Process StartProgram(Uri licensingBaseAddress, DirectoryInfo dataHome, bool skipSingleInstance, IDictionary<string, string?>? environment)
+    private static Process StartProgram(Uri licensingBaseAddress, DirectoryInfo dataHome, bool skipSingleInstance, IDictionary<string, string?>? environment, Action<string>? output)
     {
         var dll = DesktopDll();
         var info = new ProcessStartInfo("dotnet", $"\"{dll}\"")
@@ -82,8 +82,9 @@ public sealed class DesktopHost : IAsyncDisposable
         }
 
         var process = Process.Start(info)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
+        // output, where given, receives the program's console lines (its log).
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) output?.Invoke(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) output?.Invoke(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         return process;

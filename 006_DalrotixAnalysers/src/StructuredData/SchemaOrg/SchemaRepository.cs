@@ -3,12 +3,13 @@ namespace Dalrotix.Analysers.StructuredData.SchemaOrg;
 public static class SchemaRepository
 {
     /// <summary>
-    /// Evaluated once at type initialisation, so it stays false if BuildSchema has not completed
-    /// before first use.
+    /// Set once by the type initialiser, which loads the schema vocabulary before the first lookup.
     /// </summary>
-    public static readonly bool HasSchema = InitSchemaObjects();
+    public static readonly bool HasSchema;
 
-    private static bool InitSchemaObjects() => SchemaJsonReader.Classes.Count > 0;
+    static SchemaRepository() => HasSchema = InitSchemaObjects();
+
+    private static bool InitSchemaObjects() => SchemaJsonReader.BuildSchema(Serilog.Log.Logger);
 
     public static SchemaClass? GetClass(string name)
     {
