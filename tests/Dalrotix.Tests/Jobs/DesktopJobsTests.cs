@@ -123,8 +123,8 @@ public sealed class DesktopJobsTests(DesktopJobsFixture fixture) : IClassFixture
     {
         Assert.Contains((await GetAsync("SpellChecker/GetDictionaryLangages")).AsArray(), d => d!["code"]!.GetValue<string>() == "en");
 
-        Assert.True((await PostAsync("SpellChecker/AddWordToCustomDirectory", new { LanguageCode = "en", Word = "dalrotix" })).GetValue<bool>());
         Assert.True((await PostAsync("SpellChecker/UpdateCustomDirectory", new { Host = "acme.test", LanguageCode = "en", Words = "acmeword" })).GetValue<bool>());
+        Assert.True((await PostAsync("SpellChecker/AddWordToCustomDirectory", new { LanguageCode = "en", Word = "dalrotix" })).GetValue<bool>());
 
         var global = await GetAsync("SpellChecker/GetCustomDirectory?languageCode=en");
         var host = await GetAsync("SpellChecker/GetCustomDirectory?languageCode=en&host=acme.test");

@@ -6,7 +6,7 @@ using Dalrotix.Core.Data;
 namespace Dalrotix.Core.SpellCheck.Commands;
 
 /// <summary>
-/// Adds a word to the first dictionary for a language, creating the dictionary if none exists.
+/// Adds a word to the global dictionary of a language, creating the dictionary if none exists.
 /// </summary>
 public sealed class AddGlobalIgnoreWordCommand : DatabaseCommandBase
 {
@@ -21,10 +21,9 @@ public sealed class AddGlobalIgnoreWordCommand : DatabaseCommandBase
 
     public override void Execute(IDbConnection connection, IDbTransaction transaction)
     {
-        // Host is not filtered, so the first row for the language may be a host dictionary rather
-        // than the global one.
+        // The global dictionary is the language's row without a host.
         var customDictionary = connection
-                               .Query<CustomDictionary>("SELECT * FROM CustomDictionary WHERE LanguageCode = @LanguageCode LIMIT 1", new {LanguageCode = _languageCode}, transaction)
+                               .Query<CustomDictionary>("SELECT * FROM CustomDictionary WHERE Host IS NULL AND LanguageCode = @LanguageCode LIMIT 1", new {LanguageCode = _languageCode}, transaction)
                                .FirstOrDefault();
 
         if (customDictionary != null)
