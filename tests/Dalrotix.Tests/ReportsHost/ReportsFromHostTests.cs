@@ -1,0 +1,91 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using ClosedXML.Excel;
+using Dalrotix.Tests.Start;
+using Microsoft.AspNetCore.SignalR.Client;
+using Xunit;
+
+namespace Dalrotix.Tests.ReportsHost;
+
+/// <summary>
+/// Reports, explorer, compare and exports answered by the running program from the two crawls of
+/// <see cref="TwoCrawlsHost"/>; every number is the one the crawl databases hold.
+/// </summary>
+[Collection(SingleInstanceCollection.Name)]
+public sealed class ReportsFromHostTests(TwoCrawlsHost crawls) : IClassFixture<TwoCrawlsHost>
+{
+    [Fact]
+    public async Task Report_counts_internal_urls_by_http_status_and_reads_the_root_url()
+    {
+        var statuses = await crawls.GetJsonAsync($"WebsiteAuditorReportInternal/FetchHttpStatusAggregate?websiteAuditCrawlId={crawls.FirstCrawlId}");
+        var counts = statuses.EnumerateArray().ToDictionary(e => e.GetProperty("name").GetString()!, e => e.GetProperty("count").GetInt32());
+        Assert.Equal(new Dictionary<string, int> { ["200"] = 2, ["301"] = 1, ["404"] = 1 }, counts);
+
+        var root = await crawls.GetJsonAsync($"WebsiteAuditorReport/GetRootURL?websiteAuditCrawlId={crawls.SecondCrawlId}");
+        Assert.Equal(TwoCrawlsHost.Site, root.GetProperty("url").GetString());
+        Assert.Equal("Home", root.GetProperty("title").GetString());
+
+        // An unknown crawl is not found.
+        Assert.Equal(HttpStatusCode.NotFound, (await crawls.Host.Http.GetAsync("WebsiteAuditorReport/GetRootURL?websiteAuditCrawlId=999")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Explorer_counts_and_lists_the_internal_urls_of_each_crawl()
+    {
+        var first = await crawls.PostJsonAsync("WebsiteAuditorReportExplorer/QueryCount", new { websiteAuditCrawlId = crawls.FirstCrawlId, type = "Internal" });
+        var second = await crawls.PostJsonAsync("WebsiteAuditorReportExplorer/QueryCount", new { websiteAuditCrawlId = crawls.SecondCrawlId, type = "Internal" });
+        Assert.Equal(TwoCrawlsHost.FirstPages.Length, first.GetProperty("total").GetInt32());
+        Assert.Equal(TwoCrawlsHost.SecondPages.Length, second.GetProperty("total").GetInt32());
+
+        var page = await crawls.PostJsonAsync("WebsiteAuditorReportExplorer/Query", new { websiteAuditCrawlId = crawls.SecondCrawlId, type = "Internal", pageIndex = 1, pageSize = 50 });
+        var table = page.GetProperty("ids").GetString()!;
+        Assert.Contains(TwoCrawlsHost.Site + "new", table);
+        Assert.DoesNotContain(TwoCrawlsHost.Site + "missing", table);
+    }
+
+    [Fact]
+    public async Task Compare_lists_both_finished_crawls_of_the_project()
+    {
+        var crawlsForCompare = await crawls.GetJsonAsync($"WebsiteAuditor/GetWebsiteAuditCrawlsForCompare?websiteAuditId={crawls.ProjectId}");
+        Assert.Equal([crawls.FirstCrawlId, crawls.SecondCrawlId], crawlsForCompare.EnumerateArray().Select(c => c.GetProperty("id").GetInt64()).Order());
+
+        var html = await (await crawls.Host.Http.PostAsJsonAsync("WebsiteAuditor/CompareCrawls",
+            new { websiteAuditCrawlIdOne = crawls.FirstCrawlId, websiteAuditCrawlIdTwo = crawls.SecondCrawlId })).Content.ReadAsStringAsync();
+        Assert.Contains("Audit One", html);
+        Assert.Contains("Audit Two", html);
+    }
+
+    [Fact]
+    public async Task Xlsx_export_reports_its_file_on_the_hub_and_GetExport_serves_it()
+    {
+        var hub = new HubConnectionBuilder()
+            .WithUrl(DesktopHost.BaseAddress + "exporterTaskHub", o => o.Headers["Authorization"] = crawls.Host.Http.DefaultRequestHeaders.Authorization!.ToString())
+            .Build();
+        var completed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        hub.On<string, string>("taskExportCompleted", (_, path) => completed.TrySetResult(path));
+        hub.On<string, string>("errorChanged", (_, error) => completed.TrySetException(new Exception(error)));
+        await hub.StartAsync();
+        try
+        {
+            // The task waits five seconds before it runs, time for the client to track it.
+            var task = await crawls.GetJsonAsync($"WebsiteAuditorExports/AllInternalUrlsExport?websiteAuditCrawlId={crawls.FirstCrawlId}");
+            await hub.InvokeAsync("TrackTask", task.GetProperty("id").GetString());
+            var path = await completed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+
+            var file = await crawls.Host.Http.GetAsync("WebsiteAuditorExports/GetExport?path=" + Uri.EscapeDataString(path));
+            Assert.Equal(HttpStatusCode.OK, file.StatusCode);
+            using var workbook = new XLWorkbook(await file.Content.ReadAsStreamAsync());
+            var urls = workbook.Worksheets.SelectMany(s => s.CellsUsed()).Select(c => c.GetString()).Where(v => v.StartsWith(TwoCrawlsHost.Site, StringComparison.Ordinal)).ToHashSet();
+            Assert.Equal(TwoCrawlsHost.FirstPages.Select(p => TwoCrawlsHost.Site + p.Path).ToHashSet(), urls);
+        }
+        finally
+        {
+            await hub.DisposeAsync();
+        }
+
+        // A path outside the program's data folders is refused; cancelling with nothing running answers true.
+        Assert.Equal(HttpStatusCode.Forbidden, (await crawls.Host.Http.GetAsync("WebsiteAuditorExports/GetExport?path=" + Uri.EscapeDataString("/etc/passwd"))).StatusCode);
+        Assert.True((await crawls.GetJsonAsync("WebsiteAuditorExports/CancelExport")).GetBoolean());
+    }
+}
