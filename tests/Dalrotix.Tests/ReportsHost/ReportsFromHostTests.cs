@@ -1,7 +1,11 @@
+using System.Globalization;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Xml.Linq;
 using ClosedXML.Excel;
+using CsvHelper;
 using Dalrotix.Tests.Start;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
@@ -57,35 +61,73 @@ public sealed class ReportsFromHostTests(TwoCrawlsHost crawls) : IClassFixture<T
     }
 
     [Fact]
-    public async Task Xlsx_export_reports_its_file_on_the_hub_and_GetExport_serves_it()
+    public async Task Exports_report_their_files_on_the_hub_and_GetExport_serves_them()
     {
-        var hub = new HubConnectionBuilder()
-            .WithUrl(DesktopHost.BaseAddress + "exporterTaskHub", o => o.Headers["Authorization"] = crawls.Host.Http.DefaultRequestHeaders.Authorization!.ToString())
-            .Build();
-        var completed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        hub.On<string, string>("taskExportCompleted", (_, path) => completed.TrySetResult(path));
-        hub.On<string, string>("errorChanged", (_, error) => completed.TrySetException(new Exception(error)));
-        await hub.StartAsync();
-        try
+        var xlsx = await ExportAsync(() => crawls.GetJsonAsync($"WebsiteAuditorExports/AllInternalUrlsExport?websiteAuditCrawlId={crawls.FirstCrawlId}"));
+        using (var workbook = new XLWorkbook(new MemoryStream(xlsx)))
         {
-            // The task waits five seconds before it runs, time for the client to track it.
-            var task = await crawls.GetJsonAsync($"WebsiteAuditorExports/AllInternalUrlsExport?websiteAuditCrawlId={crawls.FirstCrawlId}");
-            await hub.InvokeAsync("TrackTask", task.GetProperty("id").GetString());
-            var path = await completed.Task.WaitAsync(TimeSpan.FromSeconds(60));
-
-            var file = await crawls.Host.Http.GetAsync("WebsiteAuditorExports/GetExport?path=" + Uri.EscapeDataString(path));
-            Assert.Equal(HttpStatusCode.OK, file.StatusCode);
-            using var workbook = new XLWorkbook(await file.Content.ReadAsStreamAsync());
-            var urls = workbook.Worksheets.SelectMany(s => s.CellsUsed()).Select(c => c.GetString()).Where(v => v.StartsWith(TwoCrawlsHost.Site, StringComparison.Ordinal)).ToHashSet();
-            Assert.Equal(TwoCrawlsHost.FirstPages.Select(p => TwoCrawlsHost.Site + p.Path).ToHashSet(), urls);
+            var urls = workbook.Worksheets.SelectMany(s => s.CellsUsed()).Select(c => c.GetString()).Where(IsSiteUrl).ToHashSet();
+            Assert.Equal(Urls(TwoCrawlsHost.FirstPages), urls);
         }
-        finally
+
+        var csv = await ExportAsync(() => crawls.GetJsonAsync($"WebsiteAuditorExports/UrlsExport?websiteAuditCrawlId={crawls.SecondCrawlId}&reportQueryType=Internal"));
+        using (var reader = new CsvReader(new StreamReader(new MemoryStream(csv)), CultureInfo.InvariantCulture))
         {
-            await hub.DisposeAsync();
+            reader.Read();
+            reader.ReadHeader();
+            var rows = new Dictionary<string, string>();
+            while (reader.Read())
+            {
+                rows.Add(reader.GetField("URL")!, reader.GetField("Title")!);
+            }
+
+            Assert.Equal(TwoCrawlsHost.SecondPages.ToDictionary(p => TwoCrawlsHost.Site + p.Path, p => p.Title!), rows);
+        }
+
+        // The XML sitemap of the first crawl holds its indexable HTML pages only (not the 404 or the 301).
+        var zip = await ExportAsync(() => crawls.PostJsonAsync("WebsiteAuditorExports/XmlSitemap", new { websiteAuditCrawlId = crawls.FirstCrawlId }));
+        using (var archive = new ZipArchive(new MemoryStream(zip)))
+        {
+            var locations = archive.Entries.SelectMany(e => XDocument.Load(e.Open()).Descendants().Where(x => x.Name.LocalName == "loc").Select(x => x.Value)).ToHashSet();
+            Assert.Equal(Urls(TwoCrawlsHost.FirstPages.Where(p => p.Status == 200).ToArray()), locations);
         }
 
         // A path outside the program's data folders is refused; cancelling with nothing running answers true.
         Assert.Equal(HttpStatusCode.Forbidden, (await crawls.Host.Http.GetAsync("WebsiteAuditorExports/GetExport?path=" + Uri.EscapeDataString("/etc/passwd"))).StatusCode);
         Assert.True((await crawls.GetJsonAsync("WebsiteAuditorExports/CancelExport")).GetBoolean());
+    }
+
+    private static bool IsSiteUrl(string value) => value.StartsWith(TwoCrawlsHost.Site, StringComparison.Ordinal);
+
+    private static HashSet<string> Urls((string Path, int Status, string? Title)[] pages) => pages.Select(p => TwoCrawlsHost.Site + p.Path).ToHashSet();
+
+    /// <summary>
+    /// Starts an export as the UI does: the action answers with its task, the client tracks the task
+    /// on /exporterTaskHub (the task waits five seconds for that), the hub reports the finished file,
+    /// and GetExport serves it.
+    /// </summary>
+    private async Task<byte[]> ExportAsync(Func<Task<JsonElement>> start)
+    {
+        var hub = new HubConnectionBuilder()
+            .WithUrl(DesktopHost.BaseAddress + "exporterTaskHub", o => o.Headers["Authorization"] = crawls.Host.Http.DefaultRequestHeaders.Authorization!.ToString())
+            .Build();
+        var completed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        hub.On<string, string>("taskCompleted", (_, path) => completed.TrySetResult(path));
+        hub.On<string, string>("errorChanged", (_, error) => completed.TrySetException(new InvalidOperationException(error)));
+        await hub.StartAsync();
+        try
+        {
+            var task = await start();
+            await hub.InvokeAsync("TrackTask", task.GetProperty("id").GetString());
+            var path = await completed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+
+            var file = await crawls.Host.Http.GetAsync("WebsiteAuditorExports/GetExport?path=" + Uri.EscapeDataString(path));
+            Assert.Equal(HttpStatusCode.OK, file.StatusCode);
+            return await file.Content.ReadAsByteArrayAsync();
+        }
+        finally
+        {
+            await hub.DisposeAsync();
+        }
     }
 }

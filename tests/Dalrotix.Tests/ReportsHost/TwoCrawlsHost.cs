@@ -1,9 +1,11 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dalrotix.Core;
+using Dalrotix.Core.Http;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Commands;
+using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.WebsiteAuditor.Urls.Commands;
@@ -83,6 +85,9 @@ public sealed class TwoCrawlsHost : IAsyncLifetime
             Protocol = "http",
             Depth = p.Path == "" ? 0 : 1,
             IsRoot = p.Path == "",
+            ContentType = ContentType.HTML,
+            CrawlSource = CrawlSource.Crawler,
+            IndexableStatus = p.Status switch { 200 => IndexableStatus.Indexable, 404 => IndexableStatus.NotFound, _ => IndexableStatus.Redirects },
             Links = p.Path == ""
                 ? pages.Where(o => o.Path != "").Select(o => new Link
                 {
