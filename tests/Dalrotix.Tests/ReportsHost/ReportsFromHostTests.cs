@@ -20,11 +20,15 @@ namespace Dalrotix.Tests.ReportsHost;
 public sealed class ReportsFromHostTests(TwoCrawlsHost crawls) : IClassFixture<TwoCrawlsHost>
 {
     [Fact]
-    public async Task Report_counts_internal_urls_by_http_status_and_reads_the_root_url()
+    public async Task Reports_count_internal_urls_by_status_and_links_and_read_the_root_url()
     {
         var statuses = await crawls.GetJsonAsync($"WebsiteAuditorReportInternal/FetchHttpStatusAggregate?websiteAuditCrawlId={crawls.FirstCrawlId}");
         var counts = statuses.EnumerateArray().ToDictionary(e => e.GetProperty("name").GetString()!, e => e.GetProperty("count").GetInt32());
         Assert.Equal(new Dictionary<string, int> { ["200"] = 2, ["301"] = 1, ["404"] = 1 }, counts);
+
+        // The home page links to every other page of its crawl, all followed.
+        var links = await crawls.GetJsonAsync($"WebsiteAuditorReportLinks/InternalFollowNofollowAggregate?websiteAuditCrawlId={crawls.SecondCrawlId}");
+        Assert.Equal(("Follow", TwoCrawlsHost.SecondPages.Length - 1), (links[0].GetProperty("name").GetString(), links[0].GetProperty("count").GetInt32()));
 
         var root = await crawls.GetJsonAsync($"WebsiteAuditorReport/GetRootURL?websiteAuditCrawlId={crawls.SecondCrawlId}");
         Assert.Equal(TwoCrawlsHost.Site, root.GetProperty("url").GetString());
