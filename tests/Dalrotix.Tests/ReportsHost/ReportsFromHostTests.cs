@@ -1,0 +1,137 @@
+using System.Globalization;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Xml.Linq;
+using ClosedXML.Excel;
+using CsvHelper;
+using Dalrotix.Tests.Start;
+using Microsoft.AspNetCore.SignalR.Client;
+using Xunit;
+
+namespace Dalrotix.Tests.ReportsHost;
+
+/// <summary>
+/// Reports, explorer, compare and exports answered by the running program from the two crawls of
+/// <see cref="TwoCrawlsHost"/>; every number is the one the crawl databases hold.
+/// </summary>
+[Collection(SingleInstanceCollection.Name)]
+public sealed class ReportsFromHostTests(TwoCrawlsHost crawls) : IClassFixture<TwoCrawlsHost>
+{
+    [Fact]
+    public async Task Reports_count_internal_urls_by_status_and_links_and_read_the_root_url()
+    {
+        var statuses = await crawls.GetJsonAsync($"WebsiteAuditorReportInternal/FetchHttpStatusAggregate?websiteAuditCrawlId={crawls.FirstCrawlId}");
+        var counts = statuses.EnumerateArray().ToDictionary(e => e.GetProperty("name").GetString()!, e => e.GetProperty("count").GetInt32());
+        Assert.Equal(new Dictionary<string, int> { ["200"] = 2, ["301"] = 1, ["404"] = 1 }, counts);
+
+        // The home page links to every other page of its crawl, all followed.
+        var links = await crawls.GetJsonAsync($"WebsiteAuditorReportLinks/InternalFollowNofollowAggregate?websiteAuditCrawlId={crawls.SecondCrawlId}");
+        Assert.Equal(("Follow", TwoCrawlsHost.SecondPages.Length - 1), (links[0].GetProperty("name").GetString(), links[0].GetProperty("count").GetInt32()));
+
+        var root = await crawls.GetJsonAsync($"WebsiteAuditorReport/GetRootURL?websiteAuditCrawlId={crawls.SecondCrawlId}");
+        Assert.Equal(TwoCrawlsHost.Site, root.GetProperty("url").GetString());
+        Assert.Equal("Home", root.GetProperty("title").GetString());
+
+        // An unknown crawl is not found.
+        Assert.Equal(HttpStatusCode.NotFound, (await crawls.Host.Http.GetAsync("WebsiteAuditorReport/GetRootURL?websiteAuditCrawlId=999")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Explorer_counts_and_lists_the_internal_urls_of_each_crawl()
+    {
+        var first = await crawls.PostJsonAsync("WebsiteAuditorReportExplorer/QueryCount", new { websiteAuditCrawlId = crawls.FirstCrawlId, type = "Internal" });
+        var second = await crawls.PostJsonAsync("WebsiteAuditorReportExplorer/QueryCount", new { websiteAuditCrawlId = crawls.SecondCrawlId, type = "Internal" });
+        Assert.Equal(TwoCrawlsHost.FirstPages.Length, first.GetProperty("total").GetInt32());
+        Assert.Equal(TwoCrawlsHost.SecondPages.Length, second.GetProperty("total").GetInt32());
+
+        var page = await crawls.PostJsonAsync("WebsiteAuditorReportExplorer/Query", new { websiteAuditCrawlId = crawls.SecondCrawlId, type = "Internal", pageIndex = 1, pageSize = 50 });
+        var table = page.GetProperty("ids").GetString()!;
+        Assert.Contains(TwoCrawlsHost.Site + "new", table);
+        Assert.DoesNotContain(TwoCrawlsHost.Site + "missing", table);
+    }
+
+    [Fact]
+    public async Task Compare_lists_both_finished_crawls_of_the_project()
+    {
+        var crawlsForCompare = await crawls.GetJsonAsync($"WebsiteAuditor/GetWebsiteAuditCrawlsForCompare?websiteAuditId={crawls.ProjectId}");
+        Assert.Equal([crawls.FirstCrawlId, crawls.SecondCrawlId], crawlsForCompare.EnumerateArray().Select(c => c.GetProperty("id").GetInt64()).Order());
+
+        var html = await (await crawls.Host.Http.PostAsJsonAsync("WebsiteAuditor/CompareCrawls",
+            new { websiteAuditCrawlIdOne = crawls.FirstCrawlId, websiteAuditCrawlIdTwo = crawls.SecondCrawlId })).Content.ReadAsStringAsync();
+        Assert.Contains("Audit One", html);
+        Assert.Contains("Audit Two", html);
+    }
+
+    [Fact]
+    public async Task Exports_report_their_files_on_the_hub_and_GetExport_serves_them()
+    {
+        var xlsx = await ExportAsync(() => crawls.GetJsonAsync($"WebsiteAuditorExports/AllInternalUrlsExport?websiteAuditCrawlId={crawls.FirstCrawlId}"));
+        using (var workbook = new XLWorkbook(new MemoryStream(xlsx)))
+        {
+            var urls = workbook.Worksheets.SelectMany(s => s.CellsUsed()).Select(c => c.GetString()).Where(IsSiteUrl).ToHashSet();
+            Assert.Equal(Urls(TwoCrawlsHost.FirstPages), urls);
+        }
+
+        var csv = await ExportAsync(() => crawls.GetJsonAsync($"WebsiteAuditorExports/UrlsExport?websiteAuditCrawlId={crawls.SecondCrawlId}&reportQueryType=Internal"));
+        using (var reader = new CsvReader(new StreamReader(new MemoryStream(csv)), CultureInfo.InvariantCulture))
+        {
+            reader.Read();
+            reader.ReadHeader();
+            var rows = new Dictionary<string, string>();
+            while (reader.Read())
+            {
+                rows.Add(reader.GetField("URL")!, reader.GetField("Title")!);
+            }
+
+            Assert.Equal(TwoCrawlsHost.SecondPages.ToDictionary(p => TwoCrawlsHost.Site + p.Path, p => p.Title!), rows);
+        }
+
+        // The XML sitemap of the first crawl holds its indexable HTML pages only (not the 404 or the 301).
+        var zip = await ExportAsync(() => crawls.PostJsonAsync("WebsiteAuditorExports/XmlSitemap", new { websiteAuditCrawlId = crawls.FirstCrawlId }));
+        using (var archive = new ZipArchive(new MemoryStream(zip)))
+        {
+            var locations = archive.Entries.SelectMany(e => XDocument.Load(e.Open()).Descendants().Where(x => x.Name.LocalName == "loc").Select(x => x.Value)).ToHashSet();
+            Assert.Equal(Urls(TwoCrawlsHost.FirstPages.Where(p => p.Status == 200).ToArray()), locations);
+        }
+
+        // A path outside the program's data folders is refused; cancelling with nothing running answers true.
+        Assert.Equal(HttpStatusCode.Forbidden, (await crawls.Host.Http.GetAsync("WebsiteAuditorExports/GetExport?path=" + Uri.EscapeDataString("/etc/passwd"))).StatusCode);
+        Assert.True((await crawls.GetJsonAsync("WebsiteAuditorExports/CancelExport")).GetBoolean());
+    }
+
+    private static bool IsSiteUrl(string value) => value.StartsWith(TwoCrawlsHost.Site, StringComparison.Ordinal);
+
+    private static HashSet<string> Urls((string Path, int Status, string? Title)[] pages) => pages.Select(p => TwoCrawlsHost.Site + p.Path).ToHashSet();
+
+    /// <summary>
+    /// Starts an export as the UI does: the action answers with its task, the client tracks the task
+    /// on /exporterTaskHub (the task waits five seconds for that), the hub reports the finished file,
+    /// and GetExport serves it.
+    /// </summary>
+    private async Task<byte[]> ExportAsync(Func<Task<JsonElement>> start)
+    {
+        var hub = new HubConnectionBuilder()
+            .WithUrl(DesktopHost.BaseAddress + "exporterTaskHub", o => o.Headers["Authorization"] = crawls.Host.Http.DefaultRequestHeaders.Authorization!.ToString())
+            .Build();
+        var completed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        hub.On<string, string>("taskCompleted", (_, path) => completed.TrySetResult(path));
+        hub.On<string, string>("errorChanged", (_, error) => completed.TrySetException(new InvalidOperationException(error)));
+        await hub.StartAsync();
+        try
+        {
+            var task = await start();
+            await hub.InvokeAsync("TrackTask", task.GetProperty("id").GetString());
+            var path = await completed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+
+            var file = await crawls.Host.Http.GetAsync("WebsiteAuditorExports/GetExport?path=" + Uri.EscapeDataString(path));
+            Assert.Equal(HttpStatusCode.OK, file.StatusCode);
+            return await file.Content.ReadAsByteArrayAsync();
+        }
+        finally
+        {
+            await hub.DisposeAsync();
+        }
+    }
+}
