@@ -36,6 +36,22 @@ public sealed class DatabaseMigrationTests : IDisposable
 	}
 
 	[Fact]
+	public void CrawlDatabase_SegmentFilter_CountsOnlyThatSegmentsUrls()
+	{
+		DatabaseMigrator.Updates(ConnectionString, ["WebsiteAuditor"], typeof(DatabaseMigrator).Assembly);
+		Exec("INSERT INTO UrlResource (Url, UrlHash, UrlType, HttpStatus, Segments) VALUES ('http://a.test/', 1, 0, 200, ',7,'), ('http://a.test/x', 2, 0, 404, ',17,')");
+
+		using var connection = new SqliteConnection(ConnectionString);
+		connection.Open();
+		using var transaction = connection.BeginTransaction();
+		var counts = new Dalrotix.Core.WebsiteAuditor.Crawl.Queries.HttpStatusAggregateInternalQuery(0, 7).Execute(connection, transaction);
+
+		// Segment 7 is the first URL's alone (",7," and not ",17,").
+		var only = Assert.Single(counts);
+		Assert.Equal(("200", 1), (only.Name, only.Count));
+	}
+
+	[Fact]
 	public void AuditDatabase_RunsEachMigrationOnce()
 	{
 		var events = new Events();

@@ -48,9 +48,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Content.Queries
             {
                 // The segment id is wrapped in commas so that the LIKE matches a whole id inside a
                 // comma-separated Segments list. For example, id 3 matches ",3," but not ",13,".
-                // The single quotes become part of the bound value, so the match depends on how
-                // Segments is stored.
-                partialId = $"'%,{_segmentId},%'";
+                partialId = $"%,{_segmentId},%";
                 extra += " AND Segments LIKE @SegmentId ";
             }
             

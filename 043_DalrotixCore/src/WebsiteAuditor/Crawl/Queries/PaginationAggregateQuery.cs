@@ -41,7 +41,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Crawl.Queries
             var segmentParameter = string.Empty;
             if (_segmentId != default)
             {
-                segmentParameter = $"'%,{_segmentId},%'";
+                segmentParameter = $"%,{_segmentId},%";
                 sql += " AND Segments LIKE @SegmentId ";
             }
 

@@ -43,9 +43,7 @@ public class UrlTypeAggregateQuery : ISavedDatabaseQuery<List<PropertyCountItem>
 		var segmentsId = string.Empty;
 		if (_segmentId != 0)
 		{
-			// The value keeps its single quotes inside the parameter, so LIKE matches only
-			// Segments text that literally contains those quote characters around the commas.
-			segmentsId = $"'%,{_segmentId},%'";
+			segmentsId = $"%,{_segmentId},%";
 			whereClauses.Add($" {nameof(UrlResource.Segments)} LIKE @SegmentId ");
 		}
 

@@ -46,7 +46,7 @@ public class UrlTypeByDepthAggregateQuery : ISavedDatabaseQuery<List<ChartSeries
 		var segmentsId = string.Empty;
 		if (_segmentId != 0)
 		{
-			segmentsId = $"'%,{_segmentId},%'";
+			segmentsId = $"%,{_segmentId},%";
 			sql += $"{(_templateNumber != 0 ? " AND" : " WHERE")} {nameof(UrlResource.Segments)} LIKE @SegmentId ";
 		}
 

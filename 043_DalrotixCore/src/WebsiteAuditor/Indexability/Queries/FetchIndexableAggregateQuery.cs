@@ -43,7 +43,7 @@ public class FetchIndexableAggregateQuery : ISavedDatabaseQuery<List<PropertyCou
 
         if (_segmentId != default)
         {
-            segment = $"'%,{_segmentId},%'";
+            segment = $"%,{_segmentId},%";
             sql += " AND Segments LIKE @SegmentId ";
         }
 

@@ -65,7 +65,7 @@ public class FetchIndexationStatusAggregateQuery : ISavedDatabaseQuery<List<Prop
 
         if (_segmentId != default)
         {
-            segment = $"'%,{_segmentId},%'";
+            segment = $"%,{_segmentId},%";
             sql += " AND Segments LIKE @SegmentId ";
         }
 

@@ -42,7 +42,7 @@ public class FetchIndexationStatusByDepthQuery : ISavedDatabaseQuery<List<ChartS
 
         if (_segmentId != default)
         {
-            segment = $"'%,{_segmentId},%'";
+            segment = $"%,{_segmentId},%";
             sql += " AND Segments LIKE @SegmentId ";
         }
 

@@ -51,7 +51,7 @@ public class FetchNoindexByDepthQuery : ISavedDatabaseQuery<List<ChartSeries>>
 
         if (_segmentId != default)
         {
-            segment = $"'%,{_segmentId},%'";
+            segment = $"%,{_segmentId},%";
             sql += " AND Segments LIKE @SegmentId ";
         }
 

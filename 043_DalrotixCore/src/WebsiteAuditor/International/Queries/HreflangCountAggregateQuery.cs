@@ -42,7 +42,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
             // sides of the id.
             if (_segmentId != 0)
             {
-                segmentParamValue = $"'%,{_segmentId},%'";
+                segmentParamValue = $"%,{_segmentId},%";
                 sql += " AND Segments LIKE @SegmentId ";
             }
 

@@ -51,7 +51,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
             // its digits.
             if (_segmentId != 0)
             {
-                segmentParamValue = $"'%,{_segmentId},%'";
+                segmentParamValue = $"%,{_segmentId},%";
                 sql += " AND Segments LIKE @SegmentId ";
             }
 

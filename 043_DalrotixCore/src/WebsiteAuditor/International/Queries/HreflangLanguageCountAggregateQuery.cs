@@ -39,7 +39,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
             // commas.
             if (_segmentId != 0)
             {
-                segmentParamValue = $"'%,{_segmentId},%'";
+                segmentParamValue = $"%,{_segmentId},%";
                 sql += " AND Segments LIKE @SegmentId ";
             }
 

@@ -45,7 +45,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
             // Segments is matched as a comma-separated list, so the id is wrapped in commas.
             if (_segmentId != 0)
             {
-                segmentParamValue = $"'%,{_segmentId},%'";
+                segmentParamValue = $"%,{_segmentId},%";
                 sql += " AND Segments LIKE @SegmentId ";
             }
 

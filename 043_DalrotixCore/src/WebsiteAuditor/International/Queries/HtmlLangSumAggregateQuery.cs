@@ -39,9 +39,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
             var segmentId = string.Empty;
             if(_segmentId != default)
             {
-                // The pattern is bound as a parameter, so the quotes become part of the matched
-                // text.
-                segmentId = $"'%,{_segmentId},%'";
+                segmentId = $"%,{_segmentId},%";
                 sql += " AND Segments LIKE @SegmentId ";
             } 
 

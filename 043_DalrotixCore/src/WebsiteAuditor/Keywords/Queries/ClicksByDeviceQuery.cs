@@ -41,7 +41,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Keywords.Queries
             {
                 // Segment 7 becomes a pattern matching ",7," anywhere in the comma-wrapped
                 // Segments list.
-                templateSegment = $"'%,{_segmentId},%'";
+                templateSegment = $"%,{_segmentId},%";
                 q += " AND Segments LIKE @SegmentId ";
             }
 

@@ -40,7 +40,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Keywords.Queries
             if (_segmentId != 0)
             {
                 // Segment ids are matched with commas on both sides, so 1 does not match 12.
-                templateSegment = $"'%,{_segmentId},%'";
+                templateSegment = $"%,{_segmentId},%";
                 q += " AND Segments LIKE @SegmentId ";
             }
 

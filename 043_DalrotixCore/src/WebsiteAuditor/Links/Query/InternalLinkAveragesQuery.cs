@@ -53,7 +53,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
             {
                 // Segments is matched as a comma-wrapped list, so segment 7 gives the pattern with
                 // ",7," inside percent wildcards.
-                segmentId = $"'%,{_segmentId},%'";
+                segmentId = $"%,{_segmentId},%";
                 query += " AND Segments LIKE @SegmentId ";
             }
 

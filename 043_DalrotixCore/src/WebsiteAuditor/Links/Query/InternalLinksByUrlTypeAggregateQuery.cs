@@ -43,7 +43,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
             var segmentIdFilter = string.Empty;
             if (_segmentId != 0)
             {
-                segmentIdFilter = $"'%,{_segmentId},%'";
+                segmentIdFilter = $"%,{_segmentId},%";
                 query += " AND Segments LIKE @SegmentId ";
             }
 

@@ -51,7 +51,7 @@ public class RedirectByDepthAggregateQuery : ISavedDatabaseQuery<List<RedirectBy
         {
             // The bind value is the whole LIKE pattern, with the segment between commas so 3 does
             // not match 13.
-            segmentIdBind = $"'%,{_segmentId},%'";
+            segmentIdBind = $"%,{_segmentId},%";
             sql += " AND Segments LIKE @SegmentId ";
         }
 

@@ -45,7 +45,7 @@ public class RedirectsCrawlSourceAggregateQuery : ISavedDatabaseQuery<List<Prope
         string segmentIdBind = string.Empty;
         if (_segmentId != 0)
         {
-            segmentIdBind = $"'%,{_segmentId},%'";
+            segmentIdBind = $"%,{_segmentId},%";
             sql += " AND Segments LIKE @SegmentId ";
         }
 

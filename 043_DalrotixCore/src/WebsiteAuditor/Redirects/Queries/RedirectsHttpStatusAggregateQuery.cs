@@ -41,7 +41,7 @@ public class RedirectsHttpStatusAggregateQuery : ISavedDatabaseQuery<List<Proper
         {
             // The pattern matches a segment id set off by commas on both sides in the Segments
             // column.
-            segmentIdBind = $"'%,{_segmentId},%'";
+            segmentIdBind = $"%,{_segmentId},%";
             sql += " AND Segments LIKE @SegmentId ";
         }
 
