@@ -11,6 +11,7 @@ using Dalrotix.Api.Auth;
 using Dalrotix.Api.Auth.OpenIddict;
 using Dalrotix.Api.Endpoints;
 using Dalrotix.Api.Endpoints.V1.Auth;
+using Dalrotix.Api.Endpoints.RateLimiting;
 using Dalrotix.Common.Configuration;
 using Dalrotix.Common.Networking.Tls;
 using Dalrotix.Configuration;
@@ -316,6 +317,9 @@ public class Program
                             branch.UseAuthentication();
                             branch.UseAuthorization();
                             branch.UseMiddleware<AuthenticationMiddleware>();
+                            // After authentication, so the caller's principal is known; it gates
+                            // /api/v1 only.
+                            branch.UseDalrotixApiRateLimiting();
                         });
 
                     app.MapDalrotixMcpDesktop(BackendEnvironment.McpHostSuffix);

@@ -1,3 +1,4 @@
+using Dalrotix.Api.Auth;
 using System.Collections.Generic;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.OpenApi;
@@ -27,7 +28,7 @@ public static class V1AuditsEndpointsRegistrations
             openApiSummary: "Audits",
             openApiDescription: "Audit operations.",
             openApiTags: ["Audits"],
-            basePath: basePath);
+            basePath: basePath).AddEndpointFilter<AuthenticationFilter>();
 
         // Audits are listed under their project, so this route takes the project id while the
         // /audits group below takes the audit id itself.
@@ -61,7 +62,7 @@ public static class V1AuditsEndpointsRegistrations
             openApiSummary: "Audits",
             openApiDescription: "Audit operations.",
             openApiTags: ["Audits"],
-            basePath: basePath);
+            basePath: basePath).AddEndpointFilter<AuthenticationFilter>();
 
         routeGroup.MapGetEndpoint("/{id}", AuditsEndpointHandlers.Get,
             openApiName: "GetAudit",

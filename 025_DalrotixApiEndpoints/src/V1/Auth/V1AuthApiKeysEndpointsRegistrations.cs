@@ -1,5 +1,6 @@
 namespace Dalrotix.Api.Endpoints.V1.Auth;
 
+using Dalrotix.Api.Auth;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.OpenApi;
 using Dalrotix.Api.Common.Extensions;
@@ -18,7 +19,7 @@ public static class V1AuthApiKeysEndpointsRegistrations
     public static RouteGroupBuilder AddV1AuthApiKeysEndpoints(this WebApplication app, string basePath = "")
     {
         // Routes live under "auth/api-keys" on API version 1, with an optional base path prefix.
-        var group = app.AddRouteGroup("auth/api-keys", 1, "ApiKeys", "API Keys", "API-key management operations.", ["API Keys"], basePath);
+        var group = app.AddRouteGroup("auth/api-keys", 1, "ApiKeys", "API Keys", "API-key management operations.", ["API Keys"], basePath).AddEndpointFilter<AuthenticationFilter>();
 
         group.MapGetEndpoint(
             "/",

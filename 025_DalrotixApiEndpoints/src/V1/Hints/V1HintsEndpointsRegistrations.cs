@@ -1,3 +1,4 @@
+using Dalrotix.Api.Auth;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.OpenApi;
 using Dalrotix.Api.Common.Extensions;
@@ -19,7 +20,7 @@ public static class V1HintsEndpointsRegistrations
             openApiSummary: "Hints",
             openApiDescription: "Hint read operations.",
             openApiTags: ["Hints"],
-            basePath: basePath);
+            basePath: basePath).AddEndpointFilter<AuthenticationFilter>();
 
         // Registered before the list route. The literal categories segment cannot be captured by
         // the auditId parameter of the list route, since that route ends in hints.

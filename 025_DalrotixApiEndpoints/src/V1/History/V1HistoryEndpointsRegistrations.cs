@@ -1,3 +1,4 @@
+using Dalrotix.Api.Auth;
 using Dalrotix.Api.Common.Extensions;
 using Microsoft.OpenApi;
 
@@ -18,7 +19,7 @@ public static class V1HistoryEndpointsRegistrations
             openApiSummary: "History",
             openApiDescription: "Historical audit-data read operations.",
             openApiTags: ["History"],
-            basePath: basePath);
+            basePath: basePath).AddEndpointFilter<AuthenticationFilter>();
 
         group.MapGetEndpoint(
             pattern: "/{projectId}/history",

@@ -1,3 +1,4 @@
+using Dalrotix.Api.Auth;
 using Dalrotix.Api.Common.Extensions;
 using Microsoft.OpenApi;
 
@@ -18,7 +19,7 @@ public static class V1InsightsEndpointsRegistrations
             openApiSummary: "Insights",
             openApiDescription: "Insight read operations.",
             openApiTags: ["Insights"],
-            basePath: basePath);
+            basePath: basePath).AddEndpointFilter<AuthenticationFilter>();
 
         // Categories are mapped first and use a deeper literal path, so "categories" is never read
         // as a separate route value.

@@ -1,3 +1,4 @@
+using Dalrotix.Api.Auth;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.OpenApi;
@@ -24,7 +25,7 @@ public static class V1LostAndFoundEndpointsRegistrations
             "Lost and Found",
             "Audit comparison (Lost and Found) read operations.",
             ["Lost and Found"],
-            basePath: basePath);
+            basePath: basePath).AddEndpointFilter<AuthenticationFilter>();
 
         // The {auditId} route segment must match the auditId handler parameter name, or binding
         // fails.

@@ -1,3 +1,4 @@
+using Dalrotix.Api.Auth;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.OpenApi;
@@ -20,7 +21,7 @@ public static class V1ProjectsEndpointsRegistrations
             "Projects",
             "Project management operations.",
             ["Projects"],
-            basePath: basePath);
+            basePath: basePath).AddEndpointFilter<AuthenticationFilter>();
 
         // Every route here takes its id from the path as a plain string. A malformed id therefore
         // reaches the service and comes back as not-found, not as a validation error.

@@ -1,3 +1,4 @@
+using Dalrotix.Api.Auth;
 using Microsoft.OpenApi;
 using Dalrotix.Api.Common.Extensions;
 
@@ -10,7 +11,7 @@ public static class V1ReportsEndpointsRegistrations
         // Creates the version 1 "audits" route group under basePath with the "Reports" tag, so
         // both routes below sit beneath it.
         var audits = app.AddRouteGroup(
-            "audits", 1, "Reports", "Reports", "Audit report snapshots.", ["Reports"], basePath);
+            "audits", 1, "Reports", "Reports", "Audit report snapshots.", ["Reports"], basePath).AddEndpointFilter<AuthenticationFilter>();
 
         audits.MapGetEndpoint(
             "/{auditId}/reports",

@@ -1,3 +1,4 @@
+using Dalrotix.Api.Auth;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.OpenApi;
@@ -22,7 +23,7 @@ public static class V1SchedulesEndpointsRegistrations
         // The arguments are positional, so their order must match AddRouteGroup's signature. The
         // tag name here has to match OpenApiTag().Name, or the operations end up under a tag with
         // no description.
-        var builder = app.AddRouteGroup("projects", 1, OpenApiTagName, OpenApiTagName, "Audit schedule operations.", [OpenApiTagName], basePath: basePath);
+        var builder = app.AddRouteGroup("projects", 1, OpenApiTagName, OpenApiTagName, "Audit schedule operations.", [OpenApiTagName], basePath: basePath).AddEndpointFilter<AuthenticationFilter>();
 
         builder.MapGetEndpoint("/{projectId}/schedule",
             SchedulesEndpointHandlers.Get,

@@ -1,3 +1,4 @@
+using Dalrotix.Api.Auth;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.OpenApi;
 using Dalrotix.Api.Common.Extensions;
@@ -23,7 +24,7 @@ public static class V1UrlsEndpointsRegistrations
             "URLs",
             "Audit URL-data operations.",
             ["URLs"],
-            basePath);
+            basePath).AddEndpointFilter<AuthenticationFilter>();
 
         // The query is a POST because the filter tree, columns and sort are sent in the request
         // body.
