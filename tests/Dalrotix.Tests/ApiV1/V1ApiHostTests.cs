@@ -81,6 +81,7 @@ public sealed class V1ApiHostTests(SignedInHost fixture) : IClassFixture<SignedI
                 held.Add(client);
             }
 
+            await Task.Delay(1000);
             var refused = await PollAsync(response => response.StatusCode == HttpStatusCode.TooManyRequests);
             var problem = await ProblemAsync(refused);
             Assert.Equal("rate_limited", problem.GetProperty("error_code").GetString());
