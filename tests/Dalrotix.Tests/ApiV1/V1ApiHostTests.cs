@@ -111,28 +111,33 @@ public sealed class V1ApiHostTests(SignedInHost fixture) : IClassFixture<SignedI
     }
 
     [Fact]
-    public async Task The_discovered_token_endpoint_answers_a_device_code_grant_per_OpenIddict()
+    public async Task The_discovered_token_endpoint_answers_device_code_grants_per_OpenIddict_for_a_credential_made_on_the_desktop()
     {
         var discovery = JsonDocument.Parse(await _host.Http.GetStringAsync(".well-known/openid-configuration")).RootElement;
         Assert.Contains("urn:ietf:params:oauth:grant-type:device_code", discovery.GetProperty("grant_types_supported").EnumerateArray().Select(e => e.GetString()));
         var tokenEndpoint = discovery.GetProperty("token_endpoint").GetString()!;
 
-        using var anonymous = new HttpClient();
-        var noDeviceCode = await anonymous.PostAsync(tokenEndpoint, new FormUrlEncodedContent(new Dictionary<string, string>
+        var created = await _host.Http.PostAsJsonAsync("internal/mcp-credentials", new { displayName = "ci" });
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        var credential = await ProblemAsync(created);
+        var clientId = credential.GetProperty("summary").GetProperty("clientId").GetString()!;
+        Assert.Contains(clientId, await _host.Http.GetStringAsync("internal/mcp-credentials"));
+
+        async Task<(HttpStatusCode, string?)> DeviceCodeGrantAsync(Dictionary<string, string> form)
         {
-            ["grant_type"] = "urn:ietf:params:oauth:grant-type:device_code",
-            ["client_id"] = "unknown-client",
-        }));
-        var unknownClient = await anonymous.PostAsync(tokenEndpoint, new FormUrlEncodedContent(new Dictionary<string, string>
+            using var anonymous = new HttpClient();
+            form["grant_type"] = "urn:ietf:params:oauth:grant-type:device_code";
+            var response = await anonymous.PostAsync(tokenEndpoint, new FormUrlEncodedContent(form));
+            return (response.StatusCode, (await ProblemAsync(response)).GetProperty("error").GetString());
+        }
+
+        Assert.Equal((HttpStatusCode.BadRequest, "invalid_request"), await DeviceCodeGrantAsync(new() { ["client_id"] = clientId }));
+        Assert.Equal((HttpStatusCode.Unauthorized, "invalid_client"), await DeviceCodeGrantAsync(new() { ["client_id"] = "unknown-client", ["device_code"] = "not-issued" }));
+        Assert.Equal((HttpStatusCode.BadRequest, "invalid_grant"), await DeviceCodeGrantAsync(new()
         {
-            ["grant_type"] = "urn:ietf:params:oauth:grant-type:device_code",
-            ["client_id"] = "unknown-client",
+            ["client_id"] = clientId,
+            ["client_secret"] = credential.GetProperty("plaintextSecret").GetString()!,
             ["device_code"] = "not-issued",
         }));
-
-        Assert.Equal(HttpStatusCode.BadRequest, noDeviceCode.StatusCode);
-        Assert.Equal("invalid_request", (await ProblemAsync(noDeviceCode)).GetProperty("error").GetString());
-        Assert.Equal(HttpStatusCode.Unauthorized, unknownClient.StatusCode);
-        Assert.Equal("invalid_client", (await ProblemAsync(unknownClient)).GetProperty("error").GetString());
     }
 }

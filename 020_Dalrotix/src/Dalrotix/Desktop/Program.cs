@@ -244,6 +244,8 @@ public class Program
                         true,
                         true,
                         BackendEnvironment.McpAudience);
+                    services.AddMcpCredentialAdminServices();
+                    services.AddSingleton<McpCredentialService>();
                     services.AddReportJsonBuilder();
 
                     services.AddSingleton(_ =>
@@ -325,6 +327,7 @@ public class Program
                     app.MapDalrotixMcpDesktop(BackendEnvironment.McpHostSuffix);
                     app.MapDalrotixOAuth();
                     app.MapDalrotixConsent();
+                    app.MapMcpCredentialAdminEndpoints();
                     app.MapV1ApiEndpoints("/api/v1");
 
                     app.Services.EnableRemoteFeatureFlags();
