@@ -66,23 +66,43 @@ public sealed class V1ApiHostTests(SignedInHost fixture) : IClassFixture<SignedI
     [Fact]
     public async Task Past_the_instance_concurrency_limit_a_request_is_refused_until_the_held_ones_end()
     {
-        // Four requests whose bodies never arrive hold the four in-flight permits.
+        // Requests whose bodies never arrive hold the four in-flight permits.
         var token = _host.Http.DefaultRequestHeaders.Authorization!.Parameter;
+        async Task<TcpClient> HoldAsync()
+        {
+            var client = new TcpClient();
+            await client.ConnectAsync(IPAddress.Loopback, 10401);
+            var head = $"POST /api/v1/auth/api-keys HTTP/1.1\r\nHost: 127.0.0.1:10401\r\nAuthorization: Bearer {token}\r\n"
+                + "Content-Type: application/json\r\nContent-Length: 100\r\n\r\n{";
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(head));
+            return client;
+        }
+
         var held = new List<TcpClient>();
         try
         {
             for (var i = 0; i < 4; i++)
             {
-                var client = new TcpClient();
-                await client.ConnectAsync(IPAddress.Loopback, 10401);
-                var head = $"POST /api/v1/auth/api-keys HTTP/1.1\r\nHost: 127.0.0.1:10401\r\nAuthorization: Bearer {token}\r\n"
-                    + "Content-Type: application/json\r\nContent-Length: 100\r\n\r\n{";
-                await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes(head));
-                held.Add(client);
+                held.Add(await HoldAsync());
             }
 
-            await Task.Delay(1000);
-            var refused = await PollAsync(response => response.StatusCode == HttpStatusCode.TooManyRequests);
+            var deadline = DateTime.UtcNow.AddSeconds(15);
+            HttpResponseMessage refused;
+            while ((refused = await _host.Http.GetAsync("api/v1/projects")).StatusCode != HttpStatusCode.TooManyRequests && DateTime.UtcNow < deadline)
+            {
+                // A held request that lost its permit to this poll was answered: hold another instead.
+                for (var i = 0; i < held.Count; i++)
+                {
+                    if (held[i].Available > 0)
+                    {
+                        held[i].Dispose();
+                        held[i] = await HoldAsync();
+                    }
+                }
+
+                await Task.Delay(100);
+            }
+
             var problem = await ProblemAsync(refused);
             Assert.Equal("rate_limited", problem.GetProperty("error_code").GetString());
             Assert.Equal("The request was rate limited.", problem.GetProperty("detail").GetString());
