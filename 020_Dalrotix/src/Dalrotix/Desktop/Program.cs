@@ -11,6 +11,7 @@ using Dalrotix.Api.Auth;
 using Dalrotix.Api.Auth.OpenIddict;
 using Dalrotix.Api.Endpoints;
 using Dalrotix.Api.Endpoints.V1.Auth;
+using Dalrotix.Api.Endpoints.RateLimiting;
 using Dalrotix.Common.Configuration;
 using Dalrotix.Common.Networking.Tls;
 using Dalrotix.Configuration;
@@ -243,6 +244,8 @@ public class Program
                         true,
                         true,
                         BackendEnvironment.McpAudience);
+                    services.AddMcpCredentialAdminServices();
+                    services.AddSingleton<McpCredentialService>();
                     services.AddReportJsonBuilder();
 
                     services.AddSingleton(_ =>
@@ -316,11 +319,15 @@ public class Program
                             branch.UseAuthentication();
                             branch.UseAuthorization();
                             branch.UseMiddleware<AuthenticationMiddleware>();
+                            // After authentication, so the caller's principal is known; it gates
+                            // /api/v1 only.
+                            branch.UseDalrotixApiRateLimiting();
                         });
 
                     app.MapDalrotixMcpDesktop(BackendEnvironment.McpHostSuffix);
                     app.MapDalrotixOAuth();
                     app.MapDalrotixConsent();
+                    app.MapMcpCredentialAdminEndpoints();
                     app.MapV1ApiEndpoints("/api/v1");
 
                     app.Services.EnableRemoteFeatureFlags();
