@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Tests.Start;
 using Xunit;
 
@@ -17,11 +18,27 @@ public sealed class AuditQueueThroughHostTests
     [Fact]
     public async Task AStartedAuditStaysQueuedWithTheSchedulersLicenceReason()
     {
+        await using var site = await LoopbackSite.StartAsync();
         await using var host = await DesktopHost.StartAsync();
         Assert.True((await host.SignInAsync()).IsSuccessStatusCode);
 
-        var created = await host.Http.PostAsJsonAsync("WebsiteAuditor/CreateWebsiteAudit",
-            new { name = "loopback", url = "http://127.0.0.1:9/", settings = new { }, preAuditResults = new { } });
+        // The checks the UI runs on a new URL: host resolution, the pre-audit, the robots.txt.
+        var resolution = await PostJsonAsync(host, "WebsiteAuditor/CheckHostResolution", new { url = site.Url });
+        Assert.True(resolution.GetProperty("isValid").GetBoolean());
+        Assert.Equal(200, resolution.GetProperty("httpStatus").GetInt32());
+        Assert.Equal("Home page of the loopback site", resolution.GetProperty("pageTitle").GetString());
+        var preAudit = await PostJsonAsync(host, "WebsiteAuditor/PreAudit", new { url = site.Url, name = "loopback" });
+        var preAuditResults = preAudit.GetProperty("preAuditResults");
+        Assert.Equal(200, preAuditResults.GetProperty("statusCode").GetInt32());
+        Assert.Equal(5, preAuditResults.GetProperty("responseHtmlLinks").GetInt32());
+        var robots = await PostJsonAsync(host, "WebsiteAuditor/RobotTxtContents", new { url = site.Url, settings = new { } });
+        Assert.Contains("Disallow: /private/", robots.GetProperty("contents").GetString());
+
+        // The project as the pre-audit proposes it, with the pre-audit's results.
+        var proposed = System.Text.Json.Nodes.JsonNode.Parse(preAudit.GetProperty("websiteAudit").GetRawText())!;
+        proposed["preAuditResults"] = System.Text.Json.Nodes.JsonNode.Parse(preAuditResults.GetRawText());
+        var created = await host.Http.PostAsync("WebsiteAuditor/CreateWebsiteAudit",
+            new StringContent(proposed.ToJsonString(), System.Text.Encoding.UTF8, "application/json"));
         Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
         var project = JsonDocument.Parse(await created.Content.ReadAsStringAsync()).RootElement;
         Assert.True(project.GetProperty("id").GetInt64() > 0);
@@ -44,7 +61,16 @@ public sealed class AuditQueueThroughHostTests
         }
 
         Assert.StartsWith("Your license is invalid or has expired.", reason);
-        var queue = await host.Http.GetStringAsync("WebsiteAuditorProcess/Queue");
-        Assert.Contains($"\"id\":{crawlId}", queue);
+        var queue = JsonDocument.Parse(await host.Http.GetStringAsync("WebsiteAuditorProcess/Queue")).RootElement;
+        var queued = Assert.Single(queue.EnumerateArray(), item => item.GetProperty("id").GetInt64() == crawlId);
+        Assert.Equal((int)WebsiteAuditorStatus.Queued, queued.GetProperty("status").GetInt32());
+    }
+
+    private static async Task<JsonElement> PostJsonAsync(DesktopHost host, string path, object body)
+    {
+        var response = await host.Http.PostAsJsonAsync(path, body);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, text);
+        return JsonDocument.Parse(text).RootElement.Clone();
     }
 }
