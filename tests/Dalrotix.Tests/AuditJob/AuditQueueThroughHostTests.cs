@@ -64,6 +64,13 @@ public sealed class AuditQueueThroughHostTests
         var queue = JsonDocument.Parse(await host.Http.GetStringAsync("WebsiteAuditorProcess/Queue")).RootElement;
         var queued = Assert.Single(queue.EnumerateArray(), item => item.GetProperty("id").GetInt64() == crawlId);
         Assert.Equal((int)WebsiteAuditorStatus.Queued, queued.GetProperty("status").GetInt32());
+
+        // Progress as the UI polls it; a request without a crawl id is refused.
+        var progress = JsonDocument.Parse(await host.Http.GetStringAsync($"WebsiteAuditorProcess/GetWebsiteAuditorProgressStatistics?websiteAuditCrawlId={crawlId}")).RootElement;
+        Assert.Equal(crawlId, progress.GetProperty("websiteAuditCrawlId").GetInt64());
+        Assert.Equal("Queued", progress.GetProperty("jobStatus").GetString());
+        Assert.Equal(0, progress.GetProperty("crawledLog").GetProperty("crawlCount").GetInt32());
+        Assert.Equal(System.Net.HttpStatusCode.BadRequest, (await host.Http.GetAsync("WebsiteAuditorProcess/GetWebsiteAuditorProgressStatistics")).StatusCode);
     }
 
     private static async Task<JsonElement> PostJsonAsync(DesktopHost host, string path, object body)
