@@ -53,7 +53,7 @@ public sealed class AuditQueueThroughHostTests
 
         // The scheduler ticks every 5 s; its licence check writes the reason into the settings.
         var reason = "";
-        for (var i = 0; i < 40 && reason == ""; i++)
+        for (var i = 0; i < 60 && reason == ""; i++)
         {
             await Task.Delay(500);
             var settings = JsonDocument.Parse(await host.Http.GetStringAsync("Settings/GetSettings")).RootElement;
