@@ -576,11 +576,11 @@ public static class DataBuilder
 
     /// <summary>
     /// Turns crawl settings into the set of active audit scopes that columns are checked against.
-    /// The type argument T is not used inside.
+    /// The type argument T is not used inside. AuditTypeScope.All is active for every audit.
     /// </summary>
     public static List<AuditTypeScope> AuditTypeScopes<T>(WebsiteAuditCrawlSettings settings, bool performanceInsightsEnabled)
     {
-        List<AuditTypeScope> scopes = new List<AuditTypeScope>();
+        List<AuditTypeScope> scopes = new List<AuditTypeScope> { AuditTypeScope.All };
 
         if (settings.CrawlWebsite)
         {

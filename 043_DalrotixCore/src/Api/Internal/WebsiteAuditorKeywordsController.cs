@@ -37,6 +37,7 @@ public class WebsiteAuditorKeywordsController : BaseController
     [HttpPost]
     public IActionResult UrlKeywords([FromBody] UrlHashRequest urlHashRequest)
     {
+        GetWebsiteAuditCrawlAndCreateDatabaseSession(urlHashRequest.WebsiteAuditCrawlId);
         return Json(ProcessDatabaseSession.Query(new GoogleSearchConsoleUrlKeywordsQuery(urlHashRequest.UrlHash,
             urlHashRequest.PageSize)));
     }

@@ -1,0 +1,101 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Dalrotix.Tests.Start;
+using Xunit;
+
+namespace Dalrotix.Tests.Controllers;
+
+/// <summary>
+/// One action of each controller group the other host tests leave out, called through the running
+/// program with the JWT its sign-in returns, on the project and crawl <see cref="ControllerGroupsHost"/> made.
+/// </summary>
+[Collection(SingleInstanceCollection.Name)]
+public sealed class ControllerGroupsTests(ControllerGroupsHost fixture) : IClassFixture<ControllerGroupsHost>
+{
+    private long Crawl => fixture.CrawlId;
+
+    [Fact]
+    public async Task ProjectTagsCollapseRepeatedNamesAndCreateTheMissingOnes()
+    {
+        var tags = new[] { new { name = "Client A" }, new { name = "Client A" }, new { name = "Blog" } };
+        Assert.True((await fixture.PostJsonAsync("Project/UpdateProjectTags", new { projectId = fixture.ProjectId, projectTags = tags })).GetBoolean());
+
+        var names = (await fixture.GetJsonAsync($"Project/ProjectTags?projectId={fixture.ProjectId}")).EnumerateArray().Select(t => t.GetProperty("name").GetString());
+        Assert.Equal(["Blog", "Client A"], names.Order());
+        Assert.False((await fixture.PostJsonAsync("Project/CreateTag", new { })).GetBoolean());
+    }
+
+    [Fact]
+    public async Task UrlGroupsSavedGloballyAndForACrawlStayApart()
+    {
+        var global = await fixture.PostJsonAsync("UrlGroups/SaveUrlGroup", new { saveGlobal = true, urlGroup = new { name = "Posts", rules = "[]" } });
+        await fixture.PostJsonAsync("UrlGroups/SaveUrlGroup", new { saveAudit = true, urlGroup = new { websiteAuditCrawlId = Crawl, name = "Docs", rules = "[]" } });
+
+        var main = await fixture.PostJsonAsync("UrlGroups/FetchUrlGroups", new { websiteAuditCrawlId = 0 });
+        var crawl = await fixture.PostJsonAsync("UrlGroups/FetchUrlGroups", new { websiteAuditCrawlId = Crawl });
+        Assert.Equal(global.GetInt64(), Assert.Single(main.EnumerateArray(), g => g.GetProperty("name").GetString() == "Posts").GetProperty("id").GetInt64());
+        Assert.DoesNotContain(main.EnumerateArray(), g => g.GetProperty("name").GetString() == "Docs");
+        Assert.Equal("Docs", Assert.Single(crawl.EnumerateArray()).GetProperty("name").GetString());
+
+        await fixture.PostJsonAsync("UrlGroups/DeleteUrlGroup", new { id = global.GetInt64() });
+        Assert.DoesNotContain((await fixture.PostJsonAsync("UrlGroups/FetchUrlGroups", new { websiteAuditCrawlId = 0 })).EnumerateArray(), g => g.GetProperty("name").GetString() == "Posts");
+    }
+
+    [Fact]
+    public async Task LinkExplorerCountsAndListsTheCrawlsLinks()
+    {
+        var all = await fixture.PostJsonAsync("LinkExplorer/QueryCount", new { websiteAuditCrawlId = Crawl, predicates = Array.Empty<object>() });
+        Assert.Equal(3, all.GetProperty("total").GetInt32());
+
+        var page = await fixture.PostJsonAsync("LinkExplorer/Query", new { websiteAuditCrawlId = Crawl, predicates = Array.Empty<object>(), pageIndex = 1, pageSize = 50 });
+        Assert.Equal(3, page.GetProperty("total").GetInt32());
+        Assert.Contains(ControllerGroupsHost.Site + "about", page.GetProperty("table").GetString());
+    }
+
+    [Fact]
+    public async Task AnchorTextExplorerGroupsLinksByTheirText()
+    {
+        var count = await fixture.PostJsonAsync("AnchorTextExplorer/QueryCount", new { websiteAuditCrawlId = Crawl, predicates = Array.Empty<object>() });
+        Assert.Equal(2, count.GetProperty("total").GetInt32());
+
+        var page = await fixture.PostJsonAsync("AnchorTextExplorer/Query", new { websiteAuditCrawlId = Crawl, predicates = Array.Empty<object>(), pageIndex = 1, pageSize = 50 });
+        var table = page.GetProperty("table").GetString()!;
+        Assert.True(table.IndexOf("Blog", StringComparison.Ordinal) < table.IndexOf("About us", StringComparison.Ordinal), table);
+    }
+
+    [Fact]
+    public async Task CrawlMapHangsThePagesUnderTheirParent()
+    {
+        var graph = await fixture.PostJsonAsync("ForceDirectedGraphCrawl/BuildCrawl", new { websiteAuditCrawlId = Crawl });
+        Assert.Equal(3, graph.GetProperty("nodes").GetArrayLength());
+        Assert.Equal(2, graph.GetProperty("links").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task UrlKeywordsListAPagesSearchConsoleKeywordsBestPositionFirst()
+    {
+        var keywords = await fixture.PostJsonAsync("WebsiteAuditorKeywords/UrlKeywords", new { websiteAuditCrawlId = Crawl, urlHash = ControllerGroupsHost.HomeHash.ToString(), pageSize = 2 });
+        Assert.Equal(["acme", "acme tools"], keywords.EnumerateArray().Select(k => k.GetProperty("keyword").GetString()));
+    }
+
+    [Fact]
+    public async Task AQueuedCrawlShowsInTheQueueAndAMissingIdIsRefused()
+    {
+        Assert.Equal(HttpStatusCode.BadRequest, (await fixture.Host.Http.GetAsync("WebsiteAuditorProcess/QueueAudit?id=0")).StatusCode);
+        (await fixture.Host.Http.GetAsync($"WebsiteAuditorProcess/QueueAudit?id={Crawl}")).EnsureSuccessStatusCode();
+
+        var queued = Assert.Single((await fixture.GetJsonAsync("WebsiteAuditorProcess/Queue")).EnumerateArray());
+        Assert.Equal(Crawl, queued.GetProperty("id").GetInt64());
+        Assert.Equal("Website Audit for " + ControllerGroupsHost.Site, queued.GetProperty("displayName").GetString());
+        Assert.Equal("1", (await fixture.GetJsonAsync("WebsiteAuditorProcess/QueueCount")).ToString());
+    }
+
+    [Fact]
+    public async Task ClaudeDesktopExtensionNamesTheMissingBundledCli()
+    {
+        var result = await fixture.PostJsonAsync("ClaudeDesktopExtension/Create", new { });
+        Assert.False(result.GetProperty("success").GetBoolean());
+        Assert.Contains(Path.Combine("mcp-cli", "Dalrotix.MCP.Cli"), result.GetProperty("error").GetString());
+    }
+}
