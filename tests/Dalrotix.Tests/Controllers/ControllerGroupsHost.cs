@@ -5,6 +5,7 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Google.GoogleSearchConsole;
 using Dalrotix.Core.Google.GoogleSearchConsole.Commands;
+using Dalrotix.Core.HtmlTemplates.Commands;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor;
@@ -30,7 +31,8 @@ namespace Dalrotix.Tests.Controllers;
 /// them (CreateWebsiteAudit, Start). The crawler stays behind the licence check, so the crawl's
 /// pages, links and Search Console rows are written into the crawl database the program created
 /// with the crawler's own InsertUrlResourcesCommand and InsertGoogleSearchConsoleDataCommand, and
-/// the anchor texts summed up by the statistics step's InsertAnchorTextCommand.
+/// the anchor texts and HTML templates summed up by the statistics step's InsertAnchorTextCommand and
+/// HtmlTemplateAggregateCommand.
 /// </summary>
 public sealed class ControllerGroupsHost : IAsyncLifetime
 {
@@ -41,7 +43,8 @@ public sealed class ControllerGroupsHost : IAsyncLifetime
     public long CrawlId { get; private set; }
     public static long HomeHash => Site.GetHashCode();
 
-    // Home links to /about ("About us") and /blog ("Blog"); /about links to /blog ("Blog").
+    // Home (template "Homepage") links to /about ("About us") and /blog ("Blog"); /about links to
+    // /blog ("Blog"). /about and /blog share the template "Article".
     public static readonly (string Path, string Title, string[] LinksTo)[] Pages =
         [("", "Home", ["about", "blog"]), ("about", "About", ["blog"]), ("blog", "Blog", [])];
 
@@ -83,6 +86,8 @@ public sealed class ControllerGroupsHost : IAsyncLifetime
             ContentType = ContentType.HTML,
             CrawlSource = CrawlSource.Crawler,
             IndexableStatus = IndexableStatus.Indexable,
+            TemplateNumber = p.Path == "" ? 101 : 202,
+            AutoTemplateName = p.Path == "" ? "Homepage" : "Article",
             Links = p.LinksTo.Select(to => new Link
             {
                 Href = Site + to, HrefHash = (Site + to).GetHashCode(), ReferringUrl = Site + p.Path, ParentUrlHash = (Site + p.Path).GetHashCode(),
@@ -103,9 +108,10 @@ public sealed class ControllerGroupsHost : IAsyncLifetime
             transaction.Commit();
         }
 
-        // After the crawl the statistics step sums the links up by anchor text.
+        // After the crawl the statistics step sums the links up by anchor text and the pages by HTML template.
         var session = new ProcessDatabaseSession(databasePath, Logger.None);
         session.ExecuteCommand(new InsertAnchorTextCommand(crawl.Id, (_, _, _, _) => { }, CancellationToken.None));
+        session.ExecuteCommand(new HtmlTemplateAggregateCommand(crawl, (_, _, _, _) => { }, CancellationToken.None));
         session.Dispose();
 
         crawl.Status = WebsiteAuditorStatus.Finished;

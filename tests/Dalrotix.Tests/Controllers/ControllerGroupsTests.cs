@@ -65,6 +65,19 @@ public sealed class ControllerGroupsTests(ControllerGroupsHost fixture) : IClass
     }
 
     [Fact]
+    public async Task HtmlTemplatesAreListedByNameAndRenamed()
+    {
+        var templates = (await fixture.GetJsonAsync($"HtmlTemplates/FetchTemplates?websiteAuditCrawlId={Crawl}")).EnumerateArray().ToList();
+        Assert.Equal([("Article", 2), ("Homepage", 1)], templates.Select(t => (t.GetProperty("name").GetString(), t.GetProperty("count").GetInt32())));
+
+        var article = templates[0];
+        var rename = new { websiteAuditCrawlId = Crawl, id = article.GetProperty("id").GetInt32(), name = "Posts", templateNumber = 202 };
+        Assert.True((await fixture.PostJsonAsync("HtmlTemplates/UpdateTemplateName", rename)).GetBoolean());
+        var renamed = await fixture.GetJsonAsync($"HtmlTemplates/GetHtmlTemplate?websiteAuditCrawlId={Crawl}&templateNumber=202");
+        Assert.Equal("Posts", renamed.GetProperty("name").GetString());
+    }
+
+    [Fact]
     public async Task CrawlMapHangsThePagesUnderTheirParent()
     {
         var graph = await fixture.PostJsonAsync("ForceDirectedGraphCrawl/BuildCrawl", new { websiteAuditCrawlId = Crawl });
