@@ -1,0 +1,153 @@
+using Dalrotix.Core;
+using Dalrotix.Core.Crawler;
+using Dalrotix.Core.Data;
+using Dalrotix.Core.Http;
+using Dalrotix.Core.WebsiteAuditor;
+using Dalrotix.Core.WebsiteAuditor.Indexability;
+using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
+using Dalrotix.Core.WebsiteAuditor.International;
+using Dalrotix.Core.WebsiteAuditor.International.Queries;
+using Dalrotix.Core.WebsiteAuditor.Links;
+using Dalrotix.Core.WebsiteAuditor.Links.Query;
+using Dalrotix.Core.WebsiteAuditor.Urls;
+using Dalrotix.Core.WebsiteAuditor.Urls.Commands;
+using Dalrotix.Monitoring.Logging;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using Serilog.Core;
+using Serilog.Events;
+using Xunit;
+using UriSource = Dalrotix.Core.Uris.UriSource;
+
+namespace Dalrotix.Tests.WebsiteAuditor;
+
+/// <summary>
+/// A crawl database migrated as the crawl's own, four pages with their links and hreflang
+/// annotations written by the crawler's InsertUrlResourcesCommand, then read back by the queries
+/// behind the links, indexability and international report views.
+/// </summary>
+public sealed class CrawlDatabaseReportViewsTests : IDisposable
+{
+    private const string Home = "https://a.test/", German = "https://a.test/de/", Private = "https://a.test/private", Old = "https://a.test/old", Outside = "https://out.test/";
+
+    private readonly string _path = Path.Combine(Path.GetTempPath(), $"dalrotix-views-{Guid.NewGuid():N}.db");
+    private readonly SqliteConnection _connection;
+    private readonly WebsiteAuditCrawl _crawl = new() { Id = 1, Url = Home, Settings = new WebsiteAuditCrawlSettings { DoInternationalAnalysis = true }, VersionMajor = 10 };
+
+    public CrawlDatabaseReportViewsTests()
+    {
+        // The database commands read the program's logger from its static provider.
+        if (StaticServiceProvider.ServiceCollection.Provider is null)
+        {
+            StaticServiceProvider.Init(new ServiceCollection().AddSingleton<ILokiLogger, QuietLokiLogger>().BuildServiceProvider());
+        }
+
+        var connectionString = new SqliteConnectionStringBuilder { DataSource = _path, Pooling = false }.ToString();
+        DatabaseMigrator.Updates(connectionString, ["WebsiteAuditor"], typeof(DatabaseMigrator).Assembly);
+        _connection = new SqliteConnection(connectionString);
+        _connection.Open();
+
+        // Home links to the German page, to a nofollowed private page and out of the site; the
+        // German page links home. Home and the German page annotate each other with hreflang.
+        var urls = new List<UrlResource>
+        {
+            Page(Home, 0, IndexableStatus.Indexable, "en",
+                [LinkTo(Home, German, "Deutsch"), LinkTo(Home, Private, "Members", nofollow: true), LinkTo(Home, Outside, "Partner", external: true)],
+                [Hreflang(Home, Home, "en"), Hreflang(Home, German, "de")]),
+            Page(German, 1, IndexableStatus.Indexable, "de-DE", [LinkTo(German, Home, "Home")], [Hreflang(German, Home, "en"), Hreflang(German, German, "de")]),
+            Page(Private, 1, IndexableStatus.Noindex, null, [], []),
+            Page(Old, 1, IndexableStatus.Redirects, null, [], [], status: 301, crawlStatus: CrawlStatus.Redirect),
+        };
+
+        using var transaction = _connection.BeginTransaction();
+        new InsertUrlResourcesCommand(_crawl, urls, null, Logger.None) { ThrowOnUrlResourceInsertFailure = true }.Execute(_connection, transaction);
+        transaction.Commit();
+    }
+
+    public void Dispose()
+    {
+        _connection.Dispose();
+        File.Delete(_path);
+    }
+
+    private static long Hash(string url) => url.GetHashCode();
+
+    private static UrlResource Page(string url, int depth, IndexableStatus indexable, string? htmlLanguage, List<Link> links, List<HreflangAnnotation> hreflangs,
+        int status = 200, CrawlStatus crawlStatus = CrawlStatus.Success)
+    {
+        var page = new UrlResource(url)
+        {
+            WebsiteAuditCrawlId = 1, UrlHash = Hash(url), UrlType = UrlType.Internal, HttpStatus = status, CrawlStatus = crawlStatus,
+            Depth = depth, ContentType = ContentType.HTML, CrawlSource = CrawlSource.Crawler, UrlSource = depth == 0 ? UriSource.Root : UriSource.Anchor,
+            IndexableStatus = indexable, HtmlLanguage = htmlLanguage, Links = links,
+        };
+        page.HreflangsAnnotations.AddRange(hreflangs);
+        return page;
+    }
+
+    private static Link LinkTo(string from, string href, string text, bool nofollow = false, bool external = false)
+    {
+        var link = new Link
+        {
+            Href = href, HrefHash = Hash(href), ReferringUrl = from, ParentUrlHash = Hash(from), AnchorText = text,
+            IsInternal = !external, IsNofollow = nofollow, Insert = true, Location = LinkLocation.Content,
+        };
+        link.BuildHashesFast(null!, "body > a");
+        return link;
+    }
+
+    private static HreflangAnnotation Hreflang(string from, string url, string language) => new()
+    {
+        WebsiteAuditCrawlId = 1, ParentUrlHash = Hash(from), Url = url, UrlHash = Hash(url), UrlHreflang = language, Type = HreflangType.OnPage,
+    };
+
+    [Fact]
+    public void Links_view_lists_each_pages_outgoing_internal_and_external_links_and_its_incoming_links()
+    {
+        var internalLinks = new FetchOutgoingLinksQuery(_crawl, Hash(Home), false).Execute(_connection, null!);
+        var externalLinks = new FetchOutgoingLinksQuery(_crawl, Hash(Home), true).Execute(_connection, null!);
+
+        Assert.Equal([(German, "Deutsch", 200, false), (Private, "Members", 200, true)],
+            internalLinks.Select(l => (l.Href, l.AnchorText, l.HttpStatus, l.IsNofollow == true)));
+        Assert.Equal([Outside], externalLinks.Select(l => l.Href));
+
+        // The German page is linked from home only; home from the German page only.
+        Assert.Equal([Home], new FetchIncomingLinksQuery(_crawl, Hash(German)).Execute(_connection, null!).Select(l => l.Href));
+        Assert.Equal([German], new FetchIncomingLinksQuery(_crawl, Hash(Home)).Execute(_connection, null!).Select(l => l.Href));
+    }
+
+    [Fact]
+    public void Indexability_view_counts_internal_html_pages_by_indexable_status()
+    {
+        var byStatus = new FetchIndexationStatusAggregateQuery().Execute(_connection, null!).ToDictionary(i => i.Name, i => i.Count);
+        var indexable = new FetchIndexableAggregateQuery().Execute(_connection, null!).ToDictionary(i => i.Name, i => i.Count);
+
+        Assert.Equal(new Dictionary<string, int> { ["Indexable"] = 2, ["Noindex"] = 1, ["Redirects"] = 1 }, byStatus);
+        Assert.Equal(new Dictionary<string, int> { ["Indexable"] = 2, ["Not Indexable"] = 2 }, indexable);
+    }
+
+    [Fact]
+    public void International_view_reads_outgoing_and_incoming_hreflang_and_counts_html_languages()
+    {
+        var outgoing = new OutgoingHreflangByUrlHashQuery(1, Hash(Home)).Execute(_connection, null!);
+        Assert.Equal([(Home, "en", 200, "a.test"), (German, "de", 200, "a.test")], outgoing.Select(h => (h.Url, h.Hreflang, h.HttpStatus, h.Host)));
+        Assert.All(outgoing, h => Assert.Equal("On Page", h.Type));
+
+        var incoming = new IncomingHreflangByUrlHashQuery(1, Hash(German)).Execute(_connection, null!);
+        Assert.Equal([Home, German], incoming.Select(h => h.Url).Order());
+        Assert.All(incoming, h => Assert.Equal(("de", "Indexable"), (h.Hreflang, h.IndexableStatus)));
+
+        // Only crawled HTML pages count; the redirect is not one.
+        var languages = new HtmlLangCountAggregateQuery().Execute(_connection, null).ToDictionary(i => i.Name, i => i.Count);
+        Assert.Equal(new Dictionary<string, int> { ["Not Set"] = 1, ["de-DE"] = 1, ["en"] = 1 }, languages);
+    }
+
+    private sealed class QuietLokiLogger : ILokiLogger
+    {
+        public void Write(LogEvent logEvent) { }
+        public void UpdateConsoleLogEventLevel(LogEventLevel level) { }
+        public void UpdateLokiLogEventLevel(LogEventLevel level) { }
+        public void AddGlobalEnrichProperty(string name, object value) { }
+        public void Flush() { }
+    }
+}
