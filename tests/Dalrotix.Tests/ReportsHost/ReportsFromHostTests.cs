@@ -101,6 +101,18 @@ public sealed class ReportsFromHostTests(TwoCrawlsHost crawls) : IClassFixture<T
         Assert.True((await crawls.GetJsonAsync("WebsiteAuditorExports/CancelExport")).GetBoolean());
     }
 
+    [Fact]
+    public async Task Explorer_xml_sitemap_holds_the_explorers_urls_with_the_priorities_asked_for_by_depth()
+    {
+        var zip = await ExportAsync(() => crawls.PostJsonAsync("WebsiteAuditorExports/ExplorerXmlSitemap",
+            new { websiteAuditCrawlId = crawls.SecondCrawlId, type = "Internal", includePriorityTag = true, urlDepthPriorities = new[] { 0.8m, 0.3m } }));
+
+        using var archive = new ZipArchive(new MemoryStream(zip));
+        var urls = archive.Entries.SelectMany(e => XDocument.Load(e.Open()).Root!.Elements())
+            .ToDictionary(u => u.Elements().Single(x => x.Name.LocalName == "loc").Value, u => u.Elements().Single(x => x.Name.LocalName == "priority").Value);
+        Assert.Equal(TwoCrawlsHost.SecondPages.ToDictionary(p => TwoCrawlsHost.Site + p.Path, p => p.Path == "" ? "0.8" : "0.3"), urls);
+    }
+
     private static bool IsSiteUrl(string value) => value.StartsWith(TwoCrawlsHost.Site, StringComparison.Ordinal);
 
     private static HashSet<string> Urls((string Path, int Status, string? Title)[] pages) => pages.Select(p => TwoCrawlsHost.Site + p.Path).ToHashSet();
