@@ -110,6 +110,8 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         Assert.Equal([(German, "Deutsch", 200, false), (Private, "Members", 200, true)],
             internalLinks.Select(l => (l.Href, l.AnchorText, l.HttpStatus, l.IsNofollow == true)));
         Assert.Equal([Outside], externalLinks.Select(l => l.Href));
+        // Without a refiner (the "all outgoing links" view and the page's outgoing links export) both kinds come back.
+        Assert.Equal([German, Private, Outside], new FetchOutgoingLinksQuery(_crawl, Hash(Home), null).Execute(_connection, null!).Select(l => l.Href));
 
         // The German page is linked from home only; home from the German page only.
         Assert.Equal([Home], new FetchIncomingLinksQuery(_crawl, Hash(German)).Execute(_connection, null!).Select(l => l.Href));

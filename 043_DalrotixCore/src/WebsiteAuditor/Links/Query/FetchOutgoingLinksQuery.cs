@@ -45,9 +45,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
         {
             // Page 2 with a size of 100 gives an offset of 100. Page 1 or lower gives 0.
             var offset = _pageNumber > 1 ? (_pageNumber - 1) * _pageSize : 0;
-            // A null _external counts as internal, so a value of 1 is used unless external is
-            // true.
-            var internalValue = _external.GetValueOrDefault() == false ? 1 : 0;
+            // A null _external applies no internal or external filter, so both kinds are returned.
+            var internalFilter = _external.HasValue ? $"AND Link.IsInternal = {(_external.Value ? 0 : 1)}" : string.Empty;
             var sql = $@"SELECT
 CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.Id END,
 CASE WHEN UrlResource.Id IS NULL THEN 0 ELSE UrlResource.Id END as UrlId,
@@ -63,7 +62,7 @@ FROM (
         Link.HtmlNodeUrlTextHash, Link.IsJavaScript, Link.LinkingUrls
     FROM UrlResourceLink
     CROSS JOIN Link ON Link.HtmlNodeUrlTextHash = UrlResourceLink.HtmlNodeUrlTextHash
-        AND Link.IsInternal = {internalValue}
+        {internalFilter}
     WHERE UrlResourceLink.ParentUrlHash = @UrlHash
         AND UrlResourceLink.HrefHash <> @UrlHash
     GROUP BY Link.HtmlNodeUrlTextHash
@@ -100,12 +99,12 @@ LEFT JOIN UrlResource ON UrlResource.UrlHash = deduped.HrefHash";
                         LEFT JOIN LinkHref ON LinkHref.HrefHash = Link.HrefHash
                         LEFT JOIN UrlResource ON UrlResource.UrlHash = Link.HrefHash
                         WHERE Link.ParentUrlHash = @UrlHash";
-                // A null _external is treated as false, so only internal links are returned.
-                if (_external.GetValueOrDefault())
+                // A null _external applies no filter, so both kinds of link are returned.
+                if (_external == true)
                 {
                     sql += " AND LinkHref.IsInternal = 0 ";
                 }
-                else
+                else if (_external == false)
                 {
                     sql += " AND LinkHref.IsInternal = 1 ";
                 }
@@ -127,11 +126,11 @@ LEFT JOIN UrlResource ON UrlResource.UrlHash = deduped.HrefHash";
                         FROM Link
                         LEFT JOIN UrlResource ON UrlResource.UrlHash = Link.HrefHash
                         WHERE Link.ParentUrlHash = @UrlHash";
-                if (_external.GetValueOrDefault())
+                if (_external == true)
                 {
                     sql += " AND Link.IsInternal = 0 ";
                 }
-                else
+                else if (_external == false)
                 {
                     sql += " AND Link.IsInternal = 1 ";
                 }
