@@ -6,12 +6,14 @@ using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 using Dalrotix.Core.WebsiteAuditor.International;
+using Dalrotix.Core.WebsiteAuditor.International.Commands;
 using Dalrotix.Core.WebsiteAuditor.International.Queries;
 using Dalrotix.Core.WebsiteAuditor.Links;
 using Dalrotix.Core.WebsiteAuditor.Links.Query;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.WebsiteAuditor.Urls.Commands;
 using Dalrotix.Monitoring.Logging;
+using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog.Core;
@@ -36,11 +38,12 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
 
     public CrawlDatabaseReportViewsTests()
     {
-        // The database commands read the program's logger from its static provider.
-        if (StaticServiceProvider.ServiceCollection.Provider is null)
-        {
-            StaticServiceProvider.Init(new ServiceCollection().AddSingleton<ILokiLogger, QuietLokiLogger>().BuildServiceProvider());
-        }
+        // The database commands and sessions read the logger and connection strings from the program's static provider.
+        StaticServiceProvider.Init(new ServiceCollection()
+            .AddSingleton<ILokiLogger, QuietLokiLogger>()
+            .AddSingleton(new DalrotixConfig())
+            .AddSingleton<IConnectionStringBuilder>(new DesktopConnectionStringBuilder(Logger.None))
+            .BuildServiceProvider());
 
         var connectionString = new SqliteConnectionStringBuilder { DataSource = _path, Pooling = false }.ToString();
         DatabaseMigrator.Updates(connectionString, ["WebsiteAuditor"], typeof(DatabaseMigrator).Assembly);
@@ -78,7 +81,7 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         var page = new UrlResource(url)
         {
             WebsiteAuditCrawlId = 1, UrlHash = Hash(url), UrlType = UrlType.Internal, HttpStatus = status, CrawlStatus = crawlStatus,
-            Depth = depth, ContentType = ContentType.HTML, CrawlSource = CrawlSource.Crawler, UrlSource = depth == 0 ? UriSource.Root : UriSource.Anchor,
+            Depth = depth, ContentType = ContentType.HTML, CrawlSource = CrawlSource.Crawler, UrlSource = depth == 0 ? UriSource.Root : UriSource.Anchor, Host = "a.test",
             IndexableStatus = indexable, HtmlLanguage = htmlLanguage, Links = links,
         };
         page.HreflangsAnnotations.AddRange(hreflangs);
@@ -142,6 +145,14 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         // Only crawled HTML pages count; the redirect is not one.
         var languages = new HtmlLangCountAggregateQuery().Execute(_connection, null).ToDictionary(i => i.Name, i => i.Count);
         Assert.Equal(new Dictionary<string, int> { ["Not Set"] = 1, ["de-DE"] = 1, ["en"] = 1 }, languages);
+
+        // The statistics step marks the pages with hreflang, as the report's counts read them through the crawl's session.
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+        session.ExecuteCommand(new UpdateUrlHreflangInformationCommand(1, (_, _, _, _) => { }, CancellationToken.None));
+        var annotated = session.Query(new UrlsWithHreflangAnnotationsCountQuery()).ToDictionary(i => i.Name, i => i.Count);
+        Assert.Equal(new Dictionary<string, int> { ["Found"] = 2, ["Missing"] = 0 }, annotated);
+        Assert.Equal([("a.test", 2)], session.Query(new HreflangHostCountAggregateQuery()).Select(i => (i.Name, i.Count)));
+        session.Dispose();
     }
 
     private sealed class QuietLokiLogger : ILokiLogger
