@@ -61,5 +61,18 @@ public sealed class UpdateUrlResourceTriggeredHintsCommand : ProcessDatabaseComm
 
             SendMessage("Updating URL Hints", processed, totalUrls);
         }
+
+        // The hint statistics query that follows fills in the crawl's own statistics, so the
+        // per-URL hint counts gathered above are handed on there (and to the HTML templates).
+        // A service that could not load the hint definitions (ByteCount 0) counted nothing.
+        if (urlHintsService.ByteCount == 0)
+        {
+            return;
+        }
+
+        var hintStatistics = urlHintsService.BuildAuditHintStatistics();
+        hintStatistics.WebsiteAuditCrawlId = _websiteAuditCrawl.Id;
+        _websiteAuditCrawl.HintStatistics = hintStatistics;
+        urlHintsService.BuildHtmlTemplateHintStatisticsAndScores();
     }
 }
