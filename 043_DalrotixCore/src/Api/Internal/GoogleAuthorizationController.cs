@@ -151,8 +151,6 @@ public sealed class GoogleAuthorizationController : BaseGoogleController
         // outcome of this one.
         ResetAuthorizationStatus();
 
-        var consentType = ConsentTypeFor(authType.Value);
-
         // Host and port are stored because SaveGrantedAccount reads them back in Client mode to
         // reach the server.
         var currentsettings = GetCurrentSettings();
@@ -160,7 +158,7 @@ public sealed class GoogleAuthorizationController : BaseGoogleController
         currentsettings.ServerPort = Request.GetQueryString("port").ToInt();
         SaveSettingsToDatabase(currentsettings);
 
-        return GetGoogleAuthenticationClient().CreateAuthorizationUrl(consentType);
+        return GetGoogleAuthenticationClient().CreateAuthorizationUrl(authType.Value);
     }
 
     [HttpGet]
@@ -384,15 +382,6 @@ public sealed class GoogleAuthorizationController : BaseGoogleController
     }
 
     internal readonly record struct GrantDecision(GoogleAuthorizationType Type, bool Accepted, string? Error, string? GrantedScope);
-
-    /// <summary>
-    /// Sheets requests (the enum has no separate SheetsExport) are sent to the consent screen as
-    /// AnalyticsAndSearchConsole. Every other type is passed through unchanged.
-    /// </summary>
-    internal static GoogleAuthorizationType ConsentTypeFor(GoogleAuthorizationType authType)
-        => authType is GoogleAuthorizationType.Sheets
-            ? GoogleAuthorizationType.AnalyticsAndSearchConsole
-            : authType;
 
     /// <summary>
     /// The scope on the token is preferred and the callback URL scope is used only when the token

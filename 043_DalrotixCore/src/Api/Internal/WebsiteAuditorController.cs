@@ -2838,7 +2838,7 @@ public class WebsiteAuditorController : BaseController
         var (code, message, requiredPermissions) = result switch
         {
             ListBucketsResult.ConnectionError => ("ConnectionError", "Could not connect to the S3 endpoint. Please check the endpoint URL.", Array.Empty<string>()),
-            ListBucketsResult.AccessDenied => ("InvalidCredentials", "The S3 access key or secret key is incorrect.", Array.Empty<string>()),
+            ListBucketsResult.AccessDenied or ListBucketsResult.InvalidCredentials => ("InvalidCredentials", "The S3 access key or secret key is incorrect.", Array.Empty<string>()),
             ListBucketsResult.PermissionDenied => ("PermissionDenied", "Connected to the endpoint, but these credentials are not permitted to list buckets.", new[] { "s3:ListAllMyBuckets" }),
             ListBucketsResult.InvalidEndpointResponse => ("InvalidEndpoint", "The endpoint did not return a valid S3 response. Please check the endpoint URL.", Array.Empty<string>()),
             _ => ("Error", "Could not connect to S3. Please check the endpoint and credentials.", Array.Empty<string>())
