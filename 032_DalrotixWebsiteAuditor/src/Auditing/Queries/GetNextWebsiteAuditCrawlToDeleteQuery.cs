@@ -7,7 +7,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 namespace Dalrotix.WebsiteAuditor.Auditing.Queries;
 
 /// <summary>
-/// Returns one crawl in Deleting status that is not in ExcludedIds and not being archived, or null
+/// Returns one crawl in a deletion status (DeleteRequested, as the delete actions set it, or Deleting) that is not in ExcludedIds and not being archived, or null
 /// when none remains.
 /// </summary>
 public sealed class GetNextWebsiteAuditCrawlToDeleteQuery(
@@ -24,23 +24,23 @@ public sealed class GetNextWebsiteAuditCrawlToDeleteQuery(
     {
         // `c` aliases WebsiteAuditCrawl for the archiving/deletion guard, so a crawl
         // that is still being archived is not picked up.
-        var (activeBlockersCap, lastActivityCutoff) =
+        var (archivingState, archivingStaleBefore) =
             ActiveArchivingDeletionGuard.Parameters(now ?? DateTime.Now);
-        // The guard SQL reads @ActiveBlockersCap and @LastActivityCutoff, so those names must
+        // The guard SQL reads @ArchivingState and @ArchivingStaleBefore, so those names must
         // match the parameters passed below. A fixed now makes the cutoff reproducible.
         return connection.Query<WebsiteAuditCrawl>(
                 $@"SELECT Id, WebsiteAuditId, Url, DataDirectoryPath, Status, ArchiveState
 FROM WebsiteAuditCrawl AS c
-WHERE Status = @Status
+WHERE Status IN @Statuses
   AND Id NOT IN @ExcludedIds
   AND {ActiveArchivingDeletionGuard.NotBeingArchivedSql("c")}
 LIMIT 1",
                 new
                 {
-                    Status = WebsiteAuditorStatus.Deleting,
+                    Statuses = WebsiteAuditorStatuses.DeletionStatuses,
                     ExcludedIds,
-                    ActiveBlockersCap = activeBlockersCap,
-                    LastActivityCutoff = lastActivityCutoff
+                    ArchivingState = archivingState,
+                    ArchivingStaleBefore = archivingStaleBefore
                 },
                 transaction
             )

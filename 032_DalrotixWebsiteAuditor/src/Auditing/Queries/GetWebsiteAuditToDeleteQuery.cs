@@ -7,7 +7,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 namespace Dalrotix.WebsiteAuditor.Auditing.Queries;
 
 /// <summary>
-/// Returns one audit in Deleting status that is not excluded and has no crawl still being archived,
+/// Returns one audit in a deletion status (DeleteRequested, as the delete actions set it, or Deleting) that is not excluded and has no crawl still being archived,
 /// or null.
 /// </summary>
 public sealed class GetWebsiteAuditToDeleteQuery(
@@ -24,7 +24,7 @@ public sealed class GetWebsiteAuditToDeleteQuery(
     {
         // `c` aliases WebsiteAuditCrawl in the NOT EXISTS subquery, so a website audit
         // only qualifies when none of its crawls is still being archived.
-        var (activeBlockersCap, lastActivityCutoff) =
+        var (archivingState, archivingStaleBefore) =
             ActiveArchivingDeletionGuard.Parameters(now ?? DateTime.Now);
         // An audit with no crawls at all satisfies NOT EXISTS and qualifies straight away.
         return connection.Query<WebsiteAudit>(
@@ -32,7 +32,7 @@ public sealed class GetWebsiteAuditToDeleteQuery(
 FROM
     WebsiteAudit
 WHERE
-    LatestStatus = @Status
+    LatestStatus IN @Statuses
     AND Id NOT IN @ExcludedIds
     AND NOT EXISTS (
         SELECT 1
@@ -43,10 +43,10 @@ WHERE
 LIMIT 1",
                 new
                 {
-                    Status = WebsiteAuditorStatus.Deleting,
+                    Statuses = WebsiteAuditorStatuses.DeletionStatuses,
                     ExcludedIds,
-                    ActiveBlockersCap = activeBlockersCap,
-                    LastActivityCutoff = lastActivityCutoff
+                    ArchivingState = archivingState,
+                    ArchivingStaleBefore = archivingStaleBefore
                 },
                 transaction
             )
