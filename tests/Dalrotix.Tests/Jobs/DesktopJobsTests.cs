@@ -59,7 +59,7 @@ public sealed class DesktopJobsTests(JobsHostFixture fixture) : IClassFixture<Jo
     }
 
     [Fact]
-    public async Task Looker_Studio_schema_follows_the_report_type()
+    public async Task Looker_Studio_schema_follows_the_report_type_and_projects_are_offered_with_API_access()
     {
         var audit = await Http.PostAsJsonAsync("DataStudio/Schema", new { configParams = new Dictionary<string, object>() });
         var auditFields = (await audit.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("schema").EnumerateArray().Select(f => f.GetProperty("name").GetString()).ToList();
@@ -69,8 +69,11 @@ public sealed class DesktopJobsTests(JobsHostFixture fixture) : IClassFixture<Jo
         var monitoringFields = (await monitoring.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("schema").EnumerateArray().Select(f => f.GetProperty("name").GetString()).ToList();
         Assert.NotEqual(auditFields, monitoringFields);
 
+        // Projects are offered to Looker Studio once API access is on.
+        var projectId = (await fixture.ImportedCrawlAsync(JobsHostFixture.ImportedUrl)).GetProperty("websiteAuditId").GetInt64();
+        Assert.True(await Http.GetFromJsonAsync<bool>("Settings/UpdateApiAccess?enable=true"));
         var projects = await Http.PostAsJsonAsync("DataStudio/Projects", new { });
-        Assert.Equal(JsonValueKind.Array, (await projects.Content.ReadFromJsonAsync<JsonElement>()).ValueKind);
+        Assert.Contains((await projects.Content.ReadFromJsonAsync<JsonElement>()).EnumerateArray(), p => p.GetProperty("id").GetInt64() == projectId);
     }
 
     [Fact]
