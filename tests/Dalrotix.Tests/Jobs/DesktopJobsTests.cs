@@ -77,7 +77,7 @@ public sealed class DesktopJobsTests(JobsHostFixture fixture) : IClassFixture<Jo
     }
 
     [Fact]
-    public async Task An_uploaded_sbp_is_imported_and_becomes_a_project()
+    public async Task Uploaded_sbp_and_sbs_files_are_imported_and_become_projects()
     {
         var wrongType = await fixture.UploadAsync("http://127.0.0.1:9/text/", "site.txt");
         Assert.Equal(HttpStatusCode.InternalServerError, wrongType.StatusCode);
@@ -92,6 +92,15 @@ public sealed class DesktopJobsTests(JobsHostFixture fixture) : IClassFixture<Jo
         (await Http.GetAsync($"WebsiteAuditor/CreateProjectFromImportedAudit?websiteAuditCrawlId={crawlId}&projectName=Imported%20project")).EnsureSuccessStatusCode();
         var projects = await GetJsonAsync("WebsiteAuditor/GetWebsiteAudits?page=1&pageSize=50");
         Assert.Contains(projects.EnumerateArray(), p => p.GetProperty("name").GetString() == "Imported project");
+
+        // The settings export uploaded beside it became a new project with those settings.
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (!(await GetJsonAsync("WebsiteAuditor/GetWebsiteAudits?page=1&pageSize=50")).EnumerateArray()
+                   .Any(p => p.GetProperty("name").GetString() == "Imported: " + JobsHostFixture.SettingsUrl))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "the .sbs settings export made no project within 60 s");
+            await Task.Delay(1000);
+        }
     }
 
     [Fact]

@@ -9,13 +9,14 @@ using Xunit;
 namespace Dalrotix.Tests.Jobs;
 
 /// <summary>
-/// One signed-in desktop host for the jobs tests, with two .sbp audit packages uploaded through
+/// One signed-in desktop host for the jobs tests, with two .sbp audit packages and one .sbs settings export uploaded through
 /// WebsiteAuditor/UploadAuditImportFile as soon as it serves (the importer waits about 30 s before it runs).
 /// </summary>
 public sealed class JobsHostFixture : IAsyncLifetime
 {
     public const string ImportedUrl = "http://127.0.0.1:9/imported/";
     public const string DeletedUrl = "http://127.0.0.1:9/deleted/";
+    public const string SettingsUrl = "http://127.0.0.1:9/settings/";
 
     private readonly string _packages = Directory.CreateTempSubdirectory("dalrotix-sbp-").FullName;
 
@@ -30,6 +31,9 @@ public sealed class JobsHostFixture : IAsyncLifetime
         await UploadAsync(DeletedUrl, "deleted.sbp");
         await Task.Delay(1500);
         await UploadAsync(ImportedUrl, "imported.sbp");
+        await Task.Delay(1500);
+        // A settings export (.sbs): the crawl settings of a project, from which a new project is made.
+        await UploadAsync("project.sbs", System.Text.Encoding.UTF8.GetBytes($"{{\"Url\":\"{SettingsUrl}\"}}"));
     }
 
     public async Task DisposeAsync()
@@ -80,11 +84,10 @@ public sealed class JobsHostFixture : IAsyncLifetime
     }
 
     public async Task<HttpResponseMessage> UploadAsync(string url, string fileName = "site.sbp")
-    {
-        var package = WritePackage(url, fileName);
-        var form = new MultipartFormDataContent { { new ByteArrayContent(await File.ReadAllBytesAsync(package)), "file", fileName } };
-        return await Host.Http.PostAsync("WebsiteAuditor/UploadAuditImportFile", form);
-    }
+        => await UploadAsync(fileName, await File.ReadAllBytesAsync(WritePackage(url, fileName)));
+
+    public Task<HttpResponseMessage> UploadAsync(string fileName, byte[] content)
+        => Host.Http.PostAsync("WebsiteAuditor/UploadAuditImportFile", new MultipartFormDataContent { { new ByteArrayContent(content), "file", fileName } });
 
     /// <summary>The imported crawl of <paramref name="url"/> as GetImportedWebsiteAudits lists it, once the import has run.</summary>
     public async Task<JsonElement> ImportedCrawlAsync(string url)
