@@ -43,6 +43,8 @@ public sealed class DesktopJobsTests(JobsHostFixture fixture) : IClassFixture<Jo
         Assert.True(await Http.GetFromJsonAsync<bool>("Application/Init"));
         Assert.True((await GetJsonAsync("Application/GetAvailableThreads")).GetProperty("maximumUrlsPerCrawl").GetInt32() > 0);
         Assert.False(await Http.GetFromJsonAsync<bool>("Features/IsEnabled?key="));
+        // Automatic S3 exports after an audit are for cloud hosts only (S3ExportsFeature).
+        Assert.False(await Http.GetFromJsonAsync<bool>("Features/S3Exports"));
 
         // The UI's log level is applied and kept in the settings.
         var level = await Http.PostAsJsonAsync("Logging/UpdateLogEventLevel", new { logEventLevel = 1 });
