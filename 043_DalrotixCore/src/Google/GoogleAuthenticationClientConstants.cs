@@ -10,9 +10,9 @@ namespace Dalrotix.Core.Google;
 internal static class GoogleAuthenticationClientConstants
 {
     /// <summary>Token endpoint: the code exchange and the refresh both post here.</summary>
-    internal const string GoogleOauthAuthorizeUrl = "https://oauth2.googleapis.com/token";
+    internal static string GoogleOauthAuthorizeUrl => BackendEnvironment.GoogleApi("https://oauth2.googleapis.com/token");
 
-    internal const string RevokeUrl = "https://oauth2.googleapis.com/revoke";
+    internal static string RevokeUrl => BackendEnvironment.GoogleApi("https://oauth2.googleapis.com/revoke");
 
     internal const string CallBackUrl = "http://localhost:10401/GoogleAuthorization/Code";
 

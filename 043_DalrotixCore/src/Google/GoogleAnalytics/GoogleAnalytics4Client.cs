@@ -20,8 +20,8 @@ public class GoogleAnalytics4Client
     public const int PageSize = 100000;
     private const int MaxLoggedResponseLength = 500;
 
-    private const string GoogleAdminUrl = "https://analyticsadmin.googleapis.com/v1beta/";
-    private const string GoogleDataUrl = "https://analyticsdata.googleapis.com/v1beta/";
+    private static string GoogleAdminUrl => Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://analyticsadmin.googleapis.com/v1beta/");
+    private static string GoogleDataUrl => Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://analyticsdata.googleapis.com/v1beta/");
 
     private readonly Settings _settings;
     private readonly GoogleAccount _googleAccount;

@@ -55,7 +55,7 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 	{
 		try
 		{
-			HttpWebRequest val = WebRequest.CreateHttp(url);
+			HttpWebRequest val = WebRequest.CreateHttp(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi(url));
 			val.Method = "GET";
 			NameValueCollection? headers = ((WebRequest)val).Headers;
 			// The token is read on every call, so a token refreshed on the account is picked up by
@@ -118,7 +118,7 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 		val2.LocalProxyPort = _settings.LocalProxyPort;
 		WebRequesterConfig config = val2;
 		string text = JsonHelper.Serialize(payload);
-		HttpRequestHttpWebResponseWrapper val3 = HttpRequester.PostJson(UriHelper.TryCreate(url), config, text, null, val);
+		HttpRequestHttpWebResponseWrapper val3 = HttpRequester.PostJson(UriHelper.TryCreate(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi(url)), config, text, null, val);
 		// Any non-200 status or empty body gives null, so callers cannot tell a failed request
 		// from an empty one.
 		if (val3.Content.IsNotNullOrEmpty() && val3.StatusCode == HttpStatusCode.OK)

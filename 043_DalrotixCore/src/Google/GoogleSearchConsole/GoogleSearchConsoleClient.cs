@@ -69,7 +69,7 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
         {
             // Encode the URL for request
             _searchAnalyticsQueryUrl =
-                "https://www.googleapis.com/webmasters/v3/sites/" +
+                Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://www.googleapis.com/webmasters/v3/sites/") +
                 HttpUtility.UrlEncode(_siteUri.ToString().TrimEnd('/')) +
                 "/searchAnalytics/query?quotaUser=" + Uri.EscapeDataString(_uniqueUserId);
 
@@ -99,7 +99,7 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
             // requestFailed tells a failed call apart from a successful one that returned nothing,
             // so only the latter logs the "no sites" warning.
             var googleSearchConsoleSitesResponse = GetSiteEntries(
-                "https://www.googleapis.com/webmasters/v3/sites",
+                Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://www.googleapis.com/webmasters/v3/sites"),
                 out bool requestFailed
             );
 
@@ -213,7 +213,7 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
             Uri domain
         )
         {
-            var sitemapsUrl = "https://www.googleapis.com/webmasters/v3/sites/" +
+            var sitemapsUrl = Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://www.googleapis.com/webmasters/v3/sites/") +
                               HttpUtility.UrlEncode(domain.ToString().TrimEnd('/')) +
                               "/sitemaps";
 
@@ -254,7 +254,7 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
             {
                 if (googleSearchConsoleSitemap.IsSitemapsIndex)
                 {
-                    var sitemapsUrl = "https://www.googleapis.com/webmasters/v3/sites/" +
+                    var sitemapsUrl = Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://www.googleapis.com/webmasters/v3/sites/") +
                                       HttpUtility.UrlEncode(domain.ToString().TrimEnd('/')) +
                                       "/sitemaps?sitemapIndex=" + HttpUtility.UrlEncode(googleSearchConsoleSitemap.Path);
 

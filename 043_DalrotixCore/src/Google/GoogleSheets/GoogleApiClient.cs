@@ -118,8 +118,10 @@ namespace Dalrotix.Core.Google.GoogleSheets
                 ClientSecret = response.GoogleSheetsCredentials.ClientSecret//Your generated client secret
             };
 
-            var initializer = new GoogleAuthorizationCodeFlow.Initializer { ClientSecrets = clientSecrets };
-            var flow = new GoogleAuthorizationCodeFlow(initializer);
+            // The stored tokens carry no expiry, so the credential refreshes them first, at the token endpoint the settings name.
+            var initializer = new AuthorizationCodeFlow.Initializer(GoogleAuthConsts.OidcAuthorizationUrl,
+                GoogleAuthenticationClientConstants.GoogleOauthAuthorizeUrl) { ClientSecrets = clientSecrets };
+            var flow = new AuthorizationCodeFlow(initializer);
 
             var tokenResponse = CreateTokenResponse();
             // The credential starts from the stored access and refresh tokens without an

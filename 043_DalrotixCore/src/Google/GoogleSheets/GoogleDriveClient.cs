@@ -533,7 +533,8 @@ namespace Dalrotix.Core.Google.GoogleSheets
             return new DriveService(new BaseClientService.Initializer()
             {
                 HttpClientInitializer = credential,
-                ApplicationName = ApplicationName
+                ApplicationName = ApplicationName,
+                BaseUri = Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://www.googleapis.com/drive/v3/")
             });
         }
 

@@ -53,7 +53,8 @@ public class GoogleSheetsClient : GoogleApiClient
         new BaseClientService.Initializer
         {
             HttpClientInitializer = credential,
-            ApplicationName = ApplicationName
+            ApplicationName = ApplicationName,
+            BaseUri = Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://sheets.googleapis.com/")
         });
 
     protected GoogleSheetsUploadResult CreateAndUploadToSheetToFolders(StreamReader reader, string delimiter, GoogleSheetsExportSettings settings)

@@ -28,7 +28,7 @@ public sealed class UrlInspectionApiClient : IDisposable
     private readonly RepeatedEventLog _repeatedEvents;
     private HttpClient? _httpClient;
     private readonly Uri _uri;
-    private const string InspectApiUrl = "https://searchconsole.googleapis.com/v1/urlInspection/index:inspect";
+    private static string InspectApiUrl => Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://searchconsole.googleapis.com/v1/urlInspection/index:inspect");
 
     internal const string InspectFailedTemplate =
         "URL Inspection Api inspection request failed for {Url}";

@@ -24,6 +24,15 @@ public static class BackendEnvironment
 
     public static string RelayWebSocketBaseUrl => Setting(nameof(RelayWebSocketBaseUrl), "wss://mcp.dalrotix.com/");
 
+    /// <summary>
+    /// A Google API address (OAuth, Analytics, Search Console, Sheets, Drive, PageSpeed): with the setting
+    /// <c>GoogleApiBaseUrl</c> it keeps its path on that base instead of Google's host.
+    /// </summary>
+    public static string GoogleApi(string productionUrl)
+        => Environment.GetEnvironmentVariable("Dalrotix__Backend__GoogleApiBaseUrl") is { Length: > 0 } value
+            ? value.TrimEnd('/') + productionUrl[productionUrl.IndexOf('/', productionUrl.IndexOf("://", StringComparison.Ordinal) + 3)..]
+            : productionUrl;
+
     private static string Setting(string name, string productionValue)
         => Environment.GetEnvironmentVariable("Dalrotix__Backend__" + name) is { Length: > 0 } value
             ? value
