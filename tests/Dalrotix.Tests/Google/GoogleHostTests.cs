@@ -22,13 +22,13 @@ using Xunit;
 namespace Dalrotix.Tests.Google;
 
 /// <summary>
-/// The explorer's export to Google Sheets as the UI runs it (GoogleSheets/ExplorerExportToGoogleSheets, tracked on
-/// /exporterTaskHub), with the program's Google addresses on the Google stand-in (Dalrotix__Backend__GoogleApiBaseUrl):
-/// the linked account's token is refreshed, the Drive folders and the spreadsheet are made, and the crawl's URLs
-/// land in the sheet; an account whose grant Google no longer holds gets the code's own refusal.
+/// Google's services as the UI reaches them, with the program's Google addresses on the Google stand-in
+/// (Dalrotix__Backend__GoogleApiBaseUrl): the explorer's export to Google Sheets (tracked on /exporterTaskHub) refreshes
+/// the linked account's token, makes the Drive folders and the spreadsheet and lands the crawl's URLs in the sheet; an
+/// account whose grant Google no longer holds gets the code's own refusal; the GA4 sample data is the runReport answer.
 /// </summary>
 [Collection(SingleInstanceCollection.Name)]
-public sealed class GoogleSheetsExportHostTests : IAsyncLifetime
+public sealed class GoogleHostTests : IAsyncLifetime
 {
     private const string Site = "http://127.0.0.1:18081/";
     private static readonly string[] Paths = ["", "about", "contact"];
@@ -78,6 +78,34 @@ public sealed class GoogleSheetsExportHostTests : IAsyncLifetime
 
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(async () => await ExportAsync(await CrawlAsync(revoked)));
         Assert.Equal("The Google account could not be authenticated: Token has been expired or revoked.", refused.Message);
+    }
+
+    [Fact]
+    public async Task GA4_sample_data_is_the_streams_organic_rows_of_the_date_range_as_google_holds_them()
+    {
+        var account = AddGoogleAccount("linked-refresh-token");
+        void Row(string stream, string date, string channel, string path, double views, double sessions, double users) =>
+            _google.AddAnalyticsRow("properties/123",
+                new Dictionary<string, string> { ["streamId"] = stream, ["date"] = date, ["sessionDefaultChannelGroup"] = channel, ["hostName"] = "a.test", ["landingPagePlusQueryString"] = path },
+                new Dictionary<string, double> { ["screenPageViews"] = views, ["sessions"] = sessions, ["activeUsers"] = users });
+        Row("456", "2026-11-02", "Organic Search", "/blog", 12, 5, 4);
+        Row("456", "2026-11-03", "Organic Search", "/", 50, 20, 15);
+        Row("456", "2026-11-04", "Organic Search", "/", 40, 20, 10);
+        Row("456", "2026-11-04", "Organic Search", "(not set)", 99, 99, 99);
+        Row("456", "2026-11-04", "Paid Search", "/offer", 70, 30, 30);
+        Row("789", "2026-11-04", "Organic Search", "/other-site", 80, 40, 40);
+        Row("456", "2026-10-01", "Organic Search", "/old", 60, 35, 35);
+
+        var response = await _host.Http.PostAsJsonAsync("GoogleAnalytics/FetchSampleGA4Data", new
+        {
+            googleAccountId = account, property = "properties/123", dataStreamId = "properties/123/dataStreams/456",
+            fromDate = "2026-11-01", toDate = "2026-11-30",
+        });
+        var rows = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement.EnumerateArray()
+            .Select(r => (r.GetProperty("path").GetString(), r.GetProperty("screenPageViews").GetInt64(), r.GetProperty("sessions").GetInt64(), r.GetProperty("users").GetInt64()));
+
+        // The stream's organic rows in the range, per landing page, most sessions first; "(not set)" is left out.
+        Assert.Equal([("/", 90L, 40L, 25L), ("/blog", 12L, 5L, 4L)], rows);
     }
 
     private int AddGoogleAccount(string refreshToken)
