@@ -1208,7 +1208,7 @@ namespace Dalrotix.Core.UrlChecker
             // The page URL is URL-encoded so that its own query string stays inside the url
             // parameter.
             string url = HttpUtility.UrlEncode(uri.OriginalUrl());
-            Uri apiUri = UriHelper.TryCreate(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://www.googleapis.com/pagespeedonline/v5/runPagespeed?key={GoogleStatics.DesktopPageSpeedApiKey}&url={url}&strategy=desktop"));
+            Uri apiUri = UriHelper.TryCreate(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi($"https://www.googleapis.com/pagespeedonline/v5/runPagespeed?key={GoogleStatics.DesktopPageSpeedApiKey}&url={url}&strategy=desktop"));
 
             return PageSpeed(apiUri, checkId);
         }
@@ -1216,7 +1216,7 @@ namespace Dalrotix.Core.UrlChecker
         public static string MobilePageSpeed(Uri uri, string checkId = null)
         {
             string url = HttpUtility.UrlEncode(uri.OriginalUrl());
-            Uri apiUri = UriHelper.TryCreate(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi("https://www.googleapis.com/pagespeedonline/v5/runPagespeed?key={GoogleStatics.MobilePageSpeedApiKey}&url={url}&strategy=mobile"));
+            Uri apiUri = UriHelper.TryCreate(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi($"https://www.googleapis.com/pagespeedonline/v5/runPagespeed?key={GoogleStatics.MobilePageSpeedApiKey}&url={url}&strategy=mobile"));
 
             return PageSpeed(apiUri, checkId);
         }
