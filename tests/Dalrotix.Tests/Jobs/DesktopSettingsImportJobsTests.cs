@@ -85,7 +85,8 @@ public sealed class DesktopSettingsImportJobsTests(JobsHostFixture fixture) : IC
         Assert.Equal(HttpStatusCode.InternalServerError, wrongType.StatusCode);
         Assert.Contains("Incorrect file extension site.txt", await wrongType.Content.ReadAsStringAsync());
 
-        var crawl = await fixture.ImportedCrawlAsync(JobsHostFixture.ImportedUrl);
+        // Its own package: a converted crawl leaves the imported list, which the other tests read ImportedUrl from.
+        var crawl = await fixture.ImportedCrawlAsync(JobsHostFixture.ConvertedUrl);
         var crawlId = crawl.GetProperty("id").GetInt64();
         Assert.Equal(3, crawl.GetProperty("numberOfAuditedUrls").GetInt32());
         Assert.True(await Http.GetFromJsonAsync<int>("WebsiteAuditor/GetImportedWebsiteAuditCount") >= 1);

@@ -9,13 +9,14 @@ using Xunit;
 namespace Dalrotix.Tests.Jobs;
 
 /// <summary>
-/// One signed-in desktop host for the jobs tests, with two .sbp audit packages and one .sbs settings export uploaded through
+/// One signed-in desktop host for the jobs tests, with three .sbp audit packages and one .sbs settings export uploaded through
 /// WebsiteAuditor/UploadAuditImportFile as soon as it serves (the importer waits about 30 s before it runs).
 /// </summary>
 public sealed class JobsHostFixture : IAsyncLifetime
 {
     public const string ImportedUrl = "http://127.0.0.1:9/imported/";
     public const string DeletedUrl = "http://127.0.0.1:9/deleted/";
+    public const string ConvertedUrl = "http://127.0.0.1:9/converted/";
     public const string SettingsUrl = "http://127.0.0.1:9/settings/";
 
     private readonly string _packages = Directory.CreateTempSubdirectory("dalrotix-sbp-").FullName;
@@ -31,6 +32,8 @@ public sealed class JobsHostFixture : IAsyncLifetime
         await UploadAsync(DeletedUrl, "deleted.sbp");
         await Task.Delay(1500);
         await UploadAsync(ImportedUrl, "imported.sbp");
+        await Task.Delay(1500);
+        await UploadAsync(ConvertedUrl, "converted.sbp");
         await Task.Delay(1500);
         // A settings export (.sbs): the crawl settings of a project, from which a new project is made.
         await UploadAsync("project.sbs", System.Text.Encoding.UTF8.GetBytes($"{{\"Url\":\"{SettingsUrl}\"}}"));
