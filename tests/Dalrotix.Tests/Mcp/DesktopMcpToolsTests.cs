@@ -1,20 +1,45 @@
 using Dalrotix.Api.Abstractions.V1.Audits.Requests;
 using Dalrotix.Api.Abstractions.V1.Hints.Requests;
+using Dalrotix.Api.Abstractions.V1.History.Requests;
+using Dalrotix.Api.Abstractions.V1.Insights.Requests;
+using Dalrotix.Api.Abstractions.V1.LostAndFound.Requests;
+using Dalrotix.Api.Abstractions.V1.Reports.Requests;
+using Dalrotix.Api.Abstractions.V1.Urls.Requests;
 using Dalrotix.Api.Abstractions.V1.Projects.Requests;
 using Dalrotix.Api.Auth;
 using Dalrotix.Api.Auth.Abstractions;
 using Dalrotix.Api.Core;
 using Dalrotix.Api.Core.Audits;
 using Dalrotix.Api.Core.Hints;
+using Dalrotix.Api.Core.History;
+using Dalrotix.Api.Core.Insights;
+using Dalrotix.Api.Core.LostAndFound;
 using Dalrotix.Api.Core.Projects;
+using Dalrotix.Api.Core.Reports;
+using Dalrotix.Api.Core.Urls;
 using Dalrotix.Core;
+using Dalrotix.Core.Api.Data;
+using Dalrotix.Core.Api.Reports;
+using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
+using Dalrotix.Core.Hints;
+using Dalrotix.Core.Http;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Commands;
+using Dalrotix.Core.WebsiteAuditor.Indexability;
+using Dalrotix.Core.WebsiteAuditor.Urls;
+using Dalrotix.Core.WebsiteAuditor.Urls.Commands;
+using Dalrotix.Desktop.Core.Licensing;
+using Dalrotix.License.Abstractions;
+using Dalrotix.License.Abstractions.Newsletter;
+using Dalrotix.Stubs.LicenseServer;
+using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
+using Dalrotix.WebsiteAuditor.Licensing;
 using Dalrotix.MCP.Desktop.Extensions;
 using Dalrotix.MCP.Tools;
 using Dalrotix.Monitoring.Logging;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dapper;
 using FluentValidation;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -54,10 +79,12 @@ public sealed class DesktopMcpToolsTests : IDisposable
 
     public DesktopMcpToolsTests()
     {
-        if (StaticServiceProvider.ServiceCollection.Provider is null)
-        {
-            StaticServiceProvider.Init(new ServiceCollection().AddSingleton<ILokiLogger, QuietLokiLogger>().BuildServiceProvider());
-        }
+        // The database commands and crawl sessions read the logger and connection strings from the program's static provider.
+        StaticServiceProvider.Init(new ServiceCollection()
+            .AddSingleton<ILokiLogger, QuietLokiLogger>()
+            .AddSingleton(new DalrotixConfig())
+            .AddSingleton<IConnectionStringBuilder>(new DesktopConnectionStringBuilder(Logger.None))
+            .BuildServiceProvider());
 
         DatabaseMigrator.Updates($"Data Source={MainDatabaseSession.DatabaseFilePath(_directory)};Pooling=False", ["Main"], typeof(DatabaseMigrator).Assembly);
         _session = new MainDatabaseSession(Logger.None, _directory, new DesktopConnectionStringBuilder(Logger.None));
@@ -136,5 +163,153 @@ public sealed class DesktopMcpToolsTests : IDisposable
         var unfinished = Assert.Throws<McpException>(() => HintsTools.ListHints(Logger.None, Get<IValidator<ListHintsRequest>>(), Get<IHintService>(), audit.Uuid, "on_page"));
         Assert.Contains(audit.Uuid, unfinished.Message);
         Assert.Throws<McpException>(() => ProjectsTools.ListProjects(Logger.None, Get<IValidator<ListProjectsRequest>>(), Get<IProjectService>(), pageSize: 0));
+    }
+
+    private const string Site = "http://127.0.0.1:18082/";
+
+    // A project and a finished crawl of it: the crawl's database migrated as the program migrates it,
+    // its pages (home 200, /a 200, /missing 404) written with the crawler's InsertUrlResourcesCommand and
+    // the crawl marked finished with UpdateWebsiteAuditCrawlStatusCommand.
+    private (WebsiteAudit Project, WebsiteAuditCrawl Crawl) WriteFinishedCrawl()
+    {
+        var project = new WebsiteAudit { Name = "Finished site", Url = Site, Settings = new(), PreAuditResults = new() };
+        project.Serialize();
+        _session.ExecuteCommand(new InsertWebsiteAuditCommand(project));
+        var folder = Directory.CreateDirectory(Path.Combine(_directory, "crawl")).FullName;
+        var crawl = new WebsiteAuditCrawl
+        {
+            WebsiteAuditId = project.Id, Url = Site, Status = WebsiteAuditorStatus.Queued, Settings = new WebsiteAuditCrawlSettings(),
+            DatabasePath = Path.Combine(folder, "audit.db"), DataDirectoryPath = folder,
+        };
+        crawl.Serialize();
+        _session.ExecuteCommand(new InsertWebsiteAuditCrawlCommand(crawl));
+
+        var connectionString = $"Data Source={crawl.DatabasePath};Pooling=False";
+        DatabaseMigrator.Updates(connectionString, ["WebsiteAuditor"], typeof(DatabaseMigrator).Assembly);
+        var urls = new[] { ("", 200, "Home"), ("a", 200, "Page A"), ("missing", 404, null) }.Select(p => new UrlResource
+        {
+            WebsiteAuditCrawlId = crawl.Id, Url = Site + p.Item1, UrlHash = (Site + p.Item1).GetHashCode(), UrlType = UrlType.Internal,
+            HttpStatus = p.Item2, Title = p.Item3, CrawlStatus = p.Item2 == 200 ? CrawlStatus.Success : CrawlStatus.NotFound, Protocol = "http",
+            Depth = p.Item1 == "" ? 0 : 1, IsRoot = p.Item1 == "", ContentType = ContentType.HTML, CrawlSource = CrawlSource.Crawler,
+            IndexableStatus = p.Item2 == 200 ? IndexableStatus.Indexable : IndexableStatus.NotFound,
+        }).ToList();
+        using (var connection = new SqliteConnection(connectionString))
+        {
+            connection.Open();
+            using var transaction = connection.BeginTransaction();
+            new InsertUrlResourcesCommand(crawl, urls, null, Logger.None).Execute(connection, transaction);
+            transaction.Commit();
+        }
+
+        crawl.Status = WebsiteAuditorStatus.Finished;
+        crawl.CompletionPercentage = 100;
+        crawl.NumberOfAuditedUrls = urls.Count;
+        crawl.Started = DateTime.Now.AddMinutes(-1);
+        crawl.Finished = DateTime.Now;
+        _session.ExecuteCommand(new UpdateWebsiteAuditCrawlStatusCommand(crawl));
+        return (project, crawl);
+    }
+
+    private ServiceProvider ApiCore() => new ServiceCollection()
+        .AddSingleton<Serilog.ILogger>(Logger.None)
+        .AddSingleton<IMainDatabaseSession>(_session)
+        .AddDalrotixApiCore()
+        .BuildServiceProvider();
+
+    [Fact]
+    public void Url_get_returns_the_crawled_page_and_refuses_one_the_crawl_lacks()
+    {
+        var (_, crawl) = WriteFinishedCrawl();
+        using var provider = ApiCore();
+        using var scope = provider.CreateScope();
+        var validator = scope.ServiceProvider.GetRequiredService<IValidator<GetUrlRequest>>();
+        var urls = scope.ServiceProvider.GetRequiredService<IUrlService>();
+
+        var page = UrlsTools.GetUrl(Logger.None, validator, urls, crawl.Uuid, url: Site + "missing").Data;
+        Assert.Equal((Site + "missing", 404), (page["Url"], page["HttpStatus"]));
+        var byHash = UrlsTools.GetUrl(Logger.None, validator, urls, crawl.Uuid, urlHash: Site.GetHashCode().ToString()).Data;
+        Assert.Equal("Home", byHash["Title"]);
+        Assert.Throws<McpException>(() => UrlsTools.GetUrl(Logger.None, validator, urls, crawl.Uuid, url: Site + "never"));
+    }
+
+    // The hint definitions (Dalrotix.Core.Hints.Json.*.json) are not in the first commit: a finished
+    // audit has no hint, so the category list is empty.
+    [Fact]
+    public void Hint_tools_on_a_finished_audit_find_no_hint_without_the_hint_definitions()
+    {
+        var (_, crawl) = WriteFinishedCrawl();
+        using var provider = ApiCore();
+        using var scope = provider.CreateScope();
+        var services = scope.ServiceProvider;
+
+        Assert.Empty(HintsTools.ListHintCategories(Logger.None, services.GetRequiredService<IValidator<ListHintCategoriesRequest>>(), services.GetRequiredService<IHintService>(), crawl.Uuid).Data);
+        var hints = HintsTools.ListHints(Logger.None, services.GetRequiredService<IValidator<ListHintsRequest>>(), services.GetRequiredService<IHintService>(), crawl.Uuid, "on_page");
+        Assert.Equal((0, 0, false), (hints.Data.Count, hints.Pagination.TotalPages, hints.HasPrevious));
+    }
+
+    [Fact]
+    public void Insight_tools_on_a_finished_audit_find_no_insight_without_the_hint_definitions()
+    {
+        var (_, crawl) = WriteFinishedCrawl();
+        using var provider = ApiCore();
+        using var scope = provider.CreateScope();
+        var services = scope.ServiceProvider;
+
+        Assert.Empty(InsightsTools.ListInsightCategories(Logger.None, services.GetRequiredService<IValidator<ListInsightCategoriesRequest>>(), services.GetRequiredService<IInsightService>(), crawl.Uuid).Data);
+    }
+
+    // After a crawl the program generates its hint statistics and writes the history snapshot from them.
+    // The snapshot's crawled-URL count is the CrawledUrls hint, counted through the hint definitions the
+    // first commit lacks: it stays 0, and the list skips such a snapshot as a crawl that never completed.
+    [Fact]
+    public void History_list_skips_the_snapshot_of_a_crawl_without_crawled_url_counts()
+    {
+        var (project, crawl) = WriteFinishedCrawl();
+        var process = ProcessDatabaseSession.CreateOrGet(crawl, Logger.None);
+        crawl.HintStatistics = HintStatisticsClient.Generate(Logger.None, _session, process, new WebsiteAuditorConfiguration(), crawl, (_, _, _, _) => { }, _ => { }, CancellationToken.None);
+        HistoricalDataFetcher.AddHistoricalData(_session, process, project, crawl);
+        Assert.Equal(1L, _session.Query((connection, transaction) => connection.ExecuteScalar<long>("SELECT COUNT(0) FROM WebsiteAuditHistoricalData", transaction: transaction)));
+        using var provider = ApiCore();
+        using var scope = provider.CreateScope();
+        var services = scope.ServiceProvider;
+
+        var history = HistoryTools.ListHistory(Logger.None, services.GetRequiredService<IValidator<ListHistoryRequest>>(), services.GetRequiredService<IHistoryService>(), project.Uuid);
+        Assert.Equal((0, 0), (history.Data.Count, history.Pagination.TotalItems));
+    }
+
+    // Lost & Found compares against the previous audit's lost-and-found.db; a first audit has none.
+    [Fact]
+    public void Lost_and_found_on_a_first_audit_says_there_is_nothing_to_compare()
+    {
+        var (_, crawl) = WriteFinishedCrawl();
+        using var provider = ApiCore();
+        using var scope = provider.CreateScope();
+        var services = scope.ServiceProvider;
+
+        var result = LostAndFoundTools.ListLostAndFoundHints(Logger.None, services.GetRequiredService<IValidator<ListLostAndFoundHintsRequest>>(), services.GetRequiredService<ILostAndFoundService>(), crawl.Uuid);
+        Assert.Equal((false, null, 0), (result.HasPreviousAudit, result.PreviousAuditId, result.Pagination.TotalItems));
+    }
+
+    // The report manifests (Dalrotix.Core.Api.Reports.Manifests.*.json) are not in the first commit:
+    // a finished audit has no report to build, so a slug is refused as unknown.
+    [Fact]
+    public async Task Report_get_refuses_a_slug_no_manifest_defines()
+    {
+        var (_, crawl) = WriteFinishedCrawl();
+        await using var licensing = await LicenseServerStandIn.StartAsync();
+        var services = new ServiceCollection()
+            .AddSingleton<Serilog.ILogger>(Logger.None)
+            .AddScoped<IMainDatabaseSession>(_ => _session)
+            .AddSingleton<ILicenseClientContext>(new DesktopLicenseClientContext(new QuietLokiLogger(),
+                new DesktopLicenseClient(new LicenseCheckerOptions { BaseUri = licensing.BaseAddress, Logger = Logger.None })))
+            .AddDalrotixApiCore()
+            .AddReportJsonBuilder()
+            .AddSingleton(new ReportJsonFileStore(_ => crawl.DataDirectoryPath));
+        await using var provider = services.BuildServiceProvider();
+        using var scope = provider.CreateScope();
+
+        var refused = await Assert.ThrowsAsync<McpException>(() => ReportsTools.GetReport(Logger.None,
+            scope.ServiceProvider.GetRequiredService<IValidator<GetReportRequest>>(), scope.ServiceProvider.GetRequiredService<IReportService>(), crawl.Uuid, "overview", default));
+        Assert.Contains("overview", refused.Message);
     }
 }
