@@ -20,6 +20,7 @@ namespace Dalrotix.Tests.Audits;
 /// the status is only requested (the scheduler acts on it) and only from the states the rules allow;
 /// the main database is a SQLite file under the desktop's own session.
 /// </summary>
+[Collection(Dalrotix.Tests.Start.SingleInstanceCollection.Name)]
 public sealed class AuditServiceTests : IDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("dalrotix-audits-").FullName;

@@ -22,6 +22,7 @@ namespace Dalrotix.Tests.Content;
 /// The XML sitemap export's generator (XmlSitemaps/Generate, as WebsiteAuditorExportsController
 /// runs it) on a crawl database written by the crawler's InsertUrlResourcesCommand.
 /// </summary>
+[Collection(Dalrotix.Tests.Start.SingleInstanceCollection.Name)]
 public sealed class XmlSitemapGeneratorTests : IDisposable
 {
     private const string Site = "https://a.test/";

@@ -12,6 +12,7 @@ using Xunit;
 
 namespace Dalrotix.Tests.Google;
 
+[Collection(Dalrotix.Tests.Start.SingleInstanceCollection.Name)]
 public class AutoArchiveScheduleTests
 {
     /// <summary>Database commands take their logger from the program's static provider; this one drops everything.</summary>

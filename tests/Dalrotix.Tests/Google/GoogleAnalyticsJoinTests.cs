@@ -26,6 +26,7 @@ namespace Dalrotix.Tests.Google;
 /// (UpdateFoundInGoogleAnalyticsCommand); the statistics step copies the metrics onto those URLs
 /// (UpdateGA4UrlMetricsCommand), matched without the protocol.
 /// </summary>
+[Collection(Dalrotix.Tests.Start.SingleInstanceCollection.Name)]
 public sealed class GoogleAnalyticsJoinTests : IDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("dalrotix-ga-").FullName;

@@ -60,6 +60,7 @@ namespace Dalrotix.Tests.Mcp;
 /// by the desktop licence gate; behind it, the tool classes answer from a main database holding a project
 /// and an audit written through the program's own commands.
 /// </summary>
+[Collection(Dalrotix.Tests.Start.SingleInstanceCollection.Name)]
 public sealed class DesktopMcpToolsTests : IDisposable
 {
     // The scopes LoopbackBearerMinter asks for and DesktopMcpClientRegistrar grants.

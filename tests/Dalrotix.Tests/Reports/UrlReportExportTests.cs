@@ -25,6 +25,7 @@ namespace Dalrotix.Tests.Reports;
 /// crawl's own, URL rows written in it, the xlsx (Exporter, ClosedXML) and the csv (UrlExport) written
 /// and opened back.
 /// </summary>
+[Collection(Dalrotix.Tests.Start.SingleInstanceCollection.Name)]
 public sealed class UrlReportExportTests : IDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("dalrotix-export-").FullName;

@@ -28,6 +28,7 @@ namespace Dalrotix.Tests.WebsiteAuditor;
 /// annotations written by the crawler's InsertUrlResourcesCommand, then read back by the queries
 /// behind the links, indexability and international report views.
 /// </summary>
+[Collection(Dalrotix.Tests.Start.SingleInstanceCollection.Name)]
 public sealed class CrawlDatabaseReportViewsTests : IDisposable
 {
     private const string Home = "https://a.test/", German = "https://a.test/de/", Private = "https://a.test/private", Old = "https://a.test/old", Outside = "https://out.test/";
