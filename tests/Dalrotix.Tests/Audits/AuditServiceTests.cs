@@ -28,14 +28,6 @@ public sealed class AuditServiceTests : IDisposable
     private readonly AuditService _service;
 
     /// <summary>Database commands take their logger from the program's static provider; this one drops everything.</summary>
-    private sealed class QuietLokiLogger : ILokiLogger
-    {
-        public void Write(Serilog.Events.LogEvent logEvent) { }
-        public void UpdateConsoleLogEventLevel(Serilog.Events.LogEventLevel level) { }
-        public void UpdateLokiLogEventLevel(Serilog.Events.LogEventLevel level) { }
-        public void AddGlobalEnrichProperty(string name, object value) { }
-        public void Flush() { }
-    }
 
     public AuditServiceTests()
     {

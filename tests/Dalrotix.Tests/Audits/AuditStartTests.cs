@@ -34,15 +34,6 @@ public sealed class AuditStartTests : IDisposable
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("dalrotix-start-").FullName;
 
-    private sealed class QuietLokiLogger : ILokiLogger
-    {
-        public void Write(Serilog.Events.LogEvent logEvent) { }
-        public void UpdateConsoleLogEventLevel(Serilog.Events.LogEventLevel level) { }
-        public void UpdateLokiLogEventLevel(Serilog.Events.LogEventLevel level) { }
-        public void AddGlobalEnrichProperty(string name, object value) { }
-        public void Flush() { }
-    }
-
     public void Dispose()
     {
         SqliteConnection.ClearAllPools();

@@ -31,12 +31,7 @@ public sealed class XmlSitemapGeneratorTests : IDisposable
 
     public XmlSitemapGeneratorTests()
     {
-        // The database session reads the connection string builder from the program's static provider.
-        StaticServiceProvider.Init(new ServiceCollection()
-            .AddSingleton<ILokiLogger, QuietLokiLogger>()
-            .AddSingleton(new DalrotixConfig())
-            .AddSingleton<IConnectionStringBuilder>(new DesktopConnectionStringBuilder(Logger.None))
-            .BuildServiceProvider());
+        TestServices.InitStaticProvider();
     }
 
     public void Dispose()
@@ -121,14 +116,5 @@ public sealed class XmlSitemapGeneratorTests : IDisposable
 
         Assert.Equal("No urls were found to generate a sitemap", error);
         Assert.Empty(Directory.GetFiles(folder));
-    }
-
-    private sealed class QuietLokiLogger : ILokiLogger
-    {
-        public void Write(LogEvent logEvent) { }
-        public void UpdateConsoleLogEventLevel(LogEventLevel level) { }
-        public void UpdateLokiLogEventLevel(LogEventLevel level) { }
-        public void AddGlobalEnrichProperty(string name, object value) { }
-        public void Flush() { }
     }
 }

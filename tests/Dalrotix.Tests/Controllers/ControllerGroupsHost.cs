@@ -54,11 +54,7 @@ public sealed class ControllerGroupsHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        // The database commands and sessions read the program's logger and connection strings from its static provider.
-        StaticServiceProvider.Init(new ServiceCollection()
-            .AddSingleton<ILokiLogger, QuietLokiLogger>()
-            .AddSingleton<IConnectionStringBuilder>(new DesktopConnectionStringBuilder(Logger.None))
-            .BuildServiceProvider());
+        TestServices.InitStaticProvider();
 
         Host = await DesktopHost.StartAsync();
         (await Host.SignInAsync()).EnsureSuccessStatusCode();
@@ -147,13 +143,4 @@ public sealed class ControllerGroupsHost : IAsyncLifetime
     }
 
     public async Task DisposeAsync() => await Host.DisposeAsync();
-
-    private sealed class QuietLokiLogger : ILokiLogger
-    {
-        public void Write(LogEvent logEvent) { }
-        public void UpdateConsoleLogEventLevel(LogEventLevel level) { }
-        public void UpdateLokiLogEventLevel(LogEventLevel level) { }
-        public void AddGlobalEnrichProperty(string name, object value) { }
-        public void Flush() { }
-    }
 }

@@ -16,14 +16,6 @@ namespace Dalrotix.Tests.Google;
 public class AutoArchiveScheduleTests
 {
     /// <summary>Database commands take their logger from the program's static provider; this one drops everything.</summary>
-    private sealed class QuietLokiLogger : ILokiLogger
-    {
-        public void Write(LogEvent logEvent) { }
-        public void UpdateConsoleLogEventLevel(LogEventLevel level) { }
-        public void UpdateLokiLogEventLevel(LogEventLevel level) { }
-        public void AddGlobalEnrichProperty(string name, object value) { }
-        public void Flush() { }
-    }
 
     public AutoArchiveScheduleTests()
     {

@@ -33,12 +33,7 @@ public sealed class GoogleAnalyticsJoinTests : IDisposable
 
     public GoogleAnalyticsJoinTests()
     {
-        // The crawl's database session takes its logger and connection strings from the program's static provider.
-        StaticServiceProvider.Init(new ServiceCollection()
-            .AddSingleton<ILokiLogger, QuietLokiLogger>()
-            .AddSingleton(new DalrotixConfig())
-            .AddSingleton<IConnectionStringBuilder>(new DesktopConnectionStringBuilder(Logger.None))
-            .BuildServiceProvider());
+        TestServices.InitStaticProvider();
     }
 
     public void Dispose()
@@ -91,14 +86,5 @@ public sealed class GoogleAnalyticsJoinTests : IDisposable
         Assert.Equal(
             [("https://a.test/", true, 90L, 40L, 25L), ("https://a.test/blog", true, 12L, 5L, 4L), ("https://a.test/contact", false, (long?)null, (long?)null, (long?)null)],
             urls.Select(u => (u.Url, u.Found, u.Views is 0 ? null : u.Views, u.Sessions is 0 ? null : u.Sessions, u.Users is 0 ? null : u.Users)));
-    }
-
-    private sealed class QuietLokiLogger : ILokiLogger
-    {
-        public void Write(LogEvent logEvent) { }
-        public void UpdateConsoleLogEventLevel(LogEventLevel level) { }
-        public void UpdateLokiLogEventLevel(LogEventLevel level) { }
-        public void AddGlobalEnrichProperty(string name, object value) { }
-        public void Flush() { }
     }
 }

@@ -69,23 +69,9 @@ public sealed class DesktopMcpToolsTests : IDisposable
     private readonly string _directory = Directory.CreateTempSubdirectory("dalrotix-mcp-").FullName;
     private readonly MainDatabaseSession _session;
 
-    private sealed class QuietLokiLogger : ILokiLogger
-    {
-        public void Write(Serilog.Events.LogEvent logEvent) { }
-        public void UpdateConsoleLogEventLevel(Serilog.Events.LogEventLevel level) { }
-        public void UpdateLokiLogEventLevel(Serilog.Events.LogEventLevel level) { }
-        public void AddGlobalEnrichProperty(string name, object value) { }
-        public void Flush() { }
-    }
-
     public DesktopMcpToolsTests()
     {
-        // The database commands and crawl sessions read the logger and connection strings from the program's static provider.
-        StaticServiceProvider.Init(new ServiceCollection()
-            .AddSingleton<ILokiLogger, QuietLokiLogger>()
-            .AddSingleton(new DalrotixConfig())
-            .AddSingleton<IConnectionStringBuilder>(new DesktopConnectionStringBuilder(Logger.None))
-            .BuildServiceProvider());
+        TestServices.InitStaticProvider();
 
         DatabaseMigrator.Updates($"Data Source={MainDatabaseSession.DatabaseFilePath(_directory)};Pooling=False", ["Main"], typeof(DatabaseMigrator).Assembly);
         _session = new MainDatabaseSession(Logger.None, _directory, new DesktopConnectionStringBuilder(Logger.None));

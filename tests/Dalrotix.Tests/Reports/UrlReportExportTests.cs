@@ -32,12 +32,7 @@ public sealed class UrlReportExportTests : IDisposable
 
     public UrlReportExportTests()
     {
-        // Exporters read the logger and config from the program's static provider.
-        StaticServiceProvider.Init(new ServiceCollection()
-            .AddSingleton<ILokiLogger, QuietLokiLogger>()
-            .AddSingleton(new DalrotixConfig())
-            .AddSingleton<IConnectionStringBuilder>(new DesktopConnectionStringBuilder(Logger.None))
-            .BuildServiceProvider());
+        TestServices.InitStaticProvider();
     }
 
     private ProcessDatabaseSession? _session;
@@ -102,14 +97,5 @@ public sealed class UrlReportExportTests : IDisposable
 
         // Each value sits under its own header; the external URL is not in the internal report.
         Assert.Equal([("https://a.test/", "0"), ("https://a.test/b,c", "1")], rows.OrderBy(r => r.Url, StringComparer.Ordinal));
-    }
-
-    private sealed class QuietLokiLogger : ILokiLogger
-    {
-        public void Write(LogEvent logEvent) { }
-        public void UpdateConsoleLogEventLevel(LogEventLevel level) { }
-        public void UpdateLokiLogEventLevel(LogEventLevel level) { }
-        public void AddGlobalEnrichProperty(string name, object value) { }
-        public void Flush() { }
     }
 }

@@ -135,13 +135,4 @@ public sealed class TwoCrawlsHost : IAsyncLifetime
     }
 
     public async Task DisposeAsync() => await Host.DisposeAsync();
-
-    private sealed class QuietLokiLogger : ILokiLogger
-    {
-        public void Write(LogEvent logEvent) { }
-        public void UpdateConsoleLogEventLevel(LogEventLevel level) { }
-        public void UpdateLokiLogEventLevel(LogEventLevel level) { }
-        public void AddGlobalEnrichProperty(string name, object value) { }
-        public void Flush() { }
-    }
 }

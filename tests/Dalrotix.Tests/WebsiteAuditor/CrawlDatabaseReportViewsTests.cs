@@ -39,12 +39,7 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
 
     public CrawlDatabaseReportViewsTests()
     {
-        // The database commands and sessions read the logger and connection strings from the program's static provider.
-        StaticServiceProvider.Init(new ServiceCollection()
-            .AddSingleton<ILokiLogger, QuietLokiLogger>()
-            .AddSingleton(new DalrotixConfig())
-            .AddSingleton<IConnectionStringBuilder>(new DesktopConnectionStringBuilder(Logger.None))
-            .BuildServiceProvider());
+        TestServices.InitStaticProvider();
 
         var connectionString = new SqliteConnectionStringBuilder { DataSource = _path, Pooling = false }.ToString();
         DatabaseMigrator.Updates(connectionString, ["WebsiteAuditor"], typeof(DatabaseMigrator).Assembly);
@@ -154,14 +149,5 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         Assert.Equal(new Dictionary<string, int> { ["Found"] = 2, ["Missing"] = 0 }, annotated);
         Assert.Equal([("a.test", 2)], session.Query(new HreflangHostCountAggregateQuery()).Select(i => (i.Name, i.Count)));
         session.Dispose();
-    }
-
-    private sealed class QuietLokiLogger : ILokiLogger
-    {
-        public void Write(LogEvent logEvent) { }
-        public void UpdateConsoleLogEventLevel(LogEventLevel level) { }
-        public void UpdateLokiLogEventLevel(LogEventLevel level) { }
-        public void AddGlobalEnrichProperty(string name, object value) { }
-        public void Flush() { }
     }
 }
