@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Dalrotix.Core;
 using Dalrotix.Core.Data;
 using Dalrotix.Monitoring.Logging;
@@ -30,4 +32,31 @@ internal static class TestServices
             .AddSingleton(new DalrotixConfig())
             .AddSingleton<IConnectionStringBuilder>(new DesktopConnectionStringBuilder(Logger.None))
             .BuildServiceProvider());
+
+    /// <summary>
+    /// Starts <paramref name="listener"/> on a free 127.0.0.1 port and returns its base URL. A port
+    /// found free can be taken by a parallel test before the listener binds it, so a taken port is
+    /// given up for another.
+    /// </summary>
+    public static string StartOnFreeLoopbackPort(HttpListener listener)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var url = $"http://127.0.0.1:{port}/";
+            listener.Prefixes.Clear();
+            listener.Prefixes.Add(url);
+            try
+            {
+                listener.Start();
+                return url;
+            }
+            catch (HttpListenerException) when (attempt < 5)
+            {
+            }
+        }
+    }
 }

@@ -47,13 +47,7 @@ public sealed class ChromeProcessGetResponseTests
 
         public RedirectingSite()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
+            Url = TestServices.StartOnFreeLoopbackPort(_listener);
             _ = Task.Run(async () =>
             {
                 while (_listener.IsListening)

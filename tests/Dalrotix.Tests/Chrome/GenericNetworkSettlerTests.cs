@@ -83,13 +83,7 @@ public sealed class GenericNetworkSettlerTests
 
         public LoopbackSite(TimeSpan stylesheetDelay)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
+            Url = TestServices.StartOnFreeLoopbackPort(_listener);
             _loop = Task.Run(async () =>
             {
                 while (!_stop.IsCancellationRequested)
