@@ -15,6 +15,7 @@ using Dalrotix.MCP.Listing;
 using Dalrotix.MCP.Manifest;
 using Dalrotix.MCP.Prompts;
 using Dalrotix.MCP.RateLimiting;
+using Dalrotix.MCP.Resources;
 using Dalrotix.MCP.Tools;
 using Dalrotix.Core.Mcp;
 using System.Text.Json;
@@ -93,6 +94,7 @@ public static class DesktopMcpServiceCollectionExtensions
             .WithTools<LostAndFoundTools>(McpToolSerialization.ToolOptions)
             .WithTools<ReportsTools>(McpToolSerialization.ToolOptions)
             .WithPrompts<DalrotixReportPrompts>()
+            .WithResources<DalrotixReferenceResources>()
             .Services;
     }
 }
