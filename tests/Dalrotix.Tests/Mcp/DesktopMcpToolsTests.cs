@@ -40,6 +40,7 @@ using Dalrotix.MCP.Tools;
 using Dalrotix.Monitoring.Logging;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using Dapper;
+using System.Text.RegularExpressions;
 using FluentValidation;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -84,8 +85,8 @@ public sealed class DesktopMcpToolsTests : IDisposable
         Directory.Delete(_directory, true);
     }
 
-    [Fact]
-    public async Task A_tool_call_on_the_relay_host_is_refused_by_the_desktop_licence_gate()
+    // The desktop MCP server answering on the relay's public host, each request carrying the loopback bearer's scopes.
+    private async Task<WebApplication> StartOnTheRelayHostAsync()
     {
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
@@ -93,7 +94,7 @@ public sealed class DesktopMcpToolsTests : IDisposable
         builder.Services.AddSingleton<IMainDatabaseSession>(_session);
         builder.Services.AddDalrotixMcpDesktop();
         builder.Services.AddDalrotixApiAuth(new ConfigurationBuilder().Build());
-        await using var app = builder.Build();
+        var app = builder.Build();
         // Stands where AuthenticationMiddleware puts the caller once OpenIddict has validated the
         // loopback bearer: the machine client with the scopes it was granted.
         app.Use(async (context, next) =>
@@ -104,11 +105,21 @@ public sealed class DesktopMcpToolsTests : IDisposable
         });
         app.MapDalrotixMcpDesktop();
         await app.StartAsync();
+        return app;
+    }
 
-        using var http = new HttpClient();
+    private static Task<McpClient> ConnectAsync(WebApplication app, HttpClient http)
+    {
         http.DefaultRequestHeaders.Host = "0123456789abcdef0123456789abcdef.mcp.dalrotix.com";
-        await using var client = await McpClient.CreateAsync(new HttpClientTransport(
-            new HttpClientTransportOptions { Endpoint = new Uri(app.Urls.First() + "/mcp") }, http));
+        return McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(app.Urls.First() + "/mcp") }, http));
+    }
+
+    [Fact]
+    public async Task A_tool_call_on_the_relay_host_is_refused_by_the_desktop_licence_gate()
+    {
+        await using var app = await StartOnTheRelayHostAsync();
+        using var http = new HttpClient();
+        await using var client = await ConnectAsync(app, http);
 
         var tools = (await client.ListToolsAsync()).Select(t => t.Name).ToList();
         Assert.Contains("project_list", tools);
@@ -118,6 +129,32 @@ public sealed class DesktopMcpToolsTests : IDisposable
         var refused = await client.CallToolAsync("project_list");
         Assert.True(refused.IsError);
         Assert.Equal("The Dalrotix licence for this device is not currently active.", refused.Content.OfType<TextContentBlock>().Single().Text);
+    }
+
+    // The reference documents are product knowledge, not account data: the licence gate guards tool
+    // calls only, so they are listed and read on the same host; every one the report prompt names is among them.
+    [Fact]
+    public async Task The_reference_resources_are_served_past_the_licence_gate_and_the_report_prompt_names_them()
+    {
+        await using var app = await StartOnTheRelayHostAsync();
+        using var http = new HttpClient();
+        await using var client = await ConnectAsync(app, http);
+
+        var resources = (await client.ListResourcesAsync()).Select(r => r.Uri).ToList();
+        Assert.Equal(7, resources.Count);
+        foreach (var uri in resources)
+        {
+            var document = Assert.IsType<TextResourceContents>(Assert.Single((await client.ReadResourceAsync(uri)).Contents));
+            Assert.StartsWith("# ", document.Text);
+        }
+
+        foreach (var audience in new[] { "executive", "developer", "content", "compliance" })
+        {
+            var prompt = await client.GetPromptAsync("audit_report", new Dictionary<string, object?> { ["project"] = "Example shop", ["audience"] = audience });
+            var named = Regex.Matches(prompt.Messages.Select(m => m.Content).OfType<TextContentBlock>().Single().Text, "dalrotix://reference/[a-z-]+").Select(m => m.Value).ToList();
+            Assert.Equal(2, named.Count);
+            Assert.All(named, uri => Assert.Contains(uri, resources));
+        }
     }
 
     [Fact]
