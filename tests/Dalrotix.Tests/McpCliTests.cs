@@ -11,7 +11,7 @@ public class McpCliTests
     [Fact]
     public async Task ExitsWithReasonWhenTheDesktopIsNotRunning()
     {
-        var cli = Path.Combine(AppContext.BaseDirectory, "dalrotix-mcp.dll");
+        var cli = Path.Combine(AppContext.BaseDirectory, "Dalrotix.MCP.Cli.dll");
         var start = new ProcessStartInfo("dotnet", $"\"{cli}\"")
         {
             RedirectStandardInput = true,

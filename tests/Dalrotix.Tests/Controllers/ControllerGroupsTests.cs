@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -104,11 +105,20 @@ public sealed class ControllerGroupsTests(ControllerGroupsHost fixture) : IClass
         Assert.Equal("1", (await fixture.GetJsonAsync("WebsiteAuditorProcess/QueueCount")).ToString());
     }
 
+    // The bundle holds the manifest and icon; the manifest starts the CLI the build placed in mcp-cli/
+    // beside the program and lists the tools its MCP server serves.
     [Fact]
-    public async Task ClaudeDesktopExtensionNamesTheMissingBundledCli()
+    public async Task ClaudeDesktopExtensionBundlesAManifestThatStartsTheCliBesideTheProgram()
     {
         var result = await fixture.PostJsonAsync("ClaudeDesktopExtension/Create", new { });
-        Assert.False(result.GetProperty("success").GetBoolean());
-        Assert.Contains(Path.Combine("mcp-cli", "Dalrotix.MCP.Cli"), result.GetProperty("error").GetString());
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+
+        using var bundle = ZipFile.OpenRead(result.GetProperty("extensionPath").GetString()!);
+        Assert.Equal(["icon.png", "manifest.json"], bundle.Entries.Select(e => e.FullName).Order());
+        using var manifest = JsonDocument.Parse(bundle.GetEntry("manifest.json")!.Open());
+        var cli = manifest.RootElement.GetProperty("server").GetProperty("mcp_config").GetProperty("command").GetString()!;
+        Assert.Equal(Path.Combine(fixture.Host.Process.StartInfo.WorkingDirectory, "mcp-cli", "Dalrotix.MCP.Cli"), cli);
+        Assert.True(File.Exists(cli));
+        Assert.Contains(manifest.RootElement.GetProperty("tools").EnumerateArray(), t => t.GetProperty("name").GetString() == "project_list");
     }
 }

@@ -25,7 +25,7 @@ public sealed class McpBridgeHostTests
 
         // The bridge as an MCP client starts it: it finds the desktop, and its connect to /mcp is refused
         // with the guard's own reason; stdout, the protocol channel, stays clean.
-        var cli = Path.Combine(AppContext.BaseDirectory, "dalrotix-mcp.dll");
+        var cli = Path.Combine(AppContext.BaseDirectory, "Dalrotix.MCP.Cli.dll");
         using var bridge = Process.Start(new ProcessStartInfo("dotnet", $"\"{cli}\"")
         {
             RedirectStandardInput = true,
