@@ -570,7 +570,7 @@ public class PerformanceUrlDetailsBuilder
 					html.AppendLine("</div>");
 					break;
 					
-				case "MinifyJs":
+				case "MinifyJavaScript":
 					MinifyJs(hint, resources, html);
 					html.AppendLine("</div>");
 					break;
