@@ -3,6 +3,7 @@ using Serilog;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Logging;
 using Dalrotix.Common.Uris;
+using Dalrotix.Core.Axe;
 using Dalrotix.Core.Html;
 using Dalrotix.Core.Utilities;
 using Dalrotix.Core.Crawler;
@@ -47,8 +48,9 @@ public sealed class ChromePageRequester : IPageRequester
     }
 
     /// <summary>
-    /// The third-party tracking decision maker is taken for the callers' sake; the plain
-    /// navigation blocks no requests, so nothing reads it.
+    /// The third-party tracking decision maker is taken for the callers' sake: Chrome blocks the
+    /// crawl's configured URL patterns (BlockedUrlPatterns, its tracking categories included), so
+    /// nothing reads it.
     /// </summary>
     public ChromePageRequester(UriCache uriCache, IWebsiteAuditorConfiguration config, WebContentExtractor? extractor,
         ExternalHostDecisionMaker externalHostDecisionMaker, ThirdPartyTrackingDecisionMaker? thirdPartyTrackingDecisionMaker,
@@ -133,6 +135,18 @@ public sealed class ChromePageRequester : IPageRequester
         crawledPage.LogWarningCount = response.LogWarningCount;
         crawledPage.LogInfoCount = response.LogInfoCount;
         crawledPage.AxeStatus = response.AxeStatus;
+        if (response.AxeStatus == AxeStatus.Succeeded)
+        {
+            crawledPage.AxeResults = response.AxeResults;
+        }
+
+        crawledPage.WastedCssBytes = response.WastedCssLength;
+        crawledPage.WastedCssPercentage = response.WastedCssPercentage;
+        crawledPage.WastedJsBytes = response.WastedJsLength;
+        crawledPage.WastedJsPercentage = response.WastedJsPercentage;
+        crawledPage.IsAmpValid = response.IsAmpValid;
+        crawledPage.AmpErrors = response.AmpErrors;
+        crawledPage.TagManagerGoogleAnalyticsCodes = [.. response.TagManagerGoogleAnalyticsCodes];
 
         if (crawledPage.HttpWebResponse.StatusCode.IsOk(_config.CollectHttpResponseDataWhenExceptionThrown))
         {

@@ -1,12 +1,19 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
 using System.Runtime.InteropServices;
 using PuppeteerSharp;
 using PuppeteerSharp.BrowserData;
+using PuppeteerSharp.PageCoverage;
 using Serilog;
+using Dalrotix.Common.Extensions;
+using Dalrotix.Core.Accessibility;
+using Dalrotix.Core.Accessibility.Cdp;
+using Dalrotix.Core.Axe;
 using Dalrotix.Core.Crawler.DecisionMakers;
 using Dalrotix.Core.Chrome.Cdp;
 using Dalrotix.Core.Frontend;
+using Dalrotix.Core.Hints;
 using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
@@ -182,10 +189,15 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
     }
 
     /// <summary>
-    /// Loads one URL in a new tab of this browser and returns the document's response: the first
-    /// hop's status, headers and redirect target as the navigation record, its body as the response
-    /// HTML, the DOM after load as the rendered HTML, and the tab's cookies. A navigation error is
-    /// returned on the response (Exception, or TimedOut when the load timeout passed).
+    /// Loads one URL in a new tab of this browser as the crawl's configuration asks: the crawl's
+    /// user agent, headers and accepted language, its viewport, its blocked URL patterns; the
+    /// network records of the load (a server-side redirect of the document is recorded and not
+    /// followed), the document's body as the response HTML, the DOM after the network settles as
+    /// the rendered HTML, and the tab's cookies. With the front-end audit on: console messages and
+    /// JavaScript errors, resource bodies, metrics and (with the code-coverage audit) script and
+    /// stylesheet coverage; with the accessibility audit on: axe-core, or the Chrome accessibility
+    /// engine where the crawl picked it; the screenshots the Chrome settings ask for. A navigation
+    /// error is returned on the response (Exception, or TimedOut when the crawl's time ran out).
     /// </summary>
     public ChromeSessionResponse GetResponse(UriCache uriCache, Uri uri, UriSource uriSource,
         IWebsiteAuditorConfiguration config, CdnHostDecisionMaker cdnHostDecisionMaker,
@@ -195,10 +207,16 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
         RenderWaitLedger? renderWaitLedger = null)
     {
         var response = new ChromeSessionResponse(uriCache, uri.OriginalString, config, cdnHostDecisionMaker, logger);
-        var timeout = TimeSpan.FromSeconds(config.ChromeSettings?.LoadTimeout is > 0 and var seconds ? seconds : 60);
+        var timeout = config.ChromeConsideredLoadedTimeout > 0
+            ? TimeSpan.FromMilliseconds(config.ChromeConsideredLoadedTimeout)
+            : TimeSpan.FromSeconds(config.ChromeSettings?.LoadTimeout is > 0 and var seconds ? seconds : 60);
+        var taskTimeout = config.ChromeTaskTokenTimeout > 0
+            ? TimeSpan.FromMilliseconds(config.ChromeTaskTokenTimeout)
+            : timeout + TimeSpan.FromSeconds(60);
         try
         {
-            NavigateAsync(response, uri, config, acceptedLanguage, timeout).GetAwaiter().GetResult();
+            LoadAsync(response, uri, uriSource, config, parsedStyleSheets, parsedScripts, acceptedLanguage, enablePerformance,
+                profilingOptions, timeout).WaitAsync(taskTimeout).GetAwaiter().GetResult();
         }
         catch (TimeoutException)
         {
@@ -212,73 +230,281 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
         return response;
     }
 
-    private async Task NavigateAsync(ChromeSessionResponse response, Uri uri, IWebsiteAuditorConfiguration config,
-        string? acceptedLanguage, TimeSpan timeout)
+    private async Task LoadAsync(ChromeSessionResponse response, Uri uri, UriSource uriSource, IWebsiteAuditorConfiguration config,
+        ConcurrentDictionary<long, ParsedStyleSheet>? parsedStyleSheets, ConcurrentDictionary<long, ParsedScript>? parsedScripts,
+        string? acceptedLanguage, bool enablePerformance, ChromeProfilingOptions? profilingOptions, TimeSpan timeout)
     {
+        var doFrontend = config.DoFrontEndAudit;
+        var doCoverage = doFrontend && config.DoCodeCoverageAudit;
+        var doWebVitals = enablePerformance && doFrontend;
+        var validateAmp = config.CrawlAmpUrls && uriSource == UriSource.AMP_HTML_Link;
         var browser = await ConnectAsync().ConfigureAwait(false);
         var page = await browser.NewPageAsync().ConfigureAwait(false);
         await using (page.ConfigureAwait(false))
         {
+            var client = page.Client;
+            await client.SendAsync("Network.enable", NetworkRequestBodyFetcher.NetworkEnableParameters).ConfigureAwait(false);
+            await client.SendAsync("Security.setIgnoreCertificateErrors", new { ignore = true }).ConfigureAwait(false);
+            await page.SetCacheEnabledAsync(false).ConfigureAwait(false);
+            var blockedUrlPatterns = doWebVitals ? config.BlockedUrlPatternsForWebVitals : config.BlockedUrlPatterns;
+            if (blockedUrlPatterns is { Count: > 0 })
+            {
+                await client.SendAsync("Network.setBlockedURLs", new { urls = blockedUrlPatterns }).ConfigureAwait(false);
+            }
+
+            if (!(config.ChromeSettings.EmulateDevice && config.IsMobile) && !string.IsNullOrEmpty(config.UserAgentString))
+            {
+                await page.SetUserAgentAsync(config.UserAgentString).ConfigureAwait(false);
+            }
+
+            var headers = new Dictionary<string, string>(config.HttpHeaders ?? [], StringComparer.OrdinalIgnoreCase);
             if (!string.IsNullOrEmpty(acceptedLanguage))
             {
-                await page.SetExtraHttpHeadersAsync(new Dictionary<string, string> { ["Accept-Language"] = acceptedLanguage }).ConfigureAwait(false);
+                headers["Accept-Language"] = acceptedLanguage + ",en;q=0.9";
             }
 
-            var waitUntil = config.ChromeSettings?.WaitUntilNavigation switch
+            if (headers.Count > 0)
             {
-                WaitUntilChromeNavigation.DOMContentLoaded => WaitUntilNavigation.DOMContentLoaded,
-                WaitUntilChromeNavigation.Networkidle0 => WaitUntilNavigation.Networkidle0,
-                WaitUntilChromeNavigation.Networkidle2 => WaitUntilNavigation.Networkidle2,
-                _ => WaitUntilNavigation.Load
-            };
-            var last = await page.GoToAsync(uri.AbsoluteUri, new NavigationOptions
-            {
-                Timeout = (int)timeout.TotalMilliseconds,
-                WaitUntil = [waitUntil]
-            }).ConfigureAwait(false);
-            if (last is null)
-            {
-                return;
+                await page.SetExtraHttpHeadersAsync(headers).ConfigureAwait(false);
             }
 
-            // The page's own record is the first hop: a redirect carries its target, the final
-            // response its body.
-            var chain = last.Request.RedirectChain;
-            var first = chain.Length > 0 ? chain[0].Response : last;
-            var record = new NetworkRequestRecord
+            var viewport = CrawlViewport.For(config.IsMobile);
+            await SetViewportAsync(page, viewport).ConfigureAwait(false);
+            if (doWebVitals && config.IsMobile && config.ChromeSettings.CPUThrottlingRate > 0)
             {
-                RequestId = first.Request.Id,
-                Url = first.Url,
-                IsDocumentRequest = true,
-                ResourceType = "Document",
-                Method = first.Request.Method.Method,
-                StatusCode = (int)first.Status,
-                MimeType = first.Headers.TryGetValue("content-type", out var contentType) ? contentType : null,
-                RequestHeaders = first.Request.Headers,
-                ResponseHeaders = first.Headers,
-                ResponseReceivedUtc = DateTime.UtcNow
-            };
-            if (chain.Length > 0)
-            {
-                record.RedirectUrl = chain.Length > 1 ? chain[1].Url : last.Url;
-                record.RedirectType = RedirectType.HTTPHeader;
+                await page.EmulateCPUThrottlingAsync((decimal)config.ChromeSettings.CPUThrottlingRate).ConfigureAwait(false);
             }
 
-            response.NavigationResponse = new NavigationResponse { Timings = [record] };
-            if (chain.Length == 0)
+            if (validateAmp || doFrontend)
             {
-                response.AddHtmlResponse(await last.TextAsync().ConfigureAwait(false));
-                var rendered = await page.GetContentAsync().ConfigureAwait(false);
-                if (!string.IsNullOrWhiteSpace(rendered))
+                page.Console += (_, e) => response.AddConsoleMessage(e.Message, validateAmp);
+            }
+
+            if (doFrontend)
+            {
+                page.PageError += (_, e) =>
                 {
-                    response.PageHtmlDocuments.AddRenderedHtml(rendered);
+                    response.AddException(e.Message);
+                    response.AddJavaScriptError(e.Message);
+                };
+            }
+
+            if (doCoverage)
+            {
+                await page.Coverage.StartJSCoverageAsync(new CoverageStartOptions { ResetOnNavigation = false }).ConfigureAwait(false);
+                await page.Coverage.StartCSSCoverageAsync(new CoverageStartOptions { ResetOnNavigation = false }).ConfigureAwait(false);
+            }
+
+            if (profilingOptions?.IsTracingEnabled == true)
+            {
+                await page.Tracing.StartAsync(new TracingOptions { Path = profilingOptions.TracePath }).ConfigureAwait(false);
+            }
+
+            if (profilingOptions?.IsCpuProfilingEnabled == true)
+            {
+                await client.SendAsync("Profiler.enable").ConfigureAwait(false);
+                await client.SendAsync("Profiler.start").ConfigureAwait(false);
+            }
+
+            var redirected = false;
+            var collector = new NetworkRequestRecordCollector(page, uri);
+            await using (collector.ConfigureAwait(false))
+            {
+                await collector.AttachAsync((statusCode, _) =>
+                {
+                    redirected = true;
+                    if (statusCode > 0)
+                    {
+                        response.RequestRedirectedStatusCode = statusCode;
+                    }
+                }).ConfigureAwait(false);
+
+                IResponse? last = null;
+                try
+                {
+                    last = await page.GoToAsync(validateAmp ? uri.AbsoluteUri + "#development=1" : uri.AbsoluteUri, new NavigationOptions
+                    {
+                        Timeout = (int)timeout.TotalMilliseconds,
+                        WaitUntil = [WaitUntil(config)]
+                    }).ConfigureAwait(false);
+                }
+                catch (NavigationException) when (redirected)
+                {
+                    // the collector aborted the document's redirect: the redirect is the page's record
+                }
+
+                if (redirected || last is null)
+                {
+                    response.NavigationResponse = new NavigationResponse { Timings = collector.GetSnapshot().ToList() };
+                    response.BuildStartUrlEntryItem();
+                    return;
+                }
+
+                var maxTotal = TimeSpan.FromSeconds(ChromeRenderCeiling.Seconds + (doWebVitals ? ChromeRenderCeiling.WebVitalsExtraSeconds : 0));
+                var settler = new GenericNetworkSettler(page, TimeSpan.FromMilliseconds(500), maxTotal, TimeSpan.FromSeconds(5),
+                    maxNoiseInflight: 2, imagesEssential: false);
+                await using (settler.ConfigureAwait(false))
+                {
+                    await settler.WaitAsync().ConfigureAwait(false);
+                    if (config.ChromeSettings.RenderTimeout > 0)
+                    {
+                        await Task.Delay(TimeSpan.FromSeconds(config.ChromeSettings.RenderTimeout)).ConfigureAwait(false);
+                    }
+
+                    response.AddHtmlResponse(await last.TextAsync().ConfigureAwait(false));
+                    var rendered = await page.GetContentAsync().ConfigureAwait(false);
+                    if (!string.IsNullOrWhiteSpace(rendered))
+                    {
+                        response.PageHtmlDocuments.AddRenderedHtml(rendered);
+                    }
+
+                    response.AddCookies(await page.GetCookiesAsync().ConfigureAwait(false));
+                    response.NavigationResponse = new NavigationResponse { Timings = collector.GetSnapshot().ToList() };
+                    response.BuildStartUrlEntryItem();
+                    response.CombineRequestsAndResponses();
+
+                    if (profilingOptions?.IsCpuProfilingEnabled == true)
+                    {
+                        var profile = await client.SendAsync("Profiler.stop").ConfigureAwait(false);
+                        await File.WriteAllTextAsync(profilingOptions.CpuProfilePath, profile?.GetProperty("profile").GetRawText()).ConfigureAwait(false);
+                        response.CpuProfileFilePath = profilingOptions.CpuProfilePath;
+                    }
+
+                    if (profilingOptions?.IsTracingEnabled == true)
+                    {
+                        await page.Tracing.StopAsync().ConfigureAwait(false);
+                        response.TraceFilePath = profilingOptions.TracePath;
+                    }
+
+                    if (doFrontend)
+                    {
+                        response.AddMetrics(await page.MetricsAsync().ConfigureAwait(false));
+                        await FetchResourceBodiesAsync(response, new NetworkRequestBodyFetcher(client)).ConfigureAwait(false);
+                    }
+
+                    if (doCoverage)
+                    {
+                        response.AddScriptCoverage(await page.Coverage.StopJSCoverageAsync().ConfigureAwait(false));
+                        response.AddCssRuleUsage(await page.Coverage.StopCSSCoverageAsync().ConfigureAwait(false));
+                        response.CalculateUnusedCss(parsedStyleSheets);
+                        response.CalculateUnusedJs(parsedScripts);
+                    }
+
+                    if (config.ChromeSettings.DoScreenCapture)
+                    {
+                        await CaptureScreensAsync(page, response, config, viewport).ConfigureAwait(false);
+                    }
+
+                    if (config.DoAccessibilityAudit)
+                    {
+                        await RunAccessibilityAuditAsync(page, response, config).ConfigureAwait(false);
+                    }
                 }
             }
-
-            response.AddCookies(await page.GetCookiesAsync().ConfigureAwait(false));
-            response.BuildStartUrlEntryItem();
         }
     }
+
+    private static WaitUntilNavigation WaitUntil(IWebsiteAuditorConfiguration config) => config.ChromeSettings?.WaitUntilNavigation switch
+    {
+        WaitUntilChromeNavigation.DOMContentLoaded => WaitUntilNavigation.DOMContentLoaded,
+        WaitUntilChromeNavigation.Networkidle0 => WaitUntilNavigation.Networkidle0,
+        WaitUntilChromeNavigation.Networkidle2 => WaitUntilNavigation.Networkidle2,
+        _ => WaitUntilNavigation.Load
+    };
+
+    private static Task SetViewportAsync(IPage page, CrawlViewport.Metrics viewport) => page.SetViewportAsync(new ViewPortOptions
+    {
+        Width = viewport.Width,
+        Height = viewport.Height,
+        DeviceScaleFactor = viewport.DeviceScaleFactor,
+        IsMobile = viewport.Mobile
+    });
+
+    /// <summary>
+    /// The bodies the coverage measure and the resource analysis read: scripts and stylesheets
+    /// that loaded, and JPEG images of 4 KB and more.
+    /// </summary>
+    private static async Task FetchResourceBodiesAsync(ChromeSessionResponse response, NetworkRequestBodyFetcher fetcher)
+    {
+        foreach (var (requestId, entry) in response.Entries)
+        {
+            var record = entry.NetworkRequestRecord;
+            var wanted = entry.Type is ResourceType.Script or ResourceType.StyleSheet
+                         || (entry.Type == ResourceType.Image && entry.MimeType?.Contains("jpeg", StringComparison.OrdinalIgnoreCase) == true && entry.EncodedDataLength >= 4096);
+            if (!wanted || entry.StatusCode is not (HttpStatusCode.OK or HttpStatusCode.NotModified) || record?.LoadingFinishedUtc is null)
+            {
+                continue;
+            }
+
+            entry.Body = await fetcher.GetResponseBytesAsync(requestId).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>Full-page JPEG screenshots at the mobile and the desktop viewport, then the crawl's viewport again.</summary>
+    private static async Task CaptureScreensAsync(IPage page, ChromeSessionResponse response, IWebsiteAuditorConfiguration config,
+        CrawlViewport.Metrics viewport)
+    {
+        var options = new ScreenshotOptions { Type = ScreenshotType.Jpeg, Quality = 85, FullPage = true };
+        if (config.ChromeSettings.DoMobileScreenCapture)
+        {
+            await SetViewportAsync(page, CrawlViewport.Mobile).ConfigureAwait(false);
+            response.ChromeScreenCaptures.Base64MobileScreenCapture = await page.ScreenshotBase64Async(options).ConfigureAwait(false);
+        }
+
+        if (config.ChromeSettings.DoDesktopScreenCapture)
+        {
+            await SetViewportAsync(page, CrawlViewport.Desktop).ConfigureAwait(false);
+            response.ChromeScreenCaptures.Base64DesktopScreenCapture = await page.ScreenshotBase64Async(options).ConfigureAwait(false);
+        }
+
+        await SetViewportAsync(page, viewport).ConfigureAwait(false);
+    }
+
+    private static async Task RunAccessibilityAuditAsync(IPage page, ChromeSessionResponse response, IWebsiteAuditorConfiguration config)
+    {
+        var settings = config.AxeSettings;
+        if (settings.Engine == AccessibilityEngine.Chrome)
+        {
+            var capture = new AccessibilityCapture(page.Client);
+            var context = string.IsNullOrEmpty(settings.ContextCssSelector)
+                ? null
+                : await capture.QuerySelectorAsync(settings.ContextCssSelector, CancellationToken.None).ConfigureAwait(false);
+            var scope = context is null ? AccessibilityScope.WholePage : new AccessibilityScope(context);
+            var rules = ChromeAccessibilityRules.Select(ChromeAccessibilityRules.All, settings, scope.IsWholePage);
+            var captured = await capture.CaptureAsync(
+                rules.SelectMany(rule => rule.ComputedStyles).Distinct(StringComparer.Ordinal).ToList(),
+                rules.Aggregate(SnapshotNeeds.None, (needs, rule) => needs | rule.Needs),
+                page.Frames.Where(frame => frame != page.MainFrame).Select(frame => frame.Id).ToList(),
+                CancellationToken.None).ConfigureAwait(false);
+            response.AxeResults = ChromeAccessibilityAnalyser.Evaluate(captured.Snapshot, rules, scope, CancellationToken.None,
+                settings.ReturnAllData ? new AccessibilityHintCopy(HintsClient.Hints ?? []) : null).Result;
+            response.AxeStatus = AxeStatus.Succeeded;
+            return;
+        }
+
+        var injected = await page.Client.SendAsync("Runtime.evaluate", new { expression = AxeScript.Value }).ConfigureAwait(false);
+        if (injected is not { } injection || injection.TryGetProperty("exceptionDetails", out _))
+        {
+            response.AxeStatus = AxeStatus.InjectionFailed;
+            return;
+        }
+
+        var evaluated = await page.Client.SendAsync("Runtime.evaluate", new
+        {
+            expression = AxeRunBuilder.Build(settings),
+            returnByValue = true,
+            awaitPromise = true
+        }).ConfigureAwait(false);
+        if (evaluated is { } evaluation && evaluation.TryGetProperty("exceptionDetails", out _))
+        {
+            response.AxeStatus = AxeStatus.EvaluationFailed;
+            return;
+        }
+
+        response.AddAxeResults(evaluated?.GetProperty("result").TryGetProperty("value", out var value) == true ? value : null);
+    }
+
+    private static readonly Lazy<string> AxeScript = new(() => "Dalrotix.Core.Chrome.Scripts.axe.min.js".EmbeddedResourceToString(typeof(ChromeProcess).Assembly));
 
     private async Task<IBrowser> ConnectAsync()
     {
