@@ -198,6 +198,10 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
     /// stylesheet coverage; with the accessibility audit on: axe-core, or the Chrome accessibility
     /// engine where the crawl picked it; the screenshots the Chrome settings ask for. A navigation
     /// error is returned on the response (Exception, or TimedOut when the crawl's time ran out).
+    /// The external host decision maker is taken for the callers' sake: PageCrawler applies it
+    /// where it schedules URLs, and blocking its hosts (google.com, googleapis.com, gstatic.com ...)
+    /// in the browser would break the pages' own scripts and fonts. The render wait ledger is read
+    /// by LiteNetworkSettler only, which is left out (build/LeftOut.props).
     /// </summary>
     public ChromeSessionResponse GetResponse(UriCache uriCache, Uri uri, UriSource uriSource,
         IWebsiteAuditorConfiguration config, CdnHostDecisionMaker cdnHostDecisionMaker,
@@ -234,170 +238,208 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
         ConcurrentDictionary<long, ParsedStyleSheet>? parsedStyleSheets, ConcurrentDictionary<long, ParsedScript>? parsedScripts,
         string? acceptedLanguage, bool enablePerformance, ChromeProfilingOptions? profilingOptions, TimeSpan timeout)
     {
+        var browser = await ConnectAsync().ConfigureAwait(false);
+        // An isolated session loads each page in a browser context of its own; a signed-in crawl
+        // (SignedInSessionIsolation) shares the browser's cookies between its pages.
+        var isolatedContext = config.ChromeSettings.EnableSessionIsolation
+            ? await browser.CreateBrowserContextAsync().ConfigureAwait(false)
+            : null;
+        try
+        {
+            var page = await (isolatedContext?.NewPageAsync() ?? browser.NewPageAsync()).ConfigureAwait(false);
+            await using (page.ConfigureAwait(false))
+            {
+                await LoadPageAsync(page, response, uri, uriSource, config, parsedStyleSheets, parsedScripts, acceptedLanguage,
+                    enablePerformance, profilingOptions, timeout).ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            if (isolatedContext is not null)
+            {
+                await isolatedContext.CloseAsync().ConfigureAwait(false);
+            }
+        }
+    }
+
+    private async Task LoadPageAsync(IPage page, ChromeSessionResponse response, Uri uri, UriSource uriSource, IWebsiteAuditorConfiguration config,
+        ConcurrentDictionary<long, ParsedStyleSheet>? parsedStyleSheets, ConcurrentDictionary<long, ParsedScript>? parsedScripts,
+        string? acceptedLanguage, bool enablePerformance, ChromeProfilingOptions? profilingOptions, TimeSpan timeout)
+    {
         var doFrontend = config.DoFrontEndAudit;
         var doCoverage = doFrontend && config.DoCodeCoverageAudit;
         var doWebVitals = enablePerformance && doFrontend;
         var validateAmp = config.CrawlAmpUrls && uriSource == UriSource.AMP_HTML_Link;
-        var browser = await ConnectAsync().ConfigureAwait(false);
-        var page = await browser.NewPageAsync().ConfigureAwait(false);
-        await using (page.ConfigureAwait(false))
+        var client = page.Client;
+        await client.SendAsync("Network.enable", NetworkRequestBodyFetcher.NetworkEnableParameters).ConfigureAwait(false);
+        await client.SendAsync("Security.setIgnoreCertificateErrors", new { ignore = true }).ConfigureAwait(false);
+        await page.SetCacheEnabledAsync(false).ConfigureAwait(false);
+        var blockedUrlPatterns = doWebVitals ? config.BlockedUrlPatternsForWebVitals : config.BlockedUrlPatterns;
+        if (blockedUrlPatterns is { Count: > 0 })
         {
-            var client = page.Client;
-            await client.SendAsync("Network.enable", NetworkRequestBodyFetcher.NetworkEnableParameters).ConfigureAwait(false);
-            await client.SendAsync("Security.setIgnoreCertificateErrors", new { ignore = true }).ConfigureAwait(false);
-            await page.SetCacheEnabledAsync(false).ConfigureAwait(false);
-            var blockedUrlPatterns = doWebVitals ? config.BlockedUrlPatternsForWebVitals : config.BlockedUrlPatterns;
-            if (blockedUrlPatterns is { Count: > 0 })
-            {
-                await client.SendAsync("Network.setBlockedURLs", new { urls = blockedUrlPatterns }).ConfigureAwait(false);
-            }
+            await client.SendAsync("Network.setBlockedURLs", new { urls = blockedUrlPatterns }).ConfigureAwait(false);
+        }
 
-            if (!(config.ChromeSettings.EmulateDevice && config.IsMobile) && !string.IsNullOrEmpty(config.UserAgentString))
-            {
-                await page.SetUserAgentAsync(config.UserAgentString).ConfigureAwait(false);
-            }
+        if (!(config.ChromeSettings.EmulateDevice && config.IsMobile) && !string.IsNullOrEmpty(config.UserAgentString))
+        {
+            await page.SetUserAgentAsync(config.UserAgentString).ConfigureAwait(false);
+        }
 
-            var headers = new Dictionary<string, string>(config.HttpHeaders ?? [], StringComparer.OrdinalIgnoreCase);
-            if (!string.IsNullOrEmpty(acceptedLanguage))
-            {
-                headers["Accept-Language"] = acceptedLanguage + ",en;q=0.9";
-            }
+        var headers = new Dictionary<string, string>(config.HttpHeaders ?? [], StringComparer.OrdinalIgnoreCase);
+        if (!string.IsNullOrEmpty(acceptedLanguage))
+        {
+            headers["Accept-Language"] = acceptedLanguage + ",en;q=0.9";
+        }
 
-            if (headers.Count > 0)
-            {
-                await page.SetExtraHttpHeadersAsync(headers).ConfigureAwait(false);
-            }
+        if (headers.Count > 0)
+        {
+            await page.SetExtraHttpHeadersAsync(headers).ConfigureAwait(false);
+        }
 
-            var viewport = CrawlViewport.For(config.IsMobile);
-            await SetViewportAsync(page, viewport).ConfigureAwait(false);
-            if (doWebVitals && config.IsMobile && config.ChromeSettings.CPUThrottlingRate > 0)
-            {
-                await page.EmulateCPUThrottlingAsync((decimal)config.ChromeSettings.CPUThrottlingRate).ConfigureAwait(false);
-            }
+        var viewport = CrawlViewport.For(config.IsMobile);
+        await SetViewportAsync(page, viewport).ConfigureAwait(false);
+        if (doWebVitals && config.IsMobile && config.ChromeSettings.CPUThrottlingRate > 0)
+        {
+            await page.EmulateCPUThrottlingAsync((decimal)config.ChromeSettings.CPUThrottlingRate).ConfigureAwait(false);
+        }
 
-            if (validateAmp || doFrontend)
-            {
-                page.Console += (_, e) => response.AddConsoleMessage(e.Message, validateAmp);
-            }
+        if (validateAmp || doFrontend)
+        {
+            page.Console += (_, e) => response.AddConsoleMessage(e.Message, validateAmp);
+        }
 
-            if (doFrontend)
+        if (doFrontend)
+        {
+            page.PageError += (_, e) =>
             {
-                page.PageError += (_, e) =>
+                response.AddException(e.Message);
+                response.AddJavaScriptError(e.Message);
+            };
+        }
+
+        if (doCoverage)
+        {
+            await page.Coverage.StartJSCoverageAsync(new CoverageStartOptions { ResetOnNavigation = false }).ConfigureAwait(false);
+            await page.Coverage.StartCSSCoverageAsync(new CoverageStartOptions { ResetOnNavigation = false }).ConfigureAwait(false);
+        }
+
+        if (profilingOptions?.IsTracingEnabled == true)
+        {
+            await page.Tracing.StartAsync(new TracingOptions { Path = profilingOptions.TracePath }).ConfigureAwait(false);
+        }
+
+        if (profilingOptions?.IsCpuProfilingEnabled == true)
+        {
+            await client.SendAsync("Profiler.enable").ConfigureAwait(false);
+            await client.SendAsync("Profiler.start").ConfigureAwait(false);
+        }
+
+        var redirected = false;
+        var collector = new NetworkRequestRecordCollector(page, uri);
+        await using (collector.ConfigureAwait(false))
+        {
+            await collector.AttachAsync((statusCode, _) =>
+            {
+                redirected = true;
+                if (statusCode > 0)
                 {
-                    response.AddException(e.Message);
-                    response.AddJavaScriptError(e.Message);
-                };
-            }
+                    response.RequestRedirectedStatusCode = statusCode;
+                }
+            }).ConfigureAwait(false);
 
-            if (doCoverage)
+            IResponse? last = null;
+            try
             {
-                await page.Coverage.StartJSCoverageAsync(new CoverageStartOptions { ResetOnNavigation = false }).ConfigureAwait(false);
-                await page.Coverage.StartCSSCoverageAsync(new CoverageStartOptions { ResetOnNavigation = false }).ConfigureAwait(false);
-            }
-
-            if (profilingOptions?.IsTracingEnabled == true)
-            {
-                await page.Tracing.StartAsync(new TracingOptions { Path = profilingOptions.TracePath }).ConfigureAwait(false);
-            }
-
-            if (profilingOptions?.IsCpuProfilingEnabled == true)
-            {
-                await client.SendAsync("Profiler.enable").ConfigureAwait(false);
-                await client.SendAsync("Profiler.start").ConfigureAwait(false);
-            }
-
-            var redirected = false;
-            var collector = new NetworkRequestRecordCollector(page, uri);
-            await using (collector.ConfigureAwait(false))
-            {
-                await collector.AttachAsync((statusCode, _) =>
+                last = await page.GoToAsync(validateAmp ? uri.AbsoluteUri + "#development=1" : uri.AbsoluteUri, new NavigationOptions
                 {
-                    redirected = true;
-                    if (statusCode > 0)
-                    {
-                        response.RequestRedirectedStatusCode = statusCode;
-                    }
+                    Timeout = (int)timeout.TotalMilliseconds,
+                    WaitUntil = [WaitUntil(config)]
                 }).ConfigureAwait(false);
+            }
+            catch (NavigationException) when (redirected)
+            {
+                // the collector aborted the document's redirect: the redirect is the page's record
+            }
 
-                IResponse? last = null;
-                try
+            if (redirected || last is null)
+            {
+                response.NavigationResponse = new NavigationResponse { Timings = collector.GetSnapshot().ToList() };
+                response.BuildStartUrlEntryItem();
+                return;
+            }
+
+            var settler = new GenericNetworkSettler(page, TimeSpan.FromMilliseconds(500), TimeSpan.FromSeconds(ChromeRenderCeiling.Seconds), TimeSpan.FromSeconds(5),
+                maxNoiseInflight: 2, imagesEssential: false);
+            await using (settler.ConfigureAwait(false))
+            {
+                await settler.WaitAsync().ConfigureAwait(false);
+                if (config.ChromeSettings.RenderTimeout > 0)
                 {
-                    last = await page.GoToAsync(validateAmp ? uri.AbsoluteUri + "#development=1" : uri.AbsoluteUri, new NavigationOptions
-                    {
-                        Timeout = (int)timeout.TotalMilliseconds,
-                        WaitUntil = [WaitUntil(config)]
-                    }).ConfigureAwait(false);
-                }
-                catch (NavigationException) when (redirected)
-                {
-                    // the collector aborted the document's redirect: the redirect is the page's record
+                    await Task.Delay(TimeSpan.FromSeconds(config.ChromeSettings.RenderTimeout)).ConfigureAwait(false);
                 }
 
-                if (redirected || last is null)
+                response.AddHtmlResponse(await last.TextAsync().ConfigureAwait(false));
+                var rendered = await page.GetContentAsync().ConfigureAwait(false);
+                if (!string.IsNullOrWhiteSpace(rendered))
                 {
-                    response.NavigationResponse = new NavigationResponse { Timings = collector.GetSnapshot().ToList() };
-                    response.BuildStartUrlEntryItem();
+                    response.PageHtmlDocuments.AddRenderedHtml(rendered);
+                }
+
+                response.AddCookies(await page.GetCookiesAsync().ConfigureAwait(false));
+                response.NavigationResponse = new NavigationResponse { Timings = collector.GetSnapshot().ToList() };
+                response.BuildStartUrlEntryItem();
+                response.CombineRequestsAndResponses();
+
+                if (profilingOptions?.IsCpuProfilingEnabled == true)
+                {
+                    var profile = await client.SendAsync("Profiler.stop").ConfigureAwait(false);
+                    await File.WriteAllTextAsync(profilingOptions.CpuProfilePath, profile?.GetProperty("profile").GetRawText()).ConfigureAwait(false);
+                    response.CpuProfileFilePath = profilingOptions.CpuProfilePath;
+                }
+
+                if (profilingOptions?.IsTracingEnabled == true)
+                {
+                    await page.Tracing.StopAsync().ConfigureAwait(false);
+                    response.TraceFilePath = profilingOptions.TracePath;
+                }
+
+                // The audits read an HTML page the server answered (ChromeSessionInstance.FireLoadEvent).
+                if (response.UrlEntry?.StatusCode is not (HttpStatusCode.OK or HttpStatusCode.NotModified)
+                    || response.UrlEntry.MimeType?.Contains("html", StringComparison.OrdinalIgnoreCase) != true)
+                {
                     return;
                 }
 
-                var maxTotal = TimeSpan.FromSeconds(ChromeRenderCeiling.Seconds + (doWebVitals ? ChromeRenderCeiling.WebVitalsExtraSeconds : 0));
-                var settler = new GenericNetworkSettler(page, TimeSpan.FromMilliseconds(500), maxTotal, TimeSpan.FromSeconds(5),
-                    maxNoiseInflight: 2, imagesEssential: false);
-                await using (settler.ConfigureAwait(false))
+                if (doFrontend)
                 {
-                    await settler.WaitAsync().ConfigureAwait(false);
-                    if (config.ChromeSettings.RenderTimeout > 0)
-                    {
-                        await Task.Delay(TimeSpan.FromSeconds(config.ChromeSettings.RenderTimeout)).ConfigureAwait(false);
-                    }
+                    response.AddMetrics(await page.MetricsAsync().ConfigureAwait(false));
+                    await FetchResourceBodiesAsync(response, new NetworkRequestBodyFetcher(client)).ConfigureAwait(false);
+                }
 
-                    response.AddHtmlResponse(await last.TextAsync().ConfigureAwait(false));
-                    var rendered = await page.GetContentAsync().ConfigureAwait(false);
-                    if (!string.IsNullOrWhiteSpace(rendered))
-                    {
-                        response.PageHtmlDocuments.AddRenderedHtml(rendered);
-                    }
+                if (doCoverage)
+                {
+                    response.AddScriptCoverage(await page.Coverage.StopJSCoverageAsync().ConfigureAwait(false));
+                    response.AddCssRuleUsage(await page.Coverage.StopCSSCoverageAsync().ConfigureAwait(false));
+                    response.CalculateUnusedCss(parsedStyleSheets);
+                    response.CalculateUnusedJs(parsedScripts);
+                }
 
-                    response.AddCookies(await page.GetCookiesAsync().ConfigureAwait(false));
-                    response.NavigationResponse = new NavigationResponse { Timings = collector.GetSnapshot().ToList() };
-                    response.BuildStartUrlEntryItem();
-                    response.CombineRequestsAndResponses();
+                if (config.ChromeSettings.DoScreenCapture)
+                {
+                    await CaptureScreensAsync(page, response, config, viewport).ConfigureAwait(false);
+                }
 
-                    if (profilingOptions?.IsCpuProfilingEnabled == true)
-                    {
-                        var profile = await client.SendAsync("Profiler.stop").ConfigureAwait(false);
-                        await File.WriteAllTextAsync(profilingOptions.CpuProfilePath, profile?.GetProperty("profile").GetRawText()).ConfigureAwait(false);
-                        response.CpuProfileFilePath = profilingOptions.CpuProfilePath;
-                    }
-
-                    if (profilingOptions?.IsTracingEnabled == true)
-                    {
-                        await page.Tracing.StopAsync().ConfigureAwait(false);
-                        response.TraceFilePath = profilingOptions.TracePath;
-                    }
-
-                    if (doFrontend)
-                    {
-                        response.AddMetrics(await page.MetricsAsync().ConfigureAwait(false));
-                        await FetchResourceBodiesAsync(response, new NetworkRequestBodyFetcher(client)).ConfigureAwait(false);
-                    }
-
-                    if (doCoverage)
-                    {
-                        response.AddScriptCoverage(await page.Coverage.StopJSCoverageAsync().ConfigureAwait(false));
-                        response.AddCssRuleUsage(await page.Coverage.StopCSSCoverageAsync().ConfigureAwait(false));
-                        response.CalculateUnusedCss(parsedStyleSheets);
-                        response.CalculateUnusedJs(parsedScripts);
-                    }
-
-                    if (config.ChromeSettings.DoScreenCapture)
-                    {
-                        await CaptureScreensAsync(page, response, config, viewport).ConfigureAwait(false);
-                    }
-
-                    if (config.DoAccessibilityAudit)
+                if (config.DoAccessibilityAudit)
+                {
+                    try
                     {
                         await RunAccessibilityAuditAsync(page, response, config).ConfigureAwait(false);
+                    }
+                    catch (Exception exception)
+                    {
+                        // the page stands without its accessibility findings
+                        _logger.Warning(exception, "Accessibility audit failed for {Url}", uri);
+                        response.AxeStatus = AxeStatus.EvaluationFailed;
                     }
                 }
             }
@@ -440,25 +482,33 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
         }
     }
 
-    /// <summary>Full-page JPEG screenshots at the mobile and the desktop viewport, then the crawl's viewport again.</summary>
+    /// <summary>
+    /// Full-page JPEG screenshots at the mobile and the desktop viewport, then the crawl's viewport
+    /// again. The device metrics are overridden over CDP: Puppeteer's SetViewportAsync reloads the
+    /// page when the mobile flag changes.
+    /// </summary>
     private static async Task CaptureScreensAsync(IPage page, ChromeSessionResponse response, IWebsiteAuditorConfiguration config,
         CrawlViewport.Metrics viewport)
     {
         var options = new ScreenshotOptions { Type = ScreenshotType.Jpeg, Quality = 85, FullPage = true };
         if (config.ChromeSettings.DoMobileScreenCapture)
         {
-            await SetViewportAsync(page, CrawlViewport.Mobile).ConfigureAwait(false);
+            await OverrideDeviceMetricsAsync(page, CrawlViewport.Mobile).ConfigureAwait(false);
             response.ChromeScreenCaptures.Base64MobileScreenCapture = await page.ScreenshotBase64Async(options).ConfigureAwait(false);
         }
 
         if (config.ChromeSettings.DoDesktopScreenCapture)
         {
-            await SetViewportAsync(page, CrawlViewport.Desktop).ConfigureAwait(false);
+            await OverrideDeviceMetricsAsync(page, CrawlViewport.Desktop).ConfigureAwait(false);
             response.ChromeScreenCaptures.Base64DesktopScreenCapture = await page.ScreenshotBase64Async(options).ConfigureAwait(false);
         }
 
-        await SetViewportAsync(page, viewport).ConfigureAwait(false);
+        await OverrideDeviceMetricsAsync(page, viewport).ConfigureAwait(false);
     }
+
+    private static Task OverrideDeviceMetricsAsync(IPage page, CrawlViewport.Metrics viewport) => page.Client.SendAsync(
+        "Emulation.setDeviceMetricsOverride",
+        new { width = viewport.Width, height = viewport.Height, deviceScaleFactor = viewport.DeviceScaleFactor, mobile = viewport.Mobile });
 
     private static async Task RunAccessibilityAuditAsync(IPage page, ChromeSessionResponse response, IWebsiteAuditorConfiguration config)
     {
