@@ -24,10 +24,10 @@ public sealed class ChromiumFactAttribute : FactAttribute
 
 public sealed class GenericNetworkSettlerTests
 {
-    // The page adds a stylesheet 300 ms after load; the server holds it back for a while.
+    // The page adds a stylesheet a second after load (time for the settler to attach, even on a busy machine); the server holds it back for a while.
     private const string PageHtml = """
         <!doctype html><html><head><title>t</title></head><body><p>x</p>
-        <script>setTimeout(() => { const l = document.createElement('link'); l.rel = 'stylesheet'; l.href = '/slow.css'; document.head.appendChild(l); }, 300);</script>
+        <script>setTimeout(() => { const l = document.createElement('link'); l.rel = 'stylesheet'; l.href = '/slow.css'; document.head.appendChild(l); }, 1000);</script>
         </body></html>
         """;
 
@@ -40,12 +40,12 @@ public sealed class GenericNetworkSettlerTests
         await page.GoToAsync(site.Url, WaitUntilNavigation.Load);
 
         var watch = Stopwatch.StartNew();
-        await using (var settler = new GenericNetworkSettler(page, TimeSpan.FromMilliseconds(800), TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(10), 0, imagesEssential: false))
+        await using (var settler = new GenericNetworkSettler(page, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(10), 0, imagesEssential: false))
         {
             await settler.WaitAsync();
         }
 
-        Assert.True(watch.Elapsed >= TimeSpan.FromMilliseconds(1200), "returned after " + watch.Elapsed);
+        Assert.True(watch.Elapsed >= TimeSpan.FromMilliseconds(3500), "returned after " + watch.Elapsed);
         Assert.Equal("rgb(0, 128, 0)", await page.EvaluateExpressionAsync<string>("getComputedStyle(document.body).backgroundColor"));
     }
 
@@ -58,7 +58,7 @@ public sealed class GenericNetworkSettlerTests
         await page.GoToAsync(site.Url, WaitUntilNavigation.Load);
 
         var watch = Stopwatch.StartNew();
-        await using (var settler = new GenericNetworkSettler(page, TimeSpan.FromMilliseconds(800), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(10), 0, imagesEssential: false))
+        await using (var settler = new GenericNetworkSettler(page, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(10), 0, imagesEssential: false))
         {
             await settler.WaitAsync();
         }
