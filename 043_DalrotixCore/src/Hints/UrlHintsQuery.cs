@@ -200,14 +200,15 @@ namespace Dalrotix.Core.Hints
                     {
                         targetValue = predicate.Value?.ToString();
 
-                        // A null field matches only EmptyOrZero here, since Empty never gets
-                        // this far. Every comparison against a missing value fails.
+                        // A null field matches only EmptyOrZero and LessThanOrEmptyOrZero here,
+                        // since Empty never gets this far. Every comparison against a missing value fails.
                         if (actualValue is null)
                         {
                             switch (predicate.PredicateOperator)
                             {
                                 case PredicateOperator.Empty:
                                 case PredicateOperator.EmptyOrZero:
+                                case PredicateOperator.LessThanOrEmptyOrZero:
                                     isMatched = true;
                                     break;
                                 default:
@@ -316,13 +317,18 @@ namespace Dalrotix.Core.Hints
                                             }
                                         }
 
+                                        // An enum field's text is its member name, so it is parsed as
+                                        // the enum, as Equal does, before it is compared.
+                                        var actualNumber = type == typeof(Enum) || type.BaseType == typeof(Enum)
+                                            ? (int)Enum.Parse(type, value)
+                                            : value.ToInt();
                                         if (predicate.PredicateOperator == PredicateOperator.In)
                                         {
-                                            isMatched = allowedValues.Contains(value.ToInt());
+                                            isMatched = allowedValues.Contains(actualNumber);
                                         }
                                         else // NotIn
                                         {
-                                            isMatched = !allowedValues.Contains(value.ToInt());
+                                            isMatched = !allowedValues.Contains(actualNumber);
                                         }
                                     }
                                     else if (predicate.DataType == FieldDataType.Real)
