@@ -250,11 +250,13 @@ namespace Dalrotix.Core.Hints
 
                 // The clone gets its own Columns, Predicates and Sort lists, so the Remove calls
                 // and the list replacement further down leave the global Hints lists unchanged.
+                // The predicates themselves are copied too: the threshold rewrite below sets their
+                // Value, which would otherwise reach the global hint and every crawl cached before.
                 var cachedHint = hint.ShallowClone();
                 cachedHint.Display = CanIncludeHint(websiteAuditCrawl.Settings, hintStatistics, hint);
                 cachedHint.UrlTypes = ExtractUrlTypesFromPredicates(hint);
                 cachedHint.Columns = hint.Columns?.ToList();
-                cachedHint.Predicates = hint.Predicates?.ToList();
+                cachedHint.Predicates = hint.Predicates?.Select(p => new Predicate { Field = p.Field, PredicateOperator = p.PredicateOperator, Value = p.Value, DataType = p.DataType, ConditionOperator = p.ConditionOperator }).ToList();
                 cachedHint.Sort = hint.Sort?.ToList();
                 var fullHintId = cachedHint.Id;
                 string id = fullHintId;
