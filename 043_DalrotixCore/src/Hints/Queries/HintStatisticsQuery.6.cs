@@ -1,6 +1,9 @@
 using System.Data;
 using Dapper;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
+using Dalrotix.Core.Crawler;
+using Dalrotix.Core.Uris;
+using Dalrotix.Core.WebsiteAuditor.Indexability;
 
 namespace Dalrotix.Core.Hints.Queries;
 
@@ -38,9 +41,9 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
         {
             RedirectStatus = 2,
             NotFoundStatus = 3,
-            ErrorStatus = 5,
-            AmpSource = 14,
-            ForbiddenStatus = 34
+            ErrorStatus = (int)IndexableStatus.Error,
+            AmpSource = (int)UriSource.AMP_HTML_Link,
+            ForbiddenStatus = (int)CrawlStatus.Forbidden
         });
 
         if (organicResults != null)
