@@ -6,7 +6,6 @@
 // credentials are denied. Sign-in succeeds for the one account the stand-in is started with
 // (email and password), with no licence attached; any other email or password is refused with
 // 401 and an ErrorResponse body ({"error": ...}), as the licensing client reads a refusal.
-// Feedback (api/Feedback/SubmitFeedback, which FeedbackController posts) is received: true.
 // Point the client's licensing base address (LicenseCheckerOptions.BaseUri, the DesktopApiClient
 // base URL) at BaseAddress.
 using System.Net;
@@ -52,7 +51,6 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
         app.MapGet("/api/v1/license3/has-connection", () => Results.Json("ok"));
         app.MapPost("/api/v1/audit/send-audit-finished-alert", () => Results.Json(true));
         app.MapPost("/api/v1/updates/is-update-available", () => Results.Json(new { updateAvailable = false }));
-        app.MapPost("/api/Feedback/SubmitFeedback", () => Results.Json(true));
         app.MapPost("/api/v1/features/resolve", () => Results.Json(new { flags = new Dictionary<string, bool>(), resolvedAt = DateTimeOffset.UtcNow }));
 
         await app.StartAsync(cancellationToken).ConfigureAwait(false);

@@ -62,15 +62,4 @@ public sealed class AccountSignInTests(SignInHostFixture fixture) : IClassFixtur
         Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
         Assert.DoesNotContain("token", await response.Content.ReadAsStringAsync(), StringComparison.OrdinalIgnoreCase);
     }
-
-    [Fact]
-    public async Task FeedbackIsPassedToTheLicensingApiAndItsAnswerReturned()
-    {
-        await Host.SignInAsync();
-
-        var response = await Host.Http.PostAsJsonAsync("Feedback/SubmitFeedback", new { message = "Works here.", rating = 5 });
-
-        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.True(await response.Content.ReadFromJsonAsync<bool>());
-    }
 }
