@@ -1,5 +1,5 @@
-// Stand-in for the shared request base of Google's generated API clients (Google.Apis.Sheets.v4, Google.Apis.Drive.v3),
-// which no registry here serves. It hands the HTTP, JSON and auth work on to Google.Apis' ClientServiceRequest and adds
+// Stand-in for the request base of Google's generated Sheets client (Google.Apis.Sheets.v4), which no registry here
+// serves. It hands the HTTP, JSON and auth work on to Google.Apis' ClientServiceRequest and adds
 // the two standard query parameters the callers set (fields, quotaUser). Data classes are plain properties, sent as camelCase.
 using Google.Apis.Discovery;
 using Google.Apis.Json;
