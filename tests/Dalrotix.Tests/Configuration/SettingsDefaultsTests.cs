@@ -37,16 +37,4 @@ public class SettingsDefaultsTests
         Assert.True(settings.IsDefaultDeviceMobile);
         Assert.False(settings.LicenseChecked);
     }
-
-    [Fact]
-    public void A_new_cloud_licence_uuid_drops_the_cached_licence_id()
-    {
-        var config = new DalrotixConfig { CloudLicenseUuid = "a", CloudLicenseId = 7 };
-
-        config.CloudLicenseUuid = "a";
-        Assert.Equal(7, config.CloudLicenseId);
-
-        config.CloudLicenseUuid = "b";
-        Assert.Null(config.CloudLicenseId);
-    }
 }

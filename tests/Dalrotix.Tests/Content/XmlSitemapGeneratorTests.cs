@@ -1,4 +1,3 @@
-using System.Xml.Linq;
 using Dalrotix.Core;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
@@ -20,7 +19,8 @@ namespace Dalrotix.Tests.Content;
 
 /// <summary>
 /// The XML sitemap export's generator (XmlSitemaps/Generate, as WebsiteAuditorExportsController
-/// runs it) on a crawl database written by the crawler's InsertUrlResourcesCommand.
+/// runs it) on a crawl database written by the crawler's InsertUrlResourcesCommand, when no page
+/// can go in a sitemap (the export itself: ReportsHost/ReportsFromHostTests).
 /// </summary>
 [Collection(Dalrotix.Tests.Start.SingleInstanceCollection.Name)]
 public sealed class XmlSitemapGeneratorTests : IDisposable
@@ -62,46 +62,6 @@ public sealed class XmlSitemapGeneratorTests : IDisposable
 
         _session = new ProcessDatabaseSession(path, Logger.None);
         return new XmlSitemapGenerator(Logger.None, crawl, _session);
-    }
-
-    private static XElement[] Entries(string file) =>
-        XDocument.Load(file).Root!.Elements().ToArray();
-
-    private static string Value(XElement entry, string name) => entry.Elements().Single(e => e.Name.LocalName == name).Value;
-
-    [Fact]
-    public void Indexable_pages_are_split_by_the_url_limit_with_depth_priorities_downloads_apart_and_an_index()
-    {
-        var generator = Generator(
-            ("", 0, IndexableStatus.Indexable, ContentType.HTML, null),
-            ("a", 1, IndexableStatus.Indexable, ContentType.HTML, "2026-03-04 10:00:00"),
-            ("hidden", 1, IndexableStatus.Noindex, ContentType.HTML, null),
-            ("b c", 2, IndexableStatus.Indexable, ContentType.HTML, null),
-            ("guide.pdf", 1, IndexableStatus.Indexable, ContentType.PDF, null));
-        generator.Settings.SaveDirectoryPath = _directory;
-        generator.Settings.MaxUrlsPerSitemap = 2;
-        generator.Settings.IncludeDownloadsSitemap = true;
-        generator.Settings.IncludePriorityTag = true;
-        generator.Settings.IncludeLastModifiedTag = true;
-        generator.Settings.DefaultLastModifiedDate = new DateTime(2026, 1, 2);
-        string? error = null;
-        generator.Errored = e => error = e;
-
-        var folder = generator.Generate();
-
-        Assert.Null(error);
-        Assert.Equal(Path.Combine(_directory, "sitemap"), folder);
-        Assert.Equal(["sitemap_pages.xml", "sitemap_pages_1.xml", "sitemap_downloads.xml"], generator.Sitemaps);
-
-        // Pages in id order, two a file; the noindexed page is left out. Priority follows depth;
-        // lastmod is the page's Last-Modified header where it had one, else the default date.
-        var pages = Entries(Path.Combine(folder, "sitemap_pages.xml")).Concat(Entries(Path.Combine(folder, "sitemap_pages_1.xml")))
-            .Select(e => (Value(e, "loc"), Value(e, "priority"), Value(e, "lastmod")));
-        Assert.Equal([(Site, "1.0", "2026-01-02"), (Site + "a", "0.9", "2026-03-04"), (Site + "b%20c", "0.8", "2026-01-02")], pages);
-        Assert.Equal([Site + "guide.pdf"], Entries(Path.Combine(folder, "sitemap_downloads.xml")).Select(e => Value(e, "loc")));
-
-        var index = Entries(Path.Combine(folder, "sitemap_index.xml")).Select(e => Value(e, "loc"));
-        Assert.Equal(generator.Sitemaps.Select(s => Site + s), index);
     }
 
     [Fact]

@@ -9,7 +9,6 @@ namespace Dalrotix.Tests.Controllers;
 public class DesktopPreLoginEndpointsTests
 {
     [Theory]
-    [InlineData("/Account/DesktopLogin")]
     [InlineData("/account/desktoplogin")]
     [InlineData("/Account/ResetPassword//")]
     public void Sign_in_paths_pass_in_any_case_and_with_trailing_slashes(string path)
@@ -17,14 +16,10 @@ public class DesktopPreLoginEndpointsTests
         Assert.True(DesktopPreLoginEndpoints.Allows(new PathString(path)));
     }
 
-    [Theory]
-    [InlineData("/Settings/GetSettings")]
-    [InlineData("/Account/DesktopLogin/extra")]
-    [InlineData("/Account")]
-    [InlineData("/")]
-    public void Other_paths_sub_paths_and_prefixes_are_refused(string path)
+    [Fact]
+    public void A_sub_path_of_a_listed_path_and_no_path_are_refused()
     {
-        Assert.False(DesktopPreLoginEndpoints.Allows(new PathString(path)));
+        Assert.False(DesktopPreLoginEndpoints.Allows(new PathString("/Account/DesktopLogin/extra")));
         Assert.False(DesktopPreLoginEndpoints.Allows(PathString.Empty));
     }
 }

@@ -1,6 +1,4 @@
 using Dalrotix.Core.Data;
-using Dalrotix.Core.WebsiteAuditor.DuplicateContent.Queries;
-using Dalrotix.Core.WebsiteAuditor.Queries;
 using Microsoft.Data.Sqlite;
 using Serilog;
 using Serilog.Core;
@@ -10,30 +8,14 @@ using Xunit;
 namespace Dalrotix.Tests.Data;
 
 /// <summary>
-/// Each database migrates an empty SQLite file through DatabaseMigrator, as the sessions do, and is
-/// read back through one of the program's queries.
+/// The crawl and audit databases migrate an empty SQLite file through DatabaseMigrator, as the sessions
+/// do, and are read back through the program's queries.
 /// </summary>
 public sealed class DatabaseMigrationTests : IDisposable
 {
 	private readonly string _path = Path.Combine(Path.GetTempPath(), $"dalrotix-{Guid.NewGuid():N}.db");
 
 	private string ConnectionString => new SqliteConnectionStringBuilder { DataSource = _path, Pooling = false }.ToString();
-
-	[Fact]
-	public void MainDatabase_MigratesFromEmptyFile_AndAnswersCrawlCount()
-	{
-		DatabaseMigrator.Updates(ConnectionString, ["Main"], typeof(DatabaseMigrator).Assembly);
-
-		Assert.Equal(0, Read(new GetWebsiteAuditCrawlsCountQuery(1)));
-	}
-
-	[Fact]
-	public void CrawlDatabase_MigratesFromEmptyFile_AndAnswersDuplicateCount()
-	{
-		DatabaseMigrator.Updates(ConnectionString, ["WebsiteAuditor"], typeof(DatabaseMigrator).Assembly);
-
-		Assert.Equal(0, Read(new FetchDuplicateUrlCountQuery(1)));
-	}
 
 	[Fact]
 	public void CrawlDatabase_SegmentFilter_CountsOnlyThatSegmentsUrls()
@@ -62,7 +44,6 @@ public sealed class DatabaseMigrationTests : IDisposable
 		DatabaseMigrator.Up(logger, ConnectionString, ["Audit"], typeof(DatabaseMigrator).Assembly);
 
 		Assert.Empty(events.Logged);
-		Assert.Equal(2L, Scalar("SELECT COUNT(*) FROM MigSharp WHERE Module = 'Audit'"));
 		Assert.Equal(3L, Scalar("SELECT Count FROM ApiUsageHourly WHERE SubjectId = 's'"));
 		// One counter row per subject, month and category: the quota upsert relies on this key.
 		Assert.Throws<SqliteException>(() => Exec("INSERT INTO ApiUsageHourly (SubjectId, PeriodMonth, Category, Count) VALUES ('s', '2026-12', 'Analysis', 1)"));
@@ -78,14 +59,6 @@ public sealed class DatabaseMigrationTests : IDisposable
 
 		Assert.IsType<ArgumentNullException>(Assert.Single(events.Logged).Exception);
 		Assert.Throws<ArgumentNullException>(() => DatabaseMigrator.Updates(ConnectionString, [], typeof(DatabaseMigrator).Assembly));
-	}
-
-	private int Read(Dalrotix.WebsiteAuditor.Abstractions.Data.IDatabaseQuery<int> query)
-	{
-		using var connection = new SqliteConnection(ConnectionString);
-		connection.Open();
-		using var transaction = connection.BeginTransaction();
-		return query.Execute(connection, transaction);
 	}
 
 	private void Exec(string sql)

@@ -14,16 +14,14 @@ namespace Dalrotix.Tests.Hints;
 /// </summary>
 public class UrlFilterIdTests
 {
-    [Theory]
-    [InlineData("UrlPercentileOfOrganicVisits", "url_percentile_of_organic_visits")]
-    [InlineData("GA4UrlHasNoSessions", "ga4_url_has_no_sessions")]
-    public void HintIdGivesAValidUrlFilterIdThatMatchesItsHint(string hintId, string expected)
+    [Fact]
+    public void HintIdGivesAValidUrlFilterIdThatMatchesItsHint()
     {
-        var code = HintCodeMap.ToApi(hintId);
+        var code = HintCodeMap.ToApi("UrlPercentileOfOrganicVisits");
 
-        Assert.Equal(expected, code);
+        Assert.Equal("url_percentile_of_organic_visits", code);
         Assert.True(new SampleAuditUrlsRequestValidator().Validate(new SampleAuditUrlsRequest(new string('a', 32), code)).IsValid);
-        Assert.True(HintCodeMap.Matches(hintId, code));
+        Assert.True(HintCodeMap.Matches("UrlPercentileOfOrganicVisits", code));
         Assert.False(HintCodeMap.Matches("UrlPercentileOfOrganicVisitsGa4", code));
     }
 

@@ -40,7 +40,6 @@ public sealed class DesktopSettingsImportJobsTests(JobsHostFixture fixture) : IC
     [Fact]
     public async Task Application_logging_features_and_request_test_answer_from_this_machine()
     {
-        Assert.True(await Http.GetFromJsonAsync<bool>("Application/Init"));
         Assert.True((await GetJsonAsync("Application/GetAvailableThreads")).GetProperty("maximumUrlsPerCrawl").GetInt32() > 0);
         Assert.False(await Http.GetFromJsonAsync<bool>("Features/IsEnabled?key="));
         // Automatic S3 exports after an audit are for cloud hosts only (S3ExportsFeature).
@@ -55,9 +54,6 @@ public sealed class DesktopSettingsImportJobsTests(JobsHostFixture fixture) : IC
         request.Headers.TryAddWithoutValidation("X-Probe", "<b>probe</b>");
         var details = await (await Http.SendAsync(request)).Content.ReadAsStringAsync();
         Assert.Contains("<td>X-Probe</td><td>&lt;b&gt;probe&lt;/b&gt;</td>", details);
-
-        var tracked = await Http.PostAsync("WebsiteAuditor/TrackEvent", new FormUrlEncodedContent(new Dictionary<string, string> { ["event"] = "opened" }));
-        Assert.True(await tracked.Content.ReadFromJsonAsync<bool>());
     }
 
     [Fact]

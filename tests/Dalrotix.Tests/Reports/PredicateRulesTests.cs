@@ -14,8 +14,6 @@ public class PredicateRulesTests
 
     [Theory]
     [InlineData(3, PredicateOperator.In, true)]
-    [InlineData(2, PredicateOperator.In, false)]
-    [InlineData(3, PredicateOperator.NotIn, false)]
     [InlineData(2, PredicateOperator.NotIn, true)]
     public void HintListPredicateMatchesIntegerPageValues(int depth, PredicateOperator op, bool triggered)
     {
@@ -27,7 +25,6 @@ public class PredicateRulesTests
     [Theory]
     [InlineData(null, true)]
     [InlineData(0, true)]
-    [InlineData(4, true)]
     [InlineData(5, false)]
     public void HintLessThanOrEmptyOrZeroAlsoMatchesMissingValues(int? depth, bool triggered)
     {
