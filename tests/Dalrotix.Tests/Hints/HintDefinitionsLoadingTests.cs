@@ -79,7 +79,7 @@ public sealed class HintDefinitionsLoadingTests
             }
 
             // A 65-character title is too long for the first crawl only.
-            var page = new UrlResource { UrlType = UrlType.Internal, TitleLength = 65 };
+            var page = new UrlResource { UrlType = UrlType.Internal, CrawlStatus = Dalrotix.Core.Crawler.CrawlStatus.Success, ContentType = Dalrotix.Core.Http.ContentType.HTML, TitleLength = 65 };
             Assert.True(PredicateMatcherOptimized.IsTriggered(page, HintsClient.FetchAll(strict.Id).Single(h => h.Id == "TitleTooLong").Predicates));
             Assert.False(PredicateMatcherOptimized.IsTriggered(page, HintsClient.FetchAll(loose.Id).Single(h => h.Id == "TitleTooLong").Predicates));
         }
