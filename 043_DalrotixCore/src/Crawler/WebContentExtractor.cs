@@ -13,8 +13,9 @@ namespace Dalrotix.Core.Crawler;
 
 /// <summary>
 /// Reads a page's body into PageData: the raw bytes, the character set (Content-Type header first,
-/// then a meta charset in the first bytes, else UTF-8), and for HTML the parsed response document;
-/// other text bodies (CSS, JavaScript, JSON, XML...) are kept decoded in ResourceBody.
+/// then a meta charset in the first bytes, else UTF-8), and for HTML the parsed response document,
+/// which no render follows, so it is the rendered document too; other text bodies (CSS,
+/// JavaScript, JSON, XML...) are kept decoded in ResourceBody.
 /// </summary>
 public sealed partial class WebContentExtractor : IWebContentExtractor
 {
@@ -74,7 +75,7 @@ public sealed partial class WebContentExtractor : IWebContentExtractor
         if (IsHtml(contentType, bytes))
         {
             var documents = new PageHtmlDocuments(_logger, _htmlParserOptions, _repeatedEvents);
-            documents.AddResponseHtml(text);
+            documents.AddResponseAndRenderedHtml(text);
             pageData.HtmlDocument = documents;
         }
         else if (IsText(contentType))

@@ -1076,7 +1076,7 @@ public sealed class WebsiteAuditProcessor : Processor
                 _configuration.FirstInFirstOut,
                 ProcessDatabaseSession,
                 WebsiteAuditCrawl,
-                Logger);
+                Logger) { MaxPagesToCrawl = _configuration.MaxPagesToCrawl };
         }
         else if (WebsiteAuditCrawl.CacheType == PageSchedulerCacheType.Sqlite)
         {
@@ -1085,7 +1085,7 @@ public sealed class WebsiteAuditProcessor : Processor
                 _configuration.FirstInFirstOut,
                 ProcessDatabaseSession,
                 WebsiteAuditCrawl,
-                Logger);
+                Logger) { MaxPagesToCrawl = _configuration.MaxPagesToCrawl };
         }
         else
         {
@@ -1094,7 +1094,7 @@ public sealed class WebsiteAuditProcessor : Processor
                 _configuration.FirstInFirstOut,
                 ProcessDatabaseSession,
                 WebsiteAuditCrawl,
-                Logger);
+                Logger) { MaxPagesToCrawl = _configuration.MaxPagesToCrawl };
         }
     }
 
