@@ -4,7 +4,7 @@ using Dalrotix.Core.WebsiteAuditor.Urls;
 namespace Dalrotix.Core.WebsiteAuditor.Links.Commands;
 
 /// <summary>
-/// Rebuilds every incoming link count on internal pages from UrlResourceLink in two transactions.
+/// Rebuilds every incoming link count on internal pages from the Link table in one transaction.
 /// </summary>
 public sealed class UpdateInternalLinkCountsCommand(Action<string, int, int, int> message,
     CancellationToken cancellationToken) : Processes.ProcessDatabaseCommand(message, cancellationToken)
@@ -37,36 +37,28 @@ public sealed class UpdateInternalLinkCountsCommand(Action<string, int, int, int
                            lnk.HrefHash,
                            COUNT(0)                                                                          AS InternalInlinkCount,
                            COUNT(DISTINCT lnk.ParentUrlHash)                                                 AS InternalInlinkUrlCount,
-                           SUM(CASE WHEN lnk.RelNofollow = 0 THEN 1 ELSE 0 END)                             AS InternalFollowInlinkCount,
-                           SUM(CASE WHEN lnk.RelNofollow = 1 THEN 1 ELSE 0 END)                             AS InternalNofollowInlinkCount,
-                           COUNT(DISTINCT CASE WHEN lnk.RelNofollow = 0 THEN lnk.ParentUrlHash END)         AS InternalFollowedInlinkUrlCount,
-                           COUNT(DISTINCT CASE WHEN lnk.RelNofollow = 1 THEN lnk.ParentUrlHash END)         AS InternalNofollowedInlinkUrlCount,
-                           SUM(CASE WHEN lnk.RelNofollow = 0 AND lnk.Location = @Content THEN 1 ELSE 0 END)
+                           SUM(CASE WHEN lnk.IsNofollow = 0 THEN 1 ELSE 0 END)                              AS InternalFollowInlinkCount,
+                           SUM(CASE WHEN lnk.IsNofollow = 1 THEN 1 ELSE 0 END)                              AS InternalNofollowInlinkCount,
+                           COUNT(DISTINCT CASE WHEN lnk.IsNofollow = 0 THEN lnk.ParentUrlHash END)          AS InternalFollowedInlinkUrlCount,
+                           COUNT(DISTINCT CASE WHEN lnk.IsNofollow = 1 THEN lnk.ParentUrlHash END)          AS InternalNofollowedInlinkUrlCount,
+                           SUM(CASE WHEN lnk.IsNofollow = 0 AND lnk.Location = @Content THEN 1 ELSE 0 END)
                                                                                                              AS InternalFollowContentInlinkCount,
-                           SUM(CASE WHEN lnk.RelNofollow = 1 AND lnk.Location = @Content THEN 1 ELSE 0 END)
+                           SUM(CASE WHEN lnk.IsNofollow = 1 AND lnk.Location = @Content THEN 1 ELSE 0 END)
                                                                                                              AS InternalNofollowContentInlinkCount,
-                           SUM(CASE WHEN lnk.RelNofollow = 0 AND lnk.NonDescriptiveText = 1 THEN 1 ELSE 0 END)
+                           SUM(CASE WHEN lnk.IsNofollow = 0 AND lnk.NonDescriptiveText = 1 THEN 1 ELSE 0 END)
                                                                                                              AS FollowInlinksWithNonDescriptiveText,
                            SUM(CASE WHEN lnk.IsJavaScript <> 0 THEN 1 ELSE 0 END)                           AS JavaScriptLinkCount
-                         FROM UrlResourceLink lnk
+                         FROM Link lnk
                          WHERE lnk.IsInternal = 1
                          GROUP BY lnk.HrefHash;
                          """,
                 new { Content = (int)LinkLocation.Content },
                 tx);
 
-            // The temp table is committed on its own so the update step below can read it in a
-            // later transaction.
-            tx.Commit();
-        });
+            // The temp table belongs to this connection, so the updates below run on it, in the
+            // same transaction.
+            SendMessage($"Analysing internal links - applying updates", 0, 1);
 
-        SendMessage($"Analysing internal links - applying updates", 0, 1);
-
-        // Check for cancellation
-        ThrowIfCancellationRequested();
-
-        Query(databaseSession, (conn, tx) =>
-        {
             // Only internal pages receive stats, even if an internal link points at a row of
             // another type.
             conn.Execute("""
