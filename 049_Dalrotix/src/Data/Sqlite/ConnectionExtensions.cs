@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using Dapper;
+using MathNet.Numerics.Statistics;
 using Microsoft.Data.Sqlite;
 
 namespace Dalrotix.Data.Sqlite;
@@ -138,7 +140,7 @@ public static class ConnectionExtensions
     }
 
     /// <summary>
-    /// Adds the REGEXP function and the StandardDeviation aggregate to the SQLite connection.
+    /// Adds the REGEXP function and the StandardDeviation, Median and quartile aggregates to the SQLite connection.
     /// </summary>
     /// <param name="connection">The SQLite connection instance.</param>
     public static void AddFunctions(this SqliteConnection connection)
@@ -174,5 +176,16 @@ public static class ConnectionExtensions
             return context;
         },
             (context) => Math.Sqrt((context.Item3 - context.Item2 * context.Item2 / context.Item1) / context.Item1));
+
+        // Median and the quartiles (the internal link averages), as Dalrotix.Core.Data's SQLiteFunctions
+        // compute them for System.Data.SQLite.
+        AddValuesAggregate(connection, "Median", Statistics.Median);
+        AddValuesAggregate(connection, "LowerQuartile", Statistics.LowerQuartile);
+        AddValuesAggregate(connection, "UpperQuartile", Statistics.UpperQuartile);
     }
+
+    private static void AddValuesAggregate(SqliteConnection connection, string name, Func<IEnumerable<double>, double> aggregate) =>
+        connection.CreateAggregate<double, List<double>, double?>(name, null,
+            (values, value) => { (values ??= []).Add(value); return values; },
+            values => values is null ? null : aggregate(values));
 }
