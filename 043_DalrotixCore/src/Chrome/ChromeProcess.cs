@@ -219,7 +219,9 @@ public sealed class ChromeProcess : Dalrotix.WebsiteAuditor.Abstractions.Chrome.
         var page = await browser.NewPageAsync().ConfigureAwait(false);
         await using (page.ConfigureAwait(false))
         {
-            if (!string.IsNullOrEmpty(acceptedLanguage))
+            // The crawl's own user agent and, unless the caller names one, its accepted language.
+            await page.SetUserAgentAsync(config.UserAgentString).ConfigureAwait(false);
+            if (!string.IsNullOrEmpty(acceptedLanguage ??= config.AcceptLanguage))
             {
                 await page.SetExtraHttpHeadersAsync(new Dictionary<string, string> { ["Accept-Language"] = acceptedLanguage }).ConfigureAwait(false);
             }
