@@ -136,7 +136,8 @@ public static class StringBuilderExtensions
 
     /// <summary>
     /// Removes a trailing " AND " connector (and the whitespace around it) from built SQL; with
-    /// keepTrailingSpace one space is left so the next clause can be appended directly.
+    /// keepTrailingSpace one space is left so the next clause can be appended directly (none when nothing is
+    /// left, so built SQL with no condition stays empty).
     /// </summary>
     public static StringBuilder TrimAndWithSpaces(this StringBuilder builder, bool keepTrailingSpace)
     {
@@ -157,7 +158,7 @@ public static class StringBuilderExtensions
         }
 
         builder.Length = end;
-        if (keepTrailingSpace)
+        if (keepTrailingSpace && end > 0)
         {
             builder.Append(' ');
         }
