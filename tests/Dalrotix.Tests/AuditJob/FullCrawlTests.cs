@@ -1,0 +1,88 @@
+using Dalrotix.Api.Abstractions.V1.Urls.Requests;
+using Dalrotix.Api.Core.Urls;
+using Dalrotix.Configuration.Crawler;
+using Dalrotix.Core.Crawler;
+using Dalrotix.Core.UserAgents;
+using Dalrotix.Core.WebsiteAuditor;
+using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
+using Dalrotix.Core.WebsiteAuditor.Links.Query;
+using Dalrotix.Core.WebsiteAuditor.Sitemaps.Queries;
+using Dalrotix.Tests.Chrome;
+using Dalrotix.Tests.Start;
+using Xunit;
+
+namespace Dalrotix.Tests.AuditJob;
+
+/// <summary>
+/// A whole crawl of the loopback site behind the licence checks (<see cref="CrawlBehindTheLicence"/>), read back
+/// through the project's own queries: the public API's URL query, the sitemap, robots.txt and link-average queries.
+/// </summary>
+[Collection(SingleInstanceCollection.Name)]
+public sealed class FullCrawlTests
+{
+    private static Action<WebsiteAuditCrawlSettings> SitemapAndResources(LoopbackSite site) => settings =>
+    {
+        settings.CrawlSitemaps = settings.DoSitemapAnalysis = true;
+        settings.XmlSitemapList = site.Url + "sitemap.xml";
+        settings.DoSaveDisallowedUrls = settings.DoResourceAnalysis = true;
+    };
+
+    [Fact]
+    public async Task TheHtmlCrawlerCrawlsTheSiteAndItsSitemapIntoTheCrawlDatabase()
+    {
+        await using var site = await LoopbackSite.StartAsync();
+        await using var run = await CrawlBehindTheLicence.RunAsync(site.Url, CrawlerType.Bot, settings: SitemapAndResources(site));
+
+        Assert.Equal(WebsiteAuditorStatus.Finished, run.Crawl.Status);
+        Assert.DoesNotContain(run.Logger.Events, e => e.Exception?.ToString().Contains("SqliteException") == true);
+        // The site sees the crawl's user agent with the Chrome version filled in from the stored user agents.
+        var userAgent = UserAgentFixer.FixUserAgent(run.Crawl.Settings.UserAgentString)!;
+        Assert.DoesNotContain("W.X.Y.Z", userAgent);
+        Assert.All(site.UserAgents, request => Assert.Equal(userAgent, request.UserAgent));
+
+        // As the URL explorer shows them: path, status, crawl status, incoming/outgoing internal links, in a sitemap, title.
+        var urls = new UrlService(run.Session, run.Logger).Query(new QueryUrlsRequest(run.Crawl.Uuid, PageSize: 100,
+            Columns: ["Url", "HttpStatus", "CrawlStatus", "InternalInlinkCount", "OutgoingInternalLinkCount", "FoundInSitemap", "Title", "MetaDescription", "Header1"]))
+            .Rows.ToDictionary(row => ((string)row["Url"])[site.Url.Length..]);
+        Assert.Equal(
+        [
+            " 200 Success 4/5 Yes Home page of the loopback site",
+            "about 200 Success 1/3 Yes About the loopback site",
+            "blog 200 Success 2/2 Yes Blog of the loopback site",
+            "blog/first-post 200 Success 1/2 Yes First post on the loopback blog",
+            "contact 200 Success 2/1 Yes Contact the loopback site",
+            "logo.png 200 Success 0/0 No --",
+            "missing 404 Not Found 1/0 No --",
+            "old 301 Redirect 1/0 No --",
+            "private/x Not Set Disallowed 1/0 No --",
+            "product 200 Success 1/1 No --",
+            "sitemap-only 200 Success 0/0 Yes A page only the sitemap names",
+        ], urls.OrderBy(url => url.Key, StringComparer.Ordinal).Select(url =>
+            $"{url.Key} {url.Value["HttpStatus"]} {url.Value["CrawlStatus"]} {url.Value["InternalInlinkCount"]}/{url.Value["OutgoingInternalLinkCount"]} {url.Value["FoundInSitemap"]} {url.Value["Title"]}"));
+        Assert.Equal(("Who runs the loopback site, and how to reach them.", "About"), (urls["about"]["MetaDescription"], urls["about"]["Header1"]));
+        Assert.Equal(("--", "First post"), (urls["blog/first-post"]["MetaDescription"], urls["blog/first-post"]["Header1"]));
+
+        var database = run.Database;
+        var sitemap = Assert.Single(database.Query(new FetchSuccessfulXmlSitemapsQuery()));
+        Assert.Equal((site.Url + "sitemap.xml", 6, 0), (sitemap.SitemapUrl, sitemap.UrlCount, sitemap.Broken));
+        Assert.Contains("Disallow: /private/", Assert.Single(database.Query(new FetchRobotsTxtQuery(run.Crawl.Id))).Text);
+        var home = database.Query(new InternalLinkAverages2Query()).First();
+        Assert.Equal((0, 4m, 4m), (home.Depth, home.Median, home.UpperQuartile));
+
+        // Without the hint definitions the statistics count no internal URL, so the problem finder calls the crawl
+        // Fatal ("Start URL was not crawled."); with them, a crawl of this site has no Fatal problem.
+        Assert.Equal(run.Crawl.HintStatistics!.InternalUrls == 0, run.Crawl.ErrorType == WebsiteAuditError.Fatal);
+    }
+
+    [ChromiumFact]
+    public async Task TheChromeCrawlerRequestsTheSiteWithTheCrawlsUserAgent()
+    {
+        await using var site = await LoopbackSite.StartAsync();
+        await using var run = await CrawlBehindTheLicence.RunAsync(site.Url, CrawlerType.Browser);
+
+        Assert.Equal(WebsiteAuditorStatus.Finished, run.Crawl.Status);
+        var userAgent = UserAgentFixer.FixUserAgent(run.Crawl.Settings.UserAgentString);
+        Assert.Contains(site.UserAgents, request => request is { Path: "/", FetchMode: "navigate" });
+        Assert.All(site.UserAgents, request => Assert.Equal(userAgent, request.UserAgent));
+    }
+}
