@@ -20,9 +20,11 @@ using Dalrotix.Api.Core.Urls;
 using Dalrotix.Core;
 using Dalrotix.Core.Api.Data;
 using Dalrotix.Core.Api.Reports;
+using Dalrotix.Core.Api.Reports.Providers;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Hints;
+using Dalrotix.Core.Hints.Analysis;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Commands;
@@ -31,6 +33,7 @@ using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.WebsiteAuditor.Urls.Commands;
 using Dalrotix.Desktop.Core.Licensing;
 using Dalrotix.License.Abstractions;
+using Dalrotix.License.Abstractions.Configuration;
 using Dalrotix.License.Abstractions.Newsletter;
 using Dalrotix.Stubs.LicenseServer;
 using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
@@ -39,7 +42,6 @@ using Dalrotix.MCP.Desktop.Extensions;
 using Dalrotix.MCP.Tools;
 using Dalrotix.Monitoring.Logging;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
-using Dapper;
 using System.Text.RegularExpressions;
 using FluentValidation;
 using Microsoft.AspNetCore.Builder;
@@ -191,9 +193,10 @@ public sealed class DesktopMcpToolsTests : IDisposable
 
     private const string Site = "http://127.0.0.1:18082/";
 
-    // A project and a finished crawl of it: the crawl's database migrated as the program migrates it,
-    // its pages (home 200, /a 200, /missing 404) written with the crawler's InsertUrlResourcesCommand and
-    // the crawl marked finished with UpdateWebsiteAuditCrawlStatusCommand.
+    // A project and a finished crawl of it with the default checks and the front-end ones: the crawl's
+    // database migrated as the program migrates it, its pages (home 200, /a 200 with a 900 ms time to first
+    // byte, /missing 404) written with the crawler's InsertUrlResourcesCommand, the crawl marked finished
+    // with UpdateWebsiteAuditCrawlStatusCommand and its hints counted by the statistics step after a crawl.
     private (WebsiteAudit Project, WebsiteAuditCrawl Crawl) WriteFinishedCrawl()
     {
         var project = new WebsiteAudit { Name = "Finished site", Url = Site, Settings = new(), PreAuditResults = new() };
@@ -202,7 +205,7 @@ public sealed class DesktopMcpToolsTests : IDisposable
         var folder = Directory.CreateDirectory(Path.Combine(_directory, "crawl")).FullName;
         var crawl = new WebsiteAuditCrawl
         {
-            WebsiteAuditId = project.Id, Url = Site, Status = WebsiteAuditorStatus.Queued, Settings = new WebsiteAuditCrawlSettings(),
+            WebsiteAuditId = project.Id, Url = Site, Status = WebsiteAuditorStatus.Queued, Settings = new WebsiteAuditCrawlSettings { DoFrontend = true },
             DatabasePath = Path.Combine(folder, "audit.db"), DataDirectoryPath = folder,
         };
         crawl.Serialize();
@@ -215,7 +218,7 @@ public sealed class DesktopMcpToolsTests : IDisposable
             WebsiteAuditCrawlId = crawl.Id, Url = Site + p.Item1, UrlHash = (Site + p.Item1).GetHashCode(), UrlType = UrlType.Internal,
             HttpStatus = p.Item2, Title = p.Item3, CrawlStatus = p.Item2 == 200 ? CrawlStatus.Success : CrawlStatus.NotFound, Protocol = "http",
             Depth = p.Item1 == "" ? 0 : 1, IsRoot = p.Item1 == "", ContentType = ContentType.HTML, CrawlSource = CrawlSource.Crawler,
-            IndexableStatus = p.Item2 == 200 ? IndexableStatus.Indexable : IndexableStatus.NotFound,
+            IndexableStatus = p.Item2 == 200 ? IndexableStatus.Indexable : IndexableStatus.NotFound, TimeToFirstByte = p.Item1 == "a" ? 900 : 100,
         }).ToList();
         using (var connection = new SqliteConnection(connectionString))
         {
@@ -231,6 +234,9 @@ public sealed class DesktopMcpToolsTests : IDisposable
         crawl.Started = DateTime.Now.AddMinutes(-1);
         crawl.Finished = DateTime.Now;
         _session.ExecuteCommand(new UpdateWebsiteAuditCrawlStatusCommand(crawl));
+        // The hint indexes are set up by the audit scheduler when the program starts.
+        HintIndexManager.Initialize(Logger.None);
+        crawl.HintStatistics = HintStatisticsClient.Generate(Logger.None, _session, ProcessDatabaseSession.CreateOrGet(crawl, Logger.None), new WebsiteAuditorConfiguration(), crawl, (_, _, _, _) => { }, _ => { }, CancellationToken.None);
         return (project, crawl);
     }
 
@@ -256,49 +262,51 @@ public sealed class DesktopMcpToolsTests : IDisposable
         Assert.Throws<McpException>(() => UrlsTools.GetUrl(Logger.None, validator, urls, crawl.Uuid, url: Site + "never"));
     }
 
-    // The hint definitions (Dalrotix.Core.Hints.Json.*.json) are not in the first commit: a finished
-    // audit has no hint, so the category list is empty.
+    // The slow page /a raises the Performance hint on the time to first byte; no other page does.
     [Fact]
-    public void Hint_tools_on_a_finished_audit_find_no_hint_without_the_hint_definitions()
+    public void Hint_tools_on_a_finished_audit_list_the_hints_its_pages_raise()
     {
         var (_, crawl) = WriteFinishedCrawl();
         using var provider = ApiCore();
         using var scope = provider.CreateScope();
         var services = scope.ServiceProvider;
 
-        Assert.Empty(HintsTools.ListHintCategories(Logger.None, services.GetRequiredService<IValidator<ListHintCategoriesRequest>>(), services.GetRequiredService<IHintService>(), crawl.Uuid).Data);
-        var hints = HintsTools.ListHints(Logger.None, services.GetRequiredService<IValidator<ListHintsRequest>>(), services.GetRequiredService<IHintService>(), crawl.Uuid, "on_page");
-        Assert.Equal((0, 0, false), (hints.Data.Count, hints.Pagination.TotalPages, hints.HasPrevious));
+        var categories = HintsTools.ListHintCategories(Logger.None, services.GetRequiredService<IValidator<ListHintCategoriesRequest>>(), services.GetRequiredService<IHintService>(), crawl.Uuid).Data;
+        Assert.Contains(categories, c => c.Category == "performance" && c.HintCount > 0);
+        var hints = HintsTools.ListHints(Logger.None, services.GetRequiredService<IValidator<ListHintsRequest>>(), services.GetRequiredService<IHintService>(), crawl.Uuid, "performance", pageSize: 100);
+        var slow = Assert.Single(hints.Data, h => h.UrlFilterId == "slow_server_response_time");
+        Assert.Equal((1, "high", false), (slow.AffectedUrlsCount, slow.Severity, hints.HasPrevious));
     }
 
     [Fact]
-    public void Insight_tools_on_a_finished_audit_find_no_insight_without_the_hint_definitions()
+    public void Insight_tools_on_a_finished_audit_list_the_insight_categories_its_checks_show()
     {
         var (_, crawl) = WriteFinishedCrawl();
         using var provider = ApiCore();
         using var scope = provider.CreateScope();
         var services = scope.ServiceProvider;
 
-        Assert.Empty(InsightsTools.ListInsightCategories(Logger.None, services.GetRequiredService<IValidator<ListInsightCategoriesRequest>>(), services.GetRequiredService<IInsightService>(), crawl.Uuid).Data);
+        var categories = InsightsTools.ListInsightCategories(Logger.None, services.GetRequiredService<IValidator<ListInsightCategoriesRequest>>(), services.GetRequiredService<IInsightService>(), crawl.Uuid).Data;
+        Assert.Contains(categories, c => c.Category == "performance");
+        // Page Speed insights belong to crawls before version 5 and resource insights to a resource analysis this crawl did not run.
+        Assert.DoesNotContain(categories, c => c.Category is "page_speed" or "resources");
     }
 
-    // After a crawl the program generates its hint statistics and writes the history snapshot from them.
-    // The snapshot's crawled-URL count is the CrawledUrls hint, counted through the hint definitions the
-    // first commit lacks: it stays 0, and the list skips such a snapshot as a crawl that never completed.
+    // After a crawl the program generates its hint statistics and writes the history snapshot from them;
+    // the snapshot's crawled-URL count is the CrawledUrls hint (crawl-report.json).
     [Fact]
-    public void History_list_skips_the_snapshot_of_a_crawl_without_crawled_url_counts()
+    public void History_list_returns_the_snapshot_of_a_finished_crawl_with_its_scores()
     {
         var (project, crawl) = WriteFinishedCrawl();
-        var process = ProcessDatabaseSession.CreateOrGet(crawl, Logger.None);
-        crawl.HintStatistics = HintStatisticsClient.Generate(Logger.None, _session, process, new WebsiteAuditorConfiguration(), crawl, (_, _, _, _) => { }, _ => { }, CancellationToken.None);
-        HistoricalDataFetcher.AddHistoricalData(_session, process, project, crawl);
-        Assert.Equal(1L, _session.Query((connection, transaction) => connection.ExecuteScalar<long>("SELECT COUNT(0) FROM WebsiteAuditHistoricalData", transaction: transaction)));
+        HistoricalDataFetcher.AddHistoricalData(_session, ProcessDatabaseSession.CreateOrGet(crawl, Logger.None), project, crawl);
         using var provider = ApiCore();
         using var scope = provider.CreateScope();
         var services = scope.ServiceProvider;
 
         var history = HistoryTools.ListHistory(Logger.None, services.GetRequiredService<IValidator<ListHistoryRequest>>(), services.GetRequiredService<IHistoryService>(), project.Uuid);
-        Assert.Equal((0, 0), (history.Data.Count, history.Pagination.TotalItems));
+        var snapshot = Assert.Single(history.Data);
+        Assert.Equal((crawl.Uuid, 3, crawl.HintStatistics.PerformanceScore), ((string)snapshot["audit_id"]!, (int)snapshot["crawled_urls"]!, (int)snapshot["scores"]!["performance_score"]!));
+        Assert.True(crawl.HintStatistics.PerformanceScore < 100);
     }
 
     // Lost & Found compares against the previous audit's lost-and-found.db; a first audit has none.
@@ -314,26 +322,46 @@ public sealed class DesktopMcpToolsTests : IDisposable
         Assert.Equal((false, null, 0), (result.HasPreviousAudit, result.PreviousAuditId, result.Pagination.TotalItems));
     }
 
-    // The report manifests (Dalrotix.Core.Api.Reports.Manifests.*.json) are not in the first commit:
-    // a finished audit has no report to build, so a slug is refused as unknown.
+    // The report list holds the reports whose settings the crawl ran with; a report answers with its
+    // score and the hints its pages raise. An unknown slug and a report the crawl's settings leave out are
+    // refused as not found.
     [Fact]
-    public async Task Report_get_refuses_a_slug_no_manifest_defines()
+    public async Task Report_list_and_get_answer_the_reports_of_the_finished_audit()
     {
         var (_, crawl) = WriteFinishedCrawl();
         await using var licensing = await LicenseServerStandIn.StartAsync();
+        ILicenseSettings settings = new Dalrotix.Configuration.Settings();
+        var licence = new DesktopLicenseClientContext(new QuietLokiLogger(), new DesktopLicenseClient(new LicenseCheckerOptions { BaseUri = licensing.BaseAddress, Logger = Logger.None }))
+        {
+            GetLicenseSettings = () => settings, SaveLicenseSettings = saved => settings = saved,
+        };
+        // As the program's start does; the stand-in grants no licence, and no manifest asks for one.
+        licence.SyncAndSaveSubscriptionLicense();
         var services = new ServiceCollection()
             .AddSingleton<Serilog.ILogger>(Logger.None)
             .AddScoped<IMainDatabaseSession>(_ => _session)
-            .AddSingleton<ILicenseClientContext>(new DesktopLicenseClientContext(new QuietLokiLogger(),
-                new DesktopLicenseClient(new LicenseCheckerOptions { BaseUri = licensing.BaseAddress, Logger = Logger.None })))
+            .AddSingleton<ILicenseClientContext>(licence)
             .AddDalrotixApiCore()
             .AddReportJsonBuilder()
-            .AddSingleton(new ReportJsonFileStore(_ => crawl.DataDirectoryPath));
+            .AddSingleton(new ReportJsonFileStore(_ => crawl.DataDirectoryPath))
+            .AddSingleton<ISampleUrlsProvider, HintUrlSampleUrlsProvider>();
         await using var provider = services.BuildServiceProvider();
         using var scope = provider.CreateScope();
+        var reports = scope.ServiceProvider.GetRequiredService<IReportService>();
 
-        var refused = await Assert.ThrowsAsync<McpException>(() => ReportsTools.GetReport(Logger.None,
-            scope.ServiceProvider.GetRequiredService<IValidator<GetReportRequest>>(), scope.ServiceProvider.GetRequiredService<IReportService>(), crawl.Uuid, "overview", default));
-        Assert.Contains("overview", refused.Message);
+        var listed = ReportsTools.ListReports(Logger.None, scope.ServiceProvider.GetRequiredService<IValidator<ListReportsRequest>>(), reports, crawl.Uuid).Data;
+        Assert.Equal(["DuplicateContent", "Frontend", "Indexability", "InternalUrls", "Links", "MobileFriendly", "OnPage", "PageSpeed", "Performance", "Redirects", "Seo", "Site", "Template"], listed.Select(r => r.Slug));
+
+        var validator = scope.ServiceProvider.GetRequiredService<IValidator<GetReportRequest>>();
+        var performance = (await ReportsTools.GetReport(Logger.None, validator, reports, crawl.Uuid, "Performance", default)).Data;
+        Assert.Equal(("Performance", crawl.HintStatistics.PerformanceScore), (performance.Title, performance.Score));
+        var slow = Assert.Single(performance.Hints, h => h.Id == "SlowServerResponseTime");
+        Assert.Equal((1, Site + "a"), (slow.Count, Assert.Single(slow.SampleUrls)));
+
+        foreach (var slug in new[] { "overview", "Security" })
+        {
+            var refused = await Assert.ThrowsAsync<McpException>(() => ReportsTools.GetReport(Logger.None, validator, reports, crawl.Uuid, slug, default));
+            Assert.Contains(slug, refused.Message);
+        }
     }
 }
