@@ -6,6 +6,8 @@ using System.Text.Json;
 using System.Xml.Linq;
 using ClosedXML.Excel;
 using CsvHelper;
+using Dalrotix.Core.Hints;
+using Dalrotix.Core.WebsiteAuditor.Exports.Csv;
 using Dalrotix.Tests.Start;
 using Microsoft.AspNetCore.SignalR.Client;
 using Xunit;
@@ -112,6 +114,56 @@ public sealed class ReportsFromHostTests(TwoCrawlsHost crawls) : IClassFixture<T
             .ToDictionary(u => u.Elements().Single(x => x.Name.LocalName == "loc").Value, u => u.Elements().Single(x => x.Name.LocalName == "priority").Value);
         Assert.Equal(TwoCrawlsHost.SecondPages.ToDictionary(p => TwoCrawlsHost.Site + p.Path, p => p.Path == "" ? "0.8" : "0.3"), urls);
     }
+
+    // One group per hint section with the crawl's count on each entry; an entry with no URLs is disabled.
+    // The rendered-versus-response group is for browser crawls only and the links group is never shown.
+    [Fact]
+    public async Task Quick_links_menu_lists_the_hint_groups_with_each_crawls_counts()
+    {
+        var first = await QuickLinksAsync(crawls.FirstCrawlId);
+        var second = await QuickLinksAsync(crawls.SecondCrawlId);
+
+        Assert.Contains("<span class=\"text\">Internal URLs</span>", first);
+        Assert.Contains(QuickLink("InternalUrls", 4), first);
+        Assert.Contains(QuickLink("InternalNotFoundUrls", 1), first);
+        Assert.Contains(QuickLink("InternalUrls", 3), second);
+        Assert.Contains(QuickLink("InternalNotFoundUrls", 0), second);
+        Assert.DoesNotContain("Rendered vs Response", first);
+        Assert.DoesNotContain("<span class=\"text\">Links</span>", first);
+    }
+
+    // The export's row per crawl of the project holds a column per hint the column order lists, in its
+    // order, with that crawl's count.
+    [Fact]
+    public async Task Historical_hint_export_has_a_column_per_listed_hint_with_each_crawls_figures()
+    {
+        var csv = await ExportAsync(() => crawls.GetJsonAsync($"WebsiteAuditorExports/HistoricalHintDataExport?websiteAuditCrawlId={crawls.SecondCrawlId}"));
+        using var reader = new CsvReader(new StreamReader(new MemoryStream(csv)), CultureInfo.InvariantCulture);
+        var rows = new List<string[]>();
+        while (reader.Read())
+        {
+            rows.Add(reader.Parser.Record!);
+        }
+
+        // Every hint the order lists has its column (those of the performance insights only once a crawl collected them).
+        var listed = HistoricalHintDataExport.ColumnOrder.Value.Where(id => !HintsClient.Hints.Single(h => h.Id == id).RequiresPerformanceInsights).ToList();
+        Assert.Equal((3, 3 + listed.Count), (rows.Count, rows[0].Count(title => title.Length > 0)));
+        Assert.Equal(["Project", "URL", "Audit Date"], rows[0].Take(3));
+        string Column(string[] row, string id) => row[3 + listed.IndexOf(id)];
+        Assert.Equal(("Internal URLs", "Internal not found URLs"), (Column(rows[0], "InternalUrls"), Column(rows[0], "InternalNotFoundUrls")));
+        Assert.Equal(("4", "1"), (Column(rows[1], "InternalUrls"), Column(rows[1], "InternalNotFoundUrls")));
+        Assert.Equal(("3", "0"), (Column(rows[2], "InternalUrls"), Column(rows[2], "InternalNotFoundUrls")));
+    }
+
+    private async Task<string> QuickLinksAsync(long crawlId)
+    {
+        var response = await crawls.Host.Http.GetAsync($"WebsiteAuditorReport/GetQuickLinksMenu?websiteAuditCrawlId={crawlId}");
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        return await response.Content.ReadAsStringAsync();
+    }
+
+    private static string QuickLink(string hintId, int count) =>
+        $"<div class=\"item {(count == 0 ? " disabled" : string.Empty)}\" ng-click=\"viewHintUrls('{hintId}')\">{HintsClient.Hints.Single(h => h.Id == hintId).Title} ({count})</div>";
 
     private static bool IsSiteUrl(string value) => value.StartsWith(TwoCrawlsHost.Site, StringComparison.Ordinal);
 

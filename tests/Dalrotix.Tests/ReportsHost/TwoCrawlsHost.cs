@@ -1,18 +1,22 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Dalrotix.Core;
+using Dalrotix.Core.Api.Data;
+using Dalrotix.Core.Data;
+using Dalrotix.Core.Hints;
+using Dalrotix.Core.Hints.Analysis;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Links;
+using Dalrotix.Core.WebsiteAuditor.Queries;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.WebsiteAuditor.Urls.Commands;
 using Dalrotix.Tests.Start;
-using Dalrotix.Monitoring.Logging;
+using Dalrotix.WebsiteAuditor.Licensing;
 using Microsoft.Data.Sqlite;
-using Microsoft.Extensions.DependencyInjection;
 using Serilog.Core;
 using Serilog.Events;
 using Xunit;
@@ -23,7 +27,9 @@ namespace Dalrotix.Tests.ReportsHost;
 /// The running program with one project and two crawls of it, made as the UI makes them
 /// (CreateWebsiteAudit, then Start twice). The crawler stays behind the licence check, so each
 /// crawl's rows are written into the database the program created for it with the crawler's own
-/// InsertUrlResourcesCommand, and the crawl is marked finished with UpdateWebsiteAuditCrawlStatusCommand.
+/// InsertUrlResourcesCommand, the crawl is marked finished with UpdateWebsiteAuditCrawlStatusCommand,
+/// and the steps that end a crawl run on the program's databases: the hint statistics
+/// (HintStatisticsClient.Generate) and the project's history snapshot.
 /// </summary>
 public sealed class TwoCrawlsHost : IAsyncLifetime
 {
@@ -43,11 +49,10 @@ public sealed class TwoCrawlsHost : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        // The database commands read the program's logger from its static provider.
-        if (StaticServiceProvider.ServiceCollection.Provider is null)
-        {
-            StaticServiceProvider.Init(new ServiceCollection().AddSingleton<ILokiLogger, QuietLokiLogger>().BuildServiceProvider());
-        }
+        // The database commands and the statistics step read the program's logger and config from its
+        // static provider; the hint indexes are set up by the audit scheduler when the program starts.
+        TestServices.InitStaticProvider();
+        HintIndexManager.Initialize(Logger.None);
 
         Host = await DesktopHost.StartAsync();
         (await Host.SignInAsync()).EnsureSuccessStatusCode();
@@ -81,7 +86,7 @@ public sealed class TwoCrawlsHost : IAsyncLifetime
             UrlType = UrlType.Internal,
             HttpStatus = p.Status,
             Title = p.Title,
-            CrawlStatus = CrawlStatus.Success,
+            CrawlStatus = p.Status switch { 200 => CrawlStatus.Success, 404 => CrawlStatus.NotFound, _ => CrawlStatus.Redirect },
             Protocol = "http",
             Depth = p.Path == "" ? 0 : 1,
             IsRoot = p.Path == "",
@@ -116,6 +121,15 @@ public sealed class TwoCrawlsHost : IAsyncLifetime
             connection.Open();
             new UpdateWebsiteAuditCrawlStatusCommand(crawl).Execute(connection, null);
         }
+
+        using var main = new MainDatabaseSession(Logger.None, Path.GetDirectoryName(mainDatabase)!, new DesktopConnectionStringBuilder(Logger.None));
+        var finished = main.Query(new GetWebsiteAuditCrawlByIdQuery(crawl.Id))!;
+        finished.DeserializeAll();
+        var process = ProcessDatabaseSession.CreateOrGet(finished, Logger.None);
+        HintStatisticsClient.Generate(Logger.None, main, process, new WebsiteAuditorConfiguration(), finished, (_, _, _, _) => { }, _ => { }, CancellationToken.None);
+        var project = main.Query(new GetWebsiteAuditQuery(ProjectId));
+        project.DeserializeAll();
+        HistoricalDataFetcher.AddHistoricalData(main, process, project, finished);
 
         return crawl.Id;
     }
