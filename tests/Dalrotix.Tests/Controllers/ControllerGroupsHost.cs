@@ -87,7 +87,7 @@ public sealed class ControllerGroupsHost : IAsyncLifetime
             Links = p.LinksTo.Select(to => new Link
             {
                 Href = Site + to, HrefHash = (Site + to).GetHashCode(), ReferringUrl = Site + p.Path, ParentUrlHash = (Site + p.Path).GetHashCode(),
-                AnchorText = to == "about" ? "About us" : "Blog", IsInternal = true, Insert = true,
+                AnchorText = to == "about" ? "About us" : "Blog", IsInternal = true, Insert = true, HtmlNodeUrlTextHash = (p.Path + "|" + to).GetHashCode(),
             }).ToList<Link>(),
         }).ToList();
         var keywords = HomeKeywords.Select(k => new GoogleSearchConsoleData
