@@ -1,4 +1,5 @@
 using System.Net;
+using PuppeteerSharp;
 using Serilog;
 using Dalrotix.Common.Extensions;
 using Dalrotix.Common.Logging;
@@ -147,6 +148,9 @@ public sealed class ChromePageRequester : IPageRequester
         crawledPage.IsAmpValid = response.IsAmpValid;
         crawledPage.AmpErrors = response.AmpErrors;
         crawledPage.TagManagerGoogleAnalyticsCodes = [.. response.TagManagerGoogleAnalyticsCodes];
+        crawledPage.Resources = response.Entries.Values
+            .Where(entry => !string.Equals(entry.RequestId, response.UrlEntry.RequestId, StringComparison.Ordinal))
+            .Select(entry => Resource(crawledPage, entry, response.Cookies)).ToList();
 
         if (crawledPage.HttpWebResponse.StatusCode.IsOk(_config.CollectHttpResponseDataWhenExceptionThrown))
         {
@@ -158,6 +162,40 @@ public sealed class ChromePageRequester : IPageRequester
         }
 
         return crawledPage;
+    }
+
+    /// <summary>
+    /// A resource the page loaded, as PageCrawler records it beside the page
+    /// (ReportChromeResourcesUrisToKeep) and the analysers read it: its network entry, its
+    /// response and its code-coverage figures; its source from the type Chrome gave the request.
+    /// </summary>
+    private static CrawledPage Resource(CrawledPage page, EntryItem entry, PuppeteerSharp.CookieParam[] cookies)
+    {
+        var resource = ObjectPoolRegistry.CrawledPagePool!.Get();
+        resource.Initialize(entry.UriEntry);
+        resource.Source = entry.Type switch
+        {
+            ResourceType.Image => UriSource.ImageTag,
+            ResourceType.StyleSheet => UriSource.StyleSheet,
+            ResourceType.Script => UriSource.Javascript,
+            ResourceType.Font => UriSource.FontLink,
+            ResourceType.Document => UriSource.Iframe,
+            ResourceType.Xhr or ResourceType.Fetch => UriSource.Ajax,
+            _ => UriSource.Browser
+        };
+        resource.ParentUri = page.Uri;
+        resource.ParentUrl = page.Url;
+        resource.CrawlDepth = page.CrawlDepth + 1;
+        resource.CrawlSource = page.CrawlSource;
+        resource.RequestStarted = page.RequestStarted;
+        resource.RequestCompleted = page.RequestCompleted;
+        resource.ChromeRequestEntry = entry;
+        resource.HttpWebResponse = new ChromeHttpWebResponseWrapper(entry, cookies);
+        resource.WastedBytes = entry.WastedBytes;
+        resource.WastedPercentage = entry.WastedPercentage;
+        resource.FailedFontDisplayUrls = entry.FailedFontDisplayUrls;
+        resource.PassedFontDisplayUrls = entry.PassedFontDisplayUrls;
+        return resource;
     }
 
     public CrawledPage MakeHttpStatusRequest(PageToCrawl pageToCrawl, ILogger logger, bool head = false)

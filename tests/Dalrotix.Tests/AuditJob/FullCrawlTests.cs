@@ -75,14 +75,33 @@ public sealed class FullCrawlTests
     }
 
     [ChromiumFact]
-    public async Task TheChromeCrawlerRequestsTheSiteWithTheCrawlsUserAgent()
+    public async Task TheChromeCrawlerCrawlsTheSiteAndItsResourcesWithTheCrawlsUserAgent()
     {
         await using var site = await LoopbackSite.StartAsync();
-        await using var run = await CrawlBehindTheLicence.RunAsync(site.Url, CrawlerType.Browser);
+        await using var run = await CrawlBehindTheLicence.RunAsync(site.Url, CrawlerType.Browser, settings: SitemapAndResources(site));
 
         Assert.Equal(WebsiteAuditorStatus.Finished, run.Crawl.Status);
         var userAgent = UserAgentFixer.FixUserAgent(run.Crawl.Settings.UserAgentString);
         Assert.Contains(site.UserAgents, request => request is { Path: "/", FetchMode: "navigate" });
         Assert.All(site.UserAgents, request => Assert.Equal(userAgent, request.UserAgent));
+
+        // The pages as Chrome loaded them, and the image it loaded with them, recorded beside the pages.
+        var urls = new UrlService(run.Session, run.Logger).Query(new QueryUrlsRequest(run.Crawl.Uuid, PageSize: 100,
+            Columns: ["Url", "HttpStatus", "CrawlStatus", "Title"])).Rows;
+        Assert.Equal(
+        [
+            " 200 Success Home page of the loopback site",
+            "about 200 Success About the loopback site",
+            "blog 200 Success Blog of the loopback site",
+            "blog/first-post 200 Success First post on the loopback blog",
+            "contact 200 Success Contact the loopback site",
+            "logo.png 200 Success --",
+            "missing 404 Not Found --",
+            "old 301 Redirect --",
+            "private/x Not Set Disallowed --",
+            "product 200 Success --",
+            "sitemap-only 200 Success A page only the sitemap names",
+        ], urls.Select(url => $"{((string)url["Url"])[site.Url.Length..]} {url["HttpStatus"]} {url["CrawlStatus"]} {url["Title"]}")
+            .Order(StringComparer.Ordinal));
     }
 }
