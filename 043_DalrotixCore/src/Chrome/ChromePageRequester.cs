@@ -169,7 +169,7 @@ public sealed class ChromePageRequester : IPageRequester
     /// (ReportChromeResourcesUrisToKeep) and the analysers read it: its network entry, its
     /// response and its code-coverage figures; its source from the type Chrome gave the request.
     /// </summary>
-    private static CrawledPage Resource(CrawledPage page, EntryItem entry, PuppeteerSharp.CookieParam[] cookies)
+    private static CrawledPage Resource(CrawledPage page, EntryItem entry, CookieParam[] cookies)
     {
         var resource = ObjectPoolRegistry.CrawledPagePool!.Get();
         resource.Initialize(entry.UriEntry);
