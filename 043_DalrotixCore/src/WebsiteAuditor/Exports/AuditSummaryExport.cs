@@ -263,7 +263,11 @@ public class AuditSummaryExport : HintsExporter
                 this.AddCellValue(row, 4, urlCount);
                 this.AddCellValue(row, 5, hint.Title);
                 this.AddCellValue(row, 6, hint.Description);
-                AddLink(row, 7, "Learn more about " + hint.Title, hint.KnowledgeBaseUrl);
+                // As the Sheets summary does, the link is written only where the hint names a page.
+                if (hint.KnowledgeBaseUrl.IsNotNullOrEmpty())
+                {
+                    AddLink(row, 7, "Learn more about " + hint.Title, hint.KnowledgeBaseUrl);
+                }
 
                 row++;
             }
