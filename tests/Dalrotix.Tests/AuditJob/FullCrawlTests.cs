@@ -69,9 +69,10 @@ public sealed class FullCrawlTests
         var home = database.Query(new InternalLinkAverages2Query()).First();
         Assert.Equal((0, 4m, 4m), (home.Depth, home.Median, home.UpperQuartile));
 
-        // Without the hint definitions the statistics count no internal URL, so the problem finder calls the crawl
-        // Fatal ("Start URL was not crawled."); with them, a crawl of this site has no Fatal problem.
-        Assert.Equal(run.Crawl.HintStatistics!.InternalUrls == 0, run.Crawl.ErrorType == WebsiteAuditError.Fatal);
+        // The statistics step counts the internal URLs through the hint definitions, so the problem finder sees the
+        // start URL crawled and finds no Fatal problem.
+        Assert.Equal(10, run.Crawl.HintStatistics!.InternalUrls);
+        Assert.NotEqual(WebsiteAuditError.Fatal, run.Crawl.ErrorType);
     }
 
     [ChromiumFact]
