@@ -15,11 +15,15 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Commands;
 /// </summary>
 public sealed class UpdateOutgoingLinksCountCommand : ProcessDatabaseCommand
 {
+    // Each link of a page is a row of UrlResourceLink when links are compressed, of Link otherwise.
+    private readonly string _linkTable;
+
     public UpdateOutgoingLinksCountCommand(
         WebsiteAuditCrawl websiteAuditCrawl,
         Action<string, int, int, int> message,
         CancellationToken cancellationToken) : base(message, cancellationToken)
     {
+        _linkTable = websiteAuditCrawl.Settings.DoCompressedLinkAnalysis ? "UrlResourceLink" : "Link";
     }
 
 
@@ -95,13 +99,13 @@ public sealed class UpdateOutgoingLinksCountCommand : ProcessDatabaseCommand
 
             // The inner join skips links to good targets, and duplicate link rows from one parent
             // to the same href each add one to the sum.
-            conn.Execute(@"
+            conn.Execute($@"
                 INSERT INTO temp.tmp_counts(UrlHash, OutgoingRedirectLinkCount, OutgoingBrokenLinkCount)
                 SELECT
                   lnk.ParentUrlHash,
                   SUM(CASE WHEN bt.CrawlStatus = @Redirect THEN 1 ELSE 0 END),
                   SUM(CASE WHEN bt.CrawlStatus <> @Redirect THEN 1 ELSE 0 END)
-                FROM UrlResourceLink lnk
+                FROM {_linkTable} lnk
                 INNER JOIN temp.tmp_bad_targets bt ON bt.UrlHash = lnk.HrefHash
                 GROUP BY lnk.ParentUrlHash;",
                 new { Redirect = (int)CrawlStatus.Redirect },
