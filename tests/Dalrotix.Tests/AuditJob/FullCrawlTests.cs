@@ -47,20 +47,20 @@ public sealed class FullCrawlTests
         Assert.Equal(
         [
             " 200 Success 4/5 Yes Home page of the loopback site",
-            "about 200 Success 1/3 Yes About the loopback site",
-            "blog 200 Success 2/2 Yes Blog of the loopback site",
-            "blog/first-post 200 Success 1/2 Yes First post on the loopback blog",
-            "contact 200 Success 2/1 Yes Contact the loopback site",
+            "about 200 Success 1/3 Yes About the loopback site and the people who run it",
+            "blog 200 Success 2/2 Yes The blog of the loopback site, with all of its posts",
+            "blog/first-post 200 Success 1/2 Yes The first post on the blog of the loopback site",
+            "contact 200 Success 2/1 Yes How to contact the people behind the loopback site",
             "logo.png 200 Success 0/0 No --",
             "missing 404 Not Found 1/0 No --",
             "old 301 Redirect 1/0 No --",
             "private/x Not Set Disallowed 1/0 No --",
             "product 200 Success 1/1 No --",
-            "sitemap-only 200 Success 0/0 Yes A page only the sitemap names",
+            "sitemap-only 200 Success 0/0 Yes A page of the loopback site that only its sitemap names",
         ], urls.OrderBy(url => url.Key, StringComparer.Ordinal).Select(url =>
             $"{url.Key} {url.Value["HttpStatus"]} {url.Value["CrawlStatus"]} {url.Value["InternalInlinkCount"]}/{url.Value["OutgoingInternalLinkCount"]} {url.Value["FoundInSitemap"]} {url.Value["Title"]}"));
-        Assert.Equal(("Who runs the loopback site, and how to reach them.", "About"), (urls["about"]["MetaDescription"], urls["about"]["Header1"]));
-        Assert.Equal(("--", "First post"), (urls["blog/first-post"]["MetaDescription"], urls["blog/first-post"]["Header1"]));
+        Assert.Equal(("Who runs the loopback site, why it exists and how it is put together, told in a few plain sentences for anyone who wants to know.", "About the loopback site"), (urls["about"]["MetaDescription"], urls["about"]["Header1"]));
+        Assert.Equal(("--", "The first blog post"), (urls["blog/first-post"]["MetaDescription"], urls["blog/first-post"]["Header1"]));
 
         var database = run.Database;
         var sitemap = Assert.Single(database.Query(new FetchSuccessfulXmlSitemapsQuery()));
