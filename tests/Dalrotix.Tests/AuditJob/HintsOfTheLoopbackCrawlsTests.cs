@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using CsvHelper;
 using Dalrotix.Tests.Start;
+using Serilog.Events;
 using Xunit;
 
 namespace Dalrotix.Tests.AuditJob;
@@ -23,6 +24,9 @@ public sealed class HintsOfTheLoopbackCrawlsTests(TwoCrawlsOfTheLoopbackSite cra
     [Fact]
     public async Task The_crawl_raises_the_hints_its_faults_call_for_and_no_others()
     {
+        // The statistics step and the exports at the end of each crawl (the audit summary among them) logged no error.
+        Assert.DoesNotContain(crawls.Run.Logger.Events, e => e.Level >= LogEventLevel.Error);
+
         // Every SEO hint that fired (issues and potential issues), with its URL count.
         var seo = await GetAsync($"WebsiteAuditorReport/GetSectionHints?websiteAuditCrawlId={First}&sectionName=SEO");
         Assert.Equal(new Dictionary<string, int>

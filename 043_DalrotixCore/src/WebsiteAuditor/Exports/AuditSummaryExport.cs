@@ -263,7 +263,11 @@ public class AuditSummaryExport : HintsExporter
                 this.AddCellValue(row, 4, urlCount);
                 this.AddCellValue(row, 5, hint.Title);
                 this.AddCellValue(row, 6, hint.Description);
-                AddLink(row, 7, "Learn more about " + hint.Title, hint.KnowledgeBaseUrl);
+                // A hint without a knowledge base article gets no link, as in the Google Sheets summary.
+                if (hint.KnowledgeBaseUrl.IsNotNullOrEmpty())
+                {
+                    AddLink(row, 7, "Learn more about " + hint.Title, hint.KnowledgeBaseUrl);
+                }
 
                 row++;
             }
