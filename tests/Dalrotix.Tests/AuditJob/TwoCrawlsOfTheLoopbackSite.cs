@@ -45,10 +45,11 @@ public sealed class TwoCrawlsOfTheLoopbackSite : IAsyncLifetime
         (await Host.SignInAsync()).EnsureSuccessStatusCode();
     }
 
+    // Each part is disposed only if it was made before a failed InitializeAsync ended.
     public async Task DisposeAsync()
     {
-        await Host.DisposeAsync();
-        await Run.DisposeAsync();
-        await Site.DisposeAsync();
+        if (Host is not null) await Host.DisposeAsync();
+        if (Run is not null) await Run.DisposeAsync();
+        if (Site is not null) await Site.DisposeAsync();
     }
 }
