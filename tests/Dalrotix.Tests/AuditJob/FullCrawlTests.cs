@@ -92,16 +92,16 @@ public sealed class FullCrawlTests
         Assert.Equal(
         [
             " 200 Success Home page of the loopback site",
-            "about 200 Success About the loopback site",
-            "blog 200 Success Blog of the loopback site",
-            "blog/first-post 200 Success First post on the loopback blog",
-            "contact 200 Success Contact the loopback site",
+            "about 200 Success About the loopback site and the people who run it",
+            "blog 200 Success The blog of the loopback site, with all of its posts",
+            "blog/first-post 200 Success The first post on the blog of the loopback site",
+            "contact 200 Success How to contact the people behind the loopback site",
             "logo.png 200 Success --",
             "missing 404 Not Found --",
             "old 301 Redirect --",
             "private/x Not Set Disallowed --",
             "product 200 Success --",
-            "sitemap-only 200 Success A page only the sitemap names",
+            "sitemap-only 200 Success A page of the loopback site that only its sitemap names",
         ], urls.Select(url => $"{((string)url["Url"])[site.Url.Length..]} {url["HttpStatus"]} {url["CrawlStatus"]} {url["Title"]}")
             .Order(StringComparer.Ordinal));
     }
