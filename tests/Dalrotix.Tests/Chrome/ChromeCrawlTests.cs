@@ -73,6 +73,8 @@ public sealed class ChromeCrawlTests
         });
 
         Assert.Equal(WebsiteAuditorStatus.Finished, run.Crawl.Status);
+        // The statistics step and the exports a front-end crawl builds (the performance export among them) logged no error.
+        Assert.DoesNotContain(run.Logger.Events, e => e.Level >= Serilog.Events.LogEventLevel.Error);
         Assert.Contains(requests, request => request.Path == "/unused.js");
         Assert.DoesNotContain(requests, request => request.Path == "/tracker.js");
         Assert.All(requests, request => Assert.Equal(UserAgentFixer.FixUserAgent(run.Crawl.Settings.UserAgentString), request.UserAgent));
