@@ -290,8 +290,7 @@ public abstract class ExcelExporterBaseClosedXml
         var columnOrder = 1;
         foreach (var columnName in reportQueryResults.Headers!)
         {
-            // Id and RowNumber are left out of the header. The data loops skip only "Id", so a
-            // RowNumber column in the data would shift the columns against the header.
+            // Id and RowNumber are left out of the header, as they are of the rows.
             if (columnName.Equals("Id", StringComparison.Ordinal) || columnName.Equals("RowNumber", StringComparison.Ordinal))
             {
                 continue;
@@ -539,7 +538,7 @@ public abstract class ExcelExporterBaseClosedXml
 
                 foreach (var key in dataRow.Keys)
                 {
-                    if (key.Equals("Id", StringComparison.Ordinal))
+                    if (key.Equals("Id", StringComparison.Ordinal) || key.Equals("RowNumber", StringComparison.Ordinal))
                     {
                         continue;
                     }
@@ -638,7 +637,7 @@ public abstract class ExcelExporterBaseClosedXml
 
                 foreach (var key in dataRow.Keys)
                 {
-                    if (key.Equals("Id", StringComparison.Ordinal))
+                    if (key.Equals("Id", StringComparison.Ordinal) || key.Equals("RowNumber", StringComparison.Ordinal))
                     {
                         continue;
                     }

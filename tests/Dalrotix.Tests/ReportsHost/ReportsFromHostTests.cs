@@ -69,11 +69,15 @@ public sealed class ReportsFromHostTests(TwoCrawlsHost crawls) : IClassFixture<T
     [Fact]
     public async Task Exports_report_their_files_on_the_hub_and_GetExport_serves_them()
     {
-        var xlsx = await ExportAsync(() => crawls.GetJsonAsync($"WebsiteAuditorExports/AllInternalUrlsExport?websiteAuditCrawlId={crawls.FirstCrawlId}"));
+        // The second crawl has the structured-data columns; each value sits under its own header.
+        var titles = TwoCrawlsHost.SecondPages.ToDictionary(p => TwoCrawlsHost.Site + p.Path, p => p.Title!);
+        var xlsx = await ExportAsync(() => crawls.GetJsonAsync($"WebsiteAuditorExports/AllInternalUrlsExport?websiteAuditCrawlId={crawls.SecondCrawlId}"));
         using (var workbook = new XLWorkbook(new MemoryStream(xlsx)))
         {
-            var urls = workbook.Worksheets.SelectMany(s => s.CellsUsed()).Select(c => c.GetString()).Where(IsSiteUrl).ToHashSet();
-            Assert.Equal(Urls(TwoCrawlsHost.FirstPages), urls);
+            var sheet = workbook.Worksheet("Internal URLs");
+            var column = sheet.Row(1).CellsUsed().ToDictionary(c => c.GetString(), c => c.Address.ColumnNumber);
+            var rows = sheet.RowsUsed().Skip(1).Select(r => (r.Cell(column["URL"]).GetString(), r.Cell(column["Title"]).GetString())).ToHashSet();
+            Assert.Equal(titles.Select(t => (t.Key, t.Value)).ToHashSet(), rows);
         }
 
         var csv = await ExportAsync(() => crawls.GetJsonAsync($"WebsiteAuditorExports/UrlsExport?websiteAuditCrawlId={crawls.SecondCrawlId}&reportQueryType=Internal"));
@@ -87,7 +91,7 @@ public sealed class ReportsFromHostTests(TwoCrawlsHost crawls) : IClassFixture<T
                 rows.Add(reader.GetField("URL")!, reader.GetField("Title")!);
             }
 
-            Assert.Equal(TwoCrawlsHost.SecondPages.ToDictionary(p => TwoCrawlsHost.Site + p.Path, p => p.Title!), rows);
+            Assert.Equal(titles, rows);
         }
 
         // The XML sitemap of the first crawl holds its indexable HTML pages only (not the 404 or the 301).
@@ -164,8 +168,6 @@ public sealed class ReportsFromHostTests(TwoCrawlsHost crawls) : IClassFixture<T
 
     private static string QuickLink(string hintId, int count) =>
         $"<div class=\"item {(count == 0 ? " disabled" : string.Empty)}\" ng-click=\"viewHintUrls('{hintId}')\">{HintsClient.Hints.Single(h => h.Id == hintId).Title} ({count})</div>";
-
-    private static bool IsSiteUrl(string value) => value.StartsWith(TwoCrawlsHost.Site, StringComparison.Ordinal);
 
     private static HashSet<string> Urls((string Path, int Status, string? Title)[] pages) => pages.Select(p => TwoCrawlsHost.Site + p.Path).ToHashSet();
 

@@ -29,7 +29,8 @@ namespace Dalrotix.Tests.ReportsHost;
 /// crawl's rows are written into the database the program created for it with the crawler's own
 /// InsertUrlResourcesCommand, the crawl is marked finished with UpdateWebsiteAuditCrawlStatusCommand,
 /// and the steps that end a crawl run on the program's databases: the hint statistics
-/// (HintStatisticsClient.Generate) and the project's history snapshot.
+/// (HintStatisticsClient.Generate) and the project's history snapshot. The second crawl has the
+/// structured-data audit on, which adds that group's columns to its URL reports and exports.
 /// </summary>
 public sealed class TwoCrawlsHost : IAsyncLifetime
 {
@@ -60,13 +61,13 @@ public sealed class TwoCrawlsHost : IAsyncLifetime
         var project = await PostJsonAsync("WebsiteAuditor/CreateWebsiteAudit", new { name = "Reports site", url = Site, settings = new { } });
         ProjectId = project.GetProperty("id").GetInt64();
 
-        FirstCrawlId = await StartCrawlAsync(FirstPages);
-        SecondCrawlId = await StartCrawlAsync(SecondPages);
+        FirstCrawlId = await StartCrawlAsync(FirstPages, new { });
+        SecondCrawlId = await StartCrawlAsync(SecondPages, new { doSchema = true });
     }
 
-    private async Task<long> StartCrawlAsync((string Path, int Status, string? Title)[] pages)
+    private async Task<long> StartCrawlAsync((string Path, int Status, string? Title)[] pages, object settings)
     {
-        var started = await PostJsonAsync("WebsiteAuditor/Start", new { id = ProjectId, name = "Reports site", url = Site, settings = new { } });
+        var started = await PostJsonAsync("WebsiteAuditor/Start", new { id = ProjectId, name = "Reports site", url = Site, settings });
         var crawlJson = started.GetProperty("websiteAuditCrawl");
         var crawl = new WebsiteAuditCrawl
         {

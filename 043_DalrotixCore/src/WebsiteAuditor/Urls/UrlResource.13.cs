@@ -138,13 +138,13 @@ public sealed partial class UrlResource
     public string CmsTemplateName { get; set; }
 
     /// <summary>
-    /// Breadcrumb holds the path, BreadcrumbEnd holds the column labelled "Breadcrumb", and
+    /// Breadcrumb holds the path, BreadcrumbEnd holds the last item, and
     /// BreadcrumbDepth is the int column.
     /// </summary>
     [ReportColumn("Breadcrumb Path", "Breadcrumbs", null, "--", new[] { ReportUrlScope.Internal })]
     public string Breadcrumb { get; set; }
 
-    [ReportColumn("Breadcrumb", "Breadcrumbs", null, "--", new[] { ReportUrlScope.Internal })]
+    [ReportColumn("Breadcrumb End", "Breadcrumbs", null, "--", new[] { ReportUrlScope.Internal })]
     public string BreadcrumbEnd { get; set; }
 
     [ReportColumn("Breadcrumb Depth", "Breadcrumbs", null, "--", new[] { ReportUrlScope.Internal })]
