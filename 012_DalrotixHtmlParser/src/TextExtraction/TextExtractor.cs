@@ -142,8 +142,8 @@ public sealed class TextExtractor
     }
 
     /// <summary>
-    /// Extracts the page text. With countsOnly, only the word and heading counts are filled and no
-    /// text items are kept. Returns null when the document cannot be read.
+    /// Extracts the page text. With countsOnly, only the word and heading counts and the h1 items
+    /// (the response mapping compares the h1 text) are filled. Returns null when the document cannot be read.
     /// </summary>
     public TextExtractorResults ExtractText(IQueryableHtmlDocument document, bool countsOnly = false)
     {
@@ -186,7 +186,7 @@ public sealed class TextExtractor
 
             results.TotalContentWords = CountWords(contentItems);
 
-            results.Header1Count = CountHeadings(body, "h1", excluded, countsOnly ? null : results.HeaderOnes);
+            results.Header1Count = CountHeadings(body, "h1", excluded, results.HeaderOnes);
             results.Header2Count = CountHeadings(body, "h2", excluded, countsOnly ? null : results.HeaderTwos);
             results.Header3Count = CountHeadings(body, "h3", excluded, null);
             results.Header4Count = CountHeadings(body, "h4", excluded, null);

@@ -2,11 +2,13 @@ using Dalrotix.Api.Abstractions.V1.Urls.Requests;
 using Dalrotix.Api.Core.Urls;
 using Dalrotix.Configuration.Crawler;
 using Dalrotix.Core.Crawler;
+using Dalrotix.Core.Hints;
 using Dalrotix.Core.UserAgents;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 using Dalrotix.Core.WebsiteAuditor.Links.Query;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps.Queries;
+using Dalrotix.Core.WebsiteAuditor.Urls.Queries;
 using Dalrotix.Tests.Chrome;
 using Dalrotix.Tests.Start;
 using Xunit;
@@ -104,5 +106,9 @@ public sealed class FullCrawlTests
             "sitemap-only 200 Success A page of the loopback site that only its sitemap names",
         ], urls.Select(url => $"{((string)url["Url"])[site.Url.Length..]} {url["HttpStatus"]} {url["CrawlStatus"]} {url["Title"]}")
             .Order(StringComparer.Ordinal));
+
+        // The pages' h1 is in the HTML the site serves, so none is reported as added by rendering.
+        Assert.All(new[] { "", "about", "blog", "blog/first-post", "contact", "product", "sitemap-only" }, path => Assert.DoesNotContain("UrlsWithH1OnlyInRenderedHtml",
+            UrlHintsQuery.BuildHints(run.Crawl, run.Database.Query(new GetUrlResourceByPathQuery(site.Url + path)), run.Database).SectionHints.SelectMany(section => section.Hints).Select(hint => hint.Id)));
     }
 }
