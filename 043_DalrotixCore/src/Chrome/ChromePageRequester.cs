@@ -124,6 +124,7 @@ public sealed class ChromePageRequester : IPageRequester
         }
 
         crawledPage.ChromeRequestEntry = response.UrlEntry;
+        crawledPage.TimeToFirstByte = response.UrlEntry.TimeToFirstByte ?? 0;
         crawledPage.HttpWebResponse = new ChromeHttpWebResponseWrapper(response.UrlEntry, response.Cookies);
         var requestHeaders = response.GetDocumentNetworkRequestRecord()?.RequestHeaders
                              ?? response.NavigationResponse?.Timings.FirstOrDefault()?.RequestHeaders;
@@ -190,6 +191,7 @@ public sealed class ChromePageRequester : IPageRequester
         resource.RequestStarted = page.RequestStarted;
         resource.RequestCompleted = page.RequestCompleted;
         resource.ChromeRequestEntry = entry;
+        resource.TimeToFirstByte = entry.TimeToFirstByte ?? 0;
         resource.HttpWebResponse = new ChromeHttpWebResponseWrapper(entry, cookies);
         resource.WastedBytes = entry.WastedBytes;
         resource.WastedPercentage = entry.WastedPercentage;

@@ -87,6 +87,9 @@ public sealed class ChromeCrawlTests
         {
             "AccessibilityImageAlt", "AccessibilityLabel", "HasJavaScriptErrors", "HasConsoleMessages", "UnusedJavaScript"
         });
+        // The home page's time to first byte is its document's, not the whole Chrome load's: loopback answers at once.
+        Assert.InRange(home.TimeToFirstByte!.Value, 0, 300);
+        Assert.Empty(hints.Intersect(["SlowServerResponseTime", "InitialServerResponseTimeWasShort"]));
         var screenshots = run.Database.Query(new GetUrlScreenCapturesQuery(home.UrlHash));
         Assert.StartsWith("/9j/", screenshots.Base64DesktopScreenCapture);
         Assert.StartsWith("/9j/", screenshots.Base64MobileScreenCapture);
