@@ -603,8 +603,8 @@ public static class DataBuilder
             scopes.Add(AuditTypeScope.SEO);
             scopes.Add(AuditTypeScope.SiteSpeed);
 
-            // Link analysis, readability and duplicate content only count when the SEO audit is
-            // on. Their own flags are ignored otherwise.
+            // Link analysis, readability, duplicate content and social only count when the SEO audit
+            // is on. Their own flags are ignored otherwise.
             if (settings.DoLinkAnalysis)
             {
                 scopes.Add(AuditTypeScope.Links);
@@ -616,6 +616,10 @@ public static class DataBuilder
             if (settings.DoDuplicateContent)
             {
                 scopes.Add(AuditTypeScope.DuplicateContent);
+            }
+            if (settings.DoSocial)
+            {
+                scopes.Add(AuditTypeScope.Social);
             }
         }
 
@@ -641,7 +645,7 @@ public static class DataBuilder
         }
 
         // Contrast analysis (FrontendChrome) requires the frontend audit and the Browser crawler together.
-        // Heading tag order (InternalChrome) needs only the Browser crawler.
+        // Heading tag order (InternalChrome) and the rendering columns (JavaScript) need only the Browser crawler.
         if (settings.DoFrontend && settings.CrawlerType == CrawlerType.Browser)
         {
             scopes.Add(AuditTypeScope.FrontendChrome);
@@ -650,6 +654,12 @@ public static class DataBuilder
         if (settings.CrawlerType == CrawlerType.Browser)
         {
             scopes.Add(AuditTypeScope.InternalChrome);
+            scopes.Add(AuditTypeScope.JavaScript);
+        }
+
+        if (settings.DoChromeUxReportAnalysis)
+        {
+            scopes.Add(AuditTypeScope.Crux);
         }
 
         if (settings.DoGoogleAnalytics)

@@ -41,6 +41,8 @@ public sealed class HintsOfTheLoopbackCrawlsTests(TwoCrawlsOfTheLoopbackSite cra
             // analytics or tag manager code on any page.
             ["OrphanedUrls"] = 1, ["InternalDisallowedUrls"] = 1, ["UrlsWithOnlyOneFollowedLink"] = 6,
             ["NoGoogleAnalyticsCodeFound"] = 7, ["NoGoogleTagManagerCodeFound"] = 7,
+            // No page carries Open Graph or X card tags.
+            ["OpenGraphTagsMissing"] = 7, ["XCardsMissing"] = 7,
         }, Raised(seo));
 
         // The data explorer by hint id answers the URLs of each fault.

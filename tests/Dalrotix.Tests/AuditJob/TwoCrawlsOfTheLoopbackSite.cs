@@ -9,7 +9,7 @@ namespace Dalrotix.Tests.AuditJob;
 
 /// <summary>
 /// Two crawls of one project of the <see cref="LoopbackSite"/> behind the licence checks (<see cref="CrawlBehindTheLicence"/>),
-/// with its sitemap: the first of the site with its faults, the second of the <see cref="LoopbackSite.Revised"/> site.
+/// with its sitemap and the social report: the first of the site with its faults, the second of the <see cref="LoopbackSite.Revised"/> site.
 /// Then the desktop program runs over the data folder the crawls were stored in, signed in, to answer for them.
 /// </summary>
 public sealed class TwoCrawlsOfTheLoopbackSite : IAsyncLifetime
@@ -32,7 +32,7 @@ public sealed class TwoCrawlsOfTheLoopbackSite : IAsyncLifetime
             settings.CrawlSitemaps = settings.DoSitemapAnalysis = true;
             settings.XmlSitemapList = Site.Url + "sitemap.xml";
             settings.DoSaveDisallowedUrls = true;
-        });
+        }, socialReport: true);
         First = Run.Crawl;
         Site.Revised = true;
         await Run.CrawlAsync();
