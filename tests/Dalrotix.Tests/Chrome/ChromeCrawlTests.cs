@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using Dalrotix.Configuration.Crawler;
+using Dalrotix.Core.Content;
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.UserAgents;
 using Dalrotix.Core.WebsiteAuditor;
@@ -90,6 +91,8 @@ public sealed class ChromeCrawlTests
         // The home page's time to first byte is its document's, not the whole Chrome load's: loopback answers at once.
         Assert.InRange(home.TimeToFirstByte!.Value, 0, 300);
         Assert.Empty(hints.Intersect(["SlowServerResponseTime", "InitialServerResponseTimeWasShort"]));
+        // The rendering columns a Chrome crawl stores: the title and meta description as served, one image in the DOM.
+        Assert.Equal<(RenderedStatus?, RenderedStatus?, int?)>((RenderedStatus.NoChange, RenderedStatus.NoChange, 1), (home.TitleRenderStatus, home.MetaDescriptionRenderedStatus, home.ImageCount));
         var screenshots = run.Database.Query(new GetUrlScreenCapturesQuery(home.UrlHash));
         Assert.StartsWith("/9j/", screenshots.Base64DesktopScreenCapture);
         Assert.StartsWith("/9j/", screenshots.Base64MobileScreenCapture);
