@@ -1,11 +1,15 @@
-// Stand-in for the Dalrotix licensing API (the api/v1/license3, api/v1/updates, api/v1/audit and
-// api/v1/features endpoints that Dalrotix.Licensing.BaseLicenseClient and
-// Dalrotix.Licensing.Desktop.Api.Client.DesktopApiClient call), which cannot be had here.
+// Stand-in for the Dalrotix licensing API (the api/v1/license3, api/v1/updates and api/v1/audit
+// endpoints that Dalrotix.Licensing.BaseLicenseClient and
+// Dalrotix.Licensing.Desktop.Api.Client.DesktopApiClient call), its feature flags (api/v1/flags:resolve,
+// which FeatureFlagProvider calls) and its IP lookup (api/ServerAuth/GetIpAddress, which ProxyChecker
+// calls), which cannot be had here.
 // It listens on 127.0.0.1 only and never grants a licence: validity and activation answer false,
 // trial and audit-configuration requests are refused, report views need an upgrade, relay
 // credentials are denied. Sign-in succeeds for the one account the stand-in is started with
 // (email and password), with no licence attached; any other email or password is refused with
 // 401 and an ErrorResponse body ({"error": ...}), as the licensing client reads a refusal.
+// A feature flag is on when its key is one of the flags the stand-in is started with (flagsOn), and
+// unknown (the caller's default, off) otherwise. The IP lookup answers the caller's address as a JSON string.
 // Point the client's licensing base address (LicenseCheckerOptions.BaseUri, the DesktopApiClient
 // base URL) at BaseAddress.
 using System.Net;
@@ -36,11 +40,14 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
 
     /// <summary>
     /// Starts the stand-in on 127.0.0.1; port 0 picks a free port. Only the account given by
-    /// accountEmail and accountPassword can sign in; with none, every sign-in is refused.
+    /// accountEmail and accountPassword can sign in; with none, every sign-in is refused. The flags
+    /// named in flagsOn (keys such as "social-report") are on; every other flag is unknown.
     /// </summary>
     public static async Task<LicenseServerStandIn> StartAsync(
-        int port = 0, CancellationToken cancellationToken = default, string? accountEmail = null, string? accountPassword = null)
+        int port = 0, CancellationToken cancellationToken = default, string? accountEmail = null, string? accountPassword = null,
+        IEnumerable<string>? flagsOn = null)
     {
+        var on = new HashSet<string>(flagsOn ?? [], StringComparer.Ordinal);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, port));
@@ -51,7 +58,8 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
         app.MapGet("/api/v1/license3/has-connection", () => Results.Json("ok"));
         app.MapPost("/api/v1/audit/send-audit-finished-alert", () => Results.Json(true));
         app.MapPost("/api/v1/updates/is-update-available", () => Results.Json(new { updateAvailable = false }));
-        app.MapPost("/api/v1/features/resolve", () => Results.Json(new { flags = new Dictionary<string, bool>(), resolvedAt = DateTimeOffset.UtcNow }));
+        app.MapPost("/api/v1/flags:resolve", (HttpRequest request) => ResolveFlags(request, on));
+        app.MapGet("/api/ServerAuth/GetIpAddress", (HttpContext context) => Results.Json(context.Connection.RemoteIpAddress?.ToString()));
 
         await app.StartAsync(cancellationToken).ConfigureAwait(false);
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
@@ -94,6 +102,18 @@ public sealed class LicenseServerStandIn : IAsyncDisposable
                 // Trial licences, audit configuration and anything else: refused.
                 return Refuse(StatusCodes.Status403Forbidden);
         }
+    }
+
+    // The client asks for one flag at a time as "flags/<key>"; a flag that is on answers with
+    // variant "on" and {"enabled": true}, any other is left out (not found).
+    private static async Task<IResult> ResolveFlags(HttpRequest request, HashSet<string> on)
+    {
+        using var body = await JsonDocument.ParseAsync(request.Body).ConfigureAwait(false);
+        var resolved = body.RootElement.GetProperty("flags").EnumerateArray()
+            .Select(flag => flag.GetString()!)
+            .Where(flag => flag.StartsWith("flags/", StringComparison.Ordinal) && on.Contains(flag["flags/".Length..]))
+            .Select(flag => new { flag, variant = "on", value = new { enabled = true } });
+        return Results.Json(new { resolvedFlags = resolved.ToList() });
     }
 
     private static IResult Refuse(int statusCode, string error = Refusal) => Results.Json(new { error }, statusCode: statusCode);

@@ -38,9 +38,10 @@ public sealed class DesktopHost : IAsyncDisposable
 
     public HttpClient Http { get; } = new() { BaseAddress = new Uri(BaseAddress), Timeout = TimeSpan.FromSeconds(30) };
 
-    public static async Task<DesktopHost> StartAsync(bool skipSingleInstance = true, IDictionary<string, string?>? environment = null, Action<string>? output = null)
+    /// <summary>flagsOn: the feature flags the licensing stand-in answers on (every other flag is off).</summary>
+    public static async Task<DesktopHost> StartAsync(bool skipSingleInstance = true, IDictionary<string, string?>? environment = null, Action<string>? output = null, IEnumerable<string>? flagsOn = null)
     {
-        var licensing = await LicenseServerStandIn.StartAsync(accountEmail: Email, accountPassword: Password);
+        var licensing = await LicenseServerStandIn.StartAsync(accountEmail: Email, accountPassword: Password, flagsOn: flagsOn);
         var dataHome = Directory.CreateTempSubdirectory("dalrotix-host-");
         var process = StartProgram(licensing.BaseAddress, dataHome, skipSingleInstance, environment, output);
         var host = new DesktopHost(licensing, process, dataHome);
