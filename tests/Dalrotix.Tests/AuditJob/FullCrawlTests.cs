@@ -2,15 +2,18 @@ using Dalrotix.Api.Abstractions.V1.Urls.Requests;
 using Dalrotix.Api.Core.Urls;
 using Dalrotix.Configuration.Crawler;
 using Dalrotix.Core.Crawler;
+using Dalrotix.Core.Crawler.PageScheduler;
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.UserAgents;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 using Dalrotix.Core.WebsiteAuditor.Links.Query;
+using Dalrotix.Core.WebsiteAuditor.Queries;
 using Dalrotix.Core.WebsiteAuditor.Sitemaps.Queries;
 using Dalrotix.Core.WebsiteAuditor.Urls.Queries;
 using Dalrotix.Tests.Chrome;
 using Dalrotix.Tests.Start;
+using Serilog.Events;
 using Xunit;
 
 namespace Dalrotix.Tests.AuditJob;
@@ -75,6 +78,21 @@ public sealed class FullCrawlTests
         // start URL crawled and finds no Fatal problem.
         Assert.Equal(10, run.Crawl.HintStatistics!.InternalUrls);
         Assert.NotEqual(WebsiteAuditError.Fatal, run.Crawl.ErrorType);
+    }
+
+    [Fact]
+    public async Task ACrawlOnTheFrontierSchedulerIsSavedAsTheProjectsLatestCrawl()
+    {
+        // The crawl as WebsiteAuditManager.Create makes it with the append-only-frontier-scheduler flag on; the
+        // statistics step clears the scheduler before OnComplete tells it Finished and saves the crawl.
+        await using var site = await LoopbackSite.StartAsync();
+        await using var run = await CrawlBehindTheLicence.RunAsync(site.Url, CrawlerType.Bot, cacheType: PageSchedulerCacheType.FrontierSqlite);
+
+        Assert.Equal((WebsiteAuditorStatus.Finished, PageSchedulerCacheType.FrontierSqlite), (run.Crawl.Status, run.Crawl.CacheType));
+        var project = run.Session.Query(new GetWebsiteAuditQuery(run.Crawl.WebsiteAuditId));
+        Assert.Equal(run.Crawl.Id, project.LatestWebsiteAuditCrawlId);
+        Assert.NotNull(project.LastCrawled);
+        Assert.DoesNotContain(run.Logger.Events, e => e.Level >= LogEventLevel.Error);
     }
 
     [ChromiumFact]

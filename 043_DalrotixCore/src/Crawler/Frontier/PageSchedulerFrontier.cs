@@ -706,6 +706,7 @@ public abstract class PageSchedulerFrontier : IProcessScheduler, IPageScheduler,
     public virtual void Clear()
     {
         _logger.Information("Clearing and disposing all scheduler resources");
+        IsFinished = true;
 
         _membership?.Dispose();
         _excludedUriHashCache?.Dispose();
