@@ -161,6 +161,10 @@ namespace Dalrotix.Common.Hashing
         {
             // The MAC is computed at the caller's expected length so lengths always match for the
             // comparison; this path does not check the key length itself.
+            // MACs shorter than 128 bits are too easy to guess and are never accepted.
+            if (expectedMac.Length < 16)
+                return false;
+            
             Span<byte> computedMac = stackalloc byte[expectedMac.Length];
             var bytes = Encoding.UTF8.GetBytes(input);
             
