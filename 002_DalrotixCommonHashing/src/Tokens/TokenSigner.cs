@@ -17,7 +17,7 @@ public static class TokenSigner
 
         // A negative length throws here; very large values exhaust the stack.
         Span<byte> macBytes = stackalloc byte[macLength];
-        var hasher = Blake3.Hasher.NewKeyed(key);
+        using var hasher = Blake3.Hasher.NewKeyed(key);
         hasher.Update(payloadBytes);
         hasher.Finalize(macBytes);
 
