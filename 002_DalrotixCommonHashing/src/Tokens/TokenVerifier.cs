@@ -30,7 +30,7 @@ public static class TokenVerifier
                 return false;
 
             Span<byte> computedMac = stackalloc byte[macLength];
-            var hasher = Blake3.Hasher.NewKeyed(key);
+            using var hasher = Blake3.Hasher.NewKeyed(key);
             hasher.Update(payloadBytes);
             hasher.Finalize(computedMac);
 
