@@ -158,26 +158,30 @@ public static class QueryStringCanon
     {
         // Each input char can grow to at most 9 chars when percent-encoded as UTF-8
         var charBuffer = s_charPool.Rent(Math.Max(MaxBufferSize, querySpan.Length * 9));
+        var decodeBuffer = s_charPool.Rent(querySpan.Length);
 
         try
         {
             var equalIndex = querySpan.IndexOf('=');
             var resultLength = 0;
 
-            // The single-parameter path encodes without decoding first, so "a%20b" becomes
-            // "a%2520b", while the multi-parameter path would give "a%20b".
+            // The single-parameter path decodes before encoding, like the multi-parameter path,
+            // so "a%20b" stays "a%20b".
             if (equalIndex < 0)
             {
                 // No '=', just encode the key
-                resultLength = UrlEncodeOptimized(querySpan, charBuffer.AsSpan());
+                var decodedLength = UrlDecodeOptimized(querySpan, decodeBuffer);
+                resultLength = UrlEncodeOptimized(decodeBuffer.AsSpan(0, decodedLength), charBuffer.AsSpan());
             }
             else
             {
                 // Has both key and value
-                var key = querySpan[..equalIndex];
+                var keyLength = UrlDecodeOptimized(querySpan[..equalIndex], decodeBuffer);
+                var key = decodeBuffer.AsSpan(0, keyLength);
                 // Only the first '=' splits; later '=' chars stay in the value and get encoded as
                 // %3D.
-                var value = querySpan[(equalIndex + 1)..];
+                var valueLength = UrlDecodeOptimized(querySpan[(equalIndex + 1)..], decodeBuffer.AsSpan(keyLength));
+                var value = decodeBuffer.AsSpan(keyLength, valueLength);
 
                 resultLength += UrlEncodeOptimized(key, charBuffer.AsSpan(resultLength));
                 // '=' is written even when the value is empty, so "a=" stays "a=".
@@ -190,6 +194,7 @@ public static class QueryStringCanon
         finally
         {
             s_charPool.Return(charBuffer);
+            s_charPool.Return(decodeBuffer);
         }
     }
 
@@ -397,9 +402,10 @@ public static class QueryStringCanon
             {
                 // UTF-8 encoding for Unicode characters
                 Span<byte> utf8Bytes = stackalloc byte[4]; // Max 4 bytes for UTF-8 character
-                // Only one UTF-16 unit is encoded; a surrogate half on its own does not form a
-                // complete code point.
-                var charSpan = MemoryMarshal.CreateReadOnlySpan(ref c, 1);
+                // A surrogate pair is encoded together as one code point.
+                var charCount = char.IsHighSurrogate(c) && i + 1 < input.Length && char.IsLowSurrogate(Unsafe.Add(ref inputRef, i + 1)) ? 2 : 1;
+                var charSpan = input.Slice(i, charCount);
+                i += charCount - 1;
                 // A single BMP char needs at most 3 bytes here, e.g. 'é' becomes two bytes,
                 // written as %C3%A9.
                 var utf8Length = Encoding.UTF8.GetBytes(charSpan, utf8Bytes);
@@ -441,11 +447,22 @@ public static class QueryStringCanon
                 // if either digit failed.
                 if ((hex1 | hex2) >= 0) // Both values must be valid (>= 0)
                 {
-                    // Each escape becomes one char without UTF-8 decoding, so "%C3%A9" decodes to
-                    // two chars, not 'é'.
-                    Unsafe.Add(ref outputRef, outputPos) = (char)((hex1 << 4) | hex2);
-                    outputPos++;
-                    i += 2;
+                    // Consecutive escapes are gathered as bytes and decoded together as UTF-8, so
+                    // "%C3%A9" decodes to 'é'.
+                    var byteBuffer = ArrayPool<byte>.Shared.Rent(input.Length / 3);
+                    var byteCount = 0;
+                    do
+                    {
+                        byteBuffer[byteCount++] = (byte)((hex1 << 4) | hex2);
+                        i += 3;
+                        if (i + 2 >= input.Length || Unsafe.Add(ref inputRef, i) != '%')
+                            break;
+                        hex1 = GetHexValueOptimized(Unsafe.Add(ref inputRef, i + 1));
+                        hex2 = GetHexValueOptimized(Unsafe.Add(ref inputRef, i + 2));
+                    } while ((hex1 | hex2) >= 0);
+                    outputPos += Encoding.UTF8.GetChars(byteBuffer.AsSpan(0, byteCount), output[outputPos..]);
+                    ArrayPool<byte>.Shared.Return(byteBuffer);
+                    i--;
                     continue;
                 }
             }

@@ -38,4 +38,14 @@ public class HashingTests
         Assert.Equal(a & 0xFFFFFFFFFFFF, c & 0xFFFFFFFFFFFF);
         Assert.Equal(generator.ComputeKey("https://example.com/shop"), generator.ComputeKey("example.com/shop"));
     }
+
+    // Escaped UTF-8, '+' and characters outside the BMP canonicalise to one form, whether the
+    // query has one parameter or several.
+    [Fact]
+    public void CanonicalQueriesKeepTheDecodedCharacters()
+    {
+        Assert.Equal("a=%C3%A9&b=1", QueryStringCanon.Canonicalize("?b=1&a=%C3%A9"));
+        Assert.Equal("q=a%20b", QueryStringCanon.Canonicalize("?q=a+b"));
+        Assert.Equal("q=%F0%9F%98%80", QueryStringCanon.Canonicalize("?q=\U0001F600"));
+    }
 }
