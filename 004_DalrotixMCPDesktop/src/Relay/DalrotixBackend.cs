@@ -106,10 +106,10 @@ public static class DalrotixBackend
             // non-success branch as TransientFailure.
             response = await http.SendAsync(request, cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
-            // Cancellation is excluded from this filter and propagates to the caller instead of
-            // being reported as a transient failure.
+            // Caller cancellation is excluded from this filter and propagates to the caller instead of
+            // being reported as a transient failure; an HttpClient timeout is reported as transient.
             scoped?.Warning(ex, "relay-token request failed to send");
             return RelayTokenFetchResult.TransientFailure();
         }

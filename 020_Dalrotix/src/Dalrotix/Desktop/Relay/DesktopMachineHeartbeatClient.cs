@@ -103,7 +103,7 @@ public sealed class DesktopMachineHeartbeatClient : IDisposable
             if (response.IsSuccessStatusCode) return true;
             _logger.Warning("machine heartbeat {Path} failed with status {StatusCode}", path, (int)response.StatusCode);
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _logger.Warning(ex, "machine heartbeat {Path} failed to send", path);
         }
