@@ -54,8 +54,8 @@ public sealed class HtmlDocumentAnalyser : IHtmlDocumentAnalyser
 
 	/// <summary>
 	/// Every sub-analyser is built once here from the options, so changing options after
-	/// construction has no effect on them. Image and spell analysers stay null when their checks
-	/// are off.
+	/// construction has no effect on them. The spell analyser stays null when its check is off,
+	/// and the image analyser when both its check and SEO data are off.
 	/// </summary>
 	public HtmlDocumentAnalyser(Serilog.ILogger logger, HtmlDocumentAnalyserOptions options, RepeatedEventLog repeatedEvents = null)
 	{
@@ -458,16 +458,18 @@ public sealed class HtmlDocumentAnalyser : IHtmlDocumentAnalyser
 
 	private void InitImageAltTextAnalyser()
 	{
-		// When the check is off, the analyser stays null, and the ?. calls in Analyse and
-		// AnalyseBasic leave the results null.
-		if (!_options.CheckImageAltText)
+		// When the check and SEO data are both off, the analyser stays null, and the ?. calls in
+		// Analyse and AnalyseBasic leave the results null.
+		if (!_options.CheckImageAltText && !_options.CheckSeoData)
 		{
 			return;
 		}
 
+		// Alt text is always analysed once built: with it off the analyser returns null, and the
+		// basic image count needs its results.
 		var options = new ImageElementOptions
 		{
-			AnalyseAltText = _options.CheckImageAltText
+			AnalyseAltText = true
 		};
 
 		_imageAltTextAnalyser = new ImageElementAnalyser(_logger, options, _repeatedEvents);
