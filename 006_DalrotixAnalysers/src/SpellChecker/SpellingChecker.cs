@@ -403,9 +403,7 @@ public class SpellingChecker : IDisposable
         }
 
         // Skip known invalid language codes that we don't support
-        if (!_spellCheckerAffs.ContainsKey(document.LanguageCode)
-            || !_spellCheckerDics.ContainsKey(document.LanguageCode)
-            || _dictionaryFailed.Contains(document.LanguageCode))
+        if (_dictionaryFailed.Contains(document.LanguageCode))
         {
             _dictionaryFailed.Add(document.LanguageCode);
             return false;
@@ -426,9 +424,9 @@ public class SpellingChecker : IDisposable
         }
 
         // Try to get the newly loaded dictionary
-        if (_dictionariesLoaded.TryGetValue(document.LanguageCode, out wordList))
+        if (_dictionariesLoaded.TryGetValue(nearestDictionary, out wordList))
         {
-            languageCode = document.LanguageCode;
+            languageCode = nearestDictionary;
             return true;
         }
 

@@ -28,4 +28,13 @@ public class SpellingCheckerTests
         Assert.Equal(0, result.DescriptionSpellingErrors);
         Assert.Equal(1, result.BodySpellingErrors);
     }
+
+    [Fact]
+    public void A_regional_page_language_is_checked_with_its_base_dictionary()
+    {
+        using var checker = new SpellingChecker(Serilog.Core.Logger.None, new SpellingCheckerOptions { UseHtmlDocumentLangForSpellings = true });
+        var result = checker.Check(new SpellCheckerDocument { LanguageCode = "en-GB", Title = "Teh best cake", MetaDescription = "", Text = [] });
+
+        Assert.Equal("Teh", Assert.Single(result.SpellingErrors!).Word);
+    }
 }
