@@ -83,4 +83,19 @@ public class StructuredDataTests
         Assert.Equal(ErrorType.InvalidProperty, recipe.FindProperty("flavour").Error);
         Assert.Null(recipe.FindProperty("name").Error);
     }
+
+    [Fact]
+    public void Itemprops_inside_an_untyped_itemprop_are_read_once()
+    {
+        Assert.True(SchemaJsonReader.BuildSchema(Serilog.Core.Logger.None));
+        var recipe = Assert.Single(new MicrodataParser(Serilog.Core.Logger.None, new MicrodataParserOptions { Uri = new Uri("https://example.com/recipe") })
+            .Parse(ParseAsCrawler("""
+                <html><body><div itemscope itemtype="https://schema.org/Recipe">
+                  <div itemprop="author"><span itemprop="name">Jane</span> <span itemprop="jobTitle">Baker</span></div>
+                </div></body></html>
+                """)));
+
+        Assert.Single(recipe.Properties, p => p.Name == "name");
+        Assert.Single(recipe.Properties, p => p.Name == "jobTitle");
+    }
 }

@@ -496,10 +496,10 @@ public sealed class MicrodataParser
                             {
                                 if (child.HasChildNodes)
                                 {
-                                    // Walks the whole childNode again, not just child, so the same
-                                    // properties can be added more than once. The object counter
-                                    // is the only limit on how far this repeats.
+                                    // Walks the whole childNode once, not just child, which reads
+                                    // its itemprops, and then stops this loop.
                                     this.TransverseMicrodata(@object, childNode, level + 1);
+                                    break;
                                 }
                                 else
                                 {
