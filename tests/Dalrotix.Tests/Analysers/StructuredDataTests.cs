@@ -98,4 +98,18 @@ public class StructuredDataTests
         Assert.Single(recipe.Properties, p => p.Name == "name");
         Assert.Single(recipe.Properties, p => p.Name == "jobTitle");
     }
+
+    [Fact]
+    public void Schema_nodes_keep_their_label_past_ignored_values_and_language_tags()
+    {
+        var json = """
+            {"@graph":[
+              {"@id":"schema:Cake","@type":"rdfs:Class","schema:isPending":true,"rdfs:label":"Cake"},
+              {"@id":"schema:Pie","@type":"rdfs:Class","rdfs:label":{"@language":"en","@value":"Pie"}}]}
+            """;
+
+        var vocabulary = SchemaJsonReader.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)), Serilog.Core.Logger.None);
+
+        Assert.Equal(["Cake", "Pie"], vocabulary.Classes.Keys.Order(StringComparer.Ordinal));
+    }
 }

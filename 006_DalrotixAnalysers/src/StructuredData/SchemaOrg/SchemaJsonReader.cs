@@ -243,7 +243,7 @@ public sealed class SchemaJsonReader
                         while (reader.TokenType != JsonTokenType.EndObject)
                         {
                             if (reader.TokenType == JsonTokenType.PropertyName
-                                || propertySpan.SequenceEqual(ValueSequence))
+                                && reader.ValueTextEquals(ValueSequence))
                             {
                                 ReadFromStream(stream, ref buffer, ref reader);
                                 schemaObject.Label = reader.GetString();
@@ -318,20 +318,21 @@ public sealed class SchemaJsonReader
     // we can use the reader to locate the property and then skip over the reader until the closing (or stop if we're already at the end)
     private static void IgnoreProperty(Stream stream, ref byte[] buffer, ref Utf8JsonReader reader)
     {
-        // A string value is a single token and is already consumed. An array or object is skipped
-        // up to its closing bracket or brace. Nested containers end the skip at the first inner
-        // closing token of the matching kind.
+        // A string, number, boolean or null value is a single token and is already consumed. An
+        // array or object is skipped up to its own closing bracket or brace, past any nested
+        // containers.
         ReadFromStream(stream, ref buffer, ref reader);
-        if (reader.TokenType == JsonTokenType.String)
+        if (reader.TokenType != JsonTokenType.StartArray && reader.TokenType != JsonTokenType.StartObject)
         {
             return; // not skipping, we're done here
         }
 
         var isArray = reader.TokenType == JsonTokenType.StartArray;
+        var depth = reader.CurrentDepth;
         // keep track of the count in case the token is a block of items
         while (ReadFromStream(stream, ref buffer, ref reader))
         {
-            if (reader.TokenType == JsonTokenType.EndArray || (!isArray && reader.TokenType == JsonTokenType.EndObject))
+            if (reader.TokenType == (isArray ? JsonTokenType.EndArray : JsonTokenType.EndObject) && reader.CurrentDepth == depth)
             {
                 break;
             }
