@@ -199,13 +199,13 @@ namespace Dalrotix.Analysers.StructuredData
             finally
             {
                 _entitiesById.Clear();
-                _entitiesById = null;
+                _entitiesById = new(StringComparer.Ordinal);
 
                 _removedById.Clear();
-                _removedById = null;
+                _removedById = new(StringComparer.Ordinal);
 
                 _entitiesToMerge.Clear();
-                _entitiesToMerge = null;
+                _entitiesToMerge = new(StringComparer.Ordinal);
             }
 
             return results;

@@ -6,9 +6,8 @@ using Dalrotix.StructuredData;
 namespace Dalrotix.Core.StructuredData
 {
     /// <summary>
-    /// Builds one graph from a page's items, and each instance serves a single Build call. The
-    /// finally block in Build sets every lookup table to null, so a second call on the same
-    /// instance throws inside its try and returns an empty list.
+    /// Builds one graph from a page's items. The finally block in Build empties every lookup
+    /// table, so the same instance can build again.
     /// </summary>
     internal class StructuredDataGraphBuilder
     {
@@ -188,11 +187,11 @@ namespace Dalrotix.Core.StructuredData
             finally
             {
                 _entitiesById.Clear();
-                _entitiesById = null;
+                _entitiesById = new Dictionary<string, StructuredDataObject>();
                 _removedById.Clear();
-                _removedById = null;
+                _removedById = new Dictionary<string, StructuredDataObject>();
                 _entitiesToMerge.Clear();
-                _entitiesToMerge = null;
+                _entitiesToMerge = new Dictionary<string, List<StructuredDataObject>>();
             }
 
             return results;
