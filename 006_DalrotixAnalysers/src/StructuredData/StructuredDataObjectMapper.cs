@@ -91,6 +91,7 @@ namespace Dalrotix.Analysers.StructuredData
                 cloneObject.Properties = new List<StructuredDataProperty>(@object.Properties.Count);
 
                 foreach (var property in @object.Properties) {
+                    var alreadyCloned = property.Object != null && cloned.ContainsKey(property.Object);
                     var cloneProperty = new StructuredDataProperty(cloneObject) {
                         Error = property.Error,
                         Format = property.Format,
@@ -102,7 +103,7 @@ namespace Dalrotix.Analysers.StructuredData
                         Value = property.Value
                     };
 
-                    if (cloneProperty.Object != null) {
+                    if (cloneProperty.Object != null && !alreadyCloned) {
                         cloneProperty.Object.ParentKey = cloneObject.Key;
                     }
 
