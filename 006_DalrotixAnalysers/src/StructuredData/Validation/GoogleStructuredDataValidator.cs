@@ -315,11 +315,11 @@ public abstract class GoogleStructuredDataValidator : BaseValidator
                 }
             }
 
-            // This returns from the whole method, so properties after a nested object validated by
-            // the ListItem path are not checked in this pass.
+            // A nested object already validated by the ListItem path is skipped; the remaining
+            // properties are still checked in this pass.
             if (property.Object?.IsValidated == true)
             {
-                return;
+                continue;
             }
 
             validatorProperty.Validate?.Invoke(this, @object, property);
