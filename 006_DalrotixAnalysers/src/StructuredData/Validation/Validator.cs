@@ -177,7 +177,7 @@ public sealed class Validator
             return;
         }
         // Schema validation errors are not rolled up to the parent, unlike the rich-result totals.
-        if (parentObject.IsGoogleFeature)
+        if (@object.IsGoogleFeature)
         {
             parentObject.GoogleFeatures++;
         }
