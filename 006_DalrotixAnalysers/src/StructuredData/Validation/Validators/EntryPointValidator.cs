@@ -13,10 +13,9 @@ public sealed class EntryPointValidator : GoogleStructuredDataValidator
     
     
     /// <summary>
-    /// This is a new method, not an override, so the base validator does not call it through
-    /// ValidateObject.
+    /// This overrides the base validator's ValidateObject, so the base validator calls it.
     /// </summary>
-    protected void ValidateObject(StructuredDataObject @object, StructuredDataObject? parentObject)
+    protected override void ValidateObject(StructuredDataObject @object, StructuredDataObject? parentObject, bool isAmp, StructuredDataProperty? property)
     {
         var urlTemplateProperty = @object.FindProperty("urlTemplate", StringComparison.OrdinalIgnoreCase);
         var actionPlatform = @object.FindProperty("actionPlatform", StringComparison.OrdinalIgnoreCase);
