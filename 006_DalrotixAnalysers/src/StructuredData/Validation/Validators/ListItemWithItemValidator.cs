@@ -47,6 +47,7 @@ public sealed class ListItemWithItemValidator()
 					// Removing an item that errors as missing or empty stops it from being
 					// reported twice, since it is re-added as required.
 					@object.Properties.Remove(itemProperty);
+					AddRecommendedOrRequiredProperty(@object, ValidationConstraint.Required, "item");
 				}
 			}
 		}

@@ -64,12 +64,13 @@ namespace Dalrotix.StructuredData.Validators
                 if(item != null)
                 {
                     // An item that failed as missing or required is removed so it is not reported
-                    // twice.
+                    // twice, and is added again as required.
                     if (item.Error.HasValue)
                     {
                         if (item.Error.Value == ErrorType.RequiredProperty || item.Error == ErrorType.FieldMissingValue)
                         {
                             @object.Properties.Remove(item);
+                            AddRecommendedOrRequiredProperty(@object, ValidationConstraint.Required, "item");
                         }
                     }
                 }
