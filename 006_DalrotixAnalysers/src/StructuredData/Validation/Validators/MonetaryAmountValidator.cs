@@ -16,14 +16,14 @@ public sealed class MonetaryAmountValidator : GoogleStructuredDataValidator
     ];
 
     /// <summary>
-    /// Property is assumed non-null here; a top-level MonetaryAmount with no owning property would
-    /// throw.
+    /// Property may be null here; a top-level MonetaryAmount has no owning property and is
+    /// validated in full.
     /// </summary>
     protected override void ValidateObject(StructuredDataObject @object, StructuredDataObject? parentObject, bool isAmp,
         StructuredDataProperty? property)
     {
         // Not valid within a "shippingRate".
-        if (property!.Name.Equals("shippingRate", StringComparison.OrdinalIgnoreCase))
+        if (property is not null && property.Name.Equals("shippingRate", StringComparison.OrdinalIgnoreCase))
         {
             return;
         }
