@@ -223,9 +223,9 @@ public sealed class CachingFeatureProvider : FeatureProvider
                 return concurrentExisting;
 
             var entry = new CacheEntry<T>();
-            // The entry expires after staleTtl regardless of how often it is used, so the fallback
-            // state it holds cannot outlive the stale window by more than one refill.
-            _cache.Set(key, entry, new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = _staleTtl });
+            // The entry expires once it has gone unused for staleTtl, so a value refreshed late in
+            // the entry's life still backs failures for its whole stale window.
+            _cache.Set(key, entry, new MemoryCacheEntryOptions { SlidingExpiration = _staleTtl });
             return entry;
         }
     }
