@@ -140,13 +140,18 @@ public class HcpVaultSecretsClient : IDisposable
                 return null;
             }
 
-            // Sets the bearer token on the shared client's default headers, so it applies to every
-            // later request on this instance, including the token request.
-            _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-
             var url = $"https://api.cloud.Hashicorp.com/secrets/2023-06-13/organizations/{_options.Organisation}/projects/{project}/apps/{app}/open";
 
-            var result = await _httpClient.GetAsync(url, cancellationToken);
+            // Sets the bearer token on this request only, leaving the shared client's default
+            // headers untouched.
+            using var request = new HttpRequestMessage(HttpMethod.Get, url)
+            {
+                Version = _httpClient.DefaultRequestVersion,
+                VersionPolicy = _httpClient.DefaultVersionPolicy
+            };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+
+            var result = await _httpClient.SendAsync(request, cancellationToken);
 
             if (!result.IsSuccessStatusCode)
             {
