@@ -67,9 +67,9 @@ public static class SerilogLoggerGenericExtensions
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(messageTemplate);
 
-        // Fatal variants write at Error level and are gated by Error, not Fatal.
-        if (!logger.IsEnabled(LogEventLevel.Error)) return;
-        logger.Write(LogEventLevel.Error, $"[{typeof(T).Name}] " + messageTemplate, propertyValues);
+        // Fatal variants write at Fatal level and are gated by Fatal.
+        if (!logger.IsEnabled(LogEventLevel.Fatal)) return;
+        logger.Write(LogEventLevel.Fatal, $"[{typeof(T).Name}] " + messageTemplate, propertyValues);
     }
 
     [MessageTemplateFormatMethod("messageTemplate")]
@@ -77,7 +77,7 @@ public static class SerilogLoggerGenericExtensions
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(messageTemplate);
 
-        if (!logger.IsEnabled(LogEventLevel.Error)) return;
-        logger.Write(LogEventLevel.Error, exception, $"[{typeof(T).Name}] " + messageTemplate, propertyValues);
+        if (!logger.IsEnabled(LogEventLevel.Fatal)) return;
+        logger.Write(LogEventLevel.Fatal, exception, $"[{typeof(T).Name}] " + messageTemplate, propertyValues);
     }
 }
