@@ -33,14 +33,15 @@ public class StringEnumDescriptionConverter<TEnum> : JsonConverter<TEnum> where 
     /// <returns></returns>
     public override bool CanConvert(System.Type typeToConvert)
     {
-        if (typeToConvert.IsEnum)
+        if (typeToConvert == typeof(TEnum))
         {
             return true;
         }
 
+        // Nullable<TEnum> is handled by the serializer wrapping this converter for TEnum
         if (Nullable.GetUnderlyingType(typeToConvert)?.IsEnum ?? false)
         {
-            return true;
+            return false;
         }
 
         return false;
