@@ -48,12 +48,12 @@ public sealed class StringEnumDescriptionConverterOld<TEnum> : JsonConverterFact
 
     public override bool CanConvert(System.Type typeToConvert)
     {
-        if (typeToConvert.IsEnum)
+        if (typeToConvert == typeof(TEnum))
         {
             return true;
         }
 
-        if (Nullable.GetUnderlyingType(typeToConvert)?.IsEnum ?? false)
+        if (Nullable.GetUnderlyingType(typeToConvert) == typeof(TEnum))
         {
             return true;
         }
