@@ -12,13 +12,13 @@ public static class AppSettingsExtensions
     /// </summary>
     /// <remarks>
     /// A view of the whole application configuration for aiding in debugging,
-    /// only mapped in the Development and Staging environments
+    /// only mapped in the Development environment
     /// </remarks>
     public static WebApplication MapConfigurationDebugView(this WebApplication app, ConfigurationManager configuration)
     {
         // publish configuration endpoint with
         // /config path to app to allow viewing of configuration layers
-        if (!app.Environment.IsDevelopment() && !app.Environment.IsStaging())
+        if (!app.Environment.IsDevelopment())
         {
             return app;
         }
