@@ -135,6 +135,10 @@ namespace Dalrotix.HtmlParser.Common
 					var doctypePos = FindPosition(span, Doctype);
 					var htmlOpenPos = FindPosition(span, HtmlOpen);
 					var headOpenPos = FindPosition(span, HeadOpen);
+					while (headOpenPos != -1 && headOpenPos + HeadOpen.Length < span.Length && !WhitespaceAndBracket.Contains(span[headOpenPos + HeadOpen.Length]))
+					{
+						headOpenPos = FindPositionSkippingOpaqueContent(span, HeadOpen, headOpenPos + 1);
+					}
 					var headClosePos = FindPosition(span, HeadClose);
 					var bodyOpenPos = FindPosition(span, BodyOpen);
 					var bodyClosePos = FindPosition(span, BodyClose);
@@ -1008,27 +1012,31 @@ namespace Dalrotix.HtmlParser.Common
 			if (options.RemoveJavaScriptScriptTags)
 			{
 				var scriptPos = content.Slice(startPos).IndexOf(ScriptTag, StringComparison.OrdinalIgnoreCase);
-				if (scriptPos != -1 && scriptPos < earliestPos - startPos)
+				while (scriptPos != -1 && scriptPos < earliestPos - startPos)
 				{
 					var scriptTagEnd = content.Slice(startPos + scriptPos).IndexOf('>');
-					if (scriptTagEnd != -1)
+					if (scriptTagEnd == -1)
 					{
-						var scriptTag = content.Slice(startPos + scriptPos, scriptTagEnd + 1);
-						// Scripts with a non-JavaScript type, such as JSON-LD or importmap, are
-						// skipped as candidates and stay in the body.
-						if (IsJavaScriptTag(scriptTag))
-						{
-							var scriptEndPos = content.Slice(startPos + scriptPos + scriptTagEnd + 1).IndexOf(ScriptEndTag, StringComparison.OrdinalIgnoreCase);
-							if (scriptEndPos != -1)
-							{
-								earliestPos = startPos + scriptPos;
-								earliestType = "script";
-								// The end covers the opening tag, the body and "</script>", so pos
-								// jumps past the whole element.
-								earliestEnd = startPos + scriptPos + scriptTagEnd + 1 + scriptEndPos + ScriptEndTag.Length;
-							}
-						}
+						break;
 					}
+					var scriptTag = content.Slice(startPos + scriptPos, scriptTagEnd + 1);
+					// Scripts with a non-JavaScript type, such as JSON-LD or importmap, are
+					// skipped as candidates and stay in the body.
+					if (IsJavaScriptTag(scriptTag))
+					{
+						var scriptEndPos = content.Slice(startPos + scriptPos + scriptTagEnd + 1).IndexOf(ScriptEndTag, StringComparison.OrdinalIgnoreCase);
+						if (scriptEndPos != -1)
+						{
+							earliestPos = startPos + scriptPos;
+							earliestType = "script";
+							// The end covers the opening tag, the body and "</script>", so pos
+							// jumps past the whole element.
+							earliestEnd = startPos + scriptPos + scriptTagEnd + 1 + scriptEndPos + ScriptEndTag.Length;
+						}
+						break;
+					}
+					var nextScriptPos = content.Slice(startPos + scriptPos + scriptTagEnd + 1).IndexOf(ScriptTag, StringComparison.OrdinalIgnoreCase);
+					scriptPos = nextScriptPos == -1 ? -1 : scriptPos + scriptTagEnd + 1 + nextScriptPos;
 				}
 			}
 			

@@ -249,6 +249,19 @@ public class HtmlParserTests
         Assert.Equal("en-GB", lookup.LanguageCode(new Uri("https://example.com/")));
     }
 
+    // A body header is not the head, and a JSON-LD script does not hide the JavaScript after it.
+    [Fact]
+    public void Sanitizer_removes_body_scripts_after_a_json_ld_script()
+    {
+        var result = Dalrotix.HtmlParser.Common.HtmlSanitizer.Sanitize(
+            "<html><body><p>Hi</p><header>Top</header><script type=\"application/ld+json\">{}</script><script>go()</script></body></html>",
+            new Dalrotix.HtmlParser.Common.HtmlSanitizationOptions { RemoveJavaScriptScriptTags = true });
+
+        Assert.Null(result.Exception);
+        Assert.Contains("application/ld+json", result.SanitizedHtml);
+        Assert.DoesNotContain("go()", result.SanitizedHtml);
+    }
+
     private static IWebsiteAuditorConfiguration ConfigurationWith(string header, string footer, string content)
     {
         var configuration = DispatchProxy.Create<IWebsiteAuditorConfiguration, ConfigurationProxy>();
