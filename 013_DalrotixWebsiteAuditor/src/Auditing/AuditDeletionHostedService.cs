@@ -222,7 +222,7 @@ public sealed class AuditDeletionHostedService : BackgroundService
                 // Each crawl in the batch is deleted before the next page is fetched, so which
                 // rows a page returns depends on how the query treats rows already removed.
                 var batch = mainDatabaseSession
-                    .Query(new FetchAllWebsiteAuditCrawlsQuery(websiteAudit.Id, CrawlBatchSize, index))
+                    .Query(new FetchAllWebsiteAuditCrawlsQuery(websiteAudit.Id, CrawlBatchSize, 0))
                     .DeserializeBasicUIData();
 
                 if (!batch.HasItems())
@@ -236,9 +236,8 @@ public sealed class AuditDeletionHostedService : BackgroundService
                     totalCrawlsDeleted++;
                 }
 
-                // index counts batches, not rows, and is passed as the page number to
-                // FetchAllWebsiteAuditCrawlsQuery. With CrawlBatchSize 20, batch 0 covers rows
-                // 0-19 and batch 1 covers rows 20-39.
+                // index counts batches, not rows. The first page is always fetched, because the
+                // crawls of the previous batch have already been removed.
                 index++;
 
                 // Yield control after each batch to allow other requests to be processed

@@ -84,12 +84,11 @@ namespace Dalrotix.Core.WebsiteAuditor
 				if(websiteAudit != null)
 				{
 					// Get all associated audits
-					int page = 0;
 					while (true)
 					{
-						// Crawls are paged 20 at a time. The page number still advances even
-						// though rows are deleted between fetches.
-						var audits = _databaseSession.Query(new FetchAllWebsiteAuditCrawlsQuery(websiteAudit.Id, 20, page));
+						// Crawls are fetched 20 at a time, always from the first page, because the
+						// crawls of the previous batch have already been deleted.
+						var audits = _databaseSession.Query(new FetchAllWebsiteAuditCrawlsQuery(websiteAudit.Id, 20, 0));
 						if (!audits.HasItems())
 						{
 							break;
@@ -99,8 +98,6 @@ namespace Dalrotix.Core.WebsiteAuditor
 						{
 							DeleteWebsiteAuditCrawl(audit);
 						}
-						
-						page++;
 					}
 
 					// Delete the record and directory
