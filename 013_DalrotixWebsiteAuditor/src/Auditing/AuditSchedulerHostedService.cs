@@ -28,7 +28,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
 
     /// <summary>
     /// This starts true and is overwritten in the constructor by a live connectivity probe; while
-    /// false, every tick stops before looking for work.
+    /// false, each tick probes again and stops before looking for work unless that probe succeeds.
     /// </summary>
     private bool _previouslyConnectedToInternet = true;
     private bool _disposed;
@@ -257,7 +257,10 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                        // Any earlier processor under the same crawl id is unsubscribed and
                        // disposed first, so Add cannot throw on a duplicate key.
                        DisposeAndRemoveRunningAudit(websiteAuditCrawl.Id);
-                       _runningAudits.Add(websiteAuditCrawl.Id, websiteAuditProcessor);
+                       lock (_runningAudits)
+                       {
+                           _runningAudits.Add(websiteAuditCrawl.Id, websiteAuditProcessor);
+                       }
                        _isStarting = false;
                    }
                    catch (Exception e)
@@ -300,9 +303,12 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                 .ForContext("Project", audit?.Name)
                 .Fatal(e, "[AuditFailure] Error starting audit task.");
 
-            if (_runningAudits.TryGetValue(websiteAuditCrawl.Id, out _))
+            lock (_runningAudits)
             {
-                _runningAudits.Remove(websiteAuditCrawl.Id);
+                if (_runningAudits.TryGetValue(websiteAuditCrawl.Id, out _))
+                {
+                    _runningAudits.Remove(websiteAuditCrawl.Id);
+                }
             }
         }
         finally
@@ -337,7 +343,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
     public void PauseAll()
     {
         Logger.Warning("[AuditSchedulerHostedService.PauseAll] Pausing All Audits");
-        var auditIds = _runningAudits.Keys.ToArray().AsReadOnly();
+        var auditIds = GetRunningAuditIdsSnapshot().AsReadOnly();
         foreach (var websiteAuditCrawlId in auditIds)
         {
             try
@@ -360,7 +366,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
     {
         Logger.Warning("[AuditSchedulerHostedService.PauseAllAndQueue] Pausing and Queuing All Audits");
         
-        var auditIds = _runningAudits.Keys.ToArray().AsReadOnly();
+        var auditIds = GetRunningAuditIdsSnapshot().AsReadOnly();
         Logger.Information("[AuditSchedulerHostedService.PauseAllAndQueue] Found {AuditCount} audits to pause and queue", auditIds.Count);
         
         foreach (var websiteAuditCrawlId in auditIds)
@@ -412,7 +418,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
 
     public void InterruptAll()
     {
-        var auditIds = _runningAudits.Keys.ToArray().AsReadOnly();
+        var auditIds = GetRunningAuditIdsSnapshot().AsReadOnly();
         foreach (var websiteAuditCrawlId in auditIds)
         {
             try
@@ -586,6 +592,14 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                     _invalidLicenseWarningLogged = true;
                 }
                 return;
+            }
+
+            if (!_previouslyConnectedToInternet &&
+                InternetConnectivityVerifier.TryToDetectInternetConnectionStatus(Logger))
+            {
+                Logger.Information("[AuditSchedulerHostedService.CheckForNewAuditsAsync] Internet connection detected.");
+                _previouslyConnectedToInternet = true;
+                RestartConnectionInterruptedAudits();
             }
 
             if (!_previouslyConnectedToInternet)
@@ -1133,7 +1147,7 @@ WHERE Id = @Id";
 
         // Check actual running status, not dictionary count
         // Audits that have stopped, finished or errored should be treated as not running
-        foreach (var auditProcessor in _runningAudits.Values)
+        foreach (var auditProcessor in GetRunningAuditProcessorsSnapshot())
         {
             var status = auditProcessor?.Status;
             // Only terminal statuses are skipped; any other status, including Paused, Cancelled or
@@ -1160,7 +1174,7 @@ WHERE Id = @Id";
 
     public IList<long> GetRunningWebsiteAuditCrawlIds()
     {
-        return _runningAudits.Keys.ToList();
+        return GetRunningAuditIdsSnapshot().ToList();
     }
 
     public AuditingStatus GetRunningProcessorAuditingStatus()
@@ -1178,7 +1192,7 @@ WHERE Id = @Id";
             var queuedCount = GetCountOfQueuedAuditsFromDatabase();
             statuses.QueuedAudits = queuedCount;
 
-            foreach (var auditProcessor in _runningAudits.Values)
+            foreach (var auditProcessor in GetRunningAuditProcessorsSnapshot())
             {
                 // A null processor still adds an empty entry, so the list length matches
                 // RunningAudits.
@@ -1366,7 +1380,11 @@ WHERE Id = @Id";
 
             // A snapshot is needed because DisposeAndRemoveRunningAudit removes entries from
             // _runningAudits while this loop is running.
-            var auditProcessorsToCheck = _runningAudits.ToImmutableDictionary();
+            ImmutableDictionary<long, WebsiteAuditProcessor> auditProcessorsToCheck;
+            lock (_runningAudits)
+            {
+                auditProcessorsToCheck = _runningAudits.ToImmutableDictionary();
+            }
 
             foreach (var websiteAuditCrawlId in auditProcessorsToCheck.Keys)
             {
@@ -1736,10 +1754,26 @@ WHERE Id = @Id";
 
     private void DisposeAndRemoveRunningAudits()
     {
-        var auditIds = _runningAudits.Keys.ToArray();
+        var auditIds = GetRunningAuditIdsSnapshot();
         foreach (var websiteAuditCrawlId in auditIds)
         {
             DisposeAndRemoveRunningAudit(websiteAuditCrawlId);
+        }
+    }
+
+    private long[] GetRunningAuditIdsSnapshot()
+    {
+        lock (_runningAudits)
+        {
+            return _runningAudits.Keys.ToArray();
+        }
+    }
+
+    private WebsiteAuditProcessor[] GetRunningAuditProcessorsSnapshot()
+    {
+        lock (_runningAudits)
+        {
+            return _runningAudits.Values.ToArray();
         }
     }
 
@@ -1749,7 +1783,13 @@ WHERE Id = @Id";
         {
             // Remove with an out value takes and drops the entry in one call, so a second call for
             // the same id does nothing.
-            if (_runningAudits.Remove(websiteAuditCrawlId, out var websiteAuditProcessor))
+            WebsiteAuditProcessor? websiteAuditProcessor;
+            lock (_runningAudits)
+            {
+                _runningAudits.Remove(websiteAuditCrawlId, out websiteAuditProcessor);
+            }
+
+            if (websiteAuditProcessor != null)
             {
                 websiteAuditProcessor.Initializing -= Initializing;
                 websiteAuditProcessor.Paused -= Paused;
