@@ -15,7 +15,8 @@ namespace Dalrotix.WebsiteAuditor.Auditing.Deletion.Services;
 
 /// <summary>
 /// Drains pending deletions: on each pass it handles at most one audit and one crawl, and stops
-/// when neither query returns anything or cancellation is requested.
+/// when neither query returns anything new (an item that already failed in this run counts as
+/// nothing) or cancellation is requested.
 /// </summary>
 public sealed class AuditDeletionProcessor : IAuditDeletionProcessor
 {
@@ -46,9 +47,11 @@ public sealed class AuditDeletionProcessor : IAuditDeletionProcessor
     public async Task ProcessAsync(CancellationToken cancellationToken)
     {
         var processedCount = 0;
+        object? failedAuditId = null;
+        object? failedCrawlId = null;
 
-        // Ends only when a pass finds no work. An item whose deletion keeps failing without
-        // leaving its deletion status would be fetched again on every pass.
+        // Ends only when a pass finds no work. An item whose deletion failed in this run is not
+        // counted as work when it is fetched again, so it is retried on the next run instead.
         while (true)
         {
             if (cancellationToken.IsCancellationRequested)
@@ -60,7 +63,7 @@ public sealed class AuditDeletionProcessor : IAuditDeletionProcessor
 
             var audit = _session.Query(new GetWebsiteAuditToDeleteQuery());
 
-            if (audit is not null)
+            if (audit is not null && !Equals(audit.Id, failedAuditId))
             {
                 hasWork = true;
 
@@ -80,6 +83,7 @@ public sealed class AuditDeletionProcessor : IAuditDeletionProcessor
                         "[AuditDeletionProcessor.ProcessAsync] Error processing website audit {Name} {WebsiteAuditId} for deletion",
                         audit.Name,
                         audit.Id);
+                    failedAuditId = audit.Id;
                 }
 
                 processedCount++;
@@ -93,7 +97,7 @@ public sealed class AuditDeletionProcessor : IAuditDeletionProcessor
             var crawl = _session.Query(new GetWebsiteAuditCrawlToDeleteQuery());
 
             // A row with a non-positive Id is treated as no work.
-            if (crawl is not null && crawl.Id > 0)
+            if (crawl is not null && crawl.Id > 0 && !Equals(crawl.Id, failedCrawlId))
             {
                 hasWork = true;
 
@@ -113,6 +117,7 @@ public sealed class AuditDeletionProcessor : IAuditDeletionProcessor
                         "[AuditDeletionProcessor.ProcessAsync] Error processing audit crawl {URL} {CrawlId} for deletion",
                         crawl.Url,
                         crawl.Id);
+                    failedCrawlId = crawl.Id;
                 }
 
                 processedCount++;
