@@ -609,9 +609,15 @@ public sealed class AuditDeletionHostedService : BackgroundService
     private static bool IsNumericDirectory(string directoryName)
     {
         ArgumentException.ThrowIfNullOrEmpty(directoryName);
-        // Checks only the first and last characters, so a name like "1a2" also counts as numeric.
-        // A one-character name is tested twice. ThrowIfNullOrEmpty guarantees First() has a
-        // character to read.
-        return char.IsAsciiDigit(directoryName.First()) && char.IsAsciiDigit(directoryName[^1]);
+        // Every character must be an ASCII digit, so a name like "1a2" does not count as numeric.
+        foreach (var c in directoryName)
+        {
+            if (!char.IsAsciiDigit(c))
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 }

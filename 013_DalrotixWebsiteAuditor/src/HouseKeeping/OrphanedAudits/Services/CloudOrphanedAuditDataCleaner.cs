@@ -304,8 +304,7 @@ public sealed class CloudOrphanedAuditDataCleaner : IOrphanedAuditDataCleaner
     }
 
     /// <summary>
-    /// Checks only the first and last characters. "12" and "1a2" both pass, while "a1" and "" do
-    /// not.
+    /// Every character must be an ASCII digit. "12" passes, while "1a2", "a1" and "" do not.
     /// </summary>
     private static bool IsNumericDirectory(string directoryName)
     {
@@ -314,6 +313,14 @@ public sealed class CloudOrphanedAuditDataCleaner : IOrphanedAuditDataCleaner
             return false;
         }
 
-        return char.IsAsciiDigit(directoryName[0]) && char.IsAsciiDigit(directoryName[^1]);
+        foreach (var c in directoryName)
+        {
+            if (!char.IsAsciiDigit(c))
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 }

@@ -233,7 +233,15 @@ public sealed class OrphanedAuditDataCleaner : IOrphanedAuditDataCleaner
             return false;
         }
 
-        // Only the first and last characters are checked. "1a2" passes, "a1" does not.
-        return char.IsAsciiDigit(directoryName[0]) && char.IsAsciiDigit(directoryName[^1]);
+        // Every character must be an ASCII digit. "1a2" and "a1" do not pass.
+        foreach (var c in directoryName)
+        {
+            if (!char.IsAsciiDigit(c))
+            {
+                return false;
+            }
+        }
+
+        return true;
     }
 }
