@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
 using Dalrotix.Api.Core.RateLimiting;
 using Dalrotix.Api.Abstractions.Security.RateLimiting;
 
@@ -37,9 +38,11 @@ namespace Dalrotix.Api.Auth
             ArgumentNullException.ThrowIfNull(next);
 
             HttpContext http = context.HttpContext;
-            // The rate-limit key is the method plus the raw path, e.g. "GET /api/audits/42", so
-            // each distinct path value gets a separate key.
-            string route = $"{http.Request.Method} {http.Request.Path}";
+            // The rate-limit key is the method plus the route template, e.g. "GET /api/audits/{id}", so
+            // all path values of one route share a key.
+            string routeTemplate = (http.GetEndpoint() as RouteEndpoint)?.RoutePattern.RawText
+                ?? http.Request.Path.ToString();
+            string route = $"{http.Request.Method} {routeTemplate}";
             var rateLimitContext = new RateLimitContext(
                 _instanceIdentity.InstanceId,
                 RateLimitTransport.Api,
