@@ -91,6 +91,16 @@ namespace Dalrotix.Configuration.Crawler
                 {
                     clean.Add(single);
                 }
+
+                // A bare host also blocks the host itself, not only its subdomains.
+                if (!p.Contains('*') && single.StartsWith("*://*.", StringComparison.Ordinal))
+                {
+                    var exactHost = "*://" + single.Substring("*://*.".Length);
+                    if (seen.Add(exactHost))
+                    {
+                        clean.Add(exactHost);
+                    }
+                }
             }
 
             return clean.ToArray();
