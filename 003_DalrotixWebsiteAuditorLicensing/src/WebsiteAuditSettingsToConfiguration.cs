@@ -140,6 +140,7 @@ namespace Dalrotix.WebsiteAuditor.Licensing
 
             config.ResourceAnalysis = settings.DoResourceAnalysis || settings.DoFrontend || settings.DoMobileAnalysis;
             config.DoFrontEndAudit = settings.DoFrontend;
+            config.DoMobileAudit = settings.DoMobileAnalysis;
             config.DoSecurityAudit = settings.DoSecurity;
             config.GoogleAnalyticsUrlLimit = settings.GoogleAnalyticsUrlLimit;
             config.GoogleSearchConsoleUrlLimit = settings.GoogleSearchConsoleUrlLimit;

@@ -144,6 +144,7 @@ namespace Dalrotix.WebsiteAuditor.Licensing
             // those depend on it.
             configuration.ResourceAnalysis = settings.DoResourceAnalysis || settings.DoFrontend || settings.DoMobileAnalysis;
             configuration.DoFrontEndAudit = settings.DoFrontend;
+            configuration.DoMobileAudit = settings.DoMobileAnalysis;
             configuration.DoSecurityAudit = settings.DoSecurity;
 
             configuration.GoogleAnalyticsUrlLimit = settings.GoogleAnalyticsUrlLimit;
