@@ -120,6 +120,7 @@ public sealed class PredicateJsonConverter : JsonConverter<Predicate>
         // Enums are written as their names, such as "Integer", not as numbers.
         writer.WriteString("dataType", value.DataType.ToString());
         writer.WriteString("predicateOperator", value.PredicateOperator.ToString());
+        writer.WriteString("conditionOperator", value.ConditionOperator.ToString());
 
         var propertyName = "value";
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.Json;
 using Dalrotix.Core.Reports;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Reporting;
@@ -49,5 +50,13 @@ public class PredicateRulesTests
         Assert.Matches(@"< @p\w+ OR \S+ IS NULL OR \S+ = 0", result.Sql);
         Assert.DoesNotContain("5", result.Sql);
         Assert.Contains(result.Parameters.Values, v => Equals(v, 5L) || Equals(v, 5) || Equals(v, "5"));
+    }
+
+    [Fact]
+    public void PredicateKeepsItsOrConditionThroughJson()
+    {
+        var json = JsonSerializer.Serialize(new Predicate { Field = "Depth", PredicateOperator = PredicateOperator.Equal, Value = 2, DataType = FieldDataType.Integer, ConditionOperator = PredicateConditionOperator.Or });
+
+        Assert.Equal(PredicateConditionOperator.Or, JsonSerializer.Deserialize<Predicate>(json)!.ConditionOperator);
     }
 }
