@@ -497,6 +497,10 @@ public static class SingleInstanceGuard
 				else
 				{
 					logger_?.Debug("Connect to single-instance socket {SocketPath} timed out or did not complete", socketPath);
+					// A connect that stalls means a listener exists but has not answered, so the
+					// socket is treated as held.
+					probeSocket.Dispose();
+					return true;
 				}
 
 				probeSocket.Dispose();
@@ -661,8 +665,8 @@ public static class SingleInstanceGuard
 			if (!IsProcessHealthy(process))
 				return true;
 
-			// Additional check: process running for >10s should have an active heartbeat
-			if (age.TotalSeconds > 10 && !IsProcessHeartbeatActive(process.Id, TimeSpan.FromSeconds(10)))
+			// Additional check on Unix, where the lock handle writes a heartbeat: process running for >10s should have an active heartbeat
+			if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows) && age.TotalSeconds > 10 && !IsProcessHeartbeatActive(process.Id, TimeSpan.FromSeconds(10)))
 				return true;
 
 			if (age.TotalMinutes > 1)
@@ -671,7 +675,7 @@ public static class SingleInstanceGuard
 				// Same lifetime-average formula as the diagnostics, but with a 2% threshold that
 				// only applies after one minute.
 				var cpuPercent = totalCpuMs / age.TotalMilliseconds * 100 / Environment.ProcessorCount;
-				if (cpuPercent < 2)
+				if (cpuPercent < 2 && !IsProcessResponsive(process))
 					return true;
 			}
 
