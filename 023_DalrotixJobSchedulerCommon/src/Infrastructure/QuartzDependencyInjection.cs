@@ -248,9 +248,9 @@ public static class QuartzDependencyInjection
             var trigger = instance.TriggerBuilder(TriggerBuilder.Create())
                 .Build();
 
-            // Given IgnoreDuplicates and OverWriteExistingData in the MariaDB setup, rerunning
-            // this on every start replaces stored definitions instead of failing.
-            await scheduler.ScheduleJob(jobDetail, trigger);
+            // Scheduling with replace set means rerunning this on every start replaces stored
+            // definitions instead of failing.
+            await scheduler.ScheduleJob(jobDetail, new[] { trigger }, true);
         }
     }
 }
