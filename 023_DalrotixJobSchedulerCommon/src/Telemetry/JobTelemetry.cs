@@ -131,7 +131,7 @@ public static class JobTelemetry
         // The settings from here on always replace whatever configuration supplied.
         options.ServiceName = service;
         options.HttpClientInstrumentationEnabled = false;
-        options.ResourceAttributes = new() { ["Application"] = service, ["Environment"] = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT") ?? "Production" };
+        options.ResourceAttributes = new() { ["Application"] = service, ["Environment"] = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT") ?? environment };
         options.AdditionalTraceSources = [SourceName, "Dalrotix.ServiceHttp"];
         options.AdditionalMeters = [SourceName];
         options.OperationNames = ["job.execute", "monitor.reconcile", "monitor.tenant", "job.tenant", "HTTP service"];
