@@ -129,8 +129,10 @@ public static class DalrotixOAuthEndpoints
         }
 
         // prompt=consent bypasses stored authorizations, so the user is asked again even when a
-        // grant exists.
-        if (!request.HasPromptValue(OpenIddictConstants.PromptValues.Consent))
+        // grant exists, unless the pending entry for this request has just been approved.
+        var earlier = pendingConsents.FindByClientAndSubject(clientId, subject);
+        if (!request.HasPromptValue(OpenIddictConstants.PromptValues.Consent)
+            || (earlier is not null && pendingConsents.ReadStatus(earlier.Token) == PendingConsentResult.Approved))
         {
             object? authorization = null;
             // Only the first valid permanent authorization for this subject, client and scopes is
@@ -195,7 +197,9 @@ public static class DalrotixOAuthEndpoints
                 subject,
                 displayName ?? clientId,
                 [.. request.GetScopes()],
-                context.Request.QueryString.Value ?? "");
+                context.Request.HasFormContentType
+                    ? QueryString.Create(context.Request.Form).Value ?? ""
+                    : context.Request.QueryString.Value ?? "");
         }
 
         return Results.Content(BuildInterstitial(pending), "text/html");
