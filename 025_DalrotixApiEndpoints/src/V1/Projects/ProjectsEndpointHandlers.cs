@@ -18,7 +18,7 @@ namespace Dalrotix.Api.Endpoints.V1.Projects;
 /// IProjectService, so the service only ever sees input that has passed its validator. Services are
 /// resolved from HttpContext.RequestServices per call, not injected as parameters.
 /// </summary>
-public static class ProjectsEndpointHandlers
+public static partial class ProjectsEndpointHandlers
 {
     public static Results<Ok<PageResult<ProjectListItemResponse>>, ValidationProblem> List(
         HttpContext httpContext,
