@@ -23,7 +23,7 @@ public class ResourceBlockingTests
     public void Typed_url_patterns_match_both_schemes_and_wildcards_pass_through()
     {
         Assert.Equal(
-            new[] { "*://cdn.test/lib.js*", "*://*.cdn.test/*", "*track*" },
+            new[] { "*://cdn.test/lib.js*", "*://*.cdn.test/*", "*://cdn.test/*", "*track*" },
             ResourceBlockingInputSanitizer.SanitizeUrlPatterns(["http://cdn.test/lib.js", "cdn.test", "*track*", "https://cdn.test/lib.js"]));
     }
 

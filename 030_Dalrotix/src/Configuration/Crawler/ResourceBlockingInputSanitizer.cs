@@ -114,6 +114,16 @@ namespace Dalrotix.Configuration.Crawler
                 {
                     sanitized.Add(cleanPattern);
                 }
+
+                // A bare host also blocks the host itself, not only its subdomains.
+                if (!rawPattern.Contains('*') && cleanPattern.StartsWith("*://*.", StringComparison.Ordinal))
+                {
+                    var hostPattern = "*://" + cleanPattern.Substring("*://*.".Length);
+                    if (distinctPatterns.Add(hostPattern))
+                    {
+                        sanitized.Add(hostPattern);
+                    }
+                }
             }
 
             return sanitized.ToArray();
@@ -197,8 +207,8 @@ namespace Dalrotix.Configuration.Crawler
                 return wildcardPattern.EndsWith('*') ? wildcardPattern : wildcardPattern + "*";
             }
 
-            // A bare host matches only its subdomains here; unlike DomainsToChromePatterns, no
-            // bare-host pattern is added.
+            // A bare host yields its subdomain pattern here; SanitizeUrlPatterns adds the
+            // bare-host pattern alongside it.
             if (!value.Contains('/'))
             {
                 return $"*://*.{value}/*";
