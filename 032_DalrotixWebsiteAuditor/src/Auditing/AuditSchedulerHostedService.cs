@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Net.NetworkInformation;
 using System.Text.Json;
@@ -36,12 +37,12 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
     private const int MaximumTimeAResumingAuditCanBeStuckForSeconds = 43200;
     private readonly SemaphoreSlim _newAuditSemaphore = new(1, 1);
     private readonly IServiceScopeFactory _serviceScopeFactory;
-    private readonly Dictionary<long, WebsiteAuditProcessor> _runningAudits = new();
+    private readonly ConcurrentDictionary<long, WebsiteAuditProcessor> _runningAudits = new();
     private readonly Dictionary<long, int> _stuckWebsiteAuditProcessors = new();
     private readonly IApplicationRestartService _applicationRestartService;
     private readonly ILogger _logger;
 
-    private readonly bool _previouslyConnectedToInternet = true;
+    private volatile bool _previouslyConnectedToInternet = true;
     private readonly IAuditWakeLock? _auditWakeLock;
     private readonly QueuedAuditStateLog _queuedAuditStateLog;
     private readonly RepeatedFailure _logIfOverdueFailures = new("LogIfOverdue");
@@ -81,8 +82,8 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
 
         _auditWakeLock = scope.ServiceProvider.GetService<IAuditWakeLock>();
 
-        // Connectivity is probed once here. The result is the baseline every later network-change
-        // check compares against.
+        // Connectivity is probed here. The result is the initial baseline the next network-change
+        // check compares against; each check then updates it.
         _previouslyConnectedToInternet = InternetConnectivityVerifier.TryToDetectInternetConnectionStatus(Logger);
     }
 
@@ -301,7 +302,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                     // Add. Dictionary.Add throws on a duplicate key, which would land in the catch
                     // below and mark a running audit as Errored.
                     DisposeAndRemoveRunningAudit(websiteAuditCrawl.Id);
-                    _runningAudits.Add(websiteAuditCrawl.Id, auditProcessor);
+                    _runningAudits[websiteAuditCrawl.Id] = auditProcessor;
                     _isStarting = false;
                 }
                 catch (Exception e)
@@ -348,7 +349,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
 
             if (_runningAudits.ContainsKey(websiteAuditCrawl.Id))
             {
-                _runningAudits.Remove(websiteAuditCrawl.Id);
+                _runningAudits.TryRemove(websiteAuditCrawl.Id, out _);
             }
         }
         finally
@@ -668,8 +669,16 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                 return;
             }
 
-            // This is the connectivity state read at construction. The field is readonly, so this
-            // check gives the same result for the whole lifetime of the service.
+            // This is the connectivity state from the most recent probe, updated on each network
+            // change; while it is false, each tick probes again.
+            if (!_previouslyConnectedToInternet &&
+                InternetConnectivityVerifier.TryToDetectInternetConnectionStatus(Logger))
+            {
+                _logger.Information("[AuditSchedulerHostedService.CheckForNewAuditsAsync] Internet connection detected.");
+                _previouslyConnectedToInternet = true;
+                RestartConnectionInterruptedAudits();
+            }
+
             if (!_previouslyConnectedToInternet)
             {
                 settings.ReasonForQueuedAudits = "No Internet Connection...please check your internet connection";
@@ -1152,7 +1161,7 @@ WHERE Id = @Id";
             () => CheckInternetConnectionAsync(
                 _logger,
                 _previouslyConnectedToInternet,
-                () => InternetConnectivityVerifier.TryToDetectInternetConnectionStatus(Logger),
+                () => _previouslyConnectedToInternet = InternetConnectivityVerifier.TryToDetectInternetConnectionStatus(Logger),
                 PauseForConnectDropped,
                 RestartConnectionInterruptedAudits),
             handler => NetworkChange.NetworkAddressChanged += handler,
@@ -1822,7 +1831,7 @@ WHERE Id = @Id";
     {
         try
         {
-            if (_runningAudits.Remove(websiteAuditCrawlId, out var auditProcessor))
+            if (_runningAudits.TryRemove(websiteAuditCrawlId, out var auditProcessor))
             {
                 auditProcessor.Initializing -= Initializing;
                 auditProcessor.Paused -= Paused;
