@@ -205,7 +205,7 @@ AND (Finished < @CutoffDate OR (Finished IS NULL AND Created < @CutoffDate))
 ORDER BY Id DESC";
 
         // A writeable session is used even though this method only reads.
-        var mainDatabaseSession = MainDatabaseSessionFactory.CreateWriteableSession();
+        using var mainDatabaseSession = MainDatabaseSessionFactory.CreateWriteableSession();
         var commandDefinition = new CommandDefinition(queryFinishedAuditCrawlsOlderThanDate,
             new { Status = WebsiteAuditorStatus.Finished, CutoffDate = cutoffDate });
 

@@ -192,8 +192,8 @@ public sealed class ExportDeletionHostedService : BackgroundService
 
     private static IList<WebsiteAuditCrawl>? FetchFinishedWebsiteAuditCrawls(DateTime cutoffDate)
     {
-        // Each call opens a new session that this method does not dispose.
-        var database = MainDatabaseSessionFactory.CreateWriteableSession();
+        // Each call opens a new session that is disposed when this method returns.
+        using var database = MainDatabaseSessionFactory.CreateWriteableSession();
         
         var command = new CommandDefinition(
             """
