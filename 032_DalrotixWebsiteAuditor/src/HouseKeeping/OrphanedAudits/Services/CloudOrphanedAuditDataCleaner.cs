@@ -420,7 +420,7 @@ public sealed class CloudOrphanedAuditDataCleaner : IOrphanedAuditDataCleaner
     }
 
     /// <summary>
-    /// Checks only the first and last characters, so a name like "1a2" also qualifies.
+    /// Every character must be an ASCII digit, so a name like "1a2" does not qualify.
     /// </summary>
     private static bool IsNumericDirectory(string? directoryName)
     {
@@ -429,8 +429,7 @@ public sealed class CloudOrphanedAuditDataCleaner : IOrphanedAuditDataCleaner
             return false;
         }
 
-        // After the empty check, a one-character name is tested twice on the same character.
-        return char.IsAsciiDigit(directoryName[0]) && char.IsAsciiDigit(directoryName[^1]);
+        return directoryName.All(char.IsAsciiDigit);
     }
 }
 

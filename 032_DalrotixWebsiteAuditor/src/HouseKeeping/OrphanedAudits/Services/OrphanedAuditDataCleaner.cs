@@ -350,6 +350,6 @@ public sealed class OrphanedAuditDataCleaner : IOrphanedAuditDataCleaner
             return false;
         }
 
-        return char.IsAsciiDigit(directoryName[0]) && char.IsAsciiDigit(directoryName[^1]);
+        return directoryName.All(char.IsAsciiDigit);
     }
 }
