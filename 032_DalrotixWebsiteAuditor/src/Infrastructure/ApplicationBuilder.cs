@@ -967,24 +967,26 @@ public sealed class ApplicationBuilder
             options.Limits.MaxRequestBodySize = TenGb;
 
             // The cloud listens on all interfaces, while the desktop listens on localhost only.
-            // Both use port 10401.
+            // Both use port 10401 unless options override it, matching the port passed to the relay.
+            var kestrelPort = _options.KestrelPortOverride ?? 10401;
+
             if (_isCloud)
             {
                 options.ListenAnyIP(
-                    10401,
+                    kestrelPort,
                     listenOptions =>
                     {
-                        _contextLogger.Warning("Setting up kestrel to listen to {Address}", "http://0.0.0.0:10401");
+                        _contextLogger.Warning("Setting up kestrel to listen to {Address}", $"http://0.0.0.0:{kestrelPort}");
                     }
                 );
             }
             else
             {
                 options.ListenLocalhost(
-                    10401,
+                    kestrelPort,
                     listenOptions =>
                     {
-                        _contextLogger.Warning("Setting up kestrel to listen to {Localhost}", "http://localhost:10401");
+                        _contextLogger.Warning("Setting up kestrel to listen to {Localhost}", $"http://localhost:{kestrelPort}");
                     }
                 );
             }
