@@ -43,6 +43,16 @@ public class LogMaskingTests
     }
 
     [Fact]
+    public void A_card_number_followed_by_a_short_number_is_still_masked()
+    {
+        var (logger, sink) = CreateLogger();
+
+        logger.Information("Paying with {Card}", "4111 1111 1111 1111 12");
+
+        Assert.Equal("****-****-****-1111 12", ((ScalarValue)sink.Events.Single().Properties["Card"]).Value);
+    }
+
+    [Fact]
     public void Exceptions_reach_the_sink_masked()
     {
         var (logger, sink) = CreateLogger();

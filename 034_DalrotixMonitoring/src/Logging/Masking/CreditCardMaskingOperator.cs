@@ -22,17 +22,35 @@ internal static partial class CreditCardMaskingOperator
         // Example: "4111 1111 1111 1111" is 19 characters holding 16 digits.
         return CandidatePanPattern().Replace(input, m =>
         {
-            var digits = ExtractDigits(m.Value);
-            // Runs with the wrong digit count or a failed checksum are returned unchanged, so
-            // ordinary long numbers stay readable.
-            if (digits.Length < 13 || digits.Length > 19 || !PassesLuhn(digits))
+            var value = m.Value;
+            // A match may also take in neighbouring short numbers, so every sub-run that starts and
+            // ends on a whole digit group is tried, longest first for each start.
+            for (var start = 0; start < value.Length; start++)
             {
-                return m.Value;
-            }
+                if (!char.IsDigit(value[start]) || (start > 0 && char.IsDigit(value[start - 1])))
+                {
+                    continue;
+                }
+                for (var end = value.Length; end > start; end--)
+                {
+                    if (!char.IsDigit(value[end - 1]) || (end < value.Length && char.IsDigit(value[end])))
+                    {
+                        continue;
+                    }
+                    var digits = ExtractDigits(value.Substring(start, end - start));
+                    // Runs with the wrong digit count or a failed checksum are returned unchanged, so
+                    // ordinary long numbers stay readable.
+                    if (digits.Length < 13 || digits.Length > 19 || !PassesLuhn(digits))
+                    {
+                        continue;
+                    }
 
-            // Example: 4111-1111-1111-1111 becomes ****-****-****-1111. The mask always shows four
-            // groups, whatever the original length.
-            return $"****-****-****-{digits.AsSpan(digits.Length - 4)}";
+                    // Example: 4111-1111-1111-1111 becomes ****-****-****-1111. The mask always shows four
+                    // groups, whatever the original length.
+                    return $"{value.Substring(0, start)}****-****-****-{digits.AsSpan(digits.Length - 4)}{value.Substring(end)}";
+                }
+            }
+            return value;
         });
     }
 
