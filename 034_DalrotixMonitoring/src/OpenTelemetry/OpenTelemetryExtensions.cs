@@ -288,7 +288,7 @@ public static class OpenTelemetryExtensions
             if (options.Authentication is not null && options.Authentication.AuthType != MetricsAuthType.None)
             {
                 app.UseWhen(
-                    context => context.Request.Path.Equals(options.PrometheusEndpointPath),
+                    context => context.Request.Path.StartsWithSegments(options.PrometheusEndpointPath),
                     appBuilder =>
                     {
                         appBuilder.UseMiddleware<MetricsAuthenticationMiddleware>(options.Authentication);
