@@ -447,11 +447,12 @@ public sealed class RestApiClient : IDisposable
         };
 
         var connectionTimeout = TimeSpan.FromSeconds(30);
-        // With 10 retries the total is 30 s * 10 * 1.5 = 450 s; this uses RetryCount even when it
-        // is zero or negative, unlike CreateRetryPolicy, which falls back to the default there.
+        // With 10 retries the total is 30 s * 10 * 1.5 = 450 s; like CreateRetryPolicy, null, zero
+        // and negative RetryCount values fall back to the default.
         var totalTimeout = TimeSpan.FromMilliseconds(connectionTimeout.TotalMilliseconds *
-                                                     Options.RetryCount.GetValueOrDefault(
-                                                         DefaultHttpRequestRetryCount) * 1.5);
+                                                     (Options.RetryCount is > 0
+                                                         ? Options.RetryCount.Value
+                                                         : DefaultHttpRequestRetryCount) * 1.5);
         httpClient.Timeout = totalTimeout;
         return httpClient;
     }
