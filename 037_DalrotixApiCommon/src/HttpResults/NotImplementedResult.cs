@@ -36,7 +36,7 @@ public static class ApiTypedResults {
 /// that the corresponding functionality has not been implemented. This allows clients to distinguish between temporary
 /// unavailability and permanent lack of implementation. The class implements both IStatusCodeHttpResult and
 /// IEndpointMetadataProvider, enabling integration with ASP.NET Core's minimal API framework and OpenAPI documentation.</remarks>
-public sealed class NotImplementedResult : ProblemDetails, IEndpointMetadataProvider, IStatusCodeHttpResult {
+public sealed class NotImplementedResult : ProblemDetails, IEndpointMetadataProvider, IStatusCodeHttpResult, IResult {
     /// <summary>
     /// Internal so code outside this assembly cannot create instances.
     /// </summary>
@@ -52,6 +52,8 @@ public sealed class NotImplementedResult : ProblemDetails, IEndpointMetadataProv
     /// Explicit implementation exposes the same 599 through the nullable interface member.
     /// </summary>
     int? IStatusCodeHttpResult.StatusCode => StatusCode;
+
+    Task IResult.ExecuteAsync(HttpContext httpContext) => ExecuteAsync(httpContext);
 
     /// <summary>
     /// Executes the HTTP response by setting the status code to 599.
