@@ -127,6 +127,7 @@ public sealed class PredicateJsonConverter : JsonConverter<Predicate>
 		writer.WriteString("field".AsSpan(), value.Field);
 		writer.WriteString("dataType".AsSpan(), value.DataType.ToString());
 		writer.WriteString("predicateOperator".AsSpan(), value.PredicateOperator.ToString());
+		writer.WriteString("conditionOperator".AsSpan(), value.ConditionOperator.ToString());
 		var valueSpan = "value".AsSpan();
 		if (value.Value != null)
 		{
