@@ -61,6 +61,7 @@ public abstract class BaseDalrotixConfigBuilder
                     optional: true,
                     reloadOnChange: true
                 )
+                .AddEnvironmentVariables()
                 .AddEnvironmentVariables("Dalrotix_")
                 .Build();
 
