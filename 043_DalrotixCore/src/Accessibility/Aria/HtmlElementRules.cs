@@ -83,7 +83,7 @@ public sealed record HtmlElementRule(
 	IReadOnlyList<string>? NotRecommendedAttributes)
 {
 	/// <summary>True when the element must NOT have a <c>role</c> attribute at all.</summary>
-	public bool NoRole => !AnyRole && AllowedRoles.Count == 0 && NotRecommendedRoles.Count == 0;
+	public bool NoRole => !AnyRole && (AllowedRoles?.Count ?? 0) == 0 && (NotRecommendedRoles?.Count ?? 0) == 0;
 }
 
 
