@@ -59,7 +59,7 @@ internal static class MetaRefresh
         foreach (SnapshotNode node in RuleSupport.DescendantsInDocument(root, cancellationToken))
         {
             if (!node.IsElement || !node.IsElementNamed("meta")
-                || !string.Equals(node.Attr("http-equiv"), "refresh", StringComparison.Ordinal))
+                || !string.Equals(node.Attr("http-equiv"), "refresh", StringComparison.OrdinalIgnoreCase))
                 continue;
 
             // A zero delay, or content with no readable delay, is never reported by either rule.
