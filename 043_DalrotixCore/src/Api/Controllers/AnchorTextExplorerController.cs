@@ -239,9 +239,8 @@ public sealed class AnchorTextExplorerController : BaseController
                         }
                         else if (string.Equals(column, "Text", StringComparison.Ordinal)) {
                             table.Append($"<td>");
-                            // Quotes and braces become HTML entities before the text is placed
+                            // Quotes and braces become HTML entities when the text is placed
                             // into the link and the tooltip.
-                            anchorText = anchorText.Replace("\"", "&#34;").Replace("{", "&#123;").Replace("}", "&#125;");
 
                             table.Append($"<a class=\"black\" href='#/reports/anchor-text-explorer?filter=-1&internal={internalBool}&anchorTextContains={System.Web.HttpUtility.UrlEncode(anchorText)}'>");
 
@@ -251,11 +250,11 @@ public sealed class AnchorTextExplorerController : BaseController
                             if (anchorText.Length > 85) {
 
                                 var truncated = anchorText.Substring(0, 85);
-                                var sb = $"<span class=\"ui flowing\" data-content=\"{System.Web.HttpUtility.HtmlEncode(anchorText)}\"><i class=\"unhide icon\"></i>{System.Web.HttpUtility.HtmlEncode(truncated)}...</span>";
+                                var sb = $"<span class=\"ui flowing\" data-content=\"{EncodeAnchorText(anchorText)}\"><i class=\"unhide icon\"></i>{EncodeAnchorText(truncated)}...</span>";
                                 table.Append($"{sb}");
                             }
                             else {
-                                table.Append($"{System.Web.HttpUtility.HtmlEncode(anchorText)}");
+                                table.Append($"{EncodeAnchorText(anchorText)}");
                             }
 
                             table.Append($"</a>");
@@ -283,6 +282,11 @@ public sealed class AnchorTextExplorerController : BaseController
             }
             catch(Exception ex) { }
         }
+    }
+
+    private static string EncodeAnchorText(string text)
+    {
+        return System.Web.HttpUtility.HtmlEncode(text).Replace("\"", "&#34;").Replace("{", "&#123;").Replace("}", "&#125;");
     }
 
     [HttpPost]

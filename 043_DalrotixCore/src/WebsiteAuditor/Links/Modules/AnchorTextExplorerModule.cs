@@ -296,10 +296,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Modules
                                 {
                                     table.Append($"<td>");
 
-                                    // Quotes and braces are entity-encoded before URL and HTML
-                                    // encoding, so the link text arrives double-encoded. The Links
-                                    // column link further on reuses this altered text.
-                                    text = text.Replace("\"", "&#34;").Replace("{", "&#123;").Replace("}", "&#125;");
+                                    // Quotes and braces become HTML entities when the text is placed
+                                    // into the link and the tooltip.
 
                                     table.Append($"<a class=\"black\" href='#/reports/anchor-text-explorer?filter=-1&internal={internalValue}&anchorTextContains={HttpUtility.UrlEncode(text)}'>");
 
@@ -310,12 +308,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Modules
                                     {
                                         var tweakedAnchor = text.Substring(0, 85);
                                         var preText =
-                                            $"<span class=\"ui flowing\" data-content=\"{HttpUtility.HtmlEncode(text)}\"><i class=\"unhide icon\"></i>{HttpUtility.HtmlEncode(tweakedAnchor)}...</span>";
+                                            $"<span class=\"ui flowing\" data-content=\"{EncodeAnchorText(text)}\"><i class=\"unhide icon\"></i>{EncodeAnchorText(tweakedAnchor)}...</span>";
                                         table.Append(preText);
                                     }
                                     else
                                     {
-                                        table.Append(HttpUtility.HtmlEncode(text));
+                                        table.Append(EncodeAnchorText(text));
                                     }
 
                                     table.Append("</a></td>");
@@ -418,6 +416,11 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Modules
             settings.AddColumnsByName(explorerRequest.Columns);
 
             return settings;
+        }
+
+        private static string EncodeAnchorText(string text)
+        {
+            return HttpUtility.HtmlEncode(text).Replace("\"", "&#34;").Replace("{", "&#123;").Replace("}", "&#125;");
         }
     }
 }
