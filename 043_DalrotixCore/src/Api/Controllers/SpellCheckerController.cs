@@ -38,7 +38,7 @@ public class SpellCheckerController : BaseController
         return languageCodes.OrderBy(d => d.Name, StringComparer.Ordinal);
     }
 
-    [HttpGet]
+    [HttpPost]
     public bool SaveHostDictionaries([FromBody] CustomDictionary[] customDictionaries)
     {
         // Uses the same command as the global save; the host comes only from each submitted
