@@ -115,10 +115,9 @@ public abstract class BaseController : ControllerBase
                 queryString.Append('{');
                 foreach (var key in savedLastQueries.Keys)
                 {
-                    // A value containing "Not Set" in any letter case is passed through as is;
-                    // only other values go through the replacement below, which is then a no-op
-                    // for them unless the exact-case text appears.
-                    if (savedLastQueries[key].AsSpan().IndexOf("Not Set".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1)
+                    // A value lacking "Not Set" in any letter case is passed through as is;
+                    // only values containing it go through the replacement below.
+                    if (savedLastQueries[key].AsSpan().IndexOf("Not Set".AsSpan(), StringComparison.OrdinalIgnoreCase) == -1)
                     {
                         // Backslashes are doubled so the hand-built JSON string stays valid;
                         // quotes in values are not escaped, so a value with a double quote makes
@@ -127,7 +126,7 @@ public abstract class BaseController : ControllerBase
                     }
                     else
                     {
-                        queryString.Append($"\"{key}\":\"{savedLastQueries[key].Replace("Not Set", "0").Replace("\\", "\\\\")}\",");
+                        queryString.Append($"\"{key}\":\"{savedLastQueries[key].Replace("Not Set", "0", StringComparison.OrdinalIgnoreCase).Replace("\\", "\\\\")}\",");
                     }
                 }
 
@@ -369,9 +368,12 @@ public abstract class BaseController : ControllerBase
     }
     public IActionResult GetWebsiteAuditCrawlRequestQueryAsync<TResult>(long websiteAuditCrawlId, Dalrotix.WebsiteAuditor.Abstractions.Data.ISavedDatabaseQuery<TResult> query)
     {
-        // The crawl lookup result is ignored; for an unknown id ProcessDatabaseSession keeps
-        // whatever value it had, possibly null.
-        GetWebsiteAuditCrawlAndCreateDatabaseSession(websiteAuditCrawlId);
+        // An unknown crawl id gives a not-found result.
+        var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(websiteAuditCrawlId);
+        if (websiteAuditCrawl is null)
+        {
+            return NotFound();
+        }
 
         return Json((object)ProcessDatabaseSession.Query(query));
     }
