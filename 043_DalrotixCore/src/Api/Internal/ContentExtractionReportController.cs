@@ -216,7 +216,7 @@ namespace Dalrotix.Core.Api.Internal
                     }
 
                     table.Append(
-                        $"<a class=\"sort\" data-direction=\"{direction}\" data-field=\"{column.PropertyName}\" title=\"{column.DisplayName}\">{header} {icon}</a>");
+                        $"<a class=\"sort\" data-direction=\"{direction}\" data-field=\"{column.PropertyName}\" title=\"{HttpUtility.HtmlEncode(column.DisplayName)}\">{HttpUtility.HtmlEncode(header)} {icon}</a>");
 
                     table.Append("<div class=\"ui dropdown right icon item sort\">");
                     table.Append("<i class=\"ellipsis vertical icon\"></i>");
@@ -635,6 +635,8 @@ namespace Dalrotix.Core.Api.Internal
                 result.ColumnHeader = item.Name;
             }
 
+            extractions.RemoveAll((e) => string.IsNullOrEmpty(e.ColumnHeader));
+
             var j = 0;
             foreach (var extraction in extractions)
             {
@@ -686,7 +688,7 @@ namespace Dalrotix.Core.Api.Internal
                         continue;
                     }
 
-                    option.Append($"<option value=\"{column.PropertyName}\">{column.DisplayName}</option>");
+                    option.Append($"<option value=\"{column.PropertyName}\">{HttpUtility.HtmlEncode(column.DisplayName)}</option>");
                 }
 
                 option.Append("</optgroup>");
