@@ -685,7 +685,7 @@ public sealed class JavaScriptSnippetReportController : BaseController
         // update column header to the name and handle multiple values
         var javaScriptSnippetItems = websiteAuditCrawl.Settings.JavaScriptSnippetItems;
         
-        foreach (var itm in javaScriptSnippetItems)
+        foreach (var itm in javaScriptSnippetItems ?? Enumerable.Empty<JavaScriptSnippetItem>())
         { 
             itm.GenerateKeyHash();
         }
@@ -694,7 +694,7 @@ public sealed class JavaScriptSnippetReportController : BaseController
         {
             // A summary is kept only if its hash matches an Extraction item. Other summaries keep
             // their original ColumnHeader and are removed below only if that header is empty.
-            var matchedSnippet = javaScriptSnippetItems.FirstOrDefault(c => c.GetKeyHash() == result.KeyHash);
+            var matchedSnippet = javaScriptSnippetItems?.FirstOrDefault(c => c.GetKeyHash() == result.KeyHash);
             // Only update column header for extraction type snippets (not exclusion types)
             if (matchedSnippet != null && matchedSnippet.SnippetType == JavaScriptSnippetType.Extraction)
             {
