@@ -397,7 +397,7 @@ public class LinkExplorerController : BaseController
 				}
 
 				string referringUri = string.Empty;
-				if (dictionary.ContainsKey("ParentUrl"))
+				if (dictionary.ContainsKey("ReferringUrl"))
 				{
 					referringUri = EncodeCell(dictionary["ReferringUrl"].ToString());
 				}
