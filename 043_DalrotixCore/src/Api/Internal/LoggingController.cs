@@ -47,9 +47,9 @@ public class LoggingController : BaseController
 	{
 		try
 		{
-			// A message is written only when the request asks for it and the background service is
-			// running. In every other case the request still returns true.
-			if (request.OnlyLogWhenRunning && _auditBackgroundServiceController.IsRunning())
+			// A message is written unless the request limits logging to when the background service
+			// is running and it is not running. Either way the request still returns true.
+			if (!request.OnlyLogWhenRunning || _auditBackgroundServiceController.IsRunning())
 			{
 				Logger.Write(request.Level, "UI: {SubmittedMessage}", Cap(request.Message));
 			}
