@@ -44,6 +44,20 @@ public sealed class ControllerGroupsTests(ControllerGroupsHost fixture) : IClass
     }
 
     [Fact]
+    public async Task AUrlGroupSavedForACrawlAndGloballyIsAddedToBoth()
+    {
+        var before = (await fixture.PostJsonAsync("UrlGroups/FetchUrlGroups", new { websiteAuditCrawlId = 0 })).EnumerateArray().Select(g => g.GetProperty("name").GetString()).ToList();
+        var id = (await fixture.PostJsonAsync("UrlGroups/SaveUrlGroup", new { saveAudit = true, saveGlobal = true, urlGroup = new { websiteAuditCrawlId = Crawl, name = "Shop", rules = "[]" } })).GetInt64();
+
+        var main = (await fixture.PostJsonAsync("UrlGroups/FetchUrlGroups", new { websiteAuditCrawlId = 0 })).EnumerateArray().Select(g => g.GetProperty("name").GetString());
+        Assert.Equal(before.Append("Shop").Order(), main.Order());
+        var shop = Assert.Single((await fixture.PostJsonAsync("UrlGroups/FetchUrlGroups", new { websiteAuditCrawlId = Crawl })).EnumerateArray(), g => g.GetProperty("name").GetString() == "Shop");
+
+        await fixture.PostJsonAsync("UrlGroups/DeleteUrlGroup", new { id });
+        await fixture.PostJsonAsync("UrlGroups/DeleteUrlGroup", new { websiteAuditCrawlId = Crawl, id = shop.GetProperty("id").GetInt64() });
+    }
+
+    [Fact]
     public async Task LinkExplorerCountsAndListsTheCrawlsLinks()
     {
         var all = await fixture.PostJsonAsync("LinkExplorer/QueryCount", new { websiteAuditCrawlId = Crawl, predicates = Array.Empty<object>() });

@@ -17,6 +17,7 @@ public class UrlGroupsController : BaseController
 	[HttpPost]
 	public IActionResult SaveUrlGroup([FromBody] SaveUrlGroupRequest request)
 	{
+		var incomingId = request.UrlGroup.Id;
 		if (request.SaveAudit && request.UrlGroup.WebsiteAuditCrawlId > 0)
 		{
 			var wac = GetWebsiteAuditCrawlAndCreateDatabaseSession(request.UrlGroup.WebsiteAuditCrawlId);
@@ -34,10 +35,12 @@ public class UrlGroupsController : BaseController
 			// WebsiteAuditId comes from the crawl, not the client, and stays set on the group for
 			// the global write below.
 			request.UrlGroup.WebsiteAuditId = wac.WebsiteAuditId;
+			request.UrlGroup.Id = incomingId;
 			if (request.UrlGroup.Id > 0)
 				MainDatabaseSession.ExecuteCommand(new UpdateUrlGroupCommand(request.UrlGroup));
 			else
 				MainDatabaseSession.ExecuteCommand(new InsertUrlGroupCommand(request.UrlGroup));
+			incomingId = request.UrlGroup.Id;
 		}
 
 		// With SaveGlobal off, the returned Id is whatever the earlier branches left, or the
@@ -48,6 +51,7 @@ public class UrlGroupsController : BaseController
 		}
 
 		// Global Session Save over above Project Save
+		request.UrlGroup.Id = incomingId;
 		if (request.UrlGroup.Id > 0)
 			MainDatabaseSession.ExecuteCommand(new UpdateUrlGroupCommand(request.UrlGroup));
 		else
