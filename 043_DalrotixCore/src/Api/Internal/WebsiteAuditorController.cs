@@ -1969,8 +1969,11 @@ public class WebsiteAuditorController : BaseController
             // The cached statistics get "Resuming" so lists that read the cache show the new state
             // before the background controller picks the crawl up.
             var process = WebsiteAuditorProcessStatisticsCache.Get(websiteAuditCrawl.Id);
-            process.JobStatus = "Resuming";
-            WebsiteAuditorProcessStatisticsCache.Update(websiteAuditCrawl.Id, process);
+            if (process != null)
+            {
+                process.JobStatus = "Resuming";
+                WebsiteAuditorProcessStatisticsCache.Update(websiteAuditCrawl.Id, process);
+            }
 
 
             // The background controller is woken only after every store above is written, so it
@@ -2157,7 +2160,20 @@ public class WebsiteAuditorController : BaseController
                         return Problem("File upload failed. Incorrect file extension " + fileName);
                     }
 
+                    // On Windows a colon in a name can address a drive or an alternate data
+                    // stream, so such names are refused.
+                    if (OperatingSystem.IsWindows() && fileName.Contains(':'))
+                    {
+                        Logger.Warning("Rejected filename containing colon on Windows: {FileName}", fileName);
+                        return BadRequest("Invalid filename");
+                    }
+
                     var filePath = Path.Combine(uploadsDirectory, fileName);
+                    if (!PathSecurity.TryResolveWithinRoot(filePath, uploadsDirectory, out filePath))
+                    {
+                        Logger.Warning("Rejected upload path outside upload root: {FileName}", fileName);
+                        return BadRequest("Invalid filename");
+                    }
 
                     if (System.IO.File.Exists(filePath))
                     {
