@@ -2092,7 +2092,10 @@ namespace Dalrotix.Core.Api.Internal
                 generator.Settings.SaveDirectoryPath = DataDirectories.TempDirectory;
                 generator.Settings.ZipFiles = IsCloud; 
                 generator.Settings.WebsiteAuditCrawlId = settingsRequest.WebsiteAuditCrawlId;
-                generator.Settings.SaveDirectoryPath = settingsRequest.SaveDirectoryPath;
+                if (!IsCloud)
+                {
+                    generator.Settings.SaveDirectoryPath = settingsRequest.SaveDirectoryPath;
+                }
 
                 if (settingsRequest.IncludeLastModifiedTag)
                 {
