@@ -435,6 +435,9 @@ public class WebsiteAuditorProcessController : BaseController
     [HttpGet]
     public IActionResult Cancel()
     {
+        ThrowExceptionIfExternalConnection();
+        if (!IsAuthorised()) return Forbid();
+
         var websiteAuditCrawlId = Request.GetQueryString("id").ToLong();
 
         Logger.ForContext<WebsiteAuditorProcessController>()
