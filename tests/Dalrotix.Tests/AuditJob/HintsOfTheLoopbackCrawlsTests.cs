@@ -129,6 +129,13 @@ public sealed class HintsOfTheLoopbackCrawlsTests(TwoCrawlsOfTheLoopbackSite cra
         Assert.Equal([1, 0], history.GetProperty("titleTooShort").GetProperty("series").EnumerateArray().Select(v => v.GetInt32()));
     }
 
+    [Fact]
+    public async Task All_hints_with_passes_lists_the_sections_of_the_crawl()
+    {
+        var all = await GetAsync($"WebsiteAuditorReport/GetAllHintsWithPasses?websiteAuditCrawlId={First}");
+        Assert.Contains(all.GetProperty("sectionHints").EnumerateArray(), s => s.GetProperty("name").GetString() == "On Page");
+    }
+
     private Task<JsonElement> GetAsync(string path) => crawls.Host.Http.GetFromJsonAsync<JsonElement>(path);
 
     /// <summary>The hints of a hint list that fired and are no insight, with their URL counts.</summary>

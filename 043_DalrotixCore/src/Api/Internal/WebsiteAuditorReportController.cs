@@ -348,6 +348,8 @@ namespace Dalrotix.Core.Api.Internal
 			{
 				Logger.Error(ex, "Error migrating audit {WebsiteAuditCrawlId}",
 					websiteAuditCrawlRequest?.WebsiteAuditCrawlId ?? -1);
+
+				return Json(false);
 			}
 			finally
 			{
@@ -1774,7 +1776,7 @@ namespace Dalrotix.Core.Api.Internal
 				{
 					hints = masterHintList;
 				}
-				else if (sections.TryGetValue(hint.SubSection, out var masterSubHintList))
+				else if (hint.SubSection.IsNotNullOrEmpty() && sections.TryGetValue(hint.SubSection, out var masterSubHintList))
 				{
 					hints = masterSubHintList;
 				}
