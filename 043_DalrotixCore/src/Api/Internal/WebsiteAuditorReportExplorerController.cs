@@ -504,6 +504,13 @@ public class WebsiteAuditorReportExplorerController : BaseController
         [HttpPost]
         public IActionResult QueryCount([FromBody] ExplorerRequest explorerRequest)
         {
+            ThrowExceptionIfExternalConnection();
+
+            if (!IsAuthorised())
+            {
+                return Forbid();
+            }
+
             int count = 0;
 
             try
