@@ -130,6 +130,15 @@ public sealed class HintsOfTheLoopbackCrawlsTests(TwoCrawlsOfTheLoopbackSite cra
     }
 
     [Fact]
+    public async Task The_lost_and_found_url_list_starts_at_the_first_row_when_no_offset_is_given()
+    {
+        var fromZero = await GetAsync($"WebsiteAuditorReportLostAndFound/GetLostAndFoundUrls?websiteAuditCrawlId={Second}&offset=0");
+        var unset = await GetAsync($"WebsiteAuditorReportLostAndFound/GetLostAndFoundUrls?websiteAuditCrawlId={Second}");
+        Assert.NotEmpty(fromZero.GetProperty("data").EnumerateArray());
+        Assert.Equal(fromZero.GetProperty("data").ToString(), unset.GetProperty("data").ToString());
+    }
+
+    [Fact]
     public async Task All_hints_with_passes_lists_the_sections_of_the_crawl()
     {
         var all = await GetAsync($"WebsiteAuditorReport/GetAllHintsWithPasses?websiteAuditCrawlId={First}");

@@ -183,13 +183,8 @@ public sealed class WebsiteAuditorReportLostAndFoundController : BaseController
                 limit = 250;
             }
 
-            // The offset also defaults to 250 when absent and is capped at 250, so this endpoint
-            // cannot page past the 250th row.
-            var offset = request.Offset ?? 250;
-            if (offset > 250)
-            {
-                offset = 250;
-            }
+            // The offset defaults to 0 when absent.
+            var offset = request.Offset ?? 0;
 
             var query = new GetLostAndFoundUrlsQuery(
                 crawl.Id, 
@@ -245,18 +240,14 @@ public sealed class WebsiteAuditorReportLostAndFoundController : BaseController
                 return Ok(new { data = Array.Empty<object>(), total = 0, success = false });
             }
 
-            // Same limits as the URL list: limit and offset both default to and are capped at 250.
+            // Same limits as the URL list: limit defaults to and is capped at 250, offset defaults to 0.
             var limit = request.Limit ?? 250;
             if (limit > 250)
             {
                 limit = 250;
             }
 
-            var offset = request.Offset ?? 250;
-            if (offset > 250)
-            {
-                offset = 250;
-            }
+            var offset = request.Offset ?? 0;
 
             var query = new GetLostAndFoundMissingUrlsQuery(
                 crawl.Id, 
