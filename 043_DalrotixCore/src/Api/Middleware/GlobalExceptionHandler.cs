@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Diagnostics;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.WebUtilities;
 using Serilog;
 using Dalrotix.Monitoring;
 
@@ -25,7 +26,7 @@ public sealed class GlobalExceptionHandler : IExceptionHandler
         // The response body is a generic message either way.
         if (exception is BadHttpRequestException)
         {
-            // Both branches reply with status 500, so a malformed request still gets 500 here.
+            // A malformed request replies with the status the exception carries.
             _logger.Warning(exception, "API error handling request for {Path}", path);
         }
         else
@@ -36,10 +37,15 @@ public sealed class GlobalExceptionHandler : IExceptionHandler
 
         
         // The body carries only a status and a fixed title; exception details stay in the log.
+        var statusCode = exception is BadHttpRequestException badRequest
+            ? badRequest.StatusCode
+            : StatusCodes.Status500InternalServerError;
         var problemDetails = new ProblemDetails
         {
-            Status = StatusCodes.Status500InternalServerError,
-            Title = "Internal Server Error"
+            Status = statusCode,
+            Title = statusCode == StatusCodes.Status500InternalServerError
+                ? "Internal Server Error"
+                : ReasonPhrases.GetReasonPhrase(statusCode)
         };
 
         httpContext.Response.StatusCode = problemDetails.Status.Value;
