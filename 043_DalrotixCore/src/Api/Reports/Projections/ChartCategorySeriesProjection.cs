@@ -55,7 +55,7 @@ public sealed class ChartCategorySeriesProjection : IDatasetProjection
         }
 
         var seriesList = ProjectionHelpers.GetProperty(sourceData, "Series");
-        // Every series is appended in turn, so with two series the same category appears twice.
+        // Only the first series is projected, so each category appears once.
         foreach (var series in ProjectionHelpers.AsEnumerable(seriesList))
         {
             var seriesData = ProjectionHelpers.GetProperty(series, "Data");
@@ -77,6 +77,8 @@ public sealed class ChartCategorySeriesProjection : IDatasetProjection
                 var value = ProjectionHelpers.GetCountFromObject(point, "Y", "Value");
                 rows.Add(new List<object?> { category, value });
             }
+
+            break;
         }
     }
 }
