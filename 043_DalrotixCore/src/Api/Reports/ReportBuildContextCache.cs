@@ -52,14 +52,21 @@ public sealed class ReportBuildContextCache : IDisposable
         // GetOrAdd may run the delegate more than once under contention. That is cheap here
         // because Entry only wraps a Lazy, and the factory runs only when Builder.Value is first
         // read.
-        var entry = _entries.GetOrAdd(
-            auditUuid,
-            static (key, factory) => new Entry(factory, key),
-            _factory);
-
         // The count is taken before awaiting, so cleanup will not treat an entry mid-build as
-        // unreferenced.
-        entry.IncrementRefCount();
+        // unreferenced. An entry already claimed by cleanup is skipped and a fresh one is taken.
+        Entry entry;
+        while (true)
+        {
+            entry = _entries.GetOrAdd(
+                auditUuid,
+                static (key, factory) => new Entry(factory, key),
+                _factory);
+
+            if (entry.TryIncrementRefCount())
+            {
+                break;
+            }
+        }
 
         try
         {
@@ -130,6 +137,11 @@ public sealed class ReportBuildContextCache : IDisposable
                 var isStuckWithRef = entry.RefCount > 0 && entry.CreatedAtUtc < stuckRefThreshold;
 
                 if (!isExpiredUnreferenced && !isStuckWithRef)
+                {
+                    continue;
+                }
+
+                if (isExpiredUnreferenced && !entry.TryMarkEvicted())
                 {
                     continue;
                 }
@@ -219,7 +231,9 @@ public sealed class ReportBuildContextCache : IDisposable
 
     private sealed class Entry
     {
+        private readonly object _gate = new();
         private int _refCount;
+        private bool _evicted;
 
         public Entry(IReportBuildContextFactory factory, string auditUuid)
         {
@@ -234,7 +248,34 @@ public sealed class ReportBuildContextCache : IDisposable
         public Lazy<Task<ReportBuildContext>> Builder { get; }
         public DateTime CreatedAtUtc { get; }
         public int RefCount => _refCount;
-        public void IncrementRefCount() => Interlocked.Increment(ref _refCount);
+
+        public bool TryIncrementRefCount()
+        {
+            lock (_gate)
+            {
+                if (_evicted)
+                {
+                    return false;
+                }
+
+                Interlocked.Increment(ref _refCount);
+                return true;
+            }
+        }
+
+        public bool TryMarkEvicted()
+        {
+            lock (_gate)
+            {
+                if (Volatile.Read(ref _refCount) > 0)
+                {
+                    return false;
+                }
+
+                _evicted = true;
+                return true;
+            }
+        }
         public void DecrementRefCount() => Interlocked.Decrement(ref _refCount);
     }
 }
