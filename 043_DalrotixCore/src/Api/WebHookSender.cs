@@ -334,7 +334,7 @@ static class WebHookSender
 				{
 					// The session is opened inside the background task, so the database work
 					// happens off the caller's thread.
-					var readableSession = MainDatabaseSessionFactory.CreateWriteableSession();
+					using var readableSession = MainDatabaseSessionFactory.CreateWriteableSession();
 					var audit = readableSession.Query(new GetWebsiteAuditQuery(websiteAuditCrawl.WebsiteAuditId));
 					audit.DeserializeAll();
 
