@@ -38,6 +38,7 @@ WHERE Id = @Id";
             catch (Exception ex)
             {
                 _logger.ForContext("WebsiteAuditCrawlId", _websiteAuditCrawlId).Error(ex, "Failed to reset archive state to backed up");
+                throw;
             }
         }
     }
