@@ -16,7 +16,8 @@ public sealed class DeleteArchivedAuditJob : AbstractArchiveJob
     {
         var websiteAuditCrawlId = context.MergedJobDataMap.GetLongValue("websiteAuditCrawlId");
         // Opens a separate session just for this lookup instead of using ArchiveService's session.
-        var websiteAuditCrawl = MainDatabaseSessionFactory.CreateWriteableSession().Query(new GetWebsiteAuditCrawlByIdQuery(websiteAuditCrawlId));
+        using var session = MainDatabaseSessionFactory.CreateWriteableSession();
+        var websiteAuditCrawl = session.Query(new GetWebsiteAuditCrawlByIdQuery(websiteAuditCrawlId));
 
         Logger
             .ForContext("JobKey", context.JobDetail.Key)
