@@ -15,7 +15,8 @@ public sealed class LegacyAwsDeleteArchivedAuditJob : AbstractLegacyAwsArchiveJo
     public override async Task Execute(Quartz.IJobExecutionContext context)
     {
         var websiteAuditCrawlId = context.MergedJobDataMap.GetLongValue("websiteAuditCrawlId");
-        var websiteAuditCrawl = MainDatabaseSessionFactory.CreateWriteableSession()
+        using var session = MainDatabaseSessionFactory.CreateWriteableSession();
+        var websiteAuditCrawl = session
             .Query(new GetWebsiteAuditCrawlByIdQuery(websiteAuditCrawlId));
 
         // The context fields are attached so that the delete's own log lines can be traced back to
