@@ -173,6 +173,11 @@ namespace Dalrotix.Core.Archive
                 }).ConfigureAwait(false);
                 return true;
             }
+            catch (AmazonS3Exception s3Ex) when (string.Equals(s3Ex.ErrorCode, "OwnershipControlsNotFoundError", StringComparison.Ordinal))
+            {
+                // The owner check passed; the bucket simply has no ownership controls configured.
+                return true;
+            }
             catch (Exception e)
             {
                 // Only an access-denied failure means the bucket belongs to another account, since

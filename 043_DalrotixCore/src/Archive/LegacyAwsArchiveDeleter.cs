@@ -264,6 +264,11 @@ public sealed class LegacyAwsArchiveDeleter : ILegacyAwsArchiveDeleter, IDisposa
 			await client.GetBucketOwnershipControlsAsync(new GetBucketOwnershipControlsRequest { BucketName = bucketName, ExpectedBucketOwner = AwsStatics.AccountId }, cancellationToken).ConfigureAwait(false);
 			return true;
 		}
+		catch (AmazonS3Exception s3Ex) when (string.Equals(s3Ex.ErrorCode, "OwnershipControlsNotFoundError", StringComparison.Ordinal))
+		{
+			// The owner check passed; the bucket simply has no ownership controls configured.
+			return true;
+		}
 		catch (Exception ex) when (ex.Message.IndexOf("denied", StringComparison.OrdinalIgnoreCase) > -1)
 		{
 			return false;

@@ -125,9 +125,9 @@ public abstract class AbstractArchiveJob : IJob
     }
 
     /// <summary>
-    /// Returns true only when the ownership call succeeds with ExpectedBucketOwner set to
-    /// AwsStatics.AccountId. A message containing "denied" gives false; any other exception
-    /// propagates to the caller.
+    /// Returns true when the ownership call succeeds with ExpectedBucketOwner set to
+    /// AwsStatics.AccountId, or finds no ownership controls. A message containing "denied" gives
+    /// false; any other exception propagates to the caller.
     /// </summary>
     public static async Task<bool> BucketOwnedByDalrotix(TransferUtility transferUtility, string originalBucketName)
     {
@@ -140,6 +140,11 @@ public abstract class AbstractArchiveJob : IJob
                     ExpectedBucketOwner = AwsStatics.AccountId
                 });
 
+            return true;
+        }
+        catch (AmazonS3Exception s3Ex) when (string.Equals(s3Ex.ErrorCode, "OwnershipControlsNotFoundError", StringComparison.Ordinal))
+        {
+            // The owner check passed; the bucket simply has no ownership controls configured.
             return true;
         }
         catch (Exception e) when (e.Message.IndexOf("denied", StringComparison.OrdinalIgnoreCase) >

@@ -125,9 +125,9 @@ public abstract class AbstractLegacyAwsArchiveJob : IJob
     }
 
     /// <summary>
-    /// Returns true if the ownership-controls call succeeds with the expected owner. An "access
-    /// denied" message means the bucket belongs to a different account, and any other error is
-    /// rethrown.
+    /// Returns true if the ownership-controls call succeeds with the expected owner or finds no
+    /// ownership controls. An "access denied" message means the bucket belongs to a different
+    /// account, and any other error is rethrown.
     /// </summary>
     public static async Task<bool> BucketOwnedByDalrotix(TransferUtility transferUtility, string originalBucketName)
     {
@@ -139,6 +139,11 @@ public abstract class AbstractLegacyAwsArchiveJob : IJob
                 ExpectedBucketOwner = AwsStatics.AccountId
             }).ConfigureAwait(false);
 
+            return true;
+        }
+        catch (AmazonS3Exception s3Ex) when (string.Equals(s3Ex.ErrorCode, "OwnershipControlsNotFoundError", StringComparison.Ordinal))
+        {
+            // The owner check passed; the bucket simply has no ownership controls configured.
             return true;
         }
         catch (Exception ex)
