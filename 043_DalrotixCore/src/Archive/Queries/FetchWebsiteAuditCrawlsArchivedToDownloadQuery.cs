@@ -20,7 +20,7 @@ internal sealed class FetchWebsiteAuditCrawlsArchivedToDownloadQuery : IDatabase
             commandText: "SELECT * FROM WebsiteAuditCrawl WHERE ArchiveState = @ArchiveState",
             parameters: new { ArchiveState = AwsArchiveState.Download },
             transaction: transaction,
-            flags: CommandFlags.None);
+            flags: CommandFlags.Buffered);
 
         var results = connection.Query<WebsiteAuditCrawl>(query);
 
