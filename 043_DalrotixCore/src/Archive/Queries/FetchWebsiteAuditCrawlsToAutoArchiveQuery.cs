@@ -23,7 +23,7 @@ public sealed class FetchWebsiteAuditCrawlsToAutoArchiveQuery : IDatabaseQuery<I
                 ArchiveState = AwsArchiveState.ArchiveOnlineOnly
             },
             transaction: transaction,
-            flags: CommandFlags.None);
+            flags: CommandFlags.Buffered);
 
         var results = connection.Query<WebsiteAuditCrawl>(query);
 
