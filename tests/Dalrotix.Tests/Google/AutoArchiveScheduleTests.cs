@@ -71,4 +71,16 @@ public class AutoArchiveScheduleTests
         Assert.Equal((AwsArchiveState.ArchiveOnlineOnly, DateTime.Today.AddDays(-140)), Read(connection, 3));
         Assert.Equal((AwsArchiveState.Downloading, (DateTime?)null), Read(connection, 4));
     }
+
+    [Fact]
+    public void TheAuditsLatestCrawlIsNotScheduledForArchiving()
+    {
+        using var connection = Database();
+        // Crawl 4 is the audit's latest crawl.
+        Crawl(connection, 4, AwsArchiveState.BackedUp, null, finishedDaysAgo: 200);
+
+        new UpdateWebsiteAuditCrawlsToAutoArchiveCommand(new Settings()).Execute(connection, null!);
+
+        Assert.Equal((AwsArchiveState.BackedUp, (DateTime?)null), Read(connection, 4));
+    }
 }

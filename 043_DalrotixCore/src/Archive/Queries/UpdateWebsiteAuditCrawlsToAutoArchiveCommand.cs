@@ -54,8 +54,8 @@ public sealed class UpdateWebsiteAuditCrawlsToAutoArchiveCommand : DatabaseComma
             }
 
             // Crawls whose audit no longer exists are skipped, as is the case where the stored
-            // latest crawl id equals the audit id.
-            if (!audits.ContainsKey(crawl.WebsiteAuditId) || audits[crawl.WebsiteAuditId] == crawl.WebsiteAuditId)
+            // latest crawl id equals this crawl's id.
+            if (!audits.ContainsKey(crawl.WebsiteAuditId) || audits[crawl.WebsiteAuditId] == crawl.Id)
             {
                 continue;
             }
