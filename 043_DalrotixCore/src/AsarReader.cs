@@ -29,8 +29,8 @@ public class AsarReader : IDisposable
         string headerJson = Encoding.UTF8.GetString(jsonBytes);
         _header = JsonDocument.Parse(headerJson);
 
-        // Base offset for file data: the 4-byte size field plus the padded size pickle.
-        _baseOffset = 4 + RoundUp(sizePickleSize, 4);
+        // Base offset for file data: the 8-byte size pickle plus the header pickle (its 4-byte size field and padded payload).
+        _baseOffset = 4 + RoundUp(sizePickleSize, 4) + 4 + RoundUp(headerPickleSize, 4);
     }
 
     /// <summary>Resolves a relative path within the archive to {dataOffset, dataSize}.</summary>
@@ -52,7 +52,7 @@ public class AsarReader : IDisposable
         // offset throws here.
         string offsetStr = node.GetProperty("offset").GetString()!;
         int size = node.GetProperty("size").GetInt32();
-        // The entry offset is relative to the data start, e.g. base 8 plus "100" gives 108.
+        // The entry offset is relative to the data start, e.g. base 1000 plus "100" gives 1100.
         return (_baseOffset + long.Parse(offsetStr, System.Globalization.CultureInfo.InvariantCulture), size);
     }
 
