@@ -58,7 +58,7 @@ public static class AxeRunBuilder
                 sb.Append("'wcag2a', 'wcag2aa', 'wcag2aaa', 'wcag21a', 'wcag21aa', 'wcag21aaa'");
                 break;
             case AxeTag.wcag22a:
-                sb.Append("'wcag2a', 'wcag2aa', 'wcag21a', 'wcag22a'");
+                sb.Append("'wcag2a', 'wcag21a', 'wcag22a'");
                 break;
             case AxeTag.wcag22aa:
                 sb.Append("'wcag2a', 'wcag2aa', 'wcag21a', 'wcag21aa', 'wcag22a', 'wcag22aa'");
