@@ -138,7 +138,8 @@ namespace Dalrotix.Core.Blocking
                 // The label just before the TLD plus the TLD. For example, host
                 // "js.hs-scripts.com" with TLD ".com" gives root "hs-scripts.com", so subdomains
                 // of listed domains are also blocked.
-                var root = host.Replace(tld, string.Empty).Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault() + tld;
+                var withoutTld = host.EndsWith(tld, StringComparison.Ordinal) ? host.Substring(0, host.Length - tld.Length) : host.Replace(tld, string.Empty);
+                var root = withoutTld.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault() + tld;
 
                 if (_blockAdsAndTrackingScripts && BlockedDomains.Contains(root))
                 {

@@ -1882,7 +1882,8 @@ namespace Dalrotix.Core.Crawler
                 return;
 
             var rootUri = UriHelper.TryCreate(_crawlContext.CrawlConfiguration.Url);
-            var lastSegment = rootUri.Host.Replace(tld, string.Empty)
+            var host = rootUri.Host;
+            var lastSegment = (host.EndsWith(tld, StringComparison.Ordinal) ? host.Substring(0, host.Length - tld.Length) : host.Replace(tld, string.Empty))
                 .Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault();
 
             _rootDomainUri = UriHelper.TryCreate(rootUri.Scheme + "://" + lastSegment + tld);

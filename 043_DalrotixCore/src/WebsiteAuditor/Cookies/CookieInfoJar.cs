@@ -32,7 +32,8 @@ public sealed class CookieInfoJar
 			return;
 		}
 
-		var host = UriHelper.TryCreate(configuration.Url).Host.Replace(tld, string.Empty);
+		var host = UriHelper.TryCreate(configuration.Url).Host;
+		host = host.EndsWith(tld, StringComparison.Ordinal) ? host.Substring(0, host.Length - tld.Length) : host.Replace(tld, string.Empty);
 		var bits = host.Split('.', StringSplitOptions.RemoveEmptyEntries);
 		var rootDomain = bits.LastOrDefault();
 		_rootDomain = rootDomain + tld;
