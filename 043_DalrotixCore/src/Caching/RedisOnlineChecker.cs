@@ -142,7 +142,7 @@ public class RedisOnlineChecker
 
         var server = connection.GetServer(_host, _port);
 
-        var info = await server.InfoAsync("server");
+        var info = await server.InfoAsync("persistence");
 
         foreach (var section in info)
         {
