@@ -63,8 +63,9 @@ public sealed class NetworkRequestRecordCollector : IAsyncDisposable
             try
             {
                 // Once a redirect has been seen, every later event is ignored, including Network
-                // and Fetch events for other requests.
-                if (redirectDetected)
+                // events for other requests, except Fetch.requestPaused, so paused requests are
+                // still continued or failed.
+                if (redirectDetected && e.MessageID != "Fetch.requestPaused")
                     return;
 
                 switch (e.MessageID)
