@@ -559,7 +559,7 @@ namespace Dalrotix.Core.Chrome
                         for (var i = 0; i < config.CustomHeaders.Count; i++)
                         {
                             var header = config.CustomHeaders[i];
-                            headers.Add(header.Name, header.Value);
+                            headers[header.Name] = header.Value;
                         }
                     }
 
@@ -574,8 +574,8 @@ namespace Dalrotix.Core.Chrome
                         ? (String.IsNullOrEmpty(config.AcceptLanguage) ? "en-US,en" : config.AcceptLanguage)
                         : acceptedLanguage;
 
-                    headers.Add("Accept-Language", $"{acceptedLaguage};q=0.8,af;q=0.4");
-                    headers.Add("Referer", uri.ToFullUrl());
+                    headers["Accept-Language"] = $"{acceptedLaguage};q=0.8,af;q=0.4";
+                    headers["Referer"] = uri.ToFullUrl();
 
                     if (config.EnableCookies)
                     {
