@@ -99,7 +99,7 @@ namespace Dalrotix.Core.Chrome.Coverage
         public CoverageRange Range { get; internal set; }
 
         /// <summary>
-        /// Orders by offset, then starts before ends. Among starts, longer ranges come first; among
+        /// Orders by offset, then ends before starts. Among starts, longer ranges come first; among
         /// ends, shorter ones come first.
         /// </summary>
         public int CompareTo(CoverageEntryPoint other)
@@ -110,7 +110,7 @@ namespace Dalrotix.Core.Chrome.Coverage
             }
             if (Type != other.Type)
             {
-                return Type - other.Type;
+                return other.Type - Type;
             }
             var aLength = Range.EndOffset - Range.StartOffset;
             var bLength = other.Range.EndOffset - other.Range.StartOffset;
