@@ -384,7 +384,6 @@ public sealed class LiteNetworkSettler : IAsyncDisposable
 			// A failed call is judged unproductive at once and does not enter the pending queue.
 			if (failed)
 			{
-				history.Productive = false;
 				Interlocked.Increment(ref history.Verdicts);
 				Interlocked.Increment(ref history.Ended);
 			}
@@ -654,7 +653,8 @@ public sealed class LiteNetworkSettler : IAsyncDisposable
 
 			if (_calls.TryGetValue(pending.CallKey, out var history))
 			{
-				history.Productive = changed;
+				if (changed)
+					history.Productive = true;
 				Interlocked.Increment(ref history.Verdicts);
 			}
 
