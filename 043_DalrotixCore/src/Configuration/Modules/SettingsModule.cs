@@ -46,7 +46,7 @@ namespace Dalrotix.Core.Configuration.Modules
       Get["/Version"] = Version;
       Get["/DefaultExcludedHosts"] = DefaultExcludedHosts;
       Get["/DefaultExcludedPaths"] = DefaultExcludedPaths;
-      Get["/ResetExcluded"] = ResetExcluded;
+      Post["/ResetExcluded"] = ResetExcluded;
       Get["/EnableLoadOnStartup"] = EnableLoadOnStartup;
       Get["/DisableLoadOnStartup"] = DisableLoadOnStartup;
       Get["/AllHints"] = AllHints;
