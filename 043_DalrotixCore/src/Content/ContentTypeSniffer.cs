@@ -29,8 +29,10 @@ namespace Dalrotix.Core.Content
             if (header.IndexOf("javascript", StringComparison.InvariantCultureIgnoreCase) > -1 ||
                 header.IndexOf("ecmascript", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Javascript;
             if (header.IndexOf("css", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.CSS;
-            if (header.IndexOf("excel", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Excel;
-            if (header.IndexOf("msword", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Word;
+            if (header.IndexOf("excel", StringComparison.InvariantCultureIgnoreCase) > -1 ||
+                header.IndexOf("spreadsheetml", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Excel;
+            if (header.IndexOf("msword", StringComparison.InvariantCultureIgnoreCase) > -1 ||
+                header.IndexOf("wordprocessingml", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Word;
             if (header.IndexOf("image", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Image;
             if (header.IndexOf("plain", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Text;
             if (header.IndexOf("richtext", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.RichText;
@@ -42,7 +44,8 @@ namespace Dalrotix.Core.Content
                 header.IndexOf("silverlight", StringComparison.InvariantCultureIgnoreCase) > -1 ||
                 header.IndexOf("shockwave", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Plugin;
             if (header.IndexOf("video", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Video;
-            if (header.IndexOf("powerpoint", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Powerpoint;
+            if (header.IndexOf("powerpoint", StringComparison.InvariantCultureIgnoreCase) > -1 ||
+                header.IndexOf("presentationml", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Powerpoint;
             if (header.IndexOf("book", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Book;
             if (header.IndexOf("font", StringComparison.InvariantCultureIgnoreCase) > -1) return ContentType.Font;
             // Placed after the more specific checks, so types that merely end in "+xml" only land

@@ -94,8 +94,12 @@ namespace Dalrotix.Core.Http
             if (span.IndexOf("excel".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1 ||
                 span.IndexOf("sheet".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1)
                 return ContentType.Excel;
-            // The "document" substring also matches opendocument and presentation types, so they
-            // come out as Word before the later checks.
+            // Checked before Word, whose "document" substring would also match the modern Office
+            // presentation type.
+            if (span.IndexOf("presentationml".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1)
+                return ContentType.Powerpoint;
+            // The "document" substring also matches opendocument types, so they come out as Word
+            // before the later checks.
             if (span.IndexOf("msword".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1 ||
                 span.IndexOf("document".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1)
                 return ContentType.Word;
