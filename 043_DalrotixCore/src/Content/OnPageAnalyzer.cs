@@ -37,7 +37,7 @@ namespace Dalrotix.Core.Content
 
         private static readonly Regex ImgRegex = new Regex(@"(<img[^>]*>[\s\S]*?<\/img>)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
-        private static readonly Regex ScriptRegex = new Regex(@"<script(?!.*?\ssrc=(['""]).*?\2)[^>]*>([\s\S]*?)<\/script>", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+        private static readonly Regex ScriptRegex = new Regex(@"<script(?![^>]*?\ssrc=(['""])[^>]*?\2)[^>]*>([\s\S]*?)<\/script>", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         private static readonly Regex StyleReplace = new Regex(@"<\s*style\b[^<]*(?:(?!<\/style\s*>)<[^<]*)*<\s*\/\s*style\s*>", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
@@ -186,7 +186,9 @@ namespace Dalrotix.Core.Content
                 // Uppercasing after the script and style strip makes every later tag-name
                 // comparison case-insensitive; the switch labels and the "IMG" and "IFRAME" checks
                 // all assume upper case.
-                headHtml = StyleReplace.Replace(headHtml, string.Empty).ToUpper();
+                headHtml = StyleReplace.Replace(headHtml, string.Empty);
+                var cleanedHeadHtml = headHtml;
+                headHtml = headHtml.ToUpper();
 
                 // Every opening tag in the head is matched, closing tags never are, because the
                 // pattern needs a letter right after "<". For example "<META " is captured as
@@ -285,12 +287,11 @@ namespace Dalrotix.Core.Content
                 }
 
                 // When the head is invalid, the working head is rebuilt from the cleaned markup.
-                // This only changes the base tag and canonical pagination lookups that follow, and
-                // their names are then upper case.
+                // This only changes the base tag and canonical pagination lookups that follow.
                 if (urlResource.ContainsInvalidHeadElements == true)
                 {
                     urlResource.InvalidHeadElements = string.Join(",", invalidHeadElements);
-                    headHtml = RemoveInvalidHeadElements(headHtml);
+                    headHtml = RemoveInvalidHeadElements(cleanedHeadHtml);
                     if (headHtml.IsNotNullOrEmpty())
                     {
                         head = CQ.CreateFragment(headHtml);
@@ -605,8 +606,8 @@ namespace Dalrotix.Core.Content
         }
 
         /// <summary>
-        /// Removes noscript, img, div, iframe and svg blocks, in that order, from the uppercased
-        /// head markup. Only paired img tags with a closing tag match, so a void "&lt;IMG ...&gt;"
+        /// Removes noscript, img, div, iframe and svg blocks, in that order, from the head
+        /// markup. Only paired img tags with a closing tag match, so a void "&lt;IMG ...&gt;"
         /// stays.
         /// </summary>
         private static string RemoveInvalidHeadElements(string headText)
