@@ -45,8 +45,8 @@ namespace Dalrotix.Core.Content
 		private Dictionary<string, int> Words;
 
 		/// <summary>
-		/// These sentiment totals live on the instance and are only ever added to. Analyze does not
-		/// reset them, so they carry over when one instance analyses more than one page.
+		/// These sentiment totals live on the instance. Analyze sets them to zero before each page,
+		/// and CreateParagraph adds to them.
 		/// </summary>
 		internal int SentimentScore { get; set; }
 		internal int SentimentNegativeWords { get; set; }
@@ -173,11 +173,16 @@ namespace Dalrotix.Core.Content
 				// urlResource.
 				if (plainText.IsNullOrEmpty()) { return; }
 
-				// Splits on the space character only. Tabs and line breaks do not separate words,
-				// so "one\ntwo" counts as one word. With an empty body collection this line is
-				// skipped and TotalWordCount keeps its earlier value.
-				urlResource.TotalWordCount = plainText.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length;
+				// Splits on any whitespace, so tabs and line breaks separate words as spaces do.
+				// With an empty body collection this line is skipped and TotalWordCount keeps its
+				// earlier value.
+				urlResource.TotalWordCount = CountWords(plainText);
 			}
+
+			SentimentScore = 0;
+			SentimentNegativeWords = 0;
+			SentimentPositiveWords = 0;
+			SentimentWords = 0;
 
 			// Runs whatever DoReadability says. Header counts and header word counts are always
 			// produced, and only the paragraph pass depends on the flag.
@@ -190,8 +195,7 @@ namespace Dalrotix.Core.Content
 				readabilityAnalyzerResults.FleschKincaidGradeLevel = FleschKincaidGradeLevel(readabilityAnalyzerResults);
 				readabilityAnalyzerResults.ReadingTime = ReadingTimeInSeconds(readabilityAnalyzerResults);
 
-				// Copies the instance-level sentiment totals, which may include words from earlier
-				// pages analysed by this instance.
+				// Copies the instance-level sentiment totals, which cover this page only.
 				readabilityAnalyzerResults.SentimentNegativeWords = SentimentNegativeWords;
 				readabilityAnalyzerResults.SentimentPositiveWords = SentimentPositiveWords;
 				readabilityAnalyzerResults.SentimentScore = SentimentScore;
