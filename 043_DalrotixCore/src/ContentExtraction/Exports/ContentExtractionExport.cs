@@ -50,7 +50,7 @@ public class ContentExtractionExport : CsvExportBase
     }
 
     /// <summary>
-    /// Any exception is swallowed here, so a failed export ends without Finished being raised.
+    /// Any exception is passed on, so a failed export ends without Finished being raised.
     /// </summary>
     private void WriteData(TextWriter writer)
     {
@@ -65,6 +65,7 @@ public class ContentExtractionExport : CsvExportBase
         }
         catch
         {
+            throw;
         }
     }
 
@@ -251,6 +252,7 @@ public class ContentExtractionExport : CsvExportBase
         }
         catch (Exception)
         {
+            throw;
         }
     }
 
@@ -267,6 +269,7 @@ public class ContentExtractionExport : CsvExportBase
         foreach (var header in reportQueryResults.Headers)
         {
             if (header.Equals("Id", StringComparison.Ordinal) ||
+                header.Equals("UrlHash", StringComparison.Ordinal) ||
                 header.Equals("RowNumber", StringComparison.Ordinal))
             {
                 continue;
