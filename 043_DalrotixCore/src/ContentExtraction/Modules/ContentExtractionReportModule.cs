@@ -291,7 +291,7 @@ namespace Dalrotix.Core.ContentExtraction.Modules
                     var rowNumber = reportRow["RowNumber"].ToString();
 
 
-                    var url = reportRow["Url"].ToString().Replace("\"","&#34;").Replace("{", "&#123;").Replace("}", "&#125;");
+                    var url = HttpUtility.HtmlEncode(reportRow["Url"].ToString()).Replace("\"","&#34;").Replace("{", "&#123;").Replace("}", "&#125;");
                     var encodedUrl = HttpUtility.UrlEncode(url);
                     UriUtilities.Create(url);
 
