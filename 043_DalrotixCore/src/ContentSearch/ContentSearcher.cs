@@ -87,10 +87,9 @@ namespace Dalrotix.Core.ContentSearch
                             {
                                 ArgumentNullException.ThrowIfNull(item.Terms);
 
-                                // Splitting on both CR and LF leaves an empty entry between each
-                                // CRLF pair; each empty entry adds an empty alternative, so
-                                // "a\r\nb" becomes (\ba\b|\b\b|\bb\b).
-                                var terms = item.Terms.Split(Environment.NewLine.ToCharArray());
+                                // Splitting on both CR and LF, with empty entries dropped, so
+                                // "a\r\nb" becomes (\ba\b|\bb\b).
+                                var terms = item.Terms.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                                 var pattern = new StringBuilder();
                                 
@@ -165,7 +164,7 @@ namespace Dalrotix.Core.ContentSearch
                             try
                             {
                                 // Set up regex and pattern
-                                var terms = item.NegativeTerms.Split(Environment.NewLine.ToCharArray());
+                                var terms = item.NegativeTerms.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                                 if (terms.Length != 0)
                                 {
@@ -200,12 +199,11 @@ namespace Dalrotix.Core.ContentSearch
 
                                     try
                                     {
-                                        // Negative terms use TermsIgnoreCase, not
-                                        // NegativeTermsIgnoreCase, so both regexes share one case
-                                        // setting.
+                                        // Negative terms use NegativeTermsIgnoreCase, separate
+                                        // from the positive terms' case setting.
                                         searchItem.NegativeTermsRegex = new Regex(
                                             fixedNegativePattern,
-                                            item.TermsIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None,
+                                            item.NegativeTermsIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None,
                                             TimeSpan.FromSeconds(1));
                                     }
                                     catch (ArgumentException ex)
@@ -219,7 +217,7 @@ namespace Dalrotix.Core.ContentSearch
 
                                         searchItem.NegativeTermsRegex = new Regex(
                                             rawNegativePattern,
-                                            item.TermsIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None,
+                                            item.NegativeTermsIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None,
                                             TimeSpan.FromSeconds(1));
                                     }
 

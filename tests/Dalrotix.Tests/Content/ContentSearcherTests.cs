@@ -61,4 +61,15 @@ public sealed class ContentSearcherTests
         // "Privacy" (link), "privacy" (address) and "GDPR" in the body.
         Assert.Equal(new Dictionary<string, int> { ["plain"] = 3, ["included"] = 3 }, found);
     }
+
+    [Fact]
+    public void Advanced_item_with_terms_on_crlf_lines_counts_only_those_terms()
+    {
+        var item = new ContentSearchItem
+        {
+            Name = "crlf", Terms = "privacy\r\nGDPR", TermsIgnoreCase = true, CssSelector = "body", NegativeTerms = "newsletter\r\nunsubscribe",
+        };
+
+        Assert.Equal(new Dictionary<string, int> { ["crlf"] = 3 }, Search("https://a.test/", item));
+    }
 }
