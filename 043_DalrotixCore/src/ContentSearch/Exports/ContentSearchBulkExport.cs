@@ -94,6 +94,7 @@ public class ContentSearchBulkExport : CsvExportBase
         }
         catch
         {
+            throw;
         }
     }
 
@@ -129,8 +130,7 @@ public class ContentSearchBulkExport : CsvExportBase
             const int queryPageSize = 10000;
 
             var pageNumber = 1;
-            // Starts at 2 to count the header row, but it is never incremented, so the row limit
-            // check matches only when MaximumRowCount is 2.
+            // Starts at 2 to count the header row, and is incremented after each data row.
             var rowCount = 2;
 
             while (true)
@@ -182,6 +182,8 @@ public class ContentSearchBulkExport : CsvExportBase
                     {
                         break;
                     }
+
+                    rowCount++;
 
                     // Progress is fixed at 0, so this always reports 0 per row.
                     var progress = 0M;
@@ -290,6 +292,8 @@ public class ContentSearchBulkExport : CsvExportBase
                         {
                             break;
                         }
+
+                        rowNumber++;
                     }
                 });
 
@@ -313,6 +317,12 @@ public class ContentSearchBulkExport : CsvExportBase
         }
         catch (Exception)
         {
+            if (File.Exists(filePath))
+            {
+                File.Delete(filePath);
+            }
+
+            throw;
         }
     }
 
