@@ -98,6 +98,7 @@ public class ContentSearchExport : CsvExportBase
         }
         catch
         {
+            throw;
         }
     }
 
@@ -181,7 +182,7 @@ public class ContentSearchExport : CsvExportBase
                             var value = dictValue?.ToString()?.Replace("@", string.Empty);
                             WriteString(writer, value);
                         }
-                        else if (string.Equals(dictValue.ToString(), "Not Set", StringComparison.Ordinal))
+                        else if (string.Equals(dictValue?.ToString(), "Not Set", StringComparison.Ordinal))
                         {
                             WriteValue(writer, 0);
                         }
@@ -307,7 +308,7 @@ public class ContentSearchExport : CsvExportBase
                                 var value = dictValue?.ToString()?.Replace("@", string.Empty);
                                 WriteString(writer, value);
                             }
-                            else if (string.Equals(dictValue.ToString(), "Not Set", StringComparison.Ordinal))
+                            else if (string.Equals(dictValue?.ToString(), "Not Set", StringComparison.Ordinal))
                             {
                                 WriteValue(writer, 0);
                             }
@@ -356,12 +357,12 @@ public class ContentSearchExport : CsvExportBase
         }
         catch (Exception)
         {
-
+            throw;
         }
     }
 
     /// <summary>
-    /// Header cells are written in query order, leaving out Id and RowNumber.
+    /// Header cells are written in query order, leaving out Id, UrlHash and RowNumber.
     /// </summary>
     protected void AddHeaderForReportQueryResults(ContentSearchQueryResults reportQueryResults, TextWriter writer)
     {
@@ -372,8 +373,9 @@ public class ContentSearchExport : CsvExportBase
 
         foreach (var header in reportQueryResults.Headers)
         {
-            // UrlHash is still written as a header although the data rows drop that column.
+            // UrlHash is left out as well, matching the data rows that drop that column.
             if (header.Equals("Id", StringComparison.Ordinal)
+                || header.Equals("UrlHash", StringComparison.Ordinal)
                 || header.Equals("RowNumber", StringComparison.Ordinal))
             {
                 continue;
