@@ -280,9 +280,9 @@ namespace Dalrotix.Core.ContentSearch.Modules
 								continue;
 
 							var o = item[h];
-							var t = o.GetType();
+							var t = o?.GetType();
 
-							var s = o.ToString();
+							var s = o?.ToString() ?? string.Empty;
 
 							if (h == "RowNumber")
 							{
