@@ -335,10 +335,9 @@ namespace Dalrotix.Core.Crawler
             string[] directives = StrictTransportSecurity.Split([';'], StringSplitOptions.RemoveEmptyEntries);
             foreach (string directive in directives)
             {
-                // Directives are matched exactly, so one with surrounding spaces, such as "
-                // preload", misses these cases; max-age is still found because it uses a substring
-                // search.
-                string directiveLowered = directive.ToLower();
+                // Directives are trimmed and then matched exactly; max-age is found with a
+                // substring search.
+                string directiveLowered = directive.Trim().ToLower();
 
                 if (directiveLowered.IsNullOrWhiteSpace())
                 {

@@ -24,4 +24,18 @@ public class ResponseCookieTests
         Assert.Equal("blue", cookies["theme"]!.Value);
         Assert.True(cookies["theme"]!.Secure);
     }
+
+    // The usual Strict-Transport-Security form, a space after each semicolon, sets every directive.
+    [Fact]
+    public void StrictTransportSecurityDirectivesAfterASpaceAreRead()
+    {
+        using var response = new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("") };
+        response.Headers.Add("Strict-Transport-Security", "max-age=31536000; includeSubDomains; preload");
+
+        var wrapper = new Dalrotix.Core.Http.HttpClientResponseWrapper(response);
+
+        Assert.Equal(31536000, wrapper.StrictTransportSecurityExpires);
+        Assert.True(wrapper.StrictTransportSecurityIncludeSubdomains);
+        Assert.True(wrapper.StrictTransportSecurityPreload);
+    }
 }
