@@ -109,7 +109,7 @@ namespace Dalrotix.Core.Crawler
 							// Links with rel next and prev
 							else if (p.IndexOf("next", StringComparison.OrdinalIgnoreCase) > -1)
 							{
-								string val = p.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)[0].Trim(new[] { '<', '>' });
+								string val = p.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)[0].Trim().Trim(new[] { '<', '>' });
 								if (!HtmlLinkParser.IsValidSrcOrHref(val) || IsEmptyOrRelative(val))
 								{
 									continue;
@@ -134,7 +134,7 @@ namespace Dalrotix.Core.Crawler
 							}
 							else if (p.IndexOf("prev", StringComparison.OrdinalIgnoreCase) > -1)
 							{
-								string val = p.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)[0].Trim(new[] { '<', '>' });
+								string val = p.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)[0].Trim().Trim(new[] { '<', '>' });
 								if (!HtmlLinkParser.IsValidSrcOrHref(val) || IsEmptyOrRelative(val))
 								{
 									continue;
