@@ -12,7 +12,7 @@ namespace Dalrotix.Core.Crawler
             // This counts every stored resource, whatever its crawl status.
             var sqlCommand = "SELECT COUNT(0) FROM UrlResource";
 
-            return connection.ExecuteScalar<int>(sqlCommand);
+            return connection.ExecuteScalar<int>(sqlCommand, transaction: transaction);
         }
     }
 }
