@@ -322,7 +322,7 @@ namespace Dalrotix.Core.Crawler
             }
 
             if ((crawledPage.IsInternal && !crawlContext.CrawlConfiguration.FollowInternalNofollowLinks) ||
-                (!crawledPage.IsInternal && crawlContext.CrawlConfiguration.FollowExternalNofollowLinks))
+                (!crawledPage.IsInternal && !crawlContext.CrawlConfiguration.FollowExternalNofollowLinks))
             {
                 if (crawledPage.IsCrawlPageNoFollowed())
                 {
