@@ -697,7 +697,7 @@ public sealed class CrawledLog
 					row.WorkState = null;
 					// Terminal rows have WorkState null. SetPendingRows then skips them, and a
 					// processing row can be added again for this URL.
-					row.Status = "Processing";
+					row.Status = "Not Retried";
 					row.WaitingReason = change.WaitingReason ?? "Not retried — rate limit attempt cap reached";
 					break;
 			}
