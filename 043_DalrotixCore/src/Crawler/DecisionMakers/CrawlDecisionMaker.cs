@@ -106,10 +106,11 @@ namespace Dalrotix.Core.Crawler.DecisionMakers
                 {
                     if (!crawlContext.CrawlConfiguration.ShouldCrawlPagesOutsideOfDirectory)
                     {
-                        // This is a plain prefix test on the root's path. With root "/blog",
-                        // "/blogger/x" also passes.
-                        string baseFolder = crawlContext.RootUri.LocalPath;
-                        if (!pageToCrawl.Uri.LocalPath.StartsWith(baseFolder, StringComparison.Ordinal))
+                        // This is a prefix test on the root's folder. A file name is dropped and a
+                        // trailing '/' is ensured, so with root "/blog", "/blogger/x" does not pass.
+                        string baseFolder = GetBaseFolder(crawlContext.RootUri.LocalPath);
+                        if (!pageToCrawl.Uri.LocalPath.StartsWith(baseFolder, StringComparison.Ordinal)
+                            && pageToCrawl.Uri.LocalPath != baseFolder.TrimEnd('/'))
                         {
                             return false;
                         }
@@ -126,6 +127,17 @@ namespace Dalrotix.Core.Crawler.DecisionMakers
             }
 
             return true;
+        }
+
+        private static string GetBaseFolder(string rootPath)
+        {
+            int lastSlash = rootPath.LastIndexOf('/');
+            if (rootPath.IndexOf('.', lastSlash + 1) >= 0)
+            {
+                return rootPath.Substring(0, lastSlash + 1);
+            }
+
+            return rootPath.EndsWith("/", StringComparison.Ordinal) ? rootPath : rootPath + "/";
         }
 
         /// <summary>
@@ -203,10 +215,9 @@ namespace Dalrotix.Core.Crawler.DecisionMakers
             }
 
             // Nofollow is honoured for internal pages only when following is switched off. For
-            // external pages it is honoured when FollowExternalNofollowLinks is on, which is the
-            // opposite sense.
+            // external pages it is likewise honoured only when FollowExternalNofollowLinks is off.
             if ((crawledPage.IsInternal && !crawlContext.CrawlConfiguration.FollowInternalNofollowLinks)
-                || (!crawledPage.IsInternal && crawlContext.CrawlConfiguration.FollowExternalNofollowLinks))
+                || (!crawledPage.IsInternal && !crawlContext.CrawlConfiguration.FollowExternalNofollowLinks))
             {
                 if (crawledPage.IsCrawlPageNoFollowed())
                 {
