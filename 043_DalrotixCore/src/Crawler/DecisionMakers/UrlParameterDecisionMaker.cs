@@ -36,7 +36,7 @@ public class UrlParameterDecisionMaker
                 // if NOT crawl parameters, but parameters ARE specified, create lookup with included params
                 for (int i = 0; i < parameters.Length; i++)
                 {
-                    var parameter = parameters[i].Replace("=", string.Empty).Trim();
+                    var parameter = parameters[i].Replace("=", string.Empty).Trim().ToLower();
                     if (!_parametersLookup.Contains(parameter))
                     {
                         _parametersLookup.Add(parameter);
