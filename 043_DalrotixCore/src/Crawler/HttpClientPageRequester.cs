@@ -241,13 +241,14 @@ namespace Dalrotix.Core.Crawler
 
             // This token bounds both the start of Task.Run and the blocking Wait. When it fires,
             // Wait throws OperationCanceledException, which the catch below records as a "Page
-            // Request" timeout. The inner task can still be running at that point and may write to
-            // crawledPage afterwards.
+            // Request" timeout. The catch waits for the inner task to finish before recording it,
+            // so the task no longer writes to crawledPage afterwards.
             using var cancellationTokenSource = new CancellationTokenSource(
                 TimeSpan.FromSeconds(_config.HttpRequestTimeoutInSeconds + TimeoutOffsets.TaskOffset));
 
             HttpRequestMessage? request = null;
             HttpResponseMessage? response = null;
+            Task? requestTask = null;
 
             IncrementActiveRequests(pageToCrawl.IsInternal);
 
@@ -256,7 +257,7 @@ namespace Dalrotix.Core.Crawler
                 // The async send runs on the thread pool and the caller blocks on it, because
                 // IPageRequester is synchronous. Within the lambda, every failure is caught and
                 // recorded on the page, so Wait normally throws only when the outer token fires.
-                Task.Run(async () =>
+                requestTask = Task.Run(async () =>
                         {
                             // This shadows the outer stopwatch. The inner one times only the send
                             // and sets RequestCompleted. The outer one times the whole call,
@@ -264,6 +265,8 @@ namespace Dalrotix.Core.Crawler
                             ValueStopwatch? stopwatch = null;
                             using var httpClientTokenSource = new CancellationTokenSource(
                                 TimeSpan.FromSeconds(_config.HttpRequestTimeoutInSeconds + TimeoutOffsets.HttpClientOffset));
+                            // Disposing the response when this token fires also ends a slow body read.
+                            using var responseRegistration = httpClientTokenSource.Token.Register(() => DisposeHttpResponse(response));
 
                             try
                             {
@@ -342,11 +345,13 @@ namespace Dalrotix.Core.Crawler
                                     HandleException(crawledPage, ex, "HTTP Response");
                                 }
                             }
-                      }, cancellationTokenSource.Token)
-                    .Wait(cancellationTokenSource.Token);
+                      }, cancellationTokenSource.Token);
+                requestTask.Wait(cancellationTokenSource.Token);
             }
             catch (Exception ex)
             {
+                // The inner task is allowed to finish first, so it no longer writes to the page.
+                try { requestTask?.Wait(); } catch (AggregateException) { }
                 // This catches the outer token firing, or Wait throwing an AggregateException. The
                 // first falls into the timeout case, and the second into the default case of
                 // HandleException.
@@ -357,9 +362,8 @@ namespace Dalrotix.Core.Crawler
                 // The count is decremented even when the request throws, so the active request
                 // counts return to their earlier value after every call.
                 DecrementActiveRequests(pageToCrawl.IsInternal);
-                // This disposes whatever the inner task had assigned by now. On an outer timeout
-                // the task may still be running, and may assign request or response after this
-                // point.
+                // The inner task has finished by now, so this disposes the request and response
+                // it assigned.
                 DisposeHttpRequest(request);
                 DisposeHttpResponse(response);
 
@@ -392,6 +396,8 @@ namespace Dalrotix.Core.Crawler
 
             // The outer token (timeout plus 3 s) bounds only the wait. It also covers the GET
             // fallback that runs inside this task.
+            try
+            {
             Task.Run(async () =>
                     {
                         HttpRequestMessage? request = null;
@@ -456,6 +462,11 @@ namespace Dalrotix.Core.Crawler
                         }
                    } , cancellationTokenSource.Token)
                 .Wait(cancellationTokenSource.Token);
+            }
+            catch (Exception ex)
+            {
+                HandleException(crawledPage, ex, "HEAD Status Request");
+            }
 
             return crawledPage;
         }
