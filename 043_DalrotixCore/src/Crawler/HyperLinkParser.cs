@@ -111,14 +111,14 @@ namespace Dalrotix.Core.Crawler
 
             List<ParsedUri> anchorLinks = new List<ParsedUri>();
 
-            // An anchor is followed only when DontCrawl has no value at all; even false excludes
-            // it. It must also be either not nofollow or nofollow but allowed by the setting for
+            // An anchor is followed only when DontCrawl is not set to true. It must also be
+            // either not nofollow or nofollow but allowed by the setting for
             // its side. Because && binds tighter than ||, the setting checked is the one matching
             // IsInternal.
             for (var i = 0; i < linkParserResults.HtmlLinks.Links.Count; i++)
             {
                 var link = linkParserResults.HtmlLinks.Links[i];
-                if (!link.DontCrawl.HasValue
+                if (!link.DontCrawl.GetValueOrDefault()
                     && (!link.IsNofollow.GetValueOrDefault()
                         || (link.IsInternal && _configuration.FollowInternalNofollowLinks || !link.IsInternal &&
                             _configuration.FollowExternalNofollowLinks)))
