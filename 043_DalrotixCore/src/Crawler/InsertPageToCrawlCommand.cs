@@ -81,9 +81,9 @@ namespace Dalrotix.Core.Crawler
             }
             catch
             {
-                // An exception is swallowed here and the caller gets no signal. Disposing the
+                // An exception is passed on to the caller. Disposing the
                 // transaction without a commit discards every row from this call.
-                return;
+                throw;
             }
             finally
             {
