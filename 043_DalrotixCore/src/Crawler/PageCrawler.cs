@@ -449,6 +449,20 @@ namespace Dalrotix.Core.Crawler
                 }
             }
 
+            // A requester closed at the end of an earlier run is replaced, so this run can fetch again.
+            if (_crawlResult != null)
+            {
+                if (_crawlerProcessOptions.WebsiteAuditorConfiguration.CrawlerType == CrawlerType.Browser)
+                {
+                    InitializeChromePageRequester();
+                }
+                else
+                {
+                    _pageRequester = new HttpClientPageRequester(Logger, _crawlContext.CrawlConfiguration, null,
+                                _crawlContext.CancellationTokenSource, CredentialScope);
+                }
+            }
+
             _crawlResult = new CrawlResult();
             _crawlResult.RootUri = _crawlContext.RootUri;
             _crawlResult.ReasonStopped = null;
@@ -462,6 +476,9 @@ namespace Dalrotix.Core.Crawler
             _crawlCancellationReported = false;
             _crawlStopReported = false;
             _crawlComplete = false;
+            _isStopped = false;
+            _maximumDepthReached = false;
+            _maximumPagesToCrawlLimitReached = false;
 
             Logger.Information("Initialized crawl result and context, starting crawl at {StartDate}", _crawlContext.CrawlStartDate);
 
