@@ -98,7 +98,7 @@ namespace Dalrotix.Core.Crawler
 		public virtual CrawledPage MakeRequest(Uri uri, WebsiteAuditCrawl websiteAuditCrawl, UriSource uriSource = UriSource.Anchor, string acceptedLanguage = null, Boolean isInternal = false, Boolean enablePerformance = false)
 		{
 			// Downloads content for every OK response.
-			return MakeRequest(uri, websiteAuditCrawl, (x) => new CrawlDecision { Allow = true }, UriSource.Anchor, null, isInternal);
+			return MakeRequest(uri, websiteAuditCrawl, (x) => new CrawlDecision { Allow = true }, uriSource, acceptedLanguage, isInternal, enablePerformance);
 		}
 
 		public virtual CrawledPage MakeRequest(Uri uri, WebsiteAuditCrawl websiteAuditCrawl, Func<CrawledPage, CrawlDecision> shouldDownloadContent, UriSource uriSource = UriSource.Anchor, string acceptedLanguage = null, Boolean isInternal = false, Boolean enablePerformance = false)
@@ -281,7 +281,7 @@ namespace Dalrotix.Core.Crawler
 					}
 
 					// For internal URLs, add cookie data to the cookie jar
-					if (isInternal && crawledPage.HttpWebResponse.ContentType != null 
+					if (isInternal && crawledPage.HttpWebResponse != null && crawledPage.HttpWebResponse.ContentType != null 
 						&& crawledPage.HttpWebResponse.ContentType.IndexOf("html", StringComparison.InvariantCultureIgnoreCase) > -1
 						&& this._config.EnableCookies)
 					{
@@ -378,7 +378,7 @@ namespace Dalrotix.Core.Crawler
 					}
 
 					// For internal URLs, add cookie data to the cookie jar
-					if (isInternal && crawledPage.HttpWebResponse.ContentType != null
+					if (isInternal && crawledPage.HttpWebResponse != null && crawledPage.HttpWebResponse.ContentType != null
 						&& crawledPage.HttpWebResponse.ContentType.IndexOf("html", StringComparison.InvariantCultureIgnoreCase) > -1
 						&& this._config.EnableCookies)
 					{
