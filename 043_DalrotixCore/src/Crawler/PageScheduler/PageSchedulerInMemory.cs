@@ -499,7 +499,8 @@ public abstract class PageSchedulerInMemory : IProcessScheduler, IPageScheduler,
         _pageSchedulerProgress.IncrementScheduled();
         _pageSchedulerStageProgress.IncrementScheduled();
 
-        _pagesToInsert.Add(pageToCrawl);
+        lock (_pagesToInsert)
+            _pagesToInsert.Add(pageToCrawl);
         Interlocked.Increment(ref _urlsRemaining);
     }
 
