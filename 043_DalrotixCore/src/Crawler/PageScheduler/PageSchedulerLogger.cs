@@ -104,6 +104,7 @@ public sealed class PageSchedulerLogger
         if (count > 0)
         {
             Interlocked.Add(ref _internalCrawled, count);
+            Interlocked.Add(ref _crawled, count);
         }
     }
 
@@ -120,6 +121,7 @@ public sealed class PageSchedulerLogger
         if (count > 0)
         {
             Interlocked.Add(ref _externalCrawled, count);
+            Interlocked.Add(ref _crawled, count);
         }
     }
 
