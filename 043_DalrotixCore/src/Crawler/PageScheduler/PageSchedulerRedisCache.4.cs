@@ -119,7 +119,7 @@ public partial class PageSchedulerRedisCache : IProcessScheduler, IPageScheduler
             -- i.e. if we fetch the crawl ID before we run the script, then there is a window in which it can return
             -- a different result if the script is then run again.
             local crawlId = string.match(KEYS[1], "{.*}")
-            local crawlIdCompleted = redis.call('get', KEYS[5] .. "CrawlCompleted")
+            local crawlIdCompleted = redis.call('get', KEYS[3] .. "CrawlCompleted")
             
             -- Bail if the crawl is already marked as completed
             if(crawlIdCompleted == crawlId) then 
@@ -373,7 +373,7 @@ public partial class PageSchedulerRedisCache : IProcessScheduler, IPageScheduler
     /// </summary>
     public void Dispose()
     {
-        EnsureHTMLPageResultAllExploredCompletedAndCrawlCompleted();
+        EnsureHTMLPageResultAllExploredCompletedAndCrawlCompleted().GetAwaiter().GetResult();
         GC.SuppressFinalize(this);
     }
 
@@ -412,7 +412,7 @@ public partial class PageSchedulerRedisCache : IProcessScheduler, IPageScheduler
             var uri = await GetNextPageToCrawl();
             if (uri != null!)
             {
-                Pop();
+                await Pop();
                 continue;
             }
 
