@@ -1,4 +1,5 @@
 using System.Data;
+using System.Linq;
 using Dapper;
 using Dalrotix.Data.Cqrs.Queries;
 
@@ -14,6 +15,8 @@ public sealed class GetLatestPageSchedulerStatisticsQuery : IDapperQuery<PageSch
 
     public PageScheduleStatisticsSummary? Execute(IDbConnection connection, IDbTransaction transaction)
     {
-        return connection.QueryFirstOrDefault<PageScheduleStatisticsSummary>("SELECT * FROM PageSchedulerStatistics ORDER BY Id DESC LIMIT 1", transaction: transaction);
+        return connection.Query<PageScheduleStatisticsSummary>("SELECT * FROM PageSchedulerStatistics ORDER BY Id DESC LIMIT 1", transaction: transaction)
+            .Select(s => (PageScheduleStatisticsSummary?)s)
+            .FirstOrDefault();
     }
 }
