@@ -160,7 +160,7 @@ public class PageToCrawl : IPoolable<PageToCrawl>
                 RedirectedFromUrl = RedirectedFromUri?.OriginalUrl();
         }
 
-        if (!string.IsNullOrEmpty(ParentUrl) && ParentUri != null)
+        if (string.IsNullOrEmpty(ParentUrl) && ParentUri != null)
             ParentUrl = ParentUri?.OriginalUrl();
     }
 
