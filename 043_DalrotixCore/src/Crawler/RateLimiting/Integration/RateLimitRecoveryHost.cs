@@ -93,6 +93,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 		private static readonly System.Threading.AsyncLocal<RateLimitAttemptScope> CurrentAttempt = new();
 
 		private readonly bool _previousStatusWasPaused;
+		private bool _manualResumeConsumed;
 		private readonly System.Threading.Lock _attachLock = new();
 		private readonly System.Threading.Lock _noResultLock = new();
 		private readonly List<long> _noResultHashes = new();
@@ -258,13 +259,10 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 			{
 				Journal.VerifySchema();
 				var checkpoint = Journal.LoadCheckpointAsync(CancellationToken.None).GetAwaiter().GetResult();
-				// A manual resume holds either when the caller reports a previously paused status
-				// or when the stored checkpoint is in the Paused state. The state name is compared
-				// ordinally with the enum's string form.
-				bool manualResume =
-					_previousStatusWasPaused ||
-					(checkpoint != null &&
-					 string.Equals(checkpoint.State, RateLimitRecoveryState.Paused.ToString(), StringComparison.Ordinal));
+				// A manual resume holds only when the caller reports a previously paused status,
+				// and only for the first restore of this audit; a Paused checkpoint alone is kept.
+				bool manualResume = _previousStatusWasPaused && !_manualResumeConsumed;
+				_manualResumeConsumed = true;
 
 				var reconcile = Journal.Reconcile(scheduler, manualResume);
 				// The reconciled checkpoint takes precedence; the one loaded before reconciliation
