@@ -270,7 +270,7 @@ namespace Dalrotix.Core.Crawler
                 {
                     for (var i = 0; i < cookieValues.Length; i++)
                     {
-                        var cookie = cookieValues[i]?.Trim().Split(new [] { '=' }, StringSplitOptions.RemoveEmptyEntries);
+                        var cookie = cookieValues[i]?.Trim().Split(new [] { '=' }, 2, StringSplitOptions.RemoveEmptyEntries);
 
                         if (cookie != null && cookie.Length > 1)
                         {
@@ -434,7 +434,7 @@ namespace Dalrotix.Core.Crawler
                     {
                         // "=" is stripped so that "page=" and "page" both give the key "page".
                         // Duplicates are stored once.
-                        string parameter = parameters[i].Replace("=", string.Empty).Trim();
+                        string parameter = parameters[i].Replace("=", string.Empty).Trim().ToLower();
 
                         if (!_parametersLookup.ContainsKey(parameter))
                         {
@@ -561,7 +561,8 @@ namespace Dalrotix.Core.Crawler
             RateGate rateGate = null;
 
             // One of the main reasons for the long-running Task tree issue was the semaphore were not being disposed
-            Semaphore degreeOfParallelism = new Semaphore(_crawlContext.CrawlConfiguration.MaxConcurrentThreadCount, _crawlContext.CrawlConfiguration.MaxConcurrentThreadCount);
+            int maxThreads = _crawlContext.CrawlConfiguration.MaxConcurrentThreadCount > 0 ? _crawlContext.CrawlConfiguration.MaxConcurrentThreadCount : 5;
+            Semaphore degreeOfParallelism = new Semaphore(maxThreads, maxThreads);
 
             try
             {
@@ -944,13 +945,11 @@ namespace Dalrotix.Core.Crawler
                 !(pageToCrawl.Source == UriSource.HreflangHTTPHeader || pageToCrawl.Source == UriSource.HreflangLink || pageToCrawl.Source == UriSource.XMLSitemapHreflang) &&
                 !_crawlDecisionMaker.CanStillCrawlExternalPage(pageToCrawl))
             {
-                // Completion is fired here, so returning null does not lead ProcessPage to retry
-                // this page.
+                // The excluded page is returned, so ProcessPage completes it once instead of
+                // retrying this page.
                 var crawledExternalHostUrlsExceedPage = CreateExternalHostExcludedCrawlPage(pageToCrawl);
 
-                FirePageCrawlCompletedEventAsync(crawledExternalHostUrlsExceedPage);
-
-                return null;    
+                return crawledExternalHostUrlsExceedPage;
             }
             
             return CrawlThePage(pageToCrawl);
@@ -1394,7 +1393,8 @@ namespace Dalrotix.Core.Crawler
             }
             catch (Exception e)
             {
-
+                Logger.Error(e, $"Error in {nameof(ProcessCrawledPage)} for {crawledPage?.Uri}");
+                FirePageCrawlCompletedEventAsync(crawledPage);
             }
         }
 
@@ -2089,7 +2089,7 @@ namespace Dalrotix.Core.Crawler
 
             // A body larger than MaxPageSizeInBytes is replaced with empty content. The page is
             // still recorded with its status, but it has no DOM to parse.
-            if (crawledPage.Content?.DataLength > _crawlContext.CrawlConfiguration.MaxPageSizeInBytes)
+            if (_crawlContext.CrawlConfiguration.MaxPageSizeInBytes > 0 && crawledPage.Content?.DataLength > _crawlContext.CrawlConfiguration.MaxPageSizeInBytes)
             {
                 crawledPage.Content = new PageContent();
             }
