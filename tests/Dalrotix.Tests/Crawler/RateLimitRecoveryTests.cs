@@ -1,4 +1,6 @@
+using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.RateLimiting;
+using Dalrotix.Core.Crawler.Scheduling;
 using Microsoft.Extensions.Time.Testing;
 using Serilog;
 using Xunit;
@@ -44,5 +46,26 @@ public class RateLimitRecoveryTests
         Assert.Equal(RateLimitRecoveryState.Recovering, coordinator.State);
         time.Advance(TimeSpan.FromSeconds(5));
         Assert.True(coordinator.TryAdmit(Page(2), RateLimitAttemptKind.Ordinary, out _));
+    }
+
+    // A stop while a page is being processed: once that page is done, waiting for the crawl to complete ends.
+    [Fact]
+    public async Task StopWhileAPageIsProcessingStillCompletes()
+    {
+        var started = new TaskCompletionSource();
+        var release = new TaskCompletionSource();
+        var served = 0;
+        using var scheduler = new RateLimitedCrawlScheduler(
+            null, 1, new LoggerConfiguration().CreateLogger(),
+            shouldStop: () => false,
+            hasPagesToCrawl: () => false,
+            getPageToCrawl: () => Interlocked.Exchange(ref served, 1) == 0 ? new PageToCrawl(new Uri("http://127.0.0.1/a")) : null,
+            processPage: async (_, _) => { started.TrySetResult(); await release.Task; });
+
+        await started.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        scheduler.Stop();
+        release.SetResult();
+
+        await scheduler.WaitForCompletionAsync().WaitAsync(TimeSpan.FromSeconds(10));
     }
 }

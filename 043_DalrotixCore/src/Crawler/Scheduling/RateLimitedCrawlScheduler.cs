@@ -138,7 +138,7 @@ public sealed class RateLimitedCrawlScheduler : IDisposable
                 ReplenishmentPeriod = replenishmentPeriod,
                 AutoReplenishment = true,
                 QueueProcessingOrder = QueueProcessingOrder.OldestFirst,
-                QueueLimit = Math.Max(0, maxConcurrency)
+                QueueLimit = Math.Max(0, workerCount)
             });
             _logger.Information(
                 "Rate limiter configured: {UrlsPerSec} urls/sec, {TokensPerPeriod} tokens every {Period}ms (limit {TokenLimit})",
@@ -261,7 +261,15 @@ public sealed class RateLimitedCrawlScheduler : IDisposable
 
                 Interlocked.Exchange(ref _scheduledPageCheckCounter, 0);
                 // Backpressure: waits while the work queue is full.
-                await _workWriter.WriteAsync(item.Value, _cancellation.Token).ConfigureAwait(false);
+                try
+                {
+                    await _workWriter.WriteAsync(item.Value, _cancellation.Token).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                    _returnPage?.Invoke(item.Value.Page);
+                    throw;
+                }
                 _metrics.RecordPageQueued();
             }
         }
@@ -338,7 +346,15 @@ public sealed class RateLimitedCrawlScheduler : IDisposable
                         // refusing from cycling through the workers in a tight loop.
                         if (parked.Refusals >= ParkedRedispatchBackoffAfter)
                         {
-                            await Task.Delay(DelayNoItemShortMs, _cancellation.Token).ConfigureAwait(false);
+                            try
+                            {
+                                await Task.Delay(DelayNoItemShortMs, _cancellation.Token).ConfigureAwait(false);
+                            }
+                            catch (OperationCanceledException)
+                            {
+                                _returnPage?.Invoke(parked.Page);
+                                throw;
+                            }
                         }
 
                         return (parked, false, false);
@@ -412,7 +428,7 @@ public sealed class RateLimitedCrawlScheduler : IDisposable
                     // Taken off the channel but not yet processed: hand it back
                     // so the journal row is not lost.
                     _returnPage?.Invoke(item.Page);
-                    break;
+                    continue;
                 }
 
                 await ProcessPageWithRateLimit(item, workerId).ConfigureAwait(false);
@@ -584,11 +600,9 @@ public sealed class RateLimitedCrawlScheduler : IDisposable
                 _concurrencyLimit.Release();
             }
 
-            // The decrement is skipped once cancelled, so the count can stay above zero after a
-            // stop. It signals only when the last operation ends after the channel has drained and
-            // completed.
+            // Every started operation is decremented, also after a stop. It signals only when the
+            // last operation ends after the channel has drained and completed.
             if (startedOperation &&
-                !_cancellation.IsCancellationRequested &&
                 Interlocked.Decrement(ref _activeOperations) == 0 &&
                 _workReader.Completion.IsCompleted)
             {
