@@ -13,7 +13,7 @@ namespace Dalrotix.Core.Crawler
     {
         /// <summary>
         /// Group 1 spans a letter run, a separator, six or more letters or digits, then the
-        /// extension. Excluding the letter run would leave the letters in place.
+        /// extension. Group 2, the separator and the token, is what gets removed.
         /// </summary>
         private static Regex InUrlCss = new Regex(@"([a-zA-Z]+([._-][a-zA-Z0-9]{6,})(.(css|CSS)(?!\?)(?!\/)))", RegexOptions.Compiled);
         private static Regex InUrlJs =  new Regex(@"([a-zA-Z]+([._-][a-zA-Z0-9]{6,})(.(js|JS)(?!\?)(?!\/)))", RegexOptions.Compiled);
@@ -35,7 +35,7 @@ namespace Dalrotix.Core.Crawler
             var cssMatches = InUrlCss.Match(url);
             if (cssMatches.Success && cssMatches.Groups.Count > 2)
             {
-                var match = cssMatches.Groups[1];
+                var match = cssMatches.Groups[2];
 
                 // Replace removes every occurrence of the matched text, not only the first one.
                 return UriUtilities.Create(url.Replace(match.Value, string.Empty), baseUri);
@@ -53,7 +53,7 @@ namespace Dalrotix.Core.Crawler
             var jsMatches = InUrlJs.Match(url);
             if (jsMatches.Success && jsMatches.Groups.Count > 2)
             {
-                var match = jsMatches.Groups[1];
+                var match = jsMatches.Groups[2];
 
                 return UriUtilities.Create(url.Replace(match.Value, string.Empty), baseUri);
             }
@@ -70,7 +70,7 @@ namespace Dalrotix.Core.Crawler
             var cssMatches = InUrlCss.Match(url);
             if (cssMatches.Success && cssMatches.Groups.Count > 2)
             {
-                var match = cssMatches.Groups[1];
+                var match = cssMatches.Groups[2];
 
                 return UriUtilities.Create(url.Replace(match.Value, string.Empty));
             }
@@ -87,7 +87,7 @@ namespace Dalrotix.Core.Crawler
             var jsMatches = InUrlJs.Match(url);
             if (jsMatches.Success && jsMatches.Groups.Count > 2)
             {
-                var match = jsMatches.Groups[1];
+                var match = jsMatches.Groups[2];
 
                 return UriUtilities.Create(url.Replace(match.Value, string.Empty));
             }
