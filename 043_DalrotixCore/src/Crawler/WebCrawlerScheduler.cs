@@ -347,8 +347,8 @@ namespace Dalrotix.Core.Crawler
         /// <summary>
         /// Serves from the in-memory queue first. When the queue is empty, it flushes pending
         /// inserts, pulls a batch from the database, moves that batch into the queue tables and the
-        /// memory queue, then dequeues. Returns null when cancelled, when nothing is left, or after
-        /// an error is logged.
+        /// memory queue, then dequeues. Returns null when cancelled or when nothing is left; an
+        /// error is logged and rethrown.
         /// </summary>
         public virtual PageToCrawl GetNext(int maximumDepth = 0)
         {
@@ -435,6 +435,7 @@ namespace Dalrotix.Core.Crawler
             catch (Exception ex)
             {
                 Logger.Debug(ex, "Get next set of URLs to crawl");
+                throw;
             }
             finally
             {
