@@ -92,8 +92,12 @@ public sealed class SettingsHelper
 
             // The cached time is local, while the database stores datetime(), which is UTC, so the
             // two values can differ by the zone offset.
-            _settings.LastCheckNewWebsiteAuditCheck = DateTime.Now;
-            _loaded = true;
+            // Only a loaded cache is stamped; an unloaded one is left for Get to read in full.
+            if (_loaded)
+            {
+                _settings.LastCheckNewWebsiteAuditCheck = DateTime.Now;
+            }
+
             _settingsManager.SaveLastNewAuditCheck();
             
             _logger.Debug("[SettingsHelper.SaveLastNewAuditCheck] Last new audit check timestamp saved successfully");

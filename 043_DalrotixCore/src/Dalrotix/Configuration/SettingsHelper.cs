@@ -463,11 +463,15 @@ public sealed class SettingsHelper
         _settingsManager ??= new SettingsManager(_logger, _connectionString);
         // Stamps local time in the cache, while the database gets SQLite's datetime(), which is
         // UTC.
-        _settings.LastCheckNewWebsiteAuditCheck = DateTime.Now;
+        using (CacheLock.EnterScope())
+        {
+            // Only a loaded cache is stamped; an unloaded one is left for Get to read in full.
+            if (_loaded)
+            {
+                _settings.LastCheckNewWebsiteAuditCheck = DateTime.Now;
+            }
+        }
 
-        // Marks the cache loaded even if it was never read, so a later Get returns the default
-        // record with only this field set.
-        _loaded = true;
         _settingsManager.SaveLastNewAuditCheck();
     }
 
