@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using Dalrotix.Common.Extensions;
@@ -184,7 +185,12 @@ namespace Dalrotix.StructuredData
         /// </summary>
         internal bool DateStringIsValidToIso8601(string dateString)
         {
-            if (dateString.IsNullOrEmpty())
+            return DateStringIsValidToIso8601(dateString, new HashSet<string>());
+        }
+
+        private bool DateStringIsValidToIso8601(string dateString, HashSet<string> failed)
+        {
+            if (dateString.IsNullOrEmpty() || failed.Contains(dateString))
                 return false;
 
             var isPerfect = 
@@ -224,7 +230,7 @@ namespace Dalrotix.StructuredData
                 {
                     var alt = dateString.Substring(0, offsetPos);
                     
-                    if (DateStringIsValidToIso8601(alt))
+                    if (DateStringIsValidToIso8601(alt, failed))
                         return true;
                 }
                 
@@ -233,9 +239,11 @@ namespace Dalrotix.StructuredData
                 if (millisecondPos > 0 && millisecondPos < dateString.Length)
                 {
                     var alt = dateString.Substring(0, millisecondPos);
-                    return DateStringIsValidToIso8601(alt);
+                    if (DateStringIsValidToIso8601(alt, failed))
+                        return true;
                 }
 
+                failed.Add(dateString);
                 return false;
             }
 
