@@ -138,6 +138,7 @@ namespace Dalrotix.StructuredData.Parser
         void BuildMicrodataEntities(CQ document)
         {
             _parents = FetchParentMicrodataEntites(document);
+            _totalItemTypesAdded = 0;
             if (_parents == null)
                 return;
 
@@ -384,6 +385,7 @@ namespace Dalrotix.StructuredData.Parser
                                     // This lists all itemprop descendants, not only direct
                                     // children.
                                     var children = childNode.GetDescendents().Where(n => n.HasAttribute("itemprop")); //where is child of this node
+                                    var childNodeWalked = false;
 
                                     foreach (var child in children)
                                     {
@@ -396,10 +398,13 @@ namespace Dalrotix.StructuredData.Parser
                                             if (child.HasChildren)
                                             {
                                                 // This recurses on childNode, not on child, and does
-                                                // so once for every matching descendant that has
-                                                // children. The same subtree can therefore be
-                                                // walked, and its properties added, more than once.
-                                                TransverseMicrodata(@object, childNode, level + 1);
+                                                // so at most once, however many matching descendants
+                                                // have children.
+                                                if (!childNodeWalked)
+                                                {
+                                                    childNodeWalked = true;
+                                                    TransverseMicrodata(@object, childNode, level + 1);
+                                                }
                                             }
                                             else
                                             {
