@@ -286,14 +286,15 @@ namespace Dalrotix.Analysers.StructuredData
                             if (typesOrNull is { Count: > 0 })
                             {
                                 // A Thing, or any object whose types include the range, passes.
-                                // This clears only data-type, range and domain errors.
+                                // This clears only data-type and range errors; a domain error
+                                // found before the ranges stays.
                                 if (property.Object.SchemaType == "Thing"
                                     || typesOrNull.Contains(range.Label))
                                 {
                                     if (property.Error is ErrorType.InvalidDataType
                                         or ErrorType.InvalidRangeInclude or ErrorType.InvalidDomainInclude)
                                     {
-                                        property.Error = null;
+                                        property.Error = invalidType is ErrorType.InvalidDomainInclude ? invalidType : null;
                                     }
 
                                     break;

@@ -144,7 +144,7 @@ namespace Dalrotix.StructuredData
                             name = char.ToLower(name[0]).ToString() + name.Substring(1);
                         }
 
-                        doProp = SchemaRepository.GetLowercaseProperty(name);
+                        doProp = SchemaRepository.GetLowercaseProperty(name.ToLowerInvariant());
                         if (doProp != null)
                             prop.Error = ErrorType.IncorrectPropertyCase;
                         else
@@ -179,6 +179,7 @@ namespace Dalrotix.StructuredData
                         prop.Error = ErrorType.InvalidDomainInclude;
                     }
                 }
+                bool domainError = prop.Error == ErrorType.InvalidDomainInclude;
 
                 // Each range type is tried in order. A later type that matches clears an
                 // InvalidDataType error left by an earlier one and ends the loop, so the property
@@ -257,7 +258,7 @@ namespace Dalrotix.StructuredData
                             }
                             else
                             {
-                                prop.Error = null;
+                                prop.Error = domainError ? ErrorType.InvalidDomainInclude : (ErrorType?)null;
                                 break;
                             }
                         }
