@@ -49,7 +49,7 @@ namespace Dalrotix.StructuredData
                 this._error = value;
                 if (value.HasValue)
                 {
-                    _errorCode = value.GetValueOrDefault().ToString().ToInt();
+                    _errorCode = (int)value.GetValueOrDefault();
                 }
                 else
                 {
