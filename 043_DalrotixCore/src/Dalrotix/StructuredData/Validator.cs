@@ -158,7 +158,7 @@ namespace Dalrotix.StructuredData
                 return;
             }
 
-            if (parentObject.IsGoogleFeature)
+            if (object_.IsGoogleFeature)
             {
                 parentObject.GoogleFeatures += 1;
             }
