@@ -6,7 +6,7 @@ namespace Dalrotix.StructuredData.Validators
     internal class BlogPosting : ArticleValidator
     {
         public BlogPosting()
-            : base("Blog Posting")
+            : base("BlogPosting")
         {
         }
     }
