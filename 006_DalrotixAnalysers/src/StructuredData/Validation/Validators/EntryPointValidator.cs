@@ -43,8 +43,8 @@ public sealed class EntryPointValidator : GoogleStructuredDataValidator
             return;
         }
         
-        // A scheme can never equal both http and https, so this condition is never met.
-        if (hasActionPlatform && (url!.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) && url!.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase)))
+        // A urlTemplate with a scheme other than http or https needs an actionPlatform.
+        if (hasActionPlatform && (!url!.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) && !url!.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase)))
         {
             AddRecommendedOrRequiredProperty(@object, ValidationConstraint.Required, "actionPlatform");
         }

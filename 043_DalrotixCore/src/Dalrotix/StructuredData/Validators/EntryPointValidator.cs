@@ -40,7 +40,7 @@ namespace Dalrotix.StructuredData.Validators
                 return;
             }
 
-            if (actionPlatformExists && validatedUri.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) && validatedUri.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase))
+            if (actionPlatformExists && !validatedUri.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) && !validatedUri.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase))
             {
                 AddRecommendedOrRequiredProperty(@object, ValidationConstraint.Required, "actionPlatform");
             }
