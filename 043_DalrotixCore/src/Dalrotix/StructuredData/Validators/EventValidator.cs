@@ -86,8 +86,8 @@ namespace Dalrotix.StructuredData.Validators
 
 
         /// <summary>
-        /// Flags a date whose whole text is exactly midnight or the last second of the day; a full
-        /// date with a time part never matches this exact comparison.
+        /// Flags a date whose text contains a time of exactly midnight or the last second of the
+        /// day, whether given alone or as part of a full date-time.
         /// </summary>
         private void ValidateDates(StructuredDataObject @object, StructuredDataProperty property)
         {
@@ -97,7 +97,7 @@ namespace Dalrotix.StructuredData.Validators
 
             var date = property.Value.ToString();
 
-            if (date == "00:00:00" || date == "23:59:59")
+            if (date.Contains("00:00:00") || date.Contains("23:59:59"))
             {
                 property.Error = ErrorType.IncorrectEventTimeRange;
             }
@@ -113,9 +113,8 @@ namespace Dalrotix.StructuredData.Validators
             var location = property.Object.Properties.FirstOrDefault(p => p.Name.Equals("name", StringComparison.InvariantCultureIgnoreCase));
             var name = @object.Properties.FirstOrDefault(p => p.Name.Equals("name", StringComparison.InvariantCultureIgnoreCase));
 
-            // This compares the property instances found, not their text, and when neither object
-            // has a name both lookups give null, so the null-to-null case also sets the error.
-            if (location == name)
+            // This compares the text of both names; when either name is missing no error is set.
+            if (location?.Value != null && name?.Value != null && string.Equals(location.Value.ToString(), name.Value.ToString()))
             {
                 property.Error = ErrorType.IncorrectEventLocatioName;
             }
