@@ -78,7 +78,7 @@ namespace Dalrotix.StructuredData.Validators
                 {
                     Name = "tool",
                     Constraint = ValidationConstraint.Recommended,
-                    Thing = "HowToSupply|Text",
+                    Thing = "HowToTool|Text",
                 });
                 
                 AddRecommendedValidatorProperty("totalTime");
