@@ -44,9 +44,9 @@ namespace Dalrotix.StructuredData.Validators
             }
             else
             {
-                // Decimal.TryParse uses the current culture, so "10.50" may fail where a comma is
-                // the decimal separator.
-                if(price.Value != null && !System.Decimal.TryParse(price.Value.ToString(), out _))
+                // Decimal.TryParse uses the invariant culture, so "10.50" parses whatever the
+                // server's decimal separator is.
+                if(price.Value != null && !System.Decimal.TryParse(price.Value.ToString(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out _))
                 {
                     price.Error = ErrorType.InvalidPrice;
                 }
