@@ -83,19 +83,19 @@ namespace Dalrotix.StructuredData.Validators
                 menu.Error = null;
             }
 
-            // Each restaurant adds servesCuisine to the shared list again, and the rule stays for
-            // later businesses.
+            // Restaurants are also checked for servesCuisine, on this object only.
             if (@object.SchemaType == "Restaurant" || @object.TypeSubTypes.Contains("Restaurant"))
             {
-                AddValidatorProperty(new Core.StructuredData.ValidatorProperty
-                {
-                    Name = "servesCuisine",
-                    Constraint = ValidationConstraint.Recommended
-                });
-
-                // The hasMenu recommendation is made only when this setting is on.
+                // The servesCuisine and hasMenu recommendations are made only when this setting is on.
                 if (Settings.CollectGoogleRecommnedations)
                 {
+                    var servesCuisine = @object.Properties.FirstOrDefault(p => p.Name.Equals("servesCuisine", System.StringComparison.InvariantCultureIgnoreCase));
+
+                    if (servesCuisine == null)
+                    {
+                        AddRecommendedOrRequiredProperty(@object, ValidationConstraint.Recommended, "servesCuisine");
+                    }
+
                     var hasMenu = @object.Properties.FirstOrDefault(p => p.Name.Equals("hasMenu", System.StringComparison.InvariantCultureIgnoreCase));
 
                     if (menu == null && hasMenu == null)
