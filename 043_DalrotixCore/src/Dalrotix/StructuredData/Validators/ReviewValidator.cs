@@ -43,18 +43,20 @@ namespace Dalrotix.StructuredData.Validators
         {
             if (parentObject == null)
             {
-                this.AddValidatorProperty(new ValidatorProperty
+                var itemReviewedProperty = @object.Properties.FirstOrDefault(p => p.Name.Equals("itemReviewed", StringComparison.InvariantCultureIgnoreCase));
+                if (itemReviewedProperty == null)
                 {
-                    Name = "itemReviewed",
-                    Constraint = ValidationConstraint.Required,
-                    Validate = this.ValidateItemReviewed
-                });
+                    this.AddRecommendedOrRequiredProperty(@object, ValidationConstraint.Required, "itemReviewed");
+                }
+                else
+                {
+                    this.ValidateItemReviewed(@object, itemReviewedProperty);
+                }
 
-                this.AddValidatorProperty(new ValidatorProperty
+                if (@object.Properties.All(p => !p.Name.Equals("name", StringComparison.InvariantCultureIgnoreCase)))
                 {
-                    Name = "name",
-                    Constraint = ValidationConstraint.Required
-                });
+                    this.AddRecommendedOrRequiredProperty(@object, ValidationConstraint.Required, "name");
+                }
             }
             else
             {
