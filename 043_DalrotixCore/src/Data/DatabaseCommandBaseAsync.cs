@@ -20,6 +20,8 @@ namespace Dalrotix.Core.Data
 
         protected Task<int> ExecuteWithTransactionAsync(IDbConnection connection, Func<IDbTransaction, Task<int>> doWork)
         {
+            int affected = 0;
+
             try
             {
                 lock (Locker)
@@ -28,7 +30,7 @@ namespace Dalrotix.Core.Data
                     {
                         try
                         {
-                            doWork(transaction);
+                            affected = doWork(transaction).GetAwaiter().GetResult();
 
                             transaction.Commit();
                         }
@@ -48,12 +50,12 @@ namespace Dalrotix.Core.Data
                 Logger.Error(ex, GetType().FullName + ".WithConnectionAsync() experienced a SQL exception (not a timeout)");
             }
 
-            return Task.FromResult(0);
+            return Task.FromResult(affected);
         }
 
-        public Task<TResult> ExecuteQueryWithTransactionAsync<TResult>(IDbConnection connection, Func<IDbTransaction, Task<TResult>> doWork)
+        public async Task<TResult> ExecuteQueryWithTransactionAsync<TResult>(IDbConnection connection, Func<IDbTransaction, Task<TResult>> doWork)
         {
-            Task<TResult> result = null;
+            TResult result = default(TResult);
 
             try
             {
@@ -61,7 +63,7 @@ namespace Dalrotix.Core.Data
                 {
                     try
                     {
-                        result = doWork(transaction);
+                        result = await doWork(transaction);
 
                         transaction.Commit();
                     }
