@@ -32,6 +32,7 @@ public abstract class DatabaseSession : IDatabaseSession
     private readonly Lock _writeConnectionLocker = new();
 
     private Dictionary<string, string> _cache = new Dictionary<string, string>(StringComparer.Ordinal);
+    private readonly Lock _cacheLocker = new();
 
     protected DatabaseSession(Serilog.ILogger logger) => this.Logger = logger.ForContext(this.GetType());
 
@@ -663,7 +664,7 @@ public abstract class DatabaseSession : IDatabaseSession
         {
             var cachedData = this.FetchDataAsync<TResult>(queryName);
 
-            if (cachedData is not null)
+            if (!EqualityComparer<TResult>.Default.Equals(cachedData, default))
             {
                 return cachedData;
             }
@@ -691,6 +692,7 @@ public abstract class DatabaseSession : IDatabaseSession
 
                 using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted);
                 this.SaveQueryData(connection, transaction, serializedData, queryName);
+                transaction.Commit();
             }
         }
         catch (Exception ex)
@@ -744,16 +746,25 @@ public abstract class DatabaseSession : IDatabaseSession
 
         try
         {
-            if (!this._cache.TryGetValue(queryName, out var rawCachedData))
+            string rawCachedData;
+            bool isCached;
+            using (this._cacheLocker.EnterScope())
+            {
+                isCached = this._cache.TryGetValue(queryName, out rawCachedData);
+            }
+
+            if (!isCached)
             {
                 using var connection = new SqliteConnection(this.ConnectionString);
                 connection.OpenConnection(enableForeignKeys: true);
 
                 using var transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted);
                 rawCachedData = DatabaseSession.FetchLatestSavedQueryData(queryName, connection, transaction)?.SerializedData ?? string.Empty;
-                // Add throws if another caller inserted the same key after TryGetValue. That
-                // exception is caught below and the method returns default.
-                this._cache.Add(queryName, rawCachedData);
+                // If another caller inserted the same key after TryGetValue, its entry is kept.
+                using (this._cacheLocker.EnterScope())
+                {
+                    this._cache.TryAdd(queryName, rawCachedData);
+                }
             }
 
             if (rawCachedData.IsNullOrEmpty())

@@ -569,10 +569,10 @@ public class ProcessDatabaseSession : IProcessDatabaseSession
 
         try
         {
-            // Only a non-null cached value short-circuits; a default struct result such as 0 or
+            // Only a non-default cached value short-circuits; a default struct result such as 0 or
             // false is indistinguishable from a miss and forces the query to run again.
             TResult cacheResult =  FetchDataAsync<TResult>(queryName);
-            if (cacheResult != null)
+            if (!EqualityComparer<TResult>.Default.Equals(cacheResult, default))
                 return cacheResult;
 
             ThrowIfDisposed();
