@@ -104,20 +104,28 @@ public static class ProcessDatabaseSessionCache
 		// single cache entry.
 		var path = Path.GetFullPath(databasePath);
 
-		// GetOrAdd can run the factory on more than one thread for the same key; only one
-		// CachedSession is stored, and any other ProcessDatabaseSession it built is dropped
-		// without being disposed here.
-		var cached = Sessions.GetOrAdd(path, (key, log) =>
+		while (true)
 		{
-			log.Debug("Creating new cached session for {Path}", key);
-			return new CachedSession(new ProcessDatabaseSession(key, log));
-		}, logger);
+			// GetOrAdd can run the factory on more than one thread for the same key; only one
+			// CachedSession is stored, and any other ProcessDatabaseSession it built is dropped
+			// without being disposed here.
+			var cached = Sessions.GetOrAdd(path, (key, log) =>
+			{
+				log.Debug("Creating new cached session for {Path}", key);
+				return new CachedSession(new ProcessDatabaseSession(key, log));
+			}, logger);
 
-		// Raised after the lookup, so cleanup can remove this entry in the gap between GetOrAdd
-		// and this line and the caller then gets a disposed session.
-		cached.IncrementRefCount();
-
-		return cached.Session;
+			// Raised under the operation lock and only while the entry is still cached, so cleanup
+			// cannot remove and dispose it between the lookup and this line.
+			using (cached.OperationLock.EnterScope())
+			{
+				if (Sessions.TryGetValue(path, out var current) && ReferenceEquals(current, cached))
+				{
+					cached.IncrementRefCount();
+					return cached.Session;
+				}
+			}
+		}
 	}
 
 	/// <summary>
@@ -239,14 +247,17 @@ public static class ProcessDatabaseSessionCache
 				if (cached.RefCount > 0 || cached.LastAccessed >= cutoff)
 					continue;
 
-				// Atomically remove; only proceed if we successfully removed (prevents concurrent double-dispose)
-				if (!Sessions.TryRemove(kvp.Key, out var removed))
-					continue;
-
 				// Dispose under the operation lock.
-				using (removed.OperationLock.EnterScope())
+				using (cached.OperationLock.EnterScope())
 				{
-					removed.Session.Dispose();
+					if (cached.RefCount > 0 || cached.LastAccessed >= cutoff)
+						continue;
+
+					// Atomically remove; only proceed if we successfully removed (prevents concurrent double-dispose)
+					if (!Sessions.TryRemove(kvp))
+						continue;
+
+					cached.Session.Dispose();
 				}
 			}
 			catch
