@@ -154,12 +154,12 @@ public static class QueryBuilder
 				var finalSql = validationResult.ValidatedSql;
 				// A plain text check: "SELECT " anywhere, even in a subquery or string literal,
 				// adds the cap, and "LIMIT " anywhere, even inside a subquery, suppresses it.
-				// Example: "SELECT * FROM pages" runs as "SELECT * FROM pages LIMIT 2000".
+				// Example: "SELECT * FROM pages" runs as "SELECT * FROM pages" followed by "LIMIT 2000" on a new line.
 				if (finalSql.Contains("SELECT ", StringComparison.OrdinalIgnoreCase) && !finalSql.Contains("LIMIT ", StringComparison.OrdinalIgnoreCase)) 
 				{
-					// Appended at the very end, so SQL that ends in a semicolon or a comment may
-					// then fail to parse.
-					finalSql += " LIMIT 2000";
+					// Trailing semicolons are dropped and the cap goes on its own line, so a
+					// trailing line comment does not swallow it.
+					finalSql = finalSql.TrimEnd().TrimEnd(';', ' ', '\t', '\r', '\n') + "\nLIMIT 2000";
 				}
 
 				var queryResults = (connection.Query(finalSql)).AsList();
