@@ -35,12 +35,17 @@ public sealed class RawSqlQueryValidator
         RegexTimeout);
 
     private static readonly Regex AggregateFunctionRegex = new(
-        @"\b(?:COUNT|SUM|AVG|MIN|MAX|TOTAL)\s*\(",
+        @"\b(?:COUNT|SUM|AVG|MIN|MAX|TOTAL)\s*\([^,)]*\)",
         RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Compiled,
         RegexTimeout);
 
     private static readonly Regex RecursiveCteRegex = new(
         @"\bWITH\s+RECURSIVE\b",
+        RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Compiled,
+        RegexTimeout);
+
+    private static readonly Regex CteDefinitionRegex = new(
+        @"(?:\bWITH(?:\s+RECURSIVE)?|,)\s*(?<name>\w+|""[^""]*""|`[^`]*`)\s*(?:\([^()]*\)\s*)?\bAS\s*(?:NOT\s+)?(?:MATERIALIZED\s*)?\(",
         RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Compiled,
         RegexTimeout);
 
@@ -152,8 +157,8 @@ public sealed class RawSqlQueryValidator
                 return SqlValidationResult.Failure("Cross joins and cartesian products are not allowed.");
             }
 
-            // Any GROUP BY or aggregate call anywhere, even in a subquery, exempts the whole query
-            // from the LIMIT requirement.
+            // Only a GROUP BY or single-argument aggregate call at the top level, outside
+            // subqueries and literals, exempts the query from the LIMIT requirement.
             var isAggregateQuery = IsAggregateQuery(normalized);
             // Only a LIMIT at parenthesis depth zero counts, so a LIMIT inside a subquery cannot
             // satisfy the requirement for the outer rows.
@@ -426,7 +431,50 @@ public sealed class RawSqlQueryValidator
 
     private static bool ContainsRecursiveCte(string sql)
     {
-        return RecursiveCteRegex.IsMatch(sql);
+        return RecursiveCteRegex.IsMatch(sql) || ContainsSelfReferencingCte(sql);
+    }
+
+    /// <summary>
+    /// Returns true if a CTE body refers to the CTE's own name, which makes it recursive even
+    /// without the RECURSIVE keyword.
+    /// </summary>
+    private static bool ContainsSelfReferencingCte(string sql)
+    {
+        var masked = MaskQuotedContent(sql);
+
+        foreach (Match match in CteDefinitionRegex.Matches(masked))
+        {
+            var nameGroup = match.Groups["name"];
+            var name = sql.Substring(nameGroup.Index, nameGroup.Length).Trim('"', '`');
+            if (name.Length == 0)
+            {
+                continue;
+            }
+
+            var bodyStart = match.Index + match.Length;
+            var bodyEnd = bodyStart;
+            for (var depth = 1; bodyEnd < masked.Length; bodyEnd++)
+            {
+                if (masked[bodyEnd] == '(')
+                {
+                    depth++;
+                }
+                else if (masked[bodyEnd] == ')' && --depth == 0)
+                {
+                    break;
+                }
+            }
+
+            // Only a table reference counts, so a column that shares the CTE's name does not.
+            var escaped = Regex.Escape(name);
+            if (Regex.IsMatch(masked[bodyStart..bodyEnd], $@"\b(?:FROM|JOIN)\s+{escaped}\b", RegexOptions.IgnoreCase, RegexTimeout)
+                || Regex.IsMatch(sql[bodyStart..bodyEnd], $@"\b(?:FROM|JOIN)\s+(?:""{escaped}""|`{escaped}`)", RegexOptions.IgnoreCase, RegexTimeout))
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 
     private static bool ContainsDangerousFunctions(string sql)
@@ -445,11 +493,40 @@ public sealed class RawSqlQueryValidator
     }
 
     /// <summary>
-    /// Returns true if the SQL contains a GROUP BY clause or an aggregate function call.
+    /// Returns true if the SQL contains a top-level GROUP BY clause or aggregate function call.
     /// </summary>
     private static bool IsAggregateQuery(string sql)
     {
-        return HasGroupByClause(sql) || HasAggregateFunction(sql);
+        var topLevel = MaskNestedContent(sql);
+        return HasGroupByClause(topLevel) || HasAggregateFunction(topLevel);
+    }
+
+    /// <summary>
+    /// Masks quoted content and everything inside parentheses except commas directly inside the
+    /// outermost pair, leaving only the top-level query text visible.
+    /// </summary>
+    private static string MaskNestedContent(string sql)
+    {
+        var masked = MaskQuotedContent(sql);
+        var builder = new StringBuilder(masked.Length);
+        var depth = 0;
+
+        foreach (var c in masked)
+        {
+            if (c == ')')
+            {
+                depth--;
+            }
+
+            builder.Append(depth > 1 || (depth == 1 && c != ',') ? ' ' : c);
+
+            if (c == '(')
+            {
+                depth++;
+            }
+        }
+
+        return builder.ToString();
     }
 
     private static bool HasGroupByClause(string sql)
@@ -541,6 +618,42 @@ public sealed class RawSqlQueryValidator
                 while (valueEnd < sql.Length && char.IsDigit(sql[valueEnd]))
                 {
                     valueEnd++;
+                }
+
+                var nextChar = valueEnd;
+                while (nextChar < sql.Length && sql[nextChar] == ' ')
+                {
+                    nextChar++;
+                }
+
+                // In the "LIMIT offset, count" form the row count is the second number.
+                if (valueEnd > valueStart && nextChar < sql.Length && sql[nextChar] == ',')
+                {
+                    valueStart = nextChar + 1;
+                    while (valueStart < sql.Length && sql[valueStart] == ' ')
+                    {
+                        valueStart++;
+                    }
+
+                    valueEnd = valueStart;
+                    while (valueEnd < sql.Length && char.IsDigit(sql[valueEnd]))
+                    {
+                        valueEnd++;
+                    }
+
+                    nextChar = valueEnd;
+                    while (nextChar < sql.Length && sql[nextChar] == ' ')
+                    {
+                        nextChar++;
+                    }
+                }
+
+                // A number followed by anything other than the end, a semicolon or OFFSET is part of
+                // an expression whose value cannot be read here.
+                if (valueEnd > valueStart && nextChar < sql.Length && sql[nextChar] != ';' &&
+                    !(nextChar > valueEnd && sql.AsSpan(nextChar).StartsWith("OFFSET".AsSpan(), StringComparison.OrdinalIgnoreCase)))
+                {
+                    return null;
                 }
 
                 // NumberStyles.None accepts digits only, and a value that overflows int fails
