@@ -38,11 +38,16 @@ public sealed class RawSqlWriteValidator
         RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Compiled,
         RegexTimeout);
 
-    // Matches a column/identifier (optionally quoted) followed by '=' and a value token.
-    // The value must not be '=' itself, which rules out '=='.
+    // Matches a column/identifier (optionally quoted) followed by '=' and a literal value:
+    // a quoted string, a number, TRUE/FALSE or a parameter marker. This rules out '==' and column = column.
     // This intentionally rejects tautological predicates like 1=1 (where the left side is numeric).
     private static readonly Regex ColumnEqualsPredicateRegex = new(
-        @"(?:\b[a-zA-Z_]\w*|""[^""]+""|`[^`]+`|\[[^\]]+\])\s*=\s*[^=]",
+        @"(?:\b[a-zA-Z_]\w*|""[^""]+""|`[^`]+`|\[[^\]]+\])\s*=\s*(?:'|[-+]?\.?\d|[@:?$]|(?:TRUE|FALSE)\b)",
+        RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Compiled,
+        RegexTimeout);
+
+    private static readonly Regex OrKeywordRegex = new(
+        @"\bOR\b",
         RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.Compiled,
         RegexTimeout);
 
@@ -135,16 +140,17 @@ public sealed class RawSqlWriteValidator
                 // and the predicate check fails.
                 var whereClause = whereStart < 0
                     ? string.Empty
-                    : normalized[(whereStart + "WHERE".Length)..];
+                    : masked[(whereStart + "WHERE".Length)..];
 
                 // Parenthesised text is removed so an equality inside a subquery, such as "(SELECT
                 // x WHERE a = 1)", cannot satisfy the outer requirement.
                 var whereForColumnCheck = StripParenthesisedContent(whereClause);
 
-                // At least one "identifier = value" at top level is required. "1=1" fails because
+                // Every top-level OR branch needs an "identifier = literal". "1=1" fails because
                 // the left side must start with a letter or underscore, and "a == b" fails because
                 // the value cannot itself be "=".
-                if (!ColumnEqualsPredicateRegex.IsMatch(whereForColumnCheck))
+                var orBranches = OrKeywordRegex.Split(whereForColumnCheck);
+                if (!Array.TrueForAll(orBranches, branch => ColumnEqualsPredicateRegex.IsMatch(branch)))
                 {
                     _logger.Warning("Validation failed: UPDATE/DELETE WHERE without a column-equals-literal predicate");
                     return SqlValidationResult.Failure(
