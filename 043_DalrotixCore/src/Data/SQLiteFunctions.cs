@@ -22,7 +22,10 @@ namespace Dalrotix.Core.Data
                 resultSet = contextData as List<double>;
             }
 
-            resultSet.Add(Convert.ToDouble(args[0]));
+            if (!Convert.IsDBNull(args[0]))
+            {
+                resultSet.Add(Convert.ToDouble(args[0]));
+            }
         }
 
         public override object Final(object contextData)
@@ -53,7 +56,10 @@ namespace Dalrotix.Core.Data
                 resultSet = contextData as List<double>;
             }
 
-            resultSet.Add(Convert.ToDouble(args[0]));
+            if (!Convert.IsDBNull(args[0]))
+            {
+                resultSet.Add(Convert.ToDouble(args[0]));
+            }
         }
 
         public override object Final(object contextData)
@@ -84,7 +90,10 @@ namespace Dalrotix.Core.Data
                 resultSet = contextData as List<double>;
             }
 
-            resultSet.Add(Convert.ToDouble(args[0]));
+            if (!Convert.IsDBNull(args[0]))
+            {
+                resultSet.Add(Convert.ToDouble(args[0]));
+            }
         }
 
         public override object Final(object contextData)
@@ -115,7 +124,10 @@ namespace Dalrotix.Core.Data
                 resultSet = contextData as List<double>;
             }
 
-            resultSet.Add(Convert.ToDouble(args[0]));
+            if (!Convert.IsDBNull(args[0]))
+            {
+                resultSet.Add(Convert.ToDouble(args[0]));
+            }
         }
 
         public override object Final(object contextData)
@@ -146,7 +158,10 @@ namespace Dalrotix.Core.Data
                 resultSet = contextData as List<double>;
             }
 
-            resultSet.Add(Convert.ToDouble(args[0]));
+            if (!Convert.IsDBNull(args[0]))
+            {
+                resultSet.Add(Convert.ToDouble(args[0]));
+            }
         }
 
         public override object Final(object contextData)

@@ -168,11 +168,17 @@ public static class ConnectionExtensions
         });
 
 
-        connection.CreateAggregate<double, (int, double, double), double>("StandardDeviation", (0, 0d, 0d), (context, value) =>
+        // NULL values are skipped, as SQLite's own aggregates do.
+        connection.CreateAggregate<double?, (int, double, double), double>("StandardDeviation", (0, 0d, 0d), (context, value) =>
         {
+            if (value is not double v)
+            {
+                return context;
+            }
+
             context.Item1 += 1;
-            context.Item2 += value;
-            context.Item3 += value * value;
+            context.Item2 += v;
+            context.Item3 += v * v;
             return context;
         },
             (context) => Math.Sqrt((context.Item3 - context.Item2 * context.Item2 / context.Item1) / context.Item1));
@@ -185,7 +191,7 @@ public static class ConnectionExtensions
     }
 
     private static void AddValuesAggregate(SqliteConnection connection, string name, Func<IEnumerable<double>, double> aggregate) =>
-        connection.CreateAggregate<double, List<double>, double?>(name, null,
-            (values, value) => { (values ??= []).Add(value); return values; },
+        connection.CreateAggregate<double?, List<double>, double?>(name, null,
+            (values, value) => { if (value is double v) (values ??= []).Add(v); return values; },
             values => values is null ? null : aggregate(values));
 }
