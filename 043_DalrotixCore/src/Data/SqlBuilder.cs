@@ -97,7 +97,8 @@ public sealed class SqlBuilder : Dalrotix.Common.Data.SqliteSqlBuilder
                 var property = properties[i];
                 var val = property.GetValue(item);
 
-                if (string.Equals(property.Name, nameof(UrlHints.WebsiteAuditCrawlId), StringComparison.Ordinal))
+                if (string.Equals(property.Name, nameof(UrlHints.WebsiteAuditCrawlId), StringComparison.Ordinal)
+                    || string.Equals(property.Name, nameof(UrlHints.UrlHash), StringComparison.Ordinal))
                 {
                     sbVals.Append($"{val},");
                     continue;
