@@ -312,7 +312,7 @@ public static class SqliteDatabaseHelper
     {
         SetNewDatabasePragmas(dataSource, logger, logTimeTaken);
 
-        using SqliteConnection connection = OpenReadConnection(dataSource, logger, logTimeTaken);
+        using SqliteConnection connection = OpenReadConnection(CreateReaderConnectionString(dataSource), logger, logTimeTaken);
         connection.QueryFirstOrDefault("PRAGMA synchronous", null);
         connection.QueryFirstOrDefault("PRAGMA journal_mode", null);
         connection.QueryFirstOrDefault("PRAGMA busy_timeout", null);
@@ -435,6 +435,7 @@ public static class SqliteDatabaseHelper
             // This only clears the pool for this connection's string. Other connection strings
             // keep their pools.
             SqliteConnection.ClearPool(connection);
+            connection.Dispose();
             GC.Collect();
             GC.WaitForPendingFinalizers();
         }
@@ -876,7 +877,7 @@ public static class SqliteDatabaseHelper
             // ExecuteScalar returns SQLite integers as long, so the cast below relies on the query
             // returning an INTEGER column.
             var res = command.ExecuteScalar(); // (long) will return 1 for TRUE, 0 for FALSE
-            return res is null || (long)res > 0;
+            return res is not null && (long)res > 0;
         }
         catch (Exception e)
         {
@@ -960,7 +961,7 @@ public static class SqliteDatabaseHelper
     public static SqliteParameter CreateTextCommandParameter(string name) =>
         CreateCommandParameter(name, SqliteType.Text, DbType.String);
     public static SqliteParameter CreateIntegerCommandParameter(string name) =>
-        CreateCommandParameter(name, SqliteType.Text, DbType.String);
+        CreateCommandParameter(name, SqliteType.Integer, DbType.Int64);
     public static SqliteParameter CreateDecimalCommandParameter(string name) =>
         CreateCommandParameter(name, SqliteType.Real, DbType.Decimal);
     public static SqliteParameter CreateDoubleCommandParameter(string name) =>

@@ -463,6 +463,7 @@ namespace Dalrotix.Data.Sqlite
             try
             {
                 SqliteConnection.ClearPool(connection);
+                connection.Dispose();
 
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
@@ -822,8 +823,8 @@ namespace Dalrotix.Data.Sqlite
                         // The scalar must be a SQLite integer, which arrives as long. Any other
                         // type fails the cast, is logged, and gives false.
                         var recs = command.ExecuteScalar();
-                        // A null scalar (no rows, or a NULL value) counts as having records.
-                        return recs == null || (long)recs > 0;
+                        // A null scalar (no rows, or a NULL value) counts as no records.
+                        return recs != null && (long)recs > 0;
                     }
                 }
             }
@@ -909,7 +910,7 @@ namespace Dalrotix.Data.Sqlite
 
         public static SqliteParameter CreateIntegerCommandParameter(string name)
         {
-            return CreateCommandParameter(name, SqliteType.Text, DbType.String);
+            return CreateCommandParameter(name, SqliteType.Integer, DbType.Int64);
         }
 
         public static SqliteParameter CreateDecimalCommandParameter(string name)
