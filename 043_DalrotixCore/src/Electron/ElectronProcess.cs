@@ -124,6 +124,9 @@ namespace Dalrotix.Core.Electron
             };
 
             p.Start();
+
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
         }
 
         public void Abort()
