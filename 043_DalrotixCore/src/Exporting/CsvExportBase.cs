@@ -462,9 +462,9 @@ namespace Dalrotix.Core.Exporting
         /// <param name="autoDefaults"></param>
         protected static void WriteValue(TextWriter writer, object value, object defaultValue = null, bool replaceCommas = true, bool autoDefaults = false)
         {
-            // When a value is null and auto defaults are off, the caller's default is written, or
-            // else an empty field. The separator is still added so the columns stay aligned.
-            if ((value == null) && autoDefaults == false)
+            // When a value is null, the caller's default is written, or else an empty field. The
+            // separator is still added so the columns stay aligned.
+            if (value == null)
             {
                 if (defaultValue != null)
                 {
@@ -472,7 +472,7 @@ namespace Dalrotix.Core.Exporting
                     if (type2 == typeof(string) || type2 == typeof(bool))
                     {
                         writer.Write("\"");
-                        writer.Write((string)defaultValue);
+                        writer.Write(defaultValue is bool boolDefault ? (boolDefault ? "Yes" : "No") : (string)defaultValue);
                         writer.Write("\"");
                     }
                     else
