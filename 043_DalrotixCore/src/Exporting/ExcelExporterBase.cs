@@ -75,7 +75,7 @@ internal abstract class ExcelExporterBase
 
     /// <summary>
     /// The progress steps here are fixed and timed. An OperationCanceledException thrown from a
-    /// handler, for example one that calls Cancel, ends the steps early but still returns the path.
+    /// handler ends the steps early but still returns the path.
     /// </summary>
     public string SendFile(string filePath)
     {
@@ -282,7 +282,7 @@ internal abstract class ExcelExporterBase
             return;
         }
 
-        Type t = val.GetType();
+        Type t = cellValue.GetType();
         if (t == typeof(int))
         {
             this.ExcelFile.SetCellValue(row, column, Convert.ToInt32(val));
@@ -306,7 +306,7 @@ internal abstract class ExcelExporterBase
         else if (t == typeof(DateTime))
         {
             // DateTime.MinValue means no date and is written as blank.
-            if ("01/01/0001 00:00:00" == val)
+            if ((DateTime)cellValue == DateTime.MinValue)
             {
                 this.ExcelFile.SetCellValue(row, column, null);
                 return;
@@ -516,11 +516,11 @@ internal abstract class ExcelExporterBase
     }
 
     /// <summary>
-    /// Throws straight into the caller. IsCancelled is not set here.
+    /// Sets IsCancelled, which HasCancellationBeenRequested reports to the running export.
     /// </summary>
     public void Cancel()
     {
-        throw new OperationCanceledException();
+        this.IsCancelled = true;
     }
 
     /// <summary>
