@@ -20,11 +20,12 @@ public static class JsonObjectExtensions
             {
                 var newObject = new JsonObject
                 {
-                    [splitPath[1]] = new JsonObject
-                    {
-                        [splitPath[^1]] = JsonValue.Create(value)
-                    }
+                    [splitPath[^1]] = JsonValue.Create(value)
                 };
+                for (var i = splitPath.Count - 2; i > 0; i--)
+                {
+                    newObject = new JsonObject { [splitPath[i]] = newObject };
+                }
                 // JsonObject.Add throws if splitPath[0] already exists, so this only creates new
                 // top-level branches and never merges into an existing one.
                 jsonObject.Add(splitPath[0], newObject);
