@@ -83,4 +83,33 @@ public class StructuredDataTests
         Assert.Equal(ErrorType.InvalidProperty, recipe.FindProperty("flavour").Error);
         Assert.Null(recipe.FindProperty("name").Error);
     }
+
+    [Fact]
+    public void Itemprops_inside_an_untyped_itemprop_are_read_once()
+    {
+        Assert.True(SchemaJsonReader.BuildSchema(Serilog.Core.Logger.None));
+        var recipe = Assert.Single(new MicrodataParser(Serilog.Core.Logger.None, new MicrodataParserOptions { Uri = new Uri("https://example.com/recipe") })
+            .Parse(ParseAsCrawler("""
+                <html><body><div itemscope itemtype="https://schema.org/Recipe">
+                  <div itemprop="author"><span itemprop="name">Jane</span> <span itemprop="jobTitle">Baker</span></div>
+                </div></body></html>
+                """)));
+
+        Assert.Single(recipe.Properties, p => p.Name == "name");
+        Assert.Single(recipe.Properties, p => p.Name == "jobTitle");
+    }
+
+    [Fact]
+    public void Schema_nodes_keep_their_label_past_ignored_values_and_language_tags()
+    {
+        var json = """
+            {"@graph":[
+              {"@id":"schema:Cake","@type":"rdfs:Class","schema:isPending":true,"rdfs:label":"Cake"},
+              {"@id":"schema:Pie","@type":"rdfs:Class","rdfs:label":{"@language":"en","@value":"Pie"}}]}
+            """;
+
+        var vocabulary = SchemaJsonReader.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)), Serilog.Core.Logger.None);
+
+        Assert.Equal(["Cake", "Pie"], vocabulary.Classes.Keys.Order(StringComparer.Ordinal));
+    }
 }

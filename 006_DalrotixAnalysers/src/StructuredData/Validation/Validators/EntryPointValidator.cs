@@ -13,10 +13,9 @@ public sealed class EntryPointValidator : GoogleStructuredDataValidator
     
     
     /// <summary>
-    /// This is a new method, not an override, so the base validator does not call it through
-    /// ValidateObject.
+    /// This overrides the base validator's ValidateObject, so the base validator calls it.
     /// </summary>
-    protected void ValidateObject(StructuredDataObject @object, StructuredDataObject? parentObject)
+    protected override void ValidateObject(StructuredDataObject @object, StructuredDataObject? parentObject, bool isAmp, StructuredDataProperty? property)
     {
         var urlTemplateProperty = @object.FindProperty("urlTemplate", StringComparison.OrdinalIgnoreCase);
         var actionPlatform = @object.FindProperty("actionPlatform", StringComparison.OrdinalIgnoreCase);
@@ -44,8 +43,8 @@ public sealed class EntryPointValidator : GoogleStructuredDataValidator
             return;
         }
         
-        // A scheme can never equal both http and https, so this condition is never met.
-        if (hasActionPlatform && (url!.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) && url!.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase)))
+        // A urlTemplate with a scheme other than http or https needs an actionPlatform.
+        if (hasActionPlatform && (!url!.Scheme.Equals("http", StringComparison.OrdinalIgnoreCase) && !url!.Scheme.Equals("https", StringComparison.OrdinalIgnoreCase)))
         {
             AddRecommendedOrRequiredProperty(@object, ValidationConstraint.Required, "actionPlatform");
         }
