@@ -405,7 +405,6 @@ public class SpellingChecker : IDisposable
         // Skip known invalid language codes that we don't support
         if (_dictionaryFailed.Contains(document.LanguageCode))
         {
-            _dictionaryFailed.Add(document.LanguageCode);
             return false;
         }
         

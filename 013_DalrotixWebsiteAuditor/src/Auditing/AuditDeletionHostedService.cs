@@ -610,14 +610,6 @@ public sealed class AuditDeletionHostedService : BackgroundService
     {
         ArgumentException.ThrowIfNullOrEmpty(directoryName);
         // Every character must be an ASCII digit, so a name like "1a2" does not count as numeric.
-        foreach (var c in directoryName)
-        {
-            if (!char.IsAsciiDigit(c))
-            {
-                return false;
-            }
-        }
-
-        return true;
+        return directoryName.All(char.IsAsciiDigit);
     }
 }

@@ -186,9 +186,8 @@ namespace Dalrotix.Core.Content
                 // Uppercasing after the script and style strip makes every later tag-name
                 // comparison case-insensitive; the switch labels and the "IMG" and "IFRAME" checks
                 // all assume upper case.
-                headHtml = StyleReplace.Replace(headHtml, string.Empty);
-                var cleanedHeadHtml = headHtml;
-                headHtml = headHtml.ToUpper();
+                var cleanedHeadHtml = StyleReplace.Replace(headHtml, string.Empty);
+                headHtml = cleanedHeadHtml.ToUpper();
 
                 // Every opening tag in the head is matched, closing tags never are, because the
                 // pattern needs a letter right after "<". For example "<META " is captured as

@@ -298,14 +298,13 @@ namespace Dalrotix.Core.Crawler
             {
                 CrawlerType = CrawlerType.Browser;
                 Logger.Information("Initializing Browser crawler type with Chrome");
-                InitializeChromePageRequester();
             }
             else
             {
                 Logger.Information("Initializing Bot crawler type with HttpClient");
-                _pageRequester = new HttpClientPageRequester(Logger, _crawlContext.CrawlConfiguration, null,
-                            _crawlContext.CancellationTokenSource, CredentialScope);
             }
+
+            InitializePageRequester();
 
             _crawlContext.PageScheduler = PageScheduler;
             // Without resource analysis, only HTML bodies are downloaded. Resources get
@@ -354,6 +353,19 @@ namespace Dalrotix.Core.Crawler
                 FollowExternalNofollowLinks = config.FollowExternalNofollowLinks,
                 FollowInternalNofollowLinks = config.FollowInternalNofollowLinks,
             }.UseAuditViewport(config.IsMobile);
+
+        private void InitializePageRequester()
+        {
+            if (_crawlerProcessOptions.WebsiteAuditorConfiguration.CrawlerType == CrawlerType.Browser)
+            {
+                InitializeChromePageRequester();
+            }
+            else
+            {
+                _pageRequester = new HttpClientPageRequester(Logger, _crawlContext.CrawlConfiguration, null,
+                            _crawlContext.CancellationTokenSource, CredentialScope);
+            }
+        }
 
         private void InitializeChromePageRequester()
         {
@@ -452,15 +464,7 @@ namespace Dalrotix.Core.Crawler
             // A requester closed at the end of an earlier run is replaced, so this run can fetch again.
             if (_crawlResult != null)
             {
-                if (_crawlerProcessOptions.WebsiteAuditorConfiguration.CrawlerType == CrawlerType.Browser)
-                {
-                    InitializeChromePageRequester();
-                }
-                else
-                {
-                    _pageRequester = new HttpClientPageRequester(Logger, _crawlContext.CrawlConfiguration, null,
-                                _crawlContext.CancellationTokenSource, CredentialScope);
-                }
+                InitializePageRequester();
             }
 
             _crawlResult = new CrawlResult();

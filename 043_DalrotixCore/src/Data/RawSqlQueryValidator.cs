@@ -606,46 +606,18 @@ public sealed class RawSqlQueryValidator
                     continue;
                 }
 
-                var valueStart = afterLimit;
                 // Only spaces are skipped here, which is enough because normalisation has already
                 // turned tabs and newlines into single spaces.
-                while (valueStart < sql.Length && sql[valueStart] == ' ')
-                {
-                    valueStart++;
-                }
-
-                var valueEnd = valueStart;
-                while (valueEnd < sql.Length && char.IsDigit(sql[valueEnd]))
-                {
-                    valueEnd++;
-                }
-
-                var nextChar = valueEnd;
-                while (nextChar < sql.Length && sql[nextChar] == ' ')
-                {
-                    nextChar++;
-                }
+                var valueStart = SkipSpaces(afterLimit);
+                var valueEnd = SkipDigits(valueStart);
+                var nextChar = SkipSpaces(valueEnd);
 
                 // In the "LIMIT offset, count" form the row count is the second number.
                 if (valueEnd > valueStart && nextChar < sql.Length && sql[nextChar] == ',')
                 {
-                    valueStart = nextChar + 1;
-                    while (valueStart < sql.Length && sql[valueStart] == ' ')
-                    {
-                        valueStart++;
-                    }
-
-                    valueEnd = valueStart;
-                    while (valueEnd < sql.Length && char.IsDigit(sql[valueEnd]))
-                    {
-                        valueEnd++;
-                    }
-
-                    nextChar = valueEnd;
-                    while (nextChar < sql.Length && sql[nextChar] == ' ')
-                    {
-                        nextChar++;
-                    }
+                    valueStart = SkipSpaces(nextChar + 1);
+                    valueEnd = SkipDigits(valueStart);
+                    nextChar = SkipSpaces(valueEnd);
                 }
 
                 // A number followed by anything other than the end, a semicolon or OFFSET is part of
@@ -666,6 +638,26 @@ public sealed class RawSqlQueryValidator
         }
 
         return null;
+
+        int SkipSpaces(int i)
+        {
+            while (i < sql.Length && sql[i] == ' ')
+            {
+                i++;
+            }
+
+            return i;
+        }
+
+        int SkipDigits(int i)
+        {
+            while (i < sql.Length && char.IsDigit(sql[i]))
+            {
+                i++;
+            }
+
+            return i;
+        }
     }
 
     private static bool StartsWithKeyword(string sql, string keyword)

@@ -313,14 +313,6 @@ public sealed class CloudOrphanedAuditDataCleaner : IOrphanedAuditDataCleaner
             return false;
         }
 
-        foreach (var c in directoryName)
-        {
-            if (!char.IsAsciiDigit(c))
-            {
-                return false;
-            }
-        }
-
-        return true;
+        return directoryName.All(char.IsAsciiDigit);
     }
 }

@@ -234,14 +234,6 @@ public sealed class OrphanedAuditDataCleaner : IOrphanedAuditDataCleaner
         }
 
         // Every character must be an ASCII digit. "1a2" and "a1" do not pass.
-        foreach (var c in directoryName)
-        {
-            if (!char.IsAsciiDigit(c))
-            {
-                return false;
-            }
-        }
-
-        return true;
+        return directoryName.All(char.IsAsciiDigit);
     }
 }
