@@ -454,7 +454,7 @@ namespace Dalrotix.Core.Extraction.Text
             for (int i = 0; i < topNodeCandidates.Count; i++)
             {
                 TextDomObject topNodeCandidate = topNodeCandidates[i];
-                if (IsOkBoost(topNodeCandidate, languageCode))
+                if (IsOkBoostBySiblingss(topNodeCandidate, languageCode))
                 {
                     double candidateScore = GetTopNodeCandidatesByScore(topNodeCandidate, i, topNodeCandidates.Count);
                     CalculateBestNodeCandidateScores(topNodeCandidate, candidateScore);
