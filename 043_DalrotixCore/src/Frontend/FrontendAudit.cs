@@ -104,7 +104,7 @@ public class FrontendAudit
 
     private void Viewport(CrawledPage crawledPage, UrlResource urlResource)
     {
-        if (!_headElements.HasItems())
+        if (crawledPage.RenderedDom == null || !_headElements.HasItems())
         {
             urlResource.MissingViewport = true;
             return;
