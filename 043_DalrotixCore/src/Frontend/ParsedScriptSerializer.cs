@@ -133,6 +133,12 @@ public sealed class ParsedScriptSerializer(
             {
                 var bodyByteLength = script.BodyByteLength;
 
+                // A script with no coverage body is wholly unused, so its whole text is kept.
+                if (bodyByteLength == 0)
+                {
+                    sb.Append(script.OrginalText);
+                }
+
                 // Walks by index up to BodyByteLength but also stops at the text length, since the
                 // two can differ.
                 for (var x = 0; x < bodyByteLength; x++)
