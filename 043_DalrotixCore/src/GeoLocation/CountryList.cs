@@ -252,7 +252,6 @@ namespace Dalrotix.Core.GeoLocation
 			_threeLetterCodes.Add(new Country {Name = "Pitcairn", Code = "PN"});
 			_threeLetterCodes.Add(new Country {Name = "Puerto Rico", Code = "PR"});
 			_threeLetterCodes.Add(new Country {Name = "Palestine, State of", Code = "PS"});
-			_threeLetterCodes.Add(new Country {Name = "", Code = ""});
 			_threeLetterCodes.Add(new Country {Name = "Portugal", Code = "PT"});
 			_threeLetterCodes.Add(new Country {Name = "Palau", Code = "PW"});
 			_threeLetterCodes.Add(new Country {Name = "Paraguay", Code = "PY"});
