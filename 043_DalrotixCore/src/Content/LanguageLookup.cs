@@ -73,7 +73,7 @@ namespace Dalrotix.Core.Content
             // splitting happens. " en" misses, and so does a full tag such as "en-US" or "zh-CN";
             // only the exact keys below are found. TryGetValue leaves language null on a miss,
             // which is what the method returns.
-            _languages.TryGetValue(code.ToLower(), out language);
+            _languages.TryGetValue(code.ToLowerInvariant(), out language);
 
             return language;
         }

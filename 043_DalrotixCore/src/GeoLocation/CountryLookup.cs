@@ -68,7 +68,7 @@ namespace Dalrotix.Core.GeoLocation
             // rather than throwing. Input is upper-cased but not trimmed or shortened. "gb" finds
             // the "GB" entry, but " GB", a three-letter code such as "GBR", or whitespace alone
             // all miss and return null.
-            _countries.TryGetValue(code.ToUpper(), out var country);
+            _countries.TryGetValue(code.ToUpperInvariant(), out var country);
             // The returned object is the one stored in the table, not a copy. Every caller asking
             // for the same code gets the same instance.
             return country;
