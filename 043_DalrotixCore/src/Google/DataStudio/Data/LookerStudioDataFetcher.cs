@@ -305,12 +305,9 @@ public sealed class LookerStudioDataFetcher
                                         Properties.FirstOrDefault(p => p.Name.Equals(field.Name,
                                             StringComparison.OrdinalIgnoreCase));
                                     // A field with no matching property produces "0". A property
-                                    // whose value is null adds no cell for that field.
+                                    // whose value is null adds an empty cell for that field.
                                     var valueObj = propertyInfo == null ? 0 : propertyInfo.GetValue(dataItem);
-                                    if (valueObj != null)
-                                    {
-                                        row.Add(valueObj.ToString()!);
-                                    }
+                                    row.Add(valueObj?.ToString() ?? string.Empty);
                                 }; break;
                             }
                     }
@@ -589,14 +586,14 @@ public sealed class LookerStudioDataFetcher
                         value = hint.Name.ToString();
                     }
 
-                    // Both filters are compared against the same label, so whenever a filter value
-                    // is set, it must equal that label for the row to be kept.
-                    if (hintImportanceFilterValue.IsNotNullOrEmpty() && !string.Equals(value, hintImportanceFilterValue, StringComparison.OrdinalIgnoreCase))
+                    // Each filter is compared only against labels of its own group, so whenever
+                    // that filter value is set, it must equal the label for the row to be kept.
+                    if (isImportanceRequest && hintImportanceFilterValue.IsNotNullOrEmpty() && !string.Equals(value, hintImportanceFilterValue, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
 
-                    if (hintTypeFilterValue.IsNotNullOrEmpty() && !string.Equals(value, hintTypeFilterValue, StringComparison.OrdinalIgnoreCase))
+                    if (isTypeRequest && hintTypeFilterValue.IsNotNullOrEmpty() && !string.Equals(value, hintTypeFilterValue, StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -996,9 +993,9 @@ public sealed class LookerStudioDataFetcher
                         else
                         {
                             // Value-type properties give their zero default. Reference types give
-                            // null.
+                            // null, which is sent as "0".
                             var valueObj = Default(property.PropertyType);
-                            AddDataRowWithValue(response, valueObj);
+                            AddDataRowWithValue(response, valueObj ?? "0");
                         }
                         break;
                     }
