@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace Dalrotix.Core.Google.DataStudio.Models.Requests
@@ -35,7 +36,7 @@ namespace Dalrotix.Core.Google.DataStudio.Models.Requests
 
             var val = ConfigParams.TryGetValue("ReportType", out var reportType) ? reportType : ConfigParams["reportType"];
             // Only a string value is compared, so a non-string value falls through to Monitoring.
-            var reportTypeString = val as string;
+            var reportTypeString = val is JsonElement element && element.ValueKind == JsonValueKind.String ? element.GetString() : val as string;
             if (reportTypeString == "audit" || reportTypeString == "Audit")
             {
                 return ReportType.Audit;
