@@ -168,7 +168,7 @@ public class AuditDataSchemaBuilder : DataStudioSchema
             var display = value.SplitCamelCase();
 
             // important to have a trailing underscore, to prevent field name mismatch that can confuse Data Studio
-            AddNumericDimension(namePrefix + "_", namePrefix + " - " + display, group: group);
+            AddNumericDimension(namePrefix + "_" + value + "_", namePrefix + " - " + display, group: group);
         }
     }
 }
