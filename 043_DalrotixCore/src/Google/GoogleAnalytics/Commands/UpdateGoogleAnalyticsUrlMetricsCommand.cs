@@ -132,6 +132,18 @@ public class UpdateGoogleAnalyticsUrlMetricsCommand : ProcessDatabaseCommand
                     urlResource.OrganicVisits = urlResource.Users;
                 }
 
+                if (speed != null)
+                {
+                    urlResource.AvgPageLoadTime = speed.AvgPageLoadTime;
+                    urlResource.AvgDomainLookupTime = speed.AvgDomainLookupTime;
+                    urlResource.AvgPageDownloadTime = speed.AvgPageDownloadTime;
+                    urlResource.AvgServerConnectionTime = speed.AvgServerConnectionTime;
+                    urlResource.AvgServerResponseTime = speed.AvgServerResponseTime;
+                    urlResource.AvgDomContentLoadedTime = speed.AvgDomContentLoadedTime;
+                    urlResource.AvgRedirectionTime = speed.AvgRedirectionTime;
+                    urlResource.SpeedMetricsSample = speed.SpeedMetricsSample;
+                }
+
                 completed++;
 
                 // Progress is reported every 1000 URLs counted across all batches, whether or not
