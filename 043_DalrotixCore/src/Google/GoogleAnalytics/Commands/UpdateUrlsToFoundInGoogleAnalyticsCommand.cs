@@ -23,7 +23,7 @@ namespace Dalrotix.Core.Google.GoogleAnalytics.Commands
         {
             // Filters only on source, so rows from every crawl are updated.
             connection.Execute("UPDATE UrlResource SET FoundInGoogleAnalytics = 1 WHERE UrlSource = @UrlSource",
-                new {UrlSource = UriSource.GoogleAnalytics});
+                new {UrlSource = UriSource.GoogleAnalytics}, transaction);
         }
     }
 }
