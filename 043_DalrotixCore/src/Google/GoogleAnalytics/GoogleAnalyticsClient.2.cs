@@ -52,6 +52,12 @@ namespace Dalrotix.Core.Google.GoogleAnalytics
             if (domain != null)
             {
                 var root = domain.ToRootUrl();
+                // Domain matching is the last shot, used only without a selected property or GA
+                // code, so it cannot select another property ahead of the one asked for.
+                if (selectedPropertyId.IsNullOrEmpty() && gaCode.IsNullOrEmpty())
+                {
+                    domainToMatch = domain.ToString();
+                }
 
                 // List of host combinations we will look for
                 domainsToLookFor.Add(new Uri($"http://{root}"));
@@ -95,14 +101,10 @@ namespace Dalrotix.Core.Google.GoogleAnalytics
                         }
 
                         // The last shot, try look for a matching domain if there is no GA code/selected property
-                        if (!selected && selectedDomain.IsNotNullOrEmpty())
+                        // A property without a website URL cannot match, but is still listed.
+                        if (!selected && selectedDomain.IsNotNullOrEmpty() && !string.IsNullOrEmpty((string)item.websiteUrl))
                         {
                             var websiteUrl = (string)item.websiteUrl;
-
-                            if (string.IsNullOrEmpty(websiteUrl))
-                            {
-                                continue;
-                            }
 
                             // Prepend a transfer protocol if it's not present
                             if (!websiteUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase))
