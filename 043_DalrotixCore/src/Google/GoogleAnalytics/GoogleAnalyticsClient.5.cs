@@ -9,7 +9,7 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient {
         List<GoogleAnalyticsSegment> list = new List<GoogleAnalyticsSegment>();
         // A null or empty response yields an empty list, never null; callers can iterate without a
         // null check.
-        if (response == null || response.Count == 0) {
+        if (response == null || response.Count == 0 || response.items == null) {
             return list;
         }
 
