@@ -60,6 +60,7 @@ namespace Dalrotix.Core.Google.GoogleAnalytics
                 }
 
                 GetUrlData(rootUri, googleClient, googleAnalyticsSettings);
+                GetSpeedData(rootUri, googleClient, googleAnalyticsSettings);
             }
             catch (Exception e)
             {
