@@ -64,6 +64,8 @@ namespace Dalrotix.Core.Google.GoogleAnalytics
                 // compared against UrlLimit.
                 if (total == 0) total = report.Data.RowCount.GetValueOrDefault();
 
+                var gaUrlDataList = new List<GaUrlData>();
+
                 for (var i = 0; i < report.Data.Rows.Count; i++)
                 {
                     var reportRow = report.Data.Rows[i];
@@ -86,12 +88,16 @@ namespace Dalrotix.Core.Google.GoogleAnalytics
                             UrlHash = UriHelper.UriHash(url),
                             Path = path,
                         };
+
+                        gaUrlDataList.Add(gaUrlData);
                     }
                     catch
                     {
                         // don't break
                     }
                 }
+
+                UrlsFetched?.Invoke(gaUrlDataList);
 
                 // Stops when there are no more pages, or when the reported total already reaches
                 // UrlLimit.
