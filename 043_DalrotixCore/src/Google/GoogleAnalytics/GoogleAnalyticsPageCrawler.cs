@@ -268,7 +268,7 @@ namespace Dalrotix.Core.Google.GoogleAnalytics
                                     if (!CanUriBeScheduled(
                                         uriEntry.Uri,
                                         uriEntry.UriHash,
-                                        UriSource.GoogleSearchAnalytics,
+                                        UriSource.GoogleAnalytics,
                                         uriEntry.IsInternal,
                                         uriEntry.IsSubdomain,
                                         false,
