@@ -116,7 +116,8 @@ public class UpdateGoogleSearchConsoleUrlMetricsCommand : ProcessDatabaseCommand
 
                 if (!searchConsoleData.HasItems())
                 {
-                    break;
+                    current++;
+                    continue;
                 }
 
                 ThrowIfCancellationRequested();
