@@ -310,8 +310,14 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
 
             WarnIfNoRows(rowsResponse, rowRequest, pageNumber);
 
-            // A failed call returns an empty row list, which the collector reads as the end of the
-            // data.
+            if (rowsResponse == null && pageNumber > 0)
+            {
+                throw new InvalidOperationException(
+                    "Search analytics query failed for page " + pageNumber + "; the data would be incomplete.");
+            }
+
+            // A failed first-page call returns an empty row list; a failed later page throws, since the
+            // collector would read an empty list as the end of the data.
             return rowsResponse ?? new RowsResponse()
             {
                 Rows = new List<Row>()
@@ -344,6 +350,12 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
             var rowsResponse = Post(_searchAnalyticsQueryUrl, rowRequest);
 
             WarnIfNoRows(rowsResponse, rowRequest, pageNumber);
+
+            if (rowsResponse == null && pageNumber > 0)
+            {
+                throw new InvalidOperationException(
+                    "Search analytics query failed for page " + pageNumber + "; the data would be incomplete.");
+            }
 
             return rowsResponse ?? new RowsResponse()
             {

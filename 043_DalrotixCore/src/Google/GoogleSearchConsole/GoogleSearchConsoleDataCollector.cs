@@ -82,8 +82,8 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
             {
                 ThrowIfCancellationRequested();
 
-                // The loop ends only when a fetch marks the data as completed (an empty, failed or
-                // null page) or cancellation throws.
+                // The loop ends only when a fetch marks the data as completed (an empty page, or a
+                // failed first page) or an exception (cancellation, or a failed later page) throws.
                 while (true)
                 {
                     ThrowIfCancellationRequested();
