@@ -155,17 +155,13 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
                             {
                                 if (!this.ShouldCrawlParameterizedUrl(pageToCrawl))
                                 {
-                                    // This continue also skips the data record, so rows for
-                                    // filtered-out URLs are never reported.
-                                    continue;
+                                    // Filtered-out URLs are not scheduled, but their data
+                                    // record is still reported.
                                 }
-
-                                if (!this.ShouldCrawlIncludeOrExcluedUrl(pageToCrawl))
+                                else if (!this.ShouldCrawlIncludeOrExcluedUrl(pageToCrawl))
                                 {
-                                    continue;
                                 }
-
-                                if (this.ShouldCrawlPage(pageToCrawl, null))
+                                else if (this.ShouldCrawlPage(pageToCrawl, null))
                                 {
                                     this._scheduler.Add(pageToCrawl, true);
                                 }
@@ -180,7 +176,7 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
                     data.Device = dataRow.Device == "MOBILE" ? "Mobile" : dataRow.Device == "DESKTOP" ? "Desktop" : "Tablet";
 
                     data.Keyword = dataRow.Keyword;
-                    data.KeywordCount = dataRow.Keyword.Trim().Split(new[] {" "}, StringSplitOptions.RemoveEmptyEntries).Length + 1;
+                    data.KeywordCount = dataRow.Keyword.Trim().Split(new[] {" "}, StringSplitOptions.RemoveEmptyEntries).Length;
                     
                     if (this._brandKeywords != null)
                     {
