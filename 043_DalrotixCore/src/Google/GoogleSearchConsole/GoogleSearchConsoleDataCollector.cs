@@ -59,6 +59,7 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
             DateTime endDate = startDate.AddDays(days);
 
             _completed = false;
+            _pageNumber = -1;
             var rowsFetched = 0;
             int pageSize = 25000;
 
