@@ -194,7 +194,7 @@ namespace Dalrotix.Core.Google.GoogleSearchConsole
                 urlHash = uriEntry.UriHash;
 
                 // Execute an early check for scheduled or excluded URLs.
-                if (urlHash != rowUrlHash && (!_crawlGoogleSearchConsole && !PageScheduler.IsScheduled(rowUrlHash) || PageScheduler.IsExcluded(uriEntry.UriHash)))
+                if (urlHash != rowUrlHash && (!_crawlGoogleSearchConsole && !PageScheduler.IsScheduled(urlHash) || PageScheduler.IsExcluded(uriEntry.UriHash)))
                 {
                     continue;
                 }
