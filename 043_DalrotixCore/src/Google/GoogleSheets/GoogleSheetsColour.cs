@@ -12,7 +12,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
 		/// </summary>
 		public static Color HexToColor(string hexString, string defaultHex)
 		{
-			if (hexString.Contains('#'))
+			if (hexString != null && hexString.Contains('#'))
 			{
 				hexString = hexString.Replace("#", string.Empty);
 			}
@@ -25,7 +25,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
 			}
 			else
 			{
-			    hexString = defaultHex.ToUpper();
+			    hexString = defaultHex.Replace("#", string.Empty).ToUpper();
 			}
 
             var color = new Color();
