@@ -739,6 +739,11 @@ namespace Dalrotix.Core.Api.Internal
 
                     // check if file exists
                     var exportFilePath = ContentSearchExport.GenerateExportFilePath(websiteAuditCrawl);
+                    // A file left by an earlier export may hold other filters, so it is rebuilt.
+                    if (!exportFilePath.IsNullOrEmpty() && System.IO.File.Exists(exportFilePath))
+                    {
+                        System.IO.File.Delete(exportFilePath);
+                    }
 
                     if (exportFilePath.IsNullOrEmpty() || !System.IO.File.Exists(exportFilePath))
                     {
@@ -1644,10 +1649,10 @@ namespace Dalrotix.Core.Api.Internal
             _task = _exporterTaskManager.DoGoogleSheetsExport(t =>
             {
                 _csvExporter = new GoogleSheetsCookieExport(websiteAuditCrawl, ProcessDatabaseSession);
-                var filePath = CsvExportBase.GenerateReportExportFilePath(websiteAuditCrawl, "uncrawled");
+                var filePath = CsvExportBase.GenerateReportExportFilePath(websiteAuditCrawl, "cookie");
 
                 var sheetName = websiteAuditCrawlRequest.SheetName;
-                if (sheetName.IsNullOrEmpty()) sheetName = "Uncrawled URLs";
+                if (sheetName.IsNullOrEmpty()) sheetName = "Cookies";
                 return UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
 
             });

@@ -769,6 +769,11 @@ namespace Dalrotix.Core.Google.GoogleSheets
                 {
 
                     var filePath = ContentSearchExport.GenerateExportFilePath(websiteAuditCrawl);
+                    // A file left by an earlier export may hold other filters, so it is rebuilt.
+                    if (!filePath.IsNullOrEmpty() && File.Exists(filePath))
+                    {
+                        File.Delete(filePath);
+                    }
                     if (filePath.IsNullOrEmpty() || !File.Exists(filePath))
                     {
                         _csvExporter = new ContentSearchExport(querySettings, _application, websiteAuditCrawl, ProcessDatabaseSession);
@@ -1706,14 +1711,14 @@ namespace Dalrotix.Core.Google.GoogleSheets
             {
                 _csvExporter = new GoogleSheetsCookieExport(Application, websiteAuditCrawl, ProcessDatabaseSession);
 
-                // Shares the file name and default sheet name with the uncrawled URLs export, so
-                // an existing uncrawled CSV is uploaded instead of a cookie export.
-                var filePath = CsvExportBase.GenerateReportExportFilePath(websiteAuditCrawl, "uncrawled");
+                // Uses its own file name and default sheet name, separate from the uncrawled URLs
+                // export.
+                var filePath = CsvExportBase.GenerateReportExportFilePath(websiteAuditCrawl, "cookie");
 
                 var sheetName = websiteAuditCrawlRequest.SheetName;
                 if (sheetName.IsNullOrEmpty())
                 {
-                    sheetName = "Uncrawled URLs";
+                    sheetName = "Cookies";
                 }
 
                 var result = UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
