@@ -26,7 +26,7 @@ public sealed class InsertGoogleAccountCommand : DatabaseCommandBase
 		// The local clock stamps the account, overwriting any Added value the caller set.
 		_googleAccount.Added = DateTime.Now;
 		string commandText = SqliteSqlBuilder.InsertWithRowId<GoogleAccount>();
-		var source = connection.Query<int>(commandText, _googleAccount);
+		var source = connection.Query<int>(commandText, _googleAccount, transaction);
 		// The id read back from the insert is written onto the passed account, so the caller's
 		// object holds the new row id; with no row returned it becomes 0.
 		_googleAccount.Id = source.FirstOrDefault();
