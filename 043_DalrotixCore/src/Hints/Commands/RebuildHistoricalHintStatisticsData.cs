@@ -66,6 +66,11 @@ namespace Dalrotix.Core.Hints.Commands
                     new { WebsiteAuditId = _websiteAuditId }, transaction
                 ).AsList();
 
+            for (var i = 1; i < crawls.Count; i++)
+            {
+                crawls[i].SerializedPreviousHintStatistics = crawls[i - 1].SerializedHintStatistics;
+            }
+
             // Dapper runs the update once per crawl, writing back each crawl's
             // SerializedPreviousHintStatistics by Id.
             connection.Execute(
