@@ -67,9 +67,11 @@ public sealed class HintsExcelExporter : HintsExporter
 
 				SendMessage("Completed Section Hints Export", totalSections, maxProgress);
 			}
-			catch
+			catch (Exception e)
 			{
-				// ignored
+				Logger.Error(e, "Error occurred whilst generating hints export for {WebsiteAuditCrawlId}",
+					WebsiteAuditCrawlId);
+				throw;
 			}
 		});
 
