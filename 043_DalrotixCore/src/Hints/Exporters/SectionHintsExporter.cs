@@ -36,8 +36,8 @@ namespace Dalrotix.Core.Hints.Exporters
         {
             Export(() =>
             {
-                // Any failure while building or saving is swallowed, so the path is returned even
-                // when no file was written.
+                // Any failure while building or saving is passed on to the caller, so the path is
+                // returned only when the file was written.
                 try
                 {
                     AddHintsSheet(_sectionName);
@@ -45,7 +45,7 @@ namespace Dalrotix.Core.Hints.Exporters
                 }
                 catch
                 {
-                    // ignored
+                    throw;
                 }
             });
 
