@@ -15,6 +15,7 @@ public class HintStatisticsCache
     /// </summary>
     public static void Update(long websiteAuditCrawlId, List<HintStatistics> statistics)
     {
+        lock (_hintStatistics)
         if (_hintStatistics.ContainsKey(websiteAuditCrawlId))
         {
             _hintStatistics[websiteAuditCrawlId] = statistics;
@@ -30,6 +31,7 @@ public class HintStatisticsCache
     /// </summary>
     public static List<HintStatistics> Get(long websiteAuditCrawlId)
     {
+        lock (_hintStatistics)
         if (_hintStatistics.ContainsKey(websiteAuditCrawlId))
         {
             return _hintStatistics[websiteAuditCrawlId];
