@@ -557,10 +557,10 @@ public static class HintStatisticsClient
         hintStatistics.InternalBrokenUrlsNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalBrokenUrlsNotIndexable);
         hintStatistics.InternalBrokenUrlsIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalBrokenUrlsIndexable);
         hintStatistics.InternalBrokenUrlsCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalBrokenUrls);
-        hintStatistics.InternalQueryStringContainsSessionIdParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSessionIdParametersIndexable);
+        hintStatistics.InternalQueryStringContainsSessionIdParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSessionIdParametersNotIndexable);
         hintStatistics.InternalQueryStringContainsSessionIdParametersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSessionIdParametersIndexable);
         hintStatistics.InternalQueryStringContainsSessionIdParametersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSessionIdParameters);
-        hintStatistics.InternalQueryStringContainsTrackingParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsTrackingParametersIndexable);
+        hintStatistics.InternalQueryStringContainsTrackingParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsTrackingParametersNotIndexable);
         hintStatistics.InternalQueryStringContainsTrackingParametersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsTrackingParametersIndexable);
         hintStatistics.InternalQueryStringContainsTrackingParametersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsTrackingParameters);
 
@@ -1033,6 +1033,7 @@ public static class HintStatisticsClient
         hintStatistics.UrlsWithNoDesktopOrganicVisitsNotIndexable = hintStatistics.UrlsWithNoDesktopOrganicVisits - hintStatistics.UrlsWithNoDesktopOrganicVisitsIndexable;
         hintStatistics.UrlsWithNoDesktopOrganicVisitsIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.UrlsWithNoDesktopOrganicVisitsIndexable);
         hintStatistics.UrlsWithNoDesktopOrganicVisitsNotIndexableCoverage = Coverage(hintStatistics.NonIndexableHtmlUrls, hintStatistics.UrlsWithNoDesktopOrganicVisitsNotIndexable);
+        hintStatistics.UrlsWithNoTabletOrganicVisitsCoverage = Coverage(hintStatistics.InternalHtmlUrls, hintStatistics.UrlsWithNoTabletOrganicVisits);
         // Derived by subtraction from the tablet total, in the same way as the mobile and desktop
         // splits above.
         hintStatistics.UrlsWithNoTabletOrganicVisitsNotIndexable = hintStatistics.UrlsWithNoTabletOrganicVisits - hintStatistics.UrlsWithNoTabletOrganicVisitsIndexable;
