@@ -1913,6 +1913,7 @@ namespace Dalrotix.Core.Api.Internal
                 exporter.Update += progress =>
                 {
                     t.ReportProgress(progress);
+                    t.CancellationToken.ThrowIfCancellationRequested();
                 };
 
                 string outputMessage = string.Empty;

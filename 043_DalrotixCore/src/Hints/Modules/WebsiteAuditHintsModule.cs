@@ -45,7 +45,7 @@ namespace Dalrotix.Core.Hints.Modules
                 exporter.Update += progress => {
                     // Exporter progress is forwarded to the task so that callers can follow it.
                     t.ReportProgress(progress);
-                    var cancel = t.CancellationToken.IsCancellationRequested;
+                    t.CancellationToken.ThrowIfCancellationRequested();
                 };
 
                 string fileName = string.Empty;
