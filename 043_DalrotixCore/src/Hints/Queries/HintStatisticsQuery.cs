@@ -156,8 +156,8 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
             actionName, memBefore / 1048576.0, nativeMemBefore / 1048576.0);
 
         // Each step runs on a pool thread and the caller blocks on it. The task itself gets
-        // CancellationToken.None so it always starts; only the wait honours the token. A cancelled
-        // wait throws OperationCanceledException, which Execute catches.
+        // CancellationToken.None so it always starts, and the wait lets it finish; the token is
+        // checked once the step is done and throws OperationCanceledException, which Execute catches.
         Task.Run(() =>
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -189,8 +189,9 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
                     nativeMemAfter / 1048576.0, (nativeMemAfter - nativeMemBefore) / 1048576.0
                 );
             }
-        }, CancellationToken.None).Wait(CancellationToken);
+        }, CancellationToken.None).Wait();
         _actions?.Clear();
+        CancellationToken.ThrowIfCancellationRequested();
     }
 
     private void BenchMark(string name, Action action)
