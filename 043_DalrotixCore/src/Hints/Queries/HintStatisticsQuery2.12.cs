@@ -517,70 +517,70 @@ namespace Dalrotix.Core.Hints.Queries
                 this.Coverage(_statistics.ExternalUrls, _statistics.ExternalBrokenRedirectUrls);
             _statistics.ExternalRedirectedUrlsCoverage =
                 this.Coverage(_statistics.ExternalUrls, _statistics.ExternalRedirectedUrls);
-            // The query-string and URL-shape hints use all internal URLs for the plain and
-            // Indexable counts.
+            // The query-string and URL-shape hints use all internal URLs for the plain,
+            // Indexable and NotIndexable counts.
             _statistics.InternalQueryStringContainsPaginatedParametersCoverage = this.Coverage(
                 _statistics.InternalUrls, _statistics.InternalQueryStringContainsPaginatedParameters);
             _statistics.InternalQueryStringContainsPaginatedParametersIndexableCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalQueryStringContainsPaginatedParametersIndexable);
             _statistics.InternalQueryStringContainsPaginatedParametersNotIndexableCoverage =
-                this.Coverage(_statistics.IndexableHtmlUrls,
+                this.Coverage(_statistics.InternalUrls,
                     _statistics.InternalQueryStringContainsPaginatedParametersNotIndexable);
             _statistics.InternalQueryStringContainsSearchParametersCoverage = this.Coverage(
                 _statistics.InternalUrls, _statistics.InternalQueryStringContainsSearchParameters);
             _statistics.InternalQueryStringContainsSearchParametersIndexableCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalQueryStringContainsSearchParametersIndexable);
             _statistics.InternalQueryStringContainsSearchParametersNotIndexableCoverage =
-                this.Coverage(_statistics.IndexableHtmlUrls,
+                this.Coverage(_statistics.InternalUrls,
                     _statistics.InternalQueryStringContainsSearchParametersNotIndexable);
             _statistics.InternalQueryStringContainsSortedParametersCoverage = this.Coverage(
                 _statistics.InternalUrls, _statistics.InternalQueryStringContainsSortedParameters);
             _statistics.InternalQueryStringContainsSortedParametersIndexableCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalQueryStringContainsSortedParametersIndexable);
             _statistics.InternalQueryStringContainsSortedParametersNotIndexableCoverage =
-                this.Coverage(_statistics.IndexableHtmlUrls,
+                this.Coverage(_statistics.InternalUrls,
                     _statistics.InternalQueryStringContainsSortedParametersNotIndexable);
             _statistics.InternalQueryStringExceedsThreeKeysCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalQueryStringExceedsThreeKeys);
             _statistics.InternalQueryStringExceedsThreeKeysIndexableCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalQueryStringExceedsThreeKeysIndexable);
             _statistics.InternalQueryStringExceedsThreeKeysNotIndexableCoverage =
-                this.Coverage(_statistics.IndexableHtmlUrls,
+                this.Coverage(_statistics.InternalUrls,
                     _statistics.InternalQueryStringExceedsThreeKeysNotIndexable);
             _statistics.InternalQueryStringContainsQuestionMarkCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalQueryStringContainsQuestionMark);
             _statistics.InternalQueryStringContainsQuestionMarkIndexableCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalQueryStringContainsQuestionMarkIndexable);
             _statistics.InternalQueryStringContainsQuestionMarkNotIndexableCoverage =
-                this.Coverage(_statistics.IndexableHtmlUrls,
+                this.Coverage(_statistics.InternalUrls,
                     _statistics.InternalQueryStringContainsQuestionMarkNotIndexable);
             _statistics.InternalQueryStringContainRepetitiveParametersCoverage = this.Coverage(
                 _statistics.InternalUrls, _statistics.InternalQueryStringContainRepetitiveParameters);
             _statistics.InternalQueryStringContainRepetitiveParametersIndexableCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalQueryStringContainRepetitiveParametersIndexable);
             _statistics.InternalQueryStringContainRepetitiveParametersNotIndexableCoverage =
-                this.Coverage(_statistics.IndexableHtmlUrls,
+                this.Coverage(_statistics.InternalUrls,
                     _statistics.InternalQueryStringContainRepetitiveParametersNotIndexable);
             _statistics.InternalUrlContainSpaceCharactersCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalUrlContainSpaceCharacters);
             _statistics.InternalUrlContainSpaceCharactersIndexableCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalUrlContainSpaceCharactersIndexable);
             _statistics.InternalUrlContainSpaceCharactersNotIndexableCoverage =
-                this.Coverage(_statistics.IndexableHtmlUrls,
+                this.Coverage(_statistics.InternalUrls,
                     _statistics.InternalUrlContainSpaceCharactersNotIndexable);
             _statistics.InternalUrlContainNonLowerCaseCharactersCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalUrlContainNonLowerCaseCharacters);
             _statistics.InternalUrlContainNonLowerCaseCharactersIndexableCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalUrlContainNonLowerCaseCharactersIndexable);
             _statistics.InternalUrlContainNonLowerCaseCharactersNotIndexableCoverage =
-                this.Coverage(_statistics.IndexableHtmlUrls,
+                this.Coverage(_statistics.InternalUrls,
                     _statistics.InternalUrlContainNonLowerCaseCharactersNotIndexable);
             _statistics.InternalUrlContainNonAsciiCharactersCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalUrlContainNonAsciiCharacters);
             _statistics.InternalUrlContainNonAsciiCharactersIndexableCoverage =
                 this.Coverage(_statistics.InternalUrls, _statistics.InternalUrlContainNonAsciiCharactersIndexable);
             _statistics.InternalUrlContainNonAsciiCharactersNotIndexableCoverage =
-                this.Coverage(_statistics.IndexableHtmlUrls,
+                this.Coverage(_statistics.InternalUrls,
                     _statistics.InternalUrlContainNonAsciiCharactersNotIndexable);
             // The population for the repeated path element hints is IndexableHtmlUrls.
             _statistics.InternalUrlPathContainRepetitiveElementsCoverage = this.Coverage(
