@@ -76,7 +76,8 @@ namespace Dalrotix.Core.Hints.Queries
                                                                 HasAmpUrl,
                                                                 IndexableStatus,
                                                                 IsAmp,
-                                                                IsAmpValid
+                                                                IsAmpValid,
+                                                                TemplateNumber
                                                                 FROM UrlResource WHERE Id >= {0} AND Id < {1} AND UrlType IN (0,5) AND ContentType IN (1, 26)", increasingMin, increasingMax), buffered: true).ToList();
 
                 // The bounds advance before the empty check, so the check below compares the start
