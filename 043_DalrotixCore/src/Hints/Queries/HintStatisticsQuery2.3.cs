@@ -101,6 +101,33 @@ namespace Dalrotix.Core.Hints.Queries
                     if (item.UrlType == UrlType.ExternalHreflang)
                         _statistics.ExternalHreflangUrls++;
 
+                    if (item.UrlType == UrlType.Internal && item.Hreflang.IsNotNullOrEmpty())
+                    {
+                        // `continue` inside these cases moves on to the next row of the
+                        // foreach, not out of the switch only.
+                        switch (item.IndexableStatus)
+                        {
+                            case IndexableStatus.Disallowed:
+                                _statistics.DisallowedUrlsWithHreflangAnnotations++;
+                                continue;
+                            case IndexableStatus.Noindex:
+                            case IndexableStatus.NoindexNofollow:
+                                _statistics.NoindexedUrlsWithHreflangAnnotations++;
+                                continue;
+                            case IndexableStatus.Canonicalized:
+                            case IndexableStatus.CanonicalizedNofollow:
+                                _statistics.CanonicalizedUrlsWithHreflangAnnotations++;
+                                continue;
+                            // A canonicalized and noindexed page adds to both the noindexed
+                            // and the canonicalized totals, so those two counters can overlap.
+                            case IndexableStatus.CanonicalizedNoindex:
+                            case IndexableStatus.CanonicalizedNoindexNofollow:
+                                _statistics.NoindexedUrlsWithHreflangAnnotations++;
+                                _statistics.CanonicalizedUrlsWithHreflangAnnotations++;
+                                continue;
+                        }
+                    }
+
                     // && binds tighter than ||, so this reads as (internal and indexable) or
                     // (external hreflang with the ExternalHreflang status).
                     if (item.UrlType == UrlType.Internal && item.IndexableStatus == IndexableStatus.Indexable || item.UrlType == UrlType.ExternalHreflang && item.IndexableStatus == IndexableStatus.ExternalHreflang)
@@ -202,30 +229,6 @@ namespace Dalrotix.Core.Hints.Queries
 
                             if (item.HasIncomingOrOutgoingHreflang == true)
                                 _statistics.UrlsWithHreflangAnnotations++;
-
-                            // `continue` inside these cases moves on to the next row of the
-                            // foreach, not out of the switch only.
-                            switch (item.IndexableStatus)
-                            {
-                                case IndexableStatus.Disallowed:
-                                    _statistics.DisallowedUrlsWithHreflangAnnotations++;
-                                    continue;
-                                case IndexableStatus.Noindex:
-                                case IndexableStatus.NoindexNofollow:
-                                    _statistics.NoindexedUrlsWithHreflangAnnotations++;
-                                    continue;
-                                case IndexableStatus.Canonicalized:
-                                case IndexableStatus.CanonicalizedNofollow:
-                                    _statistics.CanonicalizedUrlsWithHreflangAnnotations++;
-                                    continue;
-                                // A canonicalized and noindexed page adds to both the noindexed
-                                // and the canonicalized totals, so those two counters can overlap.
-                                case IndexableStatus.CanonicalizedNoindex:
-                                case IndexableStatus.CanonicalizedNoindexNofollow:
-                                    _statistics.NoindexedUrlsWithHreflangAnnotations++;
-                                    _statistics.CanonicalizedUrlsWithHreflangAnnotations++;
-                                    continue;
-                            }
                         }
                         else
                             _statistics.UrlsMissingHreflangAnnotations++;
