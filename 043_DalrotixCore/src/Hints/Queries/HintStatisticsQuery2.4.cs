@@ -232,8 +232,8 @@ namespace Dalrotix.Core.Hints.Queries
                     }
 
 
-                    if (!String.IsNullOrEmpty(spider.CacheControl) &&
-                        spider.CacheControl.IndexOf("close", StringComparison.InvariantCultureIgnoreCase) > -1)
+                    if (!String.IsNullOrEmpty(spider.Connection) &&
+                        spider.Connection.IndexOf("close", StringComparison.InvariantCultureIgnoreCase) > -1)
                     {
                         _statistics.ResourcesConnectionClosed++;
                     }
@@ -267,12 +267,12 @@ namespace Dalrotix.Core.Hints.Queries
                             case ContentType.Image:
                                 // Both image counters test the same condition, so they rise
                                 // together.
-                                if (spider.EfficientAnimatedContentSavings != null && spider.EfficientAnimatedContentSavings > 0)
+                                if (spider.ImageNotOptimised == true)
                                 {
                                     _statistics.UnoptimizedImages++;
                                 }
                                 // Page contains images larger than the display size
-                                if (spider.EfficientAnimatedContentSavings != null && spider.EfficientAnimatedContentSavings > 0)
+                                if (spider.ImageNotOptimised == true)
                                 {
                                     _statistics.ImageSizeTooBig++;
                                 }
