@@ -116,7 +116,7 @@ namespace Dalrotix.Core.Hints.Queries
 
             _statistics.UniqueInternalJavaScriptLinks = (long)uniqueLinkResults.UniqueJavaScriptLinks;
             _statistics.UniqueInternalNofollowedLinks = (long)uniqueLinkResults.UniqueNofollowLinks;
-            _statistics.UniqueInternalFollowedLinks = _statistics.UniqueInternalLinks - _statistics.InternalUniqueNofollowedLinks;
+            _statistics.UniqueInternalFollowedLinks = _statistics.UniqueInternalLinks - _statistics.UniqueInternalNofollowedLinks;
             _statistics.InternalUniqueRedirectLinks = (long)uniqueLinkResults.UniqueRedirectLinks;
             _statistics.InternalUniqueSuccessLinks = (long)uniqueLinkResults.UniqueSuccessLinks;
             _statistics.InternalUniqueNotFoundLinks = (long)uniqueLinkResults.UniqueNotFoundLinks;
@@ -261,7 +261,7 @@ namespace Dalrotix.Core.Hints.Queries
 
                 _statistics.UniqueExternalJavaScriptLinks = (long)uniqueExternalLinkResults.UniqueJavaScriptLinks;
                 _statistics.UniqueExternalNofollowedLinks = (long)uniqueExternalLinkResults.UniqueNofollowLinks;
-                _statistics.UniqueExternalFollowedLinks = _statistics.UniqueExternalLinks - _statistics.ExternalUniqueNofollowedLinks;
+                _statistics.UniqueExternalFollowedLinks = _statistics.UniqueExternalLinks - _statistics.UniqueExternalNofollowedLinks;
                 _statistics.ExternalUniqueRedirectLinks = (long)uniqueExternalLinkResults.UniqueRedirectLinks;
                 _statistics.ExternalUniqueSuccessLinks = (long)uniqueExternalLinkResults.UniqueSuccessLinks;
                 _statistics.ExternalUniqueNotFoundLinks = (long)uniqueExternalLinkResults.UniqueNotFoundLinks;
