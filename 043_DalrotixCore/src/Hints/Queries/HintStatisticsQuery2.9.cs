@@ -26,7 +26,7 @@ namespace Dalrotix.Core.Hints.Queries
                 ContainsBrokenLink = url.OutgoingBrokenLinkCount > 0,
                 ContainsRedirectLink = url.OutgoingRedirectLinkCount > 0,
                 StillContainsPagination = url.ContainPaginationsHtmlElementWithoutCanonical == true,
-                HasMoreThanOneTwitterCard = url.TwitterCardCount > 0,
+                HasMoreThanOneTwitterCard = url.TwitterCardCount > 1,
                 HeadElementContainsNoScript = (bool?) url.HeadElementContainsNoScript == true,
                 HeadElementContainsNoScriptIndexable = (bool?) url.HeadElementContainsNoScript == true && (IndexableStatus?) url.IndexableStatus == IndexableStatus.Indexable,
                 HeadElementContainsNoScriptNotIndexable = (bool?) url.HeadElementContainsNoScript == true && (IndexableStatus?) url.IndexableStatus != IndexableStatus.Indexable,
