@@ -142,13 +142,15 @@ namespace Dalrotix.Core.Hints.Queries
         }
 
         /// <summary>
-        /// 并发执行列表中的所有model，最多同时执行10个
+        /// Runs every queued action one at a time, then empties the queue.
         /// </summary>
         private void ProcessCommands(IDbConnection connection)
         {
-            // At most ten of the queued actions run at once; the loop below blocks on Wait until a
-            // running action releases its slot.
+            // At most ten of the queued actions are started at once; the loop below blocks on Wait
+            // until a running action releases its slot. The actions share one connection and one
+            // statistics object, so each one runs alone under the lock below.
             var max = 10;
+            var actionLock = new object();
             using (var concurrencySemaphore = new SemaphoreSlim(max))
             {
                 //存储所有启动的Task
@@ -162,7 +164,10 @@ namespace Dalrotix.Core.Hints.Queries
                     {
                         try
                         {
-                            action(connection);
+                            lock (actionLock)
+                            {
+                                action(connection);
+                            }
                         }
                         finally
                         {
