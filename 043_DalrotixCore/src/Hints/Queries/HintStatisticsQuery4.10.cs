@@ -29,7 +29,7 @@ namespace Dalrotix.Core.Hints.Queries
             if (url.ContainPaginationsHtmlElementWithoutCanonical == true)
                 hintStatistics.ContainsRedirectLink++;
 
-            if (url.TwitterCardCount > 0)
+            if (url.TwitterCardCount > 1)
                 hintStatistics.HasMoreThanOneTwitterCard++;
 
             if (url.HeadElementContainsNoScript == true)
