@@ -260,38 +260,38 @@ namespace Dalrotix.Core.Hints.Queries
             // Query string and URL shape shares are measured against internal URLs.
             hintStatistics.InternalQueryStringContainsPaginatedParametersCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsPaginatedParameters);
             hintStatistics.InternalQueryStringContainsPaginatedParametersIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsPaginatedParametersIndexable);
-            hintStatistics.InternalQueryStringContainsPaginatedParametersNotIndexableCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringContainsPaginatedParametersNotIndexable);
+            hintStatistics.InternalQueryStringContainsPaginatedParametersNotIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsPaginatedParametersNotIndexable);
             hintStatistics.InternalQueryStringContainsSearchParametersCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSearchParameters);
             hintStatistics.InternalQueryStringContainsSearchParametersIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSearchParametersIndexable);
-            hintStatistics.InternalQueryStringContainsSearchParametersNotIndexableCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringContainsSearchParametersNotIndexable);
+            hintStatistics.InternalQueryStringContainsSearchParametersNotIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSearchParametersNotIndexable);
 
             hintStatistics.InternalQueryStringContainsSortedParametersCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSortedParameters);
             hintStatistics.InternalQueryStringContainsSortedParametersIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSortedParametersIndexable);
-            hintStatistics.InternalQueryStringContainsSortedParametersNotIndexableCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringContainsSortedParametersNotIndexable);
+            hintStatistics.InternalQueryStringContainsSortedParametersNotIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSortedParametersNotIndexable);
 
             hintStatistics.InternalQueryStringExceedsThreeKeysCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringExceedsThreeKeys);
             hintStatistics.InternalQueryStringExceedsThreeKeysIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringExceedsThreeKeysIndexable);
-            hintStatistics.InternalQueryStringExceedsThreeKeysNotIndexableCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringExceedsThreeKeysNotIndexable);
+            hintStatistics.InternalQueryStringExceedsThreeKeysNotIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringExceedsThreeKeysNotIndexable);
 
             hintStatistics.InternalQueryStringContainsQuestionMarkCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsQuestionMark);
             hintStatistics.InternalQueryStringContainsQuestionMarkIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsQuestionMarkIndexable);
-            hintStatistics.InternalQueryStringContainsQuestionMarkNotIndexableCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringContainsQuestionMarkNotIndexable);
+            hintStatistics.InternalQueryStringContainsQuestionMarkNotIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsQuestionMarkNotIndexable);
 
             hintStatistics.InternalQueryStringContainRepetitiveParametersCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainRepetitiveParameters);
             hintStatistics.InternalQueryStringContainRepetitiveParametersIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainRepetitiveParametersIndexable);
-            hintStatistics.InternalQueryStringContainRepetitiveParametersNotIndexableCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringContainRepetitiveParametersNotIndexable);
+            hintStatistics.InternalQueryStringContainRepetitiveParametersNotIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainRepetitiveParametersNotIndexable);
 
             hintStatistics.InternalUrlContainSpaceCharactersCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainSpaceCharacters);
             hintStatistics.InternalUrlContainSpaceCharactersIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainSpaceCharactersIndexable);
-            hintStatistics.InternalUrlContainSpaceCharactersNotIndexableCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlContainSpaceCharactersNotIndexable);
+            hintStatistics.InternalUrlContainSpaceCharactersNotIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainSpaceCharactersNotIndexable);
 
             hintStatistics.InternalUrlContainNonLowerCaseCharactersCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonLowerCaseCharacters);
             hintStatistics.InternalUrlContainNonLowerCaseCharactersIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonLowerCaseCharactersIndexable);
-            hintStatistics.InternalUrlContainNonLowerCaseCharactersNotIndexableCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlContainNonLowerCaseCharactersNotIndexable);
+            hintStatistics.InternalUrlContainNonLowerCaseCharactersNotIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonLowerCaseCharactersNotIndexable);
 
             hintStatistics.InternalUrlContainNonAsciiCharactersCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonAsciiCharacters);
             hintStatistics.InternalUrlContainNonAsciiCharactersIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonAsciiCharactersIndexable);
-            hintStatistics.InternalUrlContainNonAsciiCharactersNotIndexableCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlContainNonAsciiCharactersNotIndexable);
+            hintStatistics.InternalUrlContainNonAsciiCharactersNotIndexableCoverage = this.Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonAsciiCharactersNotIndexable);
 
             hintStatistics.InternalUrlPathContainRepetitiveElementsCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlPathContainRepetitiveElements);
             hintStatistics.InternalUrlPathContainRepetitiveElementsIndexableCoverage = this.Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlPathContainRepetitiveElementsIndexable);
