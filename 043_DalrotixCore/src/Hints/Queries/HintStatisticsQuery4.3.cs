@@ -23,8 +23,8 @@ namespace Dalrotix.Core.Hints.Queries
             }
 
             // Only indexable internal pages, and external hreflang targets whose status is
-            // ExternalHreflang, count as candidates. All other URLs add nothing beyond the
-            // external count above.
+            // ExternalHreflang, count as candidates. Other URLs add only the external count
+            // above and, for internal pages with hreflang, the indexability counters below.
             if ((url.UrlType == UrlType.Internal && url.IndexableStatus == IndexableStatus.Indexable) ||
                 (url.UrlType == UrlType.ExternalHreflang && url.IndexableStatus == IndexableStatus.ExternalHreflang))
             {
@@ -211,6 +211,29 @@ namespace Dalrotix.Core.Hints.Queries
                 else
                 {
                     hintStatistics.UrlsMissingHreflangAnnotations += 1;
+                }
+            }
+
+            if (url.UrlType == UrlType.Internal && url.IndexableStatus != IndexableStatus.Indexable && url.Hreflang.IsNotNullOrEmpty())
+            {
+                switch (url.IndexableStatus)
+                {
+                    case IndexableStatus.Disallowed:
+                        hintStatistics.DisallowedUrlsWithHreflangAnnotations += 1;
+                        break;
+                    case IndexableStatus.Noindex:
+                    case IndexableStatus.NoindexNofollow:
+                        hintStatistics.NoindexedUrlsWithHreflangAnnotations += 1;
+                        break;
+                    case IndexableStatus.Canonicalized:
+                    case IndexableStatus.CanonicalizedNofollow:
+                        hintStatistics.CanonicalizedUrlsWithHreflangAnnotations += 1;
+                        break;
+                    case IndexableStatus.CanonicalizedNoindex:
+                    case IndexableStatus.CanonicalizedNoindexNofollow:
+                        hintStatistics.NoindexedUrlsWithHreflangAnnotations += 1;
+                        hintStatistics.CanonicalizedUrlsWithHreflangAnnotations += 1;
+                        break;
                 }
             }
         }
