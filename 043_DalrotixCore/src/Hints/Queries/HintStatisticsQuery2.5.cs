@@ -102,9 +102,8 @@ namespace Dalrotix.Core.Hints.Queries
 
                 foreach (var record in records)
                 {
-                    // Compared with == false, so a record whose IsAmp is null is not counted as
-                    // non-AMP.
-                    if (record.IsAmp == false)
+                    // A record whose IsAmp is null counts as non-AMP.
+                    if (record.IsAmp != true)
                     {
                         _internalUrlsExcludingAmp++;
                     }

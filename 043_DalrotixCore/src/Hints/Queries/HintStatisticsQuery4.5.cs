@@ -21,7 +21,7 @@ namespace Dalrotix.Core.Hints.Queries
         private void BuildInternalAndInternalResoucesUrls(UrlResource url, HintStatistics hintStatistics)
         {
             // Counts every internal URL except AMP ones; a null IsAmp counts as not AMP.
-            if (url.IsAmp == false)
+            if (url.IsAmp != true)
             {
                 _internalUrlsExcludingAmp++;
             }
