@@ -206,7 +206,7 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
             // status in 0 to 6 or NULL; otherwise the result can drop below the true followed
             // count.
             _statistics.UniqueInternalFollowedLinks =
-                _statistics.UniqueInternalLinks - _statistics.InternalUniqueNofollowedLinks;
+                _statistics.UniqueInternalLinks - _statistics.UniqueInternalNofollowedLinks;
         }
 
         if (stats3 != null)
@@ -296,7 +296,7 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
                 // Subtracts the unique nofollow count from the rebuilt unique total, mirroring the
                 // internal calculation.
                 _statistics.UniqueExternalFollowedLinks =
-                    _statistics.UniqueExternalLinks - _statistics.ExternalUniqueNofollowedLinks;
+                    _statistics.UniqueExternalLinks - _statistics.UniqueExternalNofollowedLinks;
             }
 
             if (stats3 != null)

@@ -167,7 +167,7 @@ namespace Dalrotix.Core.Hints.Queries
             var uniqueInternalLinks = internalUniqueLinkCounts.Result.FirstOrDefault();
 
             _statistics.UniqueInternalNofollowedLinks = (long)uniqueInternalLinks.UniqueNofollowLinks;
-            _statistics.UniqueInternalFollowedLinks = _statistics.UniqueInternalLinks - _statistics.InternalUniqueNofollowedLinks;
+            _statistics.UniqueInternalFollowedLinks = _statistics.UniqueInternalLinks - _statistics.UniqueInternalNofollowedLinks;
             _statistics.InternalUniqueRedirectLinks = (long)uniqueInternalLinks.UniqueRedirectLinks;
             _statistics.InternalUniqueSuccessLinks = (long)uniqueInternalLinks.UniqueSuccessLinks;
             _statistics.InternalUniqueNotFoundLinks = (long)uniqueInternalLinks.UniqueNotFoundLinks;
@@ -321,7 +321,7 @@ namespace Dalrotix.Core.Hints.Queries
                 var uniqueExternalLinks = externalUniqueLinkCounts.Result.FirstOrDefault();
 
                 _statistics.UniqueExternalNofollowedLinks = (long)uniqueExternalLinks.UniqueNofollowLinks;
-                _statistics.UniqueExternalFollowedLinks = _statistics.UniqueExternalLinks - _statistics.ExternalUniqueNofollowedLinks;
+                _statistics.UniqueExternalFollowedLinks = _statistics.UniqueExternalLinks - _statistics.UniqueExternalNofollowedLinks;
                 _statistics.ExternalUniqueRedirectLinks = (long)uniqueExternalLinks.UniqueRedirectLinks;
                 _statistics.ExternalUniqueSuccessLinks = (long)uniqueExternalLinks.UniqueSuccessLinks;
                 _statistics.ExternalUniqueNotFoundLinks = (long)uniqueExternalLinks.UniqueNotFoundLinks;
