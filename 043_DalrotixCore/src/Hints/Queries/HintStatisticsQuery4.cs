@@ -154,20 +154,21 @@ namespace Dalrotix.Core.Hints.Queries
         }
 
         /// <summary>
-        /// Runs every queued step with at most 10 in flight at once, then empties the queue.
+        /// Runs every queued step one at a time, then empties the queue.
         /// Execute calls this twice, and the second batch only starts once every step of the first
         /// batch has completed.
         /// </summary>
         private void ProcessCommands(IDbConnection connection)
         {
-            int maxDegreeOfConcurrency = 10;
+            // The steps share one connection and one statistics object, so only one may run at a time.
+            int maxDegreeOfConcurrency = 1;
             using (var concurrencySemaphore = new SemaphoreSlim(maxDegreeOfConcurrency))
             {
                 List<Task> tasks = new List<Task>();
                 foreach (Func<IDbConnection, Task> action in _actions)
                 {
-                    // Blocks the calling thread until one of the 10 slots is free, so no more than
-                    // 10 steps ever run at once.
+                    // Blocks the calling thread until the previous step has released the slot, so
+                    // no more than one step ever runs at once.
                     concurrencySemaphore.Wait();
 
                     // StartNew with an async lambda returns a Task<Task>. The outer task finishes
@@ -182,7 +183,7 @@ namespace Dalrotix.Core.Hints.Queries
                         finally
                         {
                             // Releasing in finally frees the slot even when a step throws. Without
-                            // it, a failed step would hold a slot and the Wait above could block
+                            // it, a failed step would hold the slot and the Wait above could block
                             // forever.
                             concurrencySemaphore.Release();
                         }
