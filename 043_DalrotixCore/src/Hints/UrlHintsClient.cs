@@ -74,7 +74,7 @@ namespace Dalrotix.Core.Hints
                         // Empty holds when the page value is null or renders as an empty string.
                         if (predicate.PredicateOperator == PredicateOperator.Empty)
                             nullable = new bool?(string.IsNullOrEmpty(value?.ToString()));
-                        else if (predicate.PredicateOperator == PredicateOperator.Empty)
+                        else if (predicate.PredicateOperator == PredicateOperator.NotEmpty)
                             nullable = new bool?(!string.IsNullOrEmpty(value?.ToString()));
                         else if (value == null)
                         {
