@@ -242,8 +242,8 @@ public sealed class UrlHintsService
     }
 
     /// <summary>
-    /// Returns a slice of a pooled buffer that is handed back in finally, so the span may be reused
-    /// by a later rent and must be copied before the next call. Also increments audit and template
+    /// Returns a copy of the hint bits, built in a pooled buffer that is handed back in finally.
+    /// Also increments audit and template
     /// counts as a side effect, so calling it twice for one URL double-counts.
     /// </summary>
     public ReadOnlySpan<byte> SetUrlHints(UrlResource url)
@@ -304,7 +304,7 @@ public sealed class UrlHintsService
                 SetHtmlTemplateTriggeredHints(url, ref triggeredHintIndex, ref isIndexable, ref triggeredIndexableHint, ref notTriggeredIndexableHint);
             }
 
-            return span[..ByteCount];
+            return span[..ByteCount].ToArray();
         }
         catch (Exception ex)
         {
@@ -353,12 +353,12 @@ public sealed class UrlHintsService
             // name.
             if (triggeredIndexableHint)
             {
-                if (indexableHintIndex > -1)
+                if (indexableHintIndex > -1 && url.IndexableStatus == IndexableStatus.Indexable)
                 {
                     SetHtmlTemplate(ref indexableHintIndex, ref templateSpan, template.HintCounts);
                 }
 
-                if (notIndexableHintIndex > -1)
+                if (notIndexableHintIndex > -1 && url.IndexableStatus != IndexableStatus.Indexable)
                 {
                     SetHtmlTemplate(ref notIndexableHintIndex, ref templateSpan, template.HintCounts);
                 }
