@@ -27,7 +27,8 @@ public static class UrlHintsSqlBuilder
                 SELECT Url
                 FROM UrlResource
                     INNER JOIN UrlHints ON UrlHints.UrlHash = UrlResource.UrlHash
-                WHERE (CAST(hex(substr(Hints, {byteIndex + 1}, 1)) AS INTEGER) & {bitMask}) != 0;
+                WHERE (((instr('0123456789ABCDEF', substr(hex(substr(Hints, {byteIndex + 1}, 1)), 1, 1)) - 1) * 16
+                    + (instr('0123456789ABCDEF', substr(hex(substr(Hints, {byteIndex + 1}, 1)), 2, 1)) - 1)) & {bitMask}) != 0;
                 """;
     }
 
