@@ -66,7 +66,7 @@ namespace Dalrotix.Core.Html
                 else
                 {
                     // Without any DOCTYPE, the page starts at its first tag.
-                    html = html.Substring(html.IndexOf('<'));
+                    html = html.Substring(Math.Max(0, html.IndexOf('<')));
                 }
             }
 
@@ -102,7 +102,7 @@ namespace Dalrotix.Core.Html
                 {
                     if (match.Groups.Count >= 2)
                     {
-                        string content = match.Groups[2].Value;
+                        string content = match.Groups[1].Value;
                         int byteCount = System.Text.Encoding.UTF8.GetByteCount(content);
                         // String.Replace swaps every identical block at once, so a repeated style
                         // block is handled on its first match.
@@ -228,7 +228,8 @@ namespace Dalrotix.Core.Html
                 //ensures that any references to the element 'body', get it from our cleaned up doc
                 RemoveBodyTagAttributesToAidCleanUp(dom);
 
-                return dom[BoilerPlateElementsSelector].Remove(null);
+                dom[BoilerPlateElementsSelector].Remove(null);
+                return dom;
             }
             catch { }
 
