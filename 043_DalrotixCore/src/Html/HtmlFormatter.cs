@@ -43,13 +43,13 @@ namespace Dalrotix.Core.Html
 			// add doc type
 			html.AppendLine("<!DOCTYPE html>");
 
-			// Children after the first DocumentType node are never written; the doctype line above
+			// DocumentType nodes are skipped; the doctype line above
 			// is always emitted whatever the input holds.
 			foreach (var child in dom.Document.Children)
 			{
 				if (child.NodeType == NodeType.DocumentType)
 				{
-					break;
+					continue;
 				}
 
 				WriteNode(html, child, 0);
