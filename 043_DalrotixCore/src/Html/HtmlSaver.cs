@@ -31,7 +31,7 @@ public class HtmlSaver
     {
         _htmlSaveConfiguration = htmlSaveConfiguration;
         _configuration = configuration;
-        _logger = logger.ForContext(base.GetType());
+        _logger = (logger ?? Log.Logger).ForContext(base.GetType());
         // Without a crawl or a configured root, _saveDirectory stays null; Save still returns
         // early when SaveDirectory is empty, so only the crawl-less case reaches BuildFilePath
         // with a null root.
@@ -43,8 +43,8 @@ public class HtmlSaver
         // Folder name from the crawl start, e.g. 2024-03-05 14:07 gives "2024_3_5_14_7"; parts are
         // not zero-padded, so folders do not sort by time as text.
         string text = $"{websiteAuditCrawl.Created.Year}_{websiteAuditCrawl.Created.Month}_{websiteAuditCrawl.Created.Day}_{websiteAuditCrawl.Created.Hour}_{websiteAuditCrawl.Created.Minute}";
-        // macOS gets forward slashes; every other platform gets backslashes, including Linux.
-        if (System.OperatingSystem.IsMacOS())
+        // Windows gets backslashes; every other platform, including macOS and Linux, gets forward slashes.
+        if (!System.OperatingSystem.IsWindows())
         {
             _saveDirectory = $"{_htmlSaveConfiguration.SaveDirectory}/{_configuration.Uri.DnsSafeHost.Replace(".", "_")}/{text}/";
         }
@@ -206,12 +206,12 @@ public class HtmlSaver
     }
 
     /// <summary>
-    /// Elements with child nodes are rendered recursively inside the tag; leaf elements keep only
+    /// Elements with child elements are rendered recursively inside the tag; other elements keep only
     /// their trimmed text.
     /// </summary>
     private void RenderChildren(StringBuilder html, Dalrotix.HtmlParser.Abstractions.Dom.IElement element, string nodeName)
     {
-        if (element.HasChildNodes)
+        if (element.Children.Any())
         {
             html.Append($"<{nodeName}>\n");
             BuildHtml(html, element);
@@ -339,7 +339,7 @@ public class HtmlSaver
             case "address":
                 if (element.Attributes != null)
                 {
-                    foreach (var attribute in element.Attributes)
+                    foreach (var attribute in element.Attributes.ToList())
                     {
                         element.RemoveAttribute(attribute.Item1.ToString());
                     }
@@ -467,9 +467,9 @@ public class HtmlSaver
         {
             if (uri.Query.IsNotNullOrEmpty())
             {
-                // For a segment with an extension the hash replaces every dot, e.g. "a.b.css" with
-                // a query gives "a.<hash>b.<hash>css".
-                list[uri.Segments.Length - 1] = text.Replace(".", text2);
+                // For a segment with an extension the hash goes before the last dot, e.g. "a.b.css" with
+                // a query gives "a.b.<hash>.css".
+                list[uri.Segments.Length - 1] = text.Insert(text.LastIndexOf('.'), text2);
             }
         }
         else if (_htmlSaveConfiguration.AddIndexFile)
