@@ -48,13 +48,16 @@ public abstract class BaseClassifier : IClassifier
         string[] selectors,
         IQueryableHtmlDocument dom)
     {
-        // Tries the selector that matched last time for this name first. A miss returns false at
-        // once, without trying the other selectors.
+        // Tries the selector that matched last time for this name first. A miss falls through to
+        // the other selectors.
         if (SavedClassifier.TryGetValue(name, out var value))
         {
             try
             {
-                return dom.QuerySelector(value) != null;
+                if (dom.QuerySelector(value) != null)
+                {
+                    return true;
+                }
             }
             catch
             {
