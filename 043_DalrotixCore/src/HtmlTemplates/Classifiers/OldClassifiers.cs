@@ -826,14 +826,14 @@ public class OldClassifiers : BaseClassifier
         {
             if (!SavedClassifier.ContainsKey("BlogPost"))
             {
-                // Records the "BlogPost" key with an empty selector, so the DOM fallback list
-                // below is never tried afterwards.
+                // Records the "BlogPost" key with an empty selector; an empty selector still lets
+                // the DOM fallback list below be tried afterwards.
                 SavedClassifier.Add("BlogPost", string.Empty);
             }
             return true;
         }
 
-        if (SavedClassifier.ContainsKey("BlogPost"))
+        if (SavedClassifier.ContainsKey("BlogPost") && !string.IsNullOrEmpty(SavedClassifier["BlogPost"]))
         {
             // then test existing selector
             string findForSelector = SavedClassifier["BlogPost"];
@@ -864,7 +864,7 @@ public class OldClassifiers : BaseClassifier
 
                 if (found.Length > 0)
                 {
-                    SavedClassifier.Add("BlogPost", selector);
+                    SavedClassifier["BlogPost"] = selector;
                     return true;
                 }
             }
