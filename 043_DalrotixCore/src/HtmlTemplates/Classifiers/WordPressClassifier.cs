@@ -19,6 +19,11 @@ public class WordPressClassifier : BaseClassifier
         "body.search"
     };
 
+    private static readonly string[] PrivacyPolicySelectors =
+    {
+        "body.privacy-policy"
+    };
+
     private static readonly string[] PageSelectors =
     {
         "body.page"
@@ -118,6 +123,11 @@ public class WordPressClassifier : BaseClassifier
             return TemplateNames.DateArchive;
         }
 
+        if (IsTemplateByDomSelector(nameof(TemplateNames.PrivacyPolicy), PrivacyPolicySelectors, dom))
+        {
+            return TemplateNames.PrivacyPolicy;
+        }
+
         // The page class is checked late, so any blog archive class on the same body takes
         // precedence.
         if (IsTemplateByDomSelector(nameof(TemplateNames.ContentPage), PageSelectors, dom))
@@ -128,11 +138,6 @@ public class WordPressClassifier : BaseClassifier
         if (IsTemplateByDomSelector(nameof(TemplateNames.SearchResults), SearchSelectors, dom))
         {
             return TemplateNames.SearchResults;
-        }
-
-        if (IsTemplateByDomSelector(nameof(TemplateNames.PrivacyPolicy), SearchSelectors, dom))
-        {
-            return TemplateNames.PrivacyPolicy;
         }
 
         // A page that matches none of the selectors is reported as a content page.
