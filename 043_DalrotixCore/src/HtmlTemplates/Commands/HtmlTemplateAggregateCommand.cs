@@ -68,7 +68,7 @@ public class HtmlTemplateAggregateCommand : ProcessDatabaseCommand
         // count.
         var htmlTemplates = databaseSession.Query(
                 (connection, transaction) =>
-                    connection.Query<HtmlTemplate>(SelectSql, transaction).AsList())
+                    connection.Query<HtmlTemplate>(SelectSql, transaction: transaction).AsList())
             .AsValueEnumerable()
             .Where(t => t.TemplateNumber != 0)
             .OrderByDescending(t => t.AutoTemplateName.Equals("Homepage", StringComparison.Ordinal))
