@@ -352,7 +352,7 @@ public sealed class HtmlTemplateClassifier
 		}
 		// This flag changes what goes into the path: ids first without classifiers, and the first
 		// class first with them.
-		bool flag = _classifiers.Count > 0;
+		bool flag = _classifiers != null && _classifiers.Count > 0;
 		StringBuilder stringBuilder = ObjectPools.StringBuilderPool.Get();
 		try
 		{
