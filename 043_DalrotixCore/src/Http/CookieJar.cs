@@ -122,7 +122,7 @@ internal static class CookieJar
 
         for ( int i = 0; i < cookies.Count; i++ )
         {
-            if ( cookies[i].Name.IndexOf( "incap", StringComparison.OrdinalIgnoreCase ) > -1 )
+            if ( cookies[i].Name.IndexOf( namePatten, StringComparison.OrdinalIgnoreCase ) > -1 )
                 return true;
         }
 
