@@ -360,8 +360,19 @@ namespace Dalrotix.Core.Http
                 {
                     // The body is read fully before the response is disposed, because after
                     // disposal the content stream can no longer be read.
-                    response = await CreateResponseWrapperAsync(httpResponse).ConfigureAwait(false);
-                    httpResponse.Dispose();
+                    try
+                    {
+                        response = await CreateResponseWrapperAsync(httpResponse).ConfigureAwait(false);
+                    }
+                    catch (Exception ex)
+                    {
+                        exception = ex;
+                        response = new HttpRequestHttpWebResponseWrapper();
+                    }
+                    finally
+                    {
+                        httpResponse.Dispose();
+                    }
                 }
                 else
                 {
@@ -468,7 +479,7 @@ namespace Dalrotix.Core.Http
                 // Skips meta tags that begin with a name= or value= attribute. Group 2 is the
                 // charset value, ending at whitespace, a quote, '/' or '>'.
                 var match = Regex.Match(html, "<meta(?!\\s*(?:name|value)\\s*=)(?:[^>]*?content\\s*=[\\s\"']*)?([^>]*?)[\\s\"';]*charset\\s*=[\\s\"']*([^\\s\"'/>]*)",
-                    RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture);
+                    RegexOptions.IgnoreCase);
                 if (match.Success)
                     charset = match.Groups[2].Value.IsNullOrWhiteSpace() ? null : match.Groups[2].Value;
             }
