@@ -17,9 +17,9 @@ namespace Dalrotix.Core.Http
 
         protected override HttpMessageHandler CreateHandler(CreateHttpClientArgs args)
         {
-            // The true argument bypasses the proxy for local addresses; the proxy is always used
+            // Local addresses bypass the proxy; the proxy is always used
             // otherwise.
-            var proxy = new WebProxy(_config.ProxyHost, true);
+            var proxy = new WebProxy(_config.ProxyHost, _config.ProxyPort) { BypassProxyOnLocal = true };
 
             // Credentials are only attached when both the user name and the password are
             // non-empty.
