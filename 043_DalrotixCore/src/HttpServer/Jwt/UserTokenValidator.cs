@@ -45,13 +45,16 @@ public sealed class UserTokenValidator
 
 	public static void AddToken(int userId, string token)
 	{
-		if (_tokens.ContainsKey(userId))
+		lock (_tokens)
 		{
-			_tokens[userId] = token;
-		}
-		else
-		{
-			_tokens.Add(userId, token);
+			if (_tokens.ContainsKey(userId))
+			{
+				_tokens[userId] = token;
+			}
+			else
+			{
+				_tokens.Add(userId, token);
+			}
 		}
 	}
 
@@ -59,29 +62,38 @@ public sealed class UserTokenValidator
 	{
 		// Ordinal lookup by value. If two users hold the same string, only the first one found is
 		// removed.
-		var item = _tokens.FirstOrDefault(p => string.Equals(p.Value, token, StringComparison.Ordinal));
-		// A default pair has a null Value, which means no match was found.
-		if (item.Value != null)
+		lock (_tokens)
 		{
-			_tokens.Remove(item.Key);
+			var item = _tokens.FirstOrDefault(p => string.Equals(p.Value, token, StringComparison.Ordinal));
+			// A default pair has a null Value, which means no match was found.
+			if (item.Value != null)
+			{
+				_tokens.Remove(item.Key);
+			}
 		}
 	}
 
 	public static void RemoveToken(int userId)
 	{
-		if (_tokens.ContainsKey(userId))
+		lock (_tokens)
 		{
-			_tokens.Remove(userId);
+			if (_tokens.ContainsKey(userId))
+			{
+				_tokens.Remove(userId);
+			}
 		}
 	}
 
 	public static bool IsTokenAlive(string token)
 	{
 		// A linear scan over all users, with exact ordinal matching.
-		var resiReference = _tokens
-			.FirstOrDefault(p =>
-				string.Equals(p.Value, token, StringComparison.Ordinal));
-		return resiReference.Value != null;
+		lock (_tokens)
+		{
+			var resiReference = _tokens
+				.FirstOrDefault(p =>
+					string.Equals(p.Value, token, StringComparison.Ordinal));
+			return resiReference.Value != null;
+		}
 	}
 
 	#endregion Public Static Methods
