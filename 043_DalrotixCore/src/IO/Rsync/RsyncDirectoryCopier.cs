@@ -136,6 +136,7 @@ namespace Dalrotix.Core.IO.Rsync
             // included patterns. Without it, every file would match and be copied.
             if (includePatterns?.Count > 0 && (excludePatterns == null || excludePatterns.Count == 0))
             {
+                argsList.Add("--include=*/");
                 argsList.Add("--exclude=*");
             }
 
