@@ -25,7 +25,7 @@ namespace Dalrotix.Core.IO
         public static string ToGzip(this string value, CompressionLevel level = CompressionLevel.Optimal)
         {
             return ToCompressedString(value.AsSpan(),
-                (stream) => new GZipStream(stream, level));
+                (stream) => new GZipStream(stream, level, leaveOpen: true));
         }
 
         public static string ToBrotli(this string value, CompressionLevel level = CompressionLevel.Optimal)
