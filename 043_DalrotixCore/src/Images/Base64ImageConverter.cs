@@ -21,10 +21,9 @@ internal static class Base64ImageConverter
         var base64data = parts[1].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)[1];
         var restored = Convert.FromBase64String(base64data);
 
-        using (var ms = new MemoryStream(restored))
-        {
-            return Image.FromStream(ms);
-        }
+        // The image reads from this stream for its whole lifetime, so the stream is left open.
+        var ms = new MemoryStream(restored);
+        return Image.FromStream(ms);
     }
     
     /// <summary>
