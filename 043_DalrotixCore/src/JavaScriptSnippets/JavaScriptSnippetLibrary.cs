@@ -838,7 +838,7 @@ return trigger();
 ",
                 SnippetType = JavaScriptSnippetType.Action,
                 Timing = JavaScriptSnippetTiming.AfterLoad,
-                TimeoutSeconds = 5,
+                TimeoutSeconds = 10,
                 Enabled = true,
             },
         };
