@@ -259,11 +259,11 @@ public static class CacheInsight
   }
 
   /// <summary>
-  /// The static resource types the cache rule judges; scripts are left out.
+  /// The static resource types the cache rule judges; scripts are included.
   /// </summary>
   private static bool IsUseCacheResourceType(PuppeteerSharp.ResourceType type)
   {
-    return type is not PuppeteerSharp.ResourceType.Script && StaticResources.IsStaticResourceType(type);
+    return type is PuppeteerSharp.ResourceType.Script || StaticResources.IsStaticResourceType(type);
   }
 
   private static string? Header(IDictionary<string, string>? headers, string name)
