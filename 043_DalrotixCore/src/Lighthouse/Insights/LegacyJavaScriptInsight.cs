@@ -126,7 +126,7 @@ internal static partial class LegacyJavaScriptInsight
                 // only when a script fails.
                 documentRequest ??= DocumentRequestOf(pageEntry, html.Span);
 
-                inlineBytes = TransferBytes(result, documentRequest);
+                inlineBytes = (inlineBytes ?? 0) + TransferBytes(result, documentRequest);
                 count++;
             }
             bytes += inlineBytes ?? 0;
