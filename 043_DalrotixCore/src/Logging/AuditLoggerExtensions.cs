@@ -31,12 +31,12 @@ namespace Dalrotix.Core.Logging
             {
                 if (logger is not null)
                 {
-                    // Gated on Information but written at Verbose, so a logger at Information or
-                    // Debug passes the check yet drops the event.
+                    // Gated on Information and written at Information, so the event is kept
+                    // whenever the check passes.
                     if (logger.IsEnabled(Serilog.Events.LogEventLevel.Information))
                     {
                         logger.ForContext("Audit", websiteAuditCrawlId).ForContext("UriHash", uriHash)
-                            .ForContext("Url", url).Verbose(messageTemplate, args);
+                            .ForContext("Url", url).Information(messageTemplate, args);
                     }
                 }
             }
@@ -52,7 +52,7 @@ namespace Dalrotix.Core.Logging
                     if (logger.IsEnabled(Serilog.Events.LogEventLevel.Information))
                     {
                         logger.ForContext("Audit", websiteAuditCrawlId).ForContext("UriHash", uriHash)
-                            .ForContext("Url", url).Verbose(exception, messageTemplate, args);
+                            .ForContext("Url", url).Information(exception, messageTemplate, args);
                     }
                 }
             }
