@@ -92,6 +92,7 @@ public sealed class AnalyzeLostAndFoundUrlsCommand : ProcessDatabaseCommand
                 {
                     transaction?.Rollback();
                     Logger.Error(ex, "Error during Lost and Found URL analysis for {WebsiteAuditCrawlId}", _websiteAuditCrawl.Id);
+                    throw;
                 }
                 finally
                 {
