@@ -81,10 +81,12 @@ public class MigrateUrlHintsCommand : ProcessDatabaseCommand
         catch (OperationCanceledException ex)
         {
             Logger.Warning(ex, "UrlHints migration cancelled for audit {WebsiteAuditCrawlId}", _websiteAuditCrawl.Id);
+            DropIncompleteUrlHintsTable(databaseSession);
         }
         catch (Exception ex)
         {
             Logger.Error(ex, "An error occurred whilst migrating UrlHints for audit {WebsiteAuditCrawlId}. Lost and Found will use limited hint data.", _websiteAuditCrawl.Id);
+            DropIncompleteUrlHintsTable(databaseSession);
         }
         finally
         {
@@ -118,6 +120,18 @@ public class MigrateUrlHintsCommand : ProcessDatabaseCommand
         {
             Logger.Warning(ex, "Error checking for UrlHints table existence for {WebsiteAuditCrawlId}. Assuming table does not exist.", _websiteAuditCrawl.Id);
             return false;
+        }
+    }
+
+    private void DropIncompleteUrlHintsTable(IDatabaseSession databaseSession)
+    {
+        try
+        {
+            databaseSession.ExecuteCommand(new DropUrlHintsTableCommand());
+        }
+        catch (Exception ex)
+        {
+            Logger.Warning(ex, "Error dropping incomplete UrlHints table for {WebsiteAuditCrawlId}", _websiteAuditCrawl.Id);
         }
     }
 
