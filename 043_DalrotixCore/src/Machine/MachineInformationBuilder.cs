@@ -136,7 +136,7 @@ public static class MachineInformationBuilder
 
                 // Both the running thread count and the queued audit count are read through this
                 // one writeable session.
-                var conn = MainDatabaseSessionFactory.CreateWriteableSession();
+                using var conn = MainDatabaseSessionFactory.CreateWriteableSession();
                 mi.ThreadsCurrentlyRunning = Dalrotix.Core.WebsiteAuditor.Queries.GetRunningWebsiteAuditCrawlThreadCount.GetThreadCount(conn);
                 mi.QueuedAudits = conn.Query<int>(new Dalrotix.Core.WebsiteAuditor.Queries.GetQueuedWebsiteAuditCrawlsCountQuery());
             }
