@@ -48,6 +48,7 @@ public sealed class OperationTelemetryContextStore(IMainDatabaseSession session,
         if (!IsValid(context)) return;
         try
         {
+            Savepoint(connection, transaction, "SAVEPOINT operation_telemetry");
             // The insert is skipped when no WebsiteAuditCrawl row has this Uuid, so attribution
             // never outlives or precedes its audit.
             connection.Execute(
@@ -58,8 +59,9 @@ public sealed class OperationTelemetryContextStore(IMainDatabaseSession session,
                 WHERE EXISTS (SELECT 1 FROM WebsiteAuditCrawl WHERE Uuid = @RunId)
                 ON CONFLICT(RunId) DO NOTHING;
                 """, context, transaction, commandTimeout: 1);
+            Savepoint(connection, transaction, "RELEASE SAVEPOINT operation_telemetry");
         }
-        catch (Exception) { Warn(logger, "write"); }
+        catch (Exception) { RollbackToSavepoint(connection, transaction); Warn(logger, "write"); }
     }
 
     /// <summary>Atomically records a valid run's next durable operation with its assigned attempt number.</summary>
@@ -108,25 +110,45 @@ public sealed class OperationTelemetryContextStore(IMainDatabaseSession session,
         // cleanup run.
         try
         {
+            Savepoint(connection, transaction, "SAVEPOINT operation_telemetry");
             connection.Execute(
                 """
                 DELETE FROM OperationTelemetryAttempt WHERE NOT EXISTS (SELECT 1 FROM WebsiteAuditCrawl WHERE Uuid = RunId)
                 """,
                 transaction: transaction, commandTimeout: 1);
+            Savepoint(connection, transaction, "RELEASE SAVEPOINT operation_telemetry");
         }
-        catch (Exception) { Warn(logger, "attempt cleanup"); }
+        catch (Exception) { RollbackToSavepoint(connection, transaction); Warn(logger, "attempt cleanup"); }
 
         // Context rows are removed last, as the summary explains, so attribution stays available
         // while attempts are cleaned.
         try
         {
+            Savepoint(connection, transaction, "SAVEPOINT operation_telemetry");
             connection.Execute(
                 """
                 DELETE FROM OperationTelemetryContext WHERE NOT EXISTS (SELECT 1 FROM WebsiteAuditCrawl WHERE Uuid = RunId)
                 """,
                 transaction: transaction, commandTimeout: 1);
+            Savepoint(connection, transaction, "RELEASE SAVEPOINT operation_telemetry");
         }
-        catch (Exception) { Warn(logger, "cleanup"); }
+        catch (Exception) { RollbackToSavepoint(connection, transaction); Warn(logger, "cleanup"); }
+    }
+
+    // Savepoints are only used inside a caller-owned transaction, so a failed statement stays local.
+    private static void Savepoint(IDbConnection connection, IDbTransaction? transaction, string command)
+    {
+        if (transaction is not null) connection.Execute(command, transaction: transaction);
+    }
+
+    private static void RollbackToSavepoint(IDbConnection connection, IDbTransaction? transaction)
+    {
+        try
+        {
+            Savepoint(connection, transaction, "ROLLBACK TO SAVEPOINT operation_telemetry");
+            Savepoint(connection, transaction, "RELEASE SAVEPOINT operation_telemetry");
+        }
+        catch (Exception) { }
     }
 
     // Optional telemetry must not change an otherwise successful audit operation.
