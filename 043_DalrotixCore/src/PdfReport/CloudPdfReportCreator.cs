@@ -80,12 +80,25 @@ public sealed class CloudPdfReportCreator
 				// Optionally set extra HTTP headers
 				if (!string.IsNullOrEmpty(settings.JwtToken))
 				{
-					// The token is sent as a bearer header on the page's requests, so the report
-					// page can be loaded behind authentication.
-					await page.SetExtraHttpHeadersAsync(new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+					// The token is sent as a bearer header on the page's requests to the report's own
+					// origin, so the report page can be loaded behind authentication.
+					var reportOrigin = new Uri(settings.Url!).GetLeftPart(UriPartial.Authority);
+					await page.SetRequestInterceptionAsync(true);
+					page.Request += async (_, e) =>
 					{
-						{ "Authorization", $"Bearer {settings.JwtToken}" }
-					});
+						try
+						{
+							var headers = new Dictionary<string, string>(e.Request.Headers, StringComparer.OrdinalIgnoreCase);
+							if (Uri.TryCreate(e.Request.Url, UriKind.Absolute, out var requestUri)
+							    && string.Equals(requestUri.GetLeftPart(UriPartial.Authority), reportOrigin, StringComparison.OrdinalIgnoreCase))
+								headers["Authorization"] = $"Bearer {settings.JwtToken}";
+							await e.Request.ContinueAsync(new Payload { Headers = headers });
+						}
+						catch (Exception ex)
+						{
+							_logger.Debug(ex, "Request continue failed for {Url}", settings.Url);
+						}
+					};
 				}
 
 				_logger.Information("Loading PDF Report for {Url}", settings.Url);
