@@ -803,12 +803,12 @@ namespace Dalrotix.Core.Processing
             SaveJobStatus(WebsiteAuditorStatus.Initializing);
             Initializing?.Invoke(WebsiteAuditCrawl);
 
-            // Saved statistics are attached to processes that already exist, so processes added
-            // later by AddProcesses get none from this call.
+            AddProcesses();
+
+            // Saved statistics are attached to processes that already exist, so this runs after
+            // AddProcesses has added them.
             InitializeExistingProcessStatistics();
             SaveJobStatus(WebsiteAuditorStatus.Initializing);
-
-            AddProcesses();
 
             foreach (var process in Processes)
             {
@@ -1068,17 +1068,16 @@ namespace Dalrotix.Core.Processing
 
                 using (_sync.EnterScope())
                 {
-                    // The change since the last call is multiplied by 60, which gives a per-minute
-                    // rate only if calls come about a second apart. Both the timer and the
-                    // teardown call this and share _previouslyProcessed, so the rate depends on
-                    // how often it is called.
+                    // The change since the last call is scaled from the timer interval to a
+                    // per-minute rate. Both the timer and the teardown call this and share
+                    // _previouslyProcessed, so the rate depends on how often it is called.
                     var processedThisInterval = totalProcessed - _previouslyProcessed;
 
                     if (processedThisInterval > 0)
                     {
                         // When there is no progress, or when a count goes backwards,
                         // ProcessesPerMinute is left at its default.
-                        jobProcessStatistics.ProcessesPerMinute = processedThisInterval * 60;
+                        jobProcessStatistics.ProcessesPerMinute = (int)(processedThisInterval * TimeSpan.FromMinutes(1).TotalMilliseconds / _updateTimerInterval);
                     }
 
                     _previouslyProcessed = totalProcessed;
