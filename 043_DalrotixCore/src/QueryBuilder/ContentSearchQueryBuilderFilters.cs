@@ -49,7 +49,7 @@ public class ContentSearchQueryBuilderFilters
                     column.Columns.Add(new ExplorerColumn()
                     {
                         QueryFilterAttribute = new QueryFilterAttribute(string.Empty),
-                        Type = typeof(string),
+                        Type = typeof(int),
                         DisplayName = searchItem.DisplayName(),
                         PropertyName = $"csd{columnAlias}.Count"
                     });
