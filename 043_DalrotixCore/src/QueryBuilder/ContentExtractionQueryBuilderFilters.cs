@@ -146,7 +146,7 @@ public class ContentExtractionQueryBuilderFilters
 
         foreach (var reportGroup in groups)
         {
-            if (columns is not null && columns.Count > 0 && reportGroup.Columns is not null && reportGroup.Columns.Count > 0)
+            if (columns is not null && reportGroup.Columns is not null && reportGroup.Columns.Count > 0)
             {
                 foreach (var column in reportGroup.Columns)
                 {

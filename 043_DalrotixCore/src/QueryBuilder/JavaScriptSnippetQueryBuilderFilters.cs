@@ -118,7 +118,7 @@ public class JavaScriptSnippetQueryBuilderFilters
 
     /// <summary>
     /// Adds every column whose property name is not in columns, labelled with its group name,
-    /// recursing into subgroups. An empty or null columns list adds nothing at this level but still
+    /// recursing into subgroups. A null columns list adds nothing at this level but still
     /// recurses.
     /// </summary>
     static void AddGroups(List<string> columns, List<QueryFilter> filters, List<ExplorerColumnGroup> groups)
@@ -130,7 +130,7 @@ public class JavaScriptSnippetQueryBuilderFilters
 
         foreach (var group in groups)
         {
-            if (columns != null && columns.Count > 0 && group.Columns is not null && group.Columns.Count > 0)
+            if (columns != null && group.Columns is not null && group.Columns.Count > 0)
             {
                 foreach (var column in group.Columns)
                 {
