@@ -17,10 +17,10 @@ public class SpellingErrorsQueryBuilderFilters
         var segmentGroup = new ExplorerColumnGroup { Name = "Spelling Errors", Columns = new List<ExplorerColumn>() };
 
         segmentGroup.Columns.Add(new ExplorerColumn { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(string), DisplayName = "Word", PropertyName = "s.Word" });
-        segmentGroup.Columns.Add(new ExplorerColumn { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(CrawlStatus), DisplayName = "Total", PropertyName = "s.Count" });
+        segmentGroup.Columns.Add(new ExplorerColumn { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(int), DisplayName = "Total", PropertyName = "s.Count" });
         segmentGroup.Columns.Add(new ExplorerColumn { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(string), DisplayName = "URLs", PropertyName = "s.Urls" });
         segmentGroup.Columns.Add(new ExplorerColumn { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(decimal), DisplayName = "Language Code", PropertyName = "s.LanguageCode" });
-        segmentGroup.Columns.Add(new ExplorerColumn { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(decimal), DisplayName = "Example URL", PropertyName = "s.ExampleUrl" });
+        segmentGroup.Columns.Add(new ExplorerColumn { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(string), DisplayName = "Example URL", PropertyName = "s.ExampleUrl" });
         segmentGroup.Columns.Add(new ExplorerColumn { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(string), DisplayName = "Suggestions", PropertyName = "s.Suggestions" });
 
         groups.Add(segmentGroup);
