@@ -64,7 +64,7 @@ public sealed class AnchorTextQuery : IDatabaseQuery<AnchorTextQueryResults>
             // rows with NULL also match. Nested rules are handled first.
             if (rule.Type.Equals("boolean"))
             {
-                var valueString = rule.Value.ToString();
+                var valueString = rule.Value?.ToString();
                 if (valueString.IsNullOrEmpty() || valueString.Equals("0"))
                 {
                     rule.Operator = "Not Set or False";

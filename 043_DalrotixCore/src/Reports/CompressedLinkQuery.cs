@@ -70,7 +70,7 @@ namespace Dalrotix.Core.Reports
                 if (type.Equals("boolean".AsSpan(), StringComparison.Ordinal)
                     || type.Equals("LinkLocation".AsSpan(), StringComparison.Ordinal))
                 {
-                    var ruleValue = rule.Value.ToString();
+                    var ruleValue = rule.Value?.ToString() ?? string.Empty;
                     if (ruleValue.IsNullOrEmpty() || ruleValue.AsSpan().Equals("0".AsSpan(), StringComparison.Ordinal))
                     {
                         rule.Operator = "Not Set or False";

@@ -72,9 +72,7 @@ public sealed class ContentExtractionQuery : IDatabaseQuery<ContentExtractionQue
                 continue;
             }
 
-            // If Value is null, this line throws, and the exception surfaces as the Error of the
-            // query results.
-            var value = rule.Value.ToString();
+            var value = rule.Value?.ToString();
 
             if (!value.IsNullOrEmpty() && !value.AsSpan().Equals("0".AsSpan(), StringComparison.Ordinal))
             {

@@ -80,7 +80,7 @@ public sealed class ContentSearchQuery : IDatabaseQuery<ContentSearchQueryResult
                 continue;
             }
 
-            var value = rule.Value.ToString();
+            var value = rule.Value?.ToString();
             if (value.IsNullOrEmpty() || value.AsSpan().Equals("0".AsSpan(), StringComparison.Ordinal))
             {
                 rule.Operator = "Not Set or False";

@@ -73,7 +73,7 @@ namespace Dalrotix.Core.Reports
 
                 if (rule.Type.AsSpan().Equals("boolean".AsSpan(), StringComparison.Ordinal))
                 {
-                    var strVal = rule.Value.ToString();
+                    var strVal = rule.Value?.ToString();
                     // An empty or "0" value means no, which has to match rows where the value is
                     // missing as well as false.
                     if (strVal.IsNullOrEmpty() || strVal.AsSpan().Equals("0".AsSpan(), StringComparison.Ordinal))

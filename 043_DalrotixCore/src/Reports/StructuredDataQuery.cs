@@ -62,7 +62,7 @@ public sealed class StructuredDataQuery : IDatabaseQuery<StructuredDataQueryResu
             UpdateBooleanRulesWithNo(rule);
             if (string.Equals(rule.Type, "boolean", StringComparison.Ordinal))
             {
-                var valueStr = rule.Value.ToString();
+                var valueStr = rule.Value?.ToString();
                 if (valueStr.IsNullOrEmpty() || string.Equals(valueStr, "0", StringComparison.Ordinal))
                 {
                     // an empty or zero boolean value means the field is not set or false

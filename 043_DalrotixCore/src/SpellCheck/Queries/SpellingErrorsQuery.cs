@@ -63,7 +63,7 @@ public sealed class SpellingErrorsQuery : IDatabaseQuery<SpellingErrorsQueryResu
             if (ruleType.Equals("boolean".AsSpan(), StringComparison.Ordinal) ||
                 ruleType.Equals("LinkLocation".AsSpan(), StringComparison.Ordinal))
             {
-                var val = rule.Value.ToString();
+                var val = rule.Value?.ToString();
                 // "Not Set or False"
 
                 if (val.IsNullOrEmpty() || val.AsSpan().Equals("0".AsSpan(), StringComparison.Ordinal))
