@@ -248,9 +248,8 @@ public sealed class ContentSearchQuery : IDatabaseQuery<ContentSearchQueryResult
 
             var paras = new DynamicParameters(filter.Parameters);
 
-            // Total adds up Count over every ContentSearchData row, with no filter applied, so it
-            // counts matches rather than returned rows.
-            var total = connection.ExecuteScalar<int>("SELECT SUM(Count) FROM ContentSearchData", paras);
+            // Total counts the rows that match the same filter as the page query.
+            var total = connection.ExecuteScalar<int>(return_sql.ToString(), paras);
             var columnNames = columns.Select(c => c.PropertyName).ToList();
 
             var types = new List<Type>();
