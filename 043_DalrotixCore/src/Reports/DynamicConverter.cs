@@ -361,7 +361,8 @@ internal static class DynamicConverter
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     private static object ProcessNullValue(string key, IDictionary<string, Type> propertyNameTypes)
     {
-        var defaultValue = GetDefaultValue(key);
+        var defaultValue = GetDefaultValue(key)
+            ?? (key.Length > 0 && char.IsLower(key[0]) ? GetDefaultValue(char.ToUpperInvariant(key[0]) + key[1..]) : null);
 
         // Bool columns with a default are shown as "Yes"/"No". A bool default of true or the text
         // "1" counts as Yes.
@@ -455,6 +456,11 @@ internal static class DynamicConverter
         // formatting. Text that cannot be parsed falls through to invariant text.
         if (propType == typeof(DateTime))
         {
+            if (obj is DateTime dateValue)
+            {
+                return dateValue;
+            }
+
             var objStr = obj.ToString();
             if (!string.IsNullOrWhiteSpace(objStr) &&
                 DateTime.TryParse(objStr.AsSpan(), CultureInfo.InvariantCulture, out var date))
