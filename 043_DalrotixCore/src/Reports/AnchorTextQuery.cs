@@ -132,9 +132,8 @@ public sealed class AnchorTextQuery : IDatabaseQuery<AnchorTextQueryResults>
 
             AddJoin(strFinalCount);
 
-            // The WHERE clause depends on there being parameters. Predicate SQL without parameters
-            // is left out.
-            if (predicateResult.Parameters.Keys.Count > 0)
+            // The WHERE clause is added only when predicate SQL exists.
+            if (predicateResult.Sql.Length > 0)
             {
                 strFinalCount.Append("WHERE ");
                 strFinalCount.Append(predicateResult.Sql);
@@ -188,7 +187,7 @@ public sealed class AnchorTextQuery : IDatabaseQuery<AnchorTextQueryResults>
 
             AddJoin(strFinalSql);
 
-            if (predicateResult.Parameters.Keys.Count > 0)
+            if (predicateResult.Sql.Length > 0)
             {
                 strFinalSql.Append(" WHERE ");
                 strFinalSql.Append(predicateResult.Sql);

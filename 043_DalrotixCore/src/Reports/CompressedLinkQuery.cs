@@ -243,9 +243,8 @@ namespace Dalrotix.Core.Reports
                     predicateQuerySb.Append("AND u.ParentUrlHash = (SELECT UrlHash FROM UrlResource WHERE Url = @referringUrlValue LIMIT 1) ");
                 }
 
-                // Appended only when parameters exist; predicate SQL without parameters is left
-                // out of the count.
-                if (queryParams.Parameters.Keys.Count > 0)
+                // Appended only when predicate SQL exists.
+                if (queryParams.Sql.Length > 0)
                 {
                     predicateQuerySb.Append(" AND ");
                     predicateQuerySb.Append(queryParams.Sql);
@@ -315,7 +314,7 @@ namespace Dalrotix.Core.Reports
                     dataQuerySb.Append("AND u.HrefHash <> u.ParentUrlHash ");
                 }
 
-                if (queryParams.Parameters.Keys.Count > 0)
+                if (queryParams.Sql.Length > 0)
                 {
                     dataQuerySb.Append("AND ");
                     dataQuerySb.Append(queryParams.Sql);

@@ -132,9 +132,9 @@ public sealed class ContentExtractionQuery : IDatabaseQuery<ContentExtractionQue
                 sqlCount.AppendLine("PRAGMA case_sensitive_like = true;");
             }
 
-            // The count query gets a join only when the predicates have parameters, because
-            // AddJoin skips the joins once a non-null result without parameters is passed in. The
-            // data query always passes null, so it always gets its joins.
+            // The count query gets a join only when there is filter SQL, because AddJoin skips the
+            // joins once a non-null result without SQL is passed in. The data query always passes
+            // null, so it always gets its joins.
             sqlCount.Append("SELECT COUNT(0) ");
             AddJoin(sqlCount, predicateBuilderResults);
             AddWhere(sqlCount, predicateBuilderResults);
@@ -553,8 +553,8 @@ public sealed class ContentExtractionQuery : IDatabaseQuery<ContentExtractionQue
         var columnsCount = columns.Count;
 
         // The count query passes in the predicate results. Joins are added only when those results
-        // carry parameters, and a null argument always gets its joins.
-        if (predicateBuilderResults == null || predicateBuilderResults.Parameters.Keys.Count > 0)
+        // carry filter SQL, and a null argument always gets its joins.
+        if (predicateBuilderResults == null || predicateBuilderResults.Sql.Length > 0)
         {
             var cTotal = 0;
             var sqlJoins = 0;
@@ -649,12 +649,10 @@ public sealed class ContentExtractionQuery : IDatabaseQuery<ContentExtractionQue
 
     private static void AddWhere(StringBuilder sql, PredicateBuilderResult predicateBuilderResults)
     {
-        // The base filter is always applied. The predicate SQL is added only when it has both
-        // parameters and text.
+        // The base filter is always applied. The predicate SQL is added only when it has text.
         sql.Append("WHERE (UrlType = 0 AND CrawlStatus = 1 AND ContentType = 1) ");
 
-        if (predicateBuilderResults.Parameters.Keys.Count <= 0 ||
-            string.IsNullOrEmpty(predicateBuilderResults.Sql))
+        if (string.IsNullOrEmpty(predicateBuilderResults.Sql))
         {
             return;
         }

@@ -153,9 +153,8 @@ public sealed class ContentSearchQuery : IDatabaseQuery<ContentSearchQueryResult
             // Restricts results to pages that have at least one content search match.
             return_sql.Append(" WHERE u.UrlHash IN (SELECT UrlHash FROM ContentSearchData) ");
 
-            // The filter is appended only when it carries parameters; filter SQL without
-            // parameters is dropped.
-            if (filter.Parameters.Keys.Count > 0)
+            // The filter is appended only when filter SQL exists.
+            if (filter.Sql.Length > 0)
             {
                 return_sql.Append(" AND (");
                 return_sql.Append(filter.Sql);
@@ -212,7 +211,7 @@ public sealed class ContentSearchQuery : IDatabaseQuery<ContentSearchQueryResult
             AddJoin(total_sql, containsCsdColumns);
             total_sql.Append(" WHERE u.UrlHash IN (SELECT UrlHash FROM ContentSearchData) ");
 
-            if (filter.Parameters.Keys.Count > 0)
+            if (filter.Sql.Length > 0)
             {
                 total_sql.Append(" AND (");
                 total_sql.Append(filter.Sql);

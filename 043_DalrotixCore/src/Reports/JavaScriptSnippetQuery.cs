@@ -487,7 +487,7 @@ namespace Dalrotix.Core.Reports
             // valid predicate builder result is required,
             // otherwise JOIN will be added for explorer column selected items alone,
             // which is not correct for checking valid snippets
-            if (predicateBuilderResults == null || predicateBuilderResults.Parameters.Keys.Count > 0)
+            if (predicateBuilderResults == null || predicateBuilderResults.Sql.Length > 0)
             {
                 var snipJoin = 0;
                 var joinCount = 0;
@@ -573,8 +573,7 @@ namespace Dalrotix.Core.Reports
         {
             // Always limits the query to crawled HTML pages; this base filter comes first.
             sql.Append($"WHERE (UrlType = 0 AND CrawlStatus = 1 AND ContentType = 1) ");
-            if (predicateBuilderResults.Parameters.Keys.Count > 0
-                && !string.IsNullOrEmpty(predicateBuilderResults.Sql))
+            if (!string.IsNullOrEmpty(predicateBuilderResults.Sql))
             {
                 sql.Append(" AND ");
                 sql.Append(predicateBuilderResults.Sql);

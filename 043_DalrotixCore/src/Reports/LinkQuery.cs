@@ -156,9 +156,8 @@ namespace Dalrotix.Core.Reports
                 
                 AddJoin(countQuery);
 
-                // WHERE is added only when parameters exist. Filter SQL built with no parameters
-                // is left out entirely.
-                if (sqlParamResult.Parameters.Keys.Count > 0)
+                // WHERE is added only when filter SQL exists.
+                if (sqlParamResult.Sql.Length > 0)
                 {
                     countQuery.Append("WHERE ");
                     countQuery.Append(sqlParamResult.Sql);
@@ -194,7 +193,7 @@ namespace Dalrotix.Core.Reports
                 selectQuery.Append(columnNames);
                 AddJoin(selectQuery);
 
-                if (sqlParamResult.Parameters.Keys.Count > 0)
+                if (sqlParamResult.Sql.Length > 0)
                 {
                     selectQuery.Append(" WHERE ");
                     selectQuery.Append(sqlParamResult.Sql);

@@ -211,9 +211,9 @@ public sealed class StructuredDataQuery : IDatabaseQuery<StructuredDataQueryResu
 
             AddJoin(sqlCteBase!);
 
-            // When NotIn is set, the WHERE is needed even with no parameters, because the NOT IN
+            // When NotIn is set, the WHERE is needed even with no filter SQL, because the NOT IN
             // and crawl status filters are always added.
-            if (whereStatement.Parameters.Keys.Count > 0 || _settings.NotIn)
+            if (whereStatement.Sql.Length > 0 || _settings.NotIn)
             {
                 sqlCteBase.Append("WHERE ");
 
@@ -313,7 +313,7 @@ public sealed class StructuredDataQuery : IDatabaseQuery<StructuredDataQueryResu
             sqlItemsQuery.Append(sqlItemsColumns);
 
             AddJoin(sqlItemsQuery);
-            if (whereStatement.Parameters.Keys.Count > 0 || _settings.NotIn)
+            if (whereStatement.Sql.Length > 0 || _settings.NotIn)
             {
                 sqlItemsQuery.Append(" WHERE ");
                 if (_settings.NotIn)
