@@ -229,37 +229,37 @@ public sealed class LinkQuerySettings
             optimisedPredicates.Add(this.Predicates.First(p => p.Field.IndexOf("IsJavaScript", StringComparison.OrdinalIgnoreCase) > -1));
         }
 
-        // The second pass drops every predicate that matched any of the six names, including the
-        // second and later matches. If two predicates share a name fragment, for example "Href"
-        // and "HrefUrlRank", only the first one is kept and the rest are removed from the list.
+        // The second pass skips only the predicates already moved to the front. If two predicates
+        // share a name fragment, for example "Href" and "HrefUrlRank", the first one is moved to
+        // the front and the rest follow in their original order.
         foreach (var predicate in this.Predicates)
         {
-            if (predicate.Field.IndexOf("Href", StringComparison.OrdinalIgnoreCase) > -1)
+            if (predicate.Field.IndexOf("Href", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
             {
                 continue;
             }
 
-            if (predicate.Field.IndexOf("CrawlStatus", StringComparison.OrdinalIgnoreCase) > -1)
+            if (predicate.Field.IndexOf("CrawlStatus", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
             {
                 continue;
             }
 
-            if (predicate.Field.IndexOf("IsInternal", StringComparison.OrdinalIgnoreCase) > -1)
+            if (predicate.Field.IndexOf("IsInternal", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
             {
                 continue;
             }
 
-            if (predicate.Field.IndexOf("Location", StringComparison.OrdinalIgnoreCase) > -1)
+            if (predicate.Field.IndexOf("Location", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
             {
                 continue;
             }
 
-            if (predicate.Field.IndexOf("IsMalformed", StringComparison.OrdinalIgnoreCase) > -1)
+            if (predicate.Field.IndexOf("IsMalformed", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
             {
                 continue;
             }
 
-            if (predicate.Field.IndexOf("IsJavaScript", StringComparison.OrdinalIgnoreCase) > -1)
+            if (predicate.Field.IndexOf("IsJavaScript", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
             {
                 continue;
             }
