@@ -221,7 +221,10 @@ public sealed class DisallowedUrisRedisCache : IDisallowedUrisCache, IDisposable
                     new HashEntry("rule", entry.Rule),
                     new HashEntry("uriSource", (int)entry.UriSource)
                 ]);
+            _ = batch.SetAddAsync(_setKey, entry.UriHash);
             batch.Execute();
+
+            if (_options.UseBloomFilter) AddToBloomFilter(entry.UriHash);
 
             // Set expiration if configured
             if (_options.DataExpirationDays > 0)_database.KeyExpire(hashKey, TimeSpan.FromDays(_options.DataExpirationDays));
@@ -263,6 +266,8 @@ public sealed class DisallowedUrisRedisCache : IDisallowedUrisCache, IDisposable
                         new HashEntry("rule", entry.Rule),
                         new HashEntry("uriSource", (int)entry.UriSource)
                     ]);
+
+                _ = batch.SetAddAsync(_setKey, entry.UriHash);
 
                 // Set expiration if configured
                 if (expiration.HasValue)
