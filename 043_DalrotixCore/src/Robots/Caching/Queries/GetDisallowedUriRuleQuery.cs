@@ -43,7 +43,7 @@ public sealed class GetDisallowedUriRuleQuery : ISqliteQuery<string?>
 
         // The body always returns on the first row, so this acts as a single if; no row gives
         // null.
-        while (reader.Read() && reader.RecordsAffected > -1)
+        while (reader.Read())
         {
             if (reader[0] != DBNull.Value)
             {
