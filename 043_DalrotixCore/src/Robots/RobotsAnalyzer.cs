@@ -73,12 +73,12 @@ public sealed class RobotsAnalyzer
             botUserAgentToCheck = "*";
         }
 
-        // Any non-OK status ends analysis here, before robots.txt or header checks run.
+        // A non-OK status is analysed like a resource: only robots.txt is checked before binding.
         if (!httpWebResponseWrapper.StatusCode.IsOk())
         {
             results.IndexableStatus = IndexableStatus.Error;
             results.PassesPageRank = false;
-            return;
+            isResource = true;
         }
 
         bool externalHreflang = urlResource.UrlType == UrlType.ExternalHreflang;
