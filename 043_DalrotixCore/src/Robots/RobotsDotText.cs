@@ -114,6 +114,10 @@ namespace Dalrotix.Core.Robots
 			if (view == null) return true;
 
 			Uri uri = UriHelper.TryCreate(url);
+			// A relative URL is resolved against this file's root, so its rules apply to it. On Unix
+			// an absolute parse turns "/admin" into file:///admin, so the relative test comes first.
+			if (Uri.TryCreate(url, UriKind.Relative, out var relative))
+				Uri.TryCreate(_rootUri, relative, out uri);
 			// Unparseable URLs and URLs on another authority (host or port) are allowed, because
 			// this file's rules do not govern them.
 			if (uri == null || !string.Equals(_rootUri.Authority, uri.Authority, StringComparison.Ordinal))

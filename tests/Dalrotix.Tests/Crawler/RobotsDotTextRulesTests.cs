@@ -27,4 +27,14 @@ public class RobotsDotTextRulesTests
         Assert.Equal(check, RobotsDotTextHelper.ShouldCheckRobotsTxt(config, uriSource));
         Assert.Equal(save, RobotsDotTextHelper.ShouldSaveDisallowedUris(config, uriSource));
     }
+
+    // IsUrlAllowed takes a relative URL too: it is resolved against the robots.txt host.
+    [Fact]
+    public void RelativeUrlFollowsTheDisallowRule()
+    {
+        var robots = new RobotsDotText(new Uri("http://example.test/"), "User-agent: *\nDisallow: /private\n");
+
+        Assert.False(robots.IsUrlAllowed("/private/page", "*", out var rule));
+        Assert.Equal("/private", rule);
+    }
 }
