@@ -11,7 +11,7 @@ namespace Dalrotix.Core.Scheduling.Queries
         {
             // Counts every audit flagged as scheduled, whether or not it is due.
             return connection.ExecuteScalar<int>(@"SELECT COUNT(0) FROM WebsiteAudit WHERE Scheduled = 1",
-                new { });
+                new { }, transaction);
         }
     }
 }
