@@ -15,7 +15,8 @@ namespace Dalrotix.Core.Scheduling.Queries
             var sql = "SELECT *\n                        FROM WebsiteAudit\n                        WHERE Scheduled = 1 \n                        ORDER BY ScheduledDateTime ASC";
             var result = connection.Query<WebsiteAudit>(
                 sql,
-                new { }
+                new { },
+                transaction
             );
 
             return result;
