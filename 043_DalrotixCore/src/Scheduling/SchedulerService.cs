@@ -90,7 +90,18 @@ namespace Dalrotix.Core.Scheduling
         private void ProcessTimerOnElapsed(object sender, System.Timers.ElapsedEventArgs elapsedEventArgs)
         {
             ThrowIfCancellationRequested();
-            CheckForScheduledAudits();
+            try
+            {
+                CheckForScheduledAudits();
+            }
+            catch (Exception ex)
+            {
+                _application?.Logger?.Debug($"Scheduler Service check failed: {ex}");
+                if (!_cancellationToken.IsCancellationRequested)
+                {
+                    _processTimer?.Start();
+                }
+            }
         }
 
         private void CheckForScheduledAudits()
