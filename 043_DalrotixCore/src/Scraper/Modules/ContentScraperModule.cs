@@ -58,7 +58,7 @@ namespace Dalrotix.Core.Scraper.Modules
 
                 var startUri = UriUtilities.Create(request.AuditStartUrl);
                 // startUri is not null-checked, so an invalid start URL throws here and ends in
-                // the empty catch below.
+                // the catch below.
                 if (!uri.Host.Equals(startUri.Host, StringComparison.InvariantCultureIgnoreCase))
                 {
                     response.HasError = true;
@@ -110,11 +110,13 @@ namespace Dalrotix.Core.Scraper.Modules
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                response.HasError = true;
+                response.ErrorMessage = ex.Message;
             }
 
-            // Any exception leaves a response with HasError false and no result.
+            // Any exception leaves a response with HasError true and no result.
             return Response.AsJson(response);
         }
     }
