@@ -51,8 +51,8 @@ namespace Dalrotix.Core.Security
             if (urlResource.LeaksServerInformation == true)
                 urlResource.LeakyHeaders = JsonHelper.Serialize(info);
 
-            // VulnerableLinks is read here, before this same call assigns it further down, so this
-            // check sees the value the resource already held.
+            // VulnerableLinks is assigned further down for internal HTML pages, which are flagged
+            // again there once it is known.
             if (urlResource.LeaksServerInformation == true || urlResource.VulnerableLinks > 0)
                 urlResource.HasSecurityIssues = true;
 
@@ -67,6 +67,9 @@ namespace Dalrotix.Core.Security
             {
                 if (crawledPage.ParsedUris?.HtmlLinks != null)
                     urlResource.VulnerableLinks = crawledPage.HtmlLinks.VulnerableLinks;
+
+                if (urlResource.VulnerableLinks > 0)
+                    urlResource.HasSecurityIssues = true;
 
                 var isHttps = UriHelper.IsHttps(crawledPage.Uri);
 
@@ -212,16 +215,20 @@ namespace Dalrotix.Core.Security
             if (contentSecurityPolicy.IsNullOrWhiteSpace() || !contentSecurityPolicy.Contains("require-sri-for", StringComparison.OrdinalIgnoreCase))
                 return SubresourceIntegrityContentSecurityPolicy.None;
 
-            // This is a substring search over the whole policy, so "script" or "style" anywhere in
-            // it counts, not only inside the require-sri-for directive.
-            if (contentSecurityPolicy.IndexOf("script", StringComparison.OrdinalIgnoreCase) > -1 &&
-                contentSecurityPolicy.IndexOf("style", StringComparison.OrdinalIgnoreCase) > -1)
+            // Only the require-sri-for directive, up to the next semicolon, is searched for
+            // "script" and "style".
+            var start = contentSecurityPolicy.IndexOf("require-sri-for", StringComparison.OrdinalIgnoreCase);
+            var end = contentSecurityPolicy.IndexOf(';', start);
+            var directive = end < 0 ? contentSecurityPolicy.Substring(start) : contentSecurityPolicy.Substring(start, end - start);
+
+            if (directive.IndexOf("script", StringComparison.OrdinalIgnoreCase) > -1 &&
+                directive.IndexOf("style", StringComparison.OrdinalIgnoreCase) > -1)
                 return SubresourceIntegrityContentSecurityPolicy.StyleAndScript;
 
-            if (contentSecurityPolicy.IndexOf("script", StringComparison.OrdinalIgnoreCase) > -1)
+            if (directive.IndexOf("script", StringComparison.OrdinalIgnoreCase) > -1)
                 return SubresourceIntegrityContentSecurityPolicy.Script;
 
-            if (contentSecurityPolicy.IndexOf("style", StringComparison.OrdinalIgnoreCase) > -1)
+            if (directive.IndexOf("style", StringComparison.OrdinalIgnoreCase) > -1)
                 return SubresourceIntegrityContentSecurityPolicy.Style;
 
             return SubresourceIntegrityContentSecurityPolicy.Invalid;
