@@ -149,7 +149,7 @@ public static class ResponseVsRenderUiBuilder
                     // changes the analyzer's own rendered list, so calling this method twice on
                     // the same analyzer pads it again. The counts above are read before the
                     // padding runs.
-                    analyzer.RenderedPageData.Hreflang.Insert(i, new PageData.RelHreflang());
+                    analyzer.RenderedPageData.Hreflang.Insert(Math.Min(i, analyzer.RenderedPageData.Hreflang.Count), new PageData.RelHreflang());
                 }
             }
 
@@ -183,7 +183,7 @@ public static class ResponseVsRenderUiBuilder
                 {
                     // The empty string becomes a blank line in the joined text. BuildStrings
                     // renders it as non-breaking spaces so the row keeps its height.
-                    analyzer.RenderedPageData.Schema.Insert(i, "");
+                    analyzer.RenderedPageData.Schema.Insert(Math.Min(i, analyzer.RenderedPageData.Schema.Count), "");
                 }
             }
             var responseSchema = string.Join("\n", analyzer.ResponsePageData.Schema);
@@ -220,7 +220,7 @@ public static class ResponseVsRenderUiBuilder
                 {
                     // The same padding as for schema: one empty heading per response heading that
                     // is missing from the rendered list. This mutates the analyzer's H1 list.
-                    analyzer.RenderedPageData.H1Tags.Insert(i, "");
+                    analyzer.RenderedPageData.H1Tags.Insert(Math.Min(i, analyzer.RenderedPageData.H1Tags.Count), "");
                 }
             }
             var responseChanges = string.Join("\n", analyzer.ResponsePageData.H1Tags);
@@ -248,7 +248,7 @@ public static class ResponseVsRenderUiBuilder
                 if (!analyzer.RenderedPageData.H2Tags.Contains(tag))
                 {
                     // The same padding for H2 headings. This mutates the analyzer's H2 list.
-                    analyzer.RenderedPageData.H2Tags.Insert(i, "");
+                    analyzer.RenderedPageData.H2Tags.Insert(Math.Min(i, analyzer.RenderedPageData.H2Tags.Count), "");
                 }
             }
             var responseChanges = string.Join("\n", analyzer.ResponsePageData.H2Tags);
@@ -276,7 +276,7 @@ public static class ResponseVsRenderUiBuilder
                 if (!analyzer.RenderedPageData.H3Tags.Contains(tag))
                 {
                     // The same padding for H3 headings. This mutates the analyzer's H3 list.
-                    analyzer.RenderedPageData.H3Tags.Insert(i, "");
+                    analyzer.RenderedPageData.H3Tags.Insert(Math.Min(i, analyzer.RenderedPageData.H3Tags.Count), "");
                 }
             }
             var responseChanges = string.Join("\n", analyzer.ResponsePageData.H3Tags);
