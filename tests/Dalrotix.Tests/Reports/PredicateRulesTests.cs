@@ -1,8 +1,19 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json;
+using Dalrotix.Common.Data;
+using Dalrotix.Core.ContentSearch;
+using Dalrotix.Core.QueryBuilder;
 using Dalrotix.Core.Reports;
+using Dalrotix.Core.WebsiteAuditor;
+using Dalrotix.Core.WebsiteAuditor.Links;
+using Dalrotix.Core.SpellCheck;
+using Dalrotix.Core.SpellCheck.Queries;
 using Dalrotix.Core.WebsiteAuditor.Urls;
+using Dapper;
+using Microsoft.Data.Sqlite;
+using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Reporting;
 using Xunit;
 
@@ -58,5 +69,103 @@ public class PredicateRulesTests
         var json = JsonSerializer.Serialize(new Predicate { Field = "Depth", PredicateOperator = PredicateOperator.Equal, Value = 2, DataType = FieldDataType.Integer, ConditionOperator = PredicateConditionOperator.Or });
 
         Assert.Equal(PredicateConditionOperator.Or, JsonSerializer.Deserialize<Predicate>(json)!.ConditionOperator);
+    }
+
+    // Two links from page 1: one without anchor text or nofollow flag, one with both.
+    private static SqliteConnection LinkDatabase()
+    {
+        var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute(SqliteSqlBuilder.CreateTable<Link>());
+        connection.Execute(SqliteSqlBuilder.CreateTable<UrlResourceLink>());
+        connection.Execute("INSERT INTO Link (Href, HrefHash, ParentUrlHash, HtmlNodeUrlTextHash, AnchorText, IsNofollow) VALUES ('https://a.test/b', 2, 1, 10, NULL, NULL), ('https://a.test/c', 3, 1, 11, 'c', 1)");
+        connection.Execute("INSERT INTO UrlResourceLink (HrefHash, ParentUrlHash, HtmlNodeUrlTextHash) VALUES (2, 1, 10), (3, 1, 11)");
+        return connection;
+    }
+
+    private static LinkQuerySettings LinkSettings(bool distinct) =>
+        new(new WebsiteAuditCrawl(), false, distinct) { Columns = [new ExplorerColumn { PropertyName = "l.Href" }] };
+
+    [Fact]
+    public void LinkQueryAppliesAFilterThatNeedsNoParameters()
+    {
+        using var connection = LinkDatabase();
+        var settings = LinkSettings(false);
+        settings.AddPredicate(Pred("l.IsNofollow", PredicateOperator.Equal, null!, FieldDataType.Boolean));
+
+        var result = new LinkQuery(settings).Execute(connection, null!);
+
+        Assert.Null(result.Error);
+        Assert.Equal(1, result.Total);
+    }
+
+    [Fact]
+    public void CompressedLinkQueryTreatsAnUnsetBooleanRuleAsNo()
+    {
+        using var connection = LinkDatabase();
+        var settings = LinkSettings(true);
+        settings.AddRule(new QueryFilter.Rule { Condition = "AND", Rules = [new QueryFilter.Rule { Field = "l.IsNofollow", Type = "boolean", Operator = "Equals" }] });
+
+        var result = new CompressedLinkQuery(settings).Execute(connection, null!);
+
+        Assert.Null(result.Error);
+        Assert.Equal(1, result.Total);
+    }
+
+    [Fact]
+    public void OptimisePredicatesKeepsPredicatesThatShareANameFragment()
+    {
+        var settings = LinkSettings(false);
+        settings.AddPredicates([Pred("l.Href", PredicateOperator.Contain, "a", FieldDataType.Text), Pred("l.HrefUrlRank", PredicateOperator.GreaterThan, "1", FieldDataType.Real)]);
+
+        settings.OptimisePredicates();
+
+        Assert.Equal(["l.Href", "l.HrefUrlRank"], settings.Predicates.Select(p => p.Field));
+    }
+
+    [Fact]
+    public void SnippetFiltersListTheStandardColumnsWhenNothingIsSelected()
+    {
+        var filters = JavaScriptSnippetQueryBuilderFilters.Build(new WebsiteAuditCrawl(), [], []);
+
+        Assert.Contains(filters, f => f.Optgroup != "Selected");
+    }
+
+    [Fact]
+    public void ContentSearchTotalCountsTheFilteredPages()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute(SqliteSqlBuilder.CreateTable<UrlResource>());
+        connection.Execute(SqliteSqlBuilder.CreateTable<ContentSearchData>());
+        connection.Execute("INSERT INTO UrlResource (Url, UrlHash) VALUES ('https://a.test/a', 1), ('https://a.test/b', 2)");
+        connection.Execute("INSERT INTO ContentSearchData (KeyHash, UrlHash, Count) VALUES (7, 1, 3), (7, 2, 3)");
+        var crawl = new WebsiteAuditCrawl();
+        var settings = new ContentSearchQuerySettings(crawl, []) { Sort = [new Sort { Field = "u.Url" }] };
+        settings.AddPredicate(Pred("u.Url", PredicateOperator.Contain, "/b", FieldDataType.Text));
+
+        var result = new ContentSearchQuery(crawl, new List<ContentSearchItem>(), settings).Execute(connection, null!);
+
+        Assert.Equal(1, result.Total);
+    }
+
+    [Fact]
+    public void SpellingErrorsNotSetFilterStillFilters()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute("""
+            CREATE TABLE SpellingError (Id INTEGER PRIMARY KEY, Word TEXT, Count INTEGER, Urls INTEGER, LanguageCode TEXT,
+                ExampleUrl TEXT, Suggestions TEXT, Ignored INTEGER, HtmlNodeUrlTextHash INTEGER);
+            INSERT INTO SpellingError (Word, Count) VALUES ('teh', 3), ('qwzx', NULL);
+            """);
+        var settings = new SpellingErrorsQuerySettings(null!) { Distinct = false };
+        // "Not Set" compiles to an IS NULL test that takes no parameter.
+        settings.Predicates.Add(Pred("s.Count", PredicateOperator.Equal, PredicateBuilder.NotSetValue.ToString(), FieldDataType.Integer));
+
+        var result = new SpellingErrorsQuery(settings).Execute(connection, null!);
+
+        Assert.Null(result.Error);
+        Assert.Equal(1, result.Total);
     }
 }

@@ -117,9 +117,8 @@ public sealed class SpellingErrorsQuery : IDatabaseQuery<SpellingErrorsQueryResu
 
             AddJoin(sqlCount);
 
-            // WHERE is added only when the builder produced parameters; a filter with SQL but no
-            // parameters is left out.
-            if (pb.Parameters.Keys.Count > 0)
+            // WHERE is added only when the builder produced filter SQL.
+            if (!string.IsNullOrWhiteSpace(pb.Sql))
             {
                 sqlCount.Append("WHERE ");
                 sqlCount.Append(pb.Sql);
@@ -165,7 +164,7 @@ public sealed class SpellingErrorsQuery : IDatabaseQuery<SpellingErrorsQueryResu
             sql.Append(columnsSql);
             AddJoin(sql);
 
-            if (pb.Parameters.Keys.Count > 0)
+            if (!string.IsNullOrWhiteSpace(pb.Sql))
             {
                 sql.Append(" WHERE ");
                 sql.Append(pb.Sql);

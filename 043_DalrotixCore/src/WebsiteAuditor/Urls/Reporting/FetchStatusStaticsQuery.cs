@@ -41,9 +41,8 @@ public sealed class FetchStatusStaticsQuery : IDatabaseQuery<StatusStatics>
         sb.Append("SUM(CASE WHEN CrawlStatus = 5 THEN 1 ELSE 0 END) as Forbidden ");
         sb.Append(" FROM UrlResource ");
 
-        // The WHERE clause is added only when the predicate carries parameters. Without them, the
-        // predicate SQL is left out.
-        if (_predicateBuilderResult.Parameters.Keys.Count > 0)
+        // The WHERE clause is added only when the predicate has SQL.
+        if (!string.IsNullOrWhiteSpace(_predicateBuilderResult.Sql))
         {
             sb.Append(" WHERE ");
             sb.Append(_predicateBuilderResult.Sql);
