@@ -26,7 +26,17 @@ public sealed class SchemaOverviewExport(
         var exportFileName = GenerateReportExportFilePath(WebsiteAuditCrawl, ReportName);
 
         if (!File.Exists(exportFileName))
-            WriteFile(exportFileName, WriteData);
+        {
+            try
+            {
+                WriteFile(exportFileName, WriteData);
+            }
+            catch
+            {
+                File.Delete(exportFileName);
+                throw;
+            }
+        }
 
         return exportFileName;
     }
@@ -39,8 +49,8 @@ public sealed class SchemaOverviewExport(
 
     /// <summary>
     /// Every section reads from HintStatistics and PreviousHintStatistics on the crawl. Any
-    /// exception raised while building is caught here and not rethrown. The writer then keeps
-    /// whatever rows were written before the failure.
+    /// exception raised while building is caught here and rethrown to the caller, and Export then
+    /// deletes the partly written file.
     /// </summary>
     private void WriteData(TextWriter writer)
     {
@@ -213,6 +223,7 @@ public sealed class SchemaOverviewExport(
         }
         catch
         {
+            throw;
         }
     }
 }

@@ -30,7 +30,15 @@ public class DuplicatesByPathExport : CsvExportBase
 
         if (!File.Exists(path))
         {
-            WriteFile(path, WriteData);
+            try
+            {
+                WriteFile(path, WriteData);
+            }
+            catch
+            {
+                File.Delete(path);
+                throw;
+            }
         }
 
         return path;
@@ -41,9 +49,8 @@ public class DuplicatesByPathExport : CsvExportBase
     public override StreamReader ExportToStream() => WriteToStream(WriteData);
 
     /// <summary>
-    /// Any failure while writing is swallowed, so a caller can receive a partial file. Because
-    /// Export skips files that already exist, that partial file is then returned on later calls as
-    /// well.
+    /// Any failure while writing is passed on to the caller; Export then deletes the partial file,
+    /// so a later call builds it again.
     /// </summary>
     public void WriteData(TextWriter writer)
     {
@@ -57,7 +64,7 @@ public class DuplicatesByPathExport : CsvExportBase
         }
         catch
         {
-            // ignore 
+            throw;
         }
     }
 
