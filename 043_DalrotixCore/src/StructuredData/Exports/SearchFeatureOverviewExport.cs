@@ -31,7 +31,15 @@ namespace Dalrotix.Core.StructuredData.Exports
             {
                 // The file is only written when it is not already there, so an existing file at
                 // this path is returned as it is and not rebuilt from the current statistics.
-                WriteFile(filePath, WriteData);
+                try
+                {
+                    WriteFile(filePath, WriteData);
+                }
+                catch
+                {
+                    File.Delete(filePath);
+                    throw;
+                }
             }
 
             return filePath;
@@ -56,7 +64,7 @@ namespace Dalrotix.Core.StructuredData.Exports
         
         /// <summary>
         /// File, string and stream output all use this one writer, so the layout is the same in
-        /// every form. Any exception thrown while building is caught here and goes no further.
+        /// every form. Any exception thrown while building is passed on to the caller.
         /// </summary>
         void WriteData(TextWriter writer)
         {
@@ -249,6 +257,7 @@ namespace Dalrotix.Core.StructuredData.Exports
             catch
             {
                 // something went wrong
+                throw;
             }
         }
     }
