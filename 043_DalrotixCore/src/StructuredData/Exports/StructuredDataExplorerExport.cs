@@ -136,8 +136,8 @@ public sealed class StructuredDataExplorerExport<T> : CsvExportBase
                 }
 
                 // Columns are written in the dictionary's key order and must line up with the
-                // header. Id, UrlHash, AutoEntityId and RowNumber are skipped here; the header
-                // skips only Id and RowNumber.
+                // header. Id, UrlHash, AutoEntityId and RowNumber are skipped here and in the
+                // header.
                 foreach (var key in values.Keys)
                 {
                     
@@ -449,7 +449,10 @@ public sealed class StructuredDataExplorerExport<T> : CsvExportBase
 
         foreach (var header in reportQueryResults.Headers)
         {
-            if (header.Equals("Id", StringComparison.Ordinal) || header.Equals("RowNumber", StringComparison.Ordinal))
+            if (header.Equals("Id", StringComparison.Ordinal)
+                || header.Equals("UrlHash", StringComparison.Ordinal)
+                || header.Equals("AutoEntityId", StringComparison.Ordinal)
+                || header.Equals("RowNumber", StringComparison.Ordinal))
             {
                 continue;
             }
