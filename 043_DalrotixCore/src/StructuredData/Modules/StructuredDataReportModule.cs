@@ -337,8 +337,8 @@ namespace Dalrotix.Core.StructuredData.Modules
                             }
 
                             var currentItem = row[header];
-                            var t = currentItem.GetType();
-                            var rowItem = currentItem.ToString();
+                            var t = currentItem?.GetType();
+                            var rowItem = currentItem?.ToString() ?? string.Empty;
 
                             if (header == "RowNumber")
                             {
@@ -358,14 +358,15 @@ namespace Dalrotix.Core.StructuredData.Modules
                                     table.Append("<a class=\"structured-data-view\"><span class=\"ui blue horizontal icon label\"><i class=\"fas fa-eye icon\"></i> Structured Data</span></a>");
                                 }
 
-                                table.Append("<span class=\"row-url\" title=\"" + displayUrl + "\">");
-                                if (displayUrl.Length < 100)
+                                var rawUrl = row["Url"].ToString();
+                                table.Append("<span class=\"row-url\" title=\"" + HttpUtility.HtmlEncode(rawUrl).Replace("{", "&#123;").Replace("}", "&#125;") + "\">");
+                                if (rawUrl.Length < 100)
                                 {
-                                    table.Append(displayUrl);
+                                    table.Append(HttpUtility.HtmlEncode(rawUrl).Replace("{", "&#123;").Replace("}", "&#125;"));
                                 }
                                 else
                                 {
-                                    table.Append(displayUrl.Substring(0, 100));
+                                    table.Append(HttpUtility.HtmlEncode(rawUrl.Substring(0, 100)).Replace("{", "&#123;").Replace("}", "&#125;"));
                                     table.Append("...");
                                 }
                                 table.Append("</span>");
