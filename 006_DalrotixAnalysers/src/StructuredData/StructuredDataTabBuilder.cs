@@ -344,7 +344,7 @@ public static class StructuredDataTabBuilder
         {
             // With no search feature, the header is the pluralized schema type of the first
             // object. The objects in this list share a grouping key.
-            searchFeature = Pluralizer.Pluralize(firstObject.SchemaType);
+            searchFeature = Pluralizer.Pluralize(firstObject.SchemaType ?? "Unknown");
         }
         
         html.Append(HttpUtility.HtmlEncode(searchFeature));

@@ -234,7 +234,7 @@ namespace Dalrotix.Core.StructuredData
             }
             else
             {
-                description = pluralizer.Pluralize(structuredDataObject.SchemaType);
+                description = pluralizer.Pluralize(structuredDataObject.SchemaType ?? "Unknown");
             }
             html.Append(HttpUtility.HtmlEncode(description));
             if (structuredDataObject.IsGoogleFeature)

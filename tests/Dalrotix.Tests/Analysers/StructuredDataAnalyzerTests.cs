@@ -40,4 +40,14 @@ public class StructuredDataAnalyzerTests
         Assert.Equal("Breadcrumb", Assert.Single(results.SearchFeatures).GoogleSearchFeature);
         Assert.Equal(["Home", "Cakes"], results.Breadcrumbs);
     }
+
+    // An object whose schema type was cleared is grouped as Unknown; the results view still builds.
+    [Fact]
+    public void Results_html_builds_for_an_object_without_a_schema_type()
+    {
+        var untyped = new StructuredDataObject { SchemaType = null };
+        var results = new StructuredDataAnalyzerResults { SearchFeatures = [], GraphEntities = [untyped], SchemaEntities = [untyped] };
+
+        Assert.Contains("Unknown", StructuredDataTabBuilder.Build(results));
+    }
 }
