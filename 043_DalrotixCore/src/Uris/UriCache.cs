@@ -365,8 +365,16 @@ namespace Dalrotix.Core.Uris
                             // Non-self fragment links are stored without the fragment, so "/b#x"
                             // becomes "/b".
                             uriEntry.OriginalUrl = original[..index].ToString();
-                            uri = new Uri(uriEntry.OriginalUrl);
-                            uriEntry.Uri = uri;
+                            if (ReferenceEquals(uriEntry.Uri, uri))
+                            {
+                                uri = new Uri(uriEntry.OriginalUrl);
+                                uriEntry.Uri = uri;
+                            }
+                            else
+                            {
+                                uriEntry.Uri = new Uri(uriEntry.Uri.GetLeftPart(UriPartial.Query));
+                                uriEntry.UriHash = StringHasher.HashText(uriEntry.Uri.AbsoluteUri);
+                            }
                         }
                     }
                 }
