@@ -67,7 +67,7 @@ namespace Dalrotix.Core.UrlChecker
         private string _robotsUserAgent = "";
         private ResponseVsRenderAnalyzer _diff;
 
-        private readonly UrlSpotCheckerResults _checkerResults;
+        private UrlSpotCheckerResults _checkerResults;
         private readonly StatusRequest _sendStatusRequest;
 
         /// <summary>
@@ -148,6 +148,7 @@ namespace Dalrotix.Core.UrlChecker
             _robotsDotText = null;
             _robotsUserAgent = "";
             _diff = null;
+            _checkerResults = new UrlSpotCheckerResults();
         }
 
         /// <summary>
@@ -205,8 +206,8 @@ namespace Dalrotix.Core.UrlChecker
             => Check(uri, settings, buildDiff: true);
 
         /// <summary>
-        /// Every public check variant funnels through here. It fills and returns the one shared
-        /// results object owned by this instance.
+        /// Every public check variant funnels through here. It fills and returns a results object
+        /// made fresh for this check.
         /// </summary>
         private UrlSpotCheckerResults Check(Uri uri, WebsiteAuditCrawlSettings settings, bool buildDiff)
         {
@@ -810,7 +811,7 @@ namespace Dalrotix.Core.UrlChecker
             => BuildResources(
                 _chromeUrlResource?.Resources ?? new List<Resource>(),
                 _chromeCrawledPage?.Images,
-                url => _robotsDotText == null || !_robotsDotText.IsUrlAllowed(url, _robotsUserAgent, out _));
+                url => _robotsDotText != null && !_robotsDotText.IsUrlAllowed(url, _robotsUserAgent, out _));
 
         /// <summary>
         /// Merges the downloaded resources and the lazy-loaded <c>&lt;img&gt;</c> elements of the page into

@@ -2,6 +2,8 @@ using System.Net;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.UrlChecker;
 using Dalrotix.Core.WebsiteAuditor;
+using Dalrotix.Core.WebsiteAuditor.Resources;
+using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Licensing;
 using Serilog.Core;
 using Xunit;
@@ -42,5 +44,16 @@ public class UrlSpotCheckerStatusTests
 
         Assert.Null(checker.HttpStatusCheck(page, new WebsiteAuditCrawlSettings(), "no-such-check"));
         Assert.Equal(2, sent.Count);
+    }
+
+    [Fact]
+    public void ResourcesAreNotDisallowedWhenNoRobotsTxtWasFound()
+    {
+        var checker = new UrlSpotChecker(Logger.None, null!, null!, null!, (_, _, _, _) => null!);
+        var page = new UrlResource { Resources = [new Resource { Url = "http://spot-check-a.test/site.css", UrlHash = 1 }] };
+
+        checker.RecordCheckedPage(null, "", null, page);
+
+        Assert.False(Assert.Single(checker.GetResources()).Disallowed);
     }
 }
