@@ -112,8 +112,8 @@ namespace Dalrotix.Core.UserAgents
                             .Replace("W.X.Y.Z", currentChromeVersion);
                     }
                     // Certain legacy/internal values will need replacing with more recent Chrome versions:     
-                    else if (userAgent.Name.IndexOf("Dalrotix", StringComparison.CurrentCultureIgnoreCase) > -1 ||
-                             userAgent.Name.IndexOf("Chrome", StringComparison.CurrentCultureIgnoreCase) > -1)
+                    else if (userAgent.Name?.IndexOf("Dalrotix", StringComparison.CurrentCultureIgnoreCase) > -1 ||
+                             userAgent.Name?.IndexOf("Chrome", StringComparison.CurrentCultureIgnoreCase) > -1)
                     {
                         userAgent.Value = userAgent.Value
                             .Replace("41.0.2272.96", currentChromeVersion)
