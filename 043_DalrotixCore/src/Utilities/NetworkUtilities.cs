@@ -100,8 +100,8 @@ namespace Dalrotix.Core.Utilities
                 {
                     try
                     {
-                        // Try to get the local hostname
-                        hostname = Dns.GetHostEntry(Dns.GetHostName()).HostName;
+                        // Try to get the hostname of the replying device
+                        hostname = Dns.GetHostEntry(reply.Address).HostName;
                     }
                     catch (SocketException)
                     {
