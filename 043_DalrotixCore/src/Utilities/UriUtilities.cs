@@ -72,6 +72,11 @@ namespace Dalrotix.Core.Utilities
             // This call will ensure the Uri data is parsed, so the private fields are available
             string paq = uri.PathAndQuery;
 
+            if (_flagsFieldInfo == null)
+            {
+                return;
+            }
+
             // The unboxing cast requires the field to be stored as a ulong.
             ulong flags = (ulong)_flagsFieldInfo.GetValue(uri);
 
