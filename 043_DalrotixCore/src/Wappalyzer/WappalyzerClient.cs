@@ -230,8 +230,8 @@ public class WappalyzerClient
 		{
 			var folder = categories[key];
 
-			// Category keys that are not integers are skipped; the category name stored is the key
-			// text itself.
+			// Category keys that are not integers are skipped; the category name is read from its
+			// "name" property, falling back to the key text when that is absent.
 			if (!int.TryParse(key, CultureInfo.InvariantCulture, out var categoryId) || Categories.ContainsKey(categoryId))
 			{
 				continue;
@@ -239,7 +239,7 @@ public class WappalyzerClient
 
 			var category = new WappalyzerCategory
 			{
-				Name = key,
+				Name = folder.TryGetProperty("name", out var nameElement) ? nameElement.GetString() : key,
 				Priority = folder.GetProperty("priority").GetInt32()
 			};
 
