@@ -42,19 +42,23 @@ public class AmpAnalyzer
             
             if (ampUrl != null!)
             {
-                urlResource.HasAmpUrl = true;
                 urlResource.AmpUrlOnlyFoundInRenderedDom = true;
-                var href = ampUrl.GetAttribute("href");
-                if (!string.IsNullOrEmpty(href))
-                {
-                    urlResource.HasAmpUrl = true;
-                    // Resolve against the page’s own URL and publish a consistent string
+            }
+        }
 
-                    if (Uri.TryCreate(crawledPage.Uri, href, out var ampUri))
-                    {
-                        urlResource.AmpUrl = UriHelper.OriginalUrl(ampUri);
-                        urlResource.AmpUrlHash = UriHelper.UriHash(ampUri);
-                    }
+        if (ampUrl != null!)
+        {
+            urlResource.HasAmpUrl = true;
+            var href = ampUrl.GetAttribute("href");
+            if (!string.IsNullOrEmpty(href))
+            {
+                urlResource.HasAmpUrl = true;
+                // Resolve against the page’s own URL and publish a consistent string
+
+                if (Uri.TryCreate(crawledPage.Uri, href, out var ampUri))
+                {
+                    urlResource.AmpUrl = UriHelper.OriginalUrl(ampUri);
+                    urlResource.AmpUrlHash = UriHelper.UriHash(ampUri);
                 }
             }
         }
