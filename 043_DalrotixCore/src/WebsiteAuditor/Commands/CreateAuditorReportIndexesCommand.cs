@@ -19,7 +19,7 @@ public sealed class CreateAuditorReportIndexesCommand : ProcessDatabaseCommand
 
     public List<string> Errors { get; }
 
-    public List<string> IndexSql { get; set; }
+    public List<string> IndexSql { get; set; } = [];
 
     private int _total;
 
