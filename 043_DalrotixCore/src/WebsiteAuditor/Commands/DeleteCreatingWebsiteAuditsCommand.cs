@@ -21,14 +21,15 @@ public sealed class DeleteCreatingWebsiteAuditsCommand : DatabaseCommandBase
 
         // Queuing the paths and deleting the rows happen in one transaction, so a path is recorded
         // only if its crawl row is also removed.
-        var tran = connection.BeginTransaction();
+        var ownsTran = transaction == null;
+        var tran = transaction ?? connection.BeginTransaction();
         
         try
         {
             // Get all the crawls requiring deletion.
             var websiteAuditCrawlsRequiringDeletion = connection.Query<WebsiteAuditCrawl>(
-                "SELECT Id, DataDirectoryPath FROM WebsiteAuditCrawl WHERE Status IN @Status",
-                new { Status = WebsiteAuditorStatus.DeleteRequested, Statuses = statuses }, transaction: tran);
+                "SELECT Id, DataDirectoryPath FROM WebsiteAuditCrawl WHERE Status IN @Statuses",
+                new { Statuses = statuses }, transaction: tran);
             
             // The path is written before the row is deleted, so the directory stays recorded after
             // the row is gone.
@@ -46,17 +47,27 @@ public sealed class DeleteCreatingWebsiteAuditsCommand : DatabaseCommandBase
             }
         
             // commit tran
-            tran.Commit();
+            if (ownsTran)
+            {
+                tran.Commit();
+            }
         }
         catch (Exception)
         {
             // oh well
+            if (!ownsTran)
+            {
+                throw;
+            }
         }
         finally
         {
-            // Any exception is swallowed. Disposing an uncommitted transaction discards all its
-            // inserts and deletes.
-            tran.Dispose();
+            // An exception is swallowed when the transaction is our own. Disposing an uncommitted
+            // transaction discards all its inserts and deletes.
+            if (ownsTran)
+            {
+                tran.Dispose();
+            }
         }
     }
 }
