@@ -22,7 +22,7 @@ public sealed class DeleteWebsiteAuditCrawlCommand : DatabaseCommandBase
     public override void Execute(IDbConnection connection, IDbTransaction transaction)
     {
         var websiteAuditCrawl = connection.Query<WebsiteAuditCrawl>(
-                "SELECT * FROM WebsiteAuditCrawl WHERE Id = @Id LIMIT 1", new { Id = _websiteAuditCrawlId })
+                "SELECT * FROM WebsiteAuditCrawl WHERE Id = @Id LIMIT 1", new { Id = _websiteAuditCrawlId }, transaction: transaction)
             .FirstOrDefault();
 
         if (websiteAuditCrawl == null)
@@ -32,7 +32,7 @@ public sealed class DeleteWebsiteAuditCrawlCommand : DatabaseCommandBase
 
         // Delete the crawl
         connection.Execute(
-            "DELETE FROM WebsiteAuditCrawl WHERE Id = @Id", new { Id = _websiteAuditCrawlId });
+            "DELETE FROM WebsiteAuditCrawl WHERE Id = @Id", new { Id = _websiteAuditCrawlId }, transaction: transaction);
 
         // Cleanup runs after the delete, so the removed crawl's telemetry is included.
         OperationTelemetryContextStore.CleanupDeletedRuns(connection, transaction, Logger);
@@ -64,7 +64,7 @@ public sealed class DeleteWebsiteAuditCrawlCommand : DatabaseCommandBase
         
         // refetch the website audit in case it changed
         var websiteAudit = connection.Query<WebsiteAudit>(
-                "SELECT * FROM WebsiteAudit WHERE Id = @Id LIMIT 1", new { Id = websiteAuditCrawl.WebsiteAuditId })
+                "SELECT * FROM WebsiteAudit WHERE Id = @Id LIMIT 1", new { Id = websiteAuditCrawl.WebsiteAuditId }, transaction: transaction)
             .FirstOrDefault();
 
         // An audit that is being deleted keeps its status, and its summary is left alone.
