@@ -42,8 +42,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
             // A fresh identifier is assigned on every execution, so running the same command twice
             // gives the audit a new Uuid each time.
             _websiteAudit.Uuid = UuidFactory.NewNoHyphens();
-            // This query runs without the transaction argument, unlike the other statements here.
-            var newIds = connection.Query<long>(Sql, _websiteAudit);
+            // This query runs within the supplied transaction, like the other statements here.
+            var newIds = connection.Query<long>(Sql, _websiteAudit, transaction);
             // If no id comes back, Id stays 0.
             _websiteAudit.Id = newIds.FirstOrDefault();
         }
