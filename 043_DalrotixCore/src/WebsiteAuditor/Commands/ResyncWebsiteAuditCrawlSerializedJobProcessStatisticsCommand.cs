@@ -39,7 +39,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
             // Get the job statistics from the Job table
             var jobStats = connection.Query<JobProcessStatistics>(
                 "SELECT SerializedJobProcessStatistics, ProcessCompletion FROM Job WHERE Id = @JobId AND SerializedJobProcessStatistics IS NOT NULL",
-                new { JobId = _websiteAuditCrawl.JobId }).FirstOrDefault();
+                new { JobId = _websiteAuditCrawl.JobId }, transaction).FirstOrDefault();
 
             // A missing job or one with no statistics leaves both the crawl and its in-memory
             // object unchanged.
