@@ -229,10 +229,11 @@ public class UpdateRedirectUrlStatusCommand : ProcessDatabaseCommand
 		RedirectChainItem? lastRedirect = null;
 		var pingPong = false;
 
-		// When TryGetValue fails, lastRedirect is null, so the final URL fields fall back to the
+		// When the first lookup fails, lastRedirect stays null, so the final URL fields fall back to the
 		// source's own RedirectUrlHash with no URL or status.
-		while (hopCount < maxHops && targetLookup.TryGetValue(currentHash, out lastRedirect))
+		while (hopCount < maxHops && targetLookup.TryGetValue(currentHash, out var nextRedirect))
 		{
+			lastRedirect = nextRedirect;
 			// Capture the very first step for reporting (e.g., the result of the first redirect)
 			if (hopCount == 0)
 			{
