@@ -19,7 +19,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Commands
             try
             {
                 var audit = connection.Query<WebsiteAudit>("SELECT DataSize, Id, DataDirectoryPath FROM WebsiteAudit WHERE Id = @Id",
-                    new { Id = _websiteAuditCrawl.WebsiteAuditId }).FirstOrDefault();
+                    new { Id = _websiteAuditCrawl.WebsiteAuditId }, transaction).FirstOrDefault();
 
                 if (audit == null)
                 {
