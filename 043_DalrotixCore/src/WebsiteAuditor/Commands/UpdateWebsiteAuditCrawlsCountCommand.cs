@@ -21,7 +21,7 @@ public sealed class UpdateWebsiteAuditCrawlsCountCommand : DatabaseCommandBase
 	{
 		var latestCrawl = connection.Query<WebsiteAuditCrawl>(
 			@"SELECT * FROM WebsiteAuditCrawl WHERE WebsiteAuditId = @WebsiteAuditId AND Status = @Finished ORDER BY Id DESC LIMIT 1",
-			new { WebsiteAuditId = _websiteAuditId, Finished = WebsiteAuditorStatus.Finished }).FirstOrDefault();
+			new { WebsiteAuditId = _websiteAuditId, Finished = WebsiteAuditorStatus.Finished }, transaction).FirstOrDefault();
 
 		// With no finished crawl the audit's summary columns are cleared and the crawl count set
 		// to zero.
@@ -32,13 +32,13 @@ public sealed class UpdateWebsiteAuditCrawlsCountCommand : DatabaseCommandBase
 			return;
 		}
 
-		// This count runs outside the passed transaction, so it may not see rows written earlier
+		// This count runs inside the passed transaction, so it sees rows written earlier
 		// in it.
 		var numberOfCrawls = connection.ExecuteScalar<int>(@"SELECT COUNT(0) FROM WebsiteAuditCrawl WHERE WebsiteAuditId = @Id AND Status = @Finished", new
 		{
 			Id = _websiteAuditId,
 			Finished = WebsiteAuditorStatus.Finished
-		});
+		}, transaction);
 
 		var sql = "UPDATE WebsiteAudit SET LatestStatus = @LatestStatus, NumberOfCrawls = @NumberOfCrawls, LatestCompletionPercentage = @LatestCompletionPercentage, LatestNumberOfAuditedUrls = @LatestNumberOfAuditedUrls, LatestNumberOfQueuedUrls = @LatestNumberOfQueuedUrls, LatestWebsiteAuditCrawlId = @LatestWebsiteAuditCrawlId, LastCrawled = @LastCrawled WHERE Id = @Id";
 
