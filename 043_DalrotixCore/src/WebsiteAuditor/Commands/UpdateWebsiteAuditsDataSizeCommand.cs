@@ -17,7 +17,7 @@ public sealed class UpdateWebsiteAuditsDataSizeCommand : DatabaseCommandBase
         {
             // AND binds tighter than OR, so rows with NULL DataSize match even when
             // DataDirectoryPath is NULL; the check below filters those out.
-            var websiteAudits = connection.Query<WebsiteAudit>("SELECT DataSize, Id, DataDirectoryPath FROM WebsiteAudit WHERE DataSize IS NULL OR DataSize = 0 AND DataDirectoryPath IS NOT NULL");
+            var websiteAudits = connection.Query<WebsiteAudit>("SELECT DataSize, Id, DataDirectoryPath FROM WebsiteAudit WHERE DataSize IS NULL OR DataSize = 0 AND DataDirectoryPath IS NOT NULL", transaction: transaction);
             var updates = new List<WebsiteAudit>();
             foreach (var audit in websiteAudits)
             {
@@ -53,7 +53,7 @@ public sealed class UpdateWebsiteAuditsDataSizeCommand : DatabaseCommandBase
         // Crawls are handled in their own try so a failure on audits does not stop this pass.
         try
         {
-            var websiteAuditCrawls = connection.Query<WebsiteAuditCrawl>("SELECT DataSize, Id, DataDirectoryPath FROM WebsiteAuditCrawl WHERE DataSize IS NULL OR DataSize = 0 AND DataDirectoryPath IS NOT NULL");
+            var websiteAuditCrawls = connection.Query<WebsiteAuditCrawl>("SELECT DataSize, Id, DataDirectoryPath FROM WebsiteAuditCrawl WHERE DataSize IS NULL OR DataSize = 0 AND DataDirectoryPath IS NOT NULL", transaction: transaction);
             var updates = new List<WebsiteAuditCrawl>();
             foreach (var crawl in websiteAuditCrawls)
             {
