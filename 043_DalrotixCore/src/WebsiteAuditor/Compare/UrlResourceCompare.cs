@@ -48,6 +48,18 @@ namespace Dalrotix.Core.WebsiteAuditor.Compare
                 try
                 {
                     connection.Open();
+                    // A pooled connection may still have an earlier crawl attached as Compare.
+                    using (SQLiteCommand detachCommand = connection.CreateCommand())
+                    {
+                        detachCommand.CommandText = "DETACH Compare";
+                        try
+                        {
+                            detachCommand.ExecuteNonQuery();
+                        }
+                        catch (SQLiteException)
+                        {
+                        }
+                    }
                     command.ExecuteNonQuery();
                 }
                 catch (Exception)
@@ -154,7 +166,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Compare
                     UrlSource = (int)url.UrlSource,
                     CrawlSource = (int)url.CrawlSource,
                     IndexableStatus = (int)url.IndexableStatus,
-                    WebsiteAuditCrawlId = _websiteAuditCrawl.Id,
+                    WebsiteAuditCrawlId = websiteAuditCrawlId,
                     Status = (int)status
                 });
             }
