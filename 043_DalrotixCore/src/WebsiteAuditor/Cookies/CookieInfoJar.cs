@@ -141,9 +141,8 @@ public sealed class CookieInfoJar
 					Name = pageCookie.Name,
 					Domain = pageCookie.Domain,
 					ExpiryTimespan = timespanText,
-					ThirdParty = pageCookie.Domain.StartsWith('.')
-								 || (_rootDomain.IsNotNullOrEmpty()
-									 && !pageCookie.Domain.Contains(_rootDomain, StringComparison.CurrentCultureIgnoreCase)),
+					ThirdParty = _rootDomain.IsNotNullOrEmpty()
+								 && !pageCookie.Domain.Contains(_rootDomain, StringComparison.CurrentCultureIgnoreCase),
 				});
 			}
 
