@@ -47,7 +47,16 @@ namespace Dalrotix.Core.WebsiteAuditor.Crawl
             if (File.Exists(filePath))
                 return filePath;
 
-            this.WriteFile(filePath, this.WriteData);
+            try
+            {
+                this.WriteFile(filePath, this.WriteData);
+            }
+            catch
+            {
+                if (File.Exists(filePath))
+                    File.Delete(filePath);
+                throw;
+            }
 
             return filePath;
         }
@@ -59,8 +68,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Crawl
             => WriteToStream(this.WriteData);
 
         /// <summary>
-        /// Any exception thrown while building rows is swallowed here, so the caller receives
-        /// whatever rows were written before the failure.
+        /// Any exception thrown while building rows is passed on to the caller.
         /// </summary>
         public void WriteData(TextWriter writer)
         {
@@ -73,6 +81,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Crawl
             }
             catch
             {
+                throw;
             }
         }
 

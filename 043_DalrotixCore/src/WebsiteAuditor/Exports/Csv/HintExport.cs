@@ -158,6 +158,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             catch (Exception ex)
             {
                 Logger?.Error(ex, "Error occurred during {Title} hint export", _hint.Title);
+                // A partial file would be returned as it is by every later export.
+                if (File.Exists(filePath)) File.Delete(filePath);
             }
         }
 
@@ -677,6 +679,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             catch (Exception ex)
             {
                 Logger?.Error(ex, "Error occurred during {Title} hint export", hint.Title);
+                // A partial file would be returned as it is by every later export.
+                if (File.Exists(filePath)) File.Delete(filePath);
             }
         }
     }
