@@ -29,7 +29,15 @@ public class UncrawledUrlsExport : CsvExportBase
 		// An existing file is returned as it is and is not rebuilt.
 		if (!File.Exists(fileName))
 		{
-			WriteFile(fileName, WriteData);
+			try
+			{
+				WriteFile(fileName, WriteData);
+			}
+			catch
+			{
+				File.Delete(fileName);
+				throw;
+			}
 		}
 
 		return fileName;
@@ -56,6 +64,7 @@ public class UncrawledUrlsExport : CsvExportBase
 		}
 		catch
 		{
+			throw;
 		}
 	}
 
