@@ -5,7 +5,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 namespace Dalrotix.Core.WebsiteAuditor.DuplicateContent.Queries;
 
 /// <summary>
-/// Returns one group per shared meta description hash, with the pages sharing it. Groups with only
+/// Returns one group per shared meta description hash and title, with the pages sharing it. Groups with only
 /// one flagged page are dropped by HAVING.
 /// </summary>
 public sealed class FetchDuplicateTitlesAndMetaDescriptionsQuery : IDatabaseQuery<List<FetchDuplicateTitlesAndMetaDescriptionsQuery.DuplicateTitleAndMetaDescription>>
@@ -23,15 +23,15 @@ public sealed class FetchDuplicateTitlesAndMetaDescriptionsQuery : IDatabaseQuer
     {
         var skip = (_pageNumber - 1) * _pageSize;
 
-        // Id, Url, Title and MetaDescription are not grouped, so SQLite takes them from an
+        // Id, Url and MetaDescription are not grouped, so SQLite takes them from an
         // arbitrary row of each group; that row acts as the group's representative.
         var duplicatedTitlesAndMetaDescriptions = connection.Query<DuplicateTitleAndMetaDescription>($@"
                 SELECT Id, Url, Title, MetaDescription, MetaDescriptionHash, COUNT(0) as NumberOfDuplicates
                 FROM UrlResource
                 WHERE DuplicateTitleAndMetaDescriptionCount > 0
-                GROUP BY MetaDescriptionHash
+                GROUP BY MetaDescriptionHash, Title
                 HAVING COUNT(0) > 1
-                ORDER BY MetaDescriptionHash
+                ORDER BY MetaDescriptionHash, Title
                 LIMIT {_pageSize}
                 OFFSET {skip}", new {}, transaction: transaction)
             .AsList();
@@ -44,10 +44,11 @@ public sealed class FetchDuplicateTitlesAndMetaDescriptionsQuery : IDatabaseQuer
             duplicatedTitleAndMetaDescription.DuplicateUrls = connection.Query<DuplicateTitleAndMetaDescriptionUrl>(@"
                     SELECT Url, ContainPaginationsHtmlElement, ContainPaginationsCanonical
                     FROM UrlResource
-                    WHERE MetaDescriptionHash = @MetaDescriptionHash AND DuplicateTitleAndMetaDescriptionCount > 0 AND Id <> @Id
+                    WHERE MetaDescriptionHash = @MetaDescriptionHash AND Title IS @Title AND DuplicateTitleAndMetaDescriptionCount > 0 AND Id <> @Id
                     ORDER BY URL", new
                     {
                         MetaDescriptionHash = duplicatedTitleAndMetaDescription.MetaDescriptionHash,
+                        Title = duplicatedTitleAndMetaDescription.Title,
                         Id = duplicatedTitleAndMetaDescription.Id
                     }, transaction)
                 .AsList();
