@@ -13,14 +13,13 @@ public class FetchHtmlTemplatesDuplicateContentQuery :
     /// </summary>
     public IEnumerable<HtmlTemplatesDuplicateContent> Execute(IDbConnection connection, IDbTransaction? transaction)
     {
-        // The alias TitlesAndMetaDescriptions has no matching property, so TitlesMetaDescriptions
-        // stays 0; TemplateName and HasDuplicateContent are never selected either.
+        // TemplateName and HasDuplicateContent are never selected.
         var columns =
             @"SELECT TemplateNumber,
                         SUM(CASE WHEN HasDuplicateContent = 1 THEN 1 ELSE 0 END) as Duplicates,
                         SUM(CASE WHEN DuplicateContentCount > 0 THEN 1 ELSE 0 END) as Content,
                         SUM(CASE WHEN DuplicateTitleCount > 0 THEN 1 ELSE 0 END) as Titles,
-                        SUM(CASE WHEN DuplicateTitleAndMetaDescriptionCount > 0 THEN 1 ELSE 0 END) as TitlesAndMetaDescriptions,
+                        SUM(CASE WHEN DuplicateTitleAndMetaDescriptionCount > 0 THEN 1 ELSE 0 END) as TitlesMetaDescriptions,
                         SUM(CASE WHEN DuplicateMetaDescriptionCount > 0 THEN 1 ELSE 0 END) as MetaDescriptions,
                         SUM(CASE WHEN DuplicateH1Count > 0 THEN 1 ELSE 0 END) as Header1s,
                         SUM(CASE WHEN DuplicateUrlCount > 0 THEN 1 ELSE 0 END) as Urls,
