@@ -41,8 +41,7 @@ namespace Dalrotix.Core.Hints.Exporters.Custom
         }
 
         /// <summary>
-        /// Errors are logged rather than thrown, so a failed export yields whatever was written
-        /// before the failure.
+        /// Errors are logged and thrown on to the caller.
         /// </summary>
         public void WriteData(TextWriter writer)
         {
@@ -57,7 +56,7 @@ namespace Dalrotix.Core.Hints.Exporters.Custom
             catch (Exception ex)
             {
                 Logger?.Error(ex, "Error exporting images with missing alt text");
-
+                throw;
             }
         }
 

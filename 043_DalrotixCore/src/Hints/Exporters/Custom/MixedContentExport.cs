@@ -39,8 +39,7 @@ namespace Dalrotix.Core.Hints.Exporters.Custom
         }
 
         /// <summary>
-        /// Any error is silently ignored, so a failed export returns partial text with no log
-        /// entry.
+        /// Any error is passed on to the caller.
         /// </summary>
         public void WriteData(TextWriter writer)
         {
@@ -54,7 +53,7 @@ namespace Dalrotix.Core.Hints.Exporters.Custom
             }
             catch
             {
-                // ignored
+                throw;
             }
         }
 

@@ -72,6 +72,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 			}
 			catch
 			{
+				throw;
 			}
 		}
 
@@ -136,17 +137,18 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 						query = $@"SELECT u.Url, u.HttpStatus, l.ReferringUrl, l.AnchorText, l.HrefHash, l.ParentUrlHash, l.IsHttps, l.IsCorrectProtocol, l.IsNofollow, l.IsImage, l.Location, l.IsInternal, l.NonDescriptiveText, l.HasLinkEquity, l.IsJavaScript
                                 FROM UrlResource u
                                 INNER JOIN Link l on l.HrefHash = u.UrlHash
-                                INNER JOIN UrlResourceLink ON UrlResourceLink.HrefHash = l.HrefHash AND UrlResourceLink.HrefHash <> UrlResourceLink.ParentUrlHash
-                                WHERE l.rowid >= {id1}
-                                LIMIT {interval}";
+                                INNER JOIN UrlResourceLink ON UrlResourceLink.HrefHash = l.HrefHash AND UrlResourceLink.ParentUrlHash = l.ParentUrlHash AND UrlResourceLink.HrefHash <> UrlResourceLink.ParentUrlHash
+                                WHERE l.rowid >= {id1} AND l.rowid < {value}
+                                GROUP BY l.rowid
+                                ORDER BY l.rowid";
 					}
 					else
 					{
 						query = $@"SELECT u.Url, u.HttpStatus, l.ReferringUrl, l.AnchorText, l.HrefHash, l.ParentUrlHash, l.IsHttps, l.IsCorrectProtocol, l.IsNofollow, l.IsImage, l.Location, l.IsInternal, l.NonDescriptiveText, l.HasLinkEquity, l.IsJavaScript
                                 FROM UrlResource u
                                 INNER JOIN Link l on l.HrefHash = u.UrlHash
-                                WHERE l.rowid >= {id1}
-                                LIMIT {interval}";
+                                WHERE l.rowid >= {id1} AND l.rowid < {value}
+                                ORDER BY l.rowid";
 					}
 
 					return connection.Query<LinkWithParent>(query, buffered: true);

@@ -51,8 +51,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
         
         public void WriteData(TextWriter writer)
         {
-            // Any failure is swallowed, so the caller gets whatever had been written to the writer
-            // before the error.
+            // Any failure is passed on to the caller.
             try
             {
                 var hintTitle = HttpUtility.HtmlDecode(_hint.Title);
@@ -62,7 +61,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             }
             catch
             {
-                // Do nothing
+                throw;
             }
         }
 

@@ -67,7 +67,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             }
             catch
             {
-                return;
+                throw;
             }
 
             return;

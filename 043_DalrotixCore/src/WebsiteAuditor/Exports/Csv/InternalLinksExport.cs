@@ -41,8 +41,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
         }
 
         /// <summary>
-        /// Any exception is swallowed, so a failed query leaves the writer with whatever was
-        /// written before the failure.
+        /// Any exception is passed on to the caller.
         /// </summary>
         public void WriteData(TextWriter writer)
         {
@@ -60,7 +59,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             }
             catch
             {
-                // ignored
+                throw;
             }
         }
 

@@ -44,7 +44,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.DuplicateContent
 				SendMessage("Building Duplicate Content Export");
 				AddUrlData(writer);
 			}
-			catch { }
+			catch { throw; }
 		}
 
 		private void AddUrlData(TextWriter writer)

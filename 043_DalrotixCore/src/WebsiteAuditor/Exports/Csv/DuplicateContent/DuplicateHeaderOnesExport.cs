@@ -43,7 +43,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.DuplicateContent
 				SendMessage("Building Duplicate H1 Export");
 				AddUrlData(writer);
 			}
-			catch { }
+			catch { throw; }
 		}
 
 		private void AddUrlData(TextWriter writer)
@@ -71,7 +71,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.DuplicateContent
 					.Query(new FetchDuplicateHeaderOneQuery(WebsiteAuditCrawl.Id, pageIndex, PageSize));
 
 				// Unlike the duplicate content export, a null page is not checked here; any
-				// exception is swallowed by WriteData.
+				// exception is passed on by WriteData.
 				if (urls.Count == 0) break;
 
 				foreach (var url in urls)

@@ -31,8 +31,7 @@ internal class DuplicateMetaDescriptionsExport : CsvExportBase, ICustomHintExpor
     public override StreamReader ExportToStream() => WriteToStream(WriteData);
 
     /// <summary>
-    /// Any failure while writing is swallowed, so a caller can receive partial or empty output with
-    /// no error raised.
+    /// Any failure while writing is passed on to the caller.
     /// </summary>
     public void WriteData(TextWriter writer)
     {
@@ -46,7 +45,7 @@ internal class DuplicateMetaDescriptionsExport : CsvExportBase, ICustomHintExpor
         }
         catch
         {
-            // ignore 
+            throw;
         }
     }
 

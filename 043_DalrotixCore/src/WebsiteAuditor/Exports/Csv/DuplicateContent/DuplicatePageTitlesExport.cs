@@ -29,7 +29,7 @@ internal class DuplicatePageTitlesExport : CsvExportBase, ICustomHintExporter
     public override StreamReader ExportToStream() => WriteToStream(WriteData);
 
     /// <summary>
-    /// Any failure while writing is swallowed, so a caller can receive partial or empty output.
+    /// Any failure while writing is passed on to the caller.
     /// </summary>
     public void WriteData(TextWriter writer)
     {
@@ -43,7 +43,7 @@ internal class DuplicatePageTitlesExport : CsvExportBase, ICustomHintExporter
         }
         catch
         {
-            // ignore 
+            throw;
         }
     }
 

@@ -31,7 +31,7 @@ internal class DuplicateTitlesAndMetaDescriptionsExport : CsvExportBase, ICustom
     public override StreamReader ExportToStream() => WriteToStream(WriteData);
 
     /// <summary>
-    /// Any failure while writing is swallowed, so a caller can receive partial or empty output.
+    /// Any failure while writing is passed on to the caller.
     /// </summary>
     public void WriteData(TextWriter writer)
     {
@@ -45,7 +45,7 @@ internal class DuplicateTitlesAndMetaDescriptionsExport : CsvExportBase, ICustom
         }
         catch
         {
-            // ignore 
+            throw;
         }
     }
 

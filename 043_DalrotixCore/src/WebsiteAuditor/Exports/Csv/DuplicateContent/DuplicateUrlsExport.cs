@@ -27,7 +27,7 @@ internal class DuplicateUrlsExport : CsvExportBase, ICustomHintExporter
     public override StreamReader ExportToStream() => WriteToStream(WriteData);
 
     /// <summary>
-    /// Any failure while writing is swallowed, so a caller can receive partial or empty output.
+    /// Any failure while writing is passed on to the caller.
     /// </summary>
     public void WriteData(TextWriter writer)
     {
@@ -41,7 +41,7 @@ internal class DuplicateUrlsExport : CsvExportBase, ICustomHintExporter
         }
         catch
         {
-            // ignore 
+            throw;
         }
     }
 

@@ -38,7 +38,7 @@ public sealed class NearDuplicateExport : CsvExportBase, ICustomHintExporter
         }
         catch
         {
-            // ignore 
+            throw;
         }
     }
 
