@@ -33,7 +33,19 @@ public class ContentExtractionExport : CsvExportBase
         var filePath = GenerateExportFilePath(WebsiteAuditCrawl);
         if (!File.Exists(filePath))
         {
-            WriteFile(filePath, WriteData);
+            try
+            {
+                WriteFile(filePath, WriteData);
+            }
+            catch
+            {
+                if (File.Exists(filePath))
+                {
+                    File.Delete(filePath);
+                }
+
+                throw;
+            }
         }
 
         return filePath;
@@ -52,7 +64,7 @@ public class ContentExtractionExport : CsvExportBase
     public override StreamReader ExportToStream() => WriteToStream(WriteData);
 
     /// <summary>
-    /// Exceptions are swallowed, so Finished is not raised when anything before it throws.
+    /// Exceptions propagate, so Finished is not raised when anything before it throws.
     /// </summary>
     private void WriteData(TextWriter writer)
     {
@@ -69,6 +81,7 @@ public class ContentExtractionExport : CsvExportBase
         }
         catch
         {
+            throw;
         }
     }
 
@@ -132,8 +145,7 @@ public class ContentExtractionExport : CsvExportBase
             const int pageSize = 1000;
             
             var pageNumber = 1;
-            // Starts at 2 because the header is row 1, but it is never incremented, so the
-            // MaximumRowCount checks only match when the limit is 2.
+            // Starts at 2 because the header is row 1, and counts the data row just written.
             var rowCount = 2;
 
             while (true)
@@ -182,6 +194,8 @@ public class ContentExtractionExport : CsvExportBase
                     {
                         return;
                     }
+
+                    rowCount++;
                    
                     // Progress is always 0 here.
                     var progress = (decimal)0;
@@ -202,6 +216,7 @@ public class ContentExtractionExport : CsvExportBase
         }
         catch (Exception)
         {
+            throw;
         }
     }
 
