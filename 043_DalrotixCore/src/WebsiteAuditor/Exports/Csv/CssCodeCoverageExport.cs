@@ -148,6 +148,12 @@ public class CssCodeCoverageExport : CsvExportBase
         }
         catch
         {
+            if (File.Exists(filePath))
+            {
+                File.Delete(filePath);
+            }
+
+            throw;
         }
     }
 
