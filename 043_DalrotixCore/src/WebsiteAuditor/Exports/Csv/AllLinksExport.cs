@@ -87,7 +87,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
 			var maxRowId = DatabaseSession.Query<int>((connection, transaction) =>
 			{
-				return connection.ExecuteScalar<int>("SELECT MAX(rowid) FROM Link ORDER BY Id DESC LIMIT 1", transaction);
+				return connection.ExecuteScalar<int>("SELECT MAX(rowid) FROM Link ORDER BY Id DESC LIMIT 1", transaction: transaction);
 			});
 
 			// An empty Link table gives 0 here, and a single message is written instead of a

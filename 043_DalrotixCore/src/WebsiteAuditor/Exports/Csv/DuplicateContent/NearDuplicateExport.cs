@@ -94,7 +94,7 @@ public sealed class NearDuplicateExport : CsvExportBase, ICustomHintExporter
                         pageQuery = $" OFFSET {offset}";
                     }
 
-                    return connection.Query<DuplicateUrlItem>(sql + pageQuery, transaction, null, true);
+                    return connection.Query<DuplicateUrlItem>(sql + pageQuery, null, transaction, true);
                 });
 
             if (!duplicateUrls.HasItems())
