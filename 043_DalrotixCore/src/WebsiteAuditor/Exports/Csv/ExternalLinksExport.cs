@@ -44,6 +44,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             }
             catch
             {
+                throw;
 
             }
         }
