@@ -141,6 +141,8 @@ public sealed class HintExport2 : CsvExportBase
         catch
         {
             // Eat any job control exceptions
+            if (File.Exists(filePath))
+                File.Delete(filePath);
         }
     }
 
@@ -663,16 +665,18 @@ public sealed class HintExport2 : CsvExportBase
                                 AddExampleLinkingUrls(writer, urlHash);
                             }
 
+                            end++;
                             StartNewRow(writer);
+
+                            if (MaximumRowCount == end)
+                            {
+                                return;
+                            }
                         }
                     }
                 });
 
-                // end grows by the page's item count, including non-dictionary items that wrote no
-                // row.
-                end += results.Items.Count();
-
-                // Compared for exact equality after a whole page is added.
+                // end grows by one for each row written, and the page write stops at MaximumRowCount.
                 if (MaximumRowCount == end)
                 {
                     return;
@@ -701,6 +705,8 @@ public sealed class HintExport2 : CsvExportBase
         catch
         {
             // Eat any job control exceptions
+            if (File.Exists(filePath))
+                File.Delete(filePath);
         }
     }
 }
