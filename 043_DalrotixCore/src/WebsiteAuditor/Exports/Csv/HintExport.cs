@@ -376,7 +376,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
                                 CsvExportBase.WriteValue(writer, value, null, validate);
                             }
-                            catch (Exception) { continue; }
+                            catch (Exception) { CsvExportBase.WriteString(writer, string.Empty); }
                         }
 
                         // Handle Extra Columns
@@ -606,7 +606,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
                                     CsvExportBase.AppendCsvValue(batch, value, validate);
                                 }
-                                catch (Exception) { continue; }
+                                catch (Exception) { CsvExportBase.AppendCsvValue(batch, string.Empty, true); }
                             }
 
                             // Handle Extra Columns - need to handle specially for buffered

@@ -365,8 +365,8 @@ public sealed class HintExport2 : CsvExportBase
                             }
 
                             var value = urlResult[key];
-                            // A value that fails to write or convert is skipped silently, and the
-                            // loop continues with the next key of the same row.
+                            // A value that fails to write or convert is written as an empty cell, so
+                            // the rest of the row stays under its headers.
                             try
                             {
                                 var writeToCsv = true;
@@ -396,6 +396,7 @@ public sealed class HintExport2 : CsvExportBase
                             }
                             catch (Exception e)
                             {
+                                WriteString(writer, string.Empty);
                             }
 
                             resourcesCount++;
@@ -649,6 +650,7 @@ public sealed class HintExport2 : CsvExportBase
                                 }
                                 catch (Exception e)
                                 {
+                                    WriteString(writer, string.Empty);
                                 }
 
                                 resourcesCount++;

@@ -125,9 +125,13 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                 Update?.Invoke(100);
                 Finished?.Invoke();
             }
-            // ReSharper disable once EmptyGeneralCatchClause
-            catch
+            catch (Exception e)
             {
+                Logger.Error(e, "Error writing file {FilePath} for crawl {WebsiteAuditCrawlId}", filePath, WebsiteAuditCrawl.Id);
+                if (File.Exists(filePath))
+                {
+                    File.Delete(filePath);
+                }
             }
         }
 
@@ -287,6 +291,10 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             catch (Exception e)
             {
                 Logger.Error(e, "Error writing file {FilePath} for crawl {WebsiteAuditCrawlId}", filePath, WebsiteAuditCrawl.Id);
+                if (File.Exists(filePath))
+                {
+                    File.Delete(filePath);
+                }
             }
         }
 
@@ -330,9 +338,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                     pageNumber++;
                 }
             }
-            // ReSharper disable once EmptyGeneralCatchClause
-            catch
+            catch (Exception e)
             {
+                Logger.Error(e, "Error writing export for crawl {WebsiteAuditCrawlId}", WebsiteAuditCrawl.Id);
             }
         }
 
@@ -376,8 +384,10 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
                             WriteValue(writer, value, replaceCommas: enumerateEachItem);
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
+                            Logger.Warning(e, "Error writing column {Column}", key);
+                            WriteString(writer, string.Empty);
                         }
                         finally
                         {
