@@ -124,9 +124,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                 var allProperties = typeof(WebsiteAuditHistoricalDataItem).GetProperties();
                 var skipIndexes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // The header columns for dictionaries without an enum come from the keys of this
-                // last record only. Rows from earlier audits are written with their own keys, so
-                // their columns only line up if their dictionaries hold the same keys in the same
-                // order.
+                // last record only. Rows from earlier audits are written by looking up these same
+                // keys in the same order, with 0 for any key they lack.
                 var lastRecord = data.LastOrDefault();
 
                 // Write the header row and work out the column names
@@ -335,8 +334,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
                             if (string.Equals(info.Name, nameof(record.CrawlDepth), StringComparison.Ordinal) && value == null)
                             {
-                                // This writes 10 zeros, but the header has 11 crawl depth columns.
-                                for (var c = 1; c < 11; c++)
+                                // This writes 11 zeros, one for each crawl depth header column.
+                                for (var c = 0; c < 11; c++)
                                 {
                                     WriteNumber(writer, 0);
                                 }
@@ -361,13 +360,20 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                             // Let's trying and make sure that null values are written right...
                             if (value == null)
                             {
-                                // A null dictionary without an enum writes nothing, but in that
-                                // case the header loop skipped the column only if the last record
-                                // was also null.
+                                // A null dictionary without an enum writes a 0 for each header key
+                                // taken from the last record.
                                 if (listType != null)
                                 {
                                     var uniqueHintNames = Enum.GetNames(listType.PropertyEnum);
                                     foreach (var hintName in uniqueHintNames)
+                                    {
+                                        WriteNumber(writer, 0);
+                                    }
+                                }
+                                else
+                                {
+                                    var headerKeys = info.GetValue(lastRecord, null) as System.Collections.IDictionary;
+                                    for (var k = 0; k < headerKeys.Count; k++)
                                     {
                                         WriteNumber(writer, 0);
                                     }
@@ -388,11 +394,11 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                                 }
                                 else
                                 {
-                                    // Writes values in dictionary order, with no key check, to
-                                    // line up with the header keys taken from the last record.
-                                    foreach (var returnValue in dictionary.Values)
+                                    // Writes values in the order of the header keys taken from the
+                                    // last record, with 0 for any key this record lacks.
+                                    foreach (var headerKey in ((Dictionary<string, decimal>)info.GetValue(lastRecord, null)).Keys)
                                     {
-                                        WriteNumber(writer, returnValue);
+                                        WriteNumber(writer, dictionary.TryGetValue(headerKey, out var returnValue) ? returnValue : 0);
                                     }
                                 }
                             }
@@ -411,9 +417,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                                 }
                                 else
                                 {
-                                    foreach (var returnValue in dictionary.Values)
+                                    foreach (var headerKey in ((Dictionary<string, int>)info.GetValue(lastRecord, null)).Keys)
                                     {
-                                        WriteNumber(writer, returnValue);
+                                        WriteNumber(writer, dictionary.TryGetValue(headerKey, out var returnValue) ? returnValue : 0);
                                     }
                                 }
                             }
@@ -465,9 +471,10 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             }
             catch (Exception ex)
             {
-                // Errors are logged and swallowed, so callers can get a partial export with no
-                // exception raised.
+                // Errors are logged and rethrown, so callers never get a partial export as a
+                // success.
                 _logger.Error(ex, "Error writing historical audit data export for crawl {WebsiteAuditCrawlId}", WebsiteAuditCrawl.Id);
+                throw;
             }
         }
 
