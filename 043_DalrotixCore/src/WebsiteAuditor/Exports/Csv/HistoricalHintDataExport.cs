@@ -201,8 +201,11 @@ public class HistoricalHintDataExport : CsvExportBase
 
             SendMessage("Finished Building Historical Hint Data Export");
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Logger.Error(ex, "Failed to build historical hint data export for {WebsiteAuditId}",
+                WebsiteAuditCrawl.WebsiteAuditId);
+            throw;
         }
     }
 
