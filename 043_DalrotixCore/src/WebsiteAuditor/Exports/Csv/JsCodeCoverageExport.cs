@@ -60,9 +60,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
         }
 
         /// <summary>
-        /// Writes in pages of 5000 rows, each appended by its own WriteFile call. Errors are
-        /// swallowed, so a failure partway through leaves a partial file, and Export won't rebuild
-        /// it later.
+        /// Writes in pages of 5000 rows, each appended by its own WriteFile call. On an error the
+        /// partial file is removed and the error is passed on to the caller.
         /// </summary>
         private void WriteDataBuffered(string filePath)
         {
@@ -153,7 +152,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             }
             catch
             {
-                // ignored
+                if (File.Exists(filePath))
+                {
+                    File.Delete(filePath);
+                }
+
+                throw;
             }
         }
 
