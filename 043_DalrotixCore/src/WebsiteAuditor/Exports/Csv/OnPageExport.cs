@@ -51,8 +51,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
         }
 
         /// <summary>
-        /// A failure in any step is caught and dropped, so Finished is not raised and the caller
-        /// gets nothing back.
+        /// A failure in any step removes the partial file and is passed on to the caller,
+        /// so Finished is not raised.
         /// </summary>
         private void WriteDataBuffered(string filePath)
         {
@@ -69,6 +69,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             }
             catch (Exception)
             {
+                if (File.Exists(filePath))
+                {
+                    File.Delete(filePath);
+                }
+
+                throw;
             }
         }
 
