@@ -40,7 +40,15 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
             if (!File.Exists(path))
             {
-                WriteFile(path, WriteData);
+                try
+                {
+                    WriteFile(path, WriteData);
+                }
+                catch
+                {
+                    File.Delete(path);
+                    throw;
+                }
             }
 
             return path;
@@ -181,6 +189,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             }
             catch (Exception)
             {
+                throw;
             }
         }
     }
