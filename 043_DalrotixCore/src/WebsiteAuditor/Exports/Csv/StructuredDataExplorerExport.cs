@@ -189,7 +189,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
                         if (valueKey == "Error")
                         {
-                            var exceptionNameRef = value.ToString().Replace(" ", string.Empty);
+                            var exceptionNameRef = (value?.ToString() ?? string.Empty).Replace(" ", string.Empty);
 
                             if (errorConvertersList.ContainsKey(exceptionNameRef))
                             {
