@@ -43,7 +43,7 @@ public class UniqueInternalLinkExport : CsvExportBase, ICustomHintExporter
 
             AddLinkData(writer);
         }
-        catch { }
+        catch { throw; }
     }
 
     private void AddLinkData(TextWriter writer)
@@ -95,13 +95,13 @@ public class UniqueInternalLinkExport : CsvExportBase, ICustomHintExporter
                     // them and reads HtmlNodeHash.
                     if(WebsiteAuditCrawl.Settings.DoCompressedLinkAnalysis)
                     {
-                        sql = "SELECT l.rowid, u.Url, u.HttpStatus, l.ReferringUrl, l.AnchorText, l.HrefHash, l.ParentUrlHash, l.IsNofollow, l.IsImage, l.Location, l.HasLinkEquity, l.NonDescriptiveText, l.HtmlNodeUrlTextHash, l.IsJavaScript\r\n                                FROM Link l\r\n                                LEFT JOIN UrlResource u on l.HrefHash = u.UrlHash\r\n                                WHERE l.rowid >= @id AND l.IsInternal = 1\r\n                                LIMIT @limit";
+                        sql = "SELECT l.rowid, u.Url, u.HttpStatus, l.ReferringUrl, l.AnchorText, l.HrefHash, l.ParentUrlHash, l.IsNofollow, l.IsImage, l.Location, l.HasLinkEquity, l.NonDescriptiveText, l.HtmlNodeUrlTextHash, l.IsJavaScript\r\n                                FROM Link l\r\n                                LEFT JOIN UrlResource u on l.HrefHash = u.UrlHash\r\n                                WHERE l.rowid >= @id AND l.rowid < @id + @limit AND l.IsInternal = 1\r\n                                LIMIT @limit";
                     }
                     else
                     {
                         // The rowid window is chosen in a subquery so the limit counts internal
                         // Link rows before the join.
-                        sql = "SELECT l.rowid, u.Url, u.HttpStatus, l.ReferringUrl, l.AnchorText, l.HrefHash, l.ParentUrlHash, l.IsNofollow, l.IsImage, l.Location, l.HasLinkEquity, l.NonDescriptiveText, l.HtmlNodeHash, l.IsJavaScript\r\n                                FROM UrlResource u\r\n                                INNER JOIN Link l on l.HrefHash = u.UrlHash  \r\n                                WHERE l.rowid IN(SELECT rowid\r\n                                FROM LINK\r\n                                WHERE rowid >= @id AND IsInternal = 1 \r\n                                LIMIT @limit)";
+                        sql = "SELECT l.rowid, u.Url, u.HttpStatus, l.ReferringUrl, l.AnchorText, l.HrefHash, l.ParentUrlHash, l.IsNofollow, l.IsImage, l.Location, l.HasLinkEquity, l.NonDescriptiveText, l.HtmlNodeHash, l.IsJavaScript\r\n                                FROM UrlResource u\r\n                                INNER JOIN Link l on l.HrefHash = u.UrlHash  \r\n                                WHERE l.rowid IN(SELECT rowid\r\n                                FROM LINK\r\n                                WHERE rowid >= @id AND rowid < @id + @limit AND IsInternal = 1 \r\n                                LIMIT @limit)";
                     }
 
                     return conn.Query<LinkWithParent>(sql, new { id = prvID, limit = interval });
