@@ -124,7 +124,10 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url
 
 				SendMessage("Finished Building Incoming Links Export");
 			}
-			catch { }
+			catch
+			{
+				throw;
+			}
 		}
 
 		/// <summary>
@@ -197,7 +200,15 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url
 				SendMessage("Finished Building Incoming Links Export");
 				Finished?.Invoke();
 			}
-			catch { }
+			catch
+			{
+				if (File.Exists(filePath))
+				{
+					File.Delete(filePath);
+				}
+
+				throw;
+			}
 		}
 	}
 }
