@@ -33,9 +33,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url
 			// _urlResource, which WriteData reads.
 			_urlResource = DatabaseSession.Query(new GetUrlResourceQuery(_urlId));
 			var path = UriHelper.TryCreate(_urlResource.Url);
-			// Unlike the incoming export, the name uses the path alone, so pages on different
-			// hosts with equal paths map to the same file name.
-			var filename = $"{path.AbsolutePath}".Trim('/').Replace("/", "_").Replace(" ", "_").Replace(".", "_").Trim('_');
+			// The name combines host and path, so pages on different hosts with equal paths
+			// map to different file names.
+			var filename = $"{path.Host}{path.AbsolutePath}".Trim('/').Replace("/", "_").Replace(" ", "_").Replace(".", "_").Trim('_');
 
 			var filePath = GenerateFilePath(WebsiteAuditCrawl, $"{filename}_outgoing_links.csv");
 
@@ -43,7 +43,15 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url
 			// call otherwise.
 			if (!File.Exists(filePath))
 			{
-				WriteFile(filePath, WriteData);
+				try
+				{
+					WriteFile(filePath, WriteData);
+				}
+				catch
+				{
+					File.Delete(filePath);
+					throw;
+				}
 			}
 
 			return filePath;
@@ -113,7 +121,10 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url
 
 				SendMessage("Finished Building Outgoing Links Export");
 			}
-			catch { }
+			catch
+			{
+				throw;
+			}
 		}
 	}
 }
