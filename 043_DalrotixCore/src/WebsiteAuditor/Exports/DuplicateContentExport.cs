@@ -80,9 +80,6 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                     SendMessage("Adding Duplicate Urls", progressCounter++, 7);
                     ExportDuplicateUrls();
 
-                    SendMessage("Adding Near Duplicate Urls", progressCounter++, 7);
-                    ExportDuplicateNearDuplicates();
-
                     SendMessage("Saving Duplicates Export", progressCounter++, 7);
                     // Save runs after every worksheet has been added, so all sheets end up in the
                     // single file at fileSavePath.
