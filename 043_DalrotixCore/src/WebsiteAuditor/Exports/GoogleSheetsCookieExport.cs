@@ -30,7 +30,15 @@ public class GoogleSheetsCookieExport : CsvExportBase
         // An existing file is reused as is; it is not regenerated.
         if (!File.Exists(tempPath))
         {
-            WriteFile(tempPath, WriteData);
+            try
+            {
+                WriteFile(tempPath, WriteData);
+            }
+            catch
+            {
+                File.Delete(tempPath);
+                throw;
+            }
         }
 
         return tempPath;
@@ -130,9 +138,9 @@ public class GoogleSheetsCookieExport : CsvExportBase
         }
         catch (Exception ex)
         {
-            // Failures are logged only; a partly written file still exists and will be reused by
-            // Export.
+            // Failures are logged and passed on to the caller.
             Logger.Error(ex, "Failed to generate Cookie export {WebsiteAuditCrawlId}", _websiteAuditCrawlId);
+            throw;
         }
     }
 }
