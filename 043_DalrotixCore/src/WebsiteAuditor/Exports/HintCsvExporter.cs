@@ -198,7 +198,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
 
                     foreach (var header in results.Headers)
                     {
-                        if (header.Equals(nameof(UrlResource.Id), StringComparison.Ordinal) || header.Equals("RowNumber", StringComparison.Ordinal))
+                        if (header.Equals(nameof(UrlResource.Id), StringComparison.Ordinal) || header.Equals("RowNumber", StringComparison.Ordinal) ||
+                            header.Equals(nameof(UrlResource.UrlHash), StringComparison.Ordinal))
                         {
                             continue;
                         }
@@ -224,11 +225,10 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                     else if (hint.ShowExampleLinks)
                     {
                         // Each example link writes five cells (URL, text, nofollow, location,
-                        // image), yet the header names only one column per link; for example, five
-                        // links fill 25 cells under five headers.
+                        // image), and the header names five columns per link to match.
                         for (int i = 0; i < 5; i++)
                         {
-                            writer.Write($"\"Example Link {i + 1} URL\"");
+                            writer.Write($"\"Example Link {i + 1} URL\",\"Example Link {i + 1} Text\",\"Example Link {i + 1} Nofollow\",\"Example Link {i + 1} Location\",\"Example Link {i + 1} Image\"");
                             writer.Write(",");
                         }
                     }
@@ -267,7 +267,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                             foreach (var key in row.Keys)
                             {
                                 // Id, RowNumber and UrlHash are skipped so each row's cells match
-                                // the header row, which also leaves out Id and RowNumber; if a new
+                                // the header row, which also leaves out Id, RowNumber and UrlHash; if a new
                                 // internal column is added to the query it must be skipped in both
                                 // places or the columns shift.
                                 if (string.Equals(key, nameof(UrlResource.Id), StringComparison.Ordinal) || string.Equals(key, "RowNumber", StringComparison.Ordinal) ||
@@ -328,8 +328,13 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                     fs.Flush();
                 }
             }
-            catch
+            catch (Exception e)
             {
+                _logger.Error(e, "Failed to export hint {WebsiteAuditCrawlId}", _websiteAuditCrawl.Id);
+                if (File.Exists(_filePath))
+                {
+                    File.Delete(_filePath);
+                }
             }
         }
 
