@@ -86,7 +86,11 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                     // value.
                     SendMessage("Completed Section Hints Export", count, count);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Logger.Error(ex, "Failed to generate hints export {FilePath}", fileSavePath);
+                    throw;
+                }
             });
 
             return fileSavePath;
