@@ -84,14 +84,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
             // sheet is added at all.
             var maxRowId = ProcessDatabaseSession.Query(
                 (connection, transaction) => connection.ExecuteScalar<int>(
-                    "SELECT MAX(rowid) FROM Link WHERE UrlHash = @UrlHash",
+                    "SELECT MAX(rowid) FROM Link WHERE HrefHash = @UrlHash",
                     new { @UrlHash = _urlHash }));
 
             if (maxRowId > 0)
             {
                 var totalCount = ProcessDatabaseSession.Query(
                     (connection, transaction) => connection.ExecuteScalar<int>(
-                        "SELECT COUNT(rowid) FROM Link WHERE UrlHash = @UrlHash",
+                        "SELECT COUNT(rowid) FROM Link WHERE HrefHash = @UrlHash",
                         new { @UrlHash = _urlHash }));
 
                 updateMessage?.Invoke("Starting Export", 1, 100);
