@@ -71,6 +71,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                 {
                     // The Operation value tells this path apart from ExportOld in the logs.
                     Logger.Error(ex, "Failed to generate Internal URLs export {WebsiteAuditCrawlId} {Operation}", _websiteAuditCrawlId, "Export");
+                    throw;
                 }
             });
 
