@@ -98,7 +98,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                     AddLinksByCrawlStatus("Forbidden", CrawlStatus.Forbidden);
 
                     SendMessage("Adding Internal Link Hints", i++, 10);
-                    AddHintUrlsSheets("Internal Links");
+                    AddLinkHintUrlsSheets("Internal Links");
 
                     SendMessage("Saving Internal Links Export", i++, 10);
                     // Saving comes last because the file has to hold every sheet added above.
@@ -310,7 +310,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
 
                         if (!internalFollowedInlinks.HasItems())
                         {
-                            break;
+                            row++;
+
+                            if (MaximumRowCount == row)
+                            {
+                                break;
+                            }
+
+                            continue;
                         }
 
                         foreach (var linkedPage in internalFollowedInlinks)
@@ -318,9 +325,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
                             // Each example link takes its own row, so one result can fill several
                             // rows before the next result starts.
                             AddCellValue(row, column, linkedPage.Url);
-                            column++;
 
-                            AddCellValue(row, column, linkedPage.Text);
+                            AddCellValue(row, column + 1, linkedPage.Text);
                             row++;
 
                             if (row == MaximumRowCount)
