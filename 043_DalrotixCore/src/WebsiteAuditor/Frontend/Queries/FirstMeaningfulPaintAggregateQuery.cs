@@ -50,11 +50,11 @@ namespace Dalrotix.Core.WebsiteAuditor.Frontend.Queries
             else if (maxDepth >= 10)
                 maxDepth = 10;
 
-            // `maxDepth` here sets how many category labels are added: "0" to "9", then "10+" at
-            // index 10.
-            for (var i = 0; i < maxDepth; i++)
+            // `maxDepth` here is the index of the last category label added: "0" to "9", then "10+" at
+            // index 10 and a blank label at index 11.
+            for (var i = 0; i <= maxDepth; i++)
             {
-                series.Categories.Add(i < 10 ? i.ToString(CultureInfo.InvariantCulture) : "10+");
+                series.Categories.Add(i < 10 ? i.ToString(CultureInfo.InvariantCulture) : i == 10 ? "10+" : string.Empty);
             }
 
             // Each list has `maxDepth + 1` slots. Index 10 exists only when `maxDepth` is at least

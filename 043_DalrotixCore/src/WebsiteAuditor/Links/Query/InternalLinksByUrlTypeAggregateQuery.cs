@@ -89,9 +89,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
             }
 
             // Create categories
-            for (var i = 0; i < maxDepth; i++)
+            for (var i = 0; i <= maxDepth; i++)
             {
-                data.Categories.Add(i < 10 ? i.ToString(CultureInfo.InvariantCulture) : "10+");
+                data.Categories.Add(i < 10 ? i.ToString(CultureInfo.InvariantCulture) : i == 10 ? "10+" : string.Empty);
             }
 
             // Each series gets maxDepth + 1 zeroed slots, so index maxDepth is valid. For example,

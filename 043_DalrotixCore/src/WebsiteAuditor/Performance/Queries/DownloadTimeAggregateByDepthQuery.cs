@@ -47,9 +47,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Performance.Queries
                 }
             }
 
-            // The sentinel means some rows have a null depth, so the lists need index 11.
-            // Categories still only run to index 10, giving the unknown-depth bucket a value but
-            // no label.
+            // The sentinel means some rows have a null depth, so the lists need index 11, which
+            // gets a blank label.
             if (maxDepthValue >= 5000000)
             {
                 maxDepthValue = 11;
@@ -60,11 +59,11 @@ namespace Dalrotix.Core.WebsiteAuditor.Performance.Queries
                 maxDepthValue = 10;
             }
 
-            // maxDepthValue is exclusive here. If the deepest depth is 3, only labels 0 to 2 are
-            // made while the lists hold 4 slots.
-            for (int i = 0; i < maxDepthValue; i++)
+            // maxDepthValue is inclusive here, one label per slot. If the deepest depth is 3, labels
+            // 0 to 3 are made for the 4 slots.
+            for (int i = 0; i <= maxDepthValue; i++)
             {
-                chart.Categories.Add(  i < 10 ? i.ToString(System.Globalization.CultureInfo.InvariantCulture) : "10+");
+                chart.Categories.Add(  i < 10 ? i.ToString(System.Globalization.CultureInfo.InvariantCulture) : i == 10 ? "10+" : string.Empty);
             }
 
             // Each list has maxDepthValue + 1 slots, so a depth equal to the maximum still fits.

@@ -45,8 +45,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Performance.Queries
                 }
             }
 
-            // The sentinel forces 12 slots, but only the labels 0 to 10 are produced, so index 11
-            // has no category name.
+            // The sentinel forces 12 slots, and index 11 gets a blank category name.
             if (maxDepthValue >= 5000000)
             {
                 maxDepthValue = 11;
@@ -57,9 +56,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Performance.Queries
                 maxDepthValue = 10;
             }
 
-            for (int i = 0; i < maxDepthValue; i++)
+            for (int i = 0; i <= maxDepthValue; i++)
             {
-                chart.Categories.Add(  i < 10 ? i.ToString(System.Globalization.CultureInfo.InvariantCulture) : "10+");
+                chart.Categories.Add(  i < 10 ? i.ToString(System.Globalization.CultureInfo.InvariantCulture) : i == 10 ? "10+" : string.Empty);
             }
 
             // Each list has maxDepthValue + 1 slots, enough to index the deepest depth found.
