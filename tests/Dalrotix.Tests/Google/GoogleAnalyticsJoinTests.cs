@@ -87,4 +87,46 @@ public sealed class GoogleAnalyticsJoinTests : IDisposable
             [("https://a.test/", true, 90L, 40L, 25L), ("https://a.test/blog", true, 12L, 5L, 4L), ("https://a.test/contact", false, (long?)null, (long?)null, (long?)null)],
             urls.Select(u => (u.Url, u.Found, u.Views is 0 ? null : u.Views, u.Sessions is 0 ? null : u.Sessions, u.Users is 0 ? null : u.Users)));
     }
+
+    [Fact]
+    public void Crawled_url_found_in_universal_analytics_takes_its_site_speed()
+    {
+        var path = Path.Combine(_directory, "ua.db");
+        var connectionString = new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString();
+        DatabaseMigrator.Updates(connectionString, ["WebsiteAuditor"], typeof(DatabaseMigrator).Assembly);
+        var crawl = new WebsiteAuditCrawl { Id = 1, Url = "https://a.test/", DatabasePath = path, DataDirectoryPath = _directory, Settings = new WebsiteAuditCrawlSettings() };
+        var uri = new Uri("https://a.test/blog");
+        using (var connection = new SqliteConnection(connectionString))
+        {
+            connection.Open();
+            using var transaction = connection.BeginTransaction();
+            new InsertUrlResourcesCommand(crawl, [new UrlResource
+            {
+                WebsiteAuditCrawlId = 1, Url = uri.AbsoluteUri, UrlHash = StringHasher.Hash(uri.AbsoluteUri), UrlHashWithoutProcotol = UriHelper.WithoutProtocolHash(uri),
+                UrlType = UrlType.Internal, HttpStatus = 200, CrawlStatus = CrawlStatus.Success, Protocol = "https", ContentType = ContentType.HTML,
+            }], null, Logger.None).Execute(connection, transaction);
+            transaction.Commit();
+        }
+
+        // The site speed rows GoogleAnalyticsCrawlProcess saves for a Universal Analytics view.
+        var session = new ProcessDatabaseSession(path, Logger.None);
+        try
+        {
+            session.ExecuteCommand(new InsertGaSiteSpeedDataCommand([new GaSpeedData
+            {
+                WebsiteAuditCrawlId = 1, Path = uri.AbsolutePath, UrlHash = StringHasher.Hash(uri.AbsoluteUri), UrlHashWithoutProcotol = UriHelper.WithoutProtocolHash(uri),
+                AvgPageLoadTime = 2.5m, AvgServerResponseTime = 0.4m, SpeedMetricsSample = 12,
+            }]));
+            session.ExecuteCommand(new UpdateFoundInGoogleAnalyticsCommand([StringHasher.Hash(uri.AbsoluteUri)]));
+            session.ExecuteCommand(new UpdateGoogleAnalyticsUrlMetricsCommand((_, _, _, _) => { }, CancellationToken.None));
+        }
+        finally
+        {
+            session.Dispose();
+        }
+
+        using var read = new SqliteConnection(connectionString);
+        var speed = read.QuerySingle<(decimal? Load, decimal? Response, int? Sample)>("SELECT AvgPageLoadTime, AvgServerResponseTime, SpeedMetricsSample FROM UrlResource");
+        Assert.Equal((2.5m, 0.4m, 12), (speed.Load, speed.Response, speed.Sample));
+    }
 }
