@@ -1,3 +1,4 @@
+using System.Globalization;
 using Dalrotix.Core.WebsiteAuditor.International;
 using Xunit;
 
@@ -15,6 +16,24 @@ public class HreflangValidatorTests
         Assert.Equal("GB", result.RegionCode);
         Assert.Equal("United Kingdom", result.Region);
         Assert.False(string.IsNullOrEmpty(result.Language));
+    }
+
+    [Fact]
+    public void LowercaseRegionIsFoundUnderATurkishCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+        try
+        {
+            var result = HreflangValidator.Validate("it-it");
+
+            Assert.True(result.Valid);
+            Assert.Equal("Italy", result.Region);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Theory]
