@@ -3,6 +3,7 @@ using Dalrotix.Core;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Hints;
+using Dalrotix.Core.Hints.Queries;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.IO;
 using Dalrotix.Core.WebsiteAuditor;
@@ -116,6 +117,47 @@ public sealed class HintStatisticsFromCrawlTests : IDisposable
         {
             Assert.Equal((1L, 1L, 1), (copy.InternalUniqueRedirectLinks, copy.InternalUniqueNotFoundLinks, copy.Depth));
         }
+    }
+
+    [Fact]
+    public void BuildCoverages_takes_the_not_indexable_session_id_urls_and_the_urls_without_tablet_visits()
+    {
+        var statistics = new HintStatistics
+        {
+            InternalUrls = 10, InternalHtmlUrls = 10, UrlsWithNoTabletOrganicVisits = 5,
+            InternalQueryStringContainsSessionIdParametersIndexable = 1, InternalQueryStringContainsSessionIdParametersNotIndexable = 4,
+        };
+
+        HintStatisticsClient.BuildCoverages(statistics);
+
+        Assert.Equal((40m, 50m), (statistics.InternalQueryStringContainsSessionIdParametersNotIndexableCoverage, statistics.UrlsWithNoTabletOrganicVisitsCoverage));
+    }
+
+    [Fact]
+    public void BuildCoverages_shares_not_indexable_paginated_urls_over_all_internal_urls()
+    {
+        var statistics = new HintStatistics { InternalUrls = 10, IndexableHtmlUrls = 2, InternalQueryStringContainsPaginatedParametersNotIndexable = 6 };
+
+        HintStatisticsClient.BuildCoverages(statistics);
+
+        Assert.Equal(60m, statistics.InternalQueryStringContainsPaginatedParametersNotIndexableCoverage);
+    }
+
+    [Fact]
+    public void Links_leaves_the_unique_nofollow_links_out_of_the_unique_followed_links()
+    {
+        var path = Path.Combine(_directory, "audit.db");
+        var connectionString = new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString();
+        DatabaseMigrator.Updates(connectionString, ["WebsiteAuditor"], typeof(DatabaseMigrator).Assembly);
+        var crawl = new WebsiteAuditCrawl { Id = 1, Url = Site, Settings = new WebsiteAuditCrawlSettings(), HintStatistics = new HintStatistics() };
+        using var connection = new SqliteConnection(connectionString);
+        connection.Open();
+        // Two internal links crawled fine, one of them nofollow.
+        connection.Execute("INSERT INTO Link (Href, HrefHash, HtmlNodeUrlTextHash, IsInternal, CrawlStatus, IsNofollow) VALUES ('a', 1, 1, 1, 1, 0), ('b', 2, 2, 1, 1, 1)");
+
+        new HintStatisticsQuery(crawl, new WebsiteAuditorConfiguration(), Serilog.Core.Logger.None, false, CancellationToken.None, _ => { }).Links(connection);
+
+        Assert.Equal((2L, 1L), (crawl.HintStatistics.UniqueInternalLinks, crawl.HintStatistics.UniqueInternalFollowedLinks));
     }
 }
 
