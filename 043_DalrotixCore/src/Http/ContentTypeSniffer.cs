@@ -98,10 +98,11 @@ namespace Dalrotix.Core.Http
             // presentation type.
             if (span.IndexOf("presentationml".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1)
                 return ContentType.Powerpoint;
-            // The "document" substring also matches opendocument types, so they come out as Word
-            // before the later checks.
-            if (span.IndexOf("msword".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1 ||
-                span.IndexOf("document".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1)
+            // The "document" substring also matches opendocument types, so those are left to the
+            // OpenDocument check below.
+            if ((span.IndexOf("msword".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1 ||
+                span.IndexOf("document".AsSpan(), StringComparison.OrdinalIgnoreCase) > -1) &&
+                span.IndexOf("opendocument".AsSpan(), StringComparison.OrdinalIgnoreCase) == -1)
                 return ContentType.Word;
             if (span.Equals("text/plain".AsSpan(), StringComparison.OrdinalIgnoreCase))
                 return ContentType.Text;
