@@ -38,4 +38,12 @@ public class ResponseCookieTests
         Assert.True(wrapper.StrictTransportSecurityIncludeSubdomains);
         Assert.True(wrapper.StrictTransportSecurityPreload);
     }
+
+    // An OpenDocument Content-Type is typed OpenDocument, not Word for its "document" substring.
+    [Fact]
+    public void OpenDocumentContentTypeIsNotWord()
+    {
+        Assert.Equal(Dalrotix.Core.Http.ContentType.OpenDocument,
+            Dalrotix.Core.Http.ContentTypeSniffer.Sniff(Dalrotix.Core.Uris.UriSource.Root, "application/vnd.oasis.opendocument.text"));
+    }
 }

@@ -262,6 +262,17 @@ public class HtmlParserTests
         Assert.DoesNotContain("go()", result.SanitizedHtml);
     }
 
+    // A saved file for a URL with a query gets the query hash before its extension, so its type is kept.
+    [Fact]
+    public void Saver_link_for_a_url_with_a_query_keeps_the_extension()
+    {
+        var saver = new HtmlSaver(new HtmlSaveConfiguration(), null, logger: Serilog.Core.Logger.None);
+
+        var link = saver.BuildLink(new Uri("http://example.com/css/site.css?v=2"));
+
+        Assert.Matches(@"^http://example\.com/css/site\.[0-9a-f]{32}\.css$", link);
+    }
+
     private static IWebsiteAuditorConfiguration ConfigurationWith(string header, string footer, string content)
     {
         var configuration = DispatchProxy.Create<IWebsiteAuditorConfiguration, ConfigurationProxy>();
