@@ -1,5 +1,8 @@
 using Dalrotix.Core.Hints;
+using Dalrotix.Core.Lighthouse.Insights;
+using Dalrotix.Core.Uris;
 using Dalrotix.Core.WebsiteAuditor.Performance;
+using Dalrotix.Core.WebsiteAuditor.Resources;
 using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.WebsiteAuditor.Reporting;
 using Xunit;
@@ -41,5 +44,23 @@ public class PerformanceSectionsTests
         Assert.Equal(["redirect"], redirect["Diagnostic"].Select(h => h.Title));
         Assert.Equal(["no status", "not redirect"], redirect["Passed"].Select(h => h.Title));
         Assert.DoesNotContain(hints[3], redirect.Values.SelectMany(v => v));
+    }
+
+    [Fact]
+    public void UnusedCodeCountsOnlyFilesAboveLighthousesByteLimits()
+    {
+        var url = new UrlResource
+        {
+            Resources =
+            [
+                new Resource { Source = UriSource.Javascript, WastedBytes = 500 },
+                new Resource { Source = UriSource.StyleSheet, WastedBytes = 10_400 },
+            ]
+        };
+
+        UnusedCodeInsight.Apply(url);
+
+        Assert.Equal(0, url.ScriptsWithUnusedJs);
+        Assert.Equal(1, url.StyleSheetsWithUnusedCss);
     }
 }
