@@ -1,7 +1,9 @@
 using Dalrotix.Core.Robots;
+using Dalrotix.Core.Robots.Caching.Queries;
 using Dalrotix.Core.Uris;
 using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 using Dalrotix.WebsiteAuditor.Licensing;
+using Microsoft.Data.Sqlite;
 using Xunit;
 
 namespace Dalrotix.Tests.Crawler;
@@ -36,5 +38,24 @@ public class RobotsDotTextRulesTests
 
         Assert.False(robots.IsUrlAllowed("/private/page", "*", out var rule));
         Assert.Equal("/private", rule);
+    }
+
+    // A URI recorded as disallowed gives back its rule when looked up by its hash.
+    [Fact]
+    public void RecordedDisallowedUriRuleIsFoundByItsHash()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        using (var create = connection.CreateCommand())
+        {
+            create.CommandText = """
+                CREATE TABLE DisallowedUris (UriHash INTEGER PRIMARY KEY, Url TEXT, Rule TEXT, UriSource INTEGER);
+                INSERT INTO DisallowedUris VALUES (7, 'http://example.test/private/page', '/private', 0);
+                """;
+            create.ExecuteNonQuery();
+        }
+        using var command = connection.CreateCommand();
+
+        Assert.Equal("/private", new GetDisallowedUriRuleQuery(new GetDisallowedUriRuleQuery.QueryParams { UriHash = 7 }).Execute(command));
     }
 }
