@@ -107,15 +107,9 @@ namespace Dalrotix.Core.WebsiteAuditor
 				websiteAuditCrawl = _databaseSession.Query(new GetWebsiteAuditCrawlToDeleteQuery());
 				if(websiteAuditCrawl != null)
 				{
+					// Deleting a single crawl keeps its parent audit; the delete command refreshes the
+					// audit's summary from the crawls that remain.
 					DeleteWebsiteAuditCrawl(websiteAuditCrawl);
-
-					// Only a crawl whose WebsiteAuditId is exactly 1 also removes its parent
-					// audit.
-					if(websiteAuditCrawl.WebsiteAuditId == 1)
-					{
-						websiteAudit = _databaseSession.Query(new GetWebsiteAuditQuery(websiteAuditCrawl.WebsiteAuditId));
-						DeleteWebsiteAudit(websiteAudit);
-					}
 				}
 			} while (websiteAudit != null || websiteAuditCrawl != null);
 		}
