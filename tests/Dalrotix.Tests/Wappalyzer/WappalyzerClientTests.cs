@@ -21,4 +21,17 @@ public sealed class WappalyzerClientTests
         Assert.Equal(["CMS", "Ecommerce", "JavaScript Framework"], preAudit.Categories.Select(c => c.Name));
         Assert.Equal(["WordPress", "Shopify", "React"], preAudit.Categories.Select(c => c.Applications.Single().Name));
     }
+
+    [Fact]
+    public void Categories_carry_the_catalogue_names_in_priority_order()
+    {
+        var stored = new[] { "WordPress", "Nginx" }
+            .Select(name => new UrlWappalyzerApplication { ApplicationNameHash = StringHasher.Hash(name) })
+            .ToList();
+
+        var byCategory = WappalyzerClient.GetApplicationsByCategory(WappalyzerClient.GetApplications(stored));
+
+        // WordPress is in CMS and Blogs (priority 1), Nginx in Reverse proxies (7) and Web servers (8).
+        Assert.Equal(["CMS", "Blogs", "Reverse proxies", "Web servers"], byCategory.Categories.Select(c => c.Name));
+    }
 }
