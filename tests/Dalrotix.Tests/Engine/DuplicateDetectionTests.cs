@@ -52,4 +52,41 @@ public class DuplicateDetectionTests
         Assert.Equal(2, segment.DuplicateTitles);
         Assert.Equal(1, segment.NearDuplicates);
     }
+
+    // Pages that share a meta description but not a title are two title-and-description groups, not one.
+    [Fact]
+    public void DuplicateTitleAndMetaDescriptionGroupsSplitByTitle()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute(@"CREATE TABLE UrlResource (Id INTEGER PRIMARY KEY, Url TEXT, Title TEXT, MetaDescription TEXT, MetaDescriptionHash INTEGER,
+            DuplicateTitleAndMetaDescriptionCount INTEGER, ContainPaginationsHtmlElement INTEGER, ContainPaginationsCanonical INTEGER)");
+        foreach (var (url, title) in new[] { ("https://a.test/a", "Red"), ("https://a.test/b", "Red"), ("https://a.test/c", "Blue"), ("https://a.test/d", "Blue") })
+        {
+            connection.Execute("INSERT INTO UrlResource (Url, Title, MetaDescription, MetaDescriptionHash, DuplicateTitleAndMetaDescriptionCount, ContainPaginationsHtmlElement, ContainPaginationsCanonical) VALUES (@url, @title, 'Shop', 42, 1, 0, 0)",
+                new { url, title });
+        }
+
+        var groups = new FetchDuplicateTitlesAndMetaDescriptionsQuery(1, 1, 10).Execute(connection, null!);
+
+        Assert.Equal([["https://a.test/c", "https://a.test/d"], ["https://a.test/a", "https://a.test/b"]],
+            groups.Select(g => g.DuplicateUrls!.Select(u => u.Url).Append(g.Url).Order().ToArray()));
+    }
+
+    // The per-template count of pages with a duplicated title and meta description is read into its column.
+    [Fact]
+    public void HtmlTemplatesDuplicateContentCountsTitleAndMetaDescriptionDuplicates()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute(@"CREATE TABLE UrlResource (UrlType INTEGER, CrawlStatus INTEGER, ContentType INTEGER, TemplateNumber INTEGER, HasDuplicateContent INTEGER,
+            DuplicateContentCount INTEGER, DuplicateTitleCount INTEGER, DuplicateTitleAndMetaDescriptionCount INTEGER, DuplicateMetaDescriptionCount INTEGER,
+            DuplicateH1Count INTEGER, DuplicateUrlCount INTEGER, NearDuplicateCount INTEGER)");
+        connection.Execute("INSERT INTO UrlResource VALUES (0, 1, 1, 3, 1, 0, 1, 1, 1, 0, 0, 0), (0, 1, 1, 3, 1, 0, 1, 1, 1, 0, 0, 0), (0, 1, 1, 3, 0, 0, 0, 0, 0, 0, 0, 0)");
+
+        var template = Assert.Single(new FetchHtmlTemplatesDuplicateContentQuery().Execute(connection, null));
+
+        Assert.Equal(2, template.TitlesMetaDescriptions);
+        Assert.Equal(2, template.Titles);
+    }
 }
