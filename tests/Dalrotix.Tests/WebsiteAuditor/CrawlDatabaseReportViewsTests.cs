@@ -3,6 +3,9 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.WebsiteAuditor;
+using Dalrotix.Core.WebsiteAuditor.Commands;
+using Dalrotix.Core.WebsiteAuditor.Cookies;
+using Dalrotix.Core.WebsiteAuditor.Cookies.Query;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 using Dalrotix.Core.WebsiteAuditor.International;
@@ -14,6 +17,8 @@ using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.WebsiteAuditor.Urls.Commands;
 using Dalrotix.Monitoring.Logging;
 using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
+using Dalrotix.WebsiteAuditor.Licensing;
+using Dapper;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog.Core;
@@ -115,6 +120,47 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         // The German page is linked from home only; home from the German page only.
         Assert.Equal([Home], new FetchIncomingLinksQuery(_crawl, Hash(German)).Execute(_connection, null!).Select(l => l.Href));
         Assert.Equal([German], new FetchIncomingLinksQuery(_crawl, Hash(Home)).Execute(_connection, null!).Select(l => l.Href));
+    }
+
+    [Fact]
+    public void Redirect_view_ends_a_chain_longer_than_the_loaded_hops_at_the_last_hop_found()
+    {
+        // r1 -> r2 -> r3 -> final; r1 is read in an earlier id window than the rest, so only r2 and r3 are loaded for it.
+        string[] chain = ["https://a.test/r1", "https://a.test/r2", "https://a.test/r3", "https://a.test/final"];
+        foreach (var (url, id, index) in chain.Select((url, i) => (url, i == 0 ? 100 : 10100 + i, i)))
+        {
+            var last = index == chain.Length - 1;
+            _connection.Execute("INSERT INTO UrlResource (Id, Url, UrlHash, RedirectUrlHash, CrawlStatus, HttpStatus, WebsiteAuditCrawlId) VALUES (@id, @url, @hash, @next, @status, @http, 1)",
+                new { id, url, hash = Hash(url), next = last ? (long?)null : Hash(chain[index + 1]), status = (int)(last ? CrawlStatus.Success : CrawlStatus.Redirect), http = last ? 200 : 301 });
+        }
+
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+        session.ExecuteCommand(new UpdateRedirectUrlStatusCommand(1, (_, _, _, _) => { }, CancellationToken.None));
+        session.Dispose();
+
+        var first = _connection.QuerySingle<(string FinalRedirectUrl, int FinalRedirectUrlStatusCode)>(
+            "SELECT FinalRedirectUrl, FinalRedirectUrlStatusCode FROM UrlResource WHERE Id = 100");
+        Assert.Equal(("https://a.test/r3", 301), first);
+    }
+
+    [Fact]
+    public void Cookies_view_counts_a_cookie_the_site_scopes_to_its_own_domain_as_first_party()
+    {
+        var configuration = new WebsiteAuditorConfiguration();
+        configuration.Init("https://www.a.test/");
+        using var response = new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("") };
+        response.Headers.Add("Set-Cookie", "session=1; Domain=.a.test; Path=/");
+        var page = new CrawledPage(new Uri(Home)) { HttpWebResponse = new HttpClientResponseWrapper(response) };
+
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+        var jar = new CookieInfoJar(configuration);
+        jar.Fill(session);
+        jar.Collect(page);
+        jar.Save(session);
+        var cookie = Assert.Single(session.Query(new FetchCookiesQuery()));
+        session.Dispose();
+
+        Assert.Equal((".a.test", false), (cookie.Domain, cookie.ThirdParty));
     }
 
     [Fact]
