@@ -6,6 +6,8 @@ using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Cookies;
 using Dalrotix.Core.WebsiteAuditor.Cookies.Query;
+using Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url;
+using Dalrotix.Core.WebsiteAuditor.Frontend.Queries;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 using Dalrotix.Core.WebsiteAuditor.International;
@@ -72,6 +74,7 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
     {
         _connection.Dispose();
         File.Delete(_path);
+        if (_crawl.DataDirectoryPath != null) Directory.Delete(_crawl.DataDirectoryPath, true);
     }
 
     private static long Hash(string url) => url.GetHashCode();
@@ -195,5 +198,32 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         Assert.Equal(new Dictionary<string, int> { ["Found"] = 2, ["Missing"] = 0 }, annotated);
         Assert.Equal([("a.test", 2)], session.Query(new HreflangHostCountAggregateQuery()).Select(i => (i.Name, i.Count)));
         session.Dispose();
+    }
+
+    [Fact]
+    public void First_meaningful_paint_chart_has_a_category_for_each_depth_slot()
+    {
+        _connection.Execute("UPDATE UrlResource SET FirstMeaningfulPaintSpeed = 1");
+
+        var chart = new FirstMeaningfulPaintAggregateQuery().Execute(_connection, null!);
+
+        Assert.Equal(["0", "1"], chart.Categories);
+    }
+
+    [Fact]
+    public void Outgoing_links_export_of_a_root_on_another_host_is_not_the_home_pages_file()
+    {
+        _crawl.DataDirectoryPath = Path.Combine(Path.GetTempPath(), $"dalrotix-views-{Guid.NewGuid():N}");
+        _connection.Execute("INSERT INTO UrlResource (Url, UrlHash, UrlType, Host) VALUES (@Outside, @hash, 1, 'out.test')", new { Outside, hash = Hash(Outside) });
+        long Id(string url) => _connection.ExecuteScalar<long>("SELECT Id FROM UrlResource WHERE Url = @url", new { url });
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+
+        var home = new UrlOutgoingLinksExport(_crawl, session, Id(Home)).Export();
+        var outside = new UrlOutgoingLinksExport(_crawl, session, Id(Outside)).Export();
+        session.Dispose();
+
+        Assert.NotEqual(home, outside);
+        Assert.Contains(German, File.ReadAllText(home));
+        Assert.DoesNotContain(German, File.ReadAllText(outside));
     }
 }
