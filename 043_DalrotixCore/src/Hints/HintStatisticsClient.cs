@@ -523,31 +523,31 @@ public static class HintStatisticsClient
         // Internal URLs.
         hintStatistics.InternalQueryStringContainsPaginatedParametersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsPaginatedParameters);
         hintStatistics.InternalQueryStringContainsPaginatedParametersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsPaginatedParametersIndexable);
-        hintStatistics.InternalQueryStringContainsPaginatedParametersNotIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringContainsPaginatedParametersNotIndexable);
+        hintStatistics.InternalQueryStringContainsPaginatedParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsPaginatedParametersNotIndexable);
         hintStatistics.InternalQueryStringContainsSearchParametersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSearchParameters);
         hintStatistics.InternalQueryStringContainsSearchParametersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSearchParametersIndexable);
-        hintStatistics.InternalQueryStringContainsSearchParametersNotIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringContainsSearchParametersNotIndexable);
+        hintStatistics.InternalQueryStringContainsSearchParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSearchParametersNotIndexable);
         hintStatistics.InternalQueryStringContainsSortedParametersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSortedParameters);
         hintStatistics.InternalQueryStringContainsSortedParametersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSortedParametersIndexable);
-        hintStatistics.InternalQueryStringContainsSortedParametersNotIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringContainsSortedParametersNotIndexable);
+        hintStatistics.InternalQueryStringContainsSortedParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSortedParametersNotIndexable);
         hintStatistics.InternalQueryStringExceedsThreeKeysCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringExceedsThreeKeys);
         hintStatistics.InternalQueryStringExceedsThreeKeysIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringExceedsThreeKeysIndexable);
-        hintStatistics.InternalQueryStringExceedsThreeKeysNotIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringExceedsThreeKeysNotIndexable);
+        hintStatistics.InternalQueryStringExceedsThreeKeysNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringExceedsThreeKeysNotIndexable);
         hintStatistics.InternalQueryStringContainsQuestionMarkCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsQuestionMark);
         hintStatistics.InternalQueryStringContainsQuestionMarkIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsQuestionMarkIndexable);
-        hintStatistics.InternalQueryStringContainsQuestionMarkNotIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringContainsQuestionMarkNotIndexable);
+        hintStatistics.InternalQueryStringContainsQuestionMarkNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsQuestionMarkNotIndexable);
         hintStatistics.InternalQueryStringContainRepetitiveParametersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainRepetitiveParameters);
         hintStatistics.InternalQueryStringContainRepetitiveParametersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainRepetitiveParametersIndexable);
-        hintStatistics.InternalQueryStringContainRepetitiveParametersNotIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalQueryStringContainRepetitiveParametersNotIndexable);
+        hintStatistics.InternalQueryStringContainRepetitiveParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainRepetitiveParametersNotIndexable);
         hintStatistics.InternalUrlContainSpaceCharactersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainSpaceCharacters);
         hintStatistics.InternalUrlContainSpaceCharactersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainSpaceCharactersIndexable);
-        hintStatistics.InternalUrlContainSpaceCharactersNotIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlContainSpaceCharactersNotIndexable);
+        hintStatistics.InternalUrlContainSpaceCharactersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainSpaceCharactersNotIndexable);
         hintStatistics.InternalUrlContainNonLowerCaseCharactersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonLowerCaseCharacters);
         hintStatistics.InternalUrlContainNonLowerCaseCharactersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonLowerCaseCharactersIndexable);
-        hintStatistics.InternalUrlContainNonLowerCaseCharactersNotIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlContainNonLowerCaseCharactersNotIndexable);
+        hintStatistics.InternalUrlContainNonLowerCaseCharactersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonLowerCaseCharactersNotIndexable);
         hintStatistics.InternalUrlContainNonAsciiCharactersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonAsciiCharacters);
         hintStatistics.InternalUrlContainNonAsciiCharactersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonAsciiCharactersIndexable);
-        hintStatistics.InternalUrlContainNonAsciiCharactersNotIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlContainNonAsciiCharactersNotIndexable);
+        hintStatistics.InternalUrlContainNonAsciiCharactersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalUrlContainNonAsciiCharactersNotIndexable);
         hintStatistics.InternalUrlPathContainRepetitiveElementsCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlPathContainRepetitiveElements);
         hintStatistics.InternalUrlPathContainRepetitiveElementsIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlPathContainRepetitiveElementsIndexable);
         hintStatistics.InternalUrlPathContainRepetitiveElementsNotIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.InternalUrlPathContainRepetitiveElementsNotIndexable);
@@ -557,10 +557,10 @@ public static class HintStatisticsClient
         hintStatistics.InternalBrokenUrlsNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalBrokenUrlsNotIndexable);
         hintStatistics.InternalBrokenUrlsIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalBrokenUrlsIndexable);
         hintStatistics.InternalBrokenUrlsCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalBrokenUrls);
-        hintStatistics.InternalQueryStringContainsSessionIdParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSessionIdParametersIndexable);
+        hintStatistics.InternalQueryStringContainsSessionIdParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSessionIdParametersNotIndexable);
         hintStatistics.InternalQueryStringContainsSessionIdParametersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSessionIdParametersIndexable);
         hintStatistics.InternalQueryStringContainsSessionIdParametersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsSessionIdParameters);
-        hintStatistics.InternalQueryStringContainsTrackingParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsTrackingParametersIndexable);
+        hintStatistics.InternalQueryStringContainsTrackingParametersNotIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsTrackingParametersNotIndexable);
         hintStatistics.InternalQueryStringContainsTrackingParametersIndexableCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsTrackingParametersIndexable);
         hintStatistics.InternalQueryStringContainsTrackingParametersCoverage = Coverage(hintStatistics.InternalUrls, hintStatistics.InternalQueryStringContainsTrackingParameters);
 
@@ -1033,6 +1033,7 @@ public static class HintStatisticsClient
         hintStatistics.UrlsWithNoDesktopOrganicVisitsNotIndexable = hintStatistics.UrlsWithNoDesktopOrganicVisits - hintStatistics.UrlsWithNoDesktopOrganicVisitsIndexable;
         hintStatistics.UrlsWithNoDesktopOrganicVisitsIndexableCoverage = Coverage(hintStatistics.IndexableHtmlUrls, hintStatistics.UrlsWithNoDesktopOrganicVisitsIndexable);
         hintStatistics.UrlsWithNoDesktopOrganicVisitsNotIndexableCoverage = Coverage(hintStatistics.NonIndexableHtmlUrls, hintStatistics.UrlsWithNoDesktopOrganicVisitsNotIndexable);
+        hintStatistics.UrlsWithNoTabletOrganicVisitsCoverage = Coverage(hintStatistics.InternalHtmlUrls, hintStatistics.UrlsWithNoTabletOrganicVisits);
         // Derived by subtraction from the tablet total, in the same way as the mobile and desktop
         // splits above.
         hintStatistics.UrlsWithNoTabletOrganicVisitsNotIndexable = hintStatistics.UrlsWithNoTabletOrganicVisits - hintStatistics.UrlsWithNoTabletOrganicVisitsIndexable;

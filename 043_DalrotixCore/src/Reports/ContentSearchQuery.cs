@@ -80,7 +80,7 @@ public sealed class ContentSearchQuery : IDatabaseQuery<ContentSearchQueryResult
                 continue;
             }
 
-            var value = rule.Value.ToString();
+            var value = rule.Value?.ToString();
             if (value.IsNullOrEmpty() || value.AsSpan().Equals("0".AsSpan(), StringComparison.Ordinal))
             {
                 rule.Operator = "Not Set or False";
@@ -153,9 +153,8 @@ public sealed class ContentSearchQuery : IDatabaseQuery<ContentSearchQueryResult
             // Restricts results to pages that have at least one content search match.
             return_sql.Append(" WHERE u.UrlHash IN (SELECT UrlHash FROM ContentSearchData) ");
 
-            // The filter is appended only when it carries parameters; filter SQL without
-            // parameters is dropped.
-            if (filter.Parameters.Keys.Count > 0)
+            // The filter is appended only when filter SQL exists.
+            if (filter.Sql.Length > 0)
             {
                 return_sql.Append(" AND (");
                 return_sql.Append(filter.Sql);
@@ -212,7 +211,7 @@ public sealed class ContentSearchQuery : IDatabaseQuery<ContentSearchQueryResult
             AddJoin(total_sql, containsCsdColumns);
             total_sql.Append(" WHERE u.UrlHash IN (SELECT UrlHash FROM ContentSearchData) ");
 
-            if (filter.Parameters.Keys.Count > 0)
+            if (filter.Sql.Length > 0)
             {
                 total_sql.Append(" AND (");
                 total_sql.Append(filter.Sql);
@@ -248,9 +247,8 @@ public sealed class ContentSearchQuery : IDatabaseQuery<ContentSearchQueryResult
 
             var paras = new DynamicParameters(filter.Parameters);
 
-            // Total adds up Count over every ContentSearchData row, with no filter applied, so it
-            // counts matches rather than returned rows.
-            var total = connection.ExecuteScalar<int>("SELECT SUM(Count) FROM ContentSearchData", paras);
+            // Total counts the rows that match the same filter as the page query.
+            var total = connection.ExecuteScalar<int>(return_sql.ToString(), paras);
             var columnNames = columns.Select(c => c.PropertyName).ToList();
 
             var types = new List<Type>();

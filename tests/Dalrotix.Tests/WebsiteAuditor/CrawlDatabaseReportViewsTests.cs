@@ -3,6 +3,11 @@ using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Http;
 using Dalrotix.Core.WebsiteAuditor;
+using Dalrotix.Core.WebsiteAuditor.Commands;
+using Dalrotix.Core.WebsiteAuditor.Cookies;
+using Dalrotix.Core.WebsiteAuditor.Cookies.Query;
+using Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url;
+using Dalrotix.Core.WebsiteAuditor.Frontend.Queries;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 using Dalrotix.Core.WebsiteAuditor.International;
@@ -14,6 +19,8 @@ using Dalrotix.Core.WebsiteAuditor.Urls;
 using Dalrotix.Core.WebsiteAuditor.Urls.Commands;
 using Dalrotix.Monitoring.Logging;
 using Dalrotix.WebsiteAuditor.Abstractions.Configuration;
+using Dalrotix.WebsiteAuditor.Licensing;
+using Dapper;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Serilog.Core;
@@ -67,6 +74,7 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
     {
         _connection.Dispose();
         File.Delete(_path);
+        if (_crawl.DataDirectoryPath != null) Directory.Delete(_crawl.DataDirectoryPath, true);
     }
 
     private static long Hash(string url) => url.GetHashCode();
@@ -118,6 +126,47 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
     }
 
     [Fact]
+    public void Redirect_view_ends_a_chain_longer_than_the_loaded_hops_at_the_last_hop_found()
+    {
+        // r1 -> r2 -> r3 -> final; r1 is read in an earlier id window than the rest, so only r2 and r3 are loaded for it.
+        string[] chain = ["https://a.test/r1", "https://a.test/r2", "https://a.test/r3", "https://a.test/final"];
+        foreach (var (url, id, index) in chain.Select((url, i) => (url, i == 0 ? 100 : 10100 + i, i)))
+        {
+            var last = index == chain.Length - 1;
+            _connection.Execute("INSERT INTO UrlResource (Id, Url, UrlHash, RedirectUrlHash, CrawlStatus, HttpStatus, WebsiteAuditCrawlId) VALUES (@id, @url, @hash, @next, @status, @http, 1)",
+                new { id, url, hash = Hash(url), next = last ? (long?)null : Hash(chain[index + 1]), status = (int)(last ? CrawlStatus.Success : CrawlStatus.Redirect), http = last ? 200 : 301 });
+        }
+
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+        session.ExecuteCommand(new UpdateRedirectUrlStatusCommand(1, (_, _, _, _) => { }, CancellationToken.None));
+        session.Dispose();
+
+        var first = _connection.QuerySingle<(string FinalRedirectUrl, int FinalRedirectUrlStatusCode)>(
+            "SELECT FinalRedirectUrl, FinalRedirectUrlStatusCode FROM UrlResource WHERE Id = 100");
+        Assert.Equal(("https://a.test/r3", 301), first);
+    }
+
+    [Fact]
+    public void Cookies_view_counts_a_cookie_the_site_scopes_to_its_own_domain_as_first_party()
+    {
+        var configuration = new WebsiteAuditorConfiguration();
+        configuration.Init("https://www.a.test/");
+        using var response = new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent("") };
+        response.Headers.Add("Set-Cookie", "session=1; Domain=.a.test; Path=/");
+        var page = new CrawledPage(new Uri(Home)) { HttpWebResponse = new HttpClientResponseWrapper(response) };
+
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+        var jar = new CookieInfoJar(configuration);
+        jar.Fill(session);
+        jar.Collect(page);
+        jar.Save(session);
+        var cookie = Assert.Single(session.Query(new FetchCookiesQuery()));
+        session.Dispose();
+
+        Assert.Equal((".a.test", false), (cookie.Domain, cookie.ThirdParty));
+    }
+
+    [Fact]
     public void Indexability_view_counts_internal_html_pages_by_indexable_status()
     {
         var byStatus = new FetchIndexationStatusAggregateQuery().Execute(_connection, null!).ToDictionary(i => i.Name, i => i.Count);
@@ -149,5 +198,32 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         Assert.Equal(new Dictionary<string, int> { ["Found"] = 2, ["Missing"] = 0 }, annotated);
         Assert.Equal([("a.test", 2)], session.Query(new HreflangHostCountAggregateQuery()).Select(i => (i.Name, i.Count)));
         session.Dispose();
+    }
+
+    [Fact]
+    public void First_meaningful_paint_chart_has_a_category_for_each_depth_slot()
+    {
+        _connection.Execute("UPDATE UrlResource SET FirstMeaningfulPaintSpeed = 1");
+
+        var chart = new FirstMeaningfulPaintAggregateQuery().Execute(_connection, null!);
+
+        Assert.Equal(["0", "1"], chart.Categories);
+    }
+
+    [Fact]
+    public void Outgoing_links_export_of_a_root_on_another_host_is_not_the_home_pages_file()
+    {
+        _crawl.DataDirectoryPath = Path.Combine(Path.GetTempPath(), $"dalrotix-views-{Guid.NewGuid():N}");
+        _connection.Execute("INSERT INTO UrlResource (Url, UrlHash, UrlType, Host) VALUES (@Outside, @hash, 1, 'out.test')", new { Outside, hash = Hash(Outside) });
+        long Id(string url) => _connection.ExecuteScalar<long>("SELECT Id FROM UrlResource WHERE Url = @url", new { url });
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+
+        var home = new UrlOutgoingLinksExport(_crawl, session, Id(Home)).Export();
+        var outside = new UrlOutgoingLinksExport(_crawl, session, Id(Outside)).Export();
+        session.Dispose();
+
+        Assert.NotEqual(home, outside);
+        Assert.Contains(German, File.ReadAllText(home));
+        Assert.DoesNotContain(German, File.ReadAllText(outside));
     }
 }

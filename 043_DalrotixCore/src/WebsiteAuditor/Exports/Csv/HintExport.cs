@@ -158,6 +158,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             catch (Exception ex)
             {
                 Logger?.Error(ex, "Error occurred during {Title} hint export", _hint.Title);
+                // A partial file would be returned as it is by every later export.
+                if (File.Exists(filePath)) File.Delete(filePath);
             }
         }
 
@@ -374,7 +376,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
                                 CsvExportBase.WriteValue(writer, value, null, validate);
                             }
-                            catch (Exception) { continue; }
+                            catch (Exception) { CsvExportBase.WriteString(writer, string.Empty); }
                         }
 
                         // Handle Extra Columns
@@ -604,7 +606,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
 
                                     CsvExportBase.AppendCsvValue(batch, value, validate);
                                 }
-                                catch (Exception) { continue; }
+                                catch (Exception) { CsvExportBase.AppendCsvValue(batch, string.Empty, true); }
                             }
 
                             // Handle Extra Columns - need to handle specially for buffered
@@ -677,6 +679,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             catch (Exception ex)
             {
                 Logger?.Error(ex, "Error occurred during {Title} hint export", hint.Title);
+                // A partial file would be returned as it is by every later export.
+                if (File.Exists(filePath)) File.Delete(filePath);
             }
         }
     }

@@ -141,6 +141,8 @@ public sealed class HintExport2 : CsvExportBase
         catch
         {
             // Eat any job control exceptions
+            if (File.Exists(filePath))
+                File.Delete(filePath);
         }
     }
 
@@ -363,8 +365,8 @@ public sealed class HintExport2 : CsvExportBase
                             }
 
                             var value = urlResult[key];
-                            // A value that fails to write or convert is skipped silently, and the
-                            // loop continues with the next key of the same row.
+                            // A value that fails to write or convert is written as an empty cell, so
+                            // the rest of the row stays under its headers.
                             try
                             {
                                 var writeToCsv = true;
@@ -394,6 +396,7 @@ public sealed class HintExport2 : CsvExportBase
                             }
                             catch (Exception e)
                             {
+                                WriteString(writer, string.Empty);
                             }
 
                             resourcesCount++;
@@ -647,6 +650,7 @@ public sealed class HintExport2 : CsvExportBase
                                 }
                                 catch (Exception e)
                                 {
+                                    WriteString(writer, string.Empty);
                                 }
 
                                 resourcesCount++;
@@ -663,16 +667,18 @@ public sealed class HintExport2 : CsvExportBase
                                 AddExampleLinkingUrls(writer, urlHash);
                             }
 
+                            end++;
                             StartNewRow(writer);
+
+                            if (MaximumRowCount == end)
+                            {
+                                return;
+                            }
                         }
                     }
                 });
 
-                // end grows by the page's item count, including non-dictionary items that wrote no
-                // row.
-                end += results.Items.Count();
-
-                // Compared for exact equality after a whole page is added.
+                // end grows by one for each row written, and the page write stops at MaximumRowCount.
                 if (MaximumRowCount == end)
                 {
                     return;
@@ -701,6 +707,8 @@ public sealed class HintExport2 : CsvExportBase
         catch
         {
             // Eat any job control exceptions
+            if (File.Exists(filePath))
+                File.Delete(filePath);
         }
     }
 }
