@@ -232,34 +232,10 @@ public sealed class LinkQuerySettings
         // The second pass skips only the predicates already moved to the front. If two predicates
         // share a name fragment, for example "Href" and "HrefUrlRank", the first one is moved to
         // the front and the rest follow in their original order.
+        var movedToFront = optimisedPredicates.ToArray();
         foreach (var predicate in this.Predicates)
         {
-            if (predicate.Field.IndexOf("Href", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
-            {
-                continue;
-            }
-
-            if (predicate.Field.IndexOf("CrawlStatus", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
-            {
-                continue;
-            }
-
-            if (predicate.Field.IndexOf("IsInternal", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
-            {
-                continue;
-            }
-
-            if (predicate.Field.IndexOf("Location", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
-            {
-                continue;
-            }
-
-            if (predicate.Field.IndexOf("IsMalformed", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
-            {
-                continue;
-            }
-
-            if (predicate.Field.IndexOf("IsJavaScript", StringComparison.OrdinalIgnoreCase) > -1 && optimisedPredicates.Exists(o => ReferenceEquals(o, predicate)))
+            if (Array.Exists(movedToFront, moved => ReferenceEquals(moved, predicate)))
             {
                 continue;
             }

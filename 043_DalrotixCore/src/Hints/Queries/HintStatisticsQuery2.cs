@@ -146,11 +146,9 @@ namespace Dalrotix.Core.Hints.Queries
         /// </summary>
         private void ProcessCommands(IDbConnection connection)
         {
-            // At most ten of the queued actions are started at once; the loop below blocks on Wait
-            // until a running action releases its slot. The actions share one connection and one
-            // statistics object, so each one runs alone under the lock below.
-            var max = 10;
-            var actionLock = new object();
+            // The actions share one connection and one statistics object, so only one may run at a
+            // time; the loop below blocks on Wait until the running action releases its slot.
+            var max = 1;
             using (var concurrencySemaphore = new SemaphoreSlim(max))
             {
                 //存储所有启动的Task
@@ -158,16 +156,13 @@ namespace Dalrotix.Core.Hints.Queries
                 foreach (var action in _actions)
                 {
                     // Waiting before the task starts, rather than inside it, means no more than
-                    // ten tasks are ever created ahead of a free slot.
+                    // max tasks are ever created ahead of a free slot.
                     concurrencySemaphore.Wait();
                     var t = Task.Factory.StartNew(() =>
                     {
                         try
                         {
-                            lock (actionLock)
-                            {
-                                action(connection);
-                            }
+                            action(connection);
                         }
                         finally
                         {

@@ -259,11 +259,11 @@ public static class CacheInsight
   }
 
   /// <summary>
-  /// The static resource types the cache rule judges; scripts are included.
+  /// The static resource types the cache rule judges, scripts among them.
   /// </summary>
   private static bool IsUseCacheResourceType(PuppeteerSharp.ResourceType type)
   {
-    return type is PuppeteerSharp.ResourceType.Script || StaticResources.IsStaticResourceType(type);
+    return StaticResources.IsStaticResourceType(type);
   }
 
   private static string? Header(IDictionary<string, string>? headers, string name)
