@@ -30,7 +30,7 @@ namespace Dalrotix.Core.WebsiteAuditor.History {
             // is compared depends on that query's sort.
             var websiteAuditCrawlToCompareTo =
                 orderedEnumerable.FirstOrDefault(
-                    w => w.Finished != null && w.Finished.Value <= finished);
+                    w => w.Finished != null && w.Finished.Value < finished);
             if (websiteAuditCrawlToCompareTo == null)
                 return;
             // Opens the earlier crawl's own process database, so URL hashes from the current crawl
@@ -47,6 +47,7 @@ namespace Dalrotix.Core.WebsiteAuditor.History {
                         previousDatabaseSession
                             .Query(new GetUrlToCompareQuery(url.UrlHash));
                 }
+                break;
             }
         }
     }
