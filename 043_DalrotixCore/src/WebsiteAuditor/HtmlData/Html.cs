@@ -56,6 +56,7 @@ namespace Dalrotix.Core.WebsiteAuditor.HtmlData
                     if (!pageHtmlDocuments.ResponseHtml.IsEmpty)
                     {
                         ResponseHtml = compressFunc(pageHtmlDocuments.ResponseDocument.Document.Source.Memory);
+                        IsNotCompressed = false;
                     }
                 }
 
@@ -79,8 +80,8 @@ namespace Dalrotix.Core.WebsiteAuditor.HtmlData
                     RenderedHtml = null; // Clear rendered HTML since it is never being saved
                 }
 
-                // This is reached only when no exception occurred, so after a failure
-                // IsNotCompressed keeps its previous value.
+                // This is reached only when no exception occurred, so after a failure before any
+                // field was replaced IsNotCompressed keeps its previous value.
                 IsNotCompressed = false;
             }
             catch (Exception ex)
