@@ -49,6 +49,7 @@ public sealed class WebsiteAnalyzerTask
 
     public void ReportProgress(WebsiteAnalyzerResults results)
     {
+        _results = results;
         OnProgressChanged(results);
     }
 
