@@ -34,9 +34,15 @@ public class WebsiteAnalyzerTaskManager
 
         Task.Run(() =>
         {
-            action(task);
-            task.ReportComplete(task.Results);
-            _runningTasks.TryRemove(task.Id, out task);
+            try
+            {
+                action(task);
+            }
+            finally
+            {
+                task.ReportComplete(task.Results);
+                _runningTasks.TryRemove(task.Id, out task);
+            }
         });
 
         BroadcastTaskStatus(task);
