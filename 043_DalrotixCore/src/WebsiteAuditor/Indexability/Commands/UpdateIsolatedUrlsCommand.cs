@@ -140,10 +140,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability.Commands
                     // Many pages in a window can share a parent, so duplicates are dropped to
                     // shorten the IN list.
                     var distinctParentHashes = parentHashes.Distinct().ToList();
-                    noindexFollowParentIndexable =
-                        Query<long>(databaseSession,
-                            "SELECT UrlHash FROM UrlResource WHERE UrlHash IN @Hashes AND IndexableStatus = 2",
-                            new { Hashes = distinctParentHashes }).ToHashSet();
+                    noindexFollowParentIndexable = new HashSet<long>();
+                    for (var i = 0; i < distinctParentHashes.Count; i += 900)
+                    {
+                        noindexFollowParentIndexable.UnionWith(
+                            Query<long>(databaseSession,
+                                "SELECT UrlHash FROM UrlResource WHERE UrlHash IN @Hashes AND IndexableStatus = 2",
+                                new { Hashes = distinctParentHashes.GetRange(i, Math.Min(900, distinctParentHashes.Count - i)) }));
+                    }
                 }
 
                 // first pass classifies every direct isolation and queues it for update — the outgoing-link
@@ -287,6 +291,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability.Commands
                                  SELECT Id, UrlHash, InternalFollowInlinkCount, OutgoingLinkCount
                                  FROM UrlResource
                                  WHERE ParentUrlHash IN @Hashes AND UrlType = 0 AND CrawlStatus = 1 AND ContentType = 1
+                                   AND IsolatedReason IS NULL
                                  """,
                                  new { Hashes = parentHashes }))
                     {
