@@ -30,7 +30,7 @@ public sealed class FetchRobotsTxtQuery : IDatabaseQuery<List<RobotsTxt>>
              new
              {
                  WebsiteAuditCrawlId = _websiteAuditCrawlId
-             }).AsList();
+             }, transaction).AsList();
 
         if (results.Count != 0)
         {
