@@ -367,12 +367,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
                     robotsAnalyzerResults.CanonicalFound = robotsAnalyzerResults.CanonicalCount > 0;
 
                     robotsAnalyzerResults.CanonicalLinkCount = bodyCanonicalUrls.Count;
-
-                    // This select is also limited to "head link", the same scope as
-                    // LinkCanonicalUrls.
-                    var canonicals = renderedDom.Select("head link").Count(HasRelCanonical);
-                    robotsAnalyzerResults.CanonicalOutsideOfHead = canonicals > robotsAnalyzerResults.CanonicalLinkCount;
                 }
+
+                // This select covers every link in the rendered DOM, wider than the "head link"
+                // scope of LinkCanonicalUrls, so a canonical only in the body counts too.
+                var canonicals = renderedDom.Select("link").Count(HasRelCanonical);
+                robotsAnalyzerResults.CanonicalOutsideOfHead = canonicals > bodyCanonicalUrls.Count;
 
                 // raw canonicals
                 var headCanonicalUrls = LinkCanonicalUrls(responseDom, uri, HasRelCanonical, GetUri);
@@ -619,13 +619,15 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
                         }
                     }
 
-                    // The rendered DOM is checked first. The raw DOM is only used as a fallback
-                    // when the rendered DOM has no amphtml link with an href.
+                    // The rendered DOM is checked first. The raw DOM only supplies the URL as a
+                    // fallback when the rendered DOM has no amphtml link with an href.
                     var ampLink = renderedDom.Select("link[rel='amphtml']");
 
                     if ( ampLink.Length > 0 && ampLink.HasAttr("href") )
                     {
                         robotsAnalyzerResults.HasAmpUrl = true;
+                        var responseAmpLink = responseDom.Select("link[rel='amphtml']");
+                        robotsAnalyzerResults.AmpUrlOnlyFoundInRenderedDom = !(responseAmpLink.Length > 0 && responseAmpLink.HasAttr("href"));
 
                         if ( Uri.TryCreate(uri, ampLink.Attr("href"), out var ampUri) )
                         {
@@ -641,7 +643,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
                         if ( ampLink.Length > 0 && ampLink.HasAttr("href") )
                         {
                             robotsAnalyzerResults.HasAmpUrl = true;
-                            robotsAnalyzerResults.AmpUrlOnlyFoundInRenderedDom = true;
+                            robotsAnalyzerResults.AmpUrlOnlyFoundInRenderedDom = false;
 
                             if ( Uri.TryCreate(uri, ampLink.Attr("href"), out var ampUri) )
                             {
@@ -1272,10 +1274,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
                     {
                         var loopValue = loopValues[loopIndex];
 
-                        // Parameters containing '=' are read as key/value pairs, and only hreflang
-                        // is kept. Any other part is taken as the URL, with its angle brackets
-                        // removed, and a later non-parameter part replaces it.
-                        if ( loopValue.IndexOf("=", StringComparison.InvariantCultureIgnoreCase) > -1 )
+                        // Parameters containing '=' that do not start with '<' are read as
+                        // key/value pairs, and only hreflang is kept. Any other part is taken as
+                        // the URL, with its angle brackets removed, and a later non-parameter part
+                        // replaces it.
+                        if ( loopValue.IndexOf("=", StringComparison.InvariantCultureIgnoreCase) > -1 &&
+                             !loopValue.Trim().StartsWith("<") )
                         {
                             var loopKeyValues = loopValue.Split(
                                 new[] { '=' },
