@@ -37,10 +37,11 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
             // ignored.
             var fullUrl = UriUtilities.Create("/robots.txt", rootUri);
 
+            var autoRedirectMax = configuration.HttpRequestMaxAutoRedirects;
+            var enableAutoRedirect = configuration.IsHttpRequestAutoRedirectsEnabled;
+
             try
             {
-                var autoRedirectMax = configuration.HttpRequestMaxAutoRedirects;
-                var enableAutoRedirect = configuration.IsHttpRequestAutoRedirectsEnabled;
 
                 // robots.txt is fetched with up to 5 redirects even when the audit disables them.
                 // The caller's values are put back straight after the request.
@@ -70,6 +71,11 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
             }
             catch
             { }
+            finally
+            {
+                configuration.HttpRequestMaxAutoRedirects = autoRedirectMax;
+                configuration.IsHttpRequestAutoRedirectsEnabled = enableAutoRedirect;
+            }
 
             return null;
         }
