@@ -264,17 +264,16 @@ public class UpdateUrlHreflangInformationCommand : ProcessDatabaseCommand
 
                 // Identify canonicalised URLs in this chunk
                 conn.Execute("DROP TABLE IF EXISTS temp.tmp_canon;", transaction: tx);
-                // Internal pages whose canonical points at themselves are collected here, in
-                // absolute or relative form. Their language and outgoing figures are blanked after
-                // the self-reference step.
+                // Internal pages canonicalised to another URL are collected here. Their language
+                // and outgoing figures are blanked after the self-reference step.
                 conn.Execute(@"
                         CREATE TEMP TABLE temp.tmp_canon AS
                         SELECT u.Id
                         FROM temp.tmp_urls u
                         JOIN UrlResource ur ON ur.Id = u.Id
                         WHERE ur.UrlType = @Internal
-                          AND ur.CanonicalStatus IN @CanonToUrls;",
-                    new { Internal, CanonToUrls = new[] { CanonAbs, CanonRel } }, tx);
+                          AND ur.IndexableStatus IN @CanonStatuses;",
+                    new { Internal, CanonStatuses = canonicalizedStatuses }, tx);
 
                 // ---- C#-side self-ref computation ----
                 // Load HtmlLanguage for this chunk
