@@ -141,7 +141,7 @@ public class InternationalPageAnalyzer
             urlResource.ValidOutgoingHreflangCount = urlResource.OutgoingHreflangCount - urlResource.InvalidOutgoingHreflangCount;
             // Duplicates mean two outgoing entries share one hreflang value, for example two "fr"
             // links.
-            urlResource.ContainsDuplicateOutgoingHreflangAnnotations = allValidHreflangAnnotations.DistinctBy(h => h.UrlHreflang).Count() < urlResource.OutgoingHreflangCount;
+            urlResource.ContainsDuplicateOutgoingHreflangAnnotations = allValidHreflangAnnotations.Where(h => !h.Url.Equals(urlResource.Url, StringComparison.Ordinal)).DistinctBy(h => h.UrlHreflang).Count() < urlResource.OutgoingHreflangCount;
             // Any Url not beginning with "http" is treated as relative, which also covers non-http
             // schemes.
             urlResource.ContainsRelativeHreflangUrls = allValidHreflangAnnotations.Exists(h => !h.Url.StartsWith("http", StringComparison.Ordinal));
@@ -365,9 +365,9 @@ public class InternationalPageAnalyzer
                 for (var partIndex = 0; partIndex < parts.Length; partIndex++)
                 {
                     var part = parts[partIndex];
-                    // Parameters with "=" are name/value pairs; a part without one is taken as the
-                    // bracketed URL.
-                    if (part.IndexOf('=') > -1)
+                    // Parameters with "=" are name/value pairs; a part starting with '<' or without
+                    // "=" is taken as the bracketed URL.
+                    if (!part.TrimStart().StartsWith('<') && part.IndexOf('=') > -1)
                     {
                         var partSplit = part.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
                         if (partSplit.Length > 1 && partSplit[0].Trim().Equals("HREFLANG", StringComparison.OrdinalIgnoreCase))
@@ -381,14 +381,19 @@ public class InternationalPageAnalyzer
                         var (isValid, outboundUri) = _uriCache.TryParse(_configuration.Uri, outUrl);
                         if (!isValid)
                         {
-                            // An unparseable URL stops reading this entry, yet the entry is still
-                            // validated and added below with no Url.
+                            // An unparseable URL stops reading this entry, and the entry is
+                            // skipped below since it has no Url.
                             break;
                         }
 
                         hreflang.Url = outboundUri.OriginalUrl;
                         hreflang.UrlHash = outboundUri.UriHash;
                     }
+                }
+
+                if (string.IsNullOrEmpty(hreflang.Url) || string.IsNullOrEmpty(hreflang.UrlHreflang))
+                {
+                    continue;
                 }
 
                 hreflang.IsValid = IsHreflangValid(hreflang);
