@@ -100,10 +100,10 @@ namespace Dalrotix.Core.WebsiteAuditor.International
                     urlResource.Region = CountryLookup.Instance.Get(urlResource.RegionCode)?.Name;
                 }
 
-                // When both codes are present but neither lookup found a name, the flag is still
+                // When both codes are present and both lookups found a name, the flag is
                 // cleared; otherwise a known language name alone is enough.
                 if (!string.IsNullOrEmpty(urlResource.LanguageCode) && !string.IsNullOrEmpty(urlResource.RegionCode) &&
-                    string.IsNullOrEmpty(urlResource.Language) && string.IsNullOrEmpty(urlResource.Region))
+                    !string.IsNullOrEmpty(urlResource.Language) && !string.IsNullOrEmpty(urlResource.Region))
                 {
                     urlResource.InvalidLanguage = false;
                 }
@@ -124,11 +124,11 @@ namespace Dalrotix.Core.WebsiteAuditor.International
 
             if (hreflangs.Count > 0)
             {
-                urlResource.IsDefaultHreflang = hreflangs.Any(h => h.UrlHreflang.ToUpper() == XDefault);
+                urlResource.IsDefaultHreflang = hreflangs.Any(h => h.UrlHreflang?.ToUpper() == XDefault);
 
                 // x-default entries are left out of the outgoing, duplicate, relative and
                 // self-reference checks.
-                var hreflangsIgnoreDefault = hreflangs.Where(h => !h.UrlHreflang.Equals(XDefault, StringComparison.InvariantCultureIgnoreCase)).ToList();
+                var hreflangsIgnoreDefault = hreflangs.Where(h => !string.Equals(h.UrlHreflang, XDefault, StringComparison.InvariantCultureIgnoreCase)).ToList();
 
                 urlResource.CanonicalFoundInHreflangAnnotations = !string.IsNullOrEmpty(urlResource.CanonicalUrl) && hreflangsIgnoreDefault.Any(h => h.Url == urlResource.CanonicalUrl);
 
@@ -139,10 +139,10 @@ namespace Dalrotix.Core.WebsiteAuditor.International
 
                 urlResource.ValidOutgoingHreflangCount = (urlResource.OutgoingHreflangCount - urlResource.InvalidOutgoingHreflangCount);
 
-                var distinct = hreflangsIgnoreDefault.DistinctBy(h => h.UrlHreflang).Count();
+                var distinct = hreflangsIgnoreDefault.Where(h => h.Url != urlResource.Url).DistinctBy(h => h.UrlHreflang).Count();
                 // Counts distinct hreflang values against outgoing entries, so two URLs sharing
-                // "fr" make the duplicate flag true. Self references take part in the distinct
-                // count but not in the outgoing count.
+                // "fr" make the duplicate flag true. Self references take part in neither the
+                // distinct count nor the outgoing count.
                 urlResource.ContainsDuplicateOutgoingHreflangAnnotations = distinct < urlResource.OutgoingHreflangCount;
 
                 // Resolved URLs that do not begin with "http" are reported as relative.
@@ -312,7 +312,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International
                             {
                                 if (split[0]?.Trim().ToUpperInvariant() == "HREFLANG")
                                 {
-                                    hreflang.UrlHreflang = split[1].Trim().ToLower();
+                                    hreflang.UrlHreflang = split[1].Trim().Trim('"').ToLower();
                                 }
                             }
                         }
