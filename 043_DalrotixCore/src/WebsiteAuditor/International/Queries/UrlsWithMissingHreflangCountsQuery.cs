@@ -50,7 +50,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
             // Both parameters are always passed; SQL that does not reference one ignores it.
             var totalCount = connection.ExecuteScalar<int>(totalCountSql, new { TemplateNumber = _templateNumber, SegmentId = segmentIdFilter }, transaction);
 
-            string sql = "SELECT Hreflang as Name, COUNT(0) as Count FROM UrlResource WHERE UrlType IN (0,1) AND CrawlStatus = 1 AND ContentType = 1";
+            string sql = "SELECT Hreflang as Name, COUNT(0) as Count FROM UrlResource WHERE UrlType IN (0,1) AND CrawlStatus = 1 AND ContentType = 1 AND IndexableStatus = 0 ";
             if (_templateNumber != 0)
             {
                 sql += " AND TemplateNumber = @TemplateNumber ";
