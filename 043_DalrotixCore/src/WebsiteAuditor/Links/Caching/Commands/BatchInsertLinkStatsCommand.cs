@@ -181,8 +181,14 @@ DO NOTHING";
             });
         }
         
-        // The same SqliteParameter objects are added to every command that runs this class, so
-        // values set in one batch are held by objects that later batches share.
-        command.Parameters.AddRange(_parameters);
+        // Each command gets its own copies of the shared SqliteParameter definitions, so values
+        // set in one batch stay on that batch's command.
+        foreach (var p in _parameters)
+        {
+            command.Parameters.Add(new SqliteParameter
+            {
+                ParameterName = p.ParameterName, DbType = p.DbType, SqliteType = p.SqliteType, Value = p.Value, IsNullable = p.IsNullable
+            });
+        }
     }
 }
