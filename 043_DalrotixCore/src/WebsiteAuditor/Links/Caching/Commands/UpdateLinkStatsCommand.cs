@@ -12,8 +12,7 @@ public sealed class UpdateLinkStatsCommand : ISqliteCommand<int>
     private readonly LinkStatsStruct _linkStats;
         
     /// <summary>
-    /// The counts are cumulative, except JavaScriptLinkCount, which is replaced by the latest
-    /// value. InternalInlinkCount and Total each grow by 1 per call.
+    /// The counts are cumulative. InternalInlinkCount and Total each grow by 1 per call.
     /// </summary>
     private static readonly string Sql = @"    UPDATE LinkStats SET
         InternalInlinkCount = InternalInlinkCount + 1,
@@ -25,7 +24,7 @@ public sealed class UpdateLinkStatsCommand : ISqliteCommand<int>
         InternalFollowContentInlinkCount = InternalFollowContentInlinkCount + @InternalFollowContentInlinkCount,
         InternalNofollowContentInlinkCount = InternalNofollowContentInlinkCount + @InternalNofollowContentInlinkCount,
         FollowInlinksWithNonDescriptiveText = FollowInlinksWithNonDescriptiveText + @FollowInlinksWithNonDescriptiveText,
-        JavaScriptLinkCount = @JavaScriptLinkCount,
+        JavaScriptLinkCount = JavaScriptLinkCount + @JavaScriptLinkCount,
         Total = Total + 1
     WHERE HrefHash = @HrefHash;";
 
