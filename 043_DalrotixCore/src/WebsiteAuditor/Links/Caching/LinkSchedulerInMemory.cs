@@ -47,12 +47,15 @@ public sealed partial class LinkSchedulerInMemory : ILinkScheduler, IDisposable
         try
         {
             _fetching = true;
-            var newValues = _processedLinks.Values.Where(l => l.Updated).ToArray();
-            foreach (var item in newValues)
+            lock (_locker)
             {
-                item.Updated = false;
+                var newValues = _processedLinks.Values.Where(l => l.Updated).ToArray();
+                foreach (var item in newValues)
+                {
+                    item.Updated = false;
+                }
+                return newValues;
             }
-            return newValues;
         }
         catch
         {
