@@ -110,9 +110,9 @@ public sealed partial class LinkSchedulerRedisCache : ILinkScheduler, IDisposabl
         }
         catch (Exception ex)
         {
-            // The error is only logged, so construction goes on with whatever fields were set
-            // before the failure.
+            // The error is logged and rethrown, so construction fails.
             _logger.Fatal(ex, "[LinkSchedulerRedisCache.RedisDatabase] Error initializing Redis database");
+            throw;
         }
     }
     
@@ -199,7 +199,7 @@ public sealed partial class LinkSchedulerRedisCache : ILinkScheduler, IDisposabl
             AddToBulkStorage(stats);
 
             // A definite miss in the local anchor filter means the link is new and is queued
-            // without a Redis call; a possible hit falls through to the Redis set.
+            // without waiting on Redis; a possible hit falls through to the Redis set.
             if (!_anchorBloom.MightContain(link.HtmlNodeUrlTextHash.Value))
             {
                 _anchorBloom.Add(link.HtmlNodeUrlTextHash.Value);
@@ -314,9 +314,12 @@ public sealed partial class LinkSchedulerRedisCache : ILinkScheduler, IDisposabl
                     // InternalInlinkCount and Total both go up by one for every stats entry,
                     // whatever the follow state or repeat flag.
                     _ = batch.HashIncrementAsync(h, "Total", 1);
-                    // JavaScriptLinkCount is overwritten rather than incremented, so the hash
-                    // holds the value from the last link written for this href, 0 or 1.
-                    _ = batch.HashSetAsync(h, "JavaScriptLinkCount", stats.JavaScriptLinkCount);
+                    // JavaScriptLinkCount is incremented like the other counters.
+                    _ = batch.HashIncrementAsync(h, "JavaScriptLinkCount", stats.JavaScriptLinkCount);
+                    if (_options.DataExpirationDays > 0)
+                    {
+                        _ = batch.KeyExpireAsync(h, TimeSpan.FromDays(_options.DataExpirationDays));
+                    }
                 }
                 batch.Execute();
             }
@@ -376,6 +379,14 @@ public sealed partial class LinkSchedulerRedisCache : ILinkScheduler, IDisposabl
                     new HashEntry("IsInternal", link.IsInternal ? 1 : 0),
                     new HashEntry("ContainsBookmark", link.ContainsBookmark == true ? 1 : 0)
                 });
+                if (_options.DataExpirationDays > 0)
+                {
+                    _ = batch.KeyExpireAsync(redisKey, TimeSpan.FromDays(_options.DataExpirationDays));
+                }
+            }
+            if (_options.DataExpirationDays > 0)
+            {
+                _ = batch.KeyExpireAsync(_linksSetKey, TimeSpan.FromDays(_options.DataExpirationDays));
             }
             batch.Execute();
 
@@ -392,11 +403,16 @@ public sealed partial class LinkSchedulerRedisCache : ILinkScheduler, IDisposabl
     
     private void AddLink(Link link)
     {
-        // The counter is increased before the bag Add without the lock, so a flush may see the
-        // count slightly ahead of the bag contents; the Length check in BatchLinks covers an empty
-        // snapshot.
-        Interlocked.Increment(ref _linkToBatchInsertCount);
-        _linksToBatchInsert.Add(link);
+        // The anchor hash is recorded in the Redis set without waiting for a reply, so later
+        // possible hits in the local anchor filter can be confirmed there.
+        _database.SetAdd(_linksSetKey, link.HtmlNodeUrlTextHash.Value, CommandFlags.FireAndForget);
+        // The lock makes the counter increment plus Add atomic with the snapshot-and-clear in
+        // BatchLinks.
+        using (_linkStatsLocker.EnterScope())
+        {
+            Interlocked.Increment(ref _linkToBatchInsertCount);
+            _linksToBatchInsert.Add(link);
+        }
     }
 
     /// <summary>
@@ -624,6 +640,11 @@ public sealed partial class LinkSchedulerRedisCache : ILinkScheduler, IDisposabl
             // trip.
             _ = batch.StringSetAsync(_anchorBloomCheckpointKey, _anchorBloom.Serialize());
             _ = batch.StringSetAsync(_hrefBloomCheckpointKey, _hrefBloom.Serialize());
+            if (_options.DataExpirationDays > 0)
+            {
+                _ = batch.KeyExpireAsync(_anchorBloomCheckpointKey, TimeSpan.FromDays(_options.DataExpirationDays));
+                _ = batch.KeyExpireAsync(_hrefBloomCheckpointKey, TimeSpan.FromDays(_options.DataExpirationDays));
+            }
             batch.Execute();
         }
         catch (Exception ex)
@@ -646,8 +667,8 @@ public sealed partial class LinkSchedulerRedisCache : ILinkScheduler, IDisposabl
         {
             var expirationTime = TimeSpan.FromDays(_options.DataExpirationDays);
             
-            // Expiry is set only on these fixed keys, once at start-up; the per-href and
-            // per-anchor hashes get no expiry here.
+            // Expiry here covers the fixed keys that already exist at start-up; keys written
+            // later get their expiry when they are written.
             _database.KeyExpire(_linkStatsSetKey, expirationTime);
             _database.KeyExpire(_linksSetKey, expirationTime);
             if (_options.UseBloomFilter)
