@@ -151,8 +151,9 @@ public class UpdateInternalFollowedIncomingLinkUrlPercentileCommand3(Action<stri
     {
         (int, int) key = (inlinkCount, 0);
         // Thresholds repeat when there are fewer than 100 distinct counts, and BinarySearch may
-        // return any equal entry, so an exact match can give any of the tied percentiles.
+        // return any equal entry, so an exact match moves on to the last tied percentile.
         var index = Array.BinarySearch(thresholds, key, Comparer);
+        while (index >= 0 && index + 1 < thresholds.Length && thresholds[index + 1].Count == inlinkCount) index++;
         if (index >= 0) return thresholds[index].Item2;
         var insertionPoint = ~index;
         // A count above every threshold is given 100.
