@@ -88,7 +88,7 @@ public sealed class UpdateLinksFromLinkStatsInRedisCommand : ProcessDatabaseComm
         // token stops the wait and throws.
         Task.Run(async () =>
         {
-            // One connection is shared by all parallel consumers.
+            // One connection is shared by the consumer, which upserts one batch at a time.
             var connection = databaseSession.GetDbConnection();
             // INSERT OR REPLACE deletes any existing row with the same key and writes a new one,
             // so columns left out of the cached entry are not kept from the old row.
@@ -162,7 +162,7 @@ public sealed class UpdateLinksFromLinkStatsInRedisCommand : ProcessDatabaseComm
             await Parallel.ForEachAsync(batchChannel.Reader.ReadAllAsync(pipelineToken),
                 new ParallelOptions
                 {
-                    MaxDegreeOfParallelism = Math.Max(4, Environment.ProcessorCount),
+                    MaxDegreeOfParallelism = 1,
                     CancellationToken = pipelineToken
                 },
                 async (item, ct) =>
