@@ -44,7 +44,7 @@ public sealed class LinkAnalyzer
         // Only run if page has links -- null Links but 2 force passes crawl complete check with no links being analysed
         // Note that for LINKS crawl, rendered dom won't exist but links will be there (we should treat as a 2)
 
-        if (crawledPage.RenderedDom is not { Length: > 0 } || crawledPage.ParsedUris?.HtmlLinks is not { Links.Count: not 0 })
+        if (crawledPage.ParsedUris?.HtmlLinks is not { Links.Count: not 0 })
             return;
 
         // A failure outside the per-link loop is logged once per repeated event and leaves
