@@ -258,9 +258,19 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Modules
             }
             catch (Exception e)
             {
-                // Any exception during rendering yields empty content and total 0, still with
+                // Any exception during rendering is reported like a query error, with total 0 and
                 // status 200.
-                return Response.AsJson(new { content = string.Empty, total = 0, columns = string.Empty }, HttpStatusCode.OK);
+                return Response.AsJson(new
+                {
+                    error = e.Message,
+                    content = "<table class=\"ui celled very compact striped table data-grid\">" +
+                              "<tr>" +
+                              "<td><strong>There was an error processing your data:</strong> " + HttpUtility.HtmlEncode(e.Message) + "</td>" +
+                              "</tr>" +
+                              "</table>",
+                    total = 0,
+                    columns = string.Empty
+                }, HttpStatusCode.OK);
             }
         }
 
@@ -341,8 +351,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Modules
 
                             var value = row[key];
 
-                            // A null value throws here. That is caught below, so the cell is left
-                            // out and the rest of the row keeps going.
+                            // A null value is shown as an empty cell, so the remaining cells stay
+                            // under their headers.
+                            if (value == null)
+                            {
+                                table.Append("<td class=\"\"></td>");
+                                continue;
+                            }
+
                             var typeOfValue = value.GetType();
 
                             if (key == "RowNumber")
