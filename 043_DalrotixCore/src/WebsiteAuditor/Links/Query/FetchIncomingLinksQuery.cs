@@ -94,9 +94,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
                         WHERE L3.HrefHash = @UrlHash AND L.ParentUrlHash <> @UrlHash
                         ";
 
-            // LIMIT and OFFSET apply before sorting, so each page is cut from the database order
-            // and only the rows within that page are ordered by Href.
-            sql += $" LIMIT {_pageSize} ";
+            // Rows are ordered by Href in the query before LIMIT and OFFSET, so pages are cut
+            // from one consistent order.
+            sql += $" ORDER BY ur.Url, l3.HtmlNodeUrlTextHash LIMIT {_pageSize} ";
 
             if (_pageNumber > 1)
                 sql += $" OFFSET {(_pageNumber - 1) * _pageSize}";
