@@ -13,7 +13,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
     {
         public List<PropertyCountItem> Execute(IDbConnection connection, IDbTransaction transaction)
         {
-            var sql = "SELECT IsJavaScript as Name, COUNT(0) as Value FROM Link GROUP BY IsJavaScript ORDER BY COUNT(0) DESC";
+            var sql = "SELECT IsJavaScript as Name, COUNT(0) as Value FROM Link WHERE IsJavaScript > -1 GROUP BY IsJavaScript ORDER BY COUNT(0) DESC";
             var rows = connection.Query<Reports.Display.NameIntValueIntItem>(sql, transaction: transaction);
             var result = new List<PropertyCountItem>();
             // The list is seeded in a fixed order, so the output order does not follow the SQL
@@ -24,7 +24,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
             foreach (var item in rows)
             {
                 // Any IsJavaScript value not among the three seeded names, -1 included, makes
-                // First throw. This query does not filter out -1.
+                // First throw. This query filters out -1.
                 string name = ((JavaScriptLinkStatus)item.Name).ToString().SplitCamelCase();
                 result.First(s => s.Name.Equals(name,StringComparison.Ordinal)).Count = item.Value;
             }
