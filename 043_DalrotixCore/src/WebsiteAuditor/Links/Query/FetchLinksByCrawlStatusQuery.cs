@@ -30,9 +30,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
         public List<LinkStatusItem> Execute(IDbConnection connection, IDbTransaction transaction)
         {
             // Urls joins the addresses of up to five linking pages into one string with
-            // group_concat. The query selects Href, but the result class names that field Url, so
-            // Dapper leaves Url unset.
-            var sql = $@"SELECT LinkHref.Href, LinkText.Text as AnchorText,COUNT(0) as Count,(SELECT(SELECT group_concat(Url) FROM (
+            // group_concat. The query selects Href as Url so that it maps onto the result class.
+            var sql = $@"SELECT LinkHref.Href as Url, LinkText.Text as AnchorText,COUNT(0) as Count,(SELECT(SELECT group_concat(Url) FROM (
                                        SELECT ur.Url
                                        FROM UrlResource ur
                                        WHERE ur.UrlHash IN (SELECT ParentUrlHash FROM Link l1 WHERE l1.HtmlNodeUrlTextHash = l.HtmlNodeUrlTextHash LIMIT 5)))) as Urls
