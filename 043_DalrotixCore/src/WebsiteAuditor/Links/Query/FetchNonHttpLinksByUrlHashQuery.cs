@@ -51,10 +51,10 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
             {
                 sql += $" OFFSET {offset}";
             }
-            // No transaction is passed to this query.
+            // The caller's transaction is passed to this query.
             return connection.Query<NonHttpLink>(
                 sql
-                , new { UrlHash = _urlHash });
+                , new { UrlHash = _urlHash }, transaction);
         }
         public class NonHttpLink
         {
