@@ -138,9 +138,9 @@ LEFT JOIN UrlResource ON UrlResource.UrlHash = deduped.HrefHash";
             }
 
             // Grouping by Href and anchor text collapses duplicate links that share a target and
-            // text. In the pre-3.4 branch, Link.Href and Link.AnchorText are still named here, so
-            // that schema must have those columns too.
-            sql += $" GROUP BY Link.Href, Link.AnchorText ORDER BY Link.Href, Link.AnchorText LIMIT {_pageSize} ";
+            // text. In the pre-3.4 branch, the LinkHref and LinkText columns are used instead.
+            var groupColumns = _websiteAuditCrawl.IsVersionLessThan3Dot4() ? "LinkHref.Href, LinkText.Text" : "Link.Href, Link.AnchorText";
+            sql += $" GROUP BY {groupColumns} ORDER BY {groupColumns} LIMIT {_pageSize} ";
 
             if (_pageNumber > 1)
                 sql += $" OFFSET {(_pageNumber - 1) * _pageSize}";
