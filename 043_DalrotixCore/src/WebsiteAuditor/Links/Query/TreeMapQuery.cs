@@ -60,8 +60,8 @@ public sealed class TreeMapQuery : IDatabaseQuery<TreeMapQuery.TreeMapNode>
         // The readable status strings are built from the integer columns after mapping. The SQL
         // selects CrawlStatus and IndexableStatus into the int properties, not the lower-case
         // string ones.
-        root.indexableStatus = root.IndexableStatus.ToString(CultureInfo.InvariantCulture).SplitCamelCase();
-        root.crawlStatus = root.CrawlStatus.ToString(CultureInfo.InvariantCulture).SplitCamelCase();
+        root.indexableStatus = ((IndexableStatus)root.IndexableStatus).ToString().SplitCamelCase();
+        root.crawlStatus = ((Dalrotix.Core.Crawler.CrawlStatus)root.CrawlStatus).ToString().SplitCamelCase();
 
         // Recursion starts at the root's children, and the root itself is never re-queried.
         NextDepth(connection: connection, 
@@ -122,8 +122,8 @@ public sealed class TreeMapQuery : IDatabaseQuery<TreeMapQuery.TreeMapNode>
             var childrenCountResult = 0;
             foreach (var child in children)
             {
-                child.indexableStatus = child.IndexableStatus.ToString(CultureInfo.InvariantCulture).SplitCamelCase();
-                child.crawlStatus = child.CrawlStatus.ToString(CultureInfo.InvariantCulture).SplitCamelCase();
+                child.indexableStatus = ((IndexableStatus)child.IndexableStatus).ToString().SplitCamelCase();
+                child.crawlStatus = ((Dalrotix.Core.Crawler.CrawlStatus)child.CrawlStatus).ToString().SplitCamelCase();
 
                 // Children have no SQL fallback for a missing title, so a null or empty title
                 // shows the URL instead.
