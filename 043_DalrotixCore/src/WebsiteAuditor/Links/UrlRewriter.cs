@@ -81,11 +81,19 @@ public class UrlRewriter
                         if (_parameters.Contains(parameter))
                             continue;
 
-                        sb.Append(parameter);
-                        sb.Append('=');
-                        // Values are written back unencoded.
-                        sb.Append(parameters[parameter]);
-                        sb.Append('&');
+                        foreach (var value in parameters.GetValues(parameter) ?? Array.Empty<string>())
+                        {
+                            // A key without a value is parsed under a null key and is written back without '='.
+                            if (parameter != null)
+                            {
+                                sb.Append(EscapeQueryPart(parameter).Replace("=", "%3D", StringComparison.Ordinal));
+                                sb.Append('=');
+                            }
+                            // Characters that would split or change the rebuilt query are written
+                            // back encoded; others stay as parsed.
+                            sb.Append(EscapeQueryPart(value));
+                            sb.Append('&');
+                        }
                     }
 
                     // Removes the '&' left after the last kept parameter.
@@ -113,4 +121,8 @@ public class UrlRewriter
             ? (UriHelper.TryCreate(uri.OriginalString.ToLowerInvariant()), true)
             : (uri, false);
     }
+
+    private static string EscapeQueryPart(string text) =>
+        text.Replace("%", "%25", StringComparison.Ordinal).Replace("&", "%26", StringComparison.Ordinal)
+            .Replace("+", "%2B", StringComparison.Ordinal).Replace("#", "%23", StringComparison.Ordinal);
 }
