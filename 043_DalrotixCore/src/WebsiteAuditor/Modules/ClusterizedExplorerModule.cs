@@ -715,6 +715,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
                         }
 
                         row.Append(">");
+                        var rawUrl = iItem["Url"].ToString();
 
                         foreach (var column in iItem.Keys)
                         {
@@ -759,14 +760,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
                                             row.Append(@"<i class=""red unlock alternate icon"" title=""Not Secure - HTTP""></i>");
                                         }
 
-                                        row.Append($"<span title=\"{url}\">");
-                                        if (url.Length < 100)
+                                        row.Append($"<span title=\"{EncodeCell(rawUrl)}\">");
+                                        if (rawUrl.Length < 100)
                                         {
-                                            row.Append(url);
+                                            row.Append(EncodeCell(rawUrl));
                                         }
                                         else
                                         {
-                                            row.Append(url.Substring(0, 100));
+                                            row.Append(EncodeCell(rawUrl.Substring(0, 100)));
                                         }
                                         row.Append("</span>");
                                     }
@@ -782,14 +783,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
                                         {
                                             row.Append("<a class=\"custom-url-card\" data-directive=\"hint-viewsource\"><span class=\"ui orange horizontal icon label\"><i class=\"fas fa-eye icon\"></i> Hint Details</span></a>");
                                         }
-                                        row.Append($"<span class=\"row-url\" title=\"{url}\">");
-                                        if (url.Length < 100)
+                                        row.Append($"<span class=\"row-url\" title=\"{EncodeCell(rawUrl)}\">");
+                                        if (rawUrl.Length < 100)
                                         {
-                                            row.Append(url);
+                                            row.Append(EncodeCell(rawUrl));
                                         }
                                         else
                                         {
-                                            row.Append(url.Substring(0, 100));
+                                            row.Append(EncodeCell(rawUrl.Substring(0, 100)));
                                         }
                                         row.Append("</span>");
                                     }
@@ -804,14 +805,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
                                     if (cellValue.StartsWith("https://") || cellValue.StartsWith("http://"))
                                     {
                                         row.Append(
-                                            $"<td class=\"url-column\"><div class=\"contain\"><span title=\"{HttpUtility.UrlEncode(cellValue)}\" class=\"truncated-url\" data-url='{cellValue}'>");
-                                        if (cellValue.Length < 100)
+                                            $"<td class=\"url-column\"><div class=\"contain\"><span title=\"{HttpUtility.UrlEncode(cellValue)}\" class=\"truncated-url\" data-url='{EncodeCell(value.ToString())}'>");
+                                        if (value.ToString().Length < 100)
                                         {
-                                            row.Append(cellValue);
+                                            row.Append(EncodeCell(value.ToString()));
                                         }
                                         else
                                         {
-                                            row.Append(cellValue.Substring(0, 100));
+                                            row.Append(EncodeCell(value.ToString().Substring(0, 100)));
                                         }
 
                                         row.Append("</span></div></td>");
@@ -982,7 +983,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
                                 }
                                 else
                                 {
-                                    row.Append("<td class=\"\">" + cellValue + "</td>");
+                                    row.Append("<td class=\"\">" + EncodeCell(value.ToString()) + "</td>");
                                 }
                             }
                             catch
@@ -1000,6 +1001,10 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
                 {
                 }
             }
+        }
+        private static string EncodeCell(string text)
+        {
+            return HttpUtility.HtmlEncode(text).Replace("{", "&#123;").Replace("}", "&#125;");
         }
         #endregion
 
