@@ -713,7 +713,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
                 {
                     html = table.ToString(),
                     total = resultsCollection.Total,
-                    headers = resultsCollection.Settings.Columns.Select(c => c.PropertyName)
+                    headers = resultsCollection.Settings?.Columns.Select(c => c.PropertyName)
                 });
             }
             catch
@@ -749,7 +749,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
                 {
                     html = table.ToString(),
                     total = resultsCollection.Total,
-                    headers = resultsCollection.Settings.Columns.Select(c => c.PropertyName)
+                    headers = resultsCollection.Settings?.Columns.Select(c => c.PropertyName)
                 });
             }
             catch
@@ -850,7 +850,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
                             else if (dataStr.Length > 60)
                             {
                                 var data = dataStr;
-                                var t = data.Substring(0, 60);
+                                var t = data.Substring(0, 60).Replace("<", "&lt;").Replace(">", "&gt;");
                                 var v = "<span class=\"ui flowing\" data-content=\"" + data + "\"><i class=\"unhide icon\"></i>" + t + "...</span>";
                                 table.Append("<td class=\"collapsing\">" + v + "</td>");
                             }
@@ -959,7 +959,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
                                     }
                                     else
                                     {
-                                        table.Append("<td class=\"collapsing\">" + dataStr + "</td>");
+                                        table.Append("<td class=\"collapsing\">" + HttpUtility.HtmlEncode(obj.ToString()).Replace("{", "&#123;").Replace("}", "&#125;") + "</td>");
                                     }
                                 }
                             }
