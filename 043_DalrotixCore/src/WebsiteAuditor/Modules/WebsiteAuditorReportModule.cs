@@ -87,7 +87,6 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
             Post["/Migrate"] = Migrate;
             Post["/UrlHintsQueryResults"] = UrlHintsQueryResults;
             Get["/GetHistoricalHintData"] = GetHistoricalHintData;
-            Get["/FetchHistoricalHintData"] = GetHistoricalHintData;
 
             Get["/ConvertPdf"] = ConvertPdf;
 
