@@ -552,7 +552,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Performance
                         case UriSource.StyleSheet:
                         case UriSource.Javascript:
                             resource.PotentialRenderBlockingSavings = 0;
-                            var networkRequestRecord = resource?.ChromeRequestEntry.NetworkRequestRecord;
+                            var networkRequestRecord = resource?.ChromeRequestEntry?.NetworkRequestRecord;
                             if (networkRequestRecord != null)
                             {
                                 // A request that finished sending after first contentful paint
@@ -705,7 +705,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Performance
                 // With only one of width or height given, the image counts as missing dimensions
                 // unless the browser reports an aspect ratio or the style attribute contains
                 // aspect-ratio.
-                if ((!hasAspectRatio.HasValue || !hasAspectRatio.GetValueOrDefault()) &&
+                if ((string.IsNullOrEmpty(trimmedWidth) || string.IsNullOrEmpty(trimmedHeight)) &&
+                    (!hasAspectRatio.HasValue || !hasAspectRatio.GetValueOrDefault()) &&
                     (string.IsNullOrEmpty(trimmedStyle) || !trimmedStyle.Contains("aspect-ratio", StringComparison.OrdinalIgnoreCase))
                     )
                 {
