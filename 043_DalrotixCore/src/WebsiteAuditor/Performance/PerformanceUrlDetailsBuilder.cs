@@ -271,14 +271,13 @@ public class PerformanceUrlDetailsBuilder
 
 										if (predicate.PredicateOperator == PredicateOperator.In)
 										{
-											// The enum column's string form is compared as an int
-											// here, so enum matching depends on ToInt handling the
-											// member name.
-											predicatePassed = intSet.Contains(columnString.ToInt());
+											// An enum column is compared by its underlying int
+											// value, any other column by its string form.
+											predicatePassed = intSet.Contains((type == typeof(Enum) || type.BaseType == typeof(Enum)) ? Convert.ToInt32(columnValue, CultureInfo.InvariantCulture) : columnString.ToInt());
 										}
 										else
 										{
-											predicatePassed = !intSet.Contains(columnString.ToInt());
+											predicatePassed = !intSet.Contains((type == typeof(Enum) || type.BaseType == typeof(Enum)) ? Convert.ToInt32(columnValue, CultureInfo.InvariantCulture) : columnString.ToInt());
 										}
 									}
 									else if (predicate.DataType == FieldDataType.Real)
