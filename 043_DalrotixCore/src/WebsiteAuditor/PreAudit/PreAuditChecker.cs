@@ -346,10 +346,9 @@ namespace Dalrotix.Core.WebsiteAuditor.PreAudit
             CheckForWebFirewall(response);
             DetectIncapsula(chromeResponse);
 
-            // A response is treated as a redirect only when it is flagged as one and its status is
-            // not OK by IsOk. A redirect flag with a success status falls through to the later
-            // branches.
-            if (chromeResponse.UrlEntry.IsRedirect && !statusCode.IsOk())
+            // A response is treated as a redirect whenever it is flagged as one, whatever its
+            // status.
+            if (chromeResponse.UrlEntry.IsRedirect)
             {
                 ApplyRedirectResult(chromeResponse, response, statusCode);
                 // This runs after ApplyRedirectResult because it reads the RedirectedUrl set there
