@@ -49,9 +49,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
         }
 
         /// <summary>
-        /// Static and overwritten on each run, so it is shared by every instance of this process.
+        /// Set on each run and held per instance of this process.
         /// </summary>
-        private static GoogleAccount _googleAccount;
+        private GoogleAccount _googleAccount;
 
         public const string ProcessDescription = "Exporting Data to Google Sheets";
 
