@@ -628,8 +628,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
 
             try
             {
-                // A null result from the analyzer is logged as "Error". The Source line below
-                // still dereferences urlResource, so a null lands in the catch block instead.
+                // A null result from the analyzer is logged as "Error".
                 urlResource = _urlResourceAnalyzer.AnalyzerSuccesfulUrl(e.CrawledPage);
 
                 var httpStatus = urlResource?.HttpStatus;
@@ -641,7 +640,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
                     HttpStatus      = httpStatus == null ? "None" : string.Intern(httpStatus.ToString()),
                     ContentType     = ContentTypeString.ToString(urlResource?.ContentType),
                     IndexableStatus = IndexableStatusString.ToStringSimplified(urlResource?.IndexableStatus),
-                    Source          = urlResource.UrlSource.GetValueOrDefault()
+                    Source          = (urlResource?.UrlSource).GetValueOrDefault()
                 };
 
                 string s;
