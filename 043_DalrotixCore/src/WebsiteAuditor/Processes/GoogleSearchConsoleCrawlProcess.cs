@@ -50,9 +50,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
                 return false;
             }
 
-            // An account id of 0 means this step is not configured. A stopped audit also lands
-            // here and is marked Complete, even though the log message names only the id.
-            if (HasStopped() || WebsiteAuditorConfiguration.GoogleSearchConsoleSettings.GoogleAccountId == 0)
+            // A stopped audit skips this run without changing progress, so a resume runs it.
+            if (HasStopped())
+            {
+                return false;
+            }
+
+            // An account id of 0 means this step is not configured.
+            if (WebsiteAuditorConfiguration.GoogleSearchConsoleSettings.GoogleAccountId == 0)
             {
                 Logger.Information("Google Search Console crawl should not run - GoogleAccountId is 0 for crawl {WebsiteAuditCrawlId}", WebsiteAuditCrawl.Id);
                 WebsiteAuditCrawl.WebsiteAuditProgress.GoogleSearchConsole = WebsiteAuditProgressState.Complete;
