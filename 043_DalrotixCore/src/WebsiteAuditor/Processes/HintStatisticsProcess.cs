@@ -35,11 +35,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
         }
 
         /// <summary>
-        /// The crawled log is not stored, so progress queries keep returning null.
+        /// The crawled log is stored, so progress queries return it.
         /// </summary>
         public override void Process(WebsiteAuditCrawl websiteAuditCrawl, CrawledLog crawledLog, CookieInfoJar cookieInfoJar)
         {
             _websiteAuditCrawl = websiteAuditCrawl;
+            _crawledLog = crawledLog;
 
             crawledLog.Log = "Processing Hint Statistics";
             crawledLog.SyncCrawlCount();
