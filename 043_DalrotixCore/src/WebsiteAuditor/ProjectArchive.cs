@@ -296,7 +296,7 @@ public class ProjectArchive
 
     /// <summary>
     /// Copies files one level at a time, overwriting existing files, then recurses into each
-    /// subfolder. Files that throw during copy are silently skipped, so the copy can be partial.
+    /// subfolder. A file that throws during copy stops the copy, so the destination can be partial.
     /// </summary>
     void CopyDirectory(DirectoryInfo source, DirectoryInfo destination)
     {
@@ -314,7 +314,8 @@ public class ProjectArchive
             }
             catch (Exception)
             {
-                // skip files that cannot be copied
+                // a file that cannot be copied stops the move
+                throw;
             }
         }
 
