@@ -7,7 +7,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Projects.Queries;
 
 /// <summary>
 /// Lists the audits joined to the tag with this Uuid, ordered by name. Rows are selected from
-/// WebsiteAudit but mapped to ProjectTags.
+/// ProjectTags and mapped to ProjectTags.
 /// </summary>
 public class FetchProjectsByTagQuery : IDatabaseQuery<List<ProjectTags>>
 {
@@ -19,7 +19,7 @@ public class FetchProjectsByTagQuery : IDatabaseQuery<List<ProjectTags>>
     {
         var command = new CommandDefinition(
             @" SELECT
-     wa.*
+     pts.*
  FROM WebsiteAudit AS wa
      INNER JOIN ProjectTags AS pts ON wa.Id = pts.ProjectId
  WHERE pts.Uuid = @Uuid
