@@ -41,7 +41,7 @@ public sealed class GetFilteredWebsiteAuditCountQuery : IDatabaseQuery<int>
 
         var sb = new StringBuilder();
 
-        sb.AppendLine("SELECT COUNT(0) FROM WebsiteAudit wa ");
+        sb.AppendLine("SELECT COUNT(DISTINCT wa.Id) FROM WebsiteAudit wa ");
 
         // The tag join is added whenever Tags is set, even when empty; the tag condition is added
         // only when it has entries.
@@ -64,8 +64,8 @@ public sealed class GetFilteredWebsiteAuditCountQuery : IDatabaseQuery<int>
 
         if (_projectFilter.Tags is not null && _projectFilter.Tags.Any())
         {
-            // A project with several matching tags joins once per tag, and each such row is
-            // counted.
+            // A project with several matching tags joins once per tag, but is counted only
+            // once.
             sb.AppendLine(" AND pts.Name IN @Tags");
         }
 
