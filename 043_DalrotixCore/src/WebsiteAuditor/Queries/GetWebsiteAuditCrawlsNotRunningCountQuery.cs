@@ -19,6 +19,8 @@ public sealed class GetWebsiteAuditCrawlsNotRunningCountQuery(long websiteAuditI
             WebsiteAuditorStatus.Starting,
             WebsiteAuditorStatus.Running,
             WebsiteAuditorStatus.PauseRequested,
+            WebsiteAuditorStatus.ResumeRequested,
+            WebsiteAuditorStatus.Resuming,
             WebsiteAuditorStatus.StopRequested,
             WebsiteAuditorStatus.CancelRequested,
             WebsiteAuditorStatus.DeleteRequested,
