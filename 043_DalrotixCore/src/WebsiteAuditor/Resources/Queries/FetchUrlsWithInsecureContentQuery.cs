@@ -36,8 +36,8 @@ public sealed class FetchUrlsWithInsecureContentQuery(
             sql += $" OFFSET {offset}";
         }
         
-        // The transaction is not passed, so this query runs outside any caller's transaction.
-        return connection.Query<UrlsWithInsecureContent>(sql);
+        // The transaction is passed, so this query runs inside the caller's transaction.
+        return connection.Query<UrlsWithInsecureContent>(sql, transaction: transaction);
     }
 
     public sealed record UrlsWithInsecureContent
