@@ -36,8 +36,8 @@ public sealed class FetchUrlsWithProtocolRelativeUrisQuery(
             sql += $" OFFSET {offset}";
         }
         
-        // The transaction is not passed, so this query runs outside any caller's transaction.
-        return connection.Query<UrlsWithProtocolRelativeUris>(sql);
+        // The caller's transaction is passed, so this query runs inside it.
+        return connection.Query<UrlsWithProtocolRelativeUris>(sql, transaction: transaction);
     }
 
     public sealed record UrlsWithProtocolRelativeUris
