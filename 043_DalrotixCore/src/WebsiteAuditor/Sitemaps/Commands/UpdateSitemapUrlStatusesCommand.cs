@@ -47,7 +47,7 @@ public class UpdateSitemapUrlStatusesCommand : ProcessDatabaseCommand
         SendMessage("Analysing sitemap URLs", count, sitemapUrlsCount);
 
         var i = 1;
-        // Reads 50000 distinct UrlHash rows per batch; batch i starts at (i - 1) * 50000, so batch
+        // Reads 50000 distinct UrlHash and SitemapUrlHash rows per batch; batch i starts at (i - 1) * 50000, so batch
         // 3 uses OFFSET 100000.
         while (true)
         {
@@ -58,11 +58,11 @@ public class UpdateSitemapUrlStatusesCommand : ProcessDatabaseCommand
                 offset = $"OFFSET {index}";
             }
             
-            // GROUP BY UrlHash keeps one row per URL, so a URL listed in several sitemaps is
-            // counted against only one of them.
+            // GROUP BY UrlHash, SitemapUrlHash keeps one row per URL and sitemap pair, so a URL
+            // listed in several sitemaps is counted against each of them.
             var sitemapUrls = Query<XmlSitemapUrl>(databaseSession, @"SELECT *
                                                                           FROM XmlSitemapUrl
-                                                                          GROUP BY UrlHash
+                                                                          GROUP BY UrlHash, SitemapUrlHash
                                                                           ORDER BY Id
                                                                           LIMIT 50000
                                                                           " + offset, null).ToList();
