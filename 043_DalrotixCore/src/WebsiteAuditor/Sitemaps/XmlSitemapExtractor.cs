@@ -892,12 +892,14 @@ namespace Dalrotix.Core.WebsiteAuditor.Sitemaps
                                     // leave an empty document.
                                     if (response.StatusCode is HttpStatusCode.Moved or HttpStatusCode.Redirect)
                                     {
-                                        xmlSitemap.RedirectUrl = response.Headers.Location?.AbsoluteUri;
+                                        xmlSitemap.RedirectUrl = response.Headers.Location == null ? null : new Uri(request.RequestUri, response.Headers.Location).AbsoluteUri;
                                     }
                                 }
                             }
                             catch (Exception e)
                             {
+                                xmlSitemap.Error = e.Message;
+
                                 if (_repeatedEvents.ShouldLog(_logger, SitemapDownloadFailedTemplate, e))
                                 {
                                     _logger.Warning(e, SitemapDownloadFailedTemplate, xmlSitemap.SitemapUrl);
