@@ -57,19 +57,22 @@ public class XmlSitemapExtractorService
 
     public UrlSourceFile CheckProgress(long id)
     {
-        // _completed is a plain List filled by the worker task, so this read runs alongside writes
-        // from another thread.
-        var progress = _completed.FirstOrDefault(u => u.Id == id);
-        // Unknown ids and entries with Urls of -1 both return an empty UrlSourceFile rather than
-        // null.
-        if (progress == null || progress.Urls == -1)
+        // _completed is a plain List filled by the worker task, so access to it is guarded by a
+        // lock on the list itself.
+        lock (_completed)
         {
-            return new UrlSourceFile();
-        }
+            var progress = _completed.FirstOrDefault(u => u.Id == id);
+            // Unknown ids and entries with Urls of -1 both return an empty UrlSourceFile rather than
+            // null.
+            if (progress == null || progress.Urls == -1)
+            {
+                return new UrlSourceFile();
+            }
 
-        // Each result is handed out once; a second check for the same id returns an empty object.
-        _completed.Remove(progress);
-        return progress;
+            // Each result is handed out once; a second check for the same id returns an empty object.
+            _completed.Remove(progress);
+            return progress;
+        }
     }
 
     public void Start()
@@ -105,7 +108,10 @@ public class XmlSitemapExtractorService
                 {                    
                     // In finally so every dequeued item reaches _completed, even when its
                     // processing throws.
-                    _completed.Add(urlSourceFile);
+                    lock (_completed)
+                    {
+                        _completed.Add(urlSourceFile);
+                    }
                 }
             }
         }
