@@ -109,6 +109,7 @@ public static class SocialImageChecks
         "image/jpg",
         "image/pjpeg",
         "image/png",
+        "image/gif",
         "image/webp"
     };
 }
