@@ -162,8 +162,8 @@ public sealed class InMemoryCrawlTimeStatistics : CrawlTimeStatistics
             }
 
             // The counter is reset before saving, so updates that arrive during the save count
-            // toward the next flush. If the save throws, the counter stays at 0, and the data is
-            // written by a later flush only after more updates arrive.
+            // toward the next flush. If the save throws, the counter is raised again so that a
+            // later flush retries the save.
             _operationsSinceLastFlush = 0;
         }
 
@@ -191,6 +191,7 @@ public sealed class InMemoryCrawlTimeStatistics : CrawlTimeStatistics
         }
         catch (Exception)
         {
+            Interlocked.Increment(ref _operationsSinceLastFlush);
             throw;
         }
     }
