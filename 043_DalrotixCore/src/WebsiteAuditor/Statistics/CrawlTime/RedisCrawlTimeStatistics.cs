@@ -83,10 +83,9 @@ public sealed class RedisCrawlTimeStatistics : CrawlTimeStatistics
     /// </summary>
     public override void TrackTitleAndMetaDescriptionHash(long titleHash, long metaDescriptionHash, long urlHash, string? hrefLang = null)
     {
-        // HashCode.Combine returns an int that is randomized per process, so this combined hash
-        // only matches other values produced in the same process run and is widened to long for
-        // the key.
-        var combinedHash = HashCode.Combine(titleHash, metaDescriptionHash);
+        // The combined hash is computed deterministically, so identical title/description pairs
+        // map to the same key in every process run.
+        var combinedHash = unchecked(titleHash * 31 + metaDescriptionHash);
         TrackContentHashInternal(combinedHash, urlHash, hrefLang, ContentHashType.TitleAndMetaDescription);
     }
     
