@@ -1,5 +1,7 @@
+using System.Buffers.Binary;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Serilog;
@@ -103,9 +105,12 @@ public sealed class RedisCrawlTimeStatistics2 : CrawlTimeStatistics
     public override void TrackTitleAndMetaDescriptionHash(long titleHash, long metaDescriptionHash, long urlHash,
         string? hrefLang = null)
     {
-        // Title and meta description are folded into one 32-bit value that widens to long. Pages
+        // Title and meta description are folded into one deterministic 64-bit value. Pages
         // count as duplicates here only when both parts match.
-        var combinedHash = HashCode.Combine(titleHash, metaDescriptionHash);
+        Span<byte> combinedInput = stackalloc byte[16];
+        BinaryPrimitives.WriteInt64LittleEndian(combinedInput, titleHash);
+        BinaryPrimitives.WriteInt64LittleEndian(combinedInput.Slice(8), metaDescriptionHash);
+        var combinedHash = BinaryPrimitives.ReadInt64LittleEndian(SHA256.HashData(combinedInput));
         TrackContentHashInternal(combinedHash, urlHash, hrefLang, ContentHashType.TitleAndMetaDescription);
     }
 
