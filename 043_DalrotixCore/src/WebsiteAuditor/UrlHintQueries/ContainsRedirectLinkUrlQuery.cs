@@ -23,10 +23,10 @@ namespace Dalrotix.Core.WebsiteAuditor.UrlHintQueries
             }
             else
             {
-                // Link.AnchorText uses the table name rather than the alias l, and this column
-                // does not match the "Text" key in the column map.
+                // The AnchorText column is read through the alias l and returned as the "Text"
+                // key in the column map.
                 sql =
-                    "SELECT u.Url as URL, u.HttpStatus as HTTPStatus, u.HTTPStatusDescription, Link.AnchorText, l.IsNofollow as Nofollow, l.IsImage as Image\n" +
+                    "SELECT u.Url as URL, u.HttpStatus as HTTPStatus, u.HTTPStatusDescription, l.AnchorText as Text, l.IsNofollow as Nofollow, l.IsImage as Image\n" +
                     "                                 FROM UrlResource u\n" +
                     "                                 LEFT JOIN Link l on l.HrefHash = u.UrlHash\n" +
                     "                                 WHERE l.ParentUrlHash = @UrlHash AND u.CrawlStatus = 2\n" +
