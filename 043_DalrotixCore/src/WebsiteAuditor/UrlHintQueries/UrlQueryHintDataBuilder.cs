@@ -71,9 +71,9 @@ namespace Dalrotix.Core.WebsiteAuditor.UrlHintQueries
                 {
                     foreach (var column in d.Keys)
                     {
-                        // Non-string values such as ints and bools become null here and show as
-                        // "Not Set".
-                        var content = d[column] as string;
+                        // Non-string values such as ints and bools are shown as their text form;
+                        // null values show as "Not Set".
+                        var content = d[column]?.ToString();
 
                         // ng-non-bindable stops AngularJS from evaluating braces in the crawled
                         // text.
@@ -90,10 +90,10 @@ namespace Dalrotix.Core.WebsiteAuditor.UrlHintQueries
 
                             sb.Append($@"<i class=""ui external link icon"" data-content=""Visit: {HttpUtility.HtmlEncode(cleanUrl)}"" ng-click=""openUrl('{HttpUtility.UrlEncode(content)}')""></i>");
 
-                            // Throws if TryCreate returns null for an unparsable URL. A scheme
+                            // An unparsable URL gets the unlock icon. A scheme
                             // ending in "s" counts as secure, so "https" and "wss" both get the
                             // lock icon.
-                            if (uri.Scheme.EndsWith('s'))
+                            if (uri != null && uri.Scheme.EndsWith('s'))
                                 sb.Append(@"<i class=""green lock icon"" title=""Secure - HTTPS""></i>");
                             else
                                 sb.Append(@"<i class=""red unlock alternate icon"" title=""Not Secure - HTTP""></i>");
