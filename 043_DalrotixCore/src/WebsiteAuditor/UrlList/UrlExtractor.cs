@@ -292,7 +292,8 @@ public class UrlExtractor
                             continue;
 
                         success += 1;
-                        uris.Add(uriEntry);
+                        lock (uris)
+                            uris.Add(uriEntry);
                     }
                     catch(Exception ex)
                     {
