@@ -49,14 +49,17 @@ namespace Dalrotix.Core.WebsiteAuditor.UrlList
 
         public UrlSourceFile CheckProgress(long id)
         {
-            var completed = _completed.FirstOrDefault(u => u.Id == id);
-            if (completed == null || completed.Urls == -1)
+            lock (_completed)
             {
-                return new UrlSourceFile();
-            }
+                var completed = _completed.FirstOrDefault(u => u.Id == id);
+                if (completed == null || completed.Urls == -1)
+                {
+                    return new UrlSourceFile();
+                }
 
-            _completed.Remove(completed);
-            return completed;
+                _completed.Remove(completed);
+                return completed;
+            }
         }
 
         public void Start()
@@ -112,7 +115,10 @@ namespace Dalrotix.Core.WebsiteAuditor.UrlList
                         urlSourceFile.Urls = 0;
                     }
 
-                    _completed.Add(urlSourceFile);
+                    lock (_completed)
+                    {
+                        _completed.Add(urlSourceFile);
+                    }
                 }
                 
             }
