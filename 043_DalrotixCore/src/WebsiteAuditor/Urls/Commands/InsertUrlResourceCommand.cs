@@ -111,20 +111,19 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls.Commands
 
                     if (_urlResource.Technologies.HasItems())
                     {
-                        // These three calls are asynchronous and not awaited, so they may still be
-                        // running when the transaction closes, and their failures are not caught
-                        // here.
-                        connection.ExecuteAsync(_urlWappalyzerApplicationInsertSql, _urlResource.Technologies, transaction);
+                        // These three calls run synchronously on the shared connection, so they
+                        // finish before the transaction closes.
+                        connection.Execute(_urlWappalyzerApplicationInsertSql, _urlResource.Technologies, transaction);
                     }
 
                     if (_urlResource.ScreenCaptures != null)
                     {
-                        connection.ExecuteAsync(_chromeScreenCapturesInsertSql, _urlResource.ScreenCaptures, transaction);
+                        connection.Execute(_chromeScreenCapturesInsertSql, _urlResource.ScreenCaptures, transaction);
                     }
 
                     if (_urlResource.Html != null)
                     {
-                        connection.ExecuteAsync(_htmlInsertSql, _urlResource.Html, transaction);
+                        connection.Execute(_htmlInsertSql, _urlResource.Html, transaction);
                     }
                 }
                 catch
