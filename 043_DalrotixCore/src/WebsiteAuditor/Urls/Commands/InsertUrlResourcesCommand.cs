@@ -483,6 +483,10 @@ WHERE Link.rowid > @LastLinkRowId";
             }
             catch (Exception ex)
             {
+                if (ThrowOnUrlResourceInsertFailure)
+                {
+                    throw;
+                }
                 // Repeated per-table warnings are logged only as the repeated event log allows.
                 if (_repeatedEvents.ShouldLog(_logger, InsertTableFailedTemplate, ex, typeInserting))
                 {
