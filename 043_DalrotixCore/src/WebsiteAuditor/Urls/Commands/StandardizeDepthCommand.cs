@@ -138,7 +138,11 @@ public class StandardizeDepthCommand : ProcessDatabaseCommand
             childNode.Children.Add(n);
         }
         else
+        {
             AddNode(node, parentFolder);
+            if (Find(node, parentFolder) != null)
+                AddNode(node, urlPath);
+        }
     }
 
     /// <summary>
