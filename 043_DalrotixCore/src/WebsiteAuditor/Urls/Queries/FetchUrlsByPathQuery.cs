@@ -48,13 +48,6 @@ public sealed class FetchUrlsByPathQuery(
         int pi = 0;
         string[] strings = _path.Split(CharArrays.Space, StringSplitOptions.RemoveEmptyEntries);
 
-        // The joining AND is only needed when the internal-only filter was written before the word
-        // filters.
-        if (_internalUrls && strings.Length > 0)
-        {
-            sql.Append(" AND ");
-        }
-        
         foreach (string str in strings)
         {
             if (str.AsSpan().StartsWith("-", StringComparison.OrdinalIgnoreCase))
@@ -77,6 +70,12 @@ public sealed class FetchUrlsByPathQuery(
                 parameters.Add($"p{pi}", $"%{str}%");
                 sql.Append(CultureInfo.InvariantCulture, $"URL LIKE @p{pi} AND ");
             }
+        }
+
+        // A search made only of spaces or lone minus signs leaves no condition after WHERE.
+        if (!_internalUrls && pi == 0)
+        {
+            return [];
         }
 
         // Each condition ends in " AND ", so the trailing connector must be trimmed before ORDER
