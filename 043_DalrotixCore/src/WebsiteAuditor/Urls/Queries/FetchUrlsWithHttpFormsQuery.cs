@@ -37,7 +37,7 @@ public sealed class FetchUrlsWithHttpFormsQuery(
             sql.Append(" OFFSET " + rowOffset);
         }
             
-        return connection.Query<UrlsWithHttpForms>(sql.ToString());
+        return connection.Query<UrlsWithHttpForms>(sql.ToString(), transaction: transaction);
     }
     
     public sealed record UrlsWithHttpForms
