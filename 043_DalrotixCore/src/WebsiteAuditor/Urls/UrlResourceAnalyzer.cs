@@ -1566,6 +1566,16 @@ public class UrlResourceAnalyzer
         }
     }
 
+    private bool TryBeginSaving()
+    {
+        using (_sync.EnterScope())
+        {
+            if (_saving) return false;
+            _saving = true;
+            return true;
+        }
+    }
+
     private void QueueForInsert(UrlResource urlResource, int savePoint = 100)
     {
         if (_projectDatabaseSession is null)
@@ -1587,10 +1597,9 @@ public class UrlResourceAnalyzer
         // A batch is drained only once more than savePoint results are queued. With the default of
         // 100 that is the 101st result; the analyzer passes 250, so it is the 251st. While _saving
         // is set, other callers keep adding without draining.
-        if (_urlResourceToSaveQueue.Count > savePoint && !_saving)
+        if (_urlResourceToSaveQueue.Count > savePoint && TryBeginSaving())
         {
             _dequeuing = true;
-            _saving = true;
 
             // This semaphore is created fresh on every call and never shared, so it does not
             // exclude other threads. Writes are held back only by the _saving and _dequeuing
