@@ -636,8 +636,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                     return urlResource;
                 }
 
-                // This method always returns false at present, so it only sets status fields, and
-                // processing goes on and may overwrite them.
+                // Any exception finishes the record here, and only the content type gets a guess.
                 if (ProcessCrawledPageExceptions(crawledPage, urlResource))
                 {
                     IfNotKnownSetContentTypeBasedOnSource(urlResource);
@@ -960,6 +959,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                             //303: See Other(since HTTP/1.1)
                         case HttpStatusCode.RedirectKeepVerb:
                             // 307: Temporary Redirect(since HTTP/1.1)
+                        case HttpStatusCode.PermanentRedirect:
+                            // 308: Permanent Redirect
                             urlResource.CrawlStatus = CrawlStatus.Redirect;
                             urlResource.IndexableStatus = IndexableStatus.Redirects;
 
@@ -1183,8 +1184,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Urls
                 urlResource.IndexableStatus = IndexableStatus.Error;
             }
 
-            // Always returns false, so the caller goes on processing after this.
-            return false;
+            // The caller stops processing after this, so these fields are kept.
+            return true;
         }
 
         static void AddFileByteSize(CrawledPage crawledPage, UrlResource urlResource)
