@@ -107,7 +107,7 @@ public sealed class ForceDirectGraphCrawledNodesQuery : IDatabaseQuery<Graph>
 
         var currentDepth = root.Depth + 1;
         // The first pass adds only the root's direct children (isRoot stops recursion); the loop
-        // below then expands every node collected so far.
+        // below then expands each of those children.
         NextDepth(connection, transaction, sql, node, currentDepth, _settings.MaxDepth, true);
 
         // Iterates over a snapshot because NextDepth adds to _nodes, and enumerating a list while
@@ -117,6 +117,11 @@ public sealed class ForceDirectGraphCrawledNodesQuery : IDatabaseQuery<Graph>
 
         foreach (var parent in parentNodes)
         {
+            if (parent.isRoot)
+            {
+                continue;
+            }
+
             NextDepth(connection, transaction, sql, parent, parent.depth + 1, _settings.MaxDepth, false);
         }
 
