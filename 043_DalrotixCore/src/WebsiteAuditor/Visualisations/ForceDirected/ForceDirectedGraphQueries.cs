@@ -249,8 +249,9 @@ public sealed class ForceDirectGraphDirectoryNodesQuery(WebsiteAuditCrawl websit
                 break;
         }
 
-        // The "/" node always gets its data even when over the limit.
-        if (string.Equals(node.urlPath, "/", StringComparison.Ordinal) || _nodeCount <= _settings.MaxNodeCount)
+        // The root keeps its own page data; otherwise the "/" node always gets its data even when
+        // over the limit.
+        if (!node.isRoot && (string.Equals(node.urlPath, "/", StringComparison.Ordinal) || _nodeCount <= _settings.MaxNodeCount))
             SetNodeData(connection, transaction, sql, node, _settings.MaxDepth);
     }
 
