@@ -12,8 +12,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Website.Queries
     {
         public bool Execute(IDbConnection connection, IDbTransaction transaction)
         {
-            // Runs without the given transaction.
-            var amount = connection.ExecuteScalar<int>("SELECT COUNT(0) FROM UrlResource WHERE HasSecurityIssues = 1");
+            // Runs within the given transaction.
+            var amount = connection.ExecuteScalar<int>("SELECT COUNT(0) FROM UrlResource WHERE HasSecurityIssues = 1", transaction: transaction);
 
             return amount > 0;
         }
