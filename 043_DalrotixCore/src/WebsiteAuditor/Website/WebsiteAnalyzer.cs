@@ -129,8 +129,18 @@ namespace Dalrotix.Core.WebsiteAuditor.Website
                     tasks.Add(Custom404Page());
 
                     // Each probe catches its own exceptions, so this wait returns once all three
-                    // finish; it ignores the analyzer's token.
-                    Task.WaitAll(tasks.ToArray(), CancellationToken.None);
+                    // finish; it ignores the analyzer's token. A probe cancelled before it starts
+                    // leaves the results partial: Complete is raised with no results, so nothing
+                    // is saved as complete and a resumed run fetches them again.
+                    try
+                    {
+                        Task.WaitAll(tasks.ToArray(), CancellationToken.None);
+                    }
+                    catch (AggregateException)
+                    {
+                        Complete?.Invoke(null);
+                        return;
+                    }
 
                     _results.Complete = true;
                     Complete?.Invoke(_results);
