@@ -138,11 +138,12 @@ namespace Dalrotix.Core.WebsiteAuditor
 
 		private bool HasShopifySignatureHeaders()
 		{
-			// ShopifySignatureAgent starts with a non-empty default, so this is true for a new
-			// audit unless the agent is set to empty.
+			// ShopifySignatureAgent starts with a non-empty default, which on its own does not
+			// count as an entered signature.
 			return !string.IsNullOrEmpty(this.ShopifySignature) ||
 			       !string.IsNullOrEmpty(this.ShopifySignatureInput) ||
-			       !string.IsNullOrEmpty(this.ShopifySignatureAgent);
+			       (!string.IsNullOrEmpty(this.ShopifySignatureAgent) &&
+			        this.ShopifySignatureAgent != "\"https://shopify.com\"");
 		}
 
 		public void Serialize()
