@@ -43,9 +43,9 @@ namespace Dalrotix.Core.WebsiteAuditor
                 // touches the live _websiteAuditCrawl.
                 var cloneCrawl = JsonHelper.Deserialize<WebsiteAuditCrawl>(JsonHelper.Serialize(_websiteAuditCrawl).AsMemory());
                 var directory = Path.Combine(saveDirectoryPath, cloneCrawl.Id.ToString(CultureInfo.InvariantCulture));
-                // data.json is written to the save directory itself, so two exports into the same
-                // directory at once would share and delete each other's file.
-                var jsonPath = Path.Combine(saveDirectoryPath, "data.json");
+                // data.json is written inside the per-crawl directory, so exports of different
+                // crawls into the same directory keep their files apart.
+                var jsonPath = Path.Combine(directory, "data.json");
 
                 var uri = UriHelper.TryCreate(cloneCrawl.Url);
 
@@ -172,30 +172,33 @@ namespace Dalrotix.Core.WebsiteAuditor
                 }
                 catch (OperationCanceledException ex)
                 {
-                    // Every failure is logged and swallowed, so the path is returned even when no
+                    // Every failure is logged and then rethrown, so no path is returned when no
                     // archive was written.
                     Logger.Information(ex, "Website Audit Export Error for {WebsiteAuditCrawlId}", _websiteAuditCrawl.Id);
+                    throw;
                 }
                 catch (IOException ex) when (!DalrotixConfig.IsCloud)
                 {
                     Logger.Warning(ex, "Website Audit Export Error for {WebsiteAuditCrawlId}", _websiteAuditCrawl.Id);
+                    throw;
                 }
                 catch (Exception ex)
                 {
                     Logger.Error(ex, "Website Audit Export Error for {WebsiteAuditCrawlId}", _websiteAuditCrawl.Id);
+                    throw;
                 }
                 finally
                 {
+                    if (File.Exists(jsonPath))
+                    {
+                        File.Delete(jsonPath);
+                    }
+
                     if (Directory.Exists(directory))
                     {
                         // Directory.Delete without recursion throws if the folder has anything in
                         // it.
                         Directory.Delete(directory);
-                    }
-
-                    if (File.Exists(jsonPath))
-                    {
-                        File.Delete(jsonPath);
                     }
                 }
 
