@@ -1224,6 +1224,7 @@ namespace Dalrotix.Core.WebsiteAuditor
                 if (!websiteAuditFiles.HasItems())
                 {
                     websiteAuditFiles = new List<UrlSourceFile>(websiteAuditCrawlFiles.Count);
+                    numberOfUrlSourceFileBlanksToIntroduce = websiteAuditCrawlFiles.Count;
                 }
                 else if(websiteAuditFiles.Count < websiteAuditCrawlFiles.Count)
                 {
