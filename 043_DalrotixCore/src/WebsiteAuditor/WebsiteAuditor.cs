@@ -534,15 +534,20 @@ namespace Dalrotix.Core.WebsiteAuditor
 
             CookieInfoJar?.Clear();
 
+            var isNewLog = CrawledLog == null;
+            if (isNewLog)
+            {
+                CreateCrawledLog();
+            }
+
             //12084
             var totals = ProcessDatabaseSession.Query<CrawlLogCountsQuuery.CrawlCounts>(new CrawlLogCountsQuuery(CrawledLog.CurrentCrawlDepth(WebsiteAuditCrawl)));
             
             // CrawledLog is null here if OnInitialize returned early, so it is rebuilt from the
             // database counts; otherwise only its counters are refreshed, so in-memory state is
             // kept.
-            if (CrawledLog == null)
+            if (isNewLog)
             {
-                CreateCrawledLog();
                 CrawledLog.Init(totals);
                 WebsiteAuditCrawl.CrawledLog = CrawledLog;
             }
