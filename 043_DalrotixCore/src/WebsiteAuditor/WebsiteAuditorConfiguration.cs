@@ -347,7 +347,7 @@ namespace Dalrotix.Core.WebsiteAuditor
             this.Uri = UriUtilities.Create(this.Url);
             if (Dalrotix.Common.Extensions.StringExtensions.IsNotNullOrEmpty(this.Tld))
             {
-                var uriSplit = Uri.Host.Replace(Tld, string.Empty).Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                var uriSplit = (Uri.Host.EndsWith(Tld) ? Uri.Host.Substring(0, Uri.Host.Length - Tld.Length) : Uri.Host).Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
                 this.RootDomainUrl = uriSplit.LastOrDefault() + this.Tld;
             }
 
@@ -370,7 +370,7 @@ namespace Dalrotix.Core.WebsiteAuditor
                     {
                         sanitized.Add(rawSubdomain);
                     }
-                    else if (rawSubdomain.EndsWith(RootDomainUrl))
+                    else if (RootDomainUrl != null && rawSubdomain.EndsWith(RootDomainUrl))
                     {
                         sanitized.Add(rawSubdomain);
                     }
