@@ -23,6 +23,7 @@ namespace Dalrotix.Core.WebsiteAuditor
         private readonly CancellationToken _cancellationToken;
 
         private Dictionary<long, WebsiteAuditor> _runningWebsiteAuditors;
+        private readonly object _runningWebsiteAuditorsLock = new object();
         private Timer _processTimer;
 
         private HashSet<string> _scheduledAudits = new HashSet<string>();
@@ -68,9 +69,8 @@ namespace Dalrotix.Core.WebsiteAuditor
             _processTimer = new Timer();
 
             _processTimer.AutoReset = false;
-            // Enabling the timer here already starts it. Start() calls Start on the same timer
-            // again after its delay.
-            _processTimer.Enabled = true;
+            // The timer stays disabled here. Start() starts it after its delay.
+            _processTimer.Enabled = false;
             _processTimer.Interval = 1000;
             _processTimer.Elapsed += ProcessTimerOnElapsed;
         }
@@ -229,6 +229,7 @@ namespace Dalrotix.Core.WebsiteAuditor
 
             if (_runningWebsiteAuditors != null)
             {
+                lock (_runningWebsiteAuditorsLock)
                 foreach (var runningWebsiteAuditor in _runningWebsiteAuditors)
                 {
                     runningWebsiteAuditor.Value?.Dispose();
@@ -244,6 +245,7 @@ namespace Dalrotix.Core.WebsiteAuditor
 
             if (_runningWebsiteAuditors == null || _runningWebsiteAuditors.Count == 0) return false;
 
+            lock (_runningWebsiteAuditorsLock)
             foreach (var runningWebsiteAuditor in _runningWebsiteAuditors.Values)
             {
                 // Same status split as CanStartAudit. Any status not listed here, or a null
@@ -282,6 +284,7 @@ namespace Dalrotix.Core.WebsiteAuditor
             // Seeded with the candidate's threads so that the limit check below includes the audit
             // about to start.
             int usedThreadCount = maxThreadCount;
+            lock (_runningWebsiteAuditorsLock)
             foreach (var runningWebsiteAuditor in _runningWebsiteAuditors.Values)
             {
                 switch (runningWebsiteAuditor?.Status)
@@ -357,6 +360,8 @@ namespace Dalrotix.Core.WebsiteAuditor
                         // missed. The auditor is only added to the dictionary after Start returns.
                         websiteAuditor.Start();
 
+                        lock (_runningWebsiteAuditorsLock)
+                        {
                         // in case it's already there...
                         if (_runningWebsiteAuditors.ContainsKey(websiteAuditCrawl.Id))
                         {
@@ -365,6 +370,7 @@ namespace Dalrotix.Core.WebsiteAuditor
                         }
 
                         _runningWebsiteAuditors.Add(websiteAuditCrawl.Id, websiteAuditor);
+                        }
 
                         _isStarting = false;
                     }
@@ -404,6 +410,7 @@ namespace Dalrotix.Core.WebsiteAuditor
 
         public void PauseAll()
         {
+            lock (_runningWebsiteAuditorsLock)
             foreach (var runningWebsiteAuditor in _runningWebsiteAuditors.Values)
             {
                 runningWebsiteAuditor?.Pause();
@@ -420,6 +427,7 @@ namespace Dalrotix.Core.WebsiteAuditor
 
         public void InterruptAll()
         {
+            lock (_runningWebsiteAuditorsLock)
             foreach (var runningWebsiteAuditor in _runningWebsiteAuditors.Values)
             {
                 runningWebsiteAuditor?.ConnectionInterrupt();
@@ -503,6 +511,7 @@ namespace Dalrotix.Core.WebsiteAuditor
         /// </summary>
         private void DisposeRunningProcessor(long websiteAuditCrawlId, bool notifyReportReady = false)
         {
+            lock (_runningWebsiteAuditorsLock)
             if (_runningWebsiteAuditors.ContainsKey(websiteAuditCrawlId))
             {
                 _runningWebsiteAuditors[websiteAuditCrawlId]?.Dispose();
