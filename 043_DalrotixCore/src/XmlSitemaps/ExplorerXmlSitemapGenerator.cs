@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -29,6 +30,8 @@ namespace Dalrotix.Core.XmlSitemaps
         private Queue<XmlSitemapUrl> _urlsToProcess;
         private int _totalUrls;
         private int _processedUrls;
+        private int _queryPage = 1;
+        private bool _queryExhausted = false;
 
         private List<string> _pageSiteMaps;
         private List<string> _downloadsSiteMaps;
@@ -124,6 +127,8 @@ namespace Dalrotix.Core.XmlSitemaps
                 var countReportResult = _databaseSession.Query<ReportQueryResults>(new ReportQuery<UrlResource>(Settings.ReportQuerySettings, 1, 1, false, true));
                 _totalUrls = countReportResult.Total;
                 _processedUrls = 0;
+                _queryPage = 1;
+                _queryExhausted = false;
 
                 ReportProgress($"Found {_totalUrls} urls for sitemap", 0, _totalUrls);
                 
@@ -139,13 +144,21 @@ namespace Dalrotix.Core.XmlSitemaps
                 }
 
                 // create pages sitemap
-                while (_urlsToProcess == null || _urlsToProcess.Count > 0)
+                while (!_queryExhausted)
                 {
                     SetFilePath();
                     // The first pass enters with a null queue, and each later pass starts a new
-                    // file for URLs carried over from the previous one. The loop ends once a file
-                    // finishes with the queue drained.
+                    // file for URLs carried over from the previous one. The loop ends once the
+                    // query returns an empty page.
                     WriteFile(Generate);
+
+                    // A file begun after the last URL filled the one before finds only the empty
+                    // page; it is dropped so that no empty sitemap is listed.
+                    if (!_fileHasUrls && _pageSiteMaps.Count > 1)
+                    {
+                        File.Delete(_filePath);
+                        _pageSiteMaps.RemoveAt(_pageSiteMaps.Count - 1);
+                    }
                 }
 
                 // create index if necessary
@@ -312,7 +325,7 @@ namespace Dalrotix.Core.XmlSitemaps
 
             bool finishedQuery = false;
 
-            int iterations = 1;
+            int iterations = _queryPage;
             while (!finishedQuery)
             {
                 GCManager.ForceMemoryCollection();
@@ -360,11 +373,13 @@ namespace Dalrotix.Core.XmlSitemaps
                     // An empty page means the result set is exhausted, which ends the query loop.
                     if (!_urlsToProcess.HasItems())
                     {
+                        _queryExhausted = true;
                         finishedQuery = true;
                         break;
                     }
                     
                     iterations++;
+                    _queryPage = iterations;
                 }
 
                 while (_urlsToProcess.Count > 0)
@@ -404,7 +419,7 @@ namespace Dalrotix.Core.XmlSitemaps
                             priority = _prioritiesForDepths[url.Depth];
                         }
 
-                        _builder.AppendFormat("\t\t<priority>{0}</priority>\n", priority);
+                        _builder.AppendFormat(CultureInfo.InvariantCulture, "\t\t<priority>{0}</priority>\n", priority);
                     }
 
                     if (Settings.IncludeLastModifiedTag)
@@ -431,7 +446,7 @@ namespace Dalrotix.Core.XmlSitemaps
                         {
                             if (url.LastModified.HasValue && _websiteAuditCrawl.Started != null)
                             {
-                                TimeSpan span = url.LastModified.Value - (DateTime)_websiteAuditCrawl.Started;
+                                TimeSpan span = (DateTime)_websiteAuditCrawl.Started - url.LastModified.Value;
 
                                 if (span.TotalHours < 2)
                                 {
