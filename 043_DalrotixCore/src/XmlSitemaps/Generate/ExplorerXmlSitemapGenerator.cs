@@ -37,10 +37,12 @@ public class ExplorerXmlSitemapGenerator : IDisposable
     private bool _queryDownloads;
     private string _filePath;
     /// <summary>
-    /// Holds rows fetched but not yet written. It stays null until the first page is queried, which
-    /// is how the outer loop in GenerateFiles knows to run at least once.
+    /// Holds rows fetched but not yet written. It stays null until the first page is queried. The
+    /// outer loop in GenerateFiles runs until no page is left to query and this queue is empty.
     /// </summary>
     private Queue<XmlSitemapUrl> _urlsToProcess;
+    private int _currentPage;
+    private bool _queryDone;
     private int _totalUrls;
     private int _processedUrls;
     private List<string> _pageSiteMaps;
@@ -201,6 +203,8 @@ public class ExplorerXmlSitemapGenerator : IDisposable
 
             _queryDownloads = false;
             _pageSiteMaps = new List<string>();
+            _currentPage = 1;
+            _queryDone = false;
 
             // With no URLs, the raw directory path is returned and no zip is made. An early return
             // skips the zip step.
@@ -214,10 +218,18 @@ public class ExplorerXmlSitemapGenerator : IDisposable
             }
 
             // Do a loop so we can ensure a minimum of 25,000 urls per sitemap
-            while (_urlsToProcess == null || _urlsToProcess.Count > 0)
+            while (!_queryDone || _urlsToProcess?.Count > 0)
             {
                 SetFilePath(sitemapDirectoryPath);
                 WriteFile(Generate);
+
+                // A file begun after the last URL filled the one before finds only the empty page;
+                // it is dropped so that no empty sitemap is listed.
+                if (!_fileHasUrls && _pageSiteMaps.Count > 1)
+                {
+                    File.Delete(_filePath);
+                    _pageSiteMaps.RemoveAt(_pageSiteMaps.Count - 1);
+                }
             }
 
             // Only build an index file when this run actually produced more than one sitemap.
@@ -435,16 +447,16 @@ public class ExplorerXmlSitemapGenerator : IDisposable
         StartFile();
 
         var done = false;
-        var currentPage = 1;
         while (!done)
         {
             if (!begin)
             {
-                // currentPage is local, so every call starts at page 1 again once the queue is
-                // empty.
-                var query = _lease.Session.QueryWithAttach(new ReportQuery<UrlResource>("", Settings.ReportQuerySettings, currentPage, Interval, false, true, true));
+                // _currentPage is kept across calls, so the next file continues from the next
+                // page.
+                var query = _lease.Session.QueryWithAttach(new ReportQuery<UrlResource>("", Settings.ReportQuerySettings, _currentPage, Interval, false, true, true));
                 if (query?.Items == null)
                 {
+                    _queryDone = true;
                     break;
                 }
 
@@ -493,15 +505,16 @@ public class ExplorerXmlSitemapGenerator : IDisposable
                     }
                 }
 
-                // An empty page ends generation, and the empty queue then stops the outer loop in
+                // An empty page ends generation, and _queryDone then stops the outer loop in
                 // GenerateFiles.
                 if (!_urlsToProcess.HasItems())
                 {
+                    _queryDone = true;
                     done = true;
                     break;
                 }
 
-                currentPage++;
+                _currentPage++;
             }
 
             begin = false;
@@ -537,7 +550,7 @@ public class ExplorerXmlSitemapGenerator : IDisposable
                             priority = p;
                         }
 
-                        _builder.AppendFormat("\t\t<priority>{0}</priority>\n", priority);
+                        _builder.AppendFormat(CultureInfo.InvariantCulture, "\t\t<priority>{0}</priority>\n", priority);
                     }
 
                     if (Settings.IncludeLastModifiedTag)
@@ -681,13 +694,12 @@ public class ExplorerXmlSitemapGenerator : IDisposable
     {
         try
         {
-            // Cancellation is swallowed here, so a cancelled write leaves a partial file and the
-            // outer loop carries on.
+            // Cancellation propagates to GenerateFiles, which stops the run.
             XmlSitemapFile.Write(_filePath, writeData);
         }
         catch (OperationCanceledException)
         {
-            // No-op
+            throw;
         }
     }
 }
