@@ -572,11 +572,10 @@ namespace Dalrotix.Core.XmlSitemaps.Generate
                         {
                             if (url.LastModified != null && _websiteAuditCrawl.Started != null)
                             {
-                                // Age is the last-modified time minus the crawl start. Example:
-                                // modified 10 days before the start gives -240 hours, which is
-                                // under 2, so hourly. Only values after the start reach the longer
-                                // buckets.
-                                var lastModDiff = url.LastModified.Value - _websiteAuditCrawl.Started.Value;
+                                // Age is the crawl start minus the last-modified time. Example:
+                                // modified 10 days before the start gives 240 hours, which is
+                                // under 14 days, so weekly.
+                                var lastModDiff = _websiteAuditCrawl.Started.Value - url.LastModified.Value;
 
                                 if (lastModDiff.TotalHours < 2)
                                 {
@@ -756,8 +755,8 @@ namespace Dalrotix.Core.XmlSitemaps.Generate
         }
 
         /// <summary>
-        /// A cancellation while writing leaves the file as it is and the caller moves on; other
-        /// exceptions still reach Generate.
+        /// A cancellation while writing leaves the file as it is and is passed on to Generate, as
+        /// are other exceptions.
         /// </summary>
         private void WriteFile(Action<TextWriter> writeData)
         {
@@ -767,6 +766,7 @@ namespace Dalrotix.Core.XmlSitemaps.Generate
             }
             catch (OperationCanceledException)
             {
+                throw;
             }
         }
     }
