@@ -417,10 +417,9 @@ namespace Dalrotix.Core.XmlSitemaps
 						{
 							if (urlModel.LastModified.HasValue && this._websiteAuditCrawl.Started.HasValue)
 							{
-								// Last-modified minus the crawl start. A date older than the crawl
-								// gives a negative value, which falls under 2 hours and so gives
-								// hourly.
-								var difference = urlModel.LastModified.Value - this._websiteAuditCrawl.Started.Value;
+								// The crawl start minus last-modified, so a page modified longer
+								// before the crawl gives a larger value and a slower frequency.
+								var difference = this._websiteAuditCrawl.Started.Value - urlModel.LastModified.Value;
 
 								if (difference.TotalHours < 2)
 								{
