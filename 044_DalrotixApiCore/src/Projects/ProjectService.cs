@@ -119,6 +119,7 @@ public sealed class ProjectService : IProjectService
         if (request.Url is not null)
         {
             project.Url = request.Url;
+            project.Settings ??= new Dalrotix.Core.WebsiteAuditor.WebsiteAuditCrawlSettings();
             project.Settings.Url = request.Url;
         }
 
