@@ -30,13 +30,14 @@ public sealed class GetProjectListCountQuery : IDatabaseQuery<int>
             "SELECT COUNT(0)\r\n                     FROM WebsiteAudit\r\n                     WHERE Imported = 0 AND LatestStatus NOT IN @States" +
             searchWhere;
 
-        // Unlike the other queries, no transaction is passed here.
+        // Like the other queries, the transaction is passed here.
         return connection.ExecuteScalar<int>(
             sql,
             new
             {
                 States = DeletionStatuses,
                 Query = normalisedSearch,
-            });
+            },
+            transaction);
     }
 }
