@@ -76,36 +76,44 @@ public sealed class PartitionedRateLimitGuard : IRateLimitGuard, IAsyncDisposabl
 				RetryAfter(concurrencyLease, ConcurrencyRetryAfter));
 		}
 
-		var instanceRate = await _instanceRate.AcquireAsync(context, cancellationToken).ConfigureAwait(false);
+		try
+		{
+			var instanceRate = await _instanceRate.AcquireAsync(context, cancellationToken).ConfigureAwait(false);
 
-		if (!instanceRate.IsAcquired)
+			if (!instanceRate.IsAcquired)
+			{
+				concurrencyLease.Dispose();
+
+				return Reject(instanceRate, RateLimitReason.InstanceRate);
+			}
+
+			var principalRate = await _principalRate.AcquireAsync(context, cancellationToken).ConfigureAwait(false);
+
+			if (!principalRate.IsAcquired)
+			{
+				concurrencyLease.Dispose();
+
+				return Reject(principalRate, RateLimitReason.PrincipalRate);
+			}
+
+			var targetRate = await _targetRate.AcquireAsync(context, cancellationToken).ConfigureAwait(false);
+
+			if (!targetRate.IsAcquired)
+			{
+				concurrencyLease.Dispose();
+
+				return Reject(targetRate, TargetReason(context));
+			}
+
+			// Token-window permits are consumed rather than leased, so only the concurrency permit is
+			// returned to the caller to release.
+			return RateLimitLease.AcquiredWith([concurrencyLease]);
+		}
+		catch
 		{
 			concurrencyLease.Dispose();
-
-			return Reject(instanceRate, RateLimitReason.InstanceRate);
+			throw;
 		}
-
-		var principalRate = await _principalRate.AcquireAsync(context, cancellationToken).ConfigureAwait(false);
-
-		if (!principalRate.IsAcquired)
-		{
-			concurrencyLease.Dispose();
-
-			return Reject(principalRate, RateLimitReason.PrincipalRate);
-		}
-
-		var targetRate = await _targetRate.AcquireAsync(context, cancellationToken).ConfigureAwait(false);
-
-		if (!targetRate.IsAcquired)
-		{
-			concurrencyLease.Dispose();
-
-			return Reject(targetRate, TargetReason(context));
-		}
-
-		// Token-window permits are consumed rather than leased, so only the concurrency permit is
-		// returned to the caller to release.
-		return RateLimitLease.AcquiredWith([concurrencyLease]);
 	}
 
 	public void Dispose()
