@@ -20,7 +20,7 @@ public static class AddSignalRExtensions
 			options.ClientTimeoutInterval = TimeSpan.FromMinutes(5);
 			options.HandshakeTimeout = TimeSpan.FromMinutes(1);
 			options.EnableDetailedErrors = true;
-			options.KeepAliveInterval = TimeSpan.FromMinutes(5);
+			options.KeepAliveInterval = TimeSpan.FromSeconds(15);
 			options.MaximumParallelInvocationsPerClient = 50;
 		});
 
