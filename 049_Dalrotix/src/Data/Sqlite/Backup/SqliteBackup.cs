@@ -90,10 +90,10 @@ public sealed class SqliteBackup
                     }
 
                     _options.Logger?.Information("Sqlite backup: checking for errors");
-                    // Reports the last error recorded on the source connection, since the loop
-                    // ends without inspecting a failing step's code.
-                    rc = raw.sqlite3_errcode(sourceDb);
-                    IsOkResultCode(rc, sourceDb);
+                    // Reports the last error recorded on the destination connection, where backup
+                    // init, step and finish record their errors.
+                    rc = raw.sqlite3_errcode(destinationDb);
+                    IsOkResultCode(rc, destinationDb);
                 }
             }
         }
@@ -123,9 +123,6 @@ public sealed class SqliteBackup
     {
         raw.sqlite3_close_v2(sourceDb);
         raw.sqlite3_close_v2(destinationDb);
-        // sqlite3_shutdown releases global SQLite state, affecting any other SQLite use in the
-        // process.
-        raw.sqlite3_shutdown();
     }
 
     private static void ReleaseMemory()
