@@ -89,7 +89,15 @@ public sealed class SqliteConnectionPool : IDisposable
 
             // Reached both when the queue is empty and after discarding a closed connection, so a
             // slot always yields an open connection.
-            connection = CreateConnection();
+            try
+            {
+                connection = CreateConnection();
+            }
+            catch
+            {
+                _poolSemaphore.Release();
+                throw;
+            }
             return connection;
         }
         catch (OperationCanceledException)
