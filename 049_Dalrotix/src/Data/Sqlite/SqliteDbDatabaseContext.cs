@@ -29,7 +29,7 @@ public class SqliteDbDatabaseContext : IDapperDatabaseDatabaseContext
 
     /// <summary>
     /// Opens a new connection for each call, using the read-side setup. The command's result is
-    /// discarded and default is always returned, whether it succeeds or fails.
+    /// returned on success; on failure the transaction is rolled back and the error rethrown.
     /// </summary>
     public override TResult Execute<TResult>(IDapperCommand<TResult> command)
     {
@@ -41,8 +41,9 @@ public class SqliteDbDatabaseContext : IDapperDatabaseDatabaseContext
             {
                 try
                 {
-                    command.Execute(connection, transaction);
+                    var result = command.Execute(connection, transaction);
                     transaction.Commit();
+                    return result;
                 }
                 catch (System.Exception e)
                 {
@@ -50,9 +51,8 @@ public class SqliteDbDatabaseContext : IDapperDatabaseDatabaseContext
                     // literally.
                     _logger.Error(e, "Error executing database command {Command}");
                     transaction.Rollback();
+                    throw;
                 }
-
-                return default;
             }
         }
     }
