@@ -33,8 +33,9 @@ public sealed class SqliteWriterContext : SqliteContext
         catch (Exception ex)
         {
             Logger.Error(ex, "Error executing database command {Operation} for {DataSource}", command.CommandName, Datasource);
-            // Errors are logged, not rethrown; callers cannot tell that the command failed.
+            // Errors are logged and rethrown so callers can tell that the command failed.
             transaction.Rollback();
+            throw;
         }
     }
 }
