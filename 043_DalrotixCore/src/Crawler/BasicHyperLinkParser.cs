@@ -170,10 +170,12 @@ namespace Dalrotix.Core.Crawler
 								for (int idx = 0; idx < hreflangLinkParts.Length; idx++)
 								{
 									var hreflangLinkPart = hreflangLinkParts[idx];
-									// Segments with '=' are treated as parameters, and the
-									// remaining segments are treated as the address. For example,
-									// "hreflang=en-CA" splits into "hreflang" and "en-CA".
-									if (hreflangLinkPart.IndexOf("=", StringComparison.InvariantCultureIgnoreCase) > -1)
+									// Segments with '=' that do not start with '<' are treated as
+									// parameters, and the remaining segments are treated as the
+									// address. For example, "hreflang=en-CA" splits into "hreflang"
+									// and "en-CA".
+									if (hreflangLinkPart.IndexOf("=", StringComparison.InvariantCultureIgnoreCase) > -1 &&
+									    !hreflangLinkPart.Trim().StartsWith("<"))
 									{
 										var keyVal = hreflangLinkPart.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
 										if (keyVal.Length > 1)
