@@ -9,6 +9,7 @@ using Dalrotix.Core.WebsiteAuditor.Cookies.Query;
 using Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url;
 using Dalrotix.Core.WebsiteAuditor.Frontend.Queries;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
+using Dalrotix.Core.WebsiteAuditor.Indexability.Commands;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 using Dalrotix.Core.WebsiteAuditor.International;
 using Dalrotix.Core.WebsiteAuditor.International.Commands;
@@ -144,6 +145,23 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         var first = _connection.QuerySingle<(string FinalRedirectUrl, int FinalRedirectUrlStatusCode)>(
             "SELECT FinalRedirectUrl, FinalRedirectUrlStatusCode FROM UrlResource WHERE Id = 100");
         Assert.Equal(("https://a.test/r3", 301), first);
+    }
+
+    [Fact]
+    public void Isolated_view_keeps_the_reason_of_a_page_classified_in_an_earlier_id_window()
+    {
+        // c is found only through a canonical; p, in the next id window, only through a redirect, and it links to c.
+        foreach (var (id, url, parent, outgoing, source) in new[] { (100, "https://a.test/c", "https://a.test/p", 0, UriSource.CanonicalLinkResponse), (30_100, "https://a.test/p", "", 1, UriSource.Redirect) })
+        {
+            _connection.Execute("INSERT INTO UrlResource (Id, Url, UrlHash, ParentUrlHash, UrlType, CrawlStatus, ContentType, InternalFollowInlinkCount, OutgoingLinkCount, CrawlSource, UrlSource) VALUES (@id, @url, @hash, @parent, 0, 1, 1, 0, @outgoing, 0, @source)",
+                new { id, url, hash = Hash(url), parent = parent == "" ? 0 : Hash(parent), outgoing, source });
+        }
+
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+        session.ExecuteCommand(new UpdateIsolatedUrlsCommand(1, (_, _, _, _) => { }, CancellationToken.None));
+        session.Dispose();
+
+        Assert.Equal(IsolatedReason.FoundViaCanonical, (IsolatedReason)_connection.ExecuteScalar<int>("SELECT IsolatedReason FROM UrlResource WHERE Id = 100"));
     }
 
     [Fact]
