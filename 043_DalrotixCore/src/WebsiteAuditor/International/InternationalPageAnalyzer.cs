@@ -96,12 +96,12 @@ public class InternationalPageAnalyzer
                 urlResource.Region = CountryLookup.Get(urlResource.RegionCode)?.Name;
             }
 
-            // A code pair where neither code resolves to a known name is still accepted, as is any
+            // A code pair where both codes resolve to a known name is accepted, as is any
             // language code that resolves on its own.
             if (!string.IsNullOrEmpty(urlResource.LanguageCode) &&
                 !string.IsNullOrEmpty(urlResource.RegionCode) &&
-                string.IsNullOrEmpty(urlResource.Language) &&
-                string.IsNullOrEmpty(urlResource.Region))
+                !string.IsNullOrEmpty(urlResource.Language) &&
+                !string.IsNullOrEmpty(urlResource.Region))
             {
                 urlResource.InvalidLanguage = false;
             }
