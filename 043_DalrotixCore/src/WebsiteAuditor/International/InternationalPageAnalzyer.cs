@@ -302,9 +302,9 @@ namespace Dalrotix.Core.WebsiteAuditor.International
                     {
                         var item = details[i];
 
-                        // Parts holding "=" are parameters and only hreflang is kept; any part
-                        // without "=" is taken as the URL.
-                        if (item.IndexOf("=", StringComparison.InvariantCultureIgnoreCase) > -1)
+                        // Parts holding "=" are parameters and only hreflang is kept; a part
+                        // starting with '<' or without "=" is taken as the URL.
+                        if (!item.TrimStart().StartsWith('<') && item.IndexOf("=", StringComparison.InvariantCultureIgnoreCase) > -1)
                         {
                             //We have the hreflang
                             var split = item.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries);
