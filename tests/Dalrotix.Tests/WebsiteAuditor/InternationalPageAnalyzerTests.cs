@@ -41,4 +41,16 @@ public sealed class InternationalPageAnalyzerTests
         Assert.Equal(["https://a.test/de/?lang=de"], urlResource.HreflangsAnnotations.Select(h => h.Url));
         Assert.Equal(1, urlResource.OutgoingHreflangCount);
     }
+
+    [Fact]
+    public void Two_outgoing_hreflangs_sharing_a_value_beside_a_self_reference_are_duplicates()
+    {
+        var urlResource = Analyze("""
+            <html><head><link rel="alternate" hreflang="en" href="https://a.test/"><link rel="alternate" hreflang="fr" href="https://a.test/fr/">
+            <link rel="alternate" hreflang="fr" href="https://a.test/fr2/"></head><body>a</body></html>
+            """);
+
+        Assert.Equal(2, urlResource.OutgoingHreflangCount);
+        Assert.True(urlResource.ContainsDuplicateOutgoingHreflangAnnotations);
+    }
 }
