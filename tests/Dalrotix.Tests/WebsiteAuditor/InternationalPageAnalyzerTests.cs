@@ -53,4 +53,12 @@ public sealed class InternationalPageAnalyzerTests
         Assert.Equal(2, urlResource.OutgoingHreflangCount);
         Assert.True(urlResource.ContainsDuplicateOutgoingHreflangAnnotations);
     }
+
+    [Fact]
+    public void Html_lang_with_unknown_language_and_region_codes_is_invalid()
+    {
+        var urlResource = Analyze("""<html lang="qx-QQ"><head></head><body>a</body></html>""");
+
+        Assert.True(urlResource.InvalidLanguage);
+    }
 }
