@@ -219,6 +219,20 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
     }
 
     [Fact]
+    public void Hreflang_statistics_keep_the_figures_of_a_page_canonicalised_to_itself()
+    {
+        _connection.Execute("UPDATE UrlResource SET CanonicalStatus = @ToSelf WHERE Url = @Home", new { ToSelf = (int)CanonicalStatus.ToSelf, Home });
+
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+        session.ExecuteCommand(new UpdateUrlHreflangInformationCommand(1, (_, _, _, _) => { }, CancellationToken.None));
+        session.Dispose();
+
+        var home = _connection.QuerySingle<(string Hreflang, int OutgoingHreflangCount)>("SELECT Hreflang, OutgoingHreflangCount FROM UrlResource WHERE Url = @Home", new { Home });
+        Assert.NotNull(home.Hreflang);
+        Assert.NotEqual(0, home.OutgoingHreflangCount);
+    }
+
+    [Fact]
     public void First_meaningful_paint_chart_has_a_category_for_each_depth_slot()
     {
         _connection.Execute("UPDATE UrlResource SET FirstMeaningfulPaintSpeed = 1");
