@@ -233,6 +233,17 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
     }
 
     [Fact]
+    public void Missing_hreflang_counts_leave_out_pages_that_are_not_indexable()
+    {
+        // Home and the noindexed private page carry "en"; of the two indexable pages only the German one misses it.
+        _connection.Execute("UPDATE UrlResource SET Hreflang = 'en' WHERE Url IN (@Home, @Private)", new { Home, Private });
+
+        var missing = new UrlsWithMissingHreflangCountsQuery().Execute(_connection, null!);
+
+        Assert.Equal(1, missing.Single(i => i.Name == "en").Count);
+    }
+
+    [Fact]
     public void First_meaningful_paint_chart_has_a_category_for_each_depth_slot()
     {
         _connection.Execute("UPDATE UrlResource SET FirstMeaningfulPaintSpeed = 1");
