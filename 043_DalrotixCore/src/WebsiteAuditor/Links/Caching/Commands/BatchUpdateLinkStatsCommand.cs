@@ -16,8 +16,7 @@ public sealed class BatchUpdateLinkStatsCommand : ISqliteCommand<int>
     private readonly IEnumerable<LinkStatsStruct> _linkStats;
 
     /// <summary>
-    /// Every count is summed with the incoming value, except JavaScriptLinkCount, which is
-    /// overwritten with the latest value. InternalInlinkCount and Total rise by exactly 1 per call,
+    /// Every count is summed with the incoming value. InternalInlinkCount and Total rise by exactly 1 per call,
     /// whatever the struct holds. For example, a stored InternalFollowInlinkCount of 2 with an
     /// incoming 1 becomes 3.
     /// </summary>
@@ -31,7 +30,7 @@ public sealed class BatchUpdateLinkStatsCommand : ISqliteCommand<int>
         InternalFollowContentInlinkCount = InternalFollowContentInlinkCount + @InternalFollowContentInlinkCount,
         InternalNofollowContentInlinkCount = InternalNofollowContentInlinkCount + @InternalNofollowContentInlinkCount,
         FollowInlinksWithNonDescriptiveText = FollowInlinksWithNonDescriptiveText + @FollowInlinksWithNonDescriptiveText,
-        JavaScriptLinkCount = @JavaScriptLinkCount,
+        JavaScriptLinkCount = JavaScriptLinkCount + @JavaScriptLinkCount,
         Total = Total + 1
     WHERE HrefHash = @HrefHash;";
 
