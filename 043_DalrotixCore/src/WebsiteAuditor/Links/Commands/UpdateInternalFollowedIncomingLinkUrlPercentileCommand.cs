@@ -112,9 +112,10 @@ SELECT DISTINCT InternalFollowedInlinkUrlCount FROM UrlResource WHERE InternalFo
                 // matched count, or at the insertion point ~bitwise complement.
                 var key = ((double)url.InternalFollowedInlinkUrlCount, 0);
                 // Thresholds are sorted ascending because counts were sorted before filling them.
-                // With repeated thresholds the search may hit any of the equal entries, so which
-                // percentile a shared count gets is not fixed.
+                // With repeated thresholds the search may hit any of the equal entries, so an exact
+                // match moves on to the last tied percentile.
                 int idx = Array.BinarySearch(thresholds, key, thresholdComparer);
+                while (idx >= 0 && idx + 1 < thresholds.Length && thresholds[idx + 1].Threshold == key.Item1) idx++;
 
                 int percentile;
                 if (idx >= 0)
