@@ -66,13 +66,15 @@ FROM (
     WHERE UrlResourceLink.ParentUrlHash = @UrlHash
         AND UrlResourceLink.HrefHash <> @UrlHash
     GROUP BY Link.HtmlNodeUrlTextHash
+    ORDER BY Link.Href, Link.HtmlNodeUrlTextHash
     LIMIT {_pageSize} OFFSET {offset}
 ) deduped
 LEFT JOIN UrlResource ON UrlResource.UrlHash = deduped.HrefHash";
 
 
 
-            // Results are sorted by Href only within the current page.
+            // Rows are ordered by Href in the subquery before LIMIT and OFFSET, so pages are cut
+            // from one consistent order.
             return connection.Query<OutgoingLink>(
                 sql
                 , new { UrlHash = _urlHash }, transaction)
