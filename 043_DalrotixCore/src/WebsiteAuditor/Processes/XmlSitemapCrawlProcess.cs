@@ -63,11 +63,7 @@ public class XmlSitemapCrawlProcess : BaseCrawlerProcess
         {
             Logger.Information("XML Sitemaps audit has been stopped");
             Logger.Warning("XML Sitemaps crawl should not run - audit has been stopped for crawl {WebsiteAuditCrawlId}", WebsiteAuditCrawl.Id);
-            // A stopped audit is also marked Complete, which means a later ShouldRun returns false
-            // at the first check.
-            WebsiteAuditCrawl.WebsiteAuditProgress.ParsedXmlSitemaps = WebsiteAuditProgressState.Complete;
-            WebsiteAuditCrawl.WebsiteAuditProgress.XmlSitemaps = WebsiteAuditProgressState.Complete;
-            UpdateWebsiteCrawl();
+            // A stopped audit leaves progress unchanged, so a resume runs this step.
             LogEvent(WebsiteAuditCrawl, "XML Sitemaps audit has been stopped");
             return false;
         }
