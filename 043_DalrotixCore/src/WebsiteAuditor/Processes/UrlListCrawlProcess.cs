@@ -101,9 +101,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
 
             if (HasStopped())
             {
-                Logger.Information("URL list audit has been stopped - marking as complete");
-                WebsiteAuditCrawl.WebsiteAuditProgress.UrlList = WebsiteAuditProgressState.Complete;
-                UpdateWebsiteCrawl();
+                // A stopped audit leaves progress unchanged, so a resume runs this step.
+                Logger.Information("URL list audit has been stopped - skipping");
 
                 LogEvent(WebsiteAuditCrawl, "URL List audit has been stopped");
 
