@@ -43,6 +43,8 @@ public sealed class FetchWebsiteAuditCrawlsNotRunningListQuery : IDatabaseQuery<
                 WebsiteAuditorStatus.Starting,
                 WebsiteAuditorStatus.Running,
                 WebsiteAuditorStatus.PauseRequested,
+                WebsiteAuditorStatus.ResumeRequested,
+                WebsiteAuditorStatus.Resuming,
                 WebsiteAuditorStatus.StopRequested,
                 WebsiteAuditorStatus.CancelRequested,
                 WebsiteAuditorStatus.DeleteRequested,
