@@ -39,6 +39,8 @@ public sealed class FetchWebsiteAuditCrawlsNotRunningQuery : IDatabaseQuery<IImm
                 WebsiteAuditorStatus.Starting,
                 WebsiteAuditorStatus.Running,
                 WebsiteAuditorStatus.PauseRequested,
+                WebsiteAuditorStatus.ResumeRequested,
+                WebsiteAuditorStatus.Resuming,
                 WebsiteAuditorStatus.StopRequested,
                 WebsiteAuditorStatus.CancelRequested,
                 WebsiteAuditorStatus.DeleteRequested,
