@@ -27,7 +27,7 @@ public sealed class FetchFilteredWebsiteAuditListQuery : IDatabaseQuery<IImmutab
 
         // RunningCrawls is a per-row subquery counting that project's crawls in a running status.
         queryBuilder.AppendLine(
-            @"SELECT
+            @"SELECT DISTINCT
                             wa.Id,
                             wa.LatestWebsiteAuditCrawlId,
                             wa.Url,
@@ -43,8 +43,8 @@ public sealed class FetchFilteredWebsiteAuditListQuery : IDatabaseQuery<IImmutab
                         FROM
                             WebsiteAudit wa ");
 
-        // The tag join is added only when tags are given; it yields one row per matching tag, so a
-        // project carrying several requested tags can appear more than once.
+        // The tag join is added only when tags are given; it yields one row per matching tag, and
+        // DISTINCT lists a project carrying several requested tags once.
         if (_projectFilter.Tags != null && _projectFilter.Tags.Any())
         {
             queryBuilder.AppendLine(" INNER JOIN ProjectTags AS pts ON wa.Id = pts.ProjectId ");
