@@ -89,4 +89,15 @@ public sealed class WebsiteAuditCrawlQueryTests : IDisposable
         Assert.Equal(0, auditSettings.GoogleAnalyticsSettings.GoogleAccountId);
         Assert.Equal(0, auditSettings.GoogleSearchConsoleSettings.GoogleAccountId);
     }
+
+    [Fact]
+    public void NotRunningCrawlCount_LeavesOutResumingCrawls()
+    {
+        foreach (var status in new[] { WebsiteAuditorStatus.Finished, WebsiteAuditorStatus.ResumeRequested, WebsiteAuditorStatus.Resuming })
+        {
+            _connection.Execute("INSERT INTO WebsiteAuditCrawl (WebsiteAuditId, Url, Created, Status, Imported) VALUES (1, 'https://a.test/', '2026-01-01 00:00:00', @status, 0)", new { status = (int)status });
+        }
+
+        Assert.Equal(1, new GetWebsiteAuditCrawlsNotRunningCountQuery().Execute(_connection, null!));
+    }
 }
