@@ -100,4 +100,19 @@ public sealed class WebsiteAuditCrawlQueryTests : IDisposable
 
         Assert.Equal(1, new GetWebsiteAuditCrawlsNotRunningCountQuery().Execute(_connection, null!));
     }
+
+    [Fact]
+    public void FilteredProjects_WithSeveralMatchingTags_AreListedAndCountedOnce()
+    {
+        _connection.Execute("CREATE TABLE ProjectTags (ProjectId INTEGER, Uuid TEXT, Name TEXT)");
+        foreach (var name in new[] { "a", "b" })
+        {
+            _connection.Execute(SqlBuilder.Insert<WebsiteAudit>(), new WebsiteAudit { Name = name, Url = $"https://{name}.test/" });
+        }
+        _connection.Execute("INSERT INTO ProjectTags (ProjectId, Name) VALUES (1, 'x'), (1, 'y'), (2, 'x')");
+        var filter = new ProjectFilter { Tags = ["x", "y"] };
+
+        Assert.Equal(2, new GetFilteredWebsiteAuditCountQuery(filter).Execute(_connection, null!));
+        Assert.Equal(["a", "b"], new FetchFilteredWebsiteAuditListQuery(filter).Execute(_connection, null!).Select(p => p.Name).Order());
+    }
 }
