@@ -1,6 +1,7 @@
 using Dalrotix.Core.Hints;
 using Dalrotix.Core.Lighthouse.Insights;
 using Dalrotix.Core.Uris;
+using Dalrotix.Core.WebsiteAuditor.Indexability;
 using Dalrotix.Core.WebsiteAuditor.Performance;
 using Dalrotix.Core.WebsiteAuditor.Resources;
 using Dalrotix.Core.WebsiteAuditor.Urls;
@@ -62,5 +63,19 @@ public class PerformanceSectionsTests
 
         Assert.Equal(0, url.ScriptsWithUnusedJs);
         Assert.Equal(1, url.StyleSheetsWithUnusedCss);
+    }
+
+    [Fact]
+    public void InOnAnEnumColumnMatchesTheMemberByName()
+    {
+        var hint = new Hint
+        {
+            Title = "amp noindex", Section = "Performance", Type = HintType.Hint, WarningType = HintWarningType.Diagnostic,
+            Predicates = [new Predicate { Field = nameof(UrlResource.AmpUrlIndexableStatus), PredicateOperator = PredicateOperator.In, Value = "Noindex", DataType = FieldDataType.Integer }]
+        };
+
+        var sections = PerformanceUrlDetailsBuilder.BuildSections([hint], new UrlResource { AmpUrlIndexableStatus = IndexableStatus.Noindex });
+
+        Assert.Equal(["amp noindex"], sections["Diagnostic"].Select(h => h.Title));
     }
 }
