@@ -78,4 +78,11 @@ public class PerformanceSectionsTests
 
         Assert.Equal(["amp noindex"], sections["Diagnostic"].Select(h => h.Title));
     }
+
+    [Fact]
+    public void AnImageWithBothWidthAndHeightIsNotMissingDimensions()
+    {
+        Assert.False(PerformanceAudit.IsImageMissingDimensions("300", "200", string.Empty));
+        Assert.True(PerformanceAudit.IsImageMissingDimensions("300", string.Empty, string.Empty));
+    }
 }
