@@ -181,10 +181,9 @@ public sealed class XmlSitemapPageCrawler : PageCrawler
     }
 
     /// <summary>
-    /// Splits the configured text into one sitemap address per entry. "\n\r" is tried first;
-    /// failing that, the text is split on '\n'. Empty entries are dropped, but a leftover '\r' or
-    /// surrounding spaces stay in an entry. "a\nb\n" gives ["a", "b"]. Null or blank input gives an
-    /// empty list.
+    /// Splits the configured text into one sitemap address per entry, on '\n' or '\r' whether or
+    /// not the "\n\r" pair is present. Each entry is trimmed and blank entries are dropped.
+    /// "a\r\nb\r\n" gives ["a", "b"]. Null or blank input gives an empty list.
     /// </summary>
     internal static List<string> SplitXmlSitemapList(string xmlSitemapList)
     {
@@ -199,12 +198,12 @@ public sealed class XmlSitemapPageCrawler : PageCrawler
 
         if (sitemapsText.IndexOf("\n\r", StringComparison.Ordinal) > -1)
         {
-            sitemaps = sitemapsText.Split(["\n\r"], StringSplitOptions.RemoveEmptyEntries).ToList();
+            sitemaps = sitemapsText.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
         }
 
         if (!sitemaps.HasItems())
         {
-            sitemaps = sitemapsText.Split('\n', StringSplitOptions.RemoveEmptyEntries).ToList();
+            sitemaps = sitemapsText.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
         }
 
         return sitemaps;
