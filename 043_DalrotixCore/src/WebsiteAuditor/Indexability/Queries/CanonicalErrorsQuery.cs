@@ -31,7 +31,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability.Queries
 
             // Dapper expands each array into an IN list of parameters. An empty array would give
             // an empty list that matches no rows.
-            return ExecuteAndAppendPaging(connection, sql, new { IndexableStatuses = indexableStatus, CanonicalStatuses = canonicalStatuses });
+            return ExecuteAndAppendPaging(connection, transaction, sql, new { IndexableStatuses = indexableStatus, CanonicalStatuses = canonicalStatuses });
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability.Queries
                         WHERE UrlType = 0 AND IndexableStatus = @IndexableStatus
                         ORDER BY Url";
 
-            return ExecuteAndAppendPaging(connection, sql, new { IndexableStatus = IndexableStatus.Disallowed });
+            return ExecuteAndAppendPaging(connection, transaction, sql, new { IndexableStatus = IndexableStatus.Disallowed });
         }
     }
 }

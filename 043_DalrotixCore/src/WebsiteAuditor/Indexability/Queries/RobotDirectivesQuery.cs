@@ -40,6 +40,7 @@ public class RobotDirectivesQuery : BaseUrlResourceQuery
         // Paging is added by the base class.
         return this.ExecuteAndAppendPaging(
             connection,
+            transaction,
             sql,
             new
             {

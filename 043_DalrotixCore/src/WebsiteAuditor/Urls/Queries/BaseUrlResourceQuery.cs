@@ -27,6 +27,7 @@ public abstract class BaseUrlResourceQuery : IDatabaseQuery<List<UrlResource>>
     /// </summary>
     protected List<UrlResource> ExecuteAndAppendPaging(
         IDbConnection connection,
+        IDbTransaction transaction,
         string sql,
         object param)
     {
@@ -42,7 +43,7 @@ public abstract class BaseUrlResourceQuery : IDatabaseQuery<List<UrlResource>>
             }
         }
 
-        return connection.Query<UrlResource>(sql, param)
+        return connection.Query<UrlResource>(sql, param, transaction)
             .AsList();
     }
 }
