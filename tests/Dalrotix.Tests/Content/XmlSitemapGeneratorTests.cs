@@ -45,7 +45,7 @@ public sealed class XmlSitemapGeneratorTests : IDisposable
         var path = Path.Combine(_directory, "audit.db");
         var connectionString = new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString();
         DatabaseMigrator.Updates(connectionString, ["WebsiteAuditor"], typeof(DatabaseMigrator).Assembly);
-        var crawl = new WebsiteAuditCrawl { Id = 1, Url = Site, DatabasePath = path, DataDirectoryPath = _directory, Settings = new WebsiteAuditCrawlSettings() };
+        var crawl = new WebsiteAuditCrawl { Id = 1, Url = Site, DatabasePath = path, DataDirectoryPath = _directory, Settings = new WebsiteAuditCrawlSettings(), Started = new DateTime(2024, 1, 11) };
 
         var urls = pages.Select(p => new UrlResource(Site + p.Path)
         {
@@ -76,5 +76,20 @@ public sealed class XmlSitemapGeneratorTests : IDisposable
 
         Assert.Equal("No urls were found to generate a sitemap", error);
         Assert.Empty(Directory.GetFiles(folder));
+    }
+
+    [Fact]
+    public void Change_frequency_from_last_modified_grows_with_the_age_before_the_crawl()
+    {
+        // Modified ten days before the crawl started (11 January 2024): weekly, not hourly.
+        var generator = Generator(("", 0, IndexableStatus.Indexable, ContentType.HTML, "2024-01-01 00:00:00"));
+        generator.Settings.SaveDirectoryPath = _directory;
+        generator.Settings.CrawlSources = [CrawlSource.Crawler];
+        generator.Settings.IncludeChangeFrequencyTag = true;
+        generator.Settings.UrlChangeFrequencySetting = UrlChangeFrequencySetting.UseLastModifiedHeader;
+
+        var folder = generator.Generate();
+
+        Assert.Contains("<changefreq>weekly</changefreq>", File.ReadAllText(Path.Combine(folder, "sitemap_pages.xml")));
     }
 }
