@@ -123,6 +123,24 @@ public sealed class AuditStartTests : IDisposable
         new WebsiteAuditImporter { Errored = errors.Add }.Import(exportPath);
         Assert.Equal(["It looks like you've already imported this audit!"], errors);
     }
+
+    [Fact]
+    public void Export_ThatCannotWriteItsArchive_GivesNoArchivePath()
+    {
+        var (session, _, _, crawl) = StartAudit();
+        using var _ = session;
+        var exporter = new WebsiteAuditExporter(Logger.None, crawl);
+        var exports = Directory.CreateDirectory(Path.Combine(_directory, "exports")).FullName;
+        // A folder already holds the archive's name, so the archive cannot be written.
+        Directory.CreateDirectory(Path.Combine(exports, exporter.GetExportFileName()));
+        var errors = new List<string>();
+        exporter.Errored += errors.Add;
+
+        var exportPath = exporter.ExportTo(exports);
+
+        Assert.Null(exportPath);
+        Assert.Single(errors);
+    }
 }
 
 [CollectionDefinition(nameof(AuditStartTests), DisableParallelization = true)]
