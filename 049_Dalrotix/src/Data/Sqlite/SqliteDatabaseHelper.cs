@@ -692,10 +692,9 @@ namespace Dalrotix.Data.Sqlite
                         {
                             while (dataReader.Read())
                             {
-                                // Returning from inside the reader loop leaves the using blocks
-                                // without reaching Commit. The transaction is disposed instead,
-                                // which rolls it back.
-                                return dataReader.GetInt32(0);
+                                // Only the first row is read; the loop then ends so Commit runs.
+                                count = dataReader.GetInt32(0);
+                                break;
                             }
 
                             transaction.Commit();
@@ -720,8 +719,7 @@ namespace Dalrotix.Data.Sqlite
                 }
             }
 
-            // Reached only when no row was read or the operation failed, in which case count is
-            // still 0.
+            // When no row was read or the operation failed, count is still 0.
             return count;
         }
 
