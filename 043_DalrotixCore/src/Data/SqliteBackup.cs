@@ -81,8 +81,8 @@ public sealed class SqliteBackup
                         }
                     }
 
-                    rc = raw.sqlite3_errcode(source);
-                    IsOkResultCode(rc, source);
+                    rc = raw.sqlite3_errcode(destination);
+                    IsOkResultCode(rc, destination);
 
                     raw.sqlite3_close(destination);
                 }
