@@ -52,6 +52,23 @@ public sealed class SqliteContextTests : IDisposable
 		Assert.IsType<SqliteException>(Assert.Single(_logged, e => e.Level == LogEventLevel.Error).Exception);
 	}
 
+	[Fact]
+	public void PoolWhoseFileIsMissing_AnswersEachRentWithNull_WithoutBlocking()
+	{
+		var directory = Directory.CreateTempSubdirectory("dalrotix-pool-").FullName;
+		var connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(directory, "pool.db"), Pooling = false }.ToString();
+		using var pool = new SqliteConnectionPool(connectionString, _logger, false, 1);
+		var closed = pool.RentConnection();
+		closed.Close();
+		pool.ReturnConnection(closed);
+		Directory.Delete(directory, true);
+
+		Assert.Null(pool.RentConnection());
+		var second = Task.Run(pool.RentConnection);
+		Assert.True(second.Wait(TimeSpan.FromSeconds(5)));
+		Assert.Null(second.Result);
+	}
+
 	public void Dispose() => File.Delete(_path);
 
 	private sealed class Sink(List<LogEvent> logged) : ILogEventSink
