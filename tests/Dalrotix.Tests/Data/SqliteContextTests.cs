@@ -44,6 +44,23 @@ public sealed class SqliteContextTests : IDisposable
 	}
 
 	[Fact]
+	public void Command_ReturnsItsResult()
+	{
+		using (var connection = new SqliteConnection(ConnectionString))
+		{
+			connection.Open();
+			connection.RunCommand(new CreatePageToCrawlTableCommand(), _logger);
+			using var insert = connection.CreateCommand();
+			insert.CommandText = "INSERT INTO PageToCrawl (UriHash, CrawlStart) VALUES (1, 'x'), (2, 'x')";
+			insert.ExecuteNonQuery();
+		}
+
+		var context = new SqliteDbDatabaseContext(_logger, new DatabaseContextOptions { ConnectionString = ConnectionString });
+
+		Assert.Equal(2, context.Execute(new ResetCrawlStartForCachedPageToCrawlCommand([1L, 2L])));
+	}
+
+	[Fact]
 	public void FailingQuery_IsLogged_AndAnsweredWithDefault()
 	{
 		var context = new SqliteDbDatabaseContext(_logger, new DatabaseContextOptions { ConnectionString = ConnectionString });
