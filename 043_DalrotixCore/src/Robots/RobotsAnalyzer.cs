@@ -1222,7 +1222,8 @@ public sealed class RobotsAnalyzer
                     HttpStatusCode.Moved or
                     HttpStatusCode.Found or
                     HttpStatusCode.RedirectMethod or
-                    HttpStatusCode.RedirectKeepVerb
+                    HttpStatusCode.RedirectKeepVerb or
+                    HttpStatusCode.PermanentRedirect
                     => IndexableStatus.Redirects,
 
                 HttpStatusCode.NotFound or

@@ -1097,8 +1097,6 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
             }
             else
             {
-                // 308 is not in the redirect list, so it falls through to Error along with every
-                // other non-200 code.
                 switch ( httpWebResponseWrapper.StatusCode )
                 {
                     case HttpStatusCode.MultipleChoices: // 300
@@ -1106,6 +1104,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
                     case HttpStatusCode.Found: // 302
                     case HttpStatusCode.SeeOther: // 303
                     case HttpStatusCode.TemporaryRedirect: // 307
+                    case HttpStatusCode.PermanentRedirect: // 308
                         rtn = IndexableStatus.Redirects;
                         break;
                     case HttpStatusCode.NotFound: // 404
