@@ -571,7 +571,7 @@ namespace Dalrotix.Core.XmlSitemaps
 
         /// <summary>
         /// The directory is recreated empty at the start of a run, so OpenOrCreate always starts a
-        /// new file. Only cancellation is swallowed here. Other exceptions propagate to Generate.
+        /// new file. Exceptions, cancellation included, propagate to Generate.
         /// </summary>
         private void WriteFile(Action<TextWriter> writeData)
         {
@@ -594,6 +594,7 @@ namespace Dalrotix.Core.XmlSitemaps
             }
             catch (OperationCanceledException)
             {
+                throw;
             }
         }
     }
