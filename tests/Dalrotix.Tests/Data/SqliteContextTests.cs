@@ -44,12 +44,46 @@ public sealed class SqliteContextTests : IDisposable
 	}
 
 	[Fact]
+	public void Command_ReturnsItsResult()
+	{
+		using (var connection = new SqliteConnection(ConnectionString))
+		{
+			connection.Open();
+			connection.RunCommand(new CreatePageToCrawlTableCommand(), _logger);
+			using var insert = connection.CreateCommand();
+			insert.CommandText = "INSERT INTO PageToCrawl (UriHash, CrawlStart) VALUES (1, 'x'), (2, 'x')";
+			insert.ExecuteNonQuery();
+		}
+
+		var context = new SqliteDbDatabaseContext(_logger, new DatabaseContextOptions { ConnectionString = ConnectionString });
+
+		Assert.Equal(2, context.Execute(new ResetCrawlStartForCachedPageToCrawlCommand([1L, 2L])));
+	}
+
+	[Fact]
 	public void FailingQuery_IsLogged_AndAnsweredWithDefault()
 	{
 		var context = new SqliteDbDatabaseContext(_logger, new DatabaseContextOptions { ConnectionString = ConnectionString });
 
 		Assert.Equal(0, context.Query(new GetLatestPageSchedulerStatisticsIdQuery()));
 		Assert.IsType<SqliteException>(Assert.Single(_logged, e => e.Level == LogEventLevel.Error).Exception);
+	}
+
+	[Fact]
+	public void PoolWhoseFileIsMissing_AnswersEachRentWithNull_WithoutBlocking()
+	{
+		var directory = Directory.CreateTempSubdirectory("dalrotix-pool-").FullName;
+		var connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(directory, "pool.db"), Pooling = false }.ToString();
+		using var pool = new SqliteConnectionPool(connectionString, _logger, false, 1);
+		var closed = pool.RentConnection();
+		closed.Close();
+		pool.ReturnConnection(closed);
+		Directory.Delete(directory, true);
+
+		Assert.Null(pool.RentConnection());
+		var second = Task.Run(pool.RentConnection);
+		Assert.True(second.Wait(TimeSpan.FromSeconds(5)));
+		Assert.Null(second.Result);
 	}
 
 	public void Dispose() => File.Delete(_path);

@@ -9,6 +9,7 @@ using Dalrotix.Core.WebsiteAuditor.Cookies.Query;
 using Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url;
 using Dalrotix.Core.WebsiteAuditor.Frontend.Queries;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
+using Dalrotix.Core.WebsiteAuditor.Indexability.Commands;
 using Dalrotix.Core.WebsiteAuditor.Indexability.Queries;
 using Dalrotix.Core.WebsiteAuditor.International;
 using Dalrotix.Core.WebsiteAuditor.International.Commands;
@@ -147,6 +148,23 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
     }
 
     [Fact]
+    public void Isolated_view_keeps_the_reason_of_a_page_classified_in_an_earlier_id_window()
+    {
+        // c is found only through a canonical; p, in the next id window, only through a redirect, and it links to c.
+        foreach (var (id, url, parent, outgoing, source) in new[] { (100, "https://a.test/c", "https://a.test/p", 0, UriSource.CanonicalLinkResponse), (30_100, "https://a.test/p", "", 1, UriSource.Redirect) })
+        {
+            _connection.Execute("INSERT INTO UrlResource (Id, Url, UrlHash, ParentUrlHash, UrlType, CrawlStatus, ContentType, InternalFollowInlinkCount, OutgoingLinkCount, CrawlSource, UrlSource) VALUES (@id, @url, @hash, @parent, 0, 1, 1, 0, @outgoing, 0, @source)",
+                new { id, url, hash = Hash(url), parent = parent == "" ? 0 : Hash(parent), outgoing, source });
+        }
+
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+        session.ExecuteCommand(new UpdateIsolatedUrlsCommand(1, (_, _, _, _) => { }, CancellationToken.None));
+        session.Dispose();
+
+        Assert.Equal(IsolatedReason.FoundViaCanonical, (IsolatedReason)_connection.ExecuteScalar<int>("SELECT IsolatedReason FROM UrlResource WHERE Id = 100"));
+    }
+
+    [Fact]
     public void Cookies_view_counts_a_cookie_the_site_scopes_to_its_own_domain_as_first_party()
     {
         var configuration = new WebsiteAuditorConfiguration();
@@ -198,6 +216,31 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         Assert.Equal(new Dictionary<string, int> { ["Found"] = 2, ["Missing"] = 0 }, annotated);
         Assert.Equal([("a.test", 2)], session.Query(new HreflangHostCountAggregateQuery()).Select(i => (i.Name, i.Count)));
         session.Dispose();
+    }
+
+    [Fact]
+    public void Hreflang_statistics_keep_the_figures_of_a_page_canonicalised_to_itself()
+    {
+        _connection.Execute("UPDATE UrlResource SET CanonicalStatus = @ToSelf WHERE Url = @Home", new { ToSelf = (int)CanonicalStatus.ToSelf, Home });
+
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+        session.ExecuteCommand(new UpdateUrlHreflangInformationCommand(1, (_, _, _, _) => { }, CancellationToken.None));
+        session.Dispose();
+
+        var home = _connection.QuerySingle<(string Hreflang, int OutgoingHreflangCount)>("SELECT Hreflang, OutgoingHreflangCount FROM UrlResource WHERE Url = @Home", new { Home });
+        Assert.NotNull(home.Hreflang);
+        Assert.NotEqual(0, home.OutgoingHreflangCount);
+    }
+
+    [Fact]
+    public void Missing_hreflang_counts_leave_out_pages_that_are_not_indexable()
+    {
+        // Home and the noindexed private page carry "en"; of the two indexable pages only the German one misses it.
+        _connection.Execute("UPDATE UrlResource SET Hreflang = 'en' WHERE Url IN (@Home, @Private)", new { Home, Private });
+
+        var missing = new UrlsWithMissingHreflangCountsQuery().Execute(_connection, null!);
+
+        Assert.Equal(1, missing.Single(i => i.Name == "en").Count);
     }
 
     [Fact]
