@@ -160,16 +160,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Sitemaps
                 return;
             }
 
-            // Lines are split on '\n' or '\r', whether or not the "\n\r" pair is present, so a
-            // "\r\n" list with blank lines splits too; each entry is trimmed and blank entries are dropped.
-            var sitemaps = xmlSiteMaps.Contains("\n\r")
-                ? xmlSiteMaps.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToList()
-                : null;
-
-            if (!sitemaps.HasItems())
-            {
-                sitemaps = xmlSiteMaps.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
-            }
+            // Lines are split on '\n' or '\r', so a "\r\n" list with blank lines splits too; each
+            // entry is trimmed and blank entries are dropped.
+            var sitemaps = XmlSitemapPageCrawler.SplitXmlSitemapList(xmlSiteMaps);
 
             if (!sitemaps.HasItems())
             {

@@ -194,19 +194,7 @@ public sealed class XmlSitemapPageCrawler : PageCrawler
             return [];
         }
 
-        List<string> sitemaps = null;
-
-        if (sitemapsText.IndexOf("\n\r", StringComparison.Ordinal) > -1)
-        {
-            sitemaps = sitemapsText.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
-        }
-
-        if (!sitemaps.HasItems())
-        {
-            sitemaps = sitemapsText.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries).Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
-        }
-
-        return sitemaps;
+        return sitemapsText.Split(['\n', '\r'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
     }
 
     private void ExtractWebsiteXmlSitemaps()
