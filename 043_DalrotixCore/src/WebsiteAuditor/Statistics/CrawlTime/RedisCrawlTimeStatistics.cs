@@ -85,7 +85,7 @@ public sealed class RedisCrawlTimeStatistics : CrawlTimeStatistics
     {
         // The combined hash is computed deterministically, so identical title/description pairs
         // map to the same key in every process run.
-        var combinedHash = unchecked(titleHash * 31 + metaDescriptionHash);
+        var combinedHash = ContentHashCombiner.CombineTitleAndMetaDescription(titleHash, metaDescriptionHash);
         TrackContentHashInternal(combinedHash, urlHash, hrefLang, ContentHashType.TitleAndMetaDescription);
     }
     

@@ -1,7 +1,5 @@
-using System.Buffers.Binary;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Serilog;
@@ -107,10 +105,7 @@ public sealed class RedisCrawlTimeStatistics2 : CrawlTimeStatistics
     {
         // Title and meta description are folded into one deterministic 64-bit value. Pages
         // count as duplicates here only when both parts match.
-        Span<byte> combinedInput = stackalloc byte[16];
-        BinaryPrimitives.WriteInt64LittleEndian(combinedInput, titleHash);
-        BinaryPrimitives.WriteInt64LittleEndian(combinedInput.Slice(8), metaDescriptionHash);
-        var combinedHash = BinaryPrimitives.ReadInt64LittleEndian(SHA256.HashData(combinedInput));
+        var combinedHash = ContentHashCombiner.CombineTitleAndMetaDescription(titleHash, metaDescriptionHash);
         TrackContentHashInternal(combinedHash, urlHash, hrefLang, ContentHashType.TitleAndMetaDescription);
     }
 
