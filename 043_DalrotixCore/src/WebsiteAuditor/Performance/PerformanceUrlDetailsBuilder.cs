@@ -269,15 +269,16 @@ public class PerformanceUrlDetailsBuilder
 											}
 										}
 
+										// An enum column is compared by its underlying int
+										// value, any other column by its string form.
+										var columnInt = (type == typeof(Enum) || type.BaseType == typeof(Enum)) ? Convert.ToInt32(columnValue, CultureInfo.InvariantCulture) : columnString.ToInt();
 										if (predicate.PredicateOperator == PredicateOperator.In)
 										{
-											// An enum column is compared by its underlying int
-											// value, any other column by its string form.
-											predicatePassed = intSet.Contains((type == typeof(Enum) || type.BaseType == typeof(Enum)) ? Convert.ToInt32(columnValue, CultureInfo.InvariantCulture) : columnString.ToInt());
+											predicatePassed = intSet.Contains(columnInt);
 										}
 										else
 										{
-											predicatePassed = !intSet.Contains((type == typeof(Enum) || type.BaseType == typeof(Enum)) ? Convert.ToInt32(columnValue, CultureInfo.InvariantCulture) : columnString.ToInt());
+											predicatePassed = !intSet.Contains(columnInt);
 										}
 									}
 									else if (predicate.DataType == FieldDataType.Real)
