@@ -42,16 +42,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
 
             try
             {
-
                 // robots.txt is fetched with up to 5 redirects even when the audit disables them.
-                // The caller's values are put back straight after the request.
+                // The caller's values are put back in the finally block, whatever the request does.
                 configuration.HttpRequestMaxAutoRedirects = 5;
                 configuration.IsHttpRequestAutoRedirectsEnabled = true;
 
                 var response = HttpRequester.GetString(fullUrl, configuration);
-
-                configuration.HttpRequestMaxAutoRedirects = autoRedirectMax;
-                configuration.IsHttpRequestAutoRedirectsEnabled = enableAutoRedirect;
 
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
