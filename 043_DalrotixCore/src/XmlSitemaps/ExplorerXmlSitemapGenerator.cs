@@ -325,7 +325,6 @@ namespace Dalrotix.Core.XmlSitemaps
 
             bool finishedQuery = false;
 
-            int iterations = _queryPage;
             while (!finishedQuery)
             {
                 GCManager.ForceMemoryCollection();
@@ -336,7 +335,7 @@ namespace Dalrotix.Core.XmlSitemaps
                 {
                     // Pages are requested 1-based, with Interval (50000) rows per page.
                     var results = _databaseSession.Query<ReportQueryResults>(new ReportQuery<UrlResource>(
-                        "", Settings.ReportQuerySettings, iterations, Interval, false, true));
+                        "", Settings.ReportQuerySettings, _queryPage, Interval, false, true));
 
                     _urlsToProcess = new Queue<XmlSitemapUrl>();
 
@@ -378,8 +377,7 @@ namespace Dalrotix.Core.XmlSitemaps
                         break;
                     }
                     
-                    iterations++;
-                    _queryPage = iterations;
+                    _queryPage++;
                 }
 
                 while (_urlsToProcess.Count > 0)
