@@ -13,8 +13,8 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
     {
         // These codes must not overlap the literal statuses tested in the query. A page whose
         // status is in both lists is counted in both columns.
-        int[] indexableStatuses = [2, 3, 6, 8];
-        int[] canonicalValues = [5, 6, 7, 8];
+        int[] indexableStatuses = [(int)IndexableStatus.Noindex, (int)IndexableStatus.NoindexNofollow, (int)IndexableStatus.CanonicalizedNoindex, (int)IndexableStatus.CanonicalizedNoindexNofollow];
+        int[] canonicalValues = [(int)IndexableStatus.Canonicalized, (int)IndexableStatus.CanonicalizedNoindex, (int)IndexableStatus.CanonicalizedNofollow, (int)IndexableStatus.CanonicalizedNoindexNofollow];
 
         string indexableInClause = string.Join(",", indexableStatuses);
         string canonicalInClause = string.Join(",", canonicalValues);
@@ -39,8 +39,8 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
         FROM UrlResource
         WHERE UrlType = 0", new
         {
-            RedirectStatus = 2,
-            NotFoundStatus = 3,
+            RedirectStatus = (int)CrawlStatus.Redirect,
+            NotFoundStatus = (int)CrawlStatus.NotFound,
             ErrorStatus = (int)IndexableStatus.Error,
             AmpSource = (int)UriSource.AMP_HTML_Link,
             ForbiddenStatus = (int)CrawlStatus.Forbidden
