@@ -13,10 +13,10 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
     {
         // These codes must not overlap the literal statuses tested in the query. A page whose
         // status is in both lists is counted in both columns.
-        int[] indexableStatuses = [(int)IndexableStatus.Noindex, (int)IndexableStatus.NoindexNofollow, (int)IndexableStatus.CanonicalizedNoindex, (int)IndexableStatus.CanonicalizedNoindexNofollow];
+        int[] noindexStatuses = [(int)IndexableStatus.Noindex, (int)IndexableStatus.NoindexNofollow, (int)IndexableStatus.CanonicalizedNoindex, (int)IndexableStatus.CanonicalizedNoindexNofollow];
         int[] canonicalValues = [(int)IndexableStatus.Canonicalized, (int)IndexableStatus.CanonicalizedNoindex, (int)IndexableStatus.CanonicalizedNofollow, (int)IndexableStatus.CanonicalizedNoindexNofollow];
 
-        string indexableInClause = string.Join(",", indexableStatuses);
+        string noindexInClause = string.Join(",", noindexStatuses);
         string canonicalInClause = string.Join(",", canonicalValues);
 
         // Both status lists are plain integer arrays joined into the SQL text, so the IN clauses
@@ -30,7 +30,7 @@ public sealed partial class HintStatisticsQuery : IDatabaseQuery<HintStatisticsQ
             COUNT(CASE WHEN UrlType = 0 AND CrawlStatus = @RedirectStatus AND OrganicVisits > 0 THEN 1 END) AS RedirectedUrlsWithOrganicVisits,
             COUNT(CASE WHEN UrlType = 0 AND CrawlStatus = @NotFoundStatus AND OrganicVisits > 0 THEN 1 END) AS NotFoundUrlsWithOrganicVisits,
             COUNT(CASE WHEN UrlType = 0 AND IndexableStatus = @ErrorStatus AND OrganicVisits > 0 THEN 1 END) AS ErrorUrlsWithOrganicVisits,
-            COUNT(CASE WHEN UrlType = 0 AND IndexableStatus IN ({indexableInClause}) AND OrganicVisits > 0 THEN 1 END) AS NoindexedUrlsWithOrganicVisits,
+            COUNT(CASE WHEN UrlType = 0 AND IndexableStatus IN ({noindexInClause}) AND OrganicVisits > 0 THEN 1 END) AS NoindexedUrlsWithOrganicVisits,
             COUNT(CASE WHEN UrlType = 0 AND ContentType = 1 AND IndexableStatus IN ({canonicalInClause}) AND UrlSource <> @AmpSource AND OrganicVisits > 0 THEN 1 END) AS CanonicalizedUrlsWithOrganicVisits,
             COUNT(CASE WHEN UrlType = 0 AND CrawlStatus = @ForbiddenStatus AND OrganicVisits > 0 THEN 1 END) AS ForbiddenUrlsWithOrganicVisits,
             COUNT(CASE WHEN UrlType = 0 AND OrganicVisits > 0 AND UrlSource > 0 AND IsOrphaned = 1 THEN 1 END) AS OrphanUrlsWithOrganicVisits,
