@@ -17,23 +17,21 @@ public sealed record HintStatisticsQueryResults
 	/// </summary>
 	public void UpdateFromCrawlStatistics(CrawlStatistics crawlStatistics = null)
 	{
-		var stats = crawlStatistics;
-
-		if (stats is null)
+		if (crawlStatistics is null)
 			return;
 
 		// Only these nine fields are copied. Any other HintStatistics values keep whatever they
 		// held before.
-		HintStatistics.SchemaEntities = stats.SchemaEntities;
-		HintStatistics.FailedSchemaEntities = stats.FailedSchemaEntities;
-		HintStatistics.PassedSchemaEntities = stats.PassedSchemaEntities;
-		HintStatistics.SchemaValidationErrors = stats.SchemaValidationErrors;
+		HintStatistics.SchemaEntities = crawlStatistics.SchemaEntities;
+		HintStatistics.FailedSchemaEntities = crawlStatistics.FailedSchemaEntities;
+		HintStatistics.PassedSchemaEntities = crawlStatistics.PassedSchemaEntities;
+		HintStatistics.SchemaValidationErrors = crawlStatistics.SchemaValidationErrors;
 
-		HintStatistics.GoogleSearchFeatures = stats.GoogleSearchFeatures;
-		HintStatistics.FailedGoogleSearchFeatures = stats.FailedGoogleSearchFeatures;
-		HintStatistics.PassedGoogleSearchFeatures = stats.PassedGoogleSearchFeatures;
-		HintStatistics.GoogleSearchFeatureValidationErrors = stats.GoogleSearchFeatureValidationErrors;
-		HintStatistics.GoogleSearchFeatureValidationWarnings = stats.GoogleSearchFeatureValidationWarnings;
+		HintStatistics.GoogleSearchFeatures = crawlStatistics.GoogleSearchFeatures;
+		HintStatistics.FailedGoogleSearchFeatures = crawlStatistics.FailedGoogleSearchFeatures;
+		HintStatistics.PassedGoogleSearchFeatures = crawlStatistics.PassedGoogleSearchFeatures;
+		HintStatistics.GoogleSearchFeatureValidationErrors = crawlStatistics.GoogleSearchFeatureValidationErrors;
+		HintStatistics.GoogleSearchFeatureValidationWarnings = crawlStatistics.GoogleSearchFeatureValidationWarnings;
 	}
 }
 
