@@ -26,7 +26,7 @@ internal sealed class OAuthAuthorizationEntity
 
     public string? Type { get; set; }
 
-    /// <summary>Space-separated list of granted scopes.</summary>
+    /// <summary>JSON array of granted scopes.</summary>
     public string? Scopes { get; set; }
 
     /// <summary>JSON object of properties carried in tokens.</summary>
