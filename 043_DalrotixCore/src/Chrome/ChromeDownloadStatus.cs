@@ -18,8 +18,7 @@ public enum ChromeDownloadStatus
 /// Categorised outcome of a failed Chrome browser launch. Persisted to
 /// <c>ChromeExecutableEntity.SetupReason</c> and shared with
 /// <c>ChromiumLaunchErrorClassifier</c> so the UI's display contract,
-/// supervisor auto-trigger (DD §2.3 of PLAN-PPBR) and DDE-11 diagnostic
-/// selector all read the same field.
+/// the supervisor's auto-trigger and the diagnostic selector all read the same field.
 /// </summary>
 public enum LaunchFailureReason
 {
