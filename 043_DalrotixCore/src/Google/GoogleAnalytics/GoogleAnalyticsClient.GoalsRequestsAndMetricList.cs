@@ -24,7 +24,7 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 		// The URL places the web property before the profile, so the format arguments are not in
 		// parameter order. The invariant culture keeps the numeric ids free of locale-specific
 		// digit grouping.
-		string url = string.Format((IFormatProvider?)CultureInfo.InvariantCulture,
+		string url = string.Format(CultureInfo.InvariantCulture,
 			"https://www.googleapis.com/analytics/v3/management/accounts/{0}/webproperties/{1}/profiles/{2}/goals",
 			accountId, webPropertyId, profileId);
 		dynamic val = Get(url);
@@ -57,7 +57,7 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 		{
 			HttpWebRequest val = WebRequest.CreateHttp(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi(url));
 			val.Method = "GET";
-			NameValueCollection? headers = ((WebRequest)val).Headers;
+			NameValueCollection? headers = val.Headers;
 			// The token is read on every call, so a token refreshed on the account is picked up by
 			// the next request.
 			headers["Authorization"] = "Bearer " + _googleAccount.AccessToken;
@@ -66,9 +66,9 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 			WebProxy val2 = ProxyFactory.Create(_settings.LocalProxyPort, _settings.ProxyHost, _settings.ProxyPort, _settings.ProxyUsername, _settings.ProxyPassword);
 			if (val2 != null)
 			{
-				((WebRequest)val).Proxy = (IWebProxy)(object)val2;
+				val.Proxy = val2;
 			}
-			using WebResponse val3 = ((WebRequest)val).GetResponse();
+			using WebResponse val3 = val.GetResponse();
 			using Stream stream = val3.GetResponseStream();
 			using var streamReader = new StreamReader(stream);
 			var text = streamReader.ReadToEnd();
@@ -89,7 +89,7 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 				var text2 = streamReader2.ReadToEnd();
 				return Newtonsoft.Json.JsonConvert.DeserializeObject<dynamic>(text2);
 			}
-			_logger.Warning((Exception?)ex, "An error occured whilst getting {Url}", url);
+			_logger.Warning(ex, "An error occured whilst getting {Url}", url);
 		}
 		catch (Exception ex2)
 		{
