@@ -42,8 +42,7 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 			// runtime rather than at compile time.
 			googleAnalyticsGoal.Id = item.id;
 			googleAnalyticsGoal.Name = item.name;
-			GoogleAnalyticsGoal googleAnalyticsGoal2 = googleAnalyticsGoal;
-			list.Add(googleAnalyticsGoal2);
+			list.Add(googleAnalyticsGoal);
 		}
 		return list;
 	}
@@ -110,13 +109,12 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 		// dictionary.
 		Dictionary<string, string> val = new Dictionary<string, string>(StringComparer.Ordinal);
 		val.Add("Authorization", "Bearer " + _googleAccount.AccessToken);
-		WebRequesterConfig val2 = WebRequesterConfig.Create();
-		val2.ProxyHost = _settings.ProxyHost;
-		val2.ProxyPassword = _settings.ProxyPassword;
-		val2.ProxyPort = _settings.ProxyPort;
-		val2.ProxyUsername = _settings.ProxyUsername;
-		val2.LocalProxyPort = _settings.LocalProxyPort;
-		WebRequesterConfig config = val2;
+		WebRequesterConfig config = WebRequesterConfig.Create();
+		config.ProxyHost = _settings.ProxyHost;
+		config.ProxyPassword = _settings.ProxyPassword;
+		config.ProxyPort = _settings.ProxyPort;
+		config.ProxyUsername = _settings.ProxyUsername;
+		config.LocalProxyPort = _settings.LocalProxyPort;
 		string text = JsonHelper.Serialize(payload);
 		HttpRequestHttpWebResponseWrapper val3 = HttpRequester.PostJson(UriHelper.TryCreate(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi(url)), config, text, null, val);
 		// Any non-200 status or empty body gives null, so callers cannot tell a failed request
