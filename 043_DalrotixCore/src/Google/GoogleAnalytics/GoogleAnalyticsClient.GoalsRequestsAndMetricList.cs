@@ -27,15 +27,15 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 		string url = string.Format(CultureInfo.InvariantCulture,
 			"https://www.googleapis.com/analytics/v3/management/accounts/{0}/webproperties/{1}/profiles/{2}/goals",
 			accountId, webPropertyId, profileId);
-		dynamic val = Get(url);
+		dynamic response = Get(url);
 		List<GoogleAnalyticsGoal> list = new List<GoogleAnalyticsGoal>();
 		// A null result covers transport failures, empty bodies and error objects without items,
 		// so every one of these returns an empty list instead of throwing.
-		if (val == null || val.items == null || val.items.Count == 0)
+		if (response == null || response.items == null || response.items.Count == 0)
 		{
 			return list;
 		}
-		foreach (var item in val.items)
+		foreach (var item in response.items)
 		{
 			GoogleAnalyticsGoal googleAnalyticsGoal = new GoogleAnalyticsGoal();
 			// Values are assigned from a dynamic object, so a missing or mistyped field fails at
@@ -54,21 +54,21 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 	{
 		try
 		{
-			HttpWebRequest val = WebRequest.CreateHttp(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi(url));
-			val.Method = "GET";
-			NameValueCollection? headers = val.Headers;
+			HttpWebRequest request = WebRequest.CreateHttp(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi(url));
+			request.Method = "GET";
+			NameValueCollection? headers = request.Headers;
 			// The token is read on every call, so a token refreshed on the account is picked up by
 			// the next request.
 			headers["Authorization"] = "Bearer " + _googleAccount.AccessToken;
 			// The proxy is attached only when the factory returns one; otherwise the request uses
 			// the runtime's default proxy handling.
-			WebProxy val2 = ProxyFactory.Create(_settings.LocalProxyPort, _settings.ProxyHost, _settings.ProxyPort, _settings.ProxyUsername, _settings.ProxyPassword);
-			if (val2 != null)
+			WebProxy proxy = ProxyFactory.Create(_settings.LocalProxyPort, _settings.ProxyHost, _settings.ProxyPort, _settings.ProxyUsername, _settings.ProxyPassword);
+			if (proxy != null)
 			{
-				val.Proxy = val2;
+				request.Proxy = proxy;
 			}
-			using WebResponse val3 = val.GetResponse();
-			using Stream stream = val3.GetResponseStream();
+			using WebResponse response = request.GetResponse();
+			using Stream stream = response.GetResponseStream();
 			using var streamReader = new StreamReader(stream);
 			var text = streamReader.ReadToEnd();
 			// An empty body yields null, which FetchGoals treats the same as an account with no
@@ -107,8 +107,8 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 	{
 		// Ordinal comparison means header names are matched case-sensitively within this
 		// dictionary.
-		Dictionary<string, string> val = new Dictionary<string, string>(StringComparer.Ordinal);
-		val.Add("Authorization", "Bearer " + _googleAccount.AccessToken);
+		Dictionary<string, string> headers = new Dictionary<string, string>(StringComparer.Ordinal);
+		headers.Add("Authorization", "Bearer " + _googleAccount.AccessToken);
 		WebRequesterConfig config = WebRequesterConfig.Create();
 		config.ProxyHost = _settings.ProxyHost;
 		config.ProxyPassword = _settings.ProxyPassword;
@@ -116,12 +116,12 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient
 		config.ProxyUsername = _settings.ProxyUsername;
 		config.LocalProxyPort = _settings.LocalProxyPort;
 		string text = JsonHelper.Serialize(payload);
-		HttpRequestHttpWebResponseWrapper val3 = HttpRequester.PostJson(UriHelper.TryCreate(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi(url)), config, text, null, val);
+		HttpRequestHttpWebResponseWrapper response = HttpRequester.PostJson(UriHelper.TryCreate(Dalrotix.Common.Configuration.BackendEnvironment.GoogleApi(url)), config, text, null, headers);
 		// Any non-200 status or empty body gives null, so callers cannot tell a failed request
 		// from an empty one.
-		if (val3.Content.IsNotNullOrEmpty() && val3.StatusCode == HttpStatusCode.OK)
+		if (response.Content.IsNotNullOrEmpty() && response.StatusCode == HttpStatusCode.OK)
 		{
-			return JsonHelper.Deserialize<ReportsResponse>(val3.Content);
+			return JsonHelper.Deserialize<ReportsResponse>(response.Content);
 		}
 		return null;
 	}
