@@ -26,71 +26,71 @@ public partial class GoogleAnalyticsClient : IGoogleAnalyticsClient {
     }
 
     public List<GoogleAnalyticsMetricsGroup> FetchMetrics(int accountId, int profileId, string webPropertyId) {
-        List<GoogleAnalyticsMetricsGroup> list = BuildMetrics();
-        List<GoogleAnalyticsMetric> list2 = FetchGoalMetrics(accountId, profileId, webPropertyId);
+        List<GoogleAnalyticsMetricsGroup> metricGroups = BuildMetrics();
+        List<GoogleAnalyticsMetric> goalMetrics = FetchGoalMetrics(accountId, profileId, webPropertyId);
         // Without goals the conversions group is left out entirely rather than added with no
         // items.
-        if (list2.Count == 0) {
-            return list;
+        if (goalMetrics.Count == 0) {
+            return metricGroups;
         }
 
-        GoogleAnalyticsMetricsGroup item = new GoogleAnalyticsMetricsGroup {
+        GoogleAnalyticsMetricsGroup conversionsGroup = new GoogleAnalyticsMetricsGroup {
             Title = "Conversions",
-            Items = list2
+            Items = goalMetrics
         };
-        list.Add(item);
-        return list;
+        metricGroups.Add(conversionsGroup);
+        return metricGroups;
     }
 
     internal List<GoogleAnalyticsMetric> FetchGoalMetrics(int accountId, int profileId, string webPropertyId) {
-        List<GoogleAnalyticsGoal> list = FetchGoals(accountId, profileId, webPropertyId);
-        List<GoogleAnalyticsMetric> list2 = new List<GoogleAnalyticsMetric>();
+        List<GoogleAnalyticsGoal> goals = FetchGoals(accountId, profileId, webPropertyId);
+        List<GoogleAnalyticsMetric> metrics = new List<GoogleAnalyticsMetric>();
         // With no goals even the overall goal metrics are omitted, so an empty list here means "no
         // conversions group".
-        if (list.Count == 0) {
-            return list2;
+        if (goals.Count == 0) {
+            return metrics;
         }
 
         // The three all-goal totals always come first, ahead of the per-goal metrics.
-        GoogleAnalyticsMetric googleAnalyticsMetric = new GoogleAnalyticsMetric();
-        googleAnalyticsMetric.Code = "ga:goalCompletionsAll";
-        googleAnalyticsMetric.Name = "Goal Completion";
-        googleAnalyticsMetric.Group = "Goal Conversions";
-        list2.Add(googleAnalyticsMetric);
-        GoogleAnalyticsMetric googleAnalyticsMetric2 = new GoogleAnalyticsMetric();
-        googleAnalyticsMetric2.Code = "ga:goalValueAll";
-        googleAnalyticsMetric2.Name = "Goal Value";
-        googleAnalyticsMetric2.Group = "Goal Conversions";
-        list2.Add(googleAnalyticsMetric2);
-        GoogleAnalyticsMetric googleAnalyticsMetric3 = new GoogleAnalyticsMetric();
-        googleAnalyticsMetric3.Code = "ga:goalConversionRateAll";
-        googleAnalyticsMetric3.Name = "Goal Conversion Rate";
-        googleAnalyticsMetric3.Group = "Goal Conversions";
-        list2.Add(googleAnalyticsMetric3);
+        GoogleAnalyticsMetric goalCompletionsAll = new GoogleAnalyticsMetric();
+        goalCompletionsAll.Code = "ga:goalCompletionsAll";
+        goalCompletionsAll.Name = "Goal Completion";
+        goalCompletionsAll.Group = "Goal Conversions";
+        metrics.Add(goalCompletionsAll);
+        GoogleAnalyticsMetric goalValueAll = new GoogleAnalyticsMetric();
+        goalValueAll.Code = "ga:goalValueAll";
+        goalValueAll.Name = "Goal Value";
+        goalValueAll.Group = "Goal Conversions";
+        metrics.Add(goalValueAll);
+        GoogleAnalyticsMetric goalConversionRateAll = new GoogleAnalyticsMetric();
+        goalConversionRateAll.Code = "ga:goalConversionRateAll";
+        goalConversionRateAll.Name = "Goal Conversion Rate";
+        goalConversionRateAll.Group = "Goal Conversions";
+        metrics.Add(goalConversionRateAll);
         // Each goal adds three metrics, so n goals give 3 + 3n items; for example, 2 goals give 9.
-        for (int i = 0; i < list.Count; i++) {
-            GoogleAnalyticsGoal googleAnalyticsGoal = list[i];
-            GoogleAnalyticsMetric googleAnalyticsMetric4 = new GoogleAnalyticsMetric();
+        for (int i = 0; i < goals.Count; i++) {
+            GoogleAnalyticsGoal goal = goals[i];
+            GoogleAnalyticsMetric goalCompletions = new GoogleAnalyticsMetric();
             // The goal Id is embedded directly in the metric code, so goal 4 becomes
             // "ga:goal4Completions".
-            googleAnalyticsMetric4.Code = $"ga:goal{googleAnalyticsGoal.Id}Completions";
+            goalCompletions.Code = $"ga:goal{goal.Id}Completions";
             // The display name keeps the goal's own name and adds the Id, so two goals with the
             // same name stay distinguishable.
-            googleAnalyticsMetric4.Name = $"{googleAnalyticsGoal.Name} (Goal {googleAnalyticsGoal.Id} Completions)";
-            googleAnalyticsMetric4.Group = "Goal Conversions";
-            list2.Add(googleAnalyticsMetric4);
-            GoogleAnalyticsMetric googleAnalyticsMetric5 = new GoogleAnalyticsMetric();
-            googleAnalyticsMetric5.Code = $"ga:goal{googleAnalyticsGoal.Id}Value";
-            googleAnalyticsMetric5.Name = $"{googleAnalyticsGoal.Name} (Goal {googleAnalyticsGoal.Id} Value)";
-            googleAnalyticsMetric5.Group = "Goal Conversions";
-            list2.Add(googleAnalyticsMetric5);
-            GoogleAnalyticsMetric googleAnalyticsMetric6 = new GoogleAnalyticsMetric();
-            googleAnalyticsMetric6.Code = $"ga:goal{googleAnalyticsGoal.Id}ConversionRate";
-            googleAnalyticsMetric6.Name = $"{googleAnalyticsGoal.Name} (Goal {googleAnalyticsGoal.Id} Conversion Rate)";
-            googleAnalyticsMetric6.Group = "Goal Conversions";
-            list2.Add(googleAnalyticsMetric6);
+            goalCompletions.Name = $"{goal.Name} (Goal {goal.Id} Completions)";
+            goalCompletions.Group = "Goal Conversions";
+            metrics.Add(goalCompletions);
+            GoogleAnalyticsMetric goalValue = new GoogleAnalyticsMetric();
+            goalValue.Code = $"ga:goal{goal.Id}Value";
+            goalValue.Name = $"{goal.Name} (Goal {goal.Id} Value)";
+            goalValue.Group = "Goal Conversions";
+            metrics.Add(goalValue);
+            GoogleAnalyticsMetric goalConversionRate = new GoogleAnalyticsMetric();
+            goalConversionRate.Code = $"ga:goal{goal.Id}ConversionRate";
+            goalConversionRate.Name = $"{goal.Name} (Goal {goal.Id} Conversion Rate)";
+            goalConversionRate.Group = "Goal Conversions";
+            metrics.Add(goalConversionRate);
         }
 
-        return list2;
+        return metrics;
     }
 }
