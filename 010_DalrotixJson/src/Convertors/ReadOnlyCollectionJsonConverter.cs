@@ -5,7 +5,7 @@ using System.Text.Json.Serialization;
 namespace Dalrotix.Json.Convertors;
 
 /// <summary>
-/// This is here because StsJ currently has issues with serialising read only collections
+/// This is here because System.Text.Json currently has issues with serialising read only collections
 /// and also V people don't expect collections exposed as ReadOnlyCollection either
 /// </summary>
 public sealed class ReadOnlyCollectionJsonConverter : JsonConverterFactory

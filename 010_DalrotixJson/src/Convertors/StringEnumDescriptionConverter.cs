@@ -15,7 +15,7 @@ namespace Dalrotix.Json.Convertors;
 /// </summary>
 /// <typeparam name="TEnum">The type of enum to convert.</typeparam>
 /// <remarks>
-/// This code has been re-written to be compatible with STSJ and avoid the use of reflection at runtime
+/// This code has been re-written to be compatible with System.Text.Json and avoid the use of reflection at runtime
 /// and generics in the creation of the converter itself
 /// </remarks>
 public class StringEnumDescriptionConverter<TEnum> : JsonConverter<TEnum> where TEnum : struct, Enum
