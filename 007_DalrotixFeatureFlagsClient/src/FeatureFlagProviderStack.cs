@@ -6,9 +6,9 @@ using OpenFeature;
 namespace Dalrotix.FeatureFlags.Client;
 
 /// <summary>
-/// Composes the provider chain for one domain — caching outermost, optionally behind a fallback (ADR-0008). Shared between the
+/// Composes the provider chain for one domain — caching outermost, optionally behind a fallback. Shared between the
 /// DI registration (<see cref="FeatureFlagsBuilder"/>) and an embedding (or SDK decoupling) test, which must compose the chain against an in-process
-/// <c>httptest</c> registry — so asserting the chain matches production's (OF-SDK-04, AC-09).
+/// <c>httptest</c> registry — so asserting the chain matches production's.
 /// </summary>
 public static class FeatureFlagProviderStack
 {
@@ -47,7 +47,7 @@ public static class FeatureFlagProviderStack
 
         if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var uri))
         {
-            return false; // a relative or absent BaseUrl lands here (AC-09 — never throws)
+            return false; // a relative or absent BaseUrl lands here (never throws)
         }
 
         // Only http and https pass; other absolute schemes such as file are rejected. The

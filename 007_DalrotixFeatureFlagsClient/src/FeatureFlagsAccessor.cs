@@ -25,7 +25,7 @@ namespace Dalrotix.FeatureFlags.Client;
 /// </description>
 /// </item>
 /// </list>
-/// Soft deps (OP-03 / OF-SDK-03): logging is optional, settled here by falling back to <see cref="NullLogger{TCategoryName}"/>, and it
+/// Soft deps: logging is optional, settled here by falling back to <see cref="NullLogger{TCategoryName}"/>, and it
 /// pulls in no auth/serving machinery.
 /// </summary>
 public sealed class FeatureFlagsAccessor : IFeatureFlags
@@ -102,7 +102,7 @@ public sealed class FeatureFlagsAccessor : IFeatureFlags
         // throws anything else.
         try
         {
-            // EvaluationContext.Empty for anonymous (ADR-0011) — the two-arg GetBooleanValueAsync rejects null; never the shared apiContext form.
+            // EvaluationContext.Empty for anonymous — the two-arg GetBooleanValueAsync rejects null; never the shared apiContext form.
             var enabled = await global::OpenFeature.Api.Instance.GetClient(_domain)
                 .GetBooleanValueAsync(key, defaultValue: false, context ?? EvaluationContext.Empty, cancellationToken: cancellationToken)
                 .ConfigureAwait(false);
@@ -112,14 +112,14 @@ public sealed class FeatureFlagsAccessor : IFeatureFlags
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            throw; // honour the caller's cancellation (AC-05)
+            throw; // honour the caller's cancellation
         }
         catch (Exception ex)
         {
             // The warning is the only trace of the failure, because the caller receives a plain
             // false.
             _logger.LogWarning(ex, "Evaluating feature flag {FlagKey} on domain {Domain} failed; treating it as disabled", key, _domain);
-            return false; // AC-10 — bool false = flag off; nothing leaks upward
+            return false; // bool false = flag off; nothing leaks upward
         }
     }
 }

@@ -33,9 +33,9 @@ public sealed class FeatureFlagsBuilder
     internal bool HonourContextEnvironment { get; private set; }
 
     /// <summary>
-    /// Pins the registration to a fixed ProperTea environment (ADR-0029), sent on every request to this domain — a production host sets its
+    /// Pins the registration to a fixed ProperTea environment, sent on every request to this domain — a production host sets its
     /// <c>Environment</c> and never reads flags targeted elsewhere, so its effective evaluation context is the value returned here. Unset
-    /// (the default) keeps the consuming property's own <c>Environment</c> key (PROPERTIES_SPEC §1.5).
+    /// (the default) keeps the consuming property's own <c>Environment</c> key.
     /// </summary>
     public FeatureFlagsBuilder WithEnvironment(string environment)
     {
@@ -52,7 +52,7 @@ public sealed class FeatureFlagsBuilder
 
     /// <summary>
     /// The non-production switch to honour the evaluation context's own environment over the pinned one, targeted via the client's
-    /// <c>Environment</c> parameter (ADR-0029) — set on a dev/QA registration only, and not in production. No-op until a pinned
+    /// <c>Environment</c> parameter — set on a dev/QA registration only, and not in production. No-op until a pinned
     /// environment is configured.
     /// </summary>
     public FeatureFlagsBuilder AllowContextEnvironment()
@@ -70,7 +70,7 @@ public sealed class FeatureFlagsBuilder
     /// <summary>
     /// Fallback provider factory — composed <em>below</em> the cache, so last-known-good serving is the round-trip-free path. On a miss
     /// past the stale horizon the fallback evaluates in place of a first-call literal default, scoped to the registration's service
-    /// lifetime (use an embedding reference-file provider — DR-9 — or a public static model).
+    /// lifetime (use an embedding reference-file provider or a public static model).
     /// </summary>
     public FeatureFlagsBuilder WithFallback(Func<IServiceProvider, FeatureProvider> factory)
     {

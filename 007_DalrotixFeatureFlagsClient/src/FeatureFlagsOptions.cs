@@ -1,7 +1,7 @@
 namespace Dalrotix.FeatureFlags.Client;
 
 /// <summary>
-/// <c>FeatureFlags</c> options section shared across consuming modules (PROPERTIES_SPEC §1.1): one base URL + secret, and a <c>Domains</c>
+/// <c>FeatureFlags</c> options section shared across consuming modules: one base URL + secret, and a <c>Domains</c>
 /// map whose keys are the OpenFeature domains each module registers (per-domain bind). In-tree modules are cooperative; an embedding is
 /// adversarial, which is why evaluation never crosses a domain boundary and the public surface is allowlist-gated.
 /// </summary>
@@ -27,6 +27,6 @@ public sealed class FeatureFlagsOptions
     /// </summary>
     public TimeSpan HttpTimeout { get; set; } = TimeSpan.FromSeconds(2);
 
-    /// <summary>The public surface reads only these keys; every other read serves the caller's <c>defaultValue</c> (DR-7).</summary>
+    /// <summary>The public surface reads only these keys; every other read serves the caller's <c>defaultValue</c>.</summary>
     public List<string> PublicFlagAllowlist { get; set; } = new();
 }

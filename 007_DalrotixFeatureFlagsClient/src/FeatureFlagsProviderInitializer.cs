@@ -7,8 +7,8 @@ using OpenFeature;
 namespace Dalrotix.FeatureFlags.Client;
 
 /// <summary>
-/// Binds each registered domain's provider to the process-wide OpenFeature API at startup (OF-SDK-11 — the section-driven-host idiom,
-/// ADR-0026). Degradation is the contract (AC-09, DR-1): a domain with no registered provider is not an error (evaluations there
+/// Binds each registered domain's provider to the process-wide OpenFeature API at startup (the section-driven-host idiom).
+/// Degradation is the contract: a domain with no registered provider is not an error (evaluations there
 /// simply resolve to <c>defaultValue</c>), and a provider that fails to bind is logged — the host still starts. A misconfigured
 /// <c>BaseUrl</c> is never an exception; the provider-construction path evaluates to the register defaults.
 /// </summary>
@@ -62,7 +62,7 @@ internal sealed class FeatureFlagsProviderInitializer : IHostedService
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
                 // Rethrowing here keeps a host shutdown from being logged as a bind failure.
-                throw; // cooperative host shutdown (OF-SDK-11) is not a bind failure
+                throw; // cooperative host shutdown is not a bind failure
             }
             catch (Exception ex)
             {

@@ -10,6 +10,6 @@ namespace Dalrotix.FeatureFlags.Client;
 /// </summary>
 public sealed record FeatureFlagsState(string Domain, bool PlatformConfigured)
 {
-    /// <summary>One domain registration — the initializer's unit of binding (OF-SDK-11).</summary>
+    /// <summary>One domain registration — the initializer's unit of binding.</summary>
     internal sealed record Registration(string Domain);
 }

@@ -4,8 +4,8 @@ using System.Diagnostics.Metrics;
 namespace Dalrotix.FeatureFlags.Client;
 
 /// <summary>
-/// OTel instruments for the platform-property contract (PROPERTIES_SPEC §6.3, AC-07). Exported through the
-/// host's existing <c>AddMeter("Dalrotix.*")</c> registration (ADR-0006) — no provider-level wiring here.
+/// OTel instruments for the platform-property contract. Exported through the
+/// host's existing <c>AddMeter("Dalrotix.*")</c> registration — no provider-level wiring here.
 /// </summary>
 internal static class FeatureFlagsTelemetry
 {

@@ -6,7 +6,7 @@ using OpenFeature.Model;
 namespace Dalrotix.FeatureFlags.Client;
 
 /// <summary>
-/// The second public-domain layer (DR-7): an OpenFeature provider decorator that filters <em>which</em> flags are readable at all.
+/// The second public-domain layer: an OpenFeature provider decorator that filters <em>which</em> flags are readable at all.
 /// Validation being client-side makes this mandatory — with the decorator removed the platform key is in the browser and any key is
 /// resolvable, including internal, server-only flags. Keys off the allowlist never reach the inner provider, so serving degrades to
 /// the caller's <c>defaultValue</c>. The first layer is the domain's low-level permission, which holds the platform read-set itself.

@@ -3,7 +3,7 @@ using Microsoft.Extensions.Options;
 
 namespace Dalrotix.FeatureFlags.Client;
 
-/// <summary>The public surface's policy alternative to a grant-based <c>ISurfacePolicy</c> (DR-2, AC-11) — shape public/secured by the policy, not by adding one.</summary>
+/// <summary>The public surface's policy alternative to a grant-based <c>ISurfacePolicy</c> — shape public/secured by the policy, not by adding one.</summary>
 public static class PublicWebFeatureFlagsExtensions
 {
     /// <summary>
