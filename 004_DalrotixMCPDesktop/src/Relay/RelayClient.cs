@@ -398,7 +398,7 @@ public sealed class RelayClient : IDisposable
         var outBytes = Encoding.UTF8.GetByteCount(outJson);
         // 24 MiB on the serialized text; a response over that closes the whole socket rather than
         // sending a frame the relay would refuse.
-        if (outBytes > 24 * 1024 * 1024)
+        if (outBytes > RelayLimits.WebSocketMessageBytes)
         {
             await CloseOutputAsync(
                 ws,
@@ -520,7 +520,7 @@ public sealed class RelayClient : IDisposable
     /// </summary>
     private static async Task<ResFrame> BuildResponseAsync(HttpResponseMessage response, string requestId, CancellationToken ct)
     {
-        const long MaxDecodedBodyBytes = 16 * 1024 * 1024;
+        const long MaxDecodedBodyBytes = RelayLimits.ResponseBodyBytes;
 
         // A declared length over the cap is refused before any body is read; a missing or false
         // length is still caught by the bounded read.
@@ -580,7 +580,7 @@ public sealed class RelayClient : IDisposable
         if (!RelayProtocol.IsMcpPathAndQuery(req.path))
         {
             // An over-long path is a 414, a wrong or missing path a 404.
-            var status = req.path?.Length > 4096
+            var status = req.path?.Length > RelayLimits.RequestTargetCharacters
                 ? RelayStatusCodes.UriTooLong
                 : RelayStatusCodes.NotFound;
             return FailPreparation(requestId, status, out error);
@@ -741,7 +741,7 @@ public sealed class RelayClient : IDisposable
             }
 
             // Checked before writing, so the buffer never grows past 24 MiB.
-            if (content.Length + result.Count > 24 * 1024 * 1024)
+            if (content.Length + result.Count > RelayLimits.WebSocketMessageBytes)
             {
                 await CloseOutputAsync(
                     ws,
@@ -968,7 +968,7 @@ public sealed class RelayClient : IDisposable
         }
 
         // 4 MiB of decoded body is at most 5,592,408 Base64 characters.
-        const long maxEncodedBodyChars = ((4L * 1024 * 1024 + 2L) / 3L) * 4L;
+        const long maxEncodedBodyChars = ((RelayLimits.RequestBodyBytes + 2L) / 3L) * 4L;
         if (encoded.Length > maxEncodedBodyChars)
         {
             status = RelayStatusCodes.PayloadTooLarge;
@@ -992,7 +992,7 @@ public sealed class RelayClient : IDisposable
 
         // Padded encodings just under the character cap can still decode slightly past 4 MiB, so
         // the decoded size is checked again.
-        if (bytesWritten > 4 * 1024 * 1024)
+        if (bytesWritten > RelayLimits.RequestBodyBytes)
         {
             status = RelayStatusCodes.PayloadTooLarge;
             return false;
@@ -1080,7 +1080,7 @@ public sealed class RelayClient : IDisposable
                 return body.ToArray();
             }
 
-            if (body.Length + read > 16 * 1024 * 1024)
+            if (body.Length + read > RelayLimits.ResponseBodyBytes)
             {
                 return null;
             }
