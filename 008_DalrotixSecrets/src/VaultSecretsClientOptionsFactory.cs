@@ -30,8 +30,7 @@ namespace Dalrotix.Secrets
             // GetRequiredSection throws when the section is absent, so the null fallback only
             // covers a section that exists but binds to nothing.
             var section = builder.GetRequiredSection("Vault");
-            var result = section?.Get<VaultSecretsClientOptions>() ?? throw new Exception("Vault configuration not found");
-            return result;
+            return section?.Get<VaultSecretsClientOptions>() ?? throw new Exception("Vault configuration not found");
         }
     }
 }

@@ -45,8 +45,7 @@ public static class AppSettingsExtensions
         var initialConfigurationBuilder = builder.Configuration.SetBasePath(Directory.GetCurrentDirectory());
 
         // add appsettings based on environment name of host
-        var config = AddAppSettings(builder.Environment.EnvironmentName, initialConfigurationBuilder);
-        return config;
+        return AddAppSettings(builder.Environment.EnvironmentName, initialConfigurationBuilder);
     }
 
     /// <summary>
