@@ -534,11 +534,9 @@ public static class StructuredDataTabBuilder
                 var sortable = indices.AsSpan(0, count);
                 sortable.Sort(new PropertyDisplayOrder(props));
 
-                var toPrint = sortable;
-
-                for (var i = 0; i < toPrint.Length; i++)
+                for (var i = 0; i < sortable.Length; i++)
                 {
-                    var idx = toPrint[i];
+                    var idx = sortable[i];
                     var prop = props[idx];
 
                     AddProperty(html, prop, depth);
