@@ -39,11 +39,6 @@ public class StringEnumDescriptionConverter<TEnum> : JsonConverter<TEnum> where 
         }
 
         // Nullable<TEnum> is handled by the serializer wrapping this converter for TEnum
-        if (Nullable.GetUnderlyingType(typeToConvert)?.IsEnum ?? false)
-        {
-            return false;
-        }
-
         return false;
     }
 
