@@ -68,5 +68,5 @@ public sealed class ApiKeyAuthentication(
     /// Returns false when no endpoint was matched.
     /// </summary>
     private bool IsPublicEndpoint()
-        => Context.GetEndpoint()?.Metadata.OfType<AllowAnonymousAttribute>().Any() == true ? true : false;
+        => Context.GetEndpoint()?.Metadata.OfType<AllowAnonymousAttribute>().Any() == true;
 }
