@@ -24,7 +24,7 @@ public static class DesktopDataDirectoryResolver
 		if (OperatingSystem.IsWindows())
 		{
 			// Old Windows location under per-user local app data.
-			string windowsDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalrotix");
+			string windowsDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), DalrotixFolderName);
 
 			if (Directory.Exists(windowsDirectory))
 			{
@@ -40,7 +40,7 @@ public static class DesktopDataDirectoryResolver
 			}
 
 			// New Windows location is machine-wide under common app data, not per-user.
-			windowsDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DalrotixData");
+			windowsDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), DalrotixDataFolderName);
 			Directory.CreateDirectory(windowsDirectory);
 
 			logger.Information("[DesktopDataDirectoryResolver.ResolveDataDirectory] Using new Windows data directory {DataDirectory}", windowsDirectory);
@@ -52,13 +52,13 @@ public static class DesktopDataDirectoryResolver
 		{
 			// DoNotVerify returns the path even if the folder does not exist yet; CreateDirectory
 			// then makes it.
-			string linuxDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Dalrotix");
+			string linuxDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), DalrotixFolderName);
 			Directory.CreateDirectory(linuxDirectory);
 			return linuxDirectory;
 		}
 
 		// macOS: old data lives at ~/.local/share/Dalrotix/Dalrotix.sb
-		string macDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "Dalrotix");
+		string macDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", DalrotixFolderName);
 
 		// Any OS that is neither Windows nor Linux takes this branch.
 		if (Directory.Exists(macDirectory))
@@ -73,7 +73,7 @@ public static class DesktopDataDirectoryResolver
 		}
 
 		// New macOS location; CreateDirectory is a no-op if it already exists.
-		macDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DalrotixData");
+		macDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), DalrotixDataFolderName);
 		Directory.CreateDirectory(macDirectory);
 
 		logger.Information("[DesktopDataDirectoryResolver.ResolveDataDirectory] Using new Mac data directory {DataDirectory}", macDirectory);
@@ -82,6 +82,6 @@ public static class DesktopDataDirectoryResolver
 
 	private static bool ContainsDalrotixDatabase(string directory)
 	{
-		return File.Exists(Path.Combine(directory, "Dalrotix.sb"));
+		return File.Exists(Path.Combine(directory, DalrotixDatabaseFileName));
 	}
 }
