@@ -1692,8 +1692,7 @@ public sealed class ApplicationBuilder
         // Apply the Rebex licence before anything can load Rebex.
         RebexLicensing.EnsureApplied();
 
-        // SQLite connection pooling leaks BEGIN TRANSACTION under concurrent load
-        // (issues #23948, #23351).
+        // SQLite connection pooling leaks BEGIN TRANSACTION under concurrent load.
         SqliteDatabaseHelper.InitSqliteDefaults();
 
         LocaleConfigurator.SetNumberFormats(_logger);
@@ -1950,7 +1949,7 @@ public sealed class ApplicationBuilder
         }
 #pragma warning restore CA1416
 
-        // Desktop: single writeable main DB (issues #24596/#24598); cloud keeps the pool model.
+        // Desktop: single writeable main DB; cloud keeps the pool model.
         var databaseSession = MainDatabaseSessionFactory.CreateWriteableSession(
             _dalrotixConfig.DataDirectories,
             _options.ConnectionStringBuilder,
@@ -1970,8 +1969,7 @@ public sealed class ApplicationBuilder
             // migrated schema.
             databaseSession.ExecuteCommand(new CreateIndexesCommand());
 
-            // Seed the built-in user-agent presets now so pickers work without opening Settings
-            // (issues #24492, #24715).
+            // Seed the built-in user-agent presets now so pickers work without opening Settings.
             databaseSession.ExecuteCommand(new InitUserAgentBuilderCommand());
 
             // The migrations may have created new -wal / -shm files; tighten the directory again.
