@@ -20,7 +20,7 @@ public sealed class OrphanedAuditDataCleanupJob : IJob
         ArgumentNullException.ThrowIfNull(logger, nameof(logger));
         ArgumentNullException.ThrowIfNull(cleaner, nameof(cleaner));
 
-        _logger = ((ILogger)logger).ForContext(GetType());
+        _logger = logger.ForContext(GetType());
         _cleaner = cleaner;
     }
 

@@ -39,7 +39,7 @@ public sealed class CloudOrphanedAuditDataCleaner : IOrphanedAuditDataCleaner
         _session = session;
         _dalrotixConfig = dalrotixConfig;
         _directoryAgeChecker = directoryAgeChecker;
-        _logger = ((ILogger)logger).ForContext(GetType());
+        _logger = logger.ForContext(GetType());
     }
 
     public void CleanUp(CancellationToken cancellationToken)

@@ -54,7 +54,7 @@ public sealed class OrphanedAuditDataCleaner : IOrphanedAuditDataCleaner
         _session = session;
         _dalrotixConfig = dalrotixConfig;
         _directoryAgeChecker = directoryAgeChecker;
-        _logger = ((ILogger)logger).ForContext(GetType());
+        _logger = logger.ForContext(GetType());
         _deleteDirectory = deleteDirectory;
     }
 
