@@ -226,14 +226,12 @@ public static class WebApplicationExtensions {
 
         // Tags and the version set flow down to every endpoint in the group; the group name
         // follows the same uniqueness rule as endpoint names.
-        var group = app.MapGroup(fullBasePath)
+        return app.MapGroup(fullBasePath)
             .WithApiVersionSet(apiVersionSet)
             .WithDescription(openApiDescription)
             .WithSummary(openApiSummary)
             .WithName(openApiName)
             .WithTags(openApiTags);
-
-        return group;
     }
 
     /// <summary>
@@ -255,8 +253,6 @@ public static class WebApplicationExtensions {
         int apiVersion) {
         // apiVersion is not applied; the sub-group inherits only the parent's version set and
         // metadata.
-        var subGroup = parentGroup.MapGroup(prefix);
-
-        return subGroup;
+        return parentGroup.MapGroup(prefix);
     }
 }

@@ -17,7 +17,7 @@ public static class SerilogLoggerFactory {
         // Verbose is the floor; the overrides raise it per source prefix, the longest matching
         // prefix winning, so Microsoft.EntityFrameworkCore logs Error and above while other
         // Microsoft sources log Information.
-        var logger = new LoggerConfiguration()
+        return new LoggerConfiguration()
             .MinimumLevel.Is(Serilog.Events.LogEventLevel.Verbose)
             .MinimumLevel.Override("Quartz", Serilog.Events.LogEventLevel.Warning)
             .MinimumLevel.Override("Microsoft", Serilog.Events.LogEventLevel.Information)
@@ -27,7 +27,5 @@ public static class SerilogLoggerFactory {
             .Enrich.WithExceptionDetails()
             .Enrich.FromLogContext()
             .CreateLogger();
-
-        return logger;
     }
 }
