@@ -495,7 +495,7 @@ public sealed class RestApiClient : IDisposable
                 CipherSuitesPolicy = null,
             },
             PooledConnectionLifetime = System.TimeSpan.FromMinutes(2),
-            PooledConnectionIdleTimeout = System.TimeSpan.FromMinutes(10),
+            PooledConnectionIdleTimeout = System.TimeSpan.FromMinutes(PooledConnectionIdleTimeout),
             MaxConnectionsPerServer = DefaultMaxConnectionsPerServer,
             ConnectTimeout = ConnectionTimeout,
             ResponseDrainTimeout = ConnectionTimeout,
