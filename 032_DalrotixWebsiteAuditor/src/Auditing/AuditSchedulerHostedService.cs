@@ -299,8 +299,7 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
                     auditProcessor.Start();
 
                     // Removes and disposes any processor already registered under this id before
-                    // Add. Dictionary.Add throws on a duplicate key, which would land in the catch
-                    // below and mark a running audit as Errored.
+                    // the new one takes its place, so the replaced one is not left running.
                     DisposeAndRemoveRunningAudit(websiteAuditCrawl.Id);
                     _runningAudits[websiteAuditCrawl.Id] = auditProcessor;
                     _isStarting = false;
