@@ -859,11 +859,11 @@ public sealed partial class AuditSchedulerHostedService : BackgroundService
 
                 // Cloud is treated as always connected. Only desktop probes the network before
                 // starting.
-                var isHttps = DalrotixConfig.IsCloud || NetworkUtilities.HasInternetConnection();
+                var isConnected = DalrotixConfig.IsCloud || NetworkUtilities.HasInternetConnection();
 
                 // When this reports true, the crawl is re-queued with the no-internet reason and
                 // the tick ends before StartAudit.
-                if (_queuedAuditStateLog.ObserveInternet(isHttps, websiteAuditCrawl.Id))
+                if (_queuedAuditStateLog.ObserveInternet(isConnected, websiteAuditCrawl.Id))
                 {
                     settings.ReasonForQueuedAudits = "No Internet Connection";
                     SaveSettings(settings, cancellationToken);
