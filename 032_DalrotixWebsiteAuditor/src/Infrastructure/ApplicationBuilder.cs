@@ -376,7 +376,7 @@ public sealed class ApplicationBuilder
             // The relay drain starts before the web application stops, so it runs alongside the
             // teardown and shares its 60 s bound. A null session gives an already completed task,
             // so the await further down always has something to wait on.
-            var relayDrainTask = ((IDesktopRelaySessionCoordinator)_relaySession)
+            var relayDrainTask = _relaySession
                 ?.StopAndDrainAsync(cts.Token)
                 ?? Task.CompletedTask;
 
