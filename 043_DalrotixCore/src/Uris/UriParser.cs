@@ -172,7 +172,7 @@ public sealed class UriParser : IUriParser
         {
             // ShouldLog throttles repeats of the same template and exception, so a fault that
             // recurs on every page does not flood the log.
-            if (_repeatedEvents.ShouldLog(_logger, ParseAnchorsFailedTemplate, ex, (string)null))
+            if (_repeatedEvents.ShouldLog(_logger, ParseAnchorsFailedTemplate, ex, null))
             {
                 _logger.Warning(ex, ParseAnchorsFailedTemplate, uri.AbsoluteUri);
             }
@@ -333,7 +333,7 @@ public sealed class UriParser : IUriParser
                 {
                     // The try covers one entry at a time, so a malformed entry is logged and the
                     // rest of the header is still read.
-                    if (_repeatedEvents.ShouldLog(_logger, ParseLinkHeaderFailedTemplate, e, (string)null))
+                    if (_repeatedEvents.ShouldLog(_logger, ParseLinkHeaderFailedTemplate, e, null))
                     {
                         _logger.Warning(e, ParseLinkHeaderFailedTemplate, name);
                     }
@@ -384,7 +384,7 @@ public sealed class UriParser : IUriParser
             }
             catch (Exception e)
             {
-                if (_repeatedEvents.ShouldLog(_logger, ParseHreflangHeaderFailedTemplate, e, (string)null))
+                if (_repeatedEvents.ShouldLog(_logger, ParseHreflangHeaderFailedTemplate, e, null))
                 {
                     _logger.Warning(e, ParseHreflangHeaderFailedTemplate, uri.AbsoluteUri);
                 }

@@ -64,7 +64,7 @@ public class FetchDuplicateContentAggregateCountByDepthQuery(int templateNumber,
 				SegmentId = segmentIdSearch,
 			};
 
-			var stats = connection.Query<DuplicateStatistics>(qry, (object)parameters, transaction).AsList();
+			var stats = connection.Query<DuplicateStatistics>(qry, parameters, transaction).AsList();
 
 			var results = new List<ChartSeries>();
 

@@ -55,7 +55,7 @@ public class FetchDuplicateContentByPathQuery(int templateNumber, int segmentId)
 	                         SegmentId = segmentIdSearch,
                          };
 
-		var results = connection.Query<DuplicateStatistics>(qry, (object) parameters, transaction);
+		var results = connection.Query<DuplicateStatistics>(qry, parameters, transaction);
 
         // Dapper buffers by default, so the added slash persists in the returned items.
         foreach (var result in results)

@@ -46,7 +46,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
 
 			var raws = connection.Query<IncomingHreflangRaw>(
 				sql,
-				new { UrlHash = (long)_urlHash },
+				new { UrlHash = _urlHash },
 				transaction).AsList();
 
 			return raws

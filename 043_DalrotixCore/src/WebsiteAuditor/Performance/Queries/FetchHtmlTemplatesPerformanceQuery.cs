@@ -105,7 +105,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Performance.Queries
                     return MetricStatus.Good;
                 }
 
-                if (value <= (double)4000)
+                if (value <= 4000)
                 {
                     return MetricStatus.NeedsImprovement;
                 }
@@ -113,12 +113,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Performance.Queries
                 return MetricStatus.Poor;
             }
 
-            if (value <= (double)1200)
+            if (value <= 1200)
             {
                 return MetricStatus.Good;
             }
 
-            if (value <= (double)2400)
+            if (value <= 2400)
             {
                 return MetricStatus.NeedsImprovement;
             }
@@ -267,12 +267,12 @@ namespace Dalrotix.Core.WebsiteAuditor.Performance.Queries
                 return MetricStatus.Poor;
             }
 
-            if (value <= (double)934)
+            if (value <= 934)
             {
                 return MetricStatus.Good;
             }
 
-            if (value <= (double)1600)
+            if (value <= 1600)
             {
                 return MetricStatus.NeedsImprovement;
             }

@@ -172,7 +172,7 @@ WHERE Link.rowid > @LastLinkRowId";
                 if (!_usingInMemoryCaching)
                 {
                     // Dapper expands the `List<long>` `@UrlHashes` argument into one parameter per hash.
-                    connection.Execute(DeleteQueuedPageToCrawl, (object)new { UrlHashes = hashesToDelete }, transaction);
+                    connection.Execute(DeleteQueuedPageToCrawl, new { UrlHashes = hashesToDelete }, transaction);
                 }
 
                 // Sort by Depth ascending before the prepared UrlResource insert.
