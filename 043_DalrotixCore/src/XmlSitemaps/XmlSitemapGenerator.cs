@@ -660,7 +660,7 @@ namespace Dalrotix.Core.XmlSitemaps
 		public UrlChangeFrequencySetting UrlChangeFrequencySetting { get; set; } = UrlChangeFrequencySetting.UseDefault;
 		public UrlChangeFrequency DefaultChangeFrequency { get; set; } = UrlChangeFrequency.Daily;
 		public List<UrlDepthChangeFrequency> UrlDepthChangeFrequencies { get; set; }
-		private int _maxUrlsPerSitemap = 50000;
+		private int _maxUrlsPerSitemap = UrlsPerSitemapLimit;
 		public int MaxUrlsPerSitemap
 		{
 			get => this._maxUrlsPerSitemap;
@@ -729,7 +729,7 @@ namespace Dalrotix.Core.XmlSitemaps
 		/// <value>The url's depth based change frequencies.</value>
 		public List<UrlDepthChangeFrequency> UrlDepthChangeFrequencies { get; set; }
 
-		private int _maxUrlsPerSitemap = 50000;
+		private int _maxUrlsPerSitemap = UrlsPerSitemapLimit;
 		/// <summary>
 		/// Gets or sets the max urls per sitemap, the default is <see cref="XmlSitemapGeneratorSettings.UrlsPerSitemapLimit"/>.
 		/// </summary>

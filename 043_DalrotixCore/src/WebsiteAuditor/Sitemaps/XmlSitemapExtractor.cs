@@ -158,8 +158,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Sitemaps
                         PooledConnectionLifetime = TimeSpan.FromMinutes(60),
                         PooledConnectionIdleTimeout = TimeSpan.FromMinutes(10),
                         MaxConnectionsPerServer = 500,
-                        ConnectTimeout = TimeSpan.FromMilliseconds(20000),
-                        ResponseDrainTimeout = TimeSpan.FromMilliseconds(20000),
+                        ConnectTimeout = TimeSpan.FromMilliseconds(MaxInternalReadWriteTimeout),
+                        ResponseDrainTimeout = TimeSpan.FromMilliseconds(MaxInternalReadWriteTimeout),
                         EnableMultipleHttp2Connections = true,
                         CookieContainer = cookies,
                         UseCookies = true

@@ -45,7 +45,7 @@ namespace Dalrotix.Core.XmlSitemaps.Generate
 
         public List<UrlDepthChangeFrequency> UrlDepthChangeFrequencies { get; set; }
 
-        private int _maxUrlsPerSitemap = 50000;
+        private int _maxUrlsPerSitemap = UrlsPerSitemapLimit;
         public int MaxUrlsPerSitemap
         {
             get => _maxUrlsPerSitemap;
