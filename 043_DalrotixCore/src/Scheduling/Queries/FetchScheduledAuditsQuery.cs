@@ -13,13 +13,11 @@ namespace Dalrotix.Core.Scheduling.Queries
         {
             // Ordered by scheduled time, earliest first; null times sort first in SQLite.
             var sql = "SELECT *\n                        FROM WebsiteAudit\n                        WHERE Scheduled = 1 \n                        ORDER BY ScheduledDateTime ASC";
-            var result = connection.Query<WebsiteAudit>(
+            return connection.Query<WebsiteAudit>(
                 sql,
                 new { },
                 transaction
             );
-
-            return result;
         }
     }
 }

@@ -36,8 +36,6 @@ public sealed class FetchAllWebsiteAuditCrawlsQuery : IDatabaseQuery<IImmutableL
 
         var command = new CommandDefinition(query, new { WebsiteAuditId = _websiteAuditId }, transaction);
 
-        var results = connection.Query<WebsiteAuditCrawl>(command).ToImmutableList();
-
-        return results;
+        return connection.Query<WebsiteAuditCrawl>(command).ToImmutableList();
     }
 }

@@ -27,8 +27,6 @@ public sealed class FetchCompletedWebsiteAuditCrawlsQuery : IDatabaseQuery<IImmu
         // Only the Finished status matches; other end states are excluded.
         var command = new CommandDefinition(query, new { WebsiteAuditId = _websiteAuditId, Status = WebsiteAuditorStatus.Finished }, transaction);
 
-        var results = connection.Query<WebsiteAuditCrawl>(command).ToImmutableList();
-
-        return results;
+        return connection.Query<WebsiteAuditCrawl>(command).ToImmutableList();
     }
 }

@@ -19,8 +19,6 @@ public sealed class FetchDuplicateContentCountQuery : IDatabaseQuery<int>
         // the other queries.
         var qry = "SELECT COUNT(0) FROM UrlResource WHERE DuplicateContentCount > 0";
 
-        var result = connection.ExecuteScalar<int>(qry, null, transaction);
-
-        return result;
+        return connection.ExecuteScalar<int>(qry, null, transaction);
     }
 }

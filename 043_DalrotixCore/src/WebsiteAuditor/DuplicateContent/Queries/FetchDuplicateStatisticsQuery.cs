@@ -55,9 +55,7 @@ public class FetchDuplicateStatisticsQuery : ISavedDatabaseQuery<DuplicateStatis
         }
 
         // The aggregate always returns exactly one row, so First never throws here.
-        var result = connection.Query<DuplicateStatistics>(sql, new { ContentType = ContentType.HTML, TemplateNumber = _templateNumber, SegmentId = segment }, transaction).First();
-
-        return result;
+        return connection.Query<DuplicateStatistics>(sql, new { ContentType = ContentType.HTML, TemplateNumber = _templateNumber, SegmentId = segment }, transaction).First();
     }
 
 }

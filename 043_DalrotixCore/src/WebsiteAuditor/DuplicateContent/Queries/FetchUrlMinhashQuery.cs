@@ -23,8 +23,6 @@ public sealed class FetchUrlMinhashQuery : IDatabaseQuery<List<UrlMinhash>>
         // A null Duplicate counts as not duplicate, so never-checked rows are included.
         var sql = @"SELECT Id, Minhash FROM UrlResource WHERE UrlType = 0 AND Indexable = 1 AND (Duplicate IS NULL OR Duplicate = 0) AND NOT Minhash IS NULL AND Minhash <> ''";
 
-        var results = connection.Query<UrlMinhash>(sql, transaction: transaction).AsList();
-
-        return results;
+        return connection.Query<UrlMinhash>(sql, transaction: transaction).AsList();
     }
 }

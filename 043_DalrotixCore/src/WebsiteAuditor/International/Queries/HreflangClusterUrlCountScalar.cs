@@ -21,9 +21,7 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
                                     FROM UrlResource u
                                     WHERE u.UrlType IN (0,1) AND u.CrawlStatus = 1 AND u.ContentType = 1 AND u.IndexableStatus IN (0,11) AND u.OutgoingHreflangCount > 0";
 
-            var result = connection.ExecuteScalar<int>(sql, transaction: transaction);
-
-            return result;
+            return connection.ExecuteScalar<int>(sql, transaction: transaction);
         }
     }
 }

@@ -48,10 +48,8 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
 
             sql += " GROUP BY Hreflang ORDER BY Hreflang";
 
-            var result = connection.Query<PropertyCountItem>(sql, new { TemplateNumber = _templateNumber, SegmentId = segmentParamValue  }, transaction: transaction)
+            return connection.Query<PropertyCountItem>(sql, new { TemplateNumber = _templateNumber, SegmentId = segmentParamValue  }, transaction: transaction)
                 .AsList();
-
-            return result;
         }
     }
 }

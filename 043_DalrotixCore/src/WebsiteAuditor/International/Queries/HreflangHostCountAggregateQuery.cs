@@ -59,11 +59,9 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
             // starting host.
             sql += " GROUP BY Host  ORDER BY Host";
 
-            var result = connection.Query<PropertyCountItem>(sql,
+            return connection.Query<PropertyCountItem>(sql,
                     new { StartingUrlHost = startingUrlHost ?? string.Empty, TemplateNumber = _templateNumber, SegmentId = segmentParamValue }, transaction: transaction)
                 .AsList();
-
-            return result;
         }
     }
 }

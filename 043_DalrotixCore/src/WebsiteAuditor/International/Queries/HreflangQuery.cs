@@ -76,10 +76,8 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
 
             sql += " GROUP BY Host, Hreflang ORDER BY Host, Hreflang";
 
-            var result = connection.Query<Models.HreflangCountItem>(sql, new { TemplateNumber = _templateNumber , SegmentId = segmentParamValue}, transaction: transaction)
+            return connection.Query<Models.HreflangCountItem>(sql, new { TemplateNumber = _templateNumber , SegmentId = segmentParamValue}, transaction: transaction)
                 .AsList();
-
-            return result;
         }
     }
 }

@@ -51,10 +51,8 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
 
             sql += " GROUP BY Language ORDER BY Language";
 
-            var result = connection.Query<PropertyCountItem>(sql, new { TemplateNumber = _templateNumber, SegmentId = segmentParamValue }, transaction: transaction)
+            return connection.Query<PropertyCountItem>(sql, new { TemplateNumber = _templateNumber, SegmentId = segmentParamValue }, transaction: transaction)
                 .AsList();
-
-            return result;
         }
     }
 }

@@ -62,10 +62,8 @@ namespace Dalrotix.Core.WebsiteAuditor.International.Queries
 
             sql += " GROUP BY Host, HtmlLanguage ORDER BY Host, HtmlLanguage";
 
-            var result = connection.Query<HtmlLangItem>(sql, new { TemplateNumber = _templateNumber, SegmentId = segmentParamValue }, transaction: transaction)
+            return connection.Query<HtmlLangItem>(sql, new { TemplateNumber = _templateNumber, SegmentId = segmentParamValue }, transaction: transaction)
                 .AsList();
-
-            return result;
         }
     }
 }

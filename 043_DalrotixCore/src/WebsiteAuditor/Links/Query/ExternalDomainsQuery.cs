@@ -40,11 +40,9 @@ public sealed class ExternalDomainsQuery : IDatabaseQuery<List<ExternalDomain>>
         if (skip > 0)
             topCount += @" OFFSET @Skip";
 
-        var results = connection.Query<ExternalDomain>(topCount,
+        return connection.Query<ExternalDomain>(topCount,
                 new { UrlType = UrlType.External, PageSize = _pageSize, Skip = skip }, transaction: transaction)
             .AsList();
-
-        return results;
     }
 }
 

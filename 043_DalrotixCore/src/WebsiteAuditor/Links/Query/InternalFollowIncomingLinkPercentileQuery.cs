@@ -23,12 +23,10 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Query
                       $"GROUP BY InternalFollowedInlinkUrlPercentile " +
                       $"ORDER BY InternalFollowedInlinkUrlPercentile";
 
-            var list = connection.Query<IncomingLinkPercentileItem>(cmd, new
+            return connection.Query<IncomingLinkPercentileItem>(cmd, new
             {
                 UrlType = UrlType.Internal
             }, transaction).AsList();
-
-            return list;
         }
     }
 }
