@@ -370,7 +370,7 @@ namespace Dalrotix.Core.WebsiteAuditor
                     websiteAuditCrawlSettings.DoJavaScriptCoverageAnalysis = true;
                 }
 
-                //Trap for max threads value - ticket 4929
+                //Trap for max threads value
                 var maxThreads = CrawlerHelper.MaximumThreads(websiteAuditCrawlSettings.CrawlerType);
                 // A thread count of 0 or above the instance maximum for the crawler type makes
                 // CrawlerHelper.SetDefaults apply. Only the over-limit case is logged.
