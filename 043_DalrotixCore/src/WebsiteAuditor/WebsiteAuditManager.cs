@@ -21,7 +21,6 @@ using Dalrotix.Core.WebsiteAuditor.Queries;
 using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
-using HtmlEncoding = Dalrotix.Common.Hashing.StringHasher;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using System.Threading;
@@ -1062,7 +1061,7 @@ namespace Dalrotix.Core.WebsiteAuditor
         /// never starts with a dash.
         /// </summary>
         public static string CreateUniqueDirectoryPath(long anyId) =>
-            HtmlEncoding.IntHash($"{DateTime.Now.Ticks}{anyId}").ToString(CultureInfo.InvariantCulture).TrimStart('-');
+            StringHasher.IntHash($"{DateTime.Now.Ticks}{anyId}").ToString(CultureInfo.InvariantCulture).TrimStart('-');
 
         public WebsiteAuditSyncResult GetSyncedWebsiteAudit(long websiteAuditId)
         {
