@@ -61,39 +61,39 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 			try
 			{
 				UrlResource url = _databaseSession.Query(new GetUrlResourceQuery(_id));
-				int num = 1;
+				int step = 1;
 				// Fixed total of 11 progress steps: two always-present sheets, one resource sheet,
 				// five link sheets, the save step and completion.
-				int num2 = 11;
-				SendMessage("Adding URL Data Sheet", num++, num2);
+				int stepCount = 11;
+				SendMessage("Adding URL Data Sheet", step++, stepCount);
 				AddUrlData(url);
-				SendMessage("Adding Hints Sheet", num++, num2);
+				SendMessage("Adding Hints Sheet", step++, stepCount);
 				AddHints();
 				if (_websiteAuditCrawl.Settings.DoResourceAnalysis)
 				{
-					SendMessage("Adding Resources Sheet", num++, num2);
+					SendMessage("Adding Resources Sheet", step++, stepCount);
 					AddResources(url);
 				}
 				if (_websiteAuditCrawl.Settings.DoLinkAnalysis)
 				{
-					SendMessage("Adding Incoming Links Sheet", num++, num2);
+					SendMessage("Adding Incoming Links Sheet", step++, stepCount);
 					AddIncomingLinks(url);
-					SendMessage("Adding Outgoing Internal Links Sheet", num++, num2);
+					SendMessage("Adding Outgoing Internal Links Sheet", step++, stepCount);
 					AddInternalOutgoingLinks(url);
-					SendMessage("Adding Incoming Anchor Text Sheet", num++, num2);
+					SendMessage("Adding Incoming Anchor Text Sheet", step++, stepCount);
 					AddIncomingAnchorText(url);
-					SendMessage("Adding Outgoing Anchor Text Sheet", num++, num2);
+					SendMessage("Adding Outgoing Anchor Text Sheet", step++, stepCount);
 					AddOutgoingAnchorText(url);
-					SendMessage("Adding Outgoing External Links Sheet", num++, num2);
+					SendMessage("Adding Outgoing External Links Sheet", step++, stepCount);
 					AddExternalOutgoingLinks(url);
 				}
-				// Reuses the "Adding Hints Sheet" label as the last step before saving, at num2 -
+				// Reuses the "Adding Hints Sheet" label as the last step before saving, at stepCount -
 				// 1 (10 of 11), so progress reaches the same point whether or not the optional
 				// sheets were added. With both settings off only steps 1 and 2 are reported before
 				// jumping to 10.
-				SendMessage("Adding Hints Sheet", num2 - 1, num2);
+				SendMessage("Adding Hints Sheet", stepCount - 1, stepCount);
 				Save(fileSavePath);
-				SendMessage("Completed URL Details Export", num2, num2);
+				SendMessage("Completed URL Details Export", stepCount, stepCount);
 			}
 			catch (Exception exception)
 			{
@@ -113,23 +113,23 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 		{
 			SectionHintsResponse sectionHintsResponse = _databaseSession.Query(new UrlHintsQuery(_id, _websiteAuditCrawl, _databaseSession));
 			AddNewWorkSheet("URL Hints");
-			int num = 1;
+			int row = 1;
 			foreach (SectionHint sectionHint in sectionHintsResponse.SectionHints)
 			{
-				AddColumnHeader(sectionHint.Name, num, 1);
-				num++;
+				AddColumnHeader(sectionHint.Name, row, 1);
+				row++;
 				foreach (Hint hint in sectionHint.Hints)
 				{
-					AddCellValue(num, 1, HttpUtility.HtmlDecode(hint.Title));
-					num++;
+					AddCellValue(row, 1, HttpUtility.HtmlDecode(hint.Title));
+					row++;
 					// Header rows count toward the cap as well, so hints stop at MaximumRowCount
 					// total rows.
-					if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+					if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 					{
 						break;
 					}
 				}
-				if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+				if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 				{
 					break;
 				}
@@ -157,15 +157,15 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 			AddColumnHeader("HTTP Status", 2);
 			AddColumnHeader("Content Type", 3);
 			AddColumnHeader("Mime-Type", 4);
-			int num = 2;
+			int row = 2;
 			foreach (FetchResourcesForUrlQuery.Resource item in list)
 			{
-				AddCellValue(num, 1, item.Url);
-				AddCellValue(num, 2, item.HttpStatusDescription);
-				AddCellValue(num, 3, item.ContentType);
-				AddCellValue(num, 4, item.HttpContentType);
-				num++;
-				if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+				AddCellValue(row, 1, item.Url);
+				AddCellValue(row, 2, item.HttpStatusDescription);
+				AddCellValue(row, 3, item.ContentType);
+				AddCellValue(row, 4, item.HttpContentType);
+				row++;
+				if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 				{
 					break;
 				}
@@ -197,37 +197,37 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 			AddColumnHeader("Robots Nofollow", 6);
 			AddColumnHeader("Image", 7);
 			AddColumnHeader("Location", 8);
-			int num = 2;
-			int num2 = 1;
+			int row = 2;
+			int page = 1;
 			while (true)
 			{
 				// Pages of 100 starting at page 1; the loop ends on the first empty page or when
 				// the row cap is hit.
-				list = _databaseSession.Query(new FetchIncomingLinksQuery(_websiteAuditCrawl, url.UrlHash, num2, 100));
+				list = _databaseSession.Query(new FetchIncomingLinksQuery(_websiteAuditCrawl, url.UrlHash, page, 100));
 				if (!list.HasItems())
 				{
 					break;
 				}
-				num2++;
+				page++;
 				foreach (IncomingLink item in list)
 				{
-					AddCellValue(num, 1, item.Href);
-					AddCellValue(num, 2, item.LinkingUrls);
-					AddCellValue(num, 3, item.UrlRank);
-					AddCellValue(num, 4, item.AnchorText?.Trim());
-					AddCellValue(num, 5, item.IsRelNofollow.ToYesOrNoString());
-					AddCellValue(num, 6, item.IsRobotsNofollow.ToYesOrNoString());
-					AddCellValue(num, 7, item.IsImage.ToYesOrNoString());
-					AddCellValue(num, 8, item.Location.ToString().SplitCamelCase());
-					num++;
+					AddCellValue(row, 1, item.Href);
+					AddCellValue(row, 2, item.LinkingUrls);
+					AddCellValue(row, 3, item.UrlRank);
+					AddCellValue(row, 4, item.AnchorText?.Trim());
+					AddCellValue(row, 5, item.IsRelNofollow.ToYesOrNoString());
+					AddCellValue(row, 6, item.IsRobotsNofollow.ToYesOrNoString());
+					AddCellValue(row, 7, item.IsImage.ToYesOrNoString());
+					AddCellValue(row, 8, item.Location.ToString().SplitCamelCase());
+					row++;
 					// Row cap is checked after each row and again after the page, so both the
 					// inner and outer loops stop at MaximumRowCount.
-					if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+					if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 					{
 						break;
 					}
 				}
-				if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+				if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 				{
 					break;
 				}
@@ -260,31 +260,31 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 			AddColumnHeader("Robots Nofollow", 4);
 			AddColumnHeader("Image", 5);
 			AddColumnHeader("location", 6);
-			int num = 2;
-			int num2 = 1;
+			int row = 2;
+			int page = 1;
 			while (true)
 			{
-				list = _databaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, false, num2, 100));
+				list = _databaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, false, page, 100));
 				if (!list.HasItems())
 				{
 					break;
 				}
-				num2++;
+				page++;
 				foreach (OutgoingLink item in list)
 				{
-					AddCellValue(num, 1, item.Href);
-					AddCellValue(num, 2, item.AnchorText?.Trim());
-					AddCellValue(num, 3, item.IsRelNofollow.ToYesOrNoString());
-					AddCellValue(num, 4, item.IsRobotsNofollow.ToYesOrNoString());
-					AddCellValue(num, 5, item.IsImage.ToYesOrNoString());
-					AddCellValue(num, 6, item.Location.ToString().SplitCamelCase());
-					num++;
-					if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+					AddCellValue(row, 1, item.Href);
+					AddCellValue(row, 2, item.AnchorText?.Trim());
+					AddCellValue(row, 3, item.IsRelNofollow.ToYesOrNoString());
+					AddCellValue(row, 4, item.IsRobotsNofollow.ToYesOrNoString());
+					AddCellValue(row, 5, item.IsImage.ToYesOrNoString());
+					AddCellValue(row, 6, item.Location.ToString().SplitCamelCase());
+					row++;
+					if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 					{
 						break;
 					}
 				}
-				if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+				if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 				{
 					break;
 				}
@@ -313,33 +313,33 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 			AddColumnHeader("Robots Nofollow", 4);
 			AddColumnHeader("Image", 5);
 			AddColumnHeader("Content Area", 6);
-			int num = 2;
-			int num2 = 1;
+			int row = 2;
+			int page = 1;
 			while (true)
 			{
-				list = _databaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, true, num2, 100));
+				list = _databaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, true, page, 100));
 				if (!list.HasItems())
 				{
 					break;
 				}
-				num2++;
+				page++;
 				foreach (OutgoingLink item in list)
 				{
-					AddCellValue(num, 1, item.Href);
-					AddCellValue(num, 2, item.AnchorText?.Trim());
-					AddCellValue(num, 3, item.IsRelNofollow.ToYesOrNoString());
-					AddCellValue(num, 4, item.IsRobotsNofollow.ToYesOrNoString());
-					AddCellValue(num, 5, item.IsImage.ToYesOrNoString());
+					AddCellValue(row, 1, item.Href);
+					AddCellValue(row, 2, item.AnchorText?.Trim());
+					AddCellValue(row, 3, item.IsRelNofollow.ToYesOrNoString());
+					AddCellValue(row, 4, item.IsRobotsNofollow.ToYesOrNoString());
+					AddCellValue(row, 5, item.IsImage.ToYesOrNoString());
 					// Unlike the internal sheet, location is reduced to Yes only when the link
 					// sits in the content area.
-					AddCellValue(num, 6, (item.Location == LinkLocation.Content).ToYesOrNoString());
-					num++;
-					if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+					AddCellValue(row, 6, (item.Location == LinkLocation.Content).ToYesOrNoString());
+					row++;
+					if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 					{
 						break;
 					}
 				}
-				if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+				if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 				{
 					break;
 				}
@@ -365,13 +365,13 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 			AddNewWorkSheet("Incoming Anchor Text");
 			AddColumnHeader("Count", 1);
 			AddColumnHeader("Text", 2);
-			int num = 2;
+			int row = 2;
 			foreach (NameAndCountItem item in enumerable)
 			{
-				AddCellValue(num, 1, item.Count);
-				AddCellValue(num, 2, item.Name);
-				num++;
-				if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+				AddCellValue(row, 1, item.Count);
+				AddCellValue(row, 2, item.Name);
+				row++;
+				if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 				{
 					break;
 				}
@@ -396,13 +396,13 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 			AddNewWorkSheet("Outgoing Anchor Text");
 			AddColumnHeader("Count", 1);
 			AddColumnHeader("Text", 2);
-			int num = 2;
+			int row = 2;
 			foreach (NameAndCountItem item in enumerable)
 			{
-				AddCellValue(num, 1, item.Count);
-				AddCellValue(num, 2, item.Name);
-				num++;
-				if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+				AddCellValue(row, 1, item.Count);
+				AddCellValue(row, 2, item.Name);
+				row++;
+				if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 				{
 					break;
 				}
@@ -425,7 +425,7 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 		{
 			List<System.Reflection.PropertyInfo> list = DataBuilder.ExportProperties<UrlResource>(_websiteAuditCrawl);
 			AddNewWorkSheet("URL Details");
-			int num = 1;
+			int row = 1;
 			IDictionary<string, object> dictionary = (IDictionary<string, object>)DynamicConverter.Convert(url, false);
 			foreach (System.Reflection.PropertyInfo item in list)
 			{
@@ -446,21 +446,21 @@ public class UrlExporter : ExcelExporterBaseClosedXml
 				{
 					break;
 				}
-				AddCellValue(num, 1, reportColumnAttribute.DisplayName);
-				object obj2 = null;
+				AddCellValue(row, 1, reportColumnAttribute.DisplayName);
+				object value = null;
 				try
 				{
 					// A property missing from the converted dictionary throws; it is caught so the
 					// row shows "Not Set" instead of aborting the sheet.
-					obj2 = dictionary[item.Name];
+					value = dictionary[item.Name];
 				}
 				catch
 				{
 				}
 				// Null values are also shown as "Not Set".
-				AddCellValue(num, 2, obj2 ?? "Not Set");
-				num++;
-				if (num == ExcelExporterBaseClosedXml.MaximumRowCount)
+				AddCellValue(row, 2, value ?? "Not Set");
+				row++;
+				if (row == ExcelExporterBaseClosedXml.MaximumRowCount)
 				{
 					break;
 				}
