@@ -277,8 +277,8 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 	{
 		// Probes with a page size of 1 just to see whether any incoming link exists. If none does,
 		// the sheet is left empty and the counter is not advanced.
-		var visitor = _processDatabaseSession.Query(new FetchIncomingLinksQuery(_websiteAuditCrawl, url.UrlHash, pageNumber: 1, pageSize: 1));
-		if (!visitor.HasItems())
+		var incomingLinks = _processDatabaseSession.Query(new FetchIncomingLinksQuery(_websiteAuditCrawl, url.UrlHash, pageNumber: 1, pageSize: 1));
+		if (!incomingLinks.HasItems())
 		{
 			return;
 		}
@@ -303,13 +303,13 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 		// so every link is collected before one paste.
 		while (true)
 		{
-			visitor = _processDatabaseSession.Query(new FetchIncomingLinksQuery(_websiteAuditCrawl, url.UrlHash, pageNumber: count, pageSize: 100));
-			if (!visitor.HasItems())
+			incomingLinks = _processDatabaseSession.Query(new FetchIncomingLinksQuery(_websiteAuditCrawl, url.UrlHash, pageNumber: count, pageSize: 100));
+			if (!incomingLinks.HasItems())
 			{
 				break;
 			}
 			count++;
-			foreach (var item in visitor)
+			foreach (var item in incomingLinks)
 			{
 				sb.Append(Environment.NewLine);
 				sb.Append($"\"{item.Href?.Replace("\"", string.Empty)}\"");
@@ -336,8 +336,8 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 	private void AddInternalOutgoingLinks(GoogleSheetsExportSettings settings, SheetsService service, Spreadsheet spreadSheet, UrlResource url, int? sheetId)
 	{
 		// Same existence probe as the incoming links, restricted to internal links.
-		var answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: false, pageNumber: 1, pageSize: 1));
-		if (!answer.HasItems())
+		var outgoingLinks = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: false, pageNumber: 1, pageSize: 1));
+		if (!outgoingLinks.HasItems())
 		{
 			return;
 		}
@@ -361,13 +361,13 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 		// Reads internal outgoing links 100 per page until an empty page is returned.
 		while (true)
 		{
-			answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: false, pageNumber: count, pageSize: 100));
-			if (!answer.HasItems())
+			outgoingLinks = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: false, pageNumber: count, pageSize: 100));
+			if (!outgoingLinks.HasItems())
 			{
 				break;
 			}
 			count++;
-			foreach (var item in answer)
+			foreach (var item in outgoingLinks)
 			{
 				sb.Append(Environment.NewLine);
 				sb.Append($"\"{item.Href?.Replace("\"", string.Empty)}\"");
@@ -445,8 +445,8 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 	{
 		// External links use the same probe and paging as internal ones. They have no URL Rank
 		// column, so the header and rows have six columns.
-		var answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: true, pageNumber: 1, pageSize: 1));
-		if (!answer.HasItems())
+		var outgoingLinks = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: true, pageNumber: 1, pageSize: 1));
+		if (!outgoingLinks.HasItems())
 		{
 			return;
 		}
@@ -467,13 +467,13 @@ public class GoogleSheetsUrlExporter : GoogleSheetsClient
 		var count = 1;
 		while (true)
 		{
-			answer = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: true, pageNumber: count, pageSize: 100));
-			if (!answer.HasItems())
+			outgoingLinks = _processDatabaseSession.Query(new FetchOutgoingLinksQuery(_websiteAuditCrawl, url.UrlHash, external: true, pageNumber: count, pageSize: 100));
+			if (!outgoingLinks.HasItems())
 			{
 				break;
 			}
 			count++;
-			foreach (var item in answer)
+			foreach (var item in outgoingLinks)
 			{
 				sb.Append(Environment.NewLine);
 				sb.Append($"\"{item.Href?.Replace("\"", string.Empty)}\"");
