@@ -52,8 +52,7 @@ public class UrlQuery : IUrlQuery<UrlHintsQueryResults>
 
         var queryResults = connection.Query(sql, new { UrlHash = _urlHash }, transaction: transaction).ToList();
 
-        var stuff = queryResults.ConvertList(_propertyNameTypes);
-        urlQueryResults.Items = stuff;
+        urlQueryResults.Items = queryResults.ConvertList(_propertyNameTypes);
         
         // Column headers follow the dictionary's enumeration order, split from camel case, e.g.
         // "UrlHash" becomes "Url Hash".
