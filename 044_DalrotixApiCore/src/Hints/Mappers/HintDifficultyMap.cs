@@ -12,13 +12,12 @@ public static class HintDifficultyMap
     /// </summary>
     public static string ToApi(HintDifficulty difficulty)
     {
-        var result = difficulty switch
+        return difficulty switch
         {
             HintDifficulty.Easy => "easy",
             HintDifficulty.Moderate => "moderate",
             HintDifficulty.Hard => "hard",
             _ => "easy"
         };
-        return result;
     }
 }

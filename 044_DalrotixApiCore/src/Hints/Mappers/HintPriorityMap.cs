@@ -12,13 +12,12 @@ public static class HintPriorityMap
     /// </summary>
     public static string ToApi(HintPriority priority)
     {
-        var result = priority switch
+        return priority switch
         {
             HintPriority.Low => "low",
             HintPriority.Medium => "medium",
             HintPriority.High => "high",
             _ => "low"
         };
-        return result;
     }
 }

@@ -25,7 +25,7 @@ public static class HintSeverityMap
     {
         // This output set is wider than AllowedFilterValues. "none" and "serious" can appear in
         // responses but cannot be requested as a severity filter.
-        var result = importance switch
+        return importance switch
         {
             HintImportance.None => "none",
             HintImportance.Low => "low",
@@ -35,7 +35,6 @@ public static class HintSeverityMap
             HintImportance.Serious => "serious",
             _ => "none"
         };
-        return result;
     }
 
     /// <summary>
@@ -46,7 +45,7 @@ public static class HintSeverityMap
     {
         // Only the four filterable severities map back. "none", "serious" and any other string
         // give null.
-        var result = value switch
+        return value switch
         {
             "critical" => HintImportance.Critical,
             "high" => HintImportance.High,
@@ -54,6 +53,5 @@ public static class HintSeverityMap
             "low" => HintImportance.Low,
             _ => (HintImportance?)null
         };
-        return result;
     }
 }

@@ -14,7 +14,7 @@ public static class HintWarningTypeMap
     {
         // Warning types not listed here fall back to "none". PotentialIssue uses snake_case on the
         // wire.
-        var result = warningType switch
+        return warningType switch
         {
             HintWarningType.None => "none",
             HintWarningType.Issue => "issue",
@@ -25,6 +25,5 @@ public static class HintWarningTypeMap
             HintWarningType.Diagnostic => "diagnostic",
             _ => "none"
         };
-        return result;
     }
 }
