@@ -58,9 +58,7 @@ public sealed class UrlService : IUrlService
         // engine can order the result set.
         var selectedColumnNames = UrlColumns.WithSortColumns(returnColumns, sort);
 
-        // The cast assumes the crawl's deserialised settings are website-audit crawl settings; any
-        // other type throws here.
-        var query = new ReportQuerySettings<UrlResource>(crawl.Id, (Dalrotix.WebsiteAuditor.Contracts.Configuration.WebsiteAuditCrawlSettings)crawl.Settings, ReportQueryType.All);
+        var query = new ReportQuerySettings<UrlResource>(crawl.Id, crawl.Settings, ReportQueryType.All);
         query.AddRule(UrlFilterTranslator.Translate(request.Filter));
         query.AddSorts(UrlSort.ToEngineSorts(sort));
         query.AddColumnsByName(selectedColumnNames);
@@ -158,7 +156,7 @@ public sealed class UrlService : IUrlService
 
     private WebsiteAuditCrawl ResolveCrawl(string auditId)
     {
-        var crawl = ((IDatabaseSession)_session).Query(new GetWebsiteAuditCrawlByUuidQuery(auditId));
+        var crawl = _session.Query(new GetWebsiteAuditCrawlByUuidQuery(auditId));
         if (crawl is null)
         {
             throw new Audits.AuditNotFoundException(auditId);
