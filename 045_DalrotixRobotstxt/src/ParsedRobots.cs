@@ -99,7 +99,7 @@ public sealed partial class ParsedRobots
         var maxBytes = System.Text.Encoding.UTF8.GetByteCount(robotsBody);
         byte[]? rented = null;
 
-        var buffer = maxBytes > 512
+        var buffer = maxBytes > RobotsTxtParser.StackBufferSize
             ? rented = ArrayPool<byte>.Shared.Rent(maxBytes)
             : stackalloc byte[maxBytes];
 
@@ -499,7 +499,7 @@ public sealed partial class ParsedRobots
         var maxBytes = checked(System.Text.Encoding.UTF8.GetMaxByteCount(url.Length) + 1);
         byte[]? rented = null;
 
-        var buffer = maxBytes > 512
+        var buffer = maxBytes > RobotsTxtParser.StackBufferSize
             ? rented = ArrayPool<byte>.Shared.Rent(maxBytes)
             : stackalloc byte[maxBytes];
 
@@ -534,7 +534,7 @@ public sealed partial class ParsedRobots
         var maxBytes = checked(path.Length + 1);
         byte[]? rented = null;
 
-        var buffer = maxBytes > 512
+        var buffer = maxBytes > RobotsTxtParser.StackBufferSize
             ? rented = ArrayPool<byte>.Shared.Rent(maxBytes)
             : stackalloc byte[maxBytes];
 

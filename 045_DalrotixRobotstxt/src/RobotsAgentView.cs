@@ -148,7 +148,7 @@ public sealed class RobotsAgentView
         byte[]? rented = null;
         // Buffers up to 512 bytes go on the stack, and larger ones are rented from the pool and
         // returned in finally.
-        Span<byte> buffer = byteCount <= 512 ? stackalloc byte[byteCount] : rented = ArrayPool<byte>.Shared.Rent(byteCount);
+        Span<byte> buffer = byteCount <= RobotsTxtParser.StackBufferSize ? stackalloc byte[byteCount] : rented = ArrayPool<byte>.Shared.Rent(byteCount);
         try
         {
             int written = Encoding.UTF8.GetBytes(escapedPathAndQuery, buffer);
@@ -169,7 +169,7 @@ public sealed class RobotsAgentView
         // stay outside the encoded bytes.
         int byteCount = checked(Encoding.UTF8.GetMaxByteCount(length) + 1);
         byte[]? rented = null;
-        Span<byte> buffer = byteCount <= 512 ? stackalloc byte[byteCount] : rented = ArrayPool<byte>.Shared.Rent(byteCount);
+        Span<byte> buffer = byteCount <= RobotsTxtParser.StackBufferSize ? stackalloc byte[byteCount] : rented = ArrayPool<byte>.Shared.Rent(byteCount);
         try
         {
             int written = Encoding.UTF8.GetBytes(url.AsSpan(), buffer[1..]);
@@ -196,7 +196,7 @@ public sealed class RobotsAgentView
     {
         int withSlashLength = checked(path.Length + 1);
         byte[]? rented = null;
-        Span<byte> buffer = withSlashLength <= 512 ? stackalloc byte[withSlashLength] : rented = ArrayPool<byte>.Shared.Rent(withSlashLength);
+        Span<byte> buffer = withSlashLength <= RobotsTxtParser.StackBufferSize ? stackalloc byte[withSlashLength] : rented = ArrayPool<byte>.Shared.Rent(withSlashLength);
         try
         {
             buffer[0] = (byte)'/';
