@@ -276,7 +276,7 @@ public class HtmlParserTests
     private static IWebsiteAuditorConfiguration ConfigurationWith(string header, string footer, string content)
     {
         var configuration = DispatchProxy.Create<IWebsiteAuditorConfiguration, ConfigurationProxy>();
-        ((ConfigurationProxy)(object)configuration).Values = new()
+        ((ConfigurationProxy)configuration).Values = new()
         {
             ["get_HeaderDomCssSelector"] = header,
             ["get_FooterDomCssSelector"] = footer,

@@ -53,8 +53,7 @@ public sealed class SslValidatorTests
 
     private static IWebRequesterConfig Config()
     {
-        var config = DispatchProxy.Create<IWebRequesterConfig, ConfigProxy>();
-        return config;
+        return DispatchProxy.Create<IWebRequesterConfig, ConfigProxy>();
     }
 
     public class ConfigProxy : DispatchProxy
