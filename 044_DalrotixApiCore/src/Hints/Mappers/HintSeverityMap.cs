@@ -51,7 +51,7 @@ public static class HintSeverityMap
             "high" => HintImportance.High,
             "medium" => HintImportance.Medium,
             "low" => HintImportance.Low,
-            _ => (HintImportance?)null
+            _ => null
         };
     }
 }
