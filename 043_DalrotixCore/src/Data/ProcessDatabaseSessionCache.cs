@@ -16,9 +16,9 @@ namespace Dalrotix.Core.Data;
 /// <remarks>
 /// <para>
 /// Multiple consumer processes (web app, renderer, API server) run with MaxConcurrency=1,
-/// but previously each independently created its own ProcessDatabaseSession for the same
-/// audit.db file, resulting in multiple SqliteConnection objects contending on the same
-/// file with separate write locks — causing SQLITE_BUSY (error code 5).
+/// and if each created its own ProcessDatabaseSession for the same audit.db file, multiple
+/// SqliteConnection objects would contend on the same file with separate write locks,
+/// causing SQLITE_BUSY (error code 5).
 /// </para>
 /// <para>
 /// This cache uses <see cref="ConcurrentDictionary{TKey,TValue}"/> with

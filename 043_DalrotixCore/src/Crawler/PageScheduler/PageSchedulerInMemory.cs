@@ -595,7 +595,7 @@ public abstract class PageSchedulerInMemory : IProcessScheduler, IPageScheduler,
                 DatabaseSession.ExecuteCommand(new DeletePagesToCrawlCommand(pagesToCrawlFromDb));
 
                 // Delete from the backup, in case it has been added back in there, 
-                // as the foreign key constraints may have been relaxed during an insert, see #140519
+                // as the foreign key constraints may have been relaxed during an insert
                 if (!RetainDispatchEvidenceUntilCommitted)
                     DatabaseSession.ExecuteCommand(new DeletePageToCrawlQueueCommand());
 
