@@ -122,7 +122,7 @@ public sealed class RedisCleaner
             // Each key is checked on its own round trip before the delete, so only keys that
             // existed are counted in the log. A key that vanishes between the check and the delete
             // is still counted.
-            var exists = await _retryPolicy.ExecuteAsync(() => ((IDatabase)_database).KeyExistsAsync(key));
+            var exists = await _retryPolicy.ExecuteAsync(() => _database.KeyExistsAsync(key));
 
             if (exists)
             {
@@ -134,7 +134,7 @@ public sealed class RedisCleaner
         {
             // The DEL is sent only when at least one key exists; an empty key array is never
             // passed.
-            await _retryPolicy.ExecuteAsync(() => ((IDatabase)_database).KeyDeleteAsync(existingKeys.ToArray()));
+            await _retryPolicy.ExecuteAsync(() => _database.KeyDeleteAsync(existingKeys.ToArray()));
 
             _logger.Information("[RedisCleaner] Deleted {Count} exact keys for WebsiteAuditCrawlId: {Id}",
                 existingKeys.Count, websiteAuditCrawlId);
@@ -148,7 +148,7 @@ public sealed class RedisCleaner
         var totalDeleted = 0;
 
         // Check if tracking SET exists
-        var exists = await _retryPolicy.ExecuteAsync(() => ((IDatabase)_database).KeyExistsAsync(setKey));
+        var exists = await _retryPolicy.ExecuteAsync(() => _database.KeyExistsAsync(setKey));
 
         if (!exists)
         {
@@ -166,7 +166,7 @@ public sealed class RedisCleaner
             // members. COUNT 50000 is a hint to the server, not a cap on how many members come
             // back.
             var result = await _retryPolicy.ExecuteAsync(() =>
-                ((IDatabase)_database).ExecuteAsync("SSCAN", [setKey, cursor.ToString(), "COUNT", "50000"]));
+                _database.ExecuteAsync("SSCAN", [setKey, cursor.ToString(), "COUNT", "50000"]));
 
             var scanResult = (RedisResult[])result!;
             cursor = long.Parse((string)scanResult[0]!);
@@ -180,7 +180,7 @@ public sealed class RedisCleaner
                 var keysToDelete = members.Select(m => (RedisKey)(keyPrefix + (string)m!)).ToArray();
 
                 var deleted = await _retryPolicy.ExecuteAsync(() =>
-                    ((IDatabase)_database).KeyDeleteAsync(keysToDelete));
+                    _database.KeyDeleteAsync(keysToDelete));
 
                 totalDeleted += (int)deleted;
                 await Task.Delay(50, cancellationToken); // Brief pause between batches
@@ -190,7 +190,7 @@ public sealed class RedisCleaner
 
         // The tracking set is removed only after its members are gone, so a scan stopped by
         // cancellation leaves the set behind to drive a later run.
-        await _retryPolicy.ExecuteAsync(() => ((IDatabase)_database).KeyDeleteAsync(setKey));
+        await _retryPolicy.ExecuteAsync(() => _database.KeyDeleteAsync(setKey));
 
         _logger.Information("[RedisCleaner] Completed SET-based deletion: {Total} keys for {SetKey}",
             totalDeleted, setKey);
@@ -225,7 +225,7 @@ public sealed class RedisCleaner
                 if (batch.Count >= 10000)
                 {
                     var deleted = await _retryPolicy.ExecuteAsync(() =>
-                        ((IDatabase)_database).KeyDeleteAsync(batch.ToArray()));
+                        _database.KeyDeleteAsync(batch.ToArray()));
 
                     totalDeleted += (int)deleted;
                     batch.Clear(); // Clear immediately to free memory
@@ -241,7 +241,7 @@ public sealed class RedisCleaner
             if (batch.Count > 0)
             {
                 var deleted = await _retryPolicy.ExecuteAsync(() =>
-                    ((IDatabase)_database).KeyDeleteAsync(batch.ToArray()));
+                    _database.KeyDeleteAsync(batch.ToArray()));
 
                 totalDeleted += (int)deleted;
             }

@@ -110,7 +110,7 @@ internal sealed class ClientSideRedirectGuard : IAsyncDisposable
             catch { /* best effort */ }
         };
 
-        ((ICDPConnection)_page.Client).MessageReceived += _cdpHandler;
+        _page.Client.MessageReceived += _cdpHandler;
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ internal sealed class ClientSideRedirectGuard : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (_cdpHandler is not null)
-            ((ICDPConnection)_page.Client).MessageReceived -= _cdpHandler;
+            _page.Client.MessageReceived -= _cdpHandler;
         await Task.CompletedTask;
     }
 }

@@ -98,7 +98,7 @@ public sealed class GenericNetworkSettler : IAsyncDisposable
             catch { /* ignore */ }
         };
 
-        ((ICDPConnection)_page.Client).MessageReceived += _handler;
+        _page.Client.MessageReceived += _handler;
 
         while (true)
         {
@@ -314,7 +314,7 @@ public sealed class GenericNetworkSettler : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (_handler is not null)
-            ((ICDPConnection)_page.Client).MessageReceived -= _handler;
+            _page.Client.MessageReceived -= _handler;
 
         if (_enabledNetwork)
         {

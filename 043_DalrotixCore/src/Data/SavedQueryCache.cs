@@ -274,7 +274,7 @@ public static class SavedQueryCache
                 {
                     // Reflection wraps the query's own exception in InnerException; grouping on it
                     // keeps repeats of the same failure from flooding the log.
-                    if (repeatedEvents.ShouldLog(processDatabaseSession.Logger, QueryFailedTemplate, (Exception?)e.InnerException ?? e))
+                    if (repeatedEvents.ShouldLog(processDatabaseSession.Logger, QueryFailedTemplate, e.InnerException ?? e))
                     {
                         processDatabaseSession.Logger.Error(e, QueryFailedTemplate, fullName);
                     }
@@ -379,7 +379,7 @@ public static class SavedQueryCache
                 }
                 catch (Exception e)
                 {
-                    if (repeatedEvents.ShouldLog(processDatabaseSession.Logger, QueryFailedTemplate, (Exception?)e.InnerException ?? e))
+                    if (repeatedEvents.ShouldLog(processDatabaseSession.Logger, QueryFailedTemplate, e.InnerException ?? e))
                     {
                         processDatabaseSession.Logger.Error(e, QueryFailedTemplate, fullName);
                     }

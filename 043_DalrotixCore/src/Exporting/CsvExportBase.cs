@@ -1100,7 +1100,7 @@ namespace Dalrotix.Core.Exporting
 
         protected IEnumerable<dynamic> Fetch(string sql, int pageSize, int pageNumber, object param = null)
         {
-            return ((IDatabaseSession)DatabaseSession).Query((connection, transaction) =>
+            return DatabaseSession.Query((connection, transaction) =>
             {
                 var offset = string.Empty;
 

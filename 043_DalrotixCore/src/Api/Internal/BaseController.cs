@@ -375,7 +375,7 @@ public abstract class BaseController : ControllerBase
             return NotFound();
         }
 
-        return Json((object)ProcessDatabaseSession.Query(query));
+        return Json(ProcessDatabaseSession.Query(query));
     }
 
     protected WebsiteAudit GetWebsiteAuditById(long websiteAuditId)

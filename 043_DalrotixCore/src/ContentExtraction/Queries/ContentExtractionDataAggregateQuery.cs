@@ -110,7 +110,7 @@ namespace Dalrotix.Core.ContentExtraction.Queries
 				// KeyHash values.
 				item.GenerateKeyHash();
 				if (item.Operation == ContentExtractionOperation.Count)
-					hashes.Add((long)item.GeneratedKeyHash);
+					hashes.Add(item.GeneratedKeyHash);
 			}
 
 			return hashes;

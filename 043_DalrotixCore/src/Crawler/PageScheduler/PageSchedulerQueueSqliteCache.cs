@@ -606,7 +606,7 @@ namespace Dalrotix.Core.Crawler.PageScheduler
                 using (_readLock.EnterScope())
                 {
                     _readConnection.Close();
-                    ((IDisposable)_readConnection).Dispose();
+                    _readConnection.Dispose();
                 }
 
                 using (_writeLock.EnterScope())
@@ -621,7 +621,7 @@ namespace Dalrotix.Core.Crawler.PageScheduler
                         _writeConnection.Close();
                     }
 
-                    ((IDisposable)_writeConnection).Dispose();
+                    _writeConnection.Dispose();
                 }
             }
         }

@@ -1655,7 +1655,7 @@ public sealed partial class RateLimitRecoveryCoordinator : IDisposable
     {
         // Saturate before converting to a TimeSpan: a factor that overflows a long tick count
         // would otherwise throw OverflowException.
-        var ticks = (double)value.Ticks * factor;
+        var ticks = value.Ticks * factor;
         return ticks >= long.MaxValue ? TimeSpan.MaxValue : TimeSpan.FromTicks((long)ticks);
     }
 

@@ -36,7 +36,7 @@ public sealed class SettingsHelper
         _connectionString = connectionString;
         _logger = logger;
         // Falls back on the given logger itself when ForContext yields null.
-        _log = ((ILogger)logger).ForContext<SettingsHelper>() ?? logger;
+        _log = logger.ForContext<SettingsHelper>() ?? logger;
     }
 
     /// <summary>
@@ -539,7 +539,7 @@ public sealed class SettingsHelper
         public SettingsManager(ILokiLogger logger, string connectionString)
         {
             _logger = logger;
-            _log = ((ILogger)logger).ForContext<SettingsManager>() ?? logger;
+            _log = logger.ForContext<SettingsManager>() ?? logger;
             _connectionString = connectionString;
         }
 

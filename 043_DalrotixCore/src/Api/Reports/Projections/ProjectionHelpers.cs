@@ -117,7 +117,7 @@ internal static class ProjectionHelpers
         {
             // The element is returned boxed and unconverted; callers pass it on to AsString or
             // ToLong to coerce it.
-            return TryGetJsonProperty(jsonObj, name, out var element) ? (object)element : null;
+            return TryGetJsonProperty(jsonObj, name, out var element) ? element : null;
         }
 
         return PropertyAccessorCache.TryGet(item.GetType(), name)?.Invoke(item);

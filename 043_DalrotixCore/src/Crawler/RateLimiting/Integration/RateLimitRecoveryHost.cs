@@ -179,7 +179,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 			// configured count is zero or negative.
 			double? rate = configuration.LimitUrlsPerSecond && configuration.MaxUrlsPerSecondCount > 0
 				? configuration.MaxUrlsPerSecondCount
-				: (double?)null;
+				: null;
 			return new RateLimitRecoveryLimits(concurrency, rate);
 		}
 
