@@ -101,8 +101,7 @@ public sealed class ArchiveService
                 "SELECT * FROM WebsiteAuditCrawl WHERE ArchiveState = @ArchiveState",
                 new { ArchiveState = AwsArchiveState.Download },
                 null, null, null, CommandFlags.Buffered);
-            var websiteAuditCrawls = MainDatabaseSession.Query<WebsiteAuditCrawl>(query).AsList();
-            return websiteAuditCrawls;
+            return MainDatabaseSession.Query<WebsiteAuditCrawl>(query).AsList();
         }
         catch (Exception e)
         {

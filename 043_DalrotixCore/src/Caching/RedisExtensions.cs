@@ -35,8 +35,7 @@ public static class RedisExtensions
         {
             // Connect is synchronous, so the first resolve blocks. With AbortOnConnectFail set to
             // true, an unreachable server makes that resolve throw.
-            var muxer = ConnectionMultiplexer.Connect(configOptions);
-            return muxer;
+            return ConnectionMultiplexer.Connect(configOptions);
         });
 
         services.AddSingleton<IDatabase>(sp =>

@@ -38,8 +38,7 @@ public sealed class ChromeHttpWebResponseWrapper : BaseHttpWebResponseWrapper
         // it.
         if (ContentLength == 0)
         {
-            var entryLen = (long)entry.TransferSize;
-            ContentLength = entryLen;
+            ContentLength = (long)entry.TransferSize;
         }
 
         var responseHeaders = entry.NetworkRequestRecord?.ResponseHeaders;

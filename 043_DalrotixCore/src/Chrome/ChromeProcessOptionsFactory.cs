@@ -15,7 +15,7 @@ public static class ChromeProcessOptionsFactory
         var settings = StaticServiceProvider.Common.SettingsHelper.Settings;
         var config = StaticServiceProvider.Common.DalrotixConfig;
         
-        var options = new ChromeProcessOptions
+        return new ChromeProcessOptions
         {
             InstalledBrowser = null,
             Logger = logger,
@@ -28,7 +28,5 @@ public static class ChromeProcessOptionsFactory
             ProxyPort = settings.ProxyPort,
             LocalProxyPort = settings.LocalProxyPort,
         };
-
-        return options;
     }
 }

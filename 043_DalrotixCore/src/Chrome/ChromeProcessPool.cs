@@ -348,10 +348,8 @@ public sealed class ChromeProcessPool : IDisposable
                 }
             }
 
-            var response = availableProcess.GetResponse(uriCache, uri, uriSource, config, cdnHostDecisionMaker, parsedStyleSheets, parsedScripts, logger, externalHostDecisionMaker,
+            return availableProcess.GetResponse(uriCache, uri, uriSource, config, cdnHostDecisionMaker, parsedStyleSheets, parsedScripts, logger, externalHostDecisionMaker,
                 acceptedLanguage, enablePerformance, profilingOptions, renderWaitLedger);
-
-            return response;
         }
         catch (ObjectDisposedException ex)
         {

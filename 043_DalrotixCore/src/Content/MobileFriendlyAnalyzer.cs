@@ -20,8 +20,7 @@ namespace Dalrotix.Core.Content
         /// </summary>
         MobileFriendlyAnalyzerResults Analyze(CrawledPage crawledPage)
         {
-            var results = new MobileFriendlyAnalyzerResults();
-            return results;
+            return new MobileFriendlyAnalyzerResults();
         }
     }
 

@@ -947,9 +947,7 @@ namespace Dalrotix.Core.Crawler
             {
                 // The excluded page is returned, so ProcessPage completes it once instead of
                 // retrying this page.
-                var crawledExternalHostUrlsExceedPage = CreateExternalHostExcludedCrawlPage(pageToCrawl);
-
-                return crawledExternalHostUrlsExceedPage;
+                return CreateExternalHostExcludedCrawlPage(pageToCrawl);
             }
             
             return CrawlThePage(pageToCrawl);

@@ -634,8 +634,7 @@ public abstract class DatabaseSession : IDatabaseSession
             // never share saved data.
             var queryName = query.GetType().FullName;
 
-            var results = this.FetchSavedQuery(queryName, query);
-            return results;
+            return this.FetchSavedQuery(queryName, query);
         }
         catch (Exception ex)
         {

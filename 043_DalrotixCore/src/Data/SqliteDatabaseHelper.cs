@@ -377,8 +377,7 @@ public static class SqliteDatabaseHelper
         }
 		
         DirectoryManager.CreateDirectory(dataDirectory);
-        string dataSourcePath = Path.Combine(dataDirectory, databaseName);
-        return dataSourcePath;
+        return Path.Combine(dataDirectory, databaseName);
     }
 	
     /// <summary>
@@ -400,8 +399,7 @@ public static class SqliteDatabaseHelper
         string cacheDirectory = Path.Combine(dataDirectory, "cache");
         DirectoryManager.CreateDirectory(cacheDirectory);
 
-        string dataSourcePath = Path.Combine(cacheDirectory, databaseName);
-        return dataSourcePath;
+        return Path.Combine(cacheDirectory, databaseName);
     }
 
     public static void ClearConnectionPools()

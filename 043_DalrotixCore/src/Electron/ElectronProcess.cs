@@ -52,9 +52,7 @@ namespace Dalrotix.Core.Electron
             var currentDir = Assembly.GetExecutingAssembly().Location;
             var index = currentDir.IndexOf("MonoBundle");
 
-            var monoExe = Path.Combine(currentDir.Substring(0, index).Replace("MonoBundle", string.Empty).Replace("Resources", string.Empty), "Resources/Dalrotix.app/Contents/MacOS/");
-            
-            return monoExe;
+            return Path.Combine(currentDir.Substring(0, index).Replace("MonoBundle", string.Empty).Replace("Resources", string.Empty), "Resources/Dalrotix.app/Contents/MacOS/");
       
         }
 

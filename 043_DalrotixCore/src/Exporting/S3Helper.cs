@@ -29,8 +29,7 @@ public class S3Helper
 
         var endpointSpan = endpoint.AsSpan()[(secure ? "https://" : "http://").Length..];
 
-        var result = new S3EndpointInfo(endpointSpan.ToString(), secure);
-        return result;
+        return new S3EndpointInfo(endpointSpan.ToString(), secure);
     }
 
     /// <summary>

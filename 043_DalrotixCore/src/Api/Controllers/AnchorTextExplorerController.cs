@@ -88,9 +88,7 @@ public sealed class AnchorTextExplorerController : BaseController
             // RowNumber
             table.Append("<th class=\"collapsing\">Row</th>");
             var last = results.Headers.LastOrDefault();
-            var headers = results.Headers;
-
-            foreach (var header in headers) {
+            foreach (var header in results.Headers) {
 
                 // Headers are matched to columns by display name, ignoring letter case.
                 var column = columns.FirstOrDefault(c => string.Equals(c.DisplayName.ToUpper(), header.ToUpper(), StringComparison.Ordinal));

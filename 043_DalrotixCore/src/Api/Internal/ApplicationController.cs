@@ -162,8 +162,7 @@ namespace Dalrotix.Core.Api.Internal
             {
                 return Ok();
             }
-            string locale = Request.GetQueryString("locale");
-            settings.DefaultAcceptLanguage = locale;
+            settings.DefaultAcceptLanguage = Request.GetQueryString("locale");
 
             SaveSettingsToDatabase(settings);
             return Ok();

@@ -419,8 +419,7 @@ namespace Dalrotix.Core.Api.Internal
                 machineInformation.SendUpdate = MachineInformationBuilder.IsStale;
                 // Falls back to user id 0 when the token has none.
                 machineInformation.UserId = JwtToken.GetUserId(HttpContext, 0);
-                var info = MachineInformationBuilder.GetMachineInformation(DalrotixConfig, Logger);
-                machineInformation.MachineInformation = info;
+                machineInformation.MachineInformation = MachineInformationBuilder.GetMachineInformation(DalrotixConfig, Logger);
             }
             catch (Exception ex)
             {

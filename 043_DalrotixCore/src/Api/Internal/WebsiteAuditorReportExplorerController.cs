@@ -468,8 +468,7 @@ public class WebsiteAuditorReportExplorerController : BaseController
 
             if (hint?.HintIndex != null && explorerRequest.UseLostAndFoundFilter)
             {
-                var path = Path.Combine(websiteAuditCrawl.DataDirectoryPath, "lost-and-found.db");
-                settings.LostAndFoundDbPath = path;
+                settings.LostAndFoundDbPath = Path.Combine(websiteAuditCrawl.DataDirectoryPath, "lost-and-found.db");
                 settings.LostAndFoundHintState = explorerRequest.LostAndFoundHintState;
                 settings.LostAndFoundUrlState = explorerRequest.LostAndFoundUrlState;
                 settings.LostAndFoundHintIndex = hint.HintIndex.Value;

@@ -226,8 +226,7 @@ public sealed class ReportJsonFileStore
     {
         var path = GetJsonFilePath(auditUuid, report);
         if (!File.Exists(path)) return null;
-        var bytes = await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false);
-        return bytes;
+        return await File.ReadAllBytesAsync(path, ct).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -434,11 +434,9 @@ public partial class PageSchedulerRedisCache : IProcessScheduler, IPageScheduler
             var minDepth = 0;
             var maxDepth = Int32.MaxValue;
 
-            var result = (int)_retryPolicy.Execute(() =>
+            return (int)_retryPolicy.Execute(() =>
                 _database.ScriptEvaluate(CountHtmlPagesScript,
                     values: new RedisValue[] { pageKeyPrefix, minDepth, maxDepth, htmlSourceIds }));
-
-            return result;
         }
         catch (Exception e)
         {

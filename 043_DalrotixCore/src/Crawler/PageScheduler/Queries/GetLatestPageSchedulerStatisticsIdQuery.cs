@@ -13,8 +13,6 @@ public sealed class GetLatestPageSchedulerStatisticsIdQuery : IDapperQuery<int>
 
     public int Execute(IDbConnection connection, IDbTransaction transaction)
     {
-        var id = connection.QueryFirst<int>("SELECT IFNULL(MAX(Id), 0) FROM PageSchedulerStatistics", transaction: transaction);
-        
-        return id;
+        return connection.QueryFirst<int>("SELECT IFNULL(MAX(Id), 0) FROM PageSchedulerStatistics", transaction: transaction);
     }
 }

@@ -26,8 +26,6 @@ public sealed class GetPageScheduleStatisticsSummaryQuery : IDapperQuery<PageSch
     {
         // Aggregates without GROUP BY always return one row, so the default case does not arise
         // here.
-        var stats = connection.QueryFirstOrDefault<PageScheduleStatisticsSummary>(Sql, transaction: transaction);
-
-        return stats;
+        return connection.QueryFirstOrDefault<PageScheduleStatisticsSummary>(Sql, transaction: transaction);
     }
 }

@@ -171,8 +171,7 @@ public sealed class RateLimitAttemptObserver : ICrawlAdmissionGate
     /// <summary>Registers the resolution scope for an admitted live attempt.</summary>
     private void BeginScope(AdmissionLease lease)
     {
-        var scope = RateLimitRecoveryHost.BeginAttempt(lease);
-        _scopes[lease.AttemptId] = scope;
+        _scopes[lease.AttemptId] = RateLimitRecoveryHost.BeginAttempt(lease);
     }
 
     /// <summary>
