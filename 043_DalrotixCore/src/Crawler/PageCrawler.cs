@@ -1496,7 +1496,7 @@ namespace Dalrotix.Core.Crawler
                         // Bookmark anchors are only included for pages whose links are being
                         // followed and whose depth is below 500000000. CanParseAnchorUris refuses
                         // depths above that value.
-                        var isCrawling = shouldParseAnchors && crawledPage.CrawlDepth < 500000000;
+                        var isCrawling = shouldParseAnchors && crawledPage.CrawlDepth < PageToCrawl.DefaultSitemapDepth;
                         crawledPage.ParsedUris = UriParser.Parse(
                             new UriParserOptions
                             {
@@ -1988,7 +1988,7 @@ namespace Dalrotix.Core.Crawler
 
         private bool CanParseAnchorUris(CrawledPage crawledPage)
         {
-			if (crawledPage.CrawlDepth > 500000000)
+			if (crawledPage.CrawlDepth > PageToCrawl.DefaultSitemapDepth)
             {
                 return false;
             }
@@ -2216,7 +2216,7 @@ namespace Dalrotix.Core.Crawler
             // A rejected page is excluded so later links to it are skipped cheaply. Nothing is
             // excluded after the depth limit has been reached, or for a parent depth that is not
             // below 500000000.
-            if (!_maximumDepthReached && crawledPage?.CrawlDepth < 500000000)
+            if (!_maximumDepthReached && crawledPage?.CrawlDepth < PageToCrawl.DefaultSitemapDepth)
             {
                 ExcludeFromScheduling(page.Uri, page.UriHash);
             }
@@ -2481,17 +2481,17 @@ namespace Dalrotix.Core.Crawler
                 // keep the depth they already have.
                 switch (crawledPage.CrawlDepth)
                 {
-                    case 500000000:
-                        resource.CrawlDepth = 500000000;
+                    case PageToCrawl.DefaultSitemapDepth:
+                        resource.CrawlDepth = PageToCrawl.DefaultSitemapDepth;
                         break;
-                    case 600000000:
-                        resource.CrawlDepth = 600000000;
+                    case PageToCrawl.DefaultGoogleAnalyticsDepth:
+                        resource.CrawlDepth = PageToCrawl.DefaultGoogleAnalyticsDepth;
                         break;
-                    case 700000000:
-                        resource.CrawlDepth = 700000000;
+                    case PageToCrawl.DefaultGoogleSearchConsoleDepth:
+                        resource.CrawlDepth = PageToCrawl.DefaultGoogleSearchConsoleDepth;
                         break;
-                    case 900000000:
-                        resource.CrawlDepth = 900000000;
+                    case PageToCrawl.DefaultUrlListDepth:
+                        resource.CrawlDepth = PageToCrawl.DefaultUrlListDepth;
                         break;
                 }
 

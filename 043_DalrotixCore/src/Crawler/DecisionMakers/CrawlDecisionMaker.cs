@@ -59,7 +59,7 @@ namespace Dalrotix.Core.Crawler.DecisionMakers
 
             // A crawled page at depth 500,000,000 or more marks a special pass. HTML links found
             // on it are dropped, except hreflang sources when international analysis is on.
-            if (crawledPage?.CrawlDepth >= 500_000_000
+            if (crawledPage?.CrawlDepth >= PageToCrawl.DefaultSitemapDepth
                 && isHtmlParse
                 && pageToCrawl.IsInternal)
             {
@@ -232,7 +232,7 @@ namespace Dalrotix.Core.Crawler.DecisionMakers
         {
             // Depths of 500,000,000 or more bypass the depth limit entirely, so they never set
             // MaximumDepthReached.
-            if (pageToCrawl.CrawlDepth >= 500_000_000)
+            if (pageToCrawl.CrawlDepth >= PageToCrawl.DefaultSitemapDepth)
             {
                 return false;
             }

@@ -155,7 +155,7 @@ namespace Dalrotix.Core.Crawler.PageScheduler
 
                     using var cmd = _readConnection.CreateCommand();
                     // startCrawlDepth > 500000000 explicitly requests a FIFO query
-                    var useFifo = firstInFirstOut || startCrawlDepth > 500000000;
+                    var useFifo = firstInFirstOut || startCrawlDepth > PageToCrawl.DefaultSitemapDepth;
                     cmd.CommandText = BuildFetchSql(minDepth, maxDepth, useFifo);
                     if (minDepth > 0)
                         cmd.Parameters.AddWithValue("@MinDepth", minDepth);

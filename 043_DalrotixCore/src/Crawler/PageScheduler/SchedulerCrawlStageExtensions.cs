@@ -74,10 +74,10 @@ public static class SchedulerCrawlStageExtensions
         return type switch
         {
             SchedulerCrawlStage.Web => 0,
-            SchedulerCrawlStage.XmlSitemap => 500000000,
-            SchedulerCrawlStage.GoogleAnalytics => 600000000,
-            SchedulerCrawlStage.GoogleSearchConsole => 700000000,
-            SchedulerCrawlStage.UrlList => 900000000,
+            SchedulerCrawlStage.XmlSitemap => PageToCrawl.DefaultSitemapDepth,
+            SchedulerCrawlStage.GoogleAnalytics => PageToCrawl.DefaultGoogleAnalyticsDepth,
+            SchedulerCrawlStage.GoogleSearchConsole => PageToCrawl.DefaultGoogleSearchConsoleDepth,
+            SchedulerCrawlStage.UrlList => PageToCrawl.DefaultUrlListDepth,
             _ => 0,
         };
     }

@@ -31,10 +31,10 @@ public static class SchedulerCrawlStageHelper
     {
         return schedulerCrawlStage switch
         {
-            SchedulerCrawlStage.GoogleAnalytics => 600000000,
-            SchedulerCrawlStage.GoogleSearchConsole => 700000000,
-            SchedulerCrawlStage.XmlSitemap => 500000000,
-            SchedulerCrawlStage.UrlList => 900000000,
+            SchedulerCrawlStage.GoogleAnalytics => PageToCrawl.DefaultGoogleAnalyticsDepth,
+            SchedulerCrawlStage.GoogleSearchConsole => PageToCrawl.DefaultGoogleSearchConsoleDepth,
+            SchedulerCrawlStage.XmlSitemap => PageToCrawl.DefaultSitemapDepth,
+            SchedulerCrawlStage.UrlList => PageToCrawl.DefaultUrlListDepth,
             _ => 0,
         };
     }

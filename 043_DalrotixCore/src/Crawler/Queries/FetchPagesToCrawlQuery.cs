@@ -85,7 +85,7 @@ public sealed class FetchPagesToCrawlQuery : IDatabaseQuery<PagesToCrawl>
 
             // A very large start depth switches to arrival order, the same as FIFO mode. Id ASC is
             // the tiebreaker when ordering by depth, so the order stays deterministic.
-            if (_firstInFirstOut || _startCrawlDepth > 500000000)
+            if (_firstInFirstOut || _startCrawlDepth > PageToCrawl.DefaultSitemapDepth)
                 sb.Append(SqlOrderById);
             else
                 sb.Append(SqlOrderByDepth);
