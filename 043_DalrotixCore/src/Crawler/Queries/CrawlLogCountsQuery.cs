@@ -45,39 +45,39 @@ namespace Dalrotix.Core.Crawler.Queries
                 // These depth values match the defaults FetchFailedUrlsAsPageToCrawlQuery gives to
                 // undepthed rows by CrawlSource, so each one selects one band 100000000 wide, e.g.
                 // 600000000 counts depths 600000000 to 699999999.
-                if (_maximumDepth == 500000000)
+                if (_maximumDepth == PageToCrawl.DefaultSitemapDepth)
                 {
                     where += " CrawlDepth >= @MinDepth AND CrawlDepth < @MaxDepth";
-                    minDepth = 500000000;
-                    maxDepth = 600000000;
+                    minDepth = PageToCrawl.DefaultSitemapDepth;
+                    maxDepth = PageToCrawl.DefaultGoogleAnalyticsDepth;
                 }
-                else if (_maximumDepth == 600000000)
+                else if (_maximumDepth == PageToCrawl.DefaultGoogleAnalyticsDepth)
                 {
                     where += " CrawlDepth >= @MinDepth AND CrawlDepth < @MaxDepth";
-                    minDepth = 600000000;
-                    maxDepth = 700000000;
+                    minDepth = PageToCrawl.DefaultGoogleAnalyticsDepth;
+                    maxDepth = PageToCrawl.DefaultGoogleSearchConsoleDepth;
                 }
-                else if (_maximumDepth == 700000000)
+                else if (_maximumDepth == PageToCrawl.DefaultGoogleSearchConsoleDepth)
                 {
                     where += " CrawlDepth >= @MinDepth AND CrawlDepth < @MaxDepth";
-                    minDepth = 700000000;
-                    maxDepth = 800000000;
+                    minDepth = PageToCrawl.DefaultGoogleSearchConsoleDepth;
+                    maxDepth = PageToCrawl.DefaultMobileDepth;
                 }
-                else if (_maximumDepth == 800000000)
+                else if (_maximumDepth == PageToCrawl.DefaultMobileDepth)
                 {
                     where += " CrawlDepth >= @MinDepth AND CrawlDepth < @MaxDepth";
-                    minDepth = 800000000;
-                    maxDepth = 900000000;
+                    minDepth = PageToCrawl.DefaultMobileDepth;
+                    maxDepth = PageToCrawl.DefaultUrlListDepth;
                 }
-                else if (_maximumDepth == 900000000)
+                else if (_maximumDepth == PageToCrawl.DefaultUrlListDepth)
                 {
                     where += " CrawlDepth >= @MinDepth";
-                    minDepth = 900000000;
+                    minDepth = PageToCrawl.DefaultUrlListDepth;
                 }
                 else
                 {
                     where += " CrawlDepth < @MaxDepth";
-                    maxDepth = 500000000;
+                    maxDepth = PageToCrawl.DefaultSitemapDepth;
                 }
                 phpsSearch += $" WHERE {where}";
             }
