@@ -155,7 +155,7 @@ namespace Dalrotix.Core.Crawler.PageScheduler
 
                     using var cmd = _readConnection.CreateCommand();
                     // startCrawlDepth > 500000000 explicitly requests a FIFO query
-                    var useFifo = firstInFirstOut || startCrawlDepth > 500000000;
+                    var useFifo = firstInFirstOut || startCrawlDepth > PageToCrawl.DefaultSitemapDepth;
                     cmd.CommandText = BuildFetchSql(minDepth, maxDepth, useFifo);
                     if (minDepth > 0)
                         cmd.Parameters.AddWithValue("@MinDepth", minDepth);
@@ -606,7 +606,7 @@ namespace Dalrotix.Core.Crawler.PageScheduler
                 using (_readLock.EnterScope())
                 {
                     _readConnection.Close();
-                    ((IDisposable)_readConnection).Dispose();
+                    _readConnection.Dispose();
                 }
 
                 using (_writeLock.EnterScope())
@@ -621,7 +621,7 @@ namespace Dalrotix.Core.Crawler.PageScheduler
                         _writeConnection.Close();
                     }
 
-                    ((IDisposable)_writeConnection).Dispose();
+                    _writeConnection.Dispose();
                 }
             }
         }
