@@ -16,7 +16,7 @@ using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 {
 	/// <summary>
-	/// The audit-lifetime owner of the recovery coordinator (retry-rate-limiting spec §2, §16).
+	/// The audit-lifetime owner of the recovery coordinator.
 	/// Created once before the first crawl phase and Disposed in a finally after the last, so a
 	/// phase boundary never leaves the coordinator running against newly analysed URL IDs — and a
 	/// later phase of an already-paused audit cannot restart the state machine. It mints the
@@ -29,16 +29,16 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 	/// pipeline task can never acknowledge a later owner's result.
 	/// </summary>
 	/// <remarks>
-	/// <para><b>Journal failure contract (spec FR-28 / DR-07.2, M-1).</b> Every journal call site
+	/// <para><b>Journal failure contract.</b> Every journal call site
 	/// catches <see cref="RateLimitJournalException"/> and faults the host: admission closes,
 	/// retained requests drain, accepted work is cancelled and journalled <c>Pending</c>, and the
 	/// audit pauses with status message <c>JournalFault</c> through the crawl-loop seam. The host
 	/// never calls <c>Paused</c> after disposal (<see cref="Dispose"/> unsubscribes first).</para>
-	/// <para><b>Per-request journal flush (NFR-09).</b> The SQLite writer group-commits its command
+	/// <para><b>Per-request journal flush.</b> The SQLite writer group-commits its command
 	/// channel, and the pipeline acknowledges scheduler results only after their enclosing batch
 	/// has committed. <see cref="OnBatchCommitted"/> therefore resolves exactly the commit
 	/// receipt's URL hashes — no full-table scan, and never broader than what committed.</para>
-	/// <para><b>Receipt-gated acknowledgement (spec §7.2, DR-05.2 invariant R-02).</b>
+	/// <para><b>Receipt-gated acknowledgement.</b>
 	/// <see cref="OnBatchCommitted"/> acknowledges committed hashes to the CURRENT scheduler's
 	/// <c>IRetryOwnershipAware</c> seam (null on the inactive cloud path, where the hook costs
 	/// nothing); the legacy analyser no-result pathway (base-class <c>CompletePage</c>,
@@ -47,13 +47,13 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 	/// task, the writer result, and the scheduler commit receipt together, never by the task
 	/// completing alone; withheld results keep the batch open until commit acknowledgement or
 	/// restart reconciliation.</para>
-	/// <para><b>Registry drain (spec §18.1).</b> <see cref="OnAnalyzerDropped"/> removes the key
-	/// from the attempt registry before the final journal classification, closing the O-10 race
+	/// <para><b>Registry drain.</b> <see cref="OnAnalyzerDropped"/> removes the key
+	/// from the attempt registry before the final journal classification, closing the race
 	/// against a timed-out timer body.</para>
 	/// </remarks>
 	public sealed class RateLimitRecoveryHost : IDisposable
 	{
-		/// <summary>Resume restores at most this many journal rows per page (DR-07.3 bounded memory).</summary>
+		/// <summary>Resume restores at most this many journal rows per page, which bounds memory.</summary>
 		public const int RestoreBatchSize = 1000;
 
 		/// <summary>
@@ -69,7 +69,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 		/// </summary>
 		internal const int MaxRetainedNoResultHashes = 2000;
 
-		/// <summary>§18.1 / §18.3 template M-4: warning in CLI/desktop, error in cloud (journal exception).</summary>
+		/// <summary>Warning in CLI/desktop, error in cloud (journal exception).</summary>
 		internal const string JournalFaultTemplate =
 			"Retry journal operation {Operation} failed; closing admission and pausing the audit (FR-28). WebsiteAuditCrawlId={WebsiteAuditCrawlId} State={State}";
 
@@ -147,7 +147,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 		/// Creates the host from resolved settings. Returns <c>null</c> when the durable journal
 		/// is unavailable (cloud without the enabled sqlite cache, or any cloud setting
 		/// violation): settings validation rejects cloud-without-cache earlier, so this guard is
-		/// defence in depth — the crawl proceeds without adaptive recovery (spec §10.4).
+		/// defence in depth — the crawl proceeds without adaptive recovery.
 		/// </summary>
 		public static RateLimitRecoveryHost? Create(
 			Settings settings,
@@ -169,7 +169,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 				policy, limits, store, crawlContext, logger, auditId, previousStatusWasPaused);
 		}
 
-		/// <summary>The configured-concurrency / configured-rate layer (§5.1) from crawler config.</summary>
+		/// <summary>The configured-concurrency / configured-rate layer from crawler config.</summary>
 		public static RateLimitRecoveryLimits LimitsFrom(IWebsiteAuditorConfiguration configuration)
 		{
 			ArgumentNullException.ThrowIfNull(configuration);
@@ -189,13 +189,13 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 		/// <summary>Audit-scope terminal-action owner signals; the crawl loop posts a lifecycle request.</summary>
 		public event Action<RateLimitTerminalActionRequested>? TerminalActionRequested;
 
-		/// <summary>Shared log data for otherwise repeated §18.3 faults. Total guard threshold; no rate ceiling.</summary>
+		/// <summary>Shared log data for otherwise repeated faults. Total guard threshold; no rate ceiling.</summary>
 		internal RepeatedEventLog RepeatedEvents => _repeatedEvents;
 
 		/// <summary>The single state-machine instance the settings wire into the scheduler and crawl loop.</summary>
 		public RateLimitRecoveryCoordinator Coordinator { get; }
 
-		/// <summary>The durable retry journal backing crash-safe resume (FR-30).</summary>
+		/// <summary>The durable retry journal backing crash-safe resume.</summary>
 		public IRateLimitRetryJournal Journal { get; }
 
 		public RateLimitRecoveryPolicy Policy { get; }
@@ -206,15 +206,15 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 		public bool IsFaulted => System.Threading.Volatile.Read(in _faulted) == 1;
 
 		/// <summary>
-		/// Mints the next monotonic <c>CrawlRateLimitRetry.RowRevision</c> (DR-07.1); the executor
+		/// Mints the next monotonic <c>CrawlRateLimitRetry.RowRevision</c>; the executor
 		/// asks for one per save plan, and the writer step recomputes <c>Generation</c> from it.
 		/// </summary>
 		public long NextRowRevision() => Interlocked.Increment(ref _rowRevision);
 
 		/// <summary>
 		/// Attaches the current attempt's scheduler (called on every fresh crawl phase, including
-		/// after a resume, per the NFR-19 resume contract) and subscribes owner requests. Attaching
-		/// also installs the retry-acknowledgement hooks (R-02 / DR-05.2): hosts that do not
+		/// after a resume) and subscribes owner requests. Attaching
+		/// also installs the retry-acknowledgement hooks: hosts that do not
 		/// implement <c>IRetryOwnershipAware</c> (the inactive cloud patterns) are left untouched.
 		/// </summary>
 		public void Attach(IPageScheduler scheduler)
@@ -227,7 +227,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 
 		/// <summary>
 		/// Attaches a scheduler that opts into receipt-gated retry acknowledgement: journal rows
-		/// and the retained hashes are held until the saving batch and its callback commit (§7.2).
+		/// and the retained hashes are held until the saving batch and its callback commit.
 		/// The CURRENT scheduler is recorded for the commit / no-result acknowledgement paths; the
 		/// seam must never be enabled without a matching ack path.
 		/// </summary>
@@ -245,8 +245,8 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 
 		/// <summary>
 		/// Reconciles unresolved outcomes against the durable checkpoint on start or restart
-		/// (spec §13.1), rehydrates the coordinator, and — for a manual resume of a paused audit —
-		/// signals <c>Resume</c> so the coordinator starts a fresh round (terminology lock). Called
+		/// rehydrates the coordinator, and — for a manual resume of a paused audit —
+		/// signals <c>Resume</c> so the coordinator starts a fresh round. Called
 		/// by the crawl loop once per page after publishing the plan, before any worker starts.
 		/// </summary>
 		public RateLimitRecoveryRestoreResult ReconcileAndRestore(IRetryOwnershipAware scheduler)
@@ -298,7 +298,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 		/// <summary>
 		/// Restores the coordinator from a checkpoint and its unresolved rows. <paramref name="manualResume"/>
 		/// means the user (or the UI control) explicitly resumed a paused audit: only then is the
-		/// checkpoint state presented as a fresh round (terminology lock). A non-manual restart —
+		/// checkpoint state presented as a fresh round. A non-manual restart —
 		/// including from a paused checkpoint — preserves the state and the absolute deadline.
 		/// </summary>
 		public RateLimitRecoveryState Restore(
@@ -326,12 +326,12 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 		}
 
 		/// <summary>
-		/// Writer <c>afterCommit</c> callback (FR-31): resolves exactly the committed batch's URL
+		/// Writer <c>afterCommit</c> callback: resolves exactly the committed batch's URL
 		/// hashes and acknowledges those hashes to the CURRENT scheduler's retry-ownership seam,
 		/// which is also where withheld per-phase results become unacknowledged and are recovered
 		/// through the durable journal after restart. A failed batch (checkpoint partial rollback
 		/// aside) leaves its rows and retained hashes inside <c>Dispatching</c> for the scheduler
-		/// to return to <c>Scheduled</c> (R-05). Journal failure closes admission (FR-28).
+		/// to return to <c>Scheduled</c>. Journal failure closes admission.
 		/// </summary>
 		public void OnBatchCommitted(UrlResourceBatchReceipt receipt)
 		{
@@ -411,7 +411,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 			}
 		}
 
-		/// <summary>§11 crawl stage for a queued depth (the scheduler labels requests once, at accept).</summary>
+		/// <summary>The crawl stage for a queued depth (the scheduler labels requests once, at accept).</summary>
 		public static SchedulerCrawlStage StageForDepth(int crawlDepth) =>
 			SchedulerCrawlStageExtensions.GetCrawlerPageSchedulerTypeByCrawlDepth(crawlDepth);
 
@@ -447,7 +447,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 		public void MarkResultQueued() => CurrentScope?.MarkResultQueued();
 
 		/// <summary>
-		/// The analyser is parked awaiting rate-limit recovery (§17.2): the result it already
+		/// The analyser is parked awaiting rate-limit recovery: the result it already
 		/// staged must not join the normal pipeline. Withholding also acknowledges the batch's
 		/// no-result hashes — the staged result file IS durable evidence (written synchronously on
 		/// the analyser task, ahead of the retry journal row), and they must not wait for the next
@@ -456,11 +456,11 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 
 		/// <summary>
 		/// The analyser dropped its result (reports dropped, file could not be read, Puppeteer
-		/// page closure, serialization or file-write race — spec §18.1). Removes the registry key
+		/// page closure, serialization or file-write race). Removes the registry key
 		/// first, then closes the record into its final disposition — but only the record THIS key
 		/// inserted: a release task that timed out on the pipeline returned its slot without
 		/// writing a row, and a later owner — possibly another audit sharing the binding — may
-		/// have inserted a fresh journal row for the same URL (O-05 / R-02). A host on a
+		/// have inserted a fresh journal row for the same URL. A host on a
 		/// <b>different</b> audit than the scope is defence in depth: the registry is
 		/// audit-scoped, so a matching key always carries this audit.
 		/// </summary>
@@ -639,7 +639,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 			}
 		}
 
-		/// <summary>§9 staged terminal-429 handoff from the pipeline dispatch delegate.</summary>
+		/// <summary>The staged terminal-429 handoff from the pipeline dispatch delegate.</summary>
 		public void OnCapTerminalStaged(RateLimitRetryKey key, int attemptCount, int rateLimit429Count)
 		{
 			// The last staging for a URL hash wins. Keying by hash alone means a later stage for
@@ -648,11 +648,11 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 		}
 
 		/// <summary>
-		/// End-of-audit / cancellation pass (M-3): flushes remaining no-result hashes, then
+		/// End-of-audit / cancellation pass: flushes remaining no-result hashes, then
 		/// resolves every retained non-terminal row <c>NotRetriedAuditFinished</c> with a
 		/// <c>ResolvedAtUtc</c>. Without this a cancelled audit leaves rows Fetched/Scheduled and
 		/// the next restart would resurrect a finished audit. Returns the number abandoned;
-		/// journal failure closes admission (FR-28).
+		/// journal failure closes admission.
 		/// </summary>
 		public int AbandonUnresolved()
 		{
@@ -702,10 +702,10 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 			return accepted;
 		}
 
-		// ----- journal failure contract (FR-28) -----
+		// ----- journal failure contract -----
 
 		/// <summary>
-		/// Handles a journal failure: logs once (semantic-id template, FR-18 / M-4), closes
+		/// Handles a journal failure: logs once (semantic-id template), closes
 		/// admission, drains retained requests, cancels accepted work so it returns <c>Pending</c>,
 		/// and pauses through the loop seam. Idempotent.
 		/// </summary>
@@ -716,7 +716,7 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 			if (Interlocked.Exchange(ref _faulted, 1) == 1)
 				return;
 
-			// M-4: warning in CLI/desktop, error in cloud. Recorded at most once (the guard above),
+			// Warning in CLI/desktop, error in cloud. Recorded at most once (the guard above),
 			// so each occurrence still shows its ERR file context.
 			if (!_isCloud && error.GetBaseException() is SqliteException)
 				_logger.Warning(error, JournalFaultTemplate, operation, AuditId, Coordinator.State);
@@ -835,8 +835,8 @@ namespace Dalrotix.Core.Crawler.RateLimiting.Integration
 
 		/// <summary>
 		/// Checkpoint budgets spend the persisted duration; a live-policy increase extends the
-		/// remaining allowance on restart while the absolute deadline stays restored (§16 resume
-		/// contract, drift-increase half resolved by Decision 13). Changes to the presentation or
+		/// remaining allowance on restart while the absolute deadline stays
+		/// restored. Changes to the presentation or
 		/// scheduler dials after start are rejected by settings audit fingerprinting instead.
 		/// </summary>
 		private void LogPolicyDrift(RateLimitCoordinatorCheckpoint checkpoint)
