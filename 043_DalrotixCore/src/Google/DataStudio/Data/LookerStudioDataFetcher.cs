@@ -491,7 +491,6 @@ public sealed class LookerStudioDataFetcher
                 return ReturnDefaultResponse(logger, dataResponseConfig);
             }
 
-            // Issue #47546
             // GA4 chart (via the Google Sheets connector) chokes on URLs where query parameters are used
             // It's a known issue which Google have confirmed there is no fix for:
             // https://issuetracker.google.com/issues/124498426
@@ -515,7 +514,7 @@ public sealed class LookerStudioDataFetcher
 
             var response = new DataResponse() { FiltersApplied = true };
 
-            // #50913 check filters, only when we request these summary hint fields do we need to return HintImportance / HintType filter values
+            // Check filters: only when we request these summary hint fields do we need to return HintImportance / HintType filter values
             var isImportanceRequest = field.Name.EndsWith("Importance", StringComparison.Ordinal);
             var isTypeRequest = field.Name.EndsWith("Type", StringComparison.Ordinal);
             var hintImportanceFilterValue = string.Empty;
@@ -565,7 +564,6 @@ public sealed class LookerStudioDataFetcher
             // neither suffix therefore returns the schema with no rows.
             foreach (dynamic kvp in (dynamic)hints)
             {
-                // #50913
                 if (!(isImportanceRequest && string.Equals(kvp.Key, "Importance", StringComparison.OrdinalIgnoreCase) ||
                       isTypeRequest && string.Equals(kvp.Key, "Types", StringComparison.OrdinalIgnoreCase)))
                 {
