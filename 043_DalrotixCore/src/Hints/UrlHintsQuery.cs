@@ -354,7 +354,7 @@ namespace Dalrotix.Core.Hints
                                             isMatched = !allowedValues.Contains(value.ToDecimal());
                                         }
                                     }
-                                    else // String or other types
+                                    else // Text or other types
                                     {
                                         var stringValues = new List<string>();
 
@@ -371,7 +371,7 @@ namespace Dalrotix.Core.Hints
                                         if (predicate.PredicateOperator == PredicateOperator.In)
                                         {
                                             // String lists compare case-insensitively under the
-                                            // invariant culture. EqualTo and Contains use ordinal
+                                            // invariant culture. Equal and Contain use ordinal
                                             // ignore-case instead.
                                             isMatched = stringValues.Contains(value, StringComparer.InvariantCultureIgnoreCase);
                                         }
@@ -452,7 +452,7 @@ namespace Dalrotix.Core.Hints
 
                                 case PredicateOperator.Equal:
                                 case PredicateOperator.DoesNotEqual:
-                                    // An empty field fails both EqualTo and NotEqualTo.
+                                    // An empty field fails both Equal and DoesNotEqual.
                                     if (string.IsNullOrEmpty(value))
                                     {
                                         isMatched = false;

@@ -375,8 +375,8 @@ namespace Dalrotix.Core.Reports
 
 				// When the column type is unknown, it is inferred from the filter text in a fixed
 				// order. Decimal is tried only if the text contains '.' or ','. Then int is tried,
-				// then yes/no as bool, and otherwise string. For example, 3.5 becomes Decimal, 42
-				// becomes Int and YES becomes Bool. This changes predicate.DataType on the
+				// then yes/no as bool, and otherwise string. For example, 3.5 becomes Real, 42
+				// becomes Integer and YES becomes Boolean. This changes predicate.DataType on the
 				// caller's object.
 				if (propertyName.IsNullOrWhiteSpace() || !propertyNameTypes.TryGetValue(propertyName, out propertyType))
 				{
@@ -416,7 +416,7 @@ namespace Dalrotix.Core.Reports
 						}
 					}
 
-					// Int and any other unlisted type map to long. This is what sends integer
+					// Integer and any other unlisted type map to long. This is what sends integer
 					// lists down the JSON path below.
 					propertyType = predicate.DataType switch
 					{
@@ -735,7 +735,7 @@ namespace Dalrotix.Core.Reports
 
 					if (predicate.DataType == FieldDataType.Integer || predicate.DataType == FieldDataType.Boolean || predicate.DataType == FieldDataType.Real)
 					{
-						// A null marker affects only Equal and NotEqual. Other operators append no
+						// A null marker affects only Equal and DoesNotEqual. Other operators append no
 						// comparison after the column.
 						if (setNull != null)
 						{

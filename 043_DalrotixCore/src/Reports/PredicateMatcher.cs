@@ -257,7 +257,7 @@ public sealed class PredicateMatcher
         if (Likely(predicate.PredicateOperator == PredicateOperator.NotEmpty))
             return propertyValue != null && (propertyValue is not string str || str.Length > 0);
 
-        // Past the two emptiness operators above, a null value matches only ZeroOrEmpty.
+        // Past the two emptiness operators above, a null value matches only EmptyOrZero.
         if (Unlikely(propertyValue == null))
             return predicate.PredicateOperator is PredicateOperator.Empty or PredicateOperator.EmptyOrZero;
 

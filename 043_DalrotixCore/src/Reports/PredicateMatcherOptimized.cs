@@ -79,7 +79,7 @@ public sealed class PredicateMatcherOptimized {
             // Null values stop here before Evaluate, so Evaluate and the TryGet helpers never
             // receive null.
             if (value is null) {
-                // A null value passes IsEmpty and LessThanOrEmpty; every other operator fails
+                // A null value passes Empty and LessThanOrEmptyOrZero; every other operator fails
                 if (op != PredicateOperator.Empty && op != PredicateOperator.LessThanOrEmptyOrZero) return false;
                 continue;
             }
@@ -186,14 +186,14 @@ public sealed class PredicateMatcherOptimized {
 
             case PredicateOperator.In:
             case PredicateOperator.NotIn: {
-                // ContainsList: value equals any item in list (Int fast path avoids per-element parse)
+                // In: value equals any item in list (Integer fast path avoids per-element parse)
                 switch (predicate.DataType) {
                     case FieldDataType.Integer:
-                        // An unreadable page value counts as not in the list. ContainsList fails
-                        // and DoesNotContainList passes.
+                        // An unreadable page value counts as not in the list. In fails
+                        // and NotIn passes.
                         if (!TryGetInt(value, meta.NonNullableType, out var v)) return op == PredicateOperator.NotIn;
                         // Entries that parse as neither int nor enum name are dropped silently. A
-                        // list with no valid entries matches nothing, so DoesNotContainList always
+                        // list with no valid entries matches nothing, so NotIn always
                         // passes.
                         var ints = EnsureIntSet(parsed, meta.NonNullableType);
                         var contains = ints.Count > 0 && ints.Contains(v);
@@ -219,7 +219,7 @@ public sealed class PredicateMatcherOptimized {
 
                 switch (predicate.DataType) {
                     case FieldDataType.Integer:
-                        // Here an unreadable page value or predicate fails both Is and IsNot. The
+                        // Here an unreadable page value or predicate fails both Equal and DoesNotEqual. The
                         // list operators treat that case differently.
                         if (!TryGetInt(value, meta.NonNullableType, out var iv)) return false;
                         if (!EnsureInt(parsed, meta.NonNullableType, out var ip)) return false;
@@ -255,7 +255,7 @@ public sealed class PredicateMatcherOptimized {
             case PredicateOperator.Empty:
                 switch (predicate.DataType) {
                     case FieldDataType.Integer:
-                        // Numeric IsEmpty means the value is zero. A null value has already passed
+                        // Numeric Empty means the value is zero. A null value has already passed
                         // before reaching this point.
                         return TryGetInt(value, meta.NonNullableType, out var i) && i == 0;
                     case FieldDataType.Real:
@@ -268,7 +268,7 @@ public sealed class PredicateMatcherOptimized {
                 switch (predicate.DataType) {
                     case FieldDataType.Integer:
                         if (!TryGetInt(value, meta.NonNullableType, out var ii)) return false;
-                        // Zero passes without reading the threshold, so a LessThanOrEmpty
+                        // Zero passes without reading the threshold, so a LessThanOrEmptyOrZero
                         // predicate with an unparsable Value still matches 0 and null.
                         if (ii == 0) return true;
                         if (!EnsureDecimal(parsed, out var threshold)) return false;
@@ -360,7 +360,7 @@ public sealed class PredicateMatcherOptimized {
             case sbyte sb8: result = sb8; return true;
             case ushort u16: result = u16; return true;
             case uint u32: result = u32 <= int.MaxValue ? (int)u32 : 0; return u32 <= int.MaxValue;
-            // A bool reads as 1 or 0, so an Int predicate can test a bool property against 0 and
+            // A bool reads as 1 or 0, so an Integer predicate can test a bool property against 0 and
             // 1.
             case bool b1: result = b1 ? 1 : 0; return true;
             case Enum en:
@@ -519,7 +519,7 @@ public sealed class PredicateMatcherOptimized {
         return true;
     }
 
-    // ContainsList helpers
+    // In / NotIn helpers
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private static FrozenSet<int> EnsureIntSet(ParsedPredicate parsed, Type propertyNonNullableType) {
         // The set is built once per predicate and stored. The empty set is cached too, so a blank
