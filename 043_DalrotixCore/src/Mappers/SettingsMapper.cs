@@ -7,7 +7,8 @@ namespace Dalrotix.Core.Mappers;
 public partial class SettingsMapper
 {
     /// <summary>
-    /// A copy of every member, taken before a save so the stored values can be compared and kept.
+    /// Taken before a save so the stored values can be compared and kept. Without deep cloning,
+    /// Mapperly hands a same-type source back as it is.
     /// </summary>
     public partial Settings CopySettings(Settings settings);
 }

@@ -8,8 +8,7 @@ namespace Dalrotix.Core.Mappers;
 [Mapper]
 public partial class WebsiteAuditMappers
 {
-    // The ignore lists named members that none of these classes has (and Mapperly without deep
-    // cloning hands a same-type source back as it is, so they left nothing out).
+    // Without deep cloning, Mapperly hands a same-type source back as it is.
     public partial WebsiteAuditCrawlSettings WebsiteAuditCrawlSettings(WebsiteAuditCrawlSettings settings);
 
     public partial PreAuditResults PreAuditResults(PreAuditResults preAuditResults);
