@@ -318,7 +318,7 @@ public sealed class GoogleAuthenticationClient
                 {
                     // Refreshing posts to the same token endpoint as the code exchange, with
                     // grant_type=refresh_token.
-                    var sUri = new Uri(GoogleAuthenticationClientConstants.GoogleOauthAuthorizeUrl);
+                    var sUri = new Uri(GoogleAuthenticationClientConstants.GoogleOauthTokenUrl);
 
                     var formData = new FormUrlEncodedContent(new[]
                     {
@@ -519,7 +519,7 @@ public sealed class GoogleAuthenticationClient
             {
                 try
                 {
-                    var sUri = new Uri(GoogleAuthenticationClientConstants.GoogleOauthAuthorizeUrl);
+                    var sUri = new Uri(GoogleAuthenticationClientConstants.GoogleOauthTokenUrl);
 
                     // The redirect URI sent here must equal the one in the consent URL, or the
                     // code is rejected.

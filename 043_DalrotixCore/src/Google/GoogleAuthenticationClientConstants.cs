@@ -10,7 +10,7 @@ namespace Dalrotix.Core.Google;
 internal static class GoogleAuthenticationClientConstants
 {
     /// <summary>Token endpoint: the code exchange and the refresh both post here.</summary>
-    internal static string GoogleOauthAuthorizeUrl => BackendEnvironment.GoogleApi("https://oauth2.googleapis.com/token");
+    internal static string GoogleOauthTokenUrl => BackendEnvironment.GoogleApi("https://oauth2.googleapis.com/token");
 
     internal static string RevokeUrl => BackendEnvironment.GoogleApi("https://oauth2.googleapis.com/revoke");
 

@@ -120,7 +120,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
 
             // The stored tokens carry no expiry, so the credential refreshes them first, at the token endpoint the settings name.
             var initializer = new AuthorizationCodeFlow.Initializer(GoogleAuthConsts.OidcAuthorizationUrl,
-                GoogleAuthenticationClientConstants.GoogleOauthAuthorizeUrl) { ClientSecrets = clientSecrets };
+                GoogleAuthenticationClientConstants.GoogleOauthTokenUrl) { ClientSecrets = clientSecrets };
             var flow = new AuthorizationCodeFlow(initializer);
 
             var tokenResponse = CreateTokenResponse();
