@@ -45,7 +45,7 @@ namespace Dalrotix.Core.Hints
                 {
                     // Null means no predicate has run yet. It stays null for a rule with no
                     // predicates, and that rule is then counted as clear.
-                    bool? flag = null;
+                    bool? triggered = null;
                     foreach (Predicate predicate in hint.Predicates)
                     {
                         PropertyInfo property = typeParameterType.GetProperty(predicate.Field, BindingFlags.Instance | BindingFlags.Public);
@@ -53,7 +53,7 @@ namespace Dalrotix.Core.Hints
                         // clear instead of throwing.
                         if (property == null)
                         {
-                            flag = new bool?(false);
+                            triggered = new bool?(false);
                             break;
                         }
                         Type propertyType = property.PropertyType;
@@ -64,52 +64,52 @@ namespace Dalrotix.Core.Hints
                             propertyType = propertyType.GetGenericArguments()[0];
                         }
                         // A missing predicate value is compared as an empty string.
-                        string str = string.Empty;
+                        string predicateValue = string.Empty;
                         if (predicate.Value != null)
                         {
-                            str = predicate.Value.ToString();
+                            predicateValue = predicate.Value.ToString();
                         }
                         object value = property.GetValue(url);
-                        bool? nullable = null;
+                        bool? matched = null;
                         // Empty holds when the page value is null or renders as an empty string.
                         if (predicate.PredicateOperator == PredicateOperator.Empty)
-                            nullable = new bool?(string.IsNullOrEmpty(value?.ToString()));
+                            matched = new bool?(string.IsNullOrEmpty(value?.ToString()));
                         else if (predicate.PredicateOperator == PredicateOperator.NotEmpty)
-                            nullable = new bool?(!string.IsNullOrEmpty(value?.ToString()));
+                            matched = new bool?(!string.IsNullOrEmpty(value?.ToString()));
                         else if (value == null)
                         {
                             // Every operator below needs a page value, so a null page value fails
                             // the predicate.
-                            nullable = new bool?(false);
+                            matched = new bool?(false);
                         }
                         else
                         {
-                            string str1 = value.ToString();
+                            string valueText = value.ToString();
                             switch (predicate.PredicateOperator)
                             {
                                 case PredicateOperator.GreaterOrEqualTo:
-                                    nullable = new bool?(str1.ToDecimal()>=str.ToDecimal());
+                                    matched = new bool?(valueText.ToDecimal()>=predicateValue.ToDecimal());
                                     break;
                                 case PredicateOperator.GreaterThan:
-                                    nullable = new bool?(str1.ToDecimal() > str.ToDecimal());
+                                    matched = new bool?(valueText.ToDecimal() > predicateValue.ToDecimal());
                                     break;
                                 case PredicateOperator.LessOrEqualTo:
-                                    nullable = new bool?(str1.ToDecimal() <= str.ToDecimal());
+                                    matched = new bool?(valueText.ToDecimal() <= predicateValue.ToDecimal());
                                     break;
                                 case PredicateOperator.LessThan:
-                                    nullable = new bool?(str1.ToDecimal() < str.ToDecimal());
+                                    matched = new bool?(valueText.ToDecimal() < predicateValue.ToDecimal());
                                     break;
                                 case PredicateOperator.Contain:
-                                    nullable = new bool?(str1.IndexOf(str, StringComparison.OrdinalIgnoreCase) > -1);
+                                    matched = new bool?(valueText.IndexOf(predicateValue, StringComparison.OrdinalIgnoreCase) > -1);
                                     break;
                                 case PredicateOperator.DoesNotContain:
-                                    nullable = new bool?(str1.IndexOf(str, StringComparison.OrdinalIgnoreCase) == -1);
+                                    matched = new bool?(valueText.IndexOf(predicateValue, StringComparison.OrdinalIgnoreCase) == -1);
                                     break;
                                 case PredicateOperator.StartsWith:
-                                    nullable = new bool?(str1.StartsWith(str, StringComparison.OrdinalIgnoreCase));
+                                    matched = new bool?(valueText.StartsWith(predicateValue, StringComparison.OrdinalIgnoreCase));
                                     break;
                                 case PredicateOperator.EndsWith:
-                                    nullable = new bool?(str1.EndsWith(str, StringComparison.OrdinalIgnoreCase));
+                                    matched = new bool?(valueText.EndsWith(predicateValue, StringComparison.OrdinalIgnoreCase));
                                     break;
                                 case PredicateOperator.Between:
                                     // The range is written as "low-high" and both ends are
@@ -117,89 +117,89 @@ namespace Dalrotix.Core.Hints
                                     // The value is split on '-', so a negative bound yields more
                                     // than two parts; the predicate is then left unset and the
                                     // rule is clear.
-                                    string[] strArrays = str.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
-                                    if (strArrays.Length != 2)
+                                    string[] rangeBounds = predicateValue.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+                                    if (rangeBounds.Length != 2)
                                     {
                                         break;
                                     }
-                                    decimal @decimal = strArrays[0].ToDecimal();
-                                    decimal num = strArrays[1].ToDecimal();
-                                    decimal num1 = str1.ToDecimal();
-                                    nullable = new bool?((num1 < @decimal ? false : num1 <= num));
+                                    decimal low = rangeBounds[0].ToDecimal();
+                                    decimal high = rangeBounds[1].ToDecimal();
+                                    decimal number = valueText.ToDecimal();
+                                    matched = new bool?((number < low ? false : number <= high));
                                     break;
                                 case PredicateOperator.In:
                                 case PredicateOperator.NotIn:
                                     {
                                         // The list is comma separated. Entries are trimmed and
                                         // blank entries are dropped, so "a, ,b" yields a and b.
-                                        string[] strArrays1 = str.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                                        string[] listEntries = predicateValue.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                                         if (predicate.DataType == FieldDataType.Integer)
                                         {
-                                            List<int> nums = new List<int>();
+                                            List<int> intList = new List<int>();
                                             // For enum fields the list holds member names, which
                                             // are converted to their integer values. Enum.Parse
                                             // throws on a name the enum does not define.
                                             if (propertyType == typeof(Enum) || propertyType.BaseType == typeof(Enum))
                                             {
-                                                foreach (string str2 in strArrays1)
+                                                foreach (string entry in listEntries)
                                                 {
-                                                    string str3 = str2.Trim();
-                                                    if (!string.IsNullOrEmpty(str3))
+                                                    string name = entry.Trim();
+                                                    if (!string.IsNullOrEmpty(name))
                                                     {
-                                                        int num2 = (int)Enum.Parse(propertyType, str3);
-                                                        nums.Add(num2);
+                                                        int enumValue = (int)Enum.Parse(propertyType, name);
+                                                        intList.Add(enumValue);
                                                     }
                                                 }
                                             }
                                             else
                                             {
-                                                foreach (string str4 in strArrays1)
+                                                foreach (string entry in listEntries)
                                                 {
-                                                    string str5 = str4.Trim();
-                                                    int num3 = 0;
+                                                    string trimmed = entry.Trim();
+                                                    int parsedInt = 0;
                                                     // Entries that do not parse as integers are skipped,
                                                     // so they never match.
-                                                    if (!string.IsNullOrEmpty(str5) && int.TryParse(str5, out num3))
+                                                    if (!string.IsNullOrEmpty(trimmed) && int.TryParse(trimmed, out parsedInt))
                                                     {
-                                                        nums.Add(num3);
+                                                        intList.Add(parsedInt);
                                                     }
                                                 }
                                             }
                                             // The page value is compared as an integer against the
                                             // parsed list. NotIn is the negation of In.
-                                            nullable = (predicate.PredicateOperator != PredicateOperator.In ? new bool?(!nums.Contains(str1.ToInt())) : new bool?(nums.Contains(str1.ToInt())));
+                                            matched = (predicate.PredicateOperator != PredicateOperator.In ? new bool?(!intList.Contains(valueText.ToInt())) : new bool?(intList.Contains(valueText.ToInt())));
                                             break;
                                         }
                                         if (predicate.DataType == FieldDataType.Real)
                                         {
-                                            List<decimal> nums1 = new List<decimal>();
-                                            foreach (string str6 in strArrays1)
+                                            List<decimal> decimalList = new List<decimal>();
+                                            foreach (string entry in listEntries)
                                             {
-                                                string str7 = str6.Trim();
-                                                decimal num4 = 0m;
-                                                if (!string.IsNullOrEmpty(str7) && decimal.TryParse(str7, out num4))
+                                                string trimmed = entry.Trim();
+                                                decimal parsedDecimal = 0m;
+                                                if (!string.IsNullOrEmpty(trimmed) && decimal.TryParse(trimmed, out parsedDecimal))
                                                 {
-                                                    nums1.Add(num4);
+                                                    decimalList.Add(parsedDecimal);
                                                 }
                                             }
-                                            str.ToDecimal();
-                                            nullable = (predicate.PredicateOperator != PredicateOperator.In ? new bool?(!nums1.Contains(str1.ToDecimal())) : new bool?(nums1.Contains(str1.ToDecimal())));
+                                            predicateValue.ToDecimal();
+                                            matched = (predicate.PredicateOperator != PredicateOperator.In ? new bool?(!decimalList.Contains(valueText.ToDecimal())) : new bool?(decimalList.Contains(valueText.ToDecimal())));
                                             break;
                                         }
                                         else
                                         {
-                                            List<string> strs = new List<string>();
-                                            foreach (string str8 in strArrays1)
+                                            List<string> textList = new List<string>();
+                                            foreach (string entry in listEntries)
                                             {
-                                                string str9 = str8.Trim();
-                                                if (!string.IsNullOrEmpty(str9))
+                                                string trimmed = entry.Trim();
+                                                if (!string.IsNullOrEmpty(trimmed))
                                                 {
-                                                    strs.Add(str9);
+                                                    textList.Add(trimmed);
                                                 }
                                             }
                                             // Text lists are matched exactly and case-sensitively,
                                             // unlike the other text operators, which ignore case.
-                                            nullable = (predicate.PredicateOperator != PredicateOperator.In ? new bool?(!strs.Contains(str1)) : new bool?(strs.Contains(str1)));
+                                            matched = (predicate.PredicateOperator != PredicateOperator.In ? new bool?(!textList.Contains(valueText)) : new bool?(textList.Contains(valueText)));
                                             break;
                                         }
                                     }
@@ -207,9 +207,9 @@ namespace Dalrotix.Core.Hints
                                 case PredicateOperator.DoesNotEqual:
                                     {
                                         // An empty page value fails both Equal and DoesNotEqual.
-                                        if (string.IsNullOrEmpty(str1))
+                                        if (string.IsNullOrEmpty(valueText))
                                         {
-                                            nullable = new bool?(false);
+                                            matched = new bool?(false);
                                         }
                                         else if (predicate.DataType == FieldDataType.Integer)
                                         {
@@ -218,28 +218,28 @@ namespace Dalrotix.Core.Hints
                                                 // Both the rule value and the page value must be
                                                 // names or numbers that the enum accepts, or
                                                 // Enum.Parse throws.
-                                                object obj = Enum.Parse(propertyType, str);
-                                                object obj1 = Enum.Parse(propertyType, str1);
-                                                nullable = (predicate.PredicateOperator == PredicateOperator.Equal ? new bool?((int)obj == (int)obj1) : new bool?((int)obj != (int)obj1));
+                                                object targetEnum = Enum.Parse(propertyType, predicateValue);
+                                                object pageEnum = Enum.Parse(propertyType, valueText);
+                                                matched = (predicate.PredicateOperator == PredicateOperator.Equal ? new bool?((int)targetEnum == (int)pageEnum) : new bool?((int)targetEnum != (int)pageEnum));
                                             }
                                             else
                                             {
-                                                nullable = (predicate.PredicateOperator == PredicateOperator.Equal ? new bool?(str1.ToInt() == str.ToInt()) : new bool?(str1.ToInt() != str.ToInt()));
+                                                matched = (predicate.PredicateOperator == PredicateOperator.Equal ? new bool?(valueText.ToInt() == predicateValue.ToInt()) : new bool?(valueText.ToInt() != predicateValue.ToInt()));
                                             }
                                         }
                                         else if (predicate.DataType == FieldDataType.Real)
                                         {
-                                            nullable = (predicate.PredicateOperator == PredicateOperator.Equal ? new bool?(str1.ToDecimal() == str.ToDecimal()) : new bool?(str1.ToDecimal() != str.ToDecimal()));
+                                            matched = (predicate.PredicateOperator == PredicateOperator.Equal ? new bool?(valueText.ToDecimal() == predicateValue.ToDecimal()) : new bool?(valueText.ToDecimal() != predicateValue.ToDecimal()));
                                         }
                                         else if (predicate.DataType == FieldDataType.Boolean)
                                         {
-                                            nullable = (predicate.PredicateOperator == PredicateOperator.Equal ? new bool?(str1.ToBool() == str.ToBool()) : new bool?(str1.ToBool() != str.ToBool()));
+                                            matched = (predicate.PredicateOperator == PredicateOperator.Equal ? new bool?(valueText.ToBool() == predicateValue.ToBool()) : new bool?(valueText.ToBool() != predicateValue.ToBool()));
                                         }
                                         else if (predicate.DataType == FieldDataType.Text)
                                         {
                                             // Text equality ignores case, so "Index" equals
                                             // "index".
-                                            nullable = (predicate.PredicateOperator == PredicateOperator.Equal ? new bool?(str1.Equals(str, StringComparison.OrdinalIgnoreCase)) : new bool?(!str1.Equals(str, StringComparison.OrdinalIgnoreCase)));
+                                            matched = (predicate.PredicateOperator == PredicateOperator.Equal ? new bool?(valueText.Equals(predicateValue, StringComparison.OrdinalIgnoreCase)) : new bool?(!valueText.Equals(predicateValue, StringComparison.OrdinalIgnoreCase)));
                                         }
                                         break;
                                     }
@@ -248,14 +248,14 @@ namespace Dalrotix.Core.Hints
                         // Evaluation stops at the first predicate that fails or yields no result.
                         // A yielded result includes a Between value that is not in "low-high"
                         // form, or an Equal check whose data type matches none of the branches.
-                        if (!nullable.HasValue || !nullable.GetValueOrDefault())
+                        if (!matched.HasValue || !matched.GetValueOrDefault())
                         {
-                            flag = new bool?(false);
+                            triggered = new bool?(false);
                             break;
                         }
-                        else if (nullable.HasValue && nullable.GetValueOrDefault())
+                        else if (matched.HasValue && matched.GetValueOrDefault())
                         {
-                            flag = new bool?(true);
+                            triggered = new bool?(true);
                         }
                     }
 
@@ -265,7 +265,7 @@ namespace Dalrotix.Core.Hints
                         // always has a value to compare.
                         hint.Title = "NO TITLE FOR " + hint.Id;
                     }
-                    if (!flag.HasValue || !flag.Value)
+                    if (!triggered.HasValue || !triggered.Value)
                     {
                         if (!passedHintSections.ContainsKey(hint.Section))
                         {
