@@ -352,7 +352,7 @@ public sealed class HtmlTemplateClassifier
 		}
 		// This flag changes what goes into the path: ids first without classifiers, and the first
 		// class first with them.
-		bool flag = _classifiers != null && _classifiers.Count > 0;
+		bool hasClassifiers = _classifiers != null && _classifiers.Count > 0;
 		StringBuilder stringBuilder = ObjectPools.StringBuilderPool.Get();
 		try
 		{
@@ -363,16 +363,16 @@ public sealed class HtmlTemplateClassifier
 				stringBuilder.Append(htmlLanguage);
 				stringBuilder.Append('-');
 			}
-			AppendPathData(stringBuilder, element, flag);
+			AppendPathData(stringBuilder, element, hasClassifiers);
 			// Walks outward from the anchor and stops at html, so html and anything above it never
 			// enter the hash.
-			foreach (IElement item2 in enumerable)
+			foreach (IElement ancestor in enumerable)
 			{
-				if (string.Equals(item2.NodeName, "html", StringComparison.OrdinalIgnoreCase))
+				if (string.Equals(ancestor.NodeName, "html", StringComparison.OrdinalIgnoreCase))
 				{
 					break;
 				}
-				AppendPathData(stringBuilder, item2, flag);
+				AppendPathData(stringBuilder, ancestor, hasClassifiers);
 			}
 			return StringHasher.IntHash(stringBuilder.ToString().AsSpan());
 		}
@@ -407,11 +407,11 @@ public sealed class HtmlTemplateClassifier
 				pathBuilder.Append('-');
 				// Only the first class counts, so differences in later classes do not split
 				// templates.
-				string text = element.ClassName?.Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
-				if (!string.IsNullOrEmpty(text))
+				string firstClass = element.ClassName?.Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+				if (!string.IsNullOrEmpty(firstClass))
 				{
-					text = Number.Replace(text, string.Empty);
-					pathBuilder.Append(text);
+					firstClass = Number.Replace(firstClass, string.Empty);
+					pathBuilder.Append(firstClass);
 					pathBuilder.Append('-');
 				}
 			}
@@ -420,11 +420,11 @@ public sealed class HtmlTemplateClassifier
 		if (!string.IsNullOrEmpty(element.ClassName))
 		{
 			pathBuilder.Append('-');
-			string text2 = element.ClassName?.Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
-			if (!string.IsNullOrEmpty(text2))
+			string firstClass = element.ClassName?.Split(new char[1] { ' ' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+			if (!string.IsNullOrEmpty(firstClass))
 			{
-				text2 = Number.Replace(text2, string.Empty);
-				pathBuilder.Append(text2);
+				firstClass = Number.Replace(firstClass, string.Empty);
+				pathBuilder.Append(firstClass);
 				pathBuilder.Append('-');
 				// With classifiers, a usable class wins and the id is skipped. The id is used only
 				// when no class was appended.

@@ -112,11 +112,11 @@ public static class DataBuilder
 
         // The exports write these columns in order under HeaderNames, which puts the URL label
         // first, so the Url column leads here too.
-        var url = columns.FindIndex(c => string.Equals(c.PropertyName, nameof(UrlResource.Url), StringComparison.Ordinal));
-        if (url > 0)
+        var urlIndex = columns.FindIndex(c => string.Equals(c.PropertyName, nameof(UrlResource.Url), StringComparison.Ordinal));
+        if (urlIndex > 0)
         {
-            columns.Insert(0, columns[url]);
-            columns.RemoveAt(url + 1);
+            columns.Insert(0, columns[urlIndex]);
+            columns.RemoveAt(urlIndex + 1);
         }
 
         return columns;

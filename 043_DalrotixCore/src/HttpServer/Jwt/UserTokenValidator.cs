@@ -89,10 +89,10 @@ public sealed class UserTokenValidator
 		// A linear scan over all users, with exact ordinal matching.
 		lock (_tokens)
 		{
-			var resiReference = _tokens
+			var match = _tokens
 				.FirstOrDefault(p =>
 					string.Equals(p.Value, token, StringComparison.Ordinal));
-			return resiReference.Value != null;
+			return match.Value != null;
 		}
 	}
 
