@@ -348,7 +348,7 @@ public sealed class HtmlTemplateClassifier
 		if (enumerable == null)
 		{
 			// No anchor element was found, so the page gets the shared default template number.
-			return -999999999;
+			return DefaultTemplateNumber;
 		}
 		// This flag changes what goes into the path: ids first without classifiers, and the first
 		// class first with them.
@@ -380,7 +380,7 @@ public sealed class HtmlTemplateClassifier
 		{
 			// Any failure while building the path falls back to the default template rather than
 			// failing the crawl.
-			return -999999999;
+			return DefaultTemplateNumber;
 		}
 		finally
 		{

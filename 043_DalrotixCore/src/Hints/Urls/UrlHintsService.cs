@@ -335,7 +335,7 @@ public sealed class UrlHintsService
         if (url.TemplateNumber is null) return;
         if (url.TemplateNumber.Value == 0) return;
         // Zero and this sentinel mark URLs that have no template to count against.
-        if (url.TemplateNumber.Value == -999999999) return;
+        if (url.TemplateNumber.Value == HtmlTemplateClassifier.DefaultTemplateNumber) return;
 
         if (!_htmlTemplates.TryGetValue(url.TemplateNumber.Value, out var template) || template is null || template.TriggeredHints is null)
         {
