@@ -254,7 +254,7 @@ namespace Dalrotix.Core.Google.GoogleAnalytics
 
                     // Throws when the first page reports a total of zero, and the outer catch then
                     // ends the fetch. It can pass 100 when more rows come back than reported.
-                    var percentage = ((decimal)recordsFetched / (decimal)recordsFound) * 100;
+                    var percentage = ((decimal)recordsFetched / recordsFound) * 100;
                     DataReceived?.Invoke(data, recordsFound, recordsFetched, percentage);
 
                     // Stops after the last page or once the limit is reached, so up to one page
@@ -392,7 +392,7 @@ namespace Dalrotix.Core.Google.GoogleAnalytics
                         {
                         }
                     }
-                    var percentage = ((decimal)recordsFetched / (decimal)recordsFound) * 100;
+                    var percentage = ((decimal)recordsFetched / recordsFound) * 100;
 
                     SpeedDataReceived?.Invoke(siteSpeedList, recordsFound, recordsFetched, percentage);
 

@@ -809,7 +809,7 @@ public class GoogleSheetsClient : GoogleApiClient
                 line.Clear();
 
                 // The next chunk starts directly below the rows that were just pasted.
-                rowIndex += (int)options;
+                rowIndex += options;
 
                 options = 0;
             }

@@ -287,7 +287,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
         private void UpdateCombinedProgress(int uploaded, int uploads)
         {
             // calculate progress proportion
-            decimal progress = ((decimal)uploaded / (decimal)uploads) * 100;
+            decimal progress = ((decimal)uploaded / uploads) * 100;
             //
             this.CombinedProgress?.Invoke((int)Math.Round(progress, 0, MidpointRounding.AwayFromZero));
         }

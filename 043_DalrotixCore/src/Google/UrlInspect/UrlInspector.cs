@@ -426,7 +426,7 @@ namespace Dalrotix.Core.Google.UrlInspect
             {
                 // This goes negative once the estimated finish time has passed.
                 var remainingTime = finishTime - DateTime.UtcNow;
-                decimal progress = ((decimal)counter / (decimal)totalUrls) * 100;
+                decimal progress = ((decimal)counter / totalUrls) * 100;
                 Progress?.Invoke((int)Math.Round(progress, 0), (int)remainingTime.TotalMinutes);
             }
         }

@@ -792,11 +792,11 @@ public sealed class LookerStudioDataFetcher
                     // Key, and other items expose Name.
                     if (hint is not ValueType)
                     {
-                        key = (string)hint.Name.ToString();
+                        key = hint.Name.ToString();
                     }
                     else
                     {
-                        key = (string)hint.Key.ToString();
+                        key = hint.Key.ToString();
                     }
 
                     if (key.Equals(importance, StringComparison.OrdinalIgnoreCase))
