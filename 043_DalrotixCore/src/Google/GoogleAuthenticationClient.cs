@@ -918,9 +918,7 @@ public sealed class GoogleAuthenticationClient
             InnerHandler = httpHandler
         };
 
-        var client = new HttpClient(policyHandler);
-
-        return client;
+        return new HttpClient(policyHandler);
     }
 
     private static SslClientAuthenticationOptions InitializeSslClientAuthenticationOptions()

@@ -87,9 +87,7 @@ public static class HintStatisticsClient
         }
 
         // Generate hint statistics and HTML templates.
-        var statistics = Generate(logger, crawledLog, mainDatabaseSession, processDatabaseSession, websiteAuditorConfiguration, websiteAuditCrawl, processUpdateMessage, updateProcessLogEvent, token);
-
-        return statistics;
+        return Generate(logger, crawledLog, mainDatabaseSession, processDatabaseSession, websiteAuditorConfiguration, websiteAuditCrawl, processUpdateMessage, updateProcessLogEvent, token);
     }
 
     /// <summary>

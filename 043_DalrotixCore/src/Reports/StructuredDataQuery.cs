@@ -478,15 +478,13 @@ public sealed class StructuredDataQuery : IDatabaseQuery<StructuredDataQueryResu
                 }
             }
 
-            var result = new StructuredDataQueryResults
+            return new StructuredDataQueryResults
             {
                 Items = items,
                 Total = total,
                 Columns = headers,
                 Headers = columnList
             };
-
-            return result;
         }
         catch (Exception ex)
         {

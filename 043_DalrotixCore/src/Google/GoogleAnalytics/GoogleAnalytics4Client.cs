@@ -181,9 +181,7 @@ public class GoogleAnalytics4Client
         };
 
         // Post returns default on any failure, so callers must handle a null response.
-        var response = Post<GA4RunReportResponse>($"{GoogleDataUrl}{dataQuery.Property}:runReport", request);
-
-        return response;
+        return Post<GA4RunReportResponse>($"{GoogleDataUrl}{dataQuery.Property}:runReport", request);
     }
 
     /// <summary>
@@ -530,8 +528,7 @@ public class GoogleAnalytics4Client
         {
             var url = $"{GoogleDataUrl}{selectedProperty}/metadata";
             // Failure yields null both from the catch and from Get's own error handling.
-            var response = Get<GA4MetadataResponse>(url, out _);
-            return response;
+            return Get<GA4MetadataResponse>(url, out _);
         }
         catch (Exception ex)
         {
@@ -671,8 +668,7 @@ public class GoogleAnalytics4Client
                 return default;
             }
 
-            var parsed = JsonHelper.Deserialize<T>(result.Content.AsMemory(), null);
-            return parsed;
+            return JsonHelper.Deserialize<T>(result.Content.AsMemory(), null);
         }
         catch (WebException webException)
         {

@@ -1610,9 +1610,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                     sheetName = "Redirect Chains";
                 }
 
-                var result = UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
-
-                return result;
+                return UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
             });
 
             return Response.AsJson(_task);
@@ -1663,9 +1661,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                     sheetName = reportQueryType.ToString();
                 }
 
-                var result = UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
-
-                return result;
+                return UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
             });
 
             return Response.AsJson(_task);
@@ -1691,9 +1687,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                     sheetName = "Uncrawled URLs";
                 }
 
-                var result = UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
-
-                return result;
+                return UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
             });
 
             return Response.AsJson(_task);
@@ -1721,9 +1715,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                     sheetName = "Cookies";
                 }
 
-                var result = UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
-
-                return result;
+                return UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
             });
 
             return Response.AsJson(_task);
@@ -1750,9 +1742,7 @@ namespace Dalrotix.Core.Google.GoogleSheets
                     sheetName = "Structured Data Overview";
                 }
 
-                var result = UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
-
-                return result;
+                return UploadToGoogleSheets(t, filePath, websiteAuditCrawl, sheetName);
             });
 
             return Response.AsJson(_task);

@@ -30,11 +30,9 @@ namespace Dalrotix.Core.LostAndFound.Queries
 FROM LostAndFoundUrl
 WHERE CurrentWebsiteAuditCrawlId = @CrawlId";
 
-                var result = connection.QuerySingleOrDefault<LostAndFoundUrlCounts>(
+                return connection.QuerySingleOrDefault<LostAndFoundUrlCounts>(
                     sql,
                     new { CrawlId = _websiteAuditCrawlId });
-
-                return result;
             }
             catch (Exception)
             {
