@@ -5,8 +5,8 @@ namespace Dalrotix.Core.Robots.Caching;
 public interface IDisallowedUrisCache : IDisposable
 {
     /// <summary>
-    /// Returns whether the hash is disallowed together with a string, presumably the matching
-    /// disallow rule.
+    /// Returns whether the hash is disallowed together with the matching disallow rule (null when
+    /// it is not disallowed).
     /// </summary>
     public (bool IsDisallowed, string DisallowedRule) IsDisallowed(long uriHash);
     public bool IsDisallowedFast(long uriHash);
