@@ -2,6 +2,9 @@ using Dalrotix.Core.StaticServiceProvider.Common;
 
 namespace Dalrotix.WebsiteAuditor.HouseKeeping.WebsiteAuditPaths.Services;
 
+/// <summary>
+/// Returns the configured audit data directory.
+/// </summary>
 public interface IAuditDataDirectoryProvider
 {
   string GetConfiguredAuditDataDirectory();

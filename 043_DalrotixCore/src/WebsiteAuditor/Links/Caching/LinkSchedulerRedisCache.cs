@@ -6,10 +6,12 @@ using Polly;
 using Polly.Retry;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using StackExchange.Redis;
+using Dalrotix.Core.Crawler.Scheduling;
 
 namespace Dalrotix.Core.WebsiteAuditor.Links.Caching;
 
 /// <summary>
+/// Provides link scheduling and caching functionality using a Redis backend to deduplicate crawled links.
 /// A Redis-based storage mechanism for link scheduling.
 /// This should help prevent duplicates getting processed and stored in a database table unnecessarily.
 /// This storage provider will put all link stats and links into Redis for speed and reliability.
