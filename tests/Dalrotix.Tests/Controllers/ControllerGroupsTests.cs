@@ -119,6 +119,27 @@ public sealed class ControllerGroupsTests(ControllerGroupsHost fixture) : IClass
         Assert.Equal("1", (await fixture.GetJsonAsync("WebsiteAuditorProcess/QueueCount")).ToString());
     }
 
+    // An export the program made is saved where the user picks; a file outside the program's folders is not copied.
+    [Fact]
+    public async Task SaveFileCopiesAnExportToTheChosenPlaceAndNoFileFromElsewhere()
+    {
+        var home = fixture.Host.DataHome.FullName;
+        var export = Path.Combine(home, "Dalrotix", "Temp", "Export.xlsx");
+        await File.WriteAllTextAsync(export, "export");
+        await File.WriteAllTextAsync(Path.Combine(home, "notes.txt"), "notes");
+
+        async Task<JsonElement> SaveAsync(string original, string chosen)
+        {
+            var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["originalFilePath"] = original, ["saveFilePath"] = chosen });
+            return await (await fixture.Host.Http.PostAsync("Application/SaveFile", form)).Content.ReadFromJsonAsync<JsonElement>();
+        }
+
+        Assert.False((await SaveAsync(export, Path.Combine(home, "Saved.xlsx"))).GetProperty("isError").GetBoolean());
+        Assert.Equal("export", await File.ReadAllTextAsync(Path.Combine(home, "Saved.xlsx")));
+        Assert.True((await SaveAsync(Path.Combine(home, "notes.txt"), Path.Combine(home, "Copy.txt"))).GetProperty("isError").GetBoolean());
+        Assert.False(File.Exists(Path.Combine(home, "Copy.txt")));
+    }
+
     // The bundle holds the manifest and icon; the manifest starts the CLI the build placed in mcp-cli/
     // beside the program and lists the tools its MCP server serves.
     [Fact]

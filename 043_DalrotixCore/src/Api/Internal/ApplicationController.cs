@@ -15,6 +15,7 @@ using Dalrotix.Core.Compliance;
 using Dalrotix.Core.Computer;
 using Dalrotix.Core.Extensions;
 using Dalrotix.Core.HttpServer.Models;
+using Dalrotix.Core.IO;
 using Dalrotix.Core.Update;
 using Dalrotix.Core.WebsiteAuditor.Queries;
 using Dalrotix.License.Abstractions;
@@ -403,7 +404,16 @@ namespace Dalrotix.Core.Api.Internal
 
                 saveFileResponse.SaveFilePath = filePath;
 
-                using (FileStream sourceStream = new FileStream(saveFileRequest.OriginalFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                // The file saved is one the program made (an export in its data, audit data or temp
+                // folder); the user picks where it goes.
+                if (!PathSecurity.TryResolveWithinRoots(saveFileRequest.OriginalFilePath, DownloadRoots.For(DataDirectories), out var originalFilePath))
+                {
+                    saveFileResponse.IsError = true;
+                    saveFileResponse.ErrorMessage = "Access denied";
+                    return Json(saveFileResponse);
+                }
+
+                using (FileStream sourceStream = new FileStream(originalFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (FileStream destinationStream = new FileStream(filePath, FileMode.Create))
                 {
                     byte[] buffer = new byte[64 * 1024];
