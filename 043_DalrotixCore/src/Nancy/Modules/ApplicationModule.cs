@@ -257,7 +257,16 @@ namespace Dalrotix.Core.Nancy.Modules
 
                 response.SaveFilePath = saveFilePath;
 
-                using (var inputStream = new FileStream(request.OriginalFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                // The file saved is one the program made (an export in its data, audit data or temp
+                // folder); the user picks where it goes.
+                if (!Dalrotix.Core.IO.PathSecurity.TryResolveWithinRoots(request.OriginalFilePath, Dalrotix.Core.IO.DownloadRoots.For(StaticServiceProvider.Common.DalrotixConfig.DataDirectories), out var originalFilePath))
+                {
+                    response.IsError = true;
+                    response.ErrorMessage = "Access denied";
+                    return Response.AsJson(response, HttpStatusCode.OK);
+                }
+
+                using (var inputStream = new FileStream(originalFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     using (var outputStream = new FileStream(saveFilePath, FileMode.Create))
                     {
