@@ -163,8 +163,8 @@ public sealed class GoogleAuthenticationClient
                 redirectUrl = GoogleAuthenticationClientConstants.CloudApiCallBackUrl;
                 break;
             default:
-                // Desktop uses a random GUID as the state prefix, so only the type suffix carries
-                // meaning.
+                // Desktop uses a random GUID as the state prefix, so the callback can tell the
+                // answer to its own link from any other.
                 state = Guid.NewGuid().ToString();
                 _logger.Information("Desktop GenerateOauthConsentUrl State: {State}", state);
                 redirectUrl = GoogleAuthenticationClientConstants.CallBackUrl;

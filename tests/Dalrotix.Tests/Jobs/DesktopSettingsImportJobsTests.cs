@@ -175,8 +175,13 @@ public sealed class DesktopSettingsImportJobsTests(JobsHostFixture fixture) : IC
         Assert.Contains("https://www.googleapis.com/auth/spreadsheets", sheetsUrl);
         Assert.Contains("redirect_uri=http://localhost:10401/GoogleAuthorization/Code", sheetsUrl);
 
-        // Google sending the user back without a code is a cancelled link.
+        // A callback that does not carry the link's state is not taken.
         (await Http.GetAsync("GoogleAuthorization/Code?state=x%7CSheets")).EnsureSuccessStatusCode();
+        Assert.False((await GetJsonAsync("GoogleAuthorization/Status")).GetProperty("finished").GetBoolean());
+
+        // Google sending the user back without a code is a cancelled link.
+        var state = System.Web.HttpUtility.ParseQueryString(new Uri(sheetsUrl).Query)["state"]!;
+        (await Http.GetAsync("GoogleAuthorization/Code?state=" + Uri.EscapeDataString(state))).EnsureSuccessStatusCode();
         var status = await GetJsonAsync("GoogleAuthorization/Status");
         Assert.True(status.GetProperty("finished").GetBoolean());
         Assert.False(string.IsNullOrEmpty(status.GetProperty("error").GetString()));

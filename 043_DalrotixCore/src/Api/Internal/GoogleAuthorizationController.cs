@@ -32,6 +32,9 @@ public sealed class GoogleAuthorizationController : BaseGoogleController
     
     private static AuthenticationResponse? _googleAuthenticationResponse;
 
+    // The state the last consent link carried. The callback is taken only with it, and only once.
+    private static string? _authorizationState;
+
     [HttpGet]
     public IEnumerable<GoogleAccountResponse> FetchAccounts()
     {
@@ -158,7 +161,10 @@ public sealed class GoogleAuthorizationController : BaseGoogleController
         currentsettings.ServerPort = Request.GetQueryString("port").ToInt();
         SaveSettingsToDatabase(currentsettings);
 
-        return GetGoogleAuthenticationClient().CreateAuthorizationUrl(authType.Value);
+        var url = GetGoogleAuthenticationClient().CreateAuthorizationUrl(authType.Value);
+        KeepAuthorizationState(url);
+
+        return url;
     }
 
     [HttpGet]
@@ -171,7 +177,10 @@ public sealed class GoogleAuthorizationController : BaseGoogleController
             _googleAuthenticationResponse = new AuthenticationResponse();
         }
 
-        return new(GetGoogleAuthenticationClient().CreateAuthorizationUrl(GoogleAuthorizationType.AnalyticsAndSearchConsole));
+        var url = GetGoogleAuthenticationClient().CreateAuthorizationUrl(GoogleAuthorizationType.AnalyticsAndSearchConsole);
+        KeepAuthorizationState(url);
+
+        return new(url);
     }
 
     [HttpPost]
@@ -240,7 +249,16 @@ public sealed class GoogleAuthorizationController : BaseGoogleController
     {
         // Prefer the state parameter, which carries the auth type the link was generated for, and fall back to the granted scopes.
         var grantedScope = Request.GetQueryString("scope");
-        var (requestedType, _) = GoogleAuthenticationClient.StateToGoogleAuthorizationType(Request.GetQueryString("state"));
+        var state = Request.GetQueryString("state");
+
+        // Only the answer to the consent link this program sent last is taken. Any other callback
+        // leaves the accounts and the polled status alone.
+        if (!TakeAuthorizationState(state))
+        {
+            return HtmlResult(NotAuthorizedPage(AuthenticationFailedError));
+        }
+
+        var (requestedType, _) = GoogleAuthenticationClient.StateToGoogleAuthorizationType(state);
 
         // A state value outside the enum's defined values is treated as Unknown, so only real
         // types reach Authenticate.
@@ -462,6 +480,33 @@ public sealed class GoogleAuthorizationController : BaseGoogleController
         lock (AuthenticationResponseLock)
         {
             _googleAuthenticationResponse = null;
+        }
+    }
+
+    private static void KeepAuthorizationState(string url)
+    {
+        var state = System.Web.HttpUtility.ParseQueryString(new Uri(url).Query)["state"];
+
+        lock (AuthenticationResponseLock)
+        {
+            _authorizationState = state;
+        }
+    }
+
+    /// <summary>
+    /// True, once, for the state the last consent link carried.
+    /// </summary>
+    private static bool TakeAuthorizationState(string? state)
+    {
+        lock (AuthenticationResponseLock)
+        {
+            if (string.IsNullOrEmpty(_authorizationState) || !string.Equals(_authorizationState, state, StringComparison.Ordinal))
+            {
+                return false;
+            }
+
+            _authorizationState = null;
+            return true;
         }
     }
 
