@@ -278,6 +278,13 @@ namespace Dalrotix.Core.WebsiteAuditor.Modules
 
             var websiteAuditCrawl = GetWebsiteAuditCrawlAndCreateDatabaseSession(id);
 
+            // Only a printed "-temp.pdf" file is taken: its save name is the same path ending in
+            // ".pdf". Any other name would be its own save name and be deleted before it is read.
+            if (!pdfFileName.ToString().EndsWith("-temp.pdf", StringComparison.Ordinal))
+            {
+                return Response.AsJson(false);
+            }
+
             var fileSaveName = pdfFileName.ToString().Replace("-temp.pdf", ".pdf");
 
             if (File.Exists(fileSaveName))
