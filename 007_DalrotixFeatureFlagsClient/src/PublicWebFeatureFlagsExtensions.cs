@@ -16,11 +16,10 @@ public static class PublicWebFeatureFlagsExtensions
     {
         ArgumentNullException.ThrowIfNull(builder);
 
-        // The allowlist comes from the named options entry "public-web", not from the builder's
-        // own domain, so another domain name still reads the public-web list. It is resolved once,
+        // The allowlist comes from the builder's own domain options entry. It is resolved once,
         // when the decorator runs.
         return builder.WithContextProvider<AnonymousFlagContextProvider>().WithProviderDecorator(
             (sp, inner) => new PublicSafeFeatureProvider(inner,
-                sp.GetRequiredService<IOptionsMonitor<FeatureFlagsOptions>>().Get("public-web").PublicFlagAllowlist));
+                sp.GetRequiredService<IOptionsMonitor<FeatureFlagsOptions>>().Get(builder.Domain).PublicFlagAllowlist));
     }
 }

@@ -74,4 +74,32 @@ public class FeatureFlagFallbackTests
         Assert.False(services.GetRequiredKeyedService<FeatureFlagsState>("crawl-invalid-url-test").PlatformConfigured);
         Assert.True(await services.GetRequiredKeyedService<IFeatureFlags>("crawl-invalid-url-test").IsEnabledAsync("crawl.frontier"));
     }
+
+    [Fact]
+    public async Task Public_web_surface_reads_its_own_domains_allowlist()
+    {
+        var configuration = new ConfigurationBuilder()
+            .AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["FeatureFlags:Domains:marketing:PublicFlagAllowlist:0"] = "web.banner",
+            })
+            .Build();
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton<SnapshotFeatureProvider>();
+        services.AddFeatureFlags("marketing", configuration, flags => flags
+            .WithFallback(sp => sp.GetRequiredService<SnapshotFeatureProvider>())
+            .AsPublicWebSurface());
+        await using var provider = services.BuildServiceProvider();
+        foreach (var hosted in provider.GetServices<IHostedService>())
+        {
+            await hosted.StartAsync(CancellationToken.None);
+        }
+
+        provider.GetRequiredService<SnapshotFeatureProvider>().Pin(new Dictionary<string, bool> { ["web.banner"] = true, ["internal.beta"] = true });
+        var flags = provider.GetRequiredKeyedService<IFeatureFlags>("marketing");
+
+        Assert.True(await flags.IsEnabledAsync("web.banner"));
+        Assert.False(await flags.IsEnabledAsync("internal.beta"));
+    }
 }
