@@ -169,6 +169,11 @@ public class DalrotixLogger
             ConfigureSeq(config);
         }
 
+        if (_options.WriteToFile)
+        {
+            ConfigureFileLogs(config, _options.MinimumFileLogLevel, _options.FileLogDirectory!);
+        }
+
         Logger = config.CreateLogger();
 
         return Logger;
