@@ -13,9 +13,9 @@ namespace Dalrotix.WebsiteAuditor.UrlLists;
 public class UrlListExtractorExtractorBackgroundServiceController : IUrlListExtractorBackgroundServiceController, IDisposable
 {
 	/// <summary>
-	/// Static so the service is resolved once for all controller instances.
+	/// Resolved by each controller from the provider current at its construction.
 	/// </summary>
-	private static UrlListExtractorBackgroundService _urlListExtractorBackgroundService;
+	private UrlListExtractorBackgroundService _urlListExtractorBackgroundService;
 	private bool _disposed;
 	private readonly ILogger _logger = Log.ForContext<UrlListExtractorExtractorBackgroundServiceController>();
 
@@ -102,8 +102,8 @@ public class UrlListExtractorExtractorBackgroundServiceController : IUrlListExtr
 				_disposed = true;
 				try
 				{
-					// Disposes the static service shared by every controller, so after one
-					// controller is disposed the others hold a disposed service.
+					// Disposes the service this controller resolved; a controller resolved from
+					// another provider keeps its own.
 					_urlListExtractorBackgroundService?.Dispose();
 				}
 				catch (Exception exception)
