@@ -60,10 +60,10 @@ public static class SerilogLoggerExtensions
         this ILogger logger,
         LogEventLevel level,
         string messageTemplate,
+        object[]? propertyValues = null,
         [System.Runtime.CompilerServices.CallerMemberName] string? methodName = null,
         [System.Runtime.CompilerServices.CallerFilePath] string sourceFilePath = "",
-        [System.Runtime.CompilerServices.CallerLineNumber] int sourceLineNumber = 0,
-        params object[] propertyValues)
+        [System.Runtime.CompilerServices.CallerLineNumber] int sourceLineNumber = 0)
     {
         var className = Path.GetFileNameWithoutExtension(sourceFilePath);
         // ForContext binds the properties to this derived logger alone and needs no LogContext
@@ -84,10 +84,10 @@ public static class SerilogLoggerExtensions
         LogEventLevel level,
         Exception exception,
         string messageTemplate,
+        object[]? propertyValues = null,
         [System.Runtime.CompilerServices.CallerMemberName] string? methodName = null,
         [System.Runtime.CompilerServices.CallerFilePath] string sourceFilePath = "",
-        [System.Runtime.CompilerServices.CallerLineNumber] int sourceLineNumber = 0,
-        params object[] propertyValues)
+        [System.Runtime.CompilerServices.CallerLineNumber] int sourceLineNumber = 0)
     {
         var className = Path.GetFileNameWithoutExtension(sourceFilePath);
         var scoped = logger
@@ -128,7 +128,7 @@ public static class SerilogLoggerExtensions
         LogEventLevel level,
         Exception? exception,
         string messageTemplate,
-        object[] propertyValues)
+        object[]? propertyValues)
     {
         // Checked first so the costly stack capture is skipped for disabled levels.
         if (!logger.IsEnabled(level))
