@@ -56,7 +56,6 @@ namespace Dalrotix.Core.Axe
             {
                 var axeCoreResultItem = axeCoreResultItems[i];
                 AxeResultItem newAxeResultItem = new AxeResultItem();
-                axeResultItems.Add(newAxeResultItem);
 
                 newAxeResultItem.Description = axeCoreResultItem.Description;
                 newAxeResultItem.Help = axeCoreResultItem.Help;
@@ -64,6 +63,7 @@ namespace Dalrotix.Core.Axe
                 newAxeResultItem.Id = axeCoreResultItem.Id;
                 newAxeResultItem.Impact = axeCoreResultItem.Impact;
                 newAxeResultItem.Tags = axeCoreResultItem.Tags;
+                axeResultItems.Add(newAxeResultItem);
 
                 // Create each node
                 for (int j = 0; j < axeCoreResultItem.Nodes.Length; j++)
@@ -71,11 +71,10 @@ namespace Dalrotix.Core.Axe
                     var axeCoreResultNode = axeCoreResultItem.Nodes[j];
                     AxeResultNode newAxeResultNode = new AxeResultNode();
 
-                    newAxeResultItem.Nodes.Add(newAxeResultNode);
-
                     newAxeResultNode.Html = axeCoreResultNode.Html;
                     newAxeResultNode.Impact = axeCoreResultNode.Impact;
                     newAxeResultNode.Target = axeCoreResultNode.Target;
+                    newAxeResultItem.Nodes.Add(newAxeResultNode);
 
                     // The All, Any and None groups each follow the same null-skip rule.
                     ConvertAxeCoreResultNodeItems(newAxeResultNode.All, axeCoreResultNode.All);
@@ -94,11 +93,11 @@ namespace Dalrotix.Core.Axe
             {
                 var axeCoreResultNodeItem = axeCoreResultNodeItems[i];
                 AxeResultNodeItem newAxeResultNodeItem = new AxeResultNodeItem();
-                axeResultNodeItems.Add(newAxeResultNodeItem);
 
                 newAxeResultNodeItem.Id = axeCoreResultNodeItem.Id;
                 newAxeResultNodeItem.Impact = axeCoreResultNodeItem.Impact;
                 newAxeResultNodeItem.Message = axeCoreResultNodeItem.Message;
+                axeResultNodeItems.Add(newAxeResultNodeItem);
 
                 ConvertRelated(newAxeResultNodeItem.RelatedNodes, axeCoreResultNodeItem.RelatedNodes);
 
