@@ -55,7 +55,7 @@ internal static class ChromeAccessibilityRules {
       Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag21a => ["wcag2a", "wcag21a"],
       Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag21aa => ["wcag2a", "wcag2aa", "wcag21a", "wcag21aa"],
       Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag21aaa => ["wcag2a", "wcag2aa", "wcag2aaa", "wcag21a", "wcag21aa", "wcag21aaa"],
-      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag22a => ["wcag2a", "wcag2aa", "wcag21a", "wcag22a"],
+      Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag22a => ["wcag2a", "wcag21a", "wcag22a"],
       Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag22aa => ["wcag2a", "wcag2aa", "wcag21a", "wcag21aa", "wcag22a", "wcag22aa"],
       Dalrotix.WebsiteAuditor.Contracts.Configuration.AxeTag.wcag22aaa => ["wcag2a", "wcag2aa", "wcag2aaa", "wcag21a", "wcag21aa", "wcag21aaa", "wcag22a", "wcag22aa", "wcag22aaa"],
       _ => ["wcag2a"],

@@ -68,6 +68,12 @@ public sealed class ChromeAccessibilityEngineTests
         Assert.Single(result.Result.Violations);
     }
 
+    [Fact]
+    public void A_WCAG_22_level_A_audit_selects_no_AA_tag()
+    {
+        Assert.Equal(["wcag21a", "wcag22a", "wcag2a"], ChromeAccessibilityRules.StandardTags(AxeTag.wcag22a).Order(StringComparer.Ordinal));
+    }
+
     [ChromiumFact]
     public void A_page_load_with_the_Chrome_engine_flags_an_unknown_ARIA_attribute_and_an_invalid_lang()
     {
