@@ -148,14 +148,14 @@ public sealed record ChromeImage : IPoolable<ChromeImage>
     }
 
     /// <summary>
-    /// A null or empty Loading value is not lazy. Any other value except exactly lowercase "auto"
-    /// counts as lazy, so "eager" or "Auto" return true.
+    /// A null or empty Loading value is not lazy, nor is "auto" in any casing. Any other value
+    /// counts, so "eager" returns true.
     /// </summary>
     public bool IsLazy()
     {
         // Any setting that isn't 'auto' is lazy
         // https://developer.mozilla.org/en-US/docs/Web/HTML/Element/img#lazy
-        return Loading.IsNotNullOrEmpty() && !string.Equals(Loading, "auto", StringComparison.Ordinal);
+        return Loading.IsNotNullOrEmpty() && !string.Equals(Loading, "auto", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
