@@ -16,7 +16,7 @@ namespace Dalrotix.StructuredData.Validators
             AddValidatorProperty(new ValidatorProperty { Name = "urlTemplate", Constraint = ValidationConstraint.Required });         
         }
 
-        protected void ValidateObject(StructuredDataObject @object, StructuredDataObject parentObject)
+        protected override void ValidateObject(StructuredDataObject @object, StructuredDataObject parentObject, bool isAmp, StructuredDataProperty property)
         {
             var urlTemplate = @object.Properties.FirstOrDefault(p => p.Name.Equals("urlTemplate", StringComparison.InvariantCultureIgnoreCase));
             var actionPlatform = @object.Properties.FirstOrDefault(p => p.Name.Equals("actionPlatform", StringComparison.InvariantCultureIgnoreCase));
