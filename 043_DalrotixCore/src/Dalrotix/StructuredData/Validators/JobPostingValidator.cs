@@ -7,6 +7,9 @@ namespace Dalrotix.StructuredData.Validators
     /// </summary>
     internal class JobPostingValidator : GoogleStructuredDataValidator
     {
+        // The rules set in the constructor; each call starts again from these.
+        private readonly Core.StructuredData.ValidatorProperty[] _postingRules;
+
         public JobPostingValidator() : base("JobPosting", "Job Posting", true)
         {
             AddValidatorProperty(new Core.StructuredData.ValidatorProperty()
@@ -70,6 +73,8 @@ namespace Dalrotix.StructuredData.Validators
                 Name = "directApply",
                 Constraint = ValidationConstraint.Recommended,
             });
+
+            _postingRules = Rules.ToArray();
         }
 
         /// <summary>
@@ -78,6 +83,13 @@ namespace Dalrotix.StructuredData.Validators
         /// </summary>
         protected override void ValidateObject(StructuredDataObject @object, StructuredDataObject parentObject, bool isAmp, StructuredDataProperty property)
         {
+            // Location rules from an earlier posting are dropped before this one's are added.
+            ClearRules();
+            foreach (var rule in _postingRules)
+            {
+                AddValidatorProperty(rule);
+            }
+
             // The lookup is case-insensitive and takes the first jobLocationType found.
             var jobLocationType = @object.Properties.FirstOrDefault(p => p.Name.Equals("jobLocationType", System.StringComparison.InvariantCultureIgnoreCase));
             var hasApplicantLocationRequirements = @object.Properties.Any(p => p.Name.Equals("applicantLocationRequirements", System.StringComparison.InvariantCultureIgnoreCase));
@@ -85,8 +97,7 @@ namespace Dalrotix.StructuredData.Validators
             // counts as on-site.
             var isTelecommute = jobLocationType?.Value != null && jobLocationType.Value.ToString().Equals("TELECOMMUTE", System.StringComparison.InvariantCultureIgnoreCase);
 
-            // Properties added here go into the validator's list and are not removed, so they may
-            // also apply to postings validated later.
+            // Properties added here apply to this posting only; the next call resets the list.
             if (isTelecommute)
             {
                 AddValidatorProperty(new Core.StructuredData.ValidatorProperty()
