@@ -14,8 +14,11 @@ namespace Dalrotix.StructuredData.Validators
 
         protected override void ValidateObject(StructuredDataObject @object, StructuredDataObject parentObject, bool isAmp, StructuredDataProperty property)
         {
+            // Rules from an earlier call are dropped, so each video gets one set.
+            ClearRules();
+
             // An object whose only property is @id refers to a video defined elsewhere, so
-            // returning here avoids reporting missing fields on it.
+            // returning here, with no rules set, avoids reporting missing fields on it.
             if (@object.Properties.Count == 1)
             {
                 if (@object.Properties.Any(p => p.Name.Equals("@id", StringComparison.InvariantCultureIgnoreCase)))
