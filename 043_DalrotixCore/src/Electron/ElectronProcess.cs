@@ -41,7 +41,7 @@ namespace Dalrotix.Core.Electron
         {
             _errorLines = new List<string>();
             ProcessPriority = ProcessPriorityClass.Normal;
-            ElectronExeName = OsxElectronExecutable;
+            ElectronExeName = OperatingSystem.IsWindows() ? WindowsElectronExecutable : OsxElectronExecutable;
             ToolPath = GetElectronFolder();
             Console.WriteLine(ToolPath);
         }
@@ -51,6 +51,11 @@ namespace Dalrotix.Core.Electron
         {
             var currentDir = Assembly.GetExecutingAssembly().Location;
             var index = currentDir.IndexOf("MonoBundle");
+            // Outside the app bundle Electron sits in the ui folder beside the app.
+            if (index < 0)
+            {
+                return ResolveAppBinPath();
+            }
 
             return Path.Combine(currentDir.Substring(0, index).Replace("MonoBundle", string.Empty).Replace("Resources", string.Empty), "Resources/Dalrotix.app/Contents/MacOS/");
       
