@@ -15,11 +15,8 @@ public sealed class FetchWebsiteAuditsForMaintenanceQuery : IDatabaseQuery<List<
     public List<WebsiteAudit> Execute(IDbConnection connection, IDbTransaction transaction)
     {
         // Audits whose latest status is in this list are never fetched, so they are never
-        // repaired.
-        var excludedStates = new List<WebsiteAuditorStatus>
-        {
-            WebsiteAuditorStatus.Finished
-        };
+        // repaired. A finished audit is not excluded: its missing path is repaired like any other.
+        var excludedStates = new List<WebsiteAuditorStatus>();
         // COALESCE makes a NULL flag or status count as 0, so rows with unset columns are still
         // eligible; Dapper expands the list parameter into an IN list.
         var results = connection.Query<WebsiteAudit>(@"SELECT * FROM WebsiteAudit
