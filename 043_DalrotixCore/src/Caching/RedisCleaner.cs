@@ -29,7 +29,7 @@ public sealed class RedisCleaner
 
         try
         {
-            // Delete exact keys
+            // Exact keys, deleted after the SET-tracked keys below
             RedisKey[] exactKeys =
             [
                 $"excluded_uri:{websiteAuditCrawlId}",
@@ -41,14 +41,6 @@ public sealed class RedisCleaner
                 $"links_set:{websiteAuditCrawlId}",
                 $"links_bloom:{websiteAuditCrawlId}"
             ];
-
-            await DeleteExactKeysAsync(exactKeys, websiteAuditCrawlId, cancellationToken);
-
-            // Cancellation returns without an error and also skips the memory purge at the end.
-            if (cancellationToken.IsCancellationRequested)
-            {
-                return;
-            }
 
             // Delete the SET-tracked keys
             (string SetKey, string KeyPrefix)[] setTrackedKeys =
@@ -65,12 +57,19 @@ public sealed class RedisCleaner
                     return;
                 }
 
-                // Runs after the exact-key pass, which has already deleted these tracking sets, so
-                // this call usually finds no set and returns at once; the listed member keys are
-                // then left to whatever pattern scan matches them.
+                // Runs before the exact-key pass, which also names these tracking sets, so each set
+                // still lists its member keys when it is read here.
                 await DeleteKeysByTrackingSetAsync(setKey, keyPrefix,
                     websiteAuditCrawlId,
                     cancellationToken);
+            }
+
+            await DeleteExactKeysAsync(exactKeys, websiteAuditCrawlId, cancellationToken);
+
+            // Cancellation returns without an error and also skips the memory purge at the end.
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return;
             }
 
             // Pattern-based deletions (expensive, but necessary for untracked keys)
