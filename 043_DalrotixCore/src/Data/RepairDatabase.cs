@@ -27,17 +27,10 @@ namespace Dalrotix.Core.Data
 
             using (var command = connection.CreateCommand())
             {
-                command.CommandText = "mode insert;";
+                // Rebuilds the whole database, schema and rows, into a fresh newdatabase.db, as a
+                // dump reloaded into a new file would.
+                command.CommandText = "VACUUM INTO 'newdatabase.db';";
                 var execution = command.ExecuteNonQuery();
-
-                command.CommandText = "output dump_all.sql;";
-                execution = command.ExecuteNonQuery();
-
-                command.CommandText = "dump;";
-                execution = command.ExecuteNonQuery();
-
-                command.CommandText = "newdatabase.db < dump_all.sql";
-                execution = command.ExecuteNonQuery();
             }
         }
     }
