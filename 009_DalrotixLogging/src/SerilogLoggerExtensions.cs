@@ -23,10 +23,10 @@ public static class SerilogLoggerExtensions
     public static void WithCode(this ILogger logger,
         LogEventLevel level,
         string messageTemplate,
+        object[]? propertyValues = null,
         [CallerMemberName] string? methodName = null,
         [CallerFilePath] string sourceFilePath = "",
-        [CallerLineNumber] int sourceLineNumber = 0,
-        params object[] propertyValues)
+        [CallerLineNumber] int sourceLineNumber = 0)
     {
         var fileName = System.IO.Path.GetFileNameWithoutExtension(sourceFilePath);
         var logContext = logger.ForContext("CodeMethodName", methodName!)
@@ -41,10 +41,10 @@ public static class SerilogLoggerExtensions
         LogEventLevel level,
         Exception exception,
         string messageTemplate,
+        object[]? propertyValues = null,
         [CallerMemberName] string? methodName = null,
         [CallerFilePath] string sourceFilePath = "",
-        [CallerLineNumber] int sourceLineNumber = 0,
-        params object[] propertyValues)
+        [CallerLineNumber] int sourceLineNumber = 0)
     {
         var fileName = System.IO.Path.GetFileNameWithoutExtension(sourceFilePath);
         var logContext = logger.ForContext("CodeMethodName", methodName!)
@@ -77,7 +77,7 @@ public static class SerilogLoggerExtensions
     /// </summary>
     static void WriteLog(int stackFramesToSkip, ILogger logger, LogEventLevel level,
         Exception? exception,
-        string messageTemplate, object[] propertyValues)
+        string messageTemplate, object[]? propertyValues)
     {
         // Simulate what ILogger does
         if (!logger.IsEnabled(level)) return;
