@@ -14,9 +14,9 @@ public class UrlListExtractorExtractorBackgroundServiceController : IUrlListExtr
 {
     private readonly ILogger _logger = Log.ForContext<UrlListExtractorExtractorBackgroundServiceController>();
     /// <summary>
-    /// Static so every controller instance shares the one resolved service.
+    /// Resolved by each controller from the provider current at its construction.
     /// </summary>
-    private static UrlListExtractorBackgroundService _urlListExtractorBackgroundService;
+    private UrlListExtractorBackgroundService _urlListExtractorBackgroundService;
     private bool _disposed;
 
     public UrlListExtractorExtractorBackgroundServiceController()
@@ -25,7 +25,6 @@ public class UrlListExtractorExtractorBackgroundServiceController : IUrlListExtr
         {
             if (_urlListExtractorBackgroundService == null)
             {
-                // Resolved once per process; later constructions reuse it and skip the lookup.
                 _urlListExtractorBackgroundService = StaticServiceProvider.ServiceCollection.GetRequiredService<UrlListExtractorBackgroundService>();
                 _logger.Information("[UrlListExtractorExtractorBackgroundServiceController.UrlListExtractorExtractorBackgroundServiceController] Successfully initialized UrlListExtractorBackgroundService");
             }
@@ -110,8 +109,8 @@ public class UrlListExtractorExtractorBackgroundServiceController : IUrlListExtr
             
             try
             {
-                // Disposes the shared static service, which stops it for all other controller
-                // instances as well.
+                // Disposes the service this controller resolved; a controller resolved from
+                // another provider keeps its own.
                 _urlListExtractorBackgroundService?.Dispose();
             }
             catch (Exception ex)

@@ -19,7 +19,7 @@ public class UrlListExtractorBackgroundService : BackgroundService
 	/// <summary>
 	/// Bounded to one item, so AddUrlList blocks while a list is already waiting to be consumed.
 	/// </summary>
-	private static BlockingCollection<UrlSourceFile> _urlLists;
+	private BlockingCollection<UrlSourceFile> _urlLists;
 	private readonly SemaphoreSlim _completedLock = new SemaphoreSlim(1, 1);
 	/// <summary>
 	/// Guarded by _completedLock; written by the processing loop and drained by CheckProgressAsync.
@@ -30,8 +30,8 @@ public class UrlListExtractorBackgroundService : BackgroundService
 	{
 		_logger = logger?.ForContext(GetType()) ?? throw new ArgumentNullException(nameof(logger));
 		_dataDirectories = dataDirectories ?? throw new ArgumentNullException("dataDirectories");
-		// Only the first constructed instance creates the shared collections; later instances
-		// reuse them.
+		// Each instance has its own queue, which its Dispose disposes; only the first constructed
+		// instance creates the shared completed list, and later instances reuse it.
 		if (_urlLists == null)
 		{
 			_urlLists = new BlockingCollection<UrlSourceFile>(1);

@@ -7,7 +7,7 @@ using Dalrotix.WebsiteAuditor.Contracts.Configuration;
 namespace Dalrotix.WebsiteAuditor.UrlLists;
 
 /// <summary>
-/// Thin wrapper that resolves one shared extractor service from the static provider and forwards
+/// Thin wrapper that resolves the extractor service from the static provider and forwards
 /// calls to it.
 /// </summary>
 public class UrlListExtractorExtractorBackgroundServiceController : IUrlListExtractorBackgroundServiceController, IDisposable
