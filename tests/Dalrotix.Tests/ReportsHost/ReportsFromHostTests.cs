@@ -159,6 +159,17 @@ public sealed class ReportsFromHostTests(TwoCrawlsHost crawls) : IClassFixture<T
         Assert.Equal(("3", "0"), (Column(rows[2], "InternalUrls"), Column(rows[2], "InternalNotFoundUrls")));
     }
 
+    // The section's workbook lists each of its hints with the crawl's count.
+    [Fact]
+    public async Task Hint_section_export_serves_the_sections_hints_with_the_crawls_counts()
+    {
+        var xlsx = await ExportAsync(() => crawls.GetJsonAsync($"WebsiteAuditorExports/HintSectionExport?websiteAuditCrawlId={crawls.SecondCrawlId}&name=Internal%20URLs"));
+
+        using var workbook = new XLWorkbook(new MemoryStream(xlsx));
+        var rows = workbook.Worksheet("Internal URLs Hints").RowsUsed().Skip(1).ToDictionary(r => r.Cell(2).GetString(), r => r.Cell(1).GetString());
+        Assert.Equal("3", rows[HintsClient.Hints.Single(h => h.Id == "InternalUrls").Title]);
+    }
+
     private async Task<string> QuickLinksAsync(long crawlId)
     {
         var response = await crawls.Host.Http.GetAsync($"WebsiteAuditorReport/GetQuickLinksMenu?websiteAuditCrawlId={crawlId}");

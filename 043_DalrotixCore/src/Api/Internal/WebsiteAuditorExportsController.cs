@@ -1916,7 +1916,7 @@ namespace Dalrotix.Core.Api.Internal
                     t.CancellationToken.ThrowIfCancellationRequested();
                 };
 
-                string outputMessage = string.Empty;
+                string outputMessage = ExcelExporterBaseClosedXml.GenerateExportsRootFilePath(crawl, "section_hints");
                 exporter.Export(outputMessage);
 
                 return outputMessage;
