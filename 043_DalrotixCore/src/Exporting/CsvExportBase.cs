@@ -955,10 +955,11 @@ namespace Dalrotix.Core.Exporting
         /// </summary>
         public void AddExampleLinkingUrlsToBuffer(StringBuilder buffer, long urlHash)
         {
-            const string sql = @"SELECT u.Href, l.AnchorText, l.IsNofollow, l.Location, l.IsImage, l.HtmlNodeParentUrlTextHash
+            const string sql = @"SELECT u.Url, l.AnchorText, l.IsNofollow, l.Location, l.IsImage, l.HtmlNodeParentUrlTextHash
                                       FROM Link l
+                                      LEFT JOIN UrlResource u ON u.UrlHash = l.ParentUrlHash
                                       WHERE l.HrefHash = @UrlHash
-                                      GROUP BY u.Href, l.AnchorText, l.IsNofollow, l.Location, l.IsImage, l.HtmlNodeParentUrlTextHash
+                                      GROUP BY u.Url, l.AnchorText, l.IsNofollow, l.Location, l.IsImage, l.HtmlNodeParentUrlTextHash
                                       ORDER BY RANDOM()";
 
             // Page number 0 means no OFFSET, so this asks for at most 5 rows in random order.
@@ -1001,10 +1002,11 @@ namespace Dalrotix.Core.Exporting
         /// </summary>
         internal void AddExampleLinkingUrls(TextWriter writer, long urlHash)
         {
-            const string sql = @"SELECT u.Href, l.AnchorText, l.IsNofollow, l.Location, l.IsImage, l.HtmlNodeParentUrlTextHash
+            const string sql = @"SELECT u.Url, l.AnchorText, l.IsNofollow, l.Location, l.IsImage, l.HtmlNodeParentUrlTextHash
                                       FROM Link l
+                                      LEFT JOIN UrlResource u ON u.UrlHash = l.ParentUrlHash
                                       WHERE l.HrefHash = @UrlHash
-                                      GROUP BY u.Href, l.AnchorText, l.IsNofollow, l.Location, l.IsImage, l.HtmlNodeParentUrlTextHash
+                                      GROUP BY u.Url, l.AnchorText, l.IsNofollow, l.Location, l.IsImage, l.HtmlNodeParentUrlTextHash
                                       ORDER BY RANDOM()";
 
             // Page number 0 means no OFFSET, so this asks for at most 5 rows in random order.
