@@ -1,8 +1,12 @@
 using System.Text.Json;
+using Dalrotix.Core.Data;
 using Dalrotix.Core.Google.DataStudio;
 using Dalrotix.Core.Google.DataStudio.Data;
 using Dalrotix.Core.Google.DataStudio.Models.Requests;
+using Dalrotix.Core.Google.DataStudio.Queries;
 using Dalrotix.Core.Google.DataStudio.Schemas;
+using Dapper;
+using Microsoft.Data.Sqlite;
 using Serilog.Core;
 using Xunit;
 
@@ -39,5 +43,34 @@ public sealed class LookerStudioTests
         var response = new LookerStudioDataFetcher(Logger.None, null!).FetchData(request);
 
         Assert.Equal(["0", "0"], response.Rows.Select(r => r.Values.Single()));
+    }
+
+    [Fact]
+    public void Audit_rows_answer_a_filtered_request_unfiltered_and_leave_the_filtering_to_looker_studio()
+    {
+        var directory = Directory.CreateTempSubdirectory("dalrotix-looker-").FullName;
+        try
+        {
+            var connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(directory, "main.db"), Pooling = false }.ToString();
+            DatabaseMigrator.Updates(connectionString, ["Main"], typeof(DatabaseMigrator).Assembly);
+            using var connection = new SqliteConnection(connectionString);
+            connection.Execute("INSERT INTO WebsiteAudit (Id, Uuid, Name) VALUES (1, 'a', 'Site')");
+            connection.Execute("INSERT INTO WebsiteAuditCrawl (Id, Uuid, WebsiteAuditId, Url, Status, Finished) VALUES (1, 'b', 1, 'https://a.test/', 10, '2024-01-10'), (2, 'c', 1, 'https://b.test/', 10, '2024-01-11')");
+            var request = new DataRequest
+            {
+                ConfigParams = new() { ["projectIds"] = "1" }, DateRange = new DateRange { StartDate = "2024-01-01", EndDate = "2024-02-01" }, Fields = [new Field { Name = "URL" }],
+                DimensionsFilters = [[new DimensionsFilter { FieldName = "URL", Values = ["https://a.test/"], FilterType = DimensionFilterType.INCLUDE, FilterOperator = FilterOperators.EQUALS }]],
+            };
+
+            var response = new FetchAuditDataQuery(request).Execute(connection, null!);
+
+            Assert.Equal(2, response.Rows.Count);
+            Assert.False(response.FiltersApplied);
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(directory, true);
+        }
     }
 }

@@ -139,7 +139,7 @@ namespace Dalrotix.Core.Google.DataStudio.Queries
                 result.Rows.Add(dataRow);
             }
 
-            result.FiltersApplied = true;
+            result.FiltersApplied = false;
 
             return result;
         }
