@@ -16,7 +16,7 @@ namespace Dalrotix.Core.Google.GoogleAnalytics.RunReport
     {
         public GA4CaseExpression lowerCase { get; set; }
         public GA4CaseExpression upperCase { get; set; }
-        public GA4CaseExpression concatenate { get; set; }
+        public GA4ConcatenateExpression concatenate { get; set; }
     }
 
     public class GA4CaseExpression
