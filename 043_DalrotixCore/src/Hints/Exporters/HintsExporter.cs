@@ -481,7 +481,8 @@ namespace Dalrotix.Core.Hints.Exporters
 
                         if (!linkedUrls.HasItems())
                         {
-                            break;
+                            rowNumber++;
+                            continue;
                         }
 
                         foreach (var link in linkedUrls)
