@@ -48,7 +48,7 @@ namespace Dalrotix.Core.Hints.Modules
                     t.CancellationToken.ThrowIfCancellationRequested();
                 };
 
-                string fileName = string.Empty;
+                string fileName = Dalrotix.Core.Exporting.ExcelExporterBaseClosedXml.GenerateExportsRootFilePath(websiteAuditCrawl, "section_hints");
                 exporter.Export(fileName);
                 return fileName;
             });
