@@ -170,8 +170,9 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
 
                     if (CancellationToken.IsCancellationRequested) return;
                     var uploadFailed = false;
-                    // DoCommandAsync logs exceptions and does not rethrow them, so only
-                    // uploadFailed or cancellation stops the Complete status from being written.
+                    // DoCommandAsync logs and rethrows exceptions, which the catch below records
+                    // as Error; uploadFailed or cancellation also stops the Complete status from
+                    // being written.
                     await DoCommandAsync("S3InternalUrlsExport", "Building Internal Urls S3 Export", async () =>
                     {
                         var uploadTaskResult = await s3Exporter.DoS3ExportAsync(true, CancellationToken).ConfigureAwait(false);
@@ -258,6 +259,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Processes
             catch (Exception e)
             {
                 Logger.Error(e, "Website Audit: Error in {Command}", commandTitle);
+                throw;
             }
             finally
             {

@@ -9,6 +9,7 @@ using Dalrotix.Core.Hints;
 using Dalrotix.Core.Scripting;
 using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Devtools;
+using Dalrotix.Core.WebsiteAuditor.Exports.Csv;
 using Nancy.Responses;
 using System.Net.Http;
 using Google;
@@ -41,18 +42,21 @@ namespace Dalrotix.Core.Nancy.Modules.Google
             // after that call and before the hint lookup.
             HintsClient.LoadCache(crawl, ProcessDatabaseSession);
 
-            // The looked-up hint is discarded; only the call's side effects remain.
-            hintsClient.Get(hintId);
+            var hint = hintsClient.Get(hintId);
 
             var googleAccount = GetAccountAndUpdateAccessToken(crawl.Settings.GoogleSheetsSettings.GoogleAccountId);
-            // A null account ends the request with no content, the same as a completed export, so
-            // the caller cannot tell the two apart.
+            // A null account ends the request with no content, while a completed export returns
+            // its upload result.
             if (googleAccount == null)
                 return null;
 
-            new GoogleSheetsExporter(_application, ProcessDatabaseSession, crawl, googleAccount);
-
-            return null;
+            // The hint's CSV is built and uploaded as a hint sheet named after the hint, as the
+            // HintExportToGoogleSheets endpoint does.
+            var exporter = new GoogleSheetsExporter(_application, ProcessDatabaseSession, crawl, googleAccount);
+            using (var sr = new HintExport(_application, crawl, ProcessDatabaseSession, hint).ExportToStream())
+            {
+                return Response.AsJson(exporter.ExportHint(sr, new GoogleSheetsExportSettings { SheetName = hint.Title, ExportType = GoogleSheetsExportType.Hint }));
+            }
         }
     }
 }

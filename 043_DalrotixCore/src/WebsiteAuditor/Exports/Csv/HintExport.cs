@@ -107,8 +107,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
         private void WriteData(TextWriter writer)
         {
             var title = Web.HtmlDecode(_hint.Title);
-            // Errors are logged, not rethrown, so the caller gets partial or empty output and
-            // Finished is never raised.
+            // Errors are logged and rethrown, so the caller never gets partial or empty output as
+            // a finished export, and Finished is not raised.
             try
             {
                 this.Started?.Invoke();
@@ -128,6 +128,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             catch (Exception ex)
             {
                 Logger?.Error(ex, "Error occurred during {Title} hint export", title);
+                throw;
             }
         }
 
@@ -160,6 +161,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                 Logger?.Error(ex, "Error occurred during {Title} hint export", _hint.Title);
                 // A partial file would be returned as it is by every later export.
                 if (File.Exists(filePath)) File.Delete(filePath);
+                throw;
             }
         }
 
@@ -186,6 +188,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             catch (Exception ex)
             {
                 Logger?.Error(ex, "Error occurred during {Title} hint export", hint.Title);
+                throw;
             }
         }
 
@@ -198,6 +201,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             catch (Exception ex)
             {
                 Logger?.Error(ex, "Error occurred during {Title} hint export", hint.Title);
+                throw;
             }
         }
 
@@ -418,6 +422,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
             catch (Exception ex)
             {
                 Logger?.Error(ex, "Error occurred during {Title} hint export", hint.Title);
+                throw;
             }
         }
 
@@ -681,6 +686,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv
                 Logger?.Error(ex, "Error occurred during {Title} hint export", hint.Title);
                 // A partial file would be returned as it is by every later export.
                 if (File.Exists(filePath)) File.Delete(filePath);
+                throw;
             }
         }
     }

@@ -60,8 +60,8 @@ public class SpellingErrorsExport : CsvExportBase
     {
         try
         {
-            // Any exception while building ends the export silently, leaving whatever was written
-            // so far.
+            // Any exception while building ends the export and is rethrown, so output written so
+            // far is not taken for a finished export.
             IncrementStep();
 
             SendMessage("Building Spelling Error Export");
@@ -69,7 +69,7 @@ public class SpellingErrorsExport : CsvExportBase
         }
         catch
         {
-            return;
+            throw;
         }
     }
 
@@ -88,7 +88,13 @@ public class SpellingErrorsExport : CsvExportBase
         }
         catch
         {
-            return;
+            // A partial file would otherwise be returned as a finished export.
+            if (File.Exists(filePath))
+            {
+                File.Delete(filePath);
+            }
+
+            throw;
         }
     }
 
