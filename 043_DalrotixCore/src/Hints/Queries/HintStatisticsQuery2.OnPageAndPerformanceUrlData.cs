@@ -129,9 +129,6 @@ namespace Dalrotix.Core.Hints.Queries
             if (data.ContainsRedirectLink)
                 _statistics.ContainsRedirectLink++;
 
-            if (data.StillContainsPagination)
-                _statistics.ContainsRedirectLink++;
-
             if (data.HasMoreThanOneTwitterCard)
                 _statistics.HasMoreThanOneTwitterCard++;
 

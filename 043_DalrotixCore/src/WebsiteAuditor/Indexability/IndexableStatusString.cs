@@ -39,6 +39,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
                     return "External";
                 case IndexableStatus.ExternalHreflang:
                     return "External Hreflang";
+                case IndexableStatus.ExternalAmp:
+                    return "External AMP canonical";
                 case IndexableStatus.NotFound:
                     return "Not Found";
                 case IndexableStatus.Error:
@@ -72,6 +74,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
                     return "Error";
                 case IndexableStatus.External:
                 case IndexableStatus.ExternalHreflang:
+                case IndexableStatus.ExternalAmp:
                     // An external URL on a subdomain is labelled "Subdomain" so it is not counted
                     // with other external sites.
                     return isSubdomain ? "Subdomain" : "External";

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Data;
+using Dapper;
 using Dalrotix.Common.Data;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
 
@@ -19,6 +20,7 @@ public class InsertUrlHintsCommand : IDatabaseCommand
     /// </summary>
     public void Execute(IDbConnection connection, IDbTransaction transaction)
     {
-        SqliteSqlBuilder.BulkInsert(_urlsToSave, false);
+        var sql = SqliteSqlBuilder.BulkInsert(_urlsToSave, false);
+        connection.Execute(sql, null, transaction);
     }
 }
