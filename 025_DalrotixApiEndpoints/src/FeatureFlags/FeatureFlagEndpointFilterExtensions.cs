@@ -37,6 +37,7 @@ public static class FeatureFlagEndpointFilterExtensions
 
             // Fail-closed: a missing evaluator or a thrown evaluation (other than the
             // caller's own cancellation) excludes the route rather than leaking it.
+            var endpointCalled = false;
             try
             {
                 var featureFlags = httpContext.RequestServices.GetService<IFeatureFlags>();
@@ -45,8 +46,9 @@ public static class FeatureFlagEndpointFilterExtensions
                 if (featureFlags is not null &&
                     await featureFlags.IsEnabledAsync(flagKey, httpContext.RequestAborted).ConfigureAwait(false))
                 {
-                    // Exceptions thrown by the endpoint itself also reach the catch-all below and
-                    // turn into a 404.
+                    // Exceptions thrown by the endpoint itself pass the catch-all below and
+                    // propagate.
+                    endpointCalled = true;
                     return await next(context).ConfigureAwait(false);
                 }
             }
@@ -55,13 +57,13 @@ public static class FeatureFlagEndpointFilterExtensions
                 // Propagate cancellation only when the caller's own token was cancelled.
                 throw;
             }
-            catch
+            catch when (!endpointCalled)
             {
                 // Evaluation failed — fall through to the 404 exclusion below.
             }
 
-            // Reached on a false flag, on a missing evaluator, on any swallowed exception, and on
-            // a cancellation that did not come from the caller's own token.
+            // Reached on a false flag, on a missing evaluator, on any swallowed evaluation exception,
+            // and on an evaluation cancellation that did not come from the caller's own token.
             return Results.NotFound();
         });
     }

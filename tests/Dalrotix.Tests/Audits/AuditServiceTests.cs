@@ -1,5 +1,6 @@
 using Dalrotix.Api.Abstractions.V1.Audits.Requests;
 using Dalrotix.Api.Core.Audits;
+using Dalrotix.Api.Core.Audits.Mappers;
 using Dalrotix.Api.Core.Hints;
 using Dalrotix.Common.Data;
 using Dalrotix.Core.Data;
@@ -81,5 +82,17 @@ public sealed class AuditServiceTests : IDisposable
         Assert.Throws<InvalidAuditStateException>(() => _service.Resume(new GetAuditRequest(finished)));
 
         Assert.Throws<AuditNotFoundException>(() => _service.Pause(new GetAuditRequest("no-such-audit")));
+    }
+
+    [Fact]
+    public void A_running_crawl_lists_the_same_urls_found_as_its_single_get_discovers()
+    {
+        var crawl = new WebsiteAuditCrawl { Status = WebsiteAuditorStatus.Running, NumberOfQueuedUrls = 40, NumberOfAuditedUrls = 12 };
+
+        var listed = AuditMapper.ToListItemResponse(crawl, "p");
+        var single = AuditMapper.ToResponse(crawl, "p", null, null, false);
+
+        Assert.Equal(40, single.Progress.UrlsDiscovered);
+        Assert.Equal(single.Progress.UrlsDiscovered, listed.UrlsFound);
     }
 }

@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using Dalrotix.Api.Endpoints.FeatureFlags;
 using Dalrotix.FeatureFlags.Client;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -101,5 +104,27 @@ public class FeatureFlagFallbackTests
 
         Assert.True(await flags.IsEnabledAsync("web.banner"));
         Assert.False(await flags.IsEnabledAsync("internal.beta"));
+    }
+
+    [Fact]
+    public async Task An_enabled_routes_own_exception_is_a_server_error_not_a_404()
+    {
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Services.AddSingleton<IFeatureFlags>(new AlwaysOn());
+        await using var app = builder.Build();
+        app.MapGet("/on", string () => throw new InvalidOperationException("endpoint failed")).RequireFeatureFlag("api.on");
+        await app.StartAsync();
+
+        using var client = new HttpClient();
+        var response = await client.GetAsync(app.Urls.First() + "/on");
+
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+    }
+
+    private sealed class AlwaysOn : IFeatureFlags
+    {
+        public Task<bool> IsEnabledAsync(string key, CancellationToken cancellationToken = default) => Task.FromResult(true);
+        public Task<bool> IsEnabledAsync(string key, OpenFeature.Model.EvaluationContext context, CancellationToken cancellationToken = default) => Task.FromResult(true);
     }
 }

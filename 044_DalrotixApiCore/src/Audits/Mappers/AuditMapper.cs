@@ -15,14 +15,13 @@ public static class AuditMapper
     /// </summary>
     public static AuditListItemResponse ToListItemResponse(this WebsiteAuditCrawl crawl, string projectId)
     {
-        // The list item takes UrlsFound from CrawledUrls. The single-get response instead
-        // takes it from NumberOfQueuedUrls, so the two endpoints can report different values for
-        // the same crawl.
+        // UrlsFound is taken from NumberOfQueuedUrls, as the single-get response's UrlsDiscovered
+        // is, so both endpoints report the same live count for a running crawl.
         return new AuditListItemResponse(
             Id: crawl.Uuid,
             ProjectId: projectId,
             Status: AuditStatusMap.ToApi(crawl.Status),
-            UrlsFound: crawl.CrawledUrls,
+            UrlsFound: crawl.NumberOfQueuedUrls,
             UrlsAudited: crawl.NumberOfAuditedUrls,
             StartedAt: ApiDateTime.AsUtc(crawl.Started),
             CompletedAt: ApiDateTime.AsUtc(crawl.Finished),
