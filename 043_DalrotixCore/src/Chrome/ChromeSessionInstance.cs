@@ -899,7 +899,7 @@ namespace Dalrotix.Core.Chrome
             catch (ObjectDisposedException)
             {
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
             }
         }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Data;
 using System.Reflection;
 using System.Text.Json;
@@ -49,10 +50,10 @@ public class HtmlTemplateSavedQueryBuilder
     }
 
     /// <summary>
-    /// Static and shared by every builder instance, keyed by audit crawl id; plain Dictionary with
-    /// no locking, so concurrent builds for different audits can still collide.
+    /// Static and shared by every builder instance, keyed by audit crawl id; concurrent so builds
+    /// for different audits on separate threads can add their entries at the same time.
     /// </summary>
-    private static readonly Dictionary<long, Dictionary<string, string>> AuditsSavedQueryCache = new();
+    private static readonly ConcurrentDictionary<long, Dictionary<string, string>> AuditsSavedQueryCache = new();
 
     public HtmlTemplateSavedQueryBuilder(IProcessDatabaseSession databaseSession, ILogger logger)
     {
@@ -106,7 +107,7 @@ public class HtmlTemplateSavedQueryBuilder
         }
         else
         {
-            AuditsSavedQueryCache.Add(websiteAuditCrawlId, new Dictionary<string, string>(StringComparer.Ordinal));
+            AuditsSavedQueryCache.TryAdd(websiteAuditCrawlId, new Dictionary<string, string>(StringComparer.Ordinal));
         }
 
         var savedQueryCache = AuditsSavedQueryCache[websiteAuditCrawlId];

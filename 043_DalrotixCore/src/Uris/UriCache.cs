@@ -140,8 +140,8 @@ namespace Dalrotix.Core.Uris
                 // Short-circuit cheap hit path. When the same raw URL text has been
                 // parsed before, skip UriHash (UriBuilder + Uri alloc), both TryGetValue
                 // probes (hashing twice - uriHash and again in the fragment branch), and
-                // return the cached entry. SelfLink is refreshed against the current
-                // baseUri so recirculated URLs pick up the latest PathAndQuery comparison.
+                // return the cached entry. SelfLink is computed against the current
+                // baseUri on a copy, so a shared entry is not changed under another page.
                 var isLink = uriType == UriType.Link;
                 // Only links carry fragments; fragment links bypass both caches because their
                 // entry depends on Self and IncludeFragment.
@@ -163,7 +163,7 @@ namespace Dalrotix.Core.Uris
                             {
                                 // baseUri is dereferenced here, so a cached internal hit with a
                                 // null base throws and is reported as a failed parse.
-                                cachedEntry.Self = baseUri.PathAndQuery.Equals(cachedEntry.Uri.PathAndQuery, StringComparison.Ordinal);
+                                cachedEntry = cachedEntry with { Self = baseUri.PathAndQuery.Equals(cachedEntry.Uri.PathAndQuery, StringComparison.Ordinal) };
                             }
 
                             return (true, cachedEntry);
@@ -200,12 +200,12 @@ namespace Dalrotix.Core.Uris
                 }
 
                 // Another page may have parsed a different raw form to the same hash first; reuse
-                // that entry and refresh Self.
+                // a copy of that entry with this page's Self.
                 if (!hasFragment && _uriEntries.TryGetValue(uriHash, out var uriEntry))
                 {
                     if (uriEntry.IsInternal)
                     {
-                        uriEntry.Self = baseUri.PathAndQuery.Equals(uriEntry.Uri.PathAndQuery, StringComparison.Ordinal);
+                        uriEntry = uriEntry with { Self = baseUri.PathAndQuery.Equals(uriEntry.Uri.PathAndQuery, StringComparison.Ordinal) };
                     }
 
                     return (true, uriEntry);
