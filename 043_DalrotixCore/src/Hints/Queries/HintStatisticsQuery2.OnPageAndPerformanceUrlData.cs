@@ -129,6 +129,9 @@ namespace Dalrotix.Core.Hints.Queries
             if (data.ContainsRedirectLink)
                 _statistics.ContainsRedirectLink++;
 
+            if (data.StillContainsPagination)
+                _statistics.ContainsRedirectLink++;
+
             if (data.HasMoreThanOneTwitterCard)
                 _statistics.HasMoreThanOneTwitterCard++;
 

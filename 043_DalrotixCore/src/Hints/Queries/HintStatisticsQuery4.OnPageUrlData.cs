@@ -26,6 +26,9 @@ namespace Dalrotix.Core.Hints.Queries
             if (url.OutgoingRedirectLinkCount > 0)
                 hintStatistics.ContainsRedirectLink++;
 
+            if (url.ContainPaginationsHtmlElementWithoutCanonical == true)
+                hintStatistics.ContainsRedirectLink++;
+
             if (url.TwitterCardCount > 1)
                 hintStatistics.HasMoreThanOneTwitterCard++;
 
