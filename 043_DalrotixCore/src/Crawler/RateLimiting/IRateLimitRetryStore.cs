@@ -14,9 +14,9 @@ public interface IRateLimitRetryStore
 	ValueTask<bool> UpsertPendingAsync(RateLimitRetryDescriptor descriptor, CancellationToken cancellationToken);
 
 	/// <summary>
-	/// Transitions a record from Pending |Dispatched|ResultPendingCommit to Dispatched and stamps the attempt id + attempt number. No-op if the key is absent or already Resolved (terminal).
+	/// Transitions a record from Pending, or from Dispatched by the same attempt, to Dispatched and stamps the attempt id + attempt number. No-op if the key is absent, dispatched by another attempt, ResultPendingCommit (its result is being committed) or Resolved (terminal).
 	/// </summary>
-	/// <returns>True if a row was mutated; false if the key is absent or Resolved.</returns>
+	/// <returns>True if a row was mutated; false if the key is absent, dispatched by another attempt, ResultPendingCommit or Resolved.</returns>
 	ValueTask<bool> TryMarkDispatchedAsync(RateLimitRetryKey key, Guid attemptId, int attemptNumber, CancellationToken cancellationToken);
 
 	/// <summary>
