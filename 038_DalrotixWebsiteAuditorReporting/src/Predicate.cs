@@ -27,8 +27,8 @@ public sealed class PredicateJsonConverter : JsonConverter<Predicate>
 	}
 
 	/// <summary>
-	/// Any missing required property or bad enum text is caught below, and a partly filled
-	/// Predicate is returned instead of throwing.
+	/// Any missing required property or bad enum text is caught below and rethrown as a
+	/// JsonException, so a partly filled Predicate is never returned.
 	/// </summary>
 	public override Predicate Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
 	{
@@ -71,8 +71,8 @@ public sealed class PredicateJsonConverter : JsonConverter<Predicate>
 									{
 										case FieldDataType.Integer:
 											// GetInt32 throws on fractions or out-of-range
-											// numbers, and the catch below then drops the rest of
-											// the predicate.
+											// numbers, and the catch below then fails the whole
+											// predicate.
 											predicate.Value = value.GetInt32();
 											break;
 										case FieldDataType.Real:
@@ -99,7 +99,7 @@ public sealed class PredicateJsonConverter : JsonConverter<Predicate>
 						}
 
 						// "predicateOperator" is required; if it is absent, GetProperty throws and
-						// ConditionOperator is never read.
+						// the read fails.
 						predicate.PredicateOperator = JsonSerializer.Deserialize<PredicateOperator>(document.RootElement.GetProperty("predicateOperator"));
 
 						// "conditionOperator" is optional and falls back to And, the first enum
@@ -111,8 +111,9 @@ public sealed class PredicateJsonConverter : JsonConverter<Predicate>
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				throw new JsonException("The predicate could not be read.", ex);
 			}
 		}
 

@@ -5,8 +5,8 @@ using Dalrotix.Common.Extensions;
 namespace Dalrotix.WebsiteAuditor.Reporting;
 
 /// <summary>
-/// Reading never throws for a bad object. Any failure is swallowed and a partly filled or empty
-/// Predicate is returned.
+/// Reading a bad object throws a JsonException, so a partly read Predicate is never returned as a
+/// filter.
 /// </summary>
 public sealed class PredicateJsonConverter : JsonConverter<Predicate>
 {
@@ -28,7 +28,7 @@ public sealed class PredicateJsonConverter : JsonConverter<Predicate>
                 if (document.RootElement.ValueKind == JsonValueKind.Object)
                 {
                     // The "field" and "dataType" keys are required and case-sensitive. If either
-                    // is missing, GetProperty throws and the result keeps default values.
+                    // is missing, GetProperty throws and the read fails.
                     var fieldValue = document.RootElement.GetProperty("field").GetString();
                     // An empty or null field leaves every member at its default, and the rest of
                     // the object is ignored.
@@ -58,7 +58,7 @@ public sealed class PredicateJsonConverter : JsonConverter<Predicate>
                                 case JsonValueKind.Number:
                                     // Numbers are only accepted for these three data types. Any
                                     // other type leaves Value null. A non-integral number or one
-                                    // outside the Int32 range throws here and is swallowed.
+                                    // outside the Int32 range throws here and the read fails.
                                     switch (predicate.DataType)
                                     {
                                         case FieldDataType.Integer:
@@ -92,8 +92,8 @@ public sealed class PredicateJsonConverter : JsonConverter<Predicate>
                             }
                         }
 
-                        // The operator is set after Value. If this key is missing, the Value
-                        // already read is kept but the operator stays at its default.
+                        // The operator is set after Value. If this key is missing, GetProperty
+                        // throws and the read fails.
                         predicate.PredicateOperator = JsonSerializer.Deserialize<PredicateOperator>(document.RootElement.GetProperty("predicateOperator"));
 
                         // "conditionOperator" is optional and otherwise stays at the enum default.
@@ -104,8 +104,9 @@ public sealed class PredicateJsonConverter : JsonConverter<Predicate>
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new JsonException("The predicate could not be read.", ex);
             }
         }
 

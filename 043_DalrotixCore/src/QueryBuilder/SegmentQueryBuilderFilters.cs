@@ -16,7 +16,7 @@ public class SegmentQueryBuilderFilters
         urlGroup.Columns.Add(new() { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(string), DisplayName = "URL", PropertyName = "u.Url" });
         urlGroup.Columns.Add(new() { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(string), DisplayName = "Title", PropertyName = "u.Title" });
         urlGroup.Columns.Add(new() { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus), DisplayName = "Indexable Status", PropertyName = "u.IndexableStatus" });
-        urlGroup.Columns.Add(new() { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(Dalrotix.Core.WebsiteAuditor.Indexability.IndexableStatus), DisplayName = "Crawl Status", PropertyName = "u.CrawlStatus" });
+        urlGroup.Columns.Add(new() { QueryFilterAttribute = new QueryFilterAttribute(""), Type = typeof(Dalrotix.Core.Crawler.CrawlStatus), DisplayName = "Crawl Status", PropertyName = "u.CrawlStatus" });
 
         groups.Add(urlGroup);
 

@@ -733,7 +733,9 @@ namespace Dalrotix.Core.Reports
 				{
 					sql.Append(column);
 
-					if (predicate.DataType == FieldDataType.Integer || predicate.DataType == FieldDataType.Boolean || predicate.DataType == FieldDataType.Real)
+					// An empty value on any data type added no parameter above, so it takes the null
+					// checks here.
+					if (setNull != null || predicate.DataType == FieldDataType.Integer || predicate.DataType == FieldDataType.Boolean || predicate.DataType == FieldDataType.Real)
 					{
 						// A null marker affects only Equal and DoesNotEqual. Other operators append no
 						// comparison after the column.

@@ -174,10 +174,9 @@ namespace Dalrotix.Core.Reports
 				// The id range filter is only applied when both ids are positive; the paging
 				// constructor leaves the page size at 0, so no LIMIT is added either.
 				AppendWhere(sql, builderResult.Sql, itemsLafWhere, _startId, _endId);
-				// Runs after AppendWhere and always appends " AND " here, so it assumes
-				// AppendWhere wrote a WHERE; with no other condition this produces invalid SQL,
-				// which the outer catch turns into Error.
-				AddHtmlTemplateNumberWhere(sql);
+				// Runs after AppendWhere; when AppendWhere wrote no WHERE (no predicates, id range
+				// or laf filter) the template filter writes its own.
+				AddHtmlTemplateNumberWhere(sql, string.IsNullOrEmpty(builderResult.Sql) && (_startId <= 0 || _endId <= 0) && itemsLafWhere == null);
 				if (_settings.Join.HasValue && _settings.Distinct && !useCorrelated && !isQueryingMissing)
 					sql.Append("GROUP BY u.Id ");
 
@@ -633,12 +632,12 @@ namespace Dalrotix.Core.Reports
 
 		private void AppendWhereAndTemplate(StringBuilder sql, string predicatesSql, StringBuilder lafWhere)
 		{
-			// The template filter alone still needs a WHERE, so it counts as a reason to write
-			// one.
+			// The template filter alone writes its own WHERE below.
 			if (string.IsNullOrEmpty(predicatesSql) && lafWhere == null && _settings.TemplateNumber == 0)
 				return;
 
-			sql.Append("WHERE ");
+			if (!string.IsNullOrEmpty(predicatesSql) || lafWhere != null)
+				sql.Append("WHERE ");
 			var hasPrev = false;
 
 			if (!string.IsNullOrEmpty(predicatesSql))

@@ -168,4 +168,47 @@ public class PredicateRulesTests
         Assert.Null(result.Error);
         Assert.Equal(1, result.Total);
     }
+
+    [Fact]
+    public void SegmentCrawlStatusFilterListsCrawlStatuses()
+    {
+        var filter = SegmentQueryBuilderFilters.Build(StructuredDataExplorerType.Object).Single(f => f.Field == "u.CrawlStatus");
+
+        Assert.Equal(((int)Dalrotix.Core.Crawler.CrawlStatus.NotCrawled).ToString(), ((Dictionary<string, string>)filter.Values)["Not Crawled"]);
+    }
+
+    [Fact]
+    public void EqualToAnEmptyTextValueRunsAsANullCheck()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute("CREATE TABLE UrlResource (Id INTEGER, Title TEXT); INSERT INTO UrlResource VALUES (1, NULL), (2, 'a');");
+
+        var result = PredicateBuilder.Build([Pred("Title", PredicateOperator.Equal, "", FieldDataType.Text)], new Dictionary<string, Type> { ["Title"] = typeof(string) });
+
+        Assert.Equal(1, connection.ExecuteScalar<int>($"SELECT COUNT(0) FROM UrlResource u WHERE {result.Sql}", new DynamicParameters(result.Parameters)));
+    }
+
+    [Fact]
+    public void ReportWithOnlyATemplateNumberReturnsItsPages()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute(SqliteSqlBuilder.CreateTable<UrlResource>());
+        connection.Execute("INSERT INTO UrlResource (Url, UrlHash, TemplateNumber) VALUES ('https://a.test/a', 1, 2), ('https://a.test/b', 2, 3)");
+        var settings = new ReportQuerySettings<UrlResource>(1, new Dalrotix.Core.WebsiteAuditor.WebsiteAuditCrawlSettings()) { TemplateNumber = 2 };
+
+        TestServices.InitStaticProvider();
+
+        var result = new ReportQuery<UrlResource>(settings, 0, 0).Execute(connection);
+
+        Assert.Null(result.Error);
+        Assert.Single(result.Items);
+    }
+
+    [Fact]
+    public void PredicateWithoutAnOperatorFailsToRead()
+    {
+        Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<Predicate>("""{"field":"Depth","dataType":"Integer","value":2}"""));
+    }
 }
