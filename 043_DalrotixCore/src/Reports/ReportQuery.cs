@@ -173,10 +173,9 @@ namespace Dalrotix.Core.Reports
 				var itemsLafWhere = lostAndFound.BuildJoinAndWhereForItems(sql);
 				// The id range filter is only applied when both ids are positive; the paging
 				// constructor leaves the page size at 0, so no LIMIT is added either.
-				AppendWhere(sql, builderResult.Sql, itemsLafWhere, _startId, _endId);
-				// Runs after AppendWhere; when AppendWhere wrote no WHERE (no predicates, id range
-				// or laf filter) the template filter writes its own.
-				AddHtmlTemplateNumberWhere(sql, string.IsNullOrEmpty(builderResult.Sql) && (_startId <= 0 || _endId <= 0) && itemsLafWhere == null);
+				// When AppendWhere wrote no WHERE (no predicates, id range or laf filter) the
+				// template filter writes its own.
+				AddHtmlTemplateNumberWhere(sql, !AppendWhere(sql, builderResult.Sql, itemsLafWhere, _startId, _endId));
 				if (_settings.Join.HasValue && _settings.Distinct && !useCorrelated && !isQueryingMissing)
 					sql.Append("GROUP BY u.Id ");
 
@@ -573,11 +572,12 @@ namespace Dalrotix.Core.Reports
 				sql.AppendLine("; PRAGMA case_sensitive_like = false;");
 		}
 
-		private static void AppendWhere(StringBuilder sql, string predicatesSql, StringBuilder lafWhere, int startId, int endId)
+		/// <returns>Whether a WHERE was written.</returns>
+		private static bool AppendWhere(StringBuilder sql, string predicatesSql, StringBuilder lafWhere, int startId, int endId)
 		{
 			// With no conditions at all no WHERE is written.
 			if (string.IsNullOrEmpty(predicatesSql) && (startId <= 0 || endId <= 0) && lafWhere == null)
-				return;
+				return false;
 
 			sql.Append("WHERE ");
 			var hasPrev = false;
@@ -601,6 +601,8 @@ namespace Dalrotix.Core.Reports
 				if (hasPrev) sql.Append(" AND ");
 				sql.Append(lafWhere);
 			}
+
+			return true;
 		}
 
 		private void AppendCountFromClause(StringBuilder sql, bool useCorrelated, bool queryingMissing, bool queryingFixedHintUrls)
