@@ -218,7 +218,7 @@ public abstract class ExcelExporterBaseClosedXml
 
     private static void AddCellValue(IXLWorksheet activeWorksheet, int row, int column, object cellValue)
     {
-        var value = cellValue?.ToString();
+        var value = System.Convert.ToString(cellValue, CultureInfo.InvariantCulture);
 
         // Null, empty and the literal "Not Set" (compared case-insensitively) all become a truly
         // blank cell rather than an empty string, so the spreadsheet shows no value for unset
