@@ -26,9 +26,9 @@ public static class JsonObjectExtensions
                 {
                     newObject = new JsonObject { [splitPath[i]] = newObject };
                 }
-                // JsonObject.Add throws if splitPath[0] already exists, so this only creates new
-                // top-level branches and never merges into an existing one.
-                jsonObject.Add(splitPath[0], newObject);
+                // Merged into an object already under splitPath[0], so paths sharing a parent
+                // accumulate.
+                AddOrMerge(jsonObject, splitPath[0], newObject);
             }
             else
             {
@@ -36,7 +36,7 @@ public static class JsonObjectExtensions
                 {
                     [splitPath[^1]] = JsonValue.Create(value)
                 };
-                jsonObject.Add(splitPath[0], newObject);
+                AddOrMerge(jsonObject, splitPath[0], newObject);
             }
         }
         else
@@ -45,6 +45,25 @@ public static class JsonObjectExtensions
             // here too.
             jsonObject.Add(jsonPath, JsonValue.Create(value));
         }
+    }
+
+    /// <summary>
+    /// Adds node under name, merging its properties into an object already there; a name already
+    /// holding a value (the same full path, or a value where an object is asked for) still throws.
+    /// </summary>
+    private static void AddOrMerge(JsonObject target, string name, JsonNode node)
+    {
+        if (target[name] is JsonObject existing && node is JsonObject incoming)
+        {
+            foreach (var (key, child) in incoming.ToList())
+            {
+                incoming.Remove(key);
+                AddOrMerge(existing, key, child!);
+            }
+            return;
+        }
+
+        target.Add(name, node);
     }
 
     public static T? GetValue<T>(this JsonObject jsonObject, string jsonPath)
