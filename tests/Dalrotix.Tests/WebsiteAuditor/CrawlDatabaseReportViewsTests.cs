@@ -269,4 +269,19 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         Assert.Contains(German, File.ReadAllText(home));
         Assert.DoesNotContain(German, File.ReadAllText(outside));
     }
+
+    [Fact]
+    public void Links_exports_to_a_string_or_stream_without_a_file_export_first_list_the_pages_links()
+    {
+        var homeId = _connection.ExecuteScalar<long>("SELECT Id FROM UrlResource WHERE Url = @Home", new { Home });
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+
+        var outgoing = new UrlOutgoingLinksExport(_crawl, session, homeId).ExportToString();
+        using var incoming = new UrlIncomingLinksExport(_crawl, session, homeId).ExportToStream();
+        var incomingText = incoming.ReadToEnd();
+        session.Dispose();
+
+        Assert.Contains(German, outgoing);
+        Assert.Contains(German, incomingText);
+    }
 }

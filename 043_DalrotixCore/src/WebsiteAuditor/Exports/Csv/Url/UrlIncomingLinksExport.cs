@@ -33,8 +33,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url
 
 		public override string Export()
 		{
-			// Export must run before ExportToString or ExportToStream, since only this line loads
-			// _urlResource, which WriteData reads.
+			// WriteData loads _urlResource itself when ExportToString or ExportToStream runs
+			// without this.
 			_urlResource = DatabaseSession.Query(new GetUrlResourceQuery(_urlId));
 			var path = UriHelper.TryCreate(_urlResource.Url);
 
@@ -72,6 +72,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url
 		{
 			try
 			{
+				_urlResource ??= DatabaseSession.Query(new GetUrlResourceQuery(_urlId));
 				SendMessage("Building Incoming Links Export");
 
 				// A one-row probe decides between the header row and the no-data message before

@@ -29,8 +29,8 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url
 
 		public override string Export()
 		{
-			// Export must run before ExportToString or ExportToStream, since only this line loads
-			// _urlResource, which WriteData reads.
+			// WriteData loads _urlResource itself when ExportToString or ExportToStream runs
+			// without this.
 			_urlResource = DatabaseSession.Query(new GetUrlResourceQuery(_urlId));
 			var path = UriHelper.TryCreate(_urlResource.Url);
 			// The name combines host and path, so pages on different hosts with equal paths
@@ -71,6 +71,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url
 		{
 			try
 			{
+				_urlResource ??= DatabaseSession.Query(new GetUrlResourceQuery(_urlId));
 				SendMessage("Building Outgoing Links Export");
 
 				// One-row probe: decides between headers and the no-data message.
