@@ -188,23 +188,8 @@ namespace Dalrotix.Core.Frontend
 
             if (expiresString.IsNotNullOrEmpty())
             {
-                // parse date
-                DateTime? date = null;
-
-                if (expiresString.IsNotNullOrEmpty() &&
-                    DateTime.TryParseExact(expiresString, "yyyy-MM-ddTHH:mm:ssZ",
-                    CultureInfo.CurrentCulture,
-                    DateTimeStyles.AdjustToUniversal, out DateTime dt))
-                {
-                    date = dt;
-                }
-
-                if (date.HasValue)
-                {
-                    var seconds = (int)(DateTime.Now - date.Value).TotalSeconds;
-
-                    return seconds;
-                }
+                // The expires value (UrlResource.Expires) already holds the lifetime in seconds.
+                return expires.Value;
             }
 
             return 0;
