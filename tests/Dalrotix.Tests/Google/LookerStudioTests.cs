@@ -73,4 +73,35 @@ public sealed class LookerStudioTests
             Directory.Delete(directory, true);
         }
     }
+
+    [Fact]
+    public void Audit_rows_of_several_projects_each_show_their_own_project_even_when_the_first_id_has_none()
+    {
+        var directory = Directory.CreateTempSubdirectory("dalrotix-looker-").FullName;
+        try
+        {
+            var connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(directory, "main.db"), Pooling = false }.ToString();
+            DatabaseMigrator.Updates(connectionString, ["Main"], typeof(DatabaseMigrator).Assembly);
+            using var connection = new SqliteConnection(connectionString);
+            connection.Execute("INSERT INTO WebsiteAudit (Id, Uuid, Name) VALUES (1, 'a', 'One'), (2, 'b', 'Two')");
+            connection.Execute("INSERT INTO WebsiteAuditCrawl (Id, Uuid, WebsiteAuditId, Url, Status, Finished) VALUES (1, 'c', 1, 'https://a.test/', 10, '2024-01-10'), (2, 'd', 2, 'https://b.test/', 10, '2024-01-11')");
+            DataRequest Request(string projectIds) => new()
+            {
+                ConfigParams = new() { ["projectIds"] = projectIds }, DateRange = new DateRange { StartDate = "2024-01-01", EndDate = "2024-02-01" },
+                Fields = [new Field { Name = "URL" }, new Field { Name = "PROJECT" }],
+            };
+
+            var both = new FetchAuditDataQuery(Request("1,2")).Execute(connection, null!);
+            // Id 9 has no project; the crawls of project 2 are still answered.
+            var firstMissing = new FetchAuditDataQuery(Request("9,2")).Execute(connection, null!);
+
+            Assert.Equal(["https://a.test/ One", "https://b.test/ Two"], both.Rows.Select(r => string.Join(' ', r.Values)).Order(StringComparer.Ordinal));
+            Assert.Equal(["https://b.test/ Two"], firstMissing.Rows.Select(r => string.Join(' ', r.Values)));
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(directory, true);
+        }
+    }
 }

@@ -43,9 +43,6 @@ namespace Dalrotix.Core.Google.DataStudio.Queries
             // Returns an empty schema, with no rows, when there are no project ids or no requested
             // fields.
             if (projectIds.Count == 0 || fields == null || fields.Count == 0) return result;
-            
-            // Only the first id's project name is used to fill the PROJECT column.
-            var projectId = projectIds[0];
 
             // Schema
             foreach (var field in fields)
@@ -69,13 +66,14 @@ namespace Dalrotix.Core.Google.DataStudio.Queries
 
             result.Rows = new List<DataRow>();
 
-            var project = connection.Query<Project>("SELECT Id, Name FROM WebsiteAudit WHERE Id = @Id LIMIT 1", new
+            // Each crawl's PROJECT column takes the name of its own project.
+            var projects = connection.Query<Project>("SELECT Id, Name FROM WebsiteAudit WHERE Id IN @Ids", new
             {
-                Id = projectId
+                Ids = projectIds
             }, transaction: transaction)
-                .FirstOrDefault();
+                .ToDictionary(p => (long)p.Id);
 
-            if (project == null) return result;
+            if (projects.Count == 0) return result;
 
             // Only crawls with status 10 that finished within the requested date range are
             // included, across all of the given project ids.
@@ -116,7 +114,7 @@ namespace Dalrotix.Core.Google.DataStudio.Queries
                             values.Add(websiteAuditCrawl.Finished.GetValueOrDefault().ToString("yyyy-MM-dd"));
                             break;
                         case "PROJECT":
-                            values.Add(project.Name);
+                            values.Add(projects.GetValueOrDefault(websiteAuditCrawl.WebsiteAuditId)?.Name);
                             break;
                         default:
                             // Matches the field name to a HintStatistics property by exact,
