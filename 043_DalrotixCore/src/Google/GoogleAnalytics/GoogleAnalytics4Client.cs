@@ -48,12 +48,15 @@ public class GoogleAnalytics4Client
             Limit = dataQuery.PageSize.ToString(System.Globalization.CultureInfo.InvariantCulture),
             Offset = dataQuery.PaginationOffset.ToString(System.Globalization.CultureInfo.InvariantCulture),
             KeepEmptyRows = false,
-            OrderBys = new GA4OrderBy
+            OrderBys = new List<GA4OrderBy>
             {
-                Desc = true,
-                Metric = new GA4MetricOrderBy
+                new GA4OrderBy
                 {
-                    MetricName = "sessions",
+                    Desc = true,
+                    Metric = new GA4MetricOrderBy
+                    {
+                        MetricName = "sessions",
+                    },
                 },
             },
             DateRanges = new List<GA4DateRange>
@@ -166,7 +169,7 @@ public class GoogleAnalytics4Client
         };
 
         // TOTAL asks the service for a totals row alongside the per-page rows.
-        request.MetricAggregations = MetricAggregation.TOTAL;
+        request.MetricAggregations = new List<MetricAggregation> { MetricAggregation.TOTAL };
 
         request.Dimensions = new List<GA4Dimension>
         {

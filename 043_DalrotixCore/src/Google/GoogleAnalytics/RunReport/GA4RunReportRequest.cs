@@ -25,8 +25,8 @@ namespace Dalrotix.Core.Google.GoogleAnalytics.RunReport
         public GA4FilterExpression MetricFilter { get; set; }
         public string Offset { get; set; }
         public string Limit { get; set; }
-        public MetricAggregation MetricAggregations { get; set; }
-        public GA4OrderBy OrderBys { get; set; }
+        public List<MetricAggregation> MetricAggregations { get; set; }
+        public List<GA4OrderBy> OrderBys { get; set; }
         public string CurrencyCode { get; set; }
     }
 }
