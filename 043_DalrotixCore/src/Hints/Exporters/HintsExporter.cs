@@ -467,7 +467,7 @@ namespace Dalrotix.Core.Hints.Exporters
                             columnNumber++;
                         }
 
-                        const string sql = @"SELECT u.Url, l.Text, u.HttpStatus, u.HttpException
+                        const string sql = @"SELECT u.Url, l.Text, u.HttpStatus, u.HttpException, l.IsNofollow, l.InContent
                                       FROM UrlResource u
                                       LEFT JOIN Link l on u.UrlHash = l.UrlHash
                                       WHERE l.ParentUrlHash = @UrlHash
@@ -485,15 +485,18 @@ namespace Dalrotix.Core.Hints.Exporters
                             continue;
                         }
 
+                        var linkColumnNumber = columnNumber;
                         foreach (var link in linkedUrls)
                         {
+                            // Each link takes its own row, in the same four example columns.
+                            columnNumber = linkColumnNumber;
                             this.AddCellValue(rowNumber, columnNumber, link.Url);
                             columnNumber++;
                             this.AddCellValue(rowNumber, columnNumber, link.Text);
                             columnNumber++;
-                            this.AddCellValue(rowNumber, columnNumber, link.Text);
+                            this.AddCellValue(rowNumber, columnNumber, link.IsNofollow == 1 ? "Yes" : "No");
                             columnNumber++;
-                            this.AddCellValue(rowNumber, columnNumber, link.Text);
+                            this.AddCellValue(rowNumber, columnNumber, link.InContent == 1 ? "Content" : "Navigation");
                             rowNumber++;
 
                             if (rowNumber == MaximumRowCount)
