@@ -711,10 +711,12 @@ namespace Dalrotix.Core.Reports
 					var val = predicate.Value?.ToString();
 					if (val != null)
 					{
-						// The range text is split on '-' and is used only when exactly two parts
-						// remain. For example, 10-20 becomes BETWEEN 10 AND 20. The bounds are
-						// written inline as invariant literals, and Parse throws on non-numeric
-						// parts.
+						// The range text is split on '-' and must give exactly two parts. For
+						// example, 10-20 becomes BETWEEN 10 AND 20. The bounds are written inline
+						// as invariant literals: int for Integer, decimal for any other type (an
+						// unknown field's "10-20" is inferred as Text). Parse throws on
+						// non-numeric parts, and a range that is not two parts throws the same
+						// way, so no predicate leaves a dangling AND.
 						var rangeValues = val.Split(new char[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
 						if (rangeValues.Length == 2)
 						{
@@ -722,12 +724,16 @@ namespace Dalrotix.Core.Reports
 							{
 								sql.Append(CultureInfo.InvariantCulture, $"{column} BETWEEN {int.Parse(rangeValues[0].Trim(), CultureInfo.InvariantCulture)} AND {int.Parse(rangeValues[1].Trim(), CultureInfo.InvariantCulture)}");
 							}
-							else if (predicate.DataType == FieldDataType.Real)
+							else
 							{
 								sql.Append(CultureInfo.InvariantCulture, $"{column} BETWEEN {decimal.Parse(rangeValues[0].Trim(), CultureInfo.InvariantCulture)} AND {decimal.Parse(rangeValues[1].Trim(), CultureInfo.InvariantCulture)}");
 							}
 						}
+						else
+							throw new FormatException($"Between on {predicate.Field} needs a range of two numbers such as 10-20.");
 					}
+					else
+						throw new FormatException($"Between on {predicate.Field} needs a range of two numbers such as 10-20.");
 				}
 				else
 				{

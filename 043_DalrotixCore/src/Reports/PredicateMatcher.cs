@@ -546,11 +546,11 @@ public sealed class PredicateMatcher
         {
             try
             {
-                // A numeric predicate value is compared with the property text converted by ToInt
-                // rather than parsed as an enum name.
+                // A numeric predicate value is compared with the enum value that the property
+                // text (the member name) parses to.
                 if (int.TryParse(predicateValue, CultureInfo.InvariantCulture, out var predicateInt))
                 {
-                    var isEnumEqual = propertyValue.ToInt() == predicateInt;
+                    var isEnumEqual = (int)Enum.Parse(type, propertyValue) == predicateInt;
                     return isEqual ? isEnumEqual : !isEnumEqual;
                 }
 
@@ -610,7 +610,7 @@ public sealed class PredicateMatcher
             {
                 if (int.TryParse(predicateValue, CultureInfo.InvariantCulture, out var predicateInt))
                 {
-                    return comparer(propertyValue.ToInt(), predicateInt);
+                    return comparer((int)Enum.Parse(type, propertyValue), predicateInt);
                 }
 
                 if (string.IsNullOrEmpty(predicateValue))
@@ -684,6 +684,10 @@ public sealed class PredicateMatcher
 
         if (predicate.DataType == FieldDataType.Real && propertyValue.ToDecimal() == 0m)
             return true;
+
+        // An enum property's text is its member name, so it is compared by enum value.
+        if (IsEnumType(type))
+            return EvaluateNumericComparison(propertyValue, predicateValue, type, (a, b) => a < b);
 
         // The final test compares as decimal, so fractions count here, unlike the int-truncating
         // comparisons above.

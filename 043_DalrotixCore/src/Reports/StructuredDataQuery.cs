@@ -190,8 +190,9 @@ public sealed class StructuredDataQuery : IDatabaseQuery<StructuredDataQueryResu
             }
 
             // the count needs to be the same as the list query - we need to add in distinct calls etc.
-
-            if (_settings.Distinct)
+            // In NotIn mode only UrlResource is in FROM and each page is one row, so there is
+            // nothing to group.
+            if (_settings.Distinct && !_settings.NotIn)
             {
                 if (_settings.ExplorerType == StructuredDataExplorerType.Object)
                 {
@@ -226,8 +227,13 @@ public sealed class StructuredDataQuery : IDatabaseQuery<StructuredDataQueryResu
                         sqlCteBase.Append("StructuredDataObject sdo ");
                     else
                         sqlCteBase.Append("StructuredDataProperty sdp ");
-                    sqlCteBase.Append(" WHERE ");
-                    sqlCteBase.Append(subQuery!.Sql);
+                    // With no sdo. or sdp. predicate the subquery lists every page with structured
+                    // data, so it takes no WHERE.
+                    if (subQuery!.Sql.Length > 0)
+                    {
+                        sqlCteBase.Append(" WHERE ");
+                        sqlCteBase.Append(subQuery.Sql);
+                    }
                     sqlCteBase.Append(')');
 
                     if (hasObjectTableJoin)
@@ -323,8 +329,11 @@ public sealed class StructuredDataQuery : IDatabaseQuery<StructuredDataQueryResu
                         sqlItemsQuery.Append("StructuredDataObject sdo ");
                     else
                         sqlItemsQuery.Append("StructuredDataProperty sdp ");
-                    sqlItemsQuery.Append(" WHERE ");
-                    sqlItemsQuery.Append(subQuery!.Sql);
+                    if (subQuery!.Sql.Length > 0)
+                    {
+                        sqlItemsQuery.Append(" WHERE ");
+                        sqlItemsQuery.Append(subQuery.Sql);
+                    }
                     sqlItemsQuery.Append(") ");
                     if (hasObjectTableJoin)
                     {
@@ -355,11 +364,11 @@ public sealed class StructuredDataQuery : IDatabaseQuery<StructuredDataQueryResu
             }
             sqlItemsQuery.Append(' ');
 
-            if (_settings.Distinct)
+            if (_settings.Distinct && !_settings.NotIn)
             {
-                // This always groups by sdo.EntityId, even in Property mode, where the count uses
-                // sdp.SchemaType instead.
-                sqlItemsQuery.Append(" GROUP BY sdo.EntityId ");
+                // Groups as the count counts: by sdo.EntityId in Object mode, by sdp.SchemaType in
+                // Property mode, where sdo is not joined.
+                sqlItemsQuery.Append(_settings.ExplorerType == StructuredDataExplorerType.Object ? " GROUP BY sdo.EntityId " : " GROUP BY sdp.SchemaType ");
             }
 
             if (_settings.Sort.HasItems())

@@ -211,4 +211,61 @@ public class PredicateRulesTests
     {
         Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<Predicate>("""{"field":"Depth","dataType":"Integer","value":2}"""));
     }
+
+    [Fact]
+    public void BetweenWritesItsRangeOrFailsInsteadOfLeavingADanglingAnd()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute("CREATE TABLE UrlResource (Id INTEGER, Depth INTEGER, Title TEXT); INSERT INTO UrlResource VALUES (1, 1, 'a'), (2, 5, 'a'), (3, 5, 'b');");
+        var types = new Dictionary<string, Type> { ["Title"] = typeof(string) };
+
+        // Depth is not in the type map, so "2-6" is inferred as text.
+        var result = PredicateBuilder.Build([Pred("Depth", PredicateOperator.Between, "2-6", FieldDataType.None), Pred("Title", PredicateOperator.Equal, "a", FieldDataType.Text)], types);
+
+        Assert.Equal(1, connection.ExecuteScalar<int>($"SELECT COUNT(0) FROM UrlResource u WHERE {result.Sql}", new DynamicParameters(result.Parameters)));
+        Assert.Throws<FormatException>(() => PredicateBuilder.Build([Pred("Depth", PredicateOperator.Between, "5", FieldDataType.Integer), Pred("Title", PredicateOperator.Equal, "a", FieldDataType.Text)], types));
+    }
+
+    [Fact]
+    public void EnumPropertyComparesByItsValueAgainstANumber()
+    {
+        var url = new UrlResource { UrlType = UrlType.InternalResource, Compression = Dalrotix.Core.Http.Compression.Gzipped };
+
+        Assert.True(PredicateMatcher.IsTriggered(url, [Pred("UrlType", PredicateOperator.Equal, "3", FieldDataType.Integer)]));
+        Assert.True(PredicateMatcher.IsTriggered(url, [Pred("UrlType", PredicateOperator.GreaterThan, "2", FieldDataType.Integer)]));
+        Assert.False(PredicateMatcher.IsTriggered(url, [Pred("Compression", PredicateOperator.LessThanOrEmptyOrZero, "1", FieldDataType.Integer)]));
+    }
+
+    // Page 1 has structured data, page 2 has none.
+    private static SqliteConnection StructuredDataDatabase()
+    {
+        var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute(SqliteSqlBuilder.CreateTable<UrlResource>());
+        connection.Execute(SqliteSqlBuilder.CreateTable<Dalrotix.Analysers.StructuredData.StructuredDataObject>());
+        connection.Execute(SqliteSqlBuilder.CreateTable<Dalrotix.Analysers.StructuredData.StructuredDataProperty>());
+        // Value is added by a migration, as in an audit database.
+        connection.Execute("ALTER TABLE StructuredDataProperty ADD COLUMN 'Value' TEXT");
+        connection.Execute("INSERT INTO UrlResource (Url, UrlHash, UrlType, CrawlStatus, ContentType) VALUES ('https://a.test/a', 1, 0, 1, 1), ('https://a.test/b', 2, 0, 1, 1)");
+        connection.Execute("INSERT INTO StructuredDataObject (UrlHash, EntityId, SchemaType) VALUES (1, 'e1', 'Product')");
+        connection.Execute("INSERT INTO StructuredDataProperty (UrlHash, SchemaType, Name) VALUES (1, 'Product', 'name'), (1, 'Product', 'offers')");
+        return connection;
+    }
+
+    [Theory]
+    [InlineData(StructuredDataExplorerType.Object, true, true, 1)]
+    [InlineData(StructuredDataExplorerType.Object, true, false, 1)]
+    [InlineData(StructuredDataExplorerType.Property, false, true, 1)]
+    public void StructuredDataQueryRunsWithoutStructuredDataFilters(StructuredDataExplorerType type, bool notIn, bool distinct, int rows)
+    {
+        using var connection = StructuredDataDatabase();
+        var settings = new StructuredDataQuerySettings(new WebsiteAuditCrawl(), type, notIn) { NotIn = notIn, Distinct = distinct, Sort = [new Sort { Field = "u.Url" }] };
+
+        var result = new StructuredDataQuery(settings).Execute(connection, null!);
+
+        Assert.Null(result.Error);
+        Assert.Equal(rows, result.Total);
+        Assert.Equal(rows, result.Items!.Count());
+    }
 }
