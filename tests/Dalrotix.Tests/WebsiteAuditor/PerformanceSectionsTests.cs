@@ -80,6 +80,22 @@ public class PerformanceSectionsTests
     }
 
     [Fact]
+    public void LessThanOrEmptyOrZeroAlsoHoldsBelowTheLimit()
+    {
+        Hint Hint(string title, string field, string value) => new()
+        {
+            Title = title, Section = "Performance", Type = HintType.Hint, WarningType = HintWarningType.Diagnostic,
+            Predicates = [new Predicate { Field = field, PredicateOperator = PredicateOperator.LessThanOrEmptyOrZero, Value = value, DataType = FieldDataType.Integer }]
+        };
+        Hint[] hints = [Hint("below deflate", nameof(UrlResource.Compression), "2"), Hint("expiry under 50", nameof(UrlResource.Expires), "50"), Hint("expiry under an hour", nameof(UrlResource.Expires), "3600")];
+
+        var sections = PerformanceUrlDetailsBuilder.BuildSections(hints, new UrlResource { Expires = 100, Compression = Dalrotix.Core.Http.Compression.Gzipped });
+
+        Assert.Equal(["below deflate", "expiry under an hour"], sections["Diagnostic"].Select(h => h.Title));
+        Assert.Equal(["expiry under 50"], sections["Passed"].Select(h => h.Title));
+    }
+
+    [Fact]
     public void AnImageWithBothWidthAndHeightIsNotMissingDimensions()
     {
         Assert.False(PerformanceAudit.IsImageMissingDimensions("300", "200", string.Empty));

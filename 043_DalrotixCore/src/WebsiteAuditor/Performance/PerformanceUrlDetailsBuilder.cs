@@ -343,20 +343,20 @@ public class PerformanceUrlDetailsBuilder
 										// Special handling for integer types, including enums
 										if (type == typeof(Enum) || type.BaseType == typeof(Enum))
 										{
-											// For enum types, try to parse the actual enum value and compare the integer value
-											_ = Enum.Parse(type, predicateValue!);
+											// For enum types, parse both values and compare the integer values
+											var limitValue = Enum.Parse(type, predicateValue!);
 											var enumValue = Enum.Parse(type, columnString);
-											predicatePassed = (int)enumValue == 0;
+											predicatePassed = (int)enumValue == 0 || (int)enumValue < (int)limitValue;
 										}
 										else
 										{
-											// For regular integer types, parse as int
-											predicatePassed = columnString.ToInt() == 0;
+											// For regular integer types, zero as int, then below the limit as the fallback compares
+											predicatePassed = columnString.ToInt() == 0 || columnString.ToDecimal() < predicateValue.ToDecimal();
 										}
 									}
 									else if (predicate.DataType == FieldDataType.Real)
 									{
-										predicatePassed = columnString.ToDecimal() == 0;
+										predicatePassed = columnString.ToDecimal() == 0 || columnString.ToDecimal() < predicateValue.ToDecimal();
 									}
 									
 									if (predicatePassed is not null)
