@@ -119,17 +119,17 @@ public sealed class DisallowedUrisRedisCache : IDisallowedUrisCache, IDisposable
 
             var hashKey = $"{_hashKeyPrefix}:{uriHash}";
             
-            // The script runs SADD and HGET atomically on the server, so two crawlers checking the
-            // same hash cannot both see it as new; the first caller adds the member and gets {0,
-            // ''}, every later caller gets {1, rule}.
+            // The script runs SISMEMBER and HGET atomically on the server; a hash not in the set
+            // gets {0, ''} and is not added (only AddDisallowed writes the set), a member gets
+            // {1, rule}.
             RedisResult[] results = _retryPolicy.Execute(() =>
                 (RedisResult[])_database.ScriptEvaluate(
                     """
                     local setKey = KEYS[1]
                     local hashKey = KEYS[2]
                     local member = ARGV[1]
-                    local added = redis.call('SADD', setKey, member)
-                    if added == 1 then
+                    local isMember = redis.call('SISMEMBER', setKey, member)
+                    if isMember == 0 then
                       return {0, ''}
                     end
                     local rule = redis.call('HGET', hashKey, 'rule')
@@ -140,7 +140,7 @@ public sealed class DisallowedUrisRedisCache : IDisallowedUrisCache, IDisposable
                     new RedisValue[] { uriHash },
                     CommandFlags.DemandMaster)!);
 
-            // A repeat hash whose metadata hash was never written (or has expired) comes back as
+            // A set member whose metadata hash was never written (or has expired) comes back as
             // an empty rule string rather than null.
             bool wasDisallowed = (int)results[0] == 1;
             string? rule = results.Length > 1 && !results[1].IsNull ? (string?)results[1] : null;
@@ -157,15 +157,14 @@ public sealed class DisallowedUrisRedisCache : IDisallowedUrisCache, IDisposable
     }
 
     /// <summary>
-    /// For performance - just check set membership and add if not present (no rule retrieval)
+    /// For performance - just check set membership (no rule retrieval)
     /// </summary>
     public bool IsDisallowedFast(long uriHash)
     {
         try
         {
             // On a Bloom miss the hash goes into the filter but not the set, so the next call for
-            // the same hash passes the filter and its SADD reports it as new; the first repeat
-            // therefore still returns false.
+            // the same hash passes the filter and the set check still reports it as not disallowed.
             if (_options.UseBloomFilter && !CheckBloomFilter(uriHash))
             {
                 // Add to Bloom filter for future fast checks
@@ -173,9 +172,8 @@ public sealed class DisallowedUrisRedisCache : IDisallowedUrisCache, IDisposable
                 return false;
             }
 
-            // SetAdd returns true when the member was newly added, so negating it yields true only
-            // for a hash already in the set.
-            return _retryPolicy.Execute(() => !_database.SetAdd(_setKey, uriHash)); // If SADD returns 0, member already exists
+            // SetContains (SISMEMBER) reads the set without adding, so only a hash AddDisallowed wrote is reported.
+            return _retryPolicy.Execute(() => _database.SetContains(_setKey, uriHash));
         }
         catch (Exception ex)
         {
