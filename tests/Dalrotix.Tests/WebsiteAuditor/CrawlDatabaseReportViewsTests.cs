@@ -148,6 +148,27 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
     }
 
     [Fact]
+    public void Redirect_view_flags_a_single_redirect_that_only_adds_a_trailing_slash_or_changes_case()
+    {
+        // Each source redirects once to a page that does not redirect further.
+        (string From, string To)[] redirects = [("https://a.test/slash", "https://a.test/slash/"), ("https://a.test/Case", "https://a.test/case")];
+        foreach (var (from, to, id) in redirects.Select((r, i) => (r.From, r.To, 200 + 2 * i)))
+        {
+            _connection.Execute("INSERT INTO UrlResource (Id, Url, UrlHash, RedirectUrlHash, CrawlStatus, HttpStatus, WebsiteAuditCrawlId) VALUES (@id, @from, @hash, @next, 2, 301, 1)",
+                new { id, from, hash = Hash(from), next = Hash(to) });
+            _connection.Execute("INSERT INTO UrlResource (Id, Url, UrlHash, CrawlStatus, HttpStatus, WebsiteAuditCrawlId) VALUES (@id, @to, @hash, 1, 200, 1)",
+                new { id = id + 1, to, hash = Hash(to) });
+        }
+
+        var session = new ProcessDatabaseSession(_path, Logger.None);
+        session.ExecuteCommand(new UpdateRedirectUrlStatusCommand(1, (_, _, _, _) => { }, CancellationToken.None));
+        session.Dispose();
+
+        Assert.Equal([(true, (bool?)null), (null, true)], _connection.Query<(bool? TrailingSlash, bool? Case)>(
+            "SELECT RedirectTrailingSlashMistmatch, RedirectCaseNormalisation FROM UrlResource WHERE Id IN (200, 202) ORDER BY Id"));
+    }
+
+    [Fact]
     public void Isolated_view_keeps_the_reason_of_a_page_classified_in_an_earlier_id_window()
     {
         // c is found only through a canonical; p, in the next id window, only through a redirect, and it links to c.

@@ -278,9 +278,9 @@ public class UpdateRedirectUrlStatusCommand : ProcessDatabaseCommand
 			RedirectStatus = pingPong ? RedirectStatus.RedirectChainLoop : source.RedirectStatus
 		};
 
-		// Reason flags are set only for a chain whose first row was followed exactly once;
-		// unparsable URLs leave the flags unset.
-		if (hopCount == 1 && firstRedirect != null)
+		// Reason flags are set only for a single redirect, whose target the walk stopped at
+		// without a further hop (hopCount 0); unparsable URLs leave the flags unset.
+		if (hopCount == 0 && firstRedirect != null)
 		{
 			try
 			{
