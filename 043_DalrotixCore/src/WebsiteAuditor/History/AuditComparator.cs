@@ -39,7 +39,7 @@ namespace Dalrotix.Core.WebsiteAuditor.History {
                 new ProcessDatabaseSession(websiteAuditCrawlToCompareTo, Serilog.Log.Logger);
             while (true) {
                 var urls =  currentDatabaseSession
-                    .Query(new FetchUrlsToCompareQuery(1,1));
+                    .Query(new FetchUrlsToCompareQuery(0, long.MaxValue));
                 foreach (var url in urls) {
                     // Lookup is by UrlHash, which only matches if both crawls hash the same URL to
                     // the same value.
