@@ -54,7 +54,13 @@ namespace Dalrotix.Core.WebsiteAuditor.Indexability
                 !SubdomainRobots.ContainsKey(uri.Host))
             {
                 var finder = new RobotsDotTextFinder();
-                var robotsDotText = finder.Find(uri, configuration);
+                IRobotsDotText robotsDotText;
+                // Find puts its own redirect settings on the shared configuration and restores the
+                // saved ones after; the lock keeps another thread from saving the temporary values.
+                lock (configuration)
+                {
+                    robotsDotText = finder.Find(uri, configuration);
+                }
                 if (robotsDotText != null)
                 {
                     // TryAdd keeps the first value when two threads fetch the same host at once.
