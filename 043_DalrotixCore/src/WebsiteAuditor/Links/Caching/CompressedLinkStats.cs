@@ -38,7 +38,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Caching
                 WriteStats(writer, stats);
             }
             
-            // Without gzip and with small counts, the blob is about 11 to 20 bytes. Every count
+            // Without gzip and with small counts, the blob is about 12 to 21 bytes. Every count
             // under 128 takes one byte, and the hash takes up to 10.
             return ms.ToArray();
         }
@@ -49,7 +49,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Caching
         public static LinkStatsStruct Decompress(byte[] data, bool useGzip = false)
         {
             // The caller must pass the same useGzip flag used when compressing. A mismatch
-            // misreads the bytes or throws. A blob shorter than ten fields throws
+            // misreads the bytes or throws. A blob shorter than eleven fields throws
             // EndOfStreamException.
             using var ms = new MemoryStream(data);
             
@@ -100,6 +100,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Caching
         public static HashEntry[] ToHashEntries(LinkStatsStruct stats) =>
         [
             new("HrefHash", stats.HrefHash),
+            new("InternalInlinkCount", stats.InternalInlinkCount),
             new("InternalInlinkUrlCount", stats.InternalInlinkUrlCount),
             new("InternalFollowInlinkCount", stats.InternalFollowInlinkCount),
             new("InternalFollowedInlinkUrlCount", stats.InternalFollowedInlinkUrlCount),
@@ -128,6 +129,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Caching
                     // The casts throw if a stored value is not an integer or does not fit the
                     // target type.
                     case "HrefHash": stats.HrefHash = (long)entry.Value; break;
+                    case "InternalInlinkCount": stats.InternalInlinkCount = (int)entry.Value; break;
                     case "InternalInlinkUrlCount": stats.InternalInlinkUrlCount = (int)entry.Value; break;
                     case "InternalFollowInlinkCount": stats.InternalFollowInlinkCount = (int)entry.Value; break;
                     case "InternalFollowedInlinkUrlCount": stats.InternalFollowedInlinkUrlCount = (int)entry.Value; break;
@@ -152,6 +154,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Caching
             // The 7-bit encoding uses one byte per 7 bits, so 300 takes 2 bytes. Negative values
             // use the full width: 5 bytes for an int and 10 for a long.
             writer.Write7BitEncodedInt64(stats.HrefHash);
+            writer.Write7BitEncodedInt(stats.InternalInlinkCount);
             writer.Write7BitEncodedInt(stats.InternalInlinkUrlCount);
             writer.Write7BitEncodedInt(stats.InternalFollowInlinkCount);
             writer.Write7BitEncodedInt(stats.InternalFollowedInlinkUrlCount);
@@ -171,6 +174,7 @@ namespace Dalrotix.Core.WebsiteAuditor.Links.Caching
         {
             Update = true,
             HrefHash = reader.Read7BitEncodedInt64(),
+            InternalInlinkCount = reader.Read7BitEncodedInt(),
             InternalInlinkUrlCount = reader.Read7BitEncodedInt(),
             InternalFollowInlinkCount = reader.Read7BitEncodedInt(),
             InternalFollowedInlinkUrlCount = reader.Read7BitEncodedInt(),
