@@ -447,14 +447,13 @@ public class SpellingChecker : IDisposable
 
             foreach (var titleWord in titleWords)
             {
-                if (titleWord.IsEmpty || IgnoreWord(titleWord))
+                // The token is trimmed before the ignore test, so "word," is checked as "word".
+                var titleWordToCheck = titleWord.Trim(DefaultTrimCharacters);
+                if (titleWordToCheck.IsEmpty || IgnoreWord(titleWordToCheck))
                 {
                     continue;
                 }
 
-                // The ignore test runs on the raw token, before trimming, so "word," counts as
-                // having a non-letter end and is skipped.
-                var titleWordToCheck = titleWord.Trim(DefaultTrimCharacters);
                 if (!titleWordToCheck.IsEmpty)
                 {
                     SpellCheckWord(checkerResult, titleWordToCheck.Span, languageCode,
@@ -480,12 +479,12 @@ public class SpellingChecker : IDisposable
 
             foreach (var metaDescriptionWord in metaDescriptionWords)
             {
-                if (metaDescriptionWord.IsEmpty || IgnoreWord(metaDescriptionWord))
+                var descriptionWordToCheck = metaDescriptionWord.Trim(DefaultTrimCharacters);
+                if (descriptionWordToCheck.IsEmpty || IgnoreWord(descriptionWordToCheck))
                 {
                     continue;
                 }
 
-                var descriptionWordToCheck = metaDescriptionWord.Trim(DefaultTrimCharacters);
                 if (!descriptionWordToCheck.IsEmpty)
                 {
                     SpellCheckWord(checkerResult, descriptionWordToCheck.Span, languageCode,
@@ -516,12 +515,12 @@ public class SpellingChecker : IDisposable
 
                 foreach (var word in textItem.WordsAsMemory)
                 {
-                    if (word.IsEmpty || IgnoreWord(word))
+                    var wordToCheck = word.Trim(DefaultTrimCharacters);
+                    if (wordToCheck.IsEmpty || IgnoreWord(wordToCheck))
                     {
                         continue;
                     }
 
-                    var wordToCheck = word.Trim(DefaultTrimCharacters);
                     if (!wordToCheck.IsEmpty)
                     {
                         SpellCheckWord(checkerResult, wordToCheck.Span, stopWordLanguageCode,

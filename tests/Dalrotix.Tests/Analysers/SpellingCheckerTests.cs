@@ -37,4 +37,18 @@ public class SpellingCheckerTests
 
         Assert.Equal("Teh", Assert.Single(result.SpellingErrors!).Word);
     }
+
+    [Fact]
+    public void Misspelt_words_followed_by_punctuation_are_found_in_title_description_and_body()
+    {
+        var documents = new PageHtmlDocuments(Serilog.Core.Logger.None, PageHtmlDocuments.GetHtmlParserOptions(parseFullDocument: true));
+        documents.AddResponseAndRenderedHtml("<html lang=\"en-GB\"><body><main><p>This cake is a recipie, and a lovely one.</p></main></body></html>");
+        var text = new TextExtractor(Serilog.Core.Logger.None, new TextExtractorOptions()).ExtractText(documents.HtmlDocument).Text;
+
+        using var checker = new SpellingChecker(Serilog.Core.Logger.None, new SpellingCheckerOptions());
+        var result = checker.Check(new SpellCheckerDocument { LanguageCode = "en-GB", Title = "The best cake, Teh.", MetaDescription = "A simpel, lovely cake.", Text = text });
+
+        Assert.Equal(["Teh", "recipie", "simpel"], result.SpellingErrors!.Select(e => e.Word).Order(StringComparer.Ordinal));
+        Assert.Equal((1, 1, 1), (result.TitleSpellingErrors, result.DescriptionSpellingErrors, result.BodySpellingErrors));
+    }
 }
