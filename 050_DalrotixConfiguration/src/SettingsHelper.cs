@@ -223,7 +223,7 @@ public sealed class SettingsHelper
         }
 
         /// <summary>
-        /// Errors are logged and swallowed, so the caller is never told that a save failed.
+        /// Errors are logged, the transaction rolled back and the error rethrown to the caller.
         /// </summary>
         internal void Save(Settings settings)
         {
@@ -260,6 +260,7 @@ public sealed class SettingsHelper
                         _logger.Error(ex, "[SettingsManager.Save] Failed to save settings, rolling back transaction");
                         tran.Rollback();
                         _logger.Fatal(ex, "[SettingsManager.Save] Failed to save settings");
+                        throw;
                     }
                 }
             }

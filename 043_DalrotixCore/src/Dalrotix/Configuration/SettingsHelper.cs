@@ -350,7 +350,7 @@ public sealed class SettingsHelper
     public void Save(Settings settings)
     {
         // The cache is replaced before the write, so it keeps the new values even when the save
-        // then fails and only logs.
+        // then fails and throws.
         ReplaceCached(settings);
 
         _settingsManager ??= new SettingsManager(_logger, _connectionString);
@@ -607,18 +607,26 @@ public sealed class SettingsHelper
                 // Serialises into the passed record, which Save has already made the cached one.
                 Serialize(settings);
 
-                session.Execute((connection, transaction) =>
+                // The session logs and swallows a failed write, returning false instead of true.
+                bool written = session.Execute((connection, transaction) =>
                 {
                     CommandDefinition cmd = new(commandText: UpdateSettingsSql,
                         parameters: _settings,
                         transaction: transaction);
 
                     _ = connection.Execute(cmd);
+                    return true;
                 });
+
+                if (!written)
+                {
+                    throw new InvalidOperationException("The settings could not be written to the database.");
+                }
             }
             catch (Exception e)
             {
                 _log.Error(e, "Failed to save settings for {UserId}", settings.UserId);
+                throw;
             }
         }
 
