@@ -188,7 +188,26 @@ namespace Dalrotix.Core.Frontend
 
             if (expiresString.IsNotNullOrEmpty())
             {
-                // The expires value (UrlResource.Expires) already holds the lifetime in seconds.
+                // parse date
+                DateTime? date = null;
+
+                if (expiresString.IsNotNullOrEmpty() &&
+                    DateTime.TryParseExact(expiresString, "yyyy-MM-ddTHH:mm:ssZ",
+                    CultureInfo.CurrentCulture,
+                    DateTimeStyles.AdjustToUniversal, out DateTime dt))
+                {
+                    date = dt;
+                }
+
+                if (date.HasValue)
+                {
+                    var seconds = (int)(DateTime.Now - date.Value).TotalSeconds;
+
+                    return seconds;
+                }
+
+                // The expires value (UrlResource.Expires) already holds the lifetime in seconds,
+                // so its integer text, which the date pattern never matches, is returned as it is.
                 return expires.Value;
             }
 
