@@ -5,6 +5,7 @@ using Dalrotix.Common.Logging;
 using Dalrotix.Common.Utilities;
 using Dalrotix.Core.Crawler;
 using Dalrotix.Core.Crawler.Scheduling;
+using Dalrotix.HtmlParser;
 using Dalrotix.HtmlParser.Abstractions.Dom;
 using Dalrotix.HtmlParser.Dom;
 using Dalrotix.WebsiteAuditor.Abstractions.Data;
@@ -459,13 +460,18 @@ namespace Dalrotix.Core.ContentSearch
                         var bodyElem = document.QuerySelector("body");
 
                         if (bodyElem is not null)
-                            document.QuerySelectorAll("body a")
+                        {
+                            // Links are removed from a parsed copy of the body, so the page's
+                            // shared document keeps them for the items that follow.
+                            using var bodyCopy = QueryableHtmlDocumentFactory.ToQueryableFullHtmlDocument(bodyElem.OuterHtml.AsMemory(), _logger);
+                            bodyCopy.QuerySelectorAll("body a")
                                 .RemoveAllFromParents();
-                        
-                        
-                        pageContentToSearch = searchRegex.ContentSearchItem.TextOnly ?
-                            bodyElem.TextContent :
-                            bodyElem.InnerHtml;
+                            bodyElem = bodyCopy.Body;
+
+                            pageContentToSearch = searchRegex.ContentSearchItem.TextOnly ?
+                                bodyElem.TextContent :
+                                bodyElem.InnerHtml;
+                        }
                     }
                     else if (searchRegex.ContentSearchItem.CssSelector.Equals("head"))
                     {

@@ -72,4 +72,15 @@ public sealed class ContentSearcherTests
 
         Assert.Equal(new Dictionary<string, int> { ["crlf"] = 3 }, Search("https://a.test/", item));
     }
+
+    [Fact]
+    public void Body_without_links_item_leaves_the_links_for_the_items_after_it()
+    {
+        var withoutLinks = new ContentSearchItem { Advanced = false, Term = "Privacy", CssSelector = "body-a" };
+        var inBody = new ContentSearchItem { Advanced = false, Term = "Privacy", CssSelector = "body" };
+
+        // "Privacy" is only the link text: the body-a item finds nothing, the body item after it
+        // still finds the link.
+        Assert.Equal(new Dictionary<string, int> { ["Privacy"] = 1 }, Search("https://a.test/", withoutLinks, inBody));
+    }
 }
