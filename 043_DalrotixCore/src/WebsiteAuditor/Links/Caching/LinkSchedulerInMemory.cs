@@ -217,8 +217,8 @@ public sealed partial class LinkSchedulerInMemory : ILinkScheduler, IDisposable
                     value.InternalFollowContentInlinkCount += followContentInlinkCounter;
                     value.InternalNofollowContentInlinkCount += nofollowContentInlinkCounter;
 
-                    // One link is either followed or nofollow, never both, so this adds 0.
-                    value.IncomingLinksAreMixOfFollowAndNofollow += (iNofollowInlinkCounter > 0 && iFollowInlinkCounter > 0) ? 1 : 0;
+                    // Set from the running totals, so the flag turns on once both kinds have arrived.
+                    value.IncomingLinksAreMixOfFollowAndNofollow = (value.InternalNofollowInlinkCount > 0 && value.InternalFollowInlinkCount > 0) ? 1 : 0;
 
                     value.FollowInlinksWithNonDescriptiveText += isFollow && link.NonDescriptiveText == true ? 1 : 0;
                     value.JavaScriptLinkCount += javaScriptLinkIncrement;
