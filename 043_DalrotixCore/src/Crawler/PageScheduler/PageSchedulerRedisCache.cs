@@ -477,6 +477,9 @@ public partial class PageSchedulerRedisCache : IProcessScheduler, IPageScheduler
                 // lock.
                 if (!_pageToCrawlQueue.IsEmpty) return;
 
+                // Clear dequeued pages on new fetch
+                _dequeuedPagesToCrawl.Clear();
+
                 var queueKey = GetQueueKey();
 
                 // Use Lua script to atomically fetch, load data, and delete pages
