@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Dalrotix.Core.Data;
 using Dalrotix.Core.Google.DataStudio;
@@ -69,6 +70,36 @@ public sealed class LookerStudioTests
         }
         finally
         {
+            SqliteConnection.ClearAllPools();
+            Directory.Delete(directory, true);
+        }
+    }
+
+    [Fact]
+    public void Audit_rows_take_a_crawl_finished_during_the_end_day_and_date_it_in_the_gregorian_calendar()
+    {
+        var directory = Directory.CreateTempSubdirectory("dalrotix-looker-").FullName;
+        var culture = CultureInfo.CurrentCulture;
+        try
+        {
+            var connectionString = new SqliteConnectionStringBuilder { DataSource = Path.Combine(directory, "main.db"), Pooling = false }.ToString();
+            DatabaseMigrator.Updates(connectionString, ["Main"], typeof(DatabaseMigrator).Assembly);
+            using var connection = new SqliteConnection(connectionString);
+            connection.Execute("INSERT INTO WebsiteAudit (Id, Uuid, Name) VALUES (1, 'a', 'Site')");
+            connection.Execute("INSERT INTO WebsiteAuditCrawl (Id, Uuid, WebsiteAuditId, Url, Status, Finished) VALUES (1, 'b', 1, 'https://a.test/', 10, @Finished)", new { Finished = new DateTime(2024, 1, 31, 15, 30, 0) });
+            var request = new DataRequest
+            {
+                ConfigParams = new() { ["projectIds"] = "1" }, DateRange = new DateRange { StartDate = "2024-01-01", EndDate = "2024-01-31" }, Fields = [new Field { Name = "DATE" }],
+            };
+            CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+
+            var response = new FetchAuditDataQuery(request).Execute(connection, null!);
+
+            Assert.Equal(["2024-01-31"], response.Rows.Select(r => r.Values.Single()));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
             SqliteConnection.ClearAllPools();
             Directory.Delete(directory, true);
         }

@@ -507,13 +507,15 @@ namespace Dalrotix.Core.Hints.Exporters
 
                         rowNumber++;
 
-                        if (MaximumRowCount == rowNumber)
+                        // The link loop can stop at the cap and the spacer row above then
+                        // steps past it, so the cap is matched as reached or passed.
+                        if (rowNumber >= MaximumRowCount)
                         {
                             break;
                         }
                     }
 
-                    if (MaximumRowCount == rowNumber)
+                    if (rowNumber >= MaximumRowCount)
                     {
                         break;
                     }

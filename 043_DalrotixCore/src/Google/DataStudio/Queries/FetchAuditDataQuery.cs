@@ -9,6 +9,7 @@ using Dalrotix.WebsiteAuditor.Abstractions.Data;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using Dalrotix.Core.Projects.Models;
 using System.Linq;
 using System.Reflection;
@@ -75,9 +76,9 @@ namespace Dalrotix.Core.Google.DataStudio.Queries
 
             if (projects.Count == 0) return result;
 
-            // Only crawls with status 10 that finished within the requested date range are
-            // included, across all of the given project ids.
-            var websiteAuditCrawls = connection.Query<WebsiteAuditCrawl>("SELECT Id, WebsiteAuditId, Url, Finished, NumberOfQueuedUrls, SerializedHintStatistics FROM WebsiteAuditCrawl WHERE WebsiteAuditId IN @Ids AND Status = 10 AND Finished BETWEEN @StartDate AND @EndDate", new
+            // Only crawls with status 10 whose finish day lies within the requested date range,
+            // both end days included, are taken, across all of the given project ids.
+            var websiteAuditCrawls = connection.Query<WebsiteAuditCrawl>("SELECT Id, WebsiteAuditId, Url, Finished, NumberOfQueuedUrls, SerializedHintStatistics FROM WebsiteAuditCrawl WHERE WebsiteAuditId IN @Ids AND Status = 10 AND date(Finished) BETWEEN @StartDate AND @EndDate", new
             {
                 Ids = projectIds,
                 StartDate = _dataRequest.DateRange.StartDate,
@@ -111,7 +112,7 @@ namespace Dalrotix.Core.Google.DataStudio.Queries
                         case "DATE":
                             // A crawl with no finish time is shown as DateTime.MinValue, that is
                             // "0001-01-01".
-                            values.Add(websiteAuditCrawl.Finished.GetValueOrDefault().ToString("yyyy-MM-dd"));
+                            values.Add(websiteAuditCrawl.Finished.GetValueOrDefault().ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
                             break;
                         case "PROJECT":
                             values.Add(projects.GetValueOrDefault(websiteAuditCrawl.WebsiteAuditId)?.Name);
