@@ -96,8 +96,12 @@ namespace Dalrotix.Core.Reports
 					object? paramValue = currentRule.Value;
 					// Parameter names come from the dictionary's current size. With 3 entries
 					// already present, this rule gets p4. Every earlier entry, from any group or
-					// prior call, shifts the number.
+					// prior call, shifts the number. Build numbers its names by predicate position,
+					// so a predicate without a parameter leaves a gap and that size can name a taken
+					// key; the number moves on until it and the next one (Between's upper bound) are free.
 					int paramIndex = parameters.Count + 1;
+					while (parameters.ContainsKey($"p{paramIndex}") || parameters.ContainsKey($"p{paramIndex + 1}"))
+						paramIndex++;
 
 					// Handle special operators that need value transformation first
 					switch (currentRule.Operator)
@@ -151,13 +155,13 @@ namespace Dalrotix.Core.Reports
 										// With 2 entries present, the lower bound is p3 and the
 										// upper is p4, and the SQL below uses @p{paramIndex - 1}
 										// and @p{paramIndex}.
-										paramIndex = parameters.Count + 1;
+										paramIndex++;
 										parameters.Add($"p{paramIndex}", values[1]);
 									}
 									else
 									{
 										parameters.Add($"p{paramIndex}", values[1]);
-										paramIndex = parameters.Count + 1;
+										paramIndex++;
 										parameters.Add($"p{paramIndex}", values[0]);
 									}
 								}

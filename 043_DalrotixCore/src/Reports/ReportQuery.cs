@@ -109,10 +109,13 @@ namespace Dalrotix.Core.Reports
 			StringBuilder orderBy = null;
 
 			var lostAndFound = new LostAndFoundContext(_settings);
-			lostAndFound.TryAttach(connection);
 
 			try
 			{
+				// A failed attach is thrown on to the catch below and returned as Error, rather
+				// than running the report without its lost-and-found filter.
+				lostAndFound.TryAttach(connection);
+
 				// For correlated scalar subqueries, predicates that reference joined columns
 				// must also operate in the correlated subquery context, otherwise queries fail due to alias scope.
 				var useCorrelated = ShouldUseCorrelatedSubqueries(_settings.Join);
@@ -1353,8 +1356,9 @@ namespace Dalrotix.Core.Reports
 					var subquery = $"(SELECT {columnName} FROM {joinTableName} WHERE {joinCondition} LIMIT 1)";
 					// Plain text replacement: a column name that is a prefix of another (e.g.
 					// "IsHidden" in a longer name) is replaced inside the longer reference as
-					// well.
+					// well. PredicateBuilder writes the reference quoted, as "r"."AltText".
 					builder.Replace("r." + columnName, subquery);
+					builder.Replace("\"r\".\"" + columnName + "\"", subquery);
 					builder.Replace("a." + columnName, subquery);
 					builder.Replace("gsc." + columnName, subquery);
 				}
@@ -1368,19 +1372,19 @@ namespace Dalrotix.Core.Reports
 		}
 
 		private static readonly Regex ParentUrlHashEquality = new Regex(
-			@"r\.ParentUrlHash\s*(=|<>|!=)\s*(@[A-Za-z_][A-Za-z0-9_]*|-?\d+)",
+			@"""?r""?\.""?ParentUrlHash""?\s*(=|<>|!=)\s*(@[A-Za-z_][A-Za-z0-9_]*|-?\d+)",
 			RegexOptions.Compiled);
 
 		private static readonly Regex ParentUrlHashIn = new Regex(
-			@"r\.ParentUrlHash\s+(NOT\s+)?IN\s*\(([^)]+)\)",
+			@"""?r""?\.""?ParentUrlHash""?\s+(NOT\s+)?IN\s*\(([^)]+)\)",
 			RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 		private static readonly Regex UrlHashEquality = new Regex(
-			@"r\.UrlHash\s*(=|<>|!=)\s*(@[A-Za-z_][A-Za-z0-9_]*|-?\d+)",
+			@"""?r""?\.""?UrlHash""?\s*(=|<>|!=)\s*(@[A-Za-z_][A-Za-z0-9_]*|-?\d+)",
 			RegexOptions.Compiled);
 
 		private static readonly Regex UrlHashIn = new Regex(
-			@"r\.UrlHash\s+(NOT\s+)?IN\s*\(([^)]+)\)",
+			@"""?r""?\.""?UrlHash""?\s+(NOT\s+)?IN\s*\(([^)]+)\)",
 			RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
 		/// <summary>
@@ -1554,6 +1558,7 @@ namespace Dalrotix.Core.Reports
 				catch
 				{
 					Attached = false;
+					throw;
 				}
 			}
 

@@ -437,10 +437,11 @@ public sealed class StructuredDataQuery : IDatabaseQuery<StructuredDataQueryResu
             if (subQuery != null)
             {
                 // Subquery parameters are merged into the where dictionary, so one parameter set
-                // serves both queries; a duplicate key would make Add throw.
+                // serves both queries; their names differ by the n prefix, and the one key both can
+                // hold, the unused DummyNull of an empty check, is null in both, so it is added once.
                 foreach (var param in subQuery.Parameters.Keys)
                 {
-                    dapperParameters.Add(param, subQuery.Parameters[param]);
+                    dapperParameters.TryAdd(param, subQuery.Parameters[param]);
                 }
             }
 

@@ -207,6 +207,42 @@ public class PredicateRulesTests
     }
 
     [Fact]
+    public void ReportWithALostAndFoundDatabaseThatCannotBeAttachedReturnsAnError()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute(SqliteSqlBuilder.CreateTable<UrlResource>());
+        connection.Execute("INSERT INTO UrlResource (Url, UrlHash) VALUES ('https://a.test/a', 1), ('https://a.test/b', 2)");
+        var settings = new ReportQuerySettings<UrlResource>(1, new Dalrotix.Core.WebsiteAuditor.WebsiteAuditCrawlSettings())
+        {
+            LostAndFoundDbPath = "/no-such-folder/lost-and-found.db", LostAndFoundHintIndex = 1, LostAndFoundHintState = 0,
+        };
+
+        TestServices.InitStaticProvider();
+
+        var result = new ReportQuery<UrlResource>(settings, 0, 0).Execute(connection);
+
+        Assert.NotNull(result.Error);
+        Assert.Empty(result.Items);
+    }
+
+    [Fact]
+    public void RuleAfterAPredicateWithoutAParameterTakesFreeNames()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute("CREATE TABLE UrlResource (Id INTEGER, Title TEXT, Depth INTEGER); INSERT INTO UrlResource VALUES (1, NULL, 2), (2, NULL, 5), (3, 'a', 2);");
+        var types = new Dictionary<string, Type> { ["Title"] = typeof(string), ["Depth"] = typeof(int) };
+        // The empty Title check takes no parameter, so the Depth predicate's p2 is the only entry.
+        var result = PredicateBuilder.Build([Pred("Title", PredicateOperator.Equal, "", FieldDataType.Text), Pred("Depth", PredicateOperator.LessThan, "6", FieldDataType.Integer)], types);
+        result.Sql += " AND ";
+
+        result = PredicateBuilder.BuildRules(new QueryFilter.Rule { Condition = "AND", Rules = [new QueryFilter.Rule { Field = "Depth", Type = "integer", Operator = "Between", Value = new[] { "1", "3" } }] }, result);
+
+        Assert.Equal(1, connection.ExecuteScalar<int>($"SELECT COUNT(0) FROM UrlResource u WHERE {result.Sql}", new DynamicParameters(result.Parameters)));
+    }
+
+    [Fact]
     public void PredicateWithoutAnOperatorFailsToRead()
     {
         Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<Predicate>("""{"field":"Depth","dataType":"Integer","value":2}"""));
@@ -267,5 +303,38 @@ public class PredicateRulesTests
         Assert.Null(result.Error);
         Assert.Equal(rows, result.Total);
         Assert.Equal(rows, result.Items!.Count());
+    }
+
+    [Fact]
+    public void StructuredDataNotInRunsWithEmptyChecksOnBothTables()
+    {
+        using var connection = StructuredDataDatabase();
+        var settings = new StructuredDataQuerySettings(new WebsiteAuditCrawl(), StructuredDataExplorerType.Object, true) { NotIn = true, Sort = [new Sort { Field = "u.Url" }] };
+        settings.AddPredicates([Pred("u.Title", PredicateOperator.Empty, null!, FieldDataType.Text), Pred("sdo.EntityId", PredicateOperator.Empty, null!, FieldDataType.Text)]);
+
+        var result = new StructuredDataQuery(settings).Execute(connection, null!);
+
+        Assert.Null(result.Error);
+        Assert.Equal(2, result.Total);
+    }
+
+    [Fact]
+    public void ImageReportWithParentFiltersOnAResourceColumn()
+    {
+        using var connection = new SqliteConnection("Data Source=:memory:");
+        connection.Open();
+        connection.Execute(SqliteSqlBuilder.CreateTable<UrlResource>());
+        connection.Execute(SqliteSqlBuilder.CreateTable<Dalrotix.Core.WebsiteAuditor.Resources.Resource>());
+        connection.Execute("INSERT INTO UrlResource (Url, UrlHash) VALUES ('https://a.test/a.png', 1), ('https://a.test/b.png', 2), ('https://a.test/', 3)");
+        connection.Execute("INSERT INTO Resource (UrlHash, ParentUrlHash, AltText) VALUES (1, 3, 'a'), (2, 3, 'b')");
+        var settings = new ReportQuerySettings<UrlResource>(1, new Dalrotix.Core.WebsiteAuditor.WebsiteAuditCrawlSettings()) { Join = TableJoin.ResourceByUrlWithParent };
+        settings.Predicates.AddRange([Pred("r.AltText", PredicateOperator.Equal, "b", FieldDataType.Text), Pred("r.ParentUrlHash", PredicateOperator.Equal, "3", FieldDataType.Integer)]);
+
+        TestServices.InitStaticProvider();
+
+        var result = new ReportQuery<UrlResource>(settings, 0, 0).Execute(connection);
+
+        Assert.Null(result.Error);
+        Assert.Equal(1, result.Total);
     }
 }
