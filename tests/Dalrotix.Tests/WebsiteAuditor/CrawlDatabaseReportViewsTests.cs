@@ -6,6 +6,7 @@ using Dalrotix.Core.WebsiteAuditor;
 using Dalrotix.Core.WebsiteAuditor.Commands;
 using Dalrotix.Core.WebsiteAuditor.Cookies;
 using Dalrotix.Core.WebsiteAuditor.Cookies.Query;
+using Dalrotix.Core.WebsiteAuditor.Crawl.Queries;
 using Dalrotix.Core.WebsiteAuditor.Exports.Csv.Url;
 using Dalrotix.Core.WebsiteAuditor.Frontend.Queries;
 using Dalrotix.Core.WebsiteAuditor.Indexability;
@@ -262,6 +263,14 @@ public sealed class CrawlDatabaseReportViewsTests : IDisposable
         var missing = new UrlsWithMissingHreflangCountsQuery().Execute(_connection, null!);
 
         Assert.Equal(1, missing.Single(i => i.Name == "en").Count);
+    }
+
+    [Fact]
+    public void Status_by_depth_rows_carry_their_depth()
+    {
+        var rows = new HttpStatusAggregateByDepthQuery(1).Execute(_connection, null!);
+
+        Assert.Equal([(0, "200", 1), (1, "200", 2), (1, "301", 1)], rows.Select(r => (r.Depth, r.Name, r.Count)).Order());
     }
 
     [Fact]

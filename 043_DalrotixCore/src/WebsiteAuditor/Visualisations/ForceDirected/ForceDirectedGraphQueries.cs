@@ -151,9 +151,10 @@ public sealed class ForceDirectGraphDirectoryNodesQuery(WebsiteAuditCrawl websit
         {
             foreach (var item in directoryNodes)
             {
-                // The root's own path is skipped so it is not added as its own child.
+                // The root's own path is skipped so it is not added as its own child. Directories
+                // stop at the node limit, so the count stays within it and Traverse fills them.
                 if (!string.Equals(item.UrlPath, _rootUrlPath, StringComparison.Ordinal) &&
-                    item.Depth <= _settings.MaxDepth)
+                    item.Depth <= _settings.MaxDepth && _nodeCount < _settings.MaxNodeCount)
                 {
                     AddNode(_rootNode, item.UrlPath);
                 }
@@ -260,9 +261,9 @@ public sealed class ForceDirectGraphDirectoryNodesQuery(WebsiteAuditCrawl websit
     {
         try
         {
-            // Nodes at or beyond the depth limit keep the placeholder data copied from their
-            // parent in AddNode.
-            if (_nodeCount > _settings.MaxNodeCount || node.depth >= maxDepth)
+            // Nodes beyond the depth limit keep the placeholder data copied from their parent in
+            // AddNode; nodes at the limit are added, so they get their own data.
+            if (_nodeCount > _settings.MaxNodeCount || node.depth > maxDepth)
                 return;
 
             var query = new StringBuilder();
