@@ -337,13 +337,15 @@ namespace Dalrotix.Core.WebsiteAuditor.Exports
 
                         row++;
 
-                        if (MaximumRowCount == row)
+                        // The link loop can stop at the cap and the spacer row above then
+                        // steps past it, so the cap is matched as reached or passed.
+                        if (row >= MaximumRowCount)
                         {
                             break;
                         }
                     }
 
-                    if (MaximumRowCount == row)
+                    if (row >= MaximumRowCount)
                     {
                         break;
                     }
