@@ -24,12 +24,11 @@ public sealed class ChromiumFactAttribute : FactAttribute
 
 public sealed class GenericNetworkSettlerTests
 {
-    // The page adds a stylesheet a second after load (time for the settler to attach, even on a busy machine); the server holds it back for a while.
-    private const string PageHtml = """
-        <!doctype html><html><head><title>t</title></head><body><p>x</p>
-        <script>setTimeout(() => { const l = document.createElement('link'); l.rel = 'stylesheet'; l.href = '/slow.css'; document.head.appendChild(l); }, 1000);</script>
-        </body></html>
-        """;
+    private const string PageHtml = "<!doctype html><html><head><title>t</title></head><body><p>x</p></body></html>";
+
+    // Run once the settler's wait has begun, so the stylesheet's request starts a second after the settler listens, even on a busy machine; the server holds it back for a while.
+    private const string AddLateStylesheet =
+        "setTimeout(() => { const l = document.createElement('link'); l.rel = 'stylesheet'; l.href = '/slow.css'; document.head.appendChild(l); }, 1000)";
 
     [ChromiumFact]
     public async Task Waits_for_a_late_stylesheet_before_reading_the_rendered_page()
@@ -42,7 +41,9 @@ public sealed class GenericNetworkSettlerTests
         var watch = Stopwatch.StartNew();
         await using (var settler = new GenericNetworkSettler(page, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(10), 0, imagesEssential: false))
         {
-            await settler.WaitAsync();
+            var waiting = settler.WaitAsync();
+            await page.EvaluateExpressionAsync(AddLateStylesheet);
+            await waiting;
         }
 
         Assert.True(watch.Elapsed >= TimeSpan.FromMilliseconds(3500), "returned after " + watch.Elapsed);
@@ -60,7 +61,9 @@ public sealed class GenericNetworkSettlerTests
         var watch = Stopwatch.StartNew();
         await using (var settler = new GenericNetworkSettler(page, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(10), 0, imagesEssential: false))
         {
-            await settler.WaitAsync();
+            var waiting = settler.WaitAsync();
+            await page.EvaluateExpressionAsync(AddLateStylesheet);
+            await waiting;
         }
 
         Assert.InRange(watch.Elapsed, TimeSpan.FromSeconds(2.9), TimeSpan.FromSeconds(8));
